@@ -1,0 +1,32 @@
+#pragma warning disable
+
+namespace Renvaren.Common
+{
+	public enum CrmDisplayFormat
+	{
+		/// <summary>
+		/// These values are stored or sent as numbers, so existing ones must not be renumbered.
+		/// </summary>
+		Default = 0,
+		Duration = 1,
+		TimeZone = 2,
+		Language = 3,
+		Locale = 4,
+		Email = 5,
+		Text = 6,
+		TextArea = 7,
+		Url = 8,
+		TickerSymbol = 9,
+		PhoneticGuide = 10,
+		DateOnly = 11,
+		DateAndTime = 12,
+		PhoneNumber = 13,
+		VersionNumber = 14,
+		Barcode = 15,
+		Html = 16,
+		StringList = 17,
+		StringListInput = 18,
+		MultiStringList = 19,
+		MultiStringListInput = 20,
+	}
+}

@@ -1,0 +1,34 @@
+using MobileCrm.UI;
+using MobileCrm.Model;
+using MobileCrm.Data;
+using Renvaren.UI;
+using System.Collections.Generic;
+using MobileCrm.Util;
+
+
+namespace MobileCrm.Controllers.DalveRo
+{
+    /// <summary>
+    /// Read-only employee form; every first-view field is disabled before load.
+    /// </summary>
+    public class EmployeeForm : DynamicEntityForm<employee>
+    {
+		protected override void Load(Dictionary<string, object> options)
+		{
+			base.PrimaryCommand = null;
+			base.SecondaryCommand = null;
+			for (int num = 0; num < base.DetailViews[0].Count; num++)
+			{
+				base.DetailViews[0][num].IsEnabled = false;
+				base.DetailViews[0][num].ErrorMessage = null;
+			}
+			base.Load(options);
+		}
+		protected override bool CanEdit()
+		{
+			// Always refuses editing and disposes on close.
+			base.DisposeOnClose = true;
+			return false;
+		}
+    }
+}

@@ -1,0 +1,121 @@
+using System;
+using MobileCrm.Data;
+
+namespace MobileCrm.Model
+{
+	#region Entities
+
+	#region installationby
+
+	/// <summary>
+	/// Lookup record tied to the "installationby" entity through the base constructor argument.
+	/// </summary>
+	public class installationby : MobileCrm.Data.DynamicEntity
+	{
+		#region Constructors
+
+		/// <summary>
+		/// The base argument must stay equal to the synced entity name "installationby".
+		/// </summary>
+		[System.ComponentModel.EditorBrowsableAttribute(System.ComponentModel.EditorBrowsableState.Never)]
+		public installationby() : base ("installationby")
+		{
+		}
+
+		#endregion
+		
+		#region Properties
+
+		/// <summary>
+		/// Unique identifier of the user who created the record.
+		/// </summary>
+		public MobileCrm.Data.IReference createdby
+		{
+			get { return (MobileCrm.Data.IReference)base["createdby"]; }
+			set 
+			{
+				base["createdby"] = value;
+			}
+		}
+
+		/// <summary>
+		/// Date and time when the record was created. 
+		/// </summary>
+		public System.Nullable<System.DateTime> createdon
+		{
+			get { return (System.Nullable<System.DateTime>)base["createdon"]; }
+			set 
+			{
+				base["createdon"] = value;   
+			}
+		}
+
+		/// <summary>
+		/// Free format description
+		/// </summary>
+		public System.String description
+		{
+			get { return (System.String)base["description"]; }
+			set 
+			{
+				base["description"] = value;
+			}
+		}
+
+		/// <summary>
+		/// Unique identifier for entity instances
+		/// </summary>
+		public System.Guid id
+		{
+			// The non-nullable Guid cast throws if the field holds null.
+			get { return (System.Guid)base["id"]; }
+			set 
+			{
+				base["id"] = value;
+			}
+		}
+
+		/// <summary>
+		/// Unique identifier of the user who modified the record.
+		/// </summary>
+		public MobileCrm.Data.IReference modifiedby
+		{
+			get { return (MobileCrm.Data.IReference)base["modifiedby"]; }
+			set 
+			{
+				base["modifiedby"] = value;
+			}
+		}
+
+		/// <summary>
+		/// Date and time when the record was modified. 
+		/// </summary>
+		public System.Nullable<System.DateTime> modifiedon
+		{
+			get { return (System.Nullable<System.DateTime>)base["modifiedon"]; }
+			set 
+			{
+				base["modifiedon"] = value;   
+			}
+		}
+
+		/// <summary>
+		/// The string cast gives null for a missing value rather than failing.
+		/// </summary>
+		public System.String name
+		{
+			get { return (System.String)base["name"]; }
+			set 
+			{
+				base["name"] = value;
+			}
+		}
+
+		#endregion
+	}
+
+	#endregion
+
+	#endregion
+
+}

@@ -1,0 +1,33 @@
+namespace MobileCrm.Salesforce.Common.Controllers {
+	using MobileCrm.Salesforce.Common.Model;
+	using System.Collections.Generic;
+	using MobileCrm;
+	using MobileCrm.Data;
+	using MobileCrm.ViewModel;
+	using MobileCrm.ImportExport;
+	using MobileCrm.UI.Controllers;
+	using MobileCrm.UI;
+	using MobileCrm.UI.Forms;
+	using MobileCrm.UI.Controls.ProfilePhoto;
+	using MobileCrm.UI.FormsEnv;
+	using Renvaren.Controls.CommonControls;
+	using Renvaren.Controls.MetroToolStrip;
+	using Renvaren.Controls.OutlookControls;
+	using Renvaren.UI.AppFramework;
+	using ComboBox = Renvaren.Controls.CommonControls.ComboBox;
+	using GridView = Renvaren.Controls.AdvancedList.GridView;
+	using ListView = Renvaren.Controls.AdvancedList.ListView;
+	using MobileCrm.UI.AddressBook;
+
+	public class AccountForm : SalesforceEntityForm<Account> {
+
+		/// <summary>
+		/// External contact data in the options is written onto the entity before the base load, so
+		/// the form shows it from the start.
+		/// </summary>
+		protected override void Load(Dictionary<string, object> options) {
+            ExternalContactForm.InitializeEntityFromOptions(Entity, options);
+            base.Load(options);
+        }
+	}
+}

@@ -1,0 +1,11 @@
+namespace MobileCrm.Data.Integration;
+public enum EmailContentStatus
+{
+    /// <summary>
+    /// Later members follow the base: Snippet 473220001, Message 473220002, Full 473220003.
+    /// </summary>
+    None = 473220000,
+    Snippet,
+    Message,
+    Full
+}

@@ -1,0 +1,875 @@
+using System;
+using System.Collections.Generic;
+using System.Data;
+using System.IO;
+using System.Linq;
+using System.Net;
+using System.Text;
+using System.Threading;
+using System.Web.Services.Protocols;
+using System.Xml.Schema;
+using MobileCrm.Data.Customization;
+using MobileCrm.Data.Customization.Service;
+using MobileCrm.Data.Integration;
+using MobileCrm.Data.Integration.Docusign;
+using MobileCrm.Data.Logging.Usage;
+using MobileCrm.Data.Synchronization.SyncAnalyzerBase;
+using MobileCrm.Data.WebService;
+using MobileCrm.Data.WebService.Oracle;
+using MobileCrm.Data.WebService.Salesforce;
+using MobileCrm.Data.WebService.Xrm;
+using MobileCrm.DynamicsCrm;
+using Renvaren.Data;
+
+namespace MobileCrm.Data.Synchronization;
+
+public partial class SyncEngine
+{
+  internal bool IsSalesforce => SalesforceService != null;
+
+  internal SalesforceService SalesforceService => m_service as SalesforceService;
+
+  private void Execute(IDatabase db, bool isHighEndDevice, ref SyncResult result)
+  {
+    Configuration config = m_config;
+    LoginInfo settings = config.Settings;
+    SyncEngineSetup.DetailLogs = settings.LogSyncDetails;
+    SetTitle(Localization.Get("Sync.Connect"));
+    if (m_restartSyncInBackground)
+    {
+      Log("<RestartedSync>\n");
+    }
+    int tickCount = Environment.TickCount;
+    // ConnectFailed is set before connecting and cleared only after the service and its server
+    // version are obtained, so an exception thrown while connecting leaves the flag set in the
+    // result.
+    result |= SyncResult.ConnectFailed;
+    m_service = CreateServiceForSync(settings, db);
+    m_serviceVersion = m_service.ServerVersion;
+    result &= ~SyncResult.ConnectFailed;
+    int tickCount2 = Environment.TickCount;
+    m_syncStatus.ConnectTime = tickCount2 - tickCount;
+    tickCount = tickCount2;
+    m_forceExistsCheck = m_service is OracleService;
+    bool downloadSalesforceLayouts = IsSalesforce && !settings.SalesforceDisableMultipleLayouts && settings.SalesforceSyncLayoutsOnFirstSync && !m_isSalesforceLayoutsSyncedSinceAppStart;
+    if (!m_restartSyncInBackground)
+    {
+      InitServerSyncStartDate();
+    }
+    m_changeCounts = new Dictionary<string, int>();
+    foreach (string key in Metadata.Entities.Keys)
+    {
+      m_changeCounts[key] = 0;
+    }
+    Guid sessionId = Guid.NewGuid();
+    bool flag = SendDatabaseAuditRecord("SYNCSTART", sessionId, 201);
+    CustomizationFinalizer customizationFinalizer = null;
+    try
+    {
+      bool applyLayouts = false;
+      bool applyLayoutFLP = settings.SyncFieldLevelPermissions;
+      if (!m_restartSyncInBackground && config.Settings.UseRemoteConflictResolution)
+      {
+        string text = DeviceControl.ResolveConflicts(db, config, SyncEngineSetup.DetailLogs ? new Action<string, string>(Log) : null, m_service);
+        if (text != null)
+        {
+          Log(text + "\n");
+        }
+      }
+      // flag2 starts as "local changes exist" and, after upload, becomes the uploader's result.
+      // The later full-sync and customization steps treat true as meaning that local changes are
+      // still pending, so the database must not be deleted.
+      bool flag2 = LocalChangesExist(db);
+      if (flag2)
+      {
+        SetSyncTitle("Uploading");
+        UploadSetup(settings);
+        if (IsSalesforce)
+        {
+          SalesforceService.BuildCleanupAfterSyncCache(db);
+        }
+        int numApiCalls = m_service.NumApiCalls;
+        SyncUploader syncUploader = new SyncUploader(this);
+        flag2 = syncUploader.UploadSync_DoExecute(db);
+        m_apiCallsUploader = m_service.NumApiCalls - numApiCalls;
+        ForceUpdateProgress();
+        tickCount2 = Environment.TickCount;
+        m_syncStatus.UploadTime = tickCount2 - tickCount;
+        tickCount = tickCount2;
+      }
+      string externalConfiguration = config.ExternalConfiguration;
+      string text2 = config.CustomizationDirectory;
+      string projectVersion = config.ProjectVersion;
+      int customizationLevel = config.CustomizationLevel;
+      bool flag3 = false;
+      if (!m_restartSyncInBackground && (m_syncFlags & SyncFlags.OmitCustomizationCheck) == 0)
+      {
+        flag3 = DownloadCustomization(ref text2, ref projectVersion, ref customizationLevel, out customizationFinalizer);
+        Log("<GetCustomization Tim=" + (Environment.TickCount - tickCount) + "/>\n");
+      }
+      DbScripts dbScripts = null;
+      if (flag3 && !config.IsBackgroundSync)
+      {
+        dbScripts = new DbScripts(m_config, text2);
+        try
+        {
+          Metadata.Validate(text2);
+          if (dbScripts.bDbScriptChanged)
+          {
+            tickCount2 = Environment.TickCount;
+            dbScripts.Validate(db, m_config);
+            Log(" ValidateSchema=" + (Environment.TickCount - tickCount2) + "ms\n");
+          }
+        }
+        catch (Exception innerException)
+        {
+          throw new Exception("Can't apply new customization because it is invalid.", innerException);
+        }
+      }
+      DateTime? dateTime = Anchor.LastSyncStart(db);
+      if (!m_restartSyncInBackground)
+      {
+        DateTime? lastSync = dateTime;
+        if (lastSync.HasValue)
+        {
+          LogDetails("LastSync=" + (dateTime?.ToString()));
+          DateTime? forcedFullSyncDate = settings.ForcedFullSyncDate;
+          if (forcedFullSyncDate.HasValue)
+          {
+            LogDetails("ForcedFullSync=" + (forcedFullSyncDate?.ToString()));
+          }
+          if (forcedFullSyncDate.HasValue)
+          {
+            lastSync = dateTime;
+            // A forced full sync applies only when the last sync started before the
+            // administrator's date. Once the database is deleted and the anchor is cleared, later
+            // syncs stop matching.
+            if (lastSync.HasValue && lastSync < forcedFullSyncDate)
+            {
+              // With ForcedFullSyncDateAlways, pending changes do not block the full sync. flag2
+              // is cleared, so the database is deleted even though upload did not finish.
+              if (settings.ForcedFullSyncDateAlways)
+              {
+                flag2 = false;
+              }
+              m_syncDetails.Append(" <ForcedFullSync:").Append(forcedFullSyncDate).Append(" LastSync:")
+                .Append(dateTime);
+              m_syncDetails.Append((!config.IsBackgroundSync && !flag2) ? " DbDeleted/>" : "/>");
+              // Background sync never deletes the database. It reports AdminFullSync and stops, so
+              // that the user can run the full sync in the foreground.
+              if (config.IsBackgroundSync)
+              {
+                result |= SyncResult.AdminFullSync;
+                throw new Exception(Localization.GetTextOrDefault("SyncAlertFullSync", "Please Start Sync Manually: Administrator Forced Full Sync"));
+              }
+              if (flag2)
+              {
+                throw new Exception(Localization.GetTextOrDefault("SyncAlertCantFullSync", "Can't execute Full Sync forced by Administrator because upload of local changes failed"));
+              }
+              db.Delete();
+              dateTime = null;
+            }
+          }
+        }
+      }
+      if (flag3)
+      {
+        result |= SyncResult.CustomizationReady;
+        // flag4 means "apply the downloaded customization". Background sync never applies it, and
+        // any case that would need a database delete while local changes are pending turns it off.
+        bool flag4 = !config.IsBackgroundSync;
+        if (flag4)
+        {
+          // With no last-sync anchor this is a first or full sync. The database is recreated from
+          // the new schema unless local changes are pending.
+          if (!dateTime.HasValue)
+          {
+            if (flag2)
+            {
+              flag4 = false;
+            }
+            else
+            {
+              db.Delete();
+            }
+          }
+          else if (settings.FullSchemaSync && dbScripts.bDbScriptChanged)
+          {
+            if (flag2)
+            {
+              flag4 = false;
+            }
+            else
+            {
+              db.Delete();
+              m_syncDetails.Append(" <ForceFullSchemaSync:DbDeleted/>");
+            }
+          }
+          else
+          {
+            // An incremental sync updates the existing database in place. applyLayouts reports
+            // whether permissions and layouts must be downloaded again.
+            flag4 = UpdateCustomization(db, dbScripts, text2, flag2, out applyLayouts);
+          }
+          if (!flag4 && flag2)
+          {
+            IssueWarning(Localization.GetTextOrDefault("Sync.WarningCantUpdateApp", "Application can't be updated because of Sync Errors.\nPlease resolve them and synchronize again."));
+          }
+        }
+        if (flag4)
+        {
+          // The database is closed before server settings and the new customization directory are
+          // switched, so that it is reopened under the new schema.
+          db.Close();
+          MobileCrm.Data.Customization.ServerSettings.Apply(config, text2, externalConfiguration, Log);
+          customizationFinalizer?.Finish();
+          config.CustomizationDirectory = text2;
+          config.ProjectVersion = projectVersion;
+          config.CustomizationLevel = customizationLevel;
+          result |= SyncResult.CustomizationDownloaded;
+          config.LegacyVersion = null;
+          // Metadata can now hold entities that were not in the old customization. They are added
+          // to m_changeCounts with zero so that later lookups find every entity.
+          Metadata.ClearCache();
+          Localization.Initialize(config);
+          foreach (string key2 in Metadata.Entities.Keys)
+          {
+            if (!m_changeCounts.ContainsKey(key2))
+            {
+              m_changeCounts[key2] = 0;
+            }
+          }
+          MetaEntity entity;
+          if (Metadata.Entities.TryGetValue("renvaren_favorite", out entity) && entity["ownerid"] == null)
+          {
+            Log("WARN: renvaren_favorite.ownerid field is missing; Favorites won't work properly.\n");
+          }
+          if (IsSalesforce)
+          {
+            applyLayouts = true;
+            SalesforceMetadata.WipeLayoutConfiguration();
+            downloadSalesforceLayouts = !settings.SalesforceDisableMultipleLayouts;
+          }
+          // If the SYNCSTART audit record could not be sent under the old customization, it is
+          // retried now that the new metadata is in place.
+          if (!flag)
+          {
+            SendDatabaseAuditRecord("SYNCSTART", sessionId, 201);
+          }
+        }
+      }
+      // flag5 is read after any forced or schema-driven delete above, so those cases also count as
+      // a full sync.
+      bool flag5 = !dateTime.HasValue;
+      applyLayouts = applyLayouts || !m_isPermissionsSyncedSinceAppStart;
+      if (settings.SyncSharedForAccessTeams && m_service.ServerVersion == 5)
+      {
+        applyLayouts = true;
+      }
+      // Permissions are downloaded again only when field-level permissions were switched on during
+      // this sync. Switching them off does not force a download.
+      if (applyLayoutFLP != settings.SyncFieldLevelPermissions && settings.SyncFieldLevelPermissions)
+      {
+        applyLayouts = true;
+      }
+      if (!m_restartSyncInBackground && (applyLayouts || flag5))
+      {
+        DownloadPermissions();
+        m_isPermissionsSyncedSinceAppStart = true;
+      }
+      if (flag5 && !flag3)
+      {
+        MobileCrm.Data.Customization.ServerSettings.Apply(config, externalConfiguration, null, Log);
+      }
+      if (downloadSalesforceLayouts)
+      {
+        bool flag6 = true;
+        int tickCount3 = Environment.TickCount;
+        try
+        {
+          SetSyncTitle("Layouts");
+          int numApiCalls2 = m_service.NumApiCalls;
+          SalesforceService.SyncLayoutConfiguration();
+          m_isSalesforceLayoutsSyncedSinceAppStart = true;
+          m_apiCallsSalesforceLayouts = m_service.NumApiCalls - numApiCalls2;
+        }
+        catch
+        {
+          flag6 = false;
+          throw;
+        }
+        finally
+        {
+          int tickCount4 = Environment.TickCount;
+          Log("<SyncLayouts Success=" + flag6 + " Tim=" + (tickCount4 - tickCount3) + "ms />\n");
+        }
+      }
+      m_syncStatus.PrepareTime = Environment.TickCount - tickCount;
+      // With SyncDownloadOnBackground, a foreground sync stops after the prepare phase and asks to
+      // be restarted in the background. Upload errors or a locked app keep the download in the
+      // foreground.
+      if (!m_restartSyncInBackground && !config.IsBackgroundSync && settings.SyncDownloadOnBackground && (result & (SyncResult.UploadErrors | SyncResult.AppLocked)) == 0)
+      {
+        result |= SyncResult.RestartSyncInBackground;
+        // Prepare calls are the total minus the upload and layout calls measured above. Both
+        // counters stay zero when their steps did not run.
+        m_apiCallsPrepare = m_service.NumApiCalls - m_apiCallsUploader - m_apiCallsSalesforceLayouts;
+      }
+      else
+      {
+        // Before the download, a previous cleanup need or a full sync marks the last cleanup as
+        // not executed.
+        if (m_cleanupNeeded || flag5)
+        {
+          m_lastSyncExecutedCleanup = false;
+        }
+        m_cleanupNeeded = true;
+        DownloadSetup(settings, isHighEndDevice);
+        m_syncDetails.AppendLine().AppendLine(flag5 ? "<FullSync>" : "<IncSync>");
+        if (SyncEngineSetup.StripHtml)
+        {
+          HtmlTools.Prepare();
+        }
+        if (IsSalesforce)
+        {
+          bool flag7 = true;
+          int tickCount5 = Environment.TickCount;
+          try
+          {
+            SetSyncTitle("LinkedSalesforceFiles");
+            SalesforceService.InitializeLinkedContentManager(flag5);
+          }
+          catch
+          {
+            flag7 = false;
+            throw;
+          }
+          finally
+          {
+            int tickCount6 = Environment.TickCount;
+            m_syncDetails.AppendLine("<SyncDetectLinkedSalesforceFiles Success=" + flag7 + " Cnt=" + (SalesforceService.LinkedContentManager?.GetAllContentDocumentIds()?.Count() ?? 0) + " Tim=" + (tickCount6 - tickCount5) + "ms />");
+          }
+        }
+        int nRecv = m_nRecv;
+        tickCount = Environment.TickCount;
+        try
+        {
+          m_apiCallsPrepare = m_service.NumApiCalls - m_apiCallsUploader;
+          DoExecute(db);
+        }
+        finally
+        {
+          // Written in finally, so a failed download still closes the FullSync or IncSync tag in
+          // the details log with its received count and time.
+          m_syncDetails.AppendLine().Append(" Recv=").Append(m_nRecv - nRecv).Append(" TotalTim=")
+            .Append(Environment.TickCount - tickCount);
+          m_syncDetails.AppendLine().Append(flag5 ? "</FullSync>" : "</IncSync>");
+        }
+        SendDatabaseAuditRecord("SYNCEND", sessionId, 202);
+      }
+    }
+    finally
+    {
+      if (IsSalesforce)
+      {
+        SalesforceService.LogDetails();
+        m_apiCallsSalesforceXrm = SalesforceService.RenvarenMobileService.NumApiCalls;
+      }
+      // Runs even when the sync throws. The total counts the main service calls plus the calls
+      // made through the Salesforce Rescoo mobile service, which are tracked separately.
+      m_apiCallsTotal = m_service.NumApiCalls + m_apiCallsSalesforceXrm;
+      m_serviceWrapper.ReleaseService();
+      HtmlTools.Release();
+    }
+  }
+
+  private ICrmService CreateServiceForSync(LoginInfo settings, IDatabase database)
+  {
+    ICrmService crmService = CrmServiceFactory.Connect(settings, Log);
+    if (crmService is SalesforceService salesforceService)
+    {
+      salesforceService.LocalDatabase = database;
+      salesforceService.IsCreatedForSync = true;
+      salesforceService.SyncDetailLogWriter = delegate(string msg)
+      {
+        m_syncDetails?.AppendLine(msg);
+      };
+      salesforceService.SyncDiagnosticLogWriter = LogDetails;
+    }
+    m_serviceWrapper = new CrmServiceWrapper(crmService);
+    // The service used for sync comes from the wrapper, and the finally block in Execute releases
+    // it through the wrapper.
+    return m_serviceWrapper.GetService();
+  }
+
+  private void UploadSetup(LoginInfo settings)
+  {
+    SyncEngineSetup.DetailLogs = settings.LogSyncDetails;
+    // Batch limits are forced to 0 when the service cannot execute multiple requests, so the
+    // uploader never batches against such a server.
+    SyncEngineSetup.MaxExecuteMultiple = ((!m_service.CanExecuteMultiple) ? 0 : settings.MaxExecuteMultiple);
+    SyncEngineSetup.MaxExecuteMultipleDataSize = ((!m_service.CanExecuteMultiple) ? 0 : settings.MaxExecuteMultipleDataSize);
+    SyncEngineSetup.UploadRecordsInChronologicalOrder = settings.UploadRecordsInChronologicalOrder;
+    PrepareAdvancedSetup(isHighEndDevice: false, forUpload: true);
+  }
+
+  private void DownloadSetup(LoginInfo settings, bool isHighEndDevice)
+  {
+    SyncEngineSetup.DetailLogs = settings.LogSyncDetails;
+    SyncEngineSetup.AsyncAttachmentsDownload = settings.AsyncAttachmentsDownload;
+    SyncEngineSetup.UseRowVersionChangeTracking = settings.UseRowVersionChangeTracking && ICrmServiceHelper.HasMinActiveRowVersion(m_service);
+    SyncEngineSetup.IncSyncUsesVersionNumberSorting = settings.IncSyncUsesVersionNumberSorting;
+    SyncEngineSetup.StripHtml = settings.SyncEmailAsText;
+    SyncEngineSetup.DisableSyncAnalyzer = settings.DisableSyncAnalyzer;
+    // The configured maximum is raised by one so the downloader can receive one extra record and
+    // detect that the limit was exceeded. int.MaxValue is left unchanged to avoid overflow.
+    m_maxRecv = settings.MaxSyncCount;
+    if (m_maxRecv < int.MaxValue)
+    {
+      m_maxRecv++;
+    }
+    m_maxAttachmentSize = settings.MaxAttachmentSize;
+    SyncEngineSetup.NumDownloaderThreads = 3;
+    SyncEngineSetup.DownloaderCacheSize = 0;
+    PrepareAdvancedSetup(isHighEndDevice, forUpload: false);
+    if (m_advancedSetup != null)
+    {
+      if (m_advancedSetup.DownloadCacheSize != 0)
+      {
+        // DownloadCacheSize is given in MB. For example, 4 becomes 4 * 1048576 = 4194304 bytes. A
+        // value of 0 keeps the default chosen by SetupDownloaderCache below.
+        SyncEngineSetup.DownloaderCacheSize = m_advancedSetup.DownloadCacheSize * 1048576;
+      }
+      if (m_advancedSetup.NumDownloadThreads != 0)
+      {
+        SyncEngineSetup.NumDownloaderThreads = m_advancedSetup.NumDownloadThreads;
+      }
+      if (m_advancedSetup.NoIncSyncVersionNumberSorting)
+      {
+        SyncEngineSetup.IncSyncUsesVersionNumberSorting = false;
+      }
+      if (m_advancedSetup.NoInterruptedEntitySync)
+      {
+        SyncEngineSetup.SupportInterruptedEntitySync = false;
+      }
+    }
+    if (SyncEngineSetup.DownloaderCacheSize == 0)
+    {
+      SyncEngineSetup.SetupDownloaderCache(isHighEndDevice);
+    }
+  }
+
+  /// <summary>
+  /// SyncSetup.xml is read only when an external configuration exists. Read or parse failures are
+  /// logged and never stop the sync; the previous setup fields remain.
+  /// </summary>
+  private void PrepareAdvancedSetup(bool isHighEndDevice, bool forUpload)
+  {
+    string text = null;
+    string text2 = "SyncSetup.xml";
+    try
+    {
+      if (!string.IsNullOrEmpty(m_config.ExternalConfiguration) && m_config.DataConfigExists(text2))
+      {
+        using (StreamReader streamReader = m_config.OpenDataConfig(text2))
+        {
+          text = streamReader.ReadToEnd();
+        }
+      }
+      if (string.IsNullOrEmpty(text))
+      {
+        return;
+      }
+      if (forUpload)
+      {
+        m_uploadOrderSetup = SESetup.GetUploadSetup(text);
+        if (m_uploadOrderSetup != null)
+        {
+          using StreamWriter streamWriter = SyncEngine.OpenSyncLog(m_config);
+          streamWriter.WriteLine(m_uploadOrderSetup);
+        }
+      }
+      else
+      {
+        m_advancedSetup = SESetup.GetThisMachineSetup(text, isHighEndDevice, false);
+        if (m_advancedSetup != null)
+        {
+          string text3 = m_advancedSetup.ToString();
+          using StreamWriter streamWriter2 = SyncEngine.OpenSyncLog(m_config);
+          streamWriter2.WriteLine("<AdvancedSetup>");
+          streamWriter2.Write(text3);
+          streamWriter2.WriteLine("</AdvancedSetup>");
+        }
+      }
+    }
+    catch (Exception e)
+    {
+      LogException("Can't read " + text2, e);
+    }
+  }
+
+  /// <summary>
+  /// The write mutex is used only during background sync. A foreground process gets access at once
+  /// with a null access object. Returns false when the mutex is not acquired within the timeout.
+  /// </summary>
+  public static bool GetWriteAccess(int timeoutMilliseconds, out IDisposable accessObject)
+  {
+    accessObject = null;
+    if (!Configuration.Instance.IsBackgroundSync)
+    {
+      return true;
+    }
+    Mutex mutex = m_writeMutex;
+    if (!mutex.WaitOne(timeoutMilliseconds))
+    {
+      return false;
+    }
+    accessObject = new SyncWriteAccess(mutex);
+    return true;
+  }
+
+  /// <summary>
+  /// With accessCounter, the lock is tried without waiting and must still match
+  /// m_lastAccessCounter. Otherwise the mutex is released again and LateWriteAccessException is
+  /// thrown. Without accessCounter, it waits up to the uploader timeout.
+  /// </summary>
+  private IDisposable GetWriteAccess(int? accessCounter = null)
+  {
+    if (!Configuration.Instance.IsBackgroundSync)
+    {
+      return null;
+    }
+    Mutex mutex = m_writeMutex;
+    if (accessCounter.HasValue)
+    {
+      if (!mutex.WaitOne(0))
+      {
+        throw new LateWriteAccessException();
+      }
+      if (accessCounter.Value != m_lastAccessCounter)
+      {
+        mutex.ReleaseMutex();
+        throw new LateWriteAccessException();
+      }
+    }
+    else if (!mutex.WaitOne(Uploader_GetWriteAccess_Timeout))
+    {
+      throw new Exception("DB write access blocked");
+    }
+    return new SyncWriteAccess(mutex);
+  }
+
+  /// <summary>
+  /// A fresh mutex is created for each new sync, but restarted syncs keep the current one (see the
+  /// public Execute).
+  /// </summary>
+  private static void RefreshWriteAccess()
+  {
+    m_writeMutex = new Mutex();
+  }
+
+  /// <summary>
+  /// The first warning is kept as is. From the second one on, a single "multiple warnings" text
+  /// replaces it. Later warnings change only the counter.
+  /// </summary>
+  private void IssueWarning(string text)
+  {
+    if (m_nWarnings++ == 0)
+    {
+      m_warning = text;
+    }
+    else if (m_nWarnings == 2)
+    {
+      m_warning = Localization.GetTextOrDefault("Sync.MultipleWarnings", "Sync generated multiple warnings. Please see the log.");
+    }
+  }
+
+  private string GetLocalizedEntityName(string entityName)
+  {
+    return Localization.GetTextOrDefault(entityName, entityName);
+  }
+
+  /// <summary>
+  /// Lists up to three entity names, then appends ", ..." once. For example, A, B, C, D, E becomes
+  /// "A, B, C, ...".
+  /// </summary>
+  private void IssueTooManyRowsWarning(string entityName)
+  {
+    if (++m_nTooManyRowsEntitys == 1)
+    {
+      m_tooManyRowsEntitys = GetLocalizedEntityName(entityName);
+    }
+    else if (m_nTooManyRowsEntitys <= 3)
+    {
+      m_tooManyRowsEntitys = m_tooManyRowsEntitys + ", " + GetLocalizedEntityName(entityName);
+    }
+    else if (!m_tooManyRowsEntitys.EndsWith(", ..."))
+    {
+      m_tooManyRowsEntitys += ", ...";
+    }
+  }
+
+  private void IssueTooManyRowsForBkSyncWarning(string entityName)
+  {
+    if (++m_nTooManyRowsForBkSyncEntitys == 1)
+    {
+      m_tooManyRowsForBkSyncEntitys = GetLocalizedEntityName(entityName);
+    }
+    else if (m_nTooManyRowsForBkSyncEntitys <= 3)
+    {
+      m_tooManyRowsForBkSyncEntitys = m_tooManyRowsForBkSyncEntitys + ", " + GetLocalizedEntityName(entityName);
+    }
+    else if (!m_tooManyRowsForBkSyncEntitys.EndsWith(", ..."))
+    {
+      m_tooManyRowsForBkSyncEntitys += ", ...";
+    }
+  }
+
+  /// <summary>
+  /// The collected too-many-rows lists are turned into warnings and reset, so a second call does
+  /// not add them again.
+  /// </summary>
+  private string GetWarning()
+  {
+    if (m_tooManyRowsEntitys != null)
+    {
+      string textOrDefault = Localization.GetTextOrDefault("Sync.WarnTooManyRows", "Warning:\n{0} entity has more records than allowed in the configuration; not all records were downloaded.");
+      IssueWarning(string.Format(textOrDefault, m_tooManyRowsEntitys));
+      m_tooManyRowsEntitys = null;
+      m_nTooManyRowsEntitys = 0;
+    }
+    if (m_tooManyRowsForBkSyncEntitys != null)
+    {
+      string textOrDefault2 = Localization.GetTextOrDefault("Sync.WarnTooManyRowsForBkSync", "Warning:\nBackground Sync cannot reliably synchronize {0} entity. Consider using Foreground Sync.\n(Go to Setup > Accounts > CRM and tap the sync button.)");
+      IssueWarning(string.Format(textOrDefault2, m_tooManyRowsForBkSyncEntitys));
+      m_tooManyRowsForBkSyncEntitys = null;
+      m_nTooManyRowsForBkSyncEntitys = 0;
+    }
+    return m_warning;
+  }
+
+  public static string Execute(IDatabase db, Configuration config, out SyncResult result, Func<string[], int, bool> progress, SyncConflict conflictCallback, bool isHighEndDevice, bool isRequestedByUser, bool isRestartSync = false, SyncBook syncBook = null, ESignatureSyncStats eSignatureStats = null)
+  {
+    result = SyncResult.Normal;
+    SyncEngine syncEngine = new SyncEngine
+    {
+      m_config = config,
+      m_restartSyncInBackground = isRestartSync
+    };
+    syncEngine.m_syncStatus.SyncBook = syncBook ?? new SyncBook();
+    bool isBackgroundSync = config.IsBackgroundSync;
+    if (!isRestartSync)
+    {
+      RefreshWriteAccess();
+    }
+    int tickCount = Environment.TickCount;
+    DateTime syncStartDate = DateTime.Now;
+    try
+    {
+      string text = null;
+      if (eSignatureStats != null)
+      {
+        syncStartDate = eSignatureStats.StartedAt;
+        // The e-signature step ran before this sync. Its start time and duration are folded in, so
+        // the total time covers both.
+        tickCount -= eSignatureStats.Duration;
+        result |= eSignatureStats.Result;
+        if (eSignatureStats.UserError != null)
+        {
+          syncEngine.IssueWarning(eSignatureStats.UserError);
+        }
+        syncEngine.m_syncStatus.DocuSignStats = eSignatureStats.Stats;
+        text = eSignatureStats.Details;
+      }
+      syncEngine.StartSyncLog(config, syncStartDate, text);
+      syncEngine.m_syncFlags = SyncFlags.NormalSync;
+      syncEngine.m_syncStatus.IsBackground = isBackgroundSync;
+      syncEngine.ProgressCallback = progress;
+      syncEngine.ConflictCallback = conflictCallback;
+      EntityUploader.TotalUploaderTime = 0;
+      // An aborted e-signature step skips the sync, but the log and status are still written.
+      if ((result & SyncResult.Aborted) == 0)
+      {
+        syncEngine.Execute(db, isHighEndDevice, ref result);
+      }
+
+      string warning = config.Settings.ShowSyncWarnings ? syncEngine.GetWarning() : null;
+      if (warning != null)
+      {
+        result |= SyncResult.Warning;
+      }
+      return warning;
+    }
+    catch (Exception ex)
+    {
+      if (ex is UserAbortException)
+      {
+        result |= SyncResult.Aborted;
+      }
+      else if (ex is WipeoutException)
+      {
+        result |= SyncResult.Wiped;
+      }
+      else if (ex is LockAppException)
+      {
+        result |= SyncResult.AppLocked;
+      }
+      else if (ex is MissingAppProjectException)
+      {
+        result |= SyncResult.MissingAppProject;
+      }
+      else
+      {
+        for (Exception innerException = ex; innerException != null; innerException = innerException.InnerException)
+        {
+          // The whole inner-exception chain is walked. The loop stops only once both WebError and
+          // OAuthError are set, so a password-change exception deeper in the chain is still
+          // detected.
+          if (innerException is HttpException || innerException is WebException || innerException is WebRequestException)
+          {
+            result |= SyncResult.WebError;
+            if (innerException.Data.Contains(SyncResult.OAuthError))
+            {
+              result |= SyncResult.OAuthError;
+            }
+
+            if (!result.HasFlag(SyncResult.WebError | SyncResult.OAuthError))
+            {
+              continue;
+            }
+
+            break;
+          }
+          if (innerException is ChangeXrmPasswordException)
+          {
+            result |= SyncResult.ChangeXrmServerPassword;
+          }
+        }
+      }
+
+      syncEngine.LogException(null, ex);
+      string extendedMessage = ex.GetExtendedMessage();
+      syncEngine.m_syncStatus.Error = extendedMessage;
+      return extendedMessage;
+    }
+    finally
+    {
+      if (syncEngine.m_nUploadErrors > 0)
+      {
+        result |= SyncResult.UploadErrors;
+      }
+      SyncStatus syncStatus = syncEngine.m_syncStatus;
+      syncStatus.IsRestartSync = isRestartSync;
+      syncStatus.IsRequestedByUser = isRequestedByUser;
+      syncStatus.Result = result;
+      syncStatus.CntSent = syncEngine.m_nSent;
+      syncStatus.CntReceived = syncEngine.m_nRecv;
+      syncStatus.TotalSyncTime = Environment.TickCount - tickCount;
+      syncStatus.Details = syncEngine.m_syncDetails.ToString();
+      syncStatus.CntThreads = (syncEngine.m_bUseDownloader ? SyncEngineSetup.NumDownloaderThreads : 0);
+      syncStatus.ApiCalls = syncEngine.GetApiCallsInfo();
+      CurrencyManager.Instance = null;
+      // Incomplete entities are not reported when the download is being restarted in the
+      // background, because it has not run yet.
+      List<string> incompleteEntities = ((result & SyncResult.RestartSyncInBackground) != 0) ? null : Anchor.GetIncompleteEntities(db);
+      WriteSyncLog(config, syncStatus, syncEngine.m_errorLog.ToString(), incompleteEntities);
+      UsageLogger.LogSyncOperation(isBackgroundSync, syncStatus.TotalSyncTime, isRequestedByUser);
+    }
+  }
+
+  public static string RecordChangesAsString(IDatabase db, LoginInfo settings, bool compressAudits = true)
+  {
+    StringBuilder sb = new StringBuilder("*** List of changed entity records ***");
+    sb.AppendLine().AppendLine();
+    try
+    {
+      using ICrmService service = CrmServiceFactory.GetDummyService(settings);
+      IdMapper idMapper = null;
+      if (Configuration.Instance.Settings.IsConnectedToSalesforce)
+      {
+        IdMapper.GetInstance(ref idMapper);
+      }
+      try
+      {
+        using IDataReader reader = db.ExecuteReader("SELECT * FROM rs_changelog");
+        while (reader.Read())
+        {
+          Guid guid = reader.GetGuid(0);
+          string text = reader.GetString(1);
+          // Change-log rows whose third column equals 2 are skipped.
+          if ((int)reader.GetValue(2) != 2)
+          {
+            string value = Reference.LoadEntityPrimaryName(guid, text, "?", db);
+            string text2 = idMapper?.FindExternalId(guid);
+            string value2 = ((text2 != null) ? $"[{text}, {value}, {guid}, {text2}]" : $"[{text}, {value}, {guid}]");
+            // With compressAudits, mobile audit records are listed only by their identifier,
+            // without the JSON of their changed fields.
+            if (compressAudits && text == "renvaren_mobileaudit")
+            {
+              sb.AppendLine(value2);
+              continue;
+            }
+            if (text == "renvaren_sharepointdoc")
+            {
+              using IDataReader dataReader = db.ExecuteReader("SELECT renvaren_filename, renvaren_regardingid, renvaren_regardingidTarget, renvaren_source FROM renvaren_sharepointdoc WHERE renvaren_sharepointdocid=?", guid);
+              if (dataReader.Read())
+              {
+                string safeString = dataReader.GetSafeString(0);
+                Guid? safeGuid = dataReader.GetSafeGuid(1);
+                string safeString2 = dataReader.GetSafeString(2);
+                string text3 = ((CloudStorageSource)dataReader.GetInt32(3)).ToString();
+                if (safeGuid.HasValue)
+                {
+                  string value3 = Reference.LoadEntityPrimaryName(safeGuid.Value, safeString2, safeGuid.Value.ToString());
+                  sb.Append(text3).Append(" doc ").Append(safeString)
+                    .Append(" attached to ")
+                    .Append(safeString2)
+                    .Append(" ")
+                    .AppendLine(value3);
+                }
+              }
+
+              continue;
+            }
+
+            string text4 = UploadRequest.RecordChangesAsJsonString(db, service, Metadata.Entities[text], guid, idMapper);
+            if (text4 != null)
+            {
+              sb.Append(value2).Append("  ---> ").AppendLine(text4);
+            }
+          }
+        }
+      }
+      finally
+      {
+        idMapper?.ReleaseInstance();
+      }
+    }
+    catch (Exception value4)
+    {
+      sb.AppendLine(value4.ToString());
+    }
+    return sb.ToString();
+  }
+
+  private void CheckLog()
+  {
+    // Once the log passes 100000 characters, that length is remembered as the cut point. When
+    // MaxLogSize is exceeded, everything before it is removed. If no cut point was recorded, half
+    // of the log is removed.
+    if (m_logTruncPos == 0 && m_errorLog.Length > 100000)
+    {
+      m_logTruncPos = m_errorLog.Length;
+    }
+    if (m_errorLog.Length > MaxLogSize)
+    {
+      if (m_logTruncPos == 0)
+      {
+        m_logTruncPos = m_errorLog.Length / 2;
+      }
+      m_errorLog.Remove(0, m_logTruncPos);
+      m_errorLog.Insert(0, "=== LOG TRUNCATED === TOO LONG ===\n");
+      m_logTruncPos = 0;
+    }
+  }
+}

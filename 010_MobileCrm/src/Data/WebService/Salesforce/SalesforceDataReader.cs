@@ -1,0 +1,14 @@
+using Renvaren.Data.Common;
+using Renvaren.Data.Schema;
+using System.Security;
+using System.Security.Cryptography;
+using System.Xml.XPath;
+using Renvaren.Common.Diagnostics;
+
+namespace MobileCrm.Data.WebService.Salesforce
+{
+	/// <summary>
+	/// Callers can flag a message as diagnostic output; it defaults to false.
+	/// </summary>
+	public delegate void LogMessageDelegate(string message, bool isDiagnostics = false);
+}

@@ -1,0 +1,8 @@
+using MobileCrm.DynamicsCrm;
+using Renvaren.Data;
+using MobileCrm.Data.WebService;
+using Renvaren.Logging;
+
+namespace MobileCrm.Data.WebService.Xrm
+{
+}

@@ -1,0 +1,13 @@
+namespace MobileCrm.UI
+{
+	/// <summary>
+	/// Events the application raises; None is 0.
+	/// </summary>
+	public enum ApplicationEventKind
+	{
+		None = 0,
+		BackgroundSyncStarted,
+		BackgroundSyncCompleted,
+		EntityModified,
+	}
+}

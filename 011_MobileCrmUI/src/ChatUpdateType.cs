@@ -1,0 +1,11 @@
+namespace MobileCrm.UI
+{
+	/// <summary>
+	/// The kind of change a chat update carries.
+	/// </summary>
+	public enum ChatUpdateType
+	{
+		NewPost,
+		UserInfo
+	}
+}

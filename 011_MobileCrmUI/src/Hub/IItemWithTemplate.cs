@@ -1,0 +1,8 @@
+namespace MobileCrm.UI.Hub
+{
+	public interface IItemWithTemplate
+	{
+		int TemplateIndex { get; }
+		int SelectedTemplateIndex { get; }
+	}
+}

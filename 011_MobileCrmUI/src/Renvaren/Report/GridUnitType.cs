@@ -1,0 +1,12 @@
+namespace Renvaren.Report
+{
+	/// <summary>
+	/// How grid sizes are measured.
+	/// </summary>
+	public enum GridUnitType
+	{
+		Auto,
+		Pixel,
+		Star
+	}
+}

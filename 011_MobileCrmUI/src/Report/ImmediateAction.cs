@@ -1,0 +1,15 @@
+using Renvaren.Json;
+using Renvaren.Report;
+using Renvaren.Logging;
+
+namespace MobileCrm.UI.Report
+{
+	/// <summary>
+	/// None is zero, so an unset value takes no immediate action.
+	/// </summary>
+	public enum ImmediateAction
+	{
+		None,
+		SaveAndClose
+	}
+}

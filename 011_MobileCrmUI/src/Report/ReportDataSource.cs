@@ -1,0 +1,11 @@
+namespace MobileCrm.UI.Report
+{
+	/// <summary>
+	/// Which records a report uses.
+	/// </summary>
+	public enum ReportDataSource
+	{
+		Selected,
+		All
+	}
+}

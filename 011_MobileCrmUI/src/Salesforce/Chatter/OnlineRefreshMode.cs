@@ -1,0 +1,14 @@
+using Renvaren.DiagramControl.DataSource;
+
+namespace MobileCrm.UI.Salesforce.Chatter
+{
+	/// <summary>
+	/// Never is zero and therefore the default mode.
+	/// </summary>
+	internal enum OnlineRefreshMode
+	{
+		Never,
+		OnClick,
+		Always
+	}
+}

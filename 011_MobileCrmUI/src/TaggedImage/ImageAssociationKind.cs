@@ -1,0 +1,25 @@
+using Renvaren.UI;
+using MobileCrm.Controls;
+using Renvaren.Data;
+using MetaEntity = MobileCrm.Data.MetaEntity;
+using MetaField = MobileCrm.Data.MetaField;
+using DynamicEntity = MobileCrm.Data.DynamicEntity;
+using DynamicRepository = MobileCrm.Data.DynamicRepository;
+using Metadata = MobileCrm.Data.Metadata;
+using Renvaren.Controls.CommonControls;
+using Renvaren.Controls.OutlookControls;
+using Renvaren.UI.AsyncTasks;
+
+namespace MobileCrm.UI.TaggedImage
+{
+	/// <summary>
+	/// Describes how an image links to a record: through a lookup, a name plus target id, or a
+	/// field.
+	/// </summary>
+	public enum ImageAssociationKind
+	{
+		ImageLookup,
+		ImageNameTargetId,
+		ImageField
+	}
+}

@@ -1,0 +1,16 @@
+namespace MobileCrm.UI
+{
+	/// <summary>
+	/// The context in which an entity list is shown.
+	/// </summary>
+	public enum ViewMode
+	{
+		Default,
+		Relationship,
+        Lookup,
+		Dashboard,
+		Map,
+		Calendar,
+		Search,
+	};
+}

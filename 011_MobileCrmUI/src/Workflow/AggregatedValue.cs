@@ -1,0 +1,17 @@
+namespace MobileCrm.UI.Workflow
+{
+    internal enum AggregateFunctionn
+    {
+        All,
+        Some
+    }
+
+    /// <summary>
+    /// Plain holder with public fields; nothing here sets Values, so it stays null until assigned.
+    /// </summary>
+    internal class AggregatedValue
+    {
+        public AggregateFunctionn AggFn;
+        public object[] Values;        
+    }
+}

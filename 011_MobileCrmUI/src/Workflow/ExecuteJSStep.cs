@@ -1,0 +1,16 @@
+using MobileCrm.Data.Schema;
+using MobileCrm.UI.PluginSteps;
+
+namespace MobileCrm.UI.Workflow
+{
+    /// <summary>
+    /// Adds no members of its own; all behaviour comes from FunctionStep.
+    /// </summary>
+    public class ExecuteJSStep : FunctionStep
+    {
+        public ExecuteJSStep()
+        {
+        }
+    }
+
+}

@@ -1,0 +1,11 @@
+namespace MobileCrm.UI.Workflow
+{
+    /// <summary>
+    /// Combines conditions.
+    /// </summary>
+    public enum LogicalOperator
+    {
+		And,
+        Or
+    }
+}

@@ -1,0 +1,7 @@
+namespace System.Net
+{
+    public interface IClientCertificateFactory
+    {
+        void SetClientCertificatePassword(string password);
+    }
+}

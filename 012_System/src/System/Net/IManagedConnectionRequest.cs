@@ -1,0 +1,7 @@
+namespace System.Net
+{
+    public interface IManagedConnectionRequest
+    {
+        IDisposable GetConnection(object key);
+    }
+}

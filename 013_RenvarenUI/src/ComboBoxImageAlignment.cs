@@ -1,0 +1,15 @@
+namespace Renvaren.UI
+{
+    /// <summary>
+    /// Where a combo box image sits relative to its text.
+    /// </summary>
+    public enum ComboBoxImageAlignment
+    {
+        TextOnly,
+        Left,
+        Right,
+        Top,
+        Bottom,
+        ImageOnly
+    }
+}

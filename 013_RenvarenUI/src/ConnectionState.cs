@@ -1,0 +1,12 @@
+namespace Renvaren.UI
+{
+    /// <summary>
+    /// Order goes from None to Connected.
+    /// </summary>
+    public enum ConnectionState
+    {
+        None,
+        Connecting,
+        Connected
+    }
+}

@@ -1,0 +1,12 @@
+namespace Renvaren.UI
+{
+    /// <summary>
+    /// Alignment along one axis.
+    /// </summary>
+    public enum ContentAlignment
+    {
+        Near,
+        Far,
+        Center
+    }
+}

@@ -1,0 +1,26 @@
+using System;
+
+namespace Renvaren.UI
+{
+    /// <summary>
+    /// Bit flags, so each new capability needs the next power of two.
+    /// </summary>
+    [Flags]
+    public enum DeviceCapability
+    {
+        None = 0,
+        MakePhoneCalls = 1,
+        HasMapView = 2,
+        HasListInlineButtons = 4,
+        HasTouchId = 8,
+        HasHolographicScene = 16,
+        HasHoustonCalls = 32
+    }
+
+    public enum DeviceCapabilityPermission
+    {
+        Camera,
+        Microphone,
+        Gallery
+    }
+}

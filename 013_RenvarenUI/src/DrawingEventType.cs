@@ -1,0 +1,11 @@
+namespace Renvaren.UI
+{
+    /// <summary>
+    /// Kind of stroke drawn.
+    /// </summary>
+    public enum DrawingEventType
+    {
+        Freehand,
+        Arrow
+    }
+}

@@ -1,0 +1,36 @@
+using System;
+
+namespace Renvaren.UI
+{
+    /// <summary>
+    /// Bit flags, so one change may report several kinds.
+    /// </summary>
+    [Flags]
+    public enum FilterChangeKind
+    {
+        None = 0,
+        TextChanging = 1,
+        TextChanged = 2,
+        GroupChanged = 4
+    }
+
+    public interface IFilterView
+    {
+        /// <summary>
+        /// Gets or sets the caption of this filter view. Caption is rendered by some wrappers, eg. RemoteSmartPhoneListView
+        /// </summary>
+        string Caption { get; set; }
+        FilterGroup FilterGroup { get; set; }
+        string EmptyFilterText { get; set; }
+        bool IsFilterVisible { get; set; }
+
+        string FilterText { get; }
+
+        /// <summary>
+        /// Passing false sets the text without raising FilterChanged.
+        /// </summary>
+        void SetFilterText(string text, bool raiseChangeEvent);
+
+        event EventHandler<FilterChangedEventArgs> FilterChanged;
+    }
+}

@@ -1,0 +1,12 @@
+namespace Renvaren.UI
+{
+    /// <summary>
+    /// Arrangement of segmented buttons; Horizontal is the default value at 0.
+    /// </summary>
+    public enum SegmentedButtonsLayout
+    {
+        Horizontal,
+        Vertical
+    }
+
+}
