@@ -13,10 +13,8 @@ using Renvaren.Controls.CommonControls;
 using MobileCrm.Data.WebService;
 using MobileCrm.Data.Customization;
 using Renvaren.Data.Sql;
-using MobileCrm.Objects;
 using System.Diagnostics.CodeAnalysis;
 using MobileCrm.Data;
-using MobileCrm.Sync;
 using MobileCrm.Controllers;
 using MobileCrm.UI;
 using Renvaren.UI.CommonControls;
@@ -770,7 +768,7 @@ namespace MobileCrm
             _logger?.LogInformation(msg);
         }
 
-        private static ILogger _logger => LoggerResolver.GetLogger(LogTargetType.Security);
+        private static ILogger _logger => LoggerResolver.GetLogger(LogTargetType.SecMan);
 
         private System.Threading.Timer _eventTimer;
         private static int _lastUserInteraction;

@@ -10,18 +10,6 @@ namespace Renvaren.UI
     {
         Auto = 0, Pixel, Star
     }
-    public struct DetailGridLength
-    {
-        public int Value;
-        public DetailGridUnitType Type;
-    }
-    public enum DetailViewItemStyle
-    {
-        LabelOnTop,
-        LabelOnLeft,
-        LabelOnly,
-        NoLabel,
-    };
 
     /// <summary>
     /// Flags, so FullWidth and BreakAfter can be combined.

@@ -2,38 +2,6 @@ using System;
 
 namespace Renvaren.UI
 {
-	/// <summary>
-	/// Specialized location service with interval and background support.
-	/// </summary>
-	public interface ILocationTrackingService : ILocationService
-	{
-		/// <summary>
-		/// Time interval of location data in milliseconds.
-		/// </summary>
-		long UpdateInterval { get; set; }
-
-		/// <summary>
-		/// Preffered access level.
-		/// </summary>
-		AccessLevel SignificantChangeAccessLevel { get; set; }
-
-		/// <summary>
-		/// Callback for listing options in <seealso cref="LocationTracking"/> module.
-		/// </summary>
-		event EventHandler Options;
-
-		/// <summary>
-		/// Called when application turned to background.
-		/// </summary>
-		void OnGoingToBackground();
-		/// <summary>
-		/// Called when CollectVistors form is initialized.
-		/// </summary>
-		void InitCollectVisitors();
-	}
-	/// <summary>
-	/// Static class for accessing LocationTracking service.
-	/// </summary>
 	public static class LocationTracking
 	{
 		/// <summary>

@@ -274,11 +274,6 @@ namespace Renvaren.UI
 		object FooterData { get; set; }
 	}
 
-	public interface ICustomEditor
-	{
-		string GetValue();
-	}
-
 	public interface IListSearchButtons
 	{
 		List<IListSearchButton> SearchButtons { get; set; }

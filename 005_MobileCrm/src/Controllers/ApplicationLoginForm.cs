@@ -27,7 +27,7 @@ namespace MobileCrm.Controllers
 
 		private static ILogger SecManLogger
 		{
-			get { return LoggerResolver.GetLogger(LogTargetType.Security); }
+			get { return LoggerResolver.GetLogger(LogTargetType.SecMan); }
 		}
 
 		static bool IsOpened { get; set; }

@@ -74,7 +74,7 @@ namespace MobileCrm.Data.Customization
 
 		static HttpWebRequestSync CreateRequest(string url)
 		{
-			return HttpWebRequestSync.Create(new Uri(url));
+			return HttpRequestFactory.Create(new Uri(url));
 		}
 
 		public static void DownloadFileAsync(string url, Action<string, Exception> result)

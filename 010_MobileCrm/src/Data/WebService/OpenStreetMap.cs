@@ -214,7 +214,7 @@ namespace MobileCrm.Data.WebService
 
         private static HttpWebRequestSync CreateRequest(String url)
         {
-            return HttpWebRequestSync.Create(new Uri(url));
+            return HttpRequestFactory.Create(new Uri(url));
         }
     }
 

@@ -363,7 +363,7 @@ namespace MobileCrm.Data.WebService.Oracle
         private HttpWebRequestSync CreateRequestForSoap(OracleEntityMetadata.ApiInfo rootEntityApiInfo, Action<XmlWriter> writeBodyMethod)
         {
             string url = rootEntityApiInfo.MakeEntitySoapServiceUrl(Url);
-            HttpWebRequestSync request = HttpWebRequestSync.Create(url);
+            HttpWebRequestSync request = HttpRequestFactory.Create(url);
 
             request.Method = "POST";
             request.ContentType = "text/xml;charset=UTF-8";

@@ -203,8 +203,8 @@ namespace Renvaren.Common.Logging.otel
 								TotalFiles = totalFiles,
 								ProcessedFiles = processedFiles,
 								Status = attempt == 1
-									? UploadStatus.UploadingFile
-									: UploadStatus.RetryingFile,
+									? UploadStatus.Processing
+									: UploadStatus.Retrying,
 								Message = $"Attempt {attempt}/{maxRetries}: Uploading {Path.GetFileName(file)}"
 							});
 
