@@ -10,6 +10,8 @@ namespace Renvaren.UI
         Right,
         Top,
         Bottom,
-        ImageOnly
+        ImageOnly,
+        // Names the callers use for the same values.
+        None = TextOnly
     }
 }

@@ -7,6 +7,8 @@ namespace Renvaren.UI
     {
         Near,
         Far,
-        Center
+        Center,
+        // Names the callers use for the same values.
+        Left = Near, Leading = Near, Start = Near, Default = Near, TopLeft = Near, MiddleLeft = Near, BottomLeft = Near, Right = Far, MiddleRight = Far, BottomRight = Far, Middle = Center, MiddleCenter = Center, BottomCenter = Center
     }
 }

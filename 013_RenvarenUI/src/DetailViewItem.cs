@@ -8,7 +8,9 @@ namespace Renvaren.UI
     /// </summary>
     public enum DetailGridUnitType
     {
-        Auto = 0, Pixel, Star
+        Auto = 0, Pixel, Star,
+        // Names the callers use for the same values.
+        AutoSizeWidth = Auto, Ratio = Star, Weight = Star
     }
 
     /// <summary>
@@ -71,7 +73,9 @@ namespace Renvaren.UI
     public enum BindingTrigger
     {
         FocusLost,
-        PropertyChanged
+        PropertyChanged,
+        // Names the callers use for the same values.
+        OnChange = PropertyChanged, OnTextChanged = PropertyChanged, OnLostFocus = FocusLost, ItemLeave = FocusLost
     }
 
     public interface IDetailItemBindingTrigger

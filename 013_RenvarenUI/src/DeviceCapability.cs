@@ -21,6 +21,8 @@ namespace Renvaren.UI
     {
         Camera,
         Microphone,
-        Gallery
+        Gallery,
+        // Names the callers use for the same values.
+        DeviceCapabilityRequiredCamera = Camera
     }
 }

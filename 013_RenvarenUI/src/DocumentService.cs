@@ -15,6 +15,9 @@ namespace Renvaren.UI
         WebPage = 2,
         Image = 3,
         File = 4,
+        // Names the desktop platform and the controllers use for the same kinds.
+        Html = WebPage,
+        Bitmap = Image,
     }
 
     /// <summary>

@@ -1,4 +1,4 @@
-using System;using System.Collections.Generic;using System.Linq;using System.Text;using Android.Views;using Android.Content;using System.Drawing;using System.Threading.Tasks;using Android.OS;
+using System;using System.Collections.Generic;using System.Linq;using System.Text;using System.Drawing;using System.Threading.Tasks;
 namespace Renvaren.UI{
 /// <summary>
 /// Type is a public field, so any handler can read or overwrite it.

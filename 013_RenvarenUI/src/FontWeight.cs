@@ -9,6 +9,8 @@ namespace Renvaren.UI
         Bold = 1,
         Italic = 2,
         Underline = 4,
-        Strikeout = 8
+        Strikeout = 8,
+        // Names the callers use for the same values.
+        Normal = Regular, SemiBold = Bold, Semibold = Bold, Underlined = Underline
     }
 }

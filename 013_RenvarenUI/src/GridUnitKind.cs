@@ -6,6 +6,8 @@ namespace Renvaren.UI
     public enum GridUnitKind
     {
         Logical,
-        Pixel
+        Pixel,
+        // Names the callers use for the same values.
+        RelativeSize = Logical, FixedSize = Pixel, Pixels = Pixel
     }
 }

@@ -10,6 +10,8 @@ namespace Renvaren.UI
         Numeric,
         DateTime,
         Picklist,
-        Lookup
+        Lookup,
+        // Names the callers use for the same values.
+        Number = Numeric
     }
 }

@@ -49,7 +49,23 @@ namespace Renvaren.UI
         /// <summary>
         /// Mask that keeps bits 8 to 15, so AND with it yields the matching Kind value.
         /// </summary>
-        KindMask = 65280
+        KindMask = 65280,
+
+        // Channel and variant names the controllers combine, e.g. OnEmail | Work is EmailWork.
+        // OnCard and OnMap use bits no other kind has.
+        None = 0,
+        Work = 1,
+        Home = 2,
+        OnEmail = EmailKind,
+        OnPhone = PhoneKind,
+        OnFax = FaxKind,
+        OnCard = 8192,
+        OnMap = 16384,
+        Email = EmailKind,
+        EmailType = EmailKind,
+        Phone = PhoneKind,
+        PhysicalPhone = PhoneKind | MobileKind,
+        TypeMask = KindMask
     }
 
     public interface IAddressBookService : IDisposable

@@ -15,7 +15,9 @@ namespace Renvaren.UI
         SubTitle,
         GroupId,
         Icon,
-        Color
+        Color,
+        // Names the callers use for the same values.
+        Start = StartDate, End = EndDate, Caption = Title
     }
 
     /// <summary>

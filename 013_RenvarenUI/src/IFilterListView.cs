@@ -11,7 +11,9 @@ namespace Renvaren.UI
         None = 0,
         TextChanging = 1,
         TextChanged = 2,
-        GroupChanged = 4
+        GroupChanged = 4,
+        // Names the callers use for the same values.
+        ChangedText = TextChanged
     }
 
     public interface IFilterView

@@ -120,6 +120,8 @@ namespace Renvaren.UI
 		/// take bits 2 to 14 without touching it.
 		/// </summary>
 		OpenEditor = 1 << 15,
+		// Names the callers use for the same values.
+		ForceCrop = AutoCrop, EnforceCrop = AutoCrop, EnforceResize = AutoResize
 	}
 
     public interface IMultiCommand : ICommand
@@ -523,7 +525,9 @@ namespace Renvaren.UI
 		None,
 		Wired,
 		Wifi,
-		Mobile
+		Mobile,
+		// Names the callers use for the same values.
+		NoNetwork = None, Cable = Wired, Wlan = Wifi, WiFi = Wifi
 	}
 
 	public interface INetworkInfo
@@ -623,7 +627,7 @@ namespace Renvaren.UI
 		[JsonProperty]
 		string NavigateApplication { get; set; }
 
-		AppStyle AppStyle { get; set; }
+		IAppStyle AppStyle { get; set; }
 
 		[JsonProperty]
 		DocumentAction QueryDocumentActions { get; }
@@ -921,21 +925,27 @@ namespace Renvaren.UI
 		None,
 		Fill,
 		Contain,
-		Cover
+		Cover,
+		// Names the callers use for the same values.
+		UniformFill = Cover, UniformToFill = Cover, AdjustToBounds = Contain
 	}
 
 	public enum ItemButtonMode
 	{
 		ShowNotEmpty,
 		ShowAlways,
-		ShowEmpty
+		ShowEmpty,
+		// Names the callers use for the same values.
+		Always = ShowAlways, WhenEmpty = ShowEmpty
 	}
 
 	public enum ItemDateTimeParts
 	{
 		DateTime,
 		Date,
-		Time
+		Time,
+		// Names the callers use for the same values.
+		DateAndTime = DateTime, DateOnly = Date, DatePart = Date, TimeOnly = Time
 	}
 
 	public enum ItemTextBoxKind
@@ -944,7 +954,9 @@ namespace Renvaren.UI
 		Email,
 		Url,
 		Phone,
-		Barcode
+		Barcode,
+		// Names the callers use for the same values.
+		None = Text, Plain = Text, Normal = Text, Any = Text, Keyboard = Text, ScanBarcode = Barcode, ScanCode = Barcode, Web = Url
 	}
 
 	public enum LabelPosition
@@ -952,7 +964,9 @@ namespace Renvaren.UI
 		Left,
 		Top,
 		Right,
-		Hidden
+		Hidden,
+		// Names the callers use for the same values.
+		Above = Top, AboveText = Top, AboveValue = Top, Beside = Left, None = Hidden
 	}
 
 	/// <summary>

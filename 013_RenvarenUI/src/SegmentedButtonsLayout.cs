@@ -6,7 +6,9 @@ namespace Renvaren.UI
     public enum SegmentedButtonsLayout
     {
         Horizontal,
-        Vertical
+        Vertical,
+        // Names the callers use for the same values.
+        SingleLine = Horizontal
     }
 
 }
