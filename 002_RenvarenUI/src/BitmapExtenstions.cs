@@ -11,7 +11,7 @@ namespace Renvaren.UI
         /// SHORT tag's first byte is read. A missing tag or a value outside 2-8 returns
         /// RotateNoneFlipNone.
         /// </summary>
-        public static RotateFlipType GetExifRotation(System.Drawing.Image bmp)
+        public static RotateFlipType GetExifRotation(this System.Drawing.Image bmp)
         {
             var transform = RotateFlipType.RotateNoneFlipNone;
             var exif = bmp.PropertyItems;
@@ -41,7 +41,7 @@ namespace Renvaren.UI
         /// <summary>
         /// Rotates the image in place, and only when a transform is needed.
         /// </summary>
-        public static void ApplyExifRotation(System.Drawing.Image bmp)
+        public static void ApplyExifRotation(this System.Drawing.Image bmp)
         {
             var flip = GetExifRotation(bmp);
             if (flip != RotateFlipType.RotateNoneFlipNone)
@@ -54,7 +54,7 @@ namespace Renvaren.UI
         /// Returns false if either coordinate is missing or any read throws. Latitude may then
         /// already hold a parsed value.
         /// </summary>
-        public static bool GetExifGps(System.Drawing.Image bmp, out double latitude, out double longitude)
+        public static bool GetExifGps(this System.Drawing.Image bmp, out double latitude, out double longitude)
         {
             latitude = 0;
             longitude = 0;

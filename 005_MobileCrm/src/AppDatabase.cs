@@ -291,7 +291,7 @@ CREATE TABLE IF NOT EXISTS [activityparty]
 		b.Append("Data source=");
 		b.Append(databasePath);
 		b.Append(";password=x'");
-		const string hex_digits = "01234567890ABCDEF";
+		const string hex_digits = "0123456789ABCDEF";
 		// Only the first 16 key bytes are used, each written as two hex characters, 32 in all. The
 		// key must hold at least 16 bytes.
 		for (int i = 0; i < 16; i++) {

@@ -648,6 +648,19 @@ namespace MobileCrm
             set;
         }
 
+        // Field service (DalveRo) settings of the technician and the services it uses.
+        public string GPTechnicianId { get; set; }
+        public string GPEmployeeId { get; set; }
+        public string DefaultBilledHourlyPayCode { get; set; }
+        public string DefaultUnbilledHourlyPayCode { get; set; }
+        public string DefaultBilledExpensePayCode { get; set; }
+        public string DefaultUnbilledExpensePayCode { get; set; }
+        public string DefaultBilledTravelPayCode { get; set; }
+        public string DefaultUnbilledTravelPayCode { get; set; }
+        public string XOEyeAccessToken { get; set; }
+        public string XOEyeRefreshToken { get; set; }
+        public bool IsGlympseEnabled { get; set; }
+
         public string BingMapsApiKey2
         {
             get;
@@ -798,7 +811,7 @@ namespace MobileCrm
         public bool IsFullScreen
         {
             get => Get<bool>("IsFullScreen");
-            set => Set("IsFullScreen", value, set: v => FormFactory.IsFullScreen = v);
+            set => Set("IsFullScreen", value, set: v => Renvaren.UI.WindowsMobile.FormFactory.IsFullScreen = v);
         }
 
         public int Panel0Width
@@ -984,10 +997,10 @@ namespace MobileCrm
                 return;
             }
             ProtectedSettings protectedSettings = ProtectedSettings;
-            if ((types & AppSecretsType.Bing) != 0 && !string.IsNullOrEmpty(protectedSettings.ProjectSecrets.BingApiKey)) types &= ~AppSecretsType.Bing;
-            if ((types & AppSecretsType.Google) != 0 && !string.IsNullOrEmpty(protectedSettings.ProjectSecrets.GoogleMapsApiKey)) types &= ~AppSecretsType.Google;
+            if ((types & AppSecretsType.BingMaps) != 0 && !string.IsNullOrEmpty(protectedSettings.ProjectSecrets.BingApiKey)) types &= ~AppSecretsType.BingMaps;
+            if ((types & AppSecretsType.GoogleMaps) != 0 && !string.IsNullOrEmpty(protectedSettings.ProjectSecrets.GoogleMapsApiKey)) types &= ~AppSecretsType.GoogleMaps;
             if ((types & AppSecretsType.MapBox) != 0 && !string.IsNullOrEmpty(protectedSettings.ProjectSecrets.MapBoxApiKey)) types &= ~AppSecretsType.MapBox;
-            if ((types & (AppSecretsType.DocuSignKey | AppSecretsType.DocuSignKeyTest)) != 0 && !string.IsNullOrEmpty(protectedSettings.ProjectSecrets.DocuSignAppKey) && !string.IsNullOrEmpty(protectedSettings.ProjectSecrets.DocuSignAppSecret)) types &= ~(AppSecretsType.DocuSignKey | AppSecretsType.DocuSignKeyTest);
+            if ((types & (AppSecretsType.DocuSign | AppSecretsType.DocuSignSandbox)) != 0 && !string.IsNullOrEmpty(protectedSettings.ProjectSecrets.DocuSignAppKey) && !string.IsNullOrEmpty(protectedSettings.ProjectSecrets.DocuSignAppSecret)) types &= ~(AppSecretsType.DocuSign | AppSecretsType.DocuSignSandbox);
             if (types != AppSecretsType.None) ProtectedSettings.Secrets.RequestSecrets(types);
         }
 
@@ -1005,7 +1018,7 @@ namespace MobileCrm
                     types |= AppSecretsType.Salesforce;
 
                 if (string.IsNullOrEmpty(base.ProtectedSettings.ProjectSecrets.GoogleMapsApiKey))
-                    types |= AppSecretsType.Google;
+                    types |= AppSecretsType.GoogleMaps;
 
                 foreach (ServerAccount account in ServerAccount.Load(Configuration.Instance))
                 {
@@ -1021,14 +1034,14 @@ namespace MobileCrm
                             types |= AppSecretsType.OneDrive;
                             break;
                         case "Google":
-                            types |= AppSecretsType.GoogleAPIs;
+                            types |= AppSecretsType.GoogleAPI;
                             break;
                         case "Universign":
                             types |= AppSecretsType.Universign;
                             break;
                         case "Docusign":
                             if (!this.DocusignHasExplicitSecrets())
-                                types |= this.IsDocusignSandbox ? AppSecretsType.DocuSignKeyTest : AppSecretsType.DocuSignKey;
+                                types |= this.IsDocusignSandbox ? AppSecretsType.DocuSignSandbox : AppSecretsType.DocuSign;
                             break;
                         default:
                             continue;
@@ -1058,8 +1071,8 @@ namespace MobileCrm
             Platform.GoogleMapId = string.IsNullOrEmpty(projectSecrets.GoogleMapId) ? appSecrets.GoogleMapId : projectSecrets.GoogleMapId;
             Platform.GoogleApiKeyiOS = string.IsNullOrEmpty(projectSecrets.GoogleMapsApiKeyiOS) ? appSecrets.GoogleMapsApiKeyiOS : projectSecrets.GoogleMapsApiKeyiOS;
 
-            if (appSecrets.DownloadedSecrets.HasFlag(AppSecretsType.Google) && string.IsNullOrEmpty(Platform.GoogleMapId) && string.IsNullOrEmpty(Platform.GoogleApiKeyiOS))
-                appSecrets.DownloadedSecrets &= ~AppSecretsType.Google;
+            if (appSecrets.DownloadedSecrets.HasFlag(AppSecretsType.GoogleMaps) && string.IsNullOrEmpty(Platform.GoogleMapId) && string.IsNullOrEmpty(Platform.GoogleApiKeyiOS))
+                appSecrets.DownloadedSecrets &= ~AppSecretsType.GoogleMaps;
 
             if ((appSecrets.DownloadedSecrets & AppSecretsType.BetaTester) != 0)
                 SentryMonitor.Initialize(appSecrets.SentryDsn, Configuration.Instance.ApplicationVersion);

@@ -4,10 +4,8 @@ using System.IO;
 using System.Xml;
 using MobileCrm.Data;
 using MobileCrm.Data.FetchXml;
-using MobileCrm.Sync.Apps;
 using MobileCrm.UI;
 using Renvaren.Controls.AdvancedComboBox;
-using Renvaren.Controls.SimpleControls;
 using Renvaren.UI;
 
 namespace MobileCrm

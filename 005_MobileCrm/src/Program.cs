@@ -23,6 +23,7 @@ using MobileCrm.UI.Logging.Usage;
 using Renvaren.Common.Features;
 using Renvaren.UI.WindowsMobile;
 using Platform = Renvaren.UI.Platform;
+using FormFactory = Renvaren.UI.WindowsMobile.FormFactory;
 
 namespace MobileCrm
 {
@@ -439,7 +440,7 @@ namespace MobileCrm
 			UsageLogger.Initialize(() => new AppGoogleUsageLogger(null),
 				() => Configuration.Instance.Settings.UsageLoggerEnabledCategories != 0 ||
 				      Configuration.Instance.Settings.UsageLoggerEnabledCategoriesSlowConn != 0);
-			Auditing.Instance.Initialize();
+			Auditing.Instance.Initialize(false);
 			DetailViewBuilder.CreateCustomItem = CustomDetailSetup.CreateItem;
 			Communication.Started = HomeForm.ExternalCommunicationStarted;
 			FormExtensions.Logger = OnUnhandledException;
@@ -452,7 +453,7 @@ namespace MobileCrm
 			settings.VerifyAppSecrets();
             LoginInfo loginInfo = Configuration.Instance.Settings;
             loginInfo.ClientCertificate = ClientCertificate.Load(loginInfo.ClientCertificateThumbprint);
-			OnAppStateChanged(ApplicationState.Active, DateTime.Now);
+			OnAppStateChanged(ApplicationState.Started, DateTime.Now);
 			SecurityManager.Initialize();
 
             loginInfo.SendUsageLogs();
@@ -513,16 +514,16 @@ namespace MobileCrm
 		/// </summary>
 		public static void ApplicationShutdown()
 		{
-			if (_applicationState == ApplicationState.Background && _lastDeactivate.HasValue)
+			if (_applicationState == ApplicationState.Paused && _lastDeactivate.HasValue)
 			{
 				if ((DateTime.Now - _lastDeactivate.Value).TotalSeconds > PauseIgnoreTime)
 				{
-					OnAppStateChanged(ApplicationState.Background, _lastDeactivate.Value);
+					OnAppStateChanged(ApplicationState.Paused, _lastDeactivate.Value);
 					_lastDeactivate = null;
 				}
 			}
-			_applicationState = ApplicationState.Exit;
-			OnAppStateChanged(ApplicationState.Exit, DateTime.Now);
+			_applicationState = ApplicationState.Stopped;
+			OnAppStateChanged(ApplicationState.Stopped, DateTime.Now);
 			Configuration.CleanupTempFiles();
             MobileCrm.Logging.AppLogging.Shutdown();
 			AppMetrics.Shutdown();
@@ -542,7 +543,7 @@ namespace MobileCrm
 		{
 			if (activated)
 			{
-				if (_applicationState == ApplicationState.Background)
+				if (_applicationState == ApplicationState.Paused)
 				{
 					if (_lastDeactivate.HasValue)
 					{
@@ -550,15 +551,15 @@ namespace MobileCrm
 						// not reinitialize security or notify the home form.
 						if ((DateTime.Now - _lastDeactivate.Value).TotalSeconds < PauseIgnoreTime)
 						{
-							_applicationState = ApplicationState.Pause;
+							_applicationState = ApplicationState.Resumed;
 							_lastDeactivate = null;
 							return;
 						}
-						OnAppStateChanged(ApplicationState.Background, _lastDeactivate.Value);
+						OnAppStateChanged(ApplicationState.Paused, _lastDeactivate.Value);
 						_lastDeactivate = null;
 					}
 
-					_applicationState = ApplicationState.Pause;
+					_applicationState = ApplicationState.Resumed;
 					OnAppStateChanged(_applicationState, DateTime.Now);
 				}
 				SecurityManager.Initialize();
@@ -567,7 +568,7 @@ namespace MobileCrm
 			}
 			else
 			{
-				_applicationState = ApplicationState.Background;
+				_applicationState = ApplicationState.Paused;
 				_lastDeactivate = DateTime.Now;
 			}
 		}

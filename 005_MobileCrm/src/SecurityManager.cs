@@ -12,12 +12,10 @@ using System.Runtime.CompilerServices;
 using Renvaren.Controls.CommonControls;
 using MobileCrm.Data.WebService;
 using MobileCrm.Data.Customization;
-using Renvaren.Data.Sql;
 using System.Diagnostics.CodeAnalysis;
 using MobileCrm.Data;
 using MobileCrm.Controllers;
 using MobileCrm.UI;
-using Renvaren.UI.CommonControls;
 using Renvaren.Data.SQLite;
 using MobileCrm.Data.Logging.Usage;
 using Microsoft.Extensions.Logging;
@@ -297,7 +295,7 @@ namespace MobileCrm
             // the server policy.
             if (Configuration.Instance.SecuritySettings.ApplicationLock == ApplicationLockType.None)
             {
-                Configuration.Instance.SecuritySettings.ApplicationLock = ApplicationLockType.SoftLock;
+                Configuration.Instance.SecuritySettings.ApplicationLock = ApplicationLockType.Soft;
                 Configuration.Instance.SaveSecuritySettings();
             }
             CheckDeviceLock();
@@ -344,7 +342,7 @@ namespace MobileCrm
         /// <summary>
         /// Lazily initializes, so rules can run before an explicit Initialize.
         /// </summary>
-        public static void ExecuteRules(SecurityManager.DeviceSecurityCondition condition, Action completionCallback)
+        public static void ExecuteRules(SecurityManager.DeviceSecurityCondition condition, Action completionCallback = null)
         {
             if (_instance == null)
                 Initialize();
@@ -545,7 +543,7 @@ namespace MobileCrm
 
                         // A timetable lock is soft unless a hard lock is already in force, so it
                         // never downgrades one.
-                        bool timeTableLock = rule.Condition == DeviceSecurityCondition.TimeTable && Configuration.Instance.SecuritySettings.ApplicationLock != ApplicationLockType.HardLock;
+                        bool timeTableLock = rule.Condition == DeviceSecurityCondition.TimeTable && Configuration.Instance.SecuritySettings.ApplicationLock != ApplicationLockType.Permanent;
                         LockApp(rule.Name, timeTableLock);
                         return LaunchRuleResult.Terminal;
                     }
@@ -612,7 +610,7 @@ namespace MobileCrm
 
         public static void LockApp(string reason, bool softLock)
         {
-            ApplicationLockType type = softLock ? ApplicationLockType.SoftLock : ApplicationLockType.HardLock;
+            ApplicationLockType type = softLock ? ApplicationLockType.Soft : ApplicationLockType.Permanent;
             Log("LockApp type={0}, reason={1}", type, reason);
 
             Configuration.Instance.SecuritySettings.LockReason = reason;
@@ -627,7 +625,7 @@ namespace MobileCrm
             OpenLoginForm();
         }
 
-        [JSBridgeInvoke(LicenseProduct.JSBridge)]
+        [Renvaren.UI.JSBridgeInvoke(LicenseProduct.JSBridge)]
         public static void OpenLoginForm()
         {
             SecurityManager.Log("Opening Login form");

@@ -55,5 +55,13 @@ public enum AppSecretsType
 	/// <summary>
 	/// DocuSign Sandbox app secret was found in metadata
 	/// </summary>
-	DocuSignSandbox = 0x400
+	DocuSignSandbox = 0x400,
+	/// <summary>
+	/// Secrets of beta testers (error reporting)
+	/// </summary>
+	BetaTester = 0x800,
+	/// <summary>
+	/// Secrets the application always needs
+	/// </summary>
+	Necessity = 0x1000
 }

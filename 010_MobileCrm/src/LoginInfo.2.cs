@@ -16,9 +16,12 @@ namespace MobileCrm
     /// <summary>
     /// Stores Screen onnecting infomration
     /// </summary>
-    public class SimpleLoginInfo
+    public class SimpleLoginInfo : LocalSettings
     {
         protected string m_password;
+
+        [XmlIgnore]
+        public IIdentityProvider IdentityProvider { get; set; }
 
         private int? _oAuthModeOverride;
 
@@ -220,6 +223,41 @@ namespace MobileCrm
                 return true;
             }
             return false;
+        }
+
+        public static bool IsDynamicsOnlineUrl(string url) => IsDynamicsOnlineUrl(url, out _);
+
+        /// <summary>
+        /// A URL of the vendor's cloud: XrmService.FixRenvarenUrl completes its short ".vendor" form.
+        /// </summary>
+        public static bool IsRenvarenCloudUrl(string url) => url != null && url.TrimEnd('/').EndsWith(".vendorcrm.example", StringComparison.OrdinalIgnoreCase);
+
+        /// <summary>
+        /// A cloud URL whose server also accepts OAuth sign-in: every cloud URL.
+        /// </summary>
+        public static bool IsRenvarenCloudOAuthUrl(string url) => IsRenvarenCloudUrl(url);
+
+        /// <summary>
+        /// A URL of an external identity provider, ending in ".azuread" or ".adfs" (OAuthMode 3).
+        /// </summary>
+        public static bool IsExternalUrl(string url)
+        {
+            url = url?.TrimEnd('/');
+            return url != null && (url.EndsWith(".azuread", StringComparison.OrdinalIgnoreCase) || url.EndsWith(".adfs", StringComparison.OrdinalIgnoreCase));
+        }
+
+        /// <summary>
+        /// Both logins point to the same server host (scheme ignored) and the same organization.
+        /// </summary>
+        public static bool IsSameHostAndOrganization(SimpleLoginInfo a, SimpleLoginInfo b)
+        {
+            string Host(string url)
+            {
+                int i = url?.IndexOf("://") ?? -1;
+                return (i >= 0 ? url.Substring(i + 3) : url)?.TrimEnd('/');
+            }
+            return string.Equals(Host(a.Url), Host(b.Url), StringComparison.OrdinalIgnoreCase)
+                && string.Equals(a.CrmOrganization ?? "", b.CrmOrganization ?? "", StringComparison.OrdinalIgnoreCase);
         }
 
         /// <summary>
@@ -761,6 +799,14 @@ namespace MobileCrm
         /// </summary>
         public string StripePaymentGW { get; set; }
 
+        public string GoogleMapId { get; set; }
+
+        public string GoogleMapsApiKeyiOS { get; set; }
+
+        public string AzureMapsKey { get; set; }
+
+        public string OpenAIApiKey { get; set; }
+
         /// <summary>
         /// Clears all secrets. Default values will be used.
         /// </summary>
@@ -777,6 +823,10 @@ namespace MobileCrm
             CamCardApiKey = null;
             StripeApiKey = null;
             StripePaymentGW = null;
+            GoogleMapId = null;
+            GoogleMapsApiKeyiOS = null;
+            AzureMapsKey = null;
+            OpenAIApiKey = null;
         }
     }
 
@@ -914,6 +964,17 @@ namespace MobileCrm
         /// </summary>
         public string SalesforceClientSecret { get; set; }
 
+        public string GoogleMapId { get; set; }
+
+        public string GoogleMapsApiKeyiOS { get; set; }
+
+        public string SentryDsn { get; set; }
+
+        /// <summary>
+        /// Flagsmith environment key of the feature flags.
+        /// </summary>
+        public string Flagsmith { get; set; }
+
         /// <summary>
         /// Requests secretTypes to be downloaded or updated.
         /// </summary>
@@ -933,7 +994,7 @@ namespace MobileCrm
         /// Refreshes secrets if needed checks if expiration date is valid
         /// </summary>
         /// <returns></returns>
-        public async Task<bool> RefreshAsync(AppSecretsType flags)
+        public async Task<bool> RefreshAsync(AppSecretsType flags, bool notify = true)
         {
             bool needsUpdate = false;
             var requiredSecretTypes = DownloadedSecrets | RequestedSecrets | flags; // Combine all secrets
@@ -1010,7 +1071,8 @@ namespace MobileCrm
                     }
 
                     // Raised only after a download, even if no value changed.
-                    AppSecretsChanged?.Invoke(this, EventArgs.Empty);
+                    if (notify)
+                        AppSecretsChanged?.Invoke(this, EventArgs.Empty);
                 }
                 else if (_refreshTask != null)
                 {

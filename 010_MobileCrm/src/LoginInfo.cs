@@ -5,9 +5,7 @@ using System.Globalization;
 using System.Xml.Serialization;
 using System.Web.Services.Protocols;
 using MobileCrm.Data.Crypto;
-using Renvaren.Diagnostics;
 using MobileCrm.Data.Logging.Usage;
-using MobileCrm.Bindings;
 
 namespace MobileCrm
 {
@@ -131,7 +129,7 @@ namespace MobileCrm
 				m_protectedSettings.Secrets.AppSecretsChanged += OnAppSecretsChanged;
 				//move legacy protected settings from main configuration to ProtectedSettings object
 				if (MoveLegacyProtectedSettings(m_protectedSettings))
-					SaveProtectedSettings(password);	//save to new encrypted section, if needed
+					SerializeProtectedSettings(password);	//save to new encrypted section, if needed
 			}
 		}
 
@@ -142,7 +140,7 @@ namespace MobileCrm
 			// still required.
 			if (!((AppSecrets)sender).IsEmpty && (!string.IsNullOrEmpty(Password) || string.IsNullOrEmpty(PasswordHash)))
 			{
-				SaveProtectedSettings(Password);
+				SerializeProtectedSettings(Password);
 				Configuration.Instance.SaveSettings(true);
 			}
 		}
@@ -176,7 +174,7 @@ namespace MobileCrm
 			return changed;
 		}
 
-		public void SaveProtectedSettings(string password)
+		public void SerializeProtectedSettings(string password)
 		{
 			if (m_protectedSettings != null)
 				m_protectedSettings.Save(this, password);
@@ -339,7 +337,7 @@ namespace MobileCrm
 			SetupServerDefaults();
 		}
 
-		void SetupServerDefaults()
+		protected virtual void SetupServerDefaults()
 		{
 			GuideFeedbackTimeout = 10;
 
@@ -413,6 +411,7 @@ namespace MobileCrm
 			UseRemoteConflictResolution = true;
 			DisableSyncAnalyzer = false;
 			EnableListSearchButtons = true;
+			EnableListButtons = true;
 
 			CalendarWeekRule = 0;
 				
@@ -583,7 +582,7 @@ namespace MobileCrm
 		/// Clears cached server and user info first, then re-applies the defaults.
 		/// SetupServerDefaults sets some of the same properties again.
 		/// </summary>
-		public virtual void RestoreDefaults()
+		public virtual void RestoreDefaults(bool isInit)
 		{
 			ClearCachedInfo();
 			SetupServerDefaults();
@@ -733,6 +732,8 @@ namespace MobileCrm
 
 		public bool EnableListSearchButtons { get; set; }
 
+		public bool EnableListButtons { get; set; }
+
 		public bool IsDatabaseAuditEnabled { get; set; }
 
 		public bool ShowSystemCalendars { get; set; }
@@ -749,6 +750,13 @@ namespace MobileCrm
 		public bool DirectSalesEdit { get; set; }
 
 		public int CalendarWeekRule { get; set; }
+
+		/// <summary> The first day of the week holding date, by the current culture's first day of week. </summary>
+		public DateTime GetWeekStartDate(DateTime date)
+		{
+			int diff = (7 + (date.DayOfWeek - CultureInfo.CurrentCulture.DateTimeFormat.FirstDayOfWeek)) % 7;
+			return date.Date.AddDays(-diff);
+		}
 
 		public int GPSAccuracy { get; set; }
 		public int GPSMaxAge { get; set; }
@@ -902,6 +910,10 @@ namespace MobileCrm
 
 		public int UsageLoggerDispatchPeriod { get; set; }
 
+		/// <summary> UsageLoggerDispatchPeriod (seconds) as a time span. </summary>
+		[XmlIgnore]
+		public TimeSpan UsageLoggerDispatchInterval => TimeSpan.FromSeconds(UsageLoggerDispatchPeriod);
+
 		public int UsageLoggerDispatchBufferSize { get; set; }
 
 		public bool UsageLoggerDispatchOnSync { get; set; }
@@ -909,6 +921,26 @@ namespace MobileCrm
 		public string UsageLoggerTrackingIdentifier { get; set; }
 
 		public string UsageLoggerApplicationName { get; set; }
+
+		public string UsageLoggerCustomerTrackingIdentifier { get; set; }
+
+		public PerfLogFlags PerfLogLevel { get; set; }
+
+		public int PerfLogUploadFrequency { get; set; }
+
+		/// <summary> Logs the features of these settings (GetEventLogFeatures) as usage events. </summary>
+		public void SendUsageLogs()
+		{
+			var features = new List<string>();
+			GetEventLogFeatures(features);
+			foreach (var feature in features)
+				UsageLogger.LogFeature(feature);
+		}
+
+		/// <summary> Hands the map keys and other secrets over to their consumers; the platform overrides it. </summary>
+		protected virtual void UpdateSecretsConsumers(MobileProjectSecrets projectSecrets, AppSecrets appSecrets)
+		{
+		}
 
 		/// <summary> Counter displayed in badge/overlay icon. </summary>
 		public int UnreadEmailCount { get; set; }

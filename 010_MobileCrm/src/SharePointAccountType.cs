@@ -10,6 +10,10 @@ public enum SharePointAccountType
 	/// </summary>
 	SameAsCrm = 0,
 	/// <summary>
+	/// The settings of the CRM connection decide (same as SameAsCrm).
+	/// </summary>
+	Auto = SameAsCrm,
+	/// <summary>
 	/// Online(Legacy version of Online is used, which is also known as client integration)
 	/// </summary>
 	Online = 4,

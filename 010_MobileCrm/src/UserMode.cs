@@ -12,5 +12,6 @@ public enum UserMode
     External,
     Anonymous,
     CurrentUser,
-    OAuth2
+    OAuth2,
+    CRMOnline
 }

@@ -186,7 +186,7 @@ namespace MobileCrm.UI
 		}
 
 		/// <exclude/>
-		protected bool ParseConfigurationLines(string entityName, string line, TextReader reader, int version)
+		protected virtual bool ParseConfigurationLines(string entityName, string line, TextReader reader, int version, IFormTabView dv = null)
 		{
 			// A lone "@" line is followed by a ';'-separated list of association configs, and each
 			// one becomes a list tab. Version 1 files are lowercased before splitting.
@@ -567,7 +567,7 @@ namespace MobileCrm.UI
 		}
 
 		/// <exclude />
-		protected static T GetOption<T>(Dictionary<string, object> options, string optionName, T defaultValue)
+		protected static T GetOption<T>(Dictionary<string, object> options, string optionName, T defaultValue = default(T))
 		{
 			object o;
 			// Options passed as a JSON string are parsed into T, unless T itself is string.
@@ -1019,6 +1019,36 @@ namespace MobileCrm.UI
 					return i;
 			}
 			return -1;
+		}
+
+		/// <summary>
+		/// Pages (tabs) by name, for the form rules: visibility and selection.
+		/// </summary>
+		public bool IsPageVisible(string name)
+		{
+			var view = GetView(name);
+			return view != null && view.IsVisible;
+		}
+
+		public bool IsPageSelected(string name)
+		{
+			var view = GetView(name);
+			return view != null && Form.SelectedView == view;
+		}
+
+		public void SetPageVisible(string name, bool visible)
+		{
+			var view = GetView(name);
+			if (view != null)
+				view.IsVisible = visible;
+		}
+
+		public void SelectPage(string name)
+		{
+			var view = GetView(name);
+			for (int i = 0; view != null && i < Form.ViewCount; i++)
+				if (Form[i] == view)
+					Form.SelectedViewIndex = i;
 		}
 
 		/// <summary>

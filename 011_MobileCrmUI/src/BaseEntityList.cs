@@ -25,6 +25,11 @@ namespace MobileCrm.UI
     /// </summary>
     public abstract class BaseEntityList : ListController, IEntityController
     {
+        /// <summary>
+        /// The filters (such as the view selector) the list shows; the map view shares them.
+        /// </summary>
+        public virtual FilterGroup FilterGroup { get { return null; } }
+
         private bool m_hasEditor;
         private int m_entityPermission;
 
@@ -652,7 +657,7 @@ namespace MobileCrm.UI
 
             if (AllowCreateNew && Relationship != null && !string.IsNullOrEmpty(Relationship.IntersectEntity))
             {
-                Command = Command.Create(this, "Manage", (BaseEntityList f) => f.OnCommand());
+                Command = UI.Command.Create(this, "Manage", (BaseEntityList f) => f.OnCommand());
                 return;
             }
 
@@ -666,7 +671,7 @@ namespace MobileCrm.UI
             // relationship list.
             if (CanCreate(true) || (Relationship != null && AllowAddExisting && HasPermission(EntityPermission.Append)))
             {
-                Command = Command.CreateNewAction(this, InternalName, (BaseEntityList f) => f.OnCommand());
+                Command = UI.Command.CreateNewAction(this, InternalName, (BaseEntityList f) => f.OnCommand());
             }
         }
 
@@ -833,7 +838,7 @@ namespace MobileCrm.UI
                     {
                         int offset = 0, height = 0;
                         // GetItemOffset fails for rows without layout, which ends the snapshot.
-                        if (!listView.GetItemOffset(i, ref offset, ref height))
+                        if (!listView.GetItemOffset(i, out offset, out height))
                             break;
                         var entity = old[i] as DynamicEntity;
                         if (entity != null)
@@ -1064,10 +1069,10 @@ namespace MobileCrm.UI
 
                             int newOffset = 0;
                             int newHeight = 0;
-                            if (listView.GetItemOffset(info.BestNewIndex, ref newOffset, ref newHeight))
+                            if (listView.GetItemOffset(info.BestNewIndex, out newOffset, out newHeight))
                             {
                                 int lastOffset = 0, lastHeight = 0;
-                                listView.GetItemOffset(info.Source.Count - 1, ref lastOffset, ref lastHeight);
+                                listView.GetItemOffset(info.Source.Count - 1, out lastOffset, out lastHeight);
 
                                 // With a found anchor, the old in-row pixel offset is re-applied
                                 // so the content does not jump. Without a fixed anchor but with a
@@ -1081,7 +1086,7 @@ namespace MobileCrm.UI
                                 // into the page when the anchor alone would leave it below the
                                 // visible area.
                                 if (info.SelectedIsVisible && info.SelectedNewIndex >= 0 &&
-                                    listView.GetItemOffset(info.SelectedNewIndex, ref lastOffset, ref lastHeight) &&
+                                    listView.GetItemOffset(info.SelectedNewIndex, out lastOffset, out lastHeight) &&
                                     newOffset < lastHeight - listView.ScrollPage)
                                     newOffset = lastHeight - listView.ScrollPage;
 

@@ -1,13 +1,9 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using MobileCrm.UI.ViewController;
 using Renvaren.UI;
-using Android.Widget;
 using MobileCrm.Data;
 using Renvaren.Common;
-using Android.Database;
-using MobileCrm.Controls;
 #if NETFX_CORE
 using Windows.UI.Xaml.Controls;
 #elif MonoDroid

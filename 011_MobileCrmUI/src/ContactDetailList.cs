@@ -4,7 +4,6 @@ using System.Linq;
 using System.Reflection;
 
 using MobileCrm.Data;
-using MobileCrm.Data.Activation;
 using MobileCrm.UI.Controllers;
 
 using Renvaren.Data;

@@ -425,6 +425,62 @@ namespace MobileCrm.UI
 			}
 		}
 		/// <summary>
+		/// Named styles of the login and system forms: the style of that name from the styles file,
+		/// else a copy of the default style (the no-label one for LoginNoLabelStyle).
+		/// </summary>
+		DetailViewItemStyle NamedStyle(string name, DetailViewItemStyle parent = null)
+		{
+			DetailViewItemStyle rv;
+			GetDefaultStyle(name, parent ?? DefaultDetailItemStyle, out rv);
+			return rv;
+		}
+
+		public DetailViewItemStyle LoginButtonStylePrimary { get { return NamedStyle("LoginButtonStylePrimary"); } }
+		public DetailViewItemStyle LoginButtonStyleSecondary { get { return NamedStyle("LoginButtonStyleSecondary"); } }
+		public DetailViewItemStyle LoginButtonStyleTertiary { get { return NamedStyle("LoginButtonStyleTertiary"); } }
+		public DetailViewItemStyle LoginGenericStyle { get { return NamedStyle("LoginGenericStyle"); } }
+		public DetailViewItemStyle LoginNoLabelStyle { get { return NamedStyle("LoginNoLabelStyle", NoLabelDetailItemStyle); } }
+		public DetailViewItemStyle LoginSwitchStyle { get { return NamedStyle("LoginSwitchStyle"); } }
+		public DetailViewItemStyle LoginTextStyle { get { return NamedStyle("LoginTextStyle"); } }
+		public DetailViewItemStyle LoginTextStylePrimary { get { return NamedStyle("LoginTextStylePrimary"); } }
+		public DetailViewItemStyle SystemButtonStyle { get { return NamedStyle("SystemButtonStyle"); } }
+		public DetailViewItemStyle SystemFilterButtonStyle { get { return NamedStyle("SystemFilterButtonStyle"); } }
+		public DetailViewItemStyle SystemFilterDateTimeStyle { get { return NamedStyle("SystemFilterDateTimeStyle"); } }
+		public DetailViewItemStyle SystemFilterDropdownStyle { get { return NamedStyle("SystemFilterDropdownStyle"); } }
+		public DetailViewItemStyle SystemFilterFilledDropdownStyle { get { return NamedStyle("SystemFilterFilledDropdownStyle"); } }
+		public DetailViewItemStyle SystemFilterLookupStyle { get { return NamedStyle("SystemFilterLookupStyle"); } }
+		public DetailViewItemStyle SystemFilterResultStyle { get { return NamedStyle("SystemFilterResultStyle"); } }
+		public DetailViewItemStyle SystemFilterSwitchStyle { get { return NamedStyle("SystemFilterSwitchStyle"); } }
+		public DetailViewItemStyle SystemFilterTextFieldStyle { get { return NamedStyle("SystemFilterTextFieldStyle"); } }
+		public ListCellStyle SystemListLinkStyle { get { return NamedListStyle("SystemListLinkStyle"); } }
+		public ListCellStyle SystemListRowStyle { get { return NamedListStyle("SystemListRowStyle"); } }
+		public DetailViewItemStyle SystemSegmentedButtonStyle { get { return NamedStyle("SystemSegmentedButtonStyle"); } }
+		public DetailViewItemStyle SystemSortStyle { get { return NamedStyle("SystemSortStyle"); } }
+		public DetailViewItemStyle SystemSpacerStyle { get { return NamedStyle("SystemSpacerStyle"); } }
+		public DetailViewItemStyle SystemSwitchStyle { get { return NamedStyle("SystemSwitchStyle"); } }
+		public DetailViewItemStyle SystemTextFieldStyle { get { return NamedStyle("SystemTextFieldStyle"); } }
+
+		ListCellStyle NamedListStyle(string name)
+		{
+			ListCellStyle rv;
+			if (!ListStyles.TryGetValue(name, out rv))
+				ListStyles[name] = rv = new ListCellStyle() { Name = name, ForeColor = (int)Platform.Instance.AppStyle.ListForeground };
+			return rv;
+		}
+
+		/// <summary>
+		/// Loads the application style file (when there is one) into the platform's style and
+		/// applies its list colors.
+		/// </summary>
+		public void InitializeAppStyle()
+		{
+			var style = DeserializeAppStyle();
+			if (style != null)
+				Platform.Instance.AppStyle = style;
+			ListTemplateManager.ApplyStyle(Platform.Instance.AppStyle);
+		}
+
+		/// <summary>
 		/// Get style if exists, if not so, then allocate it as copy of default.
 		/// </summary>
 		/// <param name="name"></param>
@@ -492,7 +548,7 @@ namespace MobileCrm.UI
 			ListCellStyle listStyle = null;
 			DetailViewItemStyle detailStyle = null;
 			bool isSelected = false;
-			AppStyle appStyle = Platform.Instance.AppStyle;
+			IAppStyle appStyle = Platform.Instance.AppStyle;
 			// Both dictionaries are replaced, not merged. A reload discards styles added by
 			// AddDefaultListStyle or by the Wizard and NoLabel getters.
 			Dictionary<string, ListCellStyle> listStyles = this.ListStyles = new Dictionary<string, ListCellStyle>();
@@ -716,7 +772,7 @@ namespace MobileCrm.UI
 				LabelHorizontalAlignment = ContentAlignment.Right,
 				LabelFontWeight = FontWeight.Bold,
 			};
-			AppStyle style = Platform.Instance.AppStyle;
+			IAppStyle style = Platform.Instance.AppStyle;
 			rv.LabelForegroundColor = (int)style.FormItemLabelForeground;
 			rv.EditorForegroundColor = (int)style.FormItemForeground;
 			rv.ErrorColor = unchecked((int)0xffff0000);
@@ -759,14 +815,14 @@ namespace MobileCrm.UI
 		/// <summary>
 		/// Read AppStyle from the application style file
 		/// </summary>
-		public static AppStyle DeserializeAppStyle()
+		public static IAppStyle DeserializeAppStyle()
 		{
-            AppStyle rv = null;
+            IAppStyle rv = null;
 			// A missing app style file yields null instead of an exception.
 			using(StreamReader reader = Configuration.Instance.OpenUIConfig(null, AppStylePath, true))
 				if(reader != null)
 				{
-					rv = new AppStyle();
+					rv = Platform.CreateAppStyleDelegate();
 					DeserializeAppStyle(reader, rv);
 				}
 			return rv;
@@ -777,7 +833,7 @@ namespace MobileCrm.UI
 		/// </summary>
 		/// <param name="reader">reader with data</param>
 		/// <param name="style">style to fill</param>
-		static void DeserializeAppStyle(StreamReader reader, AppStyle style)
+		static void DeserializeAppStyle(StreamReader reader, IAppStyle style)
 		{
 			// Only "V1" is accepted. The format version inside the file comes from an optional
 			// "Version" key, which defaults to 2.

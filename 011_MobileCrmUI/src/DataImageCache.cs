@@ -7,10 +7,8 @@ using System.Threading;
 using System.Text;
 using Renvaren.Data;
 using Renvaren.UI;
-using Renvaren.UI.Native;
 using System.Linq;
 
-using Renvaren.OCRA;
 using MobileCrm.Data;
 using MobileCrm.Data.FetchXml;
 using MobileCrm.Data.Online;
@@ -719,6 +717,10 @@ namespace MobileCrm.UI
 			public string CallbackName
 			{
 				get { return "OnlineImageLoader"; }
+			}
+			public bool SupportsParallelExecution
+			{
+				get { return true; }
 			}
 			public Exception Exception
 			{

@@ -432,7 +432,7 @@ namespace MobileCrm.UI
 				{
 					// Single and external pointer columns are never offered for drill-down
 					// grouping.
-					if (prop.Type != CrmType.SinglePointer && prop.Type != CrmType.ExternalPointer)
+					if (prop.Type != CrmType.Lookup && prop.Type != CrmType.Lookup)
 					{
 						if (enabledProps == null || enabledProps.Contains(prop.Name))
 						{
@@ -866,7 +866,7 @@ namespace MobileCrm.UI
 								var meta = filtered.MetaProperty;
 								switch (meta.Type)
 								{
-									case Data.CrmType.Money:
+									case CrmType.Money:
 										moneyPrec = filtered.MetaProperty.Precision;
 										isMoneyAggregate = true;
 										info["IsMoneyAggregate"] = true;
@@ -877,15 +877,15 @@ namespace MobileCrm.UI
 										if (filtered.Name.EndsWith("_base", StringComparison.Ordinal))
 											isMoneyAttBase = true;
 										break;
-									case Data.CrmType.Double:
-									case Data.CrmType.Decimal:
+									case CrmType.Double:
+									case CrmType.Decimal:
 										prec = filtered.MetaProperty.Precision;
 										break;
-									case Data.CrmType.Long:
+									case CrmType.BigInt:
 										prec = 0;
 										break;
 								}
-								if (meta.Type != Data.CrmType.Money)
+								if (meta.Type != CrmType.Money)
 									info["Precision"] = prec;
 							}
 							else
@@ -2429,7 +2429,7 @@ namespace MobileCrm.UI
 
 			public class DataBindingItem
 			{
-				public DataBindingItem(MobileCrm.Data.CrmType attributeType, string logicalName, string displayName)
+				public DataBindingItem(CrmType attributeType, string logicalName, string displayName)
 				{
 					AttributeType = attributeType;
 					LogicalName = logicalName;

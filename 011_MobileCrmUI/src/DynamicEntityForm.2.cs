@@ -8,8 +8,6 @@ using MobileCrm.Data;
 using MobileCrm.UI.Controllers;
 using MobileCrm.UI.Workflow;
 using IO = System.IO;
-using MobileCrm.Data.Authentication;
-using Renvaren.UI.Controls.Dialogs;
 using MobileCrm.Data.Online;
 using MobileCrm.UI.ProcessFlow;
 
@@ -1458,6 +1456,39 @@ namespace MobileCrm.UI
 
             if (sac >= 0)
                 InternalSave(sac > 0);
+        }
+
+        /// <summary>
+        /// Saves (when asked) and closes the form; without saving the changes are dropped.
+        /// </summary>
+        protected void SaveAndClose(bool save)
+        {
+            if (save)
+            {
+                TrySave(true, () => SaveAndClose(false));
+                return;
+            }
+            IsDirty = false;
+            this.Form.Close();
+        }
+
+        /// <summary>
+        /// Sets the status, and when the record then validates, saves it and closes the form.
+        /// </summary>
+        protected void ValidateStatusAndClose(int statusCode)
+        {
+            SetStatusAndSave(statusCode, () => SaveAndClose(false));
+        }
+
+        private void InternalSave(bool close)
+        {
+            if (close)
+            {
+                SaveAndClose(true);
+                return;
+            }
+            bool wasNew = EntityInstance.IsNew;
+            TrySave(false, () => OnSaveCommandCompleted(wasNew));
         }
 
         private void OnSaveCommandCompleted(bool wasNew)

@@ -1,10 +1,7 @@
 using MobileCrm.Data;
 using Renvaren.Controls.CommonControls;
-using Renvaren.CustomGeneratedEntities;
 using Renvaren.UI;
-using Renvaren.UI.UniversalClient;
 using Renvaren.Controls.AdvancedComboBox;
-using Renvaren.UI.CommonDialogs;
 using Renvaren.Data;
 
 

@@ -31,7 +31,7 @@ namespace MobileCrm.UI
     /// the highest version down: a version 9 view is read 9, 8, 7, ... down to the common tail, and
     /// reordering them would shift every later line.
     /// </summary>
-    protected virtual void LoadView(TextReader reader, int kind, int version)
+    protected virtual void LoadView(TextReader reader, int kind, int version, string viewName)
     {
       // Reset every per-view setting first, so a view that lacks a section never inherits the
       // value left behind by the previously loaded view.
@@ -386,7 +386,7 @@ namespace MobileCrm.UI
             bool numericOnly = fun < 4; // all except count methods
             var attrs = SortButton.GetAttributeList(meta, null, p => !p.IsVirtual &&
               (p.Type != CrmType.EntityName && (int)p.Type != 0x80000 && p.Type != CrmType.Customer) && // only 1:N
-              (!numericOnly || p.Type == CrmType.Currency || p.Type == CrmType.Decimal || p.Type == CrmType.Float || p.Type == CrmType.Int)
+              (!numericOnly || p.Type == CrmType.Money || p.Type == CrmType.Decimal || p.Type == CrmType.Float || p.Type == CrmType.Integer)
             );
             var keys = attrs.Select(kv => kv.Value).ToArray();
             this.ListView.Form.MessageBox(z =>
@@ -525,7 +525,7 @@ namespace MobileCrm.UI
             MetaProperty mp = entity.Repository.Properties[aggIndex].MetaProperty;
             if (mp != null)
             {
-              if (mp.Type == CrmType.Currency)
+              if (mp.Type == CrmType.Money)
               {
                 value = CurrencyManager.Format(CurrencyManager.Instance.ServerCurrency, mp, obj ?? 0);
               }
@@ -534,7 +534,7 @@ namespace MobileCrm.UI
                 int precision = -1;
                 if (mp.Type == CrmType.Decimal || mp.Type == CrmType.Float)
                   precision = mp.Precision;
-                else if (mp.Type == CrmType.Int)
+                else if (mp.Type == CrmType.Integer)
                   precision = 0;
                 // Numbers are formatted with the attribute's precision, for example precision 2
                 // gives "{0:0.00}". Other types fall back to ToString.
@@ -843,13 +843,13 @@ namespace MobileCrm.UI
               if ((kind & filter) != 0)
               {
                 // skip views only avaliable in online/offline
-                if ((kind & ((int)ViewKind.IsOnline | (int)ViewKind.IsOffline)) != 0 && Configuration.Instance.IsOnline != ((kind & (int)ViewKind.IsOnline) != 0))
+                if ((kind & ((int)ViewOptions.OnlineOnly | (int)ViewOptions.OfflineOnly)) != 0 && Configuration.Instance.IsOnline != ((kind & (int)ViewOptions.OnlineOnly) != 0))
                 {
                   firstLine = reader.ReadLine();
                   continue;
                 }
 
-                bool isPrivate = (kind & (int)ViewKind.IsPrivate) != 0;
+                bool isPrivate = (kind & (int)ViewOptions.IsHidden) != 0;
                 if ((allowAllViews && !isPrivate) || (this.AllowedViews != null && this.AllowedViews.ContainsKey(viewName)))
                 {
                   // In map or calendar mode, only views flagged with the matching option are
@@ -1060,7 +1060,7 @@ namespace MobileCrm.UI
         {
           if ((kind & filter) != 0 && name == viewName)
           {
-            this.LoadView(reader, kind, version);
+            this.LoadView(reader, kind, version, viewName);
             break;
           }
         }
@@ -1356,6 +1356,15 @@ namespace MobileCrm.UI
       }
     }
 
+    /// <summary>
+    /// Reads the current view's configuration again (after it changed on disk) and reloads.
+    /// </summary>
+    protected virtual void HotReloadViewConfiguration()
+    {
+      CurrentView = null;
+      Reload();
+    }
+
     protected override void LoadTemplateAndQuery()
     {
       var fi = ViewFilter;
@@ -1529,7 +1538,7 @@ namespace MobileCrm.UI
           { // register buttons that uses search
             b.Reset();
             if (b.IsVisible)
-              active.Add(b);
+              active.Add((IListSearchButton)b);
           }
           buttons.SearchButtons = active;
           buttons.SearchButtonClick += OnListSearchButtonClick;
@@ -1958,7 +1967,7 @@ namespace MobileCrm.UI
     [JsonProperty]
     protected String CurrentView { get; set; }
 
-    public FilterGroup FilterGroup { get { return m_filterGroup; } }
+    public override FilterGroup FilterGroup { get { return m_filterGroup; } }
 
     /// <summary>
     /// Selects the workflow for list row.

@@ -2,7 +2,6 @@ using System;
 using Renvaren.UI;
 using MobileCrm.Data;
 using MobileCrm.UI.Hub;
-using Renvaren.UI.AsyncTasks;
 
 #pragma warning disable CA1416
 

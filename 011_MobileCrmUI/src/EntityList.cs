@@ -6,14 +6,11 @@ using System.IO;
 using System.Linq;
 using MobileCrm.Data;
 using DataAttribute = MobileCrm.Data.FetchXml.Attribute;
-using MobileCrm.Data.Expressions;
 using MobileCrm.Data.Online;
-using MobileCrm.Converters;
 using MobileCrm.Data.FetchXml;
 using MobileCrm.UI.Controllers;
 using MobileCrm.UI.FilterEditor;
 using MobileCrm.UI.Workflow;
-using EntityReference = MobileCrm.Data.EntityReference;
 
 namespace MobileCrm.UI
 {
@@ -255,7 +252,7 @@ namespace MobileCrm.UI
                             {
                                 // Path strings are edited with the same option dialog as
                                 // multi-select picklists.
-                                goto case CrmType.MultiPicklist;
+                                goto case CrmType.MultiSelectPicklist;
                             }
 
                             // string list
@@ -331,7 +328,7 @@ namespace MobileCrm.UI
                             SetEntityPropertyValue(entity, index, newValue, e.Action);
                         }
                         break;
-                    case CrmType.MultiPicklist:
+                    case CrmType.MultiSelectPicklist:
                         // Concatenating with "" turns a null value into an empty string for the
                         // dialog.
                         var multiPicklistDlg = new SelectPicklistOptionsDialog(meta, value + "");
@@ -641,7 +638,7 @@ namespace MobileCrm.UI
             if (m_editableEntities != null && m_editableEntities.Count > 0)
             {
                 // The SaveList command is shown only while edits are pending.
-                SecondaryCommand = Command.Create<string>("", "SaveList", _ => ValidateAndSave(null));
+                SecondaryCommand = UI.Command.Create<string>("", "SaveList", _ => ValidateAndSave(null));
             }
             else
             {

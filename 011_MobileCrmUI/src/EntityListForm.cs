@@ -7,13 +7,11 @@ using Renvaren.Controls.AdvancedList;
 using Renvaren.Controls.OutlookControls;
 using System.Drawing;
 using Renvaren.UI;
-using Renvaren.Controls.MenuControl;
 using Renvaren.UI.DalveRo;
 using MobileCrm.UI.Controllers;
 #if MonoDroid
 using Bitmap = Android.Graphics.Bitmap;
 #else
-using Renvaren.Controls.PictureEdit;
 #endif
 
 namespace MobileCrm.UI

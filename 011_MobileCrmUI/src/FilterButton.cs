@@ -23,7 +23,7 @@ namespace MobileCrm.UI
 					{
 						return CrmType.Owner != p.Type
 							&& CrmType.Customer != p.Type
-							&& CrmType.Uid != p.Type
+							&& CrmType.UniqueIdentifier != p.Type
 							&& CrmType.Image != p.Type;
 					});
 
@@ -223,6 +223,8 @@ namespace MobileCrm.UI
 			get { return "Search.Filter.png"; }
 		}
 
+
+		public string AccessibleLabel { get { return Label; } }
 
 		public string Label
 		{

@@ -63,7 +63,7 @@ namespace MobileCrm.UI
         /// <summary>
         /// Does nothing when no Logger is assigned.
         /// </summary>
-        public static void Log(object error, bool terminating)
+        public static void Log(this object error, bool terminating = false)
         {
             var logger = Logger;
             if (logger != null)

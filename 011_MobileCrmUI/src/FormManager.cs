@@ -5,16 +5,11 @@ using System.Collections;
 using System.Linq;
 
 using Renvaren.Controls.CommonControls;
-using Renvaren.Controls.PictureEdit;
-using Renvaren.Controls.SmartGrid;
 using Renvaren.Controls.AdvancedList;
 using Renvaren.Controls.OutlookControls;
-using Renvaren.Controls.Chart;
-using Renvaren.Controls.MenuControl;
 using Renvaren.Data;
 using Renvaren.Data.SQLite;
 using Renvaren.UI;
-using Binding = MobileCrm.Data.Binding;
 
 using X_Slot = System.Object;
 
@@ -41,6 +36,42 @@ namespace MobileCrm.UI
 		}
 		private static FormManager InstanceField;
 
+		/// <summary>
+		/// Returns the application's main form, used when a form is shown without a parent.
+		/// </summary>
+		public static Func<IForm> GetApplicationFormDelegate { get; set; }
+
+		/// <summary>
+		/// Lets the application complete the options of a new record's form before it opens
+		/// (entity name, form, relationship, options, new entity, continuation with the options).
+		/// </summary>
+		public static Action<string, IForm, Relationship, Dictionary<string, object>, DynamicEntity, Action<Dictionary<string, object>>> UpdateNewEntityDialogOptionsAsyncDelegate { get; set; }
+
+		public static Action<IReference, object, Relationship> ShowQuestionnaireFormDelegate { get; set; }
+
+		public static Action<IReference, object, Relationship> ShowGuideFormDelegate { get; set; }
+
+		/// <summary>
+		/// Opens the form of a new record (of the given instance when newEntity is set) once the
+		/// options are completed by UpdateNewEntityDialogOptionsAsyncDelegate, then calls continueWith.
+		/// </summary>
+		public void ShowNewDialogAsync(string entityName, IForm form = null, Relationship relationship = null, Dictionary<string, object> options = null, IForm owner = null, DynamicEntity newEntity = null, Action<BaseEntityForm> continueWith = null)
+		{
+			Action<Dictionary<string, object>> show = opts =>
+			{
+				var f = newEntity != null
+					? ShowEditDialog(newEntity, relationship, opts, owner ?? form)
+					: ShowNewDialog(entityName, relationship, opts, owner ?? form);
+				if (continueWith != null)
+					continueWith(f);
+			};
+			var update = UpdateNewEntityDialogOptionsAsyncDelegate;
+			if (update != null)
+				update(entityName, form, relationship, options, newEntity, show);
+			else
+				show(options);
+		}
+
 		public bool IsLocked { get; set; }
 
 		public BaseEntityForm ShowEditDialog(IReference entity)
@@ -53,7 +84,7 @@ namespace MobileCrm.UI
 			return ShowEntityForm(entity, null, null, null, owner, false);
 		}
 
-		public BaseEntityForm ShowEditDialog(IReference entity, Relationship relationship, Dictionary<string, object> options, object owner)
+		public BaseEntityForm ShowEditDialog(IReference entity, Relationship relationship = null, Dictionary<string, object> options = null, object owner = null)
 		{
 			return ShowEntityForm(entity, relationship, options, null, owner, false);
 		}
@@ -147,7 +178,7 @@ namespace MobileCrm.UI
 			form.Form.Close();
 		}
 
-		public void RegisterRunningEditor(BaseEntityForm form, object owner)
+		public void RegisterRunningEditor(BaseEntityForm form, object owner = null)
 		{
 			// Another form from the same owner is closed before this one registers. The form being
 			// registered is excluded so it does not close itself.
@@ -282,7 +313,7 @@ namespace MobileCrm.UI
 			return ShowNewDialog(entityName, relationship, null, null);
 		}
 
-		public BaseEntityForm ShowNewDialog(string entityName, Relationship relationship, Dictionary<string, object> options, IForm owner)
+		public BaseEntityForm ShowNewDialog(string entityName, Relationship relationship, Dictionary<string, object> options, IForm owner = null)
 		{
 			return ShowEntityForm(null, relationship, options, entityName, owner, false);
 		}
@@ -297,7 +328,7 @@ namespace MobileCrm.UI
 			ShowDetailDialog(entity, null, owner);
 		}
 
-		public bool TryShowDetailDialog(IReference entity, IForm owner)
+		public bool TryShowDetailDialog(IReference entity, IForm owner = null)
 		{
 			if (ControllerFactory.Instance.HasDetail(entity.EntityName))
 			{

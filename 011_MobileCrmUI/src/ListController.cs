@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using Renvaren.UI;
-using MobileCrm.UI.DataBinding;
 
 namespace MobileCrm.UI
 {

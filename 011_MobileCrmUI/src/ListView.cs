@@ -7,7 +7,6 @@ using System.Collections.Generic;
 using MobileCrm.Data;
 using MobileCrm.Data.FetchXml;
 using Renvaren.UI;
-using MobileCrm.Controls;
 using Renvaren.Controls.CommonControls;
 
 namespace MobileCrm.UI
@@ -107,6 +106,12 @@ namespace MobileCrm.UI
 					return (int)appStyle.SearchForeground;
 				return (int)appStyle.SearchSelForeground;
 			}
+		}
+
+		public virtual AppColor<T> GetColor<T>()
+		{
+			var appStyle = (AppStyle<T>)Platform.Instance.AppStyle;
+			return HasValue ? appStyle.SearchSelForeground : appStyle.SearchForeground;
 		}
 
 		public string AllowedFields { get; set; }
@@ -230,7 +235,7 @@ namespace MobileCrm.UI
 		/// A null or default app style restores the default selection and foreground colors;
 		/// ListBackground is never changed here.
 		/// </summary>
-		public static void ApplyStyle(AppStyle appStyle)
+		public static void ApplyStyle(IAppStyle appStyle)
 		{
 			if (appStyle == null || appStyle.UseDefaults())
 			{

@@ -95,7 +95,7 @@ namespace MobileCrm.UI
 							string varName = array2[0];
 							if (Enum.TryParse<CrmType>(array2[1], out var varCrmType))
 							{
-								var cond = varCrmType == CrmType.MultipleOption ? new List<string>() : null;
+								var cond = varCrmType == CrmType.MultiSelectPicklist ? new List<string>() : null;
 								list.Add((varName, varCrmType, cond));
 							}
 						}

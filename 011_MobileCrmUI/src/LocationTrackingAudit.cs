@@ -7,7 +7,6 @@ using System.Threading;
 
 using Renvaren.Data;
 using Renvaren.UI;
-using Renvaren.UI.MonoDroid;
 
 using System.IO;
 using System.Xml;
@@ -159,7 +158,7 @@ namespace MobileCrm.UI
             if (config == null)
             {
                 var cfgType = Type.GetType("MobileCrm.AppSettings,MobileCrm");
-                Configuration.Initialize(cfgType.GetAssembly(), BaseActivity.Instance ?? context, cfgType);
+                Configuration.Initialize(cfgType.GetAssembly(), context, cfgType);
                 config = Configuration.Instance;
                 var config2 = config.Settings;
             }
@@ -289,7 +288,7 @@ namespace MobileCrm.UI
                     {
                         var e = srv.CreateWritableEntity("renvaren_mobileaudit");
                         e.Add("renvaren_loggedon", CrmType.DateTime, rec.TimeStamp);
-                        e.Add("renvaren_operation", CrmType.Optionset, 473220011);
+                        e.Add("renvaren_operation", CrmType.Picklist, 473220011);
                         e.Add("renvaren_latitude", CrmType.Decimal, rec.Latitude);
                         e.Add("renvaren_longitude", CrmType.Decimal, rec.Longitude);
                         e.Add("renvaren_deviceid", CrmType.String, settings.DeviceIdentifier);
@@ -447,7 +446,7 @@ namespace MobileCrm.UI
                     request.Timeout = LocTrackRequestTimeout;
                     request.IsRaw = true;
 
-                    request.Invoke<string, object>($"/Location", null, (w, s) =>
+                    request.Invoke($"/Location", null, (w, s) =>
                         {
                             var config = Configuration.Instance;
 

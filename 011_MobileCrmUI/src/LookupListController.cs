@@ -1,11 +1,9 @@
 using System;
 using System.Collections.Generic;
 using Renvaren.UI;
-using Renvaren.UI.Xaml;
 
 using MobileCrm.Data;
 using MobileCrm.Data.FetchXml;
-using MobileCrm.Device;
 
 namespace MobileCrm.UI
 {

@@ -4,7 +4,6 @@ using Renvaren.UI;
 
 using MobileCrm.Data;
 using MobileCrm.Data.FetchXml;
-using MobileCrm.Device;
 
 namespace MobileCrm.UI
 {

@@ -2,7 +2,6 @@ using System.Collections.Generic;
 using Renvaren.UI;
 
 using MobileCrm.Data;
-using MobileCrm.Device;
 
 namespace MobileCrm.UI
 {

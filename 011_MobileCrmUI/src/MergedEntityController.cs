@@ -4,7 +4,6 @@ using System.Collections.Generic;
 using System.Linq;
 using System.IO;
 using MobileCrm.Data;
-using MobileCrm.Data.AddressBook;
 using MobileCrm.Data.FetchXml;
 using MobileCrm.UI.Hub;
 using Renvaren.UI;

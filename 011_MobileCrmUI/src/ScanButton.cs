@@ -5,7 +5,6 @@ using MobileCrm.Data;
 using MobileCrm.Data.FetchXml;
 using MobileCrm.Data.Logging.Usage;
 using Renvaren.UI;
-using MobileCrm.Controls;
 using Renvaren.Controls.CommonControls;
 
 namespace MobileCrm.UI
@@ -29,7 +28,7 @@ namespace MobileCrm.UI
 		/// Collects BarcodeText fields from the entity itself by plain name and from linked
 		/// properties by dotted full name, so the button stays hidden when none exist.
 		/// </summary>
-		public void Setup(string fetchXml)
+		public virtual void Setup(string fetchXml)
 		{
 			var repo = new DynamicRepository(Fetch.Deserialize(fetchXml));
 			m_fields = new HashSet<string>();
@@ -53,10 +52,12 @@ namespace MobileCrm.UI
 			get { return m_fields != null && m_fields.Count > 0; }
 		}
 
-		public string Image
+		public virtual string Image
 		{
 			get { return "Cmd.Scan.png"; }
 		}
+
+		public string AccessibleLabel { get { return Label; } }
 
 		public string Label { get; set; }
 

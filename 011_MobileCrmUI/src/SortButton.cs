@@ -43,6 +43,8 @@ namespace MobileCrm.UI
 			get { return IsDescending ? "Search.SortDesc.png" : "Search.SortAsc.png"; }
 		}
 
+		public string AccessibleLabel { get { return Label; } }
+
 		public string Label
 		{
 			get
@@ -120,7 +122,7 @@ namespace MobileCrm.UI
 					{
 						return CrmType.Owner != p.Type 
 							&& CrmType.Customer != p.Type 
-							&& CrmType.Uid != p.Type
+							&& CrmType.UniqueIdentifier != p.Type
 							&& CrmType.Image != p.Type;
 					});
 

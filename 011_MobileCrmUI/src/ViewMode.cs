@@ -12,5 +12,6 @@ namespace MobileCrm.UI
 		Map,
 		Calendar,
 		Search,
+		Normal = Default,
 	};
 }

@@ -7,19 +7,12 @@ using System.Linq.Expressions;
 
 using Renvaren.Controls.CommonControls;
 using Renvaren.Controls.OutlookControls;
-using Renvaren.Controls.SpreadSheet;
-using Renvaren.CustomGeneratedEntities;
 using Renvaren.UI;
-using Renvaren.UI.UniversalClient;
-using Renvaren.UI.XamlClient;
 using MobileCrm.Data;
 using Renvaren.Controls.AdvancedComboBox;
-using Renvaren.Communication.EMail;
-using Renvaren.UI.EMail;
 
 using Renvaren.Data;
 
-using Renvaren.UI.CommonDialogs;
 using System.Linq;
 
 namespace MobileCrm.UI

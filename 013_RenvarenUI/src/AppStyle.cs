@@ -1285,6 +1285,13 @@ namespace Renvaren.UI
 		/// </summary>
 		public bool IsTitleDark { get; set; }
 
+		public uint AppColorStart { get; set; }
+
+		public bool UseDefaults()
+		{
+			return AppColorStart == 0;
+		}
+
 		#region GenericAppStyle Methods
 
 		/// <summary>

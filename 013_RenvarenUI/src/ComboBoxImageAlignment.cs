@@ -12,6 +12,12 @@ namespace Renvaren.UI
         Bottom,
         ImageOnly,
         // Names the callers use for the same values.
-        None = TextOnly
+        None = TextOnly,
+        ImageLeftFromText = Left,
+        ImageRightFromText = Right,
+        ImageOnTopFromText = Top,
+        ImageUnderText = Bottom,
+        OnlyImage = ImageOnly,
+        OnlyBitmap = ImageOnly,
     }
 }

@@ -20,7 +20,9 @@ namespace Renvaren.UI
     public enum AutoGridLayout
     {
         FullWidth = 1,
-        BreakAfter = 2
+        BreakAfter = 2,
+        // Names the callers use.
+        Columns = 4,
     }
 
     public interface IDetalItemImageMaxHeight
@@ -60,8 +62,10 @@ namespace Renvaren.UI
         [JsonProperty]
         bool Validate { get; set; }
 
-        DetailViewItemStyle ItemStyle { get; set; }
+        IDetailViewItemStyle ItemStyle { get; set; }
+        string SupportingText { get; set; }
     }
+    public interface IDetailItemTimeSpan : IDetailItem { }
 
     /// <summary>
     /// Lets the detail view ensure that the item is visible
@@ -75,7 +79,10 @@ namespace Renvaren.UI
         FocusLost,
         PropertyChanged,
         // Names the callers use for the same values.
-        OnChange = PropertyChanged, OnTextChanged = PropertyChanged, OnLostFocus = FocusLost, ItemLeave = FocusLost
+        OnChange = PropertyChanged, OnTextChanged = PropertyChanged, OnLostFocus = FocusLost, ItemLeave = FocusLost,
+        // Names the callers use.
+        BeforeAction = 2,
+        KeyUp = PropertyChanged,
     }
 
     public interface IDetailItemBindingTrigger
@@ -122,7 +129,7 @@ namespace Renvaren.UI
     /// <summary>
     /// Bit flags; action bits start at 0x1, while Clear and the later ones start at 0x1000.
     /// </summary>
-    public enum DocumentAction
+    public enum DocumentAction : long
     {
         None = 0x00000000,
         CaptureInk = 0x00000001,
@@ -151,6 +158,27 @@ namespace Renvaren.UI
         EditImage = 0x04000000,
         Export = 0x08000000,
         SelectMultipleFiles = 0x10000000,
+        // Commands the callers name that no bit above stands for; they need the long base type.
+        AssignTo = 1L << 32,
+        AttachOptions = 1L << 33,
+        CreateTask = 1L << 34,
+        ClearCache = 1L << 35,
+        DA_DIRECT_CALL = 1L << 36,
+        DA_STOP = 1L << 37,
+        DetailClose = 1L << 38,
+        SaveNew = 1L << 39,
+        FirstPage = 1L << 40,
+        NextPage = 1L << 41,
+        PrevPage = 1L << 42,
+        StopLoading = 1L << 43,
+        UnlockDocument = 1L << 44,
+        NotCompatible = 1L << 45,
+        Obsolete = 1L << 46,
+        BarCode = 1L << 47,
+        Scan = 1L << 48,
+        VideoEditor = 1L << 49,
+        Localize = 1L << 50,
+        Template = 1L << 51,
         /// <summary>
         /// Actions that never change the content; None adds no bits.
         /// </summary>
@@ -184,6 +212,7 @@ namespace Renvaren.UI
         event EventHandler<LinkItemPopupArgs> PopupOpened;
         event EventHandler<LinkItemTextChangedArgs> TextChanged;
         void ClosePopup();
+        bool AllowSegmentedControl { get; set; }
     }
     public interface IDetailItemButton : IDetailItemLink, IDetailItem
     {
@@ -259,6 +288,7 @@ namespace Renvaren.UI
 
     public interface IDetailItemTextBox : IDetailItem
     {
+        ItemButtonMode ImageButtonMode { get; set; }
         [JsonProperty]
         int NumberOfLines { get; set; }
 

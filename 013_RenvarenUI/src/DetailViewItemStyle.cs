@@ -3,12 +3,17 @@ namespace Renvaren.UI
 	/// <summary>
 	/// Represents configurable style for an <see cref="IDetailItem"/>.
 	/// </summary>
-	public class DetailViewItemStyle
+	public class DetailViewItemStyle : IDetailViewItemStyle
 	{
+		/// <summary>
+		/// Creates the platform's item style; set by the platform.
+		/// </summary>
+		public static System.Func<IDetailViewItemStyle> Create;
+
 		/// <summary>
 		/// Alignment of the image shown by a combo box picker.
 		/// </summary>
-		public ComboBoxImageAlignment PickerImageStyle;
+		public ComboBoxImageAlignment PickerImageStyle { get; set; }
 
 		/// <summary>
 		/// Name of an instance of this <see cref="DetailViewItemStyle"/> class. Serves as item identifier.
@@ -204,7 +209,7 @@ namespace Renvaren.UI
 		/// <summary>
 		/// Determines increment for minute enumeration.
 		/// </summary>
-		public static int GetMinuteIncrement(DetailViewItemStyle itemStyle)
+		public static int GetMinuteIncrement(IDetailViewItemStyle itemStyle)
 		{
 			// Zero, negative, above-60 or null style all fall back to 5.
 			int minuteIncrement = 5; // default microsoft value
@@ -222,5 +227,28 @@ namespace Renvaren.UI
 		/// Enabled by default. Set this property as false if you want to disable Image scaling.
 		/// </remarks>
 		public bool ImageStretch { get; set; } = true;
+
+		// IDetailViewItemStyle: the colours are the same ARGB bits as uint; the supporting-text and
+		// selection members are kept for platforms that show them.
+		public int RelativeSupportingTextFontSize { get; set; }
+		public SupportingTextPosition SupportingTextPosition { get; set; }
+		public ContentAlignment SupportingTextHorizontalAlignment { get; set; }
+		public string SupportingTextFontName { get; set; }
+		public SegmentedButtonsLayout SegmentedButtonsLayout { get; set; }
+		public ComponentType ComponentType { get; set; }
+		uint IDetailViewItemStyle.SupportingTextForegroundColor { get; set; }
+		uint IDetailViewItemStyle.EditorSelectedForegroundColor { get; set; }
+		uint IDetailViewItemStyle.EditorSelectedBackgroundColor { get; set; }
+		uint IDetailViewItemStyle.LabelForegroundColor { get => (uint)LabelForegroundColor; set => LabelForegroundColor = (int)value; }
+		uint IDetailViewItemStyle.EditorForegroundColor { get => (uint)EditorForegroundColor; set => EditorForegroundColor = (int)value; }
+		uint IDetailViewItemStyle.EditorBackgroundColor { get => (uint)EditorBackgroundColor; set => EditorBackgroundColor = (int)value; }
+		uint IDetailViewItemStyle.EditorBorderColor { get => (uint)EditorBorderColor; set => EditorBorderColor = (int)value; }
+		uint IDetailViewItemStyle.ErrorColor { get => (uint)ErrorColor; set => ErrorColor = (int)value; }
+		uint IDetailViewItemStyle.EditorDisabledColor { get => (uint)EditorDisabledColor; set => EditorDisabledColor = (int)value; }
+		uint IDetailViewItemStyle.LinkColor { get => (uint)LinkColor; set => LinkColor = (int)value; }
+		uint IDetailViewItemStyle.ButtonColor { get => (uint)ButtonColor; set => ButtonColor = (int)value; }
+		uint IDetailViewItemStyle.BackgroundColor { get => (uint)BackgroundColor; set => BackgroundColor = (int)value; }
+		uint IDetailViewItemStyle.SeparatorColor { get => (uint)SeparatorColor; set => SeparatorColor = (int)value; }
+		IDetailViewItemStyle IDetailViewItemStyle.Clone() => Clone();
     }
 }

@@ -14,7 +14,17 @@ namespace Renvaren.UI
         HasListInlineButtons = 4,
         HasTouchId = 8,
         HasHolographicScene = 16,
-        HasHoustonCalls = 32
+        HasHoustonCalls = 32,
+        // Names the callers use.
+        DoubleBuffering = 64,
+        SoftKeyWithClearText = 128,
+        DynamicStyleChange = 256,
+        Location = 512,
+        Geolocation = Location,
+        Holographic = HasHolographicScene,
+        PhoneCalls = MakePhoneCalls,
+        Browsing = 1024,
+        Email = 2048,
     }
 
     public enum DeviceCapabilityPermission
@@ -23,6 +33,9 @@ namespace Renvaren.UI
         Microphone,
         Gallery,
         // Names the callers use for the same values.
-        DeviceCapabilityRequiredCamera = Camera
+        DeviceCapabilityRequiredCamera = Camera,
+        Voice = Microphone,
+        Location = 3,
+        Video = 4,
     }
 }

@@ -38,7 +38,7 @@ namespace Renvaren.UI
             return "file:///" + this.FilePath;
         }
 
-		public DocumentReadyEventArgs(string filePath, string mimeType)
+		public DocumentReadyEventArgs(string filePath, string mimeType = null)
 		{
 			FilePath = filePath;
 			MimeType = mimeType;

@@ -18,6 +18,9 @@ namespace Renvaren.UI
         // Names the desktop platform and the controllers use for the same kinds.
         Html = WebPage,
         Bitmap = Image,
+        Binary = File,
+        Web = WebPage,
+        XPS = 5,
     }
 
     /// <summary>
@@ -51,10 +54,12 @@ namespace Renvaren.UI
         ///     false - otherwise
         /// </param>
         /// <param name="capabilityPermission">Requested permission type</param>
-        void HasCapabilityPermission(Action<bool> continueWith, DeviceCapabilityPermission capabilityPermission);
+        void HasCapabilityPermission(Action<bool> continueWith, DeviceCapabilityPermission capabilityPermission = DeviceCapabilityPermission.Camera);
+        System.Threading.Tasks.Task<OCRResult> GetTextFromImage(string filePath);
+        System.Threading.Tasks.Task<OCRResult> GetTextFromImage(byte[] imageData);
     }
 
-    public interface IDocumentView : IWebDocumentView
+    public interface IDocumentView : IWebDocumentView, IFilterView
     {
         [JsonProperty]
         DocumentInfo DocumentInfo { get; }

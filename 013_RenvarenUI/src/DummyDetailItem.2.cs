@@ -44,6 +44,7 @@ namespace Renvaren.UI
 		/// <summary>
 		/// Style of the item.
 		/// </summary>
-		public DetailViewItemStyle ItemStyle { get; set; }
+		public IDetailViewItemStyle ItemStyle { get; set; }
+		public string SupportingText { get; set; }
 	}
 }

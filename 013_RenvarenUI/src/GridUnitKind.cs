@@ -8,6 +8,9 @@ namespace Renvaren.UI
         Logical,
         Pixel,
         // Names the callers use for the same values.
-        RelativeSize = Logical, FixedSize = Pixel, Pixels = Pixel
+        RelativeSize = Logical, FixedSize = Pixel, Pixels = Pixel,
+        // Names the callers use.
+        FromValue = 2,
+        Px = Pixel,
     }
 }

@@ -65,7 +65,13 @@ namespace Renvaren.UI
         EmailType = EmailKind,
         Phone = PhoneKind,
         PhysicalPhone = PhoneKind | MobileKind,
-        TypeMask = KindMask
+        TypeMask = KindMask,
+        // Names the callers use.
+        HomeEmail = EmailHome,
+        WorkEmail = EmailWork,
+        WorkPhone = PhoneWork,
+        MobilePhone = Mobile,
+        BusinessCard = 4107,
     }
 
     public interface IAddressBookService : IDisposable

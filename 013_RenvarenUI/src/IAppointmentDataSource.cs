@@ -17,7 +17,12 @@ namespace Renvaren.UI
         Icon,
         Color,
         // Names the callers use for the same values.
-        Start = StartDate, End = EndDate, Caption = Title
+        Start = StartDate, End = EndDate, Caption = Title,
+        // Names the callers use.
+        Card1 = 100,
+        Card2,
+        Card3,
+        Status,
     }
 
     /// <summary>

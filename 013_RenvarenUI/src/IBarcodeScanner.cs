@@ -12,6 +12,13 @@ namespace Renvaren.UI
 
         void StartScan();
         event EventHandler<ScanCompletedEventArgs> ScanCompleted;
+        /// <summary>
+        /// Shows a button that lets the user pick an image file instead; Browse is raised when it is clicked
+        /// and OnBrowseCompleted reads the codes from the picked document.
+        /// </summary>
+        bool ShowBrowseButton { get; set; }
+        event EventHandler<EventArgs> Browse;
+        System.Threading.Tasks.Task<string[]> OnBrowseCompleted(DocumentReadyEventArgs e);
     }
 
     /// <summary>

@@ -2,6 +2,7 @@ using System.Collections.Generic;
 
 namespace Renvaren.UI
 {
+    using ClientCertificate = Renvaren.Controls.OutlookControls.ClientCertificate;
     /// <summary>
     /// Certificates are looked up by thumbprint.
     /// </summary>

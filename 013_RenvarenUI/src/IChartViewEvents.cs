@@ -15,7 +15,10 @@ namespace Renvaren.UI
         Donut,
         Gauge,
         Area,
-        Offline
+        Offline,
+        Bar2D,
+        Column2D,
+        BarHorizontal,
     }
 
     public interface IChartView : IView, IFilterView

@@ -9,7 +9,9 @@ namespace Renvaren.UI
     public interface IDetailView : IView
     {
         Object DataSource { get; set; }
-        DetailViewItemStyle ItemStyle { get; set; }
+        IDetailViewItemStyle ItemStyle { get; set; }
+        void SetBackgroundColor(uint color);
+        bool ShowSeparators { get; set; }
 
         [JsonProperty]
         bool IsDirty { get; set; }
@@ -21,7 +23,7 @@ namespace Renvaren.UI
         /// <summary>
         /// Returns the index at which the item was actually placed.
         /// </summary>
-        int InsertItem(int index, IDetailItem item, DetailViewItemStyle style);
+        int InsertItem(int index, IDetailItem item, IDetailViewItemStyle style);
         void RemoveItem(int index);
         void StartEditItem(int index);
         void ClearContents();
@@ -42,7 +44,7 @@ namespace Renvaren.UI
         /// <summary>
         /// Inserts into a nested container rather than the top level.
         /// </summary>
-        int InsertItem(IDetailItemContainer container, int index, IDetailItem item, DetailViewItemStyle style);
+        int InsertItem(IDetailItemContainer container, int index, IDetailItem item, IDetailViewItemStyle style);
         int LogicalWidth { get; }
         event EventHandler ViewSizeChanged;
         event EventHandler<DetailViewItemArgs> ItemVisibilityChanged;

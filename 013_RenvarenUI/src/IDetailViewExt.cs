@@ -9,18 +9,18 @@ namespace Renvaren.UI
 	/// </summary>
 	public static class IDetailViewExt
 	{
-		public static int AddItem(this IDetailView view, IDetailItem item, DetailViewItemStyle style)
+		public static int AddItem(this IDetailView view, IDetailItem item, IDetailViewItemStyle style)
 		{
 			// An index of -1 appends at the end.
 			return view.InsertItem(-1, item, style);
 		}
 
-		public static int AddItem(this IDetailView2 view, IDetailItemContainer container, IDetailItem item, DetailViewItemStyle style)
+		public static int AddItem(this IDetailView2 view, IDetailItemContainer container, IDetailItem item, IDetailViewItemStyle style)
 		{
 			return view.InsertItem(container, -1, item, style);
 		}
 
-		public static IDetailItem AddItem(this IDetailView view, Type type, string name, string label, bool isNullable, object value, DetailViewItemStyle style, bool validated = false)
+		public static IDetailItem AddItem(this IDetailView view, Type type, string name, string label, bool isNullable, object value, IDetailViewItemStyle style, bool validated = false)
 		{
 			IDetailItem item = view.CreateItem(type);
 			item.Name = name;
@@ -32,7 +32,15 @@ namespace Renvaren.UI
 			return item;
 		}
 
-		public static IDetailItem AddItem(this IDetailView2 view, IDetailItemGrid grid, Type type, string name, string label, bool isNullable, object value, DetailViewItemStyle style, int column, int row, int colSpan, int rowSpan)
+		/// <summary>
+		/// Adds an item of the detail item interface T, as the AddItem taking a Type does.
+		/// </summary>
+		public static T AddItem<T>(this IDetailView view, string name, string label, bool isNullable, object value, IDetailViewItemStyle style, bool validated = false) where T : IDetailItem
+		{
+			return (T)AddItem(view, typeof(T), name, label, isNullable, value, style, validated);
+		}
+
+		public static IDetailItem AddItem(this IDetailView2 view, IDetailItemGrid grid, Type type, string name, string label, bool isNullable, object value, IDetailViewItemStyle style, int column, int row, int colSpan, int rowSpan)
 		{
 			IDetailItem item = view.CreateItem(type);
 			item.Name = name;
@@ -55,7 +63,7 @@ namespace Renvaren.UI
 			return item;
 		}
 
-		public static IDetailItemGrid AddGridItem(this IDetailView2 view, string name, DetailViewItemStyle style, string columns, string rows)
+		public static IDetailItemGrid AddGridItem(this IDetailView2 view, string name, IDetailViewItemStyle style, string columns, string rows)
 		{
 			// The cast throws if the view creates an item that does not implement IDetailItemGrid.
 			IDetailItemGrid itemGrid = (IDetailItemGrid)view.AddItem(typeof(IDetailItemGrid), name, null, false, null, style);

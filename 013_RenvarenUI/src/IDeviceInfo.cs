@@ -16,5 +16,7 @@ namespace Renvaren.UI
 
         [JsonProperty]
         string BuildInfo { get; }
+
+        string Platform { get; }
     }
 }

@@ -13,7 +13,21 @@ namespace Renvaren.UI
         TextChanged = 2,
         GroupChanged = 4,
         // Names the callers use for the same values.
-        ChangedText = TextChanged
+        ChangedText = TextChanged,
+        // Names the callers use.
+        ChangedSearch = TextChanged,
+        Search = TextChanged,
+        TextFilter = TextChanged,
+        FILTER_INCREMENTAL = TextChanging,
+        ChangedList = GroupChanged,
+        ChangedFilter = GroupChanged,
+        LeaveFocus = 8,
+        Other = 16,
+        Selection = 32,
+        UserModified = 64,
+        EnterPressed = LeaveFocus,
+        EndEditing = LeaveFocus,
+        ButtonChanged = 128,
     }
 
     public interface IFilterView
@@ -34,5 +48,6 @@ namespace Renvaren.UI
         void SetFilterText(string text, bool raiseChangeEvent);
 
         event EventHandler<FilterChangedEventArgs> FilterChanged;
+        void RaiseFilterChanged(FilterChangeKind changeKind);
     }
 }

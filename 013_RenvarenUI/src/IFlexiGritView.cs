@@ -24,6 +24,9 @@ namespace Renvaren.UI
 
         int ViewBorderColor { get; set; }
         int ViewMargin { get; set; }
+        bool AllowTabBar { get; set; }
+        bool IsLayoutStrict { get; set; }
+        bool IsSingleCardExpand { get; set; }
     }
 
     public interface IFlexiGridView2
@@ -37,6 +40,9 @@ namespace Renvaren.UI
         event EventHandler<ViewExpandedEventArgs> ViewExpanded;
         void ShowExpandButton(IView view, bool visible);
         void SetViewHeaderTitle(IView view, string title);
+        void SetViewHeaderSubtitle(IView view, string subtitle);
+        void SetViewHeaderWrapTitle(IView view, bool wrap);
+        void SetViewFlat(IView view);
     }
     #endregion
 }

@@ -42,7 +42,7 @@ namespace Renvaren.UI
 		/// <param name="name">Name of the new FilterList.</param>
 		/// <param name="label">Label of the new FilterList.</param>
 		/// <returns>A new FilterListView object.</returns>
-		public static IFilterListView AddFilterListView(this IForm form, string name, string label)
+		public static IFilterListView AddFilterListView(this IForm form, string name = null, string label = null)
 		{
 			return form.AddView<IFilterListView>(name, label);
 		}
@@ -54,7 +54,7 @@ namespace Renvaren.UI
 		/// <param name="name">Name of the new DetailView.</param>
 		/// <param name="label">Label of the new DetailView.</param>
 		/// <returns>A new DetailView object.</returns>
-		public static IDetailView AddDetailView(this IForm form, string name, string label)
+		public static IDetailView AddDetailView(this IForm form, string name = null, string label = null)
 		{
 			return form.AddView<IDetailView>(name, label);
 		}
@@ -65,7 +65,7 @@ namespace Renvaren.UI
 		/// <param name="form">Current form.</param>
 		/// <param name="action">A delegate of the action.</param>
 		/// <param name="parameter">Parameter passed to the action delegate.</param>
-		public static void InvokeOnUIThread(this IForm form, Action<object> action, object parameter)
+		public static void InvokeOnUIThread(this IForm form, Action<object> action, object parameter = null)
 		{
 			form.InvokeOnUIThread(action, parameter, 0);
 		}

@@ -45,6 +45,7 @@ namespace Renvaren.UI
     public interface IHtmlMapView : IMapView, IView, IFilterView, IWebDocumentView
     {
         void SetMapController(IHtmlMapController controller);
+        void Unload();
         void OnCenterChanged(double latitude, double longitude);
         void OnRegionChanged(double minLat, double minLng, double maxLat, double maxLng);
         void OnZoomChanged(int zoom);

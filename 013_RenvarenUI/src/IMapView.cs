@@ -103,7 +103,7 @@ namespace Renvaren.UI
 			return _hashCode;
 		}
 
-		public MapAnnotation(double latitude, double longitude, string title, string subTitle, string markerImage, int color, bool hasCallout)
+		public MapAnnotation(double latitude, double longitude, string title, string subTitle = null, string markerImage = null, int color = 0, bool hasCallout = true)
 		{
 			_latitude = latitude;
 			_longitude = longitude;

@@ -72,9 +72,28 @@ namespace Renvaren.UI
 		/// <summary>
 		/// The parameterless attribute usage allows invocation.
 		/// </summary>
-		public JSBridgeInvokeAttribute(bool allowInvoke = true)
+		public JSBridgeInvokeAttribute(bool allowInvoke = true, bool mainThread = false)
 		{
 			this.AllowInvoke = allowInvoke;
+			this.MainThread = mainThread;
 		}
+
+		/// <summary>
+		/// Invocation is allowed only to a user licensed for the product.
+		/// </summary>
+		public JSBridgeInvokeAttribute(Renvaren.Common.LicenseProduct product) : this(true)
+		{
+			this.Product = product;
+		}
+
+		/// <summary>
+		/// The product licence that the invocation needs; null when it needs none.
+		/// </summary>
+		public Renvaren.Common.LicenseProduct? Product { get; private set; }
+
+		/// <summary>
+		/// The invocation must run on the UI thread.
+		/// </summary>
+		public bool MainThread { get; private set; }
 	}
 }

@@ -87,11 +87,11 @@ namespace Renvaren.UI
 		/// <summary>
 		/// Loads an image synchronously from a byte array.
 		/// </summary>
-		public static Func<byte[], int, int, object> LoadImage { get; set; }
+		public static LoadImageDelegate LoadImage { get; set; }
 		/// <summary>
 		/// Loads an image asynchronously from a byte array.
 		/// </summary>
-		public static Action<byte[], int, int, Action<object, Exception>> LoadImageAsync { get; set; }
+		public static Action<byte[], int, int, int, Action<object, Exception>> LoadImageAsync { get; set; }
 		/// <summary>
 		/// Saves an image into a byte array.
 		/// </summary>
@@ -467,5 +467,35 @@ namespace Renvaren.UI
         /// Used for notifying user about unhandled exceptions.
         /// </summary>
         public static System.Action<Exception> ExceptionLogger;
+
+		public static string GoogleMapId { get; set; }
+		public static string GoogleApiKeyiOS { get; set; }
+		/// <summary>
+		/// Creates the platform's application style; set by the platform.
+		/// </summary>
+		public static Func<IAppStyle> CreateAppStyleDelegate { get; set; }
+		/// <summary>
+		/// Shows the live-preview indicator that runs the action when clicked; disposing the result hides it.
+		/// </summary>
+		public static Func<Action, IDisposable> CreateLivePreviewIndicator { get; set; }
+		/// <summary>
+		/// Keeps the screen on while called with true; set by the platform.
+		/// </summary>
+		public static Action<bool> PreventScreenOff { get; set; }
+		/// <summary>
+		/// Content page of the image editor, relative to the web content folder.
+		/// </summary>
+		public static string ImageEditorContentPage { get; set; } = "www/ImageEditor/index.html";
+		public static bool SaveCapturedImagesToGallery { get; set; }
+		public static bool LegacyImageEditor { get; set; }
+		/// <summary>
+		/// Encoding name for plain-text documents; null or empty means UTF-8.
+		/// </summary>
+		public static string DefaultTextViewEncoding { get; set; }
 	}
+
+	/// <summary>
+	/// Loads an image from bytes at the given size; colorize is an ARGB tint, 0 for none.
+	/// </summary>
+	public delegate object LoadImageDelegate(byte[] data, int width, int height, int colorize = 0);
 }

@@ -47,7 +47,7 @@ namespace Renvaren.UI
 		FormPlacementPolicy PlacementPolicy { get; set; }
 
 		void Show();
-		void ShowModal(IForm owner);
+		void ShowModal(IForm owner = null);
 		void Close();
 		void RunEventLoop();
 
@@ -55,7 +55,7 @@ namespace Renvaren.UI
 		/// Runs action with parameter on the UI thread after delay, so code on worker threads can
 		/// reach the form.
 		/// </summary>
-		void InvokeOnUIThread(Action<object> action, object parameter, int delay);
+		void InvokeOnUIThread(Action<object> action, object parameter = null, int delay = 0);
 
 		/// <summary>
 		/// callback gets the index of the pressed button within buttons.
@@ -69,7 +69,7 @@ namespace Renvaren.UI
 
 		object SelectedView { get; }
 
-		IView CreateView(Type viewType, string name, string label);
+		IView CreateView(Type viewType, string name = null, string label = null);
 		void InsertView(int index, object view);
 		void AddViewInRuntime(object view);
 		void AddHiddenView(object view);
@@ -95,6 +95,7 @@ namespace Renvaren.UI
 
 	public interface IFormTabView
 	{
+		string TabLabel { get; set; }
 		string IconName { get; set; }
 	}
 
@@ -121,7 +122,10 @@ namespace Renvaren.UI
 		/// </summary>
 		OpenEditor = 1 << 15,
 		// Names the callers use for the same values.
-		ForceCrop = AutoCrop, EnforceCrop = AutoCrop, EnforceResize = AutoResize
+		ForceCrop = AutoCrop, EnforceCrop = AutoCrop, EnforceResize = AutoResize,
+		ChangeRatio = AutoCrop,
+		RescaleIfLarger = AutoResize,
+		EditImage = OpenEditor,
 	}
 
     public interface IMultiCommand : ICommand
@@ -150,7 +154,8 @@ namespace Renvaren.UI
 		/// <summary>
 		/// settings defaults to None, so callers that pass no options get the plain load.
 		/// </summary>
-		void Load(string fileName, string mimeType, Stream input, WebDocumentLoadSettings settings = WebDocumentLoadSettings.None);
+		void Load(string fileName, string mimeType = null, Stream input = null);
+		WebDocumentLoadSettings LoadSettings { get; set; }
 		IJavascriptBridge CreateJavascriptBridge();
 	}
 
@@ -331,6 +336,7 @@ namespace Renvaren.UI
 	public interface IJavascriptBridge
 	{
 		bool IsDocumentLoaded { get; }
+		bool ReportInnerFrameLoads { get; set; }
 
 		event EventHandler<DocumentLoadedEventArgs> DocumentLoaded;
 
@@ -352,7 +358,7 @@ namespace Renvaren.UI
 		/// <summary>
 		/// resultCallback gets the script result, so the call does not block until the script ends.
 		/// </summary>
-		void InvokeScript(string jsScript, Action<object> resultCallback);
+		void InvokeScript(string jsScript, Action<object> resultCallback = null, Action<string> errorCallback = null);
 
 		string MakeContentUrl(string contentPath);
 	}
@@ -438,6 +444,7 @@ namespace Renvaren.UI
 
 	public interface IMapView : IView, IFilterView
 	{
+		void Clear();
 		MapAnnotationCollection Annotations { get; }
 		MapAnnotation SelectedAnnotation { get; set; }
 
@@ -589,6 +596,7 @@ namespace Renvaren.UI
 
 	public interface IPlatform
 	{
+		string ApplicationState { get; }
 		void Execute(PlatformAction action, Dictionary<string, string> arguments);
 
 		object GetService(Type type, object param);
@@ -660,7 +668,33 @@ namespace Renvaren.UI
 		Sms,
 		OpenUrl,
 		NavigateTo,
-		OpenDocument
+		OpenDocument,
+		// Names the callers use.
+		MakeCall = Call,
+		Phone = Call,
+		Tel = Call,
+		SendEmail = Email,
+		ComposeEmail = Email,
+		SendSms = Sms,
+		SendSMS = Sms,
+		SMS = Sms,
+		BrowseWeb = OpenUrl,
+		Browse = OpenUrl,
+		BrowseUrl = OpenUrl,
+		LaunchWebBrowser = OpenUrl,
+		Url = OpenUrl,
+		ViewURL = OpenUrl,
+		ViewUrl = OpenUrl,
+		Web = OpenUrl,
+		WebNavigate = OpenUrl,
+		WebUrl = OpenUrl,
+		ANDROID_SHELL = OpenUrl,
+		OpenMap = NavigateTo,
+		NavigateToAddress = NavigateTo,
+		RequestGpsCoordinates = NavigateTo,
+		Browser = OpenUrl,
+		Dialer = Call,
+		Navigation = NavigateTo,
 	}
 
 	public interface IPullToRefresh
@@ -801,6 +835,8 @@ namespace Renvaren.UI
 		/// The split point as a ratio of the view size, not in pixels.
 		/// </summary>
 		double RelativeSplitPosition { get; set; }
+		SplitterViewMode Mode { get; set; }
+		bool IsSeparatorVisible { get; set; }
 
 		void InsertView(bool first, IView view);
 
@@ -936,7 +972,11 @@ namespace Renvaren.UI
 		ShowAlways,
 		ShowEmpty,
 		// Names the callers use for the same values.
-		Always = ShowAlways, WhenEmpty = ShowEmpty
+		Always = ShowAlways, WhenEmpty = ShowEmpty,
+		// Names the callers use.
+		Autoamtic = ShowNotEmpty,
+		Mouse = 3,
+		Auto = ShowNotEmpty,
 	}
 
 	public enum ItemDateTimeParts
@@ -945,7 +985,8 @@ namespace Renvaren.UI
 		Date,
 		Time,
 		// Names the callers use for the same values.
-		DateAndTime = DateTime, DateOnly = Date, DatePart = Date, TimeOnly = Time
+		DateAndTime = DateTime, DateOnly = Date, DatePart = Date, TimeOnly = Time,
+		Both = DateTime,
 	}
 
 	public enum ItemTextBoxKind
@@ -956,7 +997,14 @@ namespace Renvaren.UI
 		Phone,
 		Barcode,
 		// Names the callers use for the same values.
-		None = Text, Plain = Text, Normal = Text, Any = Text, Keyboard = Text, ScanBarcode = Barcode, ScanCode = Barcode, Web = Url
+		None = Text, Plain = Text, Normal = Text, Any = Text, Keyboard = Text, ScanBarcode = Barcode, ScanCode = Barcode, Web = Url,
+		// Names the callers use.
+		Number = 5,
+		Contact,
+		Picker,
+		PostCode,
+		Default = Text,
+		Map = 9,
 	}
 
 	public enum LabelPosition
@@ -966,7 +1014,13 @@ namespace Renvaren.UI
 		Right,
 		Hidden,
 		// Names the callers use for the same values.
-		Above = Top, AboveText = Top, AboveValue = Top, Beside = Left, None = Hidden
+		Above = Top, AboveText = Top, AboveValue = Top, Beside = Left, None = Hidden,
+		// Names the callers use.
+		Center = 4,
+		Column,
+		AlignedWithText,
+		BelowTextBox,
+		Placeholder,
 	}
 
 	/// <summary>
@@ -980,6 +1034,13 @@ namespace Renvaren.UI
 		Bottom = 2,
 		Left = 4,
 		Right = 8,
+		// Names the callers use.
+		Center = 16,
+		VerticalCenter = 32,
+		All = Top | Bottom | Left | Right,
+		LeftTopBottom = Left | Top | Bottom,
+		RightBottom = Right | Bottom,
+		RightTop = Right | Top,
 	}
 
 	/// <summary>
@@ -1005,6 +1066,10 @@ namespace Renvaren.UI
 		/// FitToContent is 0x101.
 		/// </summary>
 		FitToContent = 0x100,
+		/// <summary>
+		/// A shape of bits 0-3 besides RoundRect.
+		/// </summary>
+		Circle = 2,
 	}
 
 	[Flags]
@@ -1041,11 +1106,34 @@ namespace Renvaren.UI
 		/// on its own.
 		/// </summary>
 		NoSave = 0x10000,
+		// Names the callers use.
+		Label = Text,
+		TextValue = Text,
+		String = Text,
+		Property = Text,
+		ThemeImage = Image,
+		ImageFunc = Image,
+		EditBox = Editable,
+		EditText = Editable,
+		IsEditable = Editable,
+		NoSaveAction = NoSave,
+		ButtonPanel = 4,
+		Panel = 5,
+		Emboss = 6,
+		Lowered = 7,
+		Outline = 8,
+		HeaderLabel = 9,
+		LookupButton = 0x20000,
+		PostAction = 0x40000,
+		SaveAction = 0x80000,
 	}
 
 	public enum MapProvider
 	{
-		Default
+		Default,
+		// Names the callers use.
+		Google = 1,
+		AzureMaps = 2,
 	}
 
 	public enum MaximumImageSize
@@ -1055,14 +1143,25 @@ namespace Renvaren.UI
 		Max_1024x768,
 		Max_1600x1200,
 		Max_2048x1536,
-		Max_2592x1936
+		Max_2592x1936,
+		// Names the callers use.
+		None = Default,
+		VGA = Max_640x480,
+		SmallSize = Max_640x480,
+		SVGA = Max_1024x768,
+		UXGA = Max_1600x1200,
+		QXGA = Max_2048x1536,
+		X1080P_HD = Max_2592x1936,
 	}
 
 	public enum Quality
 	{
 		Low,
 		Medium,
-		High
+		High,
+		Audio_SR_1000,
+		Lowest = Low,
+		Highest = High,
 	}
 
 	public enum RequestedQuestionType
@@ -1189,5 +1288,14 @@ namespace Renvaren.UI
 	{
 		None = 0,
 		ForceChromiumEdge = 1,
+		// Names the callers use.
+		ClearHistory = 2,
+		ExecuteScript = 4,
+		FillHorizontal = 8,
+		JavascriptErrorEvent = 16,
+		KeepOnError = 32,
+		NoContentUrlCheck = 64,
+		NoJavascriptBridge = 128,
+		UseEdgeWebView = ForceChromiumEdge,
 	}
 }

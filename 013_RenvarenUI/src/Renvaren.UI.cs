@@ -14,7 +14,13 @@ namespace Renvaren.UI
 		/// </summary>
 		public string[] Tags { get; set; }
 	}
-	public enum ComponentType { Generic, TextField, Lookup, DateTime, Dropdown, SegmentedButton, Switch, Button, Image, Spacer }
+	public enum ComponentType { Generic, TextField, Lookup, DateTime, Dropdown, SegmentedButton, Switch, Button, Image, Spacer,
+ // Names the callers use.
+ CheckBoxSegment = 100,
+ SegmentedControl = SegmentedButton,
+ SegmentControl = SegmentedButton,
+ List = 101,
+ }
 	/// <summary>
 	/// These spacing values are in the same units the layout code uses for item, editor and label
 	/// placement. The Legacy pair is a smaller vertical padding of 4 instead of 8.
@@ -103,6 +109,15 @@ namespace Renvaren.UI
 		/// alpha channel of the packed uint value is kept.
 		/// </summary>
 		uint? GetColor(string colorName, bool keepAlpha = false);
+		/// <summary>
+		/// Set to TitleBackground when a style file is loaded; 0 for the built-in default theme.
+		/// </summary>
+		uint AppColorStart { get; set; }
+		/// <summary>
+		/// True for a style that was not loaded from a file (AppColorStart never set), so lists keep
+		/// their built-in colours.
+		/// </summary>
+		bool UseDefaults();
 		uint TitleBackground { get; set; }
 		uint TitleForeground { get; set; }
 		uint ListBackground { get; set; }

@@ -8,5 +8,15 @@ namespace Renvaren.UI
         Default,
         HorizontalFitContentFirst,
         HorizontalFitContentSecond,
+        // Names the callers use.
+        First = HorizontalFitContentFirst,
+        Second = HorizontalFitContentSecond,
+        FixedSecondView = HorizontalFitContentSecond,
+        SecondFixed = HorizontalFitContentSecond,
+        Proportional = 3,
+        UpperDominant,
+        LowerDominant,
+        Grid = 6,
+        Tree,
     }
 }

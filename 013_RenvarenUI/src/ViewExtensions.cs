@@ -13,7 +13,7 @@ namespace Renvaren.UI
 		/// </summary>
 		/// <param name="view">Owner view of the icon.</param>
 		/// <returns>Path to tab image.</returns>
-		public static string GetTabImagePath(this IView view)
+		public static string GetTabImagePath(this IView view, char separator = '/', bool selected = false)
 		{
 			// The returned path joins folder and name with '/', while image existence checks use
 			// MakeImagePath, which joins them with '.'.
@@ -47,7 +47,8 @@ namespace Renvaren.UI
 			}
 			// The name goes through GetTabImageName again even after a fallback, so an unknown
 			// name still ends up as "General".
-			return folder + "/" + GetTabImageName(folder, tabName) + ".png";
+			string path = folder + separator + GetTabImageName(folder, tabName) + ".png";
+			return selected ? GetSelectedTabImageName(path) : path;
 		}
 
 		/// <summary>
@@ -85,7 +86,7 @@ namespace Renvaren.UI
 		/// Returns name of selected tab icon
 		/// </summary>
 		/// <param name="unselectedImageName">Image name of unselected tab icon</param>
-		public static string GetSelectedTabImageName(string unselectedImageName)
+		public static string GetSelectedTabImageName(this string unselectedImageName)
 		{
 			if (string.IsNullOrEmpty(unselectedImageName))
 				return unselectedImageName;
@@ -100,7 +101,7 @@ namespace Renvaren.UI
 		/// <param name="folder">Name of folder (optional, may be empty)</param>
 		/// <param name="imageName">Name of the image</param>
 		/// <returns>Path to the image (e.g. "Tabs.MyTab.png").</returns>
-		public static string MakeImagePath(string folder, string imageName)
+		public static string MakeImagePath(this string folder, string imageName)
 		{
 			StringBuilder result = new StringBuilder();
 			if (!string.IsNullOrEmpty(folder))

@@ -8,6 +8,10 @@ using System.Linq;
 using Renvaren.Common;
 using System.Text;
 
+using MobileCrm.UI.Workflow;
+using ExecutionContext = MobileCrm.UI.Workflow.ExecutionContext;
+using MobileCrm.Data;
+
 namespace Renvaren.Workflow
 {
 	/// <summary>
@@ -71,7 +75,7 @@ namespace Renvaren.Workflow
 						case CrmType.Status:
 							value = Convert.ChangeType(text, typeof(int), CultureInfo.InvariantCulture);
 							break;
-						case CrmType.Date:
+						case CrmType.DateTime:
 							DateTime localTime = (DateTime)Convert.ChangeType(text, typeof(DateTime), CultureInfo.InvariantCulture);
 							// The text is read as a date and then turned to local time, so a date
 							// stored in UTC shows in the device's zone.
@@ -161,7 +165,7 @@ namespace Renvaren.Workflow
 					{
 						object value = null;
 						CrmType varType = GetVariableType(context);
-						if (varType == CrmType.AnyReference)
+						if (varType == CrmType.Lookup)
 						{
 							// Assigning to an AnyReference variable is treated as loading a
 							// reference; the LoadReference case then takes the entity name from
@@ -181,7 +185,7 @@ namespace Renvaren.Workflow
 						// assigned to an Integer variable is rounded by Convert.ToInt32.
 						if (varType.IsNumeric() && value != null)
 							value = CastResult(value, GetVariableType(context));
-						else if (varType == CrmType.ActivityParty)
+						else if (varType == CrmType.PartyList)
 							value = context.CreateActivityPartyInstance(value);
 
 						context.SetVariable(SerializedVariable, value);
@@ -199,12 +203,12 @@ namespace Renvaren.Workflow
 					{
 						object value = null;
 						CrmType varType = GetVariableType(context);
-						if (varType == CrmType.ActivityParty)
+						if (varType == CrmType.PartyList)
 						{
 							value = GetVariableValue(context);
 							((IList)value).Clear();
 						}
-						else if (varType != CrmType.AnyReference)
+						else if (varType != CrmType.Lookup)
 						{
 							context.SetVariable(SerializedVariable, value);
 						}
@@ -886,8 +890,7 @@ namespace Renvaren.Workflow
 				case CrmType.Money:
 					result = Convert.ChangeType(argValue, typeof(decimal), CultureInfo.InvariantCulture);
 					break;
-				case CrmType.Date:
-				case CrmType.CrmDateTime:
+				case CrmType.DateTime:
 					result = ((DateTime)Convert.ChangeType(argValue, typeof(DateTime), CultureInfo.InvariantCulture)).ToLocalTime();
 					break;
 			}
@@ -932,7 +935,7 @@ namespace Renvaren.Workflow
 
 	[XmlInclude(typeof(StepCollection))]
 
-	[XmlInclude(typeof(Workflow))]
+	[XmlInclude(typeof(MobileCrm.UI.Workflow.Workflow))]
 	[XmlInclude(typeof(Branch))]
 	[XmlInclude(typeof(BranchCollection))]
 	[XmlInclude(typeof(ConditionGroup))]
@@ -941,10 +944,6 @@ namespace Renvaren.Workflow
 	[XmlInclude(typeof(FunctionStep))]
 	[XmlInclude(typeof(VariableDefinitionStep))]
 	[XmlInclude(typeof(SayTextStep))]
-	[XmlInclude(typeof(ChildProcessStep))]
-	[XmlInclude(typeof(ChildProcessArgument))]
-	[XmlInclude(typeof(ChildProcessDefinitionHeader))]
-	[XmlInclude(typeof(ChildProcessDefinitionHeaderArgument))]
 	[XmlInclude(typeof(PositionStep))]
 	[XmlInclude(typeof(ScanImageStep))]
 	[XmlInclude(typeof(ExecuteJSStep))]
@@ -978,10 +977,6 @@ namespace Renvaren.Workflow
 		[XmlElement("position", typeof(PositionStep))]
 		[XmlElement("scanImage", typeof(ScanImageStep))]
 		[XmlElement("ExecuteJS", typeof(ExecuteJSStep))]
-		[XmlElement("startchildprocess", typeof(ChildProcessStep))]
-		[XmlElement("argument", typeof(ChildProcessArgument))]
-		[XmlElement("process_definition", typeof(ChildProcessDefinitionHeader))]
-		[XmlElement("argument_definition", typeof(ChildProcessDefinitionHeaderArgument))]
 		[XmlElement("saytext", typeof(SayTextStep))]
 		[XmlElement("group", typeof(ConditionGroup))]
 		[XmlElement("condition", typeof(ConditionStep))]
@@ -1004,7 +999,7 @@ namespace Renvaren.Workflow
 		{
 			// AnyReference variables get no temp variable here; their value is set up by the base
 			// function.
-			if (Type != CrmType.AnyReference)
+			if (Type != CrmType.Lookup)
 				context.AddTempVariable(SerializedVariable, new TemporaryVariable(SerializedVariable, Type));
 			return base.Execute(context);
 		}

@@ -2,6 +2,8 @@ using System;
 using System.Xml;
 using System.Xml.Serialization;
 
+using MobileCrm.UI.Workflow;
+
 namespace Renvaren.Workflow
 {
 	/// <summary>
@@ -29,7 +31,7 @@ namespace Renvaren.Workflow
 				object varVal = context.GetVariable(varName);
 
 				// Picklist values are replaced by their display text so the user sees a label.
-				object translatedVarVal = (varType == Renvaren.Common.CrmType.PicklistOption)
+				object translatedVarVal = (varType == Renvaren.Common.CrmType.Picklist)
 					? context.GetPicklistVariableValue(varName, varVal)
 					: varVal;
 

@@ -1,5 +1,7 @@
 using System.Xml.Serialization;
 
+using MobileCrm.UI.Workflow;
+
 namespace Renvaren.Workflow
 {
 	/// <summary>

@@ -1,5 +1,7 @@
 using System;
 
+using MobileCrm.UI.Workflow;
+
 namespace Renvaren.Workflow
 {
 	/// <summary>

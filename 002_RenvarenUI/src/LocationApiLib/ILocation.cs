@@ -20,7 +20,7 @@ namespace LocationApiLib
 		[MethodImpl(MethodImplOptions.InternalCall, MethodCodeType = MethodCodeType.Runtime)]
 		new _SYSTEMTIME GetTimestamp();
 		[MethodImpl(MethodImplOptions.InternalCall, MethodCodeType = MethodCodeType.Runtime)]
-		new IntPtr GetValue([In] ref IntPtr pKey);
+		new tag_inner_PROPVARIANT GetValue([In] ref _tagpropertykey pKey);
 		#endregion
 
 		/// <summary>
@@ -119,7 +119,7 @@ namespace LocationApiLib
 		[MethodImpl(MethodImplOptions.InternalCall, MethodCodeType = MethodCodeType.Runtime)]
 		_SYSTEMTIME GetTimestamp();
 		[MethodImpl(MethodImplOptions.InternalCall, MethodCodeType = MethodCodeType.Runtime)]
-		IntPtr GetValue([In] ref IntPtr pKey);
+		tag_inner_PROPVARIANT GetValue([In] ref _tagpropertykey pKey);
 	}
 
 	// TYPE: LocationLib.LOCATION_DESIRED_ACCURACY

@@ -10,7 +10,6 @@ using Renvaren.Controls.AdvancedList;
 using Renvaren.Controls.OutlookControls;
 using Renvaren.Controls.CommonControls;
 using Renvaren.Core.Drawing;
-using Renvaren.UI.BarcodeReader;
 
 
 namespace Renvaren.UI.WindowsMobile

@@ -427,7 +427,7 @@ namespace Renvaren.UI.WindowsMobile
 			int ndx = data.IndexOf('#', 1);
 			if (ndx >= 0)
 			{
-				uint? col = Devices.Platform.AppStyle.GetColor(data.Substring(0, ndx), false);
+				uint? col = Platform.AppStyle.GetColor(data.Substring(0, ndx), false);
 				if (col.HasValue)
 					color = (int)col.Value;
 

@@ -470,7 +470,7 @@ namespace Renvaren.UI.WindowsMobile
 
 
 					Rectangle r = new Rectangle(0, 0, this.Width - 1, this.Height - 1);
-					using (Pen pen = new Pen(Renvaren.Platform.AppStyle.FormBackground))
+					using (Pen pen = new Pen(Platform.AppStyle.FormBackground))
 						g.DrawRectangle(pen, r);
 				}
 				e.Graphics.DrawImageUnscaled(bmp, new Point(0, 0));
@@ -517,10 +517,10 @@ namespace Renvaren.UI.WindowsMobile
                 // rounded up, so cells meet without gaps.
                 Rectangle rect = new Rectangle(x + column * width / 7, y + row * height / rows, columns, cellHeight);
 
-                AppColor<Color> bg = sameMonth ? Renvaren.Platform.AppStyle.FormItemBackground : Renvaren.Platform.AppStyle.FormItemBackground;
+                AppColor<Color> bg = sameMonth ? Platform.AppStyle.FormItemBackground : Platform.AppStyle.FormItemBackground;
                 // Days outside the shown month and weekends use the disabled color. DayOfWeek 0 is
                 // Sunday.
-                AppColor<Color> fg = !sameMonth || r.DayOfWeek == 0 || r.DayOfWeek == DayOfWeek.Saturday ? Renvaren.Platform.AppStyle.FormItemDisabled : Renvaren.Platform.AppStyle.FormItemForeground;
+                AppColor<Color> fg = !sameMonth || r.DayOfWeek == 0 || r.DayOfWeek == DayOfWeek.Saturday ? Platform.AppStyle.FormItemDisabled : Platform.AppStyle.FormItemForeground;
 
                 bool isSelected = Selected != null && Selected.Value.Date == r.Date;
                 bool isToday = r.Date == today;
@@ -563,7 +563,7 @@ namespace Renvaren.UI.WindowsMobile
                 // The last row and column stretch to absorb the pixels lost to integer division.
                 if (i >= 8) rect.Height = y + height - rect.Y;
                 if (i % 4 == 3) rect.Width = x + width - rect.X;
-                DrawCell(g, rect, text, isToday, isSelected, isCurrent, Renvaren.Platform.AppStyle.FormItemForeground, Renvaren.Platform.AppStyle.FormItemBackground);
+                DrawCell(g, rect, text, isToday, isSelected, isCurrent, Platform.AppStyle.FormItemForeground, Platform.AppStyle.FormItemBackground);
             }
 		}
 
@@ -573,7 +573,7 @@ namespace Renvaren.UI.WindowsMobile
 			if (isToday)
 			{
 				back = fore;
-				fore = Renvaren.Platform.AppStyle.FormItemBackground;
+				fore = Platform.AppStyle.FormItemBackground;
 			}
 			using (SolidBrush b = new SolidBrush(back))
 				g.FillRectangle(b, rect);
@@ -585,7 +585,7 @@ namespace Renvaren.UI.WindowsMobile
 			if (isCurrent || isSelected)
 			{
 				// When a cell is both current and selected, the current-date color wins.
-				using (Pen pen = new Pen(isCurrent ? Renvaren.Platform.AppStyle.FormItemLabelForeground : Renvaren.Platform.AppStyle.FormItemLink))
+				using (Pen pen = new Pen(isCurrent ? Platform.AppStyle.FormItemLabelForeground : Platform.AppStyle.FormItemLink))
 				{
 					Rectangle r = rect;
 					// DrawRectangle covers one pixel beyond the width and height, so they are
@@ -605,19 +605,19 @@ namespace Renvaren.UI.WindowsMobile
 				format = "{0:yyyy}";
 			string text = string.Format(format, initialDate);
 
-			using (Brush solidBack = new SolidBrush(Renvaren.Platform.AppStyle.FormItemBackground))
+			using (Brush solidBack = new SolidBrush(Platform.AppStyle.FormItemBackground))
 				g.FillRectangle(ActiveBackground, new Rectangle(x, y, width, height));
 
 			int inset = height;
 			// The title leaves two header squares on each side for the buttons.
 			Rectangle rc = new Rectangle(x + inset * 2, y, width - 4 * inset, height);
-			using (Brush solidFont = new SolidBrush(Renvaren.Platform.AppStyle.FormItemLabelForeground))
+			using (Brush solidFont = new SolidBrush(Platform.AppStyle.FormItemLabelForeground))
 			    DrawCenterText(g, text, solidFont, MonthHeaderFontSize, rc.X, rc.Y, rc.Width, rc.Height);
 
 			if (m_button == 4)
                 DrawMark(g, rc);
 
-			Bitmap b = BaseForm.ImageProvider.GetImage("Cmd.Back.png", (int)Renvaren.Platform.AppStyle.FormItemLabelForeground);
+			Bitmap b = BaseForm.ImageProvider.GetImage("Cmd.Back.png", (int)Platform.AppStyle.FormItemLabelForeground);
 			if (b != null)
 			{
                 DrawBitmapWithMark(g, new Rectangle(x, y, inset, inset), b, m_button == 0);
@@ -629,12 +629,12 @@ namespace Renvaren.UI.WindowsMobile
                     DrawBitmapWithMark(g, new Rectangle(x + width - inset, y, inset, inset), rb, m_button == 1);
 				}
 			}
-			b = BaseForm.ImageProvider.GetImage("Buttons.Picker-Today.png", (int)Renvaren.Platform.AppStyle.FormItemLabelForeground);
+			b = BaseForm.ImageProvider.GetImage("Buttons.Picker-Today.png", (int)Platform.AppStyle.FormItemLabelForeground);
             DrawBitmapWithMark(g, new Rectangle(x + inset, y, inset, inset), b, m_button == 2);
 			// The clear button is drawn only when the hit test in SelectDate can reach it.
 			if (this.IsNullable)
 			{
-				b = BaseForm.ImageProvider.GetImage("Buttons.Picker-None.png", (int)Renvaren.Platform.AppStyle.FormItemLabelForeground);
+				b = BaseForm.ImageProvider.GetImage("Buttons.Picker-None.png", (int)Platform.AppStyle.FormItemLabelForeground);
                 DrawBitmapWithMark(g, new Rectangle(x + width - 2 * inset, y, inset, inset), b, m_button == 3);
 			}
 		}
@@ -651,7 +651,7 @@ namespace Renvaren.UI.WindowsMobile
 			r.Width--;
 			r.Height--;
 			r.Inflate(-2, -2);
-			using (Pen pen = new Pen(Renvaren.Platform.AppStyle.FormItemLabelForeground))
+			using (Pen pen = new Pen(Platform.AppStyle.FormItemLabelForeground))
 				g.DrawRectangle(pen, r);
 		}
         
@@ -662,7 +662,7 @@ namespace Renvaren.UI.WindowsMobile
 			DateTimeFormatInfo dtfi = CultureInfo.CurrentCulture.DateTimeFormat;
 			int fdow = (int)dtfi.FirstDayOfWeek;
             int columns = width / 7;
-            using (SolidBrush stringBrush = new SolidBrush(Renvaren.Platform.AppStyle.FormItemLabelForeground))
+            using (SolidBrush stringBrush = new SolidBrush(Platform.AppStyle.FormItemLabelForeground))
 			{
 				for (int i = 0; i < 7; i++)
 				{

@@ -4,7 +4,6 @@ using System.Linq;
 using Renvaren.UI;
 using System.IO;
 using System.Windows.Forms;
-using Renvaren.Calendar;
 
 namespace Renvaren.UI.WindowsMobile
 {

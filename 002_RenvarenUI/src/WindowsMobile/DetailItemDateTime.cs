@@ -305,10 +305,10 @@ namespace Renvaren.UI.WindowsMobile
 
             switch ((Renvaren.Controls.DetailView.RenvarenDateTimePickerStyle)Parts)
             {
-                case Controls.DetailView.RenvarenDateTimePickerStyle.DateOnly:
+                case Renvaren.Controls.DetailView.RenvarenDateTimePickerStyle.DateOnly:
                     showTime = false;
                     break;
-                case Controls.DetailView.RenvarenDateTimePickerStyle.TimeOnly:
+                case Renvaren.Controls.DetailView.RenvarenDateTimePickerStyle.TimeOnly:
                     showDate = false;
                     break;
                 default:
@@ -444,10 +444,10 @@ namespace Renvaren.UI.WindowsMobile
         /// </summary>
         public DetailItemDateTime()
         {
-            ItemBorder = Controls.DetailView.ItemBorder.None;
+            ItemBorder = Renvaren.Controls.DetailView.ItemBorder.None;
             Format = DateFormat + " " + TimeFormat;
-            DateTimeStyle = Controls.DetailView.RenvarenDateTimePickerStyle.DateTimePair;
-            DropDownStyle = Controls.DetailView.RenvarenComboBoxStyle.DropDown;
+            DateTimeStyle = Renvaren.Controls.DetailView.RenvarenDateTimePickerStyle.DateTimePair;
+            DropDownStyle = Renvaren.Controls.DetailView.RenvarenComboBoxStyle.DropDown;
             AllowNoneDate = true;
         }
         #endregion

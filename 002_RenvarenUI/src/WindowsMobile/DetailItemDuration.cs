@@ -6,9 +6,7 @@ using System.Drawing.Imaging;
 using System.Globalization;
 using System.Windows.Forms;
 
-using Renvaren.Controls.CustomControls;
 using Renvaren.Controls.DetailView;
-using Renvaren.Resources;
 using Renvaren.UIElements;
 using Renvaren.UIElements.Controls;
 

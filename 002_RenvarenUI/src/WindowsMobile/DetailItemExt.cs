@@ -151,12 +151,12 @@ namespace Renvaren.UI.WindowsMobile
             dvItem.LabelAlignment = ContentAlignmentToHorizontal(style.LabelHorizontalAlignment);
             // Font sizes are offsets from fixed bases: 9 for label and supporting text, 13 for the
             // editor.
-            dvItem.LabelFont = DetailViewEx.GetFont(9 + style.RelativeLabelFontSize, style.LabelFontWeight, style.LabelFontName);
+            dvItem.LabelFont = DetailViewEx.GetFont(9 + style.RelativeLabelFontSize, (FontStyle)style.LabelFontWeight, style.LabelFontName);
             
 			dvItem.SupportingTextAlignment = ContentAlignmentToHorizontal(style.SupportingTextHorizontalAlignment);
             dvItem.SupportingTextFont = DetailViewEx.GetFont(9 + style.RelativeSupportingTextFontSize, FontStyle.Regular, style.SupportingTextFontName);
             
-            dvItem.TextFont = DetailViewEx.GetFont(13 + style.RelativeTextFontSize, style.EditorFontWeight, style.EditorFontName);
+            dvItem.TextFont = DetailViewEx.GetFont(13 + style.RelativeTextFontSize, (FontStyle)style.EditorFontWeight, style.EditorFontName);
 			dvItem.TextAlign = ContentAlignmentToHorizontal(style.EditorHorizontalAlignment);														 
 															 
             // Stacked label and text are top-aligned; single-line layouts are centered.

@@ -43,20 +43,20 @@ namespace Renvaren.UI.WindowsMobile
 			set
 			{
 				this.Label = value;
-				((IDetailItem)this).Layout();
+				this.Layout();
 			}
 		}
 
 		public bool IsVisible
 		{
 			get { return this.Visible; }
-			set { ((IDetailItem)this).SetVisible(value); }
+			set { this.SetVisible(value); }
 		}
 
         public bool Validate
         {
-            get { return (this as IDetailItem).GetValidate(); }
-            set { (this as IDetailItem).SetValidate(value); }
+            get { return this.GetValidate(); }
+            set { this.SetValidate(value); }
         }
 
         private bool m_isEnabled = true;
@@ -66,7 +66,7 @@ namespace Renvaren.UI.WindowsMobile
             set
             {
                 m_isEnabled = value;
-                ((IDetailItem)this).UpdateEnabled();
+                this.UpdateEnabled();
             }
         }
 
@@ -186,7 +186,7 @@ namespace Renvaren.UI.WindowsMobile
 
         protected override void DrawItemLabelArea(System.Drawing.Graphics gr, System.Drawing.Rectangle labelBounds)
         {
-            ((IDetailItem)this).DrawAsteriskLabel(gr, ref labelBounds);
+            this.DrawAsteriskLabel(gr, ref labelBounds);
             base.DrawItemLabelArea(gr, labelBounds);
         }
 
@@ -467,7 +467,7 @@ namespace Renvaren.UI.WindowsMobile
             // A multi-line style always means five lines. NumberOfLines runs before ApplyStyle, so
             // styles applied there override the Line3D and label alignment it sets.
             NumberOfLines = m_style.IsMultiLine ? 5 : 1;
-            ((IDetailItem)this).ApplyStyle(m_style);
+            this.ApplyStyle(m_style);
             UpdateLineAlign();
         }
         #endregion
@@ -642,7 +642,7 @@ namespace Renvaren.UI.WindowsMobile
             set
             {
                 this.Label = value;
-                ((IDetailItem)this).Layout();
+                this.Layout();
             }
         }
 
@@ -658,13 +658,13 @@ namespace Renvaren.UI.WindowsMobile
         public bool IsVisible
         {
             get { return this.Visible; }
-            set { ((IDetailItem)this).SetVisible(value); }
+            set { this.SetVisible(value); }
         }
 
         public bool Validate
         {
-            get { return (this as IDetailItem).GetValidate(); }
-            set { (this as IDetailItem).SetValidate(value); }
+            get { return this.GetValidate(); }
+            set { this.SetValidate(value); }
         }
 
         private bool m_isEnabled = true;
@@ -674,7 +674,7 @@ namespace Renvaren.UI.WindowsMobile
             set
             {
                 m_isEnabled = value;
-                ((IDetailItem)this).UpdateEnabled();
+                this.UpdateEnabled();
             }
         }
 
@@ -747,7 +747,7 @@ namespace Renvaren.UI.WindowsMobile
 
         protected override void MouseUp(int yOffset, int parentWidth, MouseEventArgs e)
         {
-            ((IDetailItem)this).TryShowCopyMenu(e);
+            this.TryShowCopyMenu(e);
             base.MouseUp(yOffset, parentWidth, e);
         }
 
@@ -769,7 +769,7 @@ namespace Renvaren.UI.WindowsMobile
         void InternalSetStyle(DetailViewItemStyle<Color> style)
         {
             m_style = style;
-            ((IDetailItem)this).ApplyStyle(m_style);
+            this.ApplyStyle(m_style);
         }
         #endregion
 
@@ -803,7 +803,7 @@ namespace Renvaren.UI.WindowsMobile
 
         protected override void DrawItemLabelArea(System.Drawing.Graphics gr, System.Drawing.Rectangle labelBounds)
         {
-            ((IDetailItem)this).DrawAsteriskLabel(gr, ref labelBounds);
+            this.DrawAsteriskLabel(gr, ref labelBounds);
             base.DrawItemLabelArea(gr, labelBounds);
         }
 
@@ -920,20 +920,20 @@ namespace Renvaren.UI.WindowsMobile
             set
             {
                 this.Label = value;
-                ((IDetailItem)this).Layout();
+                this.Layout();
             }
         }
 
         public bool IsVisible
         {
             get { return this.Visible; }
-            set { ((IDetailItem)this).SetVisible(value); }
+            set { this.SetVisible(value); }
         }
 
         public bool Validate
         {
-            get { return (this as IDetailItem).GetValidate(); }
-            set { (this as IDetailItem).SetValidate(value); }
+            get { return this.GetValidate(); }
+            set { this.SetValidate(value); }
         }
 
         public bool IsEnabled
@@ -942,7 +942,7 @@ namespace Renvaren.UI.WindowsMobile
             set
             {
                 m_isEnabled = value;
-                ((IDetailItem)this).UpdateEnabled();
+                this.UpdateEnabled();
             }
         }
 
@@ -1029,7 +1029,7 @@ namespace Renvaren.UI.WindowsMobile
 
         protected override void DrawItemLabelArea(System.Drawing.Graphics gr, System.Drawing.Rectangle labelBounds)
         {
-            ((IDetailItem)this).DrawAsteriskLabel(gr, ref labelBounds);
+            this.DrawAsteriskLabel(gr, ref labelBounds);
             base.DrawItemLabelArea(gr, labelBounds);
         }
 
@@ -1192,7 +1192,7 @@ namespace Renvaren.UI.WindowsMobile
         private void InternalSetStyle(DetailViewItemStyle<Color> style)
         {
             m_style = style;
-            ((IDetailItem)this).ApplyStyle(m_style);
+            this.ApplyStyle(m_style);
 
             // Segment buttons are used only for a segment or radio style that has both TextChecked
             // and TextUnchecked set; setting those texts later does not change this until a style
@@ -1244,7 +1244,7 @@ namespace Renvaren.UI.WindowsMobile
             if (ShowAsSegmentButtons)
             {  
                 //double check enabled state - maybe it changed via onchange handler
-                if (!IsItemAndParentEnabled() || !base.QuickChange)
+                if (!this.IsItemAndParentEnabled() || !base.QuickChange)
                     return;
 
                 var bounds = GetActivePartBounds(yOffset);

@@ -8,7 +8,6 @@ using System.Reflection;
 using System.Windows.Forms;
 using Renvaren.Controls.DetailView;
 using Renvaren.Core.Drawing;
-using Renvaren.Font;
 
 namespace Renvaren.UI.WindowsMobile
 {

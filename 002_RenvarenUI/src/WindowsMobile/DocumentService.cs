@@ -182,16 +182,16 @@ namespace Renvaren.UI.WindowsMobile
 		{
 			// returns the same values for all instances of DocumentService
 
-			DocumentAction actions = DocumentAction.DocumentActionBrowseOther |
-				DocumentAction.DocumentActionBrowseFile |
-				DocumentAction.DocumentActionChoosePhotoLibrary |
-				DocumentAction.DocumentActionChoosePhotosLibrary;
+			DocumentAction actions = DocumentAction.LoadFrom |
+				DocumentAction.SelectFile |
+				DocumentAction.SelectPhoto |
+				DocumentAction.SelectMultiplePhotos;
 
 			if (HasCamera) 
-				actions |= DocumentAction.DocumentActionCaptureCamera;
+				actions |= DocumentAction.CapturePhoto;
 
 			if (Clipboard.ContainsFileDropList() || Clipboard.ContainsImage())
-				actions |= DocumentAction.DocumentActionPasteFromClipboard;
+				actions |= DocumentAction.Paste;
 
 			return actions;
 		}
@@ -228,21 +228,21 @@ namespace Renvaren.UI.WindowsMobile
 		/// <param name="action">The document action to execute.</param>
 		public void ExecuteAction(DocumentAction action)
 		{
-			if (action == DocumentAction.DocumentActionCaptureCamera)
+			if (action == DocumentAction.CapturePhoto)
 			{
 				if (HasCamera) ShowCaptureDialog();
 			}
-			else if (action == DocumentAction.DocumentActionChoosePhotoCam ||
-				action == DocumentAction.DocumentActionChoosePhotoLibrary)
+			else if (action == DocumentAction.CapturePhoto ||
+				action == DocumentAction.SelectPhoto)
 			{
 				ShowPhotoChooser();
 			}
-			else if (action == DocumentAction.DocumentActionChoosePhotosLibrary)
+			else if (action == DocumentAction.SelectMultiplePhotos)
 			{
 				SelectMultiplePhotosDialog();
 			}
-			else if (action == DocumentAction.DocumentActionBrowseFile ||
-				action == DocumentAction.DocumentActionBrowseOther)
+			else if (action == DocumentAction.SelectFile ||
+				action == DocumentAction.LoadFrom)
 			{
 				using (var dlg = new System.Windows.Forms.OpenFileDialog())
 				{
@@ -260,7 +260,7 @@ namespace Renvaren.UI.WindowsMobile
 					}
 				}
 			}
-			else if (action == DocumentAction.DocumentActionPasteFromClipboard)
+			else if (action == DocumentAction.Paste)
 			{
 				// A file list on the clipboard wins over an image, and only its first file is
 				// used.
@@ -587,7 +587,7 @@ namespace Renvaren.UI.WindowsMobile
 		public static string GetFileMimeType(string file)
 		{
 			// try by the extension
-			string result = MimeTypeResolver.TryGetMimeType(file);
+			string result = Services.MimeTypeResolver.TryGetMimeType(file);
 			// Falls back to the "Content Type" value under HKEY_CLASSES_ROOT\<extension>. Returns
 			// null if neither lookup gives a type.
 			if (!string.IsNullOrEmpty(result)) return result;
@@ -783,16 +783,16 @@ namespace Renvaren.UI.WindowsMobile
 			// Other actions are ignored.
 			switch (action)
 			{
-				case DocumentAction.DocumentActionPreview:
+				case DocumentAction.View:
 					PreviewFile(filePath, changeHandler);
 					break;
-				case DocumentAction.DocumentActionPrint:
+				case DocumentAction.Print:
 					PrintDocument(filePath, "job");
 					break;
-				case DocumentAction.DocumentActionSaveFile:
+				case DocumentAction.Download:
 					SaveDocument(filePath);
 					break;
-				case DocumentAction.DocumentActionCopyToClipboard:
+				case DocumentAction.Copy:
 					using (FileStream readStream = File.OpenRead(filePath))
 					{
 						CopyDataToClipboard(Path.GetFileName(filePath), readStream, mimeType);

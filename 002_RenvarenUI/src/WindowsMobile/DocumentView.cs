@@ -5,7 +5,6 @@ using Renvaren.Controls.CommonControls;
 using Renvaren.Controls.OutlookControls;
 using Renvaren.Controls.AdvancedList;
 using System.IO;
-using Renvaren.DetailView;
 using System.Drawing;
 using System.Drawing.Imaging;
 using System.Globalization;
@@ -23,7 +22,7 @@ namespace Renvaren.UI.WindowsMobile
 
 			public DocumentView(bool forceChromium, bool showInkBox = true)
 			{
-                bool useChromium = Renvaren.UI.Platform.ChromiumWebBrowser || forceChromium && Renvaren.UI.Platform.ChromiumInstalled;
+                bool useChromium = Platform.ChromiumWebBrowser || forceChromium && Platform.ChromiumInstalled;
 				InitializeComponent(useChromium);
 				if (showInkBox)
 					ShowInkBox();
@@ -262,7 +261,7 @@ namespace Renvaren.UI.WindowsMobile
 
             void filePresenter_Click(object sender, EventArgs e)
             {
-                DocumentService.ExecuteSendAction(DocumentAction.Open, _filePath, _mimeType, m_bIsReadOnly ? null : (Action)OnDocumentChanged);
+                DocumentService.ExecuteSendAction(DocumentAction.OpenExternal, _filePath, _mimeType, m_bIsReadOnly ? null : (Action)OnDocumentChanged);
             }
 
             /// <summary>
@@ -824,9 +823,9 @@ namespace Renvaren.UI.WindowsMobile
                 {
                     ShowInkBox();
                 }
-                else if (action == DocumentAction.Open)
+                else if (action == DocumentAction.OpenExternal)
                 {
-                    DocumentService.ExecuteSendAction(DocumentAction.Open, _filePath, _mimeType, m_bIsReadOnly ? null : (Action)OnDocumentChanged);
+                    DocumentService.ExecuteSendAction(DocumentAction.OpenExternal, _filePath, _mimeType, m_bIsReadOnly ? null : (Action)OnDocumentChanged);
                 }
                 else if (action == DocumentAction.Copy)
                 {
@@ -836,7 +835,7 @@ namespace Renvaren.UI.WindowsMobile
                             DocumentService.CopyDataToClipboard(FileName, stream, MimeType);
                     }
                 }
-                else if (action == DocumentAction.Save)
+                else if (action == DocumentAction.Download)
                 {
                     if (!string.IsNullOrEmpty(_filePath) && File.Exists(_filePath))
                         Renvaren.UI.WindowsMobile.DocumentService.SaveDocument(_filePath);
@@ -846,7 +845,7 @@ namespace Renvaren.UI.WindowsMobile
                     if (!IsEmpty && !string.IsNullOrEmpty(_filePath) && File.Exists(_filePath))
                         DocumentService.PrintDocument(_filePath, "job", false);
                 }
-                else if (action == DocumentAction.Edit2)
+                else if (action == DocumentAction.EditImage)
                 {
                     InitImageEditor();
                 }
@@ -993,9 +992,9 @@ namespace Renvaren.UI.WindowsMobile
                     if (!string.IsNullOrEmpty(_filePath))
                     {
                         if (File.Exists(_filePath))
-                            actions |= DocumentAction.Send;
+                            actions |= DocumentAction.SendTo;
                         if (SelectedControl == imgPresenter && imgPresenter.ImageDefault != null)
-                            actions |= DocumentAction.ImageActions;
+                            actions |= DocumentAction.EditImage;
                     }
                     actions |= DocumentAction.Copy;
                 }

@@ -49,7 +49,7 @@ namespace Renvaren.UI.WindowsMobile
         {
             // Version 6 and above is where SetProcessDPIAware exists in user32; calling it on
             // older systems would fail to bind.
-            if (System.Environment.OSVersion.Version.Major >= 6)
+            if (System.Environment.OSVersion.Platform == PlatformID.Win32NT && System.Environment.OSVersion.Version.Major >= 6)
             {
                 // Must run before reading the DPI; otherwise a DPI-unaware process may get a
                 // virtualized value such as 96.
@@ -58,6 +58,12 @@ namespace Renvaren.UI.WindowsMobile
 
             using (Graphics g = Graphics.FromHwnd(IntPtr.Zero))
             {
+                // Other systems have no gdi32; their screen DC reports its DPI directly.
+                if (System.Environment.OSVersion.Platform != PlatformID.Win32NT)
+                {
+                    BaseForm.ScreenDpi = (int)g.DpiX;
+                    return;
+                }
                 IntPtr desktop = g.GetHdc();
                 // 88 is the GetDeviceCaps index for logical pixels per inch along the screen
                 // width, read from the desktop DC.

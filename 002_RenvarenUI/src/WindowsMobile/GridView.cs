@@ -320,7 +320,7 @@ namespace Renvaren.UI.WindowsMobile
 		{
 			try
 			{
-				WindowsMobile.SetRedraw(this, false);
+				Win32.SetRedraw(this, false);
 				if (this._isFlexible)
 				{
 
@@ -554,7 +554,7 @@ if (FillHeight)
 			}
 			finally
 			{
-				WindowsMobile.SetRedraw(this, true);
+				Win32.SetRedraw(this, true);
 				this.Invalidate(true);
 			}
 		}
@@ -808,7 +808,7 @@ if (FillHeight)
 						listViewportHeight *= paddedHeight;
 						if (list.IsFilterVisible)
 						{
-							Renvaren.UIElements.UISearchPanel searchPanel = list.AdvancedList.SearchPanel;
+							UISearchPanel searchPanel = list.AdvancedList.SearchPanel;
 							listViewportHeight += ((Renvaren.UIElements.UIRectangle)searchPanel).Height + ((Renvaren.UIElements.UIRectangle)searchPanel).Margin.Top + ((Renvaren.UIElements.UIRectangle)searchPanel).Margin.Bottom;
 						}
 						return listViewportHeight + _viewMargin + 1;

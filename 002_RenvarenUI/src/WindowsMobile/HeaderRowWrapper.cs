@@ -41,7 +41,7 @@ namespace Renvaren.UI.WindowsMobile
 				return;
 
 			IUICell c = Control.GetChildAtPoint(e.Location) as IUICell;
-			if (c != null && (c.Kind & UIElementKind.TypeMask) == UIElementKind.HeaderCell)
+			if (c != null && (c.Kind & ~(ListCellKind.ActionMask | ListCellKind.NoSave)) == ListCellKind.HeaderLabel)
 			{
 				int cellIndex = Control.Children.IndexOf((Renvaren.UIElements.UIElement)c);
 				if (_clickHandler != null)

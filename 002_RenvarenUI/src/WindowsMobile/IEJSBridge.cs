@@ -35,7 +35,7 @@ namespace Renvaren.UI.WindowsMobile
 				IsDocumentLoaded = true;
 				var doc = _Browser.Document;
 				if (doc != null)
-					doc.BackColor = Devices.Platform.AppStyle.ListBackground;
+					doc.BackColor = Platform.AppStyle.ListBackground;
 
 				OnDocumentLoaded(e.Url.AbsoluteUri);
 			}

@@ -58,7 +58,7 @@ namespace Renvaren.UI.WindowsMobile
 		{
 			this.m_style = style;
 			this.ApplyStyle(this.m_style);
-			FontStyle fontStyle = style.EditorFontWeight;
+			FontStyle fontStyle = (FontStyle)style.EditorFontWeight;
 			var segmentedButtonsOptions = (this.Handler as IDetailViewItemDelegate3)?.GetOptions();
 			if (this.AllowSegmentedControl && ItemSegmentButton.ShowAsSegmentControl(segmentedButtonsOptions, style))
 			{
@@ -122,7 +122,7 @@ namespace Renvaren.UI.WindowsMobile
 				}
 
 				if (isSameListUpdated)
-					OnChanged(this, new Controls.DetailView.ItemEventArgs(this, this.Index, this.Name));
+					OnChanged(this, new Renvaren.Controls.DetailView.ItemEventArgs(this, this.Index, this.Name));
 			}
 		}
 

@@ -94,7 +94,7 @@ namespace Renvaren.UI.WindowsMobile
 			using (GraphicsPath roundedPath = new GraphicsPath())
 			{
 				var fnt = item.TextFont;
-				if (style != null && style.SegmentedButtonsLayout == Renvaren.Controls.DetailView.SegmentedButtonsLayout.Vertical)
+				if (style != null && style.SegmentedButtonsLayout == SegmentedButtonsLayout.Vertical)
 				{
 					int maxButtonHeight;
 					int HeightTop = 0;

@@ -8,29 +8,9 @@ namespace Renvaren.UI.WindowsMobile
 	using UIElements;
 	using Renvaren.UIElements;
 	using Renvaren.Controls.AdvancedList;
-	using DAL;
 	using System.Reflection;
 	using System.ComponentModel;
 
-	class HeaderCellClickHandler: IUICellClickHandler
-	{
-		Action<int, IUICell> m_action;
-
-		public HeaderCellClickHandler(Action<int, IUICell> action)
-		{
-			m_action = action;
-		}
-
-		#region IUICellClickHandler Members
-
-		public void OnCellClick(IForm form, IUICell cell, int cellIndex, object ctx, int rowIndex)
-		{
-			if (m_action != null)
-				m_action(cellIndex, cell);
-		}
-
-		#endregion
-	}
 
 
 	public class ListView : UserControl, IInternalFilterView, IListSearchButtons, IFormKeyEvents, IFilterListView, IListView, IView, IFilterView, IFormTabView, IThemeable
@@ -516,6 +496,15 @@ namespace Renvaren.UI.WindowsMobile
 			m_uiList.SearchPanel.ResetColors();
 		}
 
+		/// <summary>
+		/// Rows draw one separator line, in topColor; 0 means no separator. The bottom color has no
+		/// line of its own here.
+		/// </summary>
+		public void SetSeparatorColors(int topColor, int bottomColor)
+		{
+			m_separatorColor = topColor;
+		}
+
 		public void SetListBackgroundColor( Color col )
 		{
 			m_uiList.BackColor = col;
@@ -654,6 +643,11 @@ namespace Renvaren.UI.WindowsMobile
 				// Text editors are shown with a 4,2 offset; numeric editors use none.
 				ShowEditor(editorCell, rowIndex, 4, 2);
 			}
+		}
+
+		public void StartNumericEdit(int rowIndex, int cellIndex, decimal? value, decimal minimum, decimal maximum, int decimalPlaces)
+		{
+			StartNumericEdit(rowIndex, cellIndex, value, minimum, maximum, decimalPlaces, null);
 		}
 
 		public void StartNumericEdit(int rowIndex, int cellIndex, decimal? value, decimal minimum, decimal maximum, int decimalPlaces, object defaultValue)

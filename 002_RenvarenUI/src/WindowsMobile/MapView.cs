@@ -6,7 +6,6 @@ using System.Drawing;
 using System.IO;
 using System.Windows.Forms;
 using Renvaren.Controls.AdvancedList;
-using Renvaren.OutlookControls;
 using Renvaren.UI.GVM;
 
 namespace Renvaren.UI.WindowsMobile
@@ -113,7 +112,7 @@ namespace Renvaren.UI.WindowsMobile
 
         void IHtmlMapView.Unload()
         {
-            ((ChromiumWebView)_webView).Clear(clearHistory: true);
+            ((ChromiumWebView)_webView).Clear(true);
             // Unloading the page discards the cached region, so GetRegion reports false until the
             // new page reports a region. The centre is kept.
             _minLat = _minLng = _maxLat = _maxLng = double.NaN;

@@ -86,7 +86,7 @@ namespace Renvaren.UI.WindowsMobile
 					Font = titleFont,
 					ForeColor = Platform.AppStyle.TitleForeground,
 					BackColor = Platform.AppStyle.TitleBackground,
-					TextAlign = ContentAlignment.MiddleCenter,
+					TextAlign = System.Drawing.ContentAlignment.MiddleCenter,
 					Height = titleHeight,
 					Dock = DockStyle.Top
 				};
@@ -108,7 +108,7 @@ namespace Renvaren.UI.WindowsMobile
 						Font = GetItemFont(),
 						ForeColor = Platform.AppStyle.ListForeground,
 						BackColor = Platform.AppStyle.ListBackground,
-						TextAlign = ContentAlignment.MiddleCenter,
+						TextAlign = System.Drawing.ContentAlignment.MiddleCenter,
 						Height = m_itemHeight,
 						Dock = DockStyle.Bottom
 					};

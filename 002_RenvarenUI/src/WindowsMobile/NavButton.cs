@@ -38,11 +38,11 @@ namespace Renvaren.UI.WindowsMobile
 			Rectangle rc = ClientRectangle;
 			Graphics g = pevent.Graphics;
 			
-			using (SolidBrush b = new SolidBrush(Renvaren.Platform.AppStyle.SearchBackground))
+			using (SolidBrush b = new SolidBrush(Platform.AppStyle.SearchBackground))
 				g.FillRectangle(b, rc);
 
 			rc.Inflate(-5, -5);
-			using (Pen pen = new Pen(Renvaren.Platform.AppStyle.SearchForeground, 3.0f))
+			using (Pen pen = new Pen(Platform.AppStyle.SearchForeground, 3.0f))
 			{
 				SmoothingMode mode = g.SmoothingMode;
 				pen.EndCap = LineCap.Square;

@@ -20,7 +20,7 @@ namespace Renvaren.UI.WindowsMobile
 {
     using ClientCertificate = Renvaren.Controls.OutlookControls.ClientCertificate;
 
-    public class Platform : IPlatform
+    public partial class Platform : IPlatform
     {
         private static bool _chromiumWebView = true;
         private string _CustomImagePath;
@@ -175,7 +175,7 @@ namespace Renvaren.UI.WindowsMobile
             }
         }
 
-        public static Renvaren.UI.WindowsMobile.AppStyle<Color> AppStyle => (Renvaren.UI.WindowsMobile.AppStyle<Color>)Renvaren.UI.Platform.Instance.AppStyle;
+        public static Renvaren.UI.AppStyle<Color> AppStyle => (Renvaren.UI.AppStyle<Color>)Renvaren.UI.Platform.Instance.AppStyle;
 
         public bool IsDarkMode => AppsUseLightTheme() == 0;
 

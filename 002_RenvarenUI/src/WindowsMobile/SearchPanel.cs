@@ -5,7 +5,6 @@ using System.Windows.Forms;
 using System.Linq;
 using Renvaren.UIElements;
 
-using Renvaren.AdvancedList;
 using Renvaren.UIElements.Controls;
 
 namespace Renvaren.UI.WindowsMobile

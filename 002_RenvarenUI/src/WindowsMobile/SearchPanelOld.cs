@@ -5,7 +5,6 @@ using System.Windows.Forms;
 using System.Drawing;
 
 using Renvaren.Core.Drawing;
-using Renvaren.AdvancedList;
 
 
 namespace Renvaren.UI.WindowsMobile

@@ -4,7 +4,6 @@ using System.Windows.Forms;
 using System.Drawing;
 using System.Collections.ObjectModel;
 using Renvaren.Core.Drawing;
-using Renvaren.Platform;
 
 namespace Renvaren.UI.WindowsMobile
 {
@@ -88,7 +87,7 @@ namespace Renvaren.UI.WindowsMobile
         {
             Graphics g = e.Graphics;
             Rectangle rr = ClientRectangle;
-            using (SolidBrush nonSelBrush = new SolidBrush(Renvaren.Platform.AppStyle.TabBackground))
+            using (SolidBrush nonSelBrush = new SolidBrush(Platform.AppStyle.TabBackground))
             {
                 g.FillRectangle(nonSelBrush, rr);
 
@@ -113,7 +112,7 @@ namespace Renvaren.UI.WindowsMobile
                 if (first < 0)
                     return;
 
-                using (SolidBrush selBrush = new SolidBrush(Renvaren.Platform.AppStyle.TabSelForeground))
+                using (SolidBrush selBrush = new SolidBrush(Platform.AppStyle.TabSelForeground))
                 using (StringFormat sf = new StringFormat { Alignment = StringAlignment.Center, LineAlignment = StringAlignment.Center })
                 {
                     Rectangle item = rc;

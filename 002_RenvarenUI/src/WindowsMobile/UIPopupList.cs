@@ -2,7 +2,6 @@ using System;
 using Renvaren.UIElements;
 using System.Collections;
 using System.Collections.Generic;
-using UITools;
 using System.Windows.Forms;
 using System.Drawing;
 using Renvaren.Controls.AdvancedList;
@@ -275,6 +274,16 @@ namespace Renvaren.UI.WindowsMobile
                 m_item = null;
                 DataSource = null;
             }
+        }
+
+        /// <summary>
+        /// Passes the highlighted row to the host as its selection, then closes.
+        /// </summary>
+        void SelectValueAndClose()
+        {
+            if (m_item != null && SelectedIndex >= 0)
+                m_item.SelectedIndex = SelectedIndex;
+            Close();
         }
 
         public bool DisposeOnClose { get; set; }

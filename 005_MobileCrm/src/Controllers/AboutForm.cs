@@ -42,7 +42,7 @@ namespace MobileCrm.Controllers
 			result.Caption = Localization.Get("About") + "  " + Configuration.Instance.ApplicationVersion + " Preview";
 		
 			IForm form = result;
-			form.PrimaryCommand = Command.Create(form, "SendLog", (IForm x) => { SendLog(x); });
+			form.PrimaryCommand = MobileCrm.UI.Command.Create(form, "SendLog", (IForm x) => { SendLog(x); });
 			IFilterListView listView = result.AddFilterListView();
 			listView.IsFilterVisible = false;
 
@@ -262,7 +262,7 @@ namespace MobileCrm.Controllers
 			// When diagnostics are disabled, a no-op "DiagnosticOff" command is still installed
 			// and returned.
 			if (!Configuration.Instance.Settings.EnableDiagnosticScripts)
-				return form.SecondaryCommand = Command.Create(form, "DiagnosticOff", f => {});
+				return form.SecondaryCommand = MobileCrm.UI.Command.Create(form, "DiagnosticOff", f => {});
 
 			bool enableDiagnostics = false;
 			if (Configuration.Instance.Settings.EnableDiagnosticScriptsImport)
@@ -278,7 +278,7 @@ namespace MobileCrm.Controllers
 			}
 
 			if (enableDiagnostics)
-				return form.SecondaryCommand = Command.Create(form, "Diagnostic", f => new RenvarenDiagnosticiFrame(WebController.MakeLocalOrContentUrl($"/Diagnostics/index.html")).ShowModal());
+				return form.SecondaryCommand = MobileCrm.UI.Command.Create(form, "Diagnostic", f => new RenvarenDiagnosticiFrame(WebController.MakeLocalOrContentUrl($"/Diagnostics/index.html")).ShowModal());
 			return null;
 		}
 		

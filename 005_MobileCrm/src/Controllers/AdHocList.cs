@@ -68,7 +68,7 @@ namespace MobileCrm.Controllers
 			// The created entity's name encodes list entity and target entity, e.g.
 			// "adhoc.timelog.account".
 			XrmEntity entity = new XrmEntity ("adhoc." + EntityName + "." + Relationship.Target.EntityName);
-			entity.Add (Relationship.SourceProperty, CrmType.UniqueIdentifierType, Relationship.Target.Id.ToString ());
+			entity.Add (Relationship.SourceProperty, CrmType.UniqueIdentifier, Relationship.Target.Id.ToString ());
 			service.ExecuteRequest (service.BuildCreateRequest (entity));
 			ReloadList (service);
 			// Cleared before Reload so the reload on the UI thread does not start another fetch.

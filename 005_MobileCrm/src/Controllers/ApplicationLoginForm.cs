@@ -16,6 +16,8 @@ using MobileCrm.UI;
 using MobileCrm.UI.Controllers;
 using Renvaren.UI.WindowsMobile;
 using Command = MobileCrm.UI.Command;
+using FormFactory = Renvaren.UI.WindowsMobile.FormFactory;
+using Platform = Renvaren.UI.Platform;
 
 namespace MobileCrm.Controllers
 {
@@ -43,7 +45,7 @@ namespace MobileCrm.Controllers
 					// App login is skipped if there is no saved password or it was marked
 					// forgotten. In that case the user has to sign in normally.
 					bool ignoreAppLogin = string.IsNullOrEmpty(settings.Password) || settings.ForgetPassword;
-					if (!ignoreAppLogin && settings.UserMode == UserMode.Signed &&
+					if (!ignoreAppLogin && settings.UserMode == UserMode.Standard &&
 						settings.Password == "DemoPassword" && !AppSettings.Instance.LocalOnlyDatabase)
 					{
 						var formContext = (IForm) context;
@@ -145,7 +147,7 @@ namespace MobileCrm.Controllers
 				"ChangePassword", "Change Password", false, linkMessage, linkStyle);
 			linkChangePassword.IsEnabled = false;
 			linkChangePassword.Handler = new SimpleLinkItemHandler {ClickCallback = OnChangedPasswordClick};
-			linkChangePassword.IsVisible = Configuration.Instance.Settings.OAuthMode == OAuthMode.None;
+			linkChangePassword.IsVisible = (OAuthMode)Configuration.Instance.Settings.OAuthMode == OAuthMode.None;
 
 			var link1Password = (IDetailItemLink) view.AddItem(typeof (IDetailItemLink),
 				"1Password", "1Password", false, Localization.Get("Login.PasswordManager"), linkStyle);
@@ -178,7 +180,7 @@ namespace MobileCrm.Controllers
 			// The saved password is never shown pre-filled, so the user must type it again.
 			m_login.Password = null;
 
-			if (m_login.UserMode == UserMode.SystemUser)
+			if (m_login.UserMode == UserMode.CurrentUser)
 				m_login.Password = "??systemuserpassword";
 
 			var config = Configuration.Instance;
@@ -229,7 +231,7 @@ namespace MobileCrm.Controllers
 			// password is accepted.
 			if (config.SecuritySettings.ApplicationLock == ApplicationLockType.None)
 			{
-				config.SecuritySettings.ApplicationLock = ApplicationLockType.Password;
+				config.SecuritySettings.ApplicationLock = ApplicationLockType.Soft;
 				config.SaveSecuritySettings();
 			}
 		}
@@ -355,7 +357,7 @@ namespace MobileCrm.Controllers
 				Configuration.Instance.SaveSettings();
 			}
 
-			if (Configuration.Instance.SecuritySettings.ApplicationLock == ApplicationLockType.Server)
+			if (Configuration.Instance.SecuritySettings.ApplicationLock == ApplicationLockType.Permanent)
 			{
 				var pw = m_form.ShowPleaseWait(Localization.Get("LoginInfo.SecurityChecking"));
 				// CheckSecurityPolicy returning true means its callback will not run, so the wait
@@ -373,7 +375,7 @@ namespace MobileCrm.Controllers
 				// A Password lock, set by the change-password link, is cleared once the local
 				// password has been verified. A Server lock is cleared only by the server policy
 				// check.
-				if (Configuration.Instance.SecuritySettings.ApplicationLock == ApplicationLockType.Password)
+				if (Configuration.Instance.SecuritySettings.ApplicationLock == ApplicationLockType.Soft)
 					Configuration.Instance.SecuritySettings.ApplicationLock = ApplicationLockType.None;
 
 				SecurityManager.ExecuteRules(SecurityManager.DeviceSecurityCondition.Login);
@@ -490,7 +492,7 @@ namespace MobileCrm.Controllers
 
 			if (checkOnly)
 			{
-				var oauthType = m_login.OAuthMode;
+				var oauthType = (OAuthMode)m_login.OAuthMode;
 				if (oauthType != OAuthMode.None)
 				{
 					CheckPolicyAndLoginOAuth(oauthType);

@@ -29,7 +29,7 @@ namespace MobileCrm.Controllers
 		static void _Test(IForm parent, UserMode mode, Action callback)
         {
             ConnectionTester dlg = new ConnectionTester(parent);
-            if (mode == UserMode.OAuth)
+            if (mode == UserMode.OAuth2)
             {
                 parent.SayText("Testing https://crm-one.example/ (OAuth) ");
                 dlg.TryOAuthConnect(@"https://crm-one.example/", res4 =>
@@ -45,7 +45,7 @@ namespace MobileCrm.Controllers
                 });
                 });
             }
-            else if (mode == UserMode.SystemUser)
+            else if (mode == UserMode.CurrentUser)
             {
                 parent.SayText("Testing http://192.168.11.202/crm (CurrentUser)");
                 dlg.TryCurrentUserConnect(@"http://192.168.11.202/crm", res2 =>
@@ -53,7 +53,7 @@ namespace MobileCrm.Controllers
                     callback?.Invoke();
                 });
             }
-			else if (mode == UserMode.Online) // Password - not supported client side (and should not).
+			else if (mode == UserMode.Standard) // Password - not supported client side (and should not).
 			{
 				parent.SayText("Testing https://fieldservice.crm.example/ (Standard)");
 				dlg.TryStandardUserConnect(@"https://fieldservice.crm.example/", "technician@crm.example", "<password>", res11 =>
@@ -93,7 +93,7 @@ namespace MobileCrm.Controllers
             var tempSettings = new LoginInfo()
             {
                 OrganizationUrl = organizationUrl,
-                UserMode = UserMode.SystemUser,
+                UserMode = UserMode.CurrentUser,
                 Password = "??systemuserpassword",
             };
 
@@ -109,7 +109,7 @@ namespace MobileCrm.Controllers
             var tempSettings = new LoginInfo()
             {
                 Url = url,
-                UserMode = UserMode.Online,
+                UserMode = UserMode.Standard,
                 UserLogin = userLogin,
                 Password = password
             };
@@ -126,7 +126,7 @@ namespace MobileCrm.Controllers
             var tempSettings = new LoginInfo()
             {
                 Url = url,
-                UserMode = UserMode.OAuth,
+                UserMode = UserMode.OAuth2,
             };
 
 			_pleaseWait = _parent.ShowPleaseWait("Testing connection");

@@ -2,16 +2,10 @@ using System;
 using Renvaren.Controls.CommonControls;
 
 using Renvaren.UI;
-using Renvaren.UI.SA;
-using Renvaren.Controls.Phone;
 using Renvaren.Controls.OutlookControls;
-using Renvaren.Controls.AdvancedGrid;
 using Renvaren.Data;
 
-using MobileCrm.Views;
 using MobileCrm.Controllers;
-using Renvaren.ComponentModel;
-using Renvaren.Controls.MobileTools;
 using System.Reflection;
 
 namespace MobileCrm.Controllers

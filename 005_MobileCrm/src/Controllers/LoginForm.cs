@@ -55,28 +55,28 @@ namespace MobileCrm.Controllers
 				m_login.FromAppConfig(cfg);
 				if (cfg.ContainsKey("OrganizationUrl") && !string.IsNullOrEmpty(m_login.OrganizationUrl))
 				{
-					if (cfg.ContainsKey("UserMode") && m_login.UserMode != UserMode.OAuthOnPremise)
+					if (cfg.ContainsKey("UserMode") && m_login.UserMode != UserMode.OAuth2)
 					{
 						showAdvanced = true;
 					}
 					else if (LoginRequiresOAuth(true))
 					{
 						//Force use OAuth if the url is Dynamics Online or external (AD FS, ...) and user mode not set in MDM
-						m_login.UserMode = UserMode.OAuthOnPremise;
+						m_login.UserMode = UserMode.OAuth2;
 					}
 
 				}
 			}
 			else if (!string.IsNullOrEmpty(m_login.Url))
 			{
-				if (m_login.UserMode != UserMode.OAuthOnPremise && !LoginRequiresOAuth(true))
+				if (m_login.UserMode != UserMode.OAuth2 && !LoginRequiresOAuth(true))
 				{
 					showAdvanced = true;
 				}
-				else if (ForcedLogin != null && m_login.UserMode != UserMode.OAuthOnPremise)
+				else if (ForcedLogin != null && m_login.UserMode != UserMode.OAuth2)
 				{
 					// Forced login with a URL that requires OAuth: switch to the OAuth user mode
-					m_login.UserMode = UserMode.OAuthOnPremise;
+					m_login.UserMode = UserMode.OAuth2;
 
 					var settings = m_original as AppSettings;
 					if (settings != null)
@@ -381,7 +381,7 @@ namespace MobileCrm.Controllers
 					SetupFieldsVisibleForMode(true);
 				}
 				m_legacyDetailView["Register"].IsVisible = m_login.UserMode == UserMode.CRMOnline;
-				m_legacyDetailView["EnterpriseAuthentication"].IsVisible = m_login.UserMode == UserMode.OAuthOnPremise;
+				m_legacyDetailView["EnterpriseAuthentication"].IsVisible = m_login.UserMode == UserMode.OAuth2;
 			}
 
 			if (name == "OrganizationUrl")
@@ -395,7 +395,7 @@ namespace MobileCrm.Controllers
 				else if (LoginRequiresOAuth(false))
 				{
 					//Force use OAuth if the url is Dynamics Online or external (AD FS, ...)
-					m_legacyDetailView["UserMode"].Value = UserMode.OAuthOnPremise;
+					m_legacyDetailView["UserMode"].Value = UserMode.OAuth2;
 					if (SimpleLoginInfo.IsDynamicsOnlineUrl(m_login.OrganizationUrl))
 					{
 						if (m_original is AppSettings t && t.MSALMode == MSALMode.Off)
@@ -456,7 +456,7 @@ namespace MobileCrm.Controllers
 
 		private void SetupFieldsVisibleForMode(bool clearData)
 		{
-			bool hasOAuth = m_login.UserMode == UserMode.OAuthOnPremise;
+			bool hasOAuth = m_login.UserMode == UserMode.OAuth2;
 			var hasLogin = m_hasLogin;
 			// The previous m_hasLogin is kept so that credentials typed in a login mode can be
 			// saved in m_copy when leaving that mode, and restored when returning.
@@ -485,7 +485,7 @@ namespace MobileCrm.Controllers
 					save = m_login.SavePassword;
 				}
 
-				if (m_login.UserMode == UserMode.GuestAccess)
+				if (m_login.UserMode == UserMode.CurrentUser)
 				{
 					uName = WindowsIdentity.GetCurrent().Name;
 					pwd = "??systemuserpassword";
@@ -681,7 +681,7 @@ namespace MobileCrm.Controllers
 					{
 						m_form.SayLocalizedText("InvalidScanQR");
 					}
-					else if (!m_legacyLogin && m_login.UserMode != UserMode.OAuthOnPremise &&
+					else if (!m_legacyLogin && m_login.UserMode != UserMode.OAuth2 &&
 							 IsLoginValid)
 					{
 						// Make sure if it can't be OAuth, a user mode that does not conflict is present
@@ -692,10 +692,10 @@ namespace MobileCrm.Controllers
 						else if (LoginRequiresOAuth(true))
 						{
 							//Force use OAuth if the url is Dynamics Online or external (AD FS, ...)
-							m_legacyDetailView["UserMode"].Value = UserMode.OAuthOnPremise;
+							m_legacyDetailView["UserMode"].Value = UserMode.OAuth2;
 						}
 
-						if (m_login.UserMode != UserMode.OAuthOnPremise)
+						if (m_login.UserMode != UserMode.OAuth2)
 						{
 							// No OAuth = old behavior (switch to legacy & go through the settings with same settings & checks)
 							SwitchToLegacy();
@@ -744,7 +744,7 @@ namespace MobileCrm.Controllers
 					}
 				};
 				docService.DocumentReady += onDocumentReady;
-				docService.ExecuteAction(DocumentAction.PickSingle);
+				docService.ExecuteAction(DocumentAction.SelectFile);
 			}
 		}
 		private void DisposeScanner()
@@ -787,7 +787,7 @@ namespace MobileCrm.Controllers
 						if (!AppSettings.Instance.LocalOnlyDatabase &&
 							String.Compare(m_original.Url, m_login.Url, StringComparison.CurrentCultureIgnoreCase) == 0 &&
 							String.Compare(m_original.CrmOrganization, m_login.CrmOrganization, StringComparison.CurrentCultureIgnoreCase) == 0 &&
-							m_login.UserMode == UserMode.OAuthOnPremise &&
+							m_login.UserMode == UserMode.OAuth2 &&
 							String.Compare(m_original.UserName, userName, StringComparison.CurrentCultureIgnoreCase) != 0)
 						{
 							// If the server reports an alternate name equal to the original one,
@@ -841,7 +841,7 @@ namespace MobileCrm.Controllers
 			// Verify password validity
 			var uPassword = m_login.Password;
 			string errorMessage = null;
-			if (m_login.OAuthMode == OAuthMode.None)
+			if ((OAuthMode)m_login.OAuthMode == OAuthMode.None)
 			{
 				errorMessage = "OAuthNotSupported";
 			}
@@ -1112,7 +1112,7 @@ namespace MobileCrm.Controllers
 			m_login.CopyTo(m_original);
 
 			var config = Configuration.Instance;
-			if (!m_legacyLogin && m_login.UserMode == UserMode.OAuthOnPremise && string.IsNullOrEmpty(m_original.Password))
+			if (!m_legacyLogin && m_login.UserMode == UserMode.OAuth2 && string.IsNullOrEmpty(m_original.Password))
 			{
 				// A new-style OAuth login with no password gets a placeholder password so that
 				// protected settings can be serialized; the app-select callback later detects this
@@ -1128,7 +1128,7 @@ namespace MobileCrm.Controllers
 			// Tokens are stored when a new OAuth token exists, and also when leaving OAuth mode,
 			// in which case the stored token is overwritten with null.
 			if (m_oauthToken != null ||
-				(oldMode == UserMode.OAuthOnPremise && m_login.UserMode != UserMode.OAuthOnPremise))
+				(oldMode == UserMode.OAuth2 && m_login.UserMode != UserMode.OAuth2))
 			{
 				// Store OAuth tokens in ProtectedSettings and proceed as with standard mode
 				m_original.ProtectedSettings.ServiceToken = m_oauthToken;
@@ -1190,7 +1190,7 @@ namespace MobileCrm.Controllers
 
 				// The placeholder password set in DoLoginCallback is replaced here by asking the
 				// user for a real one.
-				if (!m_legacyLogin && m_login.UserMode == UserMode.OAuthOnPremise && m_original.Password == "DemoPassword")
+				if (!m_legacyLogin && m_login.UserMode == UserMode.OAuth2 && m_original.Password == "DemoPassword")
 				{
 					await LoginPasswordForm.ShowAsync(m_parent, m_original);
 				}
@@ -1219,12 +1219,12 @@ namespace MobileCrm.Controllers
 				else if (LoginRequiresOAuth(true))
 				{
 					//Force use OAuth if the url is Dynamics Online or Salesforce or external (AD FS, ...)
-					m_legacyDetailView["UserMode"].Value = UserMode.OAuthOnPremise;
+					m_legacyDetailView["UserMode"].Value = UserMode.OAuth2;
 				}
 			}
 
 			// The user mode can be changed just above, so this test must come after it.
-			if (m_login.UserMode == UserMode.OAuthOnPremise)
+			if (m_login.UserMode == UserMode.OAuth2)
 			{
 				await TryOAuthLogin();
 			}
@@ -1321,9 +1321,9 @@ namespace MobileCrm.Controllers
 		/// </summary>
 		private static bool UserModeCompatible(SimpleLoginInfo src, SimpleLoginInfo dst)
 		{
-			if (src.UserMode == UserMode.OAuthOnPremise && dst.UserMode == UserMode.Standard)
+			if (src.UserMode == UserMode.OAuth2 && dst.UserMode == UserMode.Standard)
 				return true;
-			if (src.UserMode == UserMode.Standard && dst.UserMode == UserMode.OAuthOnPremise)
+			if (src.UserMode == UserMode.Standard && dst.UserMode == UserMode.OAuth2)
 				return true;
 			return src.UserMode == dst.UserMode;
 		}

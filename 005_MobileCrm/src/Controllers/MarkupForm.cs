@@ -7,7 +7,6 @@ using MobileCrm.Data;
 using MobileCrm.Model;
 using MobileCrm.Util;
 using Renvaren.UI;
-using Renvaren.Messaging;
 using MobileCrm.UI;
 using Renvaren;
 using MobileCrm.UI.Controllers;
@@ -150,7 +149,7 @@ namespace MobileCrm.Controllers
         private void InitializeForm()
         {
             // Clear MarkupView first
-            _markupView.ExecuteAction(DocumentAction.ClearPage);
+            _markupView.ExecuteAction(DocumentAction.Clear);
             Configuration config = Configuration.Instance;
 
             // An attachment over the size limit and not yet stored locally is not loaded; a
@@ -257,7 +256,7 @@ namespace MobileCrm.Controllers
             // Clear also reloads the saved attachment through InitializeForm after wiping the
             // page.
             Form.PrimaryCommand = CommandFactory.Create(this, "Clear", Localization.Get("Cmd.Clear"), (MarkupForm view) => {
-                _markupView.ExecuteAction(DocumentAction.ClearPage);
+                _markupView.ExecuteAction(DocumentAction.Clear);
                 _markupView.IsReadOnly = false;
                 InitializeForm();
             });

@@ -38,7 +38,7 @@ Please test the connectivity first.
 					callback(false);
 					return;
 				}
-				if (userMode == UserMode.SystemUser)
+				if (userMode == UserMode.CurrentUser)
 				{
 					// Tests against a clone so that the live settings stay untouched until the
 					// password step succeeds.
@@ -48,9 +48,9 @@ Please test the connectivity first.
 					dlg.TryCurrentUserConnect(tempSettings.OrganizationUrl, MigrationTestResult);
 
 				}
-				else if (userMode == UserMode.OAuth)
+				else if (userMode == UserMode.OAuth2)
 					dlg.TryOAuthConnect(newUrl, MigrationTestResult);
-				else if (userMode == UserMode.Online)
+				else if (userMode == UserMode.Standard)
 					dlg.TryStandardUserConnect(newUrl, settings.UserLogin, settings.Password, MigrationTestResult);
 				else
 				{
@@ -58,7 +58,7 @@ Please test the connectivity first.
 					callback(false);
 				}
 
-			}, msg, true, null, Localization.Localization.Get("Cmd.Connect"), Localization.Localization.Get("Cmd.Cancel"));
+			}, msg, true, null, Localization.Get("Cmd.Connect"), Localization.Get("Cmd.Cancel"));
 
 			void MigrationTestResult(object error)
 			{
@@ -72,12 +72,12 @@ Please test the connectivity first.
 					return;
 				}
 
-				if (settings.UserMode == UserMode.SystemUser)
+				if (settings.UserMode == UserMode.CurrentUser)
 				{
 					string msg = @"You are ready for migration.
 
 Password used to encrypt your local data is the same as the password you use to log in to your computer.";
-					parent.MessageBox(action => callback(action == 0), msg, true, null, Localization.Localization.Get("Cmd.Sync"), Localization.Localization.Get("Cmd.Cancel"));
+					parent.MessageBox(action => callback(action == 0), msg, true, null, Localization.Get("Cmd.Sync"), Localization.Get("Cmd.Cancel"));
 					return;
 				}
 

@@ -41,7 +41,7 @@ namespace MobileCrm.Controllers
       }
     }
 
-    [Renvaren.Common.JavascriptCallback("onInitialization")]
+    [MobileCrm.Data.JavascriptCallback("onInitialization")]
     private void OnInitCallback(string data, Action<string> success, Action<string> failure)
     {
       try
@@ -73,7 +73,7 @@ namespace MobileCrm.Controllers
       }
     }
 
-    [Renvaren.Common.JavascriptCallback("onRunScript")]
+    [MobileCrm.Data.JavascriptCallback("onRunScript")]
     private void OnRunScript(string data, Action<string> success, Action<string> failure)
     {
       string fileName = JsonFactory.GetStringProperty(JsonFactory.ParseAsDictionary(data), "fileName");

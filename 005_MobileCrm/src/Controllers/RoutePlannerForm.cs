@@ -1,5 +1,4 @@
 using MobileCrm.Data;
-using MobileCrm.Data.Metadata;
 using MobileCrm.Data.Logging.Usage;
 using MobileCrm.Salesforce.Common.Controllers;
 using MobileCrm.UI;

@@ -1,6 +1,5 @@
 using Renvaren.Controls.CommonControls;
 using MobileCrm.UI;
-using Renvaren.Localization;
 using Renvaren.UI;
 using System.IO;
 using System.Windows.Forms;

@@ -159,7 +159,7 @@ namespace MobileCrm.Features
 		/// names make the result false but don't stop the other entries. Returns true only if every
 		/// entry named a known flag.
 		/// </summary>
-		public bool OverrideFlags(IEnumerable<(string name, bool enabled, string value)> flags, bool cacheOverrides = false)
+		public bool OverrideFlags(IEnumerable<(string key, bool value, string stringValue)> flags, bool cacheOverrides = false)
 		{
 			if (flags == null) throw new ArgumentNullException(nameof(flags), "Flags cannot be null.");
 
@@ -195,7 +195,7 @@ namespace MobileCrm.Features
 			return allSucceeded;
 		}
 
-		public (string name, bool enabled, string value)[] GetAllFlags()
+		public (string key, bool value, string stringValue)[] GetAllFlags()
 		{
 			return _storage.Flags.Select(x => (x.Key, x.Value.Enabled, x.Value.Value)).ToArray();
 		}

@@ -1,4 +1,3 @@
-using MobileCrm.Data.Eas;
 using OpenTelemetry;
 using OpenTelemetry.Proto.Common.V1;
 using OpenTelemetry.Proto.Metrics.V1;
@@ -18,7 +17,6 @@ using Renvaren.Common.Logging;
 using Renvaren.Common.Logging.otel;
 using Microsoft.Extensions.Logging;
 using IdentityModel;
-using Renvaren.Common.Serialization;
 using Renvaren.UI;
 using Google.Protobuf;
 using Google.Protobuf.WellKnownTypes;
@@ -26,6 +24,7 @@ using Microsoft.Extensions.Logging.Abstractions;
 using MobileCrm.Data;
 using MobileCrm.Features.KeyConfigs;
 using Metric = OpenTelemetry.Metrics.Metric;
+using AggregationTemporality = OpenTelemetry.Proto.Metrics.V1.AggregationTemporality;
 
 namespace MobileCrm.Metrics
 {

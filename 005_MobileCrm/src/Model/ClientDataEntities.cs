@@ -120,7 +120,8 @@ namespace MobileCrm.Util
 	{
 		Labor = 1,
 		Expense = 2,
-		Travel =3
+		Travel =3,
+		OOP = 4
 	}
 
 	/// <summary>
@@ -155,6 +156,7 @@ namespace MobileCrm.Util
 		All = 0,
 		ServiceAppointment = 1,
 		TechicianActivity = 2,
-		JobAppointment = 3
+		JobAppointment = 3,
+		Travel = 4
 	};
 }

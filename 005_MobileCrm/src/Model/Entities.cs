@@ -328,6 +328,7 @@ namespace MobileCrm.Model
 	/// </summary>
 	public class location : MobileCrm.Data.DynamicEntity
 	{
+		public new const string EntityName = "location";
 		
 		[System.ComponentModel.EditorBrowsableAttribute(System.ComponentModel.EditorBrowsableState.Advanced)]
 		public location() : 

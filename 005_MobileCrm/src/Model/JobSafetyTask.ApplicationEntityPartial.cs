@@ -13,6 +13,7 @@ namespace MobileCrm.Model
     /// </summary>
     public class jobsafetytask : DynamicEntity
     {
+    	public new const string EntityName = "jobsafetytask";
         /// <summary>
         /// Builds the checklist for an appointment. With no tasks yet stored, every Activity and
         /// Menu template becomes a task; otherwise only templates not already present are added, so
@@ -392,6 +393,7 @@ namespace MobileCrm.Model
     /// </summary>
     public class jobsafetytaskresponse : DynamicEntity
     {
+    	public new const string EntityName = "jobsafetytaskresponse";
         /// <summary>
         /// Camera responses are edited as a detail item link; every other type, including unknown
         /// ones, is edited as a string.

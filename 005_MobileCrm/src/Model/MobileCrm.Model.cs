@@ -11,6 +11,7 @@ namespace MobileCrm.Model
 	/// </summary>
 	public class servicecallhistory : MobileCrm.Data.DynamicEntity
 	{
+		public new const string EntityName = "servicecallhistory";
 		/// <summary>
 		/// EditorBrowsableState.Never hides this parameterless constructor from IntelliSense
 		/// without restricting it. It stays public and callable.
@@ -562,6 +563,7 @@ namespace MobileCrm.Model
 	/// </summary>
 	public class systemuser : MobileCrm.Data.DynamicEntity
 	{
+		public new const string EntityName = "systemuser";
 		[System.ComponentModel.EditorBrowsableAttribute(System.ComponentModel.EditorBrowsableState.Never)]
 		public systemuser() : base("systemuser") {}
 		public MobileCrm.Data.IReference createdby
@@ -862,6 +864,7 @@ namespace MobileCrm.Model
 	/// </summary>
 	public class taskresponselistvalue : MobileCrm.Data.DynamicEntity
 	{
+		public new const string EntityName = "taskresponselistvalue";
 		[System.ComponentModel.EditorBrowsableAttribute(System.ComponentModel.EditorBrowsableState.Never)]
 		public taskresponselistvalue() : base("taskresponselistvalue") {}
 		public MobileCrm.Data.IReference createdby

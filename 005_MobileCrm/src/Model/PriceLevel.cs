@@ -1,10 +1,7 @@
-using MobileCrm.Resources;
 using System;
 using System.ComponentModel;
 using System.Diagnostics.CodeAnalysis;
-using Renvaren.Data.Entity;
 using MobileCrm.Data;
-using MobileCrm.Data.EntityModel;
 using Renvaren.Data;
 using ExecProgressEventArgs = MobileCrm.Data.ExecProgressEventArgs;
 

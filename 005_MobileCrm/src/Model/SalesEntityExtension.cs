@@ -37,6 +37,17 @@ namespace MobileCrm.Model
 		}
 
 		/// <summary>
+		/// A change of the entity's own lines recalculates its totals (with handler, else Recalculate)
+		/// while the entity can be edited.
+		/// </summary>
+		public static void TryRecalculate<TChild>(this ISalesEntity<TChild> @this, object sender, ListChangedEventArgs args, Action handler = null)
+			where TChild : DynamicEntity, ISalesDetailEntity
+		{
+			if (@this.IsEditable)
+				@this.HandleChildrenCollectionChanged(sender, args, handler ?? @this.Recalculate);
+		}
+
+		/// <summary>
 		/// Recalculates record stored in local variables.
 		/// </summary>
 		/// <param name="this">Our sales entity.</param>

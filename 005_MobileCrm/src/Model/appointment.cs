@@ -16,6 +16,7 @@ namespace MobileCrm.Model
 	/// </summary>
 	public class appointment : DynamicEntity
 	{
+		public new const string EntityName = "appointment";
         /// <summary>
         /// Caches isinternal after the first read; null means not yet resolved, so the note lookup
         /// runs at most once per instance unless the setter assigns it first.

@@ -13,6 +13,7 @@ namespace MobileCrm.Model
 	/// </summary>
 	public class calltype : MobileCrm.Data.DynamicEntity
 	{
+		public new const string EntityName = "calltype";
 		#region Constructors
 
 		/// <summary>

@@ -13,6 +13,7 @@ namespace MobileCrm.Model
 	/// </summary>
 	public class changeorderdetail : MobileCrm.Data.DynamicEntity
 	{
+		public new const string EntityName = "changeorderdetail";
 		#region Constructors
 
 		/// <summary>

@@ -13,6 +13,7 @@ namespace MobileCrm.Model
 	/// </summary>
 	public class consumedinventory : DynamicEntity
 	{
+		public new const string EntityName = "consumedinventory";
 		private bool _noninventory;
 		private int _itemType;
 

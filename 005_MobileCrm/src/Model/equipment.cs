@@ -10,6 +10,9 @@ namespace MobileCrm.Model
 	/// </summary>
 	public partial class equipment: DynamicEntity
 	{
+		public new const string EntityName = "equipment";
+		public const string gpequipmentidSN = "gpequipmentid";
+		public const string locationidSN = "locationid";
 		/// <summary>
 		/// The base constructor fixes the entity name to equipment, which EquipmentExist fetches
 		/// by.

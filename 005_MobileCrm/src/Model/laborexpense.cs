@@ -14,6 +14,7 @@ namespace MobileCrm.Model
     /// </summary>
     public class laborexpense : DynamicEntity
     {
+    	public new const string EntityName = "laborexpense";
         /// <summary>
         /// Returns every labor line for the appointment, for any employee and cost type, with no
         /// ordering.

@@ -2,7 +2,6 @@ using System;
 using System.ComponentModel;
 using Renvaren.Data;
 using MobileCrm.Data;
-using DataController=MobileCrm.Data.DbDataController;
 
 namespace MobileCrm.Model
 {

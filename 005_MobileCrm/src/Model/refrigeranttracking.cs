@@ -2,7 +2,6 @@ using System;
 using System.ComponentModel;
 using Renvaren.Data;
 using MobileCrm.Data;
-using DataController=MobileCrm.Data.DbDataController;
 
 namespace MobileCrm.Model
 {
@@ -11,6 +10,7 @@ namespace MobileCrm.Model
 	/// </summary>
 	public class refrigeranttracking : DynamicEntity
 	{
+		public new const string EntityName = "refrigeranttracking";
 		/// <summary>
 		/// Default constructor
 		/// </summary>

@@ -14,6 +14,7 @@ namespace MobileCrm.Model
 	/// </summary>
 	public class servicecall : DynamicEntity
 	{
+		public new const string EntityName = "servicecall";
 		public static bool HasPurchaseOrderDetail(Guid serviceCallId)
 		{
 			var detailFetch = new Fetch("purchaseorderdetail");

@@ -10,6 +10,7 @@ namespace MobileCrm.Model
 	/// </summary>
 	public class timelog : DynamicEntity
 	{
+		public new const string EntityName = "timelog";
 		[EditorBrowsable(EditorBrowsableState.Never)]
 		public timelog()
 			: base("timelog")

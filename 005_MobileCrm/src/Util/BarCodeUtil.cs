@@ -5,7 +5,6 @@ using MobileCrm.Data;
 using MobileCrm.Data.FetchXml;
 using MobileCrm.UI;
 using Renvaren.UI;
-using MobileCrm.Data.FetchXml.QueryExecutors;
 using MobileCrm.Model;
 using MobileCrm.Controllers.DalveRo;
 

@@ -4,7 +4,6 @@ using System.Linq;
 using MobileCrm.Data;
 using MobileCrm.UI;
 using Renvaren.UI;
-using MobileCrm.Data.Reporting;
 
 namespace MobileCrm.Util
 {

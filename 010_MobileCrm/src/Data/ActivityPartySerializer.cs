@@ -7,7 +7,6 @@ using Renvaren.Data;
 
 namespace MobileCrm.Data
 {
-	using Renvaren.CrmMessages;
 
 	public static class ActivityPartySerializer
 	{

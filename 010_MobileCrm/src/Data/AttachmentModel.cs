@@ -72,7 +72,7 @@ namespace MobileCrm.Data
                 {
                     // Added only when absent, so calling this again on the same record keeps the
                     // first virtual parent value.
-                    attachmentEntity.AddCustomProperty(VirtualParentProperty, virtParent, CrmType.LookupType);
+                    attachmentEntity.AddCustomProperty(VirtualParentProperty, virtParent, CrmType.Lookup);
                 }
             }
 

@@ -1,12 +1,5 @@
 using System;
-using Android.Content;
-using Android.Database;
-using Renvaren.Data.Rom;
-using Renvaren.Data.SmartEntry;
 using Renvaren.Data.SQLite;
-using JUri = Android.Net.Uri;
-using AndroidCalendar = Android.Provider.CalendarContract;
-using Android.Provider;
 
 namespace MobileCrm.Data
 {

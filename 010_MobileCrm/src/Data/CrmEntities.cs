@@ -46,7 +46,7 @@ namespace MobileCrm.Data
 					return typeof(decimal);
 				case Renvaren.Common.CrmType.Double:
 					return typeof(double);
-				case Renvaren.Common.CrmType.Int:
+				case Renvaren.Common.CrmType.Integer:
 				case Renvaren.Common.CrmType.State:
 				case Renvaren.Common.CrmType.Status:
 					return typeof(int);
@@ -54,18 +54,15 @@ namespace MobileCrm.Data
 					return typeof(string);
 				case Renvaren.Common.CrmType.Decimal:
 					return typeof(decimal);
-				case Renvaren.Common.CrmType.CustomerParty:
-					return typeof(System.Collections.Generic.IList<IReference>);
-				case Renvaren.Common.CrmType.Uniqueidentifier:
+				case Renvaren.Common.CrmType.UniqueIdentifier:
 					return typeof(System.Guid);
 				case Renvaren.Common.CrmType.Picklist:
 					return typeof (int);
 				case Renvaren.Common.CrmType.Memo:
 					return typeof(string);
-				case Renvaren.Common.CrmType.Calendar:
+				case Renvaren.Common.CrmType.CalendarRules:
 					return typeof (System.Guid);
 				case Renvaren.Common.CrmType.BigInt:
-				case Renvaren.Common.CrmType.Duration:
 					return typeof(long);
 				case Renvaren.Common.CrmType.StringList:
 					return typeof(string);
@@ -77,7 +74,7 @@ namespace MobileCrm.Data
 		public bool IsVirtual {
 			// State and CustomerParty are marked virtual; statecode is added automatically by
 			// MetaEntity.Add whenever a Status property is added.
-			get { return Type == Renvaren.Common.CrmType.State || Type == Renvaren.Common.CrmType.CustomerParty; }
+			get { return Type == Renvaren.Common.CrmType.State || Type == Renvaren.Common.CrmType.Customer; }
 		}
 
 		public bool IsLocalOnly {
@@ -141,7 +138,7 @@ namespace MobileCrm.Data
 				{
 					retval = Metadata.SystemUserId;
 				}
-				else if (Type == Renvaren.Common.CrmType.ObjectType && Name == "activitytypecode")
+				else if (Type == Renvaren.Common.CrmType.EntityName && Name == "activitytypecode")
 				{
 					retval = Entity.Name;
 				}
@@ -710,7 +707,7 @@ namespace MobileCrm.Data
 	/// <summary>
 	/// Represents the metadata describing entity
 	/// </summary>
-	public class MetaEntity
+	public partial class MetaEntity
 	{
 		/// <summary>
 		/// Gets the collection of properties defined on this class

@@ -600,7 +600,6 @@ namespace MobileCrm.Data
 						break;
 
 					case CrmType.BigInt:
-					case CrmType.UInt53:
 						if(reader.NonEmptyValue()) 
 						{
 							value = reader.ReadContentAsLong();

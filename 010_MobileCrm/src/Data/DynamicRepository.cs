@@ -17,12 +17,12 @@ namespace MobileCrm.Data
         public static Dictionary<string, Type> TypeRegistry { get; } = new Dictionary<string, Type>();
         public delegate bool LoadListCompletedHandler(List<DynamicEntity> entities, Exception loadException, bool completed);
 
-        public static IEnumerable<DynamicEntity> ExecuteFetch(Fetch fetch, bool formatValues)
+        public static IEnumerable<DynamicEntity> ExecuteFetch(Fetch fetch, bool formatValues = false)
         {
             return ExecuteFetch<DynamicEntity>(fetch, formatValues);
         }
 
-        public static IEnumerable<T> ExecuteFetch<T>(Fetch fetch, bool formatValues) where T : DynamicEntity
+        public static IEnumerable<T> ExecuteFetch<T>(Fetch fetch, bool formatValues = false) where T : DynamicEntity
         {
             var entityRepository = new DynamicRepository(fetch, typeof(T), formatValues, (bool?)null);
             return entityRepository.Execute<T>();
@@ -55,6 +55,16 @@ namespace MobileCrm.Data
                     meta.Repository.NativeType = nativeType;
             }
             return meta.Repository;
+        }
+
+        public static DynamicRepository GetInstance(MetaEntity meta)
+        {
+            return GetInstance(meta, null);
+        }
+
+        public static DynamicRepository GetInstance(string entityName)
+        {
+            return GetInstance(entityName, null);
         }
 
         public static DynamicRepository GetInstance(string entityName, Type nativeType, bool throwIfNotFound = false)
@@ -93,7 +103,7 @@ namespace MobileCrm.Data
             return entityRepository.LoadInstanceById(online, id, completed, pleaseWait);
         }
 
-        public static System.Threading.Tasks.Task<DynamicEntity> LoadInstanceAsync(bool online, string entityName, Type nativeType, Guid id, Func<IDisposable> pleaseWait)
+        public static System.Threading.Tasks.Task<DynamicEntity> LoadInstanceAsync(bool online, string entityName, Type nativeType, Guid id, Func<IDisposable> pleaseWait = null)
         {
             var entityRepository = GetInstance(entityName, nativeType);
             if (entityRepository == null)
@@ -134,6 +144,18 @@ namespace MobileCrm.Data
                 m_properties.Add(fa);
             }
         }
+
+        public DynamicRepository(string entityName)
+            : this(entityName, null)
+        { }
+
+        public DynamicRepository(Fetch fetchXml)
+            : this(fetchXml, null, false)
+        { }
+
+        public DynamicRepository(Fetch fetchXml, Type nativeType)
+            : this(fetchXml, nativeType, false)
+        { }
 
         /// <summary>
         /// Initializes repository from FetchXml
@@ -393,7 +415,7 @@ namespace MobileCrm.Data
             }
         }
 
-        private DynamicEntity CreateEntityInstance()
+        internal DynamicEntity CreateEntityInstance()
         {
             DynamicEntity entity;
             // The order of precedence is custom constructor, then native type, then generic
@@ -435,7 +457,7 @@ namespace MobileCrm.Data
             return await LoadSingleAsync(online, fetch, pleaseWait);
         }
 
-        public IDisposable LoadSingle(bool online, Fetch fetch, Action<DynamicEntity, Exception> completed, Func<IDisposable> pleaseWait)
+        public IDisposable LoadSingle(bool online, Fetch fetch, Action<DynamicEntity, Exception> completed, Func<IDisposable> pleaseWait = null)
         {
             // With AsyncOffline set, offline loads are queued as well, and the result comes
             // through the callback. Otherwise an offline load runs synchronously, calls completed
@@ -500,13 +522,13 @@ namespace MobileCrm.Data
             return res.FirstOrDefault();
         }
 
-        public System.Threading.Tasks.Task<DynamicEntity> LoadInstanceAsync(bool online, Guid id, Func<IDisposable> pleaseWait)
+        public System.Threading.Tasks.Task<DynamicEntity> LoadInstanceAsync(bool online, Guid id, Func<IDisposable> pleaseWait = null)
         {
             Fetch fetch = MakePrimaryKeyFetch(id);
             return LoadSingleAsync(online, fetch, pleaseWait);
         }
 
-        public IDisposable LoadList(bool online, LoadListCompletedHandler completed, Func<IDisposable> pleaseWait)
+        public IDisposable LoadList(bool online, LoadListCompletedHandler completed, Func<IDisposable> pleaseWait = null)
         {
             if (Configuration.AsyncOffline || online)
             {
@@ -604,7 +626,7 @@ namespace MobileCrm.Data
             return fetch;
         }
 
-        public static IDisposable SaveInstance(DynamicEntity entity, Action<Exception> completed, Func<IDisposable> pleaseWait)
+        public static IDisposable SaveInstance(DynamicEntity entity, Action<Exception> completed, Func<IDisposable> pleaseWait = null)
         {
             if (Configuration.AsyncOffline || entity.IsOnline)
             {
@@ -663,7 +685,7 @@ namespace MobileCrm.Data
         }
 
         public static IDisposable SaveMultiple(bool online, List<DynamicEntity> updateList, List<DynamicEntity> deletedList,
-            Action<Exception> completed, Func<IDisposable> pleaseWait)
+            Action<Exception> completed, Func<IDisposable> pleaseWait = null)
         {
             SaveMultipleRequest req = new SaveMultipleRequest
             {
@@ -785,7 +807,7 @@ namespace MobileCrm.Data
             return entity;
         }
 
-        public static IDisposable InitializeFrom(DynamicEntity target, DynamicEntity source, Func<IDisposable> pleaseWait, Func<DynamicEntity, string, bool> copyFilter= null)
+        public static IDisposable InitializeFrom(DynamicEntity target, DynamicEntity source, Func<IDisposable> pleaseWait = null, Func<DynamicEntity, string, bool> copyFilter= null)
         {
             var lookup = Metadata.Entities;
             // Without the attribute and entity map tables in metadata, or with a null source or

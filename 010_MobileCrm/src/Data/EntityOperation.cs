@@ -20,5 +20,20 @@ public enum EntityOperation
     /// <summary>
     /// Entity instance was associated
     /// </summary>
-    Associated
+    Associated,
+    /// <summary>
+    /// Entity instance was disassociated
+    /// </summary>
+    Disassociate,
+    /// <summary>
+    /// Changes of the entity instance were rolled back
+    /// </summary>
+    Rollback,
+    Create = Created,
+    Add = Created,
+    Insert = Created,
+    Update = Updated,
+    Modify = Updated,
+    Delete = Deleted,
+    Link = Associated
 }

@@ -199,6 +199,7 @@ namespace MobileCrm.Data
 		{
 			// Java exceptions are answered only with their message or type name; the inner chain
 			// is not followed.
+#if __ANDROID__
 			if (exception is Java.Lang.Exception ja)
 			{
 				var msg = ja.Message;
@@ -206,6 +207,7 @@ namespace MobileCrm.Data
 					msg = exception.GetType().Name;
 				return msg;
 			}
+#endif
 			var result = exception.Message;
 			if (exception is WebException)
 			{

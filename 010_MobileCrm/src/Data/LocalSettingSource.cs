@@ -6,6 +6,10 @@ namespace MobileCrm.Data
 	public enum LocalSettingSource
 	{
 		Local,
-		Server
+		Server,
+		/// <summary>
+		/// Kept on the device like a local setting (the registry on Windows).
+		/// </summary>
+		Registry = Local
 	}
 }

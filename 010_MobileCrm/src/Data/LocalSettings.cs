@@ -85,7 +85,7 @@ public class LocalSettings
 		}
 	}
 
-	public void Set<T>(string key, T value, LocalSettingSource source, Action<T> applyValue = null)
+	public void Set<T>(string key, T value, LocalSettingSource source = LocalSettingSource.Local, Action<T> set = null)
 	{
 		if (_isAddDefaults)
 		{
@@ -95,11 +95,11 @@ public class LocalSettings
 				{
 					Value = value, 
 					Source = source, 
-					Apply = applyValue
+					Apply = set
 				};
 			}
 
-			applyValue?.Invoke(value);
+			set?.Invoke(value);
 		}
 		else
 		{

@@ -1,7 +1,6 @@
 using Renvaren.Data;
 using System.Text;
 using System.Xml;
-using Renvaren.CrmMessages;
 using System.Runtime.Serialization.Json;
 
 namespace MobileCrm.Data

@@ -120,7 +120,7 @@ namespace MobileCrm.Data
                 // field and id the key.
                 var meta = new MetaEntity(VirtualExternalContact, "id", "name", -18, 0, 0);
                 meta.Add(new MetaProperty("email", CrmType.String));
-                meta.Add(new MetaProperty("id", CrmType.Uniqueidentifier));
+                meta.Add(new MetaProperty("id", CrmType.UniqueIdentifier));
                 meta.Add(new MetaProperty("name", CrmType.String));
                 meta.Add(new MetaProperty("renvaren_externalid", CrmType.String));
                 var fetch = new FetchXml.Fetch(meta);

@@ -83,7 +83,7 @@ namespace MobileCrm.Data
 		/// missing, falls back to the current user's name, then to fallback, then to
 		/// UnknownPrimaryName.
 		/// </summary>
-		public static string LoadEntityPrimaryName(Guid id, string entityName, string fallback, IDatabase db = null)
+		public static string LoadEntityPrimaryName(Guid id, string entityName, string fallback = null, IDatabase db = null)
 		{
 			string result = null;
 			MetaEntity entityMeta;
@@ -354,6 +354,14 @@ namespace MobileCrm.Data
 		#region constructors
 		public Reference(Guid id, string entityName, string displayName)
 			: this(id, entityName, displayName, false)
+		{
+		}
+
+		/// <summary>
+		/// A reference whose primary name is loaded on first read.
+		/// </summary>
+		public Reference(Guid id, string entityName)
+			: this(id, entityName, null, true)
 		{
 		}
 

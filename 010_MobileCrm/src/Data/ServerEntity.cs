@@ -4,7 +4,7 @@ using System.Diagnostics;
 using Renvaren.Data;
 using System.Collections;
 
-namespace MobileCrm.Data
+namespace MobileCrm.Data.WebService
 {
 	/// <summary>
 	/// Dictionary whose keys live in a name table that maps each name to a slot in m_values;

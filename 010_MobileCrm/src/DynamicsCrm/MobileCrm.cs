@@ -149,21 +149,13 @@ namespace MobileCrm.DynamicsCrm {
                     var sprop = new StringProperty() { Value = propValue as string ?? string.Empty };
                     prop = sprop;
                     break;
-                case Renvaren.Common.CrmType.Bool:
+                case Renvaren.Common.CrmType.Boolean:
                     var bv = new CrmBooleanProperty() { Value = new CrmBoolean() };
                     prop = bv;
                     if (isnull)
                         bv.Value.IsNull = bv.Value.IsNullSpecified = true;
                     else
                         bv.Value.Value = (bool)propValue;
-                    break;
-                case Renvaren.Common.CrmType.Guid:
-                    var gv = new UniqueIdentifierProperty() { Value = new UniqueIdentifier() };
-                    prop = gv;
-                    if (isnull)
-                        gv.Value.IsNull = gv.Value.IsNullSpecified = true;
-                    else
-                        gv.Value.Value = (System.Guid)propValue;
                     break;
                 case Renvaren.Common.CrmType.Float:
                     var fv = new CrmFloatProperty() { Value = new CrmFloat() };
@@ -189,7 +181,7 @@ namespace MobileCrm.DynamicsCrm {
                     else
                         cv.Value.Value = (decimal)propValue;
                     break;
-                case Renvaren.Common.CrmType.Int:
+                case Renvaren.Common.CrmType.Integer:
                     var iv = new CrmNumberProperty() { Value = new CrmNumber() };
                     prop = iv;
                     if (isnull)
@@ -204,14 +196,6 @@ namespace MobileCrm.DynamicsCrm {
                         sv.Value.IsNull = sv.Value.IsNullSpecified = true;
                     else
                         sv.Value.Value = (int)propValue;
-                    break;
-                case Renvaren.Common.CrmType.EntityNameReference:
-                    var env = new EntityNameReferenceProperty() { Value = new EntityNameReference() };
-                    prop = env;
-                    if (isnull)
-                        env.Value.IsNull = env.Value.IsNullSpecified = true;
-                    else
-                        env.Value.Value = (string)propValue;
                     break;
                 case Renvaren.Common.CrmType.DateTime:
                     var dtv = new CrmDateTimeProperty() { Value = new CrmDateTime() };
@@ -242,7 +226,7 @@ namespace MobileCrm.DynamicsCrm {
                     if (WriteReference(customer.Value, propValue) == false)
                         return;
                     break;
-                case Renvaren.Common.CrmType.ArrayOfactivityparty:
+                case Renvaren.Common.CrmType.PartyList:
                     // A null propValue throws here, because null is not checked for this type.
                     // Elements that are not Data.ActivityParty are treated as indirect parties
                     // with no address.

@@ -5,7 +5,6 @@ using System.Linq;
 using System.Collections.Generic;
 using MobileCrm.Data;
 using Renvaren.Data;
-using Renvaren.ObjectModel;
 using Renvaren.UI;
 
 namespace MobileCrm.UI.AddressBook

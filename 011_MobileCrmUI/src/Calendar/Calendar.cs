@@ -4,7 +4,6 @@ using System.Globalization;
 using System.Linq;
 using MobileCrm.Data;
 using Renvaren.Data;
-using Renvaren.ObjectModel;
 using Renvaren.UI;
 
 namespace MobileCrm.UI.Calendar
@@ -159,6 +158,10 @@ namespace MobileCrm.UI.Calendar
 				return (int)Platform.Instance.AppStyle.SearchForeground;
 			}
 		}
+		public AppColor<T> GetColor<T>()
+		{
+			return ((AppStyle<T>)Platform.Instance.AppStyle).SearchForeground;
+		}
 		int _value;
 		public int Value
 		{
@@ -205,6 +208,8 @@ namespace MobileCrm.UI.Calendar
 	{
 		#region IListSearchButton Members
 
+		public string AccessibleLabel { get { return Label; } }
+
 		public string Label
 		{
 			get
@@ -235,6 +240,8 @@ namespace MobileCrm.UI.Calendar
 	public class MonthButton : BaseCalendarSearchButton, IListSearchButton
 	{
 		#region IListSearchButton Members
+
+		public string AccessibleLabel { get { return Label; } }
 
 		public string Label
 		{

@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Text;
 using System.Text.RegularExpressions;
-using MobileCrm.Communication.ChatServiceReference;
 using Renvaren.UI;
 using MobileCrm.Data;
 

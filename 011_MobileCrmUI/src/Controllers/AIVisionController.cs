@@ -1,7 +1,5 @@
 using MobileCrm.Data.Integration.AIVision;
-using MobileCrm.Data.Logging.Exceptions;
 using MobileCrm.Data.Logging.Usage;
-using MobileCrm.Models;
 using Renvaren.Common;
 using Renvaren.UI;
 using System;
@@ -80,7 +78,7 @@ namespace MobileCrm.UI.Controllers
 
 		private bool IsActionSupported(DocumentAction action)
 		{
-			return action == DocumentAction.BarCode || action == DocumentAction.Photo;
+			return action == DocumentAction.BarCode || action == DocumentAction.SelectPhoto;
 		}
 
 		public void StartScan(Action<string, List<ClassifyResult>, string> continueWith, DocumentAction actionMask = DocumentAction.BarCode)

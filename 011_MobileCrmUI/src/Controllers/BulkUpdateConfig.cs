@@ -3,17 +3,14 @@ using System.Globalization;
 
 using Renvaren.UI;
 
-using MobileCrm.Controls;
 using MobileCrm.Util;
 using MobileCrm.Data;
 using MobileCrm.Data.FetchXml;
-using MobileCrm.Data.ResultSet;
 using System.Linq;
 using System.Threading.Tasks;
 using MobileCrm.UI.Hub;
 using System.Runtime.CompilerServices;
 using System.Runtime.InteropServices;
-using Renvaren.UI.Blockly;
 
 namespace MobileCrm.UI.Controllers
 {

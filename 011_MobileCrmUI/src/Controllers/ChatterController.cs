@@ -468,7 +468,7 @@ namespace MobileCrm.UI.Controllers
         [JavascriptCallback("showAttachmentMenu")]
         private void OnShowAttachmentMenu(string data, Action<string> success, Action<string> failure)
         {
-            var permittedActions = Platform.Instance.QueryDocumentActions & (DocumentAction.DA_PHOTO | DocumentAction.DA_GALLERY | DocumentAction.DA_VIDEO_RECORD | DocumentAction.DA_RECORD);
+            var permittedActions = Platform.Instance.QueryDocumentActions & (DocumentAction.CapturePhoto | DocumentAction.SelectPhoto | DocumentAction.RecordVideo | DocumentAction.RecordAudio);
             var queriedActions = new List<DocumentAction>();
             // This splits the permitted flag set into single actions, each of which becomes one
             // menu button in bit order.
@@ -911,7 +911,7 @@ namespace MobileCrm.UI.Controllers
                 }
                 var fp = new Dictionary<string, object>
                 {
-                    { "CommandsMask", DocumentAction.DA_EMAIL_SEND | DocumentAction.DA_DIRECT_CALL | DocumentAction.DA_OPEN_ATTACHMENT }
+                    { "CommandsMask", DocumentAction.Email | DocumentAction.DA_DIRECT_CALL | DocumentAction.OpenExternal }
                 };
                 // The note opens with only email, call and open-attachment commands, and its
                 // document view is preselected.

@@ -6,12 +6,9 @@ using MobileCrm.Data;
 using Renvaren.Data;
 using MobileCrm.UI.Workflow;
 using Renvaren.UI;
-using Android.OS;
 using MobileCrm.Data.WebService;
 using System.Globalization;
-using Android.Content;
 using MobileCrm.Data.Logging.Usage;
-using Android.App;
 using MobileCrm.Data.Integration;
 using System.Collections;
 
@@ -71,7 +68,7 @@ namespace MobileCrm.UI.Controllers
 			var view2 = detailView as IDetailView2;
 			if (view2 != null)
 			{
-				view2.ViewSizeChanged += this.OnDetailViewSizeChanged;
+				view2.ViewSizeChanged += OnDetailViewSizeChanged;
 				view2.ItemVisibilityChanged += OnDetailItemVisiblityChanged;
 				PerformAutoGridLayout(view2);
 			}
@@ -720,7 +717,7 @@ namespace MobileCrm.UI.Controllers
 				{
 					MobileCrm.Data.MetaProperty prop = props[index].MetaProperty;
 
-					if (updateCurrency && prop.Type == CrmType.MoneyType)
+					if (updateCurrency && prop.Type == CrmType.Money)
 					{
 						int decimalPlaces;
 						string formatting = MobileCrm.Data.CurrencyManager.GetFormatting(priceCurrency, prop, out decimalPlaces);
@@ -1038,7 +1035,7 @@ namespace MobileCrm.UI.Controllers
 				var props = this.Entity.Meta.Properties;
 				// Picks the first lookup property. If there is none, it falls back to properties
 				// whose targets mention account, then contact.
-				var parent = props.FirstOrDefault(a => a.Type == CrmType.LookupType) ?? props.FirstOrDefault(a => a.Targets != null && a.Targets.IndexOf("account") >= 0) ?? props.FirstOrDefault(a => a.Targets != null && a.Targets.IndexOf("contact") >= 0);
+				var parent = props.FirstOrDefault(a => a.Type == CrmType.Lookup) ?? props.FirstOrDefault(a => a.Targets != null && a.Targets.Contains("account")) ?? props.FirstOrDefault(a => a.Targets != null && a.Targets.Contains("contact"));
 				if (parent != null)
 				{
 					return parent.Name;

@@ -8,7 +8,6 @@ using System.Threading;
 using MobileCrm.Data.Integration;
 using Renvaren.Data;
 using MobileCrm.Data.Synchronization;
-using Renvaren.Data.Bundling;
 using System.Text;
 using MobileCrm.Data.Logging.Usage;
 
@@ -97,7 +96,7 @@ namespace MobileCrm.UI.Controllers
 				}
 				else
 				{
-					this.ExecuteAction(DocumentAction.Empty);
+					this.ExecuteAction(DocumentAction.Clear);
 					if (!this.IsAttachmentEditable)
 					{
 						forceDisplayAsImage = true;
@@ -179,11 +178,11 @@ namespace MobileCrm.UI.Controllers
 		}
 		private bool CanCaptureInk()
 		{
-			if (((CommandsMask & DocumentAction.Ink) != 0) && (this.DocumentCommands != null))
+			if (((CommandsMask & DocumentAction.CaptureInk) != 0) && (this.DocumentCommands != null))
 			{
 				foreach (FormCommand command in this.DocumentCommands)
 				{
-					if (command.Param == (int)DocumentAction.Ink)
+					if (command.Param == (int)DocumentAction.CaptureInk)
 						return command.IsEnabled;
 				}
 			}
@@ -328,7 +327,7 @@ namespace MobileCrm.UI.Controllers
 				{
 					DocumentAction a = (DocumentAction)(1 << i);
 					// Non-editable attachments only get actions within the Viewer group.
-					if (isEditable || (a & DocumentAction.Viewer) != 0)
+					if (isEditable || (a & DocumentAction.View) != 0)
 					{
 						if ((a & DocumentAction.NotCompatible) == 0 && (a & DocumentAction.Obsolete) == 0)
 						{

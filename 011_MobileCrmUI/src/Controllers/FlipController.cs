@@ -19,7 +19,7 @@ namespace MobileCrm.UI.Controllers
 		/// Returns null when the flip mode disables every extra view or none of them can be built,
 		/// so the caller keeps the plain list.
 		/// </summary>
-		public static FlipController TryCreate(IForm form, BaseEntityList list, string name, string label)
+		public static FlipController TryCreate(IForm form, BaseEntityList list, string name = null, string label = null)
 		{
 			EntityMap map = null;
 			DynamicEntityChart chart = null;

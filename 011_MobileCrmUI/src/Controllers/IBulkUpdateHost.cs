@@ -3,7 +3,6 @@ using Renvaren.Controls.OutlookControls;
 using Renvaren.Data;
 using Renvaren.Drawing;
 using Renvaren.UI;
-using Renvaren.Logging;
 using MobileCrm.Data;
 
 namespace MobileCrm.UI.Controllers

@@ -4,7 +4,6 @@ namespace MobileCrm.UI.Controllers
     using Data.WebService;
     using MobileCrm.UI;
     using Renvaren.UI;
-    using Renvaren.UI.MonoDroid;
     using System;
     using System.Collections.Generic;
     using System.Linq;

@@ -52,7 +52,7 @@ namespace MobileCrm.UI.Controllers
 		/// </summary>
 		public override void Initialize(string configuration)
 		{
-			DocumentAction cmdMask = DocumentAction.TakeNewPicture;
+			DocumentAction cmdMask = DocumentAction.CapturePhoto;
 
 			string s;
 			if (!string.IsNullOrEmpty(configuration))

@@ -5,7 +5,6 @@ using System.Linq;
 using Renvaren.UI;
 using MobileCrm.Data;
 using MobileCrm.Data.WebService;
-using MobileCrm.Resources;
 
 namespace MobileCrm.UI.Controllers
 {

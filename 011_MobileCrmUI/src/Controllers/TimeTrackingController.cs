@@ -1,7 +1,6 @@
 using System;
 using System.Linq;
 using MobileCrm.Data;
-using MobileCrm.Resources;
 using Renvaren.UI;
 
 namespace MobileCrm.UI.Controllers

@@ -168,7 +168,7 @@ namespace MobileCrm.UI.Controllers
 		{
 		}
 
-		public virtual bool IsVisible { get { return true; } }
+		public virtual bool IsVisible { get { return true; } set { } }
 
 		protected virtual void Load(DynamicEntity entity)
 		{

@@ -3,9 +3,6 @@ using MobileCrm;
 using MobileCrm.Data;
 using Renvaren.UI;
 using Renvaren.Controls.CommonControls;
-using Renvaren.Controls.QrCode;
-using Renvaren.QrCode;
-using MobileCrm.Actions;
 using MobileCrm.Data.Online;
 
 namespace MobileCrm.UI.Controllers

@@ -1,23 +1,15 @@
-extern alias BaseActivity;
 
 using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.IO;
 using Renvaren.UI;
-using BaseActivity.Renvaren.Controls.Bridge;
 using GML = MobileCrm.Data.FetchXml;
 using System.Globalization;
 using MobileCrm.Data;
-using GD = MobileCrm.Data.FetchXml.Document;
-using LogicalOp = MobileCrm.Data.FetchXml.LogicalOperator;
-using OnlineOp = MobileCrm.Data.FetchXml.ConditionalOperator;
-using FilterOp = MobileCrm.Data.FetchXml.FilterOperator;
 using System.Collections;
 using MobileCrm.Data.Online;
-using GSD = MobileCrm.Data.Schema.Document;
 using MobileCrm.Data.WebService;
-using Renvaren.Globalization;
 
 namespace MobileCrm.UI.Controllers
 {

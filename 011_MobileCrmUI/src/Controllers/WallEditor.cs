@@ -1,8 +1,6 @@
 using MobileCrm.Data;
 using MobileCrm.Data.Online;
 using MobileCrm.UI.Controllers;
-using Renvaren.Graphics;
-using Renvaren.Graphics.Imaging;
 using Renvaren.UI;
 using System;
 using System.IO;

@@ -6,8 +6,6 @@ using MobileCrm.Data.Online;
 using System.Collections.Generic;
 using System.IO;
 using System.Collections;
-using Renvaren.Graphics.Imaging;
-using Renvaren.Graphics;
 
 namespace MobileCrm.UI.Controllers
 {

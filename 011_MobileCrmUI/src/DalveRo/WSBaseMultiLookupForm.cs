@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Linq;
 using MobileCrm.Data;
 using MobileCrm.UI.Controllers;
-using Renvaren.ObjectModel;
 using Renvaren.UI;
 
 namespace MobileCrm.UI.DalveRo

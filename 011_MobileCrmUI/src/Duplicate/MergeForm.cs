@@ -10,7 +10,6 @@ using MobileCrm.Data.Online;
 using MobileCrm.Data.FetchXml;
 
 using Renvaren.UI;
-using Keys = Renvaren.UI.AlphaWindow.Keys;
 
 
 namespace MobileCrm.UI.Duplicate
@@ -271,7 +270,7 @@ namespace MobileCrm.UI.Duplicate
 				CrmType pt = pl.Type;
 				// Read-only, collection and image properties, and system audit fields, are never
 				// offered for merging.
-				if (pt != CrmType.EnumReadOnly && pt != CrmType.DateReadOnly && pt != CrmType.EntityCollection && pt != CrmType.Image && !Metadata.IsSystemAuditField(name))
+				if (pt != CrmType.Picklist && pt != CrmType.DateTime && pt != CrmType.EntityCollection && pt != CrmType.Image && !Metadata.IsSystemAuditField(name))
 				{
 					BindingListEx<object> values = new BindingListEx<object>();
 

@@ -499,7 +499,7 @@ namespace MobileCrm.UI.FilterEditor
 			{
 				// Guid fields get no equality operators.
 				if (tp != typeof(Guid)) AddOps(ops, Operators.EqualityOps);
-				if (crmTp == CrmType.Money || crmTp == CrmType.Number 
+				if (crmTp == CrmType.Money || crmTp == CrmType.Integer 
 					|| crmTp == CrmType.Float || crmTp == CrmType.Decimal)
 				{
 					AddOps(ops, ConditionOperator.Between, ConditionOperator.NotBetween);

@@ -90,7 +90,7 @@ namespace MobileCrm.UI.FilterEditor
 		{
 			get
 			{
-				return MobileCrm.UI.Localization.Get("Operator", this.Operator);
+				return MobileCrm.Localization.Get("Operator", this.Operator);
 			}
 		}
 

@@ -218,7 +218,7 @@ namespace MobileCrm.UI.FilterEditor
 				order.Property = meta;
 				// Picking a new sort field resets the direction: date and number fields sort
 				// descending, all others ascending.
-				order.IsDescending = meta.Type == CrmType.DateTimeType || meta.Type == CrmType.NumberType;
+				order.IsDescending = meta.Type == CrmType.DateTime || meta.Type == CrmType.Integer;
 			}
 			Reload (eg);
 			IsDirty = true;

@@ -3,7 +3,6 @@ using System.Collections;
 using System.Collections.Generic;
 using System.Linq;
 using MobileCrm.Data.FetchXml;
-using MobileCrm.XRM;
 
 namespace MobileCrm.UI.FilterEditor
 {
@@ -41,7 +40,7 @@ namespace MobileCrm.UI.FilterEditor
 			Link = new EntityLink
 			{
 				Entity = meta,
-				DisplayName = MobileCrm.UI.Localization.Get(meta.Name)
+				DisplayName = MobileCrm.Localization.Get(meta.Name)
 			};
 			var m = meta.PrimaryField ?? meta.PrimaryKey;
 			this.SortDescriptor = new SortDescriptor { Property = m };
@@ -132,7 +131,7 @@ namespace MobileCrm.UI.FilterEditor
 					if (sort.IsDescending)
 						result += " ▼";
 					else result += " ▲";
-					result += MobileCrm.UI.Localization.Get(sort.Property.Entity.Name, sort.Property.Name);
+					result += MobileCrm.Localization.Get(sort.Property.Entity.Name, sort.Property.Name);
 				}
 
 				if (!string.IsNullOrEmpty(Alias))
@@ -211,10 +210,10 @@ namespace MobileCrm.UI.FilterEditor
 						//valid reference
 						if (primaryMeta != null)
 						{
-							string label = MobileCrm.UI.Localization.Get(meta.Name, prop.Name);
+							string label = MobileCrm.Localization.Get(meta.Name, prop.Name);
 							// The target entity is named only when a lookup has several targets.
 							if (prop.Targets.Length > 1)
-								label += " (" + MobileCrm.UI.Localization.Get(primaryMeta.Name) + ")";
+								label += " (" + MobileCrm.Localization.Get(primaryMeta.Name) + ")";
 
 							var el = new EntityLink
 							{
@@ -236,8 +235,8 @@ namespace MobileCrm.UI.FilterEditor
 				{
 					if (prop.Targets != null && prop.Targets.Contains(meta.Name))
 					{
-						string label = MobileCrm.UI.Localization.GetPlural(child.Name) +
-							" (" + MobileCrm.UI.Localization.Get(child.Name, prop.Name) + ")";
+						string label = MobileCrm.Localization.GetPlural(child.Name) +
+							" (" + MobileCrm.Localization.Get(child.Name, prop.Name) + ")";
 						var el = new EntityLink
 						{
 							Entity = child,
@@ -257,8 +256,8 @@ namespace MobileCrm.UI.FilterEditor
 			{
 
 				var found = me.Properties.FirstOrDefault(p => p.Name == "activityid");
-				string label = MobileCrm.UI.Localization.GetPlural(me.Name) +
-				               " (" + MobileCrm.UI.Localization.Get(me.Name, found.Name) + ")";
+				string label = MobileCrm.Localization.GetPlural(me.Name) +
+				               " (" + MobileCrm.Localization.Get(me.Name, found.Name) + ")";
 				var el = new EntityLink
 				{
 					Entity = me,
@@ -326,7 +325,7 @@ namespace MobileCrm.UI.FilterEditor
 			var localList = new List<ConditionProperty>();
 			foreach (var m in parent.Meta.Properties)
 			{
-				if (m.Type != MobileCrm.Data.CrmType.File)
+				if (m.Type != CrmType.File)
 					localList.Add(new ConditionProperty(m, parent, linked));
 			}
 

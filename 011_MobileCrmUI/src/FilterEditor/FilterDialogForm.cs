@@ -6,9 +6,6 @@ using System.Linq;
 using Renvaren.UI;
 using Renvaren.Common;
 using System.Threading;
-using MobileCrm.UI.HelpAndHints;
-using MobileCrm.UI.Fields;
-using MobileCrm.UI.Resources;
 using System.Collections;
 
 namespace MobileCrm.UI.FilterEditor
@@ -598,7 +595,7 @@ namespace MobileCrm.UI.FilterEditor
             {
                 return CreateLookupItem(view, descMeta == null ? null : descMeta.Targets, isNullable, false, null);
             }
-            if (descMeta != null && descMeta.Type == CrmType.Partylist)
+            if (descMeta != null && descMeta.Type == CrmType.PartyList)
             {
                 return CreateLookupItem(view, descMeta.Targets, isNullable, descMeta.IsMultiParty, "activityparty");
             }

@@ -3,7 +3,6 @@ using System.ComponentModel;
 using System.Linq;
 using MobileCrm.Data;
 using MobileCrm.Data.FetchXml;
-using MobileCrm.Data.Localization;
 using MobileCrm.Data.Logging.Usage;
 using MobileCrm.Data.Online;
 using Renvaren.UI;

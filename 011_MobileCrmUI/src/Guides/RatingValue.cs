@@ -1,7 +1,5 @@
-using Renvaren.Logging;
 using Renvaren.UI;
 using MobileCrm.Data;
-using Renvaren.Printing;
 
 namespace MobileCrm.UI.Guides
 {

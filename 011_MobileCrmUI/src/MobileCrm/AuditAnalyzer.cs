@@ -2,7 +2,7 @@ using MobileCrm.Data;
 using MobileCrm.Data.FetchXml;
 using MobileCrm.Data.Online;
 using MobileCrm.UI;
-using MobileCrm.UI.MapController;
+using static MobileCrm.UI.MapController;
 using Renvaren.Data;
 using Renvaren.UI;
 using System;

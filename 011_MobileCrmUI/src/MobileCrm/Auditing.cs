@@ -11,7 +11,6 @@ using MobileCrm.Data;
 
 using Renvaren.Data;
 using Renvaren.UI;
-using Renvaren.UI.MonoDroid;
 
 using MobileCrm.Data.Logging.Usage;
 using MobileCrm.Data.Synchronization;

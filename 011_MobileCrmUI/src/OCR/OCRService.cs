@@ -123,13 +123,13 @@ namespace MobileCrm.UI.OCR
             switch (action)
             {
                 case 0:
-                    _documentService.ExecuteAction(DocumentAction.TakePhoto);
+                    _documentService.ExecuteAction(DocumentAction.CapturePhoto);
                     break;
                 case 1:
-                    _documentService.ExecuteAction(DocumentAction.SelectImage);
+                    _documentService.ExecuteAction(DocumentAction.SelectPhoto);
                     break;
                 case 2:
-                    _documentService.ExecuteAction(DocumentAction.LastPhotoTaken);
+                    _documentService.ExecuteAction(DocumentAction.UseLastPhotoTaken);
                     break;
             }
         }

@@ -1,4 +1,3 @@
-using Renvaren.UI.MVC;
 using System;
 using System.Collections.Generic;
 using Renvaren.UI;

@@ -1,6 +1,5 @@
 using MobileCrm.Data;
 using MobileCrm.UI.Workflow;
-using Renvaren.Controls.BusinessList;
 using System.Collections.Generic;
 
 namespace MobileCrm.UI.ProcessFlow
@@ -69,7 +68,7 @@ namespace MobileCrm.UI.ProcessFlow
 			// a list of options.
 			foreach (ExpressionTypeStep currentStep in Right)
 			{
-				var conditionStep = new ConditionStep();
+				var conditionStep = new MobileCrm.UI.Workflow.ConditionStep();
 				conditionStep.SerializedOperator = WorkflowTranslator.GetOperator(ConditionOperatoroperator);
 				conditionStep.SerializedVariable = (Left as Variable).GetValue(false);
 				Variable currentVariable;

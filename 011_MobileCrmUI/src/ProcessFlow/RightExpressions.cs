@@ -1,6 +1,5 @@
 using MobileCrm.Data;
 using MobileCrm.UI.Workflow;
-using Renvaren.Controls.BusinessList;
 using System;
 
 namespace MobileCrm.UI.ProcessFlow
@@ -20,7 +19,7 @@ namespace MobileCrm.UI.ProcessFlow
 		/// </summary>
 		public override object Execute(MobileCrm.UI.Workflow.ExecutionContext context)
 		{
-			var conditionStep = new ConditionStep();
+			var conditionStep = new MobileCrm.UI.Workflow.ConditionStep();
 			conditionStep.SerializedOperator = WorkflowTranslator.GetOperator(ConditionOperatoroperator);
 			conditionStep.SerializedVariable = Operand.GetValue();
 			return conditionStep.Execute(context);

@@ -94,13 +94,13 @@ namespace MobileCrm.UI.ProcessFlow
                 case 10: //CrmMoney
                     return CrmType.Money;
                 case 12: //CrmOption
-                    return CrmType.Option;
+                    return CrmType.Picklist;
                 case 13: //CrmOwner
                     return CrmType.Owner;
                 case 14: //CrmString
                     return CrmType.String;
                 case 15: //CrmUniqueIdentifier
-                    return CrmType.Guid;
+                    return CrmType.UniqueIdentifier;
                
                 default:
                     // The index string is passed as the parameter name, so it appears in the

@@ -162,6 +162,14 @@ namespace MobileCrm.UI.Questionnaire
         {
         }
 
+        /// <summary>
+        /// Marks a copy as not yet stored, so saving creates a record.
+        /// </summary>
+        public void MarkNew()
+        {
+            IsNew = true;
+        }
+
         public T CreateQuestionnaireEntity<T>() where T : BaseQuestionnaireEntity, new()
         {
             return new T();
@@ -204,7 +212,7 @@ namespace MobileCrm.UI.Questionnaire
         }
 
         // localization table local caching
-        private Dictionary<string /*langID*/, Dictionary<string /*locID*/, string /*value*/>> m_locTable;
+        protected Dictionary<string /*langID*/, Dictionary<string /*locID*/, string /*value*/>> m_locTable;
 
         /// <summary>
         /// A "v1" table has four header lines before the first language group.

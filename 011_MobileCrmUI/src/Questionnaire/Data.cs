@@ -1,20 +1,10 @@
 using System;
 using System.Collections.Generic;
 
-using Renvaren.DiagramControl.DataSource;
-using Renvaren.FormDesigner;
-using Renvaren.Logging;
-using Renvaren.Questionnaire;
-using Renvaren.Questionnaire.FormDesigner;
 using Renvaren.UI;
-using Renvaren.UI.ControlTemplateBindings;
-using Renvaren.Json;
-using Signature = Renvaren.Questionnaire.Signature;
 using MobileCrm.Data;
 using Renvaren;
 using Renvaren.Drawing;
-using Renvaren.ColorCodes;
-using Renvaren.Printing;
 
 namespace MobileCrm.UI.Questionnaire
 {

@@ -1,10 +1,7 @@
 using System;
-using Renvaren.Controls.SimpleTypeEditors;
-using Renvaren.Graphics.Drawing;
 using MobileCrm.Data;
 using System.Text.Json.Nodes;
 using Renvaren.Data;
-using Renvaren.Logging;
 
 namespace MobileCrm.UI.Questionnaire {
     public static class JsonHelper {

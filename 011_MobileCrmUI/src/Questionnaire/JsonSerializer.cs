@@ -332,7 +332,7 @@ namespace MobileCrm.UI.Questionnaire
 			var qType = q.Type;
 			if (jsonVal != null)
 			{
-				if ((qType == CrmType.LongString) && (jsonVal.JsonType == JsonType.String))
+				if ((qType == CrmType.Memo) && (jsonVal.JsonType == JsonType.String))
 					return (string)jsonVal;
 
 				if ((qType == CrmType.Boolean) && (jsonVal.JsonType == JsonType.Number))
@@ -574,7 +574,7 @@ namespace MobileCrm.UI.Questionnaire
 				// skipped when default answers are excluded.
 				isDefault = q.Value.Equals(q.DefaultValue);
 
-				if (q.Type == CrmType.LongString)
+				if (q.Type == CrmType.Memo)
 				{
 					return new JsonPrimitive(q.SerializedValue);
 				}

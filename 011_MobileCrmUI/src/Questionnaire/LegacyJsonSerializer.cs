@@ -111,7 +111,7 @@ namespace MobileCrm.UI.Questionnaire
         {
             if (!fieldName.StartsWith("renvaren_", StringComparison.InvariantCulture))
                 return fieldName;
-            return fieldName.Substring(6);
+            return fieldName.Substring("renvaren_".Length);
         }
 
         /// <summary>

@@ -4,19 +4,13 @@ using System.Linq;
 using System.Text.Json;
 
 using MobileCrm.Controllers;
-using Renvaren.Controllers;
 using Renvaren.Controls;
 using Renvaren.Common;
-using Renvaren.Email;
-using Renvaren.ModelBasedMessaging;
 
 using Renvaren.UI;
 using MobileCrm.UI.Controllers;
 using MobileCrm.Data;
-using MobileCrm.Data.Metadata;
-using MobileCrm.Data.Objects;
 using MobileCrm.Data.WebService.Salesforce;
-using MobileCrm.Data.WebService.Salesforce.SalesforceService;
 
 using System.Data;
 using System.IO;

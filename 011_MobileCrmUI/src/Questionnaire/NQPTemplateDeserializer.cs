@@ -163,23 +163,23 @@ namespace MobileCrm.UI.Questionnaire
             switch (typeObj as string)
             {
                 case "shortText":
-                    question.TrySetValue("renvaren_kind", CrmType.NVarchar);
+                    question.TrySetValue("renvaren_kind", CrmType.String);
                     question.TrySetValue("renvaren_displayformat", CrmDisplayFormat.Static);
                     break;
                 case "longText":
-                    question.TrySetValue("renvaren_kind", CrmType.NVarchar);
+                    question.TrySetValue("renvaren_kind", CrmType.String);
                     question.TrySetValue("renvaren_displayformat", CrmDisplayFormat.Multiline);
                     break;
                 case "email":
-                    question.TrySetValue("renvaren_kind", CrmType.NVarchar);
+                    question.TrySetValue("renvaren_kind", CrmType.String);
                     question.TrySetValue("renvaren_displayformat", CrmDisplayFormat.EmailAddressHyperlink);
                     break;
                 case "url":
-                    question.TrySetValue("renvaren_kind", CrmType.NVarchar);
+                    question.TrySetValue("renvaren_kind", CrmType.String);
                     question.TrySetValue("renvaren_displayformat", CrmDisplayFormat.WebsiteHyperlink);
                     break;
                 case "singleSelect":
-                    question.TrySetValue("renvaren_kind", CrmType.NVarchar);                 // displayformat dropdownlist
+                    question.TrySetValue("renvaren_kind", CrmType.String);                 // displayformat dropdownlist
                     CrmDisplayFormat displayFormatSingle = CrmDisplayFormat.StaticList;
                     if (item.TryGetValue("allowCustom", out var allowCustomForSingle)
                         && allowCustomForSingle is bool bAllowCustomForSingle && bAllowCustomForSingle)
@@ -193,7 +193,7 @@ namespace MobileCrm.UI.Questionnaire
                         question.TrySetValue("renvaren_options", labelsSingle);
                     break;
                 case "multiSelect":
-                    question.TrySetValue("renvaren_kind", CrmType.NVarchar);                 // displayformat checklistbox
+                    question.TrySetValue("renvaren_kind", CrmType.String);                 // displayformat checklistbox
                     CrmDisplayFormat displayFormatMulti = CrmDisplayFormat.StaticCheckListBox;
                     if (item.TryGetValue("allowCustom", out var allowCustom)
                         && allowCustom is bool bAllowCustom && bAllowCustom)
@@ -206,13 +206,13 @@ namespace MobileCrm.UI.Questionnaire
                         question.TrySetValue("renvaren_options", labelsMulti);
                     break;
                 case "yesNo":
-                    question.TrySetValue("renvaren_kind", CrmType.Bit);
+                    question.TrySetValue("renvaren_kind", CrmType.Boolean);
                     var labelsYesNo = SerializeYesNoOptionsToLegacy(item);
                     if (labelsYesNo != null)
                         question.TrySetValue("renvaren_options", labelsYesNo);
                     break;
                 case "wholeNumber":
-                    question.TrySetValue("renvaren_kind", CrmType.Int);
+                    question.TrySetValue("renvaren_kind", CrmType.Integer);
                     break;
                 case "decimalNumber":
                     question.TrySetValue("renvaren_kind", CrmType.Decimal);
@@ -244,7 +244,7 @@ namespace MobileCrm.UI.Questionnaire
                     question.TrySetValue("renvaren_displayformat", CrmDisplayFormat.DateAndTime);
                     break;
                 case "optionSet":
-                    question.TrySetValue("renvaren_kind", CrmType.Byte);
+                    question.TrySetValue("renvaren_kind", CrmType.Integer);
                     var options = SerializeOptionSetOptionsToLegacy(item);
                     if (options != null)
                         question.TrySetValue("renvaren_options", options);
@@ -253,14 +253,14 @@ namespace MobileCrm.UI.Questionnaire
                     question.TrySetValue("renvaren_kind", CrmType.UniqueIdentifier);
                     break;
                 case "signature":
-                    question.TrySetValue("renvaren_kind", CrmType.Blob);
+                    question.TrySetValue("renvaren_kind", CrmType.Binary);
                     string signatureEntity = GetProperty<string>(item, "storageEntity") ?? string.Empty;
                     var sigOptions = SerializeSignatureOptionsToLegacy(item, signatureEntity);
                     if (sigOptions != null)
                         question.TrySetValue("renvaren_options", sigOptions);
                     break;
                 case "imageMedia":
-                    question.TrySetValue("renvaren_kind", CrmType.Blob);
+                    question.TrySetValue("renvaren_kind", CrmType.Binary);
                     string storageEntity = GetProperty<string>(item, "storageEntity") ?? string.Empty;
                     var options2 = SerializeImageOptionsToLegacy(item, storageEntity);
                     if (options2 != null)

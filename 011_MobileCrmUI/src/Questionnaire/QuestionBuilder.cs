@@ -85,7 +85,7 @@ namespace MobileCrm.UI.Questionnaire
 			}
 			else if (meta.IsSeparator)
 			{
-				if (meta.Type == CrmType.Reference)
+				if (meta.Type == CrmType.Lookup)
 				{
 					IDetailItemLink it = view.CreateItem<IDetailItemLink>();
 					// A reference-typed separator becomes a clickable static link; Options holds
@@ -107,7 +107,7 @@ namespace MobileCrm.UI.Questionnaire
 				combo.ListDataSource = CreatePropertyComboItems(meta, isNullable, null, true);
 				item = combo;
 			}
-			else if (meta.Type == CrmType.Reference)
+			else if (meta.Type == CrmType.Lookup)
 			{
 				string options = meta.Options;
 				IDetailItemLink link = view.CreateItem<IDetailItemLink>();
@@ -167,7 +167,7 @@ namespace MobileCrm.UI.Questionnaire
 				}
 				item = tb;
 			}
-			else if (meta.Type == CrmType.Bool)
+			else if (meta.Type == CrmType.Boolean)
 			{
 				IDetailItemCheckBox cb = view.CreateItem<IDetailItemCheckBox>();
 				// The defaults give the unchecked caption at index 0 and the checked one at index

@@ -1826,7 +1826,7 @@ namespace MobileCrm.UI.Questionnaire
                 vars.Add("Command", new CommandVariable());
                 vars.Add("ChangedItem", new SimpleVariable("ChangedItem", string.Empty));
                 vars.Add("IsLoaded", new SimpleVariable("IsLoaded", IsLoaded));
-                vars.Add("Caption", new WrappedVariable("Caption", CrmType.Nvarchar, this, a => ((QuestionController)a).Form.Caption,
+                vars.Add("Caption", new WrappedVariable("Caption", CrmType.String, this, a => ((QuestionController)a).Form.Caption,
                     (a, b) => ((QuestionController)a).Form.Caption = (string)b));
             }
         }

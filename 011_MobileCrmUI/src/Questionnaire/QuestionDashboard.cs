@@ -7,7 +7,6 @@ using Renvaren.UI;
 
 using MobileCrm.Data;
 using MobileCrm.Data.FetchXml;
-using MobileCrm.Data.Metadata;
 using Filter = MobileCrm.Data.FetchXml.Filter;
 using Attribute = MobileCrm.Data.FetchXml.Attribute;
 
@@ -384,7 +383,7 @@ namespace MobileCrm.UI.Questionnaire
 					// list, this count still refers to the old list's length.
 					int count = counts.Count;
 					// split to individual answers
-					if (qtype == CrmType.StringValue && 
+					if (qtype == CrmType.String && 
 						(question.Format == CrmDisplayFormat.MultiSelectPicklist || 
 						question.Format == CrmDisplayFormat.MultiSelectCombo))
 					{
@@ -392,12 +391,12 @@ namespace MobileCrm.UI.Questionnaire
 					}
 
 					// add anwers which are not in results yet
-					if ((qtype == CrmType.StringValue && MetaProperty.IsStringListFormat(question.Format)) ||
-						(qtype == CrmType.BoolValue) || qtype == CrmType.StateValue || qtype == CrmType.PicklistValue)
+					if ((qtype == CrmType.String && MetaProperty.IsStringListFormat(question.Format)) ||
+						(qtype == CrmType.Boolean) || qtype == CrmType.State || qtype == CrmType.Picklist)
 					{
-						string extra = qtype == CrmType.BoolValue ? "0;@Setup.Off;1;@Setup.On" : null;
+						string extra = qtype == CrmType.Boolean ? "0;@Setup.Off;1;@Setup.On" : null;
 						var result = QuestionBuilder.CreatePropertyComboItems(question, false,
-											extra, qtype != CrmType.StringValue);
+											extra, qtype != CrmType.String);
 
 						var ids = new HashSet<object>();
 						for (int i = 0; i < counts.Count; i++)
@@ -496,7 +495,7 @@ namespace MobileCrm.UI.Questionnaire
 			foreach (var stat in stats.Values.OrderBy(s => s.Index).ToList())
 			{
 				bool showList = false;
-				if (stat.Type == CrmType.StringValue &&
+				if (stat.Type == CrmType.String &&
 					!MetaProperty.IsStringListFormat(stat.Format))
 				{
 					showList = true;

@@ -1,12 +1,12 @@
 using System;
 using System.Collections.Generic;
 using System.Globalization;
+using System.Linq;
 using MobileCrm.Data;
-using MobileCrm.Data.Metadata;
 
 namespace MobileCrm.UI.Questionnaire
 {
-    public class QuestionGroup : DynamicEntity
+    public class QuestionGroup : BaseQuestionnaireEntity
     {
         public QuestionGroup()
             : base("renvaren_questiongroup")
@@ -14,7 +14,25 @@ namespace MobileCrm.UI.Questionnaire
             CanBeSerialized = true;
         }
 
-        public QuestionGroup Clone(int newGroupIndex)
+        /// <summary>
+        /// Properties a group created from a template takes from the template.
+        /// </summary>
+        public static readonly string[] DependentProperties = { "renvaren_label", "renvaren_description", "renvaren_repeatconfig", "renvaren_rules" };
+
+        protected override bool IsOwnProperty(string name)
+        {
+            return !DependentProperties.Contains(name);
+        }
+
+        /// <summary>
+        /// The label (from the template when not set here), else the name.
+        /// </summary>
+        public string DisplayName
+        {
+            get { var label = GetQuestionProperty<string>("renvaren_label"); return string.IsNullOrEmpty(label) ? Name : label; }
+        }
+
+        public QuestionGroup Clone(int newGroupIndex, bool canBeSerialized = true)
         {
             // The copy gets a new id and is marked new, so saving it creates a record rather than
             // overwriting the source.
@@ -27,11 +45,12 @@ namespace MobileCrm.UI.Questionnaire
             // when the new index differs.
             gr.RepeatIndex = newGroupIndex;
             gr.IsDirty = true;
-            gr.CanBeSerialized = this.CanBeSerialized;
+            gr.CanBeSerialized = this.CanBeSerialized && canBeSerialized;
+            gr.TemplateEntity = TemplateEntity;
             return gr;
         }
 
-        public string Name
+        public override string Name
         {
             get { return (string)this[this.Meta.PrimaryFieldName]; }
             set { this[this.Meta.PrimaryFieldName] = value; }
@@ -92,7 +111,7 @@ namespace MobileCrm.UI.Questionnaire
             }
         }
 
-        public string Description
+        public override string Description
         {
             get { return (string)this["renvaren_description"]; }
             set { this["renvaren_description"] = value; }
@@ -148,6 +167,22 @@ namespace MobileCrm.UI.Questionnaire
         {
             get { return TryGetValue<IReference>("renvaren_templategroupid"); }
             set { TrySetValue("renvaren_templategroupid", value); }
+        }
+
+        /// <summary>
+        /// The template group this group was created from.
+        /// </summary>
+        public IReference TemplateGroupId
+        {
+            get { return TemplateGroup; }
+        }
+
+        /// <summary>
+        /// The name without the "#nnn" suffix of repeated instances, shared by all of them.
+        /// </summary>
+        public string TemplateName
+        {
+            get { int index; return QuestionBuilder.StripDuplicateGroupName(Name, out index); }
         }
 
         private int GetIntRepeatConfig(string name)

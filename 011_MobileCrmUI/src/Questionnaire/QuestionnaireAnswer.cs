@@ -1,3 +1,4 @@
+using System.Linq;
 using MobileCrm.Data;
 
 namespace MobileCrm.UI.Questionnaire

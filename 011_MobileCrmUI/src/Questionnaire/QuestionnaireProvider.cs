@@ -4,14 +4,13 @@ using System.IO.Compression;
 using System.Text;
 using System.Linq;
 using MobileCrm.Data;
-using MobileCrm.Data.Metadata;
 using System.Collections.ObjectModel;
 using System.Collections.Generic;
 using System.Globalization;
 
 namespace MobileCrm.UI.Questionnaire
 {
-    public class Questionnaire : MobileCrm.Data.DynamicEntity
+    public class Questionnaire : BaseQuestionnaireEntity
     {
         public const string LogicalName = "renvaren_questionnaire";
 
@@ -68,7 +67,13 @@ namespace MobileCrm.UI.Questionnaire
             }
         }
 
-        public string Description
+        public override string Name
+        {
+            get { return (string)this[this.Meta.PrimaryFieldName]; }
+            set { this[this.Meta.PrimaryFieldName] = value; }
+        }
+
+        public override string Description
         {
             get { return (string)this["renvaren_description"]; }
             set { this["renvaren_description"] = value; }
@@ -96,6 +101,106 @@ namespace MobileCrm.UI.Questionnaire
             // A missing or null completion value counts as 0, which is not completed.
             get { return TryGetValue<int?>(CompletionField) ?? 0; }
             set { TrySetValue(CompletionField, value); }
+        }
+
+        public IReference TemplateId => Template;
+
+        /// <summary>
+        /// The answer record the questionnaire is stored in, when it was loaded from one.
+        /// </summary>
+        public QuestionnaireAnswer AnswerEntity { get; set; }
+
+        public int? Duration
+        {
+            get { return TryGetValue<int?>("renvaren_duration"); }
+            set { TrySetValue("renvaren_duration", value); }
+        }
+
+        /// <summary>
+        /// Scoring is on when the questionnaire entity has a score field.
+        /// </summary>
+        public bool ScoringEnabled => Meta["renvaren_score"] != null;
+
+        public decimal? Score
+        {
+            get { return TryGetValue<decimal?>("renvaren_score"); }
+            set { TrySetValue("renvaren_score", value); }
+        }
+
+        public string Result
+        {
+            get { return TryGetValue<string>("renvaren_result"); }
+            set { TrySetValue("renvaren_result", value); }
+        }
+
+        /// <summary>
+        /// The questionnaire's own feature version, else its loaded template's.
+        /// </summary>
+        public int FeatureVersion
+        {
+            get { return TryGetValue<int?>("renvaren_featureversion") ?? (TemplateEntity as Questionnaire)?.FeatureVersion ?? 0; }
+        }
+
+        /// <summary>
+        /// Static (template) images are copied into the questionnaire, so the template need not be loaded for them.
+        /// </summary>
+        public bool CopyStaticImages
+        {
+            get { return GetQuestionProperty<bool?>("renvaren_copystaticimages") ?? false; }
+        }
+
+        /// <summary>
+        /// The report stored with the questionnaire (or its template) for automatic reporting.
+        /// </summary>
+        public string AutoReport
+        {
+            get { return GetQuestionProperty<string>("renvaren_autoreport"); }
+        }
+
+        private string m_languageId;
+        /// <summary>
+        /// The language localized texts are taken in; the application's language unless set.
+        /// </summary>
+        public string LanguageID
+        {
+            get { return m_languageId ?? MobileCrm.Localization.LangId; }
+            set { m_languageId = value; }
+        }
+
+        /// <summary>
+        /// Languages of the localization table, without the "custom" fallback group.
+        /// </summary>
+        public string[] AvailableLocalizations
+        {
+            get
+            {
+                GetLocalizedString(null, null);
+                return m_locTable.Keys.Where(k => k != "custom" && k.Length > 0).ToArray();
+            }
+        }
+
+        /// <summary>
+        /// The regarding record of a questionnaire or of a questionnaire answer record.
+        /// </summary>
+        public static IReference GetRegardingId(DynamicEntity entity)
+        {
+            if (entity is Questionnaire q)
+                return q.RegardingId;
+            return entity != null && entity.EntityName == "renvaren_questionnaireanswer" ? QuestionnaireAnswer.TryGetRegardingId(entity) : null;
+        }
+
+        /// <summary>
+        /// Links the groups and questions of a questionnaire to the template's by template name.
+        /// </summary>
+        public static void AssignTemplatesToQuestions(Questionnaire questionnaire, Questionnaire template)
+        {
+            questionnaire.TemplateEntity = template;
+            var groups = template.Groups.Cast<QuestionGroup>().ToList();
+            foreach (QuestionGroup g in questionnaire.Groups)
+                g.TemplateEntity = groups.FirstOrDefault(t => t.Name == g.TemplateName);
+            var questions = template.Questions.Cast<Question>().ToList();
+            foreach (Question q in questionnaire.Questions)
+                q.TemplateEntity = questions.FirstOrDefault(t => t.Name == q.TemplateName);
         }
 
         public event EventHandler<QuestionChangedEventArgs> QuestionChanged;
@@ -220,7 +325,7 @@ namespace MobileCrm.UI.Questionnaire
                 object a;
                 // Only format version "1" is accepted; any other value, or a missing one, throws.
                 // The cast requires the version to be a JSON string.
-                if (dict.TryGetValue("formatversion", out a) && "1".Equals((string)a, StringComparison.InvariantCultureIgnoreCase))
+                if (dict.TryGetValue("formatversion", out a) && "1".Equals(Convert.ToString(a, System.Globalization.CultureInfo.InvariantCulture), StringComparison.InvariantCultureIgnoreCase))
                 {
                     if (dict.TryGetValue("groups", out a))
                     {
@@ -389,7 +494,7 @@ namespace MobileCrm.UI.Questionnaire
 
         static string TrimRenvarenPrefix(string fieldName)
         {
-            return fieldName.StartsWith("renvaren_", StringComparison.Ordinal) ? fieldName.Substring(6) : fieldName;
+            return fieldName.StartsWith("renvaren_", StringComparison.Ordinal) ? fieldName.Substring("renvaren_".Length) : fieldName;
         }
 
         static void DeserializeEntity(IDictionary<string, object> json, DynamicEntity target)

@@ -1,4 +1,3 @@
-using MobileCrm.UI.DetailView;
 using Renvaren.UI;
 using MobileCrm.Data;
 

@@ -67,9 +67,9 @@ namespace MobileCrm.UI.Questionnaire
                     }
 
                     TaggedImageAllowedActions allowedActions = TaggedImageAllowedActions.CropScale | TaggedImageAllowedActions.SelectColor;
-                    if ((m_question.AllowedDocActions & (int)DocumentAction.Camera) > 0)
+                    if ((m_question.AllowedDocActions & (int)DocumentAction.CapturePhoto) > 0)
                         allowedActions |= TaggedImageAllowedActions.CapturePhoto;
-                    if ((m_question.AllowedDocActions & (int)DocumentAction.Gallery) > 0)
+                    if ((m_question.AllowedDocActions & (int)DocumentAction.SelectPhoto) > 0)
                         allowedActions |= TaggedImageAllowedActions.SelectImage;
 
                     var strJson = new StringBuilder($"{{allowedActions: { (int)allowedActions }, pinMode: { (int)TaggedImagePinMode.CreateAndMove }, tagTemplates: [{string.Join(",", tagTemplates)}]");
@@ -431,7 +431,7 @@ namespace MobileCrm.UI.Questionnaire
                 {
                     string action = value as string;
                     if (action != null)
-                        ChangeImage("1".Equals(action) ? DocumentAction.Camera : DocumentAction.Gallery);
+                        ChangeImage("1".Equals(action) ? DocumentAction.CapturePhoto : DocumentAction.SelectPhoto);
                 }
             }
         }
@@ -528,7 +528,7 @@ namespace MobileCrm.UI.Questionnaire
         private int m_defaultAction;
         private bool m_bIsReadOnly;//flag not in use for this questionnaire
         IDocumentService m_docService = null;
-        DocumentAction m_emptyImageAction = DocumentAction.Camera;
+        DocumentAction m_emptyImageAction = DocumentAction.CapturePhoto;
         private List<PlacedTag> m_placedTags = null;
     }
     class PlacedTag

@@ -5,7 +5,6 @@ using System.Linq;
 using MobileCrm.Data;
 using MobileCrm.Data.FetchXml;
 using MobileCrm.Data.Online;
-using MobileCrm.UI.Utilities;
 using Renvaren.Common;
 using Renvaren.UI;
 
@@ -50,7 +49,7 @@ namespace MobileCrm.UI.Questionnaire
                 if (!QuestionController.IsItemEmpty(dvItem))
                 {
                     var model = FindQuestionNote(GetVisualQuestionAnchorNoteName(imageQuestion), imageQuestion);
-                    RunVisualQuestion(imageQuestion, dvItem, model != null ? DocumentAction.Hologram : default(DocumentAction), model);
+                    RunVisualQuestion(imageQuestion, dvItem, model != null ? DocumentAction.TagHolographicScene : default(DocumentAction), model);
                 }
             }
             else
@@ -62,17 +61,17 @@ namespace MobileCrm.UI.Questionnaire
                     int allowed = imageQuestion.AllowedDocActions;
                     var actions = new List<KeyValuePair<DocumentAction, string>>();
 
-                    if ((allowed & (int)DocumentAction.Capture) != 0)
+                    if ((allowed & (int)DocumentAction.CapturePhoto) != 0)
                     {
-                        actions.Add(new KeyValuePair<DocumentAction, string>(DocumentAction.Capture, "Cmd.CapturePhoto"));
+                        actions.Add(new KeyValuePair<DocumentAction, string>(DocumentAction.CapturePhoto, "Cmd.CapturePhoto"));
                     }
-                    if ((allowed & (int)DocumentAction.Pick) != 0)
+                    if ((allowed & (int)DocumentAction.SelectPhoto) != 0)
                     {
-                        actions.Add(new KeyValuePair<DocumentAction, string>(DocumentAction.Pick, "Cmd.SelectPhoto"));
+                        actions.Add(new KeyValuePair<DocumentAction, string>(DocumentAction.SelectPhoto, "Cmd.SelectPhoto"));
                     }
-                    if ((allowed & (int)DocumentAction.Hologram) != 0 && Platform.HasCapability(DeviceCapability.Holographic))
+                    if ((allowed & (int)DocumentAction.TagHolographicScene) != 0 && Platform.HasCapability(DeviceCapability.Holographic))
                     {
-                        actions.Add(new KeyValuePair<DocumentAction, string>(DocumentAction.Hologram, "Cmd.TagHolographicScene"));
+                        actions.Add(new KeyValuePair<DocumentAction, string>(DocumentAction.TagHolographicScene, "Cmd.TagHolographicScene"));
                     }
                     if (actions.Count > 1)
                     {
@@ -99,7 +98,7 @@ namespace MobileCrm.UI.Questionnaire
                         {
                             //Edit
                             var model = FindQuestionNote(GetVisualQuestionAnchorNoteName(imageQuestion),imageQuestion);
-                            RunVisualQuestion(imageQuestion, dvItem, model != null ? DocumentAction.Hologram : default(DocumentAction), model);
+                            RunVisualQuestion(imageQuestion, dvItem, model != null ? DocumentAction.TagHolographicScene : default(DocumentAction), model);
                         }
                     }, "Cmd.Action", "Cmd.Cancel", "Cmd.Edit", "Cmd.Delete");
                 }
@@ -135,7 +134,7 @@ namespace MobileCrm.UI.Questionnaire
             // Hologram mode waits for the questionnaire template to load before activating the
             // scene. An error is reported but activation still runs. If no scene service exists it
             // falls through to the end without showing any form.
-            if ((defAction & DocumentAction.Hologram) != 0)
+            if ((defAction & DocumentAction.TagHolographicScene) != 0)
             {
                 m_holoScene = Platform.GetService<IHolographicScene>();
                 if (m_holoScene != null)

@@ -17,6 +17,10 @@ namespace MobileCrm.UI.Report
 			m_entity = entity;
 		}
 
+		public EntityDataContext(DynamicEntity entity, RootDataContext globalContext) : this(entity)
+		{
+		}
+
 		public override object GetValue(string binding, bool asText, string format, out object rawValue)
 		{
 			// "@this" yields the entity itself.

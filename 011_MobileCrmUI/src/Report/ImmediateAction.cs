@@ -1,6 +1,4 @@
-using Renvaren.Json;
 using Renvaren.Report;
-using Renvaren.Logging;
 
 namespace MobileCrm.UI.Report
 {

@@ -4,7 +4,6 @@ using System.Linq;
 using System.Text;
 using System.Threading;
 using MobileCrm.Data;
-using MobileCrm.Data.Expressions;
 using MobileCrm.Data.FetchXml;
 using MobileCrm.Data.Online;
 using Renvaren.UI;
@@ -79,7 +78,7 @@ namespace MobileCrm.UI.Report
 						}
 					}
 				};
-				ds.ExecuteAction(DocumentAction.PickAnyFile);
+				ds.ExecuteAction(DocumentAction.SelectFile);
 			}
 		}
 

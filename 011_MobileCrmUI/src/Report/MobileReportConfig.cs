@@ -4,12 +4,8 @@ using System.Globalization;
 using System.Linq;
 using System.Text;
 using MobileCrm.Data;
-using MobileCrm.Data.Authentication;
 using MobileCrm.Data.FetchXml;
-using MobileCrm.Data.Security;
 using MobileCrm.Data.Online;
-using MobileCrm.Data.Web;
-using MobileCrm.Plugins.Attachment;
 using Renvaren.Report;
 
 namespace MobileCrm.UI.Report

@@ -8,7 +8,6 @@ using MobileCrm.Data;
 using MobileCrm.Data.FetchXml;
 using MobileCrm.Data.Integration;
 using MobileCrm.Data.Integration.Universign;
-using MobileCrm.Data.Metadata;
 using MobileCrm.Data.Online;
 using MobileCrm.UI.Controllers;
 using MobileCrm.UI.eSignature;
@@ -500,7 +499,7 @@ namespace MobileCrm.UI.Report
 			ICommand cmd = null;
 			if (m_documentView.IsVisible && !m_documentView.IsEmpty)
 			{
-				var docActions = m_documentView.QueryActions() | DocumentAction.ShareOut;
+				var docActions = m_documentView.QueryActions() | DocumentAction.SendTo;
 				var commands = new List<FormCommand>();
 				DocumentController.UpdateDocumentCommand(commands, docActions);
 				if (CanSaveToNote())
@@ -522,7 +521,7 @@ namespace MobileCrm.UI.Report
 		private void OnDocumentCommand(FormCommand cmd)
 		{
 			var action = (DocumentAction)cmd.Param;
-			if (action == DocumentAction.ShareOut)
+			if (action == DocumentAction.SendTo)
 			{
 				if (!string.IsNullOrEmpty(m_reportOutputFile))
 				{
@@ -559,7 +558,7 @@ namespace MobileCrm.UI.Report
 			}
 			else
 			{
-				if (action == DocumentAction.SaveAs || action == DocumentAction.Print)
+				if (action == DocumentAction.Download || action == DocumentAction.Print)
 				{
 					// After Save As or Print the document counts as handled, so closing does not
 					// prompt.

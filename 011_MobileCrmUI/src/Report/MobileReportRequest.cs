@@ -50,7 +50,7 @@ namespace MobileCrm.UI.Report
 					if (columnsBuilder.Length > 0)
 						columnsBuilder.Append(";");
 					// Rich text columns get twice the width of other columns.
-					columnsBuilder.Append(a.MetaProperty.Type == CrmType.Rich ? "2*" : "*");
+					columnsBuilder.Append(a.MetaProperty.Type == CrmType.Memo ? "2*" : "*");
 					
 					body.Cells.Add(new TextBlock { 
 						Binding = Renvaren.Report.Binding.Value,

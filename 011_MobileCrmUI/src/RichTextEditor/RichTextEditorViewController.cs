@@ -1,8 +1,6 @@
-using MobileCrm.Analytics;
 using Renvaren.Common;
 using Renvaren.UI;
 
-using MobileCrm.UI.Controls.DocumentViewer;
 namespace MobileCrm.UI.RichTextEditor
 {
     internal class RichTextEditorViewController : MobileCrm.UI.Controllers.WebController

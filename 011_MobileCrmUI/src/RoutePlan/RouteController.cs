@@ -5,7 +5,6 @@ using System.Json;
 using System.Linq;
 using System.Text;
 using System.Threading.Tasks;
-using Android.Webkit;
 using Renvaren.Common;
 using Renvaren.UI;
 using MobileCrm;
@@ -580,7 +579,7 @@ namespace MobileCrm.UI.RoutePlan
 			var endValue = entity[EndField];
 			// The end field may be a date time or a numeric duration in minutes. For a duration,
 			// the end is computed as start plus that many minutes.
-			if (entity.Meta.FindProperty(EndField).Type == CrmType.DateTimeType)
+			if (entity.Meta.FindProperty(EndField).Type == CrmType.DateTime)
 				return (DateTime)endValue;
 			else
 			{
@@ -602,7 +601,7 @@ namespace MobileCrm.UI.RoutePlan
 			{
 				var endType = entity.Meta.FindProperty(EndField).Type;
 				object finalVal;
-				if (endType == CrmType.DateTimeType)
+				if (endType == CrmType.DateTime)
 					finalVal = val;
 				else
 					finalVal = Convert.ChangeType((val - GetStartValue(entity)).TotalMinutes, MetaProperty.GetNativeType(endType));
@@ -1007,7 +1006,7 @@ namespace MobileCrm.UI.RoutePlan
 			{
 				// no or invalid custom config -> try standard completion field
 				var isCompleted = _routeEntity["renvaren_iscompleted__c"] ?? _routeEntity["renvaren_iscompleted_c"] ?? _routeEntity["renvaren_iscompleted"];
-				if (isCompleted != null && (isCompleted.Type == CrmType.BoolType || isCompleted.Type.IsNumeric()))
+				if (isCompleted != null && (isCompleted.Type == CrmType.Boolean || isCompleted.Type.IsNumeric()))
 				{
 					ValidateRouteField(_statusField = isCompleted.Name);
 					_statusDeletedValues = new[] { "1" }; // boolean is 0/1, int must be 1 to be completed
@@ -2575,7 +2574,7 @@ namespace MobileCrm.UI.RoutePlan
 				SetEntityGpsProperty(newEntity, _relatedLinksGpsAttrs[1].FullName, lon);
 			}
 
-			newEntity.AddCustomProperty("Generated", true, CrmType.BoolType);
+			newEntity.AddCustomProperty("Generated", true, CrmType.Boolean);
 			RunScript(RouteScript.OnAdded, newEntity, res =>
 			{
 				if (res)
@@ -3054,7 +3053,7 @@ namespace MobileCrm.UI.RoutePlan
 		private static void SetEntityGpsProperty(DynamicEntity entity, string propName, double coord)
 		{
 			if (!entity.TrySetValue(propName, coord))
-				entity.AddCustomProperty(propName, coord, CrmType.DoubleType);
+				entity.AddCustomProperty(propName, coord, CrmType.Double);
 		}
 
 		private EntityAnnotation GetRouteEntityAnnotation(DynamicEntity entity)

@@ -1,14 +1,11 @@
 using Renvaren.UI;
-using MobileCrm.Controls;
 using Renvaren.Data;
 using MetaEntity = MobileCrm.Data.MetaEntity;
-using MetaField = MobileCrm.Data.MetaField;
 using DynamicEntity = MobileCrm.Data.DynamicEntity;
 using DynamicRepository = MobileCrm.Data.DynamicRepository;
 using Metadata = MobileCrm.Data.Metadata;
 using Renvaren.Controls.CommonControls;
 using Renvaren.Controls.OutlookControls;
-using Renvaren.UI.AsyncTasks;
 
 namespace MobileCrm.UI.TaggedImage
 {

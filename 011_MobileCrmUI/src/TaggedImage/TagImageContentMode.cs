@@ -1,6 +1,5 @@
 using Renvaren.Drawing;
 using Renvaren.UI;
-using Renvaren.UI.Framework;
 using MobileCrm.Data;
 
 namespace MobileCrm.UI.TaggedImage

@@ -1,12 +1,9 @@
 using System.Linq;
 using Renvaren.Controls.CommonControls;
-using Renvaren.Controls.SmartGrid;
 using Renvaren.Data;
 using Renvaren.Controls.OutlookControls;
 using Renvaren.Drawing;
-using Renvaren.Logging;
 using MobileCrm.Data;
-using Renvaren.Printing;
 
 namespace MobileCrm.UI.TaggedImage
 {

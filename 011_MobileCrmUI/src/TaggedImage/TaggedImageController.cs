@@ -1,7 +1,6 @@
 using MobileCrm.Data;
 using MobileCrm.Data.FetchXml;
 using MobileCrm.Data.Logging.Usage;
-using MobileCrm.Data.Metadata;
 using MobileCrm.Data.Online;
 using MobileCrm.UI.Controllers;
 using Renvaren.UI;
@@ -916,7 +915,7 @@ namespace MobileCrm.UI.TaggedImage
             if (!string.IsNullOrEmpty(strJson) && JsonFactory.TryParseAsDictionary(strJson, out var pictureInfo) && pictureInfo.TryGetValue("action", out var actionValue)
                 && actionValue is string action)
             {
-                ChangeImage(action.Equals("1") ? DocumentAction.Camera : DocumentAction.Picture);
+                ChangeImage(action.Equals("1") ? DocumentAction.CapturePhoto : DocumentAction.SelectPhoto);
             }
         }
 

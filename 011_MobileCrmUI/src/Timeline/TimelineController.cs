@@ -1,6 +1,5 @@
 using System;
 using Renvaren.Common;
-using Renvaren.Converters;
 using Renvaren.Data;
 using MobileCrm.Data;
 using MobileCrm.Data.Logging.Usage;

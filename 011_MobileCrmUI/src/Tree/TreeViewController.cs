@@ -3,12 +3,10 @@ using System.IO;
 using System.Linq;
 using System.Text;
 using System.Collections.Generic;
-using MobileCrm.Converters;
 using MobileCrm.Data;
 using MobileCrm.Data.Logging.Usage;
 using MobileCrm.UI.Controllers;
 using Renvaren.Data;
-using Renvaren.Localization;
 
 namespace MobileCrm.UI.Tree
 {

@@ -10,7 +10,6 @@ using MobileCrm.Data.Logging.Usage;
 using MobileCrm.Data;
 using MobileCrm.UI;
 using MobileCrm.UI.Controllers;
-using MobileCrm.UI.Resourcing;
 
 namespace MobileCrm.UI.Web
 {

@@ -5,7 +5,6 @@ using MobileCrm;
 using MobileCrm.Data;
 using MobileCrm.Data.FetchXml;
 using Renvaren.Data;
-using Renvaren.Data.Algebra;
 
 namespace MobileCrm.UI.Workflow
 {
@@ -57,9 +56,9 @@ namespace MobileCrm.UI.Workflow
 			if (type == typeof(string))
 				return CrmType.String;
 			if (type == typeof(bool))
-				return CrmType.Bool;
+				return CrmType.Boolean;
 			if (type == typeof(int))
-				return CrmType.Int;
+				return CrmType.Integer;
 			if (type == typeof(double))
 				return CrmType.Float;
 			if (type == typeof(decimal))
@@ -67,10 +66,20 @@ namespace MobileCrm.UI.Workflow
 			if (type == typeof(DateTime))
 				return CrmType.DateTime;
 			if (type == typeof(Guid))
-				return CrmType.Guid;
+				return CrmType.UniqueIdentifier;
 			if (typeof(IReference).IsAssignableFrom(type))
 				return CrmType.Lookup;
 			return CrmType.Object;
+		}
+
+		/// <summary>
+		/// The value as T (null gives default(T)), converted with the invariant culture.
+		/// </summary>
+		protected static T SafeCastValue<T>(object value)
+		{
+			if (value == null)
+				return default(T);
+			return value is T ? (T)value : (T)Convert.ChangeType(value, typeof(T), System.Globalization.CultureInfo.InvariantCulture);
 		}
 
 		protected static object GetObjectValue(object o, string propertyName)

@@ -1,6 +1,6 @@
 namespace MobileCrm.UI.Workflow
 {
-    internal enum AggregateFunctionn
+    public enum AggregateFunctionn
     {
         All,
         Some

@@ -34,18 +34,18 @@ namespace MobileCrm.UI.Workflow
 			return base.GetValue(path);
 		}
 
-		public override Data.CrmType GetValueType (string[] path)
+		public override CrmType GetValueType (string[] path)
 		{
 			switch (path [1])
 			{
 				case "Name":
 				case "ParamString":
-					return Data.CrmType.StringType;
+					return CrmType.String;
 				case "Param":
-					return Data.CrmType.IntType;
+					return CrmType.Integer;
 				case "Handled":
 				case "IsEnabled":
-					return Data.CrmType.BooleanType;
+					return CrmType.Boolean;
 			}
 			return base.GetValueType(path);
 		}

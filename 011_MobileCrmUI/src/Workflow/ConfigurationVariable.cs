@@ -51,7 +51,7 @@ namespace MobileCrm.UI.Workflow
 		/// Must stay in step with GetValue: every key added there needs its type here, or scripts
 		/// see the base type.
 		/// </summary>
-		public override Data.CrmType GetValueType (string[] path)
+		public override CrmType GetValueType (string[] path)
         {
             var p = path[1];
             switch (p)
@@ -62,18 +62,18 @@ namespace MobileCrm.UI.Workflow
                 case "url":
 				case "platform":
 				case "language":
-                    return Data.CrmType.StringType;
+                    return CrmType.String;
                 case "customerid":
                 case "customeruserid":
                 case "systemuserid":
                 case "organizationid":
                 case "defaultcurrency":
 				case "businessunit":
-                    return Data.CrmType.LookupType;
+                    return CrmType.Lookup;
                 case "isonline":
-                    return Data.CrmType.BooleanType;
+                    return CrmType.Boolean;
 				case "roles":
-					return Data.CrmType.ReferencesType;
+					return CrmType.Lookup;
             }
             return base.GetValueType(path);
         }

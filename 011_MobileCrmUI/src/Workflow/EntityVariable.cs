@@ -16,6 +16,10 @@ namespace MobileCrm.UI.Workflow
 	{
 		private DynamicEntity m_entity;
 
+		public EntityVariable()
+		{
+		}
+
 		public EntityVariable(DynamicEntity entity)
 		{
 			Entity = entity;
@@ -115,7 +119,7 @@ namespace MobileCrm.UI.Workflow
 			// links match; shorter names pass through unchanged.
 			if (itemName.IndexOf ('.') >= 0)
 			{
-				var pp = itemName.Split ('.', StringSplitOptions.None);
+				var pp = itemName.Split (new[] { '.' }, StringSplitOptions.None);
 				if (pp.Length >= 3)
 				{
 					string alias = FindAlias (m_entity.Repository.Fetch.Entity, pp, 0);
@@ -155,7 +159,7 @@ namespace MobileCrm.UI.Workflow
 
 			string itemName = path[1];
 			if (itemName == "IsNew")
-				return CrmType.Bool;
+				return CrmType.Boolean;
 			if (itemName == "EntityName")
 				return CrmType.String;
 			if (itemName == "@this")

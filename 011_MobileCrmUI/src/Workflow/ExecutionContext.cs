@@ -3,6 +3,9 @@ using System.Text;
 using System.Collections.Generic;
 
 using MobileCrm.Data;
+using MobileCrm.Data.FetchXml;
+using Renvaren.Data;
+using Renvaren.UI;
 
 namespace MobileCrm.UI.Workflow
 {
@@ -175,6 +178,187 @@ namespace MobileCrm.UI.Workflow
                 rawList.Add(buffer.ToString());
 
             return rawList.ToArray();
+        }
+
+        /// <summary>
+        /// When set, step names in logs list the function arguments.
+        /// </summary>
+        public static bool LogFunctionStepArguments { get; set; }
+
+        public virtual object ParseReferenceText(string text)
+        {
+            return Reference.ParseText(text);
+        }
+
+        public virtual string GetLocalizedText(string text)
+        {
+            return FunctionStep.GetLocalizedText(text);
+        }
+
+        public virtual int GetWeekOfYear(DateTime date)
+        {
+            return date.GetWeekOfYear(Configuration.Instance.Settings.CalendarWeekRule);
+        }
+
+        public void TrySayText(string text)
+        {
+            if (ExternalActions != null)
+                ExternalActions.SayText(text);
+        }
+
+        public void TryShowToast(string text)
+        {
+            if (FormFactory.ShowToastInfo != null)
+                FormFactory.ShowToastInfo(text, null);
+        }
+
+        /// <summary>
+        /// The display text of a picklist variable's value: its ".formatted" sub-path, else the
+        /// localized "entity.field.value" label.
+        /// </summary>
+        public virtual object GetPicklistVariableValue(string varName, object value)
+        {
+            try
+            {
+                if (varName.IndexOf('.') > 0)
+                    return GetVariable(varName + ".formatted") as string ?? string.Empty;
+            }
+            catch
+            {
+            }
+            return Localization.Get(varName.Replace("Entity", EntityName) + "." + value);
+        }
+
+        public virtual string FormatSingle(string format, object argument)
+        {
+            format = GetLocalizedText(format);
+            var reference = argument as IReference;
+            return reference != null ? string.Format(format, argument, reference.Id, reference.EntityName) : string.Format(format, argument);
+        }
+
+        public virtual object CreateActivityPartyInstance(object value)
+        {
+            var reference = value as IReference;
+            return reference != null ? new List<IReference> { reference } : value;
+        }
+
+        public virtual void AddParty(ExpressionStep step, object argument)
+        {
+            var partyList = (IList<IReference>)GetVariable(step.SerializedVariable);
+            var party = GetParty(argument, partyList);
+            if (!partyList.Contains(party))
+                partyList.Add(party);
+            SetVariable(step.SerializedVariable, partyList);
+        }
+
+        public virtual void RemoveParty(ExpressionStep step, object argument)
+        {
+            var partyList = (IList<IReference>)GetVariable(step.SerializedVariable);
+            partyList.Remove(GetParty(argument, partyList));
+            SetVariable(step.SerializedVariable, partyList);
+        }
+
+        static IReference GetParty(object argument, IList<IReference> partyList)
+        {
+            var email = argument as string;
+            var apl = partyList as ActivityPartyList;
+            if (email != null && apl != null)
+                return apl.CreateDirectFromEmail(email);
+            var reference = argument as IReference;
+            if (reference == null)
+            {
+                var ev = (EntityVariable)argument;
+                reference = new Reference((Guid)ev.PrimaryKey, ev.EntityName, ev.PrimaryName);
+            }
+            return reference;
+        }
+
+        public virtual void AddTempEntityVariable(string entityName, string variableName)
+        {
+            DynamicRepository.GetInstance(entityName);
+            AddTempVariable(variableName, new EntityVariable { EntityName = entityName });
+        }
+
+        /// <summary>
+        /// Loads the referenced record into path; false when the load goes on asynchronously (the
+        /// calling step is then popped and execution resumed when it ends).
+        /// </summary>
+        public virtual bool LoadReference(string entityName, string path, object value)
+        {
+            var reference = value as IReference;
+            if (reference == null || reference.EntityName != entityName)
+            {
+                SetVariable(path, null);
+                return true;
+            }
+            var ea = ExternalActions;
+            var repository = DynamicRepository.GetInstance(entityName);
+            var copy = repository.TryCopy(reference);
+            if (copy != null)
+            {
+                SetVariable(path, copy);
+                return true;
+            }
+            IDisposable req = null;
+            req = repository.LoadInstanceById(Configuration.Instance.IsOnline, reference.Id, (entity, ex) =>
+            {
+                if (ex != null && ea != null)
+                    ea.SayError(ex);
+                SetVariable(path, entity);
+                ResumeAfterAsync(req != null);
+            }, () => ea != null ? ea.ShowLocalizedWait("Msg.Loading") : null);
+            return req == null;
+        }
+
+        /// <summary>
+        /// Loads the first record of the fetch (XML text) into path, or a new instance when no
+        /// fetch is given; false when the load goes on asynchronously.
+        /// </summary>
+        public virtual bool LoadFetch(string entityName, string fetchText, string path)
+        {
+            var repository = DynamicRepository.GetInstance(entityName);
+            if (fetchText == null)
+            {
+                var entity = repository.CreateNewInstance();
+                entity.IsOnline = Configuration.Instance.IsOnline;
+                SetVariable(path, entity);
+                return true;
+            }
+            var fetch = Fetch.Deserialize(fetchText);
+            fetch.Entity.Attributes = repository.Fetch.Entity.Attributes;
+            fetch.Entity.ApplyMacros(GetVariable);
+            var ea = ExternalActions;
+            IDisposable req = null;
+            req = repository.LoadSingle(Configuration.Instance.IsOnline, fetch, (entity, ex) =>
+            {
+                if (ex != null && ea != null)
+                    ea.SayError(ex);
+                SetVariable(path, entity);
+                ResumeAfterAsync(req != null);
+            }, () => ea != null ? ea.ShowLocalizedWait("Msg.Loading") : null);
+            return req == null;
+        }
+
+        /// <summary>
+        /// Runs the functions the step itself does not handle (save, delete, message box,
+        /// aggregates, forms...) as the application's own function step; false when it goes on
+        /// asynchronously.
+        /// </summary>
+        public virtual bool ExecuteFunction(Renvaren.Workflow.FunctionStep step)
+        {
+            var appStep = new FunctionStep { SerializedFunction = step.SerializedFunction, SerializedVariable = step.SerializedVariable, SerializedArguments = step.SerializedArguments };
+            if (appStep.Execute(this) != AsyncResult)
+                return true;
+            CallStack.Pop();
+            return false;
+        }
+
+        void ResumeAfterAsync(bool wasAsync)
+        {
+            if (!wasAsync)
+                return;
+            CallStack.Pop();
+            Execute();
         }
     }
 }

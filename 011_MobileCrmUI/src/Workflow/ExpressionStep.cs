@@ -158,11 +158,11 @@ namespace MobileCrm.UI.Workflow
         protected CrmType GetBroadestNumberType(CrmType argType1, CrmType argType2)
         {   // result type can be inaccurate, but value should be good
             // http://msdn.microsoft.com/en-us/library/f83s4dz5.aspx
-            if (argType1 == CrmType.Int)
+            if (argType1 == CrmType.Integer)
             {
                 return argType2;
             }
-            if (argType2 == CrmType.Int)
+            if (argType2 == CrmType.Integer)
             {
                 return argType1;
             }
@@ -215,7 +215,7 @@ namespace MobileCrm.UI.Workflow
 
                     switch (this.ConstantType)
                     {
-                        case CrmType.Bool:
+                        case CrmType.Boolean:
                             // "0"/"1" and lowercase "false"/"true" are matched first; other text
                             // goes through the invariant-culture conversion, which throws when it
                             // is not a boolean.
@@ -238,18 +238,17 @@ namespace MobileCrm.UI.Workflow
                             break;
 
                         case CrmType.Decimal:
-                        case CrmType.Currency:
                             val = Convert.ChangeType(value, typeof(decimal), System.Globalization.CultureInfo.InvariantCulture);
                             break;
 
-                        case CrmType.Date:
+                        case CrmType.DateTime:
                             DateTime date = (DateTime)Convert.ChangeType(value, typeof(DateTime), System.Globalization.CultureInfo.InvariantCulture);
                             // The stored date is converted to local time, so a value parsed as
                             // unspecified kind is treated as UTC.
                             val = date.ToLocalTime();
                             break;
 
-                        case CrmType.Guid:
+                        case CrmType.UniqueIdentifier:
                             val = new Guid(value);
                             break;
 
@@ -262,7 +261,7 @@ namespace MobileCrm.UI.Workflow
                             }
                             break;
 
-                        case CrmType.Int:
+                        case CrmType.Integer:
                         case CrmType.State:
                         case CrmType.Status:
                             val = Convert.ChangeType(value, typeof(int), System.Globalization.CultureInfo.InvariantCulture);
@@ -275,7 +274,7 @@ namespace MobileCrm.UI.Workflow
                             break;
 
                         case CrmType.Entity:
-                        case CrmType.CustomerRef:
+                        case CrmType.Customer:
                         case CrmType.Owner:
                             // Record links must be in the format Reference.ParseText accepts; a
                             // null result is reported as an invalid reference.
@@ -286,7 +285,7 @@ namespace MobileCrm.UI.Workflow
                             }
                             break;
 
-                        case CrmType.MultiPicklist:
+                        case CrmType.MultiSelectPicklist:
                             // Choice lists are semicolon-separated integers, e.g. "1;3;7" becomes
                             // {1, 3, 7}; an empty item or trailing semicolon throws.
                             val = value.Split(';').Select(s => int.Parse(s, System.Globalization.NumberFormatInfo.InvariantInfo)).ToArray();

@@ -22,7 +22,7 @@ namespace MobileCrm.UI.Workflow
 
 		public override CrmType GetValueType(string[] path)
 		{
-			return CrmType.Bool;
+			return CrmType.Boolean;
 		}
 
 		public override object GetValue(string[] path)

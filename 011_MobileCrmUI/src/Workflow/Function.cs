@@ -75,5 +75,8 @@ namespace MobileCrm.UI.Workflow
         SaveAfter,
         MessageBox,
         SelectEntity,
+        NthRoot,
+        Logarithm,
+        Exponentiation,
     }
 }

@@ -38,7 +38,7 @@ namespace MobileCrm.UI.Workflow
 					// Reference-typed variables are loaded as entities rather than assigned. The
 					// jump reuses LoadReference, where function still equals Assign, so the else
 					// branch takes the entity name from the variable.
-					if (assignType == CrmType.Reference)
+					if (assignType == CrmType.Lookup)
 						goto case Function.LoadReference;
 					if (assignType.IsText())
 						resultVal = GetArgumentValueAsText(context, 0);
@@ -65,7 +65,7 @@ namespace MobileCrm.UI.Workflow
 							val = GetVariableValue(context);
 							((System.Collections.IList)val).Clear();
 							break;
-						case CrmType.Reference:
+						case CrmType.Lookup:
 							break;
 					    default:
                             context.SetVariable(this.SerializedVariable, val);
@@ -250,7 +250,7 @@ namespace MobileCrm.UI.Workflow
 					if (children == null)
 					{
 						children = new DynamicEntityCollection();
-						parentEntity.SetChildrenCollection(children, collectionName, saveAfterEntity.EntityName, null);
+						parentEntity.SetChildrenCollection(children, collectionName, saveAfterEntity.EntityName);
 					}
 					// The collection is marked dirty even when the entity is already present, so
 					// the parent save still picks it up.
@@ -1056,7 +1056,6 @@ namespace MobileCrm.UI.Workflow
 				case CrmType.Decimal:
 					result = System.Convert.ChangeType(argValue, typeof(decimal), CultureInfo.InvariantCulture);
 					break;
-				case CrmType.Date:
 				case CrmType.DateTime:
 					// The converted date is shifted to local time. A value already marked as local
 					// stays unchanged.

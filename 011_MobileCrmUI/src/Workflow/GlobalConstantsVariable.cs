@@ -111,6 +111,7 @@ namespace MobileCrm.UI.Workflow
 
     public readonly struct GlobalConstantsUriConnection
     {
+        public GlobalConstantsUriConnection() { }
         public GlobalConstantsUriScheme Scheme { get; init; }
         public string TableName { get; init; } = string.Empty;
         public string KeyColumn { get; init; } = string.Empty;
@@ -193,7 +194,7 @@ namespace MobileCrm.UI.Workflow
                     continue;
                 }
 
-                if (property.Type != CrmType.StringType && property.Type != CrmType.MemoType)
+                if (property.Type != CrmType.String && property.Type != CrmType.Memo)
                 {
                     LogError(Localization.Format("GlobalConstantsOverrides.ColumnNotString", requiredColumn, tableName));
                     connectionValid = false;
@@ -298,7 +299,7 @@ namespace MobileCrm.UI.Workflow
 
         private static object ConvertValue(CrmType type, string value)
         {
-            if (type == CrmType.DateTimeType)
+            if (type == CrmType.DateTime)
             {
                 // Parsed with the invariant culture, then shifted to device local time. A value
                 // without an offset has Unspecified kind, which ToLocalTime treats as UTC.

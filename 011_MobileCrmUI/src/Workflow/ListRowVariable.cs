@@ -6,7 +6,6 @@ using MobileCrm.Data;
 using Renvaren.Controls.CommonControls;
 using MobileCrm.Data.FetchXml;
 using Renvaren.Data;
-using Renvaren.Data.Algebra;
 
 namespace MobileCrm.UI.Workflow
 {

@@ -41,7 +41,7 @@ namespace MobileCrm.UI.Workflow
 
             var prop = path[2];
             if (prop == "IsVisible" || prop == "IsSelected")
-                return CrmType.BooleanType;
+                return CrmType.Boolean;
 
             throw InvalidPage(path);
         }

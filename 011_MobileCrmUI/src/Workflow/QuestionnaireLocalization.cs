@@ -1,13 +1,9 @@
 using System;
 using System.Linq;
-using MobileCrm.Data.Workflow;
 using Renvaren.Data;
 using Renvaren.Common;
-using Renvaren.Extensions;
 using MobileCrm.Data;
-using Renvaren.Statements;
 using MobileCrm.UI.Questionnaire;
-using Renvaren.Data.Metadata;
 
 namespace MobileCrm.UI.Workflow
 {
@@ -47,7 +43,7 @@ namespace MobileCrm.UI.Workflow
             if (path.Length != 2)
                 throw new InvalidOperationException("Invalid questionnaire localization property '" + string.Join(".", path));
 
-            return Renvaren.Common.CrmType.StringType;
+            return Renvaren.Common.CrmType.String;
         }
     }
 }

@@ -1,11 +1,8 @@
 using Renvaren.Workflow;
-using MobileCrm.Data.Workflow;
 using Renvaren.Data;
 using MobileCrm.Data;
-using Renvaren.Statements;
 using MobileCrm.UI.Questionnaire;
 using Renvaren.Common;
-using Renvaren.Extensions;
 
 
 namespace MobileCrm.UI.Workflow
@@ -18,7 +15,7 @@ namespace MobileCrm.UI.Workflow
     {
         private Questionnaire.QuestionController _questionnaireCtrl;
 
-		public QuestionnaireVariable(QuestionController ctrl, MobileCrm.Data.DynamicEntity entity)
+		internal QuestionnaireVariable(QuestionController ctrl, MobileCrm.Data.DynamicEntity entity)
 			: base(entity)
 		{
 			_questionnaireCtrl = ctrl;

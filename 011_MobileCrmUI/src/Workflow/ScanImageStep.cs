@@ -1,5 +1,3 @@
-using MobileCrm.Data.Schema;
-using MobileCrm.UI.PluginSteps;
 
 namespace MobileCrm.UI.Workflow
 {

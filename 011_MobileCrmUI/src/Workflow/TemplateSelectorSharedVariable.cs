@@ -33,7 +33,7 @@ namespace MobileCrm.UI.Workflow
 			int i = this.GetIndex (path);
 			if (i >= 0)
 				return this.Entity.GetPropertyType (i);
-			return CrmType.EntityNameType;
+			return CrmType.EntityName;
 		}
 
 		public override object GetValue (string[] path)

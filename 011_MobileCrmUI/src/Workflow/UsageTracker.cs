@@ -191,7 +191,7 @@ namespace MobileCrm.UI.Workflow
             {
                 string shortName = UsageTracker.GetShortName(context.Info.Name);
                 string shortName2 = UsageTracker.GetShortName(context.EntityName);
-                string shortName3 = UsageTracker.GetShortName(context.Info.Host);
+                string shortName3 = UsageTracker.GetShortName(context.Info.Host.ToString());
                 this.WorkflowName = shortName3 + "." + shortName;
                 this.EntityName = shortName2;
                 this._hostComponentName = hostComponentName;
@@ -268,7 +268,7 @@ namespace MobileCrm.UI.Workflow
                             // With one branch inside another, ifMaxDepth is 2, ifCount is 2, and
                             // each branch also counts as a step.
                             ifMaxDepth = Math.Max(ifMaxDepth, currentDepth + 1);
-                            TraverseSteps(branch.Action.Steps, currentDepth + 1);
+                            TraverseSteps(branch.Steps, currentDepth + 1);
                         }
                         else if (step is StepCollection stepCollection)
                         {

@@ -2,20 +2,13 @@ using MobileCrm.Data;
 using MobileCrm.UI.Controllers;
 using MobileCrm.Util;
 using Renvaren.Data;
-using Renvaren.Net.Http;
-using Renvaren.Security;
 using Renvaren.UI;
-using Renvaren.UI.Blockly;
-using Renvaren.UI.Blockly.AppForms;
 using Renvaren.Controls.CommonControls;
 using System.Collections.Generic;
 using System.Globalization;
 using System.Resources;
-using Renvaren.UI.AsyncTasks;
-using MobileCrm.UI.Debugging;
 using System.Security.Policy;
 using System.Text.Json.Nodes;
-using MobileCrm.Sync;
 using MobileCrm.UI.Hub;
 
 #pragma warning disable CA1416

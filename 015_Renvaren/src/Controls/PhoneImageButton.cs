@@ -1,6 +1,4 @@
 #if UNO
-using Uno.Disposables;
-using Uno.Threading;
 #else
 #endif
 
@@ -20,7 +18,6 @@ using Windows.Networking.Connectivity;
 using Windows.Storage;
 using Windows.Storage.Streams;
 using Windows.Networking;
-using Windows.Phone.Telephony;
 using Microsoft.Win32;
 
 namespace Renvaren.Controls

@@ -4,10 +4,10 @@ namespace Renvaren.Common
 {
 	/// <summary>
 	/// Each member is a single bit, so any combination can be held; None 0 means no bit is set.
-	/// Bits 18 and 19, values 262144 and 524288, are unassigned.
+	/// Bits 18 and 19 (262144, 524288) hold System and BusinessUnit.
 	/// </summary>
 	[System.Flags]
-	public enum EntityAttributes
+	public enum EntityAttributes : long
 	{
 		None = 0,
 		IsActivity = 1,
@@ -39,6 +39,30 @@ namespace Renvaren.Common
 		SyncSalesforceEntityFeed = 268435456,
 		UploadStatusWithData = 536870912,
 		SyncSharedSalesforce = 1073741824,
+		// Names the callers use for the same bits.
+		Activity = IsActivity,
+		Intersecting = IsIntersect,
+		Join = IsIntersect,
+		HasLabels = HasLookupLabels,
+		ResolveLabels = HasLookupLabels,
+		DeviceEntityWins = ConflictDeviceWins,
+		CustomConflictResolution = ConflictUserAction,
+		LinkedRecord = SyncLinked,
+		ForceStrictSync = FullSync,
+		NoRowVersion = NoVersionNumber,
+		ChatterEnabled = SyncSalesforceEntityFeed,
+		NotDownloadable = IsOnlineOnly,
+		ServerReadOnly = NoWrite,
+		// Bits the callers use that no bit above stands for; the ones past bit 31 need the long base type.
+		System = 262144,
+		BusinessUnit = 524288,
+		Position = 1L << 32,
+		FileStorage = 1L << 33,
+		HasSyncDependents = 1L << 34,
+		LinkedNotesCreateOnDemand = 1L << 35,
+		Queued = 1L << 36,
+		HasQueuedAttribute = 1L << 37,
+		SharedEntity = 1L << 38,
 	}
 
 	[System.Flags]
@@ -52,5 +76,6 @@ namespace Renvaren.Common
 		SalesforceQueryAllRecords = 1,
 		NoDataverseCanUseTDS = 2,
 		NoSalesforceAutoSplitFetches = 4,
+		ExternalServer = 8,
 	}
 }

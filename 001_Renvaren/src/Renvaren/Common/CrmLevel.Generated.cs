@@ -12,5 +12,8 @@ namespace Renvaren.Common
 		Required = 2,
 		Recommended = 3,
 		ReadOnly = 4,
+		// Names the callers use for the same levels.
+		ApplicationRequired = Required,
+		ServerWide = SystemRequired,
 	}
 }

@@ -41,5 +41,17 @@ namespace Renvaren.Common
 		MultiSelectPicklist = 524295,
 		File = 524296,
 		Image = 524293,
+		// Kinds the callers name that no value above stands for.
+		Unknown = 524297,
+		AliasedValue = 524298,
+		Array = 524299,
+		ComplexType = 524300,
+		Managed = 524301,
+		MetaProperty = 524302,
+		Raw = 524303,
+		Object = 524304,
+		EntityCollection = 524305,
+		TimeSpan = 524306,
+		GuidArray = 524307,
 	}
 }

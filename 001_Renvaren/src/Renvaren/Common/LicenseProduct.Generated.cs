@@ -15,5 +15,10 @@ namespace Renvaren.Common
 		StepsPlus = 6,
 		FormsPlus = 7,
 		Essential = 8,
+		CommonControls = 9,
+		JSBridge = 10,
+		ChildEntities = 11,
+		Agent = 12,
+		Mocobridge = 13,
 	}
 }

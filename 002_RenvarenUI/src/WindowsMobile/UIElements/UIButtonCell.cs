@@ -1,7 +1,6 @@
 using System.Drawing;
 
 using Renvaren.UIElements;
-using Renvaren.DetailView;
 using Renvaren.Drawing;
 using Renvaren.Data;
 

@@ -83,7 +83,7 @@ namespace Renvaren.UI.WindowsMobile.UIElements
 			// Handlers are removed first so re-applying a circle style never attaches them twice.
 			TextChanged -= OnCircleCellTextChanged;
 			LayoutChanged -= OnCircleCellLayoutChanged;
-			if ((style.BackgroundStyle & BackgroundStyle.Circle) != 0)
+			if ((style.BackgroundStyle & ListCellBackgroundStyle.Circle) != 0)
 			{
 				RoundedCornerStyles = Renvaren.Drawing.RoundedCornerStyles.TopLeft |
 									  Renvaren.Drawing.RoundedCornerStyles.TopRight |
@@ -93,7 +93,7 @@ namespace Renvaren.UI.WindowsMobile.UIElements
 				LayoutChanged += OnCircleCellLayoutChanged;
 			}
 			this.TextFormat = style.FormatString;
-			Font = BaseForm.CreateFont2(style.FontSize, style.FontWeight, style.FontName, true);
+			Font = BaseForm.CreateFont2(style.FontSize, (FontStyle)style.FontWeight, style.FontName, true);
 			this.ValueConverter = style.ValueConverter;
 			Visible = style.IsVisible;
 		}

@@ -798,7 +798,7 @@ namespace MobileCrm.Model
         /// Child entities.
         /// This property is accessible with a separate license.
         /// </summary>
-        MobileCrm.Data.DynamicEntityCollection<TChild> DetailCollection { [Renvaren.Common.JSBridgeInvoke(Renvaren.Common.LicenseProduct.ChildEntities)] get; }
+        MobileCrm.Data.DynamicEntityCollection<TChild> DetailCollection { [Renvaren.UI.JSBridgeInvoke(Renvaren.Common.LicenseProduct.ChildEntities)] get; }
     }
 
     /// <summary>

@@ -12,8 +12,6 @@ namespace MobileCrm.Controllers.Activity
     using System.Threading;
     using System.Xml.Serialization;
 
-    using MobileCrm.Actions;
-    using MobileCrm.Activities;
     using MobileCrm.Data;
     using MobileCrm.Data.Exchange;
     using MobileCrm.Data.FetchXml;
@@ -21,12 +19,9 @@ namespace MobileCrm.Controllers.Activity
     using MobileCrm.Data.Online;
     using MobileCrm.Data.WebService;
     using MobileCrm.Model;
-    using MobileCrm.Resources;
     using MobileCrm.UI;
     using MobileCrm.UI.AddressBook;
     using MobileCrm.UI.Controllers;
-    using MobileCrm.UI.Forms;
-    using MobileCrm.UI.GeoMap;
 
     using Renvaren.Data;
     using Renvaren.UI;
@@ -59,6 +54,7 @@ namespace MobileCrm.Controllers.Activity
         private volatile Thread m_loadThread;
         private volatile int m_loadThreadId;
         private string m_emailEditorUrl;
+        private IJavascriptBridge m_emailBridge;
         private bool m_isEmailEditorDirty;
         private IDetailItemLink m_attachmentsField;
         private ICommand m_attachCmd;
@@ -95,7 +91,7 @@ namespace MobileCrm.Controllers.Activity
         /// Only the first detail view with a "description" item is replaced. That view becomes the
         /// header of the web view, which is passed to the base in its place.
         /// </summary>
-        protected override void AddViewToForm(IView view, FlexiViewLayout layout)
+        public override void AddViewToForm(IView view, FlexiViewLayout layout)
         {
             if (UseHtmlEmail() && m_emailView == null)
             {
@@ -2420,7 +2416,7 @@ namespace MobileCrm.Controllers.Activity
                 if (acts.Count > 0)
                 {
                     // Select is added last, and the chosen index maps back into acts.
-                    acts.Add(DocumentAction.Select);
+                    acts.Add(DocumentAction.SelectFile);
                     string[] fmt = acts.Select(a => Localization.Get("Cmd", (a == DocumentAction.Template) ? CmdInsertTemplate : a.ToString())).ToArray();
                     m_form.Form.MessageBox(x => this.ShowNewAttachmentDialog(acts[x]), Localization.FormatParameters(@"Cmd.FmtNew", "activitymimeattachment"), false, Localization.Get("Cmd.Cancel"), fmt);
                 }
@@ -2440,14 +2436,14 @@ namespace MobileCrm.Controllers.Activity
                 {
                     // Capture actions go through the document service, which is created on first
                     // use and kept. Its files arrive through OnDocumentReady.
-                    if (action == DocumentAction.Scan || action == DocumentAction.Photo || action == DocumentAction.Video || action == DocumentAction.Audio || action == DocumentAction.ImageEditor || action == DocumentAction.ExternalImageEditor || action == DocumentAction.Localize || action == DocumentAction.Download || action == DocumentAction.VideoEditor)
+                    if (action == DocumentAction.Scan || action == DocumentAction.SelectPhoto || action == DocumentAction.RecordVideo || action == DocumentAction.RecordAudio || action == DocumentAction.EditImage || action == DocumentAction.EditImage || action == DocumentAction.Localize || action == DocumentAction.Download || action == DocumentAction.VideoEditor)
                     {
                         if (m_form.m_docService == null)
                         {
                             m_form.m_docService = Platform.GetService<IDocumentService>();
                             if (m_form.m_docService != null)
                             {
-                                m_form.m_docService.AllowMultipleFiles = action == DocumentAction.Scan || action == DocumentAction.Photo || action == DocumentAction.ImageEditor || action == DocumentAction.Download || action == DocumentAction.VideoEditor;
+                                m_form.m_docService.AllowMultipleFiles = action == DocumentAction.Scan || action == DocumentAction.SelectPhoto || action == DocumentAction.EditImage || action == DocumentAction.Download || action == DocumentAction.VideoEditor;
                                 m_form.m_docService.Form = m_form.Form;
                                 m_form.m_docService.DocumentReady += m_form.OnDocumentReady;
                             }

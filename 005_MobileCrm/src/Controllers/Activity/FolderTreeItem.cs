@@ -1,16 +1,8 @@
 using Renvaren.Common;
 using Renvaren.Data;
 using S = MobileCrm;
-using SC = Renvaren.Controllers;
 using SD = Renvaren.Data;
-using SF = Renvaren.Forms;
-using SG = Renvaren.Graphics;
-using SI = Renvaren.IO;
 using SL = MobileCrm.Localization;
-using SM = Renvaren.Messaging;
-using SN = Renvaren.Net;
-using SR = MobileCrm.Reporting;
-using SS = MobileCrm.Security;
 using SU = Renvaren.UI;
 using System.ComponentModel;
 using SD2 = MobileCrm.Data;

@@ -1,7 +1,6 @@
 using System.Collections.Generic;
 using MobileCrm.Data;
 using Renvaren.UI;
-using MobileCrm.Controllers.AddressBook;
 using MobileCrm.Model;
 using MobileCrm.UI.AddressBook;
 using MobileCrm.UI;

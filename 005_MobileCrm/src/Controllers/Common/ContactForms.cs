@@ -1,5 +1,4 @@
 using System.Collections.Generic;
-using MobileCrm.Controllers.AddressBook;
 using MobileCrm.Data;
 using MobileCrm.Model;
 using MobileCrm.UI;

@@ -1,6 +1,5 @@
 using Renvaren.Controls.OutlookControls;
 using Renvaren.UI;
-using MobileCrm.Controllers.AddressBook;
 using MobileCrm.Data;
 using MobileCrm.Data.FetchXml;
 using MobileCrm.Model;

@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Linq;
 using Renvaren.Controls.OutlookControls;
 using Renvaren.UI;
-using MobileCrm.I18N;
 using MobileCrm.Data;
 using MobileCrm.Controllers;
 using MobileCrm.Model;

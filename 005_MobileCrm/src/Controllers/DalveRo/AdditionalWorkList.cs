@@ -4,7 +4,6 @@ using Renvaren.Controls.OutlookControls;
 using Renvaren.UI;
 using MobileCrm.Data;
 using MobileCrm.Model;
-using MobileCrm.I18N;
 using MobileCrm.UI;
 
 namespace MobileCrm.Controllers.DalveRo

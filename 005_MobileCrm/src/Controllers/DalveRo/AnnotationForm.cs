@@ -252,7 +252,7 @@ namespace MobileCrm.Controllers.DalveRo
             if (GoToCamera && Entity.isdocument)
             {
                 /// auto camera
-                FormCommand autoCommand = m_controller.DocumentCommands.FirstOrDefault(c => (c.Name == "DocAction." + DocumentAction.Photo));
+                FormCommand autoCommand = m_controller.DocumentCommands.FirstOrDefault(c => (c.Name == "DocAction." + DocumentAction.SelectPhoto));
                 if (autoCommand != null)
                 {
                     m_controller.ExecuteCommand(autoCommand);

@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Linq;
 using MobileCrm;
 using MobileCrm.Controllers.DalveRo;
-using MobileCrm.Core;
 using MobileCrm.Data;
 using MobileCrm.Data.FetchXml;
 using MobileCrm.Model;

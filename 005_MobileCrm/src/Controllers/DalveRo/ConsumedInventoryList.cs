@@ -6,8 +6,6 @@ using MobileCrm.Data.FetchXml;
 using MobileCrm.Model;
 using MobileCrm.UI;
 using Renvaren.UI;
-using Renvaren.Localization;
-using MonoDroid.Dialog;
 
 namespace MobileCrm.Controllers.DalveRo
 {

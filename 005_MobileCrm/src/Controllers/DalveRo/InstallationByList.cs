@@ -1,5 +1,4 @@
 using Renvaren.UI;
-using Renvaren.UI.MonoDroid;
 using Renvaren.UI.DalveRo;
 
 using MobileCrm.UI;

@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Runtime.CompilerServices;
-using MobileCrm.Configuration;
 using MobileCrm.Data;
 using MobileCrm.Data.FetchXml;
 using MobileCrm.Model;

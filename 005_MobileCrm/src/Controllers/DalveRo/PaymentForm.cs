@@ -8,7 +8,6 @@ using MobileCrm.UI;
 using MobileCrm.UI.Controllers;
 using MobileCrm.Util;
 using Renvaren.UI;
-using MobileCrm.UI.Controllers.MonoDroid;
 
 namespace MobileCrm.Controllers.DalveRo
 {

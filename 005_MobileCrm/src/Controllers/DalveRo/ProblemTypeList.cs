@@ -1,9 +1,6 @@
 using MobileCrm;
 using MobileCrm.UI;
-using MobileCrm.UI.Forms;
-using MobileCrm.Logic;
 using MobileCrm.Data;
-using Renvaren.App.CRM;
 
 namespace MobileCrm.Controllers.DalveRo
 {

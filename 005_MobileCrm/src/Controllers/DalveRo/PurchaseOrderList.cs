@@ -2,7 +2,6 @@ namespace MobileCrm.Controllers.DalveRo
 {
 	using System;
 	using System.Linq;
-    using MobileCrm.Extensions;
     using Renvaren.UI;
 	using MobileCrm.Data;
 	using MobileCrm.Data.FetchXml;

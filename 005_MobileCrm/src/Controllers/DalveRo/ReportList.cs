@@ -6,9 +6,7 @@ using MobileCrm.Data.FetchXml;
 using MobileCrm.Model;
 using MobileCrm.Util;
 using MobileCrm.UI;
-using MobileCrm.UI.Extensions;
 using Renvaren.UI;
-using Renvaren.UI.MonoDroid;
 using ViewMode = MobileCrm.UI.ViewMode;
 
 namespace MobileCrm.Controllers.DalveRo

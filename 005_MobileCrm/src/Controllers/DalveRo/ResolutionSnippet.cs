@@ -5,7 +5,6 @@ using MobileCrm.Controllers.DalveRo;
 using MobileCrm.Data;
 using MobileCrm.Data.FetchXml;
 using MobileCrm.UI;
-using MobileCrm.UI.Extensions;
 using Renvaren.UI;
 using ViewMode = MobileCrm.UI.ViewMode;
 

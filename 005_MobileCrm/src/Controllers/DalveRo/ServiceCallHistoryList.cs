@@ -2,12 +2,12 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Threading.Tasks;
+using Task = System.Threading.Tasks.Task;
 using MobileCrm.Controllers;
 using MobileCrm.Data;
 using MobileCrm.Data.FetchXml;
 using MobileCrm.Data.Synchronization;
 using MobileCrm.Data.WebService;
-using MobileCrm.Data.WebService.Soap;
 using MobileCrm.Data.WebService.Xrm;
 using MobileCrm.Model;
 using MobileCrm.UI;
@@ -118,7 +118,7 @@ namespace MobileCrm.Controllers.DalveRo
             var requestHistory = new XrmEntity(servicecallhistory.EntityName);
             // The request is keyed by the same property and id as the relationship, whether that
             // is a service call or equipment.
-            requestHistory.Add(Relationship.SourceProperty, CrmType.EntityReferenceType, Relationship.Target.Id);
+            requestHistory.Add(Relationship.SourceProperty, CrmType.Lookup, Relationship.Target.Id);
             requestHistory.Add("createdby", GetCurrentUser());
 
             label[1] = Localization.Get("servicecallhistory.syncdevice");

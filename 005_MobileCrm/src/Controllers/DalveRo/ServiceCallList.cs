@@ -4,12 +4,10 @@ using System.Linq;
 using MobileCrm.UI;
 using Renvaren.Controls.CommonControls;
 using Renvaren.UI;
-using MobileCrm.Helpers;
 using MobileCrm.Data.FetchXml;
 using MobileCrm.Data;
 using MobileCrm.Model;
 using MobileCrm.Data.WebService;
-using MobileCrm.Data.WebService.Soap;
 using MobileCrm.Data.WebService.Xrm;
 using Renvaren.Data;
 using MobileCrm.Util;
@@ -221,7 +219,7 @@ namespace MobileCrm.Controllers.DalveRo
                 // Restricts the list to calls that have a task for the equipment taken from the
                 // lookup source.
                 var lnkTask = new LinkEntity { Name = task.EntityName, To = "id", From = "servicecallid", };
-                lnkTask.Filter.Where(task.equipmentid, _filter.Value);
+                lnkTask.Filter.Where(task.equipmentidSN, _filter.Value);
                 fetch.Entity.Links.Add(lnkTask);
             }
 

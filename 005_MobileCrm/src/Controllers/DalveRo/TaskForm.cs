@@ -5,11 +5,9 @@ using System.Threading.Tasks;
 
 using MobileCrm.Data;
 using System.Data;
-using MobileCrm.Data.SQLite;
 using Renvaren.UI;
 using Renvaren.UI.DalveRo;
 using MobileCrm.UI;
-using MobileCrm.Utilities;
 using MobileCrm.Model;
 using MobileCrm.Util;
 using MobileCrm.Data.FetchXml;

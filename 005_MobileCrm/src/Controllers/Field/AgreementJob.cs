@@ -1,7 +1,6 @@
 using System;
 using MobileCrm;
 using MobileCrm.Data;
-using MobileCrm.Expressions;
 
 namespace MobileCrm.Controllers.Field
 {

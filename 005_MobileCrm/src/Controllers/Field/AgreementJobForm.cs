@@ -1,12 +1,7 @@
 using System.Collections.Generic;
-using MobileCrm.Actions;
 using MobileCrm.Data;
 using MobileCrm.Data.FetchXml;
-using MobileCrm.Diagnostics;
-using MobileCrm.Expressions;
 using MobileCrm.UI;
-using MobileCrm.UI.Controls;
-using MobileCrm.UI.Controls.Layout;
 
 namespace MobileCrm.Controllers.Field
 {

@@ -3,17 +3,7 @@ using MobileCrm.UI;
 using System;
 using System.Collections.Generic;
 using Renvaren.Data;
-using Renvaren.Forms;
-using Renvaren.UI.XmlSchema;
-using MobileCrm.UI.Views;
-using MobileCrm.Services;
-using MobileCrm.UI.Reports;
-using MobileCrm.Menus;
-using MobileCrm.Data.Schema;
-using MobileCrm.Configuration;
 using MobileCrm.Data.Online;
-using MobileCrm.Data.Messaging;
-using MobileCrm.Data.Query;
 
 namespace MobileCrm.Controllers.Field
 {

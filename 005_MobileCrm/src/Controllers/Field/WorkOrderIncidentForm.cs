@@ -1,5 +1,4 @@
 using Renvaren.UI;
-using Renvaren.Drawing;
 using MobileCrm.Data;
 using Renvaren.Data;
 using MobileCrm.UI;

@@ -3,7 +3,6 @@ using Renvaren.Data;
 using MobileCrm.Data;
 using MobileCrm.Data.FetchXml;
 using MobileCrm.Model;
-using MobileCrm.Shell;
 using System.Collections.Generic;
 using DataView = MobileCrm.Data.FetchXml.DataView;
 using View = MobileCrm.Data.FetchXml.View;

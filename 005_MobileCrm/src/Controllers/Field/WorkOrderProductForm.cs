@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using MobileCrm.Data;
 using MobileCrm.UI;
-using MobileCrm.UI.EntityForm;
 using Renvaren.UI;
 
 namespace MobileCrm.Controllers.Field

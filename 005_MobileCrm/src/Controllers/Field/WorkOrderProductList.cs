@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using MobileCrm.Data;
 using MobileCrm.Data.FetchXml;
-using MobileCrm.UI.EntityForm;
 using Renvaren.Data;
 using MobileCrm.UI;
 using MobileCrm.Model;

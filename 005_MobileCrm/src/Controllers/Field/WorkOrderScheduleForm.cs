@@ -253,7 +253,7 @@ namespace MobileCrm.Controllers.Field
       Create(entityName, xml, false);
     }
 
-    protected override void AddViewToForm(IView view, FlexiViewLayout layout)
+    public override void AddViewToForm(IView view, FlexiViewLayout layout)
     {
       if (m_addView != null)
       {

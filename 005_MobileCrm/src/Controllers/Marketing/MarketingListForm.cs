@@ -1,23 +1,10 @@
 using MobileCrm.UI;
 using System;
 using System.Collections.Generic;
-using Renvaren.Forms;
 using MobileCrm.Data;
-using MobileCrm.Services;
-using MobileCrm.Configuration;
-using MobileCrm.Menus;
 using System.Collections;
-using MobileCrm.UI.Dashboards;
 
-using MobileCrm.UI.Wizards;
-using MobileCrm.Data.Query;
-using MobileCrm.Images;
-using MobileCrm.UI.Wizards.FetchData;
-using MobileCrm.Data.Schema;
-using Renvaren.LocalDatabaseSQLite;
 using Renvaren.Controls.CommonControls;
-using MobileCrm.UI.Views;
-using MobileCrm.Data.Design;
 using Microsoft.Identity.Client;
 using MobileCrm.Data.Online;
 

@@ -1,9 +1,7 @@
 using System;
 using System.ComponentModel;
-using Renvaren.UI.MobileCrm;
 using MobileCrm.Data;
 using MobileCrm.Model;
-using MobileCrm.Tasks;
 using static MobileCrm.Model.SalesEntityExtension;
 
 namespace MobileCrm.Controllers.Sales

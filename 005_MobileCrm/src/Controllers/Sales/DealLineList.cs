@@ -2,7 +2,6 @@ using System;
 using MobileCrm.Controllers.Common;
 using MobileCrm.Data;
 using MobileCrm.Model;
-using MobileCrm.Shell;
 
 namespace MobileCrm.Controllers.Sales
 {

@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Threading.Tasks;
+using Task = System.Threading.Tasks.Task;
 using MobileCrm.Data;
 using MobileCrm.Data.Integration.Payment;
 using MobileCrm.Data.Logging.Usage;
@@ -9,7 +10,6 @@ using MobileCrm.Data.WebService.Crm2011;
 using MobileCrm.Model;
 using MobileCrm.UI;
 using Renvaren.Data;
-using Renvaren.QRGenerator;
 using Renvaren.UI;
 
 namespace MobileCrm.Controllers.Sales
@@ -43,7 +43,7 @@ namespace MobileCrm.Controllers.Sales
 				Entity.StatusCode != InvoiceStatus.Complete   //Invoice is not closed for business
 				&& Entity.StatusCode != InvoiceStatus.Partial
 				&& Entity.StatusCode != InvoiceStatus.Canceled
-				&& appSettings.UserMode == UserMode.OrgWebService
+				&& appSettings.UserMode == UserMode.Standard
 				&& appSettings.ServerVersion == 5      //syncing online organization
 				&& appSettings.ProtectedSettings.ServiceToken != null
 				&& !appSettings.IsExternalMode

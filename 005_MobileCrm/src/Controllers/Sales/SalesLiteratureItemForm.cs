@@ -1,7 +1,6 @@
 using MobileCrm.Controllers.Common;
 using MobileCrm.Data;
 using MobileCrm.Model;
-using MobileCrm.Shell;
 
 namespace MobileCrm.Controllers.Sales
 {

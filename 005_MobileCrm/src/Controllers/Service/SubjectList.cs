@@ -1,16 +1,13 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using Renvaren.Communication;
 using Renvaren.Controls.AdvancedComboBox;
 using Renvaren.Controls.OutlookControls;
 using Renvaren.Data;
 using Renvaren.UI;
 using Renvaren.Workflow;
-using Renvaren.Drawing;
 using MobileCrm.Data;
 using MobileCrm.Data.FetchXml;
-using MobileCrm.Data.FilterXml;
 using MobileCrm.Model;
 using MobileCrm.UI;
 using Attribute = MobileCrm.Data.FetchXml.Attribute;

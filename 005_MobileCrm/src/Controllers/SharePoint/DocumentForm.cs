@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using Renvaren.Controls.AdvancedList;
-using Renvaren.UI.MobileCrm;
 using MobileCrm.Controllers.Common;
 using MobileCrm.Data;
 using MobileCrm.Data.SharePoint;

@@ -116,7 +116,7 @@ namespace MobileCrm.Controllers.Wizard
 
             // When signed in to Salesforce, the app secrets must be refreshed or already hold a
             // client id; without one the wizard cannot continue and only an error is shown.
-            if (salesforceLoggedIn && !await secrets.RefreshAsync(AppSecretsType.RenvarenSfApp, false) && string.IsNullOrEmpty(secrets.SalesforceClientId))
+            if (salesforceLoggedIn && !await secrets.RefreshAsync(AppSecretsType.Salesforce, false) && string.IsNullOrEmpty(secrets.SalesforceClientId))
             {
                 parent.SayLocalizedText("Err.MissingAppSecrets");
                 return;

@@ -110,7 +110,7 @@ namespace MobileCrm.Controllers.Wizard
                 if (result == FirstLaunchDialogResult.ExternalUser)
                 {
                     login = new SimpleLoginInfo();
-                    login.UserMode = UserMode.Online;
+                    login.UserMode = UserMode.Standard;
                     login.UserLogin = login.Password = "anonymous";
                     login.SavePassword = true;
                 }

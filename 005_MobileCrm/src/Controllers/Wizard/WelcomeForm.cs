@@ -353,7 +353,7 @@ namespace MobileCrm.Controllers.Wizard
                 };
 
                 docService.DocumentReady += onDocumentReady;
-                docService.ExecuteAction(DocumentAction.LoadFile);
+                docService.ExecuteAction(DocumentAction.SelectFile);
             }
         }
         /// <summary>

@@ -9,7 +9,6 @@ using Renvaren.UI;
 using MobileCrm.Features.KeyConfigs;
 using MobileCrm.Logging.LayoutRenderers;
 using UInt64 = System.UInt64;
-using Logger = Renvaren.Common.Logging.Logger;
 using Impl = MobileCrm.Data.Logging.Usage.Impl;
 
 namespace MobileCrm.Logging.Usage

@@ -1,5 +1,4 @@
 using MobileCrm.Data.WebService;
-using Renvaren.Data.Common;
 using System;
 using System.Data.Common;
 using System.IO;

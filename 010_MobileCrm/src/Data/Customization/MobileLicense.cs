@@ -120,7 +120,7 @@ namespace MobileCrm.Data.Customization
 				var credentials = ExternalUserCredentials.DecryptResponse(key, iv, Convert.FromBase64String(response));
 
 				settings.ExtAuthType = credentials.AuthenticationType;
-				if (settings.ExtAuthType == ExternalAuthType.None)
+				if (settings.ExtAuthType == ExternalAuthType.Unknown)
 				{
 					throw new InvalidOperationException(string.Format("ExtAuth: Invalid AuthenticationType: '{0}'.", settings.ExtAuthType));
 				}

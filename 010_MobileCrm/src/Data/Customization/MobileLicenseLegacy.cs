@@ -199,8 +199,8 @@ namespace MobileCrm.Data.Customization
 
 			var idAttr = service.ServerVersion == 1000 ? "id" : "renvaren_mobilelicenseid";
 			var entity = new MetaEntity("renvaren_mobilelicense", idAttr);
-			entity.Add(new MetaProperty(idAttr, Renvaren.Common.CrmType.Guid));
-			entity.Add(new MetaProperty("renvaren_licensetype", Renvaren.Common.CrmType.Number));
+			entity.Add(new MetaProperty(idAttr, Renvaren.Common.CrmType.UniqueIdentifier));
+			entity.Add(new MetaProperty("renvaren_licensetype", Renvaren.Common.CrmType.Integer));
 			entity.Add(new MetaProperty("renvaren_license", Renvaren.Common.CrmType.String));
 			var fetchXml = string.Format(config.Settings.IsExternalMode ? FetchExternalLicense : FetchLicense, idAttr);
 			var licenses = MobileCrm.Data.WebService.ICrmServiceHelper.ExecuteFetch(service, entity, fetchXml);

@@ -2,7 +2,6 @@ using System;
 using Renvaren.Data;
 using Renvaren.Common;
 using MobileCrm.Data.Integration;
-using Microsoft.Exchange.WebServices.Autodiscover;
 using Microsoft.Exchange.WebServices.Data;
 using System.Net;
 using MobileCrm.Data.WebService;
@@ -36,7 +35,7 @@ namespace MobileCrm.Data.Exchange
 		{
 			get
 			{
-				return Synchronization.IsEmailEnabled && Synchronization.IsEmailMetadataEnabled && Configuration.Instance.Exchange.Email;
+				return Integration.Synchronization.IsEmailEnabled && Integration.Synchronization.IsEmailMetadataEnabled && Configuration.Instance.Exchange.Email;
 			}
 		}
 		public static bool IsTaskEnabled
@@ -67,7 +66,7 @@ namespace MobileCrm.Data.Exchange
 			// well-known folder is sent first to obtain it.
 			if (service.ServerInfo == null)
 			{
-				Folder.Bind(service, WellKnownFolderName.SearchFolders);
+				Microsoft.Exchange.WebServices.Data.Folder.Bind(service, WellKnownFolderName.SearchFolders);
 			}
 			ExchangeServerInfo serverInfo = service.ServerInfo;
 			// Maps the reported build to a schema version. For example, 15.0.847 and 15.1.x give
@@ -144,7 +143,7 @@ namespace MobileCrm.Data.Exchange
 			// password are never used for them.
 			if (account.ServerType == ExchangeAccountType.Online)
 			{
-				string accessToken = account.GetAccessToken(Configuration.Instance, OAuthClient.GetScopes(OAuthResource.Exchange, null));
+				string accessToken = account.GetAccessToken(Configuration.Instance, OAuthClient.GetScopes(OAuthResource.Exchange, null)).AccessToken;
 				exchangeService.Credentials = new OAuthCredentials(accessToken);
 				return exchangeService;
 			}
@@ -155,7 +154,7 @@ namespace MobileCrm.Data.Exchange
 				LoginInfo settings = Configuration.Instance.Settings;
 				// With OAuth sign-in to CRM, a separate Exchange token is kept in settings and
 				// refreshed only when it is missing or expired.
-				if (settings.OAuthMode != OAuthMode.None && settings.ProtectedSettings.ServiceToken != null)
+				if (settings.OAuthMode != (int)OAuthMode.None && settings.ProtectedSettings.ServiceToken != null)
 				{
 					OAuthToken oAuthToken = settings.ExchangeOAuthToken;
 					if (oAuthToken == null || oAuthToken.AccessExpireDate < DateTime.UtcNow)
@@ -280,7 +279,7 @@ namespace MobileCrm.Data.Exchange
 					}
 					catch (Exception ex)
 					{
-						Synchronization.LogException(ex);
+						Integration.Synchronization.LogException(ex);
 						result = ex.GetExtendedMessage(false);
 					}
 					// Timings are TickCount differences in milliseconds. A step that did not run
@@ -442,5 +441,37 @@ namespace MobileCrm.Data.Exchange
 		}
 		private static Func<string[], int, bool> ProgressCallback;
 		private static string[] m_progressTitle = new string[2];
+
+		/// <summary>The stored local id and sync type of each folder of the account, by the folder's server id.</summary>
+		internal static System.Collections.Generic.Dictionary<string, (Guid, SyncType?)> FetchSyncTypes(IDatabase db, string sourceId)
+		{
+			var result = new System.Collections.Generic.Dictionary<string, (Guid, SyncType?)>();
+			using (var reader = db.ExecuteReader("SELECT [renvaren_id], [renvaren_folderid], [renvaren_synctype] FROM [renvaren_folder] WHERE [renvaren_sourceid] = ?", sourceId))
+			{
+				while (reader.Read())
+					result[reader.GetString(0)] = (reader.GetGuid(1), (SyncType?)reader.GetSafeInt32(2));
+			}
+			return result;
+		}
+
+		internal static void InsertNewFolder(IDatabase db, string sourceId, Integration.Folder folder)
+		{
+			db.ExecuteSingleNonQuery("INSERT INTO [renvaren_folder] ([renvaren_folderid], [renvaren_source], [renvaren_sourceid], [renvaren_id], [renvaren_parentid], [renvaren_displayname], [renvaren_class], [renvaren_synctype], [renvaren_syncstate]) VALUES (?, ?, ?, ?, ?, ?, ?, ?, NULL)",
+				folder.FolderId, Source.Exchange, sourceId, folder.Id, folder.ParentId, folder.DisplayName, folder.Class, folder.SyncType);
+		}
+
+		/// <summary>Stores the sync type of the folders that have one: updates their row, or adds it.</summary>
+		internal static void SaveSyncTypes(IDatabase db, string sourceId, System.Collections.Generic.IList<Integration.Folder> folders)
+		{
+			using (var tr = db.BeginTransaction())
+			{
+				foreach (var folder in folders)
+				{
+					if (folder.SyncType.HasValue && db.ExecuteNonQuery("UPDATE [renvaren_folder] SET [renvaren_synctype] = ? WHERE [renvaren_sourceid] = ? AND [renvaren_id] = ?", folder.SyncType, sourceId, folder.Id) == 0)
+						InsertNewFolder(db, sourceId, folder);
+				}
+				tr.Commit();
+			}
+		}
 	}
 }

@@ -12,13 +12,16 @@ namespace MobileCrm.Data.Exchange
 		public static System.Collections.Generic.IList<MobileCrm.Data.Integration.Folder> GetServerFolders(this ExchangeAccount account)
 		{
 			if (account.Folders == null)
-				ExchangeFolderService.GetServerFolders(account);
+			{
+				ExchangeFolderService.GetServerFolders(Renvaren.Data.Database.Instance, account, out _, out var folders);
+				account.Folders = folders;
+			}
 			return account.Folders;
 		}
 
 		public static void SaveSyncTypes(this ExchangeAccount account)
 		{
-			ExchangeFolderService.SaveSyncTypes(account);
+			ExchangeFolderService.SaveSyncTypes(account.GetAccountId(), account.Folders);
 		}
     }
 }

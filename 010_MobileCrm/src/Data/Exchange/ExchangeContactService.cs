@@ -14,7 +14,7 @@ namespace MobileCrm.Data.Exchange
 		{
 			this.SyncTitle = "Exchange: Contacts";
 			this.Meta = Metadata.Entities["renvaren_contact"];
-			this.FolderClass = FolderClass.Contact;
+			this.FolderClass = MobileCrm.Data.Exchange.FolderClass.Contact;
 		}
 
 		public static void Sync(ExchangeSyncContext context)

@@ -19,6 +19,7 @@ using Folder = MobileCrm.Data.Integration.Folder;
 
 namespace MobileCrm.Data.Exchange
 {
+	using ChangeType = Microsoft.Exchange.WebServices.Data.ChangeType;
 	#region ExchangeEmailService
 	class ExchangeEmailService : EmailService
 	{
@@ -171,7 +172,7 @@ namespace MobileCrm.Data.Exchange
 					}
                     // Other server errors are only logged. The modified flag is still cleared
                     // below, so that change is not retried.
-                    Synchronization.LogException(ex);
+                    Integration.Synchronization.LogException(ex);
 				}
 				string sql = "UPDATE [renvaren_email] SET [renvaren_modified] = 0 WHERE [renvaren_activityid] = ?";
 				// The move-folder column is cleared only when the query supplied it as column 4.
@@ -1166,7 +1167,7 @@ namespace MobileCrm.Data.Exchange
 				database.ExecuteSingleNonQuery("UPDATE [renvaren_email] SET [renvaren_error] = ? WHERE [renvaren_activityid] = ?", exception.Message, email.Id);
 
 				res = false;
-				Synchronization.LogException(exception);
+				Integration.Synchronization.LogException(exception);
 
 				// The saved draft is hard-deleted and renvaren_emailid is cleared, so that a failed
 				// send leaves no server copy linked. A failure during this cleanup is only logged.
@@ -1179,7 +1180,7 @@ namespace MobileCrm.Data.Exchange
 					}
 					catch (Exception ex2)
 					{
-						Synchronization.LogException(ex2);
+						Integration.Synchronization.LogException(ex2);
 					}
 				}
 			}

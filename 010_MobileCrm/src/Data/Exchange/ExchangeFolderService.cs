@@ -5,11 +5,11 @@ using System.Text;
 using Microsoft.Exchange.WebServices.Data;
 using Renvaren.Data;
 using Renvaren.Common;
-using Renvaren.Common.Properties;
 using System.Data;
 
 namespace MobileCrm.Data.Exchange
 {
+	using ChangeType = Microsoft.Exchange.WebServices.Data.ChangeType;
     public class ExchangeFolderService
     {
         class FolderDefaults

@@ -236,7 +236,7 @@ namespace MobileCrm.Data.Exchange
         /// root-level folders that lack a class. A root-level folder here is one with no parent, or
         /// whose parent is not in this change batch.
         /// </summary>
-        public static ChangeCollection<FolderChange> SyncFolders(this ExchangeService service, FolderId syncFolderId, PropertySet propertySet, string syncState)
+        public static ChangeCollection<FolderChange> SyncFolders(this ExchangeService service, FolderId syncFolderId, PropertySet propertySet, string syncState = null)
         {
             var result = service.SyncFolderHierarchy(syncFolderId, propertySet, syncState);
 
@@ -244,7 +244,7 @@ namespace MobileCrm.Data.Exchange
             {
                 var ids = new HashSet<string>(result.Select(f => f.FolderId.UniqueId));
                 foreach (var f in result.Where(f => f.Folder != null && string.IsNullOrEmpty(f.Folder.FolderClass) && (f.Folder.ParentFolderId == null || !ids.Contains(f.Folder.ParentFolderId.UniqueId))))
-                    f.Folder.FolderClass = FolderClass.Email;
+                    f.Folder.FolderClass = MobileCrm.Data.Exchange.FolderClass.Email;
             }
 
             return result;

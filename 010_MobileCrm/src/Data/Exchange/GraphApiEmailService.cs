@@ -540,7 +540,7 @@ namespace MobileCrm.Data.Exchange
 				database.ExecuteSingleNonQuery("INSERT OR IGNORE INTO [renvaren_email] ([renvaren_activityid]) VALUES (?)", email.Id);
 				database.ExecuteSingleNonQuery("UPDATE [renvaren_email] SET [renvaren_error] = ? WHERE [renvaren_activityid] = ?", ex.Message, email.Id);
 				sent = false;
-				Synchronization.LogException(ex);
+				Integration.Synchronization.LogException(ex);
 
 				// delete the draft if something went wrong
 				if (draft != null)
@@ -554,7 +554,7 @@ namespace MobileCrm.Data.Exchange
 					}
 					catch (Exception ex2)
 					{
-						Synchronization.LogException(ex2);
+						Integration.Synchronization.LogException(ex2);
 					}
 				}
 			}

@@ -11,6 +11,7 @@ using MobileCrm.Data.Logging.Usage;
 using Renvaren.Data;
 
 using Event = Microsoft.Graph.Models.Event;
+using Folder = MobileCrm.Data.Integration.Folder;
 
 namespace MobileCrm.Data.Exchange
 {

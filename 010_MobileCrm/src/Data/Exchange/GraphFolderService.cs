@@ -1,6 +1,7 @@
 using Microsoft.Graph;
 using Microsoft.Graph.Models;
 using MobileCrm.Data.Integration;
+using Folder = MobileCrm.Data.Integration.Folder;
 using Renvaren.Data;
 using System;
 using System.Collections.Generic;

@@ -8,7 +8,6 @@ using Microsoft.Kiota.Abstractions;
 using MobileCrm.Data;
 using MobileCrm.Data.Integration;
 using MobileCrm.Data.Sync;
-using Renvaren.App;
 using Renvaren.Data;
 using ApiException = Microsoft.Kiota.Abstractions.ApiException;
 

@@ -608,7 +608,7 @@ namespace MobileCrm.Data.FetchXml
 				mainEntity.AddAttribute(pk, true);
 
 			var refs = meta.Properties.Where(p => p.IsReference);
-			var picklists = meta.Properties.Where(p => p.Type == MetaPropertyType.Picklist);
+			var picklists = meta.Properties.Where(p => p.Type == CrmType.Picklist);
 
 			int nRecs = 0, nRecs2 = 0;
 			Guid? lastGuid = null;

@@ -100,17 +100,17 @@ namespace MobileCrm.Data.FetchXml
 
 			if(op=="like" || op=="not-like")
 			{
-				string filterValue=c.Value as string ?? string.Empty;
+				string likeValue=c.Value as string ?? string.Empty;
 				int match=0;
 
 				// match bit 1 means a trailing '%' (prefix match) and bit 2 a leading '%' (suffix
 				// match), so "%abc%" gives 3 (contains). Wildcards in the middle of the pattern
 				// are compared literally.
-				if (filterValue.Length > 0)
+				if (likeValue.Length > 0)
 				{
-					if (filterValue[filterValue.Length - 1] == '%')
+					if (likeValue[likeValue.Length - 1] == '%')
 						match = 1;
-					if (filterValue[0] == '%')
+					if (likeValue[0] == '%')
 						match |= 2;
 				}
 
@@ -131,7 +131,7 @@ namespace MobileCrm.Data.FetchXml
 				if(meta!=null)
 				{
 					if (match != 0)
-						filterValue = filterValue.Trim('%');
+						likeValue = likeValue.Trim('%');
 
 					string colValue=String.Empty;
 					// The second argument asks for the value in its display form, so the text
@@ -139,13 +139,13 @@ namespace MobileCrm.Data.FetchXml
 					object val = entity.GetPropertyValue(propIndex, true);
 					if (val != null)
 						colValue = val.ToString();
-					if (match == 0 && colValue.Equals(filterValue, StringComparison.OrdinalIgnoreCase))
+					if (match == 0 && colValue.Equals(likeValue, StringComparison.OrdinalIgnoreCase))
 						res = true;
-					if (match == 1 && colValue.StartsWith(filterValue, StringComparison.OrdinalIgnoreCase))
+					if (match == 1 && colValue.StartsWith(likeValue, StringComparison.OrdinalIgnoreCase))
 						res = true;
-					if (match == 2 && colValue.EndsWith(filterValue, StringComparison.OrdinalIgnoreCase))
+					if (match == 2 && colValue.EndsWith(likeValue, StringComparison.OrdinalIgnoreCase))
 						res = true;
-					if (match == 3 && colValue.IndexOf(filterValue, StringComparison.OrdinalIgnoreCase) >= 0)
+					if (match == 3 && colValue.IndexOf(likeValue, StringComparison.OrdinalIgnoreCase) >= 0)
 						res = true;
 				}
 
@@ -167,7 +167,7 @@ namespace MobileCrm.Data.FetchXml
 
 			CrmType propType=meta.Type;
 			// -1 in an option set or customer column means "no value" and is treated as null.
-			if (propType==CrmType.OptionSetValue || propType==CrmType.Customer)
+			if (propType==CrmType.Picklist || propType==CrmType.Customer)
 			{
 				if(EvalNumber(entityValue, -1))
 					entityValue=null;
@@ -181,8 +181,8 @@ namespace MobileCrm.Data.FetchXml
 
 			// State, status and option set codes are compared numerically against Value or any
 			// entry of Values, so "eq" and "in" share one path.
-			if (propType == CrmType.StateCode || propType == CrmType.StatusCode ||
-				propType == CrmType.OptionSetValue)
+			if (propType == CrmType.State || propType == CrmType.Status ||
+				propType == CrmType.Picklist)
 			{
 				object code = entityValue;
 				bool res = EvalNumber(c.Value, code) || (c.Values!= null && c.Values.Any(val => EvalNumber(val, code)));
@@ -204,7 +204,7 @@ namespace MobileCrm.Data.FetchXml
 				return res;
 			}
 
-			if (propType == CrmType.DateAndTime)
+			if (propType == CrmType.DateTime)
 			{
 				List<object> filterDates=new List<object>();
 				int numDates=-1;
@@ -360,7 +360,7 @@ namespace MobileCrm.Data.FetchXml
 					{
 						MetaProperty metaProp = entity.Meta[c.Attribute];
 						
-						if (metaProp!= null && metaProp.Type == CrmType.DateAndTime && metaProp.IsTimeZoneIndependent)
+						if (metaProp!= null && metaProp.Type == CrmType.DateTime && metaProp.IsTimeZoneIndependent)
 						{
 							for (int i = filterDates.Count - numDates; i < filterDates.Count; ++i)
 								filterDates[i] =DateTime.SpecifyKind(((DateTime) filterDates[i]).ToLocalTime(), DateTimeKind.Local);

@@ -552,6 +552,16 @@ namespace MobileCrm.Data.FetchXml
 			return null;
 		}
 
+		/// <summary>
+		/// Adds a nested filter.
+		/// </summary>
+		public void Add(Filter filter)
+		{
+			if (Filters == null)
+				Filters = new List<Filter>();
+			Filters.Add(filter);
+		}
+
 		public void AddCondition(Condition condition)
 		{
 			if (Conditions == null)
@@ -577,6 +587,14 @@ namespace MobileCrm.Data.FetchXml
 		public Condition Where(string attribute, object value)
 		{
 			return Where(attribute, "eq", value);
+		}
+
+		/// <summary>
+		/// Matches the value, or an empty attribute when the value is null.
+		/// </summary>
+		public Condition WhereIsNull(string attribute, object value)
+		{
+			return value == null ? Where(attribute, "null", null) : Where(attribute, value);
 		}
 
 		public void StartsWith(string attribute, string value)

@@ -47,7 +47,7 @@ namespace MobileCrm.Data.FetchXml
         /// <summary>
         /// If attribute already existed, just updates its lazy flag and returns it
         /// </summary>
-        public Attribute AddAttribute(string attribute, bool isLazy)
+        public Attribute AddAttribute(string attribute, bool isLazy = false)
         {
             Attribute ret = null;
             if (Attributes == null)
@@ -120,7 +120,7 @@ namespace MobileCrm.Data.FetchXml
         [System.Xml.Serialization.XmlElementAttribute("order", typeof(Order))]
         public List<Order> Orders { get; set; }
 
-        public void OrderBy(string attribute, bool descending)
+        public void OrderBy(string attribute, bool descending = false)
         {
             if (Orders == null)
                 Orders = new List<Order>();
@@ -807,6 +807,9 @@ namespace MobileCrm.Data.FetchXml
 
         [System.Xml.Serialization.XmlAttributeAttribute("distinct")]
         public string Distinct { get; set; }
+
+        [System.Xml.Serialization.XmlIgnore]
+        public bool IsDistinct { get { return "true".Equals(Distinct) || "True".Equals(Distinct) || "1".Equals(Distinct); } }
 
         /// <summary>
         /// Checks whether fetch xml contains any conditions with time-dependent values

@@ -687,7 +687,7 @@ namespace MobileCrm.Data.FetchXml
 				else if (cOp == "null" || cOp == "not-null") // Optionset -1 - fix
 				{
 					var attrMeta = entity.Meta[c.Attribute];
-					if(attrMeta != null && attrMeta.Type == Renvaren.Common.CrmType.Number)
+					if(attrMeta != null && attrMeta.Type == Renvaren.Common.CrmType.Integer)
 					{
 						bool matchNull = cOp == "null";
 						sb.Append(matchNull ? " OR " : " AND ");
@@ -702,6 +702,14 @@ namespace MobileCrm.Data.FetchXml
 		{
 			DateTime t = DateTime.Today;
 			MakeDateRange(values, t, "days", x);
+		}
+
+		/// <summary>
+		/// The midnight that starts the week holding the date (the week the week conditions use).
+		/// </summary>
+		public static DateTime StartOfWeek(DateTime date)
+		{
+			return DateTimeExt.StartOfWeek(date);
 		}
 
 		internal static void MakeLastThisNextWeek(List<object> values, int x)
@@ -925,7 +933,7 @@ namespace MobileCrm.Data.FetchXml
 						{
 							value = System.DateTime.Parse(strValue, CultureInfo.InvariantCulture, DateTimeStyles.AssumeUniversal | DateTimeStyles.AdjustToUniversal);
 						}
-						else if (type == Renvaren.Common.CrmType.Bit)
+						else if (type == Renvaren.Common.CrmType.Boolean)
 						{
 							// value is still the string here, so only "1", "true" and "True" yield
 							// true. Anything else becomes false.
@@ -1279,7 +1287,7 @@ namespace MobileCrm.Data.FetchXml
 							name = "statuscode";
 						}
 
-						if (type != Renvaren.Common.CrmType.Calendar)
+						if (type != Renvaren.Common.CrmType.CalendarRules)
 						{
 							if (selQ.Length > 0)
 								selQ.Append(',');

@@ -685,7 +685,7 @@ namespace MobileCrm.Data.FetchXml
 							value = DateTime.Parse(strVal, CultureInfo.InvariantCulture, DateTimeStyles.AssumeUniversal | DateTimeStyles.AdjustToUniversal);
 						else if (type == CrmType.Boolean)
 							value = true.Equals(value) || 1.Equals(value) || "1".Equals(value) || "true".Equals(value) || "True".Equals(value);
-						else if (type == CrmType.TimestampType)
+						else if (type == CrmType.RowVersion)
 							value = new TypeTimestamp(strVal);
 						else
 							value = Convert.ChangeType(value, propMeta.NativeType, CultureInfo.InvariantCulture);

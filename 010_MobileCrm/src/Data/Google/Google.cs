@@ -16,7 +16,7 @@ namespace MobileCrm.Data.Google
 	/// <summary>
 	/// Utility methods and synchronization of Google appointments, contacts and emails to Sales CRM database.
 	/// </summary>
-	public class Google
+	public partial class Google
 	{
 		/// <summary>
 		/// Value indicating that Google is enabled in the configuration and metadata.
@@ -26,7 +26,7 @@ namespace MobileCrm.Data.Google
 		/// <summary>
 		/// Value indicating that Google email synchronization is enabled in the configuration and metadata.
 		/// </summary>
-		public static bool IsEmailEnabled => Synchronization.IsEmailEnabled && Synchronization.IsEmailMetadataEnabled && Configuration.Instance.Google.Email;
+		public static bool IsEmailEnabled => Integration.Synchronization.IsEmailEnabled && Integration.Synchronization.IsEmailMetadataEnabled && Configuration.Instance.Google.Email;
 
 		/// <summary>
 		/// Value indicating that Google calendar synchronization is enabled in the configuration and metadata.
@@ -433,7 +433,7 @@ namespace MobileCrm.Data.Google
 						}
 					} while (pageToken != null);
 				}
-				catch (HttpException ex)
+				catch (System.Net.HttpException ex)
 				{
 					// retry on 410 http status - Gone, restart the sync from scratch
 					if (ex.StatusCode != 410)

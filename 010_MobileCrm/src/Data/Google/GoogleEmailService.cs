@@ -90,7 +90,7 @@ namespace MobileCrm.Data.Google
 							database.ExecuteSingleNonQuery("UPDATE [renvaren_email] SET [renvaren_modified] = 0 WHERE [renvaren_activityid] = ?", new object[] { emailId });
 							requests[i] = null;
 							if (!string.IsNullOrEmpty(response.Error))
-								Synchronization.LogException(new Exception(response.Error));
+								Integration.Synchronization.LogException(new Exception(response.Error));
 						}
 
 						i++;
@@ -621,7 +621,7 @@ namespace MobileCrm.Data.Google
 						raw.Append(rawMail);
 					}
 
-					string plain = SafeBase64.ConverToUrlSafeBase64(raw.ToString());
+					string plain = Google.SafeBase64.ConverToUrlSafeBase64(raw.ToString());
 					Message message = service.Send(threadMessageId, plain);
 					id = message.Id;
 					threadId = message.ThreadId;
@@ -714,7 +714,7 @@ namespace MobileCrm.Data.Google
 				database.ExecuteSingleNonQuery("INSERT OR IGNORE INTO [renvaren_email] ([renvaren_activityid]) VALUES (?)", new object[] { email.Id });
 				database.ExecuteSingleNonQuery("UPDATE [renvaren_email] SET [renvaren_error] = ? WHERE [renvaren_activityid] = ?", new object[] { e.Message, email.Id });
 				success = false;
-				Synchronization.LogException(e);
+				Integration.Synchronization.LogException(e);
 			}
 
 			return success;

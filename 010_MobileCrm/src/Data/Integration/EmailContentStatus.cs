@@ -7,5 +7,14 @@ public enum EmailContentStatus
     None = 473220000,
     Snippet,
     Message,
-    Full
+    Full,
+    /// <summary>
+    /// The body was downloaded without the attachments.
+    /// </summary>
+    NoAttachments,
+    /// <summary>
+    /// The content no longer matches the server's.
+    /// </summary>
+    OutOfSync,
+    Complete = Full
 }

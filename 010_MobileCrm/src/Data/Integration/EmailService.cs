@@ -23,7 +23,20 @@ namespace MobileCrm.Data.Integration
 		}
 
 		internal abstract void SendEmail(SyncContext context, DynamicEntity email);
-		internal abstract void ModifyEmails(SyncContext context, IDataReader reader);
+		internal virtual void ModifyEmails(SyncContext context, IDataReader reader)
+		{
+			// The reader is on the first modified row: the rows are collected and handed on as a list.
+			var modifications = new List<EmailModification>();
+			do
+				modifications.Add(new EmailModification(reader));
+			while (reader.Read());
+			ModifyEmails(context, modifications);
+		}
+
+		internal virtual void ModifyEmails(SyncContext context, List<EmailModification> modifications)
+		{
+			throw new NotSupportedException();
+		}
 		protected abstract bool SendInternal(DynamicEntity email);
 		protected abstract byte[] DownloadAttachment(string emailId, string attachmentId);
 		protected abstract void SetStatusInternal(string emailid, bool unread);

@@ -8,5 +8,7 @@ public enum FileChangeType
     None,
     Create,
     Update,
-    Delete
+    Delete,
+    Move,
+    AddOrModify = Update
 }

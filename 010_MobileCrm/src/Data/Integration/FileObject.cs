@@ -4,22 +4,6 @@ using Renvaren.Data;
 namespace MobileCrm.Data.Integration
 {
     /// <summary>
-    /// Specifies how the file is to be changed - synchronized with record, changed outside record, operation completed...
-    /// </summary>
-    public enum FileChangeType
-    {
-        /// <summary>
-        /// The file or folder was changed outside of MobileCRM (Delete, Create, Update).
-        /// </summary>
-        External,
-
-        /// <summary>
-        /// The file or folder was changed as part of record synchronization process.
-        /// </summary>
-        Sync
-    }
-
-    /// <summary>
     /// Represents a file or folder returned from external file service.
     /// </summary>
     public class FileObject

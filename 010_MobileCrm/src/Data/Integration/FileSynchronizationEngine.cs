@@ -7,6 +7,7 @@ using System.Threading;
 using System.Data;
 using Renvaren.Data;
 using MobileCrm.Data.Logging.Usage;
+using MobileCrm.Data.Synchronization;
 using Renvaren;
 
 namespace MobileCrm.Data.Integration

@@ -49,7 +49,7 @@ namespace MobileCrm.Data.Offline
 				if (value != null && type == CrmType.DateTime)
 					value = ((DateTime)value).ToUniversalTime();
 
-				if (type == CrmType.Uniqueidentifier && name == PrimaryKeyName)
+				if (type == CrmType.UniqueIdentifier && name == PrimaryKeyName)
 					Id = (Guid)value;
 				m_record[name] = value;
 			}
@@ -252,7 +252,7 @@ namespace MobileCrm.Data.Offline
 				// MyActivityParties
 				if ((meta.Attributes & EntityMetadataFlags.Activity) != 0)
 				{
-					if (meta.Properties.Any(p => p.Type == CrmType.GuidAndLogicalName))
+					if (meta.Properties.Any(p => p.Type == CrmType.Lookup))
 					{
 						var tm = m_logLevel > 0 ? Environment.TickCount : 0;
 						var sql = "DELETE FROM [activityparty] WHERE [activityid]=?";
@@ -623,7 +623,7 @@ namespace MobileCrm.Data.Offline
 					for (int i = 0, ip = 0; i < fieldCount; ++i, ++ip)
 					{
 						var mp = props[ip];
-						if (mp.MetaProperty.Type == CrmType.GuidAndLogicalName)
+						if (mp.MetaProperty.Type == CrmType.Lookup)
 						{
 							// virtual
 							--i;
@@ -752,7 +752,7 @@ namespace MobileCrm.Data.Offline
 						for (int i = 0, ip = 0; i < fieldCount; ++i, ++ip)
 						{
 							var mp = props[ip];
-							if (mp.MetaProperty.Type == CrmType.GuidAndLogicalName)
+							if (mp.MetaProperty.Type == CrmType.Lookup)
 							{
 								// virtual
 								--i;
@@ -939,7 +939,7 @@ namespace MobileCrm.Data.Offline
 			if (srcEntity == null)
 				return null;
 			var r = new DatabaseRequest() { EntityName = targetEntityName };
-			r.Add(Metadata.Entities[targetEntityName].PrimaryKeyName, CrmType.Uniqueidentifier, Guid.NewGuid());
+			r.Add(Metadata.Entities[targetEntityName].PrimaryKeyName, CrmType.UniqueIdentifier, Guid.NewGuid());
 			string targetPk = null;
 			// The mapping is a flat list of source/target pairs, and an empty target reuses the
 			// source name.
@@ -1232,12 +1232,12 @@ namespace MobileCrm.Data.Offline
 			{
 				rcid = Guid.NewGuid();
 				r2.Operation = DatabaseOperation.Create;
-				r2.Add("ismaster", CrmType.Bool, r2.IsTracked);
+				r2.Add("ismaster", CrmType.Boolean, r2.IsTracked);
 				r2.Add("relatedconnectionid", CrmType.Lookup, new Reference(r.Id, "connection"));
 				// refresh the loaded id (possibly added client side)
 				r.Add("relatedconnectionid", CrmType.Lookup, new Reference(rcid.Value, "connection"));
 			}
-			r2.Add(r.PrimaryKeyName, CrmType.Uniqueidentifier, rcid.Value);
+			r2.Add(r.PrimaryKeyName, CrmType.UniqueIdentifier, rcid.Value);
 			// Source/target pairs. record1 and record2 are swapped both ways for the reverse row,
 			// and description is copied as is.
 			var arr = new string[] { 
@@ -1344,7 +1344,7 @@ namespace MobileCrm.Data.Offline
 						colName = Reference.GetRefLabelColumn(name);
 						TrySetValue(rec, colName, priamryName);
 
-						if (isActivity && ActivityParty.SingluarPartyProperties.IndexOf(name) >= 0)
+						if (isActivity && ((System.Collections.IList)ActivityParty.SingluarPartyProperties).IndexOf(name) >= 0)
 						{
 							AddParty(entVal, r.EntityName, name, ref partyList, ref partyListTarget);
 						}
@@ -1726,7 +1726,7 @@ namespace MobileCrm.Data.Offline
 					foreach (var kv in r.Record)
 					{
 						var mp = meta[kv.Key];
-						if (mp != null && mp.Type != CrmType.GuidAndLogicalName)
+						if (mp != null && mp.Type != CrmType.Lookup)
 							fetch.Entity.AddAttribute(mp.Name, true);
 					}
 				}
@@ -1734,7 +1734,7 @@ namespace MobileCrm.Data.Offline
 				{
 					foreach (var mp in meta.Properties)
 					{
-						if (mp.Type != CrmType.GuidAndLogicalName)
+						if (mp.Type != CrmType.Lookup)
 							fetch.Entity.AddAttribute(mp.Name, true);
 					}
 				}
@@ -1929,7 +1929,7 @@ namespace MobileCrm.Data.Offline
 					return 0;
 				case CrmType.String:
 					return 1;
-				case CrmType.Int:
+				case CrmType.Integer:
 					return 2;
 				case CrmType.Float:
 					return 3;
@@ -1939,23 +1939,19 @@ namespace MobileCrm.Data.Offline
 					return 5;
 				case CrmType.Picklist:
 					return 6;
-				case CrmType.Bool:
+				case CrmType.Boolean:
 					return 7;
-				case CrmType.CurrencyAmount:
+				case CrmType.Money:
 					return 8;
-				case CrmType.LookupArray:
+				case CrmType.PartyList:
 					return 9;
 				case CrmType.Lookup:
 					return 10;
 				case CrmType.GuidArray:
 					return 11;
-				case CrmType.GuidAndLogicalName:
-					return 12;
-				case CrmType.MemoText:
+				case CrmType.Memo:
 					return 1;
-				case CrmType.CrmNumberDecimal:
-					return 10;
-				case CrmType.CrmNumberLong:
+				case CrmType.BigInt:
 					return 10;
 				case CrmType.Status:
 					return 6;

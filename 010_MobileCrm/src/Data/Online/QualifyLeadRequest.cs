@@ -47,7 +47,7 @@ namespace MobileCrm.Data.Online
 
             var convertedLeadFields = service.CreateWritableEntity("lead");
             var meta = lead.Meta;
-            convertedLeadFields.Add(meta.PrimaryKeyName, CrmType.Guid, lead.Id);
+            convertedLeadFields.Add(meta.PrimaryKeyName, CrmType.UniqueIdentifier, lead.Id);
             for (int i = 0; i < 3; i++)
             {
                 var entityName = qualifyEntities[i];
@@ -130,7 +130,7 @@ namespace MobileCrm.Data.Online
                     {
                         //set contact as primary contact for account
                         var acctEntity = service.CreateWritableEntity("account");
-                        acctEntity.Add(Metadata.Entities["account"].PrimaryKeyName, CrmType.Guid, Result[0].Id);
+                        acctEntity.Add(Metadata.Entities["account"].PrimaryKeyName, CrmType.UniqueIdentifier, Result[0].Id);
                         acctEntity.Add("primarycontactid", CrmType.Lookup, Result[1]);
                         ICrmServiceHelper.Update(service, acctEntity);
                     }

@@ -187,7 +187,7 @@ namespace MobileCrm.Data.Online
                     try
                     {
                         var update = service.CreateWritableEntity(entity.EntityName);
-                        update.Add(entity.Meta.PrimaryKeyName, CrmType.Guid, entity.Id);
+                        update.Add(entity.Meta.PrimaryKeyName, CrmType.UniqueIdentifier, entity.Id);
                         object val;
                         if (entity.TryGetValue("totalamount", out val))
                             update.Add("totalamount", CrmType.Money, val);

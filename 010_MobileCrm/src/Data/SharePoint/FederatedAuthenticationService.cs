@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.IO;
 using System.Net;
 using System.Xml;
+using MobileCrm.Data.WebService;
 using MobileCrm.Data.WebService.Crm2011;
 
 namespace MobileCrm.Data.SharePoint

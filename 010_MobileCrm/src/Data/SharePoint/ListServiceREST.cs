@@ -485,7 +485,7 @@ namespace MobileCrm.Data.SharePoint
 			// Online accounts get their tokens from the account itself; otherwise a shared token
 			// is refreshed under a lock so that concurrent requests do not refresh it twice.
 			if (account?.ServerType == SharePointAccountType.Online) {
-				return account.GetAccessToken (config, OAuthClient.GetScopes (OAuthResource.SharePoint, resource));
+				return account.GetAccessToken (config, OAuthClient.GetScopes (OAuthResource.SharePoint, resource)).AccessToken;
 			}
 
 			lock (OAuthToken_lock) {

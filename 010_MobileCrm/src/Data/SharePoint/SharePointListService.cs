@@ -5,11 +5,7 @@ using System.Net.Security;
 using System.Security.Cryptography.X509Certificates;
 using System.Xml.Xsl;
 
-using Renvaren.Http;
-using Renvaren.Crm.BasisBinding;
 using Renvaren.Data;
-using Renvaren.Services;
-using Renvaren.Logging;
 
 namespace MobileCrm.Data.SharePoint
 {

@@ -3,15 +3,14 @@ using System.Collections.Generic;
 using System.Text;
 using System.Data;
 using Renvaren.Data;
-using MobileCrm.Data.Proxy;
 using System.Linq;
 
 namespace MobileCrm.Data.SharePoint
 {
-    class SharePointTools
+    static class SharePointTools
     {
         static bool rs_SharePointListCleared;
-        public static string GetUriSchemeAndAuthority(Uri uri)
+        public static string GetUriSchemeAndAuthority(this Uri uri)
         {
             return uri.GetLeftPart(UriPartial.Authority);
         }

@@ -177,7 +177,7 @@ namespace MobileCrm.Data.Synchronization
 
     public class Anchor
     {
-        public Anchor(IDatabase db, bool isUploadOnly)
+        public Anchor(IDatabase db, bool isUploadOnly = false)
         {
             m_isUploadOnly = isUploadOnly;
             m_range = new Dictionary<string, DateRange>();

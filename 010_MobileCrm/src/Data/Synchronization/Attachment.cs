@@ -2,7 +2,6 @@ namespace MobileCrm.Data.Synchronization
 {
     using DynamicsCrmDiscovery;
     using Renvaren;
-    using Renvaren.PortableSqlite;
     using Renvaren.Data;
     using System;
 

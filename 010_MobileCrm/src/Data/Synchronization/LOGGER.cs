@@ -1,4 +1,3 @@
-using Android.Util;
 using System;
 using System.Diagnostics;
 using System.Globalization;

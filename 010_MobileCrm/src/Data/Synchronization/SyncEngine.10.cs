@@ -24,7 +24,7 @@ namespace MobileCrm.Data.Synchronization
 		private static bool m_isSalesforceLayoutsSyncedSinceAppStart = false;
 		private static bool m_isPermissionsSyncedSinceAppStart = false;
 
-		static readonly Mutex m_writeMutex = new Mutex();
+		static Mutex m_writeMutex = new Mutex();
 
 		volatile static int m_lastAccessCounter = 0;
 

@@ -189,7 +189,7 @@ namespace MobileCrm.Data.Synchronization
 					m_action = syncType;
 				}
 
-				static MetaProperty dummyCrm4Property = new MetaProperty("cnt", CrmType.int32);
+				static MetaProperty dummyCrm4Property = new MetaProperty("cnt", CrmType.Integer);
 				int? GetAggregateCount(ICrmService service, MobileCrm.Data.FetchXml.Fetch fetch, MetaProperty prop, out string errorMessage)
 				{
 					List<Attribute> atts = new List<Attribute>();

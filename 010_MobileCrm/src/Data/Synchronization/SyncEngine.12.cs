@@ -892,7 +892,7 @@ namespace MobileCrm.Data.Synchronization
         if (_entityBinaryPropertyMissing != null) {
           string blob = BlobStore.GetBlobBase64(Configuration.Instance, Meta.Name, RecordId); // load from the store
           _entityDataSize += blob.Length;
-          _entity.Add(_entityBinaryPropertyMissing, CrmType.base64Binary, blob); // add to the entity
+          _entity.Add(_entityBinaryPropertyMissing, CrmType.Binary, blob); // add to the entity
           _entityBinaryPropertyMissing = null;
         }
       }

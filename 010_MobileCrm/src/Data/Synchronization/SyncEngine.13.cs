@@ -17,21 +17,14 @@ using System.Web.Services.Protocols;
 
 using Renvaren.Common;
 using Renvaren.Data;
-using Renvaren.Query.Data;
-using Renvaren.Threading;
 using System.Reflection.Emit;
 
 using MobileCrm.Data;
 using MobileCrm.Data.Offline;
 using MobileCrm.Data.WebService;
-using MobileCrm.Data.WebService.Online_2011;
 using MobileCrm.Data.Synchronization;
-using MobileCrm.Data.Sql;
-using MobileCrm.Data.QueryDataSource;
 using MobileCrm.Data.WebService.Crm2011;
 using MobileCrm.Data.WebService.Salesforce;
-using Renvaren.Network;
-using Renvaren.Serializers;
 
 namespace MobileCrm.Data.Synchronization
 {
@@ -39,9 +32,6 @@ namespace MobileCrm.Data.Synchronization
 	{
 		private partial class UploadRequest
 		{
-			public bool InSecondPass { get; }
-			public ICrmWritableEntity Entity { get; set; }
-			public string LongName { get; }
 
 			private ExecuteStepResult InternalExecuteStep(object result)
 			{
@@ -796,6 +786,7 @@ namespace MobileCrm.Data.Synchronization
 				FatalException = -1,
 				InProgress = 0,
 				OK = 1,
+				MoreWork = InProgress,
 			}
 		}
 

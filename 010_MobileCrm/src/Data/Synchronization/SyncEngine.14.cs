@@ -3,43 +3,15 @@ using System.Collections.Generic;
 using System.Data.Common;
 using System.Data.SqlTypes;
 using System.Security.Cryptography;
-using MobileCrm.Configuration;
-using MobileCrm.Customization;
-using MobileCrm.Customization.Dictionaries;
 using MobileCrm.DynamicsCrm;
-using MobileCrm.Localization;
 using MobileCrm.Data.WebService;
-using MobileCrm.Data.WebService.ErpServices.KingdeeErpServices;
-using MobileCrm.Data.WebService.ErpServices.SapErpServices.SapErpORules.Srv;
 using MobileCrm.Data.WebService.Salesforce;
-using MobileCrm.SalesOrder;
 using Renvaren;
 using Renvaren.Data;
-using MobileCrm.Source;
-using MobileCrm.Data.WebService.BasicErpServices;
-using MobileCrm.Data.WebService.Odoo;
-using MobileCrm.Data.WebService.ErpServices.KingdeeErpServices.Customization;
-using MobileCrm.Data.OneWorldJdEdwardsServices.Messages.Account.Customer;
-using MobileCrm.Data.WebService.Odoo.Customization;
-using Renvaren.ArgParser;
-using Renvaren.Request;
 using Renvaren.Common;
-using Renvaren.Diagnostics;
 using System.Text;
 using System.Resources;
 using System.Linq;
-using MobileCrm.DemoData;
-using MobileCrm.Data.WebService.MicrosoftErp;
-using MobileCrm.Data.WebService.ErpServices.SapErpServices;
-using Renvaren.Data.DataSync.Imports;
-using Renvaren.EntitySync;
-using MobileCrm.GlobalConstants;
-using Renvaren.Helpers;
-using ResourcesLocal = MobileCrm.Localization.Resources;
-using Msg = Renvaren.Request.Message;
-using MobileCrm.Data.WebService.ErpServices.OracleErpServices;
-using MobileCrm.Security;
-using MobileCrm.Data.Synchronization.FieldService;
 
 namespace MobileCrm.Data.Synchronization
 {
@@ -52,7 +24,7 @@ namespace MobileCrm.Data.Synchronization
 			/// condenses the older ones. It returns null when there is no log, no complete record,
 			/// or any exception while parsing.
 			/// </summary>
-			internal static string ExtractOldLog(Configuration.Configuration config, int maxPreservedLogs, int maxPreservedFullLogs, bool firstSync)
+			internal static string ExtractOldLog(Configuration config, int maxPreservedLogs, int maxPreservedFullLogs, bool firstSync)
 			{
 				// Reset first so that a missing log or a parse failure leaves the flag false.
 				m_lastSyncExecutedCleanup = false;

@@ -33,7 +33,11 @@ namespace MobileCrm.Data.Synchronization
 		{
 			// MemoryClass is the per-app heap limit in MB; half of it, clamped to 5..50, becomes
 			// the cache. For example, 192 gives 96, clamped to 50 MB.
+#if __ANDROID__
 			int mb = ((Android.App.ActivityManager)Android.App.Application.Context.GetSystemService(Android.App.Activity.ActivityService)).MemoryClass;
+#else
+			int mb = 100; // a desktop process has no per-app heap class; its memory allows the largest cache
+#endif
 			mb /= 2;
 			if (mb < 5)
 				mb = 5;

@@ -7,13 +7,11 @@ namespace MobileCrm.Data.Synchronization
 	using System.Text;
 	using System.Data;
 	using System.Threading;
-	using MobileCrm.Data.Forms;
 	using Renvaren.Common;
 	using Renvaren.Data;
 	using MobileCrm.Data.FetchXml;
 	using MobileCrm.Data.WebService;
 	using MobileCrm.Data.WebService.Crm2011;
-	using MobileCrm.Data.WebService.Crm2013;
 	using MobileCrm.Data.Offline;
 	using Crm4 = MobileCrm.DynamicsCrm;
 
@@ -185,7 +183,7 @@ namespace MobileCrm.Data.Synchronization
 					for (int i = 0; i < listEnumerate.Count; i += batchSize)
 					{
 						listFetch = filteredFetch.Clone();
-						listFetch.Entity.Attributes = new List<Attribute>();
+						listFetch.Entity.Attributes = new List<FetchXml.Attribute>();
 						listFetch.Entity.AddAttribute(listMeta.PrimaryKeyName);
 
 						var batchPartyIds = listEnumerate.Skip(i).Take(batchSize);
@@ -342,7 +340,7 @@ namespace MobileCrm.Data.Synchronization
 						// When they are, the first declared target of the property is used.
 						var target1 = rd.GetSafeString(6) ?? meta[0].Targets[0];
 						var target2 = rd.GetSafeString(7) ?? meta[1].Targets[0];
-						bool create = (int)rd.GetValue(3) != (int)EntityState.Deleted;
+						bool create = (int)rd.GetValue(3) != (int)ChangeType.Delete;
 						recordToUpload.Add(new UploadRecord(key1, target1, key2, target2, create));
 					}
 				}

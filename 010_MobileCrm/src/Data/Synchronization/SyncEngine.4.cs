@@ -10,7 +10,6 @@ using Renvaren.Data;
 using Renvaren.Common;
 
 using MobileCrm.Data;
-using MobileCrm.Data.Web;
 using MobileCrm.Data.FetchXml;
 using MobileCrm.Data.WebService;
 using MobileCrm.Data.WebService.Salesforce;
@@ -19,7 +18,7 @@ namespace MobileCrm.Data.Synchronization
 {
 	public partial class SyncEngine
 	{
-		private bool TableHasAtLeastXRows(IDatabase db, string table, int x)
+		internal static bool TableHasAtLeastXRows(IDatabase db, string table, int x)
 		{
 			if (x < 50000)
 			{
@@ -38,8 +37,8 @@ namespace MobileCrm.Data.Synchronization
 			errStatus = "CantGetServerDeleteCounts";
 			Dictionary<int, int> result = new Dictionary<int, int>();
 			MetaEntity mtAll = new MetaEntity("xxx", null, null, 4567, 0, 0);
-			mtAll.Add(new MetaProperty("cnt", CrmType.CrmNumber));
-			mtAll.Add(new MetaProperty("type", CrmType.CrmNumber));
+			mtAll.Add(new MetaProperty("cnt", CrmType.Integer));
+			mtAll.Add(new MetaProperty("type", CrmType.Integer));
 
 
 			// first try to get aggregates in one query
@@ -293,10 +292,10 @@ namespace MobileCrm.Data.Synchronization
 			CheckAbort();
 
 			var meta_rt = new MetaEntity("renvaren_mobiletracking", "renvaren_mobiletrackingid", null, 4567, 0, 0);
-			meta_rt.Add(new MetaProperty("renvaren_mobiletrackingid", CrmType.CrmGuid));
-			meta_rt.Add(new MetaProperty("renvaren_tracking", CrmType.CrmString));
-			meta_rt.Add(new MetaProperty("renvaren_objecttypecode", CrmType.CrmNumber));
-			meta_rt.Add(new MetaProperty("renvaren_action", CrmType.CrmNumber)); // Create = 1, Delete = 2
+			meta_rt.Add(new MetaProperty("renvaren_mobiletrackingid", CrmType.UniqueIdentifier));
+			meta_rt.Add(new MetaProperty("renvaren_tracking", CrmType.String));
+			meta_rt.Add(new MetaProperty("renvaren_objecttypecode", CrmType.Integer));
+			meta_rt.Add(new MetaProperty("renvaren_action", CrmType.Integer)); // Create = 1, Delete = 2
 			Fetch fetch = new Fetch();
 			fetch.Entity = new MobileCrm.Data.FetchXml.Entity();
 			fetch.Entity.Name = meta_rt.Name;

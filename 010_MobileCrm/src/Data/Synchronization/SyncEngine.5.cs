@@ -8,10 +8,7 @@ using System.Globalization;
 
 using Renvaren.Data;
 using Renvaren.Data.SQLite;
-using Renvaren.Data.RDBChangeTracking;
-using Renvaren.Data.RDBSingleTable;
 using Renvaren.Common;
-using Renvaren.SQMAX;
 
 using MobileCrm.DynamicsCrm;
 using CrmServices = MobileCrm.Data.WebService;
@@ -196,7 +193,7 @@ namespace MobileCrm.Data.Synchronization
 			}
 		}
 
-		private void IncrementProgressAndUpdate(int nRecv, int nSent)
+		private void IncrementProgressAndUpdate(int nRecv, int nSent = 0)
 		{
 			if (nRecv == 0 && nSent == 0)
 			{
@@ -283,12 +280,12 @@ namespace MobileCrm.Data.Synchronization
 			#region prepare query
 
 			var metaTags = new MetaEntity("trackingdelete", "id", null, 4567, 0, 0);
-			metaTags.Add(new MetaProperty("id", CrmType.DbGuid));
-			metaTags.Add(new MetaProperty("entityd", CrmType.DbObject));
-			metaTags.Add(new MetaProperty("name", CrmType.DbString));
-			metaTags.Add(new MetaProperty("statuscode", CrmType.DbInt));
+			metaTags.Add(new MetaProperty("id", CrmType.UniqueIdentifier));
+			metaTags.Add(new MetaProperty("entityd", CrmType.Object));
+			metaTags.Add(new MetaProperty("name", CrmType.String));
+			metaTags.Add(new MetaProperty("statuscode", CrmType.Integer));
 			if (bSupportsM2MData)
-				metaTags.Add(new MetaProperty("data", CrmType.DbString));
+				metaTags.Add(new MetaProperty("data", CrmType.String));
 			
 			var options = new TSql.Fetch() {
 				Entity = new TSql.Entity()

@@ -144,7 +144,7 @@ namespace MobileCrm.Data.Synchronization
 					}
 					// Local-only records, flagged by a boolean renvaren_islocal, never exist on the
 					// server and would otherwise always look non-matching.
-					if (metaEntity["renvaren_islocal"] != null && metaEntity["renvaren_islocal"].Type == CrmType.BooleanType)
+					if (metaEntity["renvaren_islocal"] != null && metaEntity["renvaren_islocal"].Type == CrmType.Boolean)
 					{
 						sql += " AND [" + metaEntity.Name + "].[renvaren_islocal] <> '1'";
 					}
@@ -357,7 +357,7 @@ WHERE S.ismaster='0' AND (M.connectionid IS NULL OR M.relatedconnectionid <> S.c
 							// Parent types whose change count is zero after an earlier cleanup
 							// cannot have lost records, so they are skipped. Unknown types are
 							// always checked.
-							if (!this.m_lastSyncExecutedCleanup || !this.m_changeCounts.TryGetValue(parentType, out int changeCount) || changeCount > 0)
+							if (!m_lastSyncExecutedCleanup || !this.m_changeCounts.TryGetValue(parentType, out int changeCount) || changeCount > 0)
 							{
 								entityTypesToCheck.Add(parentType);
 							}

@@ -351,10 +351,10 @@ namespace MobileCrm.Data.Synchronization
 				{
 					var en = m_service.CreateWritableEntity(metaEntity.Name);
 					en.Add(metaEntity.PrimaryFieldName, CrmType.String, operationName);
-					en.Add("renvaren_operationid", CrmType.Guid, operationId);
-					en.Add("renvaren_transactionid", CrmType.Guid, operationId);
-					en.Add("renvaren_source", CrmType.PickList, 2);
-					en.Add("statuscode", CrmType.PickList, operationStatusCode);
+					en.Add("renvaren_operationid", CrmType.UniqueIdentifier, operationId);
+					en.Add("renvaren_transactionid", CrmType.UniqueIdentifier, operationId);
+					en.Add("renvaren_source", CrmType.Picklist, 2);
+					en.Add("statuscode", CrmType.Picklist, operationStatusCode);
 					en.Add("renvaren_changedon", CrmType.DateTime, DateTime.UtcNow);
 					m_service.Create(en);
 					return true;

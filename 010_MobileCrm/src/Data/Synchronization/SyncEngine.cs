@@ -7,7 +7,6 @@ using System.Threading;
 using System.IO.Compression;
 using Renvaren.Common;
 using Renvaren.Data;
-using Renvaren.Utils;
 
 using MobileCrm.Data;
 using MobileCrm.Data.FetchXml;
@@ -17,11 +16,6 @@ using MobileCrm.Data.WebService.Crm2011;
 using Filter = MobileCrm.Data.FetchXml.Filter;
 using Attribute = MobileCrm.Data.FetchXml.Attribute;
 using MobileCrm.Data.Integration;
-using MobileCrm.Data.Integration.GoogleAnalytics;
-using Renvaren.Database.SQLiteAPI;
-using MobileCrm.Data.WebService.CRMCommon2013;
-using MobileCrm.Data.WebService.Uploader;
-using MobileCrm.Data.SalesDataLib;
 
 namespace MobileCrm.Data.Synchronization
 {
@@ -507,7 +501,7 @@ namespace MobileCrm.Data.Synchronization
             return (int)resolution;
         }
 
-        private void LogConflict(IDatabase db, IDataRecord local, MetaEntity meta, string message, bool writeToChangeLog, bool customHandling = false, Func<string> editDesc = null)
+        private void LogConflict(IDatabase db, IDataRecord local, MetaEntity meta, string message, bool writeToChangeLog = false, bool customHandling = false, Func<string> editDesc = null)
         {
             if (customHandling)
             {

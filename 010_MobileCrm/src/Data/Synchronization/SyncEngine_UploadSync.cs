@@ -286,7 +286,7 @@ namespace MobileCrm.Data.Synchronization
                                                 ? ((long)serverValue < lastRowVersionNumber)
                                                 : (dtLastModified.HasValue && server.LastModified < dtLastModified.Value);
 
-                                        var conflictKind = prov.GetExkind(local);
+                                        var conflictKind = (ExceptionKind?)prov.GetExkind(local);
                                         if (bServerIsOlder)
                                         {
                                             // Records marked for resolution are not pushed. They

@@ -1,12 +1,9 @@
 using System;
 
 using Renvaren.Data;
-using Renvaren.Crm.BasisBinding;
-using Renvaren.Crm;
 using MobileCrm.Data.WebService;
 using Thread = System.Threading.Thread;
 
-using Renvaren.Logging;
 
 namespace MobileCrm.Data.Synchronization
 {
@@ -37,6 +34,9 @@ namespace MobileCrm.Data.Synchronization
 		
 		MissingAppProject = 8192,
 		DocuSignConsentNeeded = 16384, 
+		MetadataChanged = 32768,
+		RejectedEntities = 65536,
+		RejectedRelationships = 131072,
 	}
 
 	public delegate void SyncConflict(object sender, ConflictDetectedEventArgs args);
@@ -48,7 +48,7 @@ namespace MobileCrm.Data.Synchronization
 #endregion
 
 	
-    public enum ExceptionKind { Update, Create, Delete, Status, Conflict, Assign, SyncInProgress, SendEmail, ConflictResolvedAsDeviceWins }
+    public enum ExceptionKind { Update, Create, Delete, Status, Conflict, Assign, SyncInProgress, SendEmail, ConflictResolvedAsDeviceWins, MissingMetadata, PropertyTypeChanged, MoveToRenvarenResolution, Merge }
 	public enum EntityAction { Create, Delete, Update }
 
    

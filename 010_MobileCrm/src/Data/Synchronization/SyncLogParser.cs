@@ -1,9 +1,3 @@
-using MobileCrm.Database;
-using MobileCrm.Sync;
-using MobileCrm.Sync.Engines;
-using MobileCrm.Sync.Engines.FileSync;
-using MobileCrm.Sync.Engines.FileSync.External;
-using MobileCrm.Sync.Modules;
 using Renvaren.Data;
 using System;
 using System.Collections.Generic;

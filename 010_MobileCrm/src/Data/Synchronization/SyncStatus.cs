@@ -5,7 +5,6 @@ using System.Linq;
 using System;
 using System.Globalization;
 
-using Mobile_CRM.Utils;
 
 namespace MobileCrm.Data.Synchronization
 {

@@ -7,6 +7,8 @@ namespace MobileCrm.Data.WebService
     {
 		DalveTo,
         SalesForce,
-		OracleSalesCloud
+		OracleSalesCloud,
+		RenvarenOnPremisesIntegration,
+		Salesforce = SalesForce,
     }
 }

@@ -3,10 +3,7 @@ using System.IO;
 using System.Collections;
 using System.Collections.Generic;
 
-using Renvaren.Crm2011OData;
 using Renvaren.Data;
-using Renvaren.Crm.BasisBinding;
-using Renvaren.Http;
 using System.Data.SqlTypes;
 using MobileCrm.Data.PhoneNumber;
 using MobileCrm.Data.WebService.Crm2011;

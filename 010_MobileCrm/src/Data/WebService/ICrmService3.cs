@@ -1,4 +1,3 @@
-using Renvaren.Data.Common;
 using System;
 using System.Data.Common;
 using System.Runtime.CompilerServices;
@@ -8,7 +7,6 @@ using System.Text.Json;
 using System.Text.Json.Nodes;
 using System.Text.Json.Serialization;
 using MobileCrm.Data.Synchronization.SmartSync;
-using Renvaren.Common.Diagnostics;
 
 namespace MobileCrm.Data.WebService
 {

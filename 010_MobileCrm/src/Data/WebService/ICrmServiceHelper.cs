@@ -4,7 +4,6 @@ using System.Linq;
 using System.Globalization;
 
 using Renvaren.Data;
-using Renvaren.Logging;
 using Renvaren.Common;
 
 using MobileCrm.Data.Logging.Usage;
@@ -12,7 +11,6 @@ using MobileCrm.Data.Synchronization;
 using MobileCrm.Data.LookupDefinitions;
 using System.Runtime.InteropServices;
 
-using MobileCrm.Data.Extensions;
 using MobileCrm.Data.WebService.Crm2011;
 using MobileCrm.Data.FetchXml;
 using MobileCrm.Data.WebService.Xrm;
@@ -352,7 +350,7 @@ namespace MobileCrm.Data.WebService
 						parties = ActivityParty.Load(db, primaryKey, force: true);
 					val = new ActivityPartyList(parties, propMeta);
 				} else {
-					if ((propType == CrmType.Image || propType == CrmType.Blob) && propName == blobPropertyName && !config.Settings.UseDatabaseBlobStore) {
+					if ((propType == CrmType.Image || propType == CrmType.Binary) && propName == blobPropertyName && !config.Settings.UseDatabaseBlobStore) {
 						binaryPropertyMissing = propName;
 						continue;
 					}

@@ -174,7 +174,7 @@ namespace MobileCrm.Data.WebService
 					reader.Skip();
 				}
 			}
-			throw new System.Net.RescoSoapException(((object)stringBuilder).ToString());
+			throw new System.Net.RenvarenSoapException(((object)stringBuilder).ToString());
 		}
 	}
 }

@@ -7,7 +7,6 @@ using Renvaren.Common;
 using Renvaren.Data;
 using MobileCrm.Data;
 using MobileCrm.Data.WebService.Crm2011;
-using MobileCrm.Data.WebService.ExchangeRSS;
 using System.Globalization;
 
 namespace MobileCrm.Data.WebService

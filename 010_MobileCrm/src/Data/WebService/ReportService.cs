@@ -12,7 +12,6 @@ using Renvaren.Data;
 using MobileCrm.Data;
 using MobileCrm.Data.WebService.Crm2011;
 using MobileCrm.Data.SharePoint;
-using MobileCrm.Data.WebService.ExchangeRSS;
 
 namespace MobileCrm.Data.WebService
 {
@@ -334,19 +333,19 @@ namespace MobileCrm.Data.WebService
 			if (Metadata.Entities.TryGetValue("report", out entity))
 			{
 				if (entity.FindProperty("reportnameonsrs") == null)
-					entity.Properties.Add(new MetaProperty("reportnameonsrs", Renvaren.Common.CrmType.StringType));
+					entity.Properties.Add(new MetaProperty("reportnameonsrs", Renvaren.Common.CrmType.String));
 				if (entity.FindProperty("defaultfilter") == null)
-					entity.Properties.Add(new MetaProperty("defaultfilter", Renvaren.Common.CrmType.StringType));
+					entity.Properties.Add(new MetaProperty("defaultfilter", Renvaren.Common.CrmType.String));
 			}
 			else
 			{
 				entity = new MetaEntity("report", "reportid", "name", 9100, 32, 0);
 				entity.IsEnabled = true;
 				entity.PermissionMask = 0;
-				entity.Properties.Add(new MetaProperty("reportid", Renvaren.Common.CrmType.GuidType));
-				entity.Properties.Add(new MetaProperty("name", Renvaren.Common.CrmType.StringType));
-				entity.Properties.Add(new MetaProperty("reportnameonsrs", Renvaren.Common.CrmType.StringType));
-				entity.Properties.Add(new MetaProperty("defaultfilter", Renvaren.Common.CrmType.StringType));
+				entity.Properties.Add(new MetaProperty("reportid", Renvaren.Common.CrmType.UniqueIdentifier));
+				entity.Properties.Add(new MetaProperty("name", Renvaren.Common.CrmType.String));
+				entity.Properties.Add(new MetaProperty("reportnameonsrs", Renvaren.Common.CrmType.String));
+				entity.Properties.Add(new MetaProperty("defaultfilter", Renvaren.Common.CrmType.String));
 				Metadata.Entities.Add("report", entity);
 			}
 			

@@ -57,7 +57,7 @@ namespace MobileCrm.UI.OCR.OCRViewer
             return view;
         }
 
-        [Renvaren.Common.JavascriptCallback("getImage")]
+        [MobileCrm.Data.JavascriptCallback("getImage")]
         internal void GetImage(string args, Action<string> success, Action<string> failure)
         {
             // SetOCRResult must have been called before the page asks for the image, or this
@@ -65,7 +65,7 @@ namespace MobileCrm.UI.OCR.OCRViewer
             success.Invoke(Json.Stringify(_ocrResult.DataUrl));
         }
 
-        [Renvaren.Common.JavascriptCallback("getRects")]
+        [MobileCrm.Data.JavascriptCallback("getRects")]
         internal void GetRects(string args, Action<string> success, Action<string> failure)
         {
             // The JSON is built by hand. Coordinates use the invariant culture so the decimal
@@ -98,7 +98,7 @@ namespace MobileCrm.UI.OCR.OCRViewer
             success.Invoke(sb.ToString());
         }
 
-        [Renvaren.Common.JavascriptCallback("getTargetFields")]
+        [MobileCrm.Data.JavascriptCallback("getTargetFields")]
         internal void GetTargetFields(string args, Action<string> success, Action<string> failure)
         {
             // Unset target fields are sent as an empty object, so the page always receives an
@@ -107,7 +107,7 @@ namespace MobileCrm.UI.OCR.OCRViewer
             success.Invoke(result);
         }
 
-        [Renvaren.Common.JavascriptCallback("updateFieldValue")]
+        [MobileCrm.Data.JavascriptCallback("updateFieldValue")]
         internal void UpdateFieldValue(string jsonArgs, Action<string> success, Action<string> failure)
         {
             try
@@ -135,14 +135,14 @@ namespace MobileCrm.UI.OCR.OCRViewer
             }
         }
 
-        [Renvaren.Common.JavascriptCallback("retake")]
+        [MobileCrm.Data.JavascriptCallback("retake")]
         internal void Retake(string args, Action<string> success, Action<string> failure)
         {
             _retake?.Invoke();
             success.Invoke(Json.Stringify("null"));
         }
 
-        [Renvaren.Common.JavascriptCallback("ocrComplete")]
+        [MobileCrm.Data.JavascriptCallback("ocrComplete")]
         internal void OCRComplete(string text, Action<string> success, Action<string> failure)
         {
             _onComplete?.Invoke(text);

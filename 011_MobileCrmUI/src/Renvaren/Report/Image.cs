@@ -43,7 +43,7 @@ namespace Renvaren.Report {
 
 		// for SVG images
 		[XmlIgnore]
-		public PointF SVGOffset;
+		public System.Drawing.PointF SVGOffset;
 
 		[XmlIgnore]
 		public Stream Stream;

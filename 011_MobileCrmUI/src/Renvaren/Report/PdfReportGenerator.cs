@@ -17,7 +17,6 @@ using org.pdfclown.documents.contents.xObjects;
 using org.pdfclown.documents.interaction.annotations;
 using org.pdfclown.documents.interaction.forms;
 using org.pdfclown.documents.interaction.forms.styles;
-using org.pdfclown.documents.multimedia;
 using org.pdfclown.files;
 using org.pdfclown.objects;
 using org.pdfclown.tools;

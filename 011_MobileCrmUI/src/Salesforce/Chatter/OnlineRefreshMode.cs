@@ -1,4 +1,3 @@
-using Renvaren.DiagramControl.DataSource;
 
 namespace MobileCrm.UI.Salesforce.Chatter
 {

@@ -5,7 +5,6 @@ using MobileCrm.Data;
 using MobileCrm.Data.FetchXml;
 using MobileCrm.Data.Offline;
 using MobileCrm.Data.Online;
-using MobileCrm.Data.Online.Salesforce.Chatter;
 using MobileCrm.Data.WebService;
 using System.Threading.Tasks;
 using Renvaren.Data;

@@ -23,6 +23,11 @@ namespace System.Net
             request.SetBody(b);
         }
 
+        public static void SetRequestData(this HttpWebRequestSync request, byte[] data)
+        {
+            request.SetBody(data);
+        }
+
         class RequestStream : MemoryStream
         {
             HttpWebRequestSync _request;

@@ -4,7 +4,7 @@ using Microsoft.UI.Xaml;
 using Microsoft.UI.Xaml.Controls;
 using Microsoft.UI.Xaml.Media;
 using Microsoft.UI.Xaml.Shapes;
-using Renvaren.UI.WindowsRT.Platform;
+using static Renvaren.UI.WindowsRT.Platform;
 using System;
 using System.Collections.Generic;
 using Windows.Foundation;

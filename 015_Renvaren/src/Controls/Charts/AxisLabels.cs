@@ -1,4 +1,4 @@
-using Renvaren.UI.WindowsRT.Platform;
+using static Renvaren.UI.WindowsRT.Platform;
 using System;
 using System.Collections.Generic;
 using System.Linq;

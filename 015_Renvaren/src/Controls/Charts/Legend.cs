@@ -6,7 +6,7 @@ using Microsoft.UI.Xaml.Controls;
 using Microsoft.UI.Xaml.Media;
 using Microsoft.UI.Xaml.Shapes;
 
-using Renvaren.UI.WindowsRT.Platform;
+using static Renvaren.UI.WindowsRT.Platform;
 using Windows.Foundation;
 
 namespace Renvaren.Controls.Charts

@@ -8,7 +8,7 @@ using Microsoft.UI.Xaml;
 using Microsoft.UI.Xaml.Controls;
 using Microsoft.UI.Xaml.Input;
 using Microsoft.UI.Xaml.Media;
-using Renvaren.UI.WindowsRT.Platform;
+using static Renvaren.UI.WindowsRT.Platform;
 
 namespace Renvaren.Controls.Charts
 {

@@ -10,7 +10,6 @@ using Windows.Media.MediaProperties;
 using Windows.Storage;
 using Microsoft.UI.Xaml.Input;
 using Windows.Graphics.Display;
-using Renvaren.UI.Images;
 
 namespace Renvaren.UI.WindowsRT
 {

@@ -8,7 +8,7 @@ using Windows.Foundation;
 using Windows.Storage.Streams;
 using ZXing;
 using Renvaren.Controls;
-using Platform;
+using Renvaren.Data;
 using Windows.Devices.Enumeration;
 using System.Threading.Tasks;
 using System.Collections.Generic;
@@ -301,7 +301,7 @@ namespace Renvaren.UI.WindowsRT
             PhoneImageButton browseBtn = new PhoneImageButton()
             {
                 Margin = new Thickness(15),
-                Source = BaseForm.ImageProvider.GetImage("Cmd", "SelectPhoto", (int)AppStyle.WhiteColor),
+                Source = BaseForm.ImageProvider.GetImage("Cmd", "SelectPhoto", (int)Platform.AppStyle.WhiteColor),
                 BorderThickness = new Thickness(0),
                 PressedBackground = new SolidColorBrush(Colors.LightGray),
                 PointerOverBackground = new SolidColorBrush(Colors.DarkGray),

@@ -90,25 +90,25 @@ namespace Renvaren.UI.WindowsRT
 				HorizontalAlignment textAlignment = Renvaren.Controls.SegmentControl.ConvertAlignment(style.EditorHorizontalAlignment);
 				textBlock.HorizontalAlignment = textAlignment;
 				var ComboBoxImage = style.PickerImageStyle;
-				if (ComboBoxImage != Renvaren.Controls.ComboBoxImageAlignment.OnlyImage)
+				if (ComboBoxImage != ComboBoxImageAlignment.OnlyImage)
 				{
 					grid.Children.Add(textBlock);
 				}
 
 				Image iconImage = null;
-				if (ComboBoxImage != Renvaren.Controls.ComboBoxImageAlignment.None)
+				if (ComboBoxImage != ComboBoxImageAlignment.None)
 				{
 					iconImage = new Image()
 					{
 						VerticalAlignment = VerticalAlignment.Center,
 						Stretch = Stretch.None,
 					};
-					textBlock.HorizontalAlignment = (ComboBoxImage == Renvaren.Controls.ComboBoxImageAlignment.Top || ComboBoxImage == Renvaren.Controls.ComboBoxImageAlignment.Bottom) ? HorizontalAlignment.Center : textAlignment;
-					iconImage.HorizontalAlignment = (ComboBoxImage == Renvaren.Controls.ComboBoxImageAlignment.Top || ComboBoxImage == Renvaren.Controls.ComboBoxImageAlignment.Bottom) ? HorizontalAlignment.Center : textAlignment;
-					iconImage.Source = Renvaren.UI.BaseForm.ImageProvider.GetImage(style.ImageBasePath + "." + (value?.ToString()) + ".png");
+					textBlock.HorizontalAlignment = (ComboBoxImage == ComboBoxImageAlignment.Top || ComboBoxImage == ComboBoxImageAlignment.Bottom) ? HorizontalAlignment.Center : textAlignment;
+					iconImage.HorizontalAlignment = (ComboBoxImage == ComboBoxImageAlignment.Top || ComboBoxImage == ComboBoxImageAlignment.Bottom) ? HorizontalAlignment.Center : textAlignment;
+					iconImage.Source = BaseForm.ImageProvider.GetImage(style.ImageBasePath + "." + (value?.ToString()) + ".png");
 					var maxImageWidth = maxWidth;
 					// With the image beside the text, the image gets at most half the chip width.
-					if (ComboBoxImage == Renvaren.Controls.ComboBoxImageAlignment.Left || ComboBoxImage == Renvaren.Controls.ComboBoxImageAlignment.Right)
+					if (ComboBoxImage == ComboBoxImageAlignment.Left || ComboBoxImage == ComboBoxImageAlignment.Right)
 						maxImageWidth = maxImageWidth / 2.0;
 					if (iconImage.Source is BitmapSource bmp)
 					{
@@ -122,16 +122,16 @@ namespace Renvaren.UI.WindowsRT
 					}
 					switch (ComboBoxImage)
 					{
-						case Renvaren.Controls.ComboBoxImageAlignment.Left:
+						case ComboBoxImageAlignment.Left:
 							iconImage.Margin = new Thickness(0, 0, 4, 0);
 							break;
-						case Renvaren.Controls.ComboBoxImageAlignment.Top:
+						case ComboBoxImageAlignment.Top:
 							iconImage.Margin = new Thickness(0, 0, 0, 4);
 							break;
-						case Renvaren.Controls.ComboBoxImageAlignment.Right:
+						case ComboBoxImageAlignment.Right:
 							iconImage.Margin = new Thickness(4, 0, 0, 0);
 							break;
-						case Renvaren.Controls.ComboBoxImageAlignment.Bottom:
+						case ComboBoxImageAlignment.Bottom:
 							iconImage.Margin = new Thickness(0, 4, 0, 0);
 							break;
 					}
@@ -141,8 +141,8 @@ namespace Renvaren.UI.WindowsRT
 				GridLength autoSize = new GridLength(1, GridUnitType.Auto);
 				GridLength starSize = new GridLength(1, GridUnitType.Star);
 
-				grid.ColumnDefinitions.Add(new ColumnDefinition() { Width = ComboBoxImage == Renvaren.Controls.ComboBoxImageAlignment.Left ? autoSize : starSize });
-				if (ComboBoxImage == Renvaren.Controls.ComboBoxImageAlignment.None || ComboBoxImage == Renvaren.Controls.ComboBoxImageAlignment.OnlyImage)
+				grid.ColumnDefinitions.Add(new ColumnDefinition() { Width = ComboBoxImage == ComboBoxImageAlignment.Left ? autoSize : starSize });
+				if (ComboBoxImage == ComboBoxImageAlignment.None || ComboBoxImage == ComboBoxImageAlignment.OnlyImage)
 				{
 					// if the text is null, use the image
 					FrameworkElement element = _textBlock != null ? (FrameworkElement)_textBlock : iconImage;
@@ -152,7 +152,7 @@ namespace Renvaren.UI.WindowsRT
 						Grid.SetRow(element, 0);
 					}
 				}
-				else if (ComboBoxImage == Renvaren.Controls.ComboBoxImageAlignment.Left)
+				else if (ComboBoxImage == ComboBoxImageAlignment.Left)
 				{
 					grid.ColumnDefinitions.Add(new ColumnDefinition() { Width = starSize });
 					if (iconImage != null)
@@ -166,7 +166,7 @@ namespace Renvaren.UI.WindowsRT
 						Grid.SetRow(_textBlock, 0);
 					}
 				}
-				else if (ComboBoxImage == Renvaren.Controls.ComboBoxImageAlignment.Right)
+				else if (ComboBoxImage == ComboBoxImageAlignment.Right)
 				{
 					grid.ColumnDefinitions.Add(new ColumnDefinition() { Width = autoSize });
 					if (_textBlock != null)
@@ -180,7 +180,7 @@ namespace Renvaren.UI.WindowsRT
 						Grid.SetRow(iconImage, 0);
 					}
 				}
-				else if (ComboBoxImage == Renvaren.Controls.ComboBoxImageAlignment.Top)
+				else if (ComboBoxImage == ComboBoxImageAlignment.Top)
 				{
 					grid.RowDefinitions.Add(new RowDefinition() { Height = autoSize });
 					grid.RowDefinitions.Add(new RowDefinition() { Height = starSize });
@@ -195,7 +195,7 @@ namespace Renvaren.UI.WindowsRT
 						Grid.SetRow(_textBlock, 1);
 					}
 				}
-				else if (ComboBoxImage == Renvaren.Controls.ComboBoxImageAlignment.Bottom)
+				else if (ComboBoxImage == ComboBoxImageAlignment.Bottom)
 				{
 					grid.RowDefinitions.Add(new RowDefinition() { Height = starSize });
 					grid.RowDefinitions.Add(new RowDefinition() { Height = autoSize });
@@ -230,7 +230,7 @@ namespace Renvaren.UI.WindowsRT
 					Grid.SetRowSpan(delBtn, 2);
 					// The delete button goes after the last content column: column 2 when the
 					// image sits beside the text, otherwise column 1.
-					Grid.SetColumn(delBtn, (ComboBoxImage == Renvaren.Controls.ComboBoxImageAlignment.Left || ComboBoxImage == Renvaren.Controls.ComboBoxImageAlignment.Right) ? 2 : 1);
+					Grid.SetColumn(delBtn, (ComboBoxImage == ComboBoxImageAlignment.Left || ComboBoxImage == ComboBoxImageAlignment.Right) ? 2 : 1);
 					Grid.SetRow(delBtn, 0);
 					delBtn.Tapped += (object s, TappedRoutedEventArgs e) => deleteCallback(this);
 					grid.Children.Add(delBtn);
@@ -430,7 +430,7 @@ namespace Renvaren.UI.WindowsRT
 				buttonControlCol.Width = iconSize;
 
 				Grid.SetColumn(_buttonControl, 0);
-				if (this is Renvaren.Controls.DetailItemLink)
+				if (this is DetailItemLink)
 				{
 					Grid.SetColumn(_textControl, 1);
 				}
@@ -1390,7 +1390,7 @@ namespace Renvaren.UI.WindowsRT
 
 		protected static Image GetImage(string imageName, int colorize = 0)
 		{
-			var source = Renvaren.UI.BaseForm.ImageProvider.GetImage(imageName, colorize);
+			var source = BaseForm.ImageProvider.GetImage(imageName, colorize);
 			return new Image() { Source = source, Stretch = Stretch.None };
 		}
 
@@ -1603,8 +1603,8 @@ namespace Renvaren.UI.WindowsRT
 			this.UpdateInputBoxVisibility(true);
 			UpdateButtonImage(true);
 
-			var multipleReference = (this as Renvaren.Controls.DetailItemLink)?.IsMultiselect == true;
-			var isReference = (this as Renvaren.Controls.DetailItemLink)?.Handler is IDetailViewItemDelegate4 multiple && multiple.IsReference;
+			var multipleReference = (this as DetailItemLink)?.IsMultiselect == true;
+			var isReference = (this as DetailItemLink)?.Handler is IDetailViewItemDelegate4 multiple && multiple.IsReference;
 			_dropdownPopup.OpenPopup(multipleReference, ItemStyle, isReference);
 			EnsureInputBoxVisible();
 		}

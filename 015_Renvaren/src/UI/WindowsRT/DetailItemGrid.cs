@@ -107,12 +107,12 @@ namespace Renvaren.UI.WindowsRT
 				//construct columns
 				foreach (var column in m_columns)
 				{
-					m_grid.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(column.Value, column.GridUnitType) });
+					m_grid.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(column.Value, (GridUnitType)column.GridUnitType) });
 				}
 				//construct rows
 				foreach (var row in m_rows)
 				{
-					m_grid.RowDefinitions.Add(new RowDefinition { Height = new GridLength(row.Value, row.GridUnitType) });
+					m_grid.RowDefinitions.Add(new RowDefinition { Height = new GridLength(row.Value, (GridUnitType)row.GridUnitType) });
 				}
 			}
 		}

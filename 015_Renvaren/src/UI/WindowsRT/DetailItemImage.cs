@@ -22,7 +22,7 @@ namespace Renvaren.UI.WindowsRT
 	/// the width of its column.
 	/// </summary>
 	[ItemSerializationAttribute(typeof(DetailItemImageJsonSerializer))]
-	class DetailItemImage : Renvaren.Controls.DetailItem, IDetailItemImage
+	class DetailItemImage : Renvaren.Controls.DetailItem, IDetailItemImage2
 	{
 		public int ImageActions
 		{
@@ -32,7 +32,7 @@ namespace Renvaren.UI.WindowsRT
 
 		#region IDetailItemImage Members
 
-		bool IDetailItemImage.IsDirty
+		bool IDetailItemImage2.IsDirty
 		{
 			get
 			{

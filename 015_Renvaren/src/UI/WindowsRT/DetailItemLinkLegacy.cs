@@ -24,7 +24,7 @@ using System.Numerics;
 using HorizontalAlignment = Microsoft.UI.Xaml.HorizontalAlignment;
 using VerticalAlignment = Microsoft.UI.Xaml.VerticalAlignment;
 using Rectangle = Microsoft.UI.Xaml.Shapes.Rectangle;
-using Colors = Microsoft.UI.Xaml.Media.Colors;
+using Colors = Microsoft.UI.Colors;
 using Thickness = Microsoft.UI.Xaml.Thickness;
 using TextWrapping = Microsoft.UI.Xaml.TextWrapping;
 using TextDecorations = Windows.UI.Text.TextDecorations;
@@ -52,7 +52,6 @@ using FrameworkElement = Microsoft.UI.Xaml.FrameworkElement;
 using DependencyObject = Microsoft.UI.Xaml.DependencyObject;
 using Canvas = Microsoft.UI.Xaml.Controls.Canvas;
 using Popup = Microsoft.UI.Xaml.Controls.Primitives.Popup;
-using PopupOpenedEventArgs = Microsoft.UI.Xaml.Controls.Primitives.OpenedEventArgs;
 using Grid = Microsoft.UI.Xaml.Controls.Grid;
 using Border = Microsoft.UI.Xaml.Controls.Border;
 

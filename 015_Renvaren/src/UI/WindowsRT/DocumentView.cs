@@ -1565,7 +1565,7 @@ namespace Renvaren.UI.WindowsRT
                     string layerJson = "null";
 
                     string imageFileName = _webView is EdgeWebView
-                        ? EdgeWebView.MakeVirtualFolderHostUrl(_filePath, isTempFolder: true)
+                        ? EdgeWebView.MakeVirtualFolderHostUrl(_filePath, fromTempStorage: true)
                         : _webView?.MakeStorageUri("TEMP/" + _filePath);
 					var ci = CultureInfo.InvariantCulture;
                     // Single quotes and backslashes are escaped so that the path and MIME type

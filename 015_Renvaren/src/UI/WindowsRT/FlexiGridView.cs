@@ -5,7 +5,6 @@ using Microsoft.UI.Xaml.Input;
 using Microsoft.UI.Xaml.Media;
 using Renvaren.Controls;
 using System.Collections.Generic;
-using Renvaren.Forms;
 using System.Linq;
 using Windows.Foundation;
 using Microsoft.UI.Xaml.Media.Animation;
@@ -51,7 +50,7 @@ namespace Renvaren.UI.WindowsRT
 			m_tabs.SelectionChanged += OnTabClicked;
 			m_tabs.IsPushButton = false;
 			m_allowTabBar = true;
-			m_scroll.ManipulationMode = Microsoft.UI.Xaml.Input.ManipulationModes.IndependentTransform;
+			m_scroll.ManipulationMode = Microsoft.UI.Xaml.Input.ManipulationModes.System;
 			m_scroll.VerticalAlignment = VerticalAlignment.Stretch;
 			m_scroll.HorizontalAlignment = HorizontalAlignment.Stretch;
 			m_scroll.Content = m_panel;
@@ -699,6 +698,29 @@ namespace Renvaren.UI.WindowsRT
 			}
 		}
 		
+		public void SetViewHeaderSubtitle (IView view, string subtitle)
+		{
+			var tileView = GridViewItem.ItemFromView (this.Panel, view);
+			if (tileView != null) {
+				tileView.Header.SetSubtitle (subtitle);
+			}
+		}
+
+		/// <summary>
+		/// Shows the card without its card look: on the form background, without the header's border.
+		/// </summary>
+		public void SetViewFlat (IView view)
+		{
+			var tileView = GridViewItem.ItemFromView (this.Panel, view);
+			if (tileView == null) {
+				return;
+			}
+			tileView.Background = Platform.AppStyle.FormBackground;
+			tileView.Header.Background = tileView.Background;
+			tileView.Header.BorderBrush = null;
+			(view as IDetailView)?.SetBackgroundColor (Platform.AppStyle.FormBackground);
+		}
+
 		public void ShowViewHeader (IView view, int visible)
 		{
 			var tileView = GridViewItem.ItemFromView (this.Panel, view);
@@ -734,7 +756,7 @@ namespace Renvaren.UI.WindowsRT
 			}
 			set {
 				m_isVisible = value;
-				((Renvaren.Controls.AdvancedForm.BaseForm)Form).NotifyChildVisibleChanged (this, value);
+				((BaseForm)Form).NotifyChildVisibleChanged (this, value);
 			}
 		}
 

@@ -16,7 +16,7 @@ namespace Renvaren.UI.WindowsRT
 	/// Wires the shared Renvaren.UI.FormFactory hooks to WinUI implementations; Intialize must run
 	/// before any form is created or any toast is shown.
 	/// </summary>
-	public static class FormFactory
+	public static partial class FormFactory
 	{
         public static void Intialize(System.Reflection.Assembly imageAssembly, string imageResourcePath)
         {
@@ -32,7 +32,7 @@ namespace Renvaren.UI.WindowsRT
         /// Two-argument entry point keeps a signature without a callback, so it simply forwards to
         /// the system-notification path with a null callback.
         /// </summary>
-        [JSBridgeInvoke(LicenseProduct.None)]
+        [JSBridgeInvoke(LicenseProduct.CommonControls)]
         private static bool ShowToast(string label, string imageName)
         {
             return ShowToastAsNotify(label, imageName, null);

@@ -1,5 +1,4 @@
 using System.Linq;
-using Renvaren.UI.WindowsRT.CompilerAndPlatformCompatibility;
 using System;
 using Microsoft.UI.Xaml;
 using Microsoft.UI.Xaml.Controls;

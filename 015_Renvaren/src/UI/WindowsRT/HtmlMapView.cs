@@ -12,7 +12,7 @@ namespace Renvaren.UI.WindowsRT
 	/// Map view that hosts a WebView2 page; the controller drives the page and calls back through
 	/// the IHtmlMapView On* methods.
 	/// </summary>
-	class HtmlMapView : Grid, IHtmlMapView
+	class HtmlMapView : Grid, IHtmlMapView, IInternalFilterView, IFormTabView
 	{
 		private const int DefaultZoom = 13;
 		private const int InitialZoom = 2;
@@ -60,6 +60,13 @@ namespace Renvaren.UI.WindowsRT
 		/// <summary>
 		/// Resets the local selection without raising AnnotationSelected.
 		/// </summary>
+		void IHtmlMapView.Unload()
+		{
+			_webView.Clear();
+			// The unloaded page's region is gone: GetRegion reports false until the next page reports one.
+			_minLat = _minLng = _maxLat = _maxLng = double.NaN;
+		}
+
 		void IMapView.Clear()
 		{
 			_selectedAnnotation = null;
@@ -498,12 +505,12 @@ namespace Renvaren.UI.WindowsRT
 
 		string IFormTabView.IconName { get; set; }
 
-		bool IFormTabView.HideIcon { get; set; }
+		public bool HideIcon { get; set; }
 
 		string IFormTabView.TabLabel
 		{
-			get { return Renvaren.UI.BaseForm.GetLabel(this); }
-			set { Renvaren.UI.BaseForm.SetNameAndLabel(this, Renvaren.UI.BaseForm.GetName(this), value); }
+			get { return BaseForm.GetLabel(this); }
+			set { BaseForm.SetNameAndLabel(this, BaseForm.GetName(this), value); }
 		}
 
 		#endregion

@@ -462,7 +462,7 @@ namespace Renvaren.UI.WindowsRT
             }
             catch (Exception ex)
             {
-                Renvaren.UI.Platform.ExceptionLogger?.Invoke("ColorizeBitmapAsync [" + Path.GetFileName(path) + "] exception: " + ex.Message);
+                Platform.ExceptionLogger?.Invoke("ColorizeBitmapAsync [" + Path.GetFileName(path) + "] exception: " + ex.Message);
             }
         }
 

@@ -1,9 +1,3 @@
-using Platform;
-using Renvaren.ControlFramework;
-using Renvaren.Controls.AdvancedDataGrid;
-using Renvaren.Graphics;
-using Renvaren.UI.AdvancedDataGrid;
-using Renvaren.UI.Common;
 using System;
 using System.Collections.Generic;
 using System.Globalization;
@@ -143,7 +137,7 @@ namespace Renvaren.UI.WindowsRT
             return _Callbacks.Where(kv => predicate(kv.Key));
         }
 
-        public async void InvokeScript(string jsScript, Action<object> resultCallback, Action<string> errorCallback = null)
+        public async void InvokeScript(string jsScript, Action<object> resultCallback = null, Action<string> errorCallback = null)
         {
             try
             {

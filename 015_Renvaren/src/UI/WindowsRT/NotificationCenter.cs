@@ -50,6 +50,7 @@ namespace Renvaren.UI.WindowsRT
 
         public event System.EventHandler<NotificationEventArgs> NotificationReceived;
         public event System.EventHandler<NotificationEventArgs> NotificationClicked;
+        public event System.EventHandler<VoIPNotificationEventArgs> VoIPNotificationReceived;
 
         private static void GetPushDataArgs(NotificationEventArgs args, string gcmData)
         {

@@ -39,10 +39,11 @@ using Windows.System.Display;
 using Windows.UI;
 using Windows.UI.Core;
 using w = Windows;
+using ClientCertificate = Renvaren.Controls.OutlookControls.ClientCertificate;
 
 namespace Renvaren.UI.WindowsRT
 {
-    public class Platform : IPlatform
+    public partial class Platform : IPlatform
     {
         public static void Initialize(System.Reflection.Assembly assembly)
         {
@@ -712,7 +713,7 @@ namespace Renvaren.UI.WindowsRT
             {
                 string subject = certificate.Subject;
                 string thumbprint = BitConverter.ToString(certificate.GetHashValue());
-                return new ClientCertificate(subject, thumbprint, certificate);
+                return new ClientCertificate(subject, thumbprint, new System.Security.Cryptography.X509Certificates.X509Certificate2(certificate.GetCertificateBlob().ToArray()));
             }
         }
 

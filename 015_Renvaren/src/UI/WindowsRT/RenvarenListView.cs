@@ -74,7 +74,7 @@ namespace Renvaren.UI.WindowsRT
 			// Scrolling moves the row away from the edit box, so focus is taken off the box. Its
 			// LostFocus handler then commits the edit and hides it.
 			if (this._editRowIndex >= 0)
-				this.BaseForm.Focus();
+				BaseForm.Focus();
 		}
 
 		void RenvarenListView_Loaded(object sender, RoutedEventArgs e)
@@ -896,7 +896,7 @@ namespace Renvaren.UI.WindowsRT
 				// Enter only commits numeric input once it parses. Moving focus to the form then
 				// triggers LostFocus, which does the actual commit.
 				if (!this._editNumeric || decimal.TryParse(this.m_numericTextBox.Text, out dummy))
-					this.BaseForm.Focus();
+					BaseForm.Focus();
 			}
 		}
 
@@ -1286,6 +1286,19 @@ namespace Renvaren.UI.WindowsRT
 		{
 			// NOTE maxLength not supported
 			this.EditCell(cellIndex, rowIndex, value ?? string.Empty, "{0}", false, false);
+		}
+
+		public void StartNumericEdit(int rowIndex, int cellIndex, decimal? value, decimal minimum, decimal maximum, int decimalPlaces)
+		{
+			StartNumericEdit(rowIndex, cellIndex, value, minimum, maximum, decimalPlaces, null);
+		}
+
+		/// <summary>
+		/// Rows draw one separator line, in topColor; 0 means no separator.
+		/// </summary>
+		public void SetSeparatorColors(int topColor, int bottomColor)
+		{
+			this.m_list.SeparatorColor = topColor;
 		}
 
 		public void StartNumericEdit(int rowIndex, int cellIndex, decimal? value, decimal minimum, decimal maximum, int decimalPlaces, object defaultValue)

@@ -7,7 +7,7 @@ using Windows.UI;
 
 namespace Renvaren.UI.WindowsRT
 {
-	public class SplitterView : Grid, Renvaren.UI.ISplitterView, Renvaren.UI.IInternalFilterView, Renvaren.UI.IFormTabView
+	public class SplitterView : Grid, Renvaren.UI.ISplitterView, IInternalFilterView, Renvaren.UI.IFormTabView
 	{
 		private bool m_isVertical;
 		private bool m_isFirstCollapsed, m_isSecondCollapsed;

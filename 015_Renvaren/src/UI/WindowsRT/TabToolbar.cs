@@ -17,7 +17,7 @@ namespace Renvaren.UI.WindowsRT
 			this.Items = new List<TabToolbarItem>();
 			this.SizeChanged += TabToolbar_SizeChanged;
 
-			this.Background = (SolidColorBrush)Renvaren.UI.Platform.AppStyle.TabBackground;
+			this.Background = (SolidColorBrush)Platform.AppStyle.TabBackground;
 			this.Height = 55;
 			
 			this.RowDefinitions.Add(new RowDefinition() { Height = new GridLength(1, GridUnitType.Star) });

@@ -3,17 +3,10 @@ namespace MobileCrm.Salesforce.Common.Controllers {
 	using System.Collections.Generic;
 	using MobileCrm;
 	using MobileCrm.Data;
-	using MobileCrm.ViewModel;
-	using MobileCrm.ImportExport;
 	using MobileCrm.UI.Controllers;
 	using MobileCrm.UI;
-	using MobileCrm.UI.Forms;
-	using MobileCrm.UI.Controls.ProfilePhoto;
-	using MobileCrm.UI.FormsEnv;
 	using Renvaren.Controls.CommonControls;
-	using Renvaren.Controls.MetroToolStrip;
 	using Renvaren.Controls.OutlookControls;
-	using Renvaren.UI.AppFramework;
 	using ComboBox = Renvaren.Controls.CommonControls.ComboBox;
 	using GridView = Renvaren.Controls.AdvancedList.GridView;
 	using ListView = Renvaren.Controls.AdvancedList.ListView;

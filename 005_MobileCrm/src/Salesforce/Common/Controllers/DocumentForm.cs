@@ -5,16 +5,8 @@ namespace MobileCrm.Salesforce.Common.Controllers
     using System.Collections.Generic;
     using MobileCrm.Data;
     using MobileCrm.UI.Controllers;
-    using MobileCrm.UI.ViewManagement;
-    using MobileCrm.UI.Controls;
-    using MobileCrm.UI.Controls.Document;
-    using MobileCrm.UI.Forms;
-    using MobileCrm.UI.FormsEnv;
-    using MobileCrm.ViewModel;
     using MobileCrm.Salesforce.Common.Model;
     using Renvaren.UI;
-    using Renvaren.ViewModels;
-    using Renvaren.Controls.SmartGrid;
     using DynamicEntity = MobileCrm.Data.DynamicEntity;
 
     public sealed class DocumentForm : BaseAttachmentForm<Document>

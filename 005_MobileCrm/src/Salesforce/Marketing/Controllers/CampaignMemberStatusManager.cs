@@ -2,6 +2,7 @@ using MobileCrm.Data;
 using MobileCrm.Data.FetchXml;
 using MobileCrm.Salesforce.Common.Model;
 using MobileCrm.Salesforce.Sales.Model;
+using Order = MobileCrm.Data.FetchXml.Order;
 using System.Collections.Generic;
 using System.Linq;
 

@@ -1,5 +1,4 @@
 using MobileCrm.Data;
-using MobileCrm.IO;
 using MobileCrm.Salesforce.Common.Model;
 
 namespace MobileCrm.Salesforce.Sales.Model

@@ -1,6 +1,5 @@
 using MobileCrm.Data;
 using MobileCrm.Model;
-using MobileCrm.Resources;
 using MobileCrm.Salesforce.Common.Model;
 
 namespace MobileCrm.Salesforce.Sales.Model

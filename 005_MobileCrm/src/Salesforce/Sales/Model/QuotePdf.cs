@@ -2,7 +2,6 @@ using MobileCrm.Data;
 using MobileCrm.Data.FetchXml;
 using MobileCrm.Data.WebService;
 using MobileCrm.Data.WebService.Salesforce;
-using MobileCrm.IO;
 using MobileCrm.Salesforce.Common.Model;
 
 namespace MobileCrm.Salesforce.Sales.Model

@@ -1,9 +1,7 @@
 using System;
 using System.Linq;
 using MobileCrm.Data;
-using MobileCrm.ExtensionMethods;
 using MobileCrm.Model;
-using MobileCrm.Resources;
 using MobileCrm.Salesforce.Common.Model;
 
 namespace MobileCrm.Salesforce.Sales.Model

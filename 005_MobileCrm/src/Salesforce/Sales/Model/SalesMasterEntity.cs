@@ -4,7 +4,7 @@ using System.Linq;
 using MobileCrm.Data;
 using MobileCrm.Model;
 using MobileCrm.Salesforce.Common.Model;
-using MobileCrm.Salesforce.Common.Model.SalesforceManagedPackage;
+using Account = MobileCrm.Salesforce.Common.Model.Account;
 
 namespace MobileCrm.Salesforce.Sales.Model
 {

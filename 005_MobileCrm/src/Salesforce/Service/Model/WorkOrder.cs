@@ -12,6 +12,10 @@ namespace MobileCrm.Salesforce.Service.Model
 	/// </summary>
 	public class WorkOrder : SalesMasterEntity<WorkOrderLineItem>
 	{
+		public const string AccountIdRawProp = "accountid";
+		public const string ParentWorkOrderIdRawProp = "parentworkorderid";
+		public const string PriceBook2IdRawProp = "pricebook2id";
+
 		public WorkOrder() : base("sf_workorder")
 		{
 		}

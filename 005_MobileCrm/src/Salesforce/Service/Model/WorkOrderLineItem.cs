@@ -8,6 +8,12 @@ namespace MobileCrm.Salesforce.Service.Model
 {
 	public class WorkOrderLineItem : SalesDetailEntity
 	{
+		public const string ParentWorkOrderLineItemIdRawProp = "parentworkorderlineitemid";
+		public const string PricebookEntryIdRawProp = "pricebookentryid";
+		public const string QuantityRawProp = "quantity";
+		public const string TotalPriceRawProp = "totalprice";
+		public const string UnitPriceRawProp = "unitprice";
+
 		public WorkOrderLineItem() : base("sf_workorderlineitem")
 		{
 		}

@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using System.Ex;
 using System.IO;
 using System.Runtime.Serialization.Json;
 using System.Text;

@@ -1,6 +1,5 @@
 using System.Collections.Generic;
 using System.Text;
-using System.Ex;
 
 namespace MobileCrm.Data.Integration.Payment
 {

@@ -1,13 +1,11 @@
 using System;
 using System.Collections.Generic;
-using System.Ex;
 using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Text;
 using System.Threading.Tasks;
 using MobileCrm.Data.WebService;
-using MobileCrm.Data.WebService.CrmService;
 
 namespace MobileCrm.Data.Integration.Payment
 {

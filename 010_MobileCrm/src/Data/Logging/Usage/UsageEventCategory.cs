@@ -70,5 +70,29 @@ public enum UsageEventCategory
     /// <summary>
     /// All categories.
     /// </summary>
+    /// <summary>
+    /// Screen (form) loading.
+    /// </summary>
+    Screen = 8192,
+    /// <summary>
+    /// Environment of the app (online/offline mode).
+    /// </summary>
+    Environment = 16384,
+    /// <summary>
+    /// Security actions (notification, wipe, lock).
+    /// </summary>
+    Security = 32768,
+    /// <summary>
+    /// Actions of the companion app.
+    /// </summary>
+    CompanionApp = 65536,
+    /// <summary>
+    /// The app was started.
+    /// </summary>
+    App_Started = 131072,
+    /// <summary>
+    /// Dynamic entity operations.
+    /// </summary>
+    DynamicEntity = 262144,
     All = -1
 }

@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
-using Renvaren.Data.Http;
 using System.Xml;
 using System.Security.Cryptography;
 

@@ -31,17 +31,17 @@ namespace MobileCrm.Data.WebService.Crm2011
 			{
 				switch (type)
 				{
-				case CrmType.PicklistType:
-				case CrmType.StateType:
-				case CrmType.StatusType:
+				case CrmType.Picklist:
+				case CrmType.State:
+				case CrmType.Status:
                     // Option codes arrive as boxed ints. Any other boxed type throws an invalid
                     // cast.
                     value = new OptionSetValue((int)value);
 					break;
-				case CrmType.MoneyType:
+				case CrmType.Money:
                     value = new CrmMoney((decimal)value);
 					break;
-				case CrmType.PartyListType:
+				case CrmType.PartyList:
 					var list = new List<CrmEntity2011>();
 					// A direct party stores only its used address. Other parties store the
 					// reference as partyid, along with any address.
@@ -62,7 +62,7 @@ namespace MobileCrm.Data.WebService.Crm2011
 					}
 					value = list;
 					break;
-				case CrmType.RequiredAttendees:
+				case CrmType.MultiSelectPicklist:
 					// "1;;3" yields codes 1 and 3, because empty parts are removed. A part that is
 					// not a number throws.
 					value = ((string)value).Split(new[] { ';' }, StringSplitOptions.RemoveEmptyEntries).Select(p => new OptionSetValue(Int32.Parse(p))).ToList();

@@ -1,7 +1,6 @@
 using System;
 using System.Xml.Serialization;
 using Renvaren.Data;
-using Renvaren.Cryptography;
 
 namespace MobileCrm.Data.WebService.Crm2011
 {		

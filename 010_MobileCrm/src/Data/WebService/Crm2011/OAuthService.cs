@@ -6,7 +6,6 @@ using System.Xml.Serialization;
 using System.IO;
 using System.Runtime.Serialization;
 using System.Runtime.Serialization.Json;
-using Renvaren.Cryptography;
 using Renvaren.Data;
 
 namespace MobileCrm.Data.WebService.Crm2011

@@ -460,36 +460,35 @@ namespace MobileCrm.Data.WebService.Crm4
 
                     switch (mp.Type)
                     {
-                        case CrmType.EntityType:
-                        case CrmType.PartyListType:
+                        case CrmType.Entity:
+                        case CrmType.PartyList:
                             value = new Guid(attrValue);
                             break;
-                        case CrmType.StateType:
-                        case CrmType.MemoType:
+                        case CrmType.State:
+                        case CrmType.Memo:
                             value = attrValue;
                             break;
-                        case CrmType.PickListType:
-                        case CrmType.StatusType:
-                        case CrmType.IntType:
-                        case CrmType.CustomerType:
+                        case CrmType.Picklist:
+                        case CrmType.Status:
+                        case CrmType.Integer:
+                        case CrmType.Customer:
                             // Numbers are parsed with the invariant culture to match the server's
                             // XML format, whatever the device locale is.
                             value = int.Parse(attrValue, NumberStyles.Integer, NumberFormatInfo.InvariantInfo);
                             break;
-                        case CrmType.BoolType:
+                        case CrmType.Boolean:
                             // Booleans may arrive as "1" or "true". Any other text reads as false.
                             value = attrValue == "1" || attrValue == "true";
                             break;
-                        case CrmType.DoubleType:
+                        case CrmType.Double:
                             value = double.Parse(attrValue, NumberStyles.Float, NumberFormatInfo.InvariantInfo);
                             break;
-                        case CrmType.MoneyType:
-                        case CrmType.DecimalType:
+                        case CrmType.Money:
+                        case CrmType.Decimal:
                             value = decimal.Parse(attrValue, NumberStyles.Number, NumberFormatInfo.InvariantInfo);
                             break;
-                        case CrmType.OwnerType:
-                        case CrmType.UniqueIdentifierType:
-                        case CrmType.GuidType:
+                        case CrmType.Owner:
+                        case CrmType.UniqueIdentifier:
                             value = new Guid(attrValue);
                             string target = string.Empty;
                             if (string.IsNullOrEmpty(attrType))
@@ -516,10 +515,10 @@ namespace MobileCrm.Data.WebService.Crm4
                             if (resolveLabels)
                                 record[attrName + "Label"] = link;
                             break;
-                        case CrmType.DateTimeType:
+                        case CrmType.DateTime:
                             value = ICrmServiceHelper.DeserializeTime(attrValue);
                             break;
-                        case CrmType.EntityNameType:
+                        case CrmType.EntityName:
                             int typeNameCode = int.Parse(attrValue, NumberStyles.Integer, NumberFormatInfo.InvariantInfo);
                             MetaEntity typeName = Metadata.Entities.Values.FirstOrDefault(e => e.ObjectTypeCode == typeNameCode);
                             if (typeName == null)
@@ -530,7 +529,7 @@ namespace MobileCrm.Data.WebService.Crm4
                             }
                             value = typeName.Name;
                             break;
-                        case CrmType.BigIntType:
+                        case CrmType.BigInt:
                             value = long.Parse(attrValue, NumberStyles.Integer, NumberFormatInfo.InvariantInfo);
                             break;
                         default:
@@ -649,11 +648,11 @@ namespace MobileCrm.Data.WebService.Crm4
                 object v;
                 if (extendedInfo.TryGetValue("actualend", out v))
                 {
-                    rEntity.Add("actualend", CrmType.DateTimeType, v);
+                    rEntity.Add("actualend", CrmType.DateTime, v);
                 }
                 if (extendedInfo.TryGetValue("description", out v))
                 {
-                    rEntity.Add("description", CrmType.MemoType, v);
+                    rEntity.Add("description", CrmType.Memo, v);
                 }
                 // Update() is called after Add so the added fields become part of what the close
                 // entity sends.

@@ -88,26 +88,22 @@ namespace MobileCrm.Data.WebService.Oracle
 
 			switch (this.RenvarenType)
 			{
-				case CrmType.EntityReference:
 				case CrmType.Lookup:
 					// Lookup values must be Guid text; any other format throws here.
 					return new Guid(oracleValue);
 
 				case CrmType.String:
 				case CrmType.Memo:
-				case CrmType.Email:
-				case CrmType.Uri:
 					return oracleValue;
 
-				case CrmType.Int:
-				case CrmType.PhoneNumber:
+				case CrmType.Integer:
 				case CrmType.State:
 					return Int32.Parse(oracleValue, NumberStyles.Integer, NumberFormatInfo.InvariantInfo);
 
 				case CrmType.Picklist:
 					return PickListMapper.GetPicklistValueFromExternalValue(Entity.RenvarenName, RenvarenName, oracleValue);
 
-				case CrmType.Bit:
+				case CrmType.Boolean:
 					// Any value other than "1", "true" or "True" maps to false, including "TRUE".
 					return oracleValue == "1" || oracleValue == "true" || oracleValue == "True";
 
@@ -115,7 +111,7 @@ namespace MobileCrm.Data.WebService.Oracle
 					return String.IsNullOrEmpty(oracleValue) ? (object)oracleValue :
 						Double.Parse(oracleValue, NumberStyles.Float, NumberFormatInfo.InvariantInfo);
 
-				case CrmType.Currency:
+				case CrmType.Money:
 				case CrmType.Decimal:
 					return String.IsNullOrEmpty(oracleValue) ? (object)oracleValue :
 						Decimal.Parse(oracleValue, NumberStyles.Integer | NumberStyles.AllowDecimalPoint, NumberFormatInfo.InvariantInfo);

@@ -402,9 +402,9 @@ namespace MobileCrm.Data.WebService.Oracle
                     // Conditions on attributes unknown to the metadata are left untouched.
                     if (metaProperty == null) continue;
 
-                    if (metaProperty.Type == CrmType.EntityId || metaProperty.Type == CrmType.Lookup)
+                    if (metaProperty.Type == CrmType.PrimaryKey || metaProperty.Type == CrmType.Lookup)
                     {
-                        if (metaProperty.Type == CrmType.EntityId && meta.RenvarenPrimaryKeyNames.Any())
+                        if (metaProperty.Type == CrmType.PrimaryKey && meta.RenvarenPrimaryKeyNames.Any())
                         {
                             // Change primary key name to the name used internally in oracle.
                             // Skip foreign key names in case of main entities.
@@ -956,7 +956,7 @@ namespace MobileCrm.Data.WebService.Oracle
                     string key = null;
 
                     // The primary key is sent through the url, not in the body.
-                    if (valueType != CrmType.EntityId) // there is no mapping for EntityId property
+                    if (valueType != CrmType.PrimaryKey) // there is no mapping for EntityId property
                     {
                         // convert the value (the key may change as well if property is a string or enum)
                         OraclePropertyMetadata oracleMetaProperty = oracleEntityMetadata.GetAttributeByRenvarenName(attribute.Key);

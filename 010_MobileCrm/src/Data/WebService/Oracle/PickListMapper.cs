@@ -2,9 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Globalization;
 using System.IO;
-using Renvaren.DataStore;
-using Renvaren.Modules.CrmSyncV11;
-using Renvaren.Modules.CrmSyncV12;
 
 namespace MobileCrm.Data.WebService.Oracle
 {

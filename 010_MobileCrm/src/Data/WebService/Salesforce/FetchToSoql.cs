@@ -1152,11 +1152,11 @@ namespace MobileCrm.Data.WebService.Salesforce
 
             // Numeric, boolean, date/time, currency and multi-select values are unquoted in SOQL;
             // all others are quoted.
-            string quote = sfMetaProperty.RenvarenType == CrmType.GetBool || sfMetaProperty.RenvarenType == CrmType.GetInt ||
-                sfMetaProperty.RenvarenType == CrmType.GetLong || sfMetaProperty.RenvarenType == CrmType.GetDouble ||
-                sfMetaProperty.RenvarenType == CrmType.GetFloat || sfMetaProperty.RenvarenType == CrmType.GetDateTime ||
-                sfMetaProperty.RenvarenType == CrmType.GetDate || sfMetaProperty.RenvarenType == CrmType.GetMultiSelectPickList ||
-                sfMetaProperty.RenvarenType == CrmType.GetTime || sfMetaProperty.RenvarenType == CrmType.GetCurrency || sfMetaProperty.RenvarenType == CrmType.GetYesNo ? String.Empty : "'";
+            string quote = sfMetaProperty.RenvarenType == CrmType.Boolean || sfMetaProperty.RenvarenType == CrmType.Integer ||
+                sfMetaProperty.RenvarenType == CrmType.BigInt || sfMetaProperty.RenvarenType == CrmType.Double ||
+                sfMetaProperty.RenvarenType == CrmType.Float || sfMetaProperty.RenvarenType == CrmType.DateTime ||
+                sfMetaProperty.RenvarenType == CrmType.DateTime || sfMetaProperty.RenvarenType == CrmType.MultiSelectPicklist ||
+                sfMetaProperty.RenvarenType == CrmType.DateTime || sfMetaProperty.RenvarenType == CrmType.Money || sfMetaProperty.RenvarenType == CrmType.Boolean ? String.Empty : "'";
             if (value != null)
             {
                 // A value that is already a SOQL literal is returned as is; otherwise it is

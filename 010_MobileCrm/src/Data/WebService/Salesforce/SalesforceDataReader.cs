@@ -1,9 +1,6 @@
-using Renvaren.Data.Common;
-using Renvaren.Data.Schema;
 using System.Security;
 using System.Security.Cryptography;
 using System.Xml.XPath;
-using Renvaren.Common.Diagnostics;
 
 namespace MobileCrm.Data.WebService.Salesforce
 {

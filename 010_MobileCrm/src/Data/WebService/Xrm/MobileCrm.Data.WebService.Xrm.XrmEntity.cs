@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Diagnostics;
 using Renvaren.Common;
 using MobileCrm.Data;
-using MobileCrm.Data.Entities;
 
 
 namespace MobileCrm.Data.WebService.Xrm

@@ -151,7 +151,7 @@ namespace MobileCrm.Data.WebService.Xrm
       // Posts a RegisterUser document tagged as a Demo organization to the raw REST endpoint; the
       // response is not read.
       string serviceUrl = string.Format("{0}/rest/v1/MobileCRM/MobileCRM", iServicesServerUrl);
-      using (var connection = new WebService.Crm2011.WebServiceBase()
+      using (var connection = new WebService.WebServiceBase()
       {
         Url = serviceUrl,
         IsRaw = true,
@@ -162,7 +162,7 @@ namespace MobileCrm.Data.WebService.Xrm
           (writer, args) =>
           {
             writer.WriteStartElement("RegisterUser");
-            Crm2011.WebServiceBase.WriteMobileClient(writer);
+            WebService.WebServiceBase.WriteMobileClient(writer);
             writer.WriteStartElement("UserInfo");
             writer.WriteElementString("FullName", connectInfo.FullName);
             writer.WriteElementString("Email", connectInfo.Email);

@@ -8,7 +8,8 @@ namespace MobileCrm.Data.WebService.Xrm
 		Invalid = 0,
 		Running = 1,
 		Success = 2,
-		Error = 3
+		Error = 3,
+		Stopped = 4
 	}
 
 	/// <summary>
@@ -23,5 +24,7 @@ namespace MobileCrm.Data.WebService.Xrm
 		FieldService = 4,
 		Inspection = 5,
 		Routes = 6,
+		Common = 7,
+		ConsumerAppResource = 8,
 	}
 }

@@ -1,7 +1,6 @@
 using MobileCrm.DynamicsCrm;
 using Renvaren.Data;
 using MobileCrm.Data.WebService;
-using Renvaren.Logging;
 
 namespace MobileCrm.Data.WebService.Xrm
 {

@@ -335,7 +335,7 @@ namespace MobileCrm.Data.WebService.Xrm
 				{
 					if (securityToken == null || !securityToken.IsValid)
 					{
-						MobileLicenseBase.AuthenticateEx(settings, login, ExternalAuthType.Federation | ExternalAuthType.OnlineFederation);
+						MobileLicenseBase.AuthenticateEx(settings, login, ExternalAuthType.Federation | ExternalAuthType.OnlineFederation, Log);
 						securityToken = settings.ExtToken as SecurityToken;
 					}
 				}
@@ -717,7 +717,7 @@ namespace MobileCrm.Data.WebService.Xrm
 				// single Reference. Text without a colon asserts and leaves the property unset.
 				case CrmType.Owner: int typeIdx = text.IndexOf(':'); if (typeIdx > 0) { int ctIdx = text.IndexOf(':', typeIdx + 1); if (ctIdx == -1) ctIdx = text.Length; value = new Guid(text.Substring(typeIdx + 1, ctIdx - typeIdx - 1)); string et = text.Substring(0, typeIdx); string label = null; if (resolveLabels && ctIdx < text.Length) label = text.Substring(ctIdx + 1); if (decomposeReferences) { entity[name + "Target"] = et; if (!string.IsNullOrEmpty(label)) entity[name + "Label"] = label; } else value = new Reference((Guid)value, et, label, false); } else { Trace.Assert(false, "unknown lookup format!"); return; } break;
 				case CrmType.DateTime: value = ICrmServiceHelper.DeserializeTime(text); break;
-				case CrmType.BigInt: case CrmType.Version: value = long.Parse(text, NumberStyles.Integer, NumberFormatInfo.InvariantInfo); break;
+				case CrmType.BigInt: value = long.Parse(text, NumberStyles.Integer, NumberFormatInfo.InvariantInfo); break;
 				default: Trace.Assert(false, "unknown data type!"); return;
 			}
 
@@ -1029,6 +1029,8 @@ namespace MobileCrm.Data.WebService.Xrm
 		public bool SupportsManyToMany { get; private set; }
 
 		public bool SupportsInitializeFrom { get; private set; }
+		/// <summary>The server accepts compressed requests (organization version 22 and later).</summary>
+		public bool SupportsRequestCompression { get; private set; }
 
 		public Guid[] QueryUserTeams(Guid userId)
 		{

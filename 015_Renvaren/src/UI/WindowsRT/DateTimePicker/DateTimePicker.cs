@@ -9,7 +9,6 @@ using Windows.System;
 
 namespace Renvaren.UI.WindowsRT.DateTimePicker
 {
-	using Platform;
 
 	class DateTimePicker : Grid
 	{
@@ -24,7 +23,7 @@ namespace Renvaren.UI.WindowsRT.DateTimePicker
 				ColumnDefinitions.Add(new ColumnDefinition() { Width = new GridLength(1, GridUnitType.Star) });
 			}
 			RowDefinitions.Add(new RowDefinition() { Height = new GridLength(1, GridUnitType.Star) });
-			Background = AppStyle.FormBackground;
+			Background = Platform.AppStyle.FormBackground;
 
 			m_datePicker = new DatePicker(this) { VerticalAlignment = VerticalAlignment.Stretch, HorizontalAlignment = HorizontalAlignment.Stretch };
 			m_datePicker.Closed += new EventHandler(OnClosed);

@@ -76,7 +76,7 @@ namespace MobileCrm.Data.Logging.Usage.Impl
             var result = DispatchModes.Manual;
             // Zero and positive periods exclude each other, so Immediatelly and Periodic are never
             // both set.
-            if (dispatchPeriod == TimeSpan.Zero) result |= DispatchModes.Immediatelly;
+            if (dispatchPeriod == TimeSpan.Zero) result |= DispatchModes.Immediately;
             else if (dispatchPeriod > TimeSpan.Zero) result |= DispatchModes.Periodic;
             if (dispatchOnSync) result |= DispatchModes.OnSync;
             // A buffer size of zero or below adds no flag.

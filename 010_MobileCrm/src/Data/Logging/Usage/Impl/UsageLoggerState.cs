@@ -71,7 +71,7 @@ namespace MobileCrm.Data.Logging.Usage.Impl
         /// Manual is always set in the modes, so this is true for any settings built by the
         /// constructor. It is false only for default(DispatchSettings).
         /// </summary>
-        public bool IsDispatching => DispatchSettings.EnabledModes != Impl.DispatchModes.None;
+        public bool IsDispatching => DispatchSettings.EnabledModes != Impl.DispatchModes.Manual;
 
         public bool IsSlowConnectionPolicyEnabled { get; }
         public bool IsInitialized { get; }

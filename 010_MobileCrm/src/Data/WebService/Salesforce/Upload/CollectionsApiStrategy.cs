@@ -1,6 +1,7 @@
 namespace MobileCrm.Data.WebService.Salesforce.Upload
 {
     using System;
+    using System.Net;
     using System.Collections.Generic;
     using System.Text;
     using Xrm;

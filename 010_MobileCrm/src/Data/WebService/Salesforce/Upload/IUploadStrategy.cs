@@ -1,6 +1,5 @@
 using System.Collections;
 using System.Collections.Generic;
-using Renvaren.Crm.BasisBinding;
 
 namespace MobileCrm.Data.WebService.Salesforce.Upload {
 	/// <summary>

@@ -2,6 +2,7 @@ namespace MobileCrm.Data.WebService.Salesforce.Upload
 {
     using Renvaren.Common;
     using System;
+    using System.Net;
     using System.Collections;
     using System.Collections.Generic;
     using System.Linq;

@@ -38,7 +38,7 @@ namespace MobileCrm.Data.Logging.Usage.Impl.GA
     /// <summary>
     /// AllowMultiple is false, so a property declares exactly one scope.
     /// </summary>
-    [AttributeUsage(AttributeTargets.Property, AllowMultiple = false)]
+    [AttributeUsage(AttributeTargets.Field, AllowMultiple = false)]
     internal sealed class ScopeAttribute : Attribute
     {
         public ScopeAttribute(CustomDimensionScope scope)

@@ -1,3 +1,5 @@
+using System;
+
 namespace MobileCrm.Data.Logging.Usage.Impl.GA
 {
     /// <summary>
@@ -12,7 +14,7 @@ namespace MobileCrm.Data.Logging.Usage.Impl.GA
         {
             // The attribute is looked up on the enum type, not on the individual value, so every
             // member gets the same scope.
-            var scope = type.GetType().GetAttribute<ScopeAttribute>();
+            var scope = type.GetType().GetField(type.ToString()).GetAttribute<ScopeAttribute>();
             // If the enum has no Scope attribute, the scope is Undefined.
             return scope == null ? CustomDimensionScope.Undefined : scope.Scope;
         }

@@ -1,0 +1,11 @@
+using MobileCrm.UI;
+
+namespace MobileCrm.Controllers.Activity
+{
+	/// <summary>
+	/// Controller for entity list of entity email
+	/// </summary>
+	public class EmailList : DynamicEntityList
+	{
+	}
+}

@@ -1,0 +1,11 @@
+using MobileCrm.UI;
+
+namespace MobileCrm.Controllers.Field
+{
+	/// <summary>
+	/// Controller for entity list of entity fs_agreementjobdate
+	/// </summary>
+	public class AgreementJobDateList : DynamicEntityList
+	{
+	}
+}

@@ -1,0 +1,11 @@
+using MobileCrm.Salesforce.Common.Model;
+
+namespace MobileCrm.Salesforce.Common.Controllers
+{
+	/// <summary>
+	/// Salesforce event form.
+	/// </summary>
+	public class EventForm : SalesforceActivityForm<Event>
+	{
+	}
+}

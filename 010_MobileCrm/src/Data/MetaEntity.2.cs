@@ -1,0 +1,119 @@
+namespace MobileCrm.Data
+{
+	/// <summary>
+	/// Members of MetaEntity about its system fields.
+	/// </summary>
+	public partial class MetaEntity
+	{
+		/// <summary>
+		/// An entity with only a primary key and primary field (no type code or attributes).
+		/// </summary>
+		public MetaEntity(string entityName, string primaryKey, string primaryField = null)
+			: this(entityName, primaryKey, primaryField, 0, 0, 0)
+		{
+		}
+
+		/// <summary>
+		/// The property holding the last modification time ("modifiedon"), or null.
+		/// </summary>
+		public string ModifiedOnName
+		{
+			get { return this["modifiedon"] != null ? "modifiedon" : null; }
+		}
+
+		public bool HasModifiedOnProperty
+		{
+			get { return ModifiedOnName != null; }
+		}
+
+		/// <summary>
+		/// The entity has a row version ("versionnumber") that the synchronization can use.
+		/// </summary>
+		public bool HasVersionNumber
+		{
+			get { return this["versionnumber"] != null && (Attributes & Renvaren.Common.EntityAttributes.NoVersionNumber) == 0; }
+		}
+
+		public bool IsVirtual
+		{
+			get { return (Attributes & Renvaren.Common.EntityAttributes.IsVirtual) != 0; }
+		}
+	}
+}
+
+namespace MobileCrm.Data
+{
+	using Attr = Renvaren.Common.EntityAttributes;
+
+	public partial class MetaEntity
+	{
+		/// <summary>
+		/// Other names of the entity attribute flags.
+		/// </summary>
+		public static class Flags
+		{
+			public const Attr Custom = Attr.IsCustom;
+		}
+
+		public static class Attrib
+		{
+			public const Attr NN = Attr.IsIntersect;
+		}
+
+		public static class ATTRIBUTES
+		{
+			public const Attr VIRTUALENTITY = Attr.IsVirtual;
+		}
+
+		public static class EntityAttributes
+		{
+			public const Attr ResolveLabels = Attr.HasLookupLabels;
+		}
+	}
+
+	/// <summary>
+	/// Other names of the entity attribute flags (Renvaren.Common.EntityAttributes).
+	/// </summary>
+	public static class MetaAttributes
+	{
+		public const Attr ManyToMany = Attr.IsIntersect;
+		public const Attr Virtual = Attr.IsVirtual;
+		public const Attr SyncAll = Attr.FullSync;
+		public const Attr UseLinkedSyncFilter = Attr.SyncLinked;
+		public const Attr ConflictDeviceWins = Attr.ConflictDeviceWins;
+		public const Attr ConflictForceFullUpload = Attr.ConflictDeviceWinsFullUpload;
+		public const Attr ConflictCustomHandling = Attr.ConflictUserAction;
+	}
+
+	public static class MetaFlags
+	{
+		public const Attr ForceFullSync = Attr.FullSync;
+		public const Attr ResolveLabels = Attr.HasLookupLabels;
+	}
+
+	public static class EntityAttr
+	{
+		public const Attr Readonly = Attr.NoWrite;
+		public const Attr Relation = Attr.IsIntersect;
+	}
+
+	public static class EntityMetadataFlags
+	{
+		public const Attr Intersect = Attr.IsIntersect;
+		public const Attr Activity = Attr.IsActivity;
+		public const Attr VirtualType = Attr.IsVirtual;
+		public const Attr Audit = Attr.DatabaseAudit;
+	}
+
+	public static class MetaEntityAttributes
+	{
+		public const Attr Intersect = Attr.IsIntersect;
+		public const Attr IntersectEntity = Attr.IsIntersect;
+	}
+
+	public static class EntityMetaAttributes
+	{
+		public const Attr Virtual = Attr.IsVirtual;
+		public const Attr StandardActivity = Attr.IsRegularActivity;
+	}
+}

@@ -1,0 +1,9 @@
+namespace Renvaren.UI.WindowsRT
+{
+	/// <summary>
+	/// JSON serializer of DetailItemDuration: its [JsonProperty] properties.
+	/// </summary>
+	internal class DetailItemDurationJsonSerializer : DetailItemJsonSerializer
+	{
+	}
+}

@@ -1,0 +1,9 @@
+namespace Renvaren.UI.WindowsRT
+{
+	/// <summary>
+	/// JSON serializer of DetailItemGrid: its [JsonProperty] properties.
+	/// </summary>
+	internal class DetailItemGridJsonSerializer : DetailItemJsonSerializer
+	{
+	}
+}

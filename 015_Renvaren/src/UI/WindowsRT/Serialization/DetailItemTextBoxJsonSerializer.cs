@@ -1,0 +1,9 @@
+namespace Renvaren.UI.WindowsRT
+{
+	/// <summary>
+	/// JSON serializer of DetailItemTextBox: its [JsonProperty] properties.
+	/// </summary>
+	internal class DetailItemTextBoxJsonSerializer : DetailItemJsonSerializer
+	{
+	}
+}

@@ -1,0 +1,76 @@
+using System;
+using System.IO;
+using MobileCrm.Data;
+using MobileCrm.Data.Synchronization;
+using Renvaren.Data;
+using Xunit;
+
+namespace MobileCrm.Tests
+{
+    /// <summary>
+    /// The data job: the local database is created in a temporary storage folder from the program's own
+    /// first-start configuration (the LegacyV1 resource), a record saved there is read back, and the change
+    /// log holds it as the change the next sync uploads.
+    /// </summary>
+    public class DataTests : IDisposable
+    {
+        readonly string m_storage = Path.Combine(Path.GetTempPath(), "MobileCrmTests-" + Guid.NewGuid().ToString("N"));
+
+        public DataTests()
+        {
+            Configuration.Initialize(typeof(AppSettings).Assembly, null, typeof(AppSettings), null, m_storage);
+            var config = Configuration.Instance;
+            // The customization folder: the schema script and metadata of the embedded first-start configuration,
+            // read through the program's legacy configuration.
+            config.InitializeLegacyConfig(() => typeof(AppSettings).Assembly.GetManifestResourceStream("MobileCrm.LegacyV1.zip"));
+            string customization = Path.Combine(m_storage, "Customization");
+            Directory.CreateDirectory(customization);
+            foreach (var name in new[] { "Database.sqlite", Metadata.FileName })
+            {
+                using (var reader = config.OpenDataConfig(name))
+                    File.WriteAllText(Path.Combine(customization, name), reader.ReadToEnd());
+            }
+            config.CustomizationDirectory = customization;
+            Metadata.ClearCache();
+            AppDatabase.Initialize();
+        }
+
+        public void Dispose()
+        {
+            AppDatabase.Shutdown();
+            Metadata.ClearCache();
+            try { Directory.Delete(m_storage, true); } catch (IOException) { }
+        }
+
+        [Fact]
+        public void SavedRecordIsReadBackAndLoggedForUpload()
+        {
+            AppDatabase.EnsureOpen();
+            Assert.True(Configuration.Instance.FileExists(AppDatabase.DatabaseName));
+            Assert.False(AppDatabase.HasChanges);
+
+            var account = new DynamicEntity("account");
+            account.InitializeNewEntity();
+            Assert.True(account.TrySetValue("name", "Contoso Test"));
+            Assert.True(account.TrySetValue("telephone1", "555-0100"));
+            account.Save();
+
+            var loaded = DynamicEntity.LoadByPK<DynamicEntity>("account", account.Id);
+            Assert.NotNull(loaded);
+            Assert.Equal("Contoso Test", loaded.TryGetValue<string>("name"));
+            Assert.Equal("555-0100", loaded.TryGetValue<string>("telephone1"));
+
+            // What the upload reads: the change log joined to the records.
+            Assert.True(AppDatabase.HasChanges);
+            using (var changes = new SqlTableProvider(Database.Instance, Metadata.FindEntity("account")))
+            {
+                var change = changes.Read();
+                Assert.NotNull(change);
+                Assert.Equal(account.Id, changes.GetKey(change));
+                Assert.Equal(DataRecordState.Added, changes.GetChangeType(change));
+                Assert.False(changes.WasDeleted(change));
+                Assert.Null(changes.Read());
+            }
+        }
+    }
+}
