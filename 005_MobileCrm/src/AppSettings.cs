@@ -13,7 +13,6 @@ using MobileCrm.Data.Exchange;
 using MobileCrm.Data.Integration;
 using MobileCrm.Data.WebService;
 using MobileCrm.Logging.Performance;
-using MobileCrm.UI.OAuth;
 using Renvaren.UI;
 
 namespace MobileCrm
@@ -954,9 +953,9 @@ namespace MobileCrm
             if (settings.EnableCallImport)
                 features.Add(nameof(EnableCallImport));
 
-            if (Google.IsEmailEnabled)
+            if (Data.Google.Google.IsEmailEnabled)
                 features.Add("GMailEnabled");
-            if (Google.IsEmailEnabled && this.CanUsePassword)
+            if (Data.Google.Google.IsEmailEnabled && this.CanUsePassword)
             {
                 var account = ServerAccount.Load<GoogleAccount>(Configuration.Instance);
                 if (account != null && !string.IsNullOrEmpty(account.GoogleId))
@@ -978,9 +977,9 @@ namespace MobileCrm
                     features.Add("ExchangeUsed");
             }
 
-            if (login.DuplicateDetection == DuplicateDetectionOptions.Local)
+            if (login.DuplicateDetection == DuplicateDetectionOptions.Enabled)
                 features.Add("DuplicatesEnabled");
-            if (login.DuplicateDetection == DuplicateDetectionOptions.Server)
+            if (login.DuplicateDetection == DuplicateDetectionOptions.AlwaysOnline)
                 features.Add("DuplicatesOnline");
 
             if (login.UseEntityMapping)

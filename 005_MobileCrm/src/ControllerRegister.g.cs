@@ -96,7 +96,7 @@ namespace MobileCrm
 									if (type == 1)
 									{
 										var metaEntity = MobileCrm.Data.Metadata.TryGetEntity(entityName);
-										if (metaEntity != null && (metaEntity.Attributes & MobileCrm.Data.EntityFlags.Activity) != 0)
+										if (metaEntity != null && (metaEntity.Attributes & MobileCrm.Data.EntityMetadataFlags.Activity) != 0)
 											f.Register(entityName, type, typeof(MobileCrm.Controllers.Activity.ActivityForm), true);
 									}
 									if (SalesforceMetadata.IsSalesforceEntity(entityName) && !SalesforceMetadata.IsTransparentlyMappedToSalesforceObject(entityName))

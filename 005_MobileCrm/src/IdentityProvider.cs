@@ -43,7 +43,7 @@ namespace MobileCrm
                 _view = m_form.AddView<IDocumentView>("Auth0", "Auth0");
                 if (_view is IDocumentView2 v2)
                 {
-                    v2.ExplicitUserAgent = HttpRequestFactory.DefaultUserAgent;
+                    v2.ExplicitUserAgent = System.Net.HttpRequestFactory.DefaultUserAgent;
                 }
                 _view.LoadSettings |= WebDocumentLoadSettings.ClearHistory;
                 _view.Load(_authUrl, "text/html", null);
@@ -298,7 +298,7 @@ namespace MobileCrm
             {
                 if (m_settings.IsExternalMode)
                 {
-                    var login = CrmServiceFactory.CustomerModeLogin(m_settings, ExternalAuthType.Azure, null);
+                    var login = CrmServiceFactory.CustomerModeLogin(m_settings, ExternalAuthType.OAuth, null);
                     string[] scopes = OAuthClient.GetScopes(type, resource).Split(' ');
                     // External mode signs in with the stored user name and password through a
                     // multi-tenant app, not the cached service app.

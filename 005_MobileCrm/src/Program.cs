@@ -54,7 +54,7 @@ namespace MobileCrm
 		/// Non-terminating exceptions also go to Sentry; terminating ones are only written to the
 		/// local log, followed by temp file cleanup.
 		/// </summary>
-		public static void OnUnhandledException(object ex, bool isTerminating)
+		public static void OnUnhandledException(object ex, bool isTerminating = false)
 		{
 			if (!isTerminating)
 			{

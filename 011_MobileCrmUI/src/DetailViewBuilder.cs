@@ -15,7 +15,7 @@ namespace MobileCrm.UI
 {
 	public static class DetailViewBuilder
 	{
-		public static List<KeyValuePair<string, object>> GetListFromEnum(Type type, string baseLoc, bool bNullable)
+		public static List<KeyValuePair<string, object>> GetListFromEnum(Type type, string baseLoc, bool bNullable = false)
 		{
 			// Each public static field is one enum member. Its value is cast to int, so this only
 			// works for enums whose underlying type is int.
@@ -90,8 +90,8 @@ namespace MobileCrm.UI
 				PropertyInfo property = type.GetProperty(text);
 				if (property != null)
 				{
-					bool isNullable = property.PropertyType.IsNullable();
-					Type propertyType = property.PropertyType.StripNullable();
+					bool isNullable = System.TypeExtensions.IsNullable(property.PropertyType);
+					Type propertyType = System.TypeExtensions.StripNullable(property.PropertyType);
 					MetaProperty metaProperty = GetMetaProperty(property, entity);
 					// Mandatory only when the attribute belongs to this entity itself and is
 					// required or system-required.
@@ -444,8 +444,8 @@ namespace MobileCrm.UI
 						text4 = text4.Substring(1);
 						propertyInfo = entityType.GetProperty(text4);
 						metaProperty = GetMetaProperty(propertyInfo, metaEntity);
-						isNullable = propertyInfo.PropertyType.IsNullable();
-						type = propertyInfo.PropertyType.StripNullable();
+						isNullable = System.TypeExtensions.IsNullable(propertyInfo.PropertyType);
+						type = System.TypeExtensions.StripNullable(propertyInfo.PropertyType);
 						// For this branch and the ones below, isRequired means the item is
 						// editable, not that a value is mandatory; it ends up in IsEnabled.
 						isRequired = propertyInfo.CanWrite;

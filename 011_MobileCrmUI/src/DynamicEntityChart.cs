@@ -367,7 +367,7 @@ namespace MobileCrm.UI
 										// The chosen option's key and label pair is sent back to
 										// the page as a JSON string.
 										htmlArg.Callback(Json.Stringify(props[x].ToString()));
-									}, Localization.Get("Chart.Drilldown"), isCancelVisible: false, cancelText: Localization.Get("Cmd.Cancel"), commands: props.Select(kv => kv.Value).ToArray());
+									}, Localization.Get("Chart.Drilldown"), false, Localization.Get("Cmd.Cancel"), props.Select(kv => kv.Value).ToArray());
 								}
 								break;
 							case HtmlChartClick.ShowRecords:
@@ -393,7 +393,7 @@ namespace MobileCrm.UI
 								// A null key is the "reset chart" entry from GetFetchProperties,
 								// and SelectDrillDownPropery treats an empty name as a reset.
 								SelectDrillDownPropery(props[x].Key, filterProperty);
-							}, Localization.Get("Chart.Drilldown"), isCancelVisible: false, cancelText: Localization.Get("Cmd.Cancel"), commands: props.Select(kv => kv.Value).ToArray());
+							}, Localization.Get("Chart.Drilldown"), false, Localization.Get("Cmd.Cancel"), props.Select(kv => kv.Value).ToArray());
 						}
 					}
 				}
@@ -990,11 +990,11 @@ namespace MobileCrm.UI
 				if (this.PairedList != null)
 					htmlView.ShowRecords = true;
 
-				var curObj = currency as Data.Currency;
+				var curObj = currency as Data.CurrencyManager.Currency;
 				if (curObj != null)
 				{
-					htmlView.Currency = curObj.ISOCurrencyCode;
-					htmlView.CurrencySymbol = curObj.CurrencySymbol;
+					htmlView.Currency = curObj.Code;
+					htmlView.CurrencySymbol = curObj.Symbol;
 					htmlView.ValuePrecision = moneyPrec >= 0 ? moneyPrec : curObj.Precision;
 				}
 				else
@@ -1171,6 +1171,23 @@ namespace MobileCrm.UI
 		{
 			public string[] Bindings { get; set; }
 
+			public string SelectedName { get; set; }
+			public string GroupPropertyName { get; set; }
+			public string ChartStyle { get; set; }
+			public string InitStyle { get; set; }
+			public string DateGrouped { get; set; }
+			public string DateGroupedSelected { get; set; }
+			public bool isGroupingStacked { get; set; }
+			public List<string[]> MultipleBindings { get; set; }
+			public List<string[]> MultipleSeriesTitles { get; set; }
+			public bool isMultidimensionalArray { get; set; }
+			public object JsonOfflineData { get; set; }
+
+			public void RaiseFilterChanged(Renvaren.UI.FilterChangeKind changeKind)
+			{
+				FilterChanged?.Invoke(this, new Renvaren.UI.FilterChangedEventArgs(changeKind));
+			}
+
 			public string Caption { get; set; }
 
 			public IEnumerable DataSource { get; set; }
@@ -1247,6 +1264,24 @@ namespace MobileCrm.UI
 				_bridge.RegisterCallback("onClick", OnHtmlChartClick);
 				_bridge.RegisterCallback("reload", OnReload);
 				_bridge.DocumentLoaded += OnDocumentLoaded;
+			}
+
+
+			public string SelectedName { get; set; }
+			public string GroupPropertyName { get; set; }
+			public string ChartStyle { get; set; }
+			public string InitStyle { get; set; }
+			public string DateGrouped { get; set; }
+			public string DateGroupedSelected { get; set; }
+			public bool isGroupingStacked { get; set; }
+			public List<string[]> MultipleBindings { get; set; }
+			public List<string[]> MultipleSeriesTitles { get; set; }
+			public bool isMultidimensionalArray { get; set; }
+			public object JsonOfflineData { get; set; }
+
+			public void RaiseFilterChanged(Renvaren.UI.FilterChangeKind changeKind)
+			{
+				_view.RaiseFilterChanged(changeKind);
 			}
 
 			[JsonProperty]
@@ -1625,7 +1660,7 @@ namespace MobileCrm.UI
 				}
 			}
 
-			void Renvaren.UI.IChartView.Show()
+			public void Show()
 			{
 				if (!_Shown)
 				{
@@ -1771,7 +1806,9 @@ namespace MobileCrm.UI
 			ChangeChart,
 			SelectField,
 			ShowRecords,
-			DrawChart
+			DrawChart,
+			Coordinates,
+			TypeOfChart = ChangeChart,
 		}
 
 		public class PrivateChartEditor : IFrameForm

@@ -552,7 +552,7 @@ namespace MobileCrm.UI
 							{
 								Target = entity
 							};
-							DocumentController.SaveDocumentBody(attachment, imageFile, false, rel, false);
+							DocumentController.SaveDocumentBody(attachment, imageFile, false, rel);
 							entity.SetChildrenCollection(attCollection, "BusinessCardImage", attachment.EntityName);
 							attCollection.Add(attachment);
 							// The scanned image file is deleted once its content has been saved as

@@ -72,7 +72,7 @@ namespace MobileCrm.UI
 				Show();
 		}
 
-		public virtual void ShowModal (IForm owner)
+		public virtual void ShowModal (IForm owner = null)
 		{
 			DoInit ();
 			OnInternalFormOpen ();

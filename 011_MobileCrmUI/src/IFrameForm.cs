@@ -39,7 +39,8 @@ namespace MobileCrm.UI
 			m_form.Caption = Localization.GetTextOrDefault (m_caption, m_caption);	
 
 			m_web = new WebController ();
-			var docView = m_web.CreateView (m_form);
+			var docView = (IDocumentView)m_web.CreateView (m_form, null, null);
+			DocumentView = docView;
 
 			InsertView (docView);
 			m_web.Initialize (m_url);
@@ -52,6 +53,11 @@ namespace MobileCrm.UI
 				js.RegisterCommandsForObject(this);
 			base.Initialize ();
 		}
+
+		/// <summary>
+		/// The form's web view.
+		/// </summary>
+		protected IDocumentView DocumentView { get; private set; }
 
 		protected virtual void InitializeJsBridge(IJavascriptBridge jsBridge)
 		{
@@ -157,7 +163,7 @@ namespace MobileCrm.UI
 			if (!_handlesSave) {
 				_handlesSave = true;
 				// Installed once. After saving, the form closes only when SaveBehavior is NewForm.
-				var cmd = Command.Create(this, "Save", f => f.TrySave (true, SaveBehavior == SaveBehavior.NewForm ? f.CloseForm : (Action)null));
+				var cmd = Command.Create(this, "Save", f => f.TrySave (true, SaveBehavior == SaveBehavior.SaveAndClose ? f.CloseForm : (Action)null));
 				Form.PrimaryCommand = cmd;
 			}
 		}

@@ -9,7 +9,7 @@ namespace MobileCrm.UI
 	public class InlineLookupController : MergedEntityController
 	{
 		// Serves as adapter from inline view to generic IDetailItemLink
-		ItemReferenceLink m_linkHandler;
+		protected ItemReferenceLink m_linkHandler;
 
 		public InlineLookupController(ItemReferenceLink linkHandler)
 		{

@@ -34,10 +34,11 @@ namespace MobileCrm.UI
         /// <param name="item"><see cref="IDetailItemLink"/> associated with the view</param>
         /// <param name="isRequired">Tells if binded data is required or not</param>
         /// <param name="targets">Array of targets, that repesents possible link values without value argument, must be None better put no target</param>
-        public ItemReferenceLink(IDetailView view, IDetailItemLink item, bool isRequired, string[] targets)
+        public ItemReferenceLink(IDetailView view, IDetailItemLink item, bool isRequired, string[] targets, bool isDialogOnly = false)
         {
             m_view = view;
             m_item = item;
+            m_isDialogOnly = isDialogOnly;
             // The Targets setter, not the field, is used so that an inline controller is created
             // when targets are present; m_isDialogOnly is still false here, so the handler is
             // created whenever targets exist and the item is an inline link.

@@ -188,6 +188,7 @@ S;EmailLabel;0;gray;8;26;232;11;5
         {
             ClearData(listView);
             listView.ClearTemplates();
+            InitializeTemplates(listView);
 
             if (LookupSource != null)
             {
@@ -258,12 +259,24 @@ S;EmailLabel;0;gray;8;26;232;11;5
             if (m_dataSource != null)
                 m_dataSource.Unregister();
 
-            m_dataSource = new LookupListSource(src, m_isEmailLookup);
+            m_dataSource = CreateLookupListSource(src);
             m_dataSource.LoadingIndicator = listView.LoadingIndicator;
             // The first chunk is pulled before the list view is bound, so the view starts with
             // rows or with the loading row.
             m_dataSource.LoadMore();
             listView.DataSource = m_dataSource;
+        }
+
+        /// <summary>
+        /// Adds templates that come before the entities' own (none here).
+        /// </summary>
+        protected virtual void InitializeTemplates(IListView listView)
+        {
+        }
+
+        protected virtual LookupListSource CreateLookupListSource(IEnumerable source)
+        {
+            return new LookupListSource(source, m_isEmailLookup);
         }
 
         private void AddTemplate(IListView listView, MergedView view, Fetch fetch)
@@ -333,7 +346,7 @@ S;EmailLabel;0;gray;8;26;232;11;5
         {
             bool m_isEmailLookup;
 
-            public LookupListSource(IEnumerable source, bool isEmailLookup)
+            public LookupListSource(IEnumerable source, bool isEmailLookup = false)
                 : base(source)
             {
                 m_isEmailLookup = isEmailLookup;

@@ -43,5 +43,15 @@ namespace Renvaren.UI
 			// An unset delegate means no modal is open.
 			return HasModalOpenFn != null && HasModalOpenFn();
 		}
+
+		/// <summary>
+		/// Runs an action on the UI thread; set by the platform.
+		/// </summary>
+		public static Action<Action> InvokeOnUIThreadFn { get; set; }
+
+		public static void InvokeOnUIThread(Action action)
+		{
+			InvokeOnUIThreadFn(action);
+		}
     }
 }

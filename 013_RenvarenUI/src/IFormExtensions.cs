@@ -80,6 +80,19 @@ namespace Renvaren.UI
 		}
 
 		/// <summary>
+		/// Selects the first view with the given name; nothing changes when no view has it.
+		/// </summary>
+		public static void FindAndSetViewIndex(this IForm form, string name)
+		{
+			for (int i = 0; i < form.ViewCount; i++)
+				if (form[i].Name == name)
+				{
+					form.SelectedViewIndex = i;
+					return;
+				}
+		}
+
+		/// <summary>
 		/// Selects the nearest visible view at or left of the current selection. If there is none,
 		/// it selects the first visible view from the start. Returns true only when the selection
 		/// changed. If no view is visible the selection is left unchanged.

@@ -86,7 +86,7 @@ namespace Renvaren.UI.WindowsMobile
         public IDetailViewItemStyle ItemStyle
         {
             get { return this.m_style; }
-            set { this.InternalSetStyle((DetailViewItemStyle<System.Drawing.Color>)value); }
+            set { this.InternalSetStyle(value.ToPlatformStyle()); }
         }
         /// <summary>
         /// Derived items can override this to read extra style settings, after the base applies the

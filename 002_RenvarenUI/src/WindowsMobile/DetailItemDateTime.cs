@@ -377,7 +377,7 @@ namespace Renvaren.UI.WindowsMobile
             }
             set
             {
-                InternalSetStyle((DetailViewItemStyle<Color>)value);
+                InternalSetStyle(value.ToPlatformStyle());
             }
         }
 

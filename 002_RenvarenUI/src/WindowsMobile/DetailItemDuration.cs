@@ -1597,7 +1597,7 @@ namespace Renvaren.UI.WindowsMobile
             }
             set
             {
-                InternalSetStyle((DetailViewItemStyle<Color>)value);
+                InternalSetStyle(value.ToPlatformStyle());
             }
         }
         #endregion

@@ -114,7 +114,7 @@ namespace Renvaren.UI.WindowsMobile
             }
             set
             {
-                InternalSetStyle((DetailViewItemStyle<Color>)value);
+                InternalSetStyle(value.ToPlatformStyle());
             }
         }
 

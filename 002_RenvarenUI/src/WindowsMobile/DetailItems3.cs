@@ -457,7 +457,7 @@ namespace Renvaren.UI.WindowsMobile
         public IDetailViewItemStyle ItemStyle
         {
             get { return m_style; }
-            set { InternalSetStyle((DetailViewItemStyle<Color>)value); }
+            set { InternalSetStyle(value.ToPlatformStyle()); }
         }
 
         void InternalSetStyle(DetailViewItemStyle<Color> style)
@@ -763,7 +763,7 @@ namespace Renvaren.UI.WindowsMobile
         public IDetailViewItemStyle ItemStyle
         {
             get { return m_style; }
-            set { InternalSetStyle((DetailViewItemStyle<Color>)value); }
+            set { InternalSetStyle(value.ToPlatformStyle()); }
         }
 
         void InternalSetStyle(DetailViewItemStyle<Color> style)
@@ -1002,7 +1002,7 @@ namespace Renvaren.UI.WindowsMobile
             get { return m_style; }
             set
             {
-                InternalSetStyle((DetailViewItemStyle<Color>)value);
+                InternalSetStyle(value.ToPlatformStyle());
                 if (m_style != null && m_imageBasePath != m_style.ImageBasePath)
                 {
                     m_imageBasePath = m_style.ImageBasePath;

@@ -275,7 +275,7 @@ namespace Renvaren.UI.WindowsMobile
         public IDetailViewItemStyle ItemStyle
         {
             get { return this.m_style; }
-            set { this.InternalSetStyle((DetailViewItemStyle<System.Drawing.Color>)value); }
+            set { this.InternalSetStyle(value.ToPlatformStyle()); }
         }
 
         private void InternalSetStyle(DetailViewItemStyle<System.Drawing.Color> style)

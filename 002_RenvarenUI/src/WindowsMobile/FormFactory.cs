@@ -28,6 +28,7 @@ namespace Renvaren.UI.WindowsMobile
             // Toasts raised through this delegate have no callback.
             Renvaren.UI.FormFactory.ShowToastInfo = ShowToast;
             Renvaren.UI.FormFactory.HasModalOpenFn = () => BaseForm.HasModal();
+            Renvaren.UI.FormFactory.InvokeOnUIThreadFn = a => { var f = AppForm.Instance; if (f.InvokeRequired) f.BeginInvoke(a); else a(); };
 
 			ShowEvalMsg();
 

@@ -50,7 +50,7 @@ namespace Renvaren.UI.WindowsMobile
 		{
 			get { return this.m_style; }
 			set {
-				this.InternalSetStyle((DetailViewItemStyle<Color>)value);
+				this.InternalSetStyle(value.ToPlatformStyle());
 			}
 		}
 

@@ -13,7 +13,7 @@ namespace Renvaren.UI.WindowsMobile
 
 
 
-	public class ListView : UserControl, IInternalFilterView, IListSearchButtons, IFormKeyEvents, IFilterListView, IListView, IView, IFilterView, IFormTabView, IThemeable
+	public class ListView : UserControl, IInternalFilterView, IListSearchButtons, IFormKeyEvents, IFilterListView, IListView, IView, IFilterView, IFormTabView, IThemeable, Renvaren.UI.DalveRo.IWSListView
 	{
 		private const int DefaultListWidth = 320;
 		private const ListCellKind EditActionMask = (ListCellKind)0xF000;
@@ -1002,6 +1002,19 @@ namespace Renvaren.UI.WindowsMobile
 				}
 				return true;
 			}
+		}
+
+		/// <summary>
+		/// The search panel here has no barcode button; the flag is kept for the controllers that set it.
+		/// </summary>
+		public bool UseBarcodeButton { get; set; }
+
+		/// <summary>
+		/// Brings the selected row into view after a barcode picked it.
+		/// </summary>
+		public void OnRowEntered()
+		{
+			SetSelectedIndex(SelectedIndex, true);
 		}
 
 		public void SetSelectedIndex(int index, bool ensureVisbile)

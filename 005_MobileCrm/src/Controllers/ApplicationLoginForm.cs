@@ -187,7 +187,7 @@ namespace MobileCrm.Controllers
 			const string imgPath = "Home.LoginIcon.png";
 			if (!string.IsNullOrEmpty(config.ExternalConfiguration) && Platform.ImageExists(imgPath)) // MCT-1932
 			{
-				IDetailViewItemStyle styleLogo;
+				DetailViewItemStyle styleLogo;
 				if (!ControllerFactory.Instance.DetailStyles.TryGetValue("LogoImageStyle", out styleLogo))
 				{
 					styleLogo = ControllerFactory.Instance.DefaultDetailItemStyle.Clone();

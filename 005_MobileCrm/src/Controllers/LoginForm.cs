@@ -1017,7 +1017,7 @@ namespace MobileCrm.Controllers
 				UsageLogger.OnConfigurationChanged();
 
 				// Remove local database
-				AppDatabase.Instance.Delete();
+				Database.Instance.Delete();
 
 				if (wipeUser)
 				{

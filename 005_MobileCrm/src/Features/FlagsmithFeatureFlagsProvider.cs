@@ -373,10 +373,10 @@ namespace MobileCrm.Features
 			{
 				var settings = Configuration.Instance.Settings;
 
-				if (settings.IsOnlineCrm || settings.OAuthMode == OAuthMode.DynamicsOnline) return "dynamics_online";
-				if (settings.ServerVersion == (int)CrmVersion.Crm2011OnPremise) return "dynamics_2011_plus";
+				if (settings.IsOnlineCrm || (OAuthMode)settings.OAuthMode == OAuthMode.Dynamics) return "dynamics_online";
+				if (settings.ServerVersion == (int)MobileCrm.Data.WebService.CrmWebServiceType.Crm2011) return "dynamics_2011_plus";
 				if (settings.IsConnectedToSalesforce) return "salesforce";
-				if (settings.ServerVersion == (int)CrmVersion.RenvarenNet)
+				if (settings.ServerVersion == (int)MobileCrm.Data.WebService.CrmWebServiceType.RenvarenXrm)
 				{
 					// The suffixes are custom phrases used only by Renvaren to refer to their cloud solutions
 					if (settings.Url?.EndsWith("renvaren.net") == true || settings.Url?.EndsWith("dalveto.com") == true)
@@ -423,7 +423,7 @@ namespace MobileCrm.Features
 				GetStorageWriter = filename => Configuration.Instance.OpenStorageWriter(filename, false),
 				GetCurrentConfig = GetFeatureFlagsConfig,
 				LogException = logException,
-				CreateHttpRequest = HttpRequestFactory.Create
+				CreateHttpRequest = System.Net.HttpRequestFactory.Create
 			};
 		}
 	}

@@ -954,7 +954,7 @@ namespace MobileCrm.Data
 			int shift = (int)permission * 4;
 			uint depth = (mask >> shift) & 0x0FU;
 			// For permission value 2 this tests bit 8 of Attributes.
-			if ((int)(Attributes & ((Renvaren.Common.EntityAttributes)(1 << ((int)permission + 6)))) != 0)
+			if ((long)(Attributes & ((Renvaren.Common.EntityAttributes)(1 << ((int)permission + 6)))) != 0)
 				depth = 0;
 			return (EntityPermissionDepth)depth;
 		}
@@ -989,7 +989,7 @@ namespace MobileCrm.Data
 			UploadOnly = System.Linq.Enumerable.Contains(UploadOnlyEntities, entityName);
 			IsExternal = System.Linq.Enumerable.Contains(ExternalEntities, entityName);
 
-			if ((int)(Attributes & Renvaren.Common.EntityAttributes.Join) != 0)
+			if ((long)(Attributes & Renvaren.Common.EntityAttributes.Join) != 0)
 			{
 				// Join entities have no primary field. The relationship name falls back to the
 				// entity name when no primary field is given.
@@ -1001,7 +1001,7 @@ namespace MobileCrm.Data
 
 			// Queued entities gain HasQueuedAttribute unless their object type code is one of the
 			// six excluded here.
-			if ((int)(Attributes & Renvaren.Common.EntityAttributes.Queued) != 0 && objectTypeCode != 4211 && objectTypeCode != 4406 && objectTypeCode != 4209 && objectTypeCode != 4251 && objectTypeCode != 4206 && objectTypeCode != 4208)
+			if ((long)(Attributes & Renvaren.Common.EntityAttributes.Queued) != 0 && objectTypeCode != 4211 && objectTypeCode != 4406 && objectTypeCode != 4209 && objectTypeCode != 4251 && objectTypeCode != 4206 && objectTypeCode != 4208)
 				Attributes |= Renvaren.Common.EntityAttributes.HasQueuedAttribute;
 		}
 

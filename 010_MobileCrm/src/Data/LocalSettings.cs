@@ -193,7 +193,7 @@ public class LocalSettings
 		return res;
 	}
 
-	private void FromJsonDictionary(JsonObject dict, LocalSettingSource source)
+	internal void FromJsonDictionary(JsonObject dict, LocalSettingSource source)
 	{
 		Type type = GetType();
 		foreach (var kvp in dict)

@@ -58,6 +58,7 @@ namespace MobileCrm.Data
 		public static class Attrib
 		{
 			public const Attr NN = Attr.IsIntersect;
+			public const Attr NoTracking = Attr.NoTracking;
 		}
 
 		public static class ATTRIBUTES
@@ -68,6 +69,8 @@ namespace MobileCrm.Data
 		public static class EntityAttributes
 		{
 			public const Attr ResolveLabels = Attr.HasLookupLabels;
+			public const Attr NewEntity = Attr.NewEntity;
+			public const Attr ChildEntitiesSync = Attr.ChildEntitiesSync;
 		}
 	}
 
@@ -83,6 +86,9 @@ namespace MobileCrm.Data
 		public const Attr ConflictDeviceWins = Attr.ConflictDeviceWins;
 		public const Attr ConflictForceFullUpload = Attr.ConflictDeviceWinsFullUpload;
 		public const Attr ConflictCustomHandling = Attr.ConflictUserAction;
+		public const Attr TwoWaySync = Attr.TwoWaySync;
+		public const Attr CreatableOnParent = Attr.CreatableOnParent;
+		public const Attr CanBeConnectedInFetch = Attr.CanBeConnectedInFetch;
 	}
 
 	public static class MetaFlags
@@ -109,11 +115,16 @@ namespace MobileCrm.Data
 	{
 		public const Attr Intersect = Attr.IsIntersect;
 		public const Attr IntersectEntity = Attr.IsIntersect;
+		public const Attr Denormal = Attr.Denormal;
+		public const Attr HasRowId = Attr.HasRowId;
+		public const Attr IsManaged = Attr.IsManaged;
+		public const Attr NoChildren = Attr.NoChildren;
 	}
 
 	public static class EntityMetaAttributes
 	{
 		public const Attr Virtual = Attr.IsVirtual;
 		public const Attr StandardActivity = Attr.IsRegularActivity;
+		public const Attr Private = Attr.Private;
 	}
 }

@@ -40,7 +40,7 @@ namespace MobileCrm
 			}
 
 			var oType = GetFirstBaseType(o, serializeAs) ?? o.GetType();
-			oType = oType.StripNullable();
+			oType = System.TypeExtensions.StripNullable(oType);
 			var explicityNewType = GetExplicitJSType(oType);
 
 			if (explicityNewType == null)
@@ -325,7 +325,7 @@ namespace MobileCrm
 			{
 				foreach (var mi in members)
 				{
-					var jpas = (JsonPropertyAttribute)Attribute.GetCustomAttributes(mi, typeof(JsonPropertyAttribute), true).FirstOrDefault();
+					var jpas = (JsonPropertyAttribute)System.Attribute.GetCustomAttributes(mi, typeof(JsonPropertyAttribute), true).FirstOrDefault();
 					if (jpas != null)
 					{
 						string key = jpas.PropertyName ?? (char.ToLowerInvariant(mi.Name[0]) + mi.Name.Substring(1));
@@ -395,7 +395,7 @@ namespace MobileCrm
 
 			Type baseType;
 			if (obj == null) // only interfaces, strings, objects and nullables can hold null
-				baseType = types.FirstOrDefault(t => t.IsInterface() || t.Equals(typeof(string)) || t.Equals(typeof(object)) || t.IsNullable());
+				baseType = types.FirstOrDefault(t => t.IsInterface() || t.Equals(typeof(string)) || t.Equals(typeof(object)) || System.TypeExtensions.IsNullable(t));
 			else
 				baseType = types.FirstOrDefault(t => t.IsInstanceOfType(obj));
 			return baseType;
@@ -532,8 +532,8 @@ namespace MobileCrm
 								if (propInfo.CanWrite)
 								{
 									var pt = explicitType;
-									if (pt.IsNullable())
-										pt = pt.StripNullable();
+									if (System.TypeExtensions.IsNullable(pt))
+										pt = System.TypeExtensions.StripNullable(pt);
 
 									object val;
 									if (pt.Equals(typeof(object)) && child != null) // child is anyway allocated
@@ -572,7 +572,7 @@ namespace MobileCrm
 							}
 							else if (reader.NodeType == XmlNodeType.EndElement)
 							{
-								if (propInfo.CanWrite && (explicitType.Equals(typeof(string)) || explicitType.Equals(typeof(object)) || explicitType.IsNullable()))
+								if (propInfo.CanWrite && (explicitType.Equals(typeof(string)) || explicitType.Equals(typeof(object)) || System.TypeExtensions.IsNullable(explicitType)))
 									propInfo.SetValue(obj, null, null); // only primitive types can have an empty value element
 							}
 							else
@@ -812,11 +812,11 @@ namespace MobileCrm
 								methodParams.Add(arr);
 							}
 						}
-						else if (pType.IsNullable())
+						else if (System.TypeExtensions.IsNullable(pType))
 						{
 							if (reader.HasValue)
 							{
-								var pTypeI = pType.StripNullable();
+								var pTypeI = System.TypeExtensions.StripNullable(pType);
 								methodParams.Add(reader.ReadContentAs(pTypeI, null));
 							}
 							else

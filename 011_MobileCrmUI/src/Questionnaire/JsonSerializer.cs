@@ -767,13 +767,13 @@ namespace MobileCrm.UI.Questionnaire
 					case CloudStorageSource.Box:
 						res = "@box";
 						break;
-					case CloudStorageSource.Google:
+					case CloudStorageSource.GoogleDrive:
 						res = "@google";
 						break;
 					case CloudStorageSource.OneDrive:
 						res = "@onedrive";
 						break;
-					case CloudStorageSource.Dropbox:
+					case CloudStorageSource.DropBox:
 						res = "@dropbox";
 						break;
 				}

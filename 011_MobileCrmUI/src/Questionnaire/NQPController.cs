@@ -732,15 +732,14 @@ namespace MobileCrm.UI.Questionnaire
                 // The callback API is wrapped in a task so the result can be awaited.
                 var tcs = new TaskCompletionSource<List<DynamicEntity>>();
                 attModel.LoadAttachmentEntitiesAsync(
-                    isOnline: Configuration.Instance.IsOnline,
-                    parentRef: parentRef,
-                    callback: (entities, ex) =>
+                    online: Configuration.Instance.IsOnline,
+                    parentReference: parentRef,
+                    completedCallback: (entities, ex) =>
                     {
                         if (ex != null) tcs.TrySetException(ex);
                         else            tcs.TrySetResult(entities);
                     },
-                    scopeAllocator: _ => null,
-                    suppressErrors: true);
+                    showWait: _ => null);
 
                 var entities = await tcs.Task;
 
@@ -868,7 +867,7 @@ namespace MobileCrm.UI.Questionnaire
                 {
                     var root = doc.RootElement;
                     List<Guid> ids = root.TryGetProperty("ids", out var idsEl)
-                        ? JsonSerializer.Deserialize<List<Guid>>(idsEl.GetRawText())
+                        ? System.Text.Json.JsonSerializer.Deserialize<List<Guid>>(idsEl.GetRawText())
                         : null;
 
                     // A missing or empty id list succeeds without touching the repository.

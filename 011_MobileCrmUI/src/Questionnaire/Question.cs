@@ -325,9 +325,87 @@ namespace MobileCrm.UI.Questionnaire
 			get { return GetImageOption(2) ?? "annotation"; }
 		}
 
-		public string AttachmentCloudSource
+		public MobileCrm.Data.Integration.CloudStorageSource AttachmentCloudSource
 		{
-			get { return GetImageOption(3); }
+			get { int v; return int.TryParse(GetImageOption(3), NumberStyles.Integer, CultureInfo.InvariantCulture, out v) ? (MobileCrm.Data.Integration.CloudStorageSource)v : MobileCrm.Data.Integration.CloudStorageSource.Invalid; }
+		}
+
+		/// <summary>
+		/// Visual inspection image questions: "...;cloudSource;version;[groups config JSON]" options,
+		/// the config being an array of { name, color, required, droppable } groups.
+		/// </summary>
+		public string VisualInspectionConfig
+		{
+			get
+			{
+				string options = Options;
+				if (!IsImage || string.IsNullOrEmpty(options))
+					return null;
+				var parts = options.Split(new[] { ';' }, 6);
+				return parts.Length > 5 && parts[5].TrimStart().StartsWith("[", StringComparison.Ordinal) ? parts[5] : null;
+			}
+		}
+
+		public bool IsVisualInspection
+		{
+			get { return VisualInspectionConfig != null; }
+		}
+
+		public int VisualInspectionVersion
+		{
+			get { int v; return int.TryParse(GetImageOption(4), NumberStyles.Integer, CultureInfo.InvariantCulture, out v) ? v : 1; }
+		}
+
+		IEnumerable<IDictionary<string, object>> VisualInspectionGroups
+		{
+			get
+			{
+				string config = VisualInspectionConfig;
+				return string.IsNullOrEmpty(config) ? Enumerable.Empty<IDictionary<string, object>>() : JsonFactory.ParseAsArray(config).OfType<IDictionary<string, object>>();
+			}
+		}
+
+		/// <summary>
+		/// Groups that may be placed on the image (all configured groups unless "droppable" is false).
+		/// </summary>
+		public IEnumerable<string> DroppableVisualInspectionGroups
+		{
+			get { return VisualInspectionGroups.Where(g => JsonFactory.GetStringProperty(g, "droppable") != "false" && !(g.TryGetValue("droppable", out var d) && false.Equals(d))).Select(g => JsonFactory.GetStringProperty(g, "name")).Where(n => !string.IsNullOrEmpty(n)); }
+		}
+
+		/// <summary>
+		/// Groups that must be placed on the image at least once.
+		/// </summary>
+		public List<string> RequiredVisualInspectionGroupNames
+		{
+			get { return VisualInspectionGroups.Where(g => JsonFactory.IsPropertyTrue(g, "required")).Select(g => JsonFactory.GetStringProperty(g, "name")).ToList(); }
+		}
+
+		/// <summary>
+		/// Static questions show an image of the template, shared by all instances of a repeated group;
+		/// their names start with "static".
+		/// </summary>
+		public static bool IsStaticQuestionName(string name)
+		{
+			return name != null && name.StartsWith("static", StringComparison.OrdinalIgnoreCase);
+		}
+
+		public bool IsStatic
+		{
+			get { return IsStaticQuestionName(TemplateName); }
+		}
+
+		/// <summary>
+		/// The id reference the answer was loaded with; kept over a change of the answer text.
+		/// </summary>
+		public object RawIdValue { get; set; }
+
+		/// <summary>
+		/// Text questions: the longest answer, "renvaren_maxlength" or the field's default.
+		/// </summary>
+		public int MaxLength
+		{
+			get { return GetQuestionProperty<int?>("renvaren_maxlength") ?? (Type == CrmType.Memo ? 1048576 : 4000); }
 		}
 
 		public AttachmentModel AttachmentModel

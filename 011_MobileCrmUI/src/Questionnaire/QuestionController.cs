@@ -99,6 +99,47 @@ namespace MobileCrm.UI.Questionnaire
 
         public void LoadEntity(IReference q)
         {
+            var loadRequest = CreateLoadRequest(q, true);
+            loadRequest.WaitWindow = FormExtensions.ShowLocalizedWait(Form, "Msg.Loading");
+            loadRequest.Callback = EntityLoadedCallback;
+            OnlineRepository.AddRequest(loadRequest, loadRequest.IsOnline);
+        }
+
+        void EntityLoadedCallback(object request)
+        {
+            var r = (LoadRequest)request;
+            if (r.Exception != null)
+                Form.SayError(r.Exception);
+            else if (r.Result != null && r.Result.Count > 0)
+                OnEntityLoaded((Questionnaire)r.Result[0]);
+        }
+
+        /// <summary>
+        /// Loads a questionnaire with its groups and questions (and attachments when asked);
+        /// null when the record is not found.
+        /// </summary>
+        public static async System.Threading.Tasks.Task<Questionnaire> LoadQuestionnaire(IReference q, bool withAttachments)
+        {
+            var request = CreateLoadRequest(q, withAttachments);
+            var result = await request.ExecuteAsync(request.IsOnline);
+            var questionnaire = result.Count > 0 ? (Questionnaire)result[0] : null;
+            if (questionnaire != null)
+                questionnaire.LoadSerializedQuestions();
+            return questionnaire;
+        }
+
+        /// <summary>
+        /// Loads the template the questionnaire was created from into its TemplateEntity, unless already loaded.
+        /// </summary>
+        public static async System.Threading.Tasks.Task LoadQuestionnaireTemplate(Questionnaire q)
+        {
+            if (q.TemplateEntity is Questionnaire || q.TemplateId == null)
+                return;
+            q.TemplateEntity = await LoadQuestionnaire(q.TemplateId, true);
+        }
+
+        static LoadRequest CreateLoadRequest(IReference q, bool withAttachments)
+        {
             var loadRequest = new LoadRequest();
             loadRequest.IsOnline = Configuration.Instance.IsOnline;
             var repository = new DynamicRepository(q.EntityName, typeof(Questionnaire));
@@ -111,7 +152,7 @@ namespace MobileCrm.UI.Questionnaire
             loadRequest.Children["renvaren_question.renvaren_questionnaireid"] = DynamicRepository.GetInstance("renvaren_question", typeof(Question));
             // Online Salesforce content versions are left out of the load. Each pass overwrites
             // UpdateChildrenFetch, so only the last model's lambda remains.
-            foreach (var att in Metadata.Models.GetAttachmentModels("renvaren_questionnaire", true)) {
+            foreach (var att in withAttachments ? Metadata.Models.GetAttachmentModels("renvaren_questionnaire", true) : new AttachmentModel[0]) {
                 // build fetches here, because we need the concrete q entity at the end to know whether this is a deep copy
                 if (Configuration.Instance.IsOnline && att.EntityName == "sf_contentversion")
                     continue;
@@ -119,13 +160,11 @@ namespace MobileCrm.UI.Questionnaire
                 loadRequest.UpdateChildrenFetch = (f) => att.UpdateLoadAttachmentFetch(q, f, ShouldRemoveBinaryContentProperty(q));
             }
 
-            loadRequest.WaitWindow = FormExtensions.ShowLocalizedWait(Form, "Msg.Loading");
             // since we are loading a single row
             // this is a workaround to avoid counting rows
             loadRequest.MaxCount = 1;
             loadRequest.PageSize = 1;
-            loadRequest.Callback = EntityLoadedCallback;
-            OnlineRepository.AddRequest(loadRequest, loadRequest.IsOnline);
+            return loadRequest;
         }
 
         /// <summary>
@@ -398,6 +437,22 @@ namespace MobileCrm.UI.Questionnaire
         }
 
         /// <summary>
+        /// Saved attachments of each model get their relationships updated, one model after another.
+        /// </summary>
+        void ProcessNextModelAsync(AttachmentModel[] models, int index, Action continueWith)
+        {
+            if (index >= models.Length)
+            {
+                continueWith();
+                return;
+            }
+            var model = models[index];
+            var collection = m_questionnaire.GetChildrenCollection(model.ParentRelationship);
+            var saved = collection == null ? new List<DynamicEntity>() : collection.Cast<DynamicEntity>().ToList();
+            model.UpdateRelationshipsAfterSaveAsync(saved, m_questionnaire, () => ProcessNextModelAsync(models, index + 1, continueWith), Form.SayError, Form.ShowLocalizedWait);
+        }
+
+        /// <summary>
         /// Gives the entity a new primary key and marks it new, dirty and not loaded so it is saved
         /// as an insert owned by the current user.
         /// </summary>
@@ -513,7 +568,42 @@ namespace MobileCrm.UI.Questionnaire
             }
         }
 
-        DynamicEntity FindQuestionNote(string name)
+        internal DynamicEntity FindQuestionNote(string name)
+        {
+            return FindQuestionNote(name, m_questionnaire);
+        }
+
+        /// <summary>
+        /// All attachment records of the questionnaire named after the question.
+        /// </summary>
+        public static IEnumerable<DynamicEntity> FindQuestionNotes(string name, Questionnaire questionnaire)
+        {
+            foreach (var attModel in questionnaire.GetAttachmentModels())
+            {
+                var collection = questionnaire.GetChildrenCollection(attModel.ParentRelationship);
+                if (collection != null)
+                    foreach (var x in collection.Where(x => x.TryGetValue<string>(attModel.DisplayName) == name))
+                        yield return x;
+            }
+        }
+
+        /// <summary>
+        /// The icon of a visual inspection group, named "question-group"; static images stay in the
+        /// template unless they were copied into the questionnaire.
+        /// </summary>
+        public static DynamicEntity FindVisualGroupNote(string questionName, string templateName, string groupName, Questionnaire questionnaire)
+        {
+            var noteName = templateName + "-" + groupName;
+            return FindQuestionNotes(noteName, questionnaire).FirstOrDefault()
+                ?? (questionnaire.TemplateEntity is Questionnaire template ? FindQuestionNotes(noteName, template).FirstOrDefault() : null);
+        }
+
+        public static string GetBase64Image(DynamicEntity entity)
+        {
+            return BlobStore.GetBase64Image(entity);
+        }
+
+        public static DynamicEntity FindQuestionNote(string name, Questionnaire questionnaire)
         {
             // Names of duplicated groups are stripped back to the base name before the lookup.
             if (Question.IsStaticQuestionName(name))
@@ -522,8 +612,8 @@ namespace MobileCrm.UI.Questionnaire
                 name = QuestionBuilder.StripDuplicateGroupName(name, out instanceNumber);
             }
 
-            var attModel = m_questionnaire.FindQuestionByName(name).AttachmentModel;
-            var collection = m_questionnaire.GetChildrenCollection(attModel.ParentRelationship);
+            var attModel = questionnaire.FindQuestionByName(name).AttachmentModel;
+            var collection = questionnaire.GetChildrenCollection(attModel.ParentRelationship);
 
             if (collection != null)
                 return collection.FirstOrDefault(x =>
@@ -532,7 +622,7 @@ namespace MobileCrm.UI.Questionnaire
             return null;
         }
 
-        void DeleteQuestionNote(string name)
+        internal void DeleteQuestionNote(string name)
         {
             foreach (var attModel in m_questionnaire.GetAttachmentModels())
             {
@@ -559,7 +649,7 @@ namespace MobileCrm.UI.Questionnaire
             }
         }
 
-        void LoadImageForQuestion(IDetailItem dvItem, string name)
+        internal void LoadImageForQuestion(IDetailItem dvItem, string name)
         {
             object image = null;
             var questionNote = FindQuestionNote(name);
@@ -607,7 +697,7 @@ namespace MobileCrm.UI.Questionnaire
                     var self = Platform.LoadImageAsync;
                     if (self != null)
                     {
-                        self(data, 600, 600, (bi, exc) =>
+                        self(data, 600, 600, 0, (bi, exc) =>
                         {
                             dvItem.Value = bi ?? "Tabs.Attachment.png";
                         });
@@ -839,6 +929,28 @@ namespace MobileCrm.UI.Questionnaire
 
                 dlg.Cleared += handler;
             }
+        }
+
+        /// <summary>
+        /// Stores an image for a question as its attachment record, from a file or from bytes.
+        /// </summary>
+        internal void SaveDocument(string questionName, string filePath, Stream data)
+        {
+            SaveDocumentAttachment(m_questionnaire.FindQuestionByName(questionName).AttachmentModel, questionName, filePath, data);
+        }
+
+        internal void SaveDocumentAttachment(AttachmentModel attModel, string name, string fileName, Stream data)
+        {
+            var results = GetImageCollection(attModel);
+            var entity = attModel.CreateNew(m_questionnaire, results);
+            var relationship = new Relationship(attModel.ParentPropertyName) { Target = m_questionnaire };
+            if (data == null)
+                DocumentController.SaveDocumentBody(entity, fileName, true, relationship);
+            else
+                DocumentController.SaveDocumentBody(entity, data, fileName, true, relationship);
+            entity[attModel.DisplayName] = name;
+            results.Add(entity);
+            IsDirty = true;
         }
 
         void OnDocumentReady(object sender, DocumentReadyEventArgs e)
@@ -1239,7 +1351,7 @@ namespace MobileCrm.UI.Questionnaire
                 ") to reporting property '" + reportingProperty.Name + "' (" + reportingProperty.Type + ") because of incompatible type.");
         }
 
-        IDetailItem FindQuestionItem(string name)
+        internal IDetailItem FindQuestionItem(string name)
         {
             foreach (var detailView in DetailViews)
             {
@@ -1259,6 +1371,43 @@ namespace MobileCrm.UI.Questionnaire
         {
             var id = group.Id.ToString();
             return DetailViews.FirstOrDefault(dv => id.Equals(dv.Name, StringComparison.Ordinal));
+        }
+
+        /// <summary>
+        /// Takes a group's view out of the grid (to be shown elsewhere); index is its place, -1 when not found.
+        /// </summary>
+        internal IDetailView GetDetailView(Guid groupId, out int index)
+        {
+            var id = groupId.ToString();
+            index = DetailViews.IndexOf(dv => id.Equals(dv.Name, StringComparison.Ordinal));
+            if (index < 0)
+                return null;
+            var view = DetailViews[index];
+            m_gridView.RemoveView(view);
+            return view;
+        }
+
+        /// <summary>
+        /// Puts a view taken out by GetDetailView back at its place.
+        /// </summary>
+        internal void ReinsertDetailView(IDetailView view, int index)
+        {
+            var group = m_questionnaire.Groups.Cast<QuestionGroup>().FirstOrDefault(g => g.Id.ToString() == view.Name);
+            m_gridView.InsertAt(index, view, group == null || string.IsNullOrEmpty(group.Label) ? 0 : 2, true, GridUnit.Logical(-1));
+        }
+
+        /// <summary>
+        /// Adds another instance of a repeatable group (after its last instance) and passes it on.
+        /// </summary>
+        internal void NewGroup(Guid templateGroupId, Action<QuestionGroup> created, bool resetValues = false)
+        {
+            var last = m_questionnaire.Groups.Cast<QuestionGroup>().LastOrDefault(g => g.TemplateGroup != null && g.TemplateGroup.Id == templateGroupId);
+            if (last == null)
+                return;
+            int count = m_questionnaire.Groups.Count;
+            RepeatGroup(last.Id, resetValues ? false : (bool?)null);
+            if (m_questionnaire.Groups.Count > count && created != null)
+                created((QuestionGroup)m_questionnaire.Groups[m_questionnaire.Groups.Count - 1]);
         }
 
         int GetViewIndex(QuestionGroup group)
@@ -1468,10 +1617,10 @@ namespace MobileCrm.UI.Questionnaire
         #endregion
 
         #region Question group commands and form rules
-        public void ExpandGroup(QuestionGroup group, IDetailView dv, bool expand)
+        public void ExpandGroup(QuestionGroup group, IDetailView dv, bool expand, bool updateView = true)
         {
             group.IsExpanded = expand;
-            if (dv != null && m_gridView is IFlexiGridView2 f2)
+            if (updateView && dv != null && m_gridView is IFlexiGridView2 f2)
                 f2.ExpandView(dv, group.IsExpanded);
         }
 

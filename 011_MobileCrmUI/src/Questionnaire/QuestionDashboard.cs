@@ -31,7 +31,7 @@ namespace MobileCrm.UI.Questionnaire
 
 		public QuestionDashboard()
 		{
-			_attachmentModel = Models.GetAttachmentModel(null, true);
+			_attachmentModel = Metadata.Models.GetAttachmentModel(null, true);
 			_imageQuery = _attachmentModel.EntityName + ";" + _attachmentModel.BinaryContentPropertyName + ";" + _attachmentModel.DisplayName + ";{renvaren_name};" +
 				_attachmentModel.ParentPropertyName + ";{renvaren_questionnaireid}|Home.contact.png";
 		}
@@ -560,7 +560,7 @@ namespace MobileCrm.UI.Questionnaire
 			if (flipView.SelectedViewIndex == 1)
 				caption = "FlipChart";
 			var cmd = Command.Create(flipView, caption, (f) => FlipViewCommand(gridView, f, true));
-			gridView.UpdateCommands(flipView, cmd);
+			gridView.UpdateCommands(flipView, cmd, null);
 		}
 
 		IListView BuildAnswerCountList(IForm form, string name, string label, IList series)

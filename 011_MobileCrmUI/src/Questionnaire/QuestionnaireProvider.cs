@@ -214,11 +214,13 @@ namespace MobileCrm.UI.Questionnaire
         public DynamicEntityCollection Groups
         {
             get { return base.GetChildrenCollection(QuestionGroupToQuestionnaireRelationship); }
+            set { SetChildrenCollection(value, QuestionGroupToQuestionnaireRelationship, "renvaren_questiongroup"); }
         }
 
         public DynamicEntityCollection Questions
         {
             get { return base.GetChildrenCollection(QuestionToQuestionnaireRelationship); }
+            set { SetChildrenCollection(value, QuestionToQuestionnaireRelationship, "renvaren_question"); }
         }
 
         public bool TryGetAnswer(string name, out object value)
@@ -548,7 +550,7 @@ namespace MobileCrm.UI.Questionnaire
                     .Where(q => q.IsImage)
                     .Select(q => q.AttachmentEntity)
                     .Distinct()
-                    .Select(e => Models.GetAttachmentModel(e, true))
+                    .Select(e => Metadata.Models.GetAttachmentModel(e, true))
                     .ToArray());
         }
     }

@@ -17,6 +17,7 @@ namespace MobileCrm.UI.Questionnaire
         List<Questionnaire> m_questionnaires;
         string m_autoReportData;
         string m_genericReportData;
+        string m_language;
 
         bool m_initialized;
 
@@ -194,6 +195,9 @@ namespace MobileCrm.UI.Questionnaire
             var reportKind = m_detailView[m_reportKindDropDown]?.Value as ReportSelectionKind?;
             if (reportKind.HasValue)
                 UsageLogger.LogFeature("Questionnaire.RunMobileReport", "renvaren_questionnaire", reportKind.ToString());
+            // The chosen language is the one the questionnaires' localized texts are taken in.
+            if (m_language != null)
+                m_questionnaires.ForEach(q => q.LanguageID = m_language);
             base.OnExecuteReport(saveImmediately);
         }
     }

@@ -19,10 +19,11 @@ namespace MobileCrm.UI.Questionnaire
             DisposeOnClose = false;
         }
 
-        public static void Show(IReference entity, IForm parent, bool modal = false)
+        public static void Show(IReference entity, IForm parent, bool modal = false, Relationship relationship = null)
         {
             var form = new QuestionnarePlayerForm() { DisposeOnClose = true };
             form.EntityId = entity;
+            form.Relationship = relationship;
             if (modal)
             {
                 form.ShowModal(parent);
@@ -214,10 +215,10 @@ namespace MobileCrm.UI.Questionnaire
 
             if (AllowCreateNew)
             {
-                if (ListMode == ViewMode.Link || ListMode == ViewMode.Relationship)
+                if (ListMode == ViewMode.Lookup || ListMode == ViewMode.Relationship)
                 {
                     if (!string.IsNullOrEmpty(LookupViewsConfiguration))
-                        Command = Command.CreateNewAction(this, InternalName, f => f.OnCommand());
+                        Command = UI.Command.CreateNewAction(this, InternalName, f => f.OnCommand());
                 }
             }
         }

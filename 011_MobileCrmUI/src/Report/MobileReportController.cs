@@ -30,7 +30,7 @@ namespace MobileCrm.UI.Report
 		string m_entityName;
 		List<IReference> m_sources;
 		string m_sourceFetch;
-		bool m_singleRecord;
+		protected bool m_singleRecord;
 		Func<DynamicEntity> m_attachmentCreator;
 		readonly string m_reportFileName;
 
@@ -80,7 +80,17 @@ namespace MobileCrm.UI.Report
 
 		#region Initialize & displaying
 
-		IDetailView m_detailView;
+		protected IDetailView m_detailView;
+
+		/// <summary>
+		/// Set by a derived form that builds its own source choice.
+		/// </summary>
+		protected bool m_bSkipSourceItem;
+
+		/// <summary>
+		/// A report was chosen in the Report item; choosing the custom report again reloads it.
+		/// </summary>
+		protected bool m_reloadReportOnSelectionChanged;
 
 		protected override void Initialize()
 		{
@@ -89,19 +99,19 @@ namespace MobileCrm.UI.Report
 
 			m_detailView = Form.AddDetailView("General", Localization.Get("DetailView.General"));
 
-			int defaultStyle = ControllerFactory.Instance.DefaultDetailItemStyle;
+			var defaultStyle = ControllerFactory.Instance.DefaultDetailItemStyle;
 
 			// add report chooser
 			IDetailItemLink reportChooser = m_detailView.CreateItem<IDetailItemLink>();
 			reportChooser.Name = "Report";
-			reportChooser.Label = MobileCrm.UI.Localization.Get("ReportForm.Report");
+			reportChooser.Label = Localization.Get("ReportForm.Report");
 			reportChooser.IsEnabled = true;
-			ItemReferenceLink linkHandler = new ItemReferenceLink(m_detailView, reportChooser, true, "renvaren_mobilereport") { AllowLinkClick = false };
+			ItemReferenceLink linkHandler = new ItemReferenceLink(m_detailView, reportChooser, true, new[] { "renvaren_mobilereport" }) { AllowLinkClick = false };
 			reportChooser.Handler = linkHandler;
 			SetupReportLookup(linkHandler);
 			m_detailView.InsertItem(0, reportChooser, defaultStyle);
 
-			if (!String.IsNullOrEmpty(m_sourceFetch) && m_sources != null && m_sources.Count > 0)
+			if (!m_bSkipSourceItem && !String.IsNullOrEmpty(m_sourceFetch) && m_sources != null && m_sources.Count > 0)
 			{
 				List<KeyValuePair<string, object>> list = DetailViewBuilder.GetListFromEnum(typeof(ReportDataSource), "ReportDataSource");
 				AddComboItem("Source", ReportDataSource.Selected, list);
@@ -195,16 +205,30 @@ namespace MobileCrm.UI.Report
 		IReference m_saveToEntity;	// a reference to the saveTo Account or Opportunity etc.
 
 		AttachmentModel m_attModel; // a descriptor of regarding object
-		int m_firstParameterIndex;
+		protected int m_firstParameterIndex;
 
 		#region Handling
 
-		void OnDetailItemChanged(object sender, DetailViewItemArgs e)
+		protected virtual void OnDetailItemChanged(object sender, DetailViewItemArgs e)
 		{
 			string name = e.Item.Name;
 			if (name == "Report" && !IsExportOnly)
 			{
 				IReference reportRef = (IReference)e.Item.Value;
+				m_reloadReportOnSelectionChanged = reportRef != null;
+				LoadReportData(reportRef);
+			}
+			else if (name.StartsWith("Variable.", StringComparison.Ordinal))
+			{
+				OnVariableItemChanged(e.Item);
+			}
+		}
+
+		/// <summary>
+		/// Loads the chosen report record and sets it up (and runs it when AutoRun is set).
+		/// </summary>
+		protected void LoadReportData(IReference reportRef)
+		{
 				if (reportRef != null)
 				{
 					var repo = DynamicRepository.GetInstance("renvaren_mobilereport");
@@ -240,11 +264,6 @@ namespace MobileCrm.UI.Report
 						}
 					}, () => Form.ShowLocalizedWait("Msg.Loading"));
 				}
-			}
-			else if (name.StartsWith("Variable.", StringComparison.Ordinal))
-			{
-				OnVariableItemChanged(e.Item);
-			}
 		}
 
 		void OnVariableItemChanged(IDetailItem item)
@@ -258,6 +277,26 @@ namespace MobileCrm.UI.Report
 			}
 
 			DetailViewController.UpdateItemError(item, DetailViewController.IsItemEmpty);
+		}
+
+		/// <summary>
+		/// Sets up a report from its stored text; no text clears it. A text that does not read is
+		/// told to the user when showErrors is set.
+		/// </summary>
+		protected void SetReport(string reportXml, bool showErrors)
+		{
+			Report reportData = null;
+			try
+			{
+				if (!string.IsNullOrEmpty(reportXml))
+					reportData = Deserialize(reportXml);
+			}
+			catch (Exception ex)
+			{
+				if (showErrors)
+					Form.SayError(ex);
+			}
+			SetReportData(reportData);
 		}
 
 		void SetReport(DynamicEntity report)
@@ -284,7 +323,7 @@ namespace MobileCrm.UI.Report
 			}
 		}
 
-		void SetReportData(Report reportData)
+		protected void SetReportData(Report reportData)
 		{
 			m_reportData = reportData;
 
@@ -399,7 +438,7 @@ namespace MobileCrm.UI.Report
 							case "Boolean": t = typeof(bool); break;
 						}
 
-						var item = DetailViewBuilder.CreateDetailItem(m_detailView, "ReportForm." + v.Name, t, null, readOnly: false, mandatory: v.IsRequired);
+						var item = DetailViewBuilder.CreateDetailItem(m_detailView, "ReportForm." + v.Name, t, null, isNullable: !v.IsRequired, isRequired: v.IsRequired);
 						if (item != null)
 						{
 							item.Label = Localization.GetTextOrDefault("ReportForm." + v.Name, v.Name);
@@ -501,7 +540,7 @@ namespace MobileCrm.UI.Report
 			{
 				var docActions = m_documentView.QueryActions() | DocumentAction.SendTo;
 				var commands = new List<FormCommand>();
-				DocumentController.UpdateDocumentCommand(commands, docActions);
+				DocumentController.UpdateDocumentCommand(commands, docActions, m_documentView.IsEmpty, false);
 				if (CanSaveToNote())
 				{
 					commands.Add(new FormCommand { Name = "Save", Label = Localization.Get("Cmd.Save"), IsEnabled = true });
@@ -701,8 +740,14 @@ namespace MobileCrm.UI.Report
 			return true;
 		}
 
-		private void OnExecuteReport()
+		bool m_saveImmediately;
+
+		/// <summary>
+		/// Runs the report; with saveImmediately the result is saved to the record right away.
+		/// </summary>
+		protected virtual void OnExecuteReport(bool saveImmediately = false)
 		{
+			m_saveImmediately = saveImmediately;
 			if (!Validate())
 				return;
 
@@ -791,6 +836,8 @@ namespace MobileCrm.UI.Report
 					// Marks the form dirty so closing it offers to save the document to the record
 					// through TrySave.
 					IsDirty = true;
+					if (m_saveImmediately)
+						SaveToNote();
 				}
 			}
 		}

@@ -99,7 +99,7 @@ namespace MobileCrm.UI.Report
 		private void SaveReportBody(DynamicEntity noteEntity, string reportFilePathName)
 		{
 			var regardingRel = new Relationship(_attModel.ParentPropertyName) { Target = SaveToEntity };
-			DocumentController.SaveDocumentBody(noteEntity, reportFilePathName, Configuration.Instance.Settings.UseDatabaseBlobStore, regardingRel, false);
+			DocumentController.SaveDocumentBody(noteEntity, reportFilePathName, Configuration.Instance.Settings.UseDatabaseBlobStore, regardingRel);
 		}
 		
 		/// <summary>

@@ -35,7 +35,7 @@ S;Title;0;primary_center;4;4;312;40;13
             base.Initialize();
 
             DisposeOnClose = true;
-            var title = MobileCrm.UI.Localization.Get("SelectFields");
+            var title = Localization.Get("SelectFields");
             
             m_form.Caption = title;
 

@@ -77,7 +77,7 @@ namespace MobileCrm.UI.Report
                     // Titles are localized and sorted case-insensitively in the current culture.
                     // Field nodes come first, then link nodes in the same order.
                     var list = meta.Properties
-                        .Select(f => new KeyValuePair<string, MetaProperty>(MobileCrm.UI.Localization.Get(meta.Name, f.Name), f))
+                        .Select(f => new KeyValuePair<string, MetaProperty>(Localization.Get(meta.Name, f.Name), f))
                         .ToList();
 
                     list.Sort((a, b) => string.Compare(a.Key, b.Key, StringComparison.CurrentCultureIgnoreCase));
@@ -110,7 +110,7 @@ namespace MobileCrm.UI.Report
                                     // The name must keep the entity.primaryKey.property form.
                                     // SelectFieldsDialog splits it on '.' and matches it against
                                     // link keys. Targets with no metadata get no node.
-                                    var item = new TreeItem(p.Key + " [" + MobileCrm.UI.Localization.Get(target) + "]", e.Name + "." + e.PrimaryKeyName + "." + p.Value.Name, e);
+                                    var item = new TreeItem(p.Key + " [" + Localization.Get(target) + "]", e.Name + "." + e.PrimaryKeyName + "." + p.Value.Name, e);
                                     item.Level = Level + 1;
                                     if (m_child == null)
                                         m_child = item;

@@ -36,10 +36,18 @@ namespace MobileCrm.UI.TaggedImage
 		/// Allows creating an instance of any entity type.
 		/// </summary>
 		AllowAddNew = 0x10,
+		/// <summary>
+		/// Allows cropping and scaling the image.
+		/// </summary>
+		CropScale = 0x20,
+		/// <summary>
+		/// Allows choosing a tag's colour.
+		/// </summary>
+		SelectColor = 0x40,
 
 		/// <summary>
-		/// Union of every action bit, 0x1F; a new action must be added here too.
+		/// Union of every action bit, 0x7F; a new action must be added here too.
 		/// </summary>
-		All = CapturePhoto | SelectImage | ShowLegend | ShowDetails | AllowAddNew
+		All = CapturePhoto | SelectImage | ShowLegend | ShowDetails | AllowAddNew | CropScale | SelectColor
 	}
 }

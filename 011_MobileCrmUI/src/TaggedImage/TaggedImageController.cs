@@ -616,7 +616,7 @@ namespace MobileCrm.UI.TaggedImage
         [JavascriptCallback("getConfig")]
         internal void GetConfig(string a, Action<string> success, Action<string> failure)
         {
-            if (JsonFactory.TryParseAsDictionary(m_configuration, out IDictionary<string, object> config))
+            if (m_configuration.TryParseAsDictionary(out IDictionary<string, object> config))
             {
                 // The config is parsed only once. Later getConfig calls reuse m_viewConfig, so
                 // m_allowedEntities and the filter are not added twice.

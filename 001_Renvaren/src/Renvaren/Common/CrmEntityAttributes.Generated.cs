@@ -63,6 +63,17 @@ namespace Renvaren.Common
 		Queued = 1L << 36,
 		HasQueuedAttribute = 1L << 37,
 		SharedEntity = 1L << 38,
+		Denormal = 1L << 39,
+		HasRowId = 1L << 40,
+		IsManaged = 1L << 41,
+		NoChildren = 1L << 42,
+		Private = 1L << 43,
+		TwoWaySync = 1L << 44,
+		CreatableOnParent = 1L << 45,
+		NewEntity = 1L << 46,
+		ChildEntitiesSync = 1L << 47,
+		NoTracking = 1L << 48,
+		CanBeConnectedInFetch = 1L << 49,
 	}
 
 	[System.Flags]

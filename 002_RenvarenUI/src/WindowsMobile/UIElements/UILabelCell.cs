@@ -13,13 +13,13 @@ namespace Renvaren.UI.WindowsMobile.UIElements
 	internal class UILabelCell : UILabel, IUICell, IElementBindingValueConverter
 	{
 		/// <summary>
-		/// Indexed by vertical alignment times 3 plus horizontal alignment; the table runs in
-		/// reverse order, bottom right first and top left last.
+		/// Indexed by vertical alignment times 3 plus horizontal alignment, in ContentAlignment
+		/// order (Near, Far, Center): top left first.
 		/// </summary>
 		internal static readonly Alignment[] AMap = new Alignment[9] { 
-												Alignment.BottomRight, Alignment.BottomCenter, Alignment.BottomLeft,
-												Alignment.CenterRight, Alignment.Center, Alignment.CenterLeft,
-												Alignment.TopRight, Alignment.TopCenter, Alignment.TopLeft };
+												Alignment.TopLeft, Alignment.TopRight, Alignment.TopCenter,
+												Alignment.BottomLeft, Alignment.BottomRight, Alignment.BottomCenter,
+												Alignment.CenterLeft, Alignment.CenterRight, Alignment.Center };
 		string IUICell.Name
 		{
 			get { return base.Name; }

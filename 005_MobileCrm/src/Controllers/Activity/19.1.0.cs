@@ -429,7 +429,8 @@ namespace MobileCrm.Features
     enum FeatureFlagsCachingPolicy
     {
         NoCache = 0,
-        OncePerDay = 1
+        OncePerDay = 1,
+        AlwaysServer = 2
     }
 }
 

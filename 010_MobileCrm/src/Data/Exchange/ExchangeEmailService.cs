@@ -378,7 +378,7 @@ namespace MobileCrm.Data.Exchange
 			}
 			// Cleanup runs only after a fully successful download. A stored worker exception is
 			// rethrown first.
-			this.Cleanup(database, jobContext.useFolderItems);
+			Cleanup(database, jobContext.useFolderItems);
 		}
 
 		private class SyncJobContext
@@ -735,7 +735,7 @@ namespace MobileCrm.Data.Exchange
 		/// Tries the local-id query first and falls back to the Exchange-id query. Returns false
 		/// when neither finds the email, which means it is already gone on both sides.
 		/// </summary>
-		private static bool DeleteItem(IDatabase database, string sqlGetLocalEmailId, string sqlGetEmailId, string uniqueId)
+		internal static bool DeleteItem(IDatabase database, string sqlGetLocalEmailId, string sqlGetEmailId, string uniqueId)
 		{
 			bool local = true;
 			object emailid = database.ExecuteScalar(sqlGetLocalEmailId, uniqueId);
@@ -768,7 +768,7 @@ namespace MobileCrm.Data.Exchange
 			return true;
 		}
 
-		private static bool ChangeItemReadFlag(IDatabase database, string sqlGetEntityId, string uniqueId, bool isRead)
+		internal static bool ChangeItemReadFlag(IDatabase database, string sqlGetEntityId, string uniqueId, bool isRead)
 		{
 			object emailid = database.ExecuteScalar(sqlGetEntityId, uniqueId);
 			if (emailid != null)
@@ -817,7 +817,7 @@ namespace MobileCrm.Data.Exchange
         /// renvaren_folderitem, and then the local email is deleted. All of this runs in one
         /// transaction.
         /// </summary>
-        private void Cleanup(IDatabase db, bool useFolderItems)
+        internal static void Cleanup(IDatabase db, bool useFolderItems)
         {
             using (ITransaction tr = db.BeginTransaction())
             {

@@ -88,7 +88,7 @@ namespace MobileCrm.Data.Exchange
 				// the blob is written, because the blob is keyed by the shell's entity name and
 				// id.
 				var att = SaveAttachmentShell(context.Database, attachmentsRepo, email, emailId,
-					(string)attachment.Id, att_Id, attachment.Name, (long)attachment.Size, att_type, Source.Exchange);
+					(string)attachment.Id, att_Id, attachment.Name, (int)attachment.Size, att_type, Source.Exchange);
 
 				if (itemData != null)
 				{
@@ -231,7 +231,7 @@ namespace MobileCrm.Data.Exchange
 
 			var syncContext = new GraphSyncJobContext((GraphApiSyncContext)context);
 			this.syncJobs = new Queue<GraphSyncJob>();
-			this.m_downloadCompleted = new Signal();
+			this.m_downloadCompleted = new System.Threading.Signal();
 			int jobId = 0;
 
 			foreach (var folder in folders)
@@ -250,7 +250,7 @@ namespace MobileCrm.Data.Exchange
 			if (m_syncException != null)
 				throw m_syncException;
 
-			EmailService.Cleanup(database, syncContext.useFolderItems);
+			ExchangeEmailService.Cleanup(database, syncContext.useFolderItems);
 		}
 
 		object m_lock = new object();
@@ -259,7 +259,7 @@ namespace MobileCrm.Data.Exchange
 		int m_nActiveThreads;
 		Exception m_syncException;
 		Queue<GraphSyncJob> syncJobs;
-		Signal m_downloadCompleted;
+		System.Threading.Signal m_downloadCompleted;
 
 		[System.Diagnostics.Conditional("__REPORT_DOWNLOADER_DETAILS__")]
 		void LogDetails(string fmt, params object[] args)
@@ -343,10 +343,10 @@ namespace MobileCrm.Data.Exchange
 			return client;
 		}
 
-		protected override async Task<bool> SendInternal(DynamicEntity email)
+		protected override bool SendInternal(DynamicEntity email)
 		{
 			var client = GetGraphClient();
-			return await SendInternal(_syncContext.Database, client, email);
+			return SendInternal(_syncContext.Database, client, email).GetAwaiter().GetResult();
 		}
 
 		private async Task<bool> SendInternal(IDatabase database, GraphServiceClient graph, DynamicEntity email)
@@ -586,7 +586,7 @@ namespace MobileCrm.Data.Exchange
 				// and each address trimmed. Each address becomes an ad-hoc party used as both name
 				// and address.
 				if (tosString != null)
-					list = new List<ActivityParty>(tosString.Split(new string[] { ";" }, StringSplitOptions.RemoveEmptyEntries).Select(x => { x = x.Trim(); return ActivityParty.Create(Guid.NewGuid(), null, "0", x, x, false); }));
+					list = new List<ActivityParty>(tosString.Split(new string[] { ";" }, StringSplitOptions.RemoveEmptyEntries).Select(x => { x = x.Trim(); return ActivityParty.Create(Guid.NewGuid(), null, "0", x, x); }));
 			}
 			else
 				list = tos;
@@ -752,19 +752,18 @@ namespace MobileCrm.Data.Exchange
 			// parties resolved, and it is saved as tracked and non-local.
 			if (context.TrackThreads)
 			{
-				regardingId = EmailService.GetConversationRegardingId(database, message.ConversationId);
+				regardingId = GetConversationRegardingId(database, message.ConversationId);
 				if (regardingId != null)
 				{
 					email.TrySetValue(EmailModel.Schema.regardingobjectid, regardingId);
-					EmailService.DownloadInternal(context, email, null, true).Wait();
+					EmailService.DownloadInternal(context, email, null, true);
 					EmailService.ResolveParties(context, email);
 				}
 			}
 
 			email.TrySetValue(EmailModel.Schema.renvaren_islocal, regardingId == null);
 			email.IsTracked = regardingId != null;
-			using (var writer = email.IsNew ? emailTable.CreateInsertRecord() : emailTable.CreateUpdateRecord(email.Id))
-				email.SaveTo(writer);
+			email.SaveTo(email.IsNew ? emailTable.CreateInsertRecord() : emailTable.CreateUpdateRecord(email.Id));
 
 			// renvaren_unread stores the inverse of IsRead, and null when the server gave no read
 			// state.
@@ -774,6 +773,27 @@ namespace MobileCrm.Data.Exchange
 				database.ExecuteSingleNonQuery("INSERT INTO [renvaren_folderitem] ([renvaren_folderitemid], [renvaren_entityname], [renvaren_folderid], [renvaren_itemid]) VALUES (?, 'email', ?, ?)", Guid.NewGuid(), folderId, email.Id);
 
 			return email.Id;
+		}
+
+		/// <summary>
+		/// The regarding record of the newest tracked (non-local) email of the same Graph conversation, or null.
+		/// </summary>
+		static Reference GetConversationRegardingId(IDatabase database, string conversationId)
+		{
+			if (string.IsNullOrEmpty(conversationId))
+				return null;
+			var sql = string.Format("SELECT [{1}], [{1}Target] FROM [{0}] WHERE [{1}] IS NOT NULL AND [{2}] = 0 AND [renvaren_threadid] = ? ORDER BY [{3}] DESC LIMIT 1",
+				EmailModel.Schema.EntityName, EmailModel.Schema.regardingobjectid, EmailModel.Schema.renvaren_islocal, EmailModel.Schema.createdon);
+			using (var reader = database.ExecuteReader(sql, conversationId))
+			{
+				if (reader.Read())
+				{
+					var id = reader.GetSafeGuid(0);
+					if (id != null)
+						return new Reference(id.Value, reader.GetSafeString(1));
+				}
+			}
+			return null;
 		}
 
 		protected override byte[] DownloadAttachment(string emailId, string attachmentId)

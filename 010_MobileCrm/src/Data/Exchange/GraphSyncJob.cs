@@ -7,7 +7,6 @@ using Microsoft.Graph.Models;
 using Microsoft.Kiota.Abstractions;
 using MobileCrm.Data;
 using MobileCrm.Data.Integration;
-using MobileCrm.Data.Sync;
 using Renvaren.Data;
 using ApiException = Microsoft.Kiota.Abstractions.ApiException;
 
@@ -151,12 +150,12 @@ namespace MobileCrm.Data.Exchange
                                         ctx.context.Received();
                                         break;
                                     case GraphChangeType.ReadFlagChange:
-                                        if (EmailService.ChangeItemReadFlag(database, ctx.sqlGetEmailId, id!, change.IsRead))
+                                        if (ExchangeEmailService.ChangeItemReadFlag(database, ctx.sqlGetEmailId, id!, change.IsRead))
                                             cntReadFlagChanged++;
                                         ctx.context.Received();
                                         break;
                                     case GraphChangeType.Delete:
-                                        if (EmailService.DeleteEmailItem(database, ctx.sqlGetLocalEmailId, ctx.sqlGetEmailId, id!))
+                                        if (ExchangeEmailService.DeleteItem(database, ctx.sqlGetLocalEmailId, ctx.sqlGetEmailId, id!))
                                             cntDeleted++;
                                         ctx.context.Received();
                                         break;
@@ -199,7 +198,7 @@ namespace MobileCrm.Data.Exchange
                                 // instead of creating a record.
                                 if (item.AdditionalData.ContainsKey("@error.itemNotFound"))
                                 {
-                                    if (EmailService.DeleteEmailItem(database, ctx.sqlGetLocalEmailId, ctx.sqlGetEmailId, item.Id!))
+                                    if (ExchangeEmailService.DeleteItem(database, ctx.sqlGetLocalEmailId, ctx.sqlGetEmailId, item.Id!))
                                         cntDeleted++;
                                     continue;
                                 }
@@ -379,7 +378,7 @@ namespace MobileCrm.Data.Exchange
 
                 if (!string.IsNullOrEmpty(messageId))
                 {
-                    synchronizedByServer = database.ExecuteSingleScalar("SELECT 1 FROM [" + EmailModel.Schema.EntityName + "] WHERE [" + EmailModel.Schema.MessageId + "] = ? AND [" + EmailModel.Schema.renvaren_source + "] != ?", messageId, (int)EmailSource.User) != null;
+                    synchronizedByServer = database.ExecuteSingleScalar("SELECT 1 FROM [" + EmailModel.Schema.EntityName + "] WHERE [" + EmailModel.Schema.MessageId + "] = ? AND [" + EmailModel.Schema.renvaren_source + "] != ?", messageId, (int)Source.CRM) != null;
                 }
             }
 

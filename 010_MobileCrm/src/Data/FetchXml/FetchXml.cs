@@ -80,7 +80,7 @@ namespace MobileCrm.Data.FetchXml
         /// This does not check for duplicates, so calling it twice or after AddAttribute can list
         /// the same name more than once. A null filter takes every property.
         /// </summary>
-        public void AddAttributes(MetaEntity meta, Func<MetaProperty, bool> filter, bool isLazy)
+        public void AddAttributes(MetaEntity meta, Func<MetaProperty, bool> filter, bool isLazy = true)
         {
             if (Attributes == null)
                 Attributes = new List<Attribute>();
@@ -176,7 +176,7 @@ namespace MobileCrm.Data.FetchXml
             set;
         }
 
-        public LinkEntity AddLink(string target, string from, string to, string linkType)
+        public LinkEntity AddLink(string target, string from, string to, string linkType = "inner")
         {
             return AddLink(target, from, to, linkType, true);
         }

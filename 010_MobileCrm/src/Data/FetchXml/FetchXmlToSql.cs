@@ -909,7 +909,7 @@ namespace MobileCrm.Data.FetchXml
 									WebService.Salesforce.IdMapper mapper = null;
 									try
 									{
-										WebService.Salesforce.IdMapper.GetInstance<WebService.Salesforce.IdMapper>(ref mapper);
+										WebService.Salesforce.IdMapper.GetInstance(ref mapper);
 										foreach (var targetName in propMeta.Targets ?? new string[1])
 										{
 											Guid renvarenId = mapper.FindRenvarenId(strValue, targetName);

@@ -686,7 +686,7 @@ namespace MobileCrm.Data.FetchXml
 						else if (type == CrmType.Boolean)
 							value = true.Equals(value) || 1.Equals(value) || "1".Equals(value) || "true".Equals(value) || "True".Equals(value);
 						else if (type == CrmType.RowVersion)
-							value = new TypeTimestamp(strVal);
+							{ var b = BitConverter.GetBytes(long.Parse(strVal, CultureInfo.InvariantCulture)); Array.Reverse(b); value = b; } // rowversion: 8 bytes, big-endian
 						else
 							value = Convert.ChangeType(value, propMeta.NativeType, CultureInfo.InvariantCulture);
 					}

@@ -5,7 +5,6 @@ using System;
 using System.IO;
 using System.Net;
 using System.Xml;
-using MobileCrm.Data.Formatters;
 using System.Security.Cryptography.X509Certificates;
 using System.Collections.Generic;
 using System.Linq;

@@ -13,5 +13,7 @@ public enum GoogleScope
     Contacts = 4,
     Calendar = 8,
     Tasks = 0x10,
-    CloudPlatform = 0x20
+    CloudPlatform = 0x20,
+    Profile = 0x40,
+    Edit = Email | Drive | Contacts | Calendar
 }

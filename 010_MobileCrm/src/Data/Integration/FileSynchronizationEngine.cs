@@ -433,7 +433,7 @@ namespace MobileCrm.Data.Integration
 				string engine = source.ToString();
 				int ms = Environment.TickCount - time;
 				Exception ex = ctx.m_exception;
-				bool bAborted = ex is MobileCrm.DynamicsCrm.UserAbortException;
+				bool bAborted = ex is MobileCrm.Data.UserAbortException;
 				StringBuilder sb = new StringBuilder();
 				sb.Append('<').Append(engine + "Download");
 				if (ex != null)

@@ -670,7 +670,7 @@ namespace MobileCrm.Data.Synchronization
 				string s;
 				// Once the error log is over 100000 characters, SOAP exceptions log only their
 				// message and not the full dump, so the log grows more slowly.
-				if (m_errorLog.Length > 100000 && ex is System.Net.RescoSoapException) s = ex.Message;
+				if (m_errorLog.Length > 100000 && ex is System.Net.RenvarenSoapException) s = ex.Message;
 				else s = ExceptionExt.ExceptionToString(ex);
 				m_errorLog.AppendLine(s);
 				m_errorLog.AppendLine("</EXCEPTION>");

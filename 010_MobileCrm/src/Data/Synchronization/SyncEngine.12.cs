@@ -417,8 +417,8 @@ namespace MobileCrm.Data.Synchronization
       Exception Exception;
       public Exception FatalException;
 
-      System.Net.RescoSoapException _firstSendException;
-      System.Net.RescoSoapException _secondSendException;
+      System.Net.RenvarenSoapException _firstSendException;
+      System.Net.RenvarenSoapException _secondSendException;
 
       private ICrmWritableEntity _entity;
       private int _entityDataSize;
@@ -871,7 +871,7 @@ namespace MobileCrm.Data.Synchronization
       public ExecuteStepResult ExecuteStep(Object result) {
         try {
           return this.InternalExecuteStep(result);
-        } catch (System.Net.RescoSoapException sex) {
+        } catch (System.Net.RenvarenSoapException sex) {
           this.HandleSoapException(sex, true);
           return ExecuteStepResult.OK;
         } catch (Exception ex) {

@@ -11,6 +11,7 @@ using System.Diagnostics;
 using System.Linq;
 using System.Runtime;
 using System.Runtime.Remoting.Messaging;
+using System.Net;
 using System.Text;
 using System.Threading;
 using System.Web.Services.Protocols;

@@ -724,7 +724,7 @@ namespace MobileCrm.Data.Synchronization
 					}
 					#endregion
 				}
-				catch (RenvarenSoapException ex)
+				catch (System.Net.RenvarenSoapException ex)
 				{
 					// Older servers whose metadata lacks teamroles fail with KeyNotFoundException.
 					// That case is treated as "no team roles", and the user's direct roles are

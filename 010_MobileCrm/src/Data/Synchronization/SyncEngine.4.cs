@@ -225,11 +225,11 @@ namespace MobileCrm.Data.Synchronization
 			{//old SharedRequests. 
 				if (m_service is SalesforceService)
 				{
-					XrmSyncDelete(db, syncAnchor, xrmSalesforce: true);
+					XrmSyncDelete(db, syncAnchor, forSalesforce: true);
 					SalesforceSyncDelete(db, syncAnchor, toDeleteEntities);
 				}
 				else
-					XrmSyncDelete(db, syncAnchor, xrmSalesforce: false);
+					XrmSyncDelete(db, syncAnchor, forSalesforce: false);
 
 				return;
 			}
@@ -267,12 +267,12 @@ namespace MobileCrm.Data.Synchronization
 
 				using (var tr = db.BeginTransaction())
 				{
-					foreach (MetaEntity meta in toDelete)
+					foreach (MetaEntity deletedMeta in toDelete)
 					{
-						string entityname = meta.Name;
+						string entityname = deletedMeta.Name;
 						db.ExecuteSingleNonQuery("DELETE FROM [" + entityname + "]");
 						syncAnchor.RemoveSyncMark(db, entityname);
-						if ((meta.Attributes & MetaEntity.Attrib.NN) == 0)
+						if ((deletedMeta.Attributes & MetaEntity.Attrib.NN) == 0)
 							db.ExecuteSingleNonQuery("DELETE FROM rs_changelog WHERE entityname=?", entityname);
 						else
 							db.ExecuteSingleNonQuery("DELETE FROM rs_changelognn WHERE entityname=?", entityname);
@@ -394,7 +394,7 @@ namespace MobileCrm.Data.Synchronization
 					}
 				}
 			}
-			catch (MobileCrm.DynamicsCrm.UserAbortException) { throw; }
+			catch (MobileCrm.Data.UserAbortException) { throw; }
 			catch (Exception ex)
 			{
 				LogException("DeletePluginError", ex);

@@ -13,6 +13,7 @@ using Renvaren.Common;
 using MobileCrm.DynamicsCrm;
 using CrmServices = MobileCrm.Data.WebService;
 using TSql = MobileCrm.Data.FetchXml;
+using MobileCrm.Data.WebService;
 
 namespace MobileCrm.Data.Synchronization
 {

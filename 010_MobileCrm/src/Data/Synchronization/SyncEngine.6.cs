@@ -528,7 +528,7 @@ namespace MobileCrm.Data.Synchronization
 			{
 				// Device wins marks the local change as ignored-upload state; custom handling
 				// leaves the changelog untouched.
-				db.ExecuteNonQuery("UPDATE rs_changelog SET exkind=?, extext=? WHERE id=?", (int)UploadAction.Ignored, "" /* Server change ignored */, id);
+				db.ExecuteNonQuery("UPDATE rs_changelog SET exkind=?, extext=? WHERE id=?", (int)ExceptionKind.ConflictResolvedAsDeviceWins, "" /* Server change ignored */, id);
 			}
 			return false;
 		}

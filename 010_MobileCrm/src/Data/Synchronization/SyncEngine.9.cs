@@ -61,7 +61,7 @@ public partial class SyncEngine
     }
     Guid sessionId = Guid.NewGuid();
     bool flag = SendDatabaseAuditRecord("SYNCSTART", sessionId, 201);
-    CustomizationFinalizer customizationFinalizer = null;
+    Customization.Service.CustomizationFinalizer customizationFinalizer = null;
     try
     {
       bool applyLayouts = false;
@@ -782,10 +782,10 @@ public partial class SyncEngine
     try
     {
       using ICrmService service = CrmServiceFactory.GetDummyService(settings);
-      IdMapper idMapper = null;
+      WebService.Salesforce.IdMapper idMapper = null;
       if (Configuration.Instance.Settings.IsConnectedToSalesforce)
       {
-        IdMapper.GetInstance(ref idMapper);
+        WebService.Salesforce.IdMapper.GetInstance(ref idMapper);
       }
       try
       {

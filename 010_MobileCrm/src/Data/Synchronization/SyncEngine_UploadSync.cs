@@ -398,9 +398,9 @@ namespace MobileCrm.Data.Synchronization
                             if (oUploadRequests.Count > 1) // (nema zmysel sortovat 1 item)
                                 oUploadRequests.Sort(delegate (UploadRequest a, UploadRequest b)
                                 {
-                                    string na = a.Operation == ExceptionKind.Create ? a.Entity["subject"] as string : a.PrimaryName;  //create - daj policko subject, ostatne nechaj primary name
-                                    string nb = b.Operation == ExceptionKind.Create ? b.Entity["subject"] as string : b.PrimaryName;
-                                    return ObjDescriptor.Compare(na, nb);
+                                    string na = a.Operation == ExceptionKind.Create ? a.Entity.Enumerate().FirstOrDefault(kv => kv.Key == "subject").Value as string : a.PrimaryName;  //create - daj policko subject, ostatne nechaj primary name
+                                    string nb = b.Operation == ExceptionKind.Create ? b.Entity.Enumerate().FirstOrDefault(kv => kv.Key == "subject").Value as string : b.PrimaryName;
+                                    return string.Compare(na, nb, StringComparison.CurrentCulture);
                                 });
                         }
                         else

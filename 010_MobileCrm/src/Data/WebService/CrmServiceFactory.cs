@@ -21,7 +21,7 @@ namespace MobileCrm.Data.WebService
 				case 5:
 					return new Crm2011.CrmService2011 ();
 				case 4:
-					return new Crm4.CrmService4 ();
+					throw new NotSupportedException ("Dynamics CRM 4.0");
 				case (int)CrmWebServiceType.RenvarenXrm:
 					if (settings.IsConnectedToSalesforce)
 						return new Salesforce.SalesforceService ();
@@ -131,7 +131,7 @@ namespace MobileCrm.Data.WebService
 				try {
 					int tick = Environment.TickCount;
 					if (webServiceVersion == 4)
-						ret = Crm4.CrmService4.Connect (settings, login, Log);
+						throw new NotSupportedException ("Dynamics CRM 4.0");
 					else
 						ret = Crm2011.CrmService2011.Connect (settings, login, Log);
 

@@ -51,8 +51,21 @@ namespace MobileCrm.Data.WebService
 			_hashMethod = hashMethod;
 		}
 
-		public virtual SimpleLoginInfo GetXrmOrganizationLogin(string externalUserName, bool bForAdmin)
+		protected ExternalOrganization(string extOrganizationName)
 		{
+			_extOrganizationName = extOrganizationName;
+		}
+
+		protected string ExternalOrganizationName => _extOrganizationName;
+
+		public virtual SimpleLoginInfo GetXrmOrganizationLogin(LoginInfo loginInfo, bool bForAdmin)
+		{
+			return GetXrmOrganizationLogin(loginInfo.UserName, bForAdmin);
+		}
+
+		public virtual SimpleLoginInfo GetXrmOrganizationLogin(string externalUserName, bool isOracleLogin)
+		{
+			bool bForAdmin = isOracleLogin;
 			if (_xrmOrganizationLogin == null)
 			{
 				_xrmOrganizationLogin = new SimpleLoginInfo {CrmOrganization = OrganizationName, 

@@ -69,7 +69,7 @@ namespace MobileCrm.Data.WebService
 		}
 
 		/// <summary>Fetch large data set usually for downloading and synchronization. Email may be very large.</summary>
-		public static int FetchPageSize (MetaEntity meta)
+		public static int FetchPageSize (this MetaEntity meta)
 		{
 			if (meta.Name != "email")
 				return 500;
@@ -139,7 +139,7 @@ namespace MobileCrm.Data.WebService
 			return service.ExecuteFetch (fetchQuery, p);
 		}
 
-		public static IEnumerable<ServerEntity> ExecuteFetch (this ICrmService service, string fetchQuery, bool isDistinct, int pageSize, int maxCount, int pageIndex, Func<string, MetaProperty> findProperty, bool resolveLabels)
+		public static IEnumerable<ServerEntity> ExecuteFetch (this ICrmService service, string fetchQuery, bool isDistinct, int pageSize, int maxCount, int pageIndex, Func<string, MetaProperty> findProperty, bool retrieveLabels = false)
 		{
 			var p = new FetchRequestParams ();
 			p.FindProperty = findProperty;
@@ -148,7 +148,7 @@ namespace MobileCrm.Data.WebService
 			p.MaxCount = maxCount;
 			if (pageIndex > 0)
 				p.Page = pageIndex;
-			p.ResolveLabels = resolveLabels;
+			p.ResolveLabels = retrieveLabels;
 
 			return service.ExecuteFetch (fetchQuery, p);
 		}
@@ -280,7 +280,7 @@ namespace MobileCrm.Data.WebService
 
 		public static bool HasMinActiveRowVersion (this ICrmService service)
 		{
-			return !(service is Crm4.CrmService4) && !Xrm.XrmService.IsExternalService (service);
+			return !Xrm.XrmService.IsExternalService (service);
 		}
 
 		static bool IsSpecialProperty (this ICrmService service, MetaProperty propMeta)
@@ -424,7 +424,7 @@ namespace MobileCrm.Data.WebService
 						!record.IsPropertyChanged(i)))) {
 						continue;
 					}
-					object val = record.GetPropertyValue(i, getOriginal: false);
+					object val = record.GetPropertyValue(i, formatted: false);
 					if (val != null && propType == CrmType.DateTime && propMeta.IsTimeZoneIndependent) {
 						val = DateTimeExt.SpecifyKind ((DateTime)val, DateTimeKind.Utc);
 					}

@@ -59,7 +59,7 @@ namespace MobileCrm.Data.WebService
 					using (var tran = new CrmOnlineCookieAuthentication())
 					{
 						var rslt = tran.LoginFederationCrm(url, loginInfo.UserLogin, loginInfo.Password);
-						if (rslt.ErrorCode != LoginErrorCode.OK)
+						if (rslt.ErrorCode != LoginErrorCode.NoError)
 							throw new Exception(rslt.ErrorText);
 						var cookies2 = rslt.Cookies;
 						cookies = string.Join("; ", cookies2.Select(p => p.Key + "=" + p.Value).ToArray());

@@ -169,8 +169,8 @@ namespace Renvaren.Report
 			_pageStartY = _y;
 		}
 
-		private static readonly XAlignmentEnum[] XAlignment = new[] { XAlignmentEnum.Left, XAlignmentEnum.Center, XAlignmentEnum.Right };
-		private static readonly YAlignmentEnum[] YAlignment = new[] { YAlignmentEnum.Top, YAlignmentEnum.Middle, YAlignmentEnum.Bottom };
+		private static readonly XAlignmentEnum[] XAlignment = new[] { XAlignmentEnum.Left, XAlignmentEnum.Right, XAlignmentEnum.Center };
+		private static readonly YAlignmentEnum[] YAlignment = new[] { YAlignmentEnum.Top, YAlignmentEnum.Bottom, YAlignmentEnum.Middle };
 
 		private Font GetFont(string name, FontWeight weight)
 		{

@@ -94,22 +94,22 @@ namespace Renvaren.UI.WindowsRT
 
 		public void ExecuteAction(DocumentAction action)
 		{
-			if (action == DocumentAction.PhotoCamera)
+			if (action == DocumentAction.CapturePhoto)
 				CapturePhoto();
-			else if (action == DocumentAction.VideoCamera)
+			else if (action == DocumentAction.RecordVideo)
 				CaptureVideo();
-			else if (action == DocumentAction.Photo || action == DocumentAction.MultipleFiles)
+			else if (action == DocumentAction.SelectPhoto || action == DocumentAction.SelectMultiplePhotos)
 			{
 				var extensions = new List<string>(SupportedImages);
 				if (this.AllowChooseVideo)
 				{
 					extensions.AddRange(SupportedVideos);
 				}
-				ChooseFileAsync(PickerLocationId.PicturesLibrary, PickerViewMode.Thumbnail, action == DocumentAction.MultipleFiles, extensions.ToArray());
+				ChooseFileAsync(PickerLocationId.PicturesLibrary, PickerViewMode.Thumbnail, action == DocumentAction.SelectMultiplePhotos, extensions.ToArray());
 			}
-			else if (action == DocumentAction.Audio)
+			else if (action == DocumentAction.RecordAudio)
 				CaptureAudio();
-			else if (action == DocumentAction.TextFile || action == DocumentAction.GeneralFile)
+			else if (action == DocumentAction.LoadFrom || action == DocumentAction.SelectFile)
 				ChooseFileAsync(PickerLocationId.DocumentsLibrary, PickerViewMode.List, this.AllowMultipleFiles);
 			else if (action == DocumentAction.Paste)
 				PasteFileFromClipboardAsync();
@@ -424,7 +424,7 @@ namespace Renvaren.UI.WindowsRT
 
 		public static DocumentAction QueryEmptyActions()
 		{
-			DocumentAction actions = DocumentAction.PhotoCamera | DocumentAction.VideoCamera | DocumentAction.Photo | DocumentAction.Audio | DocumentAction.TextFile | DocumentAction.GeneralFile | DocumentAction.MultipleFiles;
+			DocumentAction actions = DocumentAction.CapturePhoto | DocumentAction.RecordVideo | DocumentAction.SelectPhoto | DocumentAction.RecordAudio | DocumentAction.LoadFrom | DocumentAction.SelectFile | DocumentAction.SelectMultiplePhotos;
 			try
 			{
 				var contents = Windows.ApplicationModel.DataTransfer.Clipboard.GetContent();
@@ -910,17 +910,17 @@ namespace Renvaren.UI.WindowsRT
 		{
 			switch (action)
 			{
-				case DocumentAction.ViewOnly:
+				case DocumentAction.OpenExternal:
 					this.LaunchFileAsync(filePath, changeHandler);
 					break;
-				case DocumentAction.SaveAs:
+				case DocumentAction.Download:
 					ExportFileAsync(filePath, stream =>
 					{
 						using (var file = File.OpenRead(filePath))
 							file.CopyTo(stream);
 					});
 					break;
-				case DocumentAction.CopyToClipboard:
+				case DocumentAction.Copy:
 					AddFileToClipboardAsync(filePath);
 					break;
 			}

@@ -1206,7 +1206,7 @@ namespace Renvaren.UI.WindowsRT
 			{
 				Clear();
 			}
-			else if (action == DocumentAction.InkBox)
+			else if (action == DocumentAction.CaptureInk)
 			{
 				Mode = DocumentMode.InkBox;
 			}
@@ -1214,11 +1214,11 @@ namespace Renvaren.UI.WindowsRT
 			{
 				InitImageEditor();
 			}
-			else if (action == DocumentAction.Attach)
+			else if (action == DocumentAction.OpenExternal)
 			{
 				this.DocumentService.ExecuteSendAction(action, _filePath, this.MimeType, IsReadOnly ? null : OnDocumentChanged);
 			}
-			else if (action == DocumentAction.ExportFile)
+			else if (action == DocumentAction.Download)
 			{
 				Renvaren.UI.WindowsRT.DocumentService.ExportFileAsync(_filePath, Save);
 			}
@@ -1296,10 +1296,10 @@ namespace Renvaren.UI.WindowsRT
 
 			if (_filePath != null)
 			{
-				actions |= DocumentAction.Attach | DocumentAction.ExportFile | DocumentAction.Copy | DocumentAction.Print;
+				actions |= DocumentAction.OpenExternal | DocumentAction.Download | DocumentAction.Copy | DocumentAction.Print;
 				if (Mode == DocumentMode.Image)
 				{
-					actions |= DocumentAction.EditImage | DocumentAction.Resize;
+					actions |= DocumentAction.EditImage | DocumentAction.ResizeImage;
 				}
 			}
 			return actions;
@@ -1695,7 +1695,7 @@ namespace Renvaren.UI.WindowsRT
 
         private void tbFileName_Click(object sender, RoutedEventArgs e)
         {
-            ExecuteAction(DocumentAction.Attach);
+            ExecuteAction(DocumentAction.OpenExternal);
         }
 
         #region OverlayView support

@@ -288,7 +288,7 @@ namespace MobileCrm.Data.Integration.OneDrive
                             return null;
                         }
 
-                        throw new System.Net.RescoSoapException($"OneDrive: {message ?? ex.Message} ({code ?? ex.StatusCode.ToString()})", ex);
+                        throw new System.Net.RenvarenSoapException($"OneDrive: {message ?? ex.Message} ({code ?? ex.StatusCode.ToString()})", ex);
                     }
                 }
                 else if (ex.StatusCode == 401)

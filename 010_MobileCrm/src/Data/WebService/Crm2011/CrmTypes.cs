@@ -89,4 +89,13 @@ namespace MobileCrm.Data.WebService.Crm2011
         public bool AllColumns { get; set; }
         public string[] Columns { get; set; }
     }
+
+    /// <summary>
+    /// How an ExecuteMultiple runs its requests: go on after a fault, and send back every response.
+    /// </summary>
+    public class ExecuteMultipleSettings
+    {
+        public bool ContinueOnError { get; set; }
+        public bool ReturnResponses { get; set; }
+    }
 }

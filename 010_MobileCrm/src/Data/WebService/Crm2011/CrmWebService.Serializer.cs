@@ -158,6 +158,7 @@ namespace MobileCrm.Data.WebService.Crm2011
                 // Items keep document order, and RequestIndex is stored as read. Each item may
                 // carry a Response, a Fault or both.
                 case "OrganizationResponseCollection":
+                case "ExecuteMultipleResponseItemCollection":
                     reader.ReadStartElement();
                     List<InternalResponse> list = new List<InternalResponse>();
                     while (reader.NodeType != XmlNodeType.EndElement)
@@ -303,6 +304,31 @@ namespace MobileCrm.Data.WebService.Crm2011
         }	
 
 		/// <summary>
+		/// Writes an organization request: its type (from the request's namespace; an empty namespace is a
+		/// custom action, sent as a plain OrganizationRequest), parameters, id and message name.
+		/// </summary>
+		public void WriteRequest(XmlWriter writer, string localName, string namespaceURI, InternalRequest request)
+		{
+			const string contracts = "http://schemas.microsoft.com/xrm/2011/Contracts";
+			writer.WriteStartElement(localName, namespaceURI);
+			if (request.Namespace == "")
+				writer.WriteAttributeString("type", "http://www.w3.org/2001/XMLSchema-instance", "b:OrganizationRequest");
+			else if (request.Namespace == null || request.Namespace == contracts)
+				writer.WriteAttributeString("type", "http://www.w3.org/2001/XMLSchema-instance", "b:" + request.TypeName);
+			else
+			{
+				writer.WriteAttributeString("xmlns", "g", null, request.Namespace);
+				writer.WriteAttributeString("type", "http://www.w3.org/2001/XMLSchema-instance", "g:" + request.TypeName);
+			}
+			Serialize(writer, "Parameters", "b", contracts, request);
+			writer.WriteStartElement("RequestId", contracts);
+			writer.WriteAttributeString("nil", "http://www.w3.org/2001/XMLSchema-instance", "true");
+			writer.WriteEndElement();
+			writer.WriteElementString("RequestName", contracts, request.Name);
+			writer.WriteEndElement();
+		}
+
+		/// <summary>
 		/// The base serializer gets the value first. The CRM cases below are tried only when it
 		/// declines.
 		/// </summary>
@@ -432,6 +458,31 @@ namespace MobileCrm.Data.WebService.Crm2011
 						writer.WriteElementString("string", "http://schemas.microsoft.com/2003/10/Serialization/Arrays", item);
 				}
 				writer.WriteEndElement();
+            }
+            else if (value is long)
+            {
+                writer.WriteAttributeString("type", "http://www.w3.org/2001/XMLSchema-instance", "d:long");
+                writer.WriteString(XmlConvert.ToString((long)value));
+            }
+            else if (value is string[])
+            {
+                writer.WriteAttributeString("type", "http://www.w3.org/2001/XMLSchema-instance", "f:ArrayOfstring");
+                writer.WriteAttributeString("xmlns", "f", null, "http://schemas.microsoft.com/2003/10/Serialization/Arrays");
+                foreach (string item in (string[])value)
+                    writer.WriteElementString("string", "http://schemas.microsoft.com/2003/10/Serialization/Arrays", item);
+            }
+            else if (value is List<InternalRequest>)
+            {
+                // The requests of an ExecuteMultiple, each written like a single request.
+                writer.WriteAttributeString("type", "http://www.w3.org/2001/XMLSchema-instance", prefix + ":OrganizationRequestCollection");
+                foreach (InternalRequest item in (List<InternalRequest>)value)
+                    WriteRequest(writer, "OrganizationRequest", namespaceURI, item);
+            }
+            else if (value is ExecuteMultipleSettings)
+            {
+                writer.WriteAttributeString("type", "http://www.w3.org/2001/XMLSchema-instance", prefix + ":ExecuteMultipleSettings");
+                writer.WriteElementString("ContinueOnError", namespaceURI, ((ExecuteMultipleSettings)value).ContinueOnError ? "true" : "false");
+                writer.WriteElementString("ReturnResponses", namespaceURI, ((ExecuteMultipleSettings)value).ReturnResponses ? "true" : "false");
             }
             else if (value is TargetFieldType) // enum
 			{

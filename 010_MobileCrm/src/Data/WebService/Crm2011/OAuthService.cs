@@ -64,7 +64,7 @@ namespace MobileCrm.Data.WebService.Crm2011
 		/// <summary>
 		/// Uses a service instance that is disposed after issuing one token.
 		/// </summary>
-		static public OAuth2SecurityToken Issue(string serviceUri, SimpleLoginInfo login, SecurityToken federationToken)
+		static public OAuth2SecurityToken Issue(string serviceUri, SimpleLoginInfo login, SecurityToken federationToken = null)
 		{
             using (OAuth2Service service = new OAuth2Service())
 				return service.IssueSecurityToken(serviceUri, login, federationToken);

@@ -36,10 +36,11 @@ namespace MobileCrm.Data.WebService.Salesforce
 		private readonly string _sfPartXrmOrganizationName;
 
 		protected SalesforceOrganizationBase(string sfOrganizationUrl, string sfOrganizationId, string sfOrganizationName, string sfPartXrmOrganizationName, Func<string, byte[], byte[], byte[]> hashMethod)
-			: base(sfOrganizationName)
+			: base(sfOrganizationUrl, sfOrganizationName, hashMethod)
 		{
 			OrganizationUrl = SanitizeOrganizationUrl(sfOrganizationUrl);
 			OrganizationId = sfOrganizationId;
+			ExternalOrganizationName = sfOrganizationName;
 
 			_hashMethod = hashMethod;
 			_sfPartXrmOrganizationName = sfPartXrmOrganizationName;
@@ -47,8 +48,9 @@ namespace MobileCrm.Data.WebService.Salesforce
 
 		public string OrganizationUrl { get; }
 		public string OrganizationId { get; }
+		public string ExternalOrganizationName { get; }
 
-		public override SimpleLoginInfo GetXrmOrganizationLogin(LoginInfo loginInfo, bool bForAdmin)
+		public SimpleLoginInfo GetXrmOrganizationLogin(LoginInfo loginInfo, bool bForAdmin)
 		{
 			string defaultXrmUserName = GetDefaultXrmUserName(ExternalOrganizationName, loginInfo.UserName, bForAdmin);
 			return new SimpleLoginInfo

@@ -1170,8 +1170,9 @@ namespace MobileCrm.Data.WebService.Xrm
 				});
 		}
 
-		public static AuthorizationInfo GetAuthority(string url, bool isExternal, AuthorizationInfo authInfo)
+		public static AuthorizationInfo GetAuthority(string url, bool isExternal = false, AuthorizationInfo authInfo = null)
 		{
+			authInfo = authInfo ?? new AuthorizationInfo();
 			SimpleLoginInfo login = FixRenvarenUrl(new SimpleLoginInfo() { OrganizationUrl = url });
 			XrmService service = new XrmService();
 			string apiUrl = "/rest/v1/data/";
