@@ -271,6 +271,17 @@ namespace MobileCrm
             return GetAccessToken($"ex:{resource}", item => RefreshToken(item, account, resource));
         }
 
+        public async Task<string> GetGraphAccessToken(ExchangeAccount account, string[] scopes, System.Threading.CancellationToken cancellationToken)
+        {
+            // The Graph mail client signs in with the account's MSAL account, like RefreshMSALToken.
+            var app = GetServiceApp();
+            IAccount msalAccount = account.MSALAccountId != null ? await app.GetAccountAsync(account.MSALAccountId) : null;
+            AuthenticationResult result = msalAccount != null
+                ? await app.AcquireTokenSilent(scopes, msalAccount).ExecuteAsync(cancellationToken)
+                : await app.AcquireTokenSilent(scopes, m_settings.UserName).ExecuteAsync(cancellationToken);
+            return result.AccessToken;
+        }
+
         public string GetSharePointAccessToken(SharePointAccount account, string resource)
         {
             account ??= new SharePointAccount { ServerType = SharePointAccountType.Online };

@@ -39,7 +39,7 @@ namespace MobileCrm
 		/// Routes a formatted service message into the crash log as a non-fatal entry; an empty
 		/// format is dropped and an empty parameter leaves the format unformatted.
 		/// </summary>
-		public static void ServiceLogger(string strFormat, string strParam)
+		public static void ServiceLogger(string strFormat, string strParam = null)
 		{
 			if (string.IsNullOrEmpty(strFormat)) return;
 			if (!string.IsNullOrEmpty(strParam))

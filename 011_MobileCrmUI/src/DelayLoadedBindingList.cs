@@ -167,11 +167,11 @@ namespace MobileCrm.UI
 S;Binding;0;black_center;0;0;320;24;15";
 
             const string styleName = "black_center";
-            ControllerFactory.Instance.AddDefaultListStyle(styleName, Color.Black, FontFamily.SystemRegular, 8, ContentAlignment.MiddleCenter, ContentAlignment.MiddleCenter);
+            ControllerFactory.Instance.AddDefaultListStyle(styleName, unchecked((int)0xff000000), 0, 8, ContentAlignment.MiddleCenter, ContentAlignment.MiddleCenter);
             
             var tmps = new List<ListTemplateManager.RowInfo>();
             using (var sr = new System.IO.StringReader(loadingTemplate))
-                ListTemplateManager.Deserialize(tmps, sr);
+                ListTemplateManager.Deserialize(tmps, sr, false);
             int templateIndex = ListTemplateManager.AddTemplate(listView, ControllerFactory.Instance.ListStyles, tmps[0]);
             return new StaticTreeItem(Localization.Get("Msg.Loading"), templateIndex);
         }

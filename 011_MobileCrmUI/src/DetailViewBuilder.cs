@@ -67,7 +67,7 @@ namespace MobileCrm.UI
 
 		public static List<KeyValuePair<string, object>> CreateStatusComboList(string entityName, int? state)
 		{
-			IList<int> statusList = Metadata.GetStatusList(entityName, state);
+			IList<int> statusList = state.HasValue ? Metadata.GetStatusList(entityName, state.Value) : Metadata.GetStateMap(entityName).Select(s => s.Status).ToList();
 			List<KeyValuePair<string, object>> list = new List<KeyValuePair<string, object>>();
 			foreach (int item in statusList)
 			{

@@ -54,6 +54,26 @@ namespace MobileCrm.UI
             form.MessageBox(callback, title, false, defaultText, items);
         }
 
+        /// <summary>
+        /// The message box as a task giving the index of the pressed button.
+        /// </summary>
+        public static System.Threading.Tasks.Task<int> MessageBoxAsync(this IForm form, string title, bool multiline, params string[] buttons)
+        {
+            var tcs = new System.Threading.Tasks.TaskCompletionSource<int>();
+            form.MessageBox(i => tcs.TrySetResult(i), title, multiline, null, buttons);
+            return tcs.Task;
+        }
+
+        /// <summary>
+        /// SayText as a task that ends when the message is closed.
+        /// </summary>
+        public static System.Threading.Tasks.Task SayTextAsync(this IForm form, string text)
+        {
+            var tcs = new System.Threading.Tasks.TaskCompletionSource<bool>();
+            form.MessageBox(i => tcs.TrySetResult(true), text, true, null, Localization.Get("Cmd.Ok"));
+            return tcs.Task;
+        }
+
         public static IDisposable ShowLocalizedWait(this IForm form, string titleId)
         {
             string title = Localization.Get(titleId);

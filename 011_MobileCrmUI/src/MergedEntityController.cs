@@ -417,11 +417,11 @@ S;EmailLabel;0;gray;8;26;232;11;5
 
         public static ListTemplateManager.RowInfo LoadExternalContactTemplate()
         {
-            ControllerFactory.Instance.AddDefaultListStyle("r_primary", Color.Black, FontFamily.SystemRegular, 12, ContentAlignment.MiddleLeft, ContentAlignment.TopLeft);
+            ControllerFactory.Instance.AddDefaultListStyle("r_primary", unchecked((int)0xff000000), 0, 12, ContentAlignment.MiddleLeft, ContentAlignment.TopLeft);
 
             var tmps = new List<ListTemplateManager.RowInfo>();
             using (var sr = new StringReader(ExternalContactTemplates))
-                ListTemplateManager.Deserialize(tmps, sr);
+                ListTemplateManager.Deserialize(tmps, sr, false);
             // The template text holds a single row, so the first deserialized entry is the whole
             // template.
             return tmps[0];
@@ -561,9 +561,9 @@ S;EmailLabel;0;gray;8;26;232;11;5
                                 n2 = email;
                             else
                                 n2 = name;
-                            string t2 = Localization.GetTextOrDefault("renvaren_contact." + prop.Name);
+                            string t2 = Localization.GetTextOrDefault("renvaren_contact." + prop.Name, null);
                             if (string.IsNullOrEmpty(t2))
-                                t2 = Localization.GetTextOrDefault("contact." + prop.Name);
+                                t2 = Localization.GetTextOrDefault("contact." + prop.Name, null);
 
                             var contact = new ExternalContact(_repo, n2, email, t2, "EXT:" + src.Id);
                             contact.SourceType = src.TryGetValue<int?>("renvaren_source");

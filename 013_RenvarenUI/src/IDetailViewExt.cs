@@ -128,6 +128,14 @@ namespace Renvaren.UI
 		/// <param name="groups">Array specifying sizes of groups.</param>
 		public static void SetupGroups(this IDetailView view, params int[] groups)
 		{
+			SetupGroups(view, null, groups);
+		}
+
+		/// <summary>
+		/// As SetupGroups, with the given style for the spacers.
+		/// </summary>
+		public static void SetupGroups(this IDetailView view, IDetailViewItemStyle spacerStyle, params int[] groups)
+		{
 			// Each group size moves past the items of that group. A spacer is inserted after each
 			// group, except after the last when the groups already cover every item.
 			if (groups == null) return;
@@ -146,7 +154,7 @@ namespace Renvaren.UI
 				
 				// The name "-" keeps spacers from matching real item names in IndexOf.
 				spacer.Name = "-"; // set to some dummy, so that it is does not show up in IndexOf method!
-				view.InsertItem(currentIndex, spacer, null);
+				view.InsertItem(currentIndex, spacer, spacerStyle);
 				++itemCount;
 				// The extra increment skips over the spacer just inserted, so the next group is
 				// counted from after it.

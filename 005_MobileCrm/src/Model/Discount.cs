@@ -3,7 +3,6 @@ using System.ComponentModel;
 using System.Diagnostics.CodeAnalysis;
 using MobileCrm.Data;
 using Renvaren.Data;
-using ExecProgressEventArgs = MobileCrm.Data.ExecProgressEventArgs;
 
 #pragma warning disable 1591
 

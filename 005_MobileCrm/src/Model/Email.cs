@@ -54,12 +54,12 @@ namespace MobileCrm.Model
 						CopyList(emailCc, thisCc, reference);
 				}
 				prefix = Localization.Get("EmailSubjectPrefix.Reply");
-				email.TrySetValue("renvaren_createdas", action == EmailAction.Reply ? Data.Integration.EmailCreatedAs.RespondedFromMobile : Data.Integration.EmailCreatedAs.RespondedAllFromMobile);
+				email.TrySetValue("renvaren_createdas", action == EmailAction.Reply ? Data.Integration.EmailCreatedAs.Reply : Data.Integration.EmailCreatedAs.ReplyAll);
 			}
 			else
 			{
 				prefix = Localization.Get("EmailSubjectPrefix.Forward");
-				email.TrySetValue("renvaren_createdas", Data.Integration.EmailCreatedAs.ForwardedFromMobile);
+				email.TrySetValue("renvaren_createdas", Data.Integration.EmailCreatedAs.Forward);
 			}
 			// A null subject leaves the copy's subject unset instead of writing a bare prefix; an
 			// empty subject still gets the prefix, e.g. "" becomes just the reply prefix.

@@ -147,7 +147,7 @@ namespace MobileCrm.Model
 		{
 			decimal quantity = @this.Quantity.GetValueOrDefault();
 			decimal manualDiscount = @this.TryGetValue<decimal?>("manualdiscountamount").GetValueOrDefault();
-			if (Configuration.Instance.Settings.DiscountCalculationMethod == MobileCrm.Configuration.DiscountCalculationMethodEnum.PricePerUnit)
+			if (Configuration.Instance.Settings.DiscountCalculationMethod == (int)MobileCrm.Configuration.DiscountCalculationMethodEnum.PricePerUnit)
 				manualDiscount *= quantity;
 			return @this.TryGetValue<decimal?>("volumediscountamount").GetValueOrDefault() * quantity + manualDiscount;
 		}

@@ -126,7 +126,7 @@ namespace MobileCrm.Model
 			fetch.Entity.Filter.Where("appointmentstatusid", "ne", status);
 
 			// iterator: false asks for the whole result at once rather than a streaming iterator.
-			var appointments = appointment.ExecuteFetch<appointment>(fetch, iterator: false);
+			var appointments = DynamicRepository.ExecuteFetch<appointment>(fetch, false);
 			return appointments.Any();
 		}
 
@@ -144,7 +144,7 @@ namespace MobileCrm.Model
 			fetch.Entity.Filter.Where("servicecallid", "eq", servicecallid);
 			fetch.Entity.Filter.Where("appointmentstatusid", "ne", status);
 
-			var appointments = appointment.ExecuteFetch<appointment>(fetch, iterator: false);
+			var appointments = DynamicRepository.ExecuteFetch<appointment>(fetch, false);
 			return appointments.ToList();
 		}
 
@@ -157,7 +157,7 @@ namespace MobileCrm.Model
 			fetch.Entity.AddAttribute("id", false);
 			fetch.Entity.Filter.Where("appointmentid", appointmentId);
 
-			var consumedinventorys = consumedinventory.ExecuteFetch<consumedinventory>(fetch, iterator: false);
+			var consumedinventorys = DynamicRepository.ExecuteFetch<consumedinventory>(fetch, false);
 			return consumedinventorys.Any();
 		}
 
@@ -172,7 +172,7 @@ namespace MobileCrm.Model
 			fetch.Entity.AddAttributes();
 			fetch.Entity.Filter.Where("appointmentid", appointmentId);
 
-			var consumedinventorys = consumedinventory.ExecuteFetch<consumedinventory>(fetch, iterator: false);
+			var consumedinventorys = DynamicRepository.ExecuteFetch<consumedinventory>(fetch, false);
 			return consumedinventorys;
 		}
 
@@ -193,7 +193,7 @@ namespace MobileCrm.Model
 			{
 				fetch.Entity.Filter.Where("employeeid", employeeId);
 			}
-			var laborexpenses = laborexpense.ExecuteFetch<laborexpense>(fetch, iterator: false);
+			var laborexpenses = DynamicRepository.ExecuteFetch<laborexpense>(fetch, false);
 			return laborexpenses;
 		}
 
@@ -207,7 +207,7 @@ namespace MobileCrm.Model
 			fetch.Entity.AddAttributes();
 			fetch.Entity.Filter.Where("id", appointmentId);
 
-			appointment appt = appointment.ExecuteFetch<appointment>(fetch, iterator: false).FirstOrDefault();
+			appointment appt = DynamicRepository.ExecuteFetch<appointment>(fetch, false).FirstOrDefault();
 
 			return appt;
 		}

@@ -22,7 +22,7 @@ namespace MobileCrm.Model
             fetch.Entity.AddAttribute("id", false);
             fetch.Entity.Filter.Where("name", status.ToUpper());
 
-			var statuses = appointmentstatus.ExecuteFetch<appointmentstatus>(fetch, iterator: false);
+			var statuses = DynamicRepository.ExecuteFetch<appointmentstatus>(fetch, false);
 			// FirstOrDefault runs twice; with a non-materialised result that could repeat the
 			// query.
 			return statuses.FirstOrDefault() == null ? Guid.Empty : statuses.FirstOrDefault().id;
@@ -37,7 +37,7 @@ namespace MobileCrm.Model
 			fetch.Entity.AddAttribute("id", false);
             fetch.Entity.Filter.Where("name", status.ToUpper());
 
-			var statuses = appointmentstatus.ExecuteFetch<appointmentstatus>(fetch, iterator: false);
+			var statuses = DynamicRepository.ExecuteFetch<appointmentstatus>(fetch, false);
 			return statuses.FirstOrDefault();
 		}
 
@@ -51,7 +51,7 @@ namespace MobileCrm.Model
             fetch.Entity.AddAttribute("name", false);
             fetch.Entity.Filter.Where("name", status.ToUpper());
 
-            var statuses = appointmentstatus.ExecuteFetch<appointmentstatus>(fetch, iterator: false);
+            var statuses = DynamicRepository.ExecuteFetch<appointmentstatus>(fetch, false);
             return statuses.FirstOrDefault();
         }
 

@@ -91,7 +91,7 @@ namespace MobileCrm.Model
 			fetch.Entity.AddAttributes();
 			fetch.Entity.Filter.Where("gpjobnumber", jobNumber);
 
-			var changeorders = changeorder.ExecuteFetch<changeorder>(fetch, iterator: false);
+			var changeorders = DynamicRepository.ExecuteFetch<changeorder>(fetch, false);
 			return changeorders;
 		}
 

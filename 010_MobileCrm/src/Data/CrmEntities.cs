@@ -54,6 +54,8 @@ namespace MobileCrm.Data
 					return typeof(string);
 				case Renvaren.Common.CrmType.Decimal:
 					return typeof(decimal);
+				case Renvaren.Common.CrmType.PartyList:
+					return typeof(System.Collections.Generic.IList<IReference>);
 				case Renvaren.Common.CrmType.UniqueIdentifier:
 					return typeof(System.Guid);
 				case Renvaren.Common.CrmType.Picklist:
@@ -74,7 +76,7 @@ namespace MobileCrm.Data
 		public bool IsVirtual {
 			// State and CustomerParty are marked virtual; statecode is added automatically by
 			// MetaEntity.Add whenever a Status property is added.
-			get { return Type == Renvaren.Common.CrmType.State || Type == Renvaren.Common.CrmType.Customer; }
+			get { return Type == Renvaren.Common.CrmType.State || Type == Renvaren.Common.CrmType.PartyList; }
 		}
 
 		public bool IsLocalOnly {

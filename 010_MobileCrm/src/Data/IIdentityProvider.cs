@@ -10,6 +10,8 @@ namespace MobileCrm.Data
 
 		string GetExchangeAccessToken(ExchangeAccount account);
 
+		System.Threading.Tasks.Task<string> GetGraphAccessToken(ExchangeAccount account, string[] scopes, System.Threading.CancellationToken cancellationToken);
+
 		string GetSharePointAccessToken(SharePointAccount account, string resource);
 
 		void ShowInteractiveLogin(System.Action<bool> continueWith);

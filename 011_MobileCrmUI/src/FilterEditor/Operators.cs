@@ -13,7 +13,7 @@ namespace MobileCrm.UI.FilterEditor
         {
 
             // A localized text keyed "Operator.<enum name>" wins over every built-in label below.
-            string s = Localization.GetTextOrDefault("Operator." + op);
+            string s = Localization.GetTextOrDefault("Operator." + op, null);
             if (!string.IsNullOrEmpty(s))
                 return s;
 

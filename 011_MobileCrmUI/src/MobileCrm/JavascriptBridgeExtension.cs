@@ -50,7 +50,7 @@ namespace MobileCrm
 			{
 				try
 				{
-					JavascriptCallbackAttribute attr = mi.GetAttribute<JavascriptCallbackAttribute>();
+					JavascriptCallbackAttribute attr = System.TypeExtensions.GetAttribute<JavascriptCallbackAttribute>(mi);
 					if (attr != null)
 					{
 						// Instance methods are bound to the given object, static ones to null;

@@ -184,9 +184,9 @@ namespace MobileCrm.UI.Report
 			{
 				filter.Where("statuscode", 1);
 			}
-			filter.In("renvaren_sourcetype", 473220002, m_singleRecord ? 473220000 : 473220001);
+			filter.In("renvaren_sourcetype", new object[] { 473220002, m_singleRecord ? 473220000 : 473220001 });
 			int langId = Localization.CurrentLCID;
-			filter.In("renvaren_languagecode", -1, langId);
+			filter.In("renvaren_languagecode", new object[] { -1, langId });
 			SetupQuestionnaireFilter(fetch);
 
 			// The serialized fetch is XML-encoded so it can sit as text inside the extra filter

@@ -257,7 +257,9 @@ namespace MobileCrm
         /// The value 3 equals OnStart (1) | OnChange (2) in number, but the enum is not marked
         /// Flags and the values are plain sequential ones.
         /// </summary>
-        OnStartAndChange
+        OnStartAndChange,
+        AutomaticSyncUpload = OnChange,
+        AutomaticSync = OnStartAndChange
     }
 
     public enum ApplicationDensity

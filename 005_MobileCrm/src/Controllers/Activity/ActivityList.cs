@@ -32,12 +32,12 @@ namespace MobileCrm.Controllers.Activity
 			RegisterPullRefresh(false);
 			ListMode = mode;
 			// An associated view always remembers its filter, whatever was set before.
-			RememberFilter |= ListMode == ViewMode.AssociatedView;
+			RememberFilter |= ListMode == ViewMode.Relationship;
 			HasMoreButton = true;	// always allow show more
-			if (mode != ViewMode.AssociatedView)
+			if (mode != ViewMode.Relationship)
 				ListButtons = RegardingButton;
-			SetListView(mode != ViewMode.Accessory && RegisterListEvents, listView);
-			if (mode == ViewMode.AssociatedView)
+			SetListView(mode != ViewMode.Dashboard && RegisterListEvents, listView);
+			if (mode == ViewMode.Relationship)
 				m_searchButtons.Add(new ShowRelatedButton());
 
 			if (listView != null)
@@ -158,7 +158,7 @@ namespace MobileCrm.Controllers.Activity
 			foreach (var name in new string[] { "email", "appointment" })
 			{
 				var meta = Metadata.TryGetEntity(name);
-				if (meta != null && ListMode == ViewMode.EntityList && Synchronization.IsEntityEnabled(name))
+				if (meta != null && ListMode == ViewMode.Normal && Synchronization.IsEntityEnabled(name))
 				{
 					if (meta["renvaren_externalid"] != null || meta["renvaren_emailid"] != null)
 					{
@@ -336,7 +336,7 @@ namespace MobileCrm.Controllers.Activity
 			Func<object, object, bool> comparer = object.Equals;
 			foreach (string name in new string[] { "email", "appointment" })
 			{
-				if (ListMode == ViewMode.EntityList || ListMode == ViewMode.XamarinView)
+				if (ListMode == ViewMode.Normal || ListMode == ViewMode.XamarinView)
 				{
 					// add all emails for online search
 					if (entities.Contains(name) && Synchronization.IsEntityEnabled(name))
@@ -636,7 +636,7 @@ namespace MobileCrm.Controllers.Activity
 				name = UniqueName + "Config.txt";
 			string filterName = filterEntity + "_" + name;
 
-			if (ListMode == ViewMode.AssociatedView)
+			if (ListMode == ViewMode.Relationship)
 				filterName = "Rel_" + filterName;
 
 			return filterName;
@@ -924,7 +924,7 @@ namespace MobileCrm.Controllers.Activity
 			string fileName = UniqueName;
 			if (string.IsNullOrEmpty(fileName))
 				fileName = "Activity";
-			if (ListMode != ViewMode.EntityList)
+			if (ListMode != ViewMode.Normal)
 				fileName += ((int)ListMode).ToString();
 
 			string result = LoadSaveInitialEntity(fileName, read, entityName);
@@ -936,9 +936,9 @@ namespace MobileCrm.Controllers.Activity
 				{
 					switch (ListMode)
 					{
-						case ViewMode.EntityList:
+						case ViewMode.Normal:
 							return AppSettings.Instance.ActivityListInitialEntity;
-						case ViewMode.AssociatedView:
+						case ViewMode.Relationship:
 							return AppSettings.Instance.RelatedActivityListInitialEntity;
 					}
 				}

@@ -131,7 +131,7 @@ namespace MobileCrm.Controllers.DalveRo
             var view =
                 (IFilterListView)
                 Form.CreateView(typeof (IFilterListView), taskresponselistvalue.EntityName, taskresponselistvalue.EntityName);
-            taskResponseListView.SetView(ViewMode.Select, view);
+            taskResponseListView.SetView(ViewMode.Lookup, view);
             taskResponseListView.Show(iDetailItem.Label, value => iDetailItem.Value = value);
         }
 

@@ -74,7 +74,7 @@ namespace MobileCrm.Controllers.DalveRo
 		public override void SetView(ViewMode mode, IFilterListView listView)
 		{
 			// The list always opens in select mode, whatever mode is passed.
-			base.SetView(ViewMode.Select, listView);
+			base.SetView(ViewMode.Lookup, listView);
 
 			if (listView != null)
 			{

@@ -377,7 +377,7 @@ namespace MobileCrm.Controllers.DalveRo
 			list.Initialize ("taskresponselistvalue");
 
 			var view = (IFilterListView)Form.CreateView (typeof(IFilterListView), "taskresponselistvalue", "taskresponselistvalue");
-			list.SetView (MobileCrm.UI.ViewMode.SelectForDialog, view);
+			list.SetView (MobileCrm.UI.ViewMode.Lookup, view);
 
 			list.Show (iDetailItem.Label, value => {
 				iDetailItem.Value = value;

@@ -4,8 +4,6 @@ using MobileCrm.Data;
 using MobileCrm.Data.FetchXml;
 using MobileCrm.Model;
 using System.Collections.Generic;
-using DataView = MobileCrm.Data.FetchXml.DataView;
-using View = MobileCrm.Data.FetchXml.View;
 
 namespace MobileCrm.Controllers.Field
 {

@@ -4,6 +4,7 @@ using System.Security.Cryptography;
 using System.IO;
 using System.Text;
 using System.Xml;
+using MobileCrm.Data.WebService;
 using MobileCrm.Data.WebService.Crm2011;
 
 namespace MobileCrm.Data.Customization

@@ -70,8 +70,8 @@ namespace MobileCrm.Data.Google
 		/// </summary>
 		public void GetAccessToken(string code, GoogleScope scopes)
 		{
-			RequestToken("code=" + HttpUtility.UrlEncode(code) + "&redirect_uri=" + HttpUtility.UrlEncode(RedirectUrl)
-				+ "&scope=" + HttpUtility.UrlEncode(GetScopeText(scopes)) + "&grant_type=authorization_code");
+			// The scopes were granted with the code (MakeAuthorizationUrl); the token request does not repeat them.
+			RequestToken("code=" + HttpUtility.UrlEncode(code) + "&redirect_uri=" + HttpUtility.UrlEncode(RedirectUrl) + "&grant_type=authorization_code");
 		}
 
 		/// <summary>

@@ -277,7 +277,7 @@ namespace MobileCrm.Data.Synchronization
 
 			private SyncAnalyzer(SyncEngine SE, Anchor syncAnchor, SyncFilter syncFilter, List<MetaEntity> entityList)
 			{
-				if (SE.m_service.ServerVersion == CrmVersions.Mobile)
+				if (SE.m_service.ServerVersion == (int)Renvaren.Common.CrmServiceVersion.Xrm)
 					return;
 				var syncTimeMs = Environment.TickCount;
 				SE.LogDetails("\n*** SyncAnalyzer ***");

@@ -98,6 +98,14 @@ namespace MobileCrm.Data.WebService
 			return req;
 		}
 
+		/// <summary>Adds "param=value" (value URL-encoded) to a query or form body, with '&' between pairs.</summary>
+		protected static void AppendUrlEncoded(StringBuilder sb, string param, string value)
+		{
+			if (sb.Length > 0 && sb[sb.Length - 1] != '?')
+				sb.Append('&');
+			sb.Append(param).Append('=').Append(Uri.EscapeDataString(value ?? ""));
+		}
+
 		public static void SetRequestData(HttpWebRequestSync request, byte[] data)
 		{
 			request.SetBody(data);

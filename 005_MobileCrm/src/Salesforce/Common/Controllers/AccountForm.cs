@@ -7,9 +7,6 @@ namespace MobileCrm.Salesforce.Common.Controllers {
 	using MobileCrm.UI;
 	using Renvaren.Controls.CommonControls;
 	using Renvaren.Controls.OutlookControls;
-	using ComboBox = Renvaren.Controls.CommonControls.ComboBox;
-	using GridView = Renvaren.Controls.AdvancedList.GridView;
-	using ListView = Renvaren.Controls.AdvancedList.ListView;
 	using MobileCrm.UI.AddressBook;
 
 	public class AccountForm : SalesforceEntityForm<Account> {

@@ -4,7 +4,6 @@ namespace MobileCrm.Salesforce.Common.Model {
     using Renvaren.Data;
     using MobileCrm.Data;
     using MobileCrm.Data.FetchXml;
-    using Ext = MobileCrm.Data.FetchXmlExt;
     using Opportunity = MobileCrm.Salesforce.Sales.Model.Opportunity;
 
     /// <summary>
@@ -639,7 +638,6 @@ namespace MobileCrm.Salesforce.Common.Model {
     using System.CodeDom.Compiler;
     using MobileCrm.Data;
     using MobileCrm.Data.FetchXml;
-    using Ext = MobileCrm.Data.FetchXmlExt;
 
     /// <summary>
     /// Base type for events and tasks; the field names live in properties so a derived entity can
@@ -728,7 +726,6 @@ namespace MobileCrm.Salesforce.Common.Model {
     using System.CodeDom.Compiler;
     using MobileCrm.Data;
     using MobileCrm.Data.FetchXml;
-    using Ext = MobileCrm.Data.FetchXmlExt;
 
     public class Event : MobileCrm.Salesforce.Common.Model.SalesforceActivityEntity {
         public Event()
@@ -772,7 +769,6 @@ namespace MobileCrm.Salesforce.Common.Model {
     using Renvaren.Data;
     using MobileCrm.Data;
     using MobileCrm.Data.FetchXml;
-    using Ext = MobileCrm.Data.FetchXmlExt;
 
     public class Task : MobileCrm.Salesforce.Common.Model.SalesforceActivityEntity {
         public Task()

@@ -117,7 +117,7 @@ namespace MobileCrm.Salesforce.Common.Model
         /// Sets a reference and, if asked, also raises a change notice when the new value is
         /// another reference type pointing at the same record.
         /// </summary>
-        public void TrySetReferenceValue(string propertyName, IReference value, bool raiseChangedEventOnTypeChangeForSameId)
+        public void TrySetReferenceValue(string propertyName, IReference value, bool raiseChangedEventOnTypeChangeForSameId = false)
         {
             var oldValue = TryGetValue<IReference>(propertyName);
             TrySetValue(propertyName, value);
@@ -422,6 +422,15 @@ namespace MobileCrm.Salesforce.Common.Model
                 };
 
             return hasAddressField ? addr : null; // only show address if at least one property has a value
+        }
+
+        string GetAddressPropertyValue(string addressField, ref bool hasValue)
+        {
+            var name = addressField == null ? null : FindAddressProperty(addressField);
+            var v = name == null ? null : TryGetValue<string>(name);
+            if (!string.IsNullOrEmpty(v))
+                hasValue = true;
+            return v;
         }
 
         public override void InitializeNewEntity(Guid? id = null)

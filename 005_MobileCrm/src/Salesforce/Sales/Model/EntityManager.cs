@@ -351,8 +351,8 @@ namespace MobileCrm.Salesforce.Sales.Model
             var request = new EntityManagerSaveMultipleRequest
             {
                 Callback = SaveAsyncCompletedCallback,
-                Entities = entities,
-                DeletedEntities = deletedEntities,
+                Entities = entities?.Cast<DynamicEntity>().ToList(),
+                DeletedEntities = deletedEntities?.Cast<DynamicEntity>().ToList(),
                 CompletedCallback = callback
             };
             _requests.Add(request);

@@ -18,13 +18,13 @@ namespace MobileCrm.Salesforce.Sales.Model
         public override MobileCrm.Data.IReference ParentId
         {
             get { return this.TryGetValue<MobileCrm.Data.IReference>("orderid"); }
-            set { this.TrySetValue<MobileCrm.Data.IReference>("orderid", value); }
+            set { this.TrySetValue("orderid", value); }
         }
 
         public MobileCrm.Data.IReference QuoteLineItemID
         {
             get { return this.TryGetValue<MobileCrm.Data.IReference>("quotelineitemid"); }
-            set { this.TrySetValue<MobileCrm.Data.IReference>("quotelineitemid", value); }
+            set { this.TrySetValue("quotelineitemid", value); }
         }
 
 

@@ -70,7 +70,7 @@ namespace MobileCrm.Salesforce.Sales.Model
             }
             set
             {
-                this.TrySetValue<IReference>("pricebookentryid", value);
+                this.TrySetValue("pricebookentryid", value);
             }
         }
         

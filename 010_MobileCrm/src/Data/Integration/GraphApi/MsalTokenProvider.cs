@@ -11,7 +11,14 @@ namespace MobileCrm.Data.Integration.GraphApi
         private readonly string[] _scopes;
         private readonly ExchangeAccount _account;
 
-        AllowedHostsValidator IAccessTokenProvider.AllowedHostsValidator { get; }
+        AllowedHostsValidator IAccessTokenProvider.AllowedHostsValidator { get; } = new AllowedHostsValidator();
+
+        public MsalTokenProvider(IIdentityProvider identityProvider, ExchangeAccount account, string[] scopes)
+        {
+            _identityProvider = identityProvider;
+            _account = account;
+            _scopes = scopes;
+        }
 
         /// <summary>
         /// The uri and extra context are ignored: every request gets a token for the same account

@@ -4,6 +4,8 @@ using System.IO;
 using System.Runtime.Serialization.Json;
 using System.Text;
 using System.Xml;
+using System.Net;
+using MobileCrm.Data.WebService;
 using Renvaren.Data;
 
 namespace MobileCrm.Data.Integration.OneDrive

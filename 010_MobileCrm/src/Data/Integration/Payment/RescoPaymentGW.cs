@@ -142,7 +142,7 @@ namespace MobileCrm.Data.Integration.Payment
                 var httpWebRequest = wsb.CreateRequest(gwUrl);
                 httpWebRequest.Method = "POST";
                 httpWebRequest.ContentType = "application/json; charset=utf-8";
-                httpWebRequest.Body = Encoding.UTF8.GetBytes(request);
+                httpWebRequest.SetBody(Encoding.UTF8.GetBytes(request));
 
 
                 using (var response = httpWebRequest.GetResponse())

@@ -104,7 +104,7 @@ namespace MobileCrm.Data.Logging.Usage
 
 		public static void LogSyncOperation(bool isBackgroundSync, long totalSyncTime, bool isRequestedByUser)
 		{
-			_logger.LogServiceOperation(UsageEventCategory.SyncDetails, isBackgroundSync ? "BackgroundSync" : "Sync", totalSyncTime, isRequestedByUser ? "User" : "Auto");
+			_logger.LogServiceOperation(UsageEventCategory.SyncDetails, isBackgroundSync ? UsageLoggerConstants.ActionNameBackgroundSync : UsageLoggerConstants.ActionNameForegroundSync, totalSyncTime, isRequestedByUser ? "User" : "Auto");
 		}
 	}
 }

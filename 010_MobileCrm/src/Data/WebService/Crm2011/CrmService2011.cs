@@ -499,7 +499,7 @@ namespace MobileCrm.Data.WebService.Crm2011
 
 			var close = new CrmEntity2011(closeEntity);
 			close[entityName == "salesorder" ? "salesorderid" : entityName + "id"] = new EntityReference(entityName, id);
-			if (extendedInfo != null)
+			if (extendedInfo != null && entityName == "opportunity")
 				InitializeOpportunityClose(close, extendedInfo);
 			string parameter = closeEntity == "incidentresolution" ? "IncidentResolution" : closeEntity == "orderclose" ? "OrderClose" : closeEntity == "quoteclose" ? "QuoteClose" : "OpportunityClose";
 			return new InternalRequest(message)
@@ -510,12 +510,17 @@ namespace MobileCrm.Data.WebService.Crm2011
 			};
 		}
 
-		/// <summary>Fills the close activity (e.g. opportunityclose) with the extra fields given with the state change.</summary>
+		/// <summary>
+		/// Fills the opportunity close activity with the field values (lower-case names, e.g. actualrevenue,
+		/// description) given with the state change; control entries (CloseOpportunity, ReviseQuote...) and ids stay out.
+		/// </summary>
 		public static void InitializeOpportunityClose(CrmEntity2011 close, Dictionary<string, object> extendedInfo)
 		{
 			foreach (var kv in extendedInfo)
 			{
 				object value = kv.Value;
+				if (kv.Key != kv.Key.ToLowerInvariant() || close.ContainsKey(kv.Key) || value is Guid)
+					continue;
 				if (value is decimal money)
 					value = new CrmMoney(money);
 				close[kv.Key] = value;

@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Globalization;
 using System.Linq;
 using System.Text;
-using CrmSchema;
 using Renvaren.Common;
 using MobileCrm.Data.FetchXml;
 using Attribute = MobileCrm.Data.FetchXml.Attribute;

@@ -709,7 +709,7 @@ namespace MobileCrm.Data.WebService.Salesforce
                             {
                                 // A record deleted locally and also unshared needs no further
                                 // action, so only its share-table row is removed.
-                                if (r.GetInt32(1) == (int)EntryType.Delete)
+                                if (r.GetInt32(1) == (int)Synchronization.ChangeType.Delete)
                                     delNotDeleted.Add(id2);
                                 else
                                     modNotDeleted.Add(id2);
@@ -760,7 +760,7 @@ namespace MobileCrm.Data.WebService.Salesforce
                                 // SharingLost, and the record and its share row stay. The same
                                 // conflict can then be found again on the next run.
                                 db.ExecuteNonQuery("UPDATE rs_changelog SET exkind=?, extext=? WHERE id=?",
-                                    (int)Synchronization.ConflictKind.SharingLost, "", id);
+                                    (int)Synchronization.ExceptionKind.SharingLost, "", id);
                                 apiConflictsDel++;
                             }
                             ctx.Log(msg);

@@ -10,7 +10,7 @@ namespace MobileCrm.Data.WebService.Salesforce
 {
 	public class SalesforceEntityMetadata
 	{
-		public SalesforceEntityMetadata(MetaEntity renvarenMetaEntity, string renvarenName, string salesforceName, string renvarenPrimaryKeyName, bool? isReplicateable, bool? isLayoutable)
+		public SalesforceEntityMetadata(MetaEntity renvarenMetaEntity, string renvarenName, string salesforceName, string renvarenPrimaryKeyName, bool? isReplicateable = null, bool? isLayoutable = null)
 		{
 			this.RenvarenPrimaryKeyName = renvarenPrimaryKeyName;
 			this.RenvarenName = renvarenName;
@@ -233,7 +233,7 @@ namespace MobileCrm.Data.WebService.Salesforce
 		}
 
 		public void AddProperty(string renvarenName, string salesforceName, PropertyPermission? defaultPermission, 
-			string parentCompoundPropertyName, bool isPolymorphicLookup, string sfRelationshipName,
+			string parentCompoundPropertyName, bool isPolymorphicLookup = false, string sfRelationshipName = null,
 			string controllerName = null, string[] orderedVals = null, Dictionary<string, int[]> validForDictionary = null, string salesforceType = null)
 		{
 			// The names CreationDate and LastUpdateDate are rewritten to CreatedDate and

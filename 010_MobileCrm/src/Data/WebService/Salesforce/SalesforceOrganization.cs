@@ -19,10 +19,15 @@ namespace MobileCrm.Data.WebService.Salesforce
 		{
 		}
 
-		/// <summary>The companion server is the one the application settings point at.</summary>
+		/// <summary>
+		/// The companion server of the environment the settings point at (dev, beta or production),
+		/// its test variant for sandbox connections; the same choice ExternalOrganization makes.
+		/// </summary>
 		protected override string GetXrmServerUrl(LoginInfo loginInfo)
 		{
-			return loginInfo.Url;
+			string url = loginInfo.Url ?? string.Empty;
+			bool dev = url.Contains("devserver.") || url.Contains("betaserver.");
+			return "https://" + (url.Contains("betaserver.") ? "beta-" : "") + (loginInfo.IsConnectedToSalesforceSandbox ? "salesforce-test" : "salesforce") + (dev ? ".crm-dev.example" : ".crm-prod.example");
 		}
 
 		/// <summary>"/services/data/vXX.X" (relative) or the same under the instance URL.</summary>

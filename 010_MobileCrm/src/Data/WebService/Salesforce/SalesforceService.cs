@@ -34,6 +34,7 @@ namespace MobileCrm.Data.WebService.Salesforce
 		private SyncFilter m_syncFilter;
 		private string m_accessToken;
 		private string m_userId;
+		private string m_organizationId;
 		private int m_restCalls;
 
 		public SalesforceService()
@@ -63,9 +64,13 @@ namespace MobileCrm.Data.WebService.Salesforce
 				else
 					service.LoginSoap(login.UserName, login.Password);
 
-				var userInfo = JsonFactory.ParseAsDictionary(service.ExecuteRequest(service.CreateRequestForRest(service.SalesforceUrl + "/services/oauth2/userinfo", "GET")));
-				service.m_userId = userInfo.GetValue<string>("user_id");
-				string orgId = userInfo.GetValue<string>("organization_id");
+				if (service.m_userId == null)
+				{
+					var userInfo = JsonFactory.ParseAsDictionary(service.ExecuteRequest(service.CreateRequestForRest(service.SalesforceUrl + "/services/oauth2/userinfo", "GET")));
+					service.m_userId = userInfo.GetValue<string>("user_id");
+					service.m_organizationId = userInfo.GetValue<string>("organization_id");
+				}
+				string orgId = service.m_organizationId;
 				var org = service.QueryRecords("SELECT Name FROM Organization").FirstOrDefault();
 				service.m_organization = new SalesforceOrganization(service.SalesforceUrl, orgId, org.GetValue<string>("Name") ?? orgId, Crypto.EncryptedFile.CalculateHMACSHA256);
 				settings.SalesforceOrganizationUrl = service.SalesforceUrl;
@@ -106,6 +111,8 @@ namespace MobileCrm.Data.WebService.Salesforce
 			m_accessToken = (string)result.Element(XName.Get("sessionId", SoapNs));
 			string serverUrl = (string)result.Element(XName.Get("serverUrl", SoapNs));
 			SalesforceUrl = serverUrl.Substring(0, serverUrl.IndexOf("/services", StringComparison.Ordinal));
+			m_userId = (string)result.Element(XName.Get("userId", SoapNs));
+			m_organizationId = (string)result.Descendants(XName.Get("organizationId", SoapNs)).FirstOrDefault();
 		}
 
 		/// <summary>Gets a fresh access token (and the instance URL) from the stored refresh token.</summary>
@@ -228,6 +235,8 @@ namespace MobileCrm.Data.WebService.Salesforce
 					text = reader.ReadToEnd();
 					status = HttpRequestFactory.GetResponseCode(response);
 					ResponseServerDate = response.Headers["Date"];
+					if (DateTime.TryParse(ResponseServerDate, CultureInfo.InvariantCulture, DateTimeStyles.AdjustToUniversal | DateTimeStyles.AssumeUniversal, out DateTime serverDate))
+						ServerTimeDiff = (serverDate - DateTime.UtcNow).TotalSeconds;
 				}
 			}
 			catch (HttpException ex)
@@ -333,10 +342,10 @@ namespace MobileCrm.Data.WebService.Salesforce
 			if (ctx.HasSalesforcePaging())
 				fetch.SetSalesforcePaging();
 
-			var links = FetchToSoql.LinkEntityInfo.CreateFromFetch(fetch.Entity, sfMetaEntity)
-				.Where(l => !l.LinkEntity.IsChildToParentLink(l.Parent?.SalesforceMetaEntity.RenvarenMetaEntity ?? sfMetaEntity.RenvarenMetaEntity)).ToList();
+			var links = FetchToSoql.LinkEntityInfo.CreateFromFetch(fetch.Entity, sfMetaEntity);
 			var resolver = new LinkedPropertyResolver((q, p) => ExecuteFetch(q, p, false, null), includeLookupLabels, Log);
-			string soql = FetchToSoql.Transform(fetch, IdMapper, UserId, false, includeLookupLabels && ctx.ResolveLabels, false, resolver, sfMetaEntity);
+			bool includeFiles = LinkedContentManager?.IsScanForLinkedContentDocumentsInFetchesNeeded(sfMetaEntity) == true;
+			string soql = FetchToSoql.Transform(fetch, IdMapper, UserId, includeFiles, includeLookupLabels && ctx.ResolveLabels, false, resolver, sfMetaEntity);
 
 			int count = 0;
 			var buffer = new List<ServerEntity>();
@@ -349,7 +358,8 @@ namespace MobileCrm.Data.WebService.Salesforce
 					IDictionary<string, object> linked = record;
 					foreach (var part in link.FullPathName.Split('.'))
 						linked = linked?.GetValue<IDictionary<string, object>>(part);
-					if (linked != null)
+					// A child (sub-query) link comes back as its own record list and is not flattened.
+					if (linked != null && !linked.ContainsKey("records"))
 						ReadRecord(link.SalesforceMetaEntity, linked, link.LinkEntity.Alias + ".", entity);
 				}
 				if (fetch.IsAggregate && fetch.Entity.Attributes != null)
@@ -357,7 +367,8 @@ namespace MobileCrm.Data.WebService.Salesforce
 					foreach (var attribute in fetch.Entity.Attributes.Where(a => a.IsAggregate && a.Alias != null && record.ContainsKey(a.Alias)))
 						entity[attribute.Alias] = record[attribute.Alias];
 				}
-				LinkedContentManager?.LoadContentDocumentIdsFromResults((Dictionary<string, object>)record, sfMetaEntity.RenvarenName);
+				if (includeFiles)
+					LinkedContentManager.LoadContentDocumentIdsFromResults((Dictionary<string, object>)record, sfMetaEntity.RenvarenName);
 				buffer.Add(entity);
 				if (++count >= ctx.MaxCount || buffer.Count >= ctx.PageSize)
 				{
@@ -400,14 +411,14 @@ namespace MobileCrm.Data.WebService.Salesforce
 					var related = record.GetValue<IDictionary<string, object>>(property.SalesforceNameForQueryReference ?? "");
 					string sfType = related?.GetValue<IDictionary<string, object>>("attributes")?.GetValue<string>("type");
 					string target = (sfType != null ? SalesforceMetadata.GetEntityBySalesforceName(sfType)?.RenvarenName : null) ?? (property.HasTargets ? meta.Targets[0] : null);
-					entity[name] = IdMapper.FindRenvarenId(SalesforcePropertyMetadata.NormalizeSalesforceId((string)value), target);
+					entity[name] = IdMapper.FindRenvarenId(SalesforcePropertyMetadata.NormalizeSalesforceId(Convert.ToString(value, CultureInfo.InvariantCulture)), target);
 					entity[name + "Target"] = target;
 					string labelField = property.GetLookupLabelPropertyName();
 					if (related != null && labelField != null && related.TryGetValue(labelField, out object label))
 						entity[name + "Label"] = label;
 				}
 				else if (meta.Type == CrmType.PrimaryKey)
-					entity[name] = IdMapper.FindRenvarenId(SalesforcePropertyMetadata.NormalizeSalesforceId((string)value), sfMeta.RenvarenName);
+					entity[name] = IdMapper.FindRenvarenId(SalesforcePropertyMetadata.NormalizeSalesforceId(Convert.ToString(value, CultureInfo.InvariantCulture)), sfMeta.RenvarenName);
 				else
 					entity[name] = ConvertValue(meta.Type, value);
 				if (property.RenvarenName == sfMeta.RenvarenPrimaryKeyName && property.RenvarenName != primaryKey && value is string id)
@@ -471,7 +482,7 @@ namespace MobileCrm.Data.WebService.Salesforce
 				m_xrmService.InvokeRawFetch(query, handler);
 				return;
 			}
-			string soql = FetchToSoql.Transform(fetch, IdMapper, UserId, true, false, false);
+			string soql = FetchToSoql.Transform(fetch, IdMapper, UserId, false, false, false);
 			using (var stream = new MemoryStream(Encoding.UTF8.GetBytes(ExecuteRequest(CreateRequestForRest(m_organization.GetRestQueryUrl(ApiVersion, soql, false), "GET")))))
 				handler(stream);
 		}
@@ -496,7 +507,8 @@ namespace MobileCrm.Data.WebService.Salesforce
 				{
 					string id = SalesforcePropertyMetadata.NormalizeSalesforceId(record.GetValue<string>("id"));
 					Guid local = IdMapper.FindRenvarenId(id, sfMeta.RenvarenName);
-					yield return new DeletedSObject(sfMeta.RenvarenMetaEntity, local, IdMapper.FindExternalId(local) != null, earliestDate);
+					bool hasLocalId = LocalDatabase == null || LocalDatabase.ExecuteScalar("SELECT 1 FROM [" + sfMeta.RenvarenName + "] WHERE [" + sfMeta.RenvarenMetaEntity.PrimaryKeyName + "]=?", local) != null;
+					yield return new DeletedSObject(sfMeta.RenvarenMetaEntity, local, hasLocalId, earliestDate);
 				}
 			}
 		}

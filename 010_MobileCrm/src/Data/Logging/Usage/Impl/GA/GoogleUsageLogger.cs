@@ -184,7 +184,6 @@ namespace MobileCrm.Data.Logging.Usage.Impl.GA
 				null,
 				config: config,
 				platformInfo: platformInfo,
-				isNewSession: null,
 				isInitialized: true,
 				configuredCategories: default,
 				configuredSlowConnCategories: null,
@@ -339,7 +338,7 @@ namespace MobileCrm.Data.Logging.Usage.Impl.GA
 
 			void operation(List<KeyValuePair<int, string>> cDimensions, SessionControl control)
 			{
-				_tracker.CreateEvent(category.ToString(), actionName, context.ForGA(), eventValue: duration ?? 0, control, cDimensions);
+				_tracker.CreateEvent(category.ToString(), actionName, context.ForGA(), value: duration ?? 0, control, cDimensions);
 				// A duration sends a timing hit in addition to the event; the timing uses
 				// SessionControl.None so it never starts a session itself.
 				if (duration != null)
@@ -354,8 +353,8 @@ namespace MobileCrm.Data.Logging.Usage.Impl.GA
 			// dispatch mode is enabled.
 			var forceDispatch = category == UsageEventCategory.SyncDetails && 
 			                    GetState().DispatchSettings.EnabledModes.HasFlag(DispatchModes.OnSync) &&
-			                    (actionName == ServiceOpNames.ForegroundSync || 
-			                     actionName == ServiceOpNames.BackgroundSync);
+			                    (actionName == UsageLoggerConstants.ActionNameForegroundSync || 
+			                     actionName == UsageLoggerConstants.ActionNameBackgroundSync);
 			
 			LogEvent(operation, category, forceDispatch, customDimensions, actionName);
 		}
@@ -371,7 +370,7 @@ namespace MobileCrm.Data.Logging.Usage.Impl.GA
 
 			void operation(List<KeyValuePair<int, string>> cDimensions, SessionControl control)
 			{
-				_tracker.CreateEvent(category.ToString(), featureName, context.ForGA(), eventValue: 0L, control, cDimensions);
+				_tracker.CreateEvent(category.ToString(), featureName, context.ForGA(), value: 0L, control, cDimensions);
 			}
 
 			LogEvent(operation, category, actionName: featureName, hitSpecificCustomDimensions: customDimensions);
