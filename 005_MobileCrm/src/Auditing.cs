@@ -257,17 +257,17 @@ namespace MobileCrm
 
 		private static readonly Dictionary<EntityOperation, MobileAuditEntity.EntityOperation> _EntityOppMap = new Dictionary<EntityOperation, MobileAuditEntity.EntityOperation>()
 		{
-			{ EntityOperation.Create, MobileAuditEntity.EntityOperation.Create },
-			{ EntityOperation.Update, MobileAuditEntity.EntityOperation.Update },
-			{ EntityOperation.Delete, MobileAuditEntity.EntityOperation.Delete },
+			{ EntityOperation.Created, MobileAuditEntity.EntityOperation.Create },
+			{ EntityOperation.Updated, MobileAuditEntity.EntityOperation.Update },
+			{ EntityOperation.Deleted, MobileAuditEntity.EntityOperation.Delete },
 			{ EntityOperation.Rollback, MobileAuditEntity.EntityOperation.Update }
 		};
 
 		private static readonly Dictionary<EntityOperation, ActionMask> OpperationToActionMask = new Dictionary<EntityOperation,ActionMask>()
 		{
-			{ EntityOperation.Create, ActionMask.Create },
-			{ EntityOperation.Update, ActionMask.Modify },
-			{ EntityOperation.Delete, ActionMask.Delete },
+			{ EntityOperation.Created, ActionMask.Create },
+			{ EntityOperation.Updated, ActionMask.Modify },
+			{ EntityOperation.Deleted, ActionMask.Delete },
 			{ EntityOperation.Rollback, ActionMask.Modify }
 		};
 

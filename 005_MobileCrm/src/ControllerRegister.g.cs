@@ -173,7 +173,7 @@ namespace MobileCrm
 			}
 			
 			MobileCrm.UI.FormManager.ShowQuestionnaireFormDelegate = (iRef, form, rel) => { var rForm = form as Renvaren.UI.IForm; MobileCrm.UI.Questionnaire.QuestionnairePlayerLauncher.Show(iRef, rForm, false, rel); };
-			MobileCrm.UI.FormManager.ShowGuideFormDelegate = (iRef, form, relationship) => { var rForm = form as Renvaren.UI.IForm; MobileCrm.UI.Guides.GuideForm.Show(iRef, rForm, relationship, false); };
+			MobileCrm.UI.FormManager.ShowGuideFormDelegate = (iRef, form, relationship) => { var rForm = form as Renvaren.UI.IForm; MobileCrm.UI.Guides.GuideForm.Show(iRef, rForm, false); };
 		}
 
 		private static string[] DefaultHomeFormItems = new string[]

@@ -102,7 +102,7 @@ namespace MobileCrm
 
             switch (e.Operation)
             {
-                case EntityOperation.Add:
+                case EntityOperation.Created:
                     var cacheWriter = new ContactCacheManager();
                     MetaEntity metaEntity = Metadata.TryGetEntity(e.EntityName);
                     // Fetches just the added record by its primary key and appends it to the cache
@@ -120,8 +120,8 @@ namespace MobileCrm
 
                 // Changes and deletions trigger a full asynchronous rebuild, because the cache can
                 // only be appended to here.
-                case EntityOperation.Modify:
-                case EntityOperation.Delete:
+                case EntityOperation.Updated:
+                case EntityOperation.Deleted:
                     ExportContacts ();
                     break;
 
@@ -155,8 +155,8 @@ namespace MobileCrm
 					return;
 				switch (e.Operation)
 				{
-				case EntityOperation.Add:
-				case EntityOperation.Modify:
+				case EntityOperation.Created:
+				case EntityOperation.Updated:
 					MetaEntity metaEntity = Metadata.TryGetEntity(e.EntityName);
 					string fetchXml = "<fetch><entity name='" + e.EntityName + "'><filter>" + "<condition attribute='" + metaEntity.PrimaryKeyName + "' operator='eq' value='" + e.Entity.Id.ToString() + "'/>" + "</filter></entity></fetch>";
 					Console.WriteLine ("fetch: " + fetchXml);
@@ -170,7 +170,7 @@ namespace MobileCrm
 					}
 					
 					break;
-				case EntityOperation.Delete:
+				case EntityOperation.Deleted:
 					string indexItem = e.EntityName + ";" + e.Entity.Id.ToString();
 					Remove (deviceIndex, new string[] { indexItem });
 					break;

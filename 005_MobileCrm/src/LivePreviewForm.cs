@@ -45,7 +45,7 @@ namespace MobileCrm
 
         protected override void Initialize()
         {
-            IDetailView view = m_form.CreateView<IDetailView>(null, null);
+            IDetailView view = (IDetailView)m_form.CreateView(typeof(IDetailView), null, null);
             view.ShowSeparators = false;
             view.SetRedraw(false);
 

@@ -345,7 +345,7 @@ namespace MobileCrm.Data
 		}
 	}
 
-	public class EventLogger {
+	public partial class EventLogger {
 		
 		/// <summary>
 		/// Unsent sessions file: an Int32 count, then per session an Int32 byte length and its
@@ -546,6 +546,7 @@ namespace MobileCrm.Data
 				string name = args.EntityName;
 				EntityOperation op = args.Operation;
 				string msg = "Entity." + op.ToString() + "." + name; 
+				Capture(Category.Entity, msg);
 				int ts = Environment.TickCount - m_sessionStartTicks;
 				LogUIEvent(ts, msg);
 			}
@@ -563,6 +564,7 @@ namespace MobileCrm.Data
 		}
 
 		public void LogFormEvent(string msg) {
+			Capture(Category.Form, msg);
 			if ((m_flags & PerfLogFlags.UIEvents) != 0)
 			{
 				lock (this)
@@ -608,6 +610,7 @@ namespace MobileCrm.Data
 
 		public void LogFeature(string featureName)
 		{
+			Capture(Category.Feature, featureName);
 			lock (this)
 			{
 				if ((m_flags & PerfLogFlags.Features) != 0 && m_features.IndexOf(featureName) < 0 && m_sentFeatures.IndexOf(featureName) < 0)
@@ -620,6 +623,7 @@ namespace MobileCrm.Data
 
 		public void LogSyncEvent(SyncStatus evt)
 		{
+			if (IsOpened) Capture(Category.Sync, evt.Serialize(m_sessionStartTicks));
 			OnConfigChanged();
 			lock (this)
 			{

@@ -647,7 +647,7 @@ namespace MobileCrm
 		{
 			// The Serialized* pair exists so XmlSerializer can round-trip the IReference, which is
 			// marked XmlIgnore.
-			get { return this.CustomerId.ToText(); }
+			get { return Data.ReferenceExtensions.ToText(this.CustomerId); }
 			set { this.CustomerId = Data.Reference.ParseText(value); }
 		}
 
@@ -656,7 +656,7 @@ namespace MobileCrm
 
 		public string SerializedCustomerUserId
 		{
-			get { return this.CustomerUserId.ToText(); }
+			get { return Data.ReferenceExtensions.ToText(this.CustomerUserId); }
 			set { this.CustomerUserId = Data.Reference.ParseText(value); }
 		}
 

@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Text;
 using System.Xml.Serialization;
 using Newtonsoft.Json.Linq;
@@ -33,7 +34,14 @@ namespace MobileCrm
 			return (OAuthToken)MemberwiseClone();
 		}
 
-		/// <summary>Takes the user name from the ID token's claims (preferred_username, upn, email, unique_name or sub).</summary>
+		/// <summary>The other names the ID token gives the same user (e.g. upn or email beside preferred_username).</summary>
+		[XmlIgnore]
+		public List<string> AlternateUserNames { get; set; }
+
+		/// <summary>
+		/// Takes the user name from the ID token's claims (preferred_username, upn, email, unique_name or sub, the
+		/// first present); the other present ones become AlternateUserNames.
+		/// </summary>
 		public void DefineUserUniqueName()
 		{
 			if (string.IsNullOrEmpty(IdToken))
@@ -44,15 +52,17 @@ namespace MobileCrm
 			string payload = parts[1].Replace('-', '+').Replace('_', '/');
 			payload = payload.PadRight(payload.Length + (4 - payload.Length % 4) % 4, '=');
 			var claims = JObject.Parse(Encoding.UTF8.GetString(Convert.FromBase64String(payload)));
+			var names = new List<string>();
 			foreach (var name in new[] { "preferred_username", "upn", "email", "unique_name", "sub" })
 			{
 				var value = (string)claims[name];
-				if (!string.IsNullOrEmpty(value))
-				{
-					UserName = value;
-					return;
-				}
+				if (!string.IsNullOrEmpty(value) && !names.Contains(value))
+					names.Add(value);
 			}
+			if (names.Count == 0)
+				return;
+			UserName = names[0];
+			AlternateUserNames = names.GetRange(1, names.Count - 1);
 		}
 	}
 }

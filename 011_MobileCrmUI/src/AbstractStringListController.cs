@@ -80,6 +80,7 @@ namespace MobileCrm.UI
         const string TemplateConfig = "V1\r\nT;;320;48;320;48\r\nS;Label;0;primary_vert_center;4;4;310;40;13\r\n";
         const string MultiTemplateConfig = "V1\r\nT;;320;48;320;48\r\nI;SelectedImage;0;ImageCellStyle;0;0;32;48;5\r\nS;Label;0;primary_vert_center;48;4;260;40;13\r\n";
         private CrmDisplayFormat m_format;
+        public CrmDisplayFormat DisplayFormat => m_format;
 
         protected bool IsMultiSelect { get { return m_format == CrmDisplayFormat.MultiSelect || m_format == CrmDisplayFormat.MultiSelectWithFreeInput; } }
         bool IsFreeInput { get { return m_format == CrmDisplayFormat.SingleSelectWithFreeInput || m_format == CrmDisplayFormat.MultiSelectWithFreeInput; } }

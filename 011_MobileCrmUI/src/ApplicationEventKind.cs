@@ -9,5 +9,11 @@ namespace MobileCrm.UI
 		BackgroundSyncStarted,
 		BackgroundSyncCompleted,
 		EntityModified,
+		Changed,
+		Close,
+		ReloadPOList,
+		DbSaved,
+		/// <summary>Arguments is the HotReloadEventArgs of the pushed configuration file.</summary>
+		ConfigurationChanged,
 	}
 }

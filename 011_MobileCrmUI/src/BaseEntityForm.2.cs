@@ -292,6 +292,16 @@ namespace MobileCrm.UI
 			return false;
 		}
 
+		/// <summary>
+		/// The extras line is empty or an XML "extra" element; its "iconname" child names the tab icon.
+		/// </summary>
+		protected static string ParseIconNameFromExtras(string extras)
+		{
+			if (string.IsNullOrEmpty(extras) || extras[0] != '<')
+				return null;
+			return System.Xml.Linq.XElement.Parse(extras).Element("iconname")?.Value;
+		}
+
 		/// <exclude/>
 		protected virtual void InitializeFlexiConfig(ref string line, TextReader reader)
 		{

@@ -242,34 +242,44 @@ namespace MobileCrm.UI
 
             if (!string.IsNullOrEmpty(configuration))
             {
-                string initialView = null;
-                var entAllowedViews = new Dictionary<string, string>();
-                // Pairs are split on ':' and '.', for example "account.Active:@account.Mine" gives
-                // [account, Active, @account, Mine]. A trailing unpaired token is ignored. Views
-                // of other entities are dropped. A '@' before the view marks it as the initial
-                // view. If several are marked, the last one wins.
-                string[] parts = configuration.Split(new[] { ':', '.' });
-                for (int i = 0; i < parts.Length - 1; i += 2)
-                {
-                    string entName = parts[i];
-                    if (entName[0] == '@')
-                        entName = entName.Substring(1);
-                    string viewName = parts[i + 1];
-                    if (String.Compare(entName, defEntity, StringComparison.OrdinalIgnoreCase) == 0 && !string.IsNullOrEmpty(viewName))
-                    {
-                        if (viewName[0] == '@')
-                        {
-                            viewName = viewName.Substring(1);
-                            initialView = viewName;
-                        }
-                        // Dictionary keys give the allowed set. Duplicate views collapse into one
-                        // entry.
-                        entAllowedViews[viewName] = null; // name won't be used, we'll use names stored in settings
-                    } 
-                }
-                AllowedViews = entAllowedViews;
+                string initialView;
+                AllowedViews = ParseViews(configuration, defEntity, out initialView);
                 InitialView = initialView;
             }
+        }
+
+        /// <summary>
+        /// The views of entityName in a view list, keyed by view name; initialView gets the view
+        /// marked with '@'.
+        /// </summary>
+        public static Dictionary<string, string> ParseViews(string configuration, string entityName, out string initialView)
+        {
+            initialView = null;
+            var entAllowedViews = new Dictionary<string, string>();
+            // Pairs are split on ':' and '.', for example "account.Active:@account.Mine" gives
+            // [account, Active, @account, Mine]. A trailing unpaired token is ignored. Views
+            // of other entities are dropped. A '@' before the view marks it as the initial
+            // view. If several are marked, the last one wins.
+            string[] parts = configuration.Split(new[] { ':', '.' });
+            for (int i = 0; i < parts.Length - 1; i += 2)
+            {
+                string entName = parts[i];
+                if (entName[0] == '@')
+                    entName = entName.Substring(1);
+                string viewName = parts[i + 1];
+                if (String.Compare(entName, entityName, StringComparison.OrdinalIgnoreCase) == 0 && !string.IsNullOrEmpty(viewName))
+                {
+                    if (viewName[0] == '@')
+                    {
+                        viewName = viewName.Substring(1);
+                        initialView = viewName;
+                    }
+                    // Dictionary keys give the allowed set. Duplicate views collapse into one
+                    // entry.
+                    entAllowedViews[viewName] = null; // name won't be used, we'll use names stored in settings
+                } 
+            }
+            return entAllowedViews;
         }
 
         /// <summary>
@@ -1124,7 +1134,7 @@ namespace MobileCrm.UI
                 var source = ((IListView)ListView).DataSource as DelayLoadedBindingList;
                 if(source != null)
                 {
-                    if (args.Operation == EntityOperation.Delete)
+                    if (args.Operation == EntityOperation.Deleted)
                         RemoveRecordFromView(source, changed);
                     else
                         Refresh(changed);
@@ -1365,7 +1375,7 @@ namespace MobileCrm.UI
             {
                 try
                 {
-                    DynamicEntity.SetReference(entity, Relationship);
+                    using (var service = new MobileCrm.Data.Offline.DatabaseService()) new SetRelationshipRequest { Entity = entity, Relationship = Relationship }.Execute(service);
                 }
                 catch (Exception ex)
                 {
@@ -1472,6 +1482,14 @@ namespace MobileCrm.UI
         }
 
         protected virtual void LoadTemplateAndQuery() { }
+
+        /// <summary>
+        /// Path of one view's file in the hot reload cache: the entity's folder, then the view name.
+        /// </summary>
+        protected static string MakeHotReloadConfigPath(string entityName, string viewName)
+        {
+            return entityName + "\\" + viewName + ".txt";
+        }
         public object LoadDataSource()
         {
             LoadTemplateAndQuery();

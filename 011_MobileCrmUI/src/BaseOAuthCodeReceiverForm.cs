@@ -13,6 +13,8 @@ namespace MobileCrm.UI
 		public OAuthToken Token { get; protected set; }
 		public string UserName { get; protected set; }
 		public Func<string, IDisposable> ShowWait { get; set; }
+		/// <summary>The state value sent with the authorization request.</summary>
+		public string AuthenticationStateToken { get; protected set; }
 
 		/// <summary>
 		/// The redirect URL must match the one embedded in the authorization URL. RedirectUrl
@@ -96,8 +98,58 @@ namespace MobileCrm.UI
 			completed(null);
 		}
 
+		/// <summary>
+		/// Tells whether a launch query (the part after '?' of the app's own URL) carries an OAuth
+		/// response: an authorization code or an error.
+		/// </summary>
+		public static bool IsResponseUriQuery(string query)
+		{
+			return query != null && (query.StartsWith("code=", StringComparison.Ordinal) || query.Contains("&code=")
+				|| query.StartsWith("error=", StringComparison.Ordinal) || query.Contains("&error="));
+		}
+
+		/// <summary>
+		/// Handles the response that came back to the app's own URL (RedirectUrl) as a launch query.
+		/// </summary>
+		public void HandleResponseUrlQuery(string query, Action<string> completed)
+		{
+			HandleResponseUrl(m_redirectUrl + "?" + query, completed);
+		}
+
 		protected virtual void ResolveTokenFromService(string code)
 		{ }
+
+		/// <summary>
+		/// Trades the code for the token on a worker thread while the wait indicator shows, then
+		/// completes with the service's code, else the code itself; a failure is kept in Error and
+		/// completes with null. completed runs on the UI thread.
+		/// </summary>
+		void ResolveToken(string code, Action<string> completed)
+		{
+			var wait = ShowWait != null ? ShowWait(Localization.Get("Msg.Loading")) : null;
+			ThreadPool.QueueUserWorkItem(_ =>
+			{
+				string result;
+				try
+				{
+					ResolveTokenFromService(code);
+					result = Code == null ? code : null;
+				}
+				catch (Exception ex)
+				{
+					Error = ex.Message;
+					result = null;
+				}
+				m_form.InvokeOnUIThread(r =>
+				{
+					if (wait != null)
+						wait.Dispose();
+					// A service that already closed the form with its own code is not closed again.
+					if (Code == null || !completed.Equals((Action<string>)SetCodeAndClose))
+						completed(Code ?? (string)r);
+				}, result);
+			});
+		}
 	}
 
 	public class DynamicsAuthorizationForm : BaseOAuthCodeReceiverForm
@@ -295,7 +347,7 @@ namespace MobileCrm.UI
 		{
 			using (var service = new Data.Integration.OneDrive.OneDriveService())
 			{
-				service.AccessToken = service.GetAccessToken(code, "YOUR_ONEDRIVE_CLIENT_ID", "YOUR_ONEDRIVE_CLIENT_SECRET", "https://login.live.com/oauth20_desktop.srf");
+				service.AccessToken = service.GetAccessToken(code);
 				var name = service.GetUserName();
 				if (string.IsNullOrEmpty(name))
 					throw new Exception("Cannot query user info");

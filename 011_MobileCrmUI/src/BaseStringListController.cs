@@ -49,6 +49,12 @@ namespace MobileCrm.UI
             _getOptionsDelegate = getOptionsDelegate;
         }
 
+        public LateBindStringListController(IDetailView detailView, IDetailItemInlineLink item, CrmDisplayFormat displayFormat, Func<KeyValuePair<string, string>[]> getOptionsDelegate, bool sortDataSource)
+            : this(detailView, item, displayFormat, getOptionsDelegate)
+        {
+            SortDataSource = sortDataSource;
+        }
+
         protected override KeyValuePair<string, string>[] GetOptions()
         {
             return _getOptionsDelegate();

@@ -6,6 +6,9 @@ namespace MobileCrm.UI
 	public enum ChatUpdateType
 	{
 		NewPost,
-		UserInfo
+		UserInfo,
+		ChannelChangeRequested,
+		Message = NewPost,
+		UserMessage = NewPost
 	}
 }

@@ -76,7 +76,7 @@ namespace MobileCrm.UI
         public static string ForcedChannel { get; set; }
         public static Guid? OpenedChannel { get; set; }
 
-        public static void Update(ChatUpdateType type, string channel = null, int nMessages = 1)
+        public static bool Update(ChatUpdateType type, string channel = null, int nMessages = 1)
         {
             var handler = ChatUpdate;
             if (handler != null)
@@ -93,6 +93,7 @@ namespace MobileCrm.UI
                 UnreadMessageCount += nMessages;
                 ChatConfig.PushUnreadMessage(nMessages);
             }
+            return handler != null;
         }
 
         public static int UnreadMessageCount

@@ -86,7 +86,7 @@ namespace MobileCrm.UI
 				// The CRM email form is used only when the email entity is enabled and outgoing
 				// mail is not forced to the native client. Otherwise the platform handles the
 				// address directly below.
-				if (action == PlatformAction.Email && ((entity != null || !string.IsNullOrEmpty(address)) && Metadata.IsEntityEnabled(EmailModel.Schema.EntityName) && Configuration.Instance.Settings.OutgoingEmailMethod != OutgoingEmailMethodType.NativeClient))
+				if (action == PlatformAction.Email && ((entity != null || !string.IsNullOrEmpty(address)) && Metadata.IsEntityEnabled(EmailModel.Schema.EntityName) && Configuration.Instance.Settings.OutgoingEmailMethod != OutgoingEmailMethodType.Native))
 				{
 					Dictionary<string, object> data = new Dictionary<string, object>();
 
@@ -198,7 +198,7 @@ namespace MobileCrm.UI
 				subj = entityList[0].PrimaryName;
 			}
 
-			if (Metadata.IsEntityEnabled("email") && Configuration.Instance.Settings.OutgoingEmailMethod != OutgoingEmailMethodType.NativeClient)
+			if (Metadata.IsEntityEnabled("email") && Configuration.Instance.Settings.OutgoingEmailMethod != OutgoingEmailMethodType.Native)
 			{
 				var data = new Dictionary<string, object>();
 				data["subject"] = subj;
@@ -262,7 +262,7 @@ namespace MobileCrm.UI
 				// The native path is taken when it is forced, or when the method is Default and
 				// CRM email is off. The same rule selects the branch in SendEmailAttachments, so
 				// this property reports whether that branch can actually send.
-				if (settings.OutgoingEmailMethod == OutgoingEmailMethodType.NativeClient || (settings.OutgoingEmailMethod == OutgoingEmailMethodType.Default && !settings.UseCrmEmail))
+				if (settings.OutgoingEmailMethod == OutgoingEmailMethodType.Native || (settings.OutgoingEmailMethod == OutgoingEmailMethodType.None && !settings.UseCrmEmail))
 				{
 					return Platform.GetService<IEmailService>() != null;
 				}
@@ -275,7 +275,7 @@ namespace MobileCrm.UI
 		public static void SendEmailAttachments(IList files, Relationship relationship = null, IForm formOwner = null, string subject = null, string body = null, string address = null, IReference entity = null)
 		{
 			LoginInfo settings = Configuration.Instance.Settings;
-			if (settings.OutgoingEmailMethod == OutgoingEmailMethodType.NativeClient || (settings.OutgoingEmailMethod == OutgoingEmailMethodType.Default && !settings.UseCrmEmail))
+			if (settings.OutgoingEmailMethod == OutgoingEmailMethodType.Native || (settings.OutgoingEmailMethod == OutgoingEmailMethodType.None && !settings.UseCrmEmail))
 			{
 				List<EmailAttachment> attachments = null;
 				if (files != null)
@@ -617,8 +617,14 @@ namespace MobileCrm.UI
         private Action<FormCommand> m_executeCommand;
         private IForm m_form;
 
-        public FormCommandAdapter(IForm form, Action<FormCommand> executeCommand, FormCommand[] commands)
+        private string m_name;
+
+        /// <summary>
+        /// name is the command's name (and "Cmd." + name its label) while it holds several commands.
+        /// </summary>
+        public FormCommandAdapter(IForm form, Action<FormCommand> executeCommand, FormCommand[] commands, string name = "Action")
         {
+            m_name = name;
             m_form = form;
             m_executeCommand = executeCommand;
             Commands = commands;
@@ -644,7 +650,7 @@ namespace MobileCrm.UI
             {
                 if (Commands == null || Commands.Length != 1)
                 {
-                    return "Action";
+                    return m_name;
                 }
                 else
                 {
@@ -679,7 +685,7 @@ namespace MobileCrm.UI
             {
                 if (Commands == null || Commands.Length != 1)
                 {
-                    return Localization.Get("Cmd.Action");
+                    return Localization.Get("Cmd." + m_name);
                 }
                 else
                 {

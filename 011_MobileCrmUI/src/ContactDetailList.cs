@@ -50,7 +50,7 @@ namespace MobileCrm.UI
             if (kind == ContactDetailKind.Customer && (Entity == null || !ControllerFactory.Instance.HasEditor(Entity.EntityName)))
                 return false;
             return (kind != ContactDetailKind.Call && kind != ContactDetailKind.Sms ||
-                    (Platform.Instance.Capabilities & PlatformCapabilities.Telephony) != 0);
+                    (Platform.Instance.Capabilities & DeviceCapability.MakePhoneCalls) != 0);
         }
 
         private void ExecuteItem(ContactDetailKind kind, string value)

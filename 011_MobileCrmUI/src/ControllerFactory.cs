@@ -293,6 +293,11 @@ namespace MobileCrm.UI
 		/// <param name="entityName">Name of entity</param>
 		/// <param name="kind">List/Form/Detail/Chart</param>
 		/// <returns>True if controller for entity exists</returns>
+		public bool HasController(string entityName, FormMode kind)
+		{
+			return HasController(entityName, (int)kind);
+		}
+
 		public bool HasController(string entityName, int kind)
 		{
 			// Flexi forms disable every detail registration, whatever was registered.
@@ -439,6 +444,7 @@ namespace MobileCrm.UI
 		public DetailViewItemStyle LoginButtonStyleSecondary { get { return NamedStyle("LoginButtonStyleSecondary"); } }
 		public DetailViewItemStyle LoginButtonStyleTertiary { get { return NamedStyle("LoginButtonStyleTertiary"); } }
 		public DetailViewItemStyle LoginGenericStyle { get { return NamedStyle("LoginGenericStyle"); } }
+		public DetailViewItemStyle LoginSegmentedButtonStyle { get { return NamedStyle("LoginSegmentedButtonStyle"); } }
 		public DetailViewItemStyle LoginNoLabelStyle { get { return NamedStyle("LoginNoLabelStyle", NoLabelDetailItemStyle); } }
 		public DetailViewItemStyle LoginSwitchStyle { get { return NamedStyle("LoginSwitchStyle"); } }
 		public DetailViewItemStyle LoginTextStyle { get { return NamedStyle("LoginTextStyle"); } }

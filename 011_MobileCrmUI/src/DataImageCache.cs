@@ -198,6 +198,19 @@ namespace MobileCrm.UI
 			return loadItem.ImageData ?? loadItem.DefaultImage;
 		}
 
+		const int RawSize = -1;
+
+		/// <summary>
+		/// Like LoadImage, but the image is not decoded: returns the raw bytes once loaded, else the
+		/// default image. OnImageLoaded later reports the item with its ImageRawData.
+		/// </summary>
+		public object LoadImageRaw(DynamicEntity entity, string imageQuery)
+		{
+			var image = LoadImage(entity, imageQuery, RawSize, RawSize);
+			var item = m_cache.Find(i => i.ImageQuery == imageQuery && i.Width == RawSize && i.EntityId == entity.Id);
+			return (object)item?.ImageRawData ?? image;
+		}
+
 		private void ClearCache(int from)
 		{
 			for (int i = from; i < m_cache.Count; i++)
@@ -460,7 +473,7 @@ namespace MobileCrm.UI
 								byte[] data = request.ImageRawData;
 								if (data == null && request.Loader != null)
 									data = request.ImageRawData = request.Loader.Load(entity);
-								if (data != null && !request.Canceled)
+								if (data != null && !request.Canceled && request.Width != RawSize)
 								{
 									request.ImageData = Platform.LoadImage(data, request.Width, request.Height);
 									request.DisposeImageData = Renvaren.UI.Platform.DisposeImage;
@@ -763,7 +776,7 @@ namespace MobileCrm.UI
 			List<WeakReference> m_entityRef;
 			public Guid EntityId;
 
-			public byte[] ImageRawData;
+			public byte[] ImageRawData { get; set; }
 			public Action<object> DisposeImageData;
 			public bool IsLoaded;
 			public bool IsLoading;

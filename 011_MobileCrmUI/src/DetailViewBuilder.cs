@@ -470,7 +470,7 @@ namespace MobileCrm.UI
 							type = metaProperty.NativeType;
 							isNullable = metaProperty.IsNullable;
 							// The field is editable when the attribute allows create or update.
-							isRequired = ((metaProperty.Permission & (PermissionType.Create | PermissionType.Update)) != 0);
+							isRequired = ((metaProperty.Permission & (PropertyPermission.Create | PropertyPermission.Update)) != 0);
 						}
 					}
 					// Fields that resolve to neither a property, an attribute nor a label id are
@@ -512,7 +512,7 @@ namespace MobileCrm.UI
 							// Without metadata there are no target entities, so every readable
 							// entity that is not an activity or network entity is allowed.
 							itemReferenceLink.Targets = (from e in Metadata.Entities.Values
-							where e.CanRead() && (e.Attributes & (EntityAttributeType.Activity | EntityAttributeType.Network)) == 0
+							where e.CanRead() && (e.Attributes & (Renvaren.Common.EntityAttributes.IsActivity | Renvaren.Common.EntityAttributes.IsIntersect)) == 0
 							select e.Name).ToArray();
 						}
 					}

@@ -133,7 +133,7 @@ namespace MobileCrm.UI
             // Only changes to the record shown here matter; other entities' events are ignored.
             if (Entity != null && Entity.Equals(reference))
             {
-                if (args.Operation == EntityOperation.Delete)
+                if (args.Operation == EntityOperation.Deleted)
                 {
                     // The close is marshalled to the UI thread because application events can
                     // arrive on another thread.

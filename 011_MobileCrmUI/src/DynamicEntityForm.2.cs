@@ -429,7 +429,7 @@ namespace MobileCrm.UI
                 ProcessController.IsDirty = true;
 		}
 
-        private void ReloadFormIfNameChangedAsync(string formName, Dictionary<string, object> options)
+        protected void ReloadFormIfNameChangedAsync(string formName, Dictionary<string, object> options)
         {
             // The form is reopened only when the requested configuration path differs from the
             // current one. This prevents reloading the same form again and again.
@@ -841,7 +841,7 @@ namespace MobileCrm.UI
 			}
 			else if (commandName == CmdPrintReport)
 			{
-				ReportForm.RunReport(this.EntityInstance, this.Form);
+				ReportController.RunReport(this.EntityInstance, this.Form);
 			}
 			else if (commandName == CmdRunMobileReport)
 			{
@@ -1098,7 +1098,7 @@ namespace MobileCrm.UI
             {
                 // These are static settings, so they apply to every DuplicateRulesValidator.
                 // Offline records are checked against the server only when the option is Require.
-                DuplicateRulesValidator.ValidateAgainstServer = entity.IsOnline || opts == DuplicateDetectionOptions.Require;
+                DuplicateRulesValidator.ValidateAgainstServer = entity.IsOnline || opts == DuplicateDetectionOptions.AlwaysOnline;
                 DuplicateRulesValidator.UseServerRules = entity.IsOnline;
                 var detector = new DuplicateRulesValidator();
                 detector.Execute(entity, ok =>
@@ -1196,7 +1196,7 @@ namespace MobileCrm.UI
 			{
 			    // A record newly created from a many-to-many relationship also needs the intersect
 			    // link to its target. Post-save handling runs only after that request returns.
-			    if (request.Operation == EntityOperation.Create
+			    if (request.Operation == EntityOperation.Created
 			        && Relationship != null && !string.IsNullOrEmpty(Relationship.IntersectEntity))
 			    {
 			        var addRequest = new UpdateManyToManyReferenceRequest
@@ -1494,8 +1494,8 @@ namespace MobileCrm.UI
         private void OnSaveCommandCompleted(bool wasNew)
         {
             var action = Configuration.Instance.Settings.AfterSaveReload;
-            if (action == AfterSaveReload.ReloadForm ||
-                (wasNew && action == AfterSaveReload.ReloadFormIfNew))
+            if (action == AfterSaveReload.Always ||
+                (wasNew && action == AfterSaveReload.New))
             {
                 this.ReloadForm();
             }

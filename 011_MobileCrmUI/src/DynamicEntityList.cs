@@ -121,7 +121,7 @@ namespace MobileCrm.UI
       // Views written before version 3 are loaded with formatted values forced on.
       m_forceFormattedValues = version < 3;
 
-      m_applySyncFilter = (kind & (int)ListProperties.ApplySyncFilter) != 0;
+      m_applySyncFilter = (kind & (int)ViewOptions.UseSyncFilter) != 0;
       this.RowTemplates = new List<ListTemplateManager.RowInfo>();
       // The row templates always follow the fetch line, whatever the version.
       ListTemplateManager.Deserialize(this.RowTemplates, reader, false);
@@ -145,16 +145,16 @@ namespace MobileCrm.UI
 
       // A header is generated when it is forced on, or in automatic mode when the first row has
       // width alternatives.
-      if (autoHeader != AutoListHeader.Off && list2.Count > 0)
+      if (autoHeader != AutoListHeader.Never && list2.Count > 0)
       {
-        if (autoHeader == AutoListHeader.On || list2[0].Next > 0)
+        if (autoHeader == AutoListHeader.Always || list2[0].Next > 0)
         {
           m_listHeader = new HeaderContext();
           // Template indexes count a normal and a selected variant per row, so the header row
           // added next is addressed at twice its row index.
           m_listHeader.TemplateIndex = list2.Count * 2;
           ListTemplateManager.RowInfo headerSource;
-          if (autoHeader == AutoListHeader.OnFillWidth)
+          if (autoHeader == AutoListHeader.Wide)
           {
             headerSource = new ListTemplateManager.RowInfo()
             {
@@ -508,7 +508,7 @@ namespace MobileCrm.UI
         fetch.Entity.Filter = filter;
       }
       var rep = new DynamicRepository(fetch, null, false);
-      var request = rep.LoadSingle(this.IsOnline, (entity, error) =>
+      var request = rep.LoadSingle(this.IsOnline, fetch, (entity, error) =>
       {
         if (entity != null && m_listFooter != null && m_listFooter.Id == workIndex)
         { // request is not obsolete
@@ -1620,7 +1620,7 @@ namespace MobileCrm.UI
     /// </summary>
     /// <param name="view">List view instance.</param>
     /// <returns>Repository for the list query.</returns>
-    protected DynamicRepository LoadRepository(IFilterListView view)
+    public DynamicRepository LoadRepository(IFilterListView view)
     {
       string filterText = view != null ? view.FilterText : null;
       // "⚡" means a chart filter is active; any other text clears it.
@@ -1722,7 +1722,7 @@ namespace MobileCrm.UI
 
     public static void ApplySyncFilter(Fetch fetch)
     {
-      Fetch syncFilter = new SyncFilter(Configuration.Instance, "SyncFilter.xml").GetFilter(fetch.Entity.Name);
+      Fetch syncFilter = new SyncFilter(Configuration.Instance).GetFilter(fetch.Entity.Name);
       // The sync filter is merged only when it has conditions or links.
       if (!syncFilter.Entity.Filter.IsEmpty || syncFilter.Entity.Links != null)
         fetch.MergeFilter(syncFilter);
@@ -2355,7 +2355,7 @@ namespace MobileCrm.UI
       if (string.IsNullOrEmpty(propertyName))
         return false;
       MetaProperty mp = meta[propertyName];
-      return mp != null && (mp.Permission & Permission.Write) != 0;
+      return mp != null && (mp.Permission & (PropertyPermission.Create | PropertyPermission.Update)) != 0;
     }
 
     protected override void CreateNewEntity(string entityName, Relationship relationship, Dictionary<string, object> options)
@@ -2387,7 +2387,7 @@ namespace MobileCrm.UI
         OnListEntityModified((TDynamicEntity)newEntity);
         MetaEntity meta = newEntity.Meta;
         if (!string.IsNullOrEmpty(meta.PrimaryFieldName))
-          StartListEditByName(0, meta.PrimaryFieldName, (int)RowEditFlags.Focus);
+          StartListEditByName(0, meta.PrimaryFieldName, (int)ListCellKind.Editable);
       }
     }
 

@@ -957,7 +957,7 @@ namespace MobileCrm.UI
                 OnlineRepository.AddRequest(new SaveMultipleRequest
                     {
                         WaitWindow = ListView.Form.ShowLocalizedWait("Msg.Saving"),
-                        Entities = m_editableEntities,
+                        Entities = m_editableEntities.Cast<DynamicEntity>().ToList(),
                         ContinueWith = continueWith,
                         Callback = x =>
                             {

@@ -433,7 +433,7 @@ namespace MobileCrm.UI
 			if (PairedList != null && PairedList.RowTemplates != null && PairedList.RowTemplates.Count > 0)
 			{
 				StringBuilder sb = new StringBuilder();
-				int index = PairedList.SelectTemplateWorkflow(View, entity, false) / 2;
+				int index = PairedList.SelectTemplateWorkflow(View, entity, false, null) / 2;
 
 				ListTemplateManager.RowInfo rowInfo = PairedList.RowTemplates[index];
 				List<ListTemplateManager.CellInfo> cells = new List<ListTemplateManager.CellInfo>(rowInfo.CellTemplates);

@@ -339,7 +339,7 @@ namespace MobileCrm.UI
 							break;
 
 						case LaunchAction.LaunchJavascript:
-							ctrl.InvokeGlobalIFrameMethod("handleLaunch", _parameters);
+							ctrl.InvokeGlobalIFrameMethod("handleLaunch", _parameters, null);
 							break;
 
 						case LaunchAction.HandleBusinessCard:

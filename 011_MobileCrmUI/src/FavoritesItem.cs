@@ -380,7 +380,7 @@ namespace MobileCrm.UI
 			var li = config.Settings;
 			// The file name is tied to organization and user: SHA-1 gives 20 bytes, which Base64
 			// turns into 28 characters, so names are "Fav_" plus 28 characters.
-			string userIdentity = Convert.ToBase64String(Configuration.SHA1ComputeHash(System.Text.Encoding.UTF8.GetBytes(li.OrganizationId + li.SystemUserId)));
+			string userIdentity = Convert.ToBase64String(Configuration.SHA1ComputeHash(System.Text.Encoding.UTF8.GetBytes(li.OrganizationId.ToString() + li.SystemUserId)));
 
 			return "Fav_" + userIdentity;
 		}

@@ -227,7 +227,7 @@ namespace MobileCrm.UI {
 				fetch.Entity.Filter = flt;
 			}
 
-			IDisposable request = new DynamicRepository(fetch, null).LoadSingle(isOnline, (DynamicEntity entity, Exception ex) => {
+			IDisposable request = new DynamicRepository(fetch, null).LoadSingle(isOnline, fetch, (DynamicEntity entity, Exception ex) => {
 				if (entity != null && this.Id == footerId) {
 					// Selection queries never overwrite Total. Selected comes from the selection
 					// size instead.

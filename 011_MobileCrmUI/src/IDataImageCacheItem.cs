@@ -12,5 +12,6 @@ namespace MobileCrm.UI
 		int Width { get; }
 		int Height { get; }
 		object ImageData { get; }
+		byte[] ImageRawData { get; }
 	}
 }

@@ -21,7 +21,10 @@ namespace MobileCrm.UI
 		bool ParseViews(List<KeyValuePair<string, object>> views, ViewMode listMode, out object initialView);
 		bool ParseViews<T>(T context, ParseViewHandler<T> consumer);
 		IFilterListView ListView { get; }
-        Fetch LoadDataQuery(string filterText);
+		string EntityName { get; }
+        Fetch LoadDataQuery(string filterText = null);
+		MobileCrm.Data.DynamicRepository LoadRepository(IFilterListView view);
+		bool CanCreate(bool allowInline = false);
 		FilterGroup FilterGroup { get; }
 		IList<MobileCrm.UI.ListTemplateManager.RowInfo> RowTemplates { get; }
 		TextReader OpenConfiguration();

@@ -41,12 +41,15 @@ namespace MobileCrm.UI
 			m_web = new WebController ();
 			var docView = (IDocumentView)m_web.CreateView (m_form, null, null);
 			DocumentView = docView;
+			if (docView is IWebDocumentView webView)
+				webView.LoadSettings |= DocumentLoadSettings;
 
 			InsertView (docView);
 			m_web.Initialize (m_url);
 
 			var js = docView.CreateJavascriptBridge();
 			JavascriptBridgeExtension.ExposeObject (js, "IFrameForm", this);
+			InitializeJsBridge(js);
 			// The page calls this to take part in saving.
 			js.RegisterCallback ("InstallSaveCommand", (obj, callback, ignore) => InstallSaveCommand());
 			if (m_registerCommands)
@@ -57,7 +60,12 @@ namespace MobileCrm.UI
 		/// <summary>
 		/// The form's web view.
 		/// </summary>
-		protected IDocumentView DocumentView { get; private set; }
+		public IDocumentView DocumentView { get; private set; }
+
+		/// <summary>
+		/// Load settings added to the web view when Initialize creates it.
+		/// </summary>
+		public WebDocumentLoadSettings DocumentLoadSettings { get; set; }
 
 		protected virtual void InitializeJsBridge(IJavascriptBridge jsBridge)
 		{

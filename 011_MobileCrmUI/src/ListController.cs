@@ -228,6 +228,11 @@ namespace MobileCrm.UI
 			protected set { SetListView(true, value); }
 		}
 
+		/// <summary>
+		/// Tab icon given to the list view when it is attached; null keeps the view's own.
+		/// </summary>
+		public string IconName { get; set; }
+
 		private IFilterListView m_listView;
 		/// <summary>
 		/// Handlers are detached from the previous view first, so swapping views never leaves
@@ -250,6 +255,8 @@ namespace MobileCrm.UI
 			m_listView = listView;
 			if (listView != null)
 			{
+				if (IconName != null && listView is IFormTabView tab)
+					tab.IconName = IconName;
 				// The empty-text callback and filter placeholder are set even when registerEvents
 				// is false. Only the event handlers depend on that flag.
 				listView.EmptyFilterText = Localization.Format("FmtSearch", string.Empty);

@@ -349,8 +349,8 @@ namespace MobileCrm.UI
 			List<KeyValuePair<string, string>> newButtons = new List<KeyValuePair<string, string>>();
 			foreach (var e in buttons)
 			{
-				const CommandsCaps mobileCaps = CommandsCaps.ScreenNavigation;
-				// Call buttons are dropped on platforms without screen navigation.
+				const DeviceCapability mobileCaps = DeviceCapability.MakePhoneCalls;
+				// Call buttons are dropped on platforms that cannot make phone calls.
 				if ((Platform.Instance.Capabilities & mobileCaps) == 0 && e == "Call")
 					continue;
 				bool customImage = true;

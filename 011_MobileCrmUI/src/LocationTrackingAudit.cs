@@ -109,7 +109,7 @@ namespace MobileCrm.UI
                     {
                         if (locTrack.Handler == null)
                             locTrack.Handler = SubmitLocationsWebService;
-                        locTrack.Start();
+                        locTrack.Start(false);
                     }
                     else
                         locTrack.Stop();

@@ -184,7 +184,7 @@ namespace MobileCrm.UI
 				if (scanButton != null)
 				{
 					MobileCrm.Data.Logging.Usage.UsageLogger.LogFeature("IBarcodeScanner", null, null);
-					var query = ((IDynamicEntityList)m_listController).LoadDataQuery();
+					var query = ((IDynamicEntityList)m_listController).LoadDataQuery(null);
 					var filter = new Filter();
 					scanButton.UpdateFilter(filter, e.Barcodes);
 					query.Entity.Filter = new Filter { Filters = new List<Filter> { query.Entity.Filter, filter } };

@@ -36,6 +36,25 @@ namespace MobileCrm.UI
 			}
 		}
 
+		/// <summary>
+		/// Shows the picked records with the source list's row templates.
+		/// </summary>
+		public LookupListController(IList<ListTemplateManager.RowInfo> rowTemplates)
+		{
+			ListButtons = ListController.DeleteButton;
+			RowTemplates = rowTemplates;
+		}
+
+		/// <summary>
+		/// When set, these buttons replace the buttons of every row template.
+		/// </summary>
+		public string[] OverridenTemplateButtons { get; set; }
+
+		protected override IList<string> GetRowButtons(ListTemplateManager.RowInfo row)
+		{
+			return OverridenTemplateButtons ?? base.GetRowButtons(row);
+		}
+
 		public override void SetupView(IFilterListView listView)
 		{
 			listView.IsFilterVisible = false;

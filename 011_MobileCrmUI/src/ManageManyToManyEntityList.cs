@@ -60,7 +60,7 @@ namespace MobileCrm.UI
 			// addOrRemove true links the record to the target, false unlinks it, online or offline
 			// according to IsOnline.
 			var rel = Relationship;
-			ManyToManyReference.UpdateRecord(IsOnline, rel.IntersectEntity, rel.Target, entity, addOrRemove,
+			ManyToManyReference.UpdateRecord(IsOnline, rel.IntersectEntity, rel.IntersectProperty, rel.Target, entity, addOrRemove,
 				SayError, ShowPleaseWait);
 		}
 

@@ -12,6 +12,18 @@ namespace MobileCrm.UI
 	{
 		private readonly bool _isSandboxConnection;
 
+		/// <summary>
+		/// Opens the Salesforce sign-in page (the sandbox one for a sandbox connection); the code
+		/// comes back to the default redirect URL that GetOAuth2Tokens also sends.
+		/// </summary>
+		public SalesforceAuthorizationForm(bool isSandboxConnection)
+			: base("Salesforce", (isSandboxConnection ? "https://test.salesforce.com" : "https://login.salesforce.com")
+				+ "/services/oauth2/authorize?response_type=code&client_id=" + System.Uri.EscapeDataString(Configuration.Instance.Settings.ProtectedSettings.Secrets.SalesforceClientId)
+				+ "&redirect_uri=" + System.Uri.EscapeDataString("https://www.crm-vendor.example/oauth.html"))
+		{
+			_isSandboxConnection = isSandboxConnection;
+		}
+
 		protected override void ResolveTokenFromService(string code)
 		{
 			// Result array order is access token, user id, refresh token, user name.

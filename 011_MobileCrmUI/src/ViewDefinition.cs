@@ -54,6 +54,7 @@ namespace MobileCrm.UI
 		public object OnButtonRule { get; set; }
 
 		public string AutoHeaders { get; set; }
+		public string WorkflowVariables { get; set; }
 
 		public ViewDefinition Clone()
 		{

@@ -12,6 +12,7 @@ namespace MobileCrm.UI
 		Map,
 		Calendar,
 		Search,
+		XamarinView,
 		Normal = Default,
 	};
 }

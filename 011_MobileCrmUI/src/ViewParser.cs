@@ -81,6 +81,19 @@ namespace MobileCrm.UI
 			return entityName + "_PrivateViews.txt";
 		}
 
+		/// <summary>
+		/// The localized new-view name, numbered from 2 when a private view of the entity already
+		/// has it.
+		/// </summary>
+		public static string GetNextNewViewName(string entityName)
+		{
+			var names = LoadPrivateViews(entityName, ViewMode.Default) ?? new List<string>();
+			string baseName = Localization.Get("View.NewView"), name = baseName;
+			for (int i = 2; names.Exists(n => string.Equals(n, name, StringComparison.CurrentCultureIgnoreCase)); i++)
+				name = baseName + " " + i;
+			return name;
+		}
+
 		public static List<string> LoadPrivateViews(string entityName, ViewMode listMode)
 		{
 			string privateViewName = MakePrivateViewName(entityName);
@@ -154,9 +167,9 @@ namespace MobileCrm.UI
 						view.OnChangeRule = reader.ReadLine();
 						view.OnButtonRule = reader.ReadLine();
 						view.OnCellClickRule = reader.ReadLine();
-						// Three reserved lines are read and discarded to keep the v9 layout
-						// aligned.
-						reader.ReadLine();
+						// The first reserved line holds the workflow variables; the other two are
+						// read and discarded to keep the v9 layout aligned.
+						view.WorkflowVariables = reader.ReadLine();
 						reader.ReadLine();
 						reader.ReadLine();
 					}
@@ -270,8 +283,8 @@ namespace MobileCrm.UI
 				writer.WriteLine(view.OnChangeRule);
 				writer.WriteLine(view.OnButtonRule);
 				writer.WriteLine(view.OnCellClickRule);
-				// Placeholders for the three lines the reader discards.
-				writer.WriteLine();
+				writer.WriteLine(view.WorkflowVariables);
+				// Placeholders for the two lines the reader discards.
 				writer.WriteLine();
 				writer.WriteLine();
 			}

@@ -154,7 +154,7 @@ namespace MobileCrm.UI
 			_speechRecognizer = Platform.GetService<Renvaren.UI.ISpeechRecognizerService>();
 			if (_speechRecognizer != null)
 			{
-				_speechRecognizer.Init(Configuration.Instance.StorageDirectory, new Action<bool>((bool s) => {
+				_speechRecognizer.Init(Configuration.Instance.StorageDirectory, new Action<bool, string>((bool s, string message) => {
 					if (!s)
 					{
 						_speechRecognizer.Dispose();

@@ -22,7 +22,7 @@ namespace Renvaren.UI
         FullWidth = 1,
         BreakAfter = 2,
         // Names the callers use.
-        Columns = 4,
+        Columns = FullWidth,
     }
 
     public interface IDetalItemImageMaxHeight

@@ -42,7 +42,7 @@ namespace Renvaren.UI
     /// Callbacks the map raises toward the view; SetMapController hands the view the controller it
     /// drives.
     /// </summary>
-    public interface IHtmlMapView : IMapView, IView, IFilterView, IWebDocumentView
+    public interface IHtmlMapView : IMapView, IView, IFilterView, IWebView
     {
         void SetMapController(IHtmlMapController controller);
         void Unload();

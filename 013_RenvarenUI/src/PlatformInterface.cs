@@ -866,6 +866,7 @@ namespace Renvaren.UI
 	public interface IToastInfoService : IDisposable
 	{
 		void Show(string text, int duration, int color);
+		void Show(string text, int duration, ToastPosition position);
 	}
 
 	public interface IWearOSService : IDisposable

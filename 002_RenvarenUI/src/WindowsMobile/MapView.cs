@@ -118,6 +118,8 @@ namespace Renvaren.UI.WindowsMobile
             _minLat = _minLng = _maxLat = _maxLng = double.NaN;
         }
 
+        IView IWebView.HeaderView { get; set; }
+
         IJavascriptBridge IWebDocumentView.CreateJavascriptBridge()
         {
             return ((ChromiumWebView)_webView).JSBridge;

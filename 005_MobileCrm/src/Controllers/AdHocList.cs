@@ -81,7 +81,7 @@ namespace MobileCrm.Controllers
 
 		protected virtual void ReloadList (ICrmService service)
 		{
-			var sync = new SyncFilter (Configuration.Instance, "SyncFilter.xml");
+			var sync = new SyncFilter (Configuration.Instance);
 			// Cloned so replacing the conditions does not alter the shared sync filter.
 			var filter = sync.GetFilter (EntityName).Clone ();
 			filter.Entity.AddAttributes ();

@@ -540,7 +540,7 @@ namespace MobileCrm.Controllers
 			return await Task.Run(() =>
 			{
 				bool useNovaOAuth = false;
-				if (mode == OAuthMode.ActiveDirectoryServer && !SimpleLoginInfo.IsDynamicsOnlineUrl(url)  && !SimpleLoginInfo.IsExternalUrl(url))
+				if (mode == OAuthMode.Dynamics && !SimpleLoginInfo.IsDynamicsOnlineUrl(url)  && !SimpleLoginInfo.IsExternalUrl(url))
 				{
 					// An ActiveDirectoryServer URL that is neither Dynamics Online nor external
 					// uses XrmService's authority when the server reports a version.
@@ -549,13 +549,41 @@ namespace MobileCrm.Controllers
 				var authInfo = useNovaOAuth
 					 ? XrmService.GetAuthority(url)
 					 : CrmService2011.GetAuthority(settings, url,
-						  mode == OAuthMode.ActiveDirectoryNetCore, AppSettings.Instance.UseCommonEndpointsForOAuth);
+						  mode == OAuthMode.External, AppSettings.Instance.UseCommonEndpointsForOAuth);
 
 				if (authInfo == null)
 					throw new Exception(Localization.Get("OAuth.NoAuthority"));
 
 				return authInfo;
 			});
+		}
+
+		/// <summary>
+		/// Signs in at the OAuth provider of the login's organization (the sign-in page in a form, or the system browser)
+		/// and reports the token, the user name and an error text to the callback.
+		/// </summary>
+		public static async void ShowAuthorizationDialog(bool forceApprove, IForm parentForm, OAuthMode mode, LoginInfo settings, SimpleLoginInfo login, Action<OAuthToken, string, string> callback)
+		{
+			BaseOAuthCodeReceiverForm auth;
+			try
+			{
+				if (mode == OAuthMode.Salesforce)
+					throw new NotSupportedException(Localization.Get("OAuthNotSupported"));
+				AuthorizationInfo authInfo = await GetAuthorizationIfo(settings, mode, login.OrganizationUrl);
+				auth = new DynamicsAuthorizationForm(login.OrganizationUrl, forceApprove, login.IsExternalMode, authInfo.AuthorizationUri);
+			}
+			catch (Exception ex)
+			{
+				callback(null, null, ex.Message);
+				return;
+			}
+			if (UseSystemOAuthDialog())
+			{
+				ShowNativeAuthorizationDialog(parentForm, auth, callback);
+				return;
+			}
+			auth.Form.FormClosed += (a, b) => callback(auth.Token, auth.UserName, auth.Error);
+			auth.ShowModal(parentForm);
 		}
 
 		private static bool UseSystemOAuthDialog()
@@ -575,14 +603,14 @@ namespace MobileCrm.Controllers
 			auth.RedirectUrl = "mobilecrm://open";
 			// The handler runs once: it unregisters itself after passing the redirect query to
 			// auth. auth is disposed only after the callback has run.
-			ExternalCommandHandler.Instance.RegisterCustomHandler(LaunchAction.OpenUrl, (data, extra) =>
+			ExternalCommandHandler.Instance.RegisterCustomHandler(LaunchAction.OAuthResponse, (data, extra) =>
 			{
 				auth.HandleResponseUrlQuery(data, code =>
 				{
 					callback(auth.Token, auth.UserName, auth.Error);
 					auth.Dispose();
 				});
-				ExternalCommandHandler.Instance.RegisterCustomHandler(LaunchAction.OpenUrl, null);
+				ExternalCommandHandler.Instance.RegisterCustomHandler(LaunchAction.OAuthResponse, null);
 			});
 			Platform.Execute(PlatformAction.WebUrl, auth.AuthorizationUrl);
 		}

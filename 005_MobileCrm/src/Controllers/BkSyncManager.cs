@@ -59,7 +59,7 @@ namespace MobileCrm.Controllers
 			/// A request counts as on-change when the Application trigger raised it, whether or not
 			/// it carries a smart job.
 			/// </summary>
-			public bool IsOnChangeSync => trigger == SmartSyncTrigger.TriggerAction.Application;
+			public bool IsOnChangeSync => trigger == SmartSyncTrigger.TriggerAction.OnChange;
 
 			public string Title => $"{(job == null ? "AutoSync#" + ID : "SmartSync" + job.Name + "#" + ID)}{(trigger == null ? "" : "|" + trigger)}{(canceled ? "(canceled)" : "")}";
 		}
@@ -331,7 +331,7 @@ namespace MobileCrm.Controllers
 			}
 			var strBuilder = new System.Text.StringBuilder();
 			var appSettings = AppSettings.Instance;
-			if (appSettings.AutoSync == AutoSync.OnlineAndOffline)
+			if (appSettings.AutoSync.HasFlag(ApplicationAutoSyncMode.OnChange))
 			{
 				// On-change auto syncs are dropped when offline, or when the online after-change
 				// delay is zero or negative. Only entries without a smart job are removed. The
@@ -343,7 +343,7 @@ namespace MobileCrm.Controllers
 						for (int i = m_jobQueue.Count - 1; i >= 0; i--) // remove all jobjs that run due to OnChange in the queue
 						{
 							BkSyncJob job = m_jobQueue[i];
-							if (job.job == null && job.trigger == SmartSyncTrigger.TriggerAction.Application)
+							if (job.job == null && job.trigger == SmartSyncTrigger.TriggerAction.OnChange)
 							{
 								job.canceled = true;
 								strBuilder.Append(' ').Append(job.Title);
@@ -361,7 +361,7 @@ namespace MobileCrm.Controllers
 					for (int i = m_jobQueue.Count - 1; i >= 0; i--) // remove all jobjs that run due periodically in the queue
 					{
 						BkSyncJob job = m_jobQueue[i];
-						if (job.job == null && job.trigger == SmartSyncTrigger.TriggerAction.Periodic)
+						if (job.job == null && job.trigger == SmartSyncTrigger.TriggerAction.PeriodicSync)
 						{
 							job.canceled = true;
 							strBuilder.Append(' ').Append(job.Title);
@@ -378,7 +378,7 @@ namespace MobileCrm.Controllers
 					for (int i = m_jobQueue.Count - 1; i >= 0; i--) // remove all jobjs that run on start
 					{
 						BkSyncJob job = m_jobQueue[i];
-						if (job.job == null && job.trigger == SmartSyncTrigger.TriggerAction.Start)
+						if (job.job == null && job.trigger == SmartSyncTrigger.TriggerAction.OnAppStart)
 						{
 							job.canceled = true;
 							strBuilder.Append(' ').Append(job.Title);

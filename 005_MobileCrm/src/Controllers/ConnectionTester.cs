@@ -134,7 +134,7 @@ namespace MobileCrm.Controllers
 			// A null token from the dialog leaves Token null because it was reset above, and that
 			// is reported as failure. On failure the callback receives a string instead of an
 			// Exception.
-			ApplicationLoginForm.ShowAuthorizationDialog(true, _parent, tempSettings.OAuthMode, tempSettings, tempSettings, (OAuthToken token, string userName, string error) =>
+			ApplicationLoginForm.ShowAuthorizationDialog(true, _parent, (OAuthMode)tempSettings.OAuthMode, tempSettings, tempSettings, (OAuthToken token, string userName, string error) =>
 			{
 				if (token != null)
 					Token = token;

@@ -10,7 +10,7 @@ namespace MobileCrm.Controllers
 
         List<KeyValuePair<string, int>> m_searchFields;
 
-        public DynamicEntitySearchQuery(MetaEntity meta, FetchXml.Filter filter)
+        public DynamicEntitySearchQuery(MetaEntity meta, Data.FetchXml.Filter filter)
         {
             m_searchFields = new List<KeyValuePair<string, int>>();
             SetupSearch(meta, filter);
@@ -23,7 +23,7 @@ namespace MobileCrm.Controllers
             }
         }
 
-        private void SetupSearch(MetaEntity meta, FetchXml.Filter filter)
+        private void SetupSearch(MetaEntity meta, Data.FetchXml.Filter filter)
         {
             if (filter.Conditions != null)
             {

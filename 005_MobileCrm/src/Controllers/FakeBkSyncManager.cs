@@ -107,7 +107,7 @@ namespace MobileCrm.Controllers
 							if (CanStartBackgroundSync())
 							{
 								var delay = _rnd.Next(0, 2000);
-								var requested = TryStartBackgroundSync(delay, SmartSyncTrigger.TriggerAction.Periodic);
+								var requested = TryStartBackgroundSync(delay, SmartSyncTrigger.TriggerAction.PeriodicSync);
 								RecordRequest(requested);
 								Log($"[REQ] Auto periodic in {delay}ms => {(requested ? "accepted" : "abandoned")}");
 							}
@@ -120,7 +120,7 @@ namespace MobileCrm.Controllers
 							{
 								var job = new SmartSyncJob { Name = "RefreshTasks" };
 								var delay = _rnd.Next(0, 2000);
-								var requested = TryStartBackgroundSync(delay, SmartSyncTrigger.TriggerAction.Application, job);
+								var requested = TryStartBackgroundSync(delay, SmartSyncTrigger.TriggerAction.OnChange, job);
 								RecordRequest(requested);
 								Log($"[REQ] Smart RefreshTasks(OnChange) in {delay}ms => {(requested ? "accepted" : "abandoned")}");
 							}
@@ -133,7 +133,7 @@ namespace MobileCrm.Controllers
 							{
 								var job = new SmartSyncJob { Name = "UpSync" };
 								var delay = _rnd.Next(0, 2000);
-								var requested = TryStartBackgroundSync(delay, SmartSyncTrigger.TriggerAction.Application, job);
+								var requested = TryStartBackgroundSync(delay, SmartSyncTrigger.TriggerAction.OnChange, job);
 								RecordRequest(requested);
 								Log($"[REQ] Smart UpSync(OnChange) in {delay}ms => {(requested ? "accepted" : "abandoned")}");
 							}

@@ -117,7 +117,7 @@ namespace MobileCrm.Controllers
 			var updateFavoriteEntity = e.EntityName == FavoritesItem.Schema.Favorite;
 
 			var oper = e.Operation;
-			if (oper == EntityOperation.Update || oper == EntityOperation.Delete)
+			if (oper == EntityOperation.Updated || oper == EntityOperation.Deleted)
 			{
 				for (var i = 0; i < m_items.Count; i++)
 				{
@@ -127,7 +127,7 @@ namespace MobileCrm.Controllers
 					{
 						if (item.Id.Equals(entity.Id))
 						{
-							if (oper == EntityOperation.Delete)
+							if (oper == EntityOperation.Deleted)
 							{
 								// Removing inside the loop is fine because the method returns
 								// right after.
@@ -147,7 +147,7 @@ namespace MobileCrm.Controllers
 					{
 						if (item.Entity.Equals(entity))
 						{
-							if (oper == EntityOperation.Delete)
+							if (oper == EntityOperation.Deleted)
 							{
 								MarkUnavailable(item);
 								return;
@@ -161,7 +161,7 @@ namespace MobileCrm.Controllers
 					}
 				}
 			}
-			else if (oper == EntityOperation.Create)
+			else if (oper == EntityOperation.Created)
 			{
 				if (updateFavoriteEntity)
 				{
@@ -192,7 +192,7 @@ namespace MobileCrm.Controllers
 		{
 			if (m_listView.DataSource != null)
 			{
-				if (e.Kind == ApplicationEventKind.EntityChanged)
+				if (e.Kind == ApplicationEventKind.EntityModified)
 				{
 					AbstractEntity_Modified(this, (EntityModifiedEventArgs) e.Arguments);
 				}
@@ -514,7 +514,7 @@ namespace MobileCrm.Controllers
 			var item = SelectedItem;
 			if (item != null)
 			{
-				MobileCrm.UI.FormManager.Instance.TryShowDetailDialog(item.Entity, m_form, null);
+				MobileCrm.UI.FormManager.Instance.TryShowDetailDialog(item.Entity, m_form);
 			}
 		}
 

@@ -41,7 +41,7 @@ namespace MobileCrm.Controllers
 						const string bookableFetch =
 							"<fetch>\r\n\t<entity name='bookableresource'>\r\n\t\t<attribute name='bookableresourceid'/>\r\n\t\t<filter>\r\n\t\t\t<condition attribute='userid' operator='eq' value='{0}' />\r\n\t\t</filter>\r\n\t</entity></fetch>";
 						// get bookable resource for login.SystemUserId
-						var bookable = svc.ExecuteFetch(String.Format(bookableFetch, login.SystemUserId)).FirstOrDefault();
+						var bookable = svc.ExecuteFetch(String.Format(bookableFetch, login.SystemUserId), new FetchRequestParams()).FirstOrDefault();
 
 						if (bookable != null)
 						{
@@ -49,7 +49,7 @@ namespace MobileCrm.Controllers
 								"<fetch>\r\n\t<entity name='msdyn_glympseagent'>\r\n\t\t<attribute name='msdyn_glympseusername'/>\r\n\t\t<attribute name='msdyn_glympsepassword'/>\r\n\t\t<filter>\r\n\t\t\t<condition attribute='msdyn_foreignid' operator='eq' value='{0}' />\r\n\t\t</filter>\r\n\t</entity></fetch>";
 							var fetch = String.Format(agentsFetch, bookable["bookableresourceid"]);
 							// get glympse for bookable resource
-							var gl = svc.ExecuteFetch(fetch).FirstOrDefault();
+							var gl = svc.ExecuteFetch(fetch, new FetchRequestParams()).FirstOrDefault();
 							if (gl != null)
 							{
 								var userName = (string)gl["msdyn_glympseusername"];

@@ -773,7 +773,7 @@ namespace MobileCrm.Controllers
 		private void ShowOAuth2Dialog()
 		{
 			var authorizationMode = m_login.OAuthMode;
-			ApplicationLoginForm.ShowAuthorizationDialog(ForceApprove, m_form, authorizationMode, Configuration.Instance.Settings, m_login,
+			ApplicationLoginForm.ShowAuthorizationDialog(ForceApprove, m_form, (OAuthMode)authorizationMode, Configuration.Instance.Settings, m_login,
 				(token, userName, error) =>
 				{
 					if (token != null)
@@ -1339,7 +1339,7 @@ namespace MobileCrm.Controllers
 				using (var service = CrmServiceFactory.Connect(login, (a, b) => { }))
 				{
 					if (loadAppIDs)
-						login.AppIDs = Service.LoadAppIDs(login, service);
+						login.AppIDs = MobileCrm.Data.Customization.Service.LoadAppIDs(login, service);
 				}
 				return original == login.SystemUserId;
 			});

@@ -152,7 +152,7 @@ namespace MobileCrm.Controllers
           HotReloadEventArgs hotReloadArgs = e.Arguments as HotReloadEventArgs;
           // Only a forms reload touching this form's generated file rebuilds the entities. That
           // event is consumed and not forwarded.
-          if (hotReloadArgs != null && hotReloadArgs.ConfigType == HotReloadConfigType.Forms && hotReloadArgs.AffectsConfig(m_configFile + ".generated.bin"))
+          if (hotReloadArgs != null && hotReloadArgs.ConfigType == HotReloadConfigType.Map && hotReloadArgs.AffectsConfig(m_configFile + ".generated.bin"))
           {
             var config = LoadConfiguration();
             var listView = (IFilterListView)m_form.CreateView(typeof(IFilterListView));

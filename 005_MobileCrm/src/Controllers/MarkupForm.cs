@@ -142,7 +142,7 @@ namespace MobileCrm.Controllers
             {
                 var layout = new FlexiViewLayout(_gridView, true);
                 AddViewToForm(_gridView, layout);
-                SetPanelMode(MobileCrm.Controllers.TasksPanelMode.None);
+                SetPanelMode(0); // no tasks panel
             }
         }
 
@@ -279,7 +279,7 @@ namespace MobileCrm.Controllers
             MarkupForm form = (MarkupForm)BaseEntityForm.CreateInstance("annotation", typeof(MarkupForm), null, true);
             form._closeCallback = closeCallback;
             FormManager.Instance.RegisterRunningEditor(form, null);
-            form.ShowEditDialog(annotationEntity);
+            form.ShowEditDialog(annotationEntity, null, null);
         }
     }	
 }

@@ -118,7 +118,7 @@ namespace MobileCrm.Controllers
                         {
                             var message = "Failed to read merge config, some settings might be ignored.\n" + "Invalid setup for fields:\n";
                             message += invalidFields.ToString();
-                            this.Log(message, false);
+                            MobileCrm.UI.FormExtensions.Log(message, false);
                             mergeForm.Form.MessageBox((x) =>  { return; }, message, true, null,  Localization.Get("Cmd.Ok"));
                         }
                     }
@@ -126,7 +126,7 @@ namespace MobileCrm.Controllers
             }
             catch (Exception ex )
             {
-                this.Log("Failed to read merge config. " + ex?.ToString(), false);
+                MobileCrm.UI.FormExtensions.Log("Failed to read merge config. " + ex?.ToString(), false);
                 // end user inform only about syntax error that is our main interest 
                 if (ex.Message == "Invalid merge configuration file.")
                 {

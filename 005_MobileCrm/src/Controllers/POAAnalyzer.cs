@@ -284,7 +284,7 @@ LEGEND
 			var syncable = Data.Metadata.Entities.Values.ToList();
 			// Drops excluded, virtual and standard activity entities before the sync filter is
 			// applied.
-			syncable.RemoveAll(e => Data.Synchronization.SyncEngine.ExcludedEntityNames.Contains(e.Name) || (e.Attributes & EntityMetaAttributes.Virtual) != 0 || (e.Attributes & EntityMetaAttributes.StandardActivity) != 0);
+			syncable.RemoveAll(e => Data.Synchronization.SyncEngine.ExcludedEntityNames.Contains(e.Name) || (e.Attributes & Data.EntityMetaAttributes.Virtual) != 0 || (e.Attributes & Data.EntityMetaAttributes.StandardActivity) != 0);
 			bool isSyncable(Data.MetaEntity m) => !m.UploadOnly && !syncFilter.HasStopFilter(m);
 			var syncableCodes = syncable.Where(isSyncable).Select(e => e.Name).ToList();
 			var entitiesWithShares = dict_ee.Keys.ToList();

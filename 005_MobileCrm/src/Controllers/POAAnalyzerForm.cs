@@ -69,7 +69,7 @@ S;Result;0;primary;220;2;35;16;9
 
 			var listconfig = new List<UI.ListTemplateManager.RowInfo>();
 			using (var sr = new System.IO.StringReader(TemplateConfig))
-				UI.ListTemplateManager.Deserialize(listconfig, sr);
+				UI.ListTemplateManager.Deserialize(listconfig, sr, false);
 			UI.ListTemplateManager.SetTemplate(m_list, UI.ControllerFactory.Instance.ListStyles, listconfig[0]);
 		}
 

@@ -310,7 +310,7 @@ namespace MobileCrm.Controllers
 
 				// IsDirty is read before Save so the result means the record really changed.
 				modified = entity.IsDirty;
-				entity.Save(true, true);
+				entity.Save(true);
 				// The stored timestamp moves to the saved record's modifiedon, so later CRM edits
 				// are still detected.
 				modDate = entity.TryGetValue<DateTime>("modifiedon");

@@ -315,7 +315,7 @@ account.*";
         /// The Default unit setting follows the platform's measurement system; otherwise Metric is
         /// chosen explicitly.
         /// </summary>
-        bool RouteController.IRouteSettings.UseMetricSystem { get => AppSettings.Instance.DistanceUnits == DistanceUnits.Default ? Platform.Instance.UsesMetricSystem : AppSettings.Instance.DistanceUnits == DistanceUnits.Metric; }
+        bool RouteController.IRouteSettings.UseMetricSystem { get => AppSettings.Instance.DistanceUnits == DistanceUnits.Automatic ? Platform.Instance.UsesMetricSystem : AppSettings.Instance.DistanceUnits == DistanceUnits.Metric; }
         
         string RouteController.IRouteSettings.DefaultEntityName => "appointment";
         string RouteController.IRouteSettings.DefaultStatusField => "statuscode";
@@ -367,12 +367,12 @@ account.*";
         {
             if (_mapController?.IsLoaded == true)
             {
-                if (e.Kind == ApplicationEventKind.HotReload)
+                if (e.Kind == ApplicationEventKind.ConfigurationChanged)
                 {
                     // Only a change to this planner's generated UI configuration rebuilds the
                     // form; other hot reloads fall through to the base handling.
                     if (e.Arguments is HotReloadEventArgs args
-                        && args.ConfigType == HotReloadConfigType.UIConfig
+                        && args.ConfigType == HotReloadConfigType.RoutePlan
                         && args.AffectsConfig(_configFile + ".generated.bin"))
                     {
                         // The old form is disposed and a new one built in the same order as first
@@ -387,7 +387,7 @@ account.*";
                     }
                 }
 
-                if (e.Kind == ApplicationEventKind.SynchronizationStepFinished)
+                if (e.Kind == ApplicationEventKind.BackgroundSyncCompleted)
                 {
                     // After a sync the route is reloaded only when there are no unsaved edits, so
                     // local changes are not overwritten.

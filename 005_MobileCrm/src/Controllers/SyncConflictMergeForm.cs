@@ -374,7 +374,7 @@ namespace MobileCrm.Controllers
             }
             catch (Exception ex)
             {
-                this.Log("Failed merge record. " + ex?.ToString(), true);
+                MobileCrm.UI.FormExtensions.Log("Failed merge record. " + ex?.ToString(), true);
                 status = Localization.Get("Merge.StatusErr") + " " + m_localEntity.PrimaryName;
                 status += "\n" + ex.ExceptionToString();
             }

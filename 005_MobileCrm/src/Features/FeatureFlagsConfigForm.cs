@@ -73,7 +73,7 @@ namespace MobileCrm.Features
 				configView.ShowSeparators = false;
 
 				if (flags.Length != 0)
-					foreach (var flag in flags)
+					foreach (var flag in _sourceFlags)
 					{
 						AddDetailItem(configView, typeof(bool), flag.name, flag.name, flag.enabled, itemStyleBool);
 						// The "__value" suffix links the value item to its flag and is how

@@ -121,7 +121,7 @@ namespace MobileCrm.Model
 				if (Result.Count > 0) ((Opportunity)Result[0]).InternalGetOpportunityProducts(true, service, this.PriceLevelId);
 			}
 
-			public override string AsText(bool withDetails)
+			public string AsText(bool withDetails)
 			{
 				return "LoadOpportunityProductsRequest";
 			}

@@ -380,7 +380,7 @@ namespace MobileCrm.Model {
                 PriceLevels = InternalLoad(true, service, PriceLevelId, Products);
             }
 
-            public override string AsText(bool withDetails) {
+            public string AsText(bool withDetails) {
                 return "LoadProductPriceListRequest";
             }
         }

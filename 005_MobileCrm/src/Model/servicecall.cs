@@ -57,7 +57,7 @@ namespace MobileCrm.Model
 			var taskFetch = new Fetch("task");
 			taskFetch.Entity.AddAttributes(); //Sync all specified fields for the current dataset
 			// Only call-level tasks count here, not tasks recorded at other levels.
-			taskFetch.Entity.Filter.Where("recordlevel", (int)metatools.TaskRecordLevel.CallTask);
+			taskFetch.Entity.Filter.Where("recordlevel", 4);
 			taskFetch.Entity.Filter.Where("servicecallid", serviceCallId);
 			taskFetch.Entity.Filter.Where("taskstatusid", "eq", openTask.Id);
 			return DynamicRepository.ExecuteFetch<task>(taskFetch, false).Any();
@@ -71,7 +71,7 @@ namespace MobileCrm.Model
 		{
 			var taskFetch = new Fetch("task");
 			taskFetch.Entity.AddAttributes(); //Sync all specified fields for the current dataset
-			taskFetch.Entity.Filter.Where("recordlevel", (int)metatools.TaskRecordLevel.CallTask);
+			taskFetch.Entity.Filter.Where("recordlevel", 4);
 			taskFetch.Entity.Filter.Where("equipmentid", "not-null", null);
 			taskFetch.Entity.Filter.Where("servicecallid", serviceCallId.Id);
 			return DynamicRepository.ExecuteFetch<task>(taskFetch, false).Any();

@@ -188,7 +188,7 @@ namespace MobileCrm.Util
             {
                 var f = BaseEntityForm.CreateInstance("appointment", typeof(AppointmentCompletionForm), @"Controllers\appointmentcompletion.form", true);
                 FormManager.Instance.RegisterRunningEditor(f, null); 
-                f.ShowEditDialog(aptmnt); 
+                f.ShowEditDialog(aptmnt, null, null); 
                 NavigationUtil.Instance.BarcodeNavMode.Activate(barcode);
                 if (!f.IsFlexiForm)
                 {

@@ -1,3 +1,5 @@
+using System;
+using MobileCrm.UI;
 using Renvaren.UI;
 
 namespace MobileCrm.Util
@@ -30,6 +32,16 @@ namespace MobileCrm.Util
 		public static T As<T>(this IDetailItem item) where T : class, IDetailItem
 		{
 			return (T)item;
+		}
+
+		/// <summary>
+		/// A new item of the view for a value of the given type, with the given label text.
+		/// </summary>
+		public static IDetailItem CreateDetailItem(this IDetailView view, string label, Type type)
+		{
+			var item = DetailViewBuilder.CreateDetailItem(view, label, type, null, true, false);
+			item.Label = label;
+			return item;
 		}
 	}
 }

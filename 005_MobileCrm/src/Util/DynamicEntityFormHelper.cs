@@ -120,7 +120,7 @@ namespace MobileCrm.Util
         private readonly IDetailItem m_item;
 
         public DefaultPayCodeHandler(IDetailView detailView, IDetailItem itemLink, string[] targets)
-            : base(detailView, itemLink as IDetailItemLink)
+            : base(detailView, itemLink as IDetailItemLink, false, targets)
         {
             m_view = detailView;
             m_item = itemLink;

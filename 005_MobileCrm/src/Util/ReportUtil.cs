@@ -112,7 +112,7 @@ namespace MobileCrm.Util
 		private static void InitializeAppointmentReports(appointment entityAppointment)
 		{
 			if (entityAppointment == null) return;
-			if (entityAppointment.gpappointmenttype == (int)appointmentgpappointmenttype.Service)
+			if (entityAppointment.gpappointmenttype == (int)AppointmentType.ServiceAppointment)
 			{
 			    // Each option falls back to false when no setupoption row with that name exists.
 			    var useFieldInvoicing = SetupOptionLookup.GetSetupOptionValue("UseFieldInvoicing", false);
@@ -215,7 +215,7 @@ namespace MobileCrm.Util
 					}
 				}
 			}
-			else if (entityAppointment.gpappointmenttype == (int)appointmentgpappointmenttype.Job)
+			else if (entityAppointment.gpappointmenttype == (int)AppointmentType.JobAppointment)
 			{
                 if (!HasReportByName(entityAppointment, JOB_APPOINTMENT_SUMMARY_REPORT))
                 {

@@ -30,10 +30,20 @@ namespace MobileCrm.Data
 			remove { if (Inner != null) Inner.MoveNextCompleted -= value; }
 		}
 
+		EventHandler m_queryCompleted;
+
 		public event EventHandler QueryCompleted
 		{
-			add { if (Inner != null) Inner.QueryCompleted += value; }
-			remove { if (Inner != null) Inner.QueryCompleted -= value; }
+			add { m_queryCompleted += value; if (Inner != null) Inner.QueryCompleted += value; }
+			remove { m_queryCompleted -= value; if (Inner != null) Inner.QueryCompleted -= value; }
+		}
+
+		/// <summary>
+		/// Raises QueryCompleted when a derived sequence has yielded all of its items.
+		/// </summary>
+		protected void OnQueryCompleted()
+		{
+			m_queryCompleted?.Invoke(this, EventArgs.Empty);
 		}
 
 		public Exception Exception

@@ -172,6 +172,26 @@ namespace MobileCrm.Data
 			}
 		}
 
+		/// <summary>
+		/// The state (0 open, 1 closed, ...) that the record's status belongs to; 0 without a state map.
+		/// </summary>
+		public int StateValue
+		{
+			get { return Metadata.GetState(EntityName, StatusValue); }
+		}
+
+		/// <summary>
+		/// The mark of the server the record came from: Ⓔ for Exchange, Ⓖ for Google, null otherwise.
+		/// </summary>
+		public string SourceLabel
+		{
+			get
+			{
+				var source = TryGetValue<int?>("renvaren_source");
+				return source == (int)Integration.Source.Exchange ? "Ⓔ" : source == (int)Integration.Source.Google ? "Ⓖ" : null;
+			}
+		}
+
 		public static bool IsEditableStatus(string entityName, int status)
 		{
 			MetaEntity meta;
@@ -469,6 +489,14 @@ namespace MobileCrm.Data
 		public virtual void OnPropertyChanged(string propertyName)
 		{
 			PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(propertyName));
+		}
+
+		/// <summary>
+		/// Tells the bound controls that the whole entity changed (an empty property name means all properties).
+		/// </summary>
+		public void OnEntityChanged()
+		{
+			OnPropertyChanged(string.Empty);
 		}
 
 		protected virtual void OnDynamicPropertyChanged(string propertyName)
@@ -783,6 +811,14 @@ namespace MobileCrm.Data
 			using (var service = new DatabaseService())
 				request.Execute(service);
 			OnModified(this, isNew ? EntityOperation.Created : EntityOperation.Updated);
+		}
+
+		/// <summary>
+		/// Saves the record into a table the caller opened (inserted when new, else updated by id).
+		/// </summary>
+		public void Save(IDataWriter writer, bool recursive)
+		{
+			SaveTo(IsNew ? writer.CreateInsertRecord() : writer.CreateUpdateRecord(Id));
 		}
 
 		/// <summary>

@@ -28,12 +28,5 @@ public enum EntityOperation
     /// <summary>
     /// Changes of the entity instance were rolled back
     /// </summary>
-    Rollback,
-    Create = Created,
-    Add = Created,
-    Insert = Created,
-    Update = Updated,
-    Modify = Updated,
-    Delete = Deleted,
-    Link = Associated
+    Rollback
 }

@@ -26,6 +26,56 @@ namespace MobileCrm.Data
 			return (Dictionary<string, object>)Parse(json);
 		}
 
+		/// <summary>
+		/// Reads the members of the JSON object whose start element the reader (the XML mapping of JSON from
+		/// JsonReaderWriterFactory) has just passed, up to its end element, which is left for the caller.
+		/// </summary>
+		public static Dictionary<string, object> ParseAsDictionary(XmlReader reader)
+		{
+			var dict = new Dictionary<string, object>();
+			while (reader.MoveToContent() == XmlNodeType.Element)
+				dict[reader.GetAttribute("item") ?? reader.LocalName] = ReadValue(reader);
+			return dict;
+		}
+
+		static object ReadValue(XmlReader reader)
+		{
+			var type = reader.GetAttribute("type");
+			if (type == "object" || type == "array")
+			{
+				if (reader.IsEmptyElement)
+				{
+					reader.Read();
+					return type == "object" ? new Dictionary<string, object>() : (object)new object[0];
+				}
+				reader.ReadStartElement();
+				object value;
+				if (type == "object")
+					value = ParseAsDictionary(reader);
+				else
+				{
+					var list = new List<object>();
+					while (reader.MoveToContent() == XmlNodeType.Element)
+						list.Add(ReadValue(reader));
+					value = list.ToArray();
+				}
+				reader.ReadEndElement();
+				return value;
+			}
+			var text = reader.ReadElementContentAsString();
+			switch (type)
+			{
+				case "null":
+					return null;
+				case "boolean":
+					return XmlConvert.ToBoolean(text);
+				case "number":
+					return long.TryParse(text, NumberStyles.Integer, CultureInfo.InvariantCulture, out var l) ? l : (object)double.Parse(text, CultureInfo.InvariantCulture);
+				default:
+					return text;
+			}
+		}
+
 		public static bool TryParseAsDictionary(string json, out Dictionary<string, object> result)
 		{
 			result = null;

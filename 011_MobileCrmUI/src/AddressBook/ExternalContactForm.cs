@@ -115,7 +115,7 @@ namespace MobileCrm.UI.AddressBook
 			Form.PlacementPolicy = FormPlacementPolicy.ImmersiveDialog;
 
 			var itemStyle = ControllerFactory.Instance.DefaultDetailItemStyle;
-			var mainView = Form.AddView<IFlexiGridView>();
+			var mainView = Form.AddView<IFlexiGridView>(null, null);
 			mainView.BackgroundColor = (int)Platform.Instance.AppStyle.FormBackground;
 
 			m_detailView = (IDetailView)Form.CreateView(typeof(IDetailView), "General", "General");
@@ -315,7 +315,7 @@ namespace MobileCrm.UI.AddressBook
 			{
 				m_listView.DataSource = null;
 				LoadListView();
-				if ((e.Entity != null) && (e.Operation == EntityOperation.Create))
+				if ((e.Entity != null) && (e.Operation == EntityOperation.Created))
 				{
 					var selectId = e.Entity.Id;
 					// The delay gives the reloaded list time to fill before the new record is

@@ -1168,7 +1168,7 @@ namespace MobileCrm.UI.Calendar
 				{
 					colString = colString.Substring(2);
 				}
-				return NumberParser.HexTryParse(colString, ref result);
+				return NumberParser.HexTryParse(colString, out result);
 			}
 			return false;
 		}

@@ -269,7 +269,7 @@ namespace MobileCrm.UI.Controllers
                         _chatService.PeerUserEntity = _peerUserEntity;
                     _chatUser = svc.ChatUser;
 
-                    var lastTopic = Entity;
+                    IReference lastTopic = Entity;
                     // With no bound record, the last viewed channel saved in the config is
                     // reopened. An empty id means nothing was saved, and the service then picks
                     // the topic itself.
@@ -853,7 +853,7 @@ namespace MobileCrm.UI.Controllers
                 {
                     if (user != null)
                         SetChannel(_chatService.UserEntity, new Guid((string) user["renvaren_userid"]));
-                });
+                }, null);
             }
             else if (entity == UserEntity)
             {

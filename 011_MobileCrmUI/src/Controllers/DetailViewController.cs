@@ -178,7 +178,7 @@ namespace MobileCrm.UI.Controllers
 						// If the run is empty (shared == i), the item at i takes a row of its own.
 						for (shared = i; shared < visibleItems.Count; shared++)
 						{
-							if (((IDetailItemGridSupport)visibleItems[shared]).AutoGridLayout != AutoGridItemLayout.SharedLine)
+							if (((IDetailItemGridSupport)visibleItems[shared]).AutoGridLayout != 0)
 							{
 								break;
 							}
@@ -188,7 +188,7 @@ namespace MobileCrm.UI.Controllers
 							var item = (IDetailItemGridSupport)visibleItems[i];
 							item.Column = 0;
 							item.Row = recommendedRow++;
-							if (item.AutoGridLayout == AutoGridItemLayout.FullLine)
+							if (item.AutoGridLayout.HasFlag(AutoGridLayout.FullWidth))
 							{
 								item.ColSpan = columns;
 							}
@@ -700,7 +700,7 @@ namespace MobileCrm.UI.Controllers
 
 			// Permissions are checked against create for new records and against update for
 			// existing ones. Undefined leaves IsEnabled unchanged.
-			PropertyPermission perm = (entity.IsNew ? PropertyPermission.CanCreate : PropertyPermission.CanUpdate);
+			PropertyPermission perm = (entity.IsNew ? PropertyPermission.Create : PropertyPermission.Update);
 
 			MobileCrm.Data.IReference priceCurrency = null;
 
@@ -729,7 +729,7 @@ namespace MobileCrm.UI.Controllers
 					if (updatePermissions)
 					{
 						PropertyPermission p = prop.Permission;
-						if (p != PropertyPermission.Undefined)
+						if (p != PropertyPermission.None)
 						{
 							item.IsEnabled = ((p & perm) != 0);
 						}

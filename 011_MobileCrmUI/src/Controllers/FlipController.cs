@@ -185,7 +185,7 @@ namespace MobileCrm.UI.Controllers
 				// add views only when needed
 				if (Map != null && map == null)
 				{
-					map = View.AddView<IMapView>();
+					map = View.AddView<IMapView>(null, null);
 					map.FilterGroup = List.FilterGroup;
 					map.EmptyFilterText = filterItems.EmptyFilterText;
 					map.IsFilterVisible = filterItems.IsFilterVisible;
@@ -222,12 +222,12 @@ namespace MobileCrm.UI.Controllers
 					{
 						if (Configuration.Instance.Settings.UseLegacyCharts)
 						{
-							var chart = View.AddView<IChartView>();
+							var chart = View.AddView<IChartView>(null, null);
 							Chart.SetView(chart);
 						}
 						else
 						{
-							var chart = View.AddView<IDocumentView>();
+							var chart = View.AddView<IDocumentView>(null, null);
 							Chart.SetView(chart);
 						}
 						// The chart can switch views itself through this callback.
@@ -240,7 +240,7 @@ namespace MobileCrm.UI.Controllers
 						var calendar = Calendar.View;
 						if (calendar == null)
 						{
-							calendar = View.AddView<IAppointmentView>();
+							calendar = View.AddView<IAppointmentView>(null, null);
 							Calendar.SetView(calendar);
 
 							var filter = filterItems.FilterGroup;

@@ -21,5 +21,13 @@ namespace MobileCrm.UI.Controllers
 		DisableMap = 32,
 		DisableChart = 64,
 		DisableCalendar = 128,
+		/// <summary>No map, chart or calendar: the list only.</summary>
+		Disable = DisableMap | DisableChart | DisableCalendar,
+
+		Filter = 256,
+		AllowEdit = 512,
+		AllowNew = 1024,
+		AllowCancel = 2048,
+		AcceptButton = 4096,
 	}
 }

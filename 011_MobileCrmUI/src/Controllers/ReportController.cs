@@ -12,6 +12,7 @@ namespace MobileCrm.UI.Controllers
     using Data.Online;
     using System.IO;
     using System.Text;
+    using System.Net;
 
     /// <summary>
     /// Shows the selected report for the current entity inside a document view, with a report
@@ -22,6 +23,34 @@ namespace MobileCrm.UI.Controllers
 		public ReportController(IForm form)
         {
 			_form = form;
+        }
+
+        /// <summary>
+        /// Shared across forms: maps entity name to the report id to preselect.
+        /// </summary>
+        public static Dictionary<string, Guid> DefaultReports { get; } = new Dictionary<string, Guid>();
+
+        /// <summary>
+        /// Shows the record's reports in a new maximized form with a document view. Reports are
+        /// produced on the server, so unsaved records are rejected.
+        /// </summary>
+        public static void RunReport(DynamicEntity entity, IForm owner)
+        {
+            if (!entity.ExistsOnServer())
+            {
+                owner.SayLocalizedText("ReportEntityNotOnSever");
+                return;
+            }
+            var reportForm = new FormController();
+            var report = new ReportController(reportForm.Form);
+            reportForm.Form.Caption = Localization.Get("Report");
+            reportForm.Form.PlacementPolicy = FormPlacementPolicy.Maximized;
+            report.CreateView(reportForm.Form, "Report", entity.PrimaryName);
+            reportForm.Form.InsertView(-1, report.View);
+            report.Initialize(null);
+            report.Entity = entity;
+            report.IsLoaded = true;
+            reportForm.Show();
         }
 
         /// <summary>
@@ -126,7 +155,7 @@ namespace MobileCrm.UI.Controllers
                 // test if remembered as default
                 Guid defaultReportId;
                 // A remembered default is used only if that report is still in the list.
-                if (ReportForm.DefaultReports.TryGetValue(Entity.EntityName, out defaultReportId))
+                if (DefaultReports.TryGetValue(Entity.EntityName, out defaultReportId))
                 {
                     selIdx = reports.IndexOf(e => e.Id.Equals(defaultReportId));
                     if (selIdx >= 0)
@@ -281,6 +310,10 @@ namespace MobileCrm.UI.Controllers
             // The action command is withdrawn until the newly chosen report has loaded.
             _form.PrimaryCommand = null;
             LoadReport((DynamicEntity)FilterGroup.Filters[0].SelectedValue);
+        }
+        public void RaiseFilterChanged(FilterChangeKind changeKind)
+        {
+            View.RaiseFilterChanged(changeKind);
         }
         string IFilterView.EmptyFilterText { get; set; }
 

@@ -191,7 +191,7 @@ namespace MobileCrm.UI.Controllers
 				}
 				else 
 				{
-					map.SetCenter(lat, lon, 14);
+					map.SetCenter(lat, lon, 14, false);
 					map.SelectedAnnotation = ann;
 				}
 			}

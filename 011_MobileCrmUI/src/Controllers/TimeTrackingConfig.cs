@@ -108,7 +108,7 @@ namespace MobileCrm.UI.Controllers
 				if (string.IsNullOrEmpty(fieldName))
 					return false;
 				var metaProperty = _meta[fieldName];
-				if (metaProperty == null || (metaProperty.Permission & MetaPermissions.Update) == 0)
+				if (metaProperty == null || (metaProperty.Permission & PropertyPermission.Update) == 0)
 					return false;
 			}
 			return true;

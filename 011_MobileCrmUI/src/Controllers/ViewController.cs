@@ -283,7 +283,7 @@ namespace MobileCrm.UI.Controllers
 			}
 		}
 
-		public FlexiViewLayout(IView view, bool leftPanel, int showHeader)
+		public FlexiViewLayout(IView view, bool leftPanel, int showHeader = 1)
 			: this(view)
 		{
 			LeftPanel = leftPanel;

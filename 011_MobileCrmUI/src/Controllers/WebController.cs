@@ -271,6 +271,27 @@ namespace MobileCrm.UI.Controllers
 			return m_listHandler != null && m_listHandler.ExecuteCommand(cmdName, entities, cmdParam, callback);
 		}
 
+		/// <summary>
+		/// The page's "onCellClick" handler takes over the editing of a list cell; false when the
+		/// page has none.
+		/// </summary>
+		public bool OnListEditingStart(DynamicEntity entity, EditingStartEventArgs e)
+		{
+			if (m_listHandler == null || !m_eventHandlers.Contains("onCellClick"))
+				return false;
+			m_listHandler.RaiseJSEvent("onCellClick", new[] { entity }, "binding:" + Json.Stringify(e.Binding), null);
+			return true;
+		}
+
+		/// <summary>
+		/// Tells the page's "onChange" handler which property of a list row was changed.
+		/// </summary>
+		public void OnListEntityChanged(DynamicEntity entity, string propertyName)
+		{
+			if (m_listHandler != null && m_eventHandlers.Contains("onChange"))
+				m_listHandler.RaiseJSEvent("onChange", new[] { entity }, "editedItem:" + Json.Stringify(propertyName), null);
+		}
+
 		public void OnSelectedViewChanged(string viewName)
 		{
 			if (m_formHandler != null)

@@ -145,7 +145,7 @@ namespace MobileCrm.UI.FieldOne
 		public void LoadForm(DynamicEntity entity)
 		{
 			var lookup = ParentLookup;
-			LoadForm(entity, new Relationship(lookup) { Target = entity.TryGetValue<IReference>(lookup) });
+			LoadForm(entity, new Relationship(lookup) { Target = entity.TryGetValue<IReference>(lookup) }, null);
 		}
 
 		protected override void OnFormMaximized(object sender, EventArgs args)
@@ -300,7 +300,7 @@ namespace MobileCrm.UI.FieldOne
 			if (m_hostForm != null && m_hostForm.IsFlexiForm && !IsLoaded)
 				return;
 
-			if (m_hostForm != null && IsLoaded && !ContainsView(Form.SelectedView))
+			if (m_hostForm != null && IsLoaded && !ContainsView(Form.SelectedView as IView))
 				return;
 
 			base.OnSelectedViewChanged();
@@ -490,7 +490,7 @@ namespace MobileCrm.UI.FieldOne
 			{
 				// Only the first child is reported as updated; the collection holds at most the
 				// one embedded entity added in Save.
-				DynamicEntity.OnModified(childCollection[0], EntityOperation.Update);
+				DynamicEntity.OnModified(childCollection[0], EntityOperation.Updated);
 			}
 		}
 

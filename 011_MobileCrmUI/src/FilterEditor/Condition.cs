@@ -470,7 +470,7 @@ namespace MobileCrm.UI.FilterEditor
 		/// Rebuilds ops from scratch with the operators that fit the field's type. The order of
 		/// adding sets the order shown in the list.
 		/// </summary>
-		public static void FilterOperators(MetaProperty property, List<KeyValuePair<string, object>> ops)
+		public static void FilterOperators(MetaProperty property, List<KeyValuePair<string, object>> ops, bool showAll = true)
 		{
 			var tp = property.NativeType;
 			var crmTp = property.Type;
@@ -518,6 +518,25 @@ namespace MobileCrm.UI.FilterEditor
 			// their value as text.
 			if (tp == typeof(string) || property.IsReference || property.IsPicklist)
 				AddOps(ops, Operators.StringOps);
+
+			if (!showAll)
+				ops.RemoveAll(kv => !DefaultOperators.Contains((ConditionOperator)kv.Value));
+		}
+
+		/// <summary>
+		/// The short operator list: the common operators, in the order the full list adds them.
+		/// </summary>
+		static readonly ConditionOperator[] DefaultOperators = {
+			ConditionOperator.EqualUser, ConditionOperator.NotEqualUser, ConditionOperator.DateOn, ConditionOperator.DateToday,
+			ConditionOperator.Equal, ConditionOperator.NotEqual, ConditionOperator.Between, ConditionOperator.GreaterThan,
+			ConditionOperator.LessThan, ConditionOperator.In, ConditionOperator.NotIn, ConditionOperator.NotNull,
+			ConditionOperator.Null, ConditionOperator.Contain, ConditionOperator.NotContain };
+
+		public static bool IsDefaultOperator(MetaProperty property, ConditionOperator op)
+		{
+			var ops = new List<KeyValuePair<string, object>>();
+			FilterOperators(property, ops, false);
+			return ops.Any(kv => (ConditionOperator)kv.Value == op);
 		}
 
 		public bool IsSearch

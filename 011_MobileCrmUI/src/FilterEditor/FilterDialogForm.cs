@@ -626,7 +626,7 @@ namespace MobileCrm.UI.FilterEditor
         private class FilterReferenceLink : ItemReferenceLink
         {
             public FilterReferenceLink(IDetailView view, IDetailItemLink item, string[] targets)
-                : base(view, item, false, targets, false, false)
+                : base(view, item, false, targets, false)
             {
                 AllowLinkClick = false;
             }

@@ -207,6 +207,33 @@ namespace MobileCrm.UI.FilterEditor
         }
 
         /// <summary>
+        /// The filter's conditions, nested filters included, mapped onto the group's fields, each
+        /// with the group as its parent. Conditions on unknown fields are left out.
+        /// </summary>
+        public static List<Condition> ExtractConditions(FetchXml.Filter filter, EntityConditionGroup group)
+        {
+            var dict = group.Fields.ToDictionary(f => f.LogicalName);
+            var result = new List<Condition>();
+            var filters = new List<FetchXml.Filter> { filter };
+            for (int i = 0; i < filters.Count; i++)
+            {
+                if (filters[i].Filters != null)
+                    filters.AddRange(filters[i].Filters);
+                if (filters[i].Conditions != null)
+                    foreach (var c in filters[i].Conditions)
+                    {
+                        var condition = DeserializeCondtion(c, group.Link.Entity, new StringBuilder(), dict);
+                        if (condition != null)
+                        {
+                            condition.Parent = group;
+                            result.Add(condition);
+                        }
+                    }
+            }
+            return result;
+        }
+
+        /// <summary>
         /// Rebuilds the child links first and then this entity's filter. The dictionary of fields
         /// is built after the children exist, which suggests Fields includes their properties so
         /// that aliased conditions can resolve.

@@ -61,7 +61,7 @@ namespace MobileCrm.UI.Hub
         get
         {
             DynamicEntity e = Entity as DynamicEntity;
-            if (e != null && (e.Meta.Attributes & MetaEntity.MetaAttributes.HasStatus) != 0)
+            if (e != null && e.Meta["statuscode"] != null)
             {
                 var scheduledOn = e.TryGetValue<System.DateTime?>("scheduledend");
                 if (scheduledOn != null)

@@ -667,7 +667,7 @@ namespace MobileCrm
 		}
 
 		private bool LocationEnabled { get; set; }
-		private bool LogSyncEvent { get; set; }
+		internal bool LogSyncEvent { get; set; }
 		private bool LogApplicationState { get; set; }
 		private bool TrackGpsChanges { get; set; }
 
@@ -740,18 +740,18 @@ namespace MobileCrm
 
 		static readonly Dictionary<EntityOperation, MobileAuditEntity.EntityOperation> _EntityOppMap = new Dictionary<EntityOperation, MobileAuditEntity.EntityOperation>()
 		{
-			{ EntityOperation.Create, MobileAuditEntity.EntityOperation.Create },
-			{ EntityOperation.Update, MobileAuditEntity.EntityOperation.Update },
-			{ EntityOperation.Delete, MobileAuditEntity.EntityOperation.Delete },
-			{ EntityOperation.Link, MobileAuditEntity.EntityOperation.Update } // maybe better to distinguish
+			{ EntityOperation.Created, MobileAuditEntity.EntityOperation.Create },
+			{ EntityOperation.Updated, MobileAuditEntity.EntityOperation.Update },
+			{ EntityOperation.Deleted, MobileAuditEntity.EntityOperation.Delete },
+			{ EntityOperation.Associated, MobileAuditEntity.EntityOperation.Update } // maybe better to distinguish
 		};
 
 		static readonly Dictionary<EntityOperation, ActionMask> OpperationToActionMask = new Dictionary<EntityOperation, ActionMask>()
 		{
-			{ EntityOperation.Create, ActionMask.Create },
-			{ EntityOperation.Update, ActionMask.Modify },
-			{ EntityOperation.Delete, ActionMask.Delete },
-			{ EntityOperation.Link, ActionMask.Modify } // maybe better to distinguish
+			{ EntityOperation.Created, ActionMask.Create },
+			{ EntityOperation.Updated, ActionMask.Modify },
+			{ EntityOperation.Deleted, ActionMask.Delete },
+			{ EntityOperation.Associated, ActionMask.Modify } // maybe better to distinguish
 		};
 
 		static readonly Dictionary<ApplicationState, MobileAuditEntity.EntityOperation> _AppStateToOperation = new Dictionary<ApplicationState, MobileAuditEntity.EntityOperation>()

@@ -464,7 +464,7 @@ namespace MobileCrm
 			return null;
 		}
 
-		public static void Parse(XmlReader reader, object obj, Type[] parseAs)
+		public static void Parse(XmlReader reader, object obj, Type[] parseAs = null)
 		{
 			Type objType = GetFirstBaseType(obj, parseAs) ?? obj.GetType();
 			var properties = GetJsonPropertyMap(objType);

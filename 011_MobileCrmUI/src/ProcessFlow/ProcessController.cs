@@ -117,7 +117,7 @@ namespace MobileCrm.UI.ProcessFlow
 				if (children == null)
 				{
 					children = new DynamicEntityCollection();
-					Entity.SetChildrenCollection(children, collectionName, processInstance.EntityName, "dummyparentid");
+					Entity.SetChildrenCollection(children, collectionName, processInstance.EntityName);
 				}
 				// Repeated saves do not add the instance twice.
 				if (!children.Contains(processInstance))

@@ -363,6 +363,8 @@ namespace MobileCrm.UI.Questionnaire
 
         public bool TryComplete { get; set; }
 
+        public event EventHandler<QuestionnaireEventArgs> Saved;
+
         void AfterValidation(string errorMsg, bool resetStatusOrError, Action continueWith)
         {
             if (errorMsg != ValidateResultOK)
@@ -408,6 +410,7 @@ namespace MobileCrm.UI.Questionnaire
                         return;
                     }
 
+                    Saved?.Invoke(this, new QuestionnaireEventArgs(m_questionnaire, Relationship));
                     Action lastAction = () =>
                     {
                         // When the web view accepts the post-save hook it becomes responsible for

@@ -307,9 +307,13 @@ namespace MobileCrm.UI.Questionnaire
         {
             int storageLevel = 1;
             object serAnswers;
-            if (TryGetValue("renvaren_serializedanswers", out serAnswers) && serAnswers != null)
+            bool unpacked;
+            if (TryGetValue("renvaren_serializedanswers", out serAnswers, out unpacked) && serAnswers != null)
             {
                 string surveyJson = (string)serAnswers;
+                // Text read through the questionnaire is already unpacked; it was stored compressed.
+                if (unpacked)
+                    storageLevel = 2;
                 // Text starting with "GZIP" (any case) holds base64 of gzip-compressed UTF-8 JSON
                 // after those four characters; any other text is read as plain JSON.
                 if (surveyJson.StartsWith("GZIP", StringComparison.InvariantCultureIgnoreCase))

@@ -19,7 +19,7 @@ namespace MobileCrm.UI.Questionnaire
             DisposeOnClose = false;
         }
 
-        public static void Show(IReference entity, IForm parent, bool modal = false, Relationship relationship = null)
+        public static QuestionnarePlayerForm Show(IReference entity, IForm parent, bool modal = false, Relationship relationship = null)
         {
             var form = new QuestionnarePlayerForm() { DisposeOnClose = true };
             form.EntityId = entity;
@@ -36,8 +36,11 @@ namespace MobileCrm.UI.Questionnaire
                 form.Form.FormClosed += (a, b) => { FormManager.Instance.IsLocked = false; };
                 form.Show();
             }
+            return form;
         }
         public Relationship Relationship { get; set; }
+
+        public event EventHandler<QuestionnaireEventArgs> Saved;
 
         protected override void Initialize()
         {
@@ -54,6 +57,7 @@ namespace MobileCrm.UI.Questionnaire
             m_controller = new QuestionController();
             m_controller.Initialize(view);
             m_controller.CommandChanged += this.M_controller_CommandChanged;
+            m_controller.Saved += (s, e) => Saved?.Invoke(this, e);
             // Called once directly so the commands reflect the not-yet-loaded state before the
             // controller raises its first change.
             this.M_controller_CommandChanged(null, null);

@@ -142,6 +142,17 @@ namespace MobileCrm.UI.RoutePlan
 		private int? _routeStart, _routeEnd;
 		private WebController _hiddenIFrame;
 
+		private readonly string _title;
+
+		/// <summary>
+		/// The title leads the form caption, before the route day.
+		/// </summary>
+		public RouteController(string title, RouteIFrame routeIFrame, IRouteSettings routeSettings)
+			: this(routeIFrame, routeSettings)
+		{
+			_title = title;
+		}
+
 		public RouteController(RouteIFrame routeIFrame, IRouteSettings routeSettings)
 		{
 			_routeIFrame = routeIFrame;
@@ -488,7 +499,8 @@ namespace MobileCrm.UI.RoutePlan
 
 		private void UpdateFormCaption()
 		{
-			View.Form.Caption = EntityCalendar.MakeLocalizedDateString(_routeDay);
+			string day = EntityCalendar.MakeLocalizedDateString(_routeDay);
+			View.Form.Caption = string.IsNullOrEmpty(_title) ? day : _title + " - " + day;
 		}
 
 		internal string StatusField => _statusField;
@@ -1379,7 +1391,7 @@ namespace MobileCrm.UI.RoutePlan
 			catch (Exception ex)
 			{
 				if (IsLoaded)
-					View.Form.SayError("RoutePlanner.SettingsLoadFailed", ex, true);
+					View.Form.SayError(ex, true);
 			}
 		}
 		private void ResetSettings()
@@ -1466,7 +1478,7 @@ namespace MobileCrm.UI.RoutePlan
 				{ "customLocations", CustomLocations},
 				{ "fixedVisitField", FixedVisitField },
 				{ "displayNameField", DisplayNameField },
-				{ "dpiCoef", (double)Renvaren.UI.Platform.Instance.ScreenDensity / Renvaren.UI.MonoDroid.Platform.DensityDpi }
+				{ "dpiCoef", 1.0 } // screen density over the device's own base density: 1 on the desktop (Android divides by its DensityDpi)
 			};
 		}
 
@@ -1572,7 +1584,7 @@ namespace MobileCrm.UI.RoutePlan
 					// the looked-up record. _relatedLinksGpsAttrs holds lat and lng pairs in
 					// order, and readers step through it by two.
 					var link = entity.AddLink(entityName, entityMeta.PrimaryKeyName, _lookupField, "outer");
-					var childFetch = map.PairedList.LoadDataQuery();
+					var childFetch = map.PairedList.LoadDataQuery(null);
 					var gpsLink = CopyGpsLink(link, childFetch.Entity);
 					if (gpsLink != null)
 						gpsAttrs.AddRange(gpsLink);
@@ -1833,13 +1845,13 @@ namespace MobileCrm.UI.RoutePlan
 					{
 						switch (args.Operation)
 						{
-							case EntityOperation.Update:
+							case EntityOperation.Updated:
 								if (args.Entity is DynamicEntity changedEntity)
 								{
 									UpdateEntityValues(index, changedEntity);
 								}
 								break;
-							case EntityOperation.Delete:
+							case EntityOperation.Deleted:
 								RemoveAnnotationAndRefresh(index);
 								break;
 						}
@@ -2235,7 +2247,7 @@ namespace MobileCrm.UI.RoutePlan
 				// remove directions
 				_cachedDirectionsPoints = null;
 				_routeIFrame.ResetDirections();
-				View.ShowDirections(false);
+				View.ShowDirections(false, null);
 				if (_currentLocation != null && View.ZoomLevel < 5)
 					View.SetCenter(_currentLocation[0], _currentLocation[1], SelectedZoomLevel, true);
 			}
@@ -2368,7 +2380,7 @@ namespace MobileCrm.UI.RoutePlan
 					// Records not yet on the server are checked for create permission, including
 					// Salesforce records without an id2. Others are checked for update permission.
 					var visitSyncType = entity.IsNew || ((bool?)entity.IsNewForServer == true) || (SalesforceMetadata.IsSalesforceEntity(entity.EntityName) && string.IsNullOrEmpty(entity["id2"] as string))
-				? PropertyPermission.CanCreate : PropertyPermission.CanUpdate;
+				? PropertyPermission.Create : PropertyPermission.Update;
 					result = Metadata.IsPropertyEnabled(entity.Meta, fieldName, visitSyncType);
 				}
 			}

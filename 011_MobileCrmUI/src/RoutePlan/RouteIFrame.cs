@@ -2,6 +2,7 @@ using System;
 using System.Linq;
 using System.Collections.Generic;
 using System.Text;
+using System.Net;
 using Renvaren.UI;
 using System.Threading;
 using Renvaren.Common;
@@ -210,7 +211,7 @@ namespace MobileCrm.UI.RoutePlan
 					// Opening hours live on a related record, so they are writable only if that
 					// record's metadata enables the field as required or optional writable. With
 					// no related record, the value is false.
-					permsJson.Append($"\"{"customOpeningHoursField"}\": {((openingHoursMetaEntity != null && (Metadata.IsPropertyEnabled(openingHoursMetaEntity, openingHoursFieldName, PropertyPermission.WriteRequired) || Metadata.IsPropertyEnabled(openingHoursMetaEntity, openingHoursFieldName, PropertyPermission.WriteOptional))) ? "true" : "false")},");
+					permsJson.Append($"\"{"customOpeningHoursField"}\": {((openingHoursMetaEntity != null && (Metadata.IsPropertyEnabled(openingHoursMetaEntity, openingHoursFieldName, PropertyPermission.Update) || Metadata.IsPropertyEnabled(openingHoursMetaEntity, openingHoursFieldName, PropertyPermission.Update))) ? "true" : "false")},");
 
 					// remove last comma
 					permsJson.Remove(permsJson.Length - 1, 1);
@@ -239,7 +240,7 @@ namespace MobileCrm.UI.RoutePlan
 			{
 				// Enhanced optimization needs a start time aligned to the configured rounding
 				// step.
-				this.StartTime = this._routeController.RoundUp(StartTime, roundByStep: true);
+				this.StartTime = this._routeController.RoundUp(StartTime);
 			}
 			OptimizeRoute(myRoute, data, FinishOptimization);
 		}
@@ -253,7 +254,7 @@ namespace MobileCrm.UI.RoutePlan
 					// The service may shift departure later by this many seconds. The result is
 					// rounded to the step again.
 					var roundedTime = this.StartTime.AddSeconds(departureTimeChange);
-					this.StartTime = this._routeController.RoundUp(roundedTime, roundByStep: true, ignoreSeconds: true);
+					this.StartTime = this._routeController.RoundUp(roundedTime);
 				}
 
 				// Dropped indices refer to the current visit order. They must be resolved to
@@ -291,7 +292,7 @@ namespace MobileCrm.UI.RoutePlan
 				{
 					FormExtensions.Logger?.Invoke(ex, false);
 					logMessage = ex.Message;
-					var httpException = ex as HttpException;
+					var httpException = ex as System.Net.HttpException;
 					if (httpException != null)
 					{
 						if (httpException.StatusCode == 404)
@@ -528,6 +529,7 @@ namespace MobileCrm.UI.RoutePlan
 			InvokeScript(string.Format("routePlanner.editEntity('{0}')", entity != null ? entity.Id.ToString() : string.Empty));
         }
 
+#if __ANDROID__
         private double minVertSize
         {
             get
@@ -535,6 +537,7 @@ namespace MobileCrm.UI.RoutePlan
                 return Renvaren.UI.MonoDroid.Platform.Scale(270);
             }
         }
+#endif
 
 		[JavascriptCallback("grabLocation")]
 		void OnGrabLocation(string img, Action<string> success, Action<string> failure)
@@ -911,7 +914,7 @@ namespace MobileCrm.UI.RoutePlan
 						&& this._routeController.CanUserUpdateField(entity, this._routeController.EndField);
 					if (permitted)
 					{
-						hasChanged = this._routeController.SetStartValue(entity, newStart, log: true) || this._routeController.SetEndValue(entity, newStart + duration, log: true);
+						hasChanged = this._routeController.SetStartValue(entity, newStart) || this._routeController.SetEndValue(entity, newStart + duration);
 						// If the change did not reorder the route, the page is told the new times
 						// for this row. A reorder refreshes the page separately.
 						if (!this._routeController.ReorderAfterChange(index))
@@ -935,7 +938,7 @@ namespace MobileCrm.UI.RoutePlan
 					permitted = this._routeController.CanUserUpdateField(entity, this._routeController.EndField);
 					if (permitted)
 					{
-						hasChanged = this._routeController.SetEndValue(entity, newEnd, log: true);
+						hasChanged = this._routeController.SetEndValue(entity, newEnd);
 						// Only the end time changes, so this call alone updates the page.
 						UpdateTimeField(index, false, newEnd);
 					}
@@ -1007,7 +1010,7 @@ namespace MobileCrm.UI.RoutePlan
 		void OnStartLocationChanged(string data, Action<string> success, Action<string> failure)
 		{
 			var index = int.Parse(data);
-			this._routeController.SetStartEndLocation(true, index);
+			this._routeController.SetStartEndLocation(true, index, false);
 			this._routeController.RequestDirectionsRefresh(false);
 			this._routeController.RouteStart = index;
 			Configuration.Instance.SaveSettings(false);
@@ -1018,7 +1021,7 @@ namespace MobileCrm.UI.RoutePlan
 		void OnEndLocationChanged(string data, Action<string> success, Action<string> failure)
 		{
 			var index = int.Parse(data);
-			this._routeController.SetStartEndLocation(false, index);
+			this._routeController.SetStartEndLocation(false, index, false);
 			this._routeController.RequestDirectionsRefresh(false);
 			this._routeController.RouteEnd = index;
 			Configuration.Instance.SaveSettings(false);

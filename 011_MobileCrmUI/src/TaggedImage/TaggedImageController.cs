@@ -511,7 +511,7 @@ namespace MobileCrm.UI.TaggedImage
                 guidList.AddRange(dirtyTagGUIDs);
                 if (guidList.Count > 0)
                 {
-                    relatedFilter.In("id", guidList, valueAsString: false);
+                    relatedFilter.In("id", guidList);
                 }
             }
 
@@ -785,7 +785,7 @@ namespace MobileCrm.UI.TaggedImage
                 Reference reference = new Reference(new Guid(id), target, name);
                 if (ControllerFactory.Instance.HasEditor(reference.EntityName))
                 {
-                    FormManager.Instance.ShowEditDialog(reference, null, null, ownerForm: m_form.Form);
+                    FormManager.Instance.ShowEditDialog(reference, null, null, owner: m_form.Form);
                 }
             }
         }
@@ -1018,7 +1018,7 @@ namespace MobileCrm.UI.TaggedImage
                 {
                     using (MemoryStream ms = new MemoryStream(Convert.FromBase64String(m_imageB64)))
                     {
-                        DocumentController.SaveDocumentBody(m_imageEntity, ms, path, false, rel, fileName: m_imageName);
+                        DocumentController.SaveDocumentBody(m_imageEntity, ms, m_imageName, false, rel);
                     }
                 }
                 DynamicRepository.SaveInstance(m_imageEntity, (ex) =>
@@ -1078,7 +1078,7 @@ namespace MobileCrm.UI.TaggedImage
 
                 // The pin saved by PlaceNewTag is taken only for inserts of records created from
                 // here, and removed once used.
-                if (args.Operation == EntityOperation.Insert && m_newTagPositions.TryGetValue(args.Entity.Id, out var position))
+                if (args.Operation == EntityOperation.Created && m_newTagPositions.TryGetValue(args.Entity.Id, out var position))
                 {
                     this.CacheTagPosition(position, args.Entity.Id, args.Entity.EntityName);
                     m_newTagPositions.Remove(args.Entity.Id);

@@ -291,7 +291,7 @@ namespace MobileCrm.UI.Tree
                 var entityName = Json.Stringify(args.EntityName);
                 var id = Json.Stringify(args.Entity.Id);
                 string script;
-                if (args.Operation == EntityOperation.Create)
+                if (args.Operation == EntityOperation.Created)
                     script = $"onEntityCreated({entityName}, {id})";
                 else
                     script = $"onEntityModified({entityName}, {id})";

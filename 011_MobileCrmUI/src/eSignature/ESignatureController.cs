@@ -301,15 +301,15 @@ namespace MobileCrm.UI.eSignature
 		/// </summary>
 		private void OnESignatureCompletedJavascript(Transaction transaction)
 		{
-			if (transaction.Status == TransactionStatus.SigningFailed)
+			if (transaction.Status == TransactionStatus.SignError)
 			{
 				_form.InvokeOnUIThread(_ => _javascriptFailCallback(string.Concat(Localization.Get("Msg.SigningFailed"), "\n", transaction.Exception.Message)));
 			}
-			else if (transaction.Status == TransactionStatus.SignedDocumentDownloadFailed)
+			else if (transaction.Status == TransactionStatus.CompletionError)
 			{
 				_form.InvokeOnUIThread(_ => _javascriptFailCallback(string.Concat(Localization.Get("Msg.SignedDocumentDownloadFailed"), "\n", transaction.Exception.Message)));
 			}
-			else if (transaction.Status == TransactionStatus.SigningCompletedSucessfully)
+			else if (transaction.Status == TransactionStatus.Completed)
 			{
 				var sb = new StringBuilder();
 
@@ -596,7 +596,7 @@ namespace MobileCrm.UI.eSignature
 
 			// With several signers, the window is reopened with the next signer's URL until the
 			// transaction is signed.
-			if (_transaction.Status == TransactionStatus.WaitingForAnotherSignature)
+			if (_transaction.Status == TransactionStatus.PartiallySigned)
 			{
 				if (_javascriptSuccessCallback == null)
 				{
@@ -655,7 +655,7 @@ namespace MobileCrm.UI.eSignature
 					catch (Exception ex)
 					{
 						_transaction.Exception = ex;
-						_transaction.Status = TransactionStatus.SignedDocumentDownloadFailed;
+						_transaction.Status = TransactionStatus.CompletionError;
 					}
 					finally
 					{
@@ -702,7 +702,7 @@ namespace MobileCrm.UI.eSignature
 			catch (Exception ex)
 			{
 				_transaction.Exception = ex;
-				_transaction.Status = TransactionStatus.SignedDocumentDownloadFailed;
+				_transaction.Status = TransactionStatus.CompletionError;
 			}
 			finally
 			{
@@ -757,15 +757,15 @@ namespace MobileCrm.UI.eSignature
 		{
 			form.InvokeOnUIThread(_ =>
 			{
-				if (transaction.Status == TransactionStatus.SigningFailed)
+				if (transaction.Status == TransactionStatus.SignError)
 				{
 			        form.SayText(Localization.Get("Msg.SigningFailed") + "\n" + transaction.Exception.Message);
 				}
-				else if (transaction.Status == TransactionStatus.SignedDocumentDownloadFailed)
+				else if (transaction.Status == TransactionStatus.CompletionError)
 				{
 				    form.SayText(Localization.Get("Msg.SignedDocumentDownloadFailed") + "\n" + transaction.Exception.Message);
 				}
-				else if (transaction.Status == TransactionStatus.SigningCompletedSucessfully)
+				else if (transaction.Status == TransactionStatus.Completed)
 				{
 					if (documentView != null)
 					{

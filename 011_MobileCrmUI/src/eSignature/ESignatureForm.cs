@@ -52,11 +52,11 @@ namespace MobileCrm.UI.eSignature
                 if (more)
                 {
                     // A success=false return is reported as INPROGRESS, not as a failure status.
-                    result = success.Value ? TransactionStatus.SUCCESSFULL : TransactionStatus.INPROGRESS;
+                    result = success.Value ? TransactionStatus.Signed : TransactionStatus.New;
                 }
                 else
                 {
-                    result = TransactionStatus.PARTIAL_SUCCESS;
+                    result = TransactionStatus.PartiallySigned;
                 }
 
                 // The caller is told before the handler detaches and the form closes, so the

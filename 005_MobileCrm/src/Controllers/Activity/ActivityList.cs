@@ -98,7 +98,7 @@ namespace MobileCrm.Controllers.Activity
 
 			if (CustomizeFetch != null)
 			{
-				CustomizeFetch(new CustomizeFetchParams(fetch, this, false));
+				CustomizeFetch(this, fetch);
 			}
 
 			fetch.ApplySearchText(filterText);
@@ -619,7 +619,7 @@ namespace MobileCrm.Controllers.Activity
 				m_filterGroup["View"].Values = views;
 				m_filterGroup["View"].SelectedIndex = views.TakeWhile(kv => (string)kv.Value != (string)initialView).Count(); // move initial view to front (after default)
 				if (RememberFilter)
-					LoadFilter(GetFilterPath(entityName), m_filterGroup, false);
+					LoadFilter(GetFilterPath(entityName), m_filterGroup);
 			}
 		}
 

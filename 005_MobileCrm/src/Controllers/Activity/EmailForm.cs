@@ -31,6 +31,8 @@ namespace MobileCrm.Controllers.Activity
     public class EmailForm : IntegratedActivityForm<Email>
     {
         private static readonly string[] SImageExtensions = { ".png", ".jpg", ".jpeg", ".gif"};
+        private ExternalContactForm m_externalContactForm;
+        private bool m_willReload;
 
         /// <summary>
         /// A pending-send email stays editable and can be sent again, even when the base would
@@ -38,7 +40,7 @@ namespace MobileCrm.Controllers.Activity
         /// </summary>
         protected bool IsPendingSend
         {
-            get { return EntityInstance != null && EntityInstance.TryGetValue<int?>(EmailModel.Schema.renvaren_statuscode) == (int)EmailStatusCode.PendigSend; }
+            get { return EntityInstance != null && EntityInstance.TryGetValue<int?>(EmailModel.Schema.renvaren_statuscode) == (int)EmailStatusCode.PendingSend; }
         }
 
         protected override bool CanEdit()
@@ -226,7 +228,7 @@ namespace MobileCrm.Controllers.Activity
                 {
                     var attachment = atts.CreateNew();
                     var regarding = new Relationship("objectid") { Target = email };
-                    DocumentController.SaveDocumentBody(attachment, e.FilePath, true, regarding, false); // leave file on disk
+                    DocumentController.SaveDocumentBody(attachment, e.FilePath, true, regarding); // leave file on disk
 
                     // Attachments of a local-only email are not tracked. Otherwise they are
                     // flagged for upload to the server.
@@ -740,7 +742,7 @@ namespace MobileCrm.Controllers.Activity
                                     }
                                 }
                             }
-                        });
+                        }, null);
             m_attachmentDownloader.Execute();
         }
 
@@ -952,7 +954,7 @@ namespace MobileCrm.Controllers.Activity
         #endregion
 
         /// <summary>
-        /// A new email becomes a local outgoing email when an SMTP or Exchange method is set up.
+        /// A new email becomes a local outgoing email when a Google or Exchange method is set up.
         /// Otherwise the base creates it.
         /// </summary>
         protected override DynamicEntity GetEntity(IReference entity, Relationship relationship, Dictionary<string, object> options)
@@ -973,7 +975,7 @@ namespace MobileCrm.Controllers.Activity
 
         /// <summary>
         /// An emailSource of -1 means the source is taken from the configured outgoing method. If
-        /// that is neither SMTP nor Exchange, the email is returned unchanged, which may be null.
+        /// that is neither Google nor Exchange, the email is returned unchanged, which may be null.
         /// Otherwise it becomes local-only, and renvaren_source later selects the send path.
         /// </summary>
         private Email InitializeOutgoingEmail(Email email, int emailSource)
@@ -981,10 +983,10 @@ namespace MobileCrm.Controllers.Activity
             if (emailSource == -1)
             {
                 OutgoingEmailMethodType method = Synchronization.SetupOutgoingEmailMethod();
-                if (method == OutgoingEmailMethodType.SMTP)
-                    emailSource = (int)Source.CrmSMTPSend;
+                if (method == OutgoingEmailMethodType.Google)
+                    emailSource = (int)Source.Google;
                 else if (method == OutgoingEmailMethodType.Exchange)
-                    emailSource = (int)Source.CrmExchSend;
+                    emailSource = (int)Source.Exchange;
             }
 
             if (emailSource != -1)
@@ -1324,7 +1326,7 @@ namespace MobileCrm.Controllers.Activity
             string exchId = email.TryGetValue<string>("renvaren_createdfrom");
             if (!string.IsNullOrEmpty(exchId))
             {
-                int flags = (email.TryGetValue<int?>("renvaren_createdas") == (int)EmailCreateType.Reply) ? (int)EmailFlags.Answered : (int)EmailFlags.Forwarded;
+                int flags = (email.TryGetValue<int?>("renvaren_createdas") == (int)EmailCreatedAs.Reply) ? (int)EmailFlags.Answered : (int)EmailFlags.Forwarded;
                 EmailService.UpdateMessageFlags(Database.Instance, exchId, flags);
             }
         }
@@ -1347,14 +1349,14 @@ namespace MobileCrm.Controllers.Activity
                     {
 
                         // Convert to VCard and save new contact   
-                        ExternalContactForm.TryShowVCardDialog(ref m_partyLinkHandler.m_externalContactForm, att);
+                        ExternalContactForm.TryShowVCardDialog(ref m_externalContactForm, att);
                     }
                 });
             }
             else
             {
                 // Convert to VCard and save new contact   
-                ExternalContactForm.TryShowVCardDialog(ref m_partyLinkHandler.m_externalContactForm, attachment);
+                ExternalContactForm.TryShowVCardDialog(ref m_externalContactForm, attachment);
             }
         }
 
@@ -1655,7 +1657,7 @@ namespace MobileCrm.Controllers.Activity
                         int st = 3;
                         if ((this.Entity.TryGetValue<int?>("renvaren_source") ?? -1) != -1)
                         {
-                            this.Entity.TrySetValue(EmailModel.Schema.renvaren_statuscode, EmailStatusCode.PendigSend);
+                            this.Entity.TrySetValue(EmailModel.Schema.renvaren_statuscode, EmailStatusCode.PendingSend);
                             if (!this.Entity.IsNew)
                                 EmailModel.ClearError(Database.Instance, this.Entity.Id, false);
                         }
@@ -1668,7 +1670,7 @@ namespace MobileCrm.Controllers.Activity
                             this.Entity.ExtendedStatusInfo = new Dictionary<string, object>() { { "SendCrm", 1 } };
                         }
 
-                        this.ValidateStatusAndClose(st, true);
+                        this.ValidateStatusAndClose(st);
                     }
                     else
                         this.Form.SayLocalizedText(@"NoEmailRecipient");
@@ -1713,7 +1715,7 @@ namespace MobileCrm.Controllers.Activity
                         if (!MoveEmailToDeletedFolder(this.Entity))
                             break;
 
-                        DynamicEntity.OnModified(this.Entity, EntityOperation.Update);
+                        DynamicEntity.OnModified(this.Entity, EntityOperation.Updated);
                         this.SaveAndClose(false);
                         break;
                     }
@@ -1813,7 +1815,7 @@ namespace MobileCrm.Controllers.Activity
             em.InitializeNewEntity();
             em["renvaren_activityid"] = entity.Id;
             em["renvaren_unread"] = isUnread;
-            DynamicEntity.OnModified(em, EntityOperation.Update);
+            DynamicEntity.OnModified(em, EntityOperation.Updated);
         }
 
         private void MoveEmailToFolder(Folder folder)
@@ -1822,7 +1824,7 @@ namespace MobileCrm.Controllers.Activity
             {
                 if (this.Entity.IsRead == false)
                     HomeForm.Instance.UpdateExchangeData(null);
-                DynamicEntity.OnModified(this.Entity, EntityOperation.Update);
+                DynamicEntity.OnModified(this.Entity, EntityOperation.Updated);
                 this.SaveAndClose(true);
             }
         }
@@ -1871,7 +1873,7 @@ namespace MobileCrm.Controllers.Activity
 
         protected override void OnFormKeyDown(object sender, FormKeyEventArgs e)
         {
-            if (e.KeyData == Keys.Delete)
+            if (e.KeyData == (int)System.Windows.Forms.Keys.Delete)
             {
                 var delCmd = m_statusCommand.FirstOrDefault(c => c.Name == CmdDelete);
                 if (delCmd != null && delCmd.IsEnabled)

@@ -359,7 +359,7 @@ namespace MobileCrm.Controllers.DalveRo
             // happens next. Result 0 validates and then saves and closes through
             // _continueWithSave. Any other result drops the changes and closes again; IsDirty is
             // cleared first so NeedSave does not prompt a second time.
-            if (NeedSave())
+            if (NeedSave(false))
             {
                 Form.MessageBox(r =>
                 {

@@ -67,10 +67,10 @@ namespace MobileCrm.Controllers.DalveRo
             // Barcode scanning is hidden for lookups unless the lookup comes from a service call;
             // otherwise it follows the UseBarcoding setup option.
             if (ListMode == ViewMode.Lookup && !_isFromServiceCall)
-                ListView.UseBarcodeButton = false;
+                ((Renvaren.UI.DalveRo.IWSListView)ListView).UseBarcodeButton = false;
             else
                 // Barcoding
-                ListView.UseBarcodeButton = SetupOptionLookup.GetSetupOptionValue("UseBarcoding", false);
+                ((Renvaren.UI.DalveRo.IWSListView)ListView).UseBarcodeButton = SetupOptionLookup.GetSetupOptionValue("UseBarcoding", false);
 
             // While a barcode navigation is active, the scanned code becomes the filter text and
             // the barcode result replaces the normal load, unless it is an empty list.
@@ -311,7 +311,7 @@ namespace MobileCrm.Controllers.DalveRo
                     else if (CurrentView.Equals(ViewUnassigned))
                         OnButtonClick(ListView, "More", equipments.First(), 1);
                     else
-                        ListView.OnRowEntered();
+                        ((Renvaren.UI.DalveRo.IWSListView)ListView).OnRowEntered();
                 }
 
                 return repository.Execute<DynamicEntity>().ToList();
@@ -374,7 +374,7 @@ namespace MobileCrm.Controllers.DalveRo
                     else
                     {
                         SelectEntity(equipments.First());
-                        ListView.OnRowEntered();
+                        ((Renvaren.UI.DalveRo.IWSListView)ListView).OnRowEntered();
                     }
                 }
 

@@ -48,7 +48,7 @@ namespace MobileCrm.Controllers.DalveRo
 		{
 			base.SetupTemplates(listView);
 			_templateRow = ListTemplateManager.AddTemplate(listView, ControllerFactory.Instance.ListStyles, RowTemplates[0]);
-			_templateRowSelected = ListTemplateManager.AddSelectedTemplate(listView, ControllerFactory.Instance.ListStyles, RowTemplates[0]);
+			_templateRowSelected = ListTemplateManager.AddSelectedTemplate(listView, ControllerFactory.Instance.ListStyles, RowTemplates[0], -1);
             _templateRowSelectedI = ListTemplateManager.AddSelectedTemplate(listView, ControllerFactory.Instance.ListStyles, RowTemplates[0], -1, new[] { PaymentButton });
 			// The selector runs per row and also swaps ListButtons, so the buttons follow the
 			// template last chosen. Only selected rows with a non-zero amount get the payment
@@ -151,7 +151,7 @@ namespace MobileCrm.Controllers.DalveRo
             ((PaymentForm)form).WeekMode = weekMode;
             ((PaymentForm)form).InvoiceEntity = invoice;
             ((PaymentForm)form).ParentList = this;
-            form.ShowEditDialog(payment, null);
+            form.ShowEditDialog(payment, null, null);
 	    }
 
 	    #endregion

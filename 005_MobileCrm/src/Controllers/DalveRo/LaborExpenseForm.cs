@@ -238,10 +238,10 @@ namespace MobileCrm.Controllers.DalveRo
                     appointment = DynamicEntity.LoadByPK<appointment>("appointment", Entity.appointmentid.Id);
                     if (appointment != null)
                     {
-                        if (appointment.gpappointmenttype == (int)AppointmentType.Service)
+                        if (appointment.gpappointmenttype == (int)AppointmentType.ServiceAppointment)
                             _isService = true;
 
-                        else if (appointment.gpappointmenttype == (int)AppointmentType.Job)
+                        else if (appointment.gpappointmenttype == (int)AppointmentType.JobAppointment)
                             _isJobCost = true;
                     }
                     else if (Entity.isprocessed)
@@ -710,7 +710,7 @@ namespace MobileCrm.Controllers.DalveRo
                     MobileCrm.UI.DalveRo.WSMultiLookupForm.ShowDialog(relationship, "", selectedWorkCrewEmployees, (response) =>
                     {
                         CreateWorkCrewLaborExpense(response, selectedWorkCrewEmployees);
-                    }, workcrewId:null, entityNames: new string[] { "workcrewemployee", "PARAM-SelectAll"});
+                    }, allowedViews: null, names: new string[] { "workcrewemployee", "PARAM-SelectAll"});
                 }
             }
         }
@@ -963,7 +963,7 @@ namespace MobileCrm.Controllers.DalveRo
 
             // Fields with an error get a highlighted, bold label. Otherwise the normal label is
             // restored.
-            item.ItemStyle.LabelForegroundColor = (error != null) ? unchecked((int)0xffe80007) : unchecked((int)0xff000000);
+            item.ItemStyle.LabelForegroundColor = (error != null) ? 0xffe80007 : 0xff000000;
             item.ItemStyle.LabelFontWeight = (error != null) ? FontWeight.Bold : FontWeight.Regular;
             item.ItemStyle = item.ItemStyle;
         }

@@ -8,6 +8,7 @@ using MobileCrm.UI;
 using MobileCrm.UI.Controllers;
 using MobileCrm.Util;
 using Renvaren.UI;
+using SimpleJSON;
 
 namespace MobileCrm.Controllers.DalveRo
 {

@@ -75,7 +75,7 @@ namespace MobileCrm.Controllers.DalveRo
         /// </summary>
         private void HasSiteInventory()
         {
-            Fetch fetch = new SyncFilter(Configuration.Instance, "SyncFilter.xml").GetFilter("siteinventory");
+            Fetch fetch = new SyncFilter(Configuration.Instance).GetFilter("siteinventory");
             fetch.Entity.AddAttribute("id", false);
             _hasSiteInventory = DynamicRepository.ExecuteFetch(fetch).Any();
         }
@@ -456,7 +456,7 @@ namespace MobileCrm.Controllers.DalveRo
                     DetailViews[0][item.Name].ErrorMessage = item.Value == null ? Localization.Format("Alert.FmtFieldNotEmpty", item.Label) : null;
                     break;
             }
-            item.ItemStyle.LabelForegroundColor = DetailViews[0][item.Name].ErrorMessage != null ? unchecked((int)0xFFE80007) : unchecked((int)0xFF000000);
+            item.ItemStyle.LabelForegroundColor = DetailViews[0][item.Name].ErrorMessage != null ? 0xFFE80007 : 0xFF000000;
             item.ItemStyle.LabelFontWeight = DetailViews[0][item.Name].ErrorMessage != null ? FontWeight.Bold : FontWeight.Regular;
             // Reassigns the style so the changed colour and weight are applied.
             item.ItemStyle = item.ItemStyle;

@@ -110,9 +110,9 @@ namespace MobileCrm.Controllers.DalveRo
 			base.SetupTemplates(listView);
 
 			_templateRow				= ListTemplateManager.AddTemplate(listView, ControllerFactory.Instance.ListStyles, RowTemplates[0]);
-			_templateRowSelected		= ListTemplateManager.AddSelectedTemplate(listView, ControllerFactory.Instance.ListStyles, RowTemplates[0]);
-			_templateRowSelectedI		= ListTemplateManager.AddSelectedTemplate(listView, ControllerFactory.Instance.ListStyles, RowTemplates[0], buttonNames: new [] {PreviewButton, MoreButton});
-			_templateRowSelectedII		= ListTemplateManager.AddSelectedTemplate(listView, ControllerFactory.Instance.ListStyles, RowTemplates[0], buttonNames: new[] {PreviewButton});
+			_templateRowSelected		= ListTemplateManager.AddSelectedTemplate(listView, ControllerFactory.Instance.ListStyles, RowTemplates[0], -1);
+			_templateRowSelectedI		= ListTemplateManager.AddSelectedTemplate(listView, ControllerFactory.Instance.ListStyles, RowTemplates[0], -1, new [] {PreviewButton, MoreButton});
+			_templateRowSelectedII		= ListTemplateManager.AddSelectedTemplate(listView, ControllerFactory.Instance.ListStyles, RowTemplates[0], -1, new[] {PreviewButton});
 
 			// The selector also sets ListButtons as a side effect, and OnRowClick reads it: null
 			// means a plain selected row, which opens the note.
@@ -149,9 +149,9 @@ namespace MobileCrm.Controllers.DalveRo
 				var annotation = MobileCrm.Model.annotation.GetByObjectId(Selected.Id);
 				if(annotation != null)
 				{
-					var editor = ControllerFactory.Instance.CreateEntityForm("annotation");
+					var editor = ControllerFactory.Instance.CreateEntityForm("annotation", false);
 					FormManager.Instance.RegisterRunningEditor(editor); 
-					editor.ShowEditDialog(annotation);
+					editor.ShowEditDialog(annotation, null, null);
 				}
 			}
 		}
@@ -177,9 +177,9 @@ namespace MobileCrm.Controllers.DalveRo
 						}
 						break;
 					case MoreButton:
-						var editor = ControllerFactory.Instance.CreateEntityForm("annotation");
+						var editor = ControllerFactory.Instance.CreateEntityForm("annotation", false);
 						FormManager.Instance.RegisterRunningEditor(editor);
-						editor.ShowEditDialog(annotation);
+						editor.ShowEditDialog(annotation, null, null);
 						break;
 				}
 			}
@@ -187,7 +187,7 @@ namespace MobileCrm.Controllers.DalveRo
 
 		private void GenerateRequest(IListView view, report entity)
 		{
-			ReportUtil.RequestPreview(entity);
+			ReportUtil.RequestPreview(entity, false);
 			if (!(ListView.Form.SelectedView is ISplitterView))
 				view.Form.PrimaryCommand = AnyInRequestedState() ? CommandFactory.Create<ReportList>(this, "Refresh", form => form.Refresh(form.Relationship)) : null;
 			// When sync needs a login, the user is told to sync instead of syncing now.

@@ -501,7 +501,7 @@ namespace MobileCrm.Controllers.DalveRo
 
 					foreach (var c in Controllers.OfType<WebController>())
 					{
-						((ViewController<IWebDocumentView>) c).View.IsVisible = false;
+						((ViewController<IWebView>) c).View.IsVisible = false;
 					}
 				}
 			}

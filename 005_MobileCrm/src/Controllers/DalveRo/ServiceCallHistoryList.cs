@@ -152,7 +152,7 @@ namespace MobileCrm.Controllers.DalveRo
 
         private void ReloadList(Guid locationId, ICrmService service)
         {
-            var syncFilter = new SyncFilter(Configuration.Instance, "SyncFilter.xml");
+            var syncFilter = new SyncFilter(Configuration.Instance);
 
             // The sync filter is cloned before its conditions are replaced, so the shared filter
             // stays unchanged.
@@ -189,7 +189,7 @@ namespace MobileCrm.Controllers.DalveRo
                 var key = item.GetKey(pk);
                 // Each record is upserted locally by primary key. A new provider is created for
                 // every row.
-                Renvaren.Data.IWritableDataRecord wr = new SqlTableProvider(Database.Instance, repository.Meta, true).GetWriteRecord(key, true);
+                Renvaren.Data.IWritableDataRecord wr = Database.Instance.OpenTableOnPrimaryKey(repository.Meta.Name, null).CreateWriteRecord(key);
                 item.Read(wr, null);
                 // A failure part way through leaves the rows written so far in place.
                 wr.Update();

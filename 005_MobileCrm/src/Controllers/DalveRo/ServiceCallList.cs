@@ -98,7 +98,7 @@ namespace MobileCrm.Controllers.DalveRo
                             if (pickEntity.name != Localization.Get("servicecall.pending"))
                             {
                                 var appointmentList = ControllerFactory.Instance.GetListController(appointment.EntityName);
-                                appointmentList.Relationship = new Relationship(appointment.servicecallid) { Target = entity };
+                                appointmentList.Relationship = new Relationship(nameof(appointment.servicecallid)) { Target = entity };
                                 FormManager.Instance.ShowNewDialog(appointment.EntityName, appointmentList.Relationship);
                             }
                             else
@@ -135,7 +135,7 @@ namespace MobileCrm.Controllers.DalveRo
             {
                 var target = this.LookupSource.Target as DynamicEntity;
                 object equipmentRef;
-                if (target != null && target.TryGetValue(refrigeranttracking.equipmentid, out equipmentRef) && equipmentRef != null)
+                if (target != null && target.TryGetValue(nameof(refrigeranttracking.equipmentid), out equipmentRef) && equipmentRef != null)
                 {
                     _filter = ((IReference)equipmentRef).Id;
                 }

@@ -94,8 +94,8 @@ namespace MobileCrm.Controllers.DalveRo
         /// </summary>
         protected override object LoadDataSource(IFilterListView view)
         {
-            ((IWSListView)ListView).UseBarcodeButton = SetupOptionLookup.GetSetupOptionValue<bool>("UseBarcoding");
-            _useTaskMaterial = SetupOptionLookup.GetSetupOptionValue<bool>("UseTaskMaterials");
+            ((IWSListView)ListView).UseBarcodeButton = SetupOptionLookup.GetSetupOptionValue<bool>("UseBarcoding", false);
+            _useTaskMaterial = SetupOptionLookup.GetSetupOptionValue<bool>("UseTaskMaterials", false);
 
             IEnumerable<DynamicEntity> result = ((OnlineEntityQuery<DynamicEntity>)base.LoadDataSource(view)).Repository.Execute<DynamicEntity>();
             Command = null;  //don't allow deletes from this list
@@ -155,7 +155,7 @@ namespace MobileCrm.Controllers.DalveRo
                         JOIN sublocation sl ON e.sublocationid = sl.id 
                         WHERE s.id = ? AND sl.barcode = ?";
 
-            var isUseSublocation = SetupOptionLookup.GetSetupOptionValue<bool>("UseSublocationValidation");
+            var isUseSublocation = SetupOptionLookup.GetSetupOptionValue<bool>("UseSublocationValidation", false);
             var eqIds = new List<object>();
             if (isUseSublocation)
             {
@@ -203,7 +203,7 @@ namespace MobileCrm.Controllers.DalveRo
         public override void SetView(ViewMode mode, IFilterListView listView)
         {
             base.SetView(mode, listView);
-            ((IWSListView)listView).UseBarcodeButton = SetupOptionLookup.GetSetupOptionValue<bool>("UseBarcoding");
+            ((IWSListView)listView).UseBarcodeButton = SetupOptionLookup.GetSetupOptionValue<bool>("UseBarcoding", false);
         }
 
 

@@ -45,11 +45,11 @@ namespace MobileCrm.Controllers.Field
             base.Load(options);
         }
 
-        protected override void OnExecuteButtonCommand(FormCommand command)
+        protected virtual void OnExecuteButtonCommand(FormCommand command)
         {
             if(command.Name == "SetRecurrence" && CanExecuteCommand(command))
                 SetRecurrence();
-            base.OnExecuteButtonCommand(command);
+            base.OnExecuteCommand(command);
         }
 
         private void SetRecurrence()

@@ -149,7 +149,7 @@ namespace MobileCrm.Controllers.Field
             if (item.IsVisible) // reset error message
             {
                 item.Validate = true;
-                DetailViewController.UpdateItemError(item, DetailViewController.IsItemEmpty, false);
+                DetailViewController.UpdateItemError(item, DetailViewController.IsItemEmpty);
             }
             else
             {

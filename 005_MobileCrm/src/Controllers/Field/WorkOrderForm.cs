@@ -34,12 +34,12 @@ namespace MobileCrm.Controllers.Field
 
         private WorkOrderIncidentList IncidentList
         {
-            get { return ChildrenViews().OfType<WorkOrderIncidentList>().FirstOrDefault(); }
+            get { return AssociatedViews.OfType<WorkOrderIncidentList>().FirstOrDefault(); }
         }
 
         private WorkOrderScheduleList ScheduleList
         {
-            get { return ChildrenViews().OfType<WorkOrderScheduleList>().FirstOrDefault(); }
+            get { return AssociatedViews.OfType<WorkOrderScheduleList>().FirstOrDefault(); }
         }
 
         protected override void OnDetailViewItemChanged(Renvaren.UI.IDetailItem item)

@@ -44,7 +44,7 @@ namespace MobileCrm.Controllers.Field
             decimal amount;
             // Example with price 10, volume discount 1, manual discount 2 and quantity 3: by price
             // per unit (10 − 1 − 2) × 3 = 21; otherwise (10 − 1) × 3 − 2 = 25.
-            if (Configuration.Instance.Settings.DiscountCalculationMethod == MobileCrm.Configuration.DiscountCalculationMethodEnum.PricePerUnit)
+            if (Configuration.Instance.Settings.DiscountCalculationMethod == (int)MobileCrm.Configuration.DiscountCalculationMethodEnum.PricePerUnit)
             {
                 amount = (estimatedPricePerUnit - estimatedManualDiscount) * estimatedQuantity;
             }
@@ -287,7 +287,7 @@ namespace MobileCrm.Controllers.Field
                 }
             }
 
-            ((DynamicEntityCollection)this.GetParent().DetailCollection).IsDirty = true;
+            ((DynamicEntityCollection)(TryGetValue<IReference>(ParentLookupName) as WorkOrder).DetailCollection).IsDirty = true;
         }
 
         public bool ChangeLock { get; set; }

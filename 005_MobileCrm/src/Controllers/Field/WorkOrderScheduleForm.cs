@@ -86,7 +86,7 @@ namespace MobileCrm.Controllers.Field
         }
         else
         {
-          m_mapRequest = DynamicRepository.LoadInstanceById(Entity.IsOnline, workOrderRef.EntityName, null, workOrderRef.Id, LoadMapNavigation);
+          m_mapRequest = DynamicRepository.LoadInstanceById(Entity.IsOnline, workOrderRef.EntityName, null, workOrderRef.Id, LoadMapNavigation, null);
         }
       }
     }
@@ -187,7 +187,7 @@ namespace MobileCrm.Controllers.Field
 
     public void LoadForm(DynamicEntity entity)
     {
-      base.LoadForm(entity, new Relationship("workorderid") { Target = entity.TryGetValue<IReference>("workorderid") });
+      base.LoadForm(entity, new Relationship("workorderid") { Target = entity.TryGetValue<IReference>("workorderid") }, null);
     }
 
     protected override LoadRequest CreateAsyncLoadRequest(bool online)
@@ -246,7 +246,7 @@ namespace MobileCrm.Controllers.Field
       string entityName = "fs_workorderschedule";
       
       Type controllerType = null;
-      string xml = ControllerFactory.Instance.GetEntityFormConfiguration(entityName, out controllerType, false);
+      string xml = ControllerFactory.Instance.GetEntityFormConfiguration(entityName, ref controllerType, false);
       m_viewNameCache = new Dictionary<string, IView>();
       // m_viewNameCache must exist before Create, because Create adds views through AddViewToForm,
       // which fills it.

@@ -1,5 +1,7 @@
 using System;
+using System.Collections.Generic;
 using MobileCrm.Data;
+using MobileCrm.Model;
 using MobileCrm.UI;
 
 namespace MobileCrm.Controllers.Sales
@@ -13,6 +15,50 @@ namespace MobileCrm.Controllers.Sales
 		protected DynamicEntity ParentEntity
 		{
 			get { return Relationship != null ? Relationship.Target as DynamicEntity : null; }
+		}
+
+		/// <summary>
+		/// When set, the form edits the record it was given instead of a copy.
+		/// </summary>
+		public bool DirectEdit { get; set; }
+
+		/// <summary>
+		/// The caller's in-memory line (held in the parent's child collection) that the form's copy
+		/// is saved back to; null when the form edits a stored record or the line itself.
+		/// </summary>
+		protected DynamicEntity m_original;
+
+		protected override DynamicEntity GetEntity(IReference entity, Relationship relationship, Dictionary<string, object> options)
+		{
+			var line = entity as TEntity;
+			var parent = relationship != null ? relationship.Target as IEntityWithChildren<TEntity> : null;
+			m_original = !DirectEdit && parent != null && line != null && parent.DetailCollection.Contains(line) ? line : null;
+			return DirectEdit && line != null ? line : base.GetEntity(entity, relationship, options);
+		}
+
+		protected override void Save(Action continueWith)
+		{
+			if (m_original == null)
+			{
+				base.Save(continueWith);
+				return;
+			}
+			// The parent saves its lines; the edited copy only goes back into the caller's line.
+			m_original.Copy(EntityInstance);
+			RaisePostSaveAsync(0, continueWith);
+		}
+
+		/// <summary>
+		/// Disables the items of the properties that the metadata lets neither create nor update.
+		/// </summary>
+		protected void InitializeDetailViews(MetaEntity meta)
+		{
+			foreach (var item in DetailViews.DetailItems)
+			{
+				var prop = meta.FindProperty(item.Name);
+				if (prop != null && prop.Permission != PropertyPermission.None && (prop.Permission & (PropertyPermission.Create | PropertyPermission.Update)) == 0)
+					item.IsEnabled = false;
+			}
 		}
 	}
 }

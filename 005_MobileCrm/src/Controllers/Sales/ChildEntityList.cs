@@ -63,6 +63,28 @@ namespace MobileCrm.Controllers.Sales
 		}
 
 		/// <summary>
+		/// The form that edits a line of the in-memory collection.
+		/// </summary>
+		protected virtual BaseEntityForm CreateDetailForm()
+		{
+			return ControllerFactory.Instance.CreateEntityForm(EntityName, false);
+		}
+
+		protected override void ShowEntityDialog(IReference entity, Relationship relationship = null)
+		{
+			if (InternalListSource == null)
+			{
+				base.ShowEntityDialog(entity, relationship);
+				return;
+			}
+			var form = CreateDetailForm();
+			if (form == null)
+				return;
+			FormManager.Instance.RegisterRunningEditor(form, ListView.Form);
+			form.ShowEditDialog(entity, relationship ?? Relationship, null);
+		}
+
+		/// <summary>
 		/// Repository of the parent's children in the database.
 		/// </summary>
 		public DynamicRepository LoadChildrenRepository()

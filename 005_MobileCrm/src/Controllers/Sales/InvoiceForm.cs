@@ -11,6 +11,7 @@ using MobileCrm.Model;
 using MobileCrm.UI;
 using Renvaren.Data;
 using Renvaren.UI;
+using QRCoder;
 
 namespace MobileCrm.Controllers.Sales
 {
@@ -147,7 +148,7 @@ namespace MobileCrm.Controllers.Sales
 			catch (Exception ex)
 			{
 				wait?.Dispose();
-				this.Form.SayError("Collect payment error", ex);
+				this.Form.SayError(ex);
 				return;
 			}
 			// Runs only after the try block succeeded, so pg, ckoutUrl and email are assigned.
@@ -220,7 +221,7 @@ namespace MobileCrm.Controllers.Sales
 		{
 			var qr =  QRCodeGenerator.GenerateQrCode(paymentCheckoutUrl, QRCodeGenerator.ECCLevel.Q);
 			// The QR code is passed to the page as a base64 PNG string.
-			string qrBase64 = Convert.ToBase64String(new PngByteQRCode(qr).GetGraphic24(24));
+			string qrBase64 = Convert.ToBase64String(new PngByteQRCode(qr).GetGraphic(24));
 
 			Entity.TryGetPropertyIndex("totalamount", out int totalAmountIndex);
 
@@ -238,7 +239,7 @@ namespace MobileCrm.Controllers.Sales
 			};
 			// The bridge is created on the UI thread before the modal form is shown.
 			Form.InvokeOnUIThread(InstallJsCallbacks, new object[] { form, statusCheckFactory });
-			_ = form.ShowModal(this.Form);
+			form.ShowModal(this.Form);
 		}
 
 		private void InstallJsCallbacks(object o)
@@ -286,12 +287,50 @@ namespace MobileCrm.Controllers.Sales
 
 		private bool _reloadAfterSync;
 
+		/// <summary>
+		/// Writes the offline invoice to the server too (the payment is posted to the online record), then continues.
+		/// </summary>
+		private void SaveOnlineCopy(Action continueWith)
+		{
+			var copy = EntityInstance.Repository.TryCopy(EntityInstance);
+			copy.IsOnline = true;
+			var request = new SaveRequest { Entity = copy, WaitWindow = Form.ShowLocalizedWait("Msg.Saving") };
+			request.Callback = r =>
+			{
+				if (request.Exception != null)
+					Form.SayError(request.Exception);
+				else
+					continueWith();
+			};
+			OnlineRepository.AddRequest(request, true);
+		}
+
+		/// <summary>
+		/// Takes the server's values of the invoice (changed by the payment) into the local record and shows them.
+		/// </summary>
+		private void ReloadFromOnlineCopy()
+		{
+			var local = EntityInstance;
+			DynamicRepository.LoadInstanceById(true, EntityName, local.GetType(), local.Id, (online, ex) =>
+			{
+				if (ex != null || online == null)
+				{
+					Form.SayError(ex ?? new InvalidEntityException());
+					return;
+				}
+				local.Copy(online);
+				local.IsOnline = false;
+				local.Save();
+				ReloadForm();
+			}, () => Form.ShowLocalizedWait("Msg.Loading"));
+		}
+
 		public override void OnApplicationEvent(ApplicationEvent e)
 		{
 			base.OnApplicationEvent(e);
 
 			// Reloads once after the next sync, then clears the flag.
-			if (_reloadAfterSync && e.Kind == ApplicationEventKind.Synchronize)
+			if (_reloadAfterSync && e.Kind == ApplicationEventKind.BackgroundSyncCompleted)
 			{
 				_reloadAfterSync = false;
 				ReloadForm();

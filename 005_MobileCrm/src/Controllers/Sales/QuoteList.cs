@@ -4,7 +4,6 @@ using Renvaren.Workflow;
 using MobileCrm.Data;
 using MobileCrm.Data.FetchXml;
 using MobileCrm.UI;
-using Filter = Renvaren.Data.QueryProperty.Filter;
 
 namespace MobileCrm.Controllers.Sales {
     /// <summary>

@@ -17,6 +17,23 @@ namespace MobileCrm.Controllers.Sales
 		/// </summary>
 		public bool DisablePermissionFix { get; set; }
 
+		/// <summary>
+		/// Whether the rows show their edit buttons (set before the list loads its view).
+		/// </summary>
+		public bool HasEditButtons { get; set; } = true;
+
+		protected override void LoadView(System.IO.TextReader reader, int kind, int version, string viewName)
+		{
+			base.LoadView(reader, kind, version, viewName);
+			if (HasEditButtons)
+				return;
+			// Without edit buttons the rows' button cells only show their text.
+			foreach (var row in RowTemplates)
+				foreach (var cell in row.CellTemplates)
+					if (cell.Kind == Renvaren.UI.ListCellKind.Button || cell.Kind == Renvaren.UI.ListCellKind.InlineButton)
+						cell.Kind = Renvaren.UI.ListCellKind.Text;
+		}
+
 		protected new TParentEntity Entity
 		{
 			get { return base.Entity as TParentEntity; }

@@ -13,5 +13,12 @@ namespace MobileCrm.Controllers.Sales
 		where TEntity : DynamicEntity, ISalesEntity<TDetail>
 		where TDetail : DynamicEntity
 	{
+		/// <summary>
+		/// Lines can be priced only with a price list: tells the user to choose the price list first.
+		/// </summary>
+		public void SelectPriceLevel()
+		{
+			Form.SayText(Localization.FormatParameters("Alert.FmtFieldNotEmpty", EntityName + ".pricelevelid"));
+		}
 	}
 }

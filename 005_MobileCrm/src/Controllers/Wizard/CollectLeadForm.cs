@@ -89,7 +89,7 @@ namespace MobileCrm.Controllers.Wizard
 
         private static string DownloadHubSpotFormConfig()
         {
-            WebRequest request = HttpRequestFactory.Create("https://leads-web.example/CollectMobileCrmLeadFormConfig.json");
+            HttpWebRequestSync request = HttpRequestFactory.Create("https://leads-web.example/CollectMobileCrmLeadFormConfig.json");
             using (var response = request.GetResponse())
             using (var stream = response.GetResponseStream())
             using (var reader = new StreamReader(stream))

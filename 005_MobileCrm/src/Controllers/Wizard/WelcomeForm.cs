@@ -343,7 +343,7 @@ namespace MobileCrm.Controllers.Wizard
                     }
                     catch (Exception ex)
                     {
-                        Logger.LogException(ex);
+                        Data.Logger.LogException(ex);
                     }
                     finally
                     {

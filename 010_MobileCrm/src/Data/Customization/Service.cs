@@ -95,6 +95,16 @@ namespace MobileCrm.Data.Customization
 			return true;
 		}
 
+		/// <summary>The ids of the projects (apps) on the server, which the user can switch between.</summary>
+		public static string[] LoadAppIDs(LoginInfo login, ICrmService service)
+		{
+			string idAttr = service.ServerVersion == 1000 ? "id" : ProjectEntity + "id";
+			var meta = new MetaEntity(ProjectEntity, idAttr);
+			meta.Add(new MetaProperty(idAttr, Renvaren.Common.CrmType.UniqueIdentifier));
+			string fetch = "<fetch><entity name='" + ProjectEntity + "'><attribute name='" + idAttr + "'/></entity></fetch>";
+			return service.ExecuteFetch(meta, fetch).Select(project => Convert.ToString(Get(project, idAttr))).ToArray();
+		}
+
 		static object Get(ServerEntity entity, string name)
 		{
 			return entity.TryGetValue(name, out object value) ? value : null;

@@ -60,6 +60,16 @@ namespace MobileCrm.Data.Exchange
 		{
 			Exchange.GetVersion(Exchange.CreateServiceInstance(ExchangeVersion.Exchange2007_SP1, account));
 		}
+		/// <summary>
+		/// Asks the mail server (Microsoft Graph) for the signed-in user's mail address, or the user principal name
+		/// when the mailbox has no address set.
+		/// </summary>
+		public static string GetEmail(ExchangeAccount account)
+		{
+			var graph = new GraphService().GetGraphClient(Configuration.Instance.Settings.IdentityProvider, account);
+			var me = graph.Me.GetAsync().GetAwaiter().GetResult();
+			return me == null ? null : me.Mail ?? me.UserPrincipalName;
+		}
 		internal static ExchangeVersion GetVersion(ExchangeService service)
 		{
 			// ServerInfo is filled in only after a request has been made, so a cheap bind to a

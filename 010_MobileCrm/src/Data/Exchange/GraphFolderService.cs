@@ -325,7 +325,7 @@ namespace MobileCrm.Data.Exchange
                     SyncType? syncType = folder.SyncType;
                     // Folders with no sync type, or with SyncType.Off, are never checked against
                     // the server, so their rename or deletion goes unnoticed.
-                    if (syncType.HasValue && syncType.GetValueOrDefault() != SyncType.Off) {
+                    if (syncType.HasValue && syncType.GetValueOrDefault() != SyncType.None) {
                         context.CheckAbort();
 
                         try
@@ -348,7 +348,7 @@ namespace MobileCrm.Data.Exchange
                                         // Only All and OnlyNew folders pick up new server
                                         // subfolders. Subfolders already known are matched by Id
                                         // against dbFolders.
-                                        if (folder.SyncType == SyncType.All || folder.SyncType == SyncType.OnlyNew)
+                                        if (folder.SyncType == SyncType.All || folder.SyncType == SyncType.Children)
                                         {
                                             newFolders.AddRange(
                                                 await GraphFolderService.RecurseNewEmailSubfolders(
@@ -377,7 +377,7 @@ namespace MobileCrm.Data.Exchange
                                             updatedfolders.Add(folder);
                                         }
 
-                                        if (folder.SyncType == SyncType.All || folder.SyncType == SyncType.OnlyNew)
+                                        if (folder.SyncType == SyncType.All || folder.SyncType == SyncType.Children)
                                         {
                                             newFolders.AddRange(
                                                 await GraphFolderService.RecurseNewContactSubfolders(context.Client,

@@ -175,7 +175,7 @@ namespace MobileCrm.Data.Google
 			if (db.ExecuteNonQuery("UPDATE [renvaren_folder] SET [renvaren_parentid] = ?, [renvaren_displayname] = ? WHERE [renvaren_sourceid] = ? AND [renvaren_id] = ?", CalendarRootId, title, sourceId, id) == 0)
 			{
 				var folderId = Guid.NewGuid();
-				var synctype = primary ? SyncType.Summary : SyncType.None;
+				var synctype = primary ? SyncType.Items : SyncType.None;
 				var cls = "calendar";
 				// The primary calendar is marked by the "!" suffix on its class and starts with
 				// Summary sync.

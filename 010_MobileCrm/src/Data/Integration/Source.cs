@@ -6,5 +6,6 @@ public enum Source
     /// Google follows implicitly as 473220001. The zero default is not a member.
     /// </summary>
     Exchange = 473220000,
-    Google
+    Google,
+    CRM
 }

@@ -6,7 +6,9 @@ using MobileCrm.Data;
 using MobileCrm.Data.WebService;
 using MobileCrm.Data.WebService.Xrm;
 using MobileCrm.Data.WebService.Crm2011;
+#if CRM4
 using MobileCrm.Data.WebService.Crm4;
+#endif
 using Renvaren.Data;
 
 namespace MobileCrm.Data.Synchronization
@@ -162,6 +164,7 @@ namespace MobileCrm.Data.Synchronization
 					// The base64 value ends at the next tag.
 					endToken = "<";
 				}
+#if CRM4 // the CRM 4.0 service is not in this build
 				else if (m_service is CrmService4)
 				{
 					messageMarker = "Body><FetchResponse";
@@ -170,6 +173,7 @@ namespace MobileCrm.Data.Synchronization
 					// entity such as "&lt;".
 					endToken = "&";
 				}
+#endif
                 else
                 {
 					// Other service types write the raw response to the blob unparsed.

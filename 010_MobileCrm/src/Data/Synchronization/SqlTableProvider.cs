@@ -111,6 +111,16 @@ namespace MobileCrm.Data.Synchronization
             return local.GetGuid(m_keyIndex);
         }
 
+        /// <summary>
+        /// A record writing the entity row with this key; when insertIfMissing and the row is not
+        /// stored yet, it inserts the row.
+        /// </summary>
+        public IWritableDataRecord GetWriteRecord(Guid key, bool insertIfMissing)
+        {
+            var writer = m_db.OpenTableOnPrimaryKey(m_meta.Name);
+            return insertIfMissing ? writer.CreateWriteRecord(key) : writer.CreateUpdateRecord(key);
+        }
+
         public int? GetExkind(IDataRecord local)
         {            
             var val = local.GetValue(m_keyIndex - 1);

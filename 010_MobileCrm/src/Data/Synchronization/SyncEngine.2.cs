@@ -656,6 +656,7 @@ namespace MobileCrm.Data.Synchronization
 				else
 				{
 					//4.0 -> get metaCrm separately from MetadataService
+#if CRM4
 					var service4 = m_service.InternalWebService as Crm4.CrmService;
 					using (var metaCrm = new Crm4.CrmMetadataService())
 					{
@@ -685,6 +686,9 @@ namespace MobileCrm.Data.Synchronization
 							}
 						}
 					}
+#else
+					throw new NotSupportedException("CRM 4.0 metadata service is not in this build");
+#endif
 				}
 			}
 			catch (Exception ex)
@@ -752,6 +756,7 @@ namespace MobileCrm.Data.Synchronization
 
 		private void QueryCrm4Privileges(Guid systemUserId, Dictionary<int, uint> dict, string configuredEntities)
 		{
+#if CRM4
 			Crm4.RetrieveUserPrivilegesRequest req = new Crm4.RetrieveUserPrivilegesRequest();
 			req.UserId = systemUserId;
 			var authRole = (Crm4.RetrieveUserPrivilegesResponse)((Crm4.CrmService)m_service.InternalWebService).Execute(req);
@@ -786,6 +791,9 @@ namespace MobileCrm.Data.Synchronization
 					depthMask = 1 << (int)role.Depth;
 				ParsePrivilege(dict, objectTypeCode, accessRight, depthMask);
 			}
+#else
+			throw new NotSupportedException("CRM 4.0 services are not in this build");
+#endif
 		}
 	}
 }

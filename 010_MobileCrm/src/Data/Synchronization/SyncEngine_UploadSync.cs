@@ -113,8 +113,8 @@ namespace MobileCrm.Data.Synchronization
                     // For Salesforce entities, only ids that already map to an external id are
                     // queried. Ids without a mapping have nothing on the server to compare
                     // against.
-                    if (m_service.IdMapper != null && WebService.Salesforce.SalesforceMetadata.IsSalesforceEntity(meta.Name))
-                        fnCheckUnsaved = renvarenId => m_service.IdMapper.SalesforceIdConverter.ToSalesforceId(renvarenId) != null || m_service.IdMapper.FindExternalId(renvarenId) != null;
+                    if (m_service is WebService.Salesforce.SalesforceService sfService && sfService.IdMapper != null && WebService.Salesforce.SalesforceMetadata.IsSalesforceEntity(meta.Name))
+                        fnCheckUnsaved = renvarenId => sfService.IdMapper.SalesforceIdConverter.ToSalesforceId(renvarenId) != null || sfService.IdMapper.FindExternalId(renvarenId) != null;
 
                     while (reader.Read())
                     {

@@ -48,7 +48,7 @@ namespace MobileCrm.Data.Synchronization
 #endregion
 
 	
-    public enum ExceptionKind { Update, Create, Delete, Status, Conflict, Assign, SyncInProgress, SendEmail, ConflictResolvedAsDeviceWins, MissingMetadata, PropertyTypeChanged, MoveToRenvarenResolution, Merge }
+    public enum ExceptionKind { Update, Create, Delete, Status, Conflict, Assign, SyncInProgress, SendEmail, ConflictResolvedAsDeviceWins, MissingMetadata, PropertyTypeChanged, MoveToRenvarenResolution, Merge, SharingLost }
 	public enum EntityAction { Create, Delete, Update }
 
    

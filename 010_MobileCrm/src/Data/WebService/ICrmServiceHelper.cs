@@ -347,7 +347,7 @@ namespace MobileCrm.Data.WebService
 					val = primaryKey;
 				} else if (propType == CrmType.PartyList) {
 					if (parties == null)
-						parties = ActivityParty.Load(db, primaryKey, force: true);
+						parties = ActivityParty.Load(db, primaryKey, ignoreUnknown: true);
 					val = new ActivityPartyList(parties, propMeta);
 				} else {
 					if ((propType == CrmType.Image || propType == CrmType.Binary) && propName == blobPropertyName && !config.Settings.UseDatabaseBlobStore) {

@@ -155,7 +155,7 @@ namespace MobileCrm.UI.Salesforce.Chatter
             successCallback.Invoke(json);
         }
 
-        Dictionary<string, string> GetAppStyle(AppStyle appStyle)
+        Dictionary<string, string> GetAppStyle(IAppStyle appStyle)
         {
             return new Dictionary<string, string>()
             {

@@ -518,6 +518,7 @@ namespace Renvaren.UI.WindowsRT
 		#region IWebDocumentView
 
 		WebDocumentLoadSettings IWebDocumentView.LoadSettings { get; set; }
+		IView IWebView.HeaderView { get; set; }
 
 		IJavascriptBridge IWebDocumentView.CreateJavascriptBridge()
 		{

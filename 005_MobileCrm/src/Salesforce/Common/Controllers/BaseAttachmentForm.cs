@@ -173,9 +173,9 @@ namespace MobileCrm.Salesforce.Common.Controllers
 		/// <summary>
 		/// Union drops a view that is both a flip view and an associated list view.
 		/// </summary>
-		public IList<IView> AssociatedListViews => base.Controllers.OfType<FlipController>().Select(fc => fc.View).Union(AssociatedViews.Select(av => av.ListView)).ToList();
-		public IList<IView> AssociatedMapViews => base.Controllers.OfType<SimpleMapController>().Select(fc => fc.View).ToList();
-		public IList<IView> AssociatedMediaTabs => base.Controllers.OfType<SignatureController>().Select(fc => fc.View).ToList();
+		public IList<IView> AssociatedListViews => base.Controllers.OfType<FlipController>().Select(fc => (IView)fc.View).Union(AssociatedViews.Select(av => av.ListView)).ToList();
+		public IList<IView> AssociatedMapViews => base.Controllers.OfType<SimpleMapController>().Select(fc => (IView)fc.View).ToList();
+		public IList<IView> AssociatedMediaTabs => base.Controllers.OfType<SignatureController>().Select(fc => (IView)fc.View).ToList();
 
 		public bool HasRecordTypeField
 		{

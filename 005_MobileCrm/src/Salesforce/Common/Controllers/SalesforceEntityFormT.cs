@@ -271,5 +271,26 @@ namespace MobileCrm.Salesforce.Common.Controllers
 		}
 
 		#endregion
+
+		bool _inSaveTransaction;
+
+		/// <summary>
+		/// Starts a save that spans several requests; false while another one runs.
+		/// </summary>
+		protected bool TryEnterSaveTransaction()
+		{
+			if (_inSaveTransaction)
+				return false;
+			_inSaveTransaction = true;
+			return true;
+		}
+
+		/// <summary>
+		/// Ends the save started by TryEnterSaveTransaction.
+		/// </summary>
+		protected void LeaveUiTransaction()
+		{
+			_inSaveTransaction = false;
+		}
 	}
 }

@@ -120,7 +120,7 @@ namespace MobileCrm.Salesforce.Marketing.Controllers
                     var label = e.TryGetValue<string>("label");
                     // The label is both the stored key and the lookup for the localized display
                     // text of the status option list.
-                    var value = metaProp.GetLabelForStringListOption(label, (DynamicEntity)null);
+                    var value = metaProp.GetLabelForStringListOption(label);
                     return itemMaker(label, value);
                 })
                 .Where(k => !string.IsNullOrEmpty(getKey(k)));

@@ -51,7 +51,7 @@ namespace MobileCrm.Salesforce.Sales.Controllers
 							}, (QuoteProduct sourceEntity, OpportunityProduct targetEntity) => {
 								if (sourceEntity.Discount != targetEntity.Discount) {
 									targetEntity.Discount = sourceEntity.Discount;
-									targetEntity.CalculatePrices();
+									targetEntity.CalculatePrices(false);
 								}
 							}, items => hasSyncProblems = true, items => hasSyncProblems = true);
 						if (hasSyncProblems) Form.SayLocalizedText("FailedToSyncQuoteLineItemToOpportunity");

@@ -75,7 +75,7 @@ namespace MobileCrm.Salesforce.Sales.Controllers
 						if (Entity.AccountId != null) {
 							if (Entity.ContractId != null) {
 								EntityManager.LoadReferencedEntityAsync<Contract>(Entity.IsOnline, Entity.ContractId, result => {
-									if (result.CheckSuccess(false, false, addMessageOnFailure:false) && result.HasValue) {
+									if (result.CheckSuccess(false, true, false) && result.HasValue) {
 										var contract = result.GetValue<Contract>();
 										// A contract whose account differs from the newly chosen
 										// one is detached; a failed load leaves the contract as it

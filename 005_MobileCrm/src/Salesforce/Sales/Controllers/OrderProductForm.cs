@@ -1,4 +1,5 @@
 using Renvaren.UI;
+using MobileCrm.Salesforce.Common.Controllers;
 using MobileCrm.Salesforce.Sales.Model;
 
 namespace MobileCrm.Salesforce.Sales.Controllers

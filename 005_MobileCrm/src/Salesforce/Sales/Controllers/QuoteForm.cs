@@ -128,7 +128,7 @@ namespace MobileCrm.Salesforce.Sales.Controllers
                                     SetAccountId(result.GetValue<Account>());
                                     Entity.CopyAddresses();
                                 }
-                            }, dialogOwner: true);
+                            });
                         break;
 
                     case "opportunityid":
@@ -211,8 +211,8 @@ namespace MobileCrm.Salesforce.Sales.Controllers
                                     base.Delete();
                                 });
                         }
-                    },
-                    dialogOwner: false);
+                    }
+                    );
                 return;
             }
 

@@ -74,9 +74,7 @@ namespace MobileCrm.Salesforce.Sales.Controllers
                 {
                     Entity.FillFromQuote(quote);
                     base.Save(continueWith);
-                },
-                stopOnFail: true,
-                dialogOwner: true);
+                });
         }
 
         protected override void Clear()

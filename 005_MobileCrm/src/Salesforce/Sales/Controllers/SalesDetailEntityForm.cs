@@ -237,7 +237,7 @@ namespace MobileCrm.Salesforce.Sales.Controllers
 				return
 					Controllers
 						.OfType<FlipController>()
-						.Select(fc => fc.View)
+						.Select(fc => (IView)fc.View)
 						.Union(
 							AssociatedViews
 								.Select(av => av.ListView))
@@ -247,12 +247,12 @@ namespace MobileCrm.Salesforce.Sales.Controllers
 
 		public IList<IView> AssociatedMapViews
 		{
-			get { return Controllers.OfType<SimpleMapController>().Select(fc => fc.View).ToList(); }
+			get { return Controllers.OfType<SimpleMapController>().Select(fc => (IView)fc.View).ToList(); }
 		}
 
 		public IList<IView> AssociatedMediaTabs
 		{
-			get { return Controllers.OfType<SignatureController>().Select(fc => fc.View).ToList(); }
+			get { return Controllers.OfType<SignatureController>().Select(fc => (IView)fc.View).ToList(); }
 		}
 
 		private bool? _hasRecordTypeField = null;

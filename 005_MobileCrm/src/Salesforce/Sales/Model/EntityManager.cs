@@ -544,7 +544,7 @@ namespace MobileCrm.Salesforce.Sales.Model
         {
             public Action<Result> CompletedCallback;
 
-            public override string AsText(bool withDetails)
+            public string AsText(bool withDetails)
             {
                 return nameof(EntityManagerSaveRequest);
             }

@@ -13,7 +13,7 @@ namespace MobileCrm.Salesforce.Service.Controllers
 		protected override void InitializeCommand(string configuration)
 		{
 			base.InitializeCommand(configuration);
-			m_statusCommand.ReplaceCommand(new CreateAssociatedEntityCommand("CreateWorkOrder", "sf_workorder", "assetid", () => Entity, createOptions: () =>
+			m_statusCommand.ReplaceCommand(new CreateAssociatedEntityCommand("CreateWorkOrder", "sf_workorder", "assetid", () => Entity, optionsGenerator: () =>
 			{
 				Dictionary<string, object> options = new Dictionary<string, object>();
 				AddPropertyToOptions(options, "contactid", "contactid");
@@ -23,7 +23,7 @@ namespace MobileCrm.Salesforce.Service.Controllers
 				AddPropertyToOptions(options, "name", "subject");
 				return CreateOptionsToInitProperties(options);
 			}));
-			m_statusCommand.ReplaceCommand(new CreateAssociatedEntityCommand("ConvertCase", "sf_case", "assetid", () => Entity, createOptions: () =>
+			m_statusCommand.ReplaceCommand(new CreateAssociatedEntityCommand("ConvertCase", "sf_case", "assetid", () => Entity, optionsGenerator: () =>
 			{
 				Dictionary<string, object> options = new Dictionary<string, object>();
 				AddPropertyToOptions(options, "contactid", "contactid");

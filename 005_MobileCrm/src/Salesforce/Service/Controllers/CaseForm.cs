@@ -14,7 +14,7 @@ namespace MobileCrm.Salesforce.Service.Controllers
 		protected override void InitializeCommand(string configuration)
 		{
 			base.InitializeCommand(configuration);
-			m_statusCommand.ReplaceCommand(new CreateAssociatedEntityCommand("CreateWorkOrder", "sf_workorder", "caseid", () => Entity, createOptions: () =>
+			m_statusCommand.ReplaceCommand(new CreateAssociatedEntityCommand("CreateWorkOrder", "sf_workorder", "caseid", () => Entity, optionsGenerator: () =>
 			{
 				Dictionary<string, object> options = new Dictionary<string, object>();
 				AddPropertyToOptions(options, "assetid", "assetid");

@@ -7,6 +7,7 @@ using MobileCrm.Salesforce.Sales.Controllers;
 using MobileCrm.Salesforce.Sales.Model;
 using MobileCrm.Salesforce.Service.Model;
 using Renvaren.UI;
+using MobileCrm.UI;
 
 namespace MobileCrm.Salesforce.Service.Controllers
 {

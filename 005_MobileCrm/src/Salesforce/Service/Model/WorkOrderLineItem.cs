@@ -68,7 +68,7 @@ namespace MobileCrm.Salesforce.Service.Model
 		{
 			if (!_isUpdateLocked && propertyName == "pricebookentryid")
 			{
-				ListPrice = PricebookEntry.GetListPrice(PricebookEntry);
+				ListPrice = Sales.Model.PricebookEntry.GetListPrice(PricebookEntry);
 				UnitPrice = ListPrice;
 				CalculatePrices(false);
 			}

@@ -9,7 +9,7 @@ using MobileCrm.Data.WebService;
 
 namespace MobileCrm.Data.Integration.Payment
 {
-    public class RescoPaymentGW
+    public class RenvarenPaymentGW
     {
         private const string DefaultPaymentGatewayUrl = "https://payment-gateway.example";
         private const string InitiatePaymentPath = "/api/PaymentGW_InitiatePayment";
@@ -25,14 +25,14 @@ namespace MobileCrm.Data.Integration.Payment
         /// An empty or null gateway URL falls back to the default. The API key is stored as the
         /// provider's "config" value in the JSON sent to the gateway.
         /// </summary>
-        public static RescoPaymentGW CreateStripePaymentGW(string apiKey, string paymentGatewayURL)
+        public static RenvarenPaymentGW CreateStripePaymentGW(string apiKey, string paymentGatewayURL)
         {
             if (string.IsNullOrEmpty(paymentGatewayURL))
             {
                 paymentGatewayURL = DefaultPaymentGatewayUrl;
             }
 
-            var paymentGW = new RescoPaymentGW();
+            var paymentGW = new RenvarenPaymentGW();
             paymentGW._paymentGatewayUrl = paymentGatewayURL;
 
             paymentGW._paymentProviderConfig = MakeJson(

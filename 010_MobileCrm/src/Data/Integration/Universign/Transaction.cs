@@ -27,5 +27,14 @@ namespace MobileCrm.Data.Integration.Universign
 		public TransactionStatus Status { get; set; }
 		public string SignatureProcessUrl { get; set; }
 		public Exception Exception { get; set; }
+
+		/// <summary>
+		/// The signing is done: the signed document replaces the documents sent.
+		/// </summary>
+		public void Complete(Document signedDocument)
+		{
+			Documents = new List<Document> { signedDocument };
+			Status = TransactionStatus.Completed;
+		}
 	}
 }

@@ -22,6 +22,7 @@ namespace MobileCrm.Data.Logging.Usage
 
         protected readonly string m_applicationName;
         protected readonly string m_xrmExternalServiceName;
+        protected readonly string m_endpointUrl;
 
         /// <summary>
         /// Usage logger config with all known values, will be used for instantiating browser usage logger
@@ -29,7 +30,7 @@ namespace MobileCrm.Data.Logging.Usage
         public UsageLoggerConfig(UsageEventCategory? enabledCategories = null, UsageEventCategory? enabledCategoriesSlowCnn = null,
             bool? useSlowCnnPolicy = null, string trackingId = null, string applicationName = null,
             bool? isOnline = null, string applicationVersion = null, DispatchSettings? dispatchSettings = null,
-            string serverVersion = null, UsageLoggerUserInfo userInfo = null, string xrmExternalServiceName = null)
+            string serverVersion = null, UsageLoggerUserInfo userInfo = null, string xrmExternalServiceName = null, string endpointUrl = null)
             {
             this.m_applicationName = applicationName;
             this.m_applicationVersion = applicationVersion;
@@ -41,6 +42,7 @@ namespace MobileCrm.Data.Logging.Usage
             this.m_dispatchSettings = dispatchSettings;
             this.m_serverVersion = serverVersion;
             this.m_xrmExternalServiceName = xrmExternalServiceName;
+            this.m_endpointUrl = endpointUrl;
             UserInfo = userInfo;
             }
 
@@ -81,5 +83,11 @@ namespace MobileCrm.Data.Logging.Usage
         public virtual string ServerVersion => m_serverVersion ?? "Auto";
 
         public virtual string ServerVersionSpecificName => m_xrmExternalServiceName ?? string.Empty;
+
+        /// <summary>The collection endpoint the configuration names (null: the dispatcher's own).</summary>
+        public virtual string EndpointUrl => m_endpointUrl;
+
+        /// <summary>A second (customer's) tracking id; none by default.</summary>
+        public virtual string CustomerTrackingId => null;
         }
 }

@@ -599,7 +599,7 @@ namespace MobileCrm.Data.WebService.Oracle
                                     // The Oracle foreign key is mapped to a local Guid, which is
                                     // stored in the holder column together with its target entity
                                     // name.
-                                    Guid referencedRenvarenKey = idMapper.FindRenvarenId(isNewId: true, externalKeyValue: renvarenValue.ToString());
+                                    Guid referencedRenvarenKey = idMapper.FindRenvarenId(create: true, externalId: renvarenValue.ToString());
 
                                     renvarenEntity[renvarenLookupExternalValueHolderProperty.Name] = referencedRenvarenKey;
                                     renvarenEntity[renvarenLookupExternalValueHolderProperty.Name + "Target"] = referencedEntity;
@@ -640,7 +640,7 @@ namespace MobileCrm.Data.WebService.Oracle
                     string oracleRestKey = GetRestKeyFromEntity(oracleEntityMetadata, renvarenEntity, false);
                     // The REST key is stored next to the SOAP key so that updates and deletes can
                     // build their url later.
-                    Guid oracleEntityGuid = idMapper.FindRenvarenId(isNewId: true, externalKeyValue: oracleSoapKey, entityName: oracleEntityMetadata.RenvarenName, key: oracleRestKey);
+                    Guid oracleEntityGuid = idMapper.FindRenvarenId(create: true, externalId: oracleSoapKey, externalTable: oracleEntityMetadata.RenvarenName, altId: oracleRestKey);
 
                     renvarenEntity[oracleEntityMetadata.RenvarenMetaEntity.PrimaryKeyName] = oracleEntityGuid;
                 }

@@ -37,6 +37,14 @@ namespace MobileCrm.Data.WebService.Salesforce
 		}
 
 		/// <summary>
+		/// True for the entity that stores the questionnaire's serialized answers.
+		/// </summary>
+		public static bool IsQuestionnaireStorageEntity(string entityName)
+		{
+			return entityName == Questionnaire.RenvarenName;
+		}
+
+		/// <summary>
 		/// Yields the entities that come after currentEntity in the fixed order Contract,
 		/// Opportunity, Quote, Order. For example, "sf_opportunity" yields "sf_quote" then
 		/// "sf_order", and "sf_order" yields nothing. A name not in the list, including null, also

@@ -39,6 +39,42 @@ namespace MobileCrm.Data.Logging.Usage.Impl.GA
 		}
 
 		/// <summary>
+		/// Initializes the logger with the pending hits stored in the storage folder and sent over HTTP.
+		/// </summary>
+		protected void Initialize(Func<UsageLoggerConfig> configProvider)
+		{
+			Initialize(() => new PayloadRepository(),
+				() => new WebPayloadDispatcher(PlatformInfo.UserAgent, uri => new WebRequestAdapter(uri)),
+				configProvider, null, null);
+		}
+
+		private sealed class WebRequestAdapter : WebPayloadDispatcher.IHttpWebRequest
+		{
+			private readonly System.Net.WebRequest _request;
+
+			public WebRequestAdapter(Uri uri)
+			{
+				_request = System.Net.WebRequest.Create(uri);
+			}
+
+			public string UserAgent
+			{
+				get { return (_request as System.Net.HttpWebRequest)?.UserAgent; }
+				set { if (_request is System.Net.HttpWebRequest http) http.UserAgent = value; }
+			}
+
+			public string Method
+			{
+				get { return _request.Method; }
+				set { _request.Method = value; }
+			}
+
+			public System.IO.Stream GetRequestStream() { return _request.GetRequestStream(); }
+
+			public IDisposable GetResponse() { return _request.GetResponse(); }
+		}
+
+		/// <summary>
 		/// Initialize configuration and dependencies of the logger.
 		/// </summary>
 		/// <param name="payloadRepositoryProvider">Provides payload repository to be used by tracker manager.</param>
