@@ -118,7 +118,7 @@ namespace MobileCrm.Controllers.Activity
                     int status = ConvertStatusCode;
                     ConvertActivity.ShowDialog(this, () =>
                     {
-                        SetStatusAndClose(status);
+                        ValidateStatusAndClose(status);
                     }, cmd == CmdConvertOpportunity);
                 });
                 return;

@@ -1285,6 +1285,64 @@ namespace MobileCrm.Controllers.Activity
             return null;
         }
 
+        /// <summary>
+        /// Replaces the address-only parties of from, to and cc with the contact, account or lead
+        /// whose emailaddress1 matches (contacts first), then calls continueWith.
+        /// </summary>
+        private void ResolveDirectPartiesAsync(Action continueWith)
+        {
+            var lists = new[] { "from", "to", "cc" }.Select(n => this.Entity.TryGetValue<ActivityPartyList>(n)).Where(l => l != null).ToList();
+            var addresses = lists.SelectMany(l => l.OfType<ActivityParty>()).Where(p => p.IsDirectParty && !string.IsNullOrEmpty(p.AddressUsed))
+                .Select(p => p.AddressUsed).Distinct(StringComparer.OrdinalIgnoreCase).ToList();
+            var found = new Dictionary<string, DynamicEntity>(StringComparer.OrdinalIgnoreCase);
+            ResolveDirectParties(new[] { "contact", "account", "lead" }, 0, addresses, found, () =>
+            {
+                foreach (var list in lists)
+                {
+                    for (int i = 0; i < list.Count; i++)
+                    {
+                        var ap = list[i] as ActivityParty;
+                        DynamicEntity de;
+                        if (ap != null && ap.IsDirectParty && !string.IsNullOrEmpty(ap.AddressUsed) && found.TryGetValue(ap.AddressUsed, out de))
+                            list[i] = new ActivityParty(de.Id, de.EntityName, list.ParticipationType, de.PrimaryName) { AddressUsed = ap.AddressUsed };
+                    }
+                }
+                continueWith();
+            });
+        }
+
+        private void ResolveDirectParties(string[] entities, int i, List<string> addresses, Dictionary<string, DynamicEntity> found, Action continueWith)
+        {
+            var open = addresses.Where(a => !found.ContainsKey(a)).ToList();
+            if (i >= entities.Length || open.Count == 0 || Metadata.TryGetEntity(entities[i]) == null)
+            {
+                if (i >= entities.Length || open.Count == 0)
+                    continueWith();
+                else
+                    ResolveDirectParties(entities, i + 1, addresses, found, continueWith);
+                return;
+            }
+            var fetch = new Fetch(entities[i]);
+            fetch.Entity.AddAttributes();
+            fetch.Entity.Filter.Operator = "or";
+            foreach (var a in open)
+                fetch.Entity.Filter.Where("emailaddress1", a);
+            new DynamicRepository(fetch, null, false, null).LoadList(this.Entity.IsOnline, delegate(List<DynamicEntity> results, Exception ex, bool completed)
+            {
+                if (completed)
+                {
+                    foreach (var de in results)
+                    {
+                        string email = de.TryGetValue<string>("emailaddress1");
+                        if (!string.IsNullOrEmpty(email) && !found.ContainsKey(email))
+                            found[email] = de;
+                    }
+                    ResolveDirectParties(entities, i + 1, addresses, found, continueWith);
+                }
+                return false;
+            }, null);
+        }
+
 
         //////////
 
