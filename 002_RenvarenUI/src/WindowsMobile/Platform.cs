@@ -395,7 +395,8 @@ namespace Renvaren.UI.WindowsMobile
 
         private static string GetSystemInfo(ref string value, string baseTable, string column)
         {
-            if (string.IsNullOrEmpty(value))
+            // WMI exists on Windows only (Mono has no System.Management implementation); elsewhere the value stays unknown.
+            if (string.IsNullOrEmpty(value) && Environment.OSVersion.Platform == PlatformID.Win32NT)
             {
                 ManagementObjectSearcher mos = new ManagementObjectSearcher("Select * From " + baseTable);
                 foreach (ManagementObject mob in mos.Get())
