@@ -75,16 +75,19 @@ namespace MobileCrm.Data
 		}
 
 		/// <summary>
-		/// Reads the entities of a customization directory (empty when it has no metadata file).
+		/// Reads the entities of a customization directory, or of the built-in configuration without one (empty when neither has a metadata file).
 		/// </summary>
 		public static Dictionary<string, MetaEntity> ReadMetadata(string customizationDirectory)
 		{
 			var result = new Dictionary<string, MetaEntity>(Configuration.StringComparer);
-			string path = customizationDirectory == null ? null : Path.Combine(customizationDirectory, FileName);
-			if (path == null || !File.Exists(path))
+			// Through the configuration, so that without a customization the first start's built-in configuration
+			// (MobileCrm.LegacyV1.zip) is read; the customization folder is relative to the storage folder.
+			var config = Configuration.Instance;
+			string directory = customizationDirectory == null ? null : config.GetStoragePath(customizationDirectory);
+			if (!config.DataConfigExists(directory, FileName))
 				return result;
 
-			using (var reader = new StreamReader(path))
+			using (var reader = config.OpenDataConfig(directory, FileName))
 			{
 				var header = (reader.ReadLine() ?? "0").Split(';');
 				int version = int.Parse(header[0], CultureInfo.InvariantCulture);
