@@ -12,6 +12,7 @@ namespace MobileCrm.Tests
     /// first-start configuration (the LegacyV1 resource), a record saved there is read back, and the change
     /// log holds it as the change the next sync uploads.
     /// </summary>
+    [Collection(nameof(DataTests))]
     public class DataTests : IDisposable
     {
         readonly string m_storage = Path.Combine(Path.GetTempPath(), "MobileCrmTests-" + Guid.NewGuid().ToString("N"));
@@ -73,4 +74,8 @@ namespace MobileCrm.Tests
             }
         }
     }
+
+    /// <summary>Configuration.Instance and Database.Instance are process-wide: no other test class runs alongside.</summary>
+    [CollectionDefinition(nameof(DataTests), DisableParallelization = true)]
+    public class DataTestsCollection { }
 }

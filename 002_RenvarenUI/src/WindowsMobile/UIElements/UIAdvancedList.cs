@@ -277,7 +277,7 @@ namespace Renvaren.UI.WindowsMobile.UIElements
 			base.OnPaint(e);
 			if (m_list.Count == 0 && GetEmptyListText != null)
 			{
-				string text = GetEmptyListText(m_connector);
+				string text = GetEmptyListText(Parent);
 				if (!string.IsNullOrEmpty(text))
 				{
 					var r = new Rectangle(m_list.Left, m_list.Top, m_list.Width, m_list.Height);

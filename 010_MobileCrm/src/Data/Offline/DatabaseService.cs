@@ -49,7 +49,7 @@ namespace MobileCrm.Data.Offline
 				if (value != null && type == CrmType.DateTime)
 					value = ((DateTime)value).ToUniversalTime();
 
-				if (type == CrmType.UniqueIdentifier && name == PrimaryKeyName)
+				if ((type == CrmType.PrimaryKey || type == CrmType.UniqueIdentifier) && name == PrimaryKeyName)
 					Id = (Guid)value;
 				m_record[name] = value;
 			}
