@@ -829,6 +829,7 @@ namespace MobileCrm.UI
 				if(reader != null)
 				{
 					rv = Platform.CreateAppStyleDelegate();
+					rv.SetDefault(false);
 					DeserializeAppStyle(reader, rv);
 				}
 			return rv;
