@@ -549,6 +549,8 @@ if (FillHeight)
 						}
 
 						item.Control.Bounds = itemLoc;
+						var child = (Control)GetGridView(item.Control);
+						child.Bounds = new Rectangle(0, child.Top, itemLoc.Width, itemLoc.Height - child.Top);
 					}
 				}
 			}

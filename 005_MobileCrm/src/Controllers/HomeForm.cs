@@ -90,6 +90,8 @@ namespace MobileCrm.Controllers
 					string kind = GetKind(name);
 					if (kind == "activity" && Metadata.IsEntityEnabled("activity"))
 						title = Localization.GetPlural("activity");
+					else if (kind == "Dashboard" && AppSettings.Instance.EnableDashboard)
+						title = Localization.Get(kind);
 					else if (kind == "About" || kind == "Map" || kind == "Tourplan" || kind == "Setup")
 						title = Localization.Get(kind);
 					else
@@ -141,6 +143,9 @@ namespace MobileCrm.Controllers
 			{
 				case "activity":
 					new EntityListForm("activity", "activity", null).Show();
+					break;
+				case "Dashboard":
+					new DashboardForm().Show();
 					break;
 				case "About":
 					AboutForm.Show();

@@ -94,7 +94,7 @@ namespace MobileCrm.Data.Exchange
 				NextExpansionInstanceDate = end.Date.AddDays(1);
 		}
 
-		bool Matches(int patternType, DateTime patternStart, DateTime day)
+		internal bool Matches(int patternType, DateTime patternStart, DateTime day)
 		{
 			int interval = Math.Max(1, Int("interval") ?? 1);
 			int months = (day.Year - patternStart.Year) * 12 + day.Month - patternStart.Month;
