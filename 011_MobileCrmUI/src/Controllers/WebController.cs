@@ -371,7 +371,8 @@ namespace MobileCrm.UI.Controllers
 
 		static string FileUrl(string fullPath)
 		{
-			return "file:///" + fullPath.Replace('\\', '/');
+			// A Unix path brings its own leading '/': "file:///" + "/a" would name the host "a".
+			return (fullPath.StartsWith("/") ? "file://" : "file:///") + fullPath.Replace('\\', '/');
 		}
 
 		/// <summary>
