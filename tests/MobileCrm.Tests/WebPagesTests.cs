@@ -1,13 +1,16 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
+using MobileCrm.UI;
 using MobileCrm.UI.Controllers;
+using Renvaren.UI;
 using Xunit;
 
 namespace MobileCrm.Tests
 {
     /// <summary>
     /// The web pages job: the address the record's detail form opens (ContactDetailList) names the page that
-    /// the build copies beside the program.
+    /// the build copies beside the program, and the commands that page calls are registered on its bridge.
     /// </summary>
     [Collection(nameof(DataTests))]
     public class WebPagesTests : IDisposable
@@ -33,6 +36,30 @@ namespace MobileCrm.Tests
             Assert.Equal("?x=1", uri.Query);
             Assert.Equal(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "www", "ContactDetail", "index.html"), uri.LocalPath);
             Assert.True(File.Exists(uri.LocalPath));
+        }
+    
+        [Fact]
+        public void DetailPageCommandsAreRegisteredOnTheBridge()
+        {
+            var bridge = new CommandBridge();
+            bridge.RegisterCommandsForObject(new ContactDetailList());
+
+            Assert.Equal(new[] { "getData", "getImageColor" }, new SortedSet<string>(bridge.Commands.Keys));
+        }
+
+        /// <summary>Keeps the commands registered on it; the page side is not run here.</summary>
+        class CommandBridge : IJavascriptBridge
+        {
+            public readonly Dictionary<string, JavascriptCallback> Commands = new Dictionary<string, JavascriptCallback>();
+            public bool IsDocumentLoaded => false;
+            public bool ReportInnerFrameLoads { get; set; }
+            public event EventHandler<DocumentLoadedEventArgs> DocumentLoaded { add { } remove { } }
+            public event EventHandler<DocumentLoadStartedEventArgs> DocumentLoadStarted { add { } remove { } }
+            public void RegisterCallback(string command, JavascriptCallback callback) => Commands[command] = callback;
+            public void ExposeObject(string jsObject, object obj, Func<object, string> stringify, Action<string, object> parse) { }
+            public object GetExposedObject(string jsObject) => null;
+            public void InvokeScript(string jsScript, Action<object> resultCallback = null, Action<string> errorCallback = null) { }
+            public string MakeContentUrl(string contentPath) => contentPath;
         }
     }
 }

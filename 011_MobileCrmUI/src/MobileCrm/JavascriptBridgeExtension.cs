@@ -44,7 +44,7 @@ namespace MobileCrm
 			// too. DeclaredOnly skips inherited methods, so callbacks on base types are not
 			// registered.
 			BindingFlags bindingFlags =
-				(obj == null ? BindingFlags.DeclaredOnly : BindingFlags.DeclaredOnly | BindingFlags.Instance) | BindingFlags.Public | BindingFlags.NonPublic;
+				(obj == null ? BindingFlags.DeclaredOnly | BindingFlags.Static : BindingFlags.DeclaredOnly | BindingFlags.Static | BindingFlags.Instance) | BindingFlags.Public | BindingFlags.NonPublic;
 
 			foreach (MethodInfo mi in type.GetMethods(bindingFlags))
 			{
