@@ -205,7 +205,7 @@ namespace Renvaren.UIElements
         public void RemoveAt(int index) => m_list.RemoveAt(index);
     }
 
-    /// <summary>Reads the item at a fixed index of a row that is a list.</summary>
+    /// <summary>Reads the item at a fixed index of a row: a list, or a row with an int indexer.</summary>
     public class IndexPropertyDescriptor : PropertyDescriptor
     {
         private readonly int m_index;
@@ -217,7 +217,9 @@ namespace Renvaren.UIElements
         public override object GetValue(object component)
         {
             var l = component as IList;
-            return l != null && m_index < l.Count ? l[m_index] : null;
+            if (l == null)
+                return component?.GetType().GetProperty("Item", new[] { typeof(int) })?.GetValue(component, new object[] { m_index });
+            return m_index < l.Count ? l[m_index] : null;
         }
         public override void ResetValue(object component) { }
         public override void SetValue(object component, object value) { if (component is IList l) l[m_index] = value; }

@@ -230,7 +230,7 @@ namespace MobileCrm.Data
 
 		public object this[int index]
 		{
-			get { return Values[index]; }
+			get { return GetPropertyValue(index); }
 			set { SetPropertyValue(index, value); }
 		}
 
@@ -326,6 +326,8 @@ namespace MobileCrm.Data
 		/// </summary>
 		public virtual object GetPropertyValue(int index, bool formatted = false)
 		{
+			formatted |= index >= BindingIndexInfo.FormattedBindingOffset;
+			index = BindingIndexInfo.GetRawBindingIndex(index);
 			var value = Values[index];
 			if (!formatted || value == null)
 				return value;
@@ -401,7 +403,7 @@ namespace MobileCrm.Data
 		/// </summary>
 		public struct BindingIndexInfo
 		{
-			public const int FormattedBindingOffset = 0x10000;
+			public const int FormattedBindingOffset = 1000;
 
 			public int RawBindingIndex;
 			public bool IsFormatted;

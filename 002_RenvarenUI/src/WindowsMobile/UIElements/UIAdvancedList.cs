@@ -210,7 +210,7 @@ namespace Renvaren.UI.WindowsMobile.UIElements
 				if (template.Children[i] is IUICell cell)
 				{
 					var style = i < cells.Count ? cells[i].Style : null;
-					cell.ApplyStyle(style ?? cell.CellStyle);
+					cell.AssignStyle(style);
 				}
 			}
 			e.UIControl = template;
