@@ -1,0 +1,144 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using MobileCrm.Data;
+using MobileCrm.UI;
+using Renvaren.UI;
+using Xunit;
+
+namespace MobileCrm.Tests
+{
+    /// <summary>
+    /// The first-start configuration of the built-in entities (the LegacyV1 resource): the edit forms,
+    /// detail forms and charts that the registered controllers open by their type names, read by the
+    /// program's own parsers on the WinForms platform, with the English texts.
+    /// </summary>
+    [Collection(nameof(DataTests))]
+    public class ConfigurationTests : IDisposable
+    {
+        readonly string m_storage = Path.Combine(Path.GetTempPath(), "MobileCrmConfigTests-" + Guid.NewGuid().ToString("N"));
+
+        public ConfigurationTests()
+        {
+            Renvaren.UI.WindowsMobile.Platform.Initialize(typeof(AppSettings).Assembly);
+            Renvaren.UI.WindowsMobile.FormFactory.Intialize(typeof(AppSettings).Assembly, "Images.MonoTouch", null);
+            var style = Platform.CreateAppStyleDelegate();
+            style.SetDefault(true);
+            Platform.Instance.AppStyle = style;
+            Configuration.Initialize(typeof(AppSettings).Assembly, null, typeof(AppSettings), null, m_storage);
+            var config = Configuration.Instance;
+            config.InitializeLegacyConfig(() => typeof(AppSettings).Assembly.GetManifestResourceStream("MobileCrm.LegacyV1.zip"));
+            Metadata.ClearCache();
+            AppDatabase.Initialize();
+            Localization.Initialize(config);
+            Platform.GetLocalizedString = Localization.Get;
+
+            var factory = ControllerFactory.Instance;
+            factory.Clear();
+            var types = new[]
+            {
+                typeof(MobileCrm.Controllers.Common.AccountForm), typeof(MobileCrm.Controllers.Common.ContactForm),
+                typeof(MobileCrm.Controllers.Common.LeadForm), typeof(MobileCrm.Controllers.Common.NoteForm),
+                typeof(MobileCrm.Controllers.Sales.OpportunityForm), typeof(MobileCrm.Controllers.Sales.QuoteForm),
+                typeof(MobileCrm.Controllers.Sales.SalesOrderForm), typeof(MobileCrm.Controllers.Sales.InvoiceForm),
+                typeof(MobileCrm.Controllers.Sales.ProductForm), typeof(MobileCrm.Controllers.Service.IncidentForm),
+            };
+            foreach (var type in types)
+                factory.Register(EntityOf(type), 1, type, true);
+            factory.Register("account", 2, typeof(MobileCrm.Controllers.Common.AccountDetail), true);
+            factory.Register("contact", 2, typeof(MobileCrm.Controllers.Common.ContactDetail), true);
+            factory.Register("opportunity", 3, typeof(MobileCrm.Controllers.Sales.OpportunityChart), true);
+            factory.Register("salesorder", 3, typeof(MobileCrm.Controllers.Sales.SalesOrderChart), true);
+            factory.Register("incident", 3, typeof(MobileCrm.Controllers.Service.IncidentChart), true);
+            factory.InitializeStyles();
+        }
+
+        static string EntityOf(Type formType)
+        {
+            var entityType = formType.BaseType;
+            while (!entityType.IsGenericType)
+                entityType = entityType.BaseType;
+            return entityType.GetGenericArguments()[0].Name.ToLowerInvariant();
+        }
+
+        public void Dispose()
+        {
+            AppDatabase.Shutdown();
+            Metadata.ClearCache();
+            try { Directory.Delete(m_storage, true); } catch (IOException) { }
+        }
+
+        static IDetailView General(BaseEntityForm form)
+        {
+            return (IDetailView)form.GetView("General");
+        }
+
+        [Fact]
+        public void NewRecordOfEachHomeEntityOpensItsEditForm()
+        {
+            foreach (var entity in new[] { "account", "contact", "lead", "opportunity", "quote", "salesorder", "invoice", "product", "incident", "annotation" })
+            {
+                var form = FormManager.Instance.ShowNewDialog(entity, null);
+                Assert.NotNull(form);
+                var view = General(form);
+                Assert.True(view.Count > 1, entity);
+                var label = view[0].Label;
+                Assert.False(label.StartsWith(entity + ".", StringComparison.Ordinal), label);
+                form.Form.Close();
+            }
+        }
+
+        [Fact]
+        public void AccountWithoutANameShowsTheFieldCheck()
+        {
+            var form = FormManager.Instance.ShowNewDialog("account", null);
+            Assert.Equal("Account Name must not be empty.", General(form)["name"].ErrorMessage);
+            form.Form.Close();
+        }
+
+        static DynamicEntity SavedAccount(string name)
+        {
+            var account = new DynamicEntity("account");
+            account.InitializeNewEntity();
+            account.TrySetValue("name", name);
+            account.Save();
+            return account;
+        }
+
+        [Fact]
+        public void SavedAccountIsDeletedThroughTheFormsDeleteCommand()
+        {
+            var account = SavedAccount("Fabrikam");
+            var form = (DynamicEntityForm<MobileCrm.Model.Account>)FormManager.Instance.ShowEditDialog(account);
+            var delete = form.ResolveCommandByName("Delete");
+            Assert.NotNull(delete);
+            Assert.Equal("Delete", delete.Label);
+            Assert.True(delete.IsEnabled);
+
+            // The confirmation's answer runs the form's delete.
+            typeof(DynamicEntityForm<MobileCrm.Model.Account>).GetMethod("DeleteCallback", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance)
+                .Invoke(form, new object[] { 0 });
+            Assert.Null(DynamicEntity.LoadByPK<DynamicEntity>("account", account.Id));
+        }
+
+        [Fact]
+        public void AccountDetailShowsItsGroupsAndNotesAndOpensTheEditForm()
+        {
+            var account = SavedAccount("Contoso");
+            var detail = FormManager.Instance.ShowDetailDialog(account, null, null);
+            Assert.IsType<MobileCrm.Controllers.Common.AccountDetail>(detail);
+            Assert.NotNull(detail.GetView("General"));
+            Assert.NotNull(detail.GetView("Notes"));
+            Assert.Equal("Edit", detail.Form.PrimaryCommand.Name);
+        }
+
+        [Fact]
+        public void ListsWithAChartCommandHaveTheirChart()
+        {
+            Assert.Equal(new[] { "Revenue by Customer" }, DynamicEntityChart.GetChartsConfigurations("opportunity").Values);
+            Assert.Equal(new[] { "Orders by Customer" }, DynamicEntityChart.GetChartsConfigurations("salesorder").Values);
+            Assert.Equal(new[] { "Cases by Priority" }, DynamicEntityChart.GetChartsConfigurations("incident").Values);
+        }
+    }
+}
