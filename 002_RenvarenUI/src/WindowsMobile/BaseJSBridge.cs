@@ -402,10 +402,10 @@ namespace Renvaren.UI.WindowsMobile
 			// The query string is kept out of GetFullPath and added back unchanged. Example:
 			// "a/b.html?x=1" becomes the full path of a/b.html followed by "?x=1".
 			if (index < 0)
-				return System.IO.Path.GetFullPath(contentPath);
+				return System.IO.Path.GetFullPath(System.IO.Path.Combine(AppDomain.CurrentDomain.BaseDirectory, contentPath));
 			else
 			{
-				string ret = System.IO.Path.GetFullPath(contentPath.Substring(0, index));
+				string ret = System.IO.Path.GetFullPath(System.IO.Path.Combine(AppDomain.CurrentDomain.BaseDirectory, contentPath.Substring(0, index)));
 				ret += contentPath.Substring(index);
 				return ret;
 			}
