@@ -1,5 +1,5 @@
 // Stand-in for CefSharp (embedded Chromium, a renderer not served here): the engine entry points.
-// No browser engine is present, so Initialize reports failure and callers fall back to other views.
+// Initialize succeeds as on a machine that has Chromium; the browsers it makes load no page (ChromiumWebBrowser).
 using System.Collections.Generic;
 
 namespace CefSharp
@@ -10,7 +10,7 @@ namespace CefSharp
 
 		public static bool Initialize(CefSettingsBase settings)
 		{
-			return IsInitialized;
+			return IsInitialized = true;
 		}
 	}
 

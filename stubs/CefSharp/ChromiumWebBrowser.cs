@@ -1,5 +1,6 @@
 // Stand-in for CefSharp.WinForms.ChromiumWebBrowser (embedded Chromium, a renderer not served here).
-// A plain control that loads no pages: its browser never gets initialized, so no page or script runs.
+// A plain control that loads no pages and runs no script: its browser is initialized when the control's
+// window is made, as Chromium's is, and its main frame answers every script with a failed response.
 using System;
 using System.Collections.Generic;
 using System.Threading.Tasks;
@@ -33,6 +34,16 @@ namespace CefSharp.WinForms
 
 		public IFrame GetMainFrame() => BrowserCore?.MainFrame;
 
+		protected override void OnHandleCreated(EventArgs e)
+		{
+			base.OnHandleCreated(e);
+			if (IsBrowserInitialized)
+				return;
+			BrowserCore = new EmptyBrowser();
+			IsBrowserInitialized = true;
+			IsBrowserInitializedChanged?.Invoke(this, EventArgs.Empty);
+		}
+
 		public void Load(string url)
 		{
 			Address = url;
@@ -52,6 +63,17 @@ namespace CefSharp.WinForms
 
 		public void ShowDevTools()
 		{
+		}
+
+		class EmptyBrowser : IBrowser, IFrame
+		{
+			public bool IsValid => true;
+			public IFrame MainFrame => this;
+			public string Identifier => "main";
+			public void Reload(bool ignoreCache) { }
+			public void ShowDevTools() { }
+			public Task<JavascriptResponse> EvaluateScriptAsync(string script, string scriptUrl, int startLine) =>
+				Task.FromResult(new JavascriptResponse { Success = false, Message = "No script engine" });
 		}
 
 		class ObjectRepository : IJavascriptObjectRepository

@@ -352,7 +352,7 @@ namespace Renvaren.UI.WindowsMobile
 			m_host.Controls.Add(this);
 			m_host.FormClosing += (s, e) =>
 			{
-				if (m_closed || e.CloseReason != CloseReason.UserClosing)
+				if (m_closed || IsDisposed || e.CloseReason != CloseReason.UserClosing)
 					return;
 				e.Cancel = true;
 				Close();

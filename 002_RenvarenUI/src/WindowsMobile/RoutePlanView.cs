@@ -329,7 +329,7 @@ namespace Renvaren.UI.WindowsMobile
                 _routePlanView = routePlanView;
                 this.ForeColor = Color.DarkGray;
                 this.FontHeight = 18;
-                this.Padding = new Padding(_padding, _padding, Icon.Width + _padding * 2, _padding);
+                this.Padding = new Padding(_padding, _padding, (Icon?.Width ?? 0) + _padding * 2, _padding);
             }
 
             protected override void OnPaint(PaintEventArgs e)
@@ -338,7 +338,8 @@ namespace Renvaren.UI.WindowsMobile
                 if (_collapsed)
                     base.OnPaint(e);
                 Bitmap icon = Icon;
-                e.Graphics.DrawImage(icon, new PointF(this.Width - icon.Width - 10, (this.Height - icon.Height) / 2));
+                if (icon != null)
+                    e.Graphics.DrawImage(icon, new PointF(this.Width - icon.Width - 10, (this.Height - icon.Height) / 2));
             }
 
             protected override void OnClick(EventArgs e)

@@ -23,7 +23,7 @@ namespace MobileCrm.Controllers
         string _title;
         string _configFile;
         const string DefaultConfig =
-@"V2
+@"V1
 appointment;scheduledstart;scheduledend;regardingobjectid
 statuscode;3;4
 appointment.My Appointments
