@@ -38,6 +38,7 @@ namespace MobileCrm.Controllers
 		public IForm Form { get { return m_form; } }
 
 		private volatile bool m_syncActive;
+		private FormController m_opened;
 
 		/// <summary>
 		/// Set when a report was requested: the finished sync then tells open forms that reports
@@ -65,11 +66,13 @@ namespace MobileCrm.Controllers
 			IsLoaded = true;
 			m_form.EndCreate();
 			m_form.Show();
+			DynamicEntity.Modified += OnEntityModified;
 
 			if (startup && Configuration.Instance.SecuritySettings.ApplicationLock != ApplicationLockType.None)
 				ApplicationLoginForm.Show(m_form, () => Synchronize(false));
 
 			m_form.RunEventLoop();
+			DynamicEntity.Modified -= OnEntityModified;
 			Instance = null;
 		}
 
@@ -135,31 +138,52 @@ namespace MobileCrm.Controllers
 			string name = item.Name;
 			if (name[0] != '@')
 			{
-				new EntityListForm(name, name, null).Show();
+				Open(new EntityListForm(name, name, null));
 				return;
 			}
 
 			switch (GetKind(name))
 			{
 				case "activity":
-					new EntityListForm("activity", "activity", null).Show();
+					Open(new EntityListForm("activity", "activity", null));
 					break;
 				case "Dashboard":
-					new DashboardForm().Show();
+					Open(new DashboardForm());
 					break;
 				case "About":
 					AboutForm.Show();
 					break;
 				case "Map":
-					new MapForm(item.Title, GetConfig(name)).Show();
+					Open(new MapForm(item.Title, GetConfig(name)));
 					break;
 				case "Tourplan":
-					new RoutePlannerForm(item.Title, GetConfig(name)).Show();
+					Open(new RoutePlannerForm(item.Title, GetConfig(name)));
 					break;
 				case "Setup":
 					ShowLogin(ok => { if (ok) OnAppLoginComplete(); });
 					break;
 			}
+		}
+
+		/// <summary>
+		/// The form opened from the home list takes the place of the one opened before.
+		/// </summary>
+		void Open(FormController form)
+		{
+			m_opened?.Form?.Close();
+			m_opened = form;
+			form.Form.FormClosed += (s, e) => { if (m_opened == form) m_opened = null; };
+			form.Show();
+		}
+
+		/// <summary>
+		/// A saved or deleted record: the open forms and the form opened from the home list are told.
+		/// </summary>
+		void OnEntityModified(object sender, EntityModifiedEventArgs args)
+		{
+			var e = new ApplicationEvent { Kind = ApplicationEventKind.EntityModified, Arguments = args };
+			FormManager.Instance.OnApplicationEvent(e);
+			m_opened?.OnApplicationEvent(e);
 		}
 
 		/// <summary>
