@@ -94,6 +94,8 @@ namespace MobileCrm.Tests
         {
             var form = FormManager.Instance.ShowNewDialog("account", null);
             Assert.Equal("Account Name must not be empty.", General(form)["name"].ErrorMessage);
+            // What the save's validation shows in its message box.
+            Assert.Equal("Account Name must not be empty.", form.Controllers[0].Validate(form.EntityInstance));
             form.Form.Close();
         }
 
