@@ -33,6 +33,7 @@ namespace MobileCrm.Tests
             AppDatabase.Initialize();
             Localization.Initialize(config);
             Platform.GetLocalizedString = Localization.Get;
+            Platform.LogUiCommand = (name, target) => { };
 
             var factory = ControllerFactory.Instance;
             factory.Clear();
@@ -125,7 +126,7 @@ namespace MobileCrm.Tests
         }
 
         [Fact]
-        public void AccountDetailShowsItsGroupsAndNotesAndOpensTheEditForm()
+        public void AccountDetailShowsItsNotesAndItsEditFormSavesAChange()
         {
             var account = SavedAccount("Contoso");
             var detail = FormManager.Instance.ShowDetailDialog(account, null, null);
@@ -133,6 +134,14 @@ namespace MobileCrm.Tests
             Assert.NotNull(detail.GetView("General"));
             Assert.NotNull(detail.GetView("Notes"));
             Assert.Equal("Edit", detail.Form.PrimaryCommand.Name);
+
+            detail.Form.PrimaryCommand.Execute();
+            var form = FormManager.Instance.FindTopForm();
+            Assert.IsType<MobileCrm.Controllers.Common.AccountForm>(form);
+            General(form)["telephone1"].Value = "555-0199";
+            Assert.Equal("Save", form.Form.SecondaryCommand.Name);
+            form.Form.SecondaryCommand.Execute();
+            Assert.Equal("555-0199", DynamicEntity.LoadByPK<DynamicEntity>("account", account.Id).TryGetValue<string>("telephone1"));
         }
 
         [Fact]

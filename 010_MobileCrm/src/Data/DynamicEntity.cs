@@ -355,9 +355,12 @@ namespace MobileCrm.Data
 			return true;
 		}
 
+		/// <summary>
+		/// The primary key counts as changed: every update written from the changed values is addressed by it.
+		/// </summary>
 		public bool IsPropertyChanged(int index)
 		{
-			return m_changed != null && m_changed[index];
+			return m_changed != null && (m_changed[index] || Repository.Properties[index].MetaProperty?.Type == CrmType.PrimaryKey);
 		}
 
 		public bool IsPropertyChanged(string propertyName)
