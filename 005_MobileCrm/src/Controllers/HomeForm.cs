@@ -62,6 +62,7 @@ namespace MobileCrm.Controllers
 			IFilterListView listView = m_form.AddFilterListView(null, null);
 			listView.IsFilterVisible = false;
 			SetupView(true, listView);
+			SetupSyncCommand();
 			IsLoaded = true;
 			m_form.EndCreate();
 			m_form.Show();
@@ -157,7 +158,7 @@ namespace MobileCrm.Controllers
 					new RoutePlannerForm(item.Title, GetConfig(name)).Show();
 					break;
 				case "Setup":
-					ShowLogin(ok => { if (ok) OnAppLoginComplete(); });
+					ShowLogin(OnSetupLoginClosed);
 					break;
 			}
 		}
@@ -173,6 +174,25 @@ namespace MobileCrm.Controllers
 					continueWith(result != null);
 			});
 			login.ShowModal(m_form);
+		}
+
+		/// <summary>
+		/// The home window's sync command: a synchronization the user starts.
+		/// </summary>
+		private void SetupSyncCommand()
+		{
+			m_form.PrimaryCommand = MobileCrm.UI.Command.Create(this, "Sync", f => f.Synchronize());
+		}
+
+		/// <summary>
+		/// After a successful sign-in from Setup the home list is reloaded and the new connection synchronized.
+		/// </summary>
+		private void OnSetupLoginClosed(bool ok)
+		{
+			if (!ok)
+				return;
+			OnAppLoginComplete();
+			Synchronize();
 		}
 
 		public void OnAppLoginComplete()
@@ -248,6 +268,7 @@ namespace MobileCrm.Controllers
 				SyncResult result;
 				try
 				{
+					AppDatabase.EnsureOpen();
 					using (IDatabase db = AppDatabase.OpenConnection())
 					{
 						message = SyncEngine.Execute(db, Configuration.Instance, out result, (labels, percent) =>

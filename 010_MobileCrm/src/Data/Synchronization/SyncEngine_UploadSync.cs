@@ -261,14 +261,15 @@ namespace MobileCrm.Data.Synchronization
                                 {  // all-field entity - lze rozpoznat update
                                     // The row is local-only. A local delete has nothing on the
                                     // server to delete, so it is cleared from the log (result 1).
-                                    // A local update stays an upload. Any other change type goes
-                                    // to the conflict callback with no server record.
+                                    // A local create stays an upload. An update of a record the
+                                    // server no longer has goes to the conflict callback with no
+                                    // server record.
                                     if (diff < 0)
                                     {
                                         var changeType = prov.GetChangeType(local);
                                         if (changeType == DataRecordState.Deleted)
                                             result = 1;
-                                        else if (changeType != DataRecordState.Modified)
+                                        else if (changeType != DataRecordState.Added)
                                             result = m_syncEngine.HandleConflictCallback(db, meta, local, null, out conflictTreated, SimplesConflictDescription);
                                     }
                                     // handle the same record present both in device and server
@@ -348,9 +349,9 @@ namespace MobileCrm.Data.Synchronization
                                 // upload new/modified object
                                 if (result < 0)
                                 {
-                                    // The diff is passed on, so a request can tell a new record
-                                    // (diff < 0) from an existing one (diff 0).
-                                    var oUploadRequest = CreateUploadRequest(anchor, meta, prov, local, cid, diff, conflictTreated);
+                                    // As in the pass above, a locally added record is sent as a
+                                    // Create (0) and any other as an Update (-1).
+                                    var oUploadRequest = CreateUploadRequest(anchor, meta, prov, local, cid, prov.GetChangeType(local) == DataRecordState.Added ? 0 : -1, conflictTreated);
                                     if (oUploadRequest != null)
                                         oUploadRequests.Add(oUploadRequest);
                                 }
