@@ -274,7 +274,7 @@ namespace MobileCrm.Controllers
 						message = SyncEngine.Execute(db, Configuration.Instance, out result, (labels, percent) =>
 						{
 							if (labels != null)
-								progress.Progress(labels, percent);
+								m_form.InvokeOnUIThread(_ => progress.Progress(labels, percent), null);
 							return progress.Abort;
 						}, null, true, !background);
 					}
