@@ -22,6 +22,7 @@ namespace CrmServer
 		static readonly XNamespace Services = "http://schemas.microsoft.com/xrm/2011/Contracts/Services";
 		static readonly XNamespace Contracts = "http://schemas.microsoft.com/xrm/2011/Contracts";
 		static readonly XNamespace Generic = "http://schemas.datacontract.org/2004/07/System.Collections.Generic";
+		const string LicenseEntity = "renvaren_mobilelicense";
 
 		readonly HttpListener m_listener = new HttpListener();
 		readonly string m_auth, m_storeFile;
@@ -38,7 +39,7 @@ namespace CrmServer
 			m_auth = "Basic " + Convert.ToBase64String(Encoding.UTF8.GetBytes(user + ":" + password));
 			m_storeFile = storeFile;
 			if (storeFile != null && File.Exists(storeFile))
-				foreach (var e in XElement.Load(storeFile).Elements("record"))
+				foreach (var e in XElement.Load(storeFile).Elements("record").Where(r => (string)r.Attribute("entity") != LicenseEntity))
 					Records((string)e.Attribute("entity"))[(Guid)e.Attribute("id")] = e.Elements("attribute").ToDictionary(a => (string)a.Attribute("name"), a => a.Elements().First());
 			m_listener.Prefixes.Add("http://127.0.0.1:" + port + "/");
 			m_listener.Start();
@@ -234,6 +235,8 @@ namespace CrmServer
 		IEnumerable<XElement> Save(string operation, XElement target)
 		{
 			string entity = (string)target.Element(Contracts + "LogicalName");
+			if (entity == LicenseEntity)
+				throw new InvalidOperationException("The CRM stand-in holds no licence records.");
 			var attributes = target.Element(Contracts + "Attributes").Elements()
 				.ToDictionary(a => (string)a.Element(Generic + "key"), a => new XElement(a.Element(Generic + "value")));
 			string key = (entity.EndsWith("activity") || entity == "appointment" || entity == "task" || entity == "phonecall" || entity == "email") ? "activityid" : entity + "id";
