@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using MobileCrm.Data;
 using MobileCrm.Model;
 using MobileCrm.UI;
@@ -10,7 +11,7 @@ namespace MobileCrm.Controllers.Sales
 	/// </summary>
 	public class SalesDetailEntityList<TParentEntity, TChildEntity> : ChildEntityList<TChildEntity>
 		where TParentEntity : DynamicEntity, ISalesEntity<TChildEntity>
-		where TChildEntity : DynamicEntity, ISalesDetailEntity
+		where TChildEntity : DynamicEntity, ISalesDetailEntity, new()
 	{
 		/// <summary>
 		/// When set, the added line is not passed back to the caller of AddProductInternal.
@@ -68,7 +69,7 @@ namespace MobileCrm.Controllers.Sales
 				return;
 			if (!CheckPriceLevel())
 			{
-				SayText(true, "SelectPriceListFirst");
+				SayText(false, Localization.FormatParameters("Alert.FmtFieldNotEmpty", parent.EntityName + ".pricelevelid"));
 				return;
 			}
 			LookupForm.SelectEntityDialog(null, null, product =>
@@ -79,21 +80,25 @@ namespace MobileCrm.Controllers.Sales
 		}
 
 		/// <summary>
-		/// Adds a line for the product to the parent's lines; callback gets the new line.
+		/// Adds a line for the product, priced from the parent's price list (a write-in line without
+		/// a price when the list has no price for it); callback gets the new line.
 		/// </summary>
 		protected virtual void AddProductInternal(IReference productId, decimal quantity, Action<IReference> callback)
 		{
 			var parent = Entity;
-			TChildEntity line = DynamicEntity.CreateNew<TChildEntity>();
-			line.Quantity = quantity;
-			line.TransactionCurrencyId = parent.TryGetValue<IReference>("transactioncurrencyid");
-			line.ProductId = productId;
-			line.TrySetValue(line.ParentLookupName, parent);
-			line.IsOnline = parent.IsOnline;
-			parent.DetailCollection.Add(line);
-			OnItemAdded(line, false);
-			if (!DisablePermissionFix && callback != null)
-				callback(line);
+			ProductPriceLevel.Load(parent.IsOnline, parent.PriceLevelId, new List<IReference> { productId },
+				() => ListView.Form.ShowLocalizedWait("Msg.Loading"), (priceLevels, exception) =>
+			{
+				if (exception != null)
+				{
+					SayError(exception);
+					return;
+				}
+				var line = parent.AddProduct(priceLevels, quantity);
+				OnItemAdded(line, priceLevels == null || priceLevels.Count == 0);
+				if (!DisablePermissionFix && callback != null)
+					callback((IReference)line);
+			});
 		}
 
 		/// <summary>
