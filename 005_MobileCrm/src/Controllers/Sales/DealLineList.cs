@@ -15,7 +15,7 @@ namespace MobileCrm.Controllers.Sales
 			return true;
 		}
 
-		protected override void AddProductInternal(IReference productId, decimal quantity, Action<IReference> callback)
+		protected internal override void AddProductInternal(IReference productId, decimal quantity, Action<IReference> callback)
 		{
 			var dealEntity = this.Entity;
 			DealLine productDetailEntity;

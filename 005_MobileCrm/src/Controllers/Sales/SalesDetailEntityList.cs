@@ -81,23 +81,30 @@ namespace MobileCrm.Controllers.Sales
 
 		/// <summary>
 		/// Adds a line for the product, priced from the parent's price list (a write-in line without
-		/// a price when the list has no price for it); callback gets the new line.
+		/// a price when no product is given or the list has no price for it); callback gets the new line.
 		/// </summary>
-		protected virtual void AddProductInternal(IReference productId, decimal quantity, Action<IReference> callback)
+		protected internal virtual void AddProductInternal(IReference productId, decimal quantity, Action<IReference> callback)
 		{
 			var parent = Entity;
-			ProductPriceLevel.Load(parent.IsOnline, parent.PriceLevelId, new List<IReference> { productId },
-				() => ListView.Form.ShowLocalizedWait("Msg.Loading"), (priceLevels, exception) =>
+			Action<List<ProductPriceLevel>> add = priceLevels =>
 			{
-				if (exception != null)
-				{
-					SayError(exception);
-					return;
-				}
 				var line = parent.AddProduct(priceLevels, quantity);
 				OnItemAdded(line, priceLevels == null || priceLevels.Count == 0);
 				if (!DisablePermissionFix && callback != null)
 					callback((IReference)line);
+			};
+			if (productId == null)
+			{
+				add(null);
+				return;
+			}
+			ProductPriceLevel.Load(parent.IsOnline, parent.PriceLevelId, new List<IReference> { productId },
+				() => ListView.Form.ShowLocalizedWait("Msg.Loading"), (priceLevels, exception) =>
+			{
+				if (exception != null)
+					SayError(exception);
+				else
+					add(priceLevels);
 			});
 		}
 

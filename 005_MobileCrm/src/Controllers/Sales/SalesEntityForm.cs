@@ -1,4 +1,5 @@
 using System;
+using System.Linq;
 using MobileCrm.Data;
 using MobileCrm.Model;
 using MobileCrm.UI;
@@ -13,7 +14,7 @@ namespace MobileCrm.Controllers.Sales
 	/// </summary>
 	public class SalesEntityForm<TEntity, TDetail> : DynamicEntityForm<TEntity>
 		where TEntity : DynamicEntity, ISalesEntity<TDetail>
-		where TDetail : DynamicEntity, ISalesDetailEntity
+		where TDetail : DynamicEntity, ISalesDetailEntity, new()
 	{
 		/// <summary>
 		/// Lines can be priced only with a price list: tells the user to choose the price list first.
@@ -21,6 +22,17 @@ namespace MobileCrm.Controllers.Sales
 		public void SelectPriceLevel()
 		{
 			Form.SayText(Localization.FormatParameters("Alert.FmtFieldNotEmpty", EntityName + ".pricelevelid"));
+		}
+
+		/// <summary>
+		/// Adds a line for the product through the form's line list (called by name from the form's web
+		/// pages, which find sales forms by this method); callback gets the new line.
+		/// </summary>
+		public void AddProduct(IReference productId, decimal quantity, Action<IReference> callback)
+		{
+			var lines = AssociatedViews.OfType<SalesDetailEntityList<TEntity, TDetail>>().FirstOrDefault();
+			if (lines != null)
+				lines.AddProductInternal(productId, quantity, callback);
 		}
 
 		protected override void OnDetailViewItemChanged(IDetailItem item)
