@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using MobileCrm.Data;
+using MobileCrm.Data.Offline;
 using MobileCrm.Model;
 using Xunit;
 
@@ -80,12 +81,15 @@ namespace MobileCrm.Tests
         }
 
         /// <summary>
-        /// What the order's product list does with a chosen product: its prices in the order's price list, then
+        /// What the order's product list does with a chosen product: its prices in the order's price list, read
+        /// as the offline request reads them (through the local database service), then
         /// SalesEntityExtension.AddProduct (an internal class of the program).
         /// </summary>
         static ISalesDetailEntity AddProduct(SalesOrder order, Guid product, decimal quantity)
         {
-            var priceLevels = ProductPriceLevel.InternalLoad(false, null, order.PriceLevelId, new List<IReference> { new Reference(product, "product") });
+            List<ProductPriceLevel> priceLevels;
+            using (var service = new DatabaseService())
+                priceLevels = ProductPriceLevel.InternalLoad(true, service, order.PriceLevelId, new List<IReference> { new Reference(product, "product") });
             var addProduct = typeof(AppSettings).Assembly.GetType("MobileCrm.Model.SalesEntityExtension")
                 .GetMethod("AddProduct").MakeGenericMethod(typeof(SalesOrderDetail));
             return (ISalesDetailEntity)addProduct.Invoke(null, new object[] { order, priceLevels, quantity });

@@ -690,7 +690,19 @@ namespace MobileCrm.Data
 			{
 				object raw;
 				if (row.TryGetValue(props[i].FullName, out raw))
-					values[i] = raw is IReference ? raw : ConvertFromDb(props[i].MetaProperty, raw);
+				{
+					var mp = props[i].MetaProperty;
+					// A reference read from the local database (DatabaseService) is its id, with its target entity and
+					// label in the columns beside it.
+					if (raw is Guid && mp != null && mp.IsReference)
+					{
+						object target, label;
+						row.TryGetValue(Reference.GetLogicalNameColumn(props[i].FullName), out target);
+						row.TryGetValue(Reference.GetRefLabelColumn(props[i].FullName), out label);
+						raw = new Reference((Guid)raw, target as string ?? mp.Targets?[0], label as string);
+					}
+					values[i] = raw is IReference ? raw : ConvertFromDb(mp, raw);
+				}
 			}
 			if (Repository.ValueConverter != null)
 			{

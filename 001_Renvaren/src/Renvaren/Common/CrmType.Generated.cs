@@ -53,5 +53,7 @@ namespace Renvaren.Common
 		EntityCollection = 524305,
 		TimeSpan = 524306,
 		GuidArray = 524307,
+		// An id with its entity's logical name, read from no column of the local tables.
+		GuidAndLogicalName = 524308,
 	}
 }

@@ -252,7 +252,7 @@ namespace MobileCrm.Data.Offline
 				// MyActivityParties
 				if ((meta.Attributes & EntityMetadataFlags.Activity) != 0)
 				{
-					if (meta.Properties.Any(p => p.Type == CrmType.Lookup))
+					if (meta.Properties.Any(p => p.Type == CrmType.GuidAndLogicalName))
 					{
 						var tm = m_logLevel > 0 ? Environment.TickCount : 0;
 						var sql = "DELETE FROM [activityparty] WHERE [activityid]=?";
@@ -623,7 +623,7 @@ namespace MobileCrm.Data.Offline
 					for (int i = 0, ip = 0; i < fieldCount; ++i, ++ip)
 					{
 						var mp = props[ip];
-						if (mp.MetaProperty.Type == CrmType.Lookup)
+						if (mp.MetaProperty.Type == CrmType.GuidAndLogicalName)
 						{
 							// virtual
 							--i;
@@ -752,7 +752,7 @@ namespace MobileCrm.Data.Offline
 						for (int i = 0, ip = 0; i < fieldCount; ++i, ++ip)
 						{
 							var mp = props[ip];
-							if (mp.MetaProperty.Type == CrmType.Lookup)
+							if (mp.MetaProperty.Type == CrmType.GuidAndLogicalName)
 							{
 								// virtual
 								--i;
@@ -1726,7 +1726,7 @@ namespace MobileCrm.Data.Offline
 					foreach (var kv in r.Record)
 					{
 						var mp = meta[kv.Key];
-						if (mp != null && mp.Type != CrmType.Lookup)
+						if (mp != null && mp.Type != CrmType.GuidAndLogicalName)
 							fetch.Entity.AddAttribute(mp.Name, true);
 					}
 				}
@@ -1734,7 +1734,7 @@ namespace MobileCrm.Data.Offline
 				{
 					foreach (var mp in meta.Properties)
 					{
-						if (mp.Type != CrmType.Lookup)
+						if (mp.Type != CrmType.GuidAndLogicalName)
 							fetch.Entity.AddAttribute(mp.Name, true);
 					}
 				}
@@ -1949,6 +1949,8 @@ namespace MobileCrm.Data.Offline
 					return 10;
 				case CrmType.GuidArray:
 					return 11;
+				case CrmType.GuidAndLogicalName:
+					return 12;
 				case CrmType.Memo:
 					return 1;
 				case CrmType.BigInt:
