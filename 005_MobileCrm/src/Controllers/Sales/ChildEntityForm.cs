@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Linq;
 using MobileCrm.Data;
 using MobileCrm.Model;
 using MobileCrm.UI;
@@ -30,10 +31,13 @@ namespace MobileCrm.Controllers.Sales
 
 		protected override DynamicEntity GetEntity(IReference entity, Relationship relationship, Dictionary<string, object> options)
 		{
-			var line = entity as TEntity;
 			var parent = relationship != null ? relationship.Target as IEntityWithChildren<TEntity> : null;
+			// A reload after a save passes a reference to the line: the parent's line of that id is shown again.
+			var line = entity as TEntity;
+			if (line == null && entity != null && parent != null)
+				line = parent.DetailCollection.FirstOrDefault(l => l.Id == entity.Id);
 			m_original = !DirectEdit && parent != null && line != null && parent.DetailCollection.Contains(line) ? line : null;
-			return DirectEdit && line != null ? line : base.GetEntity(entity, relationship, options);
+			return DirectEdit && line != null ? line : base.GetEntity(m_original ?? entity, relationship, options);
 		}
 
 		protected override void Save(Action continueWith)
@@ -43,8 +47,11 @@ namespace MobileCrm.Controllers.Sales
 				base.Save(continueWith);
 				return;
 			}
-			// The parent saves its lines; the edited copy only goes back into the caller's line.
+			// The parent saves its lines; the edited copy only goes back into the caller's line. Copy raises no
+			// property change, so the parent's lines report the line as changed (its totals and lists follow).
 			m_original.Copy(EntityInstance);
+			var lines = ((IEntityWithChildren<TEntity>)ParentEntity).DetailCollection;
+			lines.ResetItem(lines.IndexOf((TEntity)m_original));
 			RaisePostSaveAsync(0, continueWith);
 		}
 
