@@ -450,6 +450,8 @@ namespace MobileCrm
 			};
 
 			ControllerRegister.Initialize();
+			ReminderScheduler.RefreshAndScheduleReminders();
+			DynamicEntity.Modified += (s, e) => ReminderScheduler.CheckAndSchedule(e);
 			settings.VerifyAppSecrets();
             LoginInfo loginInfo = Configuration.Instance.Settings;
             loginInfo.ClientCertificate = ClientCertificate.Load(loginInfo.ClientCertificateThumbprint);

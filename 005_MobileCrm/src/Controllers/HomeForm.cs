@@ -190,6 +190,7 @@ namespace MobileCrm.Controllers
 			{
 				Metadata.ClearCache();
 				ControllerRegister.Initialize();
+				ReminderScheduler.RefreshAndScheduleReminders();
 			}
 			ClearList();
 			LoadList(true);

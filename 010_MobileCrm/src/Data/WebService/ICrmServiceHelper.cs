@@ -287,9 +287,8 @@ namespace MobileCrm.Data.WebService
 		{
 			CrmType propType = propMeta.Type;
 
-			if (propType == CrmType.Status ||
-				(service.ServerVersion < (int)CrmWebServiceType.RenvarenXrm && (
-					propType == CrmType.UniqueIdentifier || propType == CrmType.Owner)))
+			if (service.ServerVersion < (int)CrmWebServiceType.RenvarenXrm && (propType == CrmType.Status ||
+					propType == CrmType.UniqueIdentifier || propType == CrmType.Owner))
 				return true;
 
 			if (propMeta.IsLocalOnly && service.ServerVersion != (int)CrmWebServiceType.OfflineDb)

@@ -1,0 +1,71 @@
+using System;
+using System.IO;
+using System.Reflection;
+using MobileCrm.Data;
+using Renvaren.UI;
+using Xunit;
+
+namespace MobileCrm.Tests
+{
+    /// <summary>
+    /// The activities job on the program's first-start configuration (the LegacyV1 resource): a task saved
+    /// locally keeps its status, and with task reminders on, saving it schedules its reminder in the
+    /// platform's reminder service.
+    /// </summary>
+    [Collection(nameof(DataTests))]
+    public class ActivityTests : IDisposable
+    {
+        // The local database of the first-start configuration, set up as the data job's tests do.
+        readonly DataTests m_data = new DataTests();
+
+        public void Dispose()
+        {
+            m_data.Dispose();
+        }
+
+        static DynamicEntity NewTask(string subject, DateTime due)
+        {
+            var task = DynamicRepository.GetInstance("task", typeof(MobileCrm.Model.Task), true).CreateNewInstance();
+            task["subject"] = subject;
+            task["scheduledstart"] = due;
+            task["scheduledend"] = due;
+            return task;
+        }
+
+        [Fact]
+        public void SavedTaskKeepsItsOpenStatus()
+        {
+            var task = NewTask("Call back", DateTime.Now.AddHours(1));
+            task.Save();
+
+            var loaded = DynamicEntity.LoadByPK<DynamicEntity>("task", task.Id);
+            Assert.Equal(2, loaded["statuscode"]);
+            Assert.Equal(0, loaded.StateValue);
+        }
+
+        [Fact]
+        public void SavedTaskDueSoonSchedulesItsReminder()
+        {
+            Renvaren.UI.WindowsMobile.Platform.Initialize(typeof(AppSettings).Assembly);
+            var service = Platform.GetService<IReminderService>();
+            string store = Configuration.Instance.GetStoragePath("ReminderService.config");
+            service.GetType().GetProperty("StoragePath").SetValue(service, store);
+            var scheduler = typeof(AppSettings).Assembly.GetType("MobileCrm.Controllers.ReminderScheduler");
+            EventHandler<EntityModifiedEventArgs> join = (s, e) => scheduler.GetMethod("CheckAndSchedule").Invoke(null, new object[] { e });
+            DynamicEntity.Modified += join;
+            try
+            {
+                AppSettings.Instance.HasTaskReminder = true;
+                scheduler.GetMethod("RefreshAndScheduleReminders").Invoke(null, null);
+                var task = NewTask("Reminder check", DateTime.Now.AddMinutes(1));
+                task.Save();
+                Assert.Contains("Reminder check", File.ReadAllText(store));
+            }
+            finally
+            {
+                DynamicEntity.Modified -= join;
+                service.Remove(null);
+            }
+        }
+    }
+}
