@@ -8,9 +8,9 @@ using Xunit;
 namespace MobileCrm.Tests
 {
     /// <summary>
-    /// The activities job on the program's first-start configuration (the LegacyV1 resource): a task saved
-    /// locally keeps its status, and with task reminders on, saving it schedules its reminder in the
-    /// platform's reminder service.
+    /// The activities job on the program's first-start configuration (the LegacyV1 resource): saved activities
+    /// keep their status (a scheduled appointment stays editable), and with task reminders on, saving a task
+    /// schedules its reminder in the platform's reminder service.
     /// </summary>
     [Collection(nameof(DataTests))]
     public class ActivityTests : IDisposable
@@ -33,14 +33,20 @@ namespace MobileCrm.Tests
         }
 
         [Fact]
-        public void SavedTaskKeepsItsOpenStatus()
+        public void SavedActivitiesKeepTheirStatusAndStayEditable()
         {
             var task = NewTask("Call back", DateTime.Now.AddHours(1));
             task.Save();
+            var appointment = DynamicRepository.GetInstance("appointment", typeof(MobileCrm.Model.Appointment), true).CreateNewInstance();
+            appointment["subject"] = "Meeting";
+            appointment.Save();
 
             var loaded = DynamicEntity.LoadByPK<DynamicEntity>("task", task.Id);
             Assert.Equal(2, loaded["statuscode"]);
             Assert.Equal(0, loaded.StateValue);
+            loaded = DynamicEntity.LoadByPK<DynamicEntity>("appointment", appointment.Id);
+            Assert.Equal(3, loaded.StateValue);
+            Assert.True(loaded.IsEditable);
         }
 
         [Fact]

@@ -199,7 +199,8 @@ namespace MobileCrm.Data
 		}
 
 		/// <summary>
-		/// A status is editable when it belongs to the first (active/open) state; entities without a state map are always editable.
+		/// A status is editable when it belongs to the first (active/open) state, or for an activity to the scheduled
+		/// state (3); entities without a state map are always editable.
 		/// </summary>
 		public static bool IsEditableStatus(MetaEntity meta, int status)
 		{
@@ -207,7 +208,7 @@ namespace MobileCrm.Data
 			if (map == null || map.Count == 0)
 				return true;
 			var m = map.FirstOrDefault(s => s.Status == status);
-			return m == null || m.State == 0;
+			return m == null || m.State == 0 || (m.State == 3 && (meta.Attributes & EntityMetadataFlags.Activity) != 0);
 		}
 
 		#endregion
