@@ -234,6 +234,7 @@ namespace MobileCrm.Controllers
 			{
 				Metadata.ClearCache();
 				ControllerRegister.Initialize();
+				ReminderScheduler.RefreshAndScheduleReminders();
 			}
 			ClearList();
 			LoadList(true);
