@@ -43,6 +43,7 @@ namespace MobileCrm.Controllers
 		
 			IForm form = result;
 			form.PrimaryCommand = MobileCrm.UI.Command.Create(form, "SendLog", (IForm x) => { SendLog(x); });
+			GetDiagnosticsCommand(form);
 			IFilterListView listView = result.AddFilterListView();
 			listView.IsFilterVisible = false;
 
