@@ -264,9 +264,15 @@ namespace Renvaren.Controls.DetailView
         {
             base.OnMouseUp(e);
             Item item = ItemAt(e.Y, out int top);
-            m_pressed?.MouseUp(top, CalculateClientRect().Width, e);
+            m_pressed?.MouseUp(GetItemTop(m_pressed), CalculateClientRect().Width, e);
             if (item != null && item == m_pressed && e.Button == MouseButtons.Left) item.Click(top, CalculateClientRect().Width);
             m_pressed = null;
+        }
+
+        protected override void OnKeyPress(KeyPressEventArgs e)
+        {
+            base.OnKeyPress(e);
+            if ((e.KeyChar == '\r' || e.KeyChar == ' ') && m_selected is ItemLink link) link.KeyClick(GetItemTop(link), CalculateClientRect().Width);
         }
 
         protected override void OnMouseWheel(MouseEventArgs e)

@@ -262,6 +262,16 @@ namespace Renvaren.Controls.DetailView
         /// <summary>When set, the whole item acts as a button.</summary>
         public bool ButtonLike { get; set; }
 
+        /// <summary>A release of the left button on the value part (text or link glyph) clicks the link.</summary>
+        protected internal override void MouseUp(int yOffset, int parentWidth, MouseEventArgs e)
+        {
+            base.MouseUp(yOffset, parentWidth, e);
+            if (e.Button == MouseButtons.Left && GetActivePartBounds(yOffset).Contains(e.Location)) OnClick(yOffset, parentWidth, true);
+        }
+
+        /// <summary>Enter or Space on the selected link clicks it, without the click feedback.</summary>
+        internal void KeyClick(int yOffset, int parentWidth) { OnClick(yOffset, parentWidth, false); }
+
         /// <summary>Width of the active part: the text and the link glyph.</summary>
         protected virtual int GetActiveWidth() => GetActivePartWidth();
 
