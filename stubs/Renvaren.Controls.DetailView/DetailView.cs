@@ -275,6 +275,18 @@ namespace Renvaren.Controls.DetailView
             if ((e.KeyChar == '\r' || e.KeyChar == ' ') && m_selected is ItemLink link) link.KeyClick(GetItemTop(link), CalculateClientRect().Width);
         }
 
+        /// <summary>A hidden editor keeps the focus under Mono: its characters go to the view instead.</summary>
+        protected override bool ProcessKeyPreview(ref Message m)
+        {
+            if (m.Msg == 0x0102 && Control.FromHandle(m.HWnd) is Control c && !c.Visible)
+            {
+                var e = new KeyPressEventArgs((char)m.WParam.ToInt32());
+                OnKeyPress(e);
+                return true;
+            }
+            return base.ProcessKeyPreview(ref m);
+        }
+
         protected override void OnMouseWheel(MouseEventArgs e)
         {
             base.OnMouseWheel(e);
