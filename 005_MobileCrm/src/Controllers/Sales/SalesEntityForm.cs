@@ -35,6 +35,14 @@ namespace MobileCrm.Controllers.Sales
 				lines.AddProductInternal(productId, quantity, callback);
 		}
 
+		protected override void Load(System.Collections.Generic.Dictionary<string, object> options)
+		{
+			// The line lists hold the lines of the record shown: after a reload (as after a save) that is a new instance.
+			foreach (var lines in AssociatedViews.OfType<SalesDetailEntityList<TEntity, TDetail>>())
+				lines.Relationship.Target = EntityInstance;
+			base.Load(options);
+		}
+
 		protected override void OnDetailViewItemChanged(IDetailItem item)
 		{
 			base.OnDetailViewItemChanged(item);
