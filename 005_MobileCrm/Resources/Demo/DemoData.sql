@@ -10,7 +10,8 @@ INSERT INTO uom (uomid, name, quantity, isschedulebaseuom)
 VALUES ('ee000000-0000-0000-0000-000000000001', 'Primary Unit', 1, 1);
 
 INSERT INTO pricelevel (pricelevelid, name, transactioncurrencyid, transactioncurrencyidTarget, statecode, statuscode)
-VALUES ('bb000000-0000-0000-0000-000000000001', 'Standard Price List', 'cc000000-0000-0000-0000-000000000001', 'transactioncurrency', 0, 1);
+VALUES ('bb000000-0000-0000-0000-000000000001', 'Standard Price List', 'cc000000-0000-0000-0000-000000000001', 'transactioncurrency', 0, 1),
+('bb000000-0000-0000-0000-000000000002', 'Partner Price List', 'cc000000-0000-0000-0000-000000000001', 'transactioncurrency', 0, 1);
 
 -- Products: the list price (price) and the price of the price list (productpricelevel.amount) differ, so a
 -- line shows which one it took.
@@ -21,12 +22,15 @@ INSERT INTO product (productid, name, productnumber, price, description, default
 ('f0000000-0000-0000-0000-000000000004', 'Support Plan (1 year)', 'SP-1Y', 300, 'Next business day support', 'ee000000-0000-0000-0000-000000000001', 'uom', 'bb000000-0000-0000-0000-000000000001', 'pricelevel', 'cc000000-0000-0000-0000-000000000001', 'transactioncurrency', 0, 1),
 ('f0000000-0000-0000-0000-000000000005', 'Installation Service', 'IS-1', 90, 'Not in the price list: it is added as a write-in line', 'ee000000-0000-0000-0000-000000000001', 'uom', NULL, NULL, 'cc000000-0000-0000-0000-000000000001', 'transactioncurrency', 0, 1);
 
--- Price list entries: pricingmethodcode 1 = currency amount, quantitysellingcode 1 = no control.
+-- Price list entries: pricingmethodcode 1 = currency amount, quantitysellingcode 1 = no control. The partner price
+-- list prices two products lower: choosing it on a document reprices those lines.
 INSERT INTO productpricelevel (productpricelevelid, pricelevelid, pricelevelidTarget, productid, productidTarget, uomid, uomidTarget, pricingmethodcode, quantitysellingcode, amount, transactioncurrencyid, transactioncurrencyidTarget) VALUES
 ('f1000000-0000-0000-0000-000000000001', 'bb000000-0000-0000-0000-000000000001', 'pricelevel', 'f0000000-0000-0000-0000-000000000001', 'product', 'ee000000-0000-0000-0000-000000000001', 'uom', 1, 1, 1150, 'cc000000-0000-0000-0000-000000000001', 'transactioncurrency'),
 ('f1000000-0000-0000-0000-000000000002', 'bb000000-0000-0000-0000-000000000001', 'pricelevel', 'f0000000-0000-0000-0000-000000000002', 'product', 'ee000000-0000-0000-0000-000000000001', 'uom', 1, 1, 240, 'cc000000-0000-0000-0000-000000000001', 'transactioncurrency'),
 ('f1000000-0000-0000-0000-000000000003', 'bb000000-0000-0000-0000-000000000001', 'pricelevel', 'f0000000-0000-0000-0000-000000000003', 'product', 'ee000000-0000-0000-0000-000000000001', 'uom', 1, 1, 20, 'cc000000-0000-0000-0000-000000000001', 'transactioncurrency'),
-('f1000000-0000-0000-0000-000000000004', 'bb000000-0000-0000-0000-000000000001', 'pricelevel', 'f0000000-0000-0000-0000-000000000004', 'product', 'ee000000-0000-0000-0000-000000000001', 'uom', 1, 1, 300, 'cc000000-0000-0000-0000-000000000001', 'transactioncurrency');
+('f1000000-0000-0000-0000-000000000004', 'bb000000-0000-0000-0000-000000000001', 'pricelevel', 'f0000000-0000-0000-0000-000000000004', 'product', 'ee000000-0000-0000-0000-000000000001', 'uom', 1, 1, 300, 'cc000000-0000-0000-0000-000000000001', 'transactioncurrency'),
+('f1000000-0000-0000-0000-000000000011', 'bb000000-0000-0000-0000-000000000002', 'pricelevel', 'f0000000-0000-0000-0000-000000000001', 'product', 'ee000000-0000-0000-0000-000000000001', 'uom', 1, 1, 1050, 'cc000000-0000-0000-0000-000000000001', 'transactioncurrency'),
+('f1000000-0000-0000-0000-000000000012', 'bb000000-0000-0000-0000-000000000002', 'pricelevel', 'f0000000-0000-0000-0000-000000000002', 'product', 'ee000000-0000-0000-0000-000000000001', 'uom', 1, 1, 210, 'cc000000-0000-0000-0000-000000000001', 'transactioncurrency');
 
 INSERT INTO account (accountid, name, accountnumber, telephone1, emailaddress1, websiteurl, address1_line1, address1_city, address1_postalcode, address1_country, primarycontactid, primarycontactidTarget, statecode, statuscode) VALUES
 ('a0000000-0000-0000-0000-000000000001', 'Northwind Traders', 'NW-001', '+1 206 555 0100', 'info@northwind.example', 'www.northwind.example', '12 Harbor Street', 'Seattle', '98101', 'USA', 'c0000000-0000-0000-0000-000000000001', 'contact', 0, 1),
