@@ -308,6 +308,7 @@ namespace Renvaren.UI.WindowsMobile
 		{
 			if (!m_created)
 				EndCreate();
+			m_closed = false;
 			if (!s_openForms.Contains(this))
 				s_openForms.Add(this);
 			if (this is IProgress)
@@ -320,6 +321,7 @@ namespace Renvaren.UI.WindowsMobile
 		{
 			if (!m_created)
 				EndCreate();
+			m_closed = false;
 			IsModal = true;
 			if (!s_openForms.Contains(this))
 				s_openForms.Add(this);
@@ -390,7 +392,6 @@ namespace Renvaren.UI.WindowsMobile
 			else
 				AppForm.Instance.HideForm(this);
 			FormClosed?.Invoke(this, EventArgs.Empty);
-			Dispose();
 		}
 
 		/// <summary>

@@ -232,9 +232,10 @@ namespace Renvaren.UI.WindowsMobile
         {
             base.OnEnter(e);
             // The first item is focused after the pending focus messages are processed, so that
-            // its focus is not taken back by the Enter handling that is still running.
-            if (!ContainsFocus && SelectedItem == null)
-                BeginInvoke((Action)(() => { FocusItem(0, 1); }));
+            // its focus is not taken back by the Enter handling that is still running; an item that
+            // the entering click selected meanwhile keeps the focus.
+            if (!ContainsFocus)
+                BeginInvoke((Action)(() => { if (SelectedItem == null) FocusItem(0, 1); }));
         }
 
         protected override bool ProcessCmdKey(ref Message msg, Keys keyData)

@@ -357,9 +357,12 @@ namespace MobileCrm.Data
 			return true;
 		}
 
+		/// <summary>
+		/// True for a changed property; the primary key of a saved record always counts, as it names the record an update writes.
+		/// </summary>
 		public bool IsPropertyChanged(int index)
 		{
-			return m_changed != null && m_changed[index];
+			return m_changed != null && m_changed[index] || !IsNew && index == Repository.Properties.IndexOf(Meta.PrimaryKeyName);
 		}
 
 		public bool IsPropertyChanged(string propertyName)
