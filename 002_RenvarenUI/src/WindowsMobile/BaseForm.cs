@@ -527,6 +527,8 @@ namespace Renvaren.UI.WindowsMobile
 
 			view.Name = name;
 			view.Text = label;
+			// A view follows the size of the cell that holds it (GridView.InsertAt keeps anchored views' bounds).
+			view.Anchor = AnchorStyles.Top | AnchorStyles.Bottom | AnchorStyles.Left | AnchorStyles.Right;
 			return (IView)view;
 		}
 

@@ -6,8 +6,8 @@ using MobileCrm.UI;
 namespace MobileCrm.Controllers
 {
 	/// <summary>
-	/// A form whose components (entity lists, charts) sit in a grid, two components a row. A
-	/// configuration line is "entity" or "entity;view".
+	/// A form whose components (entity lists, charts) sit as cards in a flexible grid that scrolls; a
+	/// list card shows ListRows rows. A configuration line is "entity" or "entity;view".
 	/// </summary>
 	public class BaseDashboardForm : FormController
 	{
@@ -15,6 +15,7 @@ namespace MobileCrm.Controllers
 		protected readonly List<BaseEntityList> m_lists = new List<BaseEntityList>();
 		protected readonly Dictionary<IView, string[]> m_lines = new Dictionary<IView, string[]>();
 		private int m_count;
+		const int ListRows = 5;
 
 		/// <summary>
 		/// Adds the list of the line's entity and view in the next grid cell; customName overrides the
@@ -23,7 +24,10 @@ namespace MobileCrm.Controllers
 		protected void AddView(string configurationLine, string customName)
 		{
 			if (m_grid == null)
+			{
 				m_grid = (IGridView)m_form.CreateView(typeof(IGridView), "Dashboard", null);
+				((IFlexiGridView)m_grid).IsFlexible = true;
+			}
 
 			string[] parts = configurationLine.Split(';');
 			string entityName = parts[0];
@@ -35,24 +39,20 @@ namespace MobileCrm.Controllers
 			list.SetView(ViewMode.Dashboard, listView);
 			m_lists.Add(list);
 			m_lines[listView] = new[] { configurationLine, customName };
-			InsertView(listView, m_count % 2, m_count / 2, 1, 1, label);
+			InsertView(listView, m_count % 2, m_count / 2, 1, ListRows, label);
 			m_count++;
 		}
 
 		protected virtual void InsertView(object view, int column, int row, int colSpan, int rowSpan, string label)
 		{
-			m_grid.InsertView(column, row, colSpan, rowSpan, view);
+			((IFlexiGridView)m_grid).InsertAt(-1, (IView)view, 2, colSpan > 1, GridUnit.Logical(rowSpan));
 		}
 
 		protected override void Initialize()
 		{
 			base.Initialize();
 			if (m_grid != null)
-			{
-				m_grid.Columns = Math.Min(m_count, 2);
-				m_grid.Rows = (m_count + 1) / 2;
 				m_form.InsertView(-1, m_grid);
-			}
 		}
 
 		protected override void Load()
