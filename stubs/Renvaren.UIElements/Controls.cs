@@ -42,6 +42,7 @@ namespace Renvaren.UIElements
         private Point m_dragScroll;
         private bool m_dragging;
         private bool m_down;
+        private bool m_thumb;
 
         public UIScrollView()
         {
@@ -132,6 +133,8 @@ namespace Renvaren.UIElements
         {
             base.OnMouseDown(e);
             m_down = true; m_dragging = false; m_dragStart = e.Location; m_dragScroll = m_scroll;
+            // A press on the scroll bar's strip drags the thumb: the content moves the other way than under a finger.
+            m_thumb = ScrollBarsMode != ScrollBarsMode.Hidden && DocumentSize.Height > Height && e.X >= Width - 2 * VerticalScrollBarSize;
         }
 
         protected internal override void OnMouseMove(UIMouseEventArgs e)
@@ -143,7 +146,8 @@ namespace Renvaren.UIElements
             if (m_dragging)
             {
                 Point old = m_scroll;
-                SetScrollPosition(new Point(m_dragScroll.X - dx, m_dragScroll.Y - dy), false);
+                if (m_thumb) SetScrollPosition(new Point(m_dragScroll.X, m_dragScroll.Y + dy * DocumentSize.Height / Math.Max(1, Height)), false);
+                else SetScrollPosition(new Point(m_dragScroll.X - dx, m_dragScroll.Y - dy), false);
                 OnTouchScroll(new UIScrollEventArgs(ScrollType.Scroll, old, m_scroll));
             }
         }

@@ -141,6 +141,13 @@ namespace Renvaren.UIElements
         /// <summary>Passes a wheel turn to the element under the mouse.</summary>
         public void SendMouseWheel(MouseEventArgs e) { OnMouseWheel(e); }
 
+        /// <summary>The arrow keys go to the focused element (a list moves its selection) rather than to the next control.</summary>
+        protected override bool IsInputKey(Keys keyData)
+        {
+            Keys k = keyData & Keys.KeyCode;
+            return k == Keys.Up || k == Keys.Down || k == Keys.Left || k == Keys.Right || base.IsInputKey(keyData);
+        }
+
         protected override void OnKeyDown(KeyEventArgs e) { base.OnKeyDown(e); if (!e.Handled) m_focused?.OnKeyDown(e); }
         protected override void OnKeyUp(KeyEventArgs e) { base.OnKeyUp(e); if (!e.Handled) m_focused?.OnKeyUp(e); }
         protected override void OnKeyPress(KeyPressEventArgs e) { base.OnKeyPress(e); if (!e.Handled) m_focused?.OnKeyPress(e); }
