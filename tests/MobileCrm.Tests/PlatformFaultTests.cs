@@ -13,29 +13,28 @@ namespace MobileCrm.Tests
 {
     /// <summary>
     /// Faults of the WinForms platform that ended the program or hid what it computed: message-box rows,
-    /// list cells bound to a record, button panels of selected rows. The platform runs as Program.Main
-    /// starts it, on the first-start configuration.
+    /// list cells bound to a record, button panels of selected rows, the map and tour plan, forms shown
+    /// again, saved changes. The platform runs as Program.Main starts it, on the first-start database
+    /// that DataTests makes.
     /// </summary>
     [Collection(nameof(DataTests))]
     public class PlatformFaultTests : IDisposable
     {
-        readonly string m_storage = Path.Combine(Path.GetTempPath(), "MobileCrmPlatformTests-" + Guid.NewGuid().ToString("N"));
+        readonly DataTests m_data = new DataTests();
 
         public PlatformFaultTests()
         {
+            Renvaren.UI.Platform.GetLocalizedString = Localization.Get;
             Renvaren.UI.WindowsMobile.Platform.Initialize(typeof(AppSettings).Assembly);
             Renvaren.UI.WindowsMobile.FormFactory.Intialize(typeof(AppSettings).Assembly, "Images.MonoTouch", null);
-            Renvaren.UI.Platform.Instance.AppStyle = Renvaren.UI.Platform.CreateAppStyleDelegate();
-            Renvaren.UI.Platform.Instance.AppStyle.SetDefault(true);
-            Configuration.Initialize(typeof(AppSettings).Assembly, null, typeof(AppSettings), null, m_storage);
-            Configuration.Instance.InitializeLegacyConfig(() => typeof(AppSettings).Assembly.GetManifestResourceStream("MobileCrm.LegacyV1.zip"));
-            Metadata.ClearCache();
+            var style = Renvaren.UI.Platform.CreateAppStyleDelegate();
+            style.SetDefault(true);
+            Renvaren.UI.Platform.Instance.AppStyle = style;
         }
 
         public void Dispose()
         {
-            Metadata.ClearCache();
-            try { Directory.Delete(m_storage, true); } catch (IOException) { }
+            m_data.Dispose();
         }
 
         [Fact]
@@ -78,6 +77,45 @@ namespace MobileCrm.Tests
                 int cell = listView.AddCell(row, ListCellKind.ButtonPanel, "Open", true, "Open", new[] { 8, 40, 96, 44 }, ListCellAnchor.Bottom | ListCellAnchor.Left, null);
                 Assert.Equal(0, cell);
             }
+        }
+    
+        [Fact]
+        public void AChangedFieldOfASavedRecordIsWritten()
+        {
+            var account = new DynamicEntity("account");
+            account.InitializeNewEntity();
+            account.TrySetValue("name", "Contoso");
+            account.Save();
+
+            for (int i = 1; i <= 2; i++)
+            {
+                var loaded = DynamicEntity.LoadByPK<DynamicEntity>("account", account.Id);
+                loaded.TrySetValue("telephone1", "555-010" + i);
+                loaded.Save();
+                Assert.Equal("555-010" + i, DynamicEntity.LoadByPK<DynamicEntity>("account", account.Id).TryGetValue<string>("telephone1"));
+            }
+        }
+
+        [Fact]
+        public void AClosedFormIsShownAgain()
+        {
+            IForm form = Renvaren.UI.FormFactory.Create();
+            int closed = 0;
+            form.FormClosed += (s, e) => closed++;
+            form.Show();
+            form.Close();
+            form.Show();
+            form.Close();
+            Assert.Equal(2, closed);
+        }
+
+        [Fact]
+        public void TourPlanOpensWithItsMapAndCloses()
+        {
+            var tourPlan = new MobileCrm.Controllers.RoutePlannerForm("Tour plan", null);
+            tourPlan.Show();
+            Assert.IsAssignableFrom<IRoutePlanView>(tourPlan.Form[0]);
+            tourPlan.Form.Close();
         }
     }
 }
