@@ -63,6 +63,7 @@ namespace MobileCrm.Controllers
 			IFilterListView listView = m_form.AddFilterListView(null, null);
 			listView.IsFilterVisible = false;
 			SetupView(true, listView);
+			SetupSyncCommand();
 			IsLoaded = true;
 			m_form.EndCreate();
 			m_form.Show();
@@ -160,7 +161,7 @@ namespace MobileCrm.Controllers
 					Open(new RoutePlannerForm(item.Title, GetConfig(name)));
 					break;
 				case "Setup":
-					ShowLogin(ok => { if (ok) OnAppLoginComplete(); });
+					ShowLogin(OnSetupLoginClosed);
 					break;
 			}
 		}
@@ -199,6 +200,25 @@ namespace MobileCrm.Controllers
 			login.ShowModal(m_form);
 		}
 
+		/// <summary>
+		/// The home window's sync command: a synchronization the user starts.
+		/// </summary>
+		private void SetupSyncCommand()
+		{
+			m_form.PrimaryCommand = MobileCrm.UI.Command.Create(this, "Sync", f => f.Synchronize());
+		}
+
+		/// <summary>
+		/// After a successful sign-in from Setup the home list is reloaded and the new connection synchronized.
+		/// </summary>
+		private void OnSetupLoginClosed(bool ok)
+		{
+			if (!ok)
+				return;
+			OnAppLoginComplete();
+			Synchronize();
+		}
+
 		public void OnAppLoginComplete()
 		{
 			ReloadHome(true);
@@ -214,6 +234,7 @@ namespace MobileCrm.Controllers
 			{
 				Metadata.ClearCache();
 				ControllerRegister.Initialize();
+				ReminderScheduler.RefreshAndScheduleReminders();
 			}
 			ClearList();
 			LoadList(true);
@@ -272,12 +293,13 @@ namespace MobileCrm.Controllers
 				SyncResult result;
 				try
 				{
+					AppDatabase.EnsureOpen();
 					using (IDatabase db = AppDatabase.OpenConnection())
 					{
 						message = SyncEngine.Execute(db, Configuration.Instance, out result, (labels, percent) =>
 						{
 							if (labels != null)
-								progress.Progress(labels, percent);
+								m_form.InvokeOnUIThread(_ => progress.Progress(labels, percent), null);
 							return progress.Abort;
 						}, null, true, !background);
 					}

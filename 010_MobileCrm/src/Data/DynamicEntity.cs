@@ -199,7 +199,8 @@ namespace MobileCrm.Data
 		}
 
 		/// <summary>
-		/// A status is editable when it belongs to the first (active/open) state; entities without a state map are always editable.
+		/// A status is editable when it belongs to the first (active/open) state, or for an activity to the scheduled
+		/// state (3); entities without a state map are always editable.
 		/// </summary>
 		public static bool IsEditableStatus(MetaEntity meta, int status)
 		{
@@ -207,7 +208,7 @@ namespace MobileCrm.Data
 			if (map == null || map.Count == 0)
 				return true;
 			var m = map.FirstOrDefault(s => s.Status == status);
-			return m == null || m.State == 0;
+			return m == null || m.State == 0 || (m.State == 3 && (meta.Attributes & EntityMetadataFlags.Activity) != 0);
 		}
 
 		#endregion
@@ -358,11 +359,11 @@ namespace MobileCrm.Data
 		}
 
 		/// <summary>
-		/// True for a changed property; the primary key of a saved record always counts, as it names the record an update writes.
+		/// The primary key counts as changed: every update written from the changed values is addressed by it.
 		/// </summary>
 		public bool IsPropertyChanged(int index)
 		{
-			return m_changed != null && m_changed[index] || !IsNew && index == Repository.Properties.IndexOf(Meta.PrimaryKeyName);
+			return m_changed != null && (m_changed[index] || Repository.Properties[index].MetaProperty?.Type == CrmType.PrimaryKey);
 		}
 
 		public bool IsPropertyChanged(string propertyName)
@@ -695,7 +696,19 @@ namespace MobileCrm.Data
 			{
 				object raw;
 				if (row.TryGetValue(props[i].FullName, out raw))
-					values[i] = raw is IReference ? raw : ConvertFromDb(props[i].MetaProperty, raw);
+				{
+					var mp = props[i].MetaProperty;
+					// A reference read from the local database (DatabaseService) is its id, with its target entity and
+					// label in the columns beside it.
+					if (raw is Guid && mp != null && mp.IsReference)
+					{
+						object target, label;
+						row.TryGetValue(Reference.GetLogicalNameColumn(props[i].FullName), out target);
+						row.TryGetValue(Reference.GetRefLabelColumn(props[i].FullName), out label);
+						raw = new Reference((Guid)raw, target as string ?? mp.Targets?[0], label as string);
+					}
+					values[i] = raw is IReference ? raw : ConvertFromDb(mp, raw);
+				}
 			}
 			if (Repository.ValueConverter != null)
 			{
