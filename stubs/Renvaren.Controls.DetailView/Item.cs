@@ -103,6 +103,8 @@ namespace Renvaren.Controls.DetailView
             }
             m_value = value;
             m_text = null;
+            // A value set while the item's editor is open (the form shows another record) is shown in the editor too.
+            if (Parent != null && Parent.SelectedItem == this && Control != null && Control.Visible && !Equals(ReadControl(), value)) UpdateControl(value);
             Invalidate();
             if (!DisabledEvents) OnChanged(this, new ItemEventArgs(this, Index, Name));
         }
