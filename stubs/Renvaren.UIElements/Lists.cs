@@ -78,6 +78,7 @@ namespace Renvaren.UIElements
                 if (e.Cancel) return;
                 int old = m_selectedIndex;
                 m_selectedIndex = value;
+                m_offsets = null; // the selected row may have a template of another height
                 if (AutoEnsureVisible && value >= 0) EnsureVisible(value, 0);
                 Invalidate();
                 OnSelectedIndexChanged(EventArgs.Empty);
