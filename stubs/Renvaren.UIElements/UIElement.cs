@@ -346,7 +346,10 @@ namespace Renvaren.UIElements
             Graphics g = e.Graphics;
             var state = g.Save();
             if (ClipContentArea) g.IntersectClip(rect);
-            OnPaintBackground(e, offset);
+            // The background is painted in the parent's coordinates, as the toolkit does: p is the element's bounds' location.
+            g.TranslateTransform(offset.X - m_bounds.X, offset.Y - m_bounds.Y);
+            OnPaintBackground(e, m_bounds.Location);
+            g.TranslateTransform(m_bounds.X - offset.X, m_bounds.Y - offset.Y);
             OnPaint(e, rect);
             PaintChildren(e, offset);
             g.Restore(state);
