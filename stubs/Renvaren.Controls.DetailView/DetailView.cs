@@ -264,9 +264,27 @@ namespace Renvaren.Controls.DetailView
         {
             base.OnMouseUp(e);
             Item item = ItemAt(e.Y, out int top);
-            m_pressed?.MouseUp(top, CalculateClientRect().Width, e);
+            m_pressed?.MouseUp(GetItemTop(m_pressed), CalculateClientRect().Width, e);
             if (item != null && item == m_pressed && e.Button == MouseButtons.Left) item.Click(top, CalculateClientRect().Width);
             m_pressed = null;
+        }
+
+        protected override void OnKeyPress(KeyPressEventArgs e)
+        {
+            base.OnKeyPress(e);
+            if ((e.KeyChar == '\r' || e.KeyChar == ' ') && m_selected is ItemLink link) link.KeyClick(GetItemTop(link), CalculateClientRect().Width);
+        }
+
+        /// <summary>A hidden editor keeps the focus under Mono: its characters go to the view instead.</summary>
+        protected override bool ProcessKeyPreview(ref Message m)
+        {
+            if (m.Msg == 0x0102 && Control.FromHandle(m.HWnd) is Control c && !c.Visible)
+            {
+                var e = new KeyPressEventArgs((char)m.WParam.ToInt32());
+                OnKeyPress(e);
+                return true;
+            }
+            return base.ProcessKeyPreview(ref m);
         }
 
         protected override void OnMouseWheel(MouseEventArgs e)
