@@ -59,18 +59,45 @@ namespace MobileCrm.Tests
             var scheduler = typeof(AppSettings).Assembly.GetType("MobileCrm.Controllers.ReminderScheduler");
             EventHandler<EntityModifiedEventArgs> join = (s, e) => scheduler.GetMethod("CheckAndSchedule").Invoke(null, new object[] { e });
             DynamicEntity.Modified += join;
+            var task = NewTask("Reminder check", DateTime.Now.AddMinutes(1));
             try
             {
                 AppSettings.Instance.HasTaskReminder = true;
                 scheduler.GetMethod("RefreshAndScheduleReminders").Invoke(null, null);
-                var task = NewTask("Reminder check", DateTime.Now.AddMinutes(1));
                 task.Save();
                 Assert.Contains("Reminder check", File.ReadAllText(store));
             }
             finally
             {
                 DynamicEntity.Modified -= join;
-                service.Remove(null);
+                service.Remove(task.Id.ToString());
+                service.GetType().GetProperty("StoragePath").SetValue(service, null);
+            }
+        }
+
+        [Fact]
+        public void TaskFormFromItsConfigurationChecksTheSubjectBeforeSaving()
+        {
+            var program = typeof(AppSettings).Assembly;
+            Renvaren.UI.WindowsMobile.Platform.Initialize(program);
+            Renvaren.UI.WindowsMobile.FormFactory.Intialize(program, "Images.MonoTouch", null);
+            Platform.GetLocalizedString = Localization.Get;
+            program.GetType("MobileCrm.ControllerRegister").GetMethod("Initialize").Invoke(null, null);
+
+            var form = MobileCrm.UI.ControllerFactory.Instance.CreateEntityForm("task", false);
+            Assert.IsType<MobileCrm.Controllers.Activity.TaskForm>(form);
+            var task = NewTask(null, DateTime.Now.AddHours(1));
+            form.ShowEditDialog(task, null, null);
+            try
+            {
+                var details = (MobileCrm.UI.Controllers.DetailViewController)form.Controllers[0];
+                string error = details.DetailViews[0]["subject"].ErrorMessage;
+                Assert.False(string.IsNullOrEmpty(error));
+                Assert.Equal(error, details.Validate(form.EntityInstance));
+            }
+            finally
+            {
+                form.Form.Close();
             }
         }
     }
