@@ -231,7 +231,7 @@ namespace MobileCrm.Data
 
 		public object this[int index]
 		{
-			get { return Values[index]; }
+			get { return GetPropertyValue(index); }
 			set { SetPropertyValue(index, value); }
 		}
 
@@ -327,6 +327,8 @@ namespace MobileCrm.Data
 		/// </summary>
 		public virtual object GetPropertyValue(int index, bool formatted = false)
 		{
+			formatted |= index >= BindingIndexInfo.FormattedBindingOffset;
+			index = BindingIndexInfo.GetRawBindingIndex(index);
 			var value = Values[index];
 			if (!formatted || value == null)
 				return value;
@@ -356,9 +358,12 @@ namespace MobileCrm.Data
 			return true;
 		}
 
+		/// <summary>
+		/// The primary key counts as changed: every update written from the changed values is addressed by it.
+		/// </summary>
 		public bool IsPropertyChanged(int index)
 		{
-			return m_changed != null && m_changed[index];
+			return m_changed != null && (m_changed[index] || Repository.Properties[index].MetaProperty?.Type == CrmType.PrimaryKey);
 		}
 
 		public bool IsPropertyChanged(string propertyName)
@@ -402,7 +407,7 @@ namespace MobileCrm.Data
 		/// </summary>
 		public struct BindingIndexInfo
 		{
-			public const int FormattedBindingOffset = 0x10000;
+			public const int FormattedBindingOffset = 1000;
 
 			public int RawBindingIndex;
 			public bool IsFormatted;
@@ -691,7 +696,19 @@ namespace MobileCrm.Data
 			{
 				object raw;
 				if (row.TryGetValue(props[i].FullName, out raw))
-					values[i] = raw is IReference ? raw : ConvertFromDb(props[i].MetaProperty, raw);
+				{
+					var mp = props[i].MetaProperty;
+					// A reference read from the local database (DatabaseService) is its id, with its target entity and
+					// label in the columns beside it.
+					if (raw is Guid && mp != null && mp.IsReference)
+					{
+						object target, label;
+						row.TryGetValue(Reference.GetLogicalNameColumn(props[i].FullName), out target);
+						row.TryGetValue(Reference.GetRefLabelColumn(props[i].FullName), out label);
+						raw = new Reference((Guid)raw, target as string ?? mp.Targets?[0], label as string);
+					}
+					values[i] = raw is IReference ? raw : ConvertFromDb(mp, raw);
+				}
 			}
 			if (Repository.ValueConverter != null)
 			{
