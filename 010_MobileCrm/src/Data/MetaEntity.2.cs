@@ -63,7 +63,7 @@ namespace MobileCrm.Data
 
 		public static class ATTRIBUTES
 		{
-			public const Attr VIRTUALENTITY = Attr.IsVirtual;
+			public const Attr VIRTUALENTITY = Attr.IsActivity;
 		}
 
 		public static class EntityAttributes
