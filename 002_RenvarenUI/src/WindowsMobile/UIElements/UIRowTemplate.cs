@@ -85,6 +85,7 @@ namespace Renvaren.UI.WindowsMobile.UIElements
 						{
 							case HAlignment.Center: anchor = ListCellAnchor.Center; break;
 							case HAlignment.Right: anchor = ListCellAnchor.Right; break;
+							case HAlignment.Stretch: anchor = ListCellAnchor.Left | ListCellAnchor.Right; break;
 						}
 				        // Design bounds are stored in unscaled units and are converted to device
 				        // pixels here, matching the scaled design size passed to ListCellLayout.
