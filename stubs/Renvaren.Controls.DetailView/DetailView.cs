@@ -200,8 +200,8 @@ namespace Renvaren.Controls.DetailView
                 if (value != null)
                 {
                     EnsureVisible(value, false);
-                    value.OnGotFocus(value, new ItemEventArgs(value, Items.IndexOf(value), value.Name));
                     value.ShowEditor();
+                    value.OnGotFocus(value, new ItemEventArgs(value, Items.IndexOf(value), value.Name));
                 }
                 Invalidate();
             }

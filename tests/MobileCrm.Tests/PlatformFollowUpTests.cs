@@ -48,5 +48,23 @@ namespace MobileCrm.Tests
                 Assert.Equal(narrow + 320, wide);
             }
         }
+
+        [Fact]
+        public void ANumberBoxSelectsItsValueWhenEntered()
+        {
+            using (var form = new System.Windows.Forms.Form())
+            using (var view = new Renvaren.UI.WindowsMobile.DetailViewEx { Dock = System.Windows.Forms.DockStyle.Fill })
+            {
+                form.Controls.Add(view);
+                form.Show();
+                var quantity = view.CreateItem(typeof(IDetailItemNumeric));
+                quantity.Value = 10m;
+                view.InsertItem(-1, quantity, null);
+                view.SelectedItem = (Renvaren.Controls.DetailView.Item)quantity;
+                var box = (Renvaren.Controls.NumericUpDown.NumericUpDown)view.GetControl(typeof(Renvaren.Controls.NumericUpDown.NumericUpDown));
+                Assert.Equal(0, box.SelectionStart);
+                Assert.Equal(box.Text.Length, box.SelectionLength);
+            }
+        }
     }
 }
