@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Reflection;
 using MobileCrm.Data;
 using Renvaren.UI;
@@ -65,6 +66,21 @@ namespace MobileCrm.Tests
                 Assert.Equal(0, box.SelectionStart);
                 Assert.Equal(box.Text.Length, box.SelectionLength);
             }
+        }
+
+        [Fact]
+        public void AFormCoveredByTwoOthersStaysOpen()
+        {
+            var forms = new List<IForm>();
+            for (int i = 0; i < 3; i++)
+            {
+                forms.Add(Renvaren.UI.FormFactory.Create());
+                forms[i].Show();
+            }
+            Assert.True(forms[0].Visible);
+            for (int i = 2; i >= 0; i--)
+                forms[i].Close();
+            Assert.False(forms[0].Visible);
         }
     }
 }

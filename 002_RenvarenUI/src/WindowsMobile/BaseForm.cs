@@ -271,7 +271,8 @@ namespace Renvaren.UI.WindowsMobile
 				SelectedViewIndex = Enumerable.Range(0, m_views.Count).FirstOrDefault(i => IsViewVisible(m_views[i]));
 		}
 
-		public new bool Visible => base.Visible && !IsDisposed && (m_host != null || Parent != null);
+		// A form covered by the forms shown over it in the main window is still open (its controller keeps it).
+		public new bool Visible => !IsDisposed && (m_host != null ? base.Visible : Parent != null);
 
 		public bool CanMaximize { get; set; }
 
