@@ -309,7 +309,8 @@ namespace Renvaren.Controls.NumericUpDown
     /// <summary>A numeric editor that can be empty (none value) when allowed.</summary>
     public class NumericUpDown : UserControl
     {
-        private readonly System.Windows.Forms.NumericUpDown m_inner = new System.Windows.Forms.NumericUpDown { Dock = DockStyle.Fill, BorderStyle = BorderStyle.None };
+        private sealed class Box : System.Windows.Forms.NumericUpDown { public void ShowValue() { UpdateEditText(); } }
+        private readonly Box m_inner = new Box { Dock = DockStyle.Fill, BorderStyle = BorderStyle.None };
         private bool m_none;
 
         public NumericUpDown()
@@ -335,9 +336,10 @@ namespace Renvaren.Controls.NumericUpDown
             get { return m_none ? (decimal?)null : m_inner.Value; }
             set
             {
-                m_none = value == null;
-                if (value != null) m_inner.Value = Math.Max(Minimum, Math.Min(Maximum, value.Value));
+                // Setting the value the box already holds leaves a cleared text empty, so it is shown anew.
+                if (value != null) { m_inner.Value = Math.Max(Minimum, Math.Min(Maximum, value.Value)); if (m_inner.Text.Length == 0) m_inner.ShowValue(); }
                 else m_inner.Text = string.Empty;
+                m_none = value == null; // after the text, whose change event sets it by AllowNoneValue alone
             }
         }
         public override Font Font { get { return base.Font; } set { base.Font = value; m_inner.Font = value; } }

@@ -82,5 +82,24 @@ namespace MobileCrm.Tests
                 forms[i].Close();
             Assert.False(forms[0].Visible);
         }
+
+        [Fact]
+        public void ANumberBoxShowsItsValueAgainAfterTheFormIsCleared()
+        {
+            using (var form = new System.Windows.Forms.Form())
+            using (var view = new Renvaren.UI.WindowsMobile.DetailViewEx { Dock = System.Windows.Forms.DockStyle.Fill })
+            {
+                form.Controls.Add(view);
+                form.Show();
+                var quantity = view.CreateItem(typeof(IDetailItemNumeric));
+                quantity.Value = 3m;
+                view.InsertItem(-1, quantity, null);
+                view.SelectedItem = (Renvaren.Controls.DetailView.Item)quantity;
+                view.ClearContents();
+                quantity.Value = 3m;
+                var box = (Renvaren.Controls.NumericUpDown.NumericUpDown)view.GetControl(typeof(Renvaren.Controls.NumericUpDown.NumericUpDown));
+                Assert.NotEqual(string.Empty, box.Text);
+            }
+        }
     }
 }
