@@ -272,6 +272,8 @@ namespace Renvaren.Controls.DetailView
                 sf.LineAlignment = lineAlign;
                 sf.Trimming = StringTrimming.EllipsisCharacter;
                 if (!wordWrap) sf.FormatFlags |= StringFormatFlags.NoWrap;
+                // libgdiplus doesn't trim a line that is too long: it keeps the aligned side. Its start is shown, as trimming would.
+                if (!wordWrap && gr.MeasureString(text, font).Width > bounds.Width) sf.Alignment = StringAlignment.Near;
                 gr.DrawString(text, font, brush, bounds, sf);
             }
         }
