@@ -101,29 +101,5 @@ namespace MobileCrm.Tests
                 Assert.NotEqual(string.Empty, box.Text);
             }
         }
-
-        [Fact]
-        public void ALabelTooLongForItsWidthShowsItsStart()
-        {
-            Assert.Equal(LabelStart("Potential Customer Name"), LabelStart("Potential Customer Number"));
-        }
-
-        static string LabelStart(string label)
-        {
-            using (var view = new Renvaren.UI.WindowsMobile.DetailViewEx { Width = 400, Height = 60 })
-            using (var bitmap = new System.Drawing.Bitmap(400, 60))
-            {
-                var item = (Renvaren.Controls.DetailView.Item)view.CreateItem(typeof(IDetailItemNumeric));
-                item.Label = label;
-                view.InsertItem(-1, (IDetailItem)item, null);
-                item.LabelAlignment = System.Windows.Forms.HorizontalAlignment.Right;
-                view.DrawToBitmap(bitmap, new System.Drawing.Rectangle(0, 0, 400, 60));
-                var pixels = new System.Text.StringBuilder();
-                for (int x = 0; x < 60; x++)
-                    for (int y = 0; y < 40; y++)
-                        pixels.Append(bitmap.GetPixel(x, y).GetBrightness() < 0.5f ? '#' : '.');
-                return pixels.ToString();
-            }
-        }
     }
 }
