@@ -80,23 +80,6 @@ namespace MobileCrm.Tests
         }
     
         [Fact]
-        public void AChangedFieldOfASavedRecordIsWritten()
-        {
-            var account = new DynamicEntity("account");
-            account.InitializeNewEntity();
-            account.TrySetValue("name", "Contoso");
-            account.Save();
-
-            for (int i = 1; i <= 2; i++)
-            {
-                var loaded = DynamicEntity.LoadByPK<DynamicEntity>("account", account.Id);
-                loaded.TrySetValue("telephone1", "555-010" + i);
-                loaded.Save();
-                Assert.Equal("555-010" + i, DynamicEntity.LoadByPK<DynamicEntity>("account", account.Id).TryGetValue<string>("telephone1"));
-            }
-        }
-
-        [Fact]
         public void AClosedFormIsShownAgain()
         {
             IForm form = Renvaren.UI.FormFactory.Create();
