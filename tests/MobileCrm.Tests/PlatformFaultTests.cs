@@ -14,8 +14,8 @@ namespace MobileCrm.Tests
     /// <summary>
     /// Faults of the WinForms platform that ended the program or hid what it computed: message-box rows,
     /// list cells bound to a record, button panels of selected rows, the map and tour plan, forms shown
-    /// again, saved changes. The platform runs as Program.Main starts it, on the first-start database
-    /// that DataTests makes.
+    /// again, stretched row cells, number boxes and stacked forms. The platform runs as
+    /// Program.Main starts it, on the first-start database that DataTests makes.
     /// </summary>
     [Collection(nameof(DataTests))]
     public class PlatformFaultTests : IDisposable
@@ -99,6 +99,76 @@ namespace MobileCrm.Tests
             tourPlan.Show();
             Assert.IsAssignableFrom<IRoutePlanView>(tourPlan.Form[0]);
             tourPlan.Form.Close();
+        }
+
+        [Fact]
+        public void ACellAnchoredLeftAndRightStretchesWithTheRow()
+        {
+            using (var listView = new Renvaren.UI.WindowsMobile.ListView())
+            {
+                int row = listView.AddTemplate("Row", -1, 320, 96, 0);
+                listView.AddCell(row, ListCellKind.Label, "ProductTitleAndVersion", false, "ProductTitleAndVersion", new[] { 10, 6, 300, 30 }, ListCellAnchor.Top | ListCellAnchor.Left | ListCellAnchor.Right, null);
+                var list = (UIAdvancedList)typeof(Renvaren.UI.WindowsMobile.ListView).GetField("m_uiList", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(listView);
+                var template = list.Templates[row];
+                var setWidth = typeof(UIRowTemplate).GetMethod("SetRenderWidth", BindingFlags.NonPublic | BindingFlags.Instance);
+                setWidth.Invoke(template, new object[] { 320 });
+                int narrow = ((UIElement)template.Children[0]).Layout.GetBounds(new System.Drawing.Size(320, 96)).Width;
+                setWidth.Invoke(template, new object[] { 640 });
+                int wide = ((UIElement)template.Children[0]).Layout.GetBounds(new System.Drawing.Size(640, 96)).Width;
+                Assert.Equal(narrow + 320, wide);
+            }
+        }
+
+        [Fact]
+        public void ANumberBoxSelectsItsValueWhenEntered()
+        {
+            using (var form = new System.Windows.Forms.Form())
+            using (var view = new Renvaren.UI.WindowsMobile.DetailViewEx { Dock = System.Windows.Forms.DockStyle.Fill })
+            {
+                form.Controls.Add(view);
+                form.Show();
+                var quantity = view.CreateItem(typeof(IDetailItemNumeric));
+                quantity.Value = 10m;
+                view.InsertItem(-1, quantity, null);
+                view.SelectedItem = (Renvaren.Controls.DetailView.Item)quantity;
+                var box = (Renvaren.Controls.NumericUpDown.NumericUpDown)view.GetControl(typeof(Renvaren.Controls.NumericUpDown.NumericUpDown));
+                Assert.Equal(0, box.SelectionStart);
+                Assert.Equal(box.Text.Length, box.SelectionLength);
+            }
+        }
+
+        [Fact]
+        public void AFormCoveredByTwoOthersStaysOpen()
+        {
+            var forms = new List<IForm>();
+            for (int i = 0; i < 3; i++)
+            {
+                forms.Add(Renvaren.UI.FormFactory.Create());
+                forms[i].Show();
+            }
+            Assert.True(forms[0].Visible);
+            for (int i = 2; i >= 0; i--)
+                forms[i].Close();
+            Assert.False(forms[0].Visible);
+        }
+
+        [Fact]
+        public void ANumberBoxShowsItsValueAgainAfterTheFormIsCleared()
+        {
+            using (var form = new System.Windows.Forms.Form())
+            using (var view = new Renvaren.UI.WindowsMobile.DetailViewEx { Dock = System.Windows.Forms.DockStyle.Fill })
+            {
+                form.Controls.Add(view);
+                form.Show();
+                var quantity = view.CreateItem(typeof(IDetailItemNumeric));
+                quantity.Value = 3m;
+                view.InsertItem(-1, quantity, null);
+                view.SelectedItem = (Renvaren.Controls.DetailView.Item)quantity;
+                view.ClearContents();
+                quantity.Value = 3m;
+                var box = (Renvaren.Controls.NumericUpDown.NumericUpDown)view.GetControl(typeof(Renvaren.Controls.NumericUpDown.NumericUpDown));
+                Assert.NotEqual(string.Empty, box.Text);
+            }
         }
     }
 }
