@@ -12,28 +12,17 @@ namespace MobileCrm.Tests
 {
     /// <summary>
     /// The sync job against the organization service stand-in (stubs/CrmServer): the local database of the
-    /// first-start configuration, a signed-in user, the program's own SyncEngine.
+    /// first-start configuration that DataTests makes, a signed-in user, the program's own SyncEngine.
     /// </summary>
     [Collection(nameof(DataTests))]
     public class SyncTests : IDisposable
     {
-        readonly string m_storage = Path.Combine(Path.GetTempPath(), "MobileCrmSync-" + Guid.NewGuid().ToString("N"));
+        readonly DataTests m_data = new DataTests();
         readonly CrmServer.CrmServer m_server;
 
         public SyncTests()
         {
-            Configuration.Initialize(typeof(AppSettings).Assembly, null, typeof(AppSettings), null, m_storage);
             var config = Configuration.Instance;
-            config.InitializeLegacyConfig(() => typeof(AppSettings).Assembly.GetManifestResourceStream("MobileCrm.LegacyV1.zip"));
-            string customization = Path.Combine(m_storage, "Customization");
-            Directory.CreateDirectory(customization);
-            foreach (var name in new[] { "Database.sqlite", Metadata.FileName })
-                using (var reader = config.OpenDataConfig(name))
-                    File.WriteAllText(Path.Combine(customization, name), reader.ReadToEnd());
-            config.CustomizationDirectory = customization;
-            Metadata.ClearCache();
-            AppDatabase.Initialize();
-
             var listener = new TcpListener(IPAddress.Loopback, 0);
             listener.Start();
             int port = ((IPEndPoint)listener.LocalEndpoint).Port;
@@ -48,9 +37,7 @@ namespace MobileCrm.Tests
         public void Dispose()
         {
             m_server.Dispose();
-            AppDatabase.Shutdown();
-            Metadata.ClearCache();
-            try { Directory.Delete(m_storage, true); } catch (IOException) { }
+            m_data.Dispose();
         }
 
         [Fact]
