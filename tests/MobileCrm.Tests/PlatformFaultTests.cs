@@ -120,7 +120,7 @@ namespace MobileCrm.Tests
         }
 
         [Fact]
-        public void ANumberBoxSelectsItsValueWhenEntered()
+        public void ANumberBoxSelectsItsValueWhenEnteredAndShowsItAgainAfterTheFormIsCleared()
         {
             using (var form = new System.Windows.Forms.Form())
             using (var view = new Renvaren.UI.WindowsMobile.DetailViewEx { Dock = System.Windows.Forms.DockStyle.Fill })
@@ -134,6 +134,11 @@ namespace MobileCrm.Tests
                 var box = (Renvaren.Controls.NumericUpDown.NumericUpDown)view.GetControl(typeof(Renvaren.Controls.NumericUpDown.NumericUpDown));
                 Assert.Equal(0, box.SelectionStart);
                 Assert.Equal(box.Text.Length, box.SelectionLength);
+
+                // A form that reloads a saved line clears its items first, then sets the same value again.
+                view.ClearContents();
+                quantity.Value = 10m;
+                Assert.NotEqual(string.Empty, box.Text);
             }
         }
 
@@ -150,25 +155,6 @@ namespace MobileCrm.Tests
             for (int i = 2; i >= 0; i--)
                 forms[i].Close();
             Assert.False(forms[0].Visible);
-        }
-
-        [Fact]
-        public void ANumberBoxShowsItsValueAgainAfterTheFormIsCleared()
-        {
-            using (var form = new System.Windows.Forms.Form())
-            using (var view = new Renvaren.UI.WindowsMobile.DetailViewEx { Dock = System.Windows.Forms.DockStyle.Fill })
-            {
-                form.Controls.Add(view);
-                form.Show();
-                var quantity = view.CreateItem(typeof(IDetailItemNumeric));
-                quantity.Value = 3m;
-                view.InsertItem(-1, quantity, null);
-                view.SelectedItem = (Renvaren.Controls.DetailView.Item)quantity;
-                view.ClearContents();
-                quantity.Value = 3m;
-                var box = (Renvaren.Controls.NumericUpDown.NumericUpDown)view.GetControl(typeof(Renvaren.Controls.NumericUpDown.NumericUpDown));
-                Assert.NotEqual(string.Empty, box.Text);
-            }
         }
     }
 }
