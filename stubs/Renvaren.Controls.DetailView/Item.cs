@@ -67,7 +67,13 @@ namespace Renvaren.Controls.DetailView
         /// <summary>Set while the item changes its value itself, so no change events go out.</summary>
         public bool DisabledEvents { get; set; }
 
-        public int ItemHeight => Math.Max(m_height, GetMinimumHeight());
+        public int ItemHeight => Math.Max(Math.Max(m_height, GetMinimumHeight()), GetAutoLabelHeight());
+        /// <summary>With LabelAutoHeight, the height of the label wrapped in its column.</summary>
+        private int GetAutoLabelHeight()
+        {
+            if (!LabelAutoHeight || Style != RenvarenItemStyle.TextAndLabel || string.IsNullOrEmpty(Label) || Parent == null) return 0;
+            using (Graphics g = Parent.CreateGraphics()) return (int)Math.Ceiling(g.MeasureString(Label, LabelFont, LabelWidth).Height) + 4;
+        }
         protected virtual int GetMinimumHeight() => 0;
 
         public virtual object Value
@@ -247,7 +253,7 @@ namespace Renvaren.Controls.DetailView
         protected virtual void DrawItemLabelArea(Graphics gr, Rectangle labelBounds)
         {
             using (var b = new SolidBrush(LabelForeColor))
-                DrawAlignmentString(gr, Label, LabelFont, b, labelBounds, LabelAlignment, Style == RenvarenItemStyle.LabelAndText ? LineAlign : VerticalAlignment.Center, false);
+                DrawAlignmentString(gr, Label, LabelFont, b, labelBounds, LabelAlignment, Style == RenvarenItemStyle.LabelAndText ? LineAlign : VerticalAlignment.Center, Style == RenvarenItemStyle.TextAndLabel);
         }
 
         protected virtual void DrawItemTextArea(Graphics gr, ref Rectangle textBounds) { DrawItemText(gr, textBounds); }
