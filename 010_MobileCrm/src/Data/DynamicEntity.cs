@@ -358,12 +358,9 @@ namespace MobileCrm.Data
 			return true;
 		}
 
-		/// <summary>
-		/// The primary key counts as changed: every update written from the changed values is addressed by it.
-		/// </summary>
 		public bool IsPropertyChanged(int index)
 		{
-			return m_changed != null && (m_changed[index] || Repository.Properties[index].MetaProperty?.Type == CrmType.PrimaryKey);
+			return m_changed != null && m_changed[index];
 		}
 
 		public bool IsPropertyChanged(string propertyName)

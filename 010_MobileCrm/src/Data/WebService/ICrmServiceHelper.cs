@@ -417,9 +417,11 @@ namespace MobileCrm.Data.WebService
 					string propName = propMeta.Name;
 					CrmType propType = propMeta.Type;
 
+					// The primary key goes with every record, as the DB-record overload above sends it: an update is
+					// addressed by it (and one holding only the key sends nothing).
 					if (i != allDayIndex && (
 						service.IsSpecialProperty (propMeta) || i == priceIndex ||
-						(propType != CrmType.EntityCollection &&
+						(propType != CrmType.EntityCollection && propType != CrmType.PrimaryKey &&
 						!record.IsPropertyChanged(i)))) {
 						continue;
 					}
