@@ -557,7 +557,8 @@ namespace MobileCrm.UI
 
 		/// <summary>
 		/// On load, only lists without a relationship are marked loaded; lists with a relationship
-		/// are loaded lazily when shown. A relationship target already set is kept.
+		/// are loaded lazily when shown. A relationship target already set is kept until the form is
+		/// cleared, which drops it for the next record.
 		/// </summary>
 		private void LoadAssociatedViewSource(bool load)
 		{
@@ -566,7 +567,7 @@ namespace MobileCrm.UI
 			{
 				if (controller.Relationship != null)
 				{
-					if (controller.Relationship.Target == null)
+					if (!load || controller.Relationship.Target == null)
 						controller.Relationship.Target = entity;
 					// attention! after logging, the original data is no longer present, so bindings without the related data will cause a crash
 					// do not clear this data
