@@ -98,6 +98,19 @@ namespace MobileCrm.Data
 			return PrimaryName;
 		}
 
+		/// <summary>
+		/// Equality uses only the Id, as Reference's does, so a record equals any reference to it.
+		/// </summary>
+		public override bool Equals(object obj)
+		{
+			return ReferenceExtensions.Compare(this, obj);
+		}
+
+		public override int GetHashCode()
+		{
+			return Id.GetHashCode();
+		}
+
 		#endregion
 
 		#region State flags
