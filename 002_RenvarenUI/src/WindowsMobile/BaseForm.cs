@@ -307,8 +307,11 @@ namespace Renvaren.UI.WindowsMobile
 
 		public new void Show()
 		{
+			// A view hidden or shown while the form was not open (its record loaded before Show) told no one.
 			if (!m_created)
 				EndCreate();
+			else
+				UpdateTabs();
 			m_closed = false;
 			if (!s_openForms.Contains(this))
 				s_openForms.Add(this);
