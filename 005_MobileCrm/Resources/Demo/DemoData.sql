@@ -91,17 +91,17 @@ INSERT INTO incident (incidentid, title, ticketnumber, customerid, customeridTar
 ('60000000-0000-0000-0000-000000000003', 'Invoice address change', 'CAS-4003', 'c0000000-0000-0000-0000-000000000004', 'contact', 3, NULL, 0, 1);
 
 -- Activities: installation moves them so that the earliest appointment starts today.
-INSERT INTO appointment (activityid, subject, regardingobjectid, regardingobjectidTarget, scheduledstart, scheduledend, location, statecode, statuscode) VALUES
-('70000000-0000-0000-0000-000000000001', 'Laptop demo at Northwind', 'a0000000-0000-0000-0000-000000000001', 'account', '2026-01-05 09:00:00', '2026-01-05 10:00:00', 'Seattle', 0, 1),
-('70000000-0000-0000-0000-000000000002', 'Quote review with Contoso', 'a0000000-0000-0000-0000-000000000002', 'account', '2026-01-06 14:00:00', '2026-01-06 15:00:00', 'Chicago', 0, 1);
+INSERT INTO appointment (activityid, subject, regardingobjectid, regardingobjectidTarget, scheduledstart, scheduledend, location, ownerid, owneridTarget, statecode, statuscode) VALUES
+('70000000-0000-0000-0000-000000000001', 'Laptop demo at Northwind', 'a0000000-0000-0000-0000-000000000001', 'account', '2026-01-05 09:00:00', '2026-01-05 10:00:00', 'Seattle', '2bd28f8a-57d3-4878-8d00-a79884a4000a', 'systemuser', 3, 5),
+('70000000-0000-0000-0000-000000000002', 'Quote review with Contoso', 'a0000000-0000-0000-0000-000000000002', 'account', '2026-01-06 14:00:00', '2026-01-06 15:00:00', 'Chicago', '2bd28f8a-57d3-4878-8d00-a79884a4000a', 'systemuser', 3, 5);
 
-INSERT INTO task (activityid, subject, regardingobjectid, regardingobjectidTarget, scheduledstart, scheduledend, statecode, statuscode) VALUES
-('71000000-0000-0000-0000-000000000001', 'Send laptop specifications', 'c0000000-0000-0000-0000-000000000001', 'contact', '2026-01-05 11:00:00', '2026-01-05 11:30:00', 0, 2),
-('71000000-0000-0000-0000-000000000002', 'Prepare support plan offer', 'a0000000-0000-0000-0000-000000000002', 'account', '2026-01-07 10:00:00', '2026-01-07 11:00:00', 0, 2);
+INSERT INTO task (activityid, subject, regardingobjectid, regardingobjectidTarget, scheduledstart, scheduledend, ownerid, owneridTarget, statecode, statuscode) VALUES
+('71000000-0000-0000-0000-000000000001', 'Send laptop specifications', 'c0000000-0000-0000-0000-000000000001', 'contact', '2026-01-05 11:00:00', '2026-01-05 11:30:00', '2bd28f8a-57d3-4878-8d00-a79884a4000a', 'systemuser', 0, 2),
+('71000000-0000-0000-0000-000000000002', 'Prepare support plan offer', 'a0000000-0000-0000-0000-000000000002', 'account', '2026-01-07 10:00:00', '2026-01-07 11:00:00', '2bd28f8a-57d3-4878-8d00-a79884a4000a', 'systemuser', 0, 2);
 
-INSERT INTO phonecall (activityid, subject, regardingobjectid, regardingobjectidTarget, scheduledstart, scheduledend, phonenumber, statecode, statuscode) VALUES
-('72000000-0000-0000-0000-000000000001', 'Follow up on the quote', 'c0000000-0000-0000-0000-000000000003', 'contact', '2026-01-05 16:00:00', '2026-01-05 16:15:00', '+1 312 555 0143', 0, 1),
-('72000000-0000-0000-0000-000000000002', 'Call about the docking stations', '50000000-0000-0000-0000-000000000003', 'lead', '2026-01-08 09:30:00', '2026-01-08 09:45:00', '+1 212 555 0155', 0, 1);
+INSERT INTO phonecall (activityid, subject, regardingobjectid, regardingobjectidTarget, scheduledstart, scheduledend, phonenumber, ownerid, owneridTarget, statecode, statuscode) VALUES
+('72000000-0000-0000-0000-000000000001', 'Follow up on the quote', 'c0000000-0000-0000-0000-000000000003', 'contact', '2026-01-05 16:00:00', '2026-01-05 16:15:00', '+1 312 555 0143', '2bd28f8a-57d3-4878-8d00-a79884a4000a', 'systemuser', 0, 1),
+('72000000-0000-0000-0000-000000000002', 'Call about the docking stations', '50000000-0000-0000-0000-000000000003', 'lead', '2026-01-08 09:30:00', '2026-01-08 09:45:00', '+1 212 555 0155', '2bd28f8a-57d3-4878-8d00-a79884a4000a', 'systemuser', 0, 1);
 
 INSERT INTO annotation (annotationid, subject, notetext, objectid, objectidTarget, statecode, statuscode) VALUES
 ('80000000-0000-0000-0000-000000000001', 'Delivery', 'Deliver the laptops to the reception on the ground floor.', 'a0000000-0000-0000-0000-000000000001', 'account', 0, 1);
