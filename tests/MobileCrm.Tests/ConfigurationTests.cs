@@ -70,7 +70,7 @@ namespace MobileCrm.Tests
             try { Directory.Delete(m_storage, true); } catch (IOException) { }
         }
 
-        static IDetailView General(BaseEntityForm form)
+        internal static IDetailView General(BaseEntityForm form)
         {
             return (IDetailView)form.GetView("General");
         }
@@ -100,7 +100,7 @@ namespace MobileCrm.Tests
             form.Form.Close();
         }
 
-        static DynamicEntity SavedAccount(string name)
+        internal static DynamicEntity SavedAccount(string name)
         {
             var account = new DynamicEntity("account");
             account.InitializeNewEntity();
