@@ -74,6 +74,8 @@ namespace Renvaren.Controls.DetailView
             Padding = new Padding(2);
         }
         public DetailViewInternal.TextBoxEx TextBox { get; }
+        /// <summary>The editor has the focus while its text box has it.</summary>
+        public override bool Focused => TextBox.Focused;
     }
 
 
@@ -115,8 +117,8 @@ namespace Renvaren.Controls.DetailView
             {
                 c = (Control)Activator.CreateInstance(type);
                 c.Visible = false;
-                // Leaving the editor (e.g. for a toolbar button) takes over the edited value.
-                c.Leave += (s, e) => m_selected?.CommitEditor();
+                // Leaving the editor (e.g. for a toolbar button) ends the edit, as another item's selection does.
+                c.Leave += (s, e) => SelectedItem = null;
                 m_controls[type] = c;
                 Controls.Add(c);
             }
@@ -193,8 +195,10 @@ namespace Renvaren.Controls.DetailView
                 m_selected = null;
                 if (old != null)
                 {
-                    old.HideEditor();
+                    // The item's own lost-focus handling runs while its editor still has the focus and the edited text.
+                    old.CommitEditor();
                     old.OnLostFocus(old, new ItemEventArgs(old, Items.IndexOf(old), old.Name));
+                    old.HideEditor();
                 }
                 m_selected = value;
                 if (value != null)
