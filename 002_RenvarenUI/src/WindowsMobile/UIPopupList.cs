@@ -66,7 +66,7 @@ namespace Renvaren.UI.WindowsMobile
 
                 int templateHeight = imageTemplateMinHeight;
                 int[] anchorBounds = new int[]{ margin, 0, width - margin - margin, imageTemplateMinHeight };
-                ListCellStyle textStyle = new ListCellStyle { FontSize = 17, VerticalAlignment = ContentAlignment.MiddleCenter, HorizontalAlignment = isCommand ? ContentAlignment.MiddleCenter : align };
+                ListCellStyle textStyle = new ListCellStyle { FontSize = 17, ForeColor = (int)Platform.AppStyle.ListForeground, VerticalAlignment = ContentAlignment.MiddleCenter, HorizontalAlignment = isCommand ? ContentAlignment.MiddleCenter : align };
                 AppColor<Color> backColor = Platform.AppStyle.ListBackground;
                 if (selColor)
                 {
