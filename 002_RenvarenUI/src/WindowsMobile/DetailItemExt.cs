@@ -196,6 +196,7 @@ namespace Renvaren.UI.WindowsMobile
                 case LabelPosition.Top: return RenvarenItemStyle.LabelAndText;
                 case LabelPosition.Center: return RenvarenItemStyle.LabelAndText;
                 case LabelPosition.Left: return RenvarenItemStyle.TextAndLabel;
+                case LabelPosition.BelowTextBox: return RenvarenItemStyle.TextBelow;
                 default:
                     return RenvarenItemStyle.Text;
             }
