@@ -962,7 +962,8 @@ namespace MobileCrm.UI
                 object item = info.Source.TryLoadElement(info.From);
                 // A missing row or the loading indicator means the data is not in yet. Only async
                 // sources (online or async offline) can deliver it later. For those, the step
-                // re-enters through InvokeWhenReady instead of blocking the UI thread.
+                // re-enters through InvokeWhenReady instead of blocking the UI thread; otherwise
+                // the rows are final.
                 if ((item == null || item == info.Source.LoadingIndicator) && withTimeout)
                 {
                     if (Configuration.AsyncOffline || info.Controller.IsOnline)
@@ -972,9 +973,8 @@ namespace MobileCrm.UI
                             info.Source.InvokeWhenReady(() => InternalRefresh(info));
                             return;
                         }
-                        else
-                            withTimeout = false;
                     }
+                    withTimeout = false;
                 }
 
                 // proces item
