@@ -134,6 +134,19 @@ namespace Renvaren.UIElements
         protected override void OnMouseWheel(MouseEventArgs e)
         {
             base.OnMouseWheel(e);
+            // Mono turns the wheel of the focused control, Windows that of the control under the pointer: a turn
+            // over another control goes to that one (and from there to its parents, as an unused turn does).
+            Point pt = Cursor.Position;
+            Control under = TopLevelControl;
+            for (Control child; under != null && (child = under.GetChildAtPoint(under.PointToClient(pt), GetChildAtPointSkip.Invisible)) != null; )
+                under = child;
+            if (under != null && under != this && !Contains(under))
+            {
+                Point p = under.PointToClient(pt);
+                Message m = Message.Create(under.Handle, 0x020A, (IntPtr)(e.Delta << 16), (IntPtr)((p.Y << 16) | (p.X & 0xFFFF)));
+                ReflectMessage(under.Handle, ref m);
+                return;
+            }
             UIElement el = HitTest(e.Location);
             el?.OnMouseWheel(Local(el, e));
         }
