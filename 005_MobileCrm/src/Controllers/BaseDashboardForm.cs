@@ -60,5 +60,11 @@ namespace MobileCrm.Controllers
 			foreach (var list in m_lists)
 				list.IsLoaded = true;
 		}
+
+		public override void OnApplicationEvent(ApplicationEvent e)
+		{
+			foreach (var list in m_lists)
+				list.OnApplicationEvent(e);
+		}
 	}
 }

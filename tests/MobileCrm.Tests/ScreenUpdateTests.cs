@@ -1,0 +1,116 @@
+using System;
+using System.Diagnostics;
+using System.Drawing;
+using System.Linq;
+using System.Windows.Forms;
+using MobileCrm.Data;
+using MobileCrm.UI;
+using Renvaren.UIElements;
+using Xunit;
+
+namespace MobileCrm.Tests
+{
+    /// <summary>
+    /// Screens that follow what happened, on the program's first-start configuration and the platform as
+    /// Program.Main starts it: the Dashboard's lists show a saved record at once, and the mouse wheel scrolls the
+    /// Dashboard under the pointer while the focus is in another form's list.
+    /// </summary>
+    [Collection(nameof(DataTests))]
+    public class ScreenUpdateTests : IDisposable
+    {
+        readonly DataTests m_data = new DataTests();
+
+        public ScreenUpdateTests()
+        {
+            var program = typeof(AppSettings).Assembly;
+            Renvaren.UI.WindowsMobile.Platform.Initialize(program);
+            Renvaren.UI.WindowsMobile.FormFactory.Intialize(program, "Images.MonoTouch", null);
+            Renvaren.UI.Platform.GetLocalizedString = Localization.Get;
+            var style = Renvaren.UI.Platform.CreateAppStyleDelegate();
+            style.SetDefault(true);
+            Renvaren.UI.Platform.Instance.AppStyle = style;
+            program.GetType("MobileCrm.ControllerRegister").GetMethod("Initialize").Invoke(null, null);
+        }
+
+        public void Dispose()
+        {
+            m_data.Dispose();
+        }
+
+        static DynamicEntity NewAccount(string name)
+        {
+            var account = new DynamicEntity("account");
+            account.InitializeNewEntity();
+            account.TrySetValue("name", name);
+            account.Save();
+            return account;
+        }
+
+        static T Find<T>(Control parent) where T : Control
+        {
+            foreach (Control c in parent.Controls)
+            {
+                var found = c as T ?? Find<T>(c);
+                if (found != null)
+                    return found;
+            }
+            return null;
+        }
+
+        [Fact]
+        public void TheDashboardShowsASavedRecordAtOnce()
+        {
+            var account = NewAccount("Contoso");
+            NewAccount("Fabrikam");
+            var dashboard = new MobileCrm.Controllers.DashboardForm();
+            dashboard.Show();
+            // As the home window does: a saved record is told to the form opened from the home list.
+            EventHandler<EntityModifiedEventArgs> join = (s, e) => dashboard.OnApplicationEvent(new ApplicationEvent { Kind = ApplicationEventKind.EntityModified, Arguments = e });
+            DynamicEntity.Modified += join;
+            try
+            {
+                var accounts = Find<Renvaren.UI.WindowsMobile.ListView>((Control)dashboard.Form);
+                var shown = Assert.IsType<DelayLoadedBindingList>(accounts.DataSource);
+                account.TrySetValue("name", "Contoso Ltd");
+                var watch = Stopwatch.StartNew();
+                account.Save();
+                Assert.True(watch.ElapsedMilliseconds < 2000, "the list refresh held the screen for " + watch.ElapsedMilliseconds + " ms");
+                // The card shows the rows read again from the database.
+                Assert.NotSame(shown, accounts.DataSource);
+                Assert.Contains(((DelayLoadedBindingList)accounts.DataSource).OfType<DynamicEntity>(), e => e.TryGetValue<string>("name") == "Contoso Ltd");
+            }
+            finally
+            {
+                DynamicEntity.Modified -= join;
+                dashboard.Form.Close();
+            }
+        }
+
+        [Fact]
+        public void TheWheelScrollsTheDashboardUnderThePointer()
+        {
+            var app = Renvaren.UI.WindowsMobile.AppForm.Instance;
+            var list = new EntityListForm("account", "account", null);
+            var dashboard = new MobileCrm.Controllers.DashboardForm();
+            list.Show();
+            dashboard.Show();
+            app.Show();
+            try
+            {
+                var focused = Find<UIElementControl>((Control)list.Form);
+                focused.Focus();
+                var grid = (ScrollableControl)dashboard.Form[0];
+                Application.DoEvents();
+                Cursor.Position = grid.PointToScreen(new Point(grid.Width / 2, grid.Height / 2));
+                focused.SendMouseWheel(new MouseEventArgs(MouseButtons.None, 0, 10, 10, -120));
+                Assert.True(grid.VerticalScroll.Value > 0);
+            }
+            finally
+            {
+                dashboard.Form.Close();
+                list.Form.Close();
+                app.Hide();
+            }
+        }
+    }
+}
