@@ -446,7 +446,7 @@ namespace Renvaren.UIElements
             UIElementControl h = Host;
             if (h == null) return false;
             h.SetFocusedElement(this);
-            if (!h.Focused) h.Focus();
+            if (!h.ContainsFocus) h.Focus();
             return true;
         }
         protected internal virtual void OnGotFocus(EventArgs e) { Invalidate(); GotFocus?.Invoke(this, e); }

@@ -12,7 +12,7 @@ namespace Renvaren.UIElements
         private UIElement m_root;
         private UIElement m_focused;
         private UIElement m_captured;
-        private TextBox m_editor;
+        private Editor m_editor;
         private UITextBox m_edited;
         private bool m_syncing;
         private bool m_painting;
@@ -202,7 +202,7 @@ namespace Renvaren.UIElements
         {
             if (m_editor == null)
             {
-                m_editor = new TextBox { BorderStyle = BorderStyle.None, Visible = false };
+                m_editor = new Editor { BorderStyle = BorderStyle.None, Visible = false };
                 m_editor.TextChanged += (s, e) => { if (!m_syncing && m_edited != null) m_edited.SetTextFromEditor(m_editor.Text); };
                 m_editor.KeyDown += (s, e) => m_edited?.RaiseKeyDown(e);
                 m_editor.KeyUp += (s, e) => m_edited?.RaiseKeyUp(e);
@@ -211,6 +211,7 @@ namespace Renvaren.UIElements
                 Controls.Add(m_editor);
             }
             m_edited = tb;
+            m_editor.Box = tb;
             m_syncing = true;
             m_editor.Multiline = tb.Multiline;
             m_editor.WordWrap = tb.WordWrap;
@@ -230,6 +231,21 @@ namespace Renvaren.UIElements
             m_editor.Visible = true;
             m_editor.Focus();
             m_editor.SelectionStart = m_editor.Text.Length;
+        }
+
+        /// <summary>The editor of a text box; while empty it shows the box's default text when the box shows it always.</summary>
+        private class Editor : TextBox
+        {
+            internal UITextBox Box;
+
+            protected override void WndProc(ref Message m)
+            {
+                base.WndProc(ref m);
+                if (m.Msg == 0x000F && TextLength == 0 && !string.IsNullOrEmpty(Box?.DefaultText) && Box.DefaultTextVisibleMode == UITextBoxDefaultTextVisibleMode.Always)
+                    using (Graphics g = CreateGraphics())
+                        TextRenderer.DrawText(g, Box.DefaultText, Box.DefaultTextFont ?? Font, ClientRectangle, Box.DefaultTextColor,
+                            TextAlign == HorizontalAlignment.Center ? TextFormatFlags.HorizontalCenter : TextAlign == HorizontalAlignment.Right ? TextFormatFlags.Right : TextFormatFlags.Left);
+            }
         }
 
         private void PlaceEditor()
