@@ -56,6 +56,7 @@ namespace MobileCrm.Data
 					return typeof(decimal);
 				case Renvaren.Common.CrmType.PartyList:
 					return typeof(System.Collections.Generic.IList<IReference>);
+				case Renvaren.Common.CrmType.PrimaryKey:
 				case Renvaren.Common.CrmType.UniqueIdentifier:
 					return typeof(System.Guid);
 				case Renvaren.Common.CrmType.Picklist:

@@ -114,7 +114,7 @@ namespace MobileCrm.Data
 
 		/// <summary>
 		/// True when a property or a child collection has changed since load or save.
-		/// Setting false clears the changed flags of the properties.
+		/// Setting true marks every property changed (all are written); setting false clears the changed flags.
 		/// </summary>
 		public bool IsDirty
 		{
@@ -129,7 +129,13 @@ namespace MobileCrm.Data
 			set
 			{
 				m_isDirty = value;
-				if (!value && m_changed != null)
+				if (value)
+				{
+					var values = Values;
+					for (int i = 0; i < m_changed.Length; i++)
+						m_changed[i] = true;
+				}
+				else if (m_changed != null)
 					Array.Clear(m_changed, 0, m_changed.Length);
 			}
 		}

@@ -182,6 +182,9 @@ namespace MobileCrm.UI.Questionnaire
         void OnEntityLoaded(Questionnaire q)
         {
             q.LoadSerializedQuestions();
+            // Question groups are loaded only where their entity is enabled; without it there are none.
+            if (q.Groups == null)
+                q.Groups = new DynamicEntityCollection();
 
             foreach (Question x in q.Questions)
             {
@@ -218,6 +221,7 @@ namespace MobileCrm.UI.Questionnaire
                     {
                         var templateGroupId = g.Id;
                         ChangeId(g);
+                        g.Questionnaire = q;
                         g.TemplateGroup = new Reference(templateGroupId, g.EntityName, g.PrimaryName);
 
                         // Repeatable groups start as instance 1, and their question names get that
@@ -232,6 +236,7 @@ namespace MobileCrm.UI.Questionnaire
                     foreach (Question x in q.Questions)
                     {
                         ChangeId(x);
+                        x.Questionnaire = q;
                         x.SetDefaultValue();
 
                         var group = (QuestionGroup)x.GroupId;

@@ -892,7 +892,7 @@ namespace MobileCrm.Data.FetchXml
 				{
 					try
 					{
-						if (propMeta.IsReference || type == Renvaren.Common.CrmType.Owner || type == Renvaren.Common.CrmType.Customer)
+						if (propMeta.IsReference || type == Renvaren.Common.CrmType.Owner || type == Renvaren.Common.CrmType.Customer || propMeta.NativeType == typeof(Guid))
 						{
 							try
 							{
@@ -1535,6 +1535,20 @@ namespace MobileCrm.Data.FetchXml
 		}
 
 		private static int[] x_rgiGuidOrder = { 10, 11, 12, 13, 14, 15, 8, 9, 6, 7, 4, 5, 0, 1, 2, 3 };
+
+		/// <summary>The order of ids in the local database (ORDER BY on a uniqueidentifier column): their bytes.</summary>
+		public static int LocalCompareGuid(Guid g1, Guid g2)
+		{
+			byte[] ba1 = g1.ToByteArray();
+			byte[] ba2 = g2.ToByteArray();
+			for (int i = 0; i < 16; i++)
+			{
+				int b = ba1[i] - ba2[i];
+				if (b != 0)
+					return b;
+			}
+			return 0;
+		}
 	}
 }
 #pragma warning restore CS0108 // суррогат член скрывает наследуемый член, отсутствует ключевое слово new

@@ -38,7 +38,7 @@ namespace MobileCrm.Data.Online
 		public object Options { get; set; }
 
 		/// <summary>
-		/// Child records loaded with each entity: by the child lookup that points to the entity, the child repository.
+		/// Child records loaded with each entity: by the relationship "childentity.lookup" that points to the entity, the child repository.
 		/// </summary>
 		public Dictionary<string, DynamicRepository> Children { get; set; }
 
@@ -121,7 +121,7 @@ namespace MobileCrm.Data.Online
 			{
 				var childRepository = child.Value;
 				var fetch = childRepository.Fetch.Clone();
-				fetch.Entity.Filter = new Filter(child.Key, entity.Id, "eq");
+				fetch.Entity.Filter = new Filter(child.Key.Substring(child.Key.IndexOf('.') + 1), entity.Id, "eq");
 				UpdateChildrenFetch?.Invoke(fetch);
 				var request = new LoadRequest { Repository = childRepository, Fetch = fetch, IsOnline = IsOnline };
 				request.Execute(service);
@@ -129,7 +129,7 @@ namespace MobileCrm.Data.Online
 				foreach (var e in request.Result)
 					collection.Add(e);
 				collection.IsDirty = false;
-				entity.SetChildrenCollection(collection, childRepository.EntityName + "." + child.Key, childRepository.EntityName);
+				entity.SetChildrenCollection(collection, child.Key, childRepository.EntityName);
 			}
 		}
 
