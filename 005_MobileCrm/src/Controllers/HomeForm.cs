@@ -290,7 +290,7 @@ namespace MobileCrm.Controllers
 			new Thread(() =>
 			{
 				string message = null;
-				SyncResult result;
+				SyncResult result = SyncResult.Normal;
 				try
 				{
 					AppDatabase.EnsureOpen();
@@ -316,6 +316,8 @@ namespace MobileCrm.Controllers
 					progress.Dispose();
 					if (!string.IsNullOrEmpty(message))
 						m_form.SayText(message);
+					if ((result & SyncResult.CustomizationDownloaded) != 0)
+						KeepCustomization(Configuration.Instance);
 					ReloadHome(true);
 					FormManager.Instance.OnApplicationEvent(new ApplicationEvent { Kind = ApplicationEventKind.BackgroundSyncCompleted });
 					if (RefreshReports)
@@ -328,6 +330,20 @@ namespace MobileCrm.Controllers
 				}, null);
 			}).Start();
 			return true;
+		}
+
+		/// <summary>
+		/// A customization the sync downloaded is kept in the settings, which the next start reads, and its images
+		/// are applied; ReloadHome then reads its metadata and controller register.
+		/// </summary>
+		public static void KeepCustomization(Configuration config)
+		{
+			AppSettings settings = AppSettings.Instance;
+			settings.CustomizationDirectory = config.CustomizationDirectory;
+			settings.ProjectVersion = config.ProjectVersion;
+			settings.CustomizationLevel = config.CustomizationLevel;
+			AppSettings.SaveInstance();
+			Program.SetCustomImageDirectory();
 		}
 
 		/// <summary>

@@ -135,20 +135,16 @@ namespace MobileCrm.Data.Synchronization
 
                 // query the selected records on the server and return an IEnumerable<ServerEntity>
                 var fetch_iter = UploadSync_FetchIds(localIds, meta, anchor, bOnlyRecordsChangedAtServer);
-                // Without external id mapping, the server's primary-key order already matches the
-                // local order, so the iterator is returned lazily.
-                if (!ICrmServiceHelper.IsUsingExternalIdMapping(m_service))
-                    return fetch_iter;
 
                 //re-sort server entities according to rescoid
                 List<ServerEntity> list = new List<ServerEntity>();
                 using (fetch_iter)
                     while (fetch_iter.MoveNext())
                         list.Add(fetch_iter.Current);
-                // With id mapping, the server's key order can differ from the local key order. The
-                // list is therefore buffered and re-sorted with the SQL Server guid comparison,
-                // the same comparison the merge loop uses on both sides.
-                list.Sort((a, b) => FetchXmlToSql.SqlServerCompareGuid(a.GetKey(meta.PrimaryKeyName), b.GetKey(meta.PrimaryKeyName)));
+                // The server's key order (SQL Server's, or external ids with id mapping) differs from
+                // the local key order (the ids' bytes). The list is therefore buffered and re-sorted
+                // with the local comparison, the same comparison the merge loop uses on both sides.
+                list.Sort((a, b) => FetchXmlToSql.LocalCompareGuid(a.GetKey(meta.PrimaryKeyName), b.GetKey(meta.PrimaryKeyName)));
                 return list.GetEnumerator();
             }
 
@@ -254,7 +250,7 @@ namespace MobileCrm.Data.Synchronization
 
                                 // A null server item means the server stream is exhausted, so the
                                 // local row is treated as local-only.
-                                int diff = server == null ? -1 : FetchXmlToSql.SqlServerCompareGuid(cid, rescoid);
+                                int diff = server == null ? -1 : FetchXmlToSql.LocalCompareGuid(cid, rescoid);
                                 int result = diff;
                                 bool conflictTreated = false;
                                 if (bModifiedOn)

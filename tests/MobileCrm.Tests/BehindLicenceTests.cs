@@ -1,0 +1,120 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Net;
+using System.Net.Sockets;
+using System.Xml.Linq;
+using MobileCrm.Data;
+using MobileCrm.Data.Synchronization;
+using Renvaren.Data;
+using Xunit;
+
+namespace MobileCrm.Tests
+{
+    /// <summary>
+    /// Jobs that begin behind the licence check (which stays refusing): the sync's download, the restarted sync that
+    /// follows a licensed foreground sync, against the organization service stand-in; a downloaded customization kept.
+    /// </summary>
+    [Collection(nameof(DataTests))]
+    public class BehindLicenceTests : IDisposable
+    {
+        static readonly XNamespace Xsi = "http://www.w3.org/2001/XMLSchema-instance";
+        static readonly XNamespace Generic = "http://schemas.datacontract.org/2004/07/System.Collections.Generic";
+
+        readonly DataTests m_data = new DataTests();
+        readonly CrmServer.CrmServer m_server;
+
+        public BehindLicenceTests()
+        {
+            var listener = new TcpListener(IPAddress.Loopback, 0);
+            listener.Start();
+            int port = ((IPEndPoint)listener.LocalEndpoint).Port;
+            listener.Stop();
+            m_server = new CrmServer.CrmServer(port, "user", "secret");
+            var settings = Configuration.Instance.Settings;
+            settings.UserMode = UserMode.Standard;
+            settings.Url = "http://127.0.0.1:" + port + "/org";
+            settings.UserName = "user";
+            settings.Password = "secret";
+        }
+
+        public void Dispose()
+        {
+            m_server.Dispose();
+            m_data.Dispose();
+        }
+
+        static XElement Value(string type, object value)
+        {
+            return new XElement(Generic + "value", new XAttribute(XNamespace.Xmlns + "d", "http://www.w3.org/2001/XMLSchema"), new XAttribute(Xsi + "type", "d:" + type), value);
+        }
+
+        /// <summary>The sync the program runs after a licensed foreground sync (isRestartSync): it goes on from the licence check.</summary>
+        static string RestartedSync()
+        {
+            SyncResult result;
+            using (IDatabase db = AppDatabase.OpenConnection())
+                return SyncEngine.Execute(db, Configuration.Instance, out result, (labels, percent) => false, null, true, false, true);
+        }
+
+        [Fact]
+        public void ServerRecordsComeDownAndLocalEditAndDeleteGoUpAsUpdateAndDelete()
+        {
+            AppDatabase.EnsureOpen();
+            // Ids whose order in the local database (their bytes) is the reverse of the server's (SQL Server's).
+            var ids = new[] { new Guid("00000001-0000-0000-0000-000000000002"), new Guid("00000002-0000-0000-0000-000000000001") };
+            var names = new[] { "Server Alpha", "Server Beta" };
+            m_server.Store["account"] = ids.Select((id, i) => new { id, i }).ToDictionary(r => r.id, r => new Dictionary<string, XElement>
+            {
+                ["accountid"] = Value("guid", r.id),
+                ["name"] = Value("string", names[r.i]),
+                ["telephone1"] = Value("string", "555-010" + r.i),
+                ["versionnumber"] = Value("long", 100 + r.i),
+            });
+
+            Assert.Null(RestartedSync());
+
+            foreach (var i in new[] { 0, 1 })
+            {
+                var local = DynamicEntity.LoadByPK<DynamicEntity>("account", ids[i]);
+                Assert.NotNull(local);
+                Assert.Equal(names[i], local.TryGetValue<string>("name"));
+            }
+            using (IDatabase db = AppDatabase.OpenConnection())
+                Assert.NotNull(Anchor.LastSyncStart(db));
+
+            var edited = DynamicEntity.LoadByPK<DynamicEntity>("account", ids[0]);
+            Assert.True(edited.TrySetValue("telephone1", "555-0199"));
+            edited.Save();
+            DynamicEntity.LoadByPK<DynamicEntity>("account", ids[1]).Delete();
+            m_server.Log.Clear();
+
+            Assert.Null(RestartedSync());
+
+            Assert.Contains(m_server.Log, l => l.StartsWith("Execute Update account " + ids[0]));
+            Assert.Contains(m_server.Log, l => l.StartsWith("Execute Delete account " + ids[1]));
+            Assert.Equal("555-0199", m_server.Store["account"][ids[0]]["telephone1"].Value);
+            Assert.False(m_server.Store["account"].ContainsKey(ids[1]));
+        }
+
+        [Fact]
+        public void DownloadedCustomizationIsKeptForTheNextStart()
+        {
+            Renvaren.UI.WindowsMobile.Platform.Initialize(typeof(AppSettings).Assembly);
+            Renvaren.UI.WindowsMobile.FormFactory.Intialize(typeof(AppSettings).Assembly, "Images.MonoTouch", null);
+            var config = Configuration.Instance;
+            var settingsFile = Path.Combine(config.GetStoragePath(""), "CrmLoginInfo.xml");
+            config.CustomizationDirectory = "Customization1";
+            config.ProjectVersion = "1.0.0.1";
+            config.CustomizationLevel = 1;
+
+            MobileCrm.Controllers.HomeForm.KeepCustomization(config);
+
+            var kept = XElement.Load(settingsFile);
+            Assert.Equal("Customization1", (string)kept.Element("CustomizationDirectory"));
+            Assert.Equal("1.0.0.1", (string)kept.Element("ProjectVersion"));
+            Assert.Equal("1", (string)kept.Element("CustomizationLevel"));
+        }
+    }
+}
