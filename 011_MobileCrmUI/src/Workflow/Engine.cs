@@ -89,12 +89,12 @@ namespace MobileCrm.UI.Workflow
 		}
 
 		/// <summary>
-		/// Texts in rules and questionnaires may be localization ids; a text without a translation
-		/// stays as it is.
+		/// Texts in rules and questionnaires may be localization ids, marked by a leading '@' (as
+		/// EntityList reads them); any other text stays as it is.
 		/// </summary>
 		public static string GetRuleLocalizedText(string text)
 		{
-			return string.IsNullOrEmpty(text) ? text : Localization.Get(text);
+			return string.IsNullOrEmpty(text) || text[0] != '@' ? text : Localization.Get(text.Substring(1));
 		}
 
 		public static void Log(Exception ex, string info, ExecutionContext context = null)
