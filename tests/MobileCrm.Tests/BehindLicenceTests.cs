@@ -6,6 +6,8 @@ using System.Net;
 using System.Net.Sockets;
 using System.Xml.Linq;
 using MobileCrm.Data;
+using MobileCrm.Data.Offline;
+using MobileCrm.Data.Online;
 using MobileCrm.Data.Synchronization;
 using Renvaren.Data;
 using Xunit;
@@ -96,6 +98,54 @@ namespace MobileCrm.Tests
             Assert.Contains(m_server.Log, l => l.StartsWith("Execute Delete account " + ids[1]));
             Assert.Equal("555-0199", m_server.Store["account"][ids[0]]["telephone1"].Value);
             Assert.False(m_server.Store["account"].ContainsKey(ids[1]));
+        }
+
+        /// <summary>
+        /// How a questionnaire is opened (QuestionController's load request): the record by its id, which the local
+        /// database's fetch gets as text, and its children under their relationship "entity.lookup".
+        /// </summary>
+        [Fact]
+        public void LoadRequestFindsTheRecordByItsIdAndItsChildrenByTheirRelationship()
+        {
+            AppDatabase.EnsureOpen();
+            var account = new DynamicEntity("account");
+            account.InitializeNewEntity();
+            account.TrySetValue("name", "Contoso Test");
+            account.Save();
+            var contact = new DynamicEntity("contact");
+            contact.InitializeNewEntity();
+            contact.TrySetValue("lastname", "Lopez");
+            contact.TrySetValue("parentcustomerid", new Reference(account.Id, "account", "Contoso Test"));
+            contact.Save();
+
+            var repository = new DynamicRepository("account", null);
+            var request = new LoadRequest { Repository = repository, Fetch = repository.MakePrimaryKeyFetch(account.Id) };
+            request.Children = new Dictionary<string, DynamicRepository> { ["contact.parentcustomerid"] = DynamicRepository.GetInstance("contact") };
+            using (var service = new DatabaseService())
+                request.Execute(service);
+
+            var loaded = Assert.Single(request.Result);
+            Assert.Equal("Contoso Test", loaded.TryGetValue<string>("name"));
+            Assert.Equal("Lopez", Assert.Single(loaded.GetChildrenCollection("contact.parentcustomerid")).TryGetValue<string>("lastname"));
+        }
+
+        /// <summary>A loaded record copied as a new one (a questionnaire from its template): IsDirty writes all its values.</summary>
+        [Fact]
+        public void CopyMarkedDirtyIsSavedWithAllItsValues()
+        {
+            AppDatabase.EnsureOpen();
+            var account = new DynamicEntity("account");
+            account.InitializeNewEntity();
+            account.TrySetValue("name", "Contoso Test");
+            account.Save();
+
+            var copy = DynamicRepository.GetInstance("account").TryCopy(DynamicEntity.LoadByPK<DynamicEntity>("account", account.Id));
+            copy["accountid"] = Guid.NewGuid();
+            copy.IsNew = true;
+            copy.IsDirty = true;
+            copy.Save();
+
+            Assert.Equal("Contoso Test", DynamicEntity.LoadByPK<DynamicEntity>("account", copy.Id).TryGetValue<string>("name"));
         }
 
         [Fact]
