@@ -327,7 +327,7 @@ namespace MobileCrm.UI.Controllers
 				{
 					DocumentAction a = (DocumentAction)(1 << i);
 					// Non-editable attachments only get actions within the Viewer group.
-					if (isEditable || (a & DocumentAction.View) != 0)
+					if (isEditable || (a & DocumentAction.ReadOnlyMask) != 0)
 					{
 						if ((a & DocumentAction.NotCompatible) == 0 && (a & DocumentAction.Obsolete) == 0)
 						{
