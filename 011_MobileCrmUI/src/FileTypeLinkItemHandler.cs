@@ -197,7 +197,7 @@ namespace MobileCrm.UI
 				{ "DirectEditShowDetails", false },
 				{ "DisableEdit", !CanModifyFileContent(parentRecord) },
 				{ "DirectUsingBlobStoreOnly", false},
-				{ "CommandsMask", DocumentAction.Download | DocumentAction.SaveNew | DocumentAction.DetailClose }
+				{ "CommandsMask", DocumentAction.Export | DocumentAction.SaveNew | DocumentAction.DetailClose }
 			};
 
 			var form = FormManager.Instance.ShowEditDialog(fakeAttachmentEntity, null, formParams);

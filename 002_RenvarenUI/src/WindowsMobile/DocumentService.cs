@@ -786,12 +786,13 @@ namespace Renvaren.UI.WindowsMobile
 			switch (action)
 			{
 				case DocumentAction.View:
+				case DocumentAction.OpenExternal:
 					PreviewFile(filePath, changeHandler);
 					break;
 				case DocumentAction.Print:
 					PrintDocument(filePath, "job");
 					break;
-				case DocumentAction.Download:
+				case DocumentAction.Export:
 					SaveDocument(filePath);
 					break;
 				case DocumentAction.Copy:

@@ -835,7 +835,7 @@ namespace Renvaren.UI.WindowsMobile
                             DocumentService.CopyDataToClipboard(FileName, stream, MimeType);
                     }
                 }
-                else if (action == DocumentAction.Download)
+                else if (action == DocumentAction.Export)
                 {
                     if (!string.IsNullOrEmpty(_filePath) && File.Exists(_filePath))
                         Renvaren.UI.WindowsMobile.DocumentService.SaveDocument(_filePath);
@@ -992,7 +992,7 @@ namespace Renvaren.UI.WindowsMobile
                     if (!string.IsNullOrEmpty(_filePath))
                     {
                         if (File.Exists(_filePath))
-                            actions |= DocumentAction.SendTo;
+                            actions |= DocumentAction.OpenExternal | DocumentAction.Export | DocumentAction.Print;
                         if (SelectedControl == imgPresenter && imgPresenter.ImageDefault != null)
                             actions |= DocumentAction.EditImage;
                     }

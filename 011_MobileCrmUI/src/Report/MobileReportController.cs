@@ -597,7 +597,7 @@ namespace MobileCrm.UI.Report
 			}
 			else
 			{
-				if (action == DocumentAction.Download || action == DocumentAction.Print)
+				if (action == DocumentAction.Export || action == DocumentAction.Print)
 				{
 					// After Save As or Print the document counts as handled, so closing does not
 					// prompt.
