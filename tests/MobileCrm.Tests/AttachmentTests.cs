@@ -92,6 +92,18 @@ namespace MobileCrm.Tests
         }
 
         [Fact]
+        public void NewNoteWithoutAFileIsSavedWithIsDocumentOff()
+        {
+            var form = FormManager.Instance.ShowNewDialog("annotation", new Relationship("objectid") { Target = m_account });
+            ((IDetailView)form.GetView("General"))["isdocument"].Value = false;
+            var id = form.EntityInstance.Id;
+            form.Form.SecondaryCommand.Execute();
+            var saved = DynamicEntity.LoadByPK<DynamicEntity>("annotation", id);
+            Assert.NotNull(saved);
+            Assert.False(saved.TryGetValue<bool>("isdocument"));
+        }
+
+        [Fact]
         public void SavedNoteShowsItsFileReadOnlyAndSavesItBackToDisk()
         {
             var file = NewFile("note1.txt", "Saved note text.\n");
