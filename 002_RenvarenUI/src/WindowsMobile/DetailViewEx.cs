@@ -1130,11 +1130,18 @@ namespace Renvaren.UI.WindowsMobile
         {
             var item = Items[index];
             // Before the view sits in a top-level window, focus is set later through BeginInvoke,
-            // once the control can take focus.
+            // once the control has its window and can take focus.
+            Action focus = () => item.SetFocus();
             if (TopLevelControl != null)
-                item.SetFocus();
+                focus();
+            else if (IsHandleCreated)
+                BeginInvoke(focus);
             else
-                BeginInvoke((Action)(() => { item.SetFocus(); }));
+            {
+                EventHandler created = null;
+                created = (s, e) => { HandleCreated -= created; BeginInvoke(focus); };
+                HandleCreated += created;
+            }
         }
 
         void IDetailView.SetBackgroundColor(uint color) { this.BackColor = System.Drawing.Color.FromArgb((int)color); }
