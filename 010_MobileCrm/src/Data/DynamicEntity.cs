@@ -124,6 +124,8 @@ namespace MobileCrm.Data
 					return true;
 				if (m_changed != null && m_changed.Any(c => c))
 					return true;
+				if (m_values != null && m_values.Any(v => (v as ActivityPartyList)?.IsDirty == true))
+					return true;
 				return m_children != null && m_children.Values.Any(c => c.IsDirty);
 			}
 			set
@@ -131,6 +133,9 @@ namespace MobileCrm.Data
 				m_isDirty = value;
 				if (!value && m_changed != null)
 					Array.Clear(m_changed, 0, m_changed.Length);
+				if (!value && m_values != null)
+					foreach (var list in m_values.OfType<ActivityPartyList>())
+						list.IsDirty = false;
 			}
 		}
 
@@ -360,7 +365,8 @@ namespace MobileCrm.Data
 
 		public bool IsPropertyChanged(int index)
 		{
-			return m_changed != null && m_changed[index];
+			// A party list is changed in place (its items added or removed), not set anew.
+			return m_changed != null && (m_changed[index] || (m_values[index] as ActivityPartyList)?.IsDirty == true);
 		}
 
 		public bool IsPropertyChanged(string propertyName)
@@ -609,6 +615,31 @@ namespace MobileCrm.Data
 					SetPropertyValue(i, mp.DefaultValue);
 			}
 			Id = id ?? Guid.NewGuid();
+			InitializePartyLists(false);
+		}
+
+		/// <summary>
+		/// Party lists have no column of their own: each empty one becomes a list of its participation type, of a
+		/// loaded record filled with its parties from the local activityparty table. A change of a list's items is
+		/// told as a change of its property.
+		/// </summary>
+		void InitializePartyLists(bool load)
+		{
+			List<ActivityParty> parties = null;
+			var props = Repository.Properties;
+			var values = Values;
+			for (int i = 0; i < props.Count; i++)
+			{
+				var mp = props[i].MetaProperty;
+				if (mp == null || mp.Type != CrmType.PartyList || values[i] != null || mp.Entity != Meta)
+					continue;
+				if (load && parties == null)
+					parties = ActivityParty.Load(Database.Instance, Id);
+				var list = new ActivityPartyList(parties, mp);
+				var name = props[i].FullName;
+				list.ListChanged += (s, e) => { OnDynamicPropertyChanged(name); OnPropertyChanged(name); };
+				values[i] = list;
+			}
 		}
 
 		public static T CreateNew<T>() where T : DynamicEntity
@@ -678,6 +709,7 @@ namespace MobileCrm.Data
 				for (int i = 0; i < props.Count; i++)
 					values[i] = Repository.ValueConverter(this, i, values[i]);
 			}
+			InitializePartyLists(true);
 			IsNew = false;
 			MarkLoaded();
 		}
@@ -712,6 +744,7 @@ namespace MobileCrm.Data
 				for (int i = 0; i < props.Count; i++)
 					values[i] = Repository.ValueConverter(this, i, values[i]);
 			}
+			InitializePartyLists(true);
 			IsNew = false;
 			MarkLoaded();
 		}
