@@ -1,7 +1,7 @@
 // Stands in for a Dynamics CRM organization service (XRMServices/2011/Organization.svc, SOAP 1.1, Basic
 // sign-in), which is not reachable here. It answers WhoAmI, RetrieveVersion, RetrieveMultiple (a fetch's
-// entity, attributes, simple conditions, order and paging over its own store), Create, Update, Delete and
-// ExecuteMultiple, and logs each request in a line. It holds no licence record and makes none: a licence
+// entity, attributes, simple conditions, order and paging over its own store), Create, Update, Delete,
+// SendEmail (of a stored e-mail) and ExecuteMultiple, and logs each request in a line. It holds no licence record and makes none: a licence
 // check against it refuses. Start: CrmServer.exe <port> <user> <password> [store.xml]
 using System;
 using System.Collections.Generic;
@@ -195,6 +195,9 @@ namespace CrmServer
 					string entity = (string)target.Element(Contracts + "LogicalName");
 					Write("Execute Delete " + entity + " " + id + (Records(entity).Remove(id) ? "" : " (not stored)"));
 					break;
+				case "SendEmail":
+					results.Add(Pair("Subject", "string", SendEmail((Guid)parameters["EmailId"])));
+					break;
 				case "ExecuteMultiple":
 					var items = parameters["Requests"].Elements().ToList();
 					Write("Execute ExecuteMultiple (" + items.Count + " requests)");
@@ -266,6 +269,33 @@ namespace CrmServer
 			Write("Execute " + operation + " " + entity + " " + id + " " + string.Join(", ", attributes.Where(a => a.Value.Attribute(Xsi + "type")?.Value.EndsWith(":string") == true).Select(a => a.Key + "=" + a.Value.Value)));
 			if (operation == "Create")
 				yield return Pair("id", "guid", id);
+		}
+
+		/// <summary>A SendEmail of a stored e-mail: it becomes sent (state 1, status 3), and the send is logged with its
+		/// to and cc parties (entity and id of each partyid).</summary>
+		string SendEmail(Guid id)
+		{
+			if (!Records("email").TryGetValue(id, out var email))
+				throw new InvalidOperationException("email With Id = " + id + " Does Not Exist");
+			email["statecode"] = OptionSet(1);
+			email["statuscode"] = OptionSet(3);
+			email["modifiedon"] = Value("dateTime", DateTime.UtcNow.ToString("o", CultureInfo.InvariantCulture));
+			email["versionnumber"] = Value("long", ++m_version);
+			Write("Execute SendEmail email " + id + " to: " + Parties(email, "to") + "; cc: " + Parties(email, "cc"));
+			return email.TryGetValue("subject", out var subject) ? subject.Value : "";
+		}
+
+		static string Parties(Dictionary<string, XElement> email, string field)
+		{
+			if (!email.TryGetValue(field, out var list))
+				return "";
+			return string.Join(", ", list.Descendants().Where(e => ((string)e.Attribute(Xsi + "type"))?.EndsWith("EntityReference") == true)
+				.Select(r => r.Elements().First(e => e.Name.LocalName == "LogicalName").Value + " " + r.Elements().First(e => e.Name.LocalName == "Id").Value));
+		}
+
+		static XElement OptionSet(int value)
+		{
+			return new XElement(Generic + "value", new XAttribute(Xsi + "type", "b:OptionSetValue"), new XElement(Contracts + "Value", value));
 		}
 
 		static XElement Value(string type, object value)

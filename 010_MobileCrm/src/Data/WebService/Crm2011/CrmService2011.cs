@@ -463,11 +463,20 @@ namespace MobileCrm.Data.WebService.Crm2011
 		}
 
 		/// <summary>
-		/// Closing an opportunity, case, quote or order needs its own message with a close activity; any other
-		/// state change is a SetState.
+		/// Closing an opportunity, case, quote or order needs its own message with a close activity; an e-mail
+		/// given the sent status (3) with SendCrm is sent by the server (SendEmail); any other state change is a
+		/// SetState.
 		/// </summary>
 		public object BuildChangeStatusRequest(string entityName, Guid id, int status, int state, string stateName, Dictionary<string, object> extendedInfo)
 		{
+			if (entityName == "email" && status == 3 && extendedInfo != null && extendedInfo.ContainsKey("SendCrm"))
+				return new InternalRequest("SendEmail")
+				{
+					Namespace = CrmContractsNs,
+					["EmailId"] = id,
+					["IssueSend"] = true,
+					["TrackingToken"] = string.Empty,
+				};
 			string message = null, closeEntity = null;
 			switch (entityName)
 			{
