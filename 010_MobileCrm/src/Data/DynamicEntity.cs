@@ -146,15 +146,16 @@ namespace MobileCrm.Data
 				m_isDirty = value;
 				if (value)
 				{
-					var values = Values;
+					var values = Values; // makes the changed flags
 					for (int i = 0; i < m_changed.Length; i++)
 						m_changed[i] = true;
 				}
-				else if (m_changed != null)
+				else if (m_values != null)
+				{
 					Array.Clear(m_changed, 0, m_changed.Length);
-				if (!value && m_values != null)
 					foreach (var list in m_values.OfType<ActivityPartyList>())
 						list.IsDirty = false;
+				}
 			}
 		}
 
