@@ -22,25 +22,11 @@ namespace MobileCrm.Tests
         readonly string m_storage = Path.Combine(Path.GetTempPath(), "MobileCrmAttachmentTests-" + Guid.NewGuid().ToString("N"));
         readonly DynamicEntity m_account;
 
+        readonly ConfigurationTests m_config = new ConfigurationTests();
+
         public AttachmentTests()
         {
-            Renvaren.UI.WindowsMobile.Platform.Initialize(typeof(AppSettings).Assembly);
-            Renvaren.UI.WindowsMobile.FormFactory.Intialize(typeof(AppSettings).Assembly, "Images.MonoTouch", null);
-            var style = Platform.CreateAppStyleDelegate();
-            style.SetDefault(true);
-            Platform.Instance.AppStyle = style;
-            Configuration.Initialize(typeof(AppSettings).Assembly, null, typeof(AppSettings), null, m_storage);
-            var config = Configuration.Instance;
-            config.InitializeLegacyConfig(() => typeof(AppSettings).Assembly.GetManifestResourceStream("MobileCrm.LegacyV1.zip"));
-            Metadata.ClearCache();
-            AppDatabase.Initialize();
-            Localization.Initialize(config);
-            Platform.GetLocalizedString = Localization.Get;
-            Platform.LogUiCommand = (name, target) => { };
-            ControllerFactory.Instance.Clear();
-            ControllerFactory.Instance.Register("annotation", 1, typeof(MobileCrm.Controllers.Common.NoteForm), true);
-            ControllerFactory.Instance.InitializeStyles();
-
+            Directory.CreateDirectory(m_storage);
             m_account = new DynamicEntity("account");
             m_account.InitializeNewEntity();
             m_account.TrySetValue("name", "Contoso");
@@ -49,8 +35,7 @@ namespace MobileCrm.Tests
 
         public void Dispose()
         {
-            AppDatabase.Shutdown();
-            Metadata.ClearCache();
+            m_config.Dispose();
             try { Directory.Delete(m_storage, true); } catch (IOException) { }
         }
 

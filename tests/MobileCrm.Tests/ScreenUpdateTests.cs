@@ -18,23 +18,16 @@ namespace MobileCrm.Tests
     [Collection(nameof(DataTests))]
     public class ScreenUpdateTests : IDisposable
     {
-        readonly DataTests m_data = new DataTests();
+        readonly PlatformFaultTests m_platform = new PlatformFaultTests();
 
         public ScreenUpdateTests()
         {
-            var program = typeof(AppSettings).Assembly;
-            Renvaren.UI.WindowsMobile.Platform.Initialize(program);
-            Renvaren.UI.WindowsMobile.FormFactory.Intialize(program, "Images.MonoTouch", null);
-            Renvaren.UI.Platform.GetLocalizedString = Localization.Get;
-            var style = Renvaren.UI.Platform.CreateAppStyleDelegate();
-            style.SetDefault(true);
-            Renvaren.UI.Platform.Instance.AppStyle = style;
-            program.GetType("MobileCrm.ControllerRegister").GetMethod("Initialize").Invoke(null, null);
+            typeof(AppSettings).Assembly.GetType("MobileCrm.ControllerRegister").GetMethod("Initialize").Invoke(null, null);
         }
 
         public void Dispose()
         {
-            m_data.Dispose();
+            m_platform.Dispose();
         }
 
         static DynamicEntity NewAccount(string name)
