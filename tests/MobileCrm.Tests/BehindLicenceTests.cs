@@ -166,5 +166,15 @@ namespace MobileCrm.Tests
             Assert.Equal("1.0.0.1", (string)kept.Element("ProjectVersion"));
             Assert.Equal("1", (string)kept.Element("CustomizationLevel"));
         }
+
+        /// <summary>The questionnaire player's More commands, their questions and the one-player-at-a-time alert have texts.</summary>
+        [Fact]
+        public void QuestionnairePlayerCommandsHaveTheirTexts()
+        {
+            Localization.Initialize(Configuration.Instance);
+            foreach (var id in new[] { "Cmd.QuestionnaireCompleteAndClose", "Cmd.QuestionnaireCompleteWithReport", "Cmd.QuestionnaireCancel",
+                "Alert.QuestionnaireComplete", "Alert.QuestionnaireCancel", "Alert.SaveQuestionnaireFirst" })
+                Assert.NotEqual(id, Localization.Get(id));
+        }
     }
 }
