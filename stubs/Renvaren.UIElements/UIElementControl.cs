@@ -203,7 +203,7 @@ namespace Renvaren.UIElements
             if (m_editor == null)
             {
                 m_editor = new Editor { BorderStyle = BorderStyle.None, Visible = false };
-                m_editor.TextChanged += (s, e) => { if (!m_syncing && m_edited != null) m_edited.SetTextFromEditor(m_editor.Text); };
+                m_editor.TextChanged += (s, e) => { if (!m_syncing && m_edited != null) m_edited.SetTextFromEditor(m_editor.Text); if (m_edited != null) PlaceEditor(); };
                 m_editor.KeyDown += (s, e) => m_edited?.RaiseKeyDown(e);
                 m_editor.KeyUp += (s, e) => m_edited?.RaiseKeyUp(e);
                 m_editor.KeyPress += (s, e) => m_edited?.RaiseKeyPress(e);

@@ -13,7 +13,8 @@ namespace MobileCrm.Tests
     /// <summary>
     /// Screens that follow what happened, on the program's first-start configuration and the platform as
     /// Program.Main starts it: the Dashboard's lists show a saved record at once, and the mouse wheel scrolls the
-    /// Dashboard under the pointer while the focus is in another form's list.
+    /// Dashboard under the pointer while the focus is in another form's list, and a list's search bar clears by its
+    /// button while its editor is open.
     /// </summary>
     [Collection(nameof(DataTests))]
     public class ScreenUpdateTests : IDisposable
@@ -101,6 +102,39 @@ namespace MobileCrm.Tests
             finally
             {
                 dashboard.Form.Close();
+                list.Form.Close();
+                app.Hide();
+            }
+        }
+
+        [Fact]
+        public void TheSearchBarsClearButtonCanBeClickedWhileItsEditorIsOpen()
+        {
+            var app = Renvaren.UI.WindowsMobile.AppForm.Instance;
+            var list = new EntityListForm("account", "account", null);
+            list.Show();
+            app.Show();
+            try
+            {
+                var listView = Find<Renvaren.UI.WindowsMobile.ListView>((Control)list.Form);
+                var uiList = typeof(Renvaren.UI.WindowsMobile.ListView).GetField("m_uiList", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic).GetValue(listView);
+                var search = (Renvaren.UI.WindowsMobile.UISearchPanel)uiList.GetType().GetProperty("SearchPanel").GetValue(uiList);
+                var host = search.ElementContainer;
+                search.Focus();
+                Application.DoEvents();
+                Find<TextBox>(host).Text = "Con";
+                Assert.Equal("Con", search.Text);
+                // The clear button stands at the right end of the bar, beside the editor, once there is a text.
+                var clear = search.ActualLocation;
+                clear.Offset(search.ContentRectangle.Right - 5, search.Height / 2);
+                Assert.Null(host.GetChildAtPoint(clear));
+                var click = new MouseEventArgs(MouseButtons.Left, 1, clear.X, clear.Y, 0);
+                foreach (var name in new[] { "OnMouseDown", "OnMouseUp" })
+                    typeof(UIElementControl).GetMethod(name, System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic).Invoke(host, new object[] { click });
+                Assert.Equal("", search.Text);
+            }
+            finally
+            {
                 list.Form.Close();
                 app.Hide();
             }
