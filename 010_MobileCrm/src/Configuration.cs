@@ -203,7 +203,7 @@ namespace MobileCrm
 		/// <summary>Opens a content file shipped with the application (relative to its folder).</summary>
 		public Stream OpenContentFile(string relativePath, bool throwIfMissing)
 		{
-			string path = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, relativePath);
+			string path = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, relativePath.Replace('\\', Path.DirectorySeparatorChar));
 			if (!File.Exists(path))
 			{
 				if (throwIfMissing)

@@ -12,7 +12,8 @@ namespace MobileCrm.Tests
     /// <summary>
     /// The first-start configuration of the built-in entities (the LegacyV1 resource): the edit forms,
     /// detail forms and charts that the registered controllers open by their type names, read by the
-    /// program's own parsers on the WinForms platform, with the English texts.
+    /// program's own parsers on the WinForms platform, with the English texts; a signed-in user's start finds
+    /// the same files beside the program.
     /// </summary>
     [Collection(nameof(DataTests))]
     public class ConfigurationTests : IDisposable
@@ -142,6 +143,25 @@ namespace MobileCrm.Tests
             Assert.Equal("Save", form.Form.SecondaryCommand.Name);
             form.Form.SecondaryCommand.Execute();
             Assert.Equal("555-0199", DynamicEntity.LoadByPK<DynamicEntity>("account", account.Id).TryGetValue<string>("telephone1"));
+        }
+
+        [Fact]
+        public void SignedInStartWithoutCustomizationFindsItsConfiguration()
+        {
+            // A signed-in user's start loads no legacy zip: its configuration is the files beside the program.
+            Configuration.Initialize(typeof(AppSettings).Assembly, null, typeof(AppSettings), null, m_storage);
+            var config = Configuration.Instance;
+            config.Settings.SystemUserId = Guid.NewGuid();
+            config.Settings.UserName = "user";
+            typeof(AppSettings).Assembly.GetType("MobileCrm.Program").GetMethod("InitializeCustomizations", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static).Invoke(null, null);
+            Assert.Null(config.CustomizationDirectory);
+            Metadata.ClearCache();
+            Localization.Initialize(config);
+
+            typeof(AppSettings).Assembly.GetType("MobileCrm.ControllerRegister").GetMethod("Initialize").Invoke(null, null);
+            var form = FormManager.Instance.ShowNewDialog("account", null);
+            Assert.Equal("Account Name", General(form)["name"].Label);
+            form.Form.Close();
         }
 
         [Fact]
