@@ -302,6 +302,7 @@ namespace MobileCrm
 			var s = Settings;
 			if (saveProtected && !string.IsNullOrEmpty(s.Password))
 				s.SerializeProtectedSettings(s.Password);
+			s.UpdateLegacyPassword();
 			using (var w = OpenStorageWriter(SettingsFile, false))
 				new XmlSerializer(m_settingsType).Serialize(w, s);
 		}
