@@ -117,8 +117,9 @@ namespace Renvaren.Controls.DetailView
             {
                 c = (Control)Activator.CreateInstance(type);
                 c.Visible = false;
-                // Leaving the editor (e.g. for a toolbar button) ends the edit, as another item's selection does.
-                c.Leave += (s, e) => SelectedItem = null;
+                // Leaving the editor (e.g. for a toolbar button) ends the edit, as another item's selection does;
+                // a Leave while another item's editor takes the focus is that selection and leaves it be.
+                c.Leave += (s, e) => { if (m_selected?.Control == c) SelectedItem = null; };
                 m_controls[type] = c;
                 Controls.Add(c);
             }

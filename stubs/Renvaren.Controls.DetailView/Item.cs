@@ -142,7 +142,9 @@ namespace Renvaren.Controls.DetailView
             PlaceEditor();
             c.Visible = true;
             c.BringToFront();
-            c.Focus();
+            // A press on the view gives the focus back to the editor's panel while it is hidden (Mono), so the panel
+            // keeps it itself and its Focus() does nothing: the panel passes it on to its first control, the text box.
+            if (c.Focus() && c is ContainerControl panel) panel.SelectNextControl(null, true, true, true, false);
         }
 
         internal void PlaceEditor()

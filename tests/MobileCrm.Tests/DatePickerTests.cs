@@ -15,9 +15,9 @@ namespace MobileCrm.Tests
 {
     /// <summary>
     /// Date fields, drop-down lists and the sign-in page on the desktop platform, set up as PlatformFaultTests
-    /// sets it up: the day picker draws its header, a typed date is kept when the editor is left, drop-down
-    /// rows have a text colour, a label placed below its text box is drawn, and the question before a sign-in
-    /// that replaces the local data has its texts.
+    /// sets it up: the day picker draws its header, a typed date is kept when the editor is left, a field
+    /// clicked once from another takes the keys, drop-down rows have a text colour, a label placed below its
+    /// text box is drawn, and the question before a sign-in that replaces the local data has its texts.
     /// </summary>
     [Collection(nameof(DataTests))]
     public class DatePickerTests : IDisposable
@@ -57,6 +57,42 @@ namespace MobileCrm.Tests
                 editor.Text = new DateTime(2026, 12, 18).ToString(DateTimeFormatInfo.CurrentInfo.ShortDatePattern);
                 save.Focus();
                 Assert.Equal(new DateTime(2026, 12, 18, 14, 0, 0), start.Value);
+            }
+        }
+
+        [Fact]
+        public void AFieldClickedOnceFromAnotherTakesTheKeys()
+        {
+            using (var form = new Form())
+            using (var view = new DetailViewEx { Dock = DockStyle.Fill })
+            {
+                form.Controls.Add(view);
+                form.Show();
+                var name = view.CreateItem(typeof(IDetailItemTextBox));
+                var city = view.CreateItem(typeof(IDetailItemTextBox));
+                var quantity = view.CreateItem(typeof(IDetailItemNumeric));
+                view.InsertItem(-1, name, null);
+                view.InsertItem(-1, city, null);
+                view.InsertItem(-1, quantity, null);
+                var editor = ((Renvaren.Controls.DetailView.DVTextBox)view.GetControl(typeof(Renvaren.Controls.DetailView.DVTextBox))).TextBox;
+                var box = view.GetControl(typeof(Renvaren.Controls.NumericUpDown.NumericUpDown));
+
+                // A press and a release on the item, through the view's window procedure as the mouse sends them.
+                var wndProc = typeof(Control).GetMethod("WndProc", BindingFlags.NonPublic | BindingFlags.Instance);
+                Action<IDetailItem> click = item =>
+                {
+                    var r = view.GetItemBounds((Renvaren.Controls.DetailView.Item)item);
+                    var at = (IntPtr)((r.Y + r.Height / 2) << 16 | (r.X + r.Width / 2));
+                    wndProc.Invoke(view, new object[] { Message.Create(view.Handle, 0x0201, (IntPtr)1, at) });
+                    wndProc.Invoke(view, new object[] { Message.Create(view.Handle, 0x0202, IntPtr.Zero, at) });
+                };
+                click(name);
+                click(city);
+                Assert.Same(city, view.SelectedItem);
+                Assert.True(editor.Focused);
+                click(quantity);
+                Assert.Same(quantity, view.SelectedItem);
+                Assert.True(box.ContainsFocus && box.Visible);
             }
         }
 
