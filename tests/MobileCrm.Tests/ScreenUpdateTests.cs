@@ -13,8 +13,8 @@ namespace MobileCrm.Tests
     /// <summary>
     /// Screens that follow what happened, on the program's first-start configuration and the platform as
     /// Program.Main starts it: the Dashboard's lists show a saved record at once, and the mouse wheel scrolls the
-    /// Dashboard under the pointer while the focus is in another form's list, and a list's search bar clears by its
-    /// button while its editor is open.
+    /// Dashboard under the pointer while the focus is in another form's list, a list's search bar clears by its
+    /// button while its editor is open, and a toast's bar is drawn in the style's colour.
     /// </summary>
     [Collection(nameof(DataTests))]
     public class ScreenUpdateTests : IDisposable
@@ -136,6 +136,32 @@ namespace MobileCrm.Tests
             finally
             {
                 list.Form.Close();
+                app.Hide();
+            }
+        }
+
+        [Fact]
+        public void AToastsBarIsDrawnInTheStylesColour()
+        {
+            var app = Renvaren.UI.WindowsMobile.AppForm.Instance;
+            app.Show();
+            try
+            {
+                app.ShowToast("Send laptop specifications", null);
+                var bar = Find<Renvaren.UI.WindowsMobile.Controls.Snackbar>(app);
+                bar.Refresh();
+                Application.DoEvents();
+                // A point of the bar right of its label, as the screen shows it.
+                using (var bitmap = new Bitmap(1, 1))
+                using (var g = Graphics.FromImage(bitmap))
+                {
+                    g.CopyFromScreen(bar.PointToScreen(new Point(bar.Width - 20, bar.Height / 2)), Point.Empty, new Size(1, 1));
+                    Color style = Renvaren.UI.WindowsMobile.Platform.AppStyle.SnackbarBackground;
+                    Assert.Equal(style.ToArgb(), bitmap.GetPixel(0, 0).ToArgb());
+                }
+            }
+            finally
+            {
                 app.Hide();
             }
         }

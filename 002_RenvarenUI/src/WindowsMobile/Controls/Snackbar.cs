@@ -70,6 +70,7 @@ namespace Renvaren.UI.WindowsMobile.Controls
             path.AddArc(rect.X + rect.Width - SnackbarMargin, rect.Y, SnackbarMargin, SnackbarMargin, 270, 90);
             path.AddArc(rect.X + rect.Width - SnackbarMargin, rect.Y + rect.Height - SnackbarMargin, SnackbarMargin, SnackbarMargin, 0, 90);
             path.AddArc(rect.X, rect.Y + rect.Height - SnackbarMargin, SnackbarMargin, SnackbarMargin, 90, 90);
+            path.CloseFigure();
             // The control is clipped to a rectangle with 10 px corner arcs, rebuilt on every paint
             // so it follows size changes.
             this.Region = new Region(path);
