@@ -424,6 +424,7 @@ namespace MobileCrm
 
 			FormFactory.Intialize(entryAssembly, ImageResourcePath, ApplicationActivated);
 			Renvaren.UI.WindowsMobile.Platform.Initialize(entryAssembly);
+			MobileCrm.Data.Online.OnlineRepository.Initialize();
 			ReminderService reminderService = ReminderService.Instance;
 			reminderService.StoragePath = Configuration.Instance.GetStoragePath("ReminderService.config");
 			reminderService.Launch = ExternalCommandHandler.HandleLaunch;

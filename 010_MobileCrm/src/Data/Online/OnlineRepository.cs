@@ -19,9 +19,18 @@ namespace MobileCrm.Data.Online
 		static readonly List<IOnlineRequest> s_online = new List<IOnlineRequest>();
 		static bool s_onlineRunning;
 
-		public static void AddRequest(IOnlineRequest request, bool online = true)
+		/// <summary>
+		/// Takes the calling (UI) thread's synchronization context for the completions; the program calls it at start,
+		/// as the report and import threads report through InvokeOnMainThread without a request of the queue.
+		/// </summary>
+		public static void Initialize()
 		{
 			((SyncContextBackgroundManager)m_mgr).CaptureContext();
+		}
+
+		public static void AddRequest(IOnlineRequest request, bool online = true)
+		{
+			Initialize();
 			if (!online)
 			{
 				s_offline.PrvAddRequest(request);
@@ -109,8 +118,8 @@ namespace MobileCrm.Data.Online
 		}
 
 		/// <summary>
-		/// Posts completions to the synchronization context of the thread that queued the first request
-		/// (the UI thread); without one they run on the worker thread.
+		/// Posts completions to the synchronization context taken by Initialize or the first request (the UI
+		/// thread); without one they run on the worker thread.
 		/// </summary>
 		sealed class SyncContextBackgroundManager : IBackgroundManager
 		{
