@@ -13,8 +13,9 @@ namespace MobileCrm.Tests
     /// <summary>
     /// Screens that follow what happened, on the program's first-start configuration and the platform as
     /// Program.Main starts it: the Dashboard's lists show a saved record at once, and the mouse wheel scrolls the
-    /// Dashboard under the pointer while the focus is in another form's list, a list's search bar clears by its
-    /// button while its editor is open, and a toast's bar is drawn in the style's colour.
+    /// Dashboard under the pointer while the focus is in another form's list, a closed form gives the focus to the form
+    /// below, a list's search bar clears by its button while its editor is open, and a toast's bar is drawn in the
+    /// style's colour.
     /// </summary>
     [Collection(nameof(DataTests))]
     public class ScreenUpdateTests : IDisposable
@@ -103,6 +104,30 @@ namespace MobileCrm.Tests
             {
                 dashboard.Form.Close();
                 list.Form.Close();
+                app.Hide();
+            }
+        }
+
+        [Fact]
+        public void AClosedFormGivesTheFocusToTheFormBelow()
+        {
+            var app = Renvaren.UI.WindowsMobile.AppForm.Instance;
+            var home = new EntityListForm("account", "account", null);
+            var list = new EntityListForm("contact", "contact", null);
+            home.Show();
+            list.Show();
+            app.Show();
+            try
+            {
+                Find<UIElementControl>((Control)list.Form).Focus();
+                Application.DoEvents();
+                list.Form.Close();
+                // Under Mono the focus stayed on the removed form, so neither the wheel nor a key reached the list below.
+                Assert.True(((Control)home.Form).ContainsFocus);
+            }
+            finally
+            {
+                home.Form.Close();
                 app.Hide();
             }
         }

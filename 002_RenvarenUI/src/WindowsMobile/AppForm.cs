@@ -122,9 +122,13 @@ namespace Renvaren.UI.WindowsMobile
 
 		internal void HideForm(BaseForm form)
 		{
+			bool focused = ActiveControl == form;
 			m_forms.Remove(form);
 			m_panel.Controls.Remove(form);
 			UpdateLayout();
+			// Mono leaves the focus on a removed control (the wheel and the keys went nowhere): the form now on top takes it.
+			if (focused && m_forms.Count > 0)
+				m_forms[m_forms.Count - 1].Focus();
 		}
 
 		internal void SetMaximized(BaseForm form, bool maximize)
