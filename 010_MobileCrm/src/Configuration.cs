@@ -20,6 +20,7 @@ namespace MobileCrm
 	{
 		const string SettingsFile = "CrmLoginInfo.xml";
 		const string SecuritySettingsFile = "SecuritySettings.xml";
+		const string SettingsHashFile = "CrmLoginInfo.hash";
 		const string DatabaseKeyFile = "Database.key";
 		const string DatabaseScriptFile = "Database.sqlite";
 
@@ -280,8 +281,12 @@ namespace MobileCrm
 					{
 						try
 						{
-							using (var r = OpenStorageReader(SettingsFile))
+							byte[] data = File.ReadAllBytes(GetStoragePath(SettingsFile));
+							using (var r = new StreamReader(new MemoryStream(data), Encoding.UTF8))
 								s = (LoginInfo)new XmlSerializer(m_settingsType).Deserialize(r);
+							s.FileHash = SHA1ComputeHash(data);
+							if (FileExists(SettingsHashFile))
+								s.StoredFileHash = File.ReadAllText(GetStoragePath(SettingsHashFile));
 						}
 						catch (InvalidOperationException)
 						{
@@ -303,8 +308,20 @@ namespace MobileCrm
 			if (saveProtected && !string.IsNullOrEmpty(s.Password))
 				s.SerializeProtectedSettings(s.Password);
 			s.UpdateLegacyPassword();
-			using (var w = OpenStorageWriter(SettingsFile, false))
+			var buffer = new MemoryStream();
+			using (var w = new StreamWriter(buffer, new UTF8Encoding(false)))
 				new XmlSerializer(m_settingsType).Serialize(w, s);
+			byte[] data = buffer.ToArray();
+			PrepareStorage(SettingsFile);
+			File.WriteAllBytes(GetStoragePath(SettingsFile), data);
+			// The file's hash is signed with the password (VerifyFileHash); without it in memory the last signed hash stays.
+			if (!string.IsNullOrEmpty(s.Password))
+			{
+				byte[] salt = Data.Crypto.EncryptedFile.GetRandomBytes(90);
+				s.FileHash = SHA1ComputeHash(data);
+				s.StoredFileHash = Convert.ToBase64String(salt) + Convert.ToBase64String(Data.Crypto.EncryptedFile.CalculateHMACSHA256(s.Password, salt, s.FileHash));
+				File.WriteAllText(GetStoragePath(SettingsHashFile), s.StoredFileHash);
+			}
 		}
 
 		/// <summary>Forgets the loaded settings and loads them again, unlocking the protected part with the password.</summary>
@@ -321,10 +338,11 @@ namespace MobileCrm
 			SaveSettings(false);
 		}
 
-		/// <summary>Stores the settings' current password (as its hash) and protected data.</summary>
+		/// <summary>Stores the settings' current password (as its hash) and protected data; without a password in memory the stored hash stays.</summary>
 		public void UpdateSavedPassword(LoginInfo settings)
 		{
-			settings.SetPassword(settings.Password);
+			if (!string.IsNullOrEmpty(settings.Password))
+				settings.SetPassword(settings.Password);
 			SaveSettings(false);
 		}
 

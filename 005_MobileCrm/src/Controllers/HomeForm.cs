@@ -53,8 +53,8 @@ namespace MobileCrm.Controllers
 		}
 
 		/// <summary>
-		/// Shows the home window and blocks until it is closed. On startup a locked application
-		/// asks for the application login first.
+		/// Shows the home window and blocks until it is closed. On startup the application login
+		/// decides whether the password must be asked first.
 		/// </summary>
 		public void Run(bool startup)
 		{
@@ -69,8 +69,9 @@ namespace MobileCrm.Controllers
 			m_form.Show();
 			DynamicEntity.Modified += OnEntityModified;
 
-			if (startup && Configuration.Instance.SecuritySettings.ApplicationLock != ApplicationLockType.None)
-				ApplicationLoginForm.Show(m_form, () => Synchronize(false));
+			// Asked once the event loop runs: a login form shown before it would stay behind the home window.
+			if (startup)
+				m_form.InvokeOnUIThread(_ => ApplicationLoginForm.Show(m_form, () => Synchronize(false)), null, 1);
 
 			m_form.RunEventLoop();
 			DynamicEntity.Modified -= OnEntityModified;
