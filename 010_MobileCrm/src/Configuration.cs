@@ -314,8 +314,9 @@ namespace MobileCrm
 			byte[] data = buffer.ToArray();
 			PrepareStorage(SettingsFile);
 			File.WriteAllBytes(GetStoragePath(SettingsFile), data);
-			// The file's hash is signed with the password (VerifyFileHash); without it in memory the last signed hash stays.
-			if (!string.IsNullOrEmpty(s.Password))
+			// The file's hash is signed with the password (VerifyFileHash); without a usable password (none in memory, or
+			// forgotten while the login screen asks for it) the last signed hash stays.
+			if (s.CanUsePassword)
 			{
 				byte[] salt = Data.Crypto.EncryptedFile.GetRandomBytes(90);
 				s.FileHash = SHA1ComputeHash(data);
