@@ -155,7 +155,7 @@ namespace Renvaren.Controls.DetailView
             c.Bounds = GetActivePartBounds(top);
         }
 
-        internal void CommitEditor()
+        public void CommitEditor()
         {
             Control c = Control;
             if (c != null && c.Visible) SetValue(ReadControl(), false);

@@ -16,7 +16,7 @@ namespace Renvaren.UI.WindowsMobile
 	/// Show are stacked in the AppForm window; modal forms and progress windows get a window of their
 	/// own.
 	/// </summary>
-	public class BaseForm : UserControl, IForm
+	public class BaseForm : UserControl, IForm, IFormKeyEvents
 	{
 		public enum KeyboardLayoutType
 		{
@@ -580,6 +580,17 @@ namespace Renvaren.UI.WindowsMobile
 		public bool Animate { get; set; }
 
 		#endregion
+
+		public event EventHandler<FormKeyEventArgs> FormKeyDown;
+
+		// The form sees each key pressed in it before the focused control does (as a Form's
+		// KeyPreview); Delete in an editable text box only edits its text.
+		protected override bool ProcessCmdKey(ref Message msg, Keys keyData)
+		{
+			if (keyData != Keys.Delete || !(FromHandle(msg.HWnd) is TextBoxBase box) || box.ReadOnly)
+				FormKeyDown?.Invoke(this, new FormKeyEventArgs { KeyData = (int)keyData });
+			return base.ProcessCmdKey(ref msg, keyData);
+		}
 
 		static bool IsViewVisible(Control view)
 		{
