@@ -186,6 +186,14 @@ namespace Renvaren.Controls.DetailView
             else if (y + item.ItemHeight > ScrollOffset + view) ScrollTo(y + item.ItemHeight - view);
         }
 
+        // Enter and Ctrl/Alt keys run the form's commands (sign in, save): they find the open field's text.
+        protected override bool ProcessCmdKey(ref Message msg, Keys keyData)
+        {
+            if (keyData == Keys.Enter || (keyData & (Keys.Control | Keys.Alt)) != 0)
+                m_selected?.CommitEditor();
+            return base.ProcessCmdKey(ref msg, keyData);
+        }
+
         public Item SelectedItem
         {
             get { return m_selected; }

@@ -155,7 +155,7 @@ namespace Renvaren.Controls.DetailView
             c.Bounds = GetActivePartBounds(top);
         }
 
-        public void CommitEditor()
+        internal void CommitEditor()
         {
             Control c = Control;
             if (c != null && c.Visible) SetValue(ReadControl(), false);

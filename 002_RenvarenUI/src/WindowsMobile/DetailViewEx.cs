@@ -242,10 +242,6 @@ namespace Renvaren.UI.WindowsMobile
         {
             if (HandleTabKeys(keyData))
                 return true;
-            // The form's key commands come next (BaseForm.FormKeyDown: Enter signs in, Ctrl+S saves):
-            // they find the text typed in the open field.
-            if (keyData == Keys.Enter || (keyData & (Keys.Control | Keys.Alt)) != 0)
-                SelectedItem?.CommitEditor();
             return base.ProcessCmdKey(ref msg, keyData);
         }
 
