@@ -6,6 +6,7 @@ using MobileCrm.Data;
 using MobileCrm.UI;
 using Renvaren.UI;
 using Xunit;
+using WinForms = System.Windows.Forms;
 
 namespace MobileCrm.Tests
 {
@@ -162,6 +163,46 @@ namespace MobileCrm.Tests
             var form = FormManager.Instance.ShowNewDialog("account", null);
             Assert.Equal("Account Name", General(form)["name"].Label);
             form.Form.Close();
+        }
+
+        [Fact]
+        public void SignedInStartWithoutSavedPasswordAsksForItAndTheRightOneUnlocks()
+        {
+            // Signed in with Save password off; the next start reads the settings back: no password in memory.
+            var settings = Configuration.Instance.Settings;
+            settings.Url = "http://127.0.0.1:1/org";
+            settings.UserName = "user";
+            settings.Password = "secret";
+            Configuration.Instance.SaveSettings();
+            Configuration.Initialize(typeof(AppSettings).Assembly, null, typeof(AppSettings), null, m_storage);
+            Assert.Null(Configuration.Instance.Settings.Password);
+
+            // What the home window's start runs; the login's message boxes are modal: a timer reads and closes them.
+            var shown = new List<string>();
+            var boxes = new WinForms.Timer { Interval = 100 };
+            boxes.Tick += (s, e) =>
+            {
+                foreach (var box in WinForms.Application.OpenForms.OfType<Renvaren.UI.WindowsMobile.ModalMessageBox>().ToList())
+                {
+                    shown.Add(string.Join("|", box.Controls.OfType<WinForms.Label>().Select(l => l.Text)));
+                    box.Close();
+                }
+            };
+            boxes.Start();
+            typeof(AppSettings).Assembly.GetType("MobileCrm.Controllers.ApplicationLoginForm").GetMethod("Show", new[] { typeof(object), typeof(Action) })
+                .Invoke(null, new object[] { FormFactory.Create(), null });
+            var login = WinForms.Application.OpenForms.Cast<WinForms.Form>().SelectMany(f => f.Controls.OfType<Renvaren.UI.WindowsMobile.BaseForm>())
+                .Single(f => f.PrimaryCommand?.Name == "Login");
+            var view = (IDetailView)login[0];
+            view["Password"].Value = "wrong";
+            login.PrimaryCommand.Execute();
+            Assert.NotNull(login.FindForm());
+            view["Password"].Value = "secret";
+            login.PrimaryCommand.Execute();
+            boxes.Dispose();
+            Assert.Null(login.FindForm());
+            Assert.Equal(new[] { "The password is not valid." }, shown);
+            Assert.Equal("secret", Configuration.Instance.Settings.Password);
         }
 
         [Fact]
