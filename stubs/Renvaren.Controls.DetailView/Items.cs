@@ -38,7 +38,9 @@ namespace Renvaren.Controls.DetailView
             tb.PasswordChar = PasswordChar;
             tb.Font = TextFont;
             tb.TextAlign = TextAlign;
-            tb.Text = FormatValue(value);
+            // The same text with other line breaks (a value read back while it is typed) keeps the caret where it is.
+            string text = FormatValue(value);
+            if (tb.Text.Replace("\r\n", "\n") != text.Replace("\r\n", "\n")) tb.Text = text;
         }
 
         protected override object ReadControl() => ((DVTextBox)Control).TextBox.Text;
