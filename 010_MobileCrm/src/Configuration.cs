@@ -318,9 +318,7 @@ namespace MobileCrm
 			// forgotten while the login screen asks for it) the last signed hash stays.
 			if (s.CanUsePassword)
 			{
-				byte[] salt = Data.Crypto.EncryptedFile.GetRandomBytes(90);
-				s.FileHash = SHA1ComputeHash(data);
-				s.StoredFileHash = Convert.ToBase64String(salt) + Convert.ToBase64String(Data.Crypto.EncryptedFile.CalculateHMACSHA256(s.Password, salt, s.FileHash));
+				s.SignFileHash(SHA1ComputeHash(data), s.Password);
 				File.WriteAllText(GetStoragePath(SettingsHashFile), s.StoredFileHash);
 			}
 		}

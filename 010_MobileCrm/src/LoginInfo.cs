@@ -865,6 +865,14 @@ namespace MobileCrm
 				return false;
 		}
 
+		/// <summary>Keeps the settings file's hash and signs it with the password, in the layout VerifyFileHash reads.</summary>
+		public void SignFileHash(byte[] fileHash, string password)
+		{
+			byte[] salt = EncryptedFile.GetRandomBytes(SaltLength);
+			FileHash = fileHash;
+			StoredFileHash = Convert.ToBase64String(salt) + Convert.ToBase64String(EncryptedFile.CalculateHMACSHA256(password, salt, fileHash));
+		}
+
 		[XmlElement("PasswordHash")]	//legacy
 		public string LegacyPasswordHash { get; set; }
 
