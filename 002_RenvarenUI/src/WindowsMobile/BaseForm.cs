@@ -589,7 +589,9 @@ namespace Renvaren.UI.WindowsMobile
 		{
 			if (keyData != Keys.Delete || !(FromHandle(msg.HWnd) is TextBoxBase box) || box.ReadOnly)
 				FormKeyDown?.Invoke(this, new FormKeyEventArgs { KeyData = (int)keyData });
-			return base.ProcessCmdKey(ref msg, keyData);
+			// A command that showed a message box finds the key's modifiers let go by now, and Mono would
+			// make the key's character with the modifiers of now (Ctrl+S typing "s"): the key ends here.
+			return (keyData & Keys.Modifiers) != ModifierKeys || base.ProcessCmdKey(ref msg, keyData);
 		}
 
 		static bool IsViewVisible(Control view)
