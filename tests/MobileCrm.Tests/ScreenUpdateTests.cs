@@ -14,8 +14,8 @@ namespace MobileCrm.Tests
     /// Screens that follow what happened, on the program's first-start configuration and the platform as
     /// Program.Main starts it: the Dashboard's lists show a saved record at once, and the mouse wheel scrolls the
     /// Dashboard under the pointer while the focus is in another form's list, a closed form gives the focus to the form
-    /// below, a list's search bar clears by its button while its editor is open, and a toast's bar is drawn in the
-    /// style's colour.
+    /// below, a modal window keeps the window below from input until it closes, a list's search bar clears by its button
+    /// while its editor is open, and a toast's bar is drawn in the style's colour.
     /// </summary>
     [Collection(nameof(DataTests))]
     public class ScreenUpdateTests : IDisposable
@@ -128,6 +128,34 @@ namespace MobileCrm.Tests
             finally
             {
                 home.Form.Close();
+                app.Hide();
+            }
+        }
+
+        [Fact]
+        public void AModalFormKeepsTheWindowBelowFromInputUntilItCloses()
+        {
+            var app = Renvaren.UI.WindowsMobile.AppForm.Instance;
+            var list = new EntityListForm("account", "account", null);
+            var picker = new EntityListForm("contact", "contact", null);
+            list.Show();
+            app.Show();
+            try
+            {
+                Find<UIElementControl>((Control)list.Form).Focus();
+                picker.ShowModal(list.Form);
+                Find<UIElementControl>((Control)picker.Form).Focus();
+                Application.DoEvents();
+                // A click on the home list behind the login screen opened a list.
+                Assert.False(((Control)list.Form).Enabled);
+                picker.Form.Close();
+                Assert.True(((Control)list.Form).Enabled);
+                // Under Mono no window took the focus back, so Ctrl+S did nothing until the form was clicked.
+                Assert.True(((Control)list.Form).ContainsFocus);
+            }
+            finally
+            {
+                list.Form.Close();
                 app.Hide();
             }
         }

@@ -131,6 +131,15 @@ namespace Renvaren.UI.WindowsMobile
 				m_forms[m_forms.Count - 1].Focus();
 		}
 
+		internal static void FocusTopForm()
+		{
+			var app = s_instance;
+			if (app == null || app.IsDisposed || !app.Visible || app.m_forms.Count == 0)
+				return;
+			app.Activate();
+			app.m_forms[app.m_forms.Count - 1].Focus();
+		}
+
 		internal void SetMaximized(BaseForm form, bool maximize)
 		{
 			UpdateLayout();

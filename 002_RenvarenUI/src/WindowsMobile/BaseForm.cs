@@ -40,6 +40,7 @@ namespace Renvaren.UI.WindowsMobile
 		readonly List<Control> m_hiddenViews = new List<Control>();
 		ICommand m_primaryCommand, m_secondaryCommand;
 		Form m_host;
+		Form[] m_disabled;
 		int m_selectedIndex = -1;
 		bool m_created, m_closed, m_updatingTabs, m_showTitle = true, m_isCloseVisible = true;
 
@@ -356,6 +357,14 @@ namespace Renvaren.UI.WindowsMobile
 				m_host.ClientSize = new Size(Width, Math.Max(Height, ScaleCoord(120)));
 			}
 			m_host.Controls.Add(this);
+			if (modal)
+			{
+				// The windows below (the main window, other modal windows) take no input until this one closes.
+				m_disabled = new Form[] { owner }.Concat(s_openForms.Where(f => f != this && f.IsModal && f.m_host != null).Select(f => f.m_host)).Where(f => f.Enabled).ToArray();
+				foreach (var f in m_disabled)
+					f.Enabled = false;
+			}
+			m_host.FormClosed += (s, e) => FocusTopWindow();
 			m_host.FormClosing += (s, e) =>
 			{
 				if (m_closed || IsDisposed || e.CloseReason != CloseReason.UserClosing)
@@ -389,6 +398,9 @@ namespace Renvaren.UI.WindowsMobile
 			m_host = null;
 			if (host != null)
 			{
+				foreach (var f in m_disabled?.Where(d => !d.IsDisposed) ?? new Form[0])
+					f.Enabled = true;
+				m_disabled = null;
 				host.Controls.Remove(this);
 				host.Close();
 				host.Dispose();
@@ -396,6 +408,21 @@ namespace Renvaren.UI.WindowsMobile
 			else
 				AppForm.Instance.HideForm(this);
 			FormClosed?.Invoke(this, EventArgs.Empty);
+		}
+
+		// Mono hands the focus to no window when one closes: the window now on top and its form take it back.
+		static void FocusTopWindow()
+		{
+			if (Application.OpenForms.Cast<Form>().Any(f => f.ContainsFocus))
+				return;
+			var below = s_openForms.LastOrDefault(f => f.IsModal && f.m_host != null);
+			if (below == null)
+				AppForm.FocusTopForm();
+			else
+			{
+				below.m_host.Activate();
+				below.Focus();
+			}
 		}
 
 		/// <summary>
@@ -459,6 +486,7 @@ namespace Renvaren.UI.WindowsMobile
 			using (var box = new ModalMessageBox(parent, title, multiline, defaultText, buttons ?? new string[0]))
 			{
 				box.ShowDialog(parent.FindForm() ?? AppForm.Instance);
+				FocusTopWindow();
 				if (box.SelectedIndex.HasValue)
 					callback?.Invoke(box.SelectedIndex.Value);
 			}
