@@ -109,10 +109,12 @@ namespace MobileCrm.Controllers.Sales
 		}
 
 		/// <summary>
-		/// A line was added (isPriceOverridden: its price was entered, not taken from the price list).
+		/// A line was added (isPriceOverridden: its price was entered, not taken from the price list);
+		/// the parent's form has it to save.
 		/// </summary>
 		protected virtual void OnItemAdded(ISalesDetailEntity item, bool isPriceOverridden)
 		{
+			IsDirty = true;
 			Reload();
 		}
 	}
