@@ -14,8 +14,9 @@ namespace MobileCrm.Tests
     /// Screens that follow what happened, on the program's first-start configuration and the platform as
     /// Program.Main starts it: the Dashboard's lists show a saved record at once, and the mouse wheel scrolls the
     /// Dashboard under the pointer while the focus is in another form's list, a closed form gives the focus to the form
-    /// below, a modal window keeps the window below from input until it closes, a list's search bar clears by its button
-    /// while its editor is open, and a toast's bar is drawn in the style's colour.
+    /// below, a modal window keeps the window below from input until it closes, a form keeps the keys when its lookup
+    /// drop-down closes, a list's search bar clears by its button while its editor is open, and a toast's bar is drawn in
+    /// the style's colour.
     /// </summary>
     [Collection(nameof(DataTests))]
     public class ScreenUpdateTests : IDisposable
@@ -155,6 +156,42 @@ namespace MobileCrm.Tests
             }
             finally
             {
+                list.Form.Close();
+                app.Hide();
+            }
+        }
+
+        [Fact]
+        public void AFormKeepsTheKeysWhenItsLookupDropDownCloses()
+        {
+            // The edit form stays cached for later tests: it is made with its texts, as the program makes it.
+            Localization.Initialize(Configuration.Instance);
+            var app = Renvaren.UI.WindowsMobile.AppForm.Instance;
+            var list = new EntityListForm("salesorder", "salesorder", null);
+            list.Show();
+            var form = FormManager.Instance.ShowNewDialog("salesorder", null);
+            app.Show();
+            try
+            {
+                var view = Find<Renvaren.UI.WindowsMobile.DetailViewEx>((Control)form.Form);
+                var customer = view.Items.First(i => i.Name == "customerid");
+                // A click on the field's picker end opens its drop-down list of customers, which takes the focus.
+                var r = view.GetItemBounds(customer);
+                Cursor.Position = view.PointToScreen(new Point(r.Right - 10, r.Top + r.Height / 2));
+                var click = new MouseEventArgs(MouseButtons.Left, 1, r.Right - 10, r.Top + r.Height / 2, 0);
+                foreach (var name in new[] { "OnMouseDown", "OnMouseUp" })
+                    typeof(Control).GetMethod(name, System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic).Invoke(view, new object[] { click });
+                Application.DoEvents();
+                Assert.True(app.Controls.OfType<Renvaren.UI.WindowsMobile.ListView>().Single().ContainsFocus);
+                // A picked row closes it so (InlineLookupController.AddSelectionToItem).
+                ((Renvaren.UI.IDetailItemInlineLink)customer).ClosePopup();
+                Application.DoEvents();
+                // Under Mono the focus went to the list beside, so Ctrl+S after a pick did nothing until the form was clicked.
+                Assert.True(((Control)form.Form).ContainsFocus);
+            }
+            finally
+            {
+                form.Form.Close();
                 list.Form.Close();
                 app.Hide();
             }

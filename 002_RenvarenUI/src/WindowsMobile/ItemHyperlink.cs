@@ -546,13 +546,14 @@ namespace Renvaren.UI.WindowsMobile
 				m_listView.AdvancedList.SearchPanel.KeyDown -= SearchPanel_KeyDown;
 				m_listView.TemplateSelector -= TemplateMultiselectSelector;
 				m_listView.Capture = false;
+				// Off the window before the field takes the focus back: Mono gave the removed list's focus to the window's next control (the form beside).
+				m_listView.Hide();
+				m_listView.Parent = null;
 				if (this.Parent != null)
 				{
 					this.Parent.Focus();
 					this.Parent.Invalidate();
 				}
-				m_listView.Hide();
-				m_listView.Parent = null;
 				m_listView.Dispose();
 				m_listView.Tag = null;
 				m_listView = null;
