@@ -73,6 +73,8 @@ namespace Renvaren.UI.WindowsMobile
 			var b = new Button { Dock = DockStyle.Right, Text = text, FlatStyle = FlatStyle.Flat, AutoSize = true, MinimumSize = new Size(ScaleCoord(40), 0), TabStop = false };
 			b.FlatAppearance.BorderSize = 0;
 			b.Click += click;
+			// Mono tells a window disabled under the pointer (below a modal window) of no mouse leave: hidden and shown again once enabled, the button loses its hover.
+			b.EnabledChanged += (s, e) => { if (b.Enabled && b.Visible) { b.Visible = false; b.Visible = true; } };
 			return b;
 		}
 
