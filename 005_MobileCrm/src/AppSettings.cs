@@ -183,6 +183,7 @@ namespace MobileCrm
             get;
             set;
         }
+        public bool ShouldSerializeDisabledEntities() => DisabledEntities?.Count > 0; // as LoginInfo.Teams
 
         [JsonIgnore]
         public bool UseHtmlEmail

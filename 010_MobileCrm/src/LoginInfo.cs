@@ -622,9 +622,13 @@ namespace MobileCrm
 
 		public string SystemUserEmail { get; set; }
 
+		// An empty list is left out of the settings file: read back, an absent list is empty too, so a write of unchanged
+		// settings gives the same bytes, and the file's signature (VerifyFileHash) stays valid when it can't be signed again.
 		public List<Guid> Teams { get; set; }
+		public bool ShouldSerializeTeams() => Teams?.Count > 0;
 
 		public List<Guid> LastSharedSyncPrincipals { get; set; }
+		public bool ShouldSerializeLastSharedSyncPrincipals() => LastSharedSyncPrincipals?.Count > 0;
 
 		public string[] AppIDs { get; set; }
 

@@ -187,9 +187,11 @@ namespace Renvaren.Controls.DetailView
         }
 
         // Enter and Ctrl/Alt keys run the form's commands (sign in, save): they find the open field's text.
+        // A modifier pressed alone runs none, so it leaves the field open.
         protected override bool ProcessCmdKey(ref Message msg, Keys keyData)
         {
-            if (keyData == Keys.Enter || (keyData & (Keys.Control | Keys.Alt)) != 0)
+            Keys key = keyData & Keys.KeyCode;
+            if (keyData == Keys.Enter || ((keyData & (Keys.Control | Keys.Alt)) != 0 && key != Keys.ControlKey && key != Keys.Menu && key != Keys.ShiftKey))
                 m_selected?.CommitEditor();
             return base.ProcessCmdKey(ref msg, keyData);
         }

@@ -206,6 +206,27 @@ namespace MobileCrm.Tests
         }
 
         [Fact]
+        public void AStartLeftAtTheLoginScreenKeepsTheSettingsFileSignedForTheRightPassword()
+        {
+            // Signed in with Save password off; the next start shows the login screen, which writes the settings
+            // while the password is not known, and is left; the start after it reads them back.
+            var settings = Configuration.Instance.Settings;
+            settings.Url = "http://127.0.0.1:1/org";
+            settings.UserName = "user";
+            settings.Password = "secret";
+            Configuration.Instance.SaveSettings();
+            Configuration.Initialize(typeof(AppSettings).Assembly, null, typeof(AppSettings), null, m_storage);
+            typeof(AppSettings).Assembly.GetType("MobileCrm.Controllers.ApplicationLoginForm").GetMethod("Show", new[] { typeof(object), typeof(Action) })
+                .Invoke(null, new object[] { FormFactory.Create(), null });
+            var login = WinForms.Application.OpenForms.Cast<WinForms.Form>().SelectMany(f => f.Controls.OfType<Renvaren.UI.WindowsMobile.BaseForm>())
+                .Single(f => f.PrimaryCommand?.Name == "Login");
+            login.FindForm().Close();
+            Configuration.Initialize(typeof(AppSettings).Assembly, null, typeof(AppSettings), null, m_storage);
+            Assert.True(Configuration.Instance.Settings.VerifyFileHash("secret"));
+            Assert.False(Configuration.Instance.Settings.VerifyFileHash("wrong"));
+        }
+
+        [Fact]
         public void ListsWithAChartCommandHaveTheirChart()
         {
             Assert.Equal(new[] { "Revenue by Customer" }, DynamicEntityChart.GetChartsConfigurations("opportunity").Values);
