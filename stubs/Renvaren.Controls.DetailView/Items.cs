@@ -43,7 +43,12 @@ namespace Renvaren.Controls.DetailView
             if (tb.Text.Replace("\r\n", "\n") != text.Replace("\r\n", "\n")) tb.Text = text;
         }
 
-        protected override object ReadControl() => ((DVTextBox)Control).TextBox.Text;
+        // An empty field left empty keeps its empty value (null), so opening and leaving it changes nothing.
+        protected override object ReadControl()
+        {
+            string text = ((DVTextBox)Control).TextBox.Text;
+            return text.Length == 0 && Value == null ? null : text;
+        }
 
         protected override void DrawItemTextArea(Graphics gr, ref Rectangle textBounds)
         {

@@ -113,6 +113,22 @@ namespace MobileCrm.Tests
             Assert.Equal(1, TabCount(form));
             form.Form.Close();
         }
+
+        [Fact]
+        public void AStoredRecordWhoseEmptyFieldsWereOnlyVisitedHasNothingToSave()
+        {
+            // A stored account without city, phone and the rest: each empty field opened and left, as a click through them does.
+            var form = (DynamicEntityForm<MobileCrm.Model.Account>)FormManager.Instance.ShowEditDialog(ConfigurationTests.SavedAccount("Litware"));
+            var app = Renvaren.UI.WindowsMobile.AppForm.Instance;
+            app.Show();
+            var view = (Renvaren.Controls.DetailView.DetailView)ConfigurationTests.General(form);
+            foreach (var item in view.Items.Where(i => i.Value == null && i is Renvaren.Controls.DetailView.ItemTextBox).ToList())
+                view.SelectedItem = item;
+            view.SelectedItem = null;
+            Assert.False((bool)typeof(DynamicEntityForm<MobileCrm.Model.Account>).GetMethod("NeedSave", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(form, new object[] { true }));
+            form.Form.Close();
+            app.Hide();
+        }
     }
 
     /// <summary>
