@@ -165,10 +165,10 @@ namespace MobileCrm.Tests
             form.Form.Close();
         }
 
-        [Fact]
-        public void SignedInStartWithoutSavedPasswordAsksForItAndTheRightOneUnlocks()
+        // Signed in with Save password off; the next start reads the settings back (no password in memory) and runs
+        // what the home window's start runs: the login screen.
+        Renvaren.UI.WindowsMobile.BaseForm SignedInStartWithoutSavedPassword()
         {
-            // Signed in with Save password off; the next start reads the settings back: no password in memory.
             var settings = Configuration.Instance.Settings;
             settings.Url = "http://127.0.0.1:1/org";
             settings.UserName = "user";
@@ -176,8 +176,16 @@ namespace MobileCrm.Tests
             Configuration.Instance.SaveSettings();
             Configuration.Initialize(typeof(AppSettings).Assembly, null, typeof(AppSettings), null, m_storage);
             Assert.Null(Configuration.Instance.Settings.Password);
+            typeof(AppSettings).Assembly.GetType("MobileCrm.Controllers.ApplicationLoginForm").GetMethod("Show", new[] { typeof(object), typeof(Action) })
+                .Invoke(null, new object[] { FormFactory.Create(), null });
+            return WinForms.Application.OpenForms.Cast<WinForms.Form>().SelectMany(f => f.Controls.OfType<Renvaren.UI.WindowsMobile.BaseForm>())
+                .Single(f => f.PrimaryCommand?.Name == "Login");
+        }
 
-            // What the home window's start runs; the login's message boxes are modal: a timer reads and closes them.
+        [Fact]
+        public void SignedInStartWithoutSavedPasswordAsksForItAndTheRightOneUnlocks()
+        {
+            // The login's message boxes are modal: a timer reads and closes them.
             var shown = new List<string>();
             var boxes = new WinForms.Timer { Interval = 100 };
             boxes.Tick += (s, e) =>
@@ -189,10 +197,7 @@ namespace MobileCrm.Tests
                 }
             };
             boxes.Start();
-            typeof(AppSettings).Assembly.GetType("MobileCrm.Controllers.ApplicationLoginForm").GetMethod("Show", new[] { typeof(object), typeof(Action) })
-                .Invoke(null, new object[] { FormFactory.Create(), null });
-            var login = WinForms.Application.OpenForms.Cast<WinForms.Form>().SelectMany(f => f.Controls.OfType<Renvaren.UI.WindowsMobile.BaseForm>())
-                .Single(f => f.PrimaryCommand?.Name == "Login");
+            var login = SignedInStartWithoutSavedPassword();
             var view = (IDetailView)login[0];
             view["Password"].Value = "wrong";
             login.PrimaryCommand.Execute();
@@ -208,18 +213,9 @@ namespace MobileCrm.Tests
         [Fact]
         public void AStartLeftAtTheLoginScreenKeepsTheSettingsFileSignedForTheRightPassword()
         {
-            // Signed in with Save password off; the next start shows the login screen, which writes the settings
-            // while the password is not known, and is left; the start after it reads them back.
-            var settings = Configuration.Instance.Settings;
-            settings.Url = "http://127.0.0.1:1/org";
-            settings.UserName = "user";
-            settings.Password = "secret";
-            Configuration.Instance.SaveSettings();
-            Configuration.Initialize(typeof(AppSettings).Assembly, null, typeof(AppSettings), null, m_storage);
-            typeof(AppSettings).Assembly.GetType("MobileCrm.Controllers.ApplicationLoginForm").GetMethod("Show", new[] { typeof(object), typeof(Action) })
-                .Invoke(null, new object[] { FormFactory.Create(), null });
-            var login = WinForms.Application.OpenForms.Cast<WinForms.Form>().SelectMany(f => f.Controls.OfType<Renvaren.UI.WindowsMobile.BaseForm>())
-                .Single(f => f.PrimaryCommand?.Name == "Login");
+            // The login screen writes the settings while the password is not known, and is left; the start after it
+            // reads them back.
+            var login = SignedInStartWithoutSavedPassword();
             login.FindForm().Close();
             Configuration.Initialize(typeof(AppSettings).Assembly, null, typeof(AppSettings), null, m_storage);
             Assert.True(Configuration.Instance.Settings.VerifyFileHash("secret"));
