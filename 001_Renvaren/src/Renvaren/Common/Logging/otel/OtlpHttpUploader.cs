@@ -255,6 +255,7 @@ namespace Renvaren.Common.Logging.otel
 							if (IsUnrecoverableError((int)response.StatusCode))
 							{
 								_logger.LogError("Unrecoverable HTTP error uploading {Context} {File}. Status: {StatusCode}.", _config.ContextName, file, response.StatusCode);
+								fileStream.Dispose();
 								TryDeleteFile(file);
 								break;
 							}
