@@ -146,6 +146,7 @@ namespace Renvaren.Common.Logging.otel
 			catch (Exception ex)
 			{
 				_logger.LogWarning(ex, "Failed writing chunk to " + chunkFile);
+				throw;
 			}
 		}
 
@@ -402,6 +403,9 @@ namespace Renvaren.Common.Logging.otel
 					{
 						// Dont fail the whole process if one file fails, continue with the rest
 						_logger.LogWarning(exFile, "Error processing file {File}", file);
+						// The kept source file is read again next run, so its unwritten records
+						// must not go into the next file's chunk.
+						lineBuffer.Clear();
 					}
 				}
 
