@@ -104,7 +104,7 @@ namespace Renvaren.Controls.Charts
 		{
 			get
 			{
-				return _TitleFont.Height;
+				return _TitleFont.Size;
 			}
 
 			set
@@ -115,6 +115,8 @@ namespace Renvaren.Controls.Charts
 				}
 
 				_TitleFont = new Font( "Tahoma", value );
+				if ( _Chart != null )
+					_Chart.SetDirty();
 			}
 		}
 
@@ -281,7 +283,7 @@ namespace Renvaren.Controls.Charts
 
 				if ( !string.IsNullOrEmpty( _Title ) )
 				{
-					size += padding + TitleTextSize;
+					size += padding + _TitleFont.Height;
 				}
 
 				if ( _DataLabels.Visible )
@@ -352,7 +354,7 @@ namespace Renvaren.Controls.Charts
 				_CalculatedStep = double.NaN;
 				if ( !string.IsNullOrEmpty( _Title ) )
 				{
-					size += padding + TitleTextSize;
+					size += padding + _TitleFont.Height;
 				}
 
 				if ( labels != null && labels.Length > 0 )
@@ -627,6 +629,8 @@ namespace Renvaren.Controls.Charts
 				// Ticks start at the first step multiple at or after _Min measured from the zero
 				// position, so a tick falls on the value zero.
 				var min = (float)(_Min + (zeroPos - _Min ) % step);
+				if ( min < _Min )
+					min += step;
 
 				if ( _Horizontal )
 				{
