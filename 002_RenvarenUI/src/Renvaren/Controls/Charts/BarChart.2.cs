@@ -814,6 +814,8 @@ namespace Renvaren.Controls.Charts
 		{
 			base.DrawChart(gr, chartRect);
 
+			foreach (Control oldBar in this.Controls.OfType<ChartBar>().ToList())
+				oldBar.Dispose();
 			this.Controls.Clear();
 
 			int nSeries = this.DataSeriesCollection.Count;
@@ -902,9 +904,9 @@ namespace Renvaren.Controls.Charts
 					float xPos = bs + (barPadding + serPadding) / 2;
 					for (int j = 0; j < nSeries; j++)
 					{
-						// A series shorter than SeriesLength throws here, because each series is
-						// indexed up to the longest length.
-						var val = vals[j][i];
+						// A series shorter than SeriesLength has no value past its end, so no bar is
+						// drawn there.
+						var val = i < vals[j].Length ? vals[j][i] : double.NaN;
 						if (double.IsNaN(val))
 							continue;
 
