@@ -132,7 +132,10 @@ namespace Renvaren.Controls.Charts
 		{
 			base.DrawChart( gr, chartRect );
 			// Removes the previous paint's clickable bar controls; they are recreated below.
+			var oldBars = this.Controls.OfType<ChartBar>().ToArray();
 			this.Controls.Clear();
+			foreach ( var oldBar in oldBars )
+				oldBar.Dispose();
 
 			int nSeries = this.DataSeriesCollection.Count;
 			int nValues = this.SeriesLength;
