@@ -18,8 +18,8 @@ namespace Renvaren.Controls.Charts
 		private IEnumerable _DataSource;
 		private IEnumerable _ImplicitDataSource;
 
-		private double _Min;
-		private double _Max;
+		private double _Min = double.NaN;
+		private double _Max = double.NaN;
 
 		private string _Title = string.Empty;
 		private Color _Color = Color.Empty;
@@ -134,6 +134,8 @@ namespace Renvaren.Controls.Charts
 		{
 			_Values = null;
 			_Count = -1;
+			_Min = double.NaN;
+			_Max = double.NaN;
 		}
 
 		/// <summary>
