@@ -101,6 +101,11 @@ namespace Renvaren.Controls.Charts
 			base.DrawChart(gr, chartRect);
 			// Point controls are rebuilt on every draw, so the ones from the previous draw are
 			// dropped first.
+			for (int i = this.Controls.Count - 1; i >= 0; i--)
+			{
+				if (this.Controls[i] is ChartDataPoint)
+					this.Controls[i].Dispose();
+			}
 			this.Controls.Clear();
 			int nSeries = this.DataSeriesCollection.Count;
 			int nPoints = this.SeriesLength;
