@@ -519,8 +519,7 @@ namespace Renvaren.UI.WindowsMobile
                 {
                     // Throws if an item is not of type T; the loading row yields null and is not a
                     // bound row.
-                    T t = (T)r.Data;
-                    if (match(t))
+                    if (r != null && match((T)r.Data))
                     {
                         this.ActiveRowIndex = index;
                         break;
