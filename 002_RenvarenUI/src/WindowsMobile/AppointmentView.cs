@@ -245,14 +245,13 @@ namespace Renvaren.UI.WindowsMobile
         #endregion
 
         /// <summary>
-        /// Every view change first resets business days to all seven days from WeekStartDay, so
-        /// earlier SetBusinessDays calls do not survive a SetView.
+        /// Every view change first recalculates the business range from the current business
+        /// days and WeekStartDay, so earlier SetBusinessDays calls survive a SetView.
         /// </summary>
         private void SetView(AppointmentViewMode mode, DateTime start)
         {
             DayOfWeek startDay = WeekStartDay;
-            SetBusinessDays(startDay, 7);
-            SetBusinessDays(0xFFFFFFF);
+            CalculateBusinessRange();
             Control active = null;
             GetRange(mode, start, WeekStartDay, out DateTime from, out DateTime to);
             // The range end is exclusive. A range that ends on or before the minimum date is
@@ -626,8 +625,14 @@ namespace Renvaren.UI.WindowsMobile
             }
 
             // Cycles Agenda, Day, Week, Month and back to Agenda, which relies on the modes being
-            // 0..3.
-            AppointmentViewMode nextMode = (AppointmentViewMode)(((int)Mode + 1) % 4);
+            // 0..3. Modes not allowed by SetAllowedViews are skipped.
+            AppointmentViewMode nextMode = Mode;
+            for (int i = 0; i < 4; i++)
+            {
+                nextMode = (AppointmentViewMode)(((int)nextMode + 1) % 4);
+                if (((1 << (int)nextMode) & m_modeMask) != 0)
+                    break;
+            }
             SetView(nextMode, dt);
         }
 
