@@ -212,9 +212,8 @@ namespace Renvaren.UI.WindowsMobile
 				JSExposedObject exposedObj;
 				if (_ExposedObjects.TryGetValue(data, out exposedObj))
 				{
-					// Creating the queue marks the round trip as in progress. Only the result
-					// callback below pumps it, so if the script call throws first the queue stays
-					// and later commands are only queued.
+					// Creating the queue marks the round trip as in progress. The result callback
+					// below pumps it, and so does the catch if the script call throws first.
 					_pendingCommandQueue = new List<string[]>();
 					try
 					{
@@ -269,6 +268,7 @@ namespace Renvaren.UI.WindowsMobile
 					{
 						LogError(exc.ToString());
 						SetJsError(commandID, exc);
+						PumpPendingCommands();
 					}
 				}
 				else
