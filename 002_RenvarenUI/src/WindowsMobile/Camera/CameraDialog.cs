@@ -297,7 +297,9 @@ namespace Renvaren.UI.WindowsMobile.Camera
             if (this.StopPreview())
             {
                 Webcam camera = (Webcam)cbSource.SelectedItem;
-                (camera as WebcamWithPreview).SampleCallback = this._sampleCallback;
+                WebcamWithPreview cameraWithPreview = camera as WebcamWithPreview;
+                if (cameraWithPreview != null)
+                    cameraWithPreview.SampleCallback = this._sampleCallback;
                 this.CurrentSource = camera;
                 LastCameraIndex = cbSource.SelectedIndex;
                 InitFormats();
