@@ -31,7 +31,7 @@ namespace Renvaren.UI.WindowsMobile
         {
             get
             {
-                var uri = _browser.Address;
+                var uri = _browser?.Address;
                 return uri ?? BlankPage;
             }
         }
