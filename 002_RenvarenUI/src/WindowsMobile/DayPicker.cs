@@ -298,7 +298,7 @@ namespace Renvaren.UI.WindowsMobile
 				{
 					// In the month or year view, clicking a cell drills down one level onto that
 					// cell instead of committing.
-					m_initialDate = Selected.Value;
+					m_initialDate = new DateTime(Selected.Value.Year, Selected.Value.Month, 1);
 					Mode--;
 					Invalidate();
 				}
