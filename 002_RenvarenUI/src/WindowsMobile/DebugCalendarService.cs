@@ -59,9 +59,10 @@ namespace Renvaren.UI.WindowsMobile
 							if (cal != null)
 							{
 								string[] spl = line.Split(';');
+								int n = spl.Length;
 								// Field order and the "o" round-trip date format must match what
 								// Commit writes.
-								DebugEvent evt = new DebugEvent(cal, spl[0], spl[1], DateTime.Parse(spl[2]), DateTime.Parse(spl[3]), spl[4]);
+								DebugEvent evt = new DebugEvent(cal, spl[0], string.Join(";", spl, 1, n - 4), DateTime.Parse(spl[n - 3]), DateTime.Parse(spl[n - 2]), spl[n - 1]);
 								m_events.Add(evt);
 							}
 						}
