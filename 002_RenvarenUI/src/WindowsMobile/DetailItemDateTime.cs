@@ -205,16 +205,17 @@ namespace Renvaren.UI.WindowsMobile
 
                 //set which part is focused
                 bool showDatePicker = Parts == ItemDateTimeParts.DateOnly ||
-                    (!timeRect.Contains(mousePos.X, mousePos.Y) && !IsTimeFocused);
+                    (Parts != ItemDateTimeParts.TimeOnly && !timeRect.Contains(mousePos.X, mousePos.Y) && !IsTimeFocused);
                 var val = this.Value as DateTime?;
 
-                // An empty or minimum value gets a default of the next whole hour and always opens
-                // the date picker first. For example, at 14:37 the default is 15:00 today.
+                // An empty or minimum value gets a default of the next whole hour and opens the date
+                // picker first, unless the field is time-only. For example, at 14:37 the default is
+                // 15:00 today.
                 if (!val.HasValue || val.Value == DateTime.MinValue)
                 {
                     var now = DateTime.Now;
                     val = new DateTime(now.Year, now.Month, now.Day, now.Hour, 0, 0, 0, DateTimeKind.Local).AddHours(1);
-                    showDatePicker = true;
+                    showDatePicker = Parts != ItemDateTimeParts.TimeOnly;
                 }
 
                 // The focused part is kept in step with the picker that opens, so drawing and
