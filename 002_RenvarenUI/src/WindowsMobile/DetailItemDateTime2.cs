@@ -428,17 +428,19 @@ namespace Renvaren.UI.WindowsMobile
 			Rectangle timeBounds = dateBounds;
 			timeBounds.X += timeBounds.Width;
 			timeBounds.Width = activeBounds.Width - timeBounds.Width;
+			if (Parts == ItemDateTimeParts.Time)
+				timeBounds = activeBounds;
 
 			// if parts are forced to date or if clicked on date part, show date picker, otherwise time picker
-			bool showDatePicker = Parts == ItemDateTimeParts.Date || (!timeBounds.Contains(p.X, p.Y) && !IsTimeFocused);
+			bool showDatePicker = Parts == ItemDateTimeParts.Date || (Parts != ItemDateTimeParts.Time && !timeBounds.Contains(p.X, p.Y) && !IsTimeFocused);
 			var value = m_value;
 			// With no value the pickers start at the next whole hour, e.g. 14:20 gives 15:00, and
-			// the date picker is always used.
+			// the date picker is used unless the field is time-only.
 			if (value == null || value == DateTime.MinValue)
 			{
 				var now = DateTime.Now;
 				value = new DateTime(now.Year, now.Month, now.Day, now.Hour, 0, 0, 0, DateTimeKind.Local).AddHours(1);
-				showDatePicker = true;
+				showDatePicker = Parts != ItemDateTimeParts.Time;
 			}
 			IsTimeFocused = !showDatePicker;
 
