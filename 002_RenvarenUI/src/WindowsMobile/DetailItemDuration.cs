@@ -222,9 +222,9 @@ namespace Renvaren.UI.WindowsMobile
                             {
                                 roller.SetRollerList(m_dayTextFormat, m_dayMin, m_dayMax, m_dayInterval);
                                 index = roller.GetValueIndex(m_selectedTimeSpan.Days);
-                                // Compares the wheel index with the day limit to decide between
+                                // Compares the selected days with the day limit to decide between
                                 // clamping the value and reselecting the current day.
-                                if (index > m_dayMax) //new DayMax is smaller
+                                if (m_selectedTimeSpan.Days > m_dayMax) //new DayMax is smaller
                                 {
                                     // Going through Value reaches Set, which raises ValueChanged
                                     // for the clamped span.
@@ -1077,7 +1077,7 @@ namespace Renvaren.UI.WindowsMobile
             : base(toCopy)
         {
             EditValue = null;
-            if (toCopy is ItemTimeSpan)
+            if (toCopy is DetailItemDuration)
             {
                 IsNullable = ((DetailItemDuration)toCopy).IsNullable;
                 Format = ((DetailItemDuration)toCopy).Format;
