@@ -384,12 +384,14 @@ namespace Renvaren.UI.WindowsMobile
 		/// </summary>
 		public bool ResizeImage(string filePath, int maxWidth, int maxHeight, float quality = 0.9F)
 		{
+			Bitmap bmp = null;
 			try
 			{
-				Bitmap bmp; 
 				using (var fs = System.IO.File.OpenRead(filePath))
 				{
-					bmp = new Bitmap(fs);
+					var ms = new System.IO.MemoryStream();
+					fs.CopyTo(ms);
+					bmp = new Bitmap(ms);
 				}
 				// Rotation comes first so the limits apply to the displayed orientation.
 				bmp.ApplyExifRotation();
@@ -420,6 +422,7 @@ namespace Renvaren.UI.WindowsMobile
 						// Save the file.
 						string tmpName = System.IO.Path.GetTempFileName();
 						using (var fs = System.IO.File.Open(tmpName, System.IO.FileMode.Create, System.IO.FileAccess.ReadWrite))
+						using (bm2)
 						{
 							bm2.Save(fs, GetImageFormat(filePath));
 							fs.Flush();
@@ -432,6 +435,10 @@ namespace Renvaren.UI.WindowsMobile
 			}
 			catch
 			{ }
+			finally
+			{
+				bmp?.Dispose();
+			}
 			return false;
 		}
 
