@@ -318,7 +318,7 @@ namespace Renvaren.UI.WindowsMobile
                     {
                         // The data is a base64(png) image with a prefix: data:image/png;base64,
                         var mStream = new MemoryStream(Convert.FromBase64String(data.Substring(data.IndexOf(",") + 1)));
-                        _filePath = _documentService.CreateTempFile(FileName, mStream);
+                        _filePath = ((Renvaren.UI.WindowsMobile.DocumentService)DocumentService).CreateTempFile(FileName, mStream);
 
                         if (savingDialog != null)
                         {
@@ -372,7 +372,7 @@ namespace Renvaren.UI.WindowsMobile
                     // of 0 or less, and a NaN or zero ratio, are sent as null.
                     var imgArgs = "openImageFromUrl({imagePath: '" +
                         BaseJSBridge.JsonEncodeString(_filePath) +
-                        "', mimeType:'" + _mimeType + "', layerPath:" + overlayPath +
+                        "', mimeType:'" + BaseJSBridge.JsonEncodeString(_mimeType ?? "") + "', layerPath:" + overlayPath +
                         ", rotation:" + rotationDeg +
                         ", maxImageWidth:" + (MaxImageWidth <= 0 ? "null" : MaxImageWidth.ToString(c)) +
                         ", maxImageHeight:" + (MaxImageHeight <= 0 ? "null" : MaxImageHeight.ToString(c)) +
@@ -639,6 +639,9 @@ namespace Renvaren.UI.WindowsMobile
                             m_webIsPdf = true;
                             return;
                         }
+                        m_webIsPdf = true;
+                        LoadHtml(_filePath, mimeType);
+                        return;
                     }
                     else
                     {
