@@ -297,11 +297,11 @@ namespace Renvaren.UI.WindowsMobile
 		{
 			if (e.KeyCode == Keys.Next)
 			{
-				this.VerticalScroll.Value += this.VerticalScroll.SmallChange;
+				this.VerticalScroll.Value = Math.Min(this.VerticalScroll.Maximum, this.VerticalScroll.Value + this.VerticalScroll.SmallChange);
 			}
 			else if (e.KeyCode == Keys.Prior)
 			{
-				this.VerticalScroll.Value -= this.VerticalScroll.SmallChange;
+				this.VerticalScroll.Value = Math.Max(this.VerticalScroll.Minimum, this.VerticalScroll.Value - this.VerticalScroll.SmallChange);
 			}
 			base.OnKeyDown(e);
 		}
@@ -489,7 +489,7 @@ if (FillHeight)
 			{
 				IView view = GetGridView(item.Control);
 
-				if (view.IsVisible && CanViewStretch(view))
+				if (IsViewVisible(view) && CanViewStretch(view) && GetGridHeader(item.Control).IsExpanded)
 				{
 					int col = item.Bounds.X;
 					// viewsHeight[col] is non-zero here only if a stretchable expanded card was
