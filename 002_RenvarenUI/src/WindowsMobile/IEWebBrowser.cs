@@ -285,7 +285,7 @@ namespace Renvaren.UI.WindowsMobile
 
 			public int Authenticate(ref IntPtr phwnd, ref IntPtr pszUsername, ref IntPtr pszPassword)
 			{
-				if (!string.IsNullOrEmpty(m_browser.m_navigatingUrl) && !string.IsNullOrEmpty(m_browser.SecureDomain) && m_browser.m_navigatingUrl.StartsWith(m_browser.SecureDomain, StringComparison.OrdinalIgnoreCase))
+				if (!string.IsNullOrEmpty(m_browser.m_navigatingUrl) && !string.IsNullOrEmpty(m_browser.SecureDomain) && MatchesSecureDomain(m_browser.m_navigatingUrl, m_browser.SecureDomain))
 				{
 					IntPtr user = System.Runtime.InteropServices.Marshal.StringToCoTaskMemAuto(UserName);
 					IntPtr pass = System.Runtime.InteropServices.Marshal.StringToCoTaskMemAuto(Password);
@@ -298,6 +298,15 @@ namespace Renvaren.UI.WindowsMobile
 				return INET_E_DEFAULT_ACTION;
 			}
 			
+			private static bool MatchesSecureDomain(string url, string domain)
+			{
+				if (!url.StartsWith(domain, StringComparison.OrdinalIgnoreCase))
+					return false;
+				if (url.Length == domain.Length || domain[domain.Length - 1] == '/')
+					return true;
+				return "/:?#".IndexOf(url[domain.Length]) >= 0;
+			}
+
 			string UserName { get {return m_browser.UserName;}}
 			string Password { get { return m_browser.Password; } }
 		}
