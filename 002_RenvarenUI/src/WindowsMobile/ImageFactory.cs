@@ -47,6 +47,8 @@ namespace Renvaren.UI.WindowsMobile
 				string suffix = dpi >= DefaultDpi * 3 ? "@3x" : "@2x";
 				resourceName = resourceName + suffix + extension;
 			}
+			else if (dpi != DefaultDpi)
+				return null;
 
 			resourceName = m_resourceRoot + "." + resourceName;
 			return m_resourceAssembly.GetManifestResourceStream(resourceName);
@@ -253,7 +255,7 @@ namespace Renvaren.UI.WindowsMobile
 				for (int scale = minScale; scale < 4; scale++)
 				{
 					loadedDpi = scale * DefaultDpi;
-					if (dpi != loadedDpi)
+					if (loadedDpi > dpi)
 					{
 						stream = LoadFn(name, loadedDpi);
 						if (stream != null)
@@ -571,7 +573,7 @@ namespace Renvaren.UI.WindowsMobile
 			byte[] buffer = new byte[0x100000];
 
 			bool chunkAdded = false;
-			bool currentChunkCritical = true;
+			bool currentChunkCritical = false;
 			bool recalculateCRCs = false;
 
 			#region Header and signature check
