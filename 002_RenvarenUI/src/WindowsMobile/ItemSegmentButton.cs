@@ -307,7 +307,7 @@ namespace Renvaren.UI.WindowsMobile
 						try
 						{
 							gr.SmoothingMode = System.Drawing.Drawing2D.SmoothingMode.AntiAlias;
-							if (segmentAlternation.IsSelected(index))
+							if (segmentAlternation.IsSelected(Platform.IsRightToLeft ? numButtons - 1 - index : index))
 							{
 								gr.FillPath(firstForeBrush, roundedPath);
 								textBrush = backBrush;
@@ -388,11 +388,6 @@ namespace Renvaren.UI.WindowsMobile
 					int i = pMouse.Y / maxButtonHeight;
 					if (i < nButtons)
 					{
-						if (Platform.IsRightToLeft)
-						{
-							i = nButtons - 1 - i; //reverse order of segmented buttons for RTL languages
-						}
-
 						segmentAlternation.ToggleSelection(i);
 						item.Parent.Invalidate();
 					}
