@@ -523,8 +523,8 @@ namespace Renvaren.UI.WindowsMobile
 			}
 			set
 			{
-				// Assigning any value turns touch scrolling off.
-				m_uiList.TouchScrolling = false;
+				// The assigned value switches touch scrolling on or off.
+				m_uiList.TouchScrolling = value;
 			}
 		}
 
@@ -852,7 +852,7 @@ namespace Renvaren.UI.WindowsMobile
 				picker.Parent.Controls.Add(picker);
 				picker.Date = value.HasValue ? value.GetValueOrDefault() : DateTime.Today;
 				var r = GetCellBounds(cell, rowIndex);
-				var screenRect = Parent.RectangleToScreen(r);
+				var screenRect = RectangleToScreen(r);
 				picker.Popup(d =>
 				{
 					if (EditingFinish != null)
@@ -1104,12 +1104,12 @@ namespace Renvaren.UI.WindowsMobile
 				// can tell them apart from data rows, which start at 0.
 				var rowIndex = header ? -1 : -2;
 				var ctx = header ? m_headerData : m_footerData;
-				// rowIndex, ctx and the click handler are captured once, when the wrapper is
-				// created; later HeaderData or FooterData changes update the DataContext but not
-				// the ctx passed to OnCellClick. Only the edit-action bits of the cell kind are
+				// rowIndex and the click handler are captured once, when the wrapper is
+				// created; the header or footer data passed to OnCellClick is read at click
+				// time. Only the edit-action bits of the cell kind are
 				// forwarded, so a plain label cell reaches OnCellClick with zero rather than
 				// Label.
-				wrapper = new HeaderRowWrapper(template, new HeaderCellClickHandler((cellIndex, cell) => OnCellClick(rowIndex, cellIndex, ctx, cell.DataMember, cell.Kind & EditActionMask)));
+				wrapper = new HeaderRowWrapper(template, new HeaderCellClickHandler((cellIndex, cell) => OnCellClick(rowIndex, cellIndex, header ? m_headerData : m_footerData, cell.DataMember, cell.Kind & EditActionMask)));
 				if (header)
 				{
 					m_header = wrapper;
