@@ -20,6 +20,9 @@ namespace Renvaren.UI.WindowsMobile
 			// which SelectView later matches.
 			if (index < 0 || index >= this.Controls.Count)
 				index = this.Controls.Count;
+			foreach (Control existing in this.Controls)
+				if (existing.Tag is int && (int)existing.Tag >= index)
+					existing.Tag = (int)existing.Tag + 1;
 
 			Control ctrl = (Control)view;
 			ctrl.Dock = DockStyle.Fill;
