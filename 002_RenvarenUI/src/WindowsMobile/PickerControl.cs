@@ -110,7 +110,7 @@ namespace Renvaren.UI.WindowsMobile
                 tb.X = tb.X + tb.Width;
                 tb.Width = arrowSize;
 
-                ItemHyperlink.DrawDropDownIndicator(gr, tb, m_style.EditorForegroundColor);
+                ItemHyperlink.DrawDropDownIndicator(gr, tb, m_style != null ? m_style.EditorForegroundColor : GetTextForeColor());
             }
 
             // No focus frame is drawn while the popup is open, because DrawBackground draws the
