@@ -61,6 +61,7 @@ namespace Renvaren.UI.WindowsMobile
         public void Reset()
         {
             _iFrameCollapsed = true;
+            _overview.Collapsed = true;
             SetEditMode(false, 0);
         }
 
