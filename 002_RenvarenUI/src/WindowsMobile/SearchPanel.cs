@@ -145,8 +145,8 @@ namespace Renvaren.UI.WindowsMobile
             clearButton.PressedContentOffset = 0;
             this.Buttons.Add(clearButton);
 
-            // A fixed pool of four hidden filter buttons is created up front. SearchButtons maps
-            // onto them by index, so at most four search buttons can be shown.
+            // A pool of four hidden filter buttons is created up front. SearchButtons maps
+            // onto them by index and adds more buttons to the pool when needed.
             m_filterButtons = new List<UITextBoxButton>();
             for (int i = 0; i < 4; i++)
             {
@@ -420,12 +420,17 @@ namespace Renvaren.UI.WindowsMobile
 
                 if (m_searchButtons != null)
                 {
+                    while (m_filterButtons.Count < m_searchButtons.Count)
+                    {
+                        UITextBoxButton extra = CreateButton();
+                        extra.Click += FilterButtonClick;
+                        m_filterButtons.Insert(0, extra);
+                    }
                     for (int i = 0; i < m_searchButtons.Count; i++)
                     {
                         IListSearchButton btn = m_searchButtons[i];
                         btn.Changed += button_Changed;
-                        // Index i into the four-button pool has no bounds check against the number
-                        // of search buttons.
+                        // The pool has been grown above to hold one button per search button.
                         m_filterButtons[i].VisibleMode = UITextBoxButtonVisibleMode.Visible;
                         UpdateButton(i, btn);
                     }
