@@ -326,7 +326,7 @@ namespace Renvaren.UI.WindowsMobile.UIElements
 						// Matching uses the text with diacritics removed; the index is reused on
 						// the original text, which assumes removal kept the offsets aligned.
 						int index = noDia.IndexOf(marker, StringComparison.OrdinalIgnoreCase);
-						if (index >= 0)
+						if (index >= 0 && index + marker.Length <= txt.Length)
 						{
 							// The highlighted marker is taken from the original text so accented
 							// letters are shown as displayed.
