@@ -131,7 +131,9 @@ namespace Renvaren.UI.WindowsMobile
 		{
 			if (m_header != null)
 			{
-				m_header.Height = ((DetailViewEx)m_header).DocumentSize + BaseForm.ScaleCoord((DetailViewEx.GroupPadding + Renvaren.Controls.DetailView.Item.ItemSpacing * 2));
+				DetailViewEx dv = m_header as DetailViewEx;
+				if (dv != null)
+					m_header.Height = dv.DocumentSize + BaseForm.ScaleCoord((DetailViewEx.GroupPadding + Renvaren.Controls.DetailView.Item.ItemSpacing * 2));
 				webPresenter.UpdateHeaderPadding(m_header);
 			}
 		}
