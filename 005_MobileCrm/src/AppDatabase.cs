@@ -385,6 +385,7 @@ CREATE TABLE IF NOT EXISTS [activityparty]
 						db.ExecuteScript(CreateManagementTablesScript);
 						Anchor.UpgradeToPerTableSyncAnchor(db);
 						db.ExecuteScript(CreateActivityPartyTableScript);
+						t.Commit();
 					}
 				}
 				RenameDatabase(database_temp, database7);
