@@ -630,7 +630,7 @@ namespace MobileCrm
 
 		private bool GetSafeLocation(out double lat, out double lon)
 		{
-			if (_LocationService == null)
+			if (_LocationService == null || !WatchingLocation)
 				CreateLocationService();
             int now = Environment.TickCount;
 		    _LastActivityTime = now;
