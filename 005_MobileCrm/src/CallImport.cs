@@ -326,8 +326,12 @@ namespace MobileCrm
 						Finished(this, EventArgs.Empty);
 				}
 			}
-			catch (Exception)
+			catch (Exception e)
 			{
+				// Reports the failure so the caller is not left waiting for a batch that never ends.
+				var handler = Finished;
+				if (handler != null)
+					handler(this, new UnhandledExceptionEventArgs(e, false));
 			}
 			finally
 			{
