@@ -252,9 +252,9 @@ namespace MobileCrm.Controllers.Activity
 				var rep = new DynamicRepository(fetches[i], null, false, null);
 				rep.LoadList(online, delegate(List<DynamicEntity> results, Exception ex, bool completed)
 				{
-					if (completed)
+					if (completed || ex != null)
 					{
-						foreach (var de in results)
+						foreach (var de in results ?? new List<DynamicEntity>())
 						{
 							string email = null;
 							// Preference order is emailaddress1, then 2, then 3. After those, the
@@ -279,7 +279,7 @@ namespace MobileCrm.Controllers.Activity
 								emails[de.Id] = email;
 						}
 						// Fetches run one after another. The next one starts only from this
-						// callback, and only once this load reports completion.
+						// callback, once this load reports completion or an error.
 						ResolveEmails(online, emails, fetches, i + 1, continueWith);
 					}
 					return false;
