@@ -115,7 +115,11 @@ namespace MobileCrm.Controllers
 		/// </summary>
 		protected Action<AdHocList<T>> _refresh = (response) => {
 			Thread thr = new Thread (() => {
-				response.GetRequest ();
+				try {
+					response.GetRequest ();
+				} catch (Exception ex) {
+					Program.OnUnhandledException (ex, false);
+				}
 			});
 			thr.Start ();
 		};
