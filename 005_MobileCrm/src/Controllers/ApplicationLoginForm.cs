@@ -219,8 +219,9 @@ namespace MobileCrm.Controllers
 		{
 			// Index 2 is the change-password link. The two detail fields come before it unless a
 			// logo was inserted at index 0.
-			m_view.RemoveItem(2); // remove link
-			m_view[1].Label = Localization.Get("Msg.NewPassword");
+			int offset = m_view[0] is IDetailItemImage ? 1 : 0;
+			m_view.RemoveItem(2 + offset); // remove link
+			m_view[1 + offset].Label = Localization.Get("Msg.NewPassword");
 			var item = (IDetailItemTextBox) m_view.AddItem(typeof (string),
 				"OldPassword", Localization.Get("Msg.OldPassword"), false,
 				string.Empty, ControllerFactory.Instance.DefaultDetailItemStyle);
