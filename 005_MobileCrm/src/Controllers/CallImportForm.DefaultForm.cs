@@ -31,7 +31,7 @@ namespace MobileCrm.Controllers
 			{
 				{ "scheduledstart", entry.StartTime },
 				{ "scheduledend", entry.EndTime },
-				{ "actualdurationminutes", entry.Duration.Minutes },
+				{ "actualdurationminutes", (int)entry.Duration.TotalMinutes },
 				{ "directioncode", callInfo.DirectionCode },
 				{ "statuscode", callInfo.PhoneCallStatus },
 			};
@@ -109,7 +109,7 @@ namespace MobileCrm.Controllers
 			{
 				{ "scheduledstart", entry.StartTime },
 				{ "scheduledend", entry.EndTime },
-				{ "actualdurationminutes", entry.Duration.Minutes },
+				{ "actualdurationminutes", (int)entry.Duration.TotalMinutes },
 				{ "statuscode", callInfo.PhoneCallStatus },
 			};
 			var form = fm.ShowEditDialog (entityPhone, null, initValues, m_form);
