@@ -41,9 +41,9 @@ namespace MobileCrm.Controllers
 				who = queryItem.Reference;
 				what = who.GetAs<Entity>().TryGetValue<IReference>("accountid");
 			}
-			// When the contact or lead has no account, the associated record goes into whatid
-			// alone and whoid is cleared.
-			if (what == null)
+			// A contact or lead with no account keeps whoid and leaves whatid empty. Only when
+			// neither is set does the associated record go into whatid alone.
+			if (what == null && who == null)
 			{
 				who = null;
 				what = queryItem.Reference;
@@ -119,7 +119,7 @@ namespace MobileCrm.Controllers
 			IReference who;
 			IReference what;
 			// With changeRegarding, who and what are rebuilt from the call's record using the same
-			// split as for a new task. Unlike MakeNewPhoneCall, there is no fallback when the
+			// split as for a new task. As in MakeNewPhoneCall, whoid is kept when the
 			// account is null. Without changeRegarding, the task's current values are kept.
 			if (changeRegarding)
 			{
