@@ -86,7 +86,8 @@ namespace MobileCrm.Controllers.DalveRo
 
         protected override void Load(Dictionary<string, object> options)
         {
-            Version companyDbVer = new Version(Util.SetupOptionLookup.GetSetupOptionValue<string>("CompanyDatabaseVersion", "16"));
+            var companyDbVersion = Util.SetupOptionLookup.GetSetupOptionValue<string>("CompanyDatabaseVersion", "16");
+            Version companyDbVer = new Version(companyDbVersion.Contains(".") ? companyDbVersion : companyDbVersion + ".0");
             // disableAttachment must be set before the branches below, which read it to hide or
             // show the annotation view.
             disableAttachment = companyDbVer < new Version(16, 0, 2, 0);
