@@ -132,7 +132,10 @@ namespace MobileCrm.Controllers.DalveRo
             }
             else
             {
-                fetch.Entity.Filter.Conditions.Add(new Condition() { Attribute = "subject", Operator = "not-like", Value = "%adhoc%" });
+                var subjectFilter = new MobileCrm.Data.FetchXml.Filter() { Operator = "or", Conditions = new System.Collections.Generic.List<Condition>() };
+                subjectFilter.Conditions.Add(new Condition() { Attribute = "subject", Operator = "not-like", Value = "%adhoc%" });
+                subjectFilter.Conditions.Add(new Condition() { Attribute = "subject", Operator = "null" });
+                fetch.Entity.Filter.Add(subjectFilter);
             }
             base.CustomizeQuery(filterText, fetch);
         }
