@@ -124,7 +124,7 @@ namespace MobileCrm.Controllers.DalveRo
             base.Load(options);
 
             var driversVersion = SetupOptionLookup.GetSetupOptionValue<string>("CompanyDatabaseVersion", "13");
-            var currentDriversVersion = new Version(driversVersion);
+            var currentDriversVersion = new Version(driversVersion.Contains(".") ? driversVersion : driversVersion + ".0");
 
             if(currentDriversVersion.Major < 15)
             {
