@@ -93,7 +93,7 @@ namespace MobileCrm.Controllers.DalveRo
 		public override void OnFilterChanged(object sender, FilterChangedEventArgs args)
 		{
 			base.OnFilterChanged(sender, args);
-			if (ListView.Caption != null && ListView.Caption.StartsWith("Processed"))
+			if (useFieldPayments && ListView.Caption != null && ListView.Caption.StartsWith("Processed"))
 				ListView.Form.PrimaryCommand = CommandFactory.Create(this, Localization.Get("Cmd.Report"), Localization.Get("Cmd.PaymentSummary"), form => form.OnCommand());
 			else
 				ListView.Form.PrimaryCommand = null;
@@ -112,7 +112,7 @@ namespace MobileCrm.Controllers.DalveRo
 			var invoise = DynamicEntity.LoadByPK<invoice>("invoice", entity.Id);
 			if (invoise != null && buttonName == "Payment")
 			{
-				var appointment = DynamicEntity.LoadByPK<appointment>("appointment", invoise.appointmentid.Id);
+				var appointment = invoise.appointmentid != null ? DynamicEntity.LoadByPK<appointment>("appointment", invoise.appointmentid.Id) : null;
 				if (appointment != null)
 				{
 					// Payment is refused unless the linked appointment is COMPLETE. A missing
