@@ -129,7 +129,7 @@ namespace MobileCrm.Controllers.DalveRo
                 case timelog.EntityName:
                     laborExpenseType = LaborExpenseCostType.Labor;
                     var time = LookupSource.Target as timelog;
-                    if (time != null)
+                    if (time != null && time.appointmentid != null)
                     {
                         var appointment = DynamicEntity.LoadByPK<appointment>("appointment", time.appointmentid.Id);
                         if (appointment != null)
