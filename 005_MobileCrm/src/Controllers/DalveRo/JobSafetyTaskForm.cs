@@ -119,7 +119,10 @@ namespace MobileCrm.Controllers.DalveRo
         {
             foreach (var taskresponse in _jobSafetyTaskResponses)
             {
-                taskresponse.SaveResponseValue(DetailViews[0][Convert.ToString(taskresponse.id)].Value);
+                var responseItem = DetailViews[0][Convert.ToString(taskresponse.id)];
+                if (responseItem == null)
+                    continue;
+                taskresponse.SaveResponseValue(responseItem.Value);
                 taskresponse.Save();
             }
         }
