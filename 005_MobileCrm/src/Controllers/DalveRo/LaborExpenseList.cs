@@ -491,7 +491,8 @@ namespace MobileCrm.Controllers.DalveRo
                     var fetch = new Fetch("employee");
                     fetch.Entity.AddAttributes();
                     fetch.Entity.AddLink("laborexpense", "employeeid", "id", "inner");
-                    fetch.Entity.Links[0].Filter.Where("transactiondate", "ge", StartEndWeekDates.Instance.PreviousWeekEndDate);
+                    fetch.Entity.Links[0].Filter.Where("transactiondate", "ge", StartEndWeekDates.Instance.PreviousWeekStartDate);
+                    fetch.Entity.Links[0].Filter.Where("transactiondate", "le", StartEndWeekDates.Instance.PreviousWeekEndDate);
                     var employees = DynamicRepository.ExecuteFetch<employee>(fetch).Select(e => e.gpemployeeid);
                     employeeName = string.Join("~", employees);
 	            	break;
