@@ -160,6 +160,7 @@ namespace MobileCrm.Controllers.DalveRo
                 // report. A payment whose three amounts are all null or zero leaves no row and
                 // adds nothing to the totals.
                 var payments = DynamicRepository.ExecuteFetch<payment>(fetch, false).ToList()
+                    .Where(p => p.transactiondate.HasValue && p.transactiondate.Value.Date >= weekStartAt.Date && p.transactiondate.Value.Date <= weekEndAt.Date)
                     .Where(p => Convert.ToDecimal(p.cashamount) + Convert.ToDecimal(p.checkamount) + Convert.ToDecimal(p.creditcardamount) > 0).ToArray();
 
                 JSONNode jsonNode = new JSONClass();
@@ -706,7 +707,7 @@ namespace MobileCrm.Controllers.DalveRo
                         {
                             // An existing field invoice report for the appointment is re-requested
                             // in place rather than duplicated.
-                            var existingReport = report.GetFieldInvoiceReport(Entity.appointmentid.Id);
+                            var existingReport = Entity.appointmentid != null ? report.GetFieldInvoiceReport(Entity.appointmentid.Id) : null;
                             if (existingReport != null)
                             {
                                 existingReport.status = "REQUESTED";
