@@ -39,7 +39,7 @@ namespace MobileCrm.Controllers.DalveRo
             object productIndicator;
             // The job number label changes with the product indicator: inventory shows the job
             // label, maintenance the service call label, anything else "Unbilled".
-            if (Entity.TryGetValue("gpproductindicator", out productIndicator))
+            if (Entity.TryGetValue("gpproductindicator", out productIndicator) && productIndicator != null)
             {
                 string productID = Localization.Get("purchaseorderreceipt.gpjobnumber");
                 // The indicator is read via its string form, so a non-numeric value throws here.
