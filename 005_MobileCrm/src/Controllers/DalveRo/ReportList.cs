@@ -71,7 +71,7 @@ namespace MobileCrm.Controllers.DalveRo
 			if(_doReportCheck)
 			{
 				_doReportCheck = false;
-				var entity	= DynamicEntity.Load<appointment>(Relationship.Target.Id);
+				var entity	= (Relationship == null || Relationship.Target == null) ? null : DynamicEntity.Load<appointment>(Relationship.Target.Id);
 				if(entity != null)
 					ReportUtil.InitializeReports(entity as appointment);
 			}
