@@ -392,15 +392,18 @@ namespace MobileCrm.Controllers.DalveRo
 						if (equipment != null)
 						{
 							Entity.gpequipmentid = equipment.gpequipmentid;
-							var location = DynamicEntity.LoadByPK<location>("location", equipment.locationid.Id);
-							// Setting customer and location below raises their handlers; with this
-							// flag false they leave the new equipment in place.
-							_allowUpdateEquipmentField = false;
-							if (Entity.customerid == null)
-								DetailViews[0]["customerid"].Value = location.customerid;
-							if (Entity.locationid == null)
-								DetailViews[0]["locationid"].Value = location;
-							_allowUpdateEquipmentField = true;
+							var location = equipment.locationid != null ? DynamicEntity.LoadByPK<location>("location", equipment.locationid.Id) : null;
+							if (location != null)
+							{
+								// Setting customer and location below raises their handlers; with this
+								// flag false they leave the new equipment in place.
+								_allowUpdateEquipmentField = false;
+								if (Entity.customerid == null)
+									DetailViews[0]["customerid"].Value = location.customerid;
+								if (Entity.locationid == null)
+									DetailViews[0]["locationid"].Value = location;
+								_allowUpdateEquipmentField = true;
+							}
 						}
 					}
 					else if (Entity.IsNew || Entity.name == PendingServiceCallString && Entity.IsDirty)
