@@ -435,12 +435,12 @@ namespace MobileCrm.Controllers.DalveRo
 
                 // If a taskresponse is marked as a controlling factor for the remaining tasks in the hierarchy (canskip is true),
                 // then we need to exclude any of the child tasks if that ResponseType value is marked as No.
-                if (_taskresponses.Any(tr => tr.canskip))
+                if (_taskresponses.Any(tr => tr.canskip && tr.responsetype == (int)ResponseType.YesNo))
                 {
-                    // Only the first canskip response is consulted, and its item value is read
+                    // Only the first canskip YesNo response is consulted, and its item value is read
                     // from the form rather than the saved record, so an unsaved No still prunes
                     // the child tasks.
-                    var yesNoOptional = (YesNoEnum?)DetailViews[0][Convert.ToString(_taskresponses.First(tr => tr.canskip).id)].Value;
+                    var yesNoOptional = (YesNoEnum?)DetailViews[0][Convert.ToString(_taskresponses.First(tr => tr.canskip && tr.responsetype == (int)ResponseType.YesNo).id)].Value;
                     if (yesNoOptional == YesNoEnum.No)
                         fetch.Entity.Filter.Where("taskhierarchy", "not-like", currentTask.taskhierarchy + "%");
                 }
