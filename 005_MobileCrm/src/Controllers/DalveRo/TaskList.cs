@@ -164,7 +164,7 @@ namespace MobileCrm.Controllers.DalveRo
                     var sc = DynamicEntity.LoadByPK<servicecall>("servicecall", Relationship.Target.Id);
                     eqIds = ((IDatabaseK2A)Database.Instance).ExecuteQuery(sqlByServicCallAndSublocQuery, new object[] { sc.id, filterText, sc.id, filterText }).Select(dataRecord => dataRecord["id"]).ToList();
                 }
-                else
+                else if (Relationship != null)
                 {
                     var ap = DynamicEntity.LoadByPK<appointment>("appointment", this.Relationship.Target.Id);
                     if (ap != null)
@@ -181,7 +181,7 @@ namespace MobileCrm.Controllers.DalveRo
                     var sc = DynamicEntity.LoadByPK<servicecall>("servicecall", Relationship.Target.Id);
                     eqIds = ((IDatabaseK2A)Database.Instance).ExecuteQuery(sqlByServiceCallAndEqBarCodeQuery, new object[] { sc.id, filterText }).Select(dataRecord => dataRecord["id"]).ToList();
                 }
-                else
+                else if (Relationship != null)
                 {
                     var ap = DynamicEntity.LoadByPK<appointment>("appointment", this.Relationship.Target.Id);
                     if (ap != null)
