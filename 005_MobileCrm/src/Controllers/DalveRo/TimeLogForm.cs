@@ -164,7 +164,7 @@ namespace MobileCrm.Controllers.DalveRo
                 Form.Caption = Localization.Get("timelog.gptimeout");
 
                 // Update the appointment type if it has changed (when using a work order)
-                if (_relatedAppointment.gpappointmenttype == (int)TimeLogEnums.ApppointmentTypes.Activity)
+                if (_relatedAppointment?.gpappointmenttype == (int)TimeLogEnums.ApppointmentTypes.Activity)
                 {
                     employee currentEmployee = employee.GetEmployeeByGpTechnicianId(AppSettings.Instance.GPTechnicianId);
                     if (currentEmployee != null)
@@ -180,7 +180,7 @@ namespace MobileCrm.Controllers.DalveRo
                     Entity["costcodeid"] = _defaultCostCodeLabor;
                 }
                 // set the default pay code
-                if (_relatedAppointment.gpappointmenttype != (int)TimeLogEnums.ApppointmentTypes.Activity)
+                if (_relatedAppointment?.gpappointmenttype != (int)TimeLogEnums.ApppointmentTypes.Activity)
                 {
                     if (Entity["paycodeid"] == null && _defaultBilledHourlyPayCode != null)
                     {
@@ -215,9 +215,9 @@ namespace MobileCrm.Controllers.DalveRo
                 DetailViews[0]["laborhours"].IsVisible = true;
 
                 // if this is a service order, show cost code, else (job cost or activity) hide it
-                if (string.IsNullOrEmpty(_relatedAppointment.gpjobnumber))
+                if (string.IsNullOrEmpty(_relatedAppointment?.gpjobnumber))
                 {
-                    DetailViews[0]["costcodeid"].IsVisible = (_relatedAppointment.gpappointmenttype == (int)TimeLogEnums.ApppointmentTypes.Service);
+                    DetailViews[0]["costcodeid"].IsVisible = (_relatedAppointment?.gpappointmenttype == (int)TimeLogEnums.ApppointmentTypes.Service);
                     if (DetailViews[0]["costcodeid"].IsVisible)
                     {
                         DetailViews[0]["costcodeid"].MakeFieldRequired();
@@ -545,7 +545,7 @@ namespace MobileCrm.Controllers.DalveRo
                 if (timeLogUpdateStatus && !String.IsNullOrWhiteSpace(timeLogStatusUpdate))
                 {
                     appointmentstatus _newStatus = appointmentstatus.GetAppointmentStatusByName(timeLogStatusUpdate);
-                    if (_newStatus != null)
+                    if (_newStatus != null && _relatedAppointment != null)
                     {
                         // Set appointment status and save
                         _relatedAppointment.appointmentstatusid = _newStatus;
@@ -643,12 +643,14 @@ namespace MobileCrm.Controllers.DalveRo
             }
 
             // set the time log state globally for Time-In or Time-Out
-            Globals.TimeLogState = Globals.TimeLogState == Globals.TimeState.TimeIn ? Globals.TimeState.TimeOut : Globals.TimeState.TimeIn;
-            Globals.TimeIn = Convert.ToDateTime(Entity["gptimein"]);
-            Globals.TimeOut = Convert.ToDateTime(Entity["gptimeout"]);
-
             // another trusty Renvaren method
-            base.TrySave(willClose, continueWith);
+            base.TrySave(willClose, () =>
+            {
+                Globals.TimeLogState = Globals.TimeLogState == Globals.TimeState.TimeIn ? Globals.TimeState.TimeOut : Globals.TimeState.TimeIn;
+                Globals.TimeIn = Convert.ToDateTime(Entity["gptimein"]);
+                Globals.TimeOut = Convert.ToDateTime(Entity["gptimeout"]);
+                continueWith?.Invoke();
+            });
         }
 
         /// <summary>
