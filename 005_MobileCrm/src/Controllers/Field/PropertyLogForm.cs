@@ -18,6 +18,7 @@ namespace MobileCrm.Controllers.Field
 	public class PropertyLogForm : DynamicEntityForm
 	{
         private ItemReferenceLink m_propertyItemReferenceLink;
+        private string m_propertyViews;
 
 		protected override void Initialize()
 		{
@@ -28,9 +29,10 @@ namespace MobileCrm.Controllers.Field
                 ItemReferenceLink link = lookup.Handler as ItemReferenceLink;
                 // A lookup whose views already carry a filter is left alone, so the asset filter
                 // is never appended on top of an existing one.
-                if (link != null && !link.Views.Contains("<filter"))
+                if (link != null && (link.Views == null || !link.Views.Contains("<filter")))
                 {
                     m_propertyItemReferenceLink = link;
+                    m_propertyViews = link.Views;
                 }
             }
         }
@@ -50,7 +52,7 @@ namespace MobileCrm.Controllers.Field
                 // keeps the lookup as configured.
                 if (assetId != null && assetId.EntityName == "fs_asset")
                 {
-                    string views = m_propertyItemReferenceLink.Views;
+                    string views = m_propertyViews;
                     if (string.IsNullOrEmpty(views))
                     {
                         // Without configured views, a minimal extra block is used so the trim and
@@ -152,8 +154,9 @@ namespace MobileCrm.Controllers.Field
                 primaryName = propEntity.PrimaryName;
                 unit = propEntity.TryGetValue<string>("unit");
                 var propType = propEntity.TryGetValue<int?>("propertytype");
-                // Casting .Value throws if the property has no type set. Types outside the four
-                // cases leave visibleName empty, which hides every value field.
+                // A property with no type set, or a type outside the four cases, leaves
+                // visibleName empty, which hides every value field.
+                if (propType.HasValue)
                 switch ((PropertyType)propType.Value)
                 {
                     case PropertyType.String: visibleName = "rawstringvalue"; break;
