@@ -249,6 +249,9 @@ namespace MobileCrm.Controllers.Field
         /// </summary>
         public void InternalRecalculate()
 		{
+            if (!IsAmountSystemCalculated)
+                return;
+
             decimal estimatedAmount = 0;
             decimal totalTax = 0;
             decimal estimatedTax = 0;
