@@ -127,6 +127,7 @@ namespace MobileCrm.Controllers.Field
       if (childrenCollection2 != null)
       {
         DynamicEntityCollection childrenCollection3 = this.Entity.GetChildrenCollection("fs_workordertask.workorderid");
+        if (childrenCollection3 != null)
         foreach (DynamicEntity dynamicEntity in childrenCollection2)
         {
           // Tasks are copied from the template with their estimated duration and order, and each
@@ -141,30 +142,28 @@ namespace MobileCrm.Controllers.Field
         }
       }
       DynamicEntityCollection templateProducts = entity.GetChildrenCollection("fs_incidenttemplateproduct.incidenttemplateid");
-      // With no price level or no template products this returns here, which also skips the skills
-      // step below.
-      if (this.Entity.PriceLevelId == null || templateProducts == null)
+      // With no price level or no template products the products step is skipped.
+      if (this.Entity.PriceLevelId != null && templateProducts != null)
       {
-        return;
-      }
-      List<IReference> list = (from p in templateProducts.Select(p => p.TryGetValue<IReference>("productid")) where p != null select p).ToList<IReference>();
-      // Prices are loaded only when at least one template product has a productid. The product
-      // callback runs later, after the skills below have been added.
-      if (list.Count > 0)
-      {
-        ProductPriceLevel.Load(this.Entity.IsOnline, this.Entity.PriceLevelId, list, () => this.Form.ShowLocalizedWait("Msg.Loading"), delegate(List<ProductPriceLevel> results, Exception exception)
+        List<IReference> list = (from p in templateProducts.Select(p => p.TryGetValue<IReference>("productid")) where p != null select p).ToList<IReference>();
+        // Prices are loaded only when at least one template product has a productid. The product
+        // callback runs later, after the skills below have been added.
+        if (list.Count > 0)
         {
-          if (exception == null)
+          ProductPriceLevel.Load(this.Entity.IsOnline, this.Entity.PriceLevelId, list, () => this.Form.ShowLocalizedWait("Msg.Loading"), delegate(List<ProductPriceLevel> results, Exception exception)
           {
-            this.Entity.AddProductsFromTemplate(workOrderIncident, templateProducts, results);
-            return;
-          }
-          this.Form.SayError(exception);
-        });
-      }
-      else
-      {
-        this.Entity.AddProductsFromTemplate(workOrderIncident, templateProducts, null);
+            if (exception == null)
+            {
+              this.Entity.AddProductsFromTemplate(workOrderIncident, templateProducts, results);
+              return;
+            }
+            this.Form.SayError(exception);
+          });
+        }
+        else
+        {
+          this.Entity.AddProductsFromTemplate(workOrderIncident, templateProducts, null);
+        }
       }
       DynamicEntityCollection childrenCollection4 = entity.GetChildrenCollection("fs_incidenttemplateskill.incidenttemplateid");
       if (childrenCollection4 != null)
