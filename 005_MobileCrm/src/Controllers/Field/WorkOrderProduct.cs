@@ -39,8 +39,8 @@ namespace MobileCrm.Controllers.Field
             var entity = this;
             var estimatedPricePerUnit = entity.TryGetValue<decimal?>("estimatedpriceperunit").GetValueOrDefault() - entity.TryGetValue<decimal?>("estimatedvolumediscountamount").GetValueOrDefault();
             var estimatedManualDiscount = entity.TryGetValue<decimal?>("estimatedmanualdiscountamount").GetValueOrDefault();
-            // Throws when estimatedquantity is null.
-            decimal estimatedQuantity =  entity.EstimatedQuantity.Value; // estimatedquantity is required
+            // A missing estimatedquantity counts as 0.
+            decimal estimatedQuantity =  entity.EstimatedQuantity.GetValueOrDefault(); // estimatedquantity is required
             decimal amount;
             // Example with price 10, volume discount 1, manual discount 2 and quantity 3: by price
             // per unit (10 − 1 − 2) × 3 = 21; otherwise (10 − 1) × 3 − 2 = 25.
