@@ -50,7 +50,7 @@ namespace MobileCrm.Controllers.Field
             // The estimated price is editable only while the override is on and the record itself
             // is editable.
             bool flag = Entity.IsEditable && true.Equals(item.Value);
-            DetailViews[0]["estimatedpriceperunit"].IsEnabled = flag;
+            TryEnableItem("estimatedpriceperunit", flag);
           }
           break;
         case "estimatedvolumediscountamount":
