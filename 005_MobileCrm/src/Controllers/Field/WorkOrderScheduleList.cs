@@ -104,7 +104,7 @@ namespace MobileCrm.Controllers.Field
             var resource = (DynamicEntity)resourceRef;
             var workorderresource = resource.TryGetValue<IReference>("targetid");
             var scheduleEntry = InternalListSource.CreateNew();
-            scheduleEntry.TrySetValue(scheduleEntry.Meta.PrimaryFieldName, workorderresource.PrimaryName + " - " + Entity?.ToString());
+            scheduleEntry.TrySetValue(scheduleEntry.Meta.PrimaryFieldName, (workorderresource ?? resourceRef).PrimaryName + " - " + Entity?.ToString());
             scheduleEntry.TrySetValue("resourceid", resource);
             scheduleEntry.TrySetValue("targetid", workorderresource);
             scheduleEntry.TrySetValue("workorderid", Entity);
