@@ -94,8 +94,8 @@ namespace MobileCrm.Controllers.Field
 
             if (formatted)
             {
-                // Duration is minutes, e.g. 1500 gives "1d 1h 0m" and 90 gives "2h 30m", since the
-                // :0 format rounds rather than truncates.
+                // Duration is minutes, e.g. 1500 gives "1d 1h 0m" and 90 gives "1h 30m"; days and
+                // hours are truncated.
                 if (Repository.Properties.IndexOf("fs_duration") == index)
                 {
                     var d = Duration;
@@ -104,8 +104,8 @@ namespace MobileCrm.Controllers.Field
                     if (d < 60)
                         return $"{d:0}min";
                     if (d < 60 * 24)
-                        return $"{d / 60:0}h {d % 60:0}m";
-                    return $"{d / (60 * 24):0}d {(d % (60 * 24)) / 60:0}h {d % 60:0}m";
+                        return $"{Math.Floor(d / 60):0}h {d % 60:0}m";
+                    return $"{Math.Floor(d / (60 * 24)):0}d {Math.Floor((d % (60 * 24)) / 60):0}h {d % 60:0}m";
                 }
             }
             return base.GetPropertyValue(index, formatted);
