@@ -218,6 +218,7 @@ namespace MobileCrm.Controllers
         {
           entityFilter.Values.Clear();
           entityFilter.SelectedItems.Clear();
+          m_maps.Clear();
         }
         else
         {
@@ -235,6 +236,8 @@ namespace MobileCrm.Controllers
           string view = null;
 
           string name = item;
+          if (string.IsNullOrEmpty(name))
+            continue;
           // A semicolon splits "name;view", for example "account;Active" gives entity "account"
           // and view "Active". A semicolon at position 0 or 1 is not treated as a separator.
           int i = name.IndexOf(';');
