@@ -31,6 +31,12 @@ namespace MobileCrm.Controllers
         private Action<bool> _closeCallback = response => { };
         IJavascriptBridge m_bridge;
 
+        protected override void Initialize()
+        {
+            base.Initialize();
+            InitializeViews();
+        }
+
         protected override void Load(Dictionary<string, object> options)
         {
             base.Load(options);
@@ -241,9 +247,10 @@ namespace MobileCrm.Controllers
                 if (!string.IsNullOrEmpty(mime))
                     Entity.mimetype = mime;
 
-                // Reloading through base.Load reruns InitializeForm, which now finds the stored
-                // file.
+                // After reloading through base.Load, InitializeForm is rerun and now finds the
+                // stored file.
                 base.Load(null);
+                InitializeForm();
             }
             // Disposed on the error path too.
             contentDownloader.Dispose();
