@@ -168,7 +168,7 @@ namespace MobileCrm.Controllers
 								// "<guid>;appointment;2024-01-01T10:00:00.0000000Z;<itemId>".
 								// SyncChangedEventsFromCalendar splits this back into four parts.
 								string idString = entity.Id.ToString() + ";" + reminder.Id + ";" + modifiedOn.ToUniversalTime().ToString("O") + ";";
-								guidToCalendarItem.Add(idString, calendarEvent);
+								guidToCalendarItem[idString] = calendarEvent;
 							}
 						}
 					}
@@ -358,7 +358,7 @@ namespace MobileCrm.Controllers
 						existingReminders.Add(guid);
 
 						DateTime? start = entity.TryGetValue<DateTime?>(reminder.StartDateField);
-						DateTime? end = (DateTime?)entity[reminder.EndDateField];
+						DateTime? end = entity.TryGetValue<DateTime?>(reminder.EndDateField);
 
 						string description = string.Empty;
 						if (!string.IsNullOrEmpty(reminder.DescriptionField))
