@@ -252,8 +252,15 @@ namespace MobileCrm.Controllers.Sales
 			 async (_, onSuccess, onFailure) =>
 			 {
 				 // The page polls this callback; each call queries the gateway again.
-				 PaymentStatusDetails status = await statusCheckFactory();
-				 onSuccess(status.ToJson());
+				 try
+				 {
+					 PaymentStatusDetails status = await statusCheckFactory();
+					 onSuccess(status.ToJson());
+				 }
+				 catch (Exception ex)
+				 {
+					 onFailure(ex.Message);
+				 }
 			 }
 		 );
 			// An empty session means no payment was made, so the form closes without reloading.
