@@ -120,7 +120,7 @@ namespace MobileCrm.Controllers.Service
 			var template = this.RowTemplates[0];
 			// Each level indents by 10, so level 4 starts at 40 and, with a row height of 30, its
 			// icon spans 40 to 60.
-			for (int level = 0; level < MaxLevel; level++)
+			for (int level = 0; level <= MaxLevel; level++)
 			{
 				int levelWidth = level * 10;
 				var levelTemplate = template.Clone();
