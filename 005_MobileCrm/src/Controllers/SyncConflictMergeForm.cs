@@ -368,6 +368,10 @@ namespace MobileCrm.Controllers
                     {
                         UpdateChangeLog(m_db, m_localEntity, changedPropertiesForChangeLog.ToList());
                     }
+                    else
+                    {
+                        m_db.ExecuteSingleNonQuery("DELETE FROM rs_changelog WHERE id=?", m_localEntity.Id);
+                    }
                     transaction.Commit();
                 }
                 status = Localization.Get("Merge.StatusOK") + " " + m_localEntity.PrimaryName;
