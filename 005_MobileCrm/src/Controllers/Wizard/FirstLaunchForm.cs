@@ -73,9 +73,8 @@ namespace MobileCrm.Controllers.Wizard
                 id, id, false,
                 Localization.Get("FirstLaunchForm", id),
                 style, false);
-            // Both sign-in links are disabled, so only the demo link can be used unless something
-            // enables them later.
-            item.IsEnabled = false;
+            // Every link is enabled, so each entry choice can be used.
+            item.IsEnabled = true;
             item.Handler = new SimpleLinkItemHandler()
             {
                 ClickCallback = (o, t) => CloseWithResult(dialogResult)
