@@ -250,9 +250,9 @@ namespace MobileCrm.Controllers.Wizard
                     {
                         while (reader.ReadLine() is { } line)
                         {
-                            // Splitting on every '=' keeps only the text between the first and
-                            // second '=', so a value that itself contains '=' is cut short.
-                            var parts = line.Split('=');
+                            // Splitting only on the first '=' keeps the whole value, even when
+                            // the value itself contains '='.
+                            var parts = line.Split(new[] { '=' }, 2);
 
                             if (parts.Length >= 2)
                             {
