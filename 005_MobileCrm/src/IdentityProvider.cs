@@ -356,11 +356,15 @@ namespace MobileCrm
 
         private string GetAccessToken(string key, Action<TokenCacheItem> refresh)
         {
-            // First check is made without the lock so a valid token returns without waiting; the
-            // check is repeated under the lock because another thread may have refreshed it.
-            if (m_tokenCache.TryGetValue(key, out var r) && !r.NeedsRefresh)
+            // First check returns a valid token without refreshing; the check is repeated under
+            // the lock because another thread may have refreshed it.
+            TokenCacheItem r;
+            lock (m_tokenCacheLock)
             {
-                return r.AccessToken;
+                if (m_tokenCache.TryGetValue(key, out r) && !r.NeedsRefresh)
+                {
+                    return r.AccessToken;
+                }
             }
             lock (m_tokenCacheLock)
             {
