@@ -225,7 +225,7 @@ namespace MobileCrm.Logging
                     new JsonAttribute("logger", "${logger}"),
                     new JsonAttribute("message", "${message}"),
                     new JsonAttribute("exception", "${exception:format=ToString}"),
-                    new JsonAttribute("properties", new JsonLayout { IncludeEventProperties = false, MaxRecursionLimit = 2 }, false)
+                    new JsonAttribute("properties", new JsonLayout { IncludeEventProperties = true, MaxRecursionLimit = 2 }, false)
                     },
                     IndentJson = false,
                     SuppressSpaces = true
