@@ -257,7 +257,7 @@ namespace MobileCrm.Metrics
                 metricsData.ResourceMetrics.Add(resourceMetrics);
                 
                 // Write to file
-                var fileName = $"metrics.{DateTime.UtcNow.ToEpochTime()}.pb";
+                var fileName = $"metrics.{DateTime.UtcNow.ToEpochTime()}.{Guid.NewGuid():N}.pb";
                 var filePath = Path.Combine(_outputDirectory, fileName);
                 
                 using (var fileStream = File.Create(filePath))
