@@ -200,7 +200,7 @@ namespace MobileCrm
 							break;
 					}
 				} else {
-					if ((this.Intent.Flags & ActivityFlags.LaunchedFromHistory) != ActivityFlags.LaunchedFromHistory) {
+					if ((intent.Flags & ActivityFlags.LaunchedFromHistory) != ActivityFlags.LaunchedFromHistory) {
 						if(intent.Data != null)
 							HandleUri(intent.Data, intent.Type);
 						else if (intent.Action == Android.Content.Intent.ActionSend)// use share file from another app
