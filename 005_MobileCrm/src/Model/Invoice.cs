@@ -130,8 +130,7 @@ namespace MobileCrm.Model
 				// Set after conversion so the work order link cannot be overwritten by the
 				// converted line values.
 				invoiceDetail.TrySetValue("msdyn_workorderid", woRef);
-				// Collects whether every line converted; the method still returns true whatever
-				// this holds.
+				// Collects whether every line converted; the method returns this result.
 				retVal &= success;
 				invoiceDetails.Add(invoiceDetail);
 			}
@@ -139,7 +138,7 @@ namespace MobileCrm.Model
 			// Must follow re-enabling events; without it listeners never learn about the lines
 			// added silently.
 			invoiceDetails.OnListReset();
-			return true;
+			return retVal;
 		}
 
 		[EditorBrowsable(EditorBrowsableState.Never)] public Invoice() : base("invoice") { }
