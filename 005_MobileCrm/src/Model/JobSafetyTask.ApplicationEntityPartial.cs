@@ -52,10 +52,9 @@ namespace MobileCrm.Model
 
             foreach (var task in GetJobSafetyTaskListTemplate())
             {
-                // The stored task code is trimmed on creation while the template code is compared
-                // untrimmed here. A template code with trailing spaces will therefore not match
-                // its own task and is created again on every call.
-                if (!existingTask.Any(et => et.gptasklinenumber == task.gptasklinenumber && et.tasklistid == task.tasklistid && et.gptaskcode == task.gptaskcode))
+                // The stored task code is trimmed on creation, so the template code is trimmed
+                // the same way before it is compared here.
+                if (!existingTask.Any(et => et.gptasklinenumber == task.gptasklinenumber && et.tasklistid == task.tasklistid && et.gptaskcode == task.gptaskcode.TrimEnd()))
                 {
                     CreateNewTask(task, appointEntity, appointmentReference);
                 }
