@@ -187,6 +187,10 @@ namespace MobileCrm.Model
 					details.RemoveAt(i);
 				}
 			}
+			// Events are turned back on and one reset is raised, so the totals are recalculated
+			// once for the removed and repriced lines.
+			details.RaiseListChangedEvents = true;
+			details.OnListReset();
 		}
 
 		/// <summary>
