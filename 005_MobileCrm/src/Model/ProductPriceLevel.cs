@@ -234,10 +234,13 @@ namespace MobileCrm.Model {
             // The query joins up to ten levels of the unit chain. If the tenth level still names a
             // base unit, the method recurses from there, so deeper chains still resolve.
             const int maxLevel = 10;
+            LinkEntity link = null;
             for (int i = 0; i < maxLevel; i++) {
-                // Every link aliases the same uom entity on its primary key. Each "uN.quantity" is
+                // Each link joins the base unit of the previous level. Each "uN.quantity" is
                 // read as a factor in the product below.
-                LinkEntity link = fetch.Entity.AddLink("uom", uom.PrimaryKeyName, uom.PrimaryKeyName, "outer");
+                link = link == null
+                    ? fetch.Entity.AddLink("uom", uom.PrimaryKeyName, "baseuom", "outer")
+                    : link.AddLink("uom", uom.PrimaryKeyName, "baseuom", "outer");
                 link.AddAttribute("quantity");
                 if (i == maxLevel - 1) {
                     link.AddAttribute("baseuom");
