@@ -25,7 +25,7 @@ namespace MobileCrm.Model
             {
                 int version = ViewParser.TryParseVersion(reader.ReadLine());
                 if (version != 1 && version != 2 && version != 3)
-                    new InvalidOperationException("Invalid Reminders file format " + version);
+                    throw new InvalidOperationException("Invalid Reminders file format " + version);
                 String sLine;
                 while ((sLine = reader.ReadLine()) != null)
                 {
@@ -95,7 +95,7 @@ description
             {
                 int version = ViewParser.TryParseVersion(reader.ReadLine());
                 if (version != 1 && version != 2 && version != 3)
-                    new InvalidOperationException("Invalid Reminders file format " + version);
+                    throw new InvalidOperationException("Invalid Reminders file format " + version);
                 String sLine;
                 while ((sLine = reader.ReadLine()) != null)
                 {
