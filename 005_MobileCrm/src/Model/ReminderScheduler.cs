@@ -174,8 +174,14 @@ namespace MobileCrm.Model
                                 items.Add(newCal.CalendarId);
                             }
 
-                            DateTime start = (DateTime)dynEnt[r.StartDateField];
+                            DateTime? startValue = (DateTime?)dynEnt[r.StartDateField];
                             DateTime? end = (DateTime?)dynEnt[r.EndDateField];
+                            // An end-only record is placed at its end date, as in the reminder path.
+                            if (startValue == null && end == null)
+                                continue;
+                            DateTime start = startValue ?? end.Value;
+                            if (startValue == null)
+                                end = null;
                             string guid = "mobilecrm://open?" + dynEnt.EntityName + ';' + dynEnt.Id;
                             // mobilecrm://open?lead;635c3160-9510-4f61-9a51-4e5e6adf1f20
 
