@@ -140,10 +140,9 @@ namespace MobileCrm.Model
 						var hierRespFetch = DynamicRepository.ExecuteFetch<taskresponse>(taskRespFetch, true).ToList();
 						if (hierRespFetch.Count >= 1)
 						{
-							// A skip response only counts when it is answered with 1. This reads
-							// integerresponse.Value directly, so a matching row with no integer
-							// answer throws here.
-							if (hierRespFetch.Any(tr => tr.canskip && tr.integerresponse.Value == 1))
+							// A skip response only counts when it is answered with 1. A matching
+							// row with no integer answer does not count.
+							if (hierRespFetch.Any(tr => tr.canskip && tr.integerresponse == 1))
 							{
 								checkHierarchy = true;
 								// The skipped task itself is not checked for missing responses.
