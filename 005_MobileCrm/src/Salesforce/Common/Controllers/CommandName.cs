@@ -11,8 +11,8 @@ namespace MobileCrm.Salesforce.Common.Controllers
         public const string CreateNewVersion = "CreateNewVersion";
         public const string CreateWorkOrder = "CreateWorkOrder";
         public const string CreateCase = "ConvertCase";
-        public const string ViewAttachmentDetails = "ViewAttachmentContent";
-        public const string ViewAttachmentContent = "ViewAttachmentDetails";
+        public const string ViewAttachmentDetails = "ViewAttachmentDetails";
+        public const string ViewAttachmentContent = "ViewAttachmentContent";
         public const string ViewKnowledgeArticleDetails = "ViewKnowledgeArticleDetails";
         public const string ViewKnowledgeArticleContent = "ViewKnowledgeArticleContent";
         public const string CreateOpportunity = "CreateOpportunity";
