@@ -22,7 +22,7 @@ namespace MobileCrm.Salesforce.Common.Controllers
 		{
 			base.Save(() =>
 			{
-				return;
+				if (continueWith != null) continueWith();
 			});
 		}
 	}
