@@ -65,8 +65,8 @@ namespace MobileCrm.Salesforce.Common.Controllers
                         Entity.FileName = fileName;
                     }
                     Entity.FileSizeBytes = m_documentView.DocumentInfo.FileSize;
-                    var documentName = Entity.FileName;
-                    var extIndex = Entity.FileName.LastIndexOf(".", System.StringComparison.OrdinalIgnoreCase);
+                    var documentName = Entity.FileName ?? string.Empty;
+                    var extIndex = documentName.LastIndexOf(".", System.StringComparison.OrdinalIgnoreCase);
                     // A name ending in a dot or with no dot gets an empty extension; for example
                     // "report.pdf" yields "pdf".
                     var extension = extIndex < 0 || extIndex == documentName.Length - 1 ? string.Empty : documentName.Substring(extIndex + 1);
