@@ -498,7 +498,7 @@ namespace MobileCrm.Salesforce.Common.Model
                     targetEntity.TryGetValue(target, out targetValue);
                     // In merge mode any non-null target that is not an empty string counts as
                     // filled and is kept, even a non-string value.
-                    if(targetValue != null && !string.IsNullOrEmpty(targetValue as string))
+                    if(targetValue != null && !string.Empty.Equals(targetValue))
                         continue;
                 }
                 // Uses the indexer, not TrySetValue, so a target name the entity lacks is not
