@@ -64,7 +64,7 @@ namespace MobileCrm.Salesforce.Marketing.Controllers
                         new Attribute { Name = "sortorder" },
                     },
                     Filter = new Filter("campaignid", campaignId.Id, "eq"),
-                    Orders = new List<Order> { new Order { Attribute = "sortorder", IsDescending = true } },
+                    Orders = new List<Order> { new Order { Attribute = "sortorder", IsDescending = false } },
                 }
             };
             // If the load fails, continueWith is never called, so the caller keeps whatever
