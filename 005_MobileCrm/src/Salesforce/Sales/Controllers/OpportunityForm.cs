@@ -60,7 +60,7 @@ namespace MobileCrm.Salesforce.Sales.Controllers
 						// discount updates as their own edits.
 						if (IsDirty) {
 							EntityManager.SaveEntityAsync(Entity, saveResult => {
-								IsDirty = false;
+								if (saveResult.CheckSuccess()) IsDirty = false;
 							});
 						}
 					}
