@@ -139,7 +139,7 @@ namespace MobileCrm.Util
 
 			if (!m_controller.IsAttachmentEditable)
 			{
-				m_documentView.IsReadOnly = false;
+				m_documentView.IsReadOnly = true;
 				m_controller.UpdateDocumentCommand();
 			}
 		}
