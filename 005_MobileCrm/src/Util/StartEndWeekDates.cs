@@ -24,7 +24,7 @@ namespace MobileCrm.Util
                 }
                 else if (CurrentDefaultWeekDay != SetupOptionLookup.GetSetupOptionValue("DefaultWeekday", CurrentDefaultWeekDay))
                 {
-                    CurrentDefaultWeekDay = SetupOptionLookup.GetSetupOptionValue("DefaultWeekday", CurrentDefaultWeekDay);
+                    _instance.SetWeekStartEndDays();
                 }
                 return _instance;
             }
