@@ -179,6 +179,9 @@ namespace Com.Drasavan.Android.Multitouch.Gesturedetectors {
 		protected unsafe BaseGestureDetector (global::Android.Content.Context p0)
 			: base (IntPtr.Zero, JniHandleOwnership.DoNotTransfer)
 		{
+			if (Handle != IntPtr.Zero)
+				return;
+
 			// A managed subclass needs its own Java peer type, so the instance is created from the
 			// runtime type and the per-class constructor id is not used. Only an exact
 			// BaseGestureDetector takes the path below with the cached id.
