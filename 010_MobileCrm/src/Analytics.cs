@@ -789,7 +789,7 @@ namespace MobileCrm.Data
 			StringBuilder sb = new StringBuilder(1024);
 			// The leading line is a Base64 SHA-1 of everything after it.
 			sb.Append(m_bNewSession ? "v2" : "v2x").Append('\n');
-			sb.Append(m_sessionStart.ToString("yyyy-MM-ddTHH:mm:ss.fff")).Append('\n');
+			sb.Append(m_sessionStart.ToString("yyyy-MM-ddTHH:mm:ss.fff", CultureInfo.InvariantCulture)).Append('\n');
 			sb.Append(m_bNewSession ? m_header : m_sessionId).Append('\n');
 			m_bNewSession = false;
 
