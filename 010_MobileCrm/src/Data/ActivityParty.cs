@@ -82,7 +82,7 @@ namespace MobileCrm.Data
         {
             // Direct parties hash by address to agree with Equals; AddressUsed must not be null
             // for them.
-            if (this.IsDirectParty) return this.AddressUsed.GetHashCode();
+            if (this.IsDirectParty) return StringComparer.OrdinalIgnoreCase.GetHashCode(this.AddressUsed);
             return base.GetHashCode();
         }
         public override bool Equals(object obj)
@@ -319,9 +319,9 @@ namespace MobileCrm.Data
                 return stringList.Split(new string[] { ";" }, StringSplitOptions.RemoveEmptyEntries).Select(x => 
                 {
                     x = x.Trim();
-                    // A non-empty new id means these are not direct parties, and the participation
+                    // A null id makes these direct parties, and the participation
                     // type is fixed to "0".
-                    return ActivityParty.Create(Guid.NewGuid(), null, "0", x, x); 
+                    return ActivityParty.Create(null, null, "0", x, x); 
                 }).ToList();
             else 
                 return null;
