@@ -591,7 +591,7 @@ namespace MobileCrm.Data
         }
 
         /// <summary>
-        /// Takes either an exception or a finished save request; reports any error through sayError
+        /// Takes either an exception or a finished save or load request; reports any error through sayError
         /// and returns true only when there was none.
         /// </summary>
         static bool CheckSuccessWithMessage(object result, Action<Exception> sayError)
@@ -603,6 +603,12 @@ namespace MobileCrm.Data
                 if (sr != null && sr.Exception != null)
                 {
                     ex = sr.Exception;
+                }
+
+                var lreq = result as LoadRequest;
+                if (lreq != null && lreq.Exception != null)
+                {
+                    ex = lreq.Exception;
                 }
             }
 
