@@ -627,7 +627,7 @@ namespace MobileCrm.Data
 					default:
 						// Non-empty nested content of unknown types is skipped and only scalars
 						// are kept. Because value stays null, a nullable property still gets null.
-						if(!reader.IsEmptyElement)
+						if(!reader.HasValue && !reader.IsEmptyElement)
 						{
 							reader.Skip();
 						}
