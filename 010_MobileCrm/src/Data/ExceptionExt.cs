@@ -86,7 +86,7 @@ namespace MobileCrm.Data
 					else
 					{
 						var soap = ex as SoapException;
-						if (soap != null)
+						if (soap != null && soap.Detail != null)
 							result += Environment.NewLine + soap.Detail.InnerText + Environment.NewLine;
 					}
 				}
