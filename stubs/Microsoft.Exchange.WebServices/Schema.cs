@@ -90,6 +90,16 @@ namespace Microsoft.Exchange.WebServices.Data
 		public static readonly PropertyDefinition BusinessAddressState = new PropertyDefinition("contacts:PhysicalAddress:State");
 		public static readonly PropertyDefinition BusinessAddressPostalCode = new PropertyDefinition("contacts:PhysicalAddress:PostalCode");
 		public static readonly PropertyDefinition BusinessAddressCountryOrRegion = new PropertyDefinition("contacts:PhysicalAddress:CountryOrRegion");
+		public static readonly PropertyDefinition HomeAddressStreet = new PropertyDefinition("contacts:PhysicalAddress:Street");
+		public static readonly PropertyDefinition HomeAddressCity = new PropertyDefinition("contacts:PhysicalAddress:City");
+		public static readonly PropertyDefinition HomeAddressState = new PropertyDefinition("contacts:PhysicalAddress:State");
+		public static readonly PropertyDefinition HomeAddressPostalCode = new PropertyDefinition("contacts:PhysicalAddress:PostalCode");
+		public static readonly PropertyDefinition HomeAddressCountryOrRegion = new PropertyDefinition("contacts:PhysicalAddress:CountryOrRegion");
+		public static readonly PropertyDefinition OtherAddressStreet = new PropertyDefinition("contacts:PhysicalAddress:Street");
+		public static readonly PropertyDefinition OtherAddressCity = new PropertyDefinition("contacts:PhysicalAddress:City");
+		public static readonly PropertyDefinition OtherAddressState = new PropertyDefinition("contacts:PhysicalAddress:State");
+		public static readonly PropertyDefinition OtherAddressPostalCode = new PropertyDefinition("contacts:PhysicalAddress:PostalCode");
+		public static readonly PropertyDefinition OtherAddressCountryOrRegion = new PropertyDefinition("contacts:PhysicalAddress:CountryOrRegion");
 	}
 
 	public abstract class SearchFilter
