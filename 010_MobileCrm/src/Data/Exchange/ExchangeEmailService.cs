@@ -1222,7 +1222,7 @@ namespace MobileCrm.Data.Exchange
 				string mailString = objList as string;
 				if (mailString != null)
 				{
-					list = mailString.Split(new[] { ";" }, StringSplitOptions.RemoveEmptyEntries).Select((x) =>
+					list = mailString.Split(new[] { ";" }, StringSplitOptions.RemoveEmptyEntries).Where((x) => !string.IsNullOrWhiteSpace(x)).Select((x) =>
 					{
 						x = x.Trim();
 						return ActivityParty.Create(Guid.NewGuid(), null, "0", x, x);
