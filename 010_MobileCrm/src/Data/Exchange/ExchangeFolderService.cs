@@ -53,6 +53,7 @@ namespace MobileCrm.Data.Exchange
         };
   
         static Dictionary<string, WellKnownFolderName?> FolderIdToWellKnownNameMap;
+        static string FolderIdToWellKnownNameMapSourceId;
 
         static ExchangeFolderService()
         {
@@ -483,9 +484,9 @@ namespace MobileCrm.Data.Exchange
             {
                 // Before Exchange 2013 the server cannot report a folder's well-known name, so
                 // each well-known folder is bound once and its id remembered. The map is static
-                // and built from the first account's service, so later accounts in the same
-                // process reuse the ids of the first.
-                if (FolderIdToWellKnownNameMap == null)
+                // and is rebuilt from the current account's service whenever a different account
+                // is synced.
+                if (FolderIdToWellKnownNameMap == null || FolderIdToWellKnownNameMapSourceId != context.SourceId)
                 {
                     var dict = new Dictionary<string, WellKnownFolderName?>();
                     var service = context.Service;
@@ -506,6 +507,7 @@ namespace MobileCrm.Data.Exchange
                     }
 
                     FolderIdToWellKnownNameMap = dict;
+                    FolderIdToWellKnownNameMapSourceId = context.SourceId;
                 }
 
                 // Ids not in the map leave well null, so the folder gets no defaults.
