@@ -92,6 +92,8 @@ namespace MobileCrm.Data.Exchange
             if (_mailFolders == null)
             {
                 _mailFolders = new List<Folder>();
+                try
+                {
                 var allFolders = new List<MailFolder>();
                 var response = await client.Me.MailFolders.GetAsync(cfg =>
                 {
@@ -160,6 +162,12 @@ namespace MobileCrm.Data.Exchange
                                 folder.SyncType = SyncType.All;
                         }
                     }
+                }
+                }
+                catch
+                {
+                    _mailFolders = null;
+                    throw;
                 }
             }
             return (IList<Folder>)_mailFolders;
@@ -351,8 +359,9 @@ namespace MobileCrm.Data.Exchange
                                         if (folder.SyncType == SyncType.All || folder.SyncType == SyncType.Children)
                                         {
                                             newFolders.AddRange(
-                                                await GraphFolderService.RecurseNewEmailSubfolders(
-                                                    context.Client, folder.Id, dbFolders)
+                                                (await GraphFolderService.RecurseNewEmailSubfolders(
+                                                    context.Client, folder.Id, dbFolders))
+                                                    .Where(f => !newFolders.Any(n => n.Id == f.Id)).ToList()
                                             );
                                         }
 
@@ -380,8 +389,9 @@ namespace MobileCrm.Data.Exchange
                                         if (folder.SyncType == SyncType.All || folder.SyncType == SyncType.Children)
                                         {
                                             newFolders.AddRange(
-                                                await GraphFolderService.RecurseNewContactSubfolders(context.Client,
-                                                    folder.Id, dbFolders));
+                                                (await GraphFolderService.RecurseNewContactSubfolders(context.Client,
+                                                    folder.Id, dbFolders))
+                                                    .Where(f => !newFolders.Any(n => n.Id == f.Id)).ToList());
                                         }
                                     }
 
