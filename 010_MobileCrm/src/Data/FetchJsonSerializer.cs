@@ -37,14 +37,24 @@ namespace MobileCrm.Data
         
         /// <summary>
         /// Produces a script expression that evaluates to a MobileCRM.FetchXml.Fetch; Count and
-        /// Page go in without quotes, so they have to be numeric text or null.
+        /// Page go in without quotes when they are numeric text, otherwise as quoted text.
         /// </summary>
         public static void ToJson(this FetchXml.Fetch fetch, StringBuilder sb)
         {
             sb.Append("(function(){var f=new MobileCRM.FetchXml.Fetch(");
             Serialize(fetch.Entity, sb);
-            sb.AppendFormat(",{0},{1});", fetch.Count ?? "null", fetch.Page ?? "null");
+            sb.AppendFormat(",{0},{1});", StringifyNumber(fetch.Count), StringifyNumber(fetch.Page));
             sb.AppendFormat("f.aggregate={0};return f;}})()", Stringify(fetch.IsAggregate));
+        }
+
+        private static string StringifyNumber(string text)
+        {
+            if (text == null)
+                return "null";
+            double d;
+            if (double.TryParse(text, NumberStyles.AllowLeadingSign | NumberStyles.AllowDecimalPoint | NumberStyles.AllowExponent, CultureInfo.InvariantCulture, out d))
+                return text;
+            return JsonFactory.StringifyText(text, '"', true, true);
         }
 
         /// <summary>
