@@ -185,7 +185,7 @@ namespace MobileCrm.Data.FetchXml
 				propType == CrmType.Picklist)
 			{
 				object code = entityValue;
-				bool res = EvalNumber(c.Value, code) || (c.Values!= null && c.Values.Any(val => EvalNumber(val, code)));
+				bool res = (c.Value != null && EvalNumber(c.Value, code)) || (c.Values!= null && c.Values.Any(val => EvalNumber(val, code)));
 
 				if(op=="ne" || op=="not-in")
 					res=!res;
