@@ -476,7 +476,7 @@ namespace MobileCrm.Data.FetchXml
 		{
 			if (Conditions != null)
 				foreach (Condition c in Conditions)
-					if (c.EntityName == src.EntityName && c.Attribute == src.Attribute && c.Operator == src.Operator && c.Value == src.Value && (c.Values == null || (src.Values != null && c.Values.SequenceEqual(src.Values))))
+					if (c.EntityName == src.EntityName && c.Attribute == src.Attribute && c.Operator == src.Operator && Object.Equals(c.Value, src.Value) && (c.Values == null || (src.Values != null && c.Values.SequenceEqual(src.Values))))
 						return true;
 			return false;
 		}
@@ -574,7 +574,7 @@ namespace MobileCrm.Data.FetchXml
 			// A list given to in/not-in is routed to In, which turns a one-item list into eq/ne.
 			if (op == "in" || op == "not-in")
 				if (value is IEnumerable)
-					return In(attribute, ((IEnumerable)value).Cast<object>().ToArray(), op == "not-in");
+					return In(attribute, value is string ? new object[] { value } : ((IEnumerable)value).Cast<object>().ToArray(), op == "not-in");
 
 			Condition cond = new Condition();
 			cond.Attribute = attribute;
