@@ -1222,7 +1222,7 @@ namespace MobileCrm.Data.FetchXml
 					{
 						// Ordering by statecode sorts by the localized state label, looked up
 						// through statuscode.
-						order.Append("CASE [").Append(entityName).Append("].statuscode");
+						order.Append("CASE [").Append(alias).Append("].statuscode");
 						var smap = Metadata.GetStateMap(entityName);
 						string state_pref = entityName + ".statecode.";
 						foreach (var kv in smap)
