@@ -172,11 +172,11 @@ namespace MobileCrm.Data.Google
                                     if (f0.IsFolder)
                                     {
                                         if (("true").Equals(parent["isRoot"]))
-                                            m_foldersParents.Add(f0.UniqueId, "*");
+                                            m_foldersParents[f0.UniqueId] = "*";
                                         else
-                                            m_foldersParents.Add(f0.UniqueId, (string)parent["id"]);
+                                            m_foldersParents[f0.UniqueId] = (string)parent["id"];
 
-                                        m_foldersTitles.Add(f0.UniqueId, (string)title);
+                                        m_foldersTitles[f0.UniqueId] = (string)title;
                                     }
                                     else
                                     {
@@ -283,11 +283,15 @@ namespace MobileCrm.Data.Google
                 bool isOk = true;
                 while (parents[curId] != "*")
                 {
-                    // A parent missing from titles is either unknown so far or already resolved on
-                    // an earlier call; in both cases this folder waits.
+                    // A parent missing from titles is either already resolved on an earlier call,
+                    // whose path then becomes the prefix, or unknown so far, and this folder waits.
                     if (!titles.ContainsKey(parents[curId]))
                     {
-                        isOk = false;
+                        string knownPath;
+                        if (m_parentPaths.TryGetValue(parents[curId], out knownPath))
+                            path = knownPath + "/" + path;
+                        else
+                            isOk = false;
                         break;
                     }
                     else
@@ -304,9 +308,8 @@ namespace MobileCrm.Data.Google
                 if (!path.StartsWith("/"))
                     path = "/" + path;
 
-                // Add throws on a folder id that already has a path, so each id must reach here
-                // only once.
-                m_parentPaths.Add(nf, path);
+                // A folder id that already has a path, such as a renamed folder, gets the new one.
+                m_parentPaths[nf] = path;
                 titles.Remove(nf);
                 parents.Remove(nf);
             }
