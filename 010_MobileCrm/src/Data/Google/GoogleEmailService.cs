@@ -126,14 +126,22 @@ namespace MobileCrm.Data.Google
 					bool shouldContinue = true;
 					// DownloadMessages removes the handled entries from batchIds. It can leave
 					// failed ones behind, so it is called repeatedly until the batch drops below
-					// MessageGetCount (20). It clears the whole batch when shouldContinue becomes
-					// false, which ends this loop.
-					while (batchIds.Count >= MessageGetCount)
+					// MessageGetCount (20), or until a call removes nothing. It clears the whole
+					// batch when shouldContinue becomes false, which ends this loop.
+					while (shouldContinue && batchIds.Count >= MessageGetCount)
+					{
+						int pending = batchIds.Count;
 						shouldContinue = DownloadMessages(googleContext, batchIds, ref newHistoryId);
+						if (batchIds.Count == pending)
+							break;
+					}
 					if (!shouldContinue)
 						break;
 				}
-				while (batchIds.Count > 0 && DownloadMessages(googleContext, batchIds, ref newHistoryId));
+				int remaining;
+				do
+					remaining = batchIds.Count;
+				while (remaining > 0 && DownloadMessages(googleContext, batchIds, ref newHistoryId) && batchIds.Count < remaining);
 				// This must run before the temp table is dropped in finally, because in full-sync
 				// mode the delete checks against rs_gmailid.
 				DeleteNonMatching(googleContext);
