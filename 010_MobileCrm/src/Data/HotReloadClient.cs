@@ -334,7 +334,14 @@ public class HotReloadClient
     {
         if (_connection != null)
         {
-            await LeaveChannel(discardConfigs);
+            try
+            {
+                await LeaveChannel(discardConfigs);
+            }
+            catch (Exception ex)
+            {
+                Logger.LogException(ex);
+            }
             var connection = _connection;
             _connection = null;
             connection.Reconnecting -= OnReconnecting;
