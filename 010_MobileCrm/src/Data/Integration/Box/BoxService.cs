@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.IO;
 using System.Net;
 using System.Runtime.Serialization.Json;
@@ -176,6 +177,8 @@ namespace MobileCrm.Data.Integration.Box
 						id = CreateFolder(id, pathParts[j]);
 					return id;
 				}
+				if (string.IsNullOrEmpty(childId) && pathParts[i].Length > 0)
+					return null;
 			}
 			return id;
 		}
@@ -273,7 +276,7 @@ namespace MobileCrm.Data.Integration.Box
 			{
 				if (ex.StatusCode == 401)
 				{
-					DisableAccessToken();
+					AccessToken = null;
 					throw new Exception("Box: Reauthentication is required. Please log into Box again!");
 				}
 				if (ignoreConflict && ex.StatusCode == 409)
@@ -502,7 +505,7 @@ namespace MobileCrm.Data.Integration.Box
 				}
 				else if (n == "modified_at")
 				{
-					var t = DateTime.Parse(reader.ReadElementContentAsString());
+					var t = DateTime.Parse(reader.ReadElementContentAsString(), CultureInfo.InvariantCulture, DateTimeStyles.AdjustToUniversal | DateTimeStyles.AssumeUniversal);
 					fi.Modified = DateTime.SpecifyKind(t, DateTimeKind.Utc);
 				}
 				else if (n == "size")
