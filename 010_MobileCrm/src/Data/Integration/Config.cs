@@ -87,7 +87,7 @@ namespace MobileCrm.Data.Integration
                                 // column means true. For example, "Calendar,1,30,0,50" gives
                                 // enabled, 30 days, no auto-complete and 50 days to expand.
                                 MarkPastAppointmentAsCompleted = config.Length > 3 ? config[3] != "0" : true;
-                                DaysToExpand = ParseInt(config, 4, 0, DefaultDaysToExpand);
+                                DaysToExpand = ParseInt(config, 4, DefaultDaysToExpand, DefaultDaysToExpand);
                                 break;
                             }
                         case "Contact":
