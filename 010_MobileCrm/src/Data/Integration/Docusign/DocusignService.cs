@@ -114,6 +114,18 @@ namespace MobileCrm.Data.Integration.Docusign
             return authHeader != null && !authHeader.Contains("\n") && (authHeader.StartsWith("Basic ") || authHeader.StartsWith("Bearer "));
         }
         
+        private bool HasRefreshToken()
+        {
+            try
+            {
+                return !String.IsNullOrEmpty(RefreshToken);
+            }
+            catch (System.Security.SecurityException)
+            {
+                return false;
+            }
+        }
+
         string AuthenticationHeaderValue
         {
             get
@@ -147,7 +159,7 @@ namespace MobileCrm.Data.Integration.Docusign
                 BaseUri = docuConfig.BaseUri;
                 
                 // If no refresh token, return false
-                if (String.IsNullOrEmpty(RefreshToken))
+                if (!HasRefreshToken())
                 {
                     // Returning here skips both the cached token check and the refresh attempt.
                     return false;
@@ -319,7 +331,7 @@ namespace MobileCrm.Data.Integration.Docusign
         /// <returns>The access token or null if no token is available.</returns>
         public string RefreshAccessToken()
         {
-            if (string.IsNullOrEmpty(RefreshToken))
+            if (!HasRefreshToken())
                 return null;
             var req = CreateRequestForUri(new Uri(_oauthUrl + @"token?"));
             req.Method = "POST";
@@ -469,12 +481,13 @@ namespace MobileCrm.Data.Integration.Docusign
                 object baseUri = "";
 
                 var accounts = GetChildDictEnumerable(returnP, "accounts");
-                // The first account is always used here, regardless of the default flag, and a
+                // The default account is used, or the first one if none is marked default, and a
                 // response with no accounts throws.
-                accounts[0].TryGetValue("base_uri", out baseUri);
+                var account = accounts.FirstOrDefault(a => JsonFactory.GetStringProperty(a, @"is_default") == @"true") ?? accounts[0];
+                account.TryGetValue("base_uri", out baseUri);
                 baseUriOut = baseUri as string;
                 BaseUri = baseUriOut;
-                accounts[0].TryGetValue("account_id", out accountId);
+                account.TryGetValue("account_id", out accountId);
                 accountIdOut = accountId as string;
             }
         }
@@ -574,7 +587,7 @@ namespace MobileCrm.Data.Integration.Docusign
                 return new Transaction(oneDocument, signers)
                     {
                         Id = envelopeId as string,
-                        SignatureProcessUrl = CreateSignerUrl(signers[0] as DocusignSigner)
+                        SignatureProcessUrl = CreateSignerUrl(signers[0] as DocusignSigner, authHeader)
                     };
             }
         }
