@@ -576,14 +576,15 @@ namespace MobileCrm.Data.Integration
 
             if (appointment.IsOnline)
             {
-                // If an online send fails, the stored row is deleted and the email is then saved
-                // again as pending, so it is retried on the next upload.
+                // If an online send fails, the email is saved again as pending, so it is retried
+                // on the next upload. A new email's stored row is deleted first.
                 if (!EmailService.Send(iCalEmail))
                 {
                     iCalEmail.TrySetValue(EmailModel.Schema.renvaren_emailid, null);
                     iCalEmail.TrySetValue(EmailModel.Schema.renvaren_statuscode, EmailStatusCode.PendingSend);
 
-                    Database.Instance.ExecuteSingleNonQuery("DELETE FROM [renvaren_email] WHERE [renvaren_activityid] = ?", iCalEmail.Id);
+                    if (iCalEmail.IsNew)
+                        Database.Instance.ExecuteSingleNonQuery("DELETE FROM [renvaren_email] WHERE [renvaren_activityid] = ?", iCalEmail.Id);
                 }
             }
             // The email is untracked because it goes out through the local unsent-email upload
