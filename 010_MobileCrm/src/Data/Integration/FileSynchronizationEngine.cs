@@ -120,6 +120,11 @@ namespace MobileCrm.Data.Integration
 					setSyncTitle(engine);
 
 					string rootFolder = service.GetRootFolder(config);
+					if (rootFolder == null)
+					{
+						Log("WARN: " + engine + ": RootFolder=null, Upload sync skipped (Please setup root folder in Woodford)\n", null);
+						continue;
+					}
 					if (fse.UploadFiles(service, rootFolder, db, config) > 0)
 						UsageLogger.LogFeature("FileSync", engine, "Upload");
 				}
@@ -338,7 +343,7 @@ namespace MobileCrm.Data.Integration
 					res.m_changeToken = q.Anchor;
 					ctx.SubmitResult(res);
 					res = new ResultBatch();
-				} while (ctx.m_service.HasMoreChanges);
+				} while (!ctx.m_bStopDownload && ctx.m_service.HasMoreChanges);
 			}
 			catch (Exception ex)
 			{
@@ -404,11 +409,12 @@ namespace MobileCrm.Data.Integration
 				// every submitted batch has been saved.
 				while (true) // wait for downloaded changes
 				{
+					bool finished = ctx.m_bDownloadFinished;
 					ResultBatch batch = ctx.GetResult();
 					UpdateProgress(0, 0);
 					if (batch == null)
 					{
-						if (ctx.m_bDownloadFinished)
+						if (finished)
 							break;
 						Thread.Sleep(1);
 						continue;
@@ -675,9 +681,9 @@ namespace MobileCrm.Data.Integration
 					path += '/';
 				path += '%';
 			}
-			// A unique id, when present, overrides the path match, since it survives renames and
-			// moves.
-			if (!string.IsNullOrEmpty(file.UniqueId))
+			// For a file, a unique id, when present, overrides the path match, since it survives
+			// renames and moves.
+			if (!isFolder && !string.IsNullOrEmpty(file.UniqueId))
 			{
 				path = file.UniqueId;
 				where = "renvaren_name = ?";
