@@ -388,7 +388,7 @@ namespace MobileCrm.Data.Logging.Usage.Impl.GA
 			// Foreground and background sync results are dispatched at once only when the OnSync
 			// dispatch mode is enabled.
 			var forceDispatch = category == UsageEventCategory.SyncDetails && 
-			                    GetState().DispatchSettings.EnabledModes.HasFlag(DispatchModes.OnSync) &&
+			                    GetState()?.DispatchSettings.EnabledModes.HasFlag(DispatchModes.OnSync) == true &&
 			                    (actionName == UsageLoggerConstants.ActionNameForegroundSync || 
 			                     actionName == UsageLoggerConstants.ActionNameBackgroundSync);
 			
@@ -430,7 +430,7 @@ namespace MobileCrm.Data.Logging.Usage.Impl.GA
 		{
 			// A disabled category yields a shared no-op tracker, so callers can always dispose or
 			// stop the result.
-			if (!GetState().IsCategoryEnabled(category))
+			if (!IsCategoryEnabled(category))
 			{
 				return DummyTimeTracker.Instance;
 			}
