@@ -13,6 +13,7 @@ namespace MobileCrm.Data.Logging.Usage.Impl.GA.SDK
 		private const string Version = "V2";
 
 		private Payload[] _buffer;
+		private readonly object _lock = new object();
 		private int _end;
 		private int _size;
 		private int _trimmed;
@@ -50,7 +51,7 @@ namespace MobileCrm.Data.Logging.Usage.Impl.GA.SDK
 
 		public bool SetCapacity(int capacity)
 		{
-			lock (_buffer)
+			lock (_lock)
 			{
 				if (capacity < _size)
 					return false;
@@ -58,6 +59,7 @@ namespace MobileCrm.Data.Logging.Usage.Impl.GA.SDK
 				var newBuffer = new Payload[capacity];
 				CopyTo(newBuffer, 0);
 				_buffer = newBuffer;
+				_end = (_size == capacity) ? 0 : _size;
 			}
 
 			return true;
@@ -65,7 +67,7 @@ namespace MobileCrm.Data.Logging.Usage.Impl.GA.SDK
 
 		public void Add(Payload payload)
 		{
-			lock (_buffer)
+			lock (_lock)
 			{
 				// Overwrites the oldest payload when full, since _end then equals the start.
 				_buffer[_end] = payload;
@@ -91,7 +93,7 @@ namespace MobileCrm.Data.Logging.Usage.Impl.GA.SDK
 
 			Payload[] buffer;
 			int trimmed;
-			lock (_buffer)
+			lock (_lock)
 			{
 				// Slot 0 is reserved for the trim-count event, so payloads start at index 1.
 				buffer = new Payload[_size + 1];
@@ -124,7 +126,7 @@ namespace MobileCrm.Data.Logging.Usage.Impl.GA.SDK
 				for (int uriLength = 0, j = i; j < buffer.Length && (dispatched.Count < batchSize && uriLength < 16384); ++j)
 				{
 					uriLength += (buffer[j].ToUriQuery().Length + 2);
-					if (uriLength <= 16384)
+					if (uriLength <= 16384 || dispatched.Count == 0)
 						dispatched.Add(buffer[j]);
 				}
 
@@ -146,20 +148,21 @@ namespace MobileCrm.Data.Logging.Usage.Impl.GA.SDK
 
 			if (i < buffer.Length)
 			{
-				lock (_buffer)
+				lock (_lock)
 				{
 					// The trim event was not sent, so its count is kept.
 					if (i == 0)
 						_trimmed += trimmed;
 
 					int j = buffer.Length - 1;
+					int first = Math.Max(i, 1);
 					// Writes backwards in front of the oldest entry so unsent payloads stay ahead
 					// of ones added during dispatch.
 					int index = _end - _size - 1;
 					if (index < 0)
 						index += _buffer.Length;
 
-					while (_size < _buffer.Length && j > 0)
+					while (_size < _buffer.Length && j >= first)
 					{
 						_buffer[index--] = buffer[j--];
 						if (index == -1)
@@ -168,15 +171,15 @@ namespace MobileCrm.Data.Logging.Usage.Impl.GA.SDK
 						_size++;
 					}
 
-					// j counts unsent payloads that did not fit back in; they become trimmed.
-					_trimmed += j;
+					// Unsent payloads from first to j did not fit back in; they become trimmed.
+					_trimmed += j - first + 1;
 				}
 			}
 		}
 
 		public void Load(string file)
 		{
-			lock (_buffer)
+			lock (_lock)
 			{
 				try
 				{
@@ -203,7 +206,7 @@ namespace MobileCrm.Data.Logging.Usage.Impl.GA.SDK
 
 		public void Save(string file)
 		{
-			lock (_buffer)
+			lock (_lock)
 			{
 				// An empty buffer removes any stale file instead of writing a header-only one.
 				if (_size == 0)
