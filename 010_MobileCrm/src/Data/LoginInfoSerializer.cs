@@ -39,6 +39,8 @@ namespace MobileCrm.Data
                             login.UserLogin = reader.ReadContentAsString();
                         else if (name == pwd)
                             login.Password = reader.ReadContentAsString();
+                        else
+                            reader.ReadContentAsString();
                     }
                     reader.ReadEndElement();
                 }
