@@ -1331,14 +1331,16 @@ namespace MobileCrm.Data.Offline
 						string logicalName = null;
 						string priamryName = null;
 						// A reference with an empty id clears the lookup, and also clears its
-						// logical-name and label columns, because val stays the reference object
-						// only when the id is set.
+						// logical-name and label columns, because val becomes the id only when
+						// the id is set and is null otherwise.
 						if (entVal.Id != Guid.Empty)
 						{
 							val = entVal.Id;
 							logicalName = entVal.EntityName;
 							priamryName = entVal.PrimaryName;
 						}
+						else
+							val = null;
 						var colName = Reference.GetLogicalNameColumn(name);
 						TrySetValue(rec, colName, logicalName);
 						colName = Reference.GetRefLabelColumn(name);
@@ -1467,7 +1469,7 @@ namespace MobileCrm.Data.Offline
 				{
 					DateTime? modoFromDb = null;
 					if (meta.FindProperty("modifiedon") != null)
-						modoFromDb = (DateTime?)db.ExecuteSingleScalar("SELECT modifiedon FROM [" + entityName + "] WHERE id=?", recordId);
+						modoFromDb = (DateTime?)db.ExecuteSingleScalar("SELECT modifiedon FROM [" + entityName + "] WHERE [" + meta.PrimaryKeyName + "]=?", recordId);
 
 					var wr = GetChangeLogRecord(db, false, recordId);
 					wr.SetValue(0, recordId);
