@@ -637,9 +637,9 @@ namespace MobileCrm.Data.PhoneNumber
 					SetDetails("Rwanda", String.Empty, CountryCode.RwandeseRepublic);
 					break;
 				case MCC.SaintKittsAndNevis:
-					// The explicit "01" replaces the "011" that NorthAmerica entries get by
-					// default, because a non-empty value is always kept.
-					SetDetails("Saint Kitts and Nevis", "01", CountryCode.NorthAmerica, 869);
+					// The explicit "011" gives the same value that NorthAmerica entries get by
+					// default.
+					SetDetails("Saint Kitts and Nevis", "011", CountryCode.NorthAmerica, 869);
 					break;
 				case MCC.SaintLucia:
 					SetDetails("Saint Lucia", String.Empty, CountryCode.NorthAmerica, 758);
