@@ -80,12 +80,17 @@ namespace MobileCrm.Data.PhoneNumber
 
 			char[] arr = number.ToCharArray();
 			int index = TrimStart(arr, 0);
+			if (index >= arr.Length)
+			{
+				base.ParseNumber(number, out fullNumber, out nationalNumber, out localNumber);
+				return;
+			}
 			if (arr[index] == '0')
 			{
 				// "011" or "00" is an international access code, and any other leading '0' is
 				// dropped alone. The rest is reparsed by the base plan as +country code.
-				int pln = (number.Substring(index, 3) == NANPIntenationalAccessCode) ? 3 :
-					 (number.Substring(index, 2) == IntenationalAccessCode) ? 2 : 1;
+				int pln = (index + 3 <= number.Length && number.Substring(index, 3) == NANPIntenationalAccessCode) ? 3 :
+					 (index + 2 <= number.Length && number.Substring(index, 2) == IntenationalAccessCode) ? 2 : 1;
 				base.ParseNumber("+" + number.Substring(index + pln), out fullNumber, out nationalNumber, out localNumber);
 				return;
 			}
@@ -95,7 +100,7 @@ namespace MobileCrm.Data.PhoneNumber
 			else if (arr[index] == '+')
 			{
 				index = TrimStart(arr, index + 1);
-				if (arr[index] == '1')
+				if ((index < arr.Length) && (arr[index] == '1'))
 					index = TrimStart(arr, index + 1);
 				else
 				{
