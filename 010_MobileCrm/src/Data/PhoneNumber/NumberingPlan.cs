@@ -95,10 +95,12 @@ namespace MobileCrm.Data.PhoneNumber
         // gets the length of the international prefix 'cc' in 0cc 00cc or +cc
 		static int GetIntPrefLen(string n, int pos)
 		{
-			// Needs at least two characters from pos. Returns 1, 2 or 3 from the first two digits,
-			// or 0 when n[pos] is '0' or not a digit.
+			// Returns 1, 2 or 3 from the first two digits, or 0 when pos is past the end or
+			// n[pos] is '0' or not a digit.
+			if (pos >= n.Length)
+				return 0;
 			char nc0 = n[pos];
-			char nc1 = n[pos + 1];
+			char nc1 = (pos + 1 < n.Length) ? n[pos + 1] : '\0';
 			switch (nc0)
 			{
 				case '1':
@@ -169,14 +171,14 @@ namespace MobileCrm.Data.PhoneNumber
 				if ((prefLen == 0) && (number2[0] != '+'))
 					pos = 0;
 				else
-					while (prefLen > 0)
+					while ((prefLen > 0) && (pos < len))
 					{
 						fullNumber = fullNumber * 10 + (number2[pos++] - '0');
 						prefLen--;
 					}
 			}
 			// Drops one trunk '0', so "020..." and "+44 20..." share a national number.
-			if (number2[pos] == '0')
+			if ((pos < len) && (number2[pos] == '0'))
 				pos++;
 			while (pos < len)
 			{
@@ -315,7 +317,7 @@ namespace MobileCrm.Data.PhoneNumber
 
 		public override int GetHashCode()
 		{
-			return FullHash;
+			return LocalHash;
 		}
 
 		#region ICloneable Members
