@@ -199,7 +199,7 @@ namespace MobileCrm.Data
 				{
 					foreach (var reference in references)
 					{
-						reference.m_primaryName = LoadEntityPrimaryName(reference.Id, reference.EntityName, null);
+						reference.m_primaryName = LoadEntityPrimaryName(reference.Id, reference.EntityName, null, db);
 					}
 					return;
 				}
