@@ -51,10 +51,11 @@ namespace MobileCrm.Data.SharePoint
         public static IListService GetService(Guid siteId)
         {
             IListService service;
-            // Lock-free fast path for sites already cached. The check is repeated under the lock
-            // before a service is created.
-            if (m_services.TryGetValue(siteId, out service))
-                return service;
+            // Fast path for sites already cached, read under the lock. The check is repeated under
+            // the lock before a service is created.
+            lock (m_lock)
+                if (m_services.TryGetValue(siteId, out service))
+                    return service;
             lock (m_lock)
                 if (!m_services.TryGetValue(siteId, out service))
                 {
