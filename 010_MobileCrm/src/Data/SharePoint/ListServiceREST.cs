@@ -276,7 +276,7 @@ namespace MobileCrm.Data.SharePoint
 
 			Uri url = new Uri (this.Url);
 			listPath = listPath.Substring (url.AbsolutePath.Length - "_api/web/".Length);
-			var serverArr = HttpUtility.UrlPathEncode (serverPath.Substring (url.AbsolutePath.Length - "_api/web/".Length)).Split ('/');
+			var serverArr = serverPath.Substring (url.AbsolutePath.Length - "_api/web/".Length).Split ('/');
 			string endpoint = string.Join ("/", serverArr.Take (serverArr.Length - 1).ToArray ());
 			var name = serverArr.Last ();
 			// pos starts at the library root's end so that only folders below the library are
@@ -289,7 +289,7 @@ namespace MobileCrm.Data.SharePoint
 			do {
 				// Each pass advances to the next '/', creating one more level; the last pass (pos
 				// -1) creates the full endpoint path.
-				pos = endpoint.IndexOf ('/', pos + 1);
+				pos = pos < endpoint.Length ? endpoint.IndexOf ('/', pos + 1) : -1;
 				string path = endpoint;
 				if (pos < 0) {
 					path = endpoint;
@@ -309,7 +309,7 @@ namespace MobileCrm.Data.SharePoint
 			#endregion
 
 			// upload
-			string reqUrl = Url + "getfolderbyserverrelativeurl('" + EscapeApostrophe (endpoint) + "')/files/add(overwrite=true,url='" + EscapeApostrophe (name) + "')";
+			string reqUrl = Url + "getfolderbyserverrelativeurl('" + EscapeApostrophe (HttpUtility.UrlPathEncode (endpoint)) + "')/files/add(overwrite=true,url='" + EscapeApostrophe (HttpUtility.UrlPathEncode (name)) + "')";
 			var request = CreateSPRequest (reqUrl, WebRequestMethods.Http.Post);
 			request.ContentType = "application/json;odata=verbose";
 			request.Accept = "application/xml; odata=verbose";
