@@ -118,6 +118,11 @@ namespace MobileCrm.Data.SharePoint
         /// </summary>
         static int n_recursions;
         /// <summary>
+        /// Locations whose parent chain is currently being resolved on this thread.
+        /// </summary>
+        [ThreadStatic]
+        static HashSet<Guid> resolvingLocations;
+        /// <summary>
         /// Appends the location's full URL to sb, resolving parent locations recursively, and
         /// caches the result in FullUrl. Returns false if the record is missing or was deleted as
         /// invalid.
@@ -151,17 +156,18 @@ namespace MobileCrm.Data.SharePoint
                     if (record[5] == DBNull.Value) // sitecollectionid
                         return DeleteInvalidLocation(db, id);
                     siteId = (Guid)record[5]; // sitecollectionid
+                    sb.Append(absoluteUrl);
                 }
                 else // go deeper
                 {
-                    relativeUrl = (string)record[4]; // relativeurl
+                    relativeUrl = record[4] as string; // relativeurl
                     if (record[2] == DBNull.Value) // parentsiteorlocation
                         return DeleteInvalidLocation(db, id);
                     parentLocation = (Guid)record[2];
                     parentLocationTarget = record.GetString(7);
-                    // Only a direct self-reference is detected. A longer cycle would keep
-                    // recursing.
-                    if (parentLocation == id)
+                    // A direct self-reference, or a parent that is already being resolved
+                    // further up (a longer cycle), stops the recursion.
+                    if (parentLocation == id || (resolvingLocations != null && resolvingLocations.Contains(parentLocation)))
                     {
                         if (n_recursions++ < 100) // avoid infinite recursion!
                             Log("Warn: sharepointdocumentlocation record [" + record.GetSafeString(8) + ", " + id.ToString() + "] points to itself as a parent. Deleted to prevent infinite recursion.\n", null);
@@ -179,8 +185,22 @@ namespace MobileCrm.Data.SharePoint
                 if (parentLocationTarget != "sharepointdocumentlocation")
                     siteId = parentLocation;
                 else
-                if (!UpdateFullUrl(db, sb, ref siteId, parentLocation, newSites, Log))
-                    return DeleteInvalidLocation(db, id);
+                {
+                    if (resolvingLocations == null)
+                        resolvingLocations = new HashSet<Guid>();
+                    resolvingLocations.Add(id);
+                    bool parentOk;
+                    try
+                    {
+                        parentOk = UpdateFullUrl(db, sb, ref siteId, parentLocation, newSites, Log);
+                    }
+                    finally
+                    {
+                        resolvingLocations.Remove(id);
+                    }
+                    if (!parentOk)
+                        return DeleteInvalidLocation(db, id);
+                }
 
                 // Ensures exactly one separator; for example, "/sites/a" and "docs" become
                 // "/sites/a/docs".
