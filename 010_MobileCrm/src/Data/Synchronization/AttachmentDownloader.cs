@@ -289,7 +289,7 @@ namespace MobileCrm.Data.Synchronization
 		/// <returns> 1 if the body was written, 0 if the message holds no body, -1 if an error occured</returns>     
 		private static int ParseAndDecodeBody(Stream s, Stream d, string startToken, string endToken, out int writtenSize)
 		{
-			// The buffer doubles on each pass until the start token is found, so an answer without
+			// The buffer doubles whenever it is full until the start token is found, so an answer without
 			// the token is read whole into memory.
 			byte[] arr = new byte[4000];        // something that holds the token "?:value ?:type=\"?:base64Binary\"?>"
             
@@ -365,7 +365,8 @@ namespace MobileCrm.Data.Synchronization
 					}
 				}
 
-				Array.Resize(ref arr, arr.Length * 2);
+				if (keep == arr.Length)
+					Array.Resize(ref arr, arr.Length * 2);
 			}
 		}
 	}
@@ -394,6 +395,9 @@ namespace MobileCrm.Data.Synchronization
 
 			byte[] data = null;
 			int dataSize = 0;
+
+			lock (this)
+			{
 
 			if(builder == null)
                 builder = new byte[m_startingBufferSize / 3 * 4];	// Preallocated buffer so that we don't need to spend time with allocations.
@@ -438,6 +442,7 @@ namespace MobileCrm.Data.Synchronization
 				rec.Update();
 			}
 			return true;
+			}
 		}
 
 		protected override void SaveAttachmentOld(MetaEntity meta, Object documentBody, Guid id)
