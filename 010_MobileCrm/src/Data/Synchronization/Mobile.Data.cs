@@ -107,7 +107,10 @@ namespace MobileCrm.Data.Synchronization
 											if (prop.IsReference)
 											{
 												if (localRecord == null)
+												{
 													localRecord = db.ExecuteReader("SELECT * FROM [" + entityName + "] WHERE [" + meta.PrimaryKeyName + "]=?", id);
+													localRecord.Read();
+												}
 
 												var refid = localRecord.GetValue(localRecord.GetOrdinal(prop.Name));
 												if (refid != DBNull.Value)
