@@ -380,9 +380,14 @@ namespace MobileCrm.Data.Synchronization
                     sea.TryGetValue(bodyName, out Object documentBody);
                     Attachment aa = attachments[id];
                     aa.documentBody = documentBody;
-                    // Items not returned by the server keep the Downloading status and are reset
-                    // later by DownloadMultiple.
+                    // Items not returned by the server are reset to NotDownloadedYet below and
+                    // are left to the single downloads.
                     aa.status = (int)AttachmentDownloadState.DownloadedInBatch;
+                }
+                foreach (var bb in data)
+                {
+                    if (bb.status == (int)AttachmentDownloadState.Downloading)
+                        bb.status = (int)AttachmentDownloadState.NotDownloadedYet;
                 }
             }
             catch (Exception exx)
@@ -394,6 +399,7 @@ namespace MobileCrm.Data.Synchronization
                     if (bb.status == (int)AttachmentDownloadState.Downloading)
                     {
                        bb.ex = exx; // attachments will be skipped and logged as failed
+                       bb.status = (int)AttachmentDownloadState.DownloadedInBatch;
                     }
                 }
             }
