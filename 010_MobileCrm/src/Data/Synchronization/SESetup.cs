@@ -101,11 +101,13 @@ namespace MobileCrm.Data.Synchronization
 					aset.MaxAttachmentSize = setup.OnSlowConnection.MaxAttachmentSize;
 				}
 				// The matching downloader setup's slow-connection values override the global
-				// OnSlowConnection ones. Its OnSlowConnection is created by the constructor, but
-				// XML can still set it to null.
-				if (dsetup != null) {
-					aset.OmitRemoteDrivesDownloadSync = dsetup.OnSlowConnection.OmitRemoteDrivesDownloadSync;
-					aset.MaxAttachmentSize = dsetup.OnSlowConnection.MaxAttachmentSize;
+				// OnSlowConnection ones when they differ from the defaults. Its OnSlowConnection
+				// is created by the constructor, but XML can still set it to null.
+				if (dsetup != null && dsetup.OnSlowConnection != null) {
+					if (dsetup.OnSlowConnection.OmitRemoteDrivesDownloadSync)
+						aset.OmitRemoteDrivesDownloadSync = true;
+					if (dsetup.OnSlowConnection.MaxAttachmentSize >= 0)
+						aset.MaxAttachmentSize = dsetup.OnSlowConnection.MaxAttachmentSize;
 				}
 			}
 
