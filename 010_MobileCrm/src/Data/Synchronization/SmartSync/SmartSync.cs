@@ -799,7 +799,7 @@ namespace MobileCrm.Data.Synchronization.SmartSync
 			{
 				var excludedEntities = new HashSet<string>();
 
-				if (setup.ExcludedEntities?.Count > 0)
+				if (smartSync.GlobalExclusions && setup.ExcludedEntities?.Count > 0)
 					excludedEntities.UnionWith(setup.ExcludedEntities);
 
 				if (smartSync.ExcludedEntities?.Count > 0)
@@ -913,7 +913,7 @@ namespace MobileCrm.Data.Synchronization.SmartSync
 			}
 
 			sb.AppendLine();
-			if (setup.ExcludedEntities?.Count > 0)
+			if (setup.SmartSyncs.Any(x => x.AutoExclusions))
 			{
 				sb.AppendLine("<AutoExclusions>");
 				foreach (var entity in StableEntities)
