@@ -453,6 +453,8 @@ namespace MobileCrm.Data.Synchronization
 					if (nn.m_exception != null)
 						throw nn.m_exception;
 				}
+				if (nn.m_exception != null)
+					throw nn.m_exception;
 			} while (active || bMarkProgress);
 		}
 
