@@ -173,7 +173,7 @@ namespace MobileCrm.Data.Synchronization
 							var getKeysSql = sql.Replace("DELETE FROM", "SELECT " + metaEntity.PrimaryKeyName + " FROM");
 							if (getKeysSql.StartsWith("SELECT "))
 							{
-								using (IDataReader dr = db.ExecuteReader(getKeysSql))
+								using (IDataReader dr = db.ExecuteReader(getKeysSql, CommandBehavior.Default, sqlArgs))
 								{
 									while (dr.Read())
 									{
