@@ -200,6 +200,7 @@ public partial class SyncEngine
             else
             {
               db.Delete();
+              dateTime = null;
               m_syncDetails.Append(" <ForceFullSchemaSync:DbDeleted/>");
             }
           }
@@ -306,7 +307,7 @@ public partial class SyncEngine
       // With SyncDownloadOnBackground, a foreground sync stops after the prepare phase and asks to
       // be restarted in the background. Upload errors or a locked app keep the download in the
       // foreground.
-      if (!m_restartSyncInBackground && !config.IsBackgroundSync && settings.SyncDownloadOnBackground && (result & (SyncResult.UploadErrors | SyncResult.AppLocked)) == 0)
+      if (!m_restartSyncInBackground && !config.IsBackgroundSync && settings.SyncDownloadOnBackground && m_nUploadErrors == 0 && (result & (SyncResult.UploadErrors | SyncResult.AppLocked)) == 0)
       {
         result |= SyncResult.RestartSyncInBackground;
         // Prepare calls are the total minus the upload and layout calls measured above. Both
