@@ -536,7 +536,7 @@ namespace MobileCrm.Data.Synchronization
             Guid id = local.GetGuid(keyIndex);
             Log("Conflict: " + GetRecordLabel(meta, id, name) + ": " + message + "\n");
             if (writeToChangeLog)
-                db.ExecuteNonQuery("UPDATE rs_changelog SET exkind=?, extext=? WHERE id=?", 4, "", id);
+                db.ExecuteNonQuery("UPDATE rs_changelog SET exkind=?, extext=? WHERE id=?", 4, message, id);
         }
 
         private string GetRecordLabel(MetaEntity meta, Guid localId, string localName)
