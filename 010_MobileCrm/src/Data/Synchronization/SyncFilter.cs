@@ -61,6 +61,8 @@ namespace MobileCrm.Data.Synchronization
 			Fetch fetch;
 			if (!m_syncFilters.TryGetValue(logicalName, out fetch))
 				fetch = new Fetch(logicalName);
+			else
+				fetch = new Fetch(logicalName) { Entity = fetch.Entity.Clone() };
 
 			// Add Parent Filter
 			string parentName = Metadata.GetEntityParent(logicalName, false);
