@@ -152,8 +152,8 @@ namespace MobileCrm.Data
                 Entities = entitiesToSave,
                 DeletedEntities = entitiesToDelete
             };
-            // Saving is always issued with false, whatever mode the settings were loaded in.
-            await saveReq.ExecuteAsync(false);
+            // Saving is issued in the same mode the settings were loaded in.
+            await saveReq.ExecuteAsync(_online);
         }
 
         private static string MakeKindPrefix(string kind, string instance = null, bool globalSettings = false)
