@@ -133,7 +133,7 @@ namespace MobileCrm.Data.WebService.Crm2011
                     foreach (Endpoint endpoint in endpoints)
                     {
                         Binding binding;
-                        if (bindings.TryGetValue(endpoint.Binding, out binding) && policies.ContainsKey(binding.PolicyId))
+                        if (bindings.TryGetValue(endpoint.Binding, out binding) && binding.PolicyId != null && policies.ContainsKey(binding.PolicyId))
                             return endpoint.Uri;
                     }
 
