@@ -105,6 +105,12 @@ namespace MobileCrm.Data.WebService.Crm2011
 					        }
 					        value = list;
 					    }
+					    else
+					    {
+					        var options = value as List<OptionSetValue>;
+					        if (options != null)
+					            value = String.Join(";", options.Select(o => o.Value.ToString()).ToArray());
+					    }
 					}
 				}
 				yield return new KeyValuePair<string, object>(kvp.Key, value);
