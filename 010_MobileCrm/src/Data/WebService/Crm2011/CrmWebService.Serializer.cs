@@ -388,7 +388,6 @@ namespace MobileCrm.Data.WebService.Crm2011
                     writer.WriteElementString("Value", namespaceURI, item.Value.ToString());
                     writer.WriteEndElement();
                 }
-                return false;
             }
             else if (value is CrmNull)
 			{
