@@ -210,7 +210,8 @@ namespace MobileCrm.Data.WebService.Crm4
                         }
                         catch (Exception)
                         {
-                            Log("Connection failed to :'{0}'\n", m_service.Url);
+                            if (Log != null)
+                                Log("Connection failed to :'{0}'\n", m_service.Url);
 
                             // try always fallback to URL from discovery
                             string fallbackCrmUrl = serviceUrl;
@@ -219,7 +220,8 @@ namespace MobileCrm.Data.WebService.Crm4
                             // instead.
                             if (m_service.Url == fallbackCrmUrl)
                                 throw; // fallback service URL matches the URL that we already tried.
-                            Log("Falling back to:'{0}'\n", fallbackCrmUrl);
+                            if (Log != null)
+                                Log("Falling back to:'{0}'\n", fallbackCrmUrl);
                             m_service.Url = fallbackCrmUrl;
 
                             // reexecute whoAmIRequest with the replaced URL
