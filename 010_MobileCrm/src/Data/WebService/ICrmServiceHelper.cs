@@ -484,12 +484,20 @@ namespace MobileCrm.Data.WebService
 				if (chars.Length > 20) {
 					// handle offset
 					// 2012-07-04T06:50:53.657-07:00
-					int offMinutes = (((chars[20] - '0') * 10) + (chars[21] - '0')) * 60 + (((chars[23] - '0') * 10) + (chars[24] - '0'));
-					if (offMinutes != 0) {
-						if (chars[19] == '+') {
-							offMinutes = -offMinutes;
+					int off = 19;
+					if (chars[off] == '.') {
+						off++;
+						while (off < chars.Length && char.IsDigit (chars[off]))
+							off++;
+					}
+					if (off < chars.Length) {
+						int offMinutes = (((chars[off + 1] - '0') * 10) + (chars[off + 2] - '0')) * 60 + (((chars[off + 4] - '0') * 10) + (chars[off + 5] - '0'));
+						if (offMinutes != 0) {
+							if (chars[off] == '+') {
+								offMinutes = -offMinutes;
+							}
+							datetime = datetime.AddMinutes (offMinutes);
 						}
-						datetime = datetime.AddMinutes (offMinutes);
 					}
 				}
 				return datetime;
