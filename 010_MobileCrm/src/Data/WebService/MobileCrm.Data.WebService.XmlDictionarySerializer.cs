@@ -14,6 +14,10 @@ namespace MobileCrm.Data.WebService
 	public class XmlDictionarySerializer
 	{
 		public void Deserialize(XmlReader reader, string localName, string namespaceURI, IDictionary<string, object> dictionary) {
+			if (reader.IsEmptyElement) {
+				reader.Skip();
+				return;
+			}
 			reader.ReadStartElement(localName, namespaceURI);
 			if (reader.NodeType == XmlNodeType.None)
 				return;
