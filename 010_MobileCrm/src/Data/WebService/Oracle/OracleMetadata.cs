@@ -116,14 +116,14 @@ namespace MobileCrm.Data.WebService.Oracle
 						line++;
 
 						// A # line or end of file closes the current entity and stores its
-						// collected properties. A # header with an empty api field leaves the
-						// previous entity as current, so following property lines join no new
-						// entity.
+						// collected properties. A # header with an empty api field leaves no
+						// current entity, so following property lines are ignored.
 						if (lineText == null || lineText.StartsWith("#")) {
 							if (currentEntity != null) {
 								currentEntity.PropertyMap = properties.ToArray();
 								properties.Clear();
 								oracleEntities.Add(currentEntity);
+								currentEntity = null;
 							}
 							if (lineText == null) break; // end of file, break out of the line loop!
 							LoadSeparatorIndexes(lineText, ';', sepIndexes, 3);
