@@ -312,6 +312,7 @@ namespace MobileCrm.Data.WebService.Oracle
                                                 if (remainingMaxCount == 0) break;
                                             }
                                         }
+                                        if (remainingMaxCount == 0) break;
                                     }
                                 }
                             }
@@ -428,7 +429,7 @@ namespace MobileCrm.Data.WebService.Oracle
                                 condition.Values[i] = FindExternalId(idMapper, condition.Values[i], "0");
                             }
                         }
-                        else
+                        else if (condition.Value != null)
                         {
                             condition.Value = FindExternalId(idMapper, condition.Value, "0");
                         }
@@ -535,7 +536,7 @@ namespace MobileCrm.Data.WebService.Oracle
                 if (oracleChildEntity != null)
                 {
                     // find the possible children entities
-                    OracleEntityMetadata[] childEntities = oracleEntityMetadata.Api.GetSoapChildEntities().Select(x => x.Entity).Where(x => x != null).ToArray();
+                    OracleEntityMetadata[] childEntities = oracleChildEntity.Api.GetSoapChildEntities().Select(x => x.Entity).Where(x => x != null).ToArray();
 
                     foreach (ServerEntity childRenvarenEntity in ReadEntity(oracleChildEntity, reader, childEntities, idMapper, oracleEntityMetadata.RenvarenName))
                         yield return childRenvarenEntity;
