@@ -13,7 +13,7 @@ namespace MobileCrm.Data.WebService.Oracle
 
 		private Dictionary<string, Dictionary<string/*externalValue*/, int>> _oraclePicklistMap;
 		
-		private static PickListMapper _instance;
+		private static volatile PickListMapper _instance;
 
 		private static PickListMapper Instance
 		{
@@ -23,10 +23,14 @@ namespace MobileCrm.Data.WebService.Oracle
 				{
 					lock(SyncRoot)
 					{
-						_instance = new PickListMapper();
-						_instance.Initialize();
-						
-						Metadata.CacheCleared += Metadata_CacheCleared;
+						if (_instance == null)
+						{
+							var instance = new PickListMapper();
+							instance.Initialize();
+							_instance = instance;
+							
+							Metadata.CacheCleared += Metadata_CacheCleared;
+						}
 					}
 				}
 				return _instance;
