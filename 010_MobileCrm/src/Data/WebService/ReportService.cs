@@ -234,7 +234,7 @@ namespace MobileCrm.Data.WebService
 		private static string GenReportRequest(IReference regarding, DynamicEntity report)
 		{
 			var crmSettings = Configuration.Instance.Settings;
-			var entity = regarding.Meta;
+			var entity = (regarding == null) ? null : regarding.Meta;
 			string reportnameonsrs = (string) report["reportnameonsrs"];
 			string requestData = "id=%7B" + report.Id.ToString() + "%7D&uniquename=" +
 			                     global::Renvaren.Data.HttpUtility.UrlEncode(crmSettings.CrmOrganization) +
@@ -244,7 +244,7 @@ namespace MobileCrm.Data.WebService
 			                     "&isScheduledReport=false";
 
 			string defaultFilter = (string) report["defaultfilter"];
-			if (!string.IsNullOrEmpty(defaultFilter))
+			if (!string.IsNullOrEmpty(defaultFilter) && regarding != null)
 			{
 				var filter = ConstructFilter(defaultFilter, regarding);
 				var filterText = Localization.GetPlural(entity.Name) + ":" + "\r\n" + "\u00A0\u00A0\u00A0\u00A0\u00A0" + Localization.Get(regarding.EntityName) + ": Equals " + regarding.PrimaryName + "  ";
