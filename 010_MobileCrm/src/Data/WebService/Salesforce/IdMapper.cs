@@ -162,6 +162,8 @@ namespace MobileCrm.Data.WebService.Salesforce
 
     public void CreateMapPair(Guid renvarenId, string externalId, string renvarenTable, bool failIfExists = true)
     {
+      if (renvarenTable == null)
+        renvarenTable = NullTarget;
       var db = Database;
       lock (m_lock)
       {
