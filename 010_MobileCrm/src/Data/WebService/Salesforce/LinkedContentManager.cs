@@ -461,15 +461,24 @@ namespace MobileCrm.Data.WebService.Salesforce
 		}
 
 		/// <summary>
-		/// Unsynchronised HashSet writes; the parallel tasks in LoadAllLinkedContentDocuments only
-		/// count rows, and only LoadNormallyVisibleContentDocuments calls this.
+		/// HashSet writes are locked, because per-entity fetches and the loader task may add ids
+		/// concurrently.
 		/// </summary>
-		private void AddContentId(string salesforceId) => _contentCache.Add(salesforceId);
+		private void AddContentId(string salesforceId)
+		{
+			lock (_contentCache)
+			{
+				_contentCache.Add(salesforceId);
+			}
+		}
 
 		private void ClearContentDocumentIds()
 		{
 			_contentCache.Clear();
-			_missingContentCache?.Clear();
+			lock (_missingContentCacheLock)
+			{
+				_missingContentCache = null;
+			}
 			lock (_contentVersionCacheLock)
 			{
 				_contentVersionCache.Clear();
