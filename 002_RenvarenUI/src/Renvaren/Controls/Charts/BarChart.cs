@@ -215,7 +215,7 @@ namespace Renvaren.Controls.Charts
 
 					for ( int j = 0; j < nSeries; ++j )
 					{
-						var val = seriesValues[j][i];
+						var val = i < seriesValues[j].Length ? seriesValues[j][i] : double.NaN;
 						if ( !double.IsNaN( val ) )
 						{
 							DataSeries ds = this.DataSeriesCollection[j];
