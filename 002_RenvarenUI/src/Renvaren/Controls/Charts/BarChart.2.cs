@@ -377,15 +377,14 @@ namespace Renvaren.Controls.Charts
 		{
 			get
 			{
-				return _TitleFont.Height;
+				return _TitleFont.Size;
 			}
 			set
 			{
 				if (_TitleFont != null)
 					_TitleFont.Dispose();
 
-				// The setter replaces the title font. The getter reports the font's line height,
-				// not the point size that was set.
+				// The setter replaces the title font; the getter reports the point size that was set.
 				_TitleFont = new Font("Tahoma", value);
 				SetDirty();
 			}
