@@ -1073,7 +1073,10 @@ namespace Renvaren.UI.WindowsMobile
                 {
                     try
                     {
-                        Bitmap img = new Bitmap(stream);
+                        // The bitmap keeps reading its stream, and the caller closes the file.
+                        var mStream = new MemoryStream();
+                        stream.CopyTo(mStream);
+                        Bitmap img = new Bitmap(mStream);
                         img.ApplyExifRotation();
                         // The stream is rewound so the chunk check reads the PNG from its start
                         // after Bitmap has consumed it.
