@@ -15,7 +15,9 @@ namespace MobileCrm.Tests
 {
     /// <summary>
     /// Date fields, drop-down lists and the sign-in page on the desktop platform, set up as PlatformFaultTests
-    /// sets it up: the day picker draws its header, a typed date is kept when the editor is left, a field
+    /// sets it up: the day picker draws its header, a month chosen in it with the keys shows its days from the
+    /// first, a calendar week shows only the business days and the next view skips views that are not allowed,
+    /// a typed date is kept when the editor is left, a field
     /// clicked once from another takes the keys, drop-down rows have a text colour, a label placed below its
     /// text box is drawn, and the question before a sign-in that replaces the local data has its texts.
     /// </summary>
@@ -35,6 +37,49 @@ namespace MobileCrm.Tests
             using (var picker = new DayPicker { IsNullable = true, Size = new Size(320, 320), Date = new DateTime(2026, 12, 15) })
             using (var bitmap = new Bitmap(320, 320))
                 picker.DrawToBitmap(bitmap, new Rectangle(0, 0, 320, 320));
+        }
+
+        [Fact]
+        public void AMonthChosenWithTheKeysShowsItsDaysFromTheFirst()
+        {
+            using (var form = new Form())
+            using (var picker = new DayPicker { Date = new DateTime(2026, 12, 15) })
+            {
+                form.Controls.Add(picker);
+                form.Show();
+                DateTime? picked = null;
+                picker.Popup(d => picked = d, new Rectangle(0, 0, picker.Width, picker.Height));
+                var key = typeof(DayPicker).GetMethod("ProcessCmdKey", BindingFlags.NonPublic | BindingFlags.Instance);
+                key.Invoke(picker, new object[] { new Message(), Keys.Space });
+                key.Invoke(picker, new object[] { new Message(), Keys.Enter });
+
+                // The first cell of the day grid lies before the 1st of the month that was chosen.
+                var at = new MouseEventArgs(MouseButtons.Left, 1, 4, BaseForm.ScaleCoord(32 + 24) + 4, 0);
+                typeof(DayPicker).GetMethod("OnMouseMove", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(picker, new object[] { at });
+                typeof(DayPicker).GetMethod("OnMouseDown", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(picker, new object[] { at });
+                Assert.True(picked < new DateTime(2026, 12, 1), "picked " + picked);
+            }
+        }
+
+        [Fact]
+        public void ACalendarWeekShowsOnlyTheBusinessDaysAndTheNextViewSkipsViewsNotAllowed()
+        {
+            using (var form = new Form())
+            using (var calendar = new AppointmentView { Dock = DockStyle.Fill, WeekStartDay = DayOfWeek.Monday })
+            {
+                form.Controls.Add(calendar);
+                form.Show();
+                // Monday to Friday, and only the agenda and week views, as a calendar setup gives them.
+                calendar.SetBusinessDays(0x3E);
+                calendar.SetAllowedViews(1 << (int)AppointmentViewMode.Agenda | 1 << (int)AppointmentViewMode.Week);
+
+                calendar.ToggleNextMode();
+                Assert.Equal(AppointmentViewMode.Week, calendar.Mode);
+                var week = (Renvaren.Controls.OutlookControls.OutlookWeekCalendar)typeof(AppointmentView)
+                    .GetField("weekCalendar", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(calendar);
+                Assert.Equal(5, week.DaysToShow);
+                Assert.Equal(DayOfWeek.Monday, week.StartDate.DayOfWeek);
+            }
         }
 
         [Fact]
