@@ -136,7 +136,7 @@ namespace Renvaren.UI.WindowsMobile
 				// the first is not found.
 				if (m_listView == null && PopupOpened != null)
 				{
-					DrawDropDownIndicator(g, r, (Color)m_style.EditorForegroundColor);
+					DrawDropDownIndicator(g, r, m_style != null ? (Color)m_style.EditorForegroundColor : GetTextForeColor());
 				}
 				else
 				{
