@@ -73,6 +73,37 @@ namespace MobileCrm.Tests
                 Assert.Null(changes.Read());
             }
         }
+
+        [Fact]
+        public void Version5DatabaseIsUpgradedWithManagementTablesAndSyncAnchor()
+        {
+            // A database left by version 5 of the program: the customized schema and the single legacy sync anchor.
+            var config = Configuration.Instance;
+            string hash;
+            string schema = config.ParseDatabaseScript(out hash);
+            var lastSync = new DateTime(2024, 5, 1, 10, 30, 0);
+            var v5 = new Renvaren.Data.SQLite.SQLiteDatabase();
+            v5.CreateDatabase(config.GetStoragePath(AppDatabase.DatabaseName5));
+            v5.ConnectionString = Database.MakeConnectionString(config.GetStoragePath(AppDatabase.DatabaseName5));
+            try
+            {
+                v5.ExecuteScript(schema);
+                v5.ExecuteScript("CREATE TABLE [rs_sync] ([LastSyncDate] DATETIME NULL, [LastSyncDateFinish] DATETIME NULL);");
+                v5.ExecuteNonQuery("INSERT INTO rs_sync (LastSyncDate, LastSyncDateFinish) VALUES (?, ?)", lastSync, lastSync);
+            }
+            finally
+            {
+                v5.Close();
+            }
+
+            AppDatabase.EnsureOpen();
+
+            Assert.True(config.FileExists(AppDatabase.DatabaseName));
+            var db = Database.Instance;
+            Assert.True(db.TableExists("rs_changelog"));
+            Assert.True(db.TableExists("activityparty"));
+            Assert.Equal(lastSync, Convert.ToDateTime(db.ExecuteScalar("SELECT LastSyncDate FROM rs_sync2 WHERE TableName = ?", "account")));
+        }
     }
 
     /// <summary>Configuration.Instance and Database.Instance are process-wide: no other test class runs alongside.</summary>
