@@ -195,7 +195,7 @@ namespace MobileCrm.Model
                                 // The trailing ';' lets the event item id appended after Commit
                                 // become the fourth field.
                                 string key = dynEnt.Id + ";" + r.Id + ';' + modDate + ';';
-                                events.Add(key, calEvent); // in DateTime "O" format = "yyyy-MM-ddTHH:mm:ss.fffffffzzz"
+                                events[key] = calEvent; // in DateTime "O" format = "yyyy-MM-ddTHH:mm:ss.fffffffzzz"
                             }
                         }
                     }
