@@ -136,7 +136,7 @@ namespace MobileCrm.Model {
 			// Load the responses for a given task
 			List<taskresponse> tasResponseList = DynamicRepository.ExecuteFetch<taskresponse>(taskResponseF).ToList();
 			// Check for a response that has required false && skip true pass according to task definition
-			if (tasResponseList.Any(tr => tr.canskip && (tr.integerresponse.Value == 1))) {
+			if (tasResponseList.Any(tr => tr.canskip && (tr.integerresponse == 1))) {
 				return false;
 			}
 			foreach (var tr in tasResponseList) {
@@ -228,7 +228,7 @@ namespace MobileCrm.Model {
 								// Load the responses for a given task
 								List<taskresponse> tasResponseList = DynamicRepository.ExecuteFetch<taskresponse>(entityTaskResponceF).ToList();
 								// Check for a response that has required false && skip true pass according to task definition
-								if (tasResponseList.Any(tr => tr.canskip && (tr.integerresponse.Value == 1))) {
+								if (tasResponseList.Any(tr => tr.canskip && (tr.integerresponse == 1))) {
 									skipFound = true;
 									break;
 								}
