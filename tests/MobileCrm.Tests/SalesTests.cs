@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Reflection;
 using MobileCrm.Data;
 using MobileCrm.Data.Offline;
 using MobileCrm.Model;
@@ -21,6 +22,8 @@ namespace MobileCrm.Tests
 
         static readonly Guid DemoAccount = new Guid("a0000000-0000-0000-0000-000000000001");
         static readonly Guid DemoPriceList = new Guid("bb000000-0000-0000-0000-000000000001");
+        static readonly Guid PartnerPriceList = new Guid("bb000000-0000-0000-0000-000000000002");
+        static readonly Guid LaptopOpportunity = new Guid("10000000-0000-0000-0000-000000000001");
         static readonly Guid Laptop = new Guid("f0000000-0000-0000-0000-000000000001");
         static readonly Guid Dock = new Guid("f0000000-0000-0000-0000-000000000002");
 
@@ -78,6 +81,24 @@ namespace MobileCrm.Tests
             var saved = DynamicEntity.LoadByPK<SalesOrder>("salesorder", order.Id);
             Assert.Equal(3260m, saved.TotalAmount);
             Assert.Equal(new[] { 2m, 4m }, saved.DetailCollection.Select(l => l.Quantity.Value).OrderBy(q => q));
+        }
+
+        [Fact]
+        public void OpportunityRepricedFromAnotherPriceListIsTotalledAndKeepsTotalling()
+        {
+            var opportunity = DynamicEntity.LoadByPK<Opportunity>("opportunity", LaptopOpportunity);
+            Assert.Equal(5080m, opportunity.EstimatedValue);
+
+            // What the opportunity's price list request does after loading the deal (through the local database
+            // service): its lines take the prices of the partner price list (1050 and 240 -> 210).
+            using (var service = new DatabaseService())
+                typeof(Opportunity).GetMethod("InternalGetOpportunityProducts", BindingFlags.NonPublic | BindingFlags.Instance)
+                    .Invoke(opportunity, new object[] { true, service, new Reference(PartnerPriceList, "pricelevel") });
+            Assert.Equal(4m * 1050m + 2m * 210m, opportunity.EstimatedValue);
+
+            var dock = opportunity.DetailCollection.Cast<OpportunityProduct>().Single(l => l.ProductId.Id == Dock);
+            dock.Quantity = 3;
+            Assert.Equal(4m * 1050m + 3m * 210m, opportunity.EstimatedValue);
         }
 
         /// <summary>
