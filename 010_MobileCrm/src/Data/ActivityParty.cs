@@ -316,7 +316,7 @@ namespace MobileCrm.Data
         public static IList ParseStringList(string stringList)
         {
             if (stringList != null)
-                return stringList.Split(new string[] { ";" }, StringSplitOptions.RemoveEmptyEntries).Select(x => 
+                return stringList.Split(new string[] { ";" }, StringSplitOptions.RemoveEmptyEntries).Where(x => !string.IsNullOrWhiteSpace(x)).Select(x => 
                 {
                     x = x.Trim();
                     // A null id makes these direct parties, and the participation
