@@ -586,7 +586,7 @@ namespace MobileCrm.Data.Exchange
 				// and each address trimmed. Each address becomes an ad-hoc party used as both name
 				// and address.
 				if (tosString != null)
-					list = new List<ActivityParty>(tosString.Split(new string[] { ";" }, StringSplitOptions.RemoveEmptyEntries).Select(x => { x = x.Trim(); return ActivityParty.Create(Guid.NewGuid(), null, "0", x, x); }));
+					list = new List<ActivityParty>(tosString.Split(new string[] { ";" }, StringSplitOptions.RemoveEmptyEntries).Where(x => !string.IsNullOrWhiteSpace(x)).Select(x => { x = x.Trim(); return ActivityParty.Create(Guid.NewGuid(), null, "0", x, x); }));
 			}
 			else
 				list = tos;
