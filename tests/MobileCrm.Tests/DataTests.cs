@@ -104,6 +104,32 @@ namespace MobileCrm.Tests
             Assert.True(db.TableExists("activityparty"));
             Assert.Equal(lastSync, Convert.ToDateTime(db.ExecuteScalar("SELECT LastSyncDate FROM rs_sync2 WHERE TableName = ?", "account")));
         }
+
+        [Fact]
+        public void FieldMarkedDirtyOnASyncedRecordIsLoggedForUpload()
+        {
+            AppDatabase.EnsureOpen();
+            var account = new DynamicEntity("account");
+            account.InitializeNewEntity();
+            Assert.True(account.TrySetValue("name", "Contoso Test"));
+            account.Save();
+            // As after a sync: the record is stored and nothing is left to upload.
+            Database.Instance.ExecuteNonQuery("DELETE FROM [rs_changelog]");
+            Assert.False(AppDatabase.HasChanges);
+
+            // What a signing job or a sent email does with a field it changed behind the record's back.
+            MobileCrm.Data.Offline.DatabaseService.MarkPropertiesDirty(Database.Instance, account.Id, "account", "name");
+
+            Assert.True(AppDatabase.HasChanges);
+            using (var changes = new SqlTableProvider(Database.Instance, Metadata.FindEntity("account")))
+            {
+                var change = changes.Read();
+                Assert.NotNull(change);
+                Assert.Equal(account.Id, changes.GetKey(change));
+                Assert.Equal(DataRecordState.Modified, changes.GetChangeType(change));
+                Assert.Null(changes.Read());
+            }
+        }
     }
 
     /// <summary>Configuration.Instance and Database.Instance are process-wide: no other test class runs alongside.</summary>
