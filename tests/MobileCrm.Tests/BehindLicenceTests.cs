@@ -100,6 +100,30 @@ namespace MobileCrm.Tests
             Assert.False(m_server.Store["account"].ContainsKey(ids[1]));
         }
 
+        /// <summary>A server time with fractional seconds (as the stand-in writes it) comes down as that time, unshifted.</summary>
+        [Fact]
+        public void ServerTimeWithFractionalSecondsComesDownUnshifted()
+        {
+            AppDatabase.EnsureOpen();
+            var id = new Guid("00000003-0000-0000-0000-000000000003");
+            m_server.Store["account"] = new Dictionary<Guid, Dictionary<string, XElement>>
+            {
+                [id] = new Dictionary<string, XElement>
+                {
+                    ["accountid"] = Value("guid", id),
+                    ["name"] = Value("string", "Server Gamma"),
+                    ["modifiedon"] = Value("dateTime", "2026-03-04T05:06:07.1234567Z"),
+                },
+            };
+
+            Assert.Null(RestartedSync());
+
+            var local = DynamicEntity.LoadByPK<DynamicEntity>("account", id);
+            Assert.NotNull(local);
+            var modifiedOn = local.TryGetValue<DateTime>("modifiedon").ToUniversalTime();
+            Assert.InRange((modifiedOn - new DateTime(2026, 3, 4, 5, 6, 7, DateTimeKind.Utc)).TotalSeconds, 0, 1);
+        }
+
         /// <summary>
         /// How a questionnaire is opened (QuestionController's load request): the record by its id, which the local
         /// database's fetch gets as text, and its children under their relationship "entity.lookup".
