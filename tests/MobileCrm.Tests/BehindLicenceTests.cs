@@ -100,6 +100,39 @@ namespace MobileCrm.Tests
             Assert.False(m_server.Store["account"].ContainsKey(ids[1]));
         }
 
+        /// <summary>A server contact linked locally to a new account: the account goes up before the contact's update that refers to it.</summary>
+        [Fact]
+        public void NewAccountGoesUpBeforeTheContactUpdateThatRefersToIt()
+        {
+            AppDatabase.EnsureOpen();
+            var contactId = new Guid("00000004-0000-0000-0000-000000000004");
+            m_server.Store["contact"] = new Dictionary<Guid, Dictionary<string, XElement>>
+            {
+                [contactId] = new Dictionary<string, XElement>
+                {
+                    ["contactid"] = Value("guid", contactId),
+                    ["lastname"] = Value("string", "Lopez"),
+                    ["modifiedon"] = Value("dateTime", "2026-01-01T00:00:00Z"),
+                },
+            };
+            Assert.Null(RestartedSync());
+
+            var account = new DynamicEntity("account");
+            account.InitializeNewEntity();
+            account.TrySetValue("name", "Contoso Test");
+            account.Save();
+            var contact = DynamicEntity.LoadByPK<DynamicEntity>("contact", contactId);
+            Assert.True(contact.TrySetValue("parentcustomerid", new Reference(account.Id, "account", "Contoso Test")));
+            contact.Save();
+            m_server.Log.Clear();
+
+            Assert.Null(RestartedSync());
+
+            int created = m_server.Log.FindIndex(l => l.StartsWith("Execute Create account " + account.Id));
+            int updated = m_server.Log.FindIndex(l => l.StartsWith("Execute Update contact " + contactId));
+            Assert.True(created >= 0 && updated > created, string.Join("\n", m_server.Log));
+        }
+
         /// <summary>A server time with fractional seconds (as the stand-in writes it) comes down as that time, unshifted.</summary>
         [Fact]
         public void ServerTimeWithFractionalSecondsComesDownUnshifted()
