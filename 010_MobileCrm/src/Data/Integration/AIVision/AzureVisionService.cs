@@ -66,24 +66,7 @@ namespace MobileCrm.Data.Integration.AIVision
         {
             // Probability is formatted with the invariant culture and written as a string, so it
             // appears as "0.87" in every locale. TagName is escaped for JSON.
-            return "{\"tag\" : \"" + EscapeJson(TagName) + "\", \"probability\": \"" + Probability.ToString(System.Globalization.CultureInfo.InvariantCulture) + "\" }";
-        }
-
-        private static string EscapeJson(string s)
-        {
-            if (s == null)
-                return "";
-            var sb = new System.Text.StringBuilder(s.Length);
-            foreach (char c in s)
-            {
-                if (c == '"' || c == '\\')
-                    sb.Append('\\').Append(c);
-                else if (c < ' ')
-                    sb.Append("\\u").Append(((int)c).ToString("x4"));
-                else
-                    sb.Append(c);
-            }
-            return sb.ToString();
+            return "{\"tag\" : " + JsonFactory.StringifyText(TagName ?? "", '"') + ", \"probability\": \"" + Probability.ToString(System.Globalization.CultureInfo.InvariantCulture) + "\" }";
         }
     }
 
