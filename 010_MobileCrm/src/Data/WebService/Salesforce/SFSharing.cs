@@ -88,7 +88,7 @@ namespace MobileCrm.Data.WebService.Salesforce
             {
                 if (!str.EndsWith("\n"))
                     str += '\n';
-                m_syncCtx?.Logger(str, null);
+                m_syncCtx?.Logger?.Invoke(str, null);
             }
             public void LogStats(int cntApiCalls)
             {
@@ -134,12 +134,12 @@ namespace MobileCrm.Data.WebService.Salesforce
             public void IncrementDownloadCounter(int nDownloaded)
             {
                 if (this != null)
-                    m_syncCtx?.IncrementDownloadCounter(nDownloaded);
+                    m_syncCtx?.IncrementDownloadCounter?.Invoke(nDownloaded);
             }
             public void SetTitle(string name)
             {
                 if (this != null)
-                    m_syncCtx?.SetTitle(name);
+                    m_syncCtx?.SetTitle?.Invoke(name);
             }
         }
 
@@ -529,7 +529,7 @@ namespace MobileCrm.Data.WebService.Salesforce
         /// </summary>
         internal HashSet<Guid> DownloadSharedIds(string entityName, DateTime? lastSyncDate, SalesforceService sfService)
         {
-            var fetch = CreateShareFetch(entityName, null, out string sharedId, out var resc, sfService);
+            var fetch = CreateShareFetch(entityName, lastSyncDate, out string sharedId, out var resc, sfService);
             if (fetch == null)
                 return null;
 
@@ -695,7 +695,7 @@ namespace MobileCrm.Data.WebService.Salesforce
             int tDb = Environment.TickCount;
             if (ids.Count > 0)
             {
-                using (db.BeginTransaction())
+                using (var trUnshared = db.BeginTransaction())
                 {
                     // things that are locally modifed shouldn't be deleted
                     var modNotDeleted = new List<Guid>();
@@ -779,6 +779,7 @@ namespace MobileCrm.Data.WebService.Salesforce
                         // also keep the share table in sync
                         DeleteLocalRecords(db, localTable, "id", ids);
                     }
+                    trUnshared.Commit();
                 }
             }
             var tApiTotal = Environment.TickCount - tApiCalls;
