@@ -246,6 +246,7 @@ namespace MobileCrm.Data.WebService.Salesforce
 			}
 			try
 			{
+				mapper.ToGuid("0123");
 				throw new System.Exception("SalesForceIdTest1");
 			}
 			catch (System.ArgumentOutOfRangeException)
@@ -253,6 +254,7 @@ namespace MobileCrm.Data.WebService.Salesforce
 			}
 			try
 			{
+				mapper.ToGuid("0123456789abcd~");
 				throw new System.Exception("SalesForceIdTest2");
 			}
 			catch (System.IndexOutOfRangeException)
