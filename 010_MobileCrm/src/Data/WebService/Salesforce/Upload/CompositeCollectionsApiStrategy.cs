@@ -102,7 +102,16 @@ namespace MobileCrm.Data.WebService.Salesforce.Upload
             {
                 // Every record in this subrequest was skipped, so the subrequest header is removed
                 // entirely.
-                RemoveLastEmptyJsonRequest(builder);
+                if (last == '=')
+                {
+                    // A delete header has no body, so its own '{' is the last one written.
+                    int start = builder.ToString().LastIndexOf('{');
+                    builder.Remove(start, builder.Length - start);
+                }
+                else
+                {
+                    RemoveLastEmptyJsonRequest(builder);
+                }
             }
             else //the request was ok but it is a 'Delete' so 'body' subrequest has no content - only '"url":"https:\/\/xxx.salesforce.com"'
             {
