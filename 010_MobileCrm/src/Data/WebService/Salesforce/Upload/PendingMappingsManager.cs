@@ -207,7 +207,7 @@ namespace MobileCrm.Data.WebService.Salesforce.Upload
 		{
 			// The query selects each distinct Salesforce lookup field only once, across all items
 			// of this entity.
-			var lookups = items.SelectMany(x => x.LookupsToLocalRecord).Select(l => sfMeta.GetPropertyByRenvarenName(l.Key).SalesforceName).Distinct().ToArray();
+			var lookups = items.SelectMany(x => x.LookupsToLocalRecord).Select(l => sfMeta.GetPropertyByRenvarenName(l.Key)?.SalesforceName).Where(n => !string.IsNullOrEmpty(n)).Distinct().ToArray();
 			var sfIds = items.Select(x => x.NewSalesforceId).ToArray();
 			var idMap = FetchActivatedRecordIdsMap(sfIds, lookups, sfMeta.SalesforceName);
 
