@@ -70,11 +70,25 @@ namespace MobileCrm.Data.WebService.Xrm
         {
           ConnectResult result = service.CreateOrganization(request);
           ConnectRequest checkRequest = new ConnectRequest() { Ticket = result.Ticket };
-          // This loop has no timeout and polls once a second while the server reports Running.
+          // This loop polls once a second while the server reports Running, and gives up after
+          // cMaxCounter polls with no new status lines.
+          int counter = 0, lastLines = result.StatusLines != null ? result.StatusLines.Count : 0;
           while (result.Status == RegistrationStatus.Running)
           {
             System.Threading.Thread.Sleep(1000);
             result = service.CreateOrganization(checkRequest);
+
+            counter++;
+            int lines = result.StatusLines != null ? result.StatusLines.Count : 0;
+            if (lines != lastLines)
+              counter = 0;
+            lastLines = lines;
+
+            if (counter >= cMaxCounter)
+            {
+              error = Localization.Get("Err.OppTimedOut");
+              break;
+            }
           }
           if (result.Status == RegistrationStatus.Error || result.Status == RegistrationStatus.Stopped)
             error = result.StatusLines.Count > 0 ? string.Join(Environment.NewLine, result.StatusLines) : "Unknown server error";
