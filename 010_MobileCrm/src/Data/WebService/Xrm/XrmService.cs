@@ -1195,8 +1195,8 @@ namespace MobileCrm.Data.WebService.Xrm
 					{
 						// The challenge is split on commas into key=value pairs, with the quotes
 						// removed from the values. Missing keys leave the matching field null.
-						var fields = hex.WWWAuthenticate.Split(',')
-							.Select(x => x.Split('='))
+						var fields = hex.WWWAuthenticate.Substring("Bearer ".Length).Split(',')
+							.Select(x => x.Trim().Split('='))
 							.ToDictionary(x => x[0], x => x[1].Replace("\"", ""));
 						authInfo.AuthorizationUri = fields.ContainsKey("authorization_uri") ? fields["authorization_uri"] : null;
 						authInfo.ClientId = fields.ContainsKey("client_id") ? fields["client_id"] : null;
