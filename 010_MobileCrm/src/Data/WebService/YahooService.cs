@@ -81,9 +81,9 @@ namespace MobileCrm.Data.WebService
 								{
 									var f = new YahooForecast();
 									weather.Forecast.Add(f);
-									// Parsed with the current culture; the date format in the feed
-									// must match the device locale.
-									f.Date = DateTime.Parse(reader.GetAttribute("date"));
+									// Parsed with the invariant culture, which matches the English
+									// month names in the feed whatever the device locale.
+									f.Date = DateTime.Parse(reader.GetAttribute("date"), System.Globalization.CultureInfo.InvariantCulture);
 									f.Label = reader.GetAttribute("text");
 									f.Code = Int32.Parse(reader.GetAttribute("code"));
 									f.Low = Int32.Parse(reader.GetAttribute("low"));
