@@ -323,7 +323,7 @@ namespace MobileCrm.DynamicsCrm {
             else if (prop is CrmBooleanProperty)
                 value = ((CrmBooleanProperty)prop).Value.Value;
             else if (prop is CrmDateTimeProperty)
-                value = Renvaren.Data.DateTimeExt.SpecifyKind(System.DateTime.Parse(((CrmDateTimeProperty)prop).Value.Value), System.DateTimeKind.Utc);
+                value = ((CrmDateTimeProperty)prop).Value.Value == null ? null : (object)Renvaren.Data.DateTimeExt.SpecifyKind(System.DateTime.Parse(((CrmDateTimeProperty)prop).Value.Value), System.DateTimeKind.Utc);
             else if (prop is PicklistProperty)
                 value = ((PicklistProperty)prop).Value.Value;
             else if (prop is CrmFloatProperty)
@@ -358,7 +358,7 @@ namespace MobileCrm.DynamicsCrm {
                     // Only the first partyid lookup of each party is read. Parties without one,
                     // such as direct parties, are skipped, so the result can be shorter than the
                     // stored array.
-                    var p = party.List.FirstOrDefault(delegate(Property x) { return x.Name == "partyid"; }) as LookupProperty;
+                    var p = party.List.FirstOrDefault(delegate(Property x) { return x != null && x.Name == "partyid"; }) as LookupProperty;
                     if (p != null)
                     {
                         var r = p.Value;
