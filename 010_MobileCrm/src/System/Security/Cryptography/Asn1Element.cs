@@ -261,8 +261,8 @@ namespace System.Security.Cryptography
 				{
 					// Keeps only the constructed bit of the inner tag and sets the
 					// context-specific class, then copies the inner length and content unchanged.
-					// The number bits of Tag are not written in this branch.
-					byte tag = (byte)((data[0] & 0x20) /*structured*/ | 0x80 /*Context-specific*/);
+					// The number bits come from Tag.
+					byte tag = (byte)(Tag | (data[0] & 0x20) /*structured*/ | 0x80 /*Context-specific*/);
 					s.WriteByte(tag);
 					s.Write(data, 1, data.Length-1);
 				}
