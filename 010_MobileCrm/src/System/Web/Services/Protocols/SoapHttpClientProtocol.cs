@@ -52,6 +52,9 @@ namespace System.Web.Services.Protocols
 			private string m_requestNamespace;
 			private string m_responseNamespace;
 			private string m_headers;
+			private SoapHttpClientProtocol m_service;
+			private MethodInfo m_method;
+			private object m_headersLock = new object();
 			private XmlSerializer m_retSerializer;
 			private IList<XmlSerializer> m_argSerializer;
 
@@ -65,12 +68,14 @@ namespace System.Web.Services.Protocols
 				m_name = method;
 
 				MethodInfo mi = service.GetType().GetMethod(method);
+				m_service = service;
+				m_method = mi;
 				SoapDocumentMethodAttribute[] x = (SoapDocumentMethodAttribute[])mi.GetCustomAttributes(typeof(SoapDocumentMethodAttribute), false);
 				m_requestNamespace = x[0].RequestNamespace;
 				m_responseNamespace = x[0].ResponseNamespace;
 
-				// Header values are captured now, so header properties changed on the service
-				// after the first call are not picked up.
+				// Header values are read again on every call, so header properties changed on the
+				// service after the first call are picked up.
 				InitializeHeaders(service, mi);
 				InitializeArguments(mi);
 				InitializeResult(mi);
@@ -83,8 +88,14 @@ namespace System.Web.Services.Protocols
 
 			public void WriteHeaders(XmlWriter xml)
 			{
-				if (!string.IsNullOrEmpty(m_headers))
-					xml.WriteRaw(m_headers);
+				string headers;
+				lock (m_headersLock)
+				{
+					InitializeHeaders(m_service, m_method);
+					headers = m_headers;
+				}
+				if (!string.IsNullOrEmpty(headers))
+					xml.WriteRaw(headers);
 			}
 
 			public void WriteBody(XmlWriter xml, object arg)
