@@ -245,10 +245,13 @@ namespace System.Xml.Serialization {
                 // The None check stops the loop at end of input, so a truncated document cannot
                 // make it loop forever.
                 while (Reader.NodeType != System.Xml.XmlNodeType.EndElement && Reader.NodeType != System.Xml.XmlNodeType.None) {
-                    // Children other than fetch are not skipped here and are never consumed;
-                    // MoveToContent moves past only non-content nodes.
+                    // Children other than fetch are skipped whole; MoveToContent moves past only
+                    // non-content nodes.
                     if (IsElement(id1_fetch)) {
                         collection_list.Add(Read7_Fetch());
+                    }
+                    else {
+                        Reader.Skip();
                     }
                     Reader.MoveToContent();
                 }
@@ -295,6 +298,9 @@ namespace System.Xml.Serialization {
                 else if ((object)Reader.LocalName == (object)id_nolock) {
                     result.NoLock = value;
                 }
+                else if ((object)Reader.LocalName == (object)id_distinct) {
+                    result.Distinct = value;
+                }
             }
 
             Reader.MoveToElement();
@@ -313,6 +319,9 @@ namespace System.Xml.Serialization {
                 // entity overwrites the first.
                 if (IsElement(id5_entity)) {
                     result.Entity = Read6_Entity();
+                }
+                else {
+                    Reader.Skip();
                 }
                 Reader.MoveToContent();
             }
