@@ -384,9 +384,9 @@ namespace MobileCrm.UI.AddressBook
 					var s = propertyValue as string;
 					if (!string.IsNullOrEmpty(s) && s.Length > max)
 						propertyValue = s.Substring(0, max);
-
-					return contact.TrySetValue(propertyName, propertyValue);
 				}
+
+				return contact.TrySetValue(propertyName, propertyValue);
 			}
 				
 			return false;
@@ -643,7 +643,7 @@ namespace MobileCrm.UI.AddressBook
 					var varName = v[0];
 					var value = v[1];
 
-					if (varName[0] == 'N' || varName[0] == 'n') // name can be upper case or lower case
+					if (varName.Equals("N", StringComparison.OrdinalIgnoreCase)) // name can be upper case or lower case
 					{
 						SetupVCardName(record, value, Comma);
 					}
