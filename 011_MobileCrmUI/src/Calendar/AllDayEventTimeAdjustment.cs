@@ -44,9 +44,9 @@ namespace MobileCrm.UI.Calendar
             if (dtm.Hour == 0)
                 return dtm; //adjustment not needed
 
-            // The offset is today's, not the stored date's, so dates on the other side of a
-            // daylight-saving change shift by the wrong amount.
-            double offset = TimeZoneInfo.Local.GetUtcOffset(DateTime.Now).TotalHours;
+            // The offset is the one in effect at the stored date, so dates on the other side of a
+            // daylight-saving change shift by their own amount.
+            double offset = TimeZoneInfo.Local.GetUtcOffset(dtm).TotalHours;
             // Example: at UTC+2 a stored 02:00 becomes 00:00 the same day.
             var dtmAdj = dtm.AddHours(-offset); //time will be local
             // Only an exact midnight after the shift is trusted; any other time falls back to
