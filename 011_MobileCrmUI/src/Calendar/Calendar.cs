@@ -96,7 +96,7 @@ namespace MobileCrm.UI.Calendar
 		/// </summary>
 		public override int GetHashCode()
 		{
-			return PersonalEventId.GetHashCode();
+			return PersonalEventId != null ? PersonalEventId.GetHashCode() : 0;
 		}
 		public override bool Equals(object obj)
 		{
