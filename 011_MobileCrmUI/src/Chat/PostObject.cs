@@ -174,7 +174,7 @@ namespace MobileCrm.UI.Chat
 			if (parts.Length == 2)
 			{
 				string key = parts[0];
-				string value = parts[1].Trim('"','\'').Replace(",", "','");
+				string value = parts[1].Trim('"','\'').Replace("'", "").Replace(",", "','");
 				if (LinkKey.IsMatch(key) && LinkValue.IsMatch(value))
 					return "<span class=\"post-link\" onclick=\"" + tag + key + "('" + value + "')\">";
 			}
