@@ -454,7 +454,7 @@ namespace MobileCrm.UI
 
 			// For addresses with other schemes, the user is asked to confirm before the link is
 			// opened externally.
-			FormExtensions.MessageBox(owner, r => Platform.Execute(PlatformAction.Url, address), "Alert.OpenLink", "Cmd.Cancel", new[] { "Cmd.OpenExternal" });
+			FormExtensions.MessageBox(owner, r => { if (r == 0) Platform.Execute(PlatformAction.Url, address); }, "Alert.OpenLink", "Cmd.Cancel", new[] { "Cmd.OpenExternal" });
 		}
 
 		public static string ConvertUrlsToLinks(string msg)
