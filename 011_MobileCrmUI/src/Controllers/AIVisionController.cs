@@ -147,6 +147,7 @@ namespace MobileCrm.UI.Controllers
 		{
 			if (setting == null)
 			{
+				m_documentService.DocumentReady -= OnPhotoCaptured;
 				IsScanning = false;
 				// An empty message with null results reports a cancel rather than an error.
 				m_continueWithCallback("",null,null);
@@ -154,6 +155,7 @@ namespace MobileCrm.UI.Controllers
 			}
 			if (setting.ServiceType != "Azure")
 			{
+				m_documentService.DocumentReady -= OnPhotoCaptured;
 				IsScanning = false;
 				m_continueWithCallback(string.Format(Localization.Get("AIVision.ServiceUnsupported"), setting.ServiceType), null, null);
 				return;
