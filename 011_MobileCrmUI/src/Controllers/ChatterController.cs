@@ -599,8 +599,10 @@ namespace MobileCrm.UI.Controllers
                 }
 
                 if (_channelLoader != null)
+                {
                     _channelLoader.AddNewNote(note);
-                postObj.Attachments = new List<PostAttachment> {new PostAttachment(note, _channelLoader.GetNoteImage(note))};
+                    postObj.Attachments = new List<PostAttachment> {new PostAttachment(note, _channelLoader.GetNoteImage(note))};
+                }
                 _bridge.InvokeScript("topic.updateSubmittedPost(" + Json.Stringify(postObj) + ")", null);
             });
             postObj = new PostObject(post);
@@ -1055,11 +1057,22 @@ namespace MobileCrm.UI.Controllers
             // The due time is kept alongside the timer so that later requests can tell whether a
             // sooner update is already pending.
             _nextScheduledSync = tc + delay;
-            _syncTimer = new Timer(TryStartUpdate, null, delay, Timeout.Infinite);
+            Timer timer = null;
+            timer = new Timer(s => TryStartUpdate(timer), null, Timeout.Infinite, Timeout.Infinite);
+            _syncTimer = timer;
+            timer.Change(delay, Timeout.Infinite);
         }
 
         private void TryStartUpdate(object state)
         {
+            m_form.InvokeOnUIThread(o => StartUpdate(state), null);
+        }
+
+        private void StartUpdate(object state)
+        {
+            // A timer that was replaced or released in the meantime is ignored.
+            if (_syncTimer == null || _syncTimer != state)
+                return;
             // The timer is one-shot, so it is released here. This leaves ScheduleUpdate free to
             // create the next one.
             _syncTimer.Dispose();
