@@ -78,7 +78,7 @@ namespace MobileCrm.UI.Controllers
 		}
 
 		/// <summary>
-		/// When meta is null or unreadable, Initialize never runs and ValidationErrors stays null.
+		/// When meta is null or unreadable, no record is parsed and ValidationErrors reports missing data.
 		/// </summary>
 		public TimeTrackingConfig(MetaEntity meta)
 		{
@@ -88,6 +88,8 @@ namespace MobileCrm.UI.Controllers
 				FallbackConfigs.TryGetValue(meta.Name, out fallBackConfig);
 				Initialize(fallBackConfig);
 			}
+			else
+				Initialize(null);
 		}
 
 		public TimeTrackingConfig(string configData)
