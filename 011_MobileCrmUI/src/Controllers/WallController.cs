@@ -505,7 +505,7 @@ namespace MobileCrm.UI.Controllers
 			string modifiedOn = (entity["createdon"] ?? DateTime.Now).ToString();
 			string image, imageClass;
 			GetImageUrlAndClass(regarding, out image, out imageClass, userImagesToLoad);
-			if (!regardingName.StartsWith("<?xml"))
+			if (text == null || !text.StartsWith("<?xml"))
 				text = NormalizeString(text);
 			else
 				text = EscapeScriptString(text);
