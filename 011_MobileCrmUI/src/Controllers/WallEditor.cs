@@ -105,7 +105,7 @@ namespace MobileCrm.UI.Controllers
                 if (reference != null)
                 {
                     //  When find reference, add this to current cursor position  
-                    string value = string.Format("addReference({0},'{1}','{2}')", reference.Meta.ObjectTypeCode.ToString(System.Globalization.CultureInfo.InvariantCulture), reference.Id, reference.PrimaryName.Replace("'", "\\'"));
+                    string value = string.Format("addReference({0},'{1}','{2}')", reference.Meta.ObjectTypeCode.ToString(System.Globalization.CultureInfo.InvariantCulture), reference.Id, reference.PrimaryName.Replace("\\", "\\\\").Replace("'", "\\'"));
                     m_bridge.InvokeScript(value, null);
 
                 }
