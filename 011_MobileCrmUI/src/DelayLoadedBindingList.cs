@@ -24,7 +24,7 @@ namespace MobileCrm.UI
             if (async != null)
                 async.MoveNextCompleted += m_source_MoveNextCompleted;
             m_sourceIter = m_source.GetEnumerator();
-            m_needMore = true;
+            m_needMore = false;
         }
 
         /// <summary>
