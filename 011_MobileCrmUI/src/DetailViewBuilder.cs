@@ -162,7 +162,7 @@ namespace MobileCrm.UI
 					detailItemComboBox.ListDataSource = list;
 					detailItem = detailItemComboBox;
 				}
-				else if (meta != null && (meta.Type == CrmType.Status || meta.Type == CrmType.Owner || meta.Type == CrmType.Picklist))
+				else if (meta != null && (meta.Type == CrmType.Status || meta.Type == CrmType.Picklist))
 				{
 					IDetailItemComboBox detailItemComboBox2 = view.CreateItem<IDetailItemComboBox>();
 					detailItemComboBox2.DisplayMember = "Key";
@@ -418,7 +418,10 @@ namespace MobileCrm.UI
 					}
 					// A single "$" opens a nested grid; it is pushed onto the stack below after it
 					// has been placed, so the following items go inside it.
-					detailItem = view.CreateItem<IDetailItemGrid>();
+					if ((detailItem = view.CreateItem<IDetailItemGrid>()) == null)
+					{
+						continue;
+					}
 				}
 				else if (text4[0] == '-')
 				{
