@@ -458,6 +458,8 @@ namespace MobileCrm.UI.Duplicate
 					{ //continue saving
 						SaveChildren(master);
 					}
+					else
+						ShowLog();
 
 				},
 				() => Form.ShowPleaseWait(Localization.Get("Msg.Saving") + " " + master.PrimaryName) //show wait window while saving
