@@ -2081,7 +2081,7 @@ namespace MobileCrm.UI
 					MobileCrm.Data.FetchXml.Fetch newFetch = new MobileCrm.Data.FetchXml.Fetch();
 					// A new chart, or one whose entity changed, starts from an empty fetch;
 					// otherwise the old fetch is cloned so its filter is kept.
-					if (m_chart.Fetch == null || m_chart.Fetch.Entity.Name != fetch.Entity.Name)
+					if (m_chart.ChartDefinition == null || m_chart.Fetch == null || m_chart.Fetch.Entity.Name != fetch.Entity.Name)
 						newFetch = fetch;
 					else
 						newFetch = (MobileCrm.Data.FetchXml.Fetch)m_chart.Fetch.Clone();
@@ -2709,7 +2709,7 @@ namespace MobileCrm.UI
 								serie.Aggregation = AggregationKind.Sum;
 								break;
 							case "countcolumn":
-								serie.Aggregation = AggregationKind.CountDistinct;
+								serie.Aggregation = attr.Distinct == true ? AggregationKind.CountDistinct : AggregationKind.CountNonNull;
 								break;
 						}
 						// The number after "chartseries" is the series index, and it also picks
