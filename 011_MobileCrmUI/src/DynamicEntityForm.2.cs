@@ -470,9 +470,8 @@ namespace MobileCrm.UI
 
                 for (int i = 0; i < Form.ViewCount; ++i)
                 {
-                    // processController is dereferenced here even when it was null above. With a
-                    // VisibleStage option but no process flow, this line throws.
-                    if (Form[i] == processController.DetailViews[0])
+                    // Without a process flow there is no process view to select.
+                    if (processController != null && Form[i] == processController.DetailViews[0])
                     {
                         Form.SelectedViewIndex = i;
                         return;
