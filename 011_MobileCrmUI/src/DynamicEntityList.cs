@@ -40,6 +40,7 @@ namespace MobileCrm.UI
       m_onSaveRule = null;
       m_onChangeRule = null;
       m_onButtonRule = null;
+      m_onCellClickRule = null;
       m_selectorVars = null;
       m_multiSelectCommands = null;
       this.CalendarFields = null;
