@@ -405,7 +405,10 @@ namespace MobileCrm.UI
                     SetEntityPropertyValue(entity, index, e.EditValue, e.Action);
                 }
 
-                if (m_onChangeRule != null)
+                if (m_onChangeRule != null && !EditInputStringListCmdValue.Equals(e.EditValue) &&
+                    ((e.Action & ListCellKind.NoSaveAction) != 0 ||
+                     ((e.Action & (ListCellKind.PostAction | ListCellKind.SaveAction)) == (ListCellKind.PostAction | ListCellKind.SaveAction) &&
+                      (m_editableEntities == null || !m_editableEntities.Contains(entity)))))
                 {
                     string changedItemName;
                     int? attrNr = e.Binding as int?;
@@ -900,7 +903,7 @@ namespace MobileCrm.UI
         {
             string error = ValidateAsync(null, err =>
             {
-                if (!string.IsNullOrEmpty(err))
+                if (err != null)
                 {
                     SayErrorText(err);
                 }
