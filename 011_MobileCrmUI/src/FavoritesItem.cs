@@ -48,8 +48,9 @@ namespace MobileCrm.UI
 
 				var repo = new DynamicRepository(fetch, null, false);
 				repo.LoadList(config.IsOnline, delegate(List<DynamicEntity> entities, Exception loadException, bool completed) {
-					if (loadException != null && form != null) {
-						form.SayError(loadException);
+					if (loadException != null) {
+						if (form != null)
+							form.SayError(loadException);
 						callback(loadException);
 						return true;
 					}
