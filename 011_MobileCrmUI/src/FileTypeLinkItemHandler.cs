@@ -418,8 +418,11 @@ namespace MobileCrm.UI
 			Func<string, IDisposable> showPleaseWaitDelegate, Action<Action<object>> invokeOnUiThreadDelegate,
 			Action<string> sayTextDelegate, Action continueWith)
 		{
-			var postSaveActions = detailItems.OfType<IDetailItemLink>().Select(i => i.Handler)
-				.OfType<FileTypeLinkItemHandler>().Where(h => h.PostSaveHandler != null).Select(h => h.PostSaveHandler).ToArray();
+			var pendingHandlers = detailItems.OfType<IDetailItemLink>().Select(i => i.Handler)
+				.OfType<FileTypeLinkItemHandler>().Where(h => h.PostSaveHandler != null).ToArray();
+			var postSaveActions = pendingHandlers.Select(h => h.PostSaveHandler).ToArray();
+			foreach (var h in pendingHandlers)
+				h.PostSaveHandler = null;
 
 			if (postSaveActions.Length > 0)
 			{
