@@ -129,6 +129,7 @@ namespace MobileCrm.UI.FilterEditor
 				if (save) {
 					if (!m_editForm.CanClose ())
 						return false;
+					m_editForm.Save ();
 					EditConditionFormSaved(m_editForm, null);
 				}
 				m_editForm.Clear ();
@@ -263,9 +264,9 @@ namespace MobileCrm.UI.FilterEditor
 			// Levels deeper than the number of indent templates are clamped to the deepest one, so
 			// the returned index never runs past the templates registered in SetView.
 			int level = group.Level;
-			if (level >= MaxTemplateDepth)
-				level = MaxTemplateDepth - 1;
 			int depth = level + offset / MaxTemplateDepth;
+			if (depth >= MaxTemplateDepth)
+				depth = MaxTemplateDepth - 1;
 			// Template index layout: 0 is the view-name row, 1 is unused, and from 2 on each row
 			// kind has MaxTemplateDepth indents, each in an unselected and a selected variant.
 			// Group at level 2 unselected gives (0+2+1)*2 = 6; a condition under it gives offset
