@@ -92,7 +92,7 @@ namespace MobileCrm.UI.FilterEditor {
 
 		string Validate() {
 			if(!m_list.CanClose()) return "Please save the Condition";
-			if(string.IsNullOrEmpty(View.Name)) return "Please provide a name for the View";
+			if(string.IsNullOrEmpty(m_list.Name)) return "Please provide a name for the View";
 			return null;
 		}
 		public bool IsNew { get; set; }
