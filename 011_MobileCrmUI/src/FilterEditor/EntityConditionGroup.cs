@@ -113,6 +113,7 @@ namespace MobileCrm.UI.FilterEditor
 		{
 			var changed = this.Attributes != null && this.Attributes.Count > 0;
 			IsOuter = true;
+			m_forceVisible = false;
 			Conditions.Clear();
 			Children.Clear();
 			foreach (var c in Links)
