@@ -731,9 +731,12 @@ namespace MobileCrm.UI.FilterEditor
             }
             else if (IsOptionsOperator(condition))
             {
-                if (card.OptionsController != null && e.Item == card.ValueItem)
+                if (e.Item == card.ValueItem)
                 {
-                    condition.SelectedValues = card.ValueItem.Value as string;
+                    if (card.OptionsController != null)
+                    {
+                        condition.SelectedValues = card.ValueItem.Value as string;
+                    }
                     OnConditionsChanged();
                 }
             }
