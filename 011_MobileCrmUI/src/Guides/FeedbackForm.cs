@@ -49,7 +49,13 @@ namespace MobileCrm.UI.Guides
 
 			DynamicRepository.LoadInstanceById<DynamicEntity>(Configuration.Instance.IsOnline, "rh_guide", new Guid(guideId), (entity, exception) =>
 			{
-                // The callback does not check the exception, so entity must not be null here.
+                // Stops here when the guide could not be loaded.
+                if (exception != null || entity == null)
+                {
+                    if (exception != null)
+                        Form.SayText(exception.Message);
+                    return;
+                }
                 string annotationSubject = entity.TryGetValue<string>("rh_annotationsubject");
 				string name = entity.TryGetValue<string>("rh_name");
                 // Falls back to a localized caption when the guide has no name.
