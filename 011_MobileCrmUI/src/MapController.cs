@@ -852,6 +852,7 @@ namespace MobileCrm.UI
 
             protected override void OnCompleted()
             {
+                base.OnCompleted();
                 if(m_bestMatch != null)
                     m_mapForm.SelectAnnotation(m_bestMatch);
             }
@@ -877,6 +878,7 @@ namespace MobileCrm.UI
 
             protected override void OnCompleted()
             {
+                base.OnCompleted();
                 m_mapForm.OnLoadCompleted();
             }
         }
