@@ -523,8 +523,9 @@ S;EmailLabel;0;gray;8;26;232;11;5
 
             /// <summary>
             /// A null from the source means no record is ready yet. It is passed through so
-            /// DelayLoadedBindingList shows its loading row. Each e-mail field is checked against
-            /// the filter again, so only addresses containing the text are produced.
+            /// DelayLoadedBindingList shows its loading row. Unless the first or last name starts
+            /// with the filter, each e-mail field is checked against the filter again, so only
+            /// addresses containing the text are produced.
             /// </summary>
             public override IEnumerator<DynamicEntity> GetEnumerator()
             {
@@ -545,6 +546,8 @@ S;EmailLabel;0;gray;8;26;232;11;5
                             break;
                     }
 
+                    bool nameMatch = !string.IsNullOrEmpty(_filterText) && new[] { "firstname", "lastname" }.Any(f => (src.TryGetValue<string>(f) ?? "").StartsWith(_filterText, StringComparison.CurrentCultureIgnoreCase));
+
                     foreach (var prop in src.Meta.Properties)
                     {
                         if (prop.Format == CrmDisplayFormat.EmailAddress || prop.Name.IndexOf("email") >= 0)
@@ -553,7 +556,7 @@ S;EmailLabel;0;gray;8;26;232;11;5
                             if (string.IsNullOrEmpty(email))
                                 continue;
 
-                            if (!string.IsNullOrEmpty(_filterText) && email.IndexOf(_filterText, StringComparison.CurrentCultureIgnoreCase) < 0)
+                            if (!nameMatch && !string.IsNullOrEmpty(_filterText) && email.IndexOf(_filterText, StringComparison.CurrentCultureIgnoreCase) < 0)
                                 continue;
 
                             string n2;
