@@ -30,9 +30,9 @@ namespace MobileCrm.UI.Process
 		{
 			if (String.IsNullOrEmpty(ProcessSteps))
 				return 0;
-			// This counts separators, not entries, so "a|b|c" gives 2. Malformed entries the
+			// This counts entries, so "a|b|c" gives 3. Malformed entries the
 			// controller skips are still counted.
-			return ProcessSteps.Count(c => c == '|');
+			return ProcessSteps.Count(c => c == '|') + 1;
 		}
 
 		public bool HasFinalStep
