@@ -98,6 +98,8 @@ namespace MobileCrm.UI.Process
 					{
 					result.Append(item.GetJsonString()+",");
 					}
+				if (result[result.Length - 1] == ',')
+					result.Length--;
 				result.Append("]}");
 			}
 			return result.ToString();
