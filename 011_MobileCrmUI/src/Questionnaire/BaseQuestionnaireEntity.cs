@@ -150,9 +150,10 @@ namespace MobileCrm.UI.Questionnaire
                     }
                     else
                     {
-                        // A text line with no '=' makes eqIdx -1, so Substring(0, -1) throws.
+                        // A text line with no '=' is not a key=value pair and is skipped.
                         int eqIdx = line.IndexOf("=");
-                        locGrp[line.Substring(0, eqIdx)] = line.Substring(eqIdx + 1);
+                        if (eqIdx >= 0)
+                            locGrp[line.Substring(0, eqIdx)] = line.Substring(eqIdx + 1);
                     }
                 }
             }
