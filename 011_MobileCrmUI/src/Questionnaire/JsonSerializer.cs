@@ -7,6 +7,7 @@ using MobileCrm.Data.Integration;
 using Renvaren.Common;
 using System.Linq;
 using System.Text.RegularExpressions;
+using System.Globalization;
 
 namespace MobileCrm.UI.Questionnaire
 {
@@ -96,7 +97,7 @@ namespace MobileCrm.UI.Questionnaire
 				// The questionnaire-level "on" is the base time; per-question "on" values are
 				// millisecond offsets from it, so it must be read before any group is
 				// deserialized.
-				if (json.TryGetValue("@q", out var jsonOwner) && jsonOwner is JsonObject jsonOwnerObj && jsonOwnerObj.TryGetValue("on", out var answeredOnVal) && answeredOnVal.JsonType == JsonType.String && DateTime.TryParse((string)answeredOnVal, out var dt))
+				if (json.TryGetValue("@q", out var jsonOwner) && jsonOwner is JsonObject jsonOwnerObj && jsonOwnerObj.TryGetValue("on", out var answeredOnVal) && answeredOnVal.JsonType == JsonType.String && DateTime.TryParse((string)answeredOnVal, CultureInfo.InvariantCulture, DateTimeStyles.AssumeUniversal, out var dt))
 				{
 					m_minAnsweredOn = dt;
 				}
@@ -158,7 +159,7 @@ namespace MobileCrm.UI.Questionnaire
 							// the instance created from the template; later clones are reached
 							// through "group = clonedGroup".
 							var group = qGroups.Cast<QuestionGroup>().FirstOrDefault(g => g.TemplateName == key);
-							if (i > 1)
+							if (i > 1 && group != null)
 							{
 								var clonedGroup = group.Clone(i, false);
 								// ToList materializes the source questions before clones are added
@@ -339,9 +340,12 @@ namespace MobileCrm.UI.Questionnaire
 					return 1.Equals((int)jsonVal);
 
 				// Date-only values are written without a time zone and full values in UTC;
-				// ToLocalTime converts both into local time.
+				// ToLocalTime converts full values into local time; date-only values are kept as they are.
 				if ((qType == CrmType.DateTime) && (jsonVal.JsonType == JsonType.String))
-					return DateTime.Parse((string)jsonVal).ToLocalTime();
+				{
+					var parsedDate = DateTime.Parse((string)jsonVal);
+					return q.Format == CrmDisplayFormat.DateOnly ? parsedDate : parsedDate.ToLocalTime();
+				}
 
 				if ((qType == CrmType.Lookup) && (jsonVal.JsonType == JsonType.String))
 				{
