@@ -59,7 +59,7 @@ namespace MobileCrm.UI.Questionnaire
                 }
                 if (sc.TryGetValue("compress", out object scCompress))
                 {
-                    compress = scCompress;
+                    compress = ToJsonLiteral(scCompress);
                 }
                 if (sc.TryGetValue("questionnaireFieldsToSerialize", out object scQuestionnaireFields))
                 {
@@ -75,11 +75,11 @@ namespace MobileCrm.UI.Questionnaire
                 }
                 if (sc.TryGetValue("includeAnswersWithDefaultValue", out object scIncludeAnswersWithDefaultValue))
                 {
-                    includeAnswersWithDefaultValue = scIncludeAnswersWithDefaultValue;
+                    includeAnswersWithDefaultValue = ToJsonLiteral(scIncludeAnswersWithDefaultValue);
                 }
                 if (sc.TryGetValue("serializeFieldsWithDefaultValue", out object scSerializeFieldsWithDefaultValue))
                 {
-                    serializeFieldsWithDefaultValue = scSerializeFieldsWithDefaultValue;
+                    serializeFieldsWithDefaultValue = ToJsonLiteral(scSerializeFieldsWithDefaultValue);
                 }
 
                 // Rebuilds storageConfig under the keys the answer side reads: version becomes
@@ -332,7 +332,7 @@ namespace MobileCrm.UI.Questionnaire
 
                     // Returns on the first pass, so all labels are joined exactly once. Each label
                     // is written as a value;label pair, e.g. ["A","B"] gives "A;A;B;B".
-                    return "{\"options\": \"" + string.Join(";", labels.Select(label => label + ";" + label)) + "\"}";
+                    return "{\"options\": \"" + JsonFactory.StringifyText(string.Join(";", labels.Select(label => label + ";" + label)), '"', false) + "\"}";
                 }
             }
             return null;
@@ -366,10 +366,10 @@ namespace MobileCrm.UI.Questionnaire
                 {
                     var optionDict = option as Dictionary<string, object>;
                     // The key is inserted unquoted and defaults to 0. The label is inserted
-                    // without escaping.
+                    // as an escaped JSON string.
                     string key = GetProperty<string>(optionDict, "value") ?? "0",
                         label = GetProperty<string>(optionDict, "label") ?? string.Empty;
-                    sbOptions.AppendFormat("{{\"key\":{0},\"value\":\"{1}\"}},", key, label);
+                    sbOptions.AppendFormat("{{\"key\":{0},\"value\":\"{1}\"}},", key, JsonFactory.StringifyText(label, '"', false));
                 }
                 // Drops the trailing comma; an empty options array gives {"options": []}.
                 if (options.Length > 0)
@@ -422,6 +422,11 @@ namespace MobileCrm.UI.Questionnaire
             // Options are a semicolon list: the constant, an empty field, the storage entity,
             // three empty fields, then the JSON part.
             return "2147483646;" + ";" + storageEntity + ";" + ";" + ";" + ";" + sbJ.ToString();
+        }
+
+        private static object ToJsonLiteral(object value)
+        {
+            return value is bool b ? (b ? "true" : "false") : value;
         }
 
         private static T GetProperty<T>(Dictionary<string, object> dict, string propertyName)
