@@ -391,6 +391,8 @@ namespace MobileCrm.UI.Questionnaire
                 foreach (var attachment in m_questionnaire.GetAttachmentModels())
                 {
                     var collection = m_questionnaire.GetChildrenCollection(attachment.ParentRelationship);
+                    if (collection == null)
+                        continue;
                     foreach (DynamicEntity attachmentEntity in collection)
                     {
                         if (attachmentEntity.IsOnline)
@@ -407,13 +409,13 @@ namespace MobileCrm.UI.Questionnaire
 
                 DynamicRepository.SaveInstance(m_questionnaire, ex =>
                 {
-                    // The dirty flag is cleared even when the save fails.
-                    IsDirty = false;
+                    // The dirty flag is cleared only when the save succeeds.
                     if (ex != null)
                     {
                         Form.SayError(ex);
                         return;
                     }
+                    IsDirty = false;
 
                     Saved?.Invoke(this, new QuestionnaireEventArgs(m_questionnaire, Relationship));
                     Action lastAction = () =>
