@@ -378,9 +378,9 @@ namespace MobileCrm.UI.Questionnaire
 
 					var qtype = question.Type;
 					var counts = stat.AnswerCounts;
-					// Captured before splitting and padding, so the relabel loop below walks only
-					// the rows that came from the fetch. If SplitMultiSelectAnswers replaced the
-					// list, this count still refers to the old list's length.
+					// Captured before padding, so the relabel loop below walks only the rows that
+					// came from the fetch. If SplitMultiSelectAnswers replaced the list, both are
+					// taken again from the new list.
 					int count = counts.Count;
 					// split to individual answers
 					if (qtype == CrmType.String && 
@@ -388,6 +388,8 @@ namespace MobileCrm.UI.Questionnaire
 						question.Format == CrmDisplayFormat.MultiSelectCombo))
 					{
 						SplitMultiSelectAnswers(stat);
+						counts = stat.AnswerCounts;
+						count = counts.Count;
 					}
 
 					// add anwers which are not in results yet
@@ -457,11 +459,11 @@ namespace MobileCrm.UI.Questionnaire
 					SeriesElement c2;
 					if (perAnswerCounts.TryGetValue(c, out c2))
 					{
-						c2.Value++;
+						c2.Value += kvp.Value;
 					}
 					else
 					{
-						perAnswerCounts[c] = new SeriesElement(c, 1, null);
+						perAnswerCounts[c] = new SeriesElement(c, kvp.Value, null);
 					}
 				}
 			}
@@ -645,9 +647,8 @@ namespace MobileCrm.UI.Questionnaire
 			// Without a configured maximum the gauge is made symmetric around the observed
 			// maximum. For example, min 10 and max 50 give an upper bound of 90.
 			settings.MaxValue = stat.QuestionMaximum != null ? stat.QuestionMaximum.Value : stat.Maximum * 2 - settings.MinValue;
-			// The needle shows the observed maximum while the target marker shows the average,
-			// even though the label reads "Average".
-			chartView.DataSource = new[] { new KeyValuePair<string, double>("Average", stat.Maximum) };
+			// The needle shows the average, as its label reads "Average".
+			chartView.DataSource = new[] { new KeyValuePair<string, double>("Average", stat.Average) };
 			chartView.Show();
 			return document;
 		}
