@@ -68,7 +68,7 @@ namespace MobileCrm.UI.Questionnaire
             {
                 object val;
                 // A missing field counts as visible.
-                return !TryGetValue("renvaren_visible", out val) || (bool)val;
+                return !TryGetValue("renvaren_visible", out val) || val == null || (bool)val;
             }
             set { TrySetValue("renvaren_visible", value); }
         }
