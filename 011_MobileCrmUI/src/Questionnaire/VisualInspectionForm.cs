@@ -4,6 +4,7 @@ using System.ComponentModel;
 using System.Linq;
 using System.Text;
 using System.Json;
+using System.Globalization;
 using Renvaren.UI;
 using MobileCrm.Data;
 using System.Collections;
@@ -158,7 +159,7 @@ namespace MobileCrm.UI.Questionnaire
             //find placed tag
             PlacedTag tag = m_placedTags.FirstOrDefault(t => group.Id.Equals(t.Id));
             if (tag != null)//found tag - add position
-                postJson = $", x: {tag.X}, y: {tag.Y}}}";
+                postJson = $", x: {tag.X.ToString(CultureInfo.InvariantCulture)}, y: {tag.Y.ToString(CultureInfo.InvariantCulture)}}}";
 
             return $"{{reference: {{id: \"{group.Id.ToString()}\", name: \"{group.DisplayName}\", target: \"renvaren_questiongroup\"}}, templateId: \"{group.TemplateName}\"{postJson}";
         }
@@ -327,11 +328,11 @@ namespace MobileCrm.UI.Questionnaire
                             {
                                 string xStr = value as string;
                                 decimal x;
-                                if (xStr != null && decimal.TryParse(xStr, out x) && tagInfo.TryGetValue("y", out value))
+                                if (xStr != null && decimal.TryParse(xStr, NumberStyles.Number, CultureInfo.InvariantCulture, out x) && tagInfo.TryGetValue("y", out value))
                                 {
                                     string yStr = value as string;
                                     decimal y;
-                                    if (yStr != null && decimal.TryParse(yStr, out y))
+                                    if (yStr != null && decimal.TryParse(yStr, NumberStyles.Number, CultureInfo.InvariantCulture, out y))
                                     {
                                         if (index >= 0)
                                         {
@@ -381,11 +382,11 @@ namespace MobileCrm.UI.Questionnaire
                             {
                                 string xStr = value as string;
                                 decimal x;
-                                if (xStr != null && decimal.TryParse(xStr, out x) && tagInfo.TryGetValue("y", out value))
+                                if (xStr != null && decimal.TryParse(xStr, NumberStyles.Number, CultureInfo.InvariantCulture, out x) && tagInfo.TryGetValue("y", out value))
                                 {
                                     string yStr = value as string;
                                     decimal y;
-                                    if (yStr != null && decimal.TryParse(yStr, out y))
+                                    if (yStr != null && decimal.TryParse(yStr, NumberStyles.Number, CultureInfo.InvariantCulture, out y))
                                     {
                                         position.X = x;
                                         position.Y = y;
@@ -414,7 +415,7 @@ namespace MobileCrm.UI.Questionnaire
 
         private void UpdateQuestionValue()
         {
-            var value = string.Format("[{0}]", string.Join(",", m_placedTags.Select(tag => $"{{\"id\": \"{tag.Id}\", \"name\": \"{tag.Name}\", \"x\": {tag.X}, \"y\": {tag.Y}}}")));
+            var value = string.Format("[{0}]", string.Join(",", m_placedTags.Select(tag => $"{{\"id\": \"{tag.Id}\", \"name\": \"{tag.Name}\", \"x\": {tag.X.ToString(CultureInfo.InvariantCulture)}, \"y\": {tag.Y.ToString(CultureInfo.InvariantCulture)}}}")));
             var rawIdReference = m_question.RawIdValue; //value is associated with raw id - must restore
             m_question.Value = value;
             m_question.RawIdValue = rawIdReference;
