@@ -599,8 +599,8 @@ namespace MobileCrm.UI.Questionnaire
             public string[] AllowedValues { get; protected set; }
 
             /// <summary>
-            /// Order matters: numeric types appear in PicklistTypes, so they become picklists
-            /// before the numeric check. Separators and images return null and callers must skip
+            /// Order matters: string lists are checked first; numeric types with options appear in
+            /// PicklistTypes, so they become picklists before the numeric check. Separators and images return null and callers must skip
             /// them.
             /// </summary>
             public static QuestionWrapper Create(Question q)
@@ -608,14 +608,14 @@ namespace MobileCrm.UI.Questionnaire
                 if (q.IsSeparator || q.IsImage) //ignore separators and images
                     return null;
                 
-                if(PicklistTypes.Contains(q.Type))
-                {
-                    return new PicklistQuestionWrapper(q, true);
-                }
-
                 if (q.Type == CrmType.String && MetaProperty.IsStringListFormat(q.Format))
                 {
                     return new PicklistQuestionWrapper(q, false);
+                }
+
+                if(PicklistTypes.Contains(q.Type) && !string.IsNullOrEmpty(q.Options))
+                {
+                    return new PicklistQuestionWrapper(q, true);
                 }
 
                 if (q.Type != CrmType.String && q.Type != CrmType.Memo)
