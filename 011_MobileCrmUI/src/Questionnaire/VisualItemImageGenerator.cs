@@ -116,11 +116,16 @@ namespace MobileCrm.UI.Questionnaire
 
             m_form.InvokeOnUIThread(delegate (object x)
             {
-                // If the page is no longer loaded here, no script runs and no callback fires, so
-                // the wait below does not return.
+                // If the page is no longer loaded here, no script runs and the wait below is
+                // released with an error.
                 if (m_bridge?.IsDocumentLoaded == true)
                 {
                     m_bridge.InvokeScript("VisualItemImage.Application.createImage(" + config + ")", null);
+                }
+                else
+                {
+                    threadEx = new Exception("Cannot generate image, WebView for VisualItemImageGenerator is not loaded.");
+                    signal.Notify();
                 }
             }, null, 0);
 
