@@ -874,13 +874,13 @@ namespace Renvaren.Report
 								sm[j, 0] = rowSpan;
 								sm[j, 1] = colSpan;
 								sm[j, 2] = excelColSpan;
-								sm[j, 3] = cellStyle.Id;
-								sm[j, 4] = cellStyle.BorderColor;
-								bm[j] = cellStyle.BorderThickness;
+								sm[j, 3] = styleId;
+								sm[j, 4] = cellStyle == null ? 0 : cellStyle.BorderColor;
+								bm[j] = cellStyle == null ? new Thickness("0") : cellStyle.BorderThickness;
 								// A spanning cell gets its own cellXf. Its border is recomputed
 								// for whether the span is a single spreadsheet column or a single
 								// row, so the merged area draws as one box.
-								styleId = CloneBorderStyle(styleId, cellStyle.BorderThickness.Clone(true, true, excelColSpan < 2, rowSpan < 2), cellStyle.BorderColor);
+								styleId = CloneBorderStyle(styleId, bm[j].Clone(true, true, excelColSpan < 2, rowSpan < 2), sm[j, 4]);
 							}
 
 							double totalHeight = rowHeight;
@@ -1089,7 +1089,7 @@ namespace Renvaren.Report
 			{
 				// Spreadsheet dates are whole days counted from 1899-12-30, so 2000-01-01 becomes
 				// 36526. .Days drops the time of day, and numFmt 14 shows only the date.
-				int dd = (((DateTime)rawObj).ToUniversalTime() - new DateTime(1899, 12, 30, 0, 0, 0, DateTimeKind.Utc)).Days;
+				int dd = (((DateTime)rawObj) - new DateTime(1899, 12, 30, 0, 0, 0, DateTimeKind.Utc)).Days;
 				xml.WriteElementString("v", ns, Convert.ToString(dd, System.Globalization.CultureInfo.InvariantCulture));
 			}
 			else
