@@ -38,7 +38,7 @@ namespace Renvaren.Report
 			}
 		}
 		/// <summary>
-		/// Writes text that the string constructor reads back, e.g. Star 2 becomes "2*". Star 0
+		/// Writes text that the string constructor reads back, e.g. Star 2 becomes "2*". Star 1
 		/// becomes plain "*".
 		/// </summary>
 		public override string ToString() {
@@ -46,7 +46,7 @@ namespace Renvaren.Report
 				return "Auto";
 			string s = Value.ToString(CultureInfo.InvariantCulture);
 			if (this.GridUnitType == GridUnitType.Star)
-				s = (Value == 0 ? string.Empty : s) + "*";
+				s = (Value == 1 ? string.Empty : s) + "*";
 			return s;
 		}
 
