@@ -195,7 +195,7 @@ namespace Renvaren.Report
                     // A spanning cell's width is its own column plus the next ColSpan-1 columns,
                     // clipped at the grid edge. Example: widths 100, 80, 60 with ColSpan 2 at
                     // column 0 give 180.
-                    for(int i = 1; i < spans[col, 1] && i + col < columnWidths.Length; i++)
+                    for(int i = 1; i < (cellsEq ? cell.ColSpan : spans[col, 1]) && i + col < columnWidths.Length; i++)
                         columnWidth += columnWidths[col + i];
 
                     string halfWidth;
