@@ -111,6 +111,7 @@ namespace Renvaren.Report
             }
             finally
             {
+                List<Image> images = _images;
                 _images = null;
                 _fonts = null;
                 if (_documentService != null)
@@ -125,9 +126,9 @@ namespace Renvaren.Report
                 // thrown during generation.
                 try
                 {
-                    if (report.Images != null)
+                    if (images != null)
                     {
-                        foreach (Image image in report.Images)
+                        foreach (Image image in images)
                         {
                             if (image.Stream != null)
                             {
