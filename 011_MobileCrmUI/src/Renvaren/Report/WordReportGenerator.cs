@@ -1138,6 +1138,7 @@ namespace Renvaren.Report
           BeginWordContent(foundStyle);
           XmlWriter xml = _xmlWriter;
           xml.WriteStartElement("w", "t", null);
+          xml.WriteAttributeString("xml", "space", null, "preserve");
           xml.WriteString(fixedContent);
           xml.WriteEndElement();
           xml.WriteEndElement();
