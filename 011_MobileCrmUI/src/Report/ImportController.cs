@@ -382,12 +382,13 @@ namespace MobileCrm.UI.Report
 									case CrmType.EntityName:
 										fieldValue = str;
 										// Lookup names are resolved later only when this flag is
-										// set, that is, when some string-type column was mapped.
+										// set, that is, when some string-type or lookup column was mapped.
 										hasStandardField = true;
 										break;
 									case CrmType.Lookup:
 									case CrmType.Owner:
 										fieldValue = str;
+										hasStandardField = true;
 										break;
 								}
 							}
