@@ -161,7 +161,7 @@ namespace MobileCrm.UI.Report
 			{
 				// When the placeholder spans the whole string, the raw value is returned with its
 				// type kept instead of being turned into text.
-				bool fullMatch = start == 0 && end == strVal.Length - 1;
+				bool fullMatch = start == 0 && end == strVal.Length - 2;
 				object expandedValue = knownValue ?? entity.TryGetValue<object>(key.Substring(7));
 				return fullMatch
 					? expandedValue
