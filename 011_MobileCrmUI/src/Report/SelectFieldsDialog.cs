@@ -293,8 +293,8 @@ S;Title;0;primary_center;4;4;312;40;13
         {
             int n = ((TreeItem)data).Level;
             // Deeper rows reuse the deepest level's index.
-            if (n > MaxLevel)
-                n = MaxLevel;
+            if (n >= MaxLevel)
+                n = MaxLevel - 1;
 
             n = n * 2;
             if (selected)
