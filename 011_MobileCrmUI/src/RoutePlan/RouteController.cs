@@ -438,6 +438,7 @@ namespace MobileCrm.UI.RoutePlan
 					var annotation = annotations.FirstOrDefault((ann) => ann is EntityAnnotation other && other.Entity.Equals(entity));
 					if (annotation != null)
 						annotations.Remove(annotation);
+					_myRoute?.Remove(entity);
 
 					// startValue and endValue will return calculated end dateTime from the duration if there is no endField
 					var startValue = GetStartValue(entity);
@@ -2495,9 +2496,8 @@ namespace MobileCrm.UI.RoutePlan
 
 				if (entity.EntityName == _routeEntity.Name)
 				{
-					// Existing visit records are put at the front before the OnAdded script runs,
-					// and AddNewRouteEntity adds them again at the end.
-					_myRoute.Insert(0, entity);
+					// Existing visit records are added at the end by AddNewRouteEntity once the
+					// OnAdded script succeeds.
 
 					RunScript(RouteScript.OnAdded, entity, res =>
 					{
@@ -2749,7 +2749,7 @@ namespace MobileCrm.UI.RoutePlan
 					});
 				}
 				else
-					ApplyFilterFieldValue(dvItem, dvItem.Value);
+					ApplyFilterFieldValue(dvItem, newValue);
 			}
 		}
 
@@ -3220,7 +3220,7 @@ namespace MobileCrm.UI.RoutePlan
 					m_errorVar.Value = null;
 					// A script that sets ErrorMessage fails the operation even when execution
 					// itself succeeded.
-					if (!string.IsNullOrEmpty(errorMessage))
+					if (errorMessage != null)
 					{
 						success = false;
 						if (errorMessage != string.Empty)
