@@ -126,6 +126,7 @@ namespace MobileCrm.UI.Salesforce.Chatter
 				if (request.Exception != null)
 				{
 					failureCallback(request.Exception.Message);
+					return;
 				}
 
 				if (request.Result != null && request.Result.Count > 0)
