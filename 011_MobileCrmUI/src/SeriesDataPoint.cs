@@ -11,8 +11,8 @@ namespace MobileCrm.UI
 	{
 		[XmlArray("Values")]		// must force data contract serializer to use original elements names
 		[XmlArrayItem(typeof(object), ElementName = "Values")]
-		public object[] Values { get; private set; }
-		public string Key { get; private set; }
+		public object[] Values { get; set; }
+		public string Key { get; set; }
 		public object this[int index] { get { return Values[index]; } }
 
 		/// <summary>
@@ -20,7 +20,7 @@ namespace MobileCrm.UI
 		/// </summary>
 		[XmlIgnore]
 		public object LabelValue { get; private set; }
-		public string LabelDateGroup { get; private set; }
+		public string LabelDateGroup { get; set; }
 
 		public SeriesDataPoint(string label, object[] values, object labelValue, string labelDateGroup)
 		{
