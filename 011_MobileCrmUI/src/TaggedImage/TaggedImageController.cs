@@ -7,6 +7,7 @@ using Renvaren.UI;
 using System;
 using System.Collections;
 using System.Collections.Generic;
+using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Text;
@@ -339,7 +340,7 @@ namespace MobileCrm.UI.TaggedImage
             // record not yet placed on the image.
             if (pos != null)
             {
-                builder.AppendFormat("x: {0}, y: {1}, ", pos.X, pos.Y);
+                builder.AppendFormat(CultureInfo.InvariantCulture, "x: {0}, y: {1}, ", pos.X, pos.Y);
             }
             // Interpolated values are escaped so a quote, backslash or line break in a record name
             // cannot end the JS string literal; the outer braces are doubled because this is a
@@ -761,8 +762,8 @@ namespace MobileCrm.UI.TaggedImage
                     m_dirtyTags.Add(existingConfig);
                 }
 
-                if (tagInfo.TryGetValue("x", out var valueX) && valueX is string xString && decimal.TryParse(xString, out var x) &&
-                    tagInfo.TryGetValue("y", out var valueY) && valueY is string yString && decimal.TryParse(yString, out var y))
+                if (tagInfo.TryGetValue("x", out var valueX) && valueX is string xString && decimal.TryParse(xString, NumberStyles.Number, CultureInfo.InvariantCulture, out var x) &&
+                    tagInfo.TryGetValue("y", out var valueY) && valueY is string yString && decimal.TryParse(yString, NumberStyles.Number, CultureInfo.InvariantCulture, out var y))
                 {
                     existingConfig.Position = new Position { X = x, Y = y };
                 }
@@ -1026,9 +1027,10 @@ namespace MobileCrm.UI.TaggedImage
                     if (ex != null)
                     {
                         m_form.Form.SayError(ex);
+                        return;
                     }
-                    // The baseline is updated even after an error and the continuation still runs,
-                    // so tag saving goes ahead even if the image save failed.
+                    // The baseline is updated and the continuation runs only after the image was
+                    // saved, so a failed image save stays pending for the next save.
                     m_originalImageB64 = m_imageB64;
                     continueWith?.Invoke();
                 }, () => m_form.Form.ShowLocalizedWait("Msg.Loading"));
