@@ -133,7 +133,7 @@ namespace MobileCrm.UI
 			{
 				using (StreamReader reader = config.OpenStorageReader(privateViewName))
 				{
-					LoadViewDefinition(reader, entityName, ViewMode.Default, null, views);
+					LoadViewDefinition(reader, entityName, 0xFFFF, null, views);
 				}
 			}
 		}
