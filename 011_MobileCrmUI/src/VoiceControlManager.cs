@@ -148,8 +148,9 @@ namespace MobileCrm.UI
 		private VoiceControlManager( Action<bool> successCallback)
 		{
 			// The callback is meant to fire once, after both engines finish. Whichever Init
-			// completion comes last reports the result, using this flag and the Initializing bit.
+			// completion comes last reports the combined result, using these flags.
 			bool ttsInitComplete = false;
+			bool recognizerInitDone = false;
 			_speechRecognizerState = SpeechRecognizerState.NotInitialized;
 			_speechRecognizer = Platform.GetService<Renvaren.UI.ISpeechRecognizerService>();
 			if (_speechRecognizer != null)
@@ -180,9 +181,10 @@ namespace MobileCrm.UI
 							_running = true;
 						}
 					}
+					recognizerInitDone = true;
 					if (successCallback != null && ttsInitComplete)
 					{
-						successCallback(s);
+						successCallback(s && _textToSpeech != null);
 					}
 				}));
 				// Set after Init is called. If Init completes synchronously, this overwrites the
@@ -201,9 +203,9 @@ namespace MobileCrm.UI
 						_textToSpeech.Dispose();
 						_textToSpeech = null;
 					}
-					if (successCallback != null && (_speechRecognizerState & SpeechRecognizerState.Initializing) == 0)
+					if (successCallback != null && recognizerInitDone)
 					{
-						successCallback(s);
+						successCallback(s && _speechRecognizer != null);
 					}
 				}));
 			}
@@ -212,7 +214,7 @@ namespace MobileCrm.UI
 			{
 				// A missing service reports failure immediately. The toast service is then never
 				// fetched, so every later toast is skipped.
-				if (_speechRecognizer == null || _textToSpeech == null)
+				if ((_speechRecognizer == null && !recognizerInitDone) || (_textToSpeech == null && !ttsInitComplete))
 				{
 					successCallback(false);
 					return;
