@@ -375,7 +375,7 @@ namespace MobileCrm.UI.Web
 		{
 			_overlayButtons?.Remove(image);
 
-			SendCommand("removeOverlayButton", new JsonObject());
+			SendCommand("removeOverlayButton", new JsonObject { new KeyValuePair<string, JsonNode>("key", image) });
 		}
 
 		void OnOverlayButtonClick(string data, Action<string> success, Action<string> failure)
