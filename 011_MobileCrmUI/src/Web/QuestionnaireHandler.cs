@@ -87,7 +87,7 @@ namespace MobileCrm.UI.Web
 							var pendingPostSaveCommand = Json.ParseValue(result, typeof(string),
 								"context.pendingPostSaveCommand") as string;
 
-							if (!string.IsNullOrEmpty(pendingPostSaveCommand))
+							if (!string.IsNullOrEmpty(pendingPostSaveCommand) && _bridge != null)
 							{
 								// The bridge is captured so a callback arriving after Clear or
 								// after a new bridge is registered does nothing.
