@@ -69,7 +69,11 @@ namespace MobileCrm.UI.Workflow
 					m_entity.DynamicPropertyChanged += m_entity_DynamicPropertyChanged;
 			}
 			else
+			{
 				DynamicPropertyChanged -= handler;
+				if (m_entity != null && DynamicPropertyChanged != null)
+					m_entity.DynamicPropertyChanged += m_entity_DynamicPropertyChanged;
+			}
 		}
 
 		void m_entity_DynamicPropertyChanged(object sender, PropertyChangedEventArgs e)
