@@ -203,8 +203,9 @@ namespace MobileCrm.UI.Workflow
                     }, () => context.ExternalActions.ShowLocalizedWait("Msg.Saving"));
 					if (saveReq != null)
 					{
-						// The stack entry is not popped before returning here, unlike the
+						// The stack entry is popped before returning here, as in the
 						// LoadReference, LoadFetch and aggregate branches.
+						context.CallStack.Pop();
 						return ExecutionContext.AsyncResult;
 					}
 					break;
@@ -228,6 +229,7 @@ namespace MobileCrm.UI.Workflow
                     }, () => context.ExternalActions.ShowLocalizedWait("Msg.Saving"));
 					if (delReq != null)
 					{
+						context.CallStack.Pop();
 						return ExecutionContext.AsyncResult;
 					}
 					break;
@@ -920,11 +922,10 @@ namespace MobileCrm.UI.Workflow
 			{
 				case 0: //minutes
 					{
-						// Integer targets receive only the component, not the total. For example,
-						// a 90-minute span gives 30 minutes, but TotalMinutes gives 90. Hours and
-						// days work the same way.
+						// Integer targets receive the total, truncated to a whole number. For
+						// example, a 90-minute span gives 90. Hours and days work the same way.
 						if (type == CrmType.Integer || type == CrmType.BigInt)
-							context.SetVariable(SerializedVariable, timeSpan.Minutes);
+							context.SetVariable(SerializedVariable, (int)timeSpan.TotalMinutes);
 						else
 							context.SetVariable(SerializedVariable, timeSpan.TotalMinutes);
 					}
@@ -932,7 +933,7 @@ namespace MobileCrm.UI.Workflow
 				case 1: //hours
 					{
 						if (type == CrmType.Integer || type == CrmType.BigInt)
-							context.SetVariable(SerializedVariable, timeSpan.Hours);
+							context.SetVariable(SerializedVariable, (int)timeSpan.TotalHours);
 						else
 							context.SetVariable(SerializedVariable, timeSpan.TotalHours);
 					}
