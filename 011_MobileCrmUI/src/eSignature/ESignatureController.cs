@@ -431,9 +431,9 @@ namespace MobileCrm.UI.eSignature
 			{
 				_form.InvokeOnUIThread(_ =>
 				{
-					// Since && binds tighter than ||, retryAuth limits only the SecurityException
-					// case. An HTTP 401 always leads to a new login.
-					if (retryAuth && ex is SecurityException || (ex is System.Net.HttpException && ((System.Net.HttpException) ex).StatusCode == 401))
+					// retryAuth limits both the SecurityException case and the HTTP 401 case, so
+					// either leads to a new login only once.
+					if (retryAuth && (ex is SecurityException || (ex is System.Net.HttpException && ((System.Net.HttpException) ex).StatusCode == 401)))
 					{
 						ReplaceExpiredAccessToken(ReplacedTokenCallback);
 					}
