@@ -206,6 +206,9 @@ namespace Renvaren.Data
             request.UnsafeAuthenticatedConnectionSharing = UnsafeAuthenticatedConnectionSharing;
             request.KeepAlive = KeepAlive;
             request.CookieContainer = CookieContainer;
+            var proxy = ((System.Net.HttpWebRequestSync)this).Proxy;
+            if (proxy != null)
+                request.Proxy = proxy;
             // The callback is installed only for a non-empty pin, so an empty string leaves the
             // default certificate validation in place.
             if (!string.IsNullOrEmpty(PinnedCertificates))
