@@ -29,6 +29,7 @@ namespace Renvaren.Data
             IComparer<T> comparer = m_comparer;
 
             List<KVP<T>> seqs = new List<KVP<T>>();
+            HashSet<KVP<T>> asyncSeqs = new HashSet<KVP<T>>();
             object lastVal = null;
 
             try
@@ -43,6 +44,7 @@ namespace Renvaren.Data
                     {
                         // Counts async sources whose first move has not finished yet. The handler
                         // below counts it back down.
+                        asyncSeqs.Add(kvpSeq);
                         wait++;
                         asyncEnum.MoveNextCompleted += (a, e) =>
                         {
@@ -81,9 +83,9 @@ namespace Renvaren.Data
                         }
 
                         var val = seq.Current;
-                        // A null Current is treated as an item not yet arrived, so the loop waits
-                        // and moves again.
-                        if (val != null)
+                        // A null Current from an async source is treated as an item not yet
+                        // arrived, so the loop waits and moves again.
+                        if (val != null || !asyncSeqs.Contains(seq))
                             break;
 
                         while (wait > 0)
@@ -117,7 +119,7 @@ namespace Renvaren.Data
                     {
                         wait = 1;
                         moved = seq.MoveNext();
-                        if (!moved || seq.Current != null)
+                        if (!moved || seq.Current != null || !asyncSeqs.Contains(seq))
                             break;
 
                         while (wait > 0)
