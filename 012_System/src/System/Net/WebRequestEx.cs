@@ -1,4 +1,5 @@
 using System.Collections.Specialized;
+using System.Text;
 using System.Threading.Tasks;
 
 namespace System.Net;
@@ -62,7 +63,19 @@ public static class WebHeaderCollectionEx
 
     public static void Remove(this WebHeaderCollection headers, HttpRequestHeader key)
     {
-        // Removes by the enum member's name as the header name.
-        headers.Remove(key.ToString());
+        // Removes by the header name derived from the enum member's name.
+        headers.Remove(GetHeaderName(key));
+    }
+
+    private static string GetHeaderName(HttpRequestHeader key)
+    {
+        string name = key.ToString();
+        var sb = new StringBuilder(name.Length + 4);
+        for (int i = 0; i < name.Length; i++)
+        {
+            if (i > 0 && char.IsUpper(name[i])) sb.Append('-');
+            sb.Append(name[i]);
+        }
+        return sb.ToString();
     }
 }
