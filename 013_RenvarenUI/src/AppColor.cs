@@ -115,9 +115,9 @@ namespace Renvaren.UI
 
         public override string ToString()
         {
-            // No zero padding, so alpha can vanish: 0x00FF0000 gives "#FF0000", while 0xFF0000FF
-            // gives "#FF0000FF".
-            return string.Format(System.Globalization.CultureInfo.InvariantCulture, "#{0:X}", ARGB);
+            // Zero padded to eight digits, so alpha is kept: 0x00FF0000 gives "#00FF0000", while
+            // 0xFF0000FF gives "#FF0000FF".
+            return string.Format(System.Globalization.CultureInfo.InvariantCulture, "#{0:X8}", ARGB);
         }
 
         public override int GetHashCode()
