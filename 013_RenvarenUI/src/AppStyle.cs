@@ -1472,6 +1472,8 @@ namespace Renvaren.UI
 			{
 				// Each line has the form name=value, where the value is a signed decimal integer.
 				var parts = line.Split('=');
+				if (parts.Length < 2)
+					continue;
 				var colorName = parts[0];
 				uint argb = 0;
 				int intArgb;
