@@ -47,6 +47,7 @@ namespace Renvaren.UI
                 var rect = LayoutCell(c.Anchor, c.DesignFrame, width, height);
                 layoutFrames.Add(c.BaseCell, rect);
                 c.LayoutFrame = rect;
+                c.Resolved = false;
             });
 
             // A flexible cell that overlaps a fixed cell gives way: FixCells keeps the fixed frame
@@ -174,6 +175,7 @@ namespace Renvaren.UI
                             childFrame.Width = availableHorizontalSpace;
 
                         node.Cell.LayoutFrame = childFrame;
+                        frames[node.Cell.BaseCell] = childFrame;
                     }
                 }
             }
