@@ -1078,7 +1078,7 @@ namespace Renvaren.UI.MonoDroid
 				if (p.Visibility == ViewStates.Visible)
 				{
 					int offset = (panelId > 1 ? 2 : 1) * _touchSlop;
-					if (panelId > 1 && x > p.Left - _touchSlop && x < p.Left + offset)
+					if (panelId > 0 && x > p.Left - _touchSlop && x < p.Left + offset)
 					{
 						if (insideLeftPanel)
 						{
