@@ -2124,6 +2124,7 @@ namespace Renvaren.UI.MonoDroid
 					{
 						multiCmd.Selection = i;
 						multiCmd.Execute();
+						return true;
 					}
 				}
 			}
