@@ -305,7 +305,7 @@ namespace Renvaren.UI.MonoDroid
 
 		public override bool OnInterceptTouchEvent(MotionEvent e)
 		{
-			if(ScrollEnabled)
+			if(ScrollEnabled || (e.Action & MotionEventActions.Mask) != MotionEventActions.Move)
 			{
 				int  top = ClippingListTop;
 				RectangleF listArea = new RectangleF(0, top, (float)Width, (float)(ClippingListBottom - top));
@@ -332,6 +332,12 @@ namespace Renvaren.UI.MonoDroid
 							if (_touchState == TouchState.Click)
 							{
 								return StartScrollIfNeeded(e);
+							}
+							break;
+						case MotionEventActions.Up:
+							if (_touchState == TouchState.Click)
+							{
+								EndTouch(0);
 							}
 							break;
 					}
@@ -399,6 +405,11 @@ namespace Renvaren.UI.MonoDroid
 						// reference is reset to match the re-based touch start.
 						_listTopStart = _onScreenViews.Count > 0 ? _onScreenViews[0].Top : 0;
 						_listTopOffset = 0;
+						int activeIndex = e.FindPointerIndex(_activePointerId);
+						if (activeIndex >= 0)
+						{
+							_touchStartY = (int)e.GetY(activeIndex);
+						}
 						break;
 				}
 			}
@@ -551,7 +562,7 @@ namespace Renvaren.UI.MonoDroid
                 int widthMeasureSpec = MeasureSpec.MakeMeasureSpec(w - ContentIndentLeft - ContentIndentRight, MeasureSpecMode.Exactly);
                 foreach (View child in _onScreenViews)
                 {
-                    int height = GetRowHeight(topIndex);
+                    int height = GetRowHeight(GetPosition(topIndex, RowCount));
                     child.Measure(widthMeasureSpec, MeasureSpec.MakeMeasureSpec(height, MeasureSpecMode.Exactly));
                     topIndex++;
                 }
@@ -1297,6 +1308,7 @@ namespace Renvaren.UI.MonoDroid
 			if(_onScreenViews.Count == 0)
 			{
 				listTop = listTop + ContentIndentTop;
+				_firstItemPosition = 0;
 				_lastItemPosition = -1;
 				_listTop = listTop;
 				_listTopOffset = 0;
@@ -1538,7 +1550,7 @@ namespace Renvaren.UI.MonoDroid
         /// <summary>
         /// Maps an unbounded index to a row in [0, count); C# % keeps the sign of the dividend, so
         /// negatives are shifted up. Example with count 5: index 7 gives 2, index -3 gives -3 + 5 =
-        /// 2, index -5 gives 0 + 5 = 5, which equals count. count must be non-zero.
+        /// 2, index -5 gives 0. count must be non-zero.
         /// </summary>
         private int GetPosition(int index, int count)
         {
@@ -1547,7 +1559,7 @@ namespace Renvaren.UI.MonoDroid
             {
                 return myMod;
             }
-            return myMod + count;
+            return myMod == 0 ? 0 : myMod + count;
         }
 
         /// <summary>
@@ -1737,7 +1749,7 @@ namespace Renvaren.UI.MonoDroid
                 {
                     _firstItemPosition = _firstItemPosition + indexOfSelectedRow;
                     _lastItemPosition = _firstItemPosition;
-                    AddAndMeasureChild(doNotRemove, _firstItemPosition, true);
+                    AddAndMeasureChild(doNotRemove, GetPosition(_firstItemPosition, RowCount), true);
                     FillList(0);
                 }
                 else
