@@ -105,8 +105,7 @@ namespace Renvaren.UI.MonoDroid
 				eventValue.Put("dtstart", DateTimeExtension.MillisecondsFromDateTime(start));
 				eventValue.Put("dtend", DateTimeExtension.MillisecondsFromDateTime(end));
 				eventValue.Put("hasAlarm", 1);
-				// The generated GUID is stored as original_sync_id, which is the id RemoveEvent
-				// matches on.
+				// The generated GUID is stored as original_sync_id.
 				eventValue.Put("original_sync_id", syncId);
 				eventValue.Put("eventTimezone", TimeZoneInfo.Local.Id);
 
@@ -129,7 +128,7 @@ namespace Renvaren.UI.MonoDroid
 		{
 			// Reports success only when exactly one row was deleted.
 			return this._activity.ContentResolver.Delete(ContentUri.EventContentUri,
-							 "calendar_id=? and " + CalendarContract.Events.InterfaceConsts.OriginalSyncId + "=?",
+							 "calendar_id=? and _id=?",
 							 new string[] { CalendarId, itemID }) == 1;
 		}
 	}
