@@ -180,7 +180,7 @@ namespace Renvaren.UI.MonoDroid
                 return true;
             }
             latitude = longitude = double.NaN;
-            return true;
+            return false;
         }
 
         public bool GetRegion(out double minLat, out double minLon, out double maxLat, out double maxLon)
@@ -219,6 +219,11 @@ namespace Renvaren.UI.MonoDroid
 				{
 					_initialCenter.Dispose();
 					_initialCenter = null;
+				}
+				if (_initCameraUpdate != null)
+				{
+					_initCameraUpdate.Dispose();
+					_initCameraUpdate = null;
 				}
 				_initialRegion = latlngBounds;
 				_initAnimate = animate;
@@ -359,6 +364,7 @@ namespace Renvaren.UI.MonoDroid
 		{
 			if (ann == null) //all annotations were removed
 			{
+				_markers.Clear();
                 // With a route shown, markers are removed one by one, because Clear would also
                 // erase the directions polyline.
                 if (_directionsPolyline != null)
@@ -382,6 +388,7 @@ namespace Renvaren.UI.MonoDroid
 				return;
 			}
 
+			_markers.RemoveAll(p => p.Key == ann);
 			Marker pushpin = ann.UIElement as Marker;
 			if (pushpin != null)
 			{
