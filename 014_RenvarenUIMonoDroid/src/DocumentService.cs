@@ -715,7 +715,7 @@ namespace Renvaren.UI.MonoDroid
 		public void SaveFileDialog(string fileName, Stream fileContent)
 		{
 			string filePath = CreateTempFile(fileName, fileContent);
-			string mimeType = TryGuessMimeType(fileName);
+			string mimeType = TryGuessMimeType(filePath);
 			SendFile(filePath, mimeType, _activity);
 		}
 
@@ -1055,11 +1055,15 @@ namespace Renvaren.UI.MonoDroid
 		private string GetImageFileFromUri(android_net.Uri uri, out string mimeType)
 		{
 			string path = null;
-			// A file URI is used in place, without a temp copy.
+			// A file URI is copied into the temp folder, so the original stays untouched.
 			if (uri.Scheme == "file")
 			{
 				path = uri.Path;
 				mimeType = TryGuessMimeType(path);
+				using (FileStream fs = File.OpenRead(path))
+				{
+					path = CreateTempFile(Path.GetFileName(path), fs);
+				}
 			}
 			else
 			{
