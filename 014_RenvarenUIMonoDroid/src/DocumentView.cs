@@ -534,9 +534,33 @@ namespace Renvaren.UI.MonoDroid
 				bridge.DocumentLoaded -= ImageEditorLoaded;
 				int rotation = GetExifOrientationAngle(_filePath);
 				string layerPath = "null";
-				bridge.InvokeScript("openImageFromUrl({imagePath: '" + System.Uri.EscapeUriString(_filePath) +
-					"', mimeType: '" + _mimeType + "', layerPath: " + layerPath + ", rotation: " + rotation + ", isFormDirty: " + (IsDirty ? "true" : "false") + "})");
+				bridge.InvokeScript("openImageFromUrl({imagePath: '" + EscapeJsString(System.Uri.EscapeUriString(_filePath)) +
+					"', mimeType: '" + EscapeJsString(_mimeType) + "', layerPath: " + layerPath + ", rotation: " + rotation + ", isFormDirty: " + (IsDirty ? "true" : "false") + "})");
 			}
+		}
+
+		private static string EscapeJsString(string value)
+		{
+			if (value == null) return string.Empty;
+			var sb = new StringBuilder(value.Length);
+			foreach (var c in value)
+			{
+				switch (c)
+				{
+					case '\\': sb.Append("\\\\"); break;
+					case '\'': sb.Append("\\'"); break;
+					case '"': sb.Append("\\\""); break;
+					case '\n': sb.Append("\\n"); break;
+					case '\r': sb.Append("\\r"); break;
+					default:
+						if (c < 0x20 || c == '<' || c == '>' || c == '\u2028' || c == '\u2029')
+							sb.AppendFormat("\\u{0:x4}", (int)c);
+						else
+							sb.Append(c);
+						break;
+				}
+			}
+			return sb.ToString();
 		}
 
 		public bool FlushChangesAsync(Action<string> continueWith)
@@ -598,12 +622,12 @@ namespace Renvaren.UI.MonoDroid
 				if (_filePath.StartsWith("http://", StringComparison.OrdinalIgnoreCase) ||
 					_filePath.StartsWith("https://", StringComparison.OrdinalIgnoreCase))
 				{
-					jsCode = "PDFViewerApplication.open('" + _filePath + "')";
+					jsCode = "PDFViewerApplication.open('" + EscapeJsString(_filePath) + "')";
 				}
 				else if (System.IO.File.Exists(_filePath))
 				{
 					if ((int)global::Android.OS.Build.VERSION.SdkInt > 19)
-						jsCode = "PDFViewerApplication.open('file://" + System.Uri.EscapeUriString(_filePath) + "')";
+						jsCode = "PDFViewerApplication.open('file://" + EscapeJsString(System.Uri.EscapeUriString(_filePath)) + "')";
 					else
 					{
 						StringBuilder base64Content;
