@@ -155,15 +155,16 @@ namespace Renvaren.UI.MonoDroid
 		}
 
 		/// <summary>
-		/// Only the first view added is visible; later ones start Gone until selected.
+		/// Only the first view added, or one inserted at the current index, is visible; others
+		/// start Gone until selected.
 		/// </summary>
 		public void InsertView(int index, object view)
 		{
 			var _view = view as View;
 			_view.Visibility = _views.Count > 0 ? ViewStates.Gone : ViewStates.Visible;
 
-			// An out-of-range index appends. An insert at or before the current index shifts the
-			// shown view up while _currentView stays, so the new view takes its slot.
+			// An out-of-range index appends. An insert before the current index moves _currentView
+			// along with the shown view; an insert at the current index puts the new view in its slot.
 			if (index < 0 || index >= _views.Count)
 			{
 				index = _views.Count;
@@ -181,7 +182,11 @@ namespace Renvaren.UI.MonoDroid
 						((IFilterGroupView)oldView).CaptionFilterGroupChanged -= OnCaptionFilterGroupChanged;
 					if (oldView is IVoiceControlFocus)
 						((IVoiceControlFocus)oldView).HasVoiceFocus = false;
+					oldView.Visibility = ViewStates.Gone;
+					_view.Visibility = ViewStates.Visible;
 				}
+				else if (index < _currentView)
+					_currentView++;
 				_views.Insert(index, _view);
 				AddView(_view, index);
 			}
