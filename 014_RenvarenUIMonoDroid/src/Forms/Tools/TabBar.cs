@@ -155,7 +155,7 @@ namespace Renvaren.UI.MonoDroid.Forms.Tools
 
 				// Number of default-width slots that fit; if fewer than the enabled tabs, the
 				// overflow goes behind the More tab.
-				int maxVisibleItemsCount = recommendedWidth / _defaultItemWidth;
+				int maxVisibleItemsCount = Math.Max(1, recommendedWidth / _defaultItemWidth);
 				if (enabledItemsCount > maxVisibleItemsCount)
 				{
 					// The More tab is created lazily on first overflow and added as the last child
@@ -429,6 +429,8 @@ namespace Renvaren.UI.MonoDroid.Forms.Tools
 			{
 				TabBarItem item = _items[index];
 				_items.RemoveAt(index);
+				if (index < _selectedIndex || (_selectedIndex >= _items.Count && _selectedIndex > 0))
+					_selectedIndex--;
 				item.Click -= OnTabClick;
 				item.EnableStateChanged -= OnTabEnableStateChanged;
 				RemoveView(item);
@@ -437,7 +439,7 @@ namespace Renvaren.UI.MonoDroid.Forms.Tools
 		}
 
 		/// <summary>
-		/// Also runs from Dispose; afterwards _items is null, so the bar cannot take new tabs or be
+		/// Also runs from Dispose; afterwards _items is empty, so the bar can take new tabs and be
 		/// measured again.
 		/// </summary>
 		public void ClearTabs()
@@ -454,7 +456,7 @@ namespace Renvaren.UI.MonoDroid.Forms.Tools
 					item.Dispose();
 				}
 				_items.Clear();
-				_items = null;
+				_selectedIndex = 0;
 			}
 
 			if (_moreItem != null)
