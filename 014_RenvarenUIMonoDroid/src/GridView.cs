@@ -886,7 +886,7 @@ namespace Renvaren.UI.MonoDroid
 
 			if (voiceFocusPropagationEnabled && ((IVoiceControlFocus)this).HasVoiceFocus)
 			{
-				index = Math.Max(index, cells.Count - 1);
+				index = Math.Min(index, cells.Count - 1);
 				if (voiceFocusIndex == index)
 				{
 					IVoiceControlFocus newFocusCell = cell;
@@ -914,6 +914,8 @@ namespace Renvaren.UI.MonoDroid
 				cell.VisibilityChanged -= OnCellVisibilityChanged;
 				cell.VoiceFocusGainedExternally -= OnVoiceFocusGainedExternally;
 				cells.Remove(cell);
+				if (idx < voiceFocusIndex)
+					--voiceFocusIndex;
 				base.RemoveView(cell);
 				cell.ClearView();
 				cell.Dispose();
