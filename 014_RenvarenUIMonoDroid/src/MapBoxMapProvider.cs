@@ -281,12 +281,12 @@ namespace Renvaren.UI.MonoDroid
 
         public void OnMapChanged(int state)    // MapView.OnMapChangedListener
         {
-            if (state == 3 && _regionChangeRunnable != null)
+            if ((state == 3 || state == 4) && _regionChangeRunnable != null)
             {
                 this.RemoveCallbacks(_regionChangeRunnable);
                 // Every region-change signal removes the pending callback and posts it again 200
                 // ms later, so a burst of signals produces a single MapRegionChanged once they
-                // stop for 200 ms. Only state 3 restarts this timer; every other state is ignored.
+                // stop for 200 ms. Only states 3 and 4 restart this timer; every other state is ignored.
                 this.PostDelayed(_regionChangeRunnable, 200);
             }
         }
@@ -580,6 +580,7 @@ namespace Renvaren.UI.MonoDroid
 
         private void ClearAnnotation(MapAnnotation ann)
         {
+            _markers.RemoveAll(kv => kv.Key == ann);
             var m = ann.UIElement as Marker;
             if (m != null)
             {
@@ -775,6 +776,10 @@ namespace Renvaren.UI.MonoDroid
         {
             if (polyline == null)
             {
+                if (_polylines == null)
+                {
+                    return;
+                }
                 // Passing null removes every tracked polyline. Dispose relies on this to clear the
                 // lines before dropping the list.
                 foreach (var r in _polylines)
