@@ -29,7 +29,7 @@ namespace Renvaren.UI.MonoDroid
 			// The exact type is checked rather than "is", so subclasses of WSInkBox are not laid
 			// out here.
 			if (_documentView.GetType() == typeof(WSInkBox))
-				((WSInkBox)_documentView).Layout(left, top, right, bottom);
+				((WSInkBox)_documentView).Layout(0, 0, right - left, bottom - top);
 		}
 
 		public void Load(Stream stream, string fileName = "")
@@ -86,7 +86,9 @@ namespace Renvaren.UI.MonoDroid
 			}
 			catch
 			{
-				base.Load("File.svg", "image/svg+xml", (MemoryStream)stream);
+				if (stream != null && stream.CanSeek)
+					stream.Position = 0;
+				base.Load("File.svg", "image/svg+xml", stream);
 			}
 		}
 
