@@ -399,7 +399,7 @@ namespace Renvaren.UI.MonoDroid.NewDetailView
             // Despite its name this spec is capped at the width left; each label narrows what the
             // next may take.
             int unlimitedSpec = MeasureSpec.MakeMeasureSpec(totalWidth, MeasureSpecMode.AtMost);
-            int heightSpec = MeasureSpec.MakeMeasureSpec(totalHeight, MeasureSpecMode.AtMost);
+            int heightSpec = MeasureSpec.GetMode(heightMeasureSpec) == MeasureSpecMode.Unspecified ? heightMeasureSpec : MeasureSpec.MakeMeasureSpec(totalHeight, MeasureSpecMode.AtMost);
 
             if (_noneButton != null && _noneButton.Visibility != ViewStates.Gone)
                 _noneButton.Measure(unlimitedSpec, heightSpec);
@@ -424,6 +424,8 @@ namespace Renvaren.UI.MonoDroid.NewDetailView
                 totalWidth = Math.Min(_daysLabel.MeasuredWidth + _hoursLabel.MeasuredWidth + _minutesLabel.MeasuredWidth + 3 * (_pickerWidth + _spaceWidth) + horizontalPadding, totalWidth);
             if (MeasureSpec.GetMode(heightMeasureSpec) == MeasureSpecMode.AtMost)
                 totalHeight = Math.Min(Math.Max(_daysPicker.MeasuredHeight, Math.Max(_hoursPicker.MeasuredHeight, _minutesPicker.MeasuredHeight)), totalHeight);
+            else if (MeasureSpec.GetMode(heightMeasureSpec) == MeasureSpecMode.Unspecified)
+                totalHeight = Math.Max(_daysPicker.MeasuredHeight, Math.Max(_hoursPicker.MeasuredHeight, _minutesPicker.MeasuredHeight));
 
             this.SetMeasuredDimension(totalWidth, totalHeight);
         }
@@ -561,8 +563,12 @@ namespace Renvaren.UI.MonoDroid.NewDetailView
                         _selectedControl = _daysPicker;
                     _selectedControl.Selected = true;
                 }
+                else
+                    return base.OnKeyDown(keyCode, e);
             }
-            // Every key reaching here is reported handled, including ones it ignores.
+            else
+                return base.OnKeyDown(keyCode, e);
+            // The first press and the left and right pad keys are reported handled.
             return true;
         }
 
