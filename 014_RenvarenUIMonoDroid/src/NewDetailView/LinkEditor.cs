@@ -471,10 +471,9 @@ namespace Renvaren.UI.MonoDroid.NewDetailView
 					}
 				}
 
-				// Down is consumed only when it lands on a chip, and the parent is then kept from
-				// intercepting, so a scroll will not cancel the press.
-				handled = _selectedItem != null;
-				if (handled)
+				// Down is always consumed so that the Up arrives. When it lands on a chip the parent
+				// is also kept from intercepting, so a scroll will not cancel the press.
+				if (_selectedItem != null)
 				{
 					IViewParent parent = Parent;
 					if (parent != null)
@@ -580,9 +579,10 @@ namespace Renvaren.UI.MonoDroid.NewDetailView
 						provider.PerformAction(virtualViewId, global::Android.Views.Accessibility.Action.AccessibilityFocus, null);
 						break;
 					case MotionEventActions.HoverMove:
-						if (_lastHoveredChildVirtualId != virtualViewId && _lastHoveredChildVirtualId != -1)
+						if (_lastHoveredChildVirtualId != virtualViewId)
 						{
-							provider.SendAccessibilityEventForVirtualView(_lastHoveredChildVirtualId, EventTypes.ViewHoverExit);
+							if (_lastHoveredChildVirtualId != -1)
+								provider.SendAccessibilityEventForVirtualView(_lastHoveredChildVirtualId, EventTypes.ViewHoverExit);
 							provider.SendAccessibilityEventForVirtualView(virtualViewId, EventTypes.ViewHoverEnter);
 							_lastHoveredChildVirtualId = virtualViewId;
 							provider.PerformAction(virtualViewId, global::Android.Views.Accessibility.Action.AccessibilityFocus, null);
