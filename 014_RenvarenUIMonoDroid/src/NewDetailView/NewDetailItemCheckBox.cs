@@ -106,7 +106,7 @@ namespace Renvaren.UI.MonoDroid.NewDetailView
 
 			// A switch scaled down on high density screens still reports its unscaled height, so
 			// the visible height is used instead.
-			if (_checkBox is SwitchCompat)
+			if (_checkBox is SwitchCompat || _checkBox is Android.Widget.Switch)
 			{
 				var scaleY = _checkBox.ScaleY;
 				if (scaleY < 1.0f)
