@@ -271,6 +271,9 @@ namespace Renvaren.UI.MonoDroid.NewDetailView
 										    (currStr.Equals("o'clock", StringComparison.OrdinalIgnoreCase)))
 										{
 											i++;
+											// 12 am is midnight.
+											if (hour == 12 && !currStr.Equals("o'clock", StringComparison.OrdinalIgnoreCase))
+												hour = 0;
 										}
 										else if (currStr.Equals("pm", StringComparison.OrdinalIgnoreCase) ||
 										         currStr.Equals("p.m.", StringComparison.OrdinalIgnoreCase))
