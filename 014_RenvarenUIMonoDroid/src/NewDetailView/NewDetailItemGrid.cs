@@ -227,15 +227,15 @@ namespace Renvaren.UI.MonoDroid.NewDetailView
 										{
 											// Extra height is shared among spanned rows that
 											// already have height, plus the first row, which also
-											// takes the rounding remainder. Example: hi 100 over 3
-											// rows gives 33, 33 and 34.
+											// takes the rounding remainder. Example: a shortfall of
+											// 100 over 3 rows gives 33, 33 and 34.
 											int autoRows = 1;
 											for (int i = 1; i < rspan; i++)
 											{
 												if (rowHeight[ri + i] > 0)
 													autoRows++;
 											}
-											int sizeToAdd = hi;
+											int sizeToAdd = hi - spanRow;
 											int sizePerRow = sizeToAdd / autoRows;
 											for (int i = rspan - 1; i > 0; i--)
 											{
