@@ -211,7 +211,7 @@ namespace Renvaren.UI.MonoDroid.NewDetailView
 				int r2l = _editorArea.Width - newWidth;
 				if (r2l > 0 && ItemStyle.EditorHorizontalAlignment == ContentAlignment.MiddleCenter)
 					l += r2l / 2;
-				else if (r2l > 0 && ItemStyle.EditorHorizontalAlignment == ContentAlignment.MiddleLeft)
+				else if (r2l > 0 && ItemStyle.EditorHorizontalAlignment == ContentAlignment.MiddleRight)
 					l += r2l;
 
 				int b2t = _editorArea.Height - newHeight;
