@@ -502,9 +502,9 @@ namespace Renvaren.UI.MonoDroid.NewDetailView
 			object selectedLinkValue = Value;
 			IBindingList listLinkValue = Value as IBindingList;
 			// A list value picks the tapped entry by index; a single value is opened as is.
-			if (listLinkValue != null && listLinkValue.Count > 0)
+			if (listLinkValue != null)
 			{
-				selectedLinkValue = listLinkValue[e.Index];
+				selectedLinkValue = e.Index >= 0 && e.Index < listLinkValue.Count ? listLinkValue[e.Index] : null;
 			}
 			if (selectedLinkValue != null)
 			{
