@@ -541,7 +541,7 @@ namespace Renvaren.UI.MonoDroid.NewDetailView
 			{
 				get
 				{
-					return InputTypes.ClassNumber | InputTypes.NumberFlagDecimal;
+					return InputTypes.ClassNumber | InputTypes.NumberFlagDecimal | InputTypes.NumberFlagSigned;
 				}
 			}
 
@@ -726,7 +726,7 @@ namespace Renvaren.UI.MonoDroid.NewDetailView
 								else
 								{
 									stripped = new SpannableStringBuilder(source, 0, len2);
-									stripped.Delete(minlen, len2);
+									stripped.Delete(len2 - minlen, len2);
 									ret = stripped;
 								}
 							}
