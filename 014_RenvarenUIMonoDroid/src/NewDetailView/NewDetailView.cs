@@ -635,16 +635,17 @@ namespace Renvaren.UI.MonoDroid.NewDetailView
         }
 
         /// <summary>
-        /// Returns null for a type with no creator; the type map is built once, on first use, with
-        /// the context of the first view that calls this.
+        /// Returns null for a type with no creator; the type map is built for each call with this
+        /// view's context and released afterwards.
         /// </summary>
         public IDetailItem CreateItem(Type itemType)
         {
-            if (ItemTypes == null)
-                MakeTypeMap(base.Context);
+            MakeTypeMap(base.Context);
 
             Func<IDetailItem> itemCreator;
-            if (!ItemTypes.TryGetValue(itemType, out itemCreator))
+            bool found = ItemTypes.TryGetValue(itemType, out itemCreator);
+            ItemTypes = null;
+            if (!found)
                 return null;
             IDetailItem NewItem = itemCreator();
             return NewItem;
@@ -712,6 +713,7 @@ namespace Renvaren.UI.MonoDroid.NewDetailView
             }
             else
             {
+                index = _rootItems.IndexOf(item);
                 this.DisposeRootItem(item);
                 _rootItems.Remove(item);
             }
@@ -1302,8 +1304,7 @@ namespace Renvaren.UI.MonoDroid.NewDetailView
                 var rootItem = item.RootItem;
                 Rectangle r = GetItemRect(rootItem);
                 if (rootItem.Parent == null)
-                    this.AddView(item);
-                else
+                    this.AddView(rootItem);
                 {
                     var cur = item;
                     var group = cur.ParentItem;
