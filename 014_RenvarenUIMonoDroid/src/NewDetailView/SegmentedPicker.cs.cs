@@ -224,7 +224,7 @@ namespace Renvaren.UI.MonoDroid.NewDetailView
 				{
 					// Images may take at most half a segment's width; 600 px across 3 segments
 					// gives 100 px.
-					var maxWidth = width / (2 * (_indices != null ? _indices.Length : 1)); //max image width is half the segment
+					var maxWidth = width / (2 * (_indices != null && _indices.Length != 0 ? _indices.Length : 1)); //max image width is half the segment
 					var itemCount = source.GetCount(this);
 					for (int i = 0; i < itemCount; i++)
 					{
