@@ -40,7 +40,9 @@ namespace Renvaren.UI.MonoDroid
                 var cr = Context.ContentResolver;
                 var callCursor = cr.Query(CallLog.Calls.ContentUri, strFields, null, null, strOrder);
                 
-                // The cursor is never closed; a query that returns a null cursor would throw here.
+                // A query that returns a null cursor would throw here.
+                try
+                {
                 if(callCursor.MoveToFirst())
                 {
                     do
@@ -61,6 +63,11 @@ namespace Renvaren.UI.MonoDroid
                         }
                     }
                     while (callCursor.MoveToNext());
+                }
+                }
+                finally
+                {
+                    callCursor.Close();
                 }
             }
         }
