@@ -109,7 +109,7 @@ namespace Renvaren.UI.MonoDroid
                 
                 //if title is empty, use application name as title
                 if (string.IsNullOrEmpty(title))
-                    title = context.ApplicationInfo.NonLocalizedLabel.ToString();
+                    title = context.ApplicationInfo.LoadLabel(context.PackageManager);
 
                 int notificationIcon = context.Resources.GetIdentifier(context.PackageName + ":drawable/notification", null, null);
 
