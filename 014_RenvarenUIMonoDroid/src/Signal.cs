@@ -1,3 +1,4 @@
+using System;
 using System.Threading;
 
 namespace Renvaren.UI.MonoDroid {
@@ -45,11 +46,20 @@ public class Signal
 		Enter();
 		try
 		{
-			var ret = true;
-			if (!_notified)
+			var start = Environment.TickCount;
+			var remaining = milliseconds;
+			while (!_notified)
 			{
-				ret = InternalWait(milliseconds);
+				if (!InternalWait(remaining))
+					break;
+				if (milliseconds >= 0)
+				{
+					remaining = milliseconds - (Environment.TickCount - start);
+					if (remaining < 0)
+						remaining = 0;
+				}
 			}
+			var ret = _notified;
 			// Also runs after a timeout, so each auto-reset Wait leaves the signal unset.
 			if (_autoResetSignal)
 			{
@@ -80,7 +90,7 @@ public class Signal
 
 	void Pulse()
 	{
-		Monitor.Pulse(_lock);
+		Monitor.PulseAll(_lock);
 	}
 }
 }
