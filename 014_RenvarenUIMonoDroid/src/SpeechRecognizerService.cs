@@ -111,9 +111,9 @@ namespace Renvaren.UI.MonoDroid
                         }
                         catch
                         {
-                            // The install thread still starts after this failure, and the callback
-                            // has already been cleared by then.
+                            // The install thread is not started after this failure.
                             InvokeCallback(false, "Failed to create sphinx data folder");
+                            return;
                         }
                     }
 
@@ -267,19 +267,27 @@ namespace Renvaren.UI.MonoDroid
                 }
             }
 
-            foreach (string assetName in toInstall)
+            try
             {
-                var openFile = Path.Combine(SphinxFilesDir, assetName);
-                using (var sourceStream = _activity.Assets.Open(openFile))
-                {                    
-                    string saveFile = Path.Combine(_storageDirectory, openFile);
-                    Directory.CreateDirectory(Path.GetDirectoryName(saveFile));
+                foreach (string assetName in toInstall)
+                {
+                    var openFile = Path.Combine(SphinxFilesDir, assetName);
+                    using (var sourceStream = _activity.Assets.Open(openFile))
+                    {                    
+                        string saveFile = Path.Combine(_storageDirectory, openFile);
+                        Directory.CreateDirectory(Path.GetDirectoryName(saveFile));
                            
-                    using (var outputStream = File.Open(saveFile, FileMode.Create))
-                    {
-                        sourceStream.CopyTo(outputStream);
+                        using (var outputStream = File.Open(saveFile, FileMode.Create))
+                        {
+                            sourceStream.CopyTo(outputStream);
+                        }
                     }
                 }
+            }
+            catch (Exception ex)
+            {
+                _handler.Post(() => InvokeCallback(false, string.Format("Failed to install sphinx files: {0}", ex.Message)));
+                return;
             }
 
             foreach(string assetName in toRemove)
@@ -415,14 +423,16 @@ namespace Renvaren.UI.MonoDroid
                 var probabilities = results.GetFloatArray(SpeechRecognizer.ConfidenceScores);
                 var recognized = results.GetStringArrayList(SpeechRecognizer.ResultsRecognition);
 
-                // Results are raised only when both arrays are non-empty; pairs are built up to
-                // the shorter length, for example 3 scores and 5 strings give 3 results.
-                if (probabilities.Length > 0 && (recognized?.Count ?? 0) > 0)
+                // Results are raised when strings are present; pairs are built up to the shorter
+                // length, for example 3 scores and 5 strings give 3 results. Without scores every
+                // string is raised with a score of 0.
+                if ((recognized?.Count ?? 0) > 0)
                 {
+                    bool hasScores = (probabilities?.Length ?? 0) > 0;
                     var list = new List<RecognizedResult>();
-                    for (int i = 0; i < Math.Min(probabilities.Length, recognized.Count); i++)
+                    for (int i = 0; i < (hasScores ? Math.Min(probabilities.Length, recognized.Count) : recognized.Count); i++)
                     {
-                        list.Add(new RecognizedResult(recognized[i], probabilities[i]));
+                        list.Add(new RecognizedResult(recognized[i], hasScores ? probabilities[i] : 0f));
                     }
 
                     handler(this, list);
