@@ -97,6 +97,8 @@ namespace Renvaren.UI.MonoDroid
                         else
 							x1 = (int)(wSize * _splitPos);
 					}
+					else
+						x1 = wSize;
 					if (_panel1 != null)
 						_panel1.Measure(MeasureSpec.MakeMeasureSpec(x1, wMode), heightMeasureSpec);
 					if (!_panel2Hidden)
@@ -121,6 +123,8 @@ namespace Renvaren.UI.MonoDroid
 						else
 							y1 = (int)(hSize * _splitPos);
 					}
+					else
+						y1 = hSize;
 					if (_panel1 != null)
 						_panel1.Measure(widthMeasureSpec, MeasureSpec.MakeMeasureSpec(y1, hMode));
 					if (!_panel2Hidden)
@@ -447,7 +451,7 @@ namespace Renvaren.UI.MonoDroid
 				newFocusIndex = 0;
 			else if (sender == _panel2)
 				newFocusIndex = 1;
-			if (newFocusIndex >= 0 && newFocusIndex != _voiceFocusIndex)
+			if (newFocusIndex >= 0 && (newFocusIndex != _voiceFocusIndex || !((IVoiceControlFocus)this).HasVoiceFocus))
 			{
 				_voiceFocusIndex = newFocusIndex;
 				if (((IVoiceControlFocus)this).HasVoiceFocus)
