@@ -19,6 +19,8 @@ namespace Renvaren.UI.MonoDroid
 		class ProgressListener : UtteranceProgressListener
 		{
 			Dictionary<string, (Action<bool, object[]> callback, object[] @params)> _callbacks;
+			readonly object _callbacksLock = new object();
+			int _nextId;
 
 			public ProgressListener()
 			{
@@ -35,11 +37,14 @@ namespace Renvaren.UI.MonoDroid
 			{
 				if (callback != null)
 				{
-					// Id is the callback's hash plus the tick count, so the same callback added
-					// twice within one tick gives a duplicate key and Add throws.
-					var id = callback.GetHashCode().ToString() + System.Environment.TickCount;
-					_callbacks.Add(id, (callback, @params));
-					return id;
+					// Id is the callback's hash plus the tick count and a running counter, so
+					// every id added is unique.
+					lock (_callbacksLock)
+					{
+						var id = callback.GetHashCode().ToString() + System.Environment.TickCount + "_" + (++_nextId);
+						_callbacks.Add(id, (callback, @params));
+						return id;
+					}
 				}
 				return null;
 			}
@@ -64,11 +69,14 @@ namespace Renvaren.UI.MonoDroid
 			/// </summary>
 			void OnCallback(string id, bool success)
 			{
-				if (_callbacks.TryGetValue(id, out var t))
+				(Action<bool, object[]> callback, object[] @params) t;
+				lock (_callbacksLock)
 				{
+					if (!_callbacks.TryGetValue(id, out t))
+						return;
 					_callbacks.Remove(id);
-					t.Item1(success, t.Item2);
 				}
+				t.Item1(success, t.Item2);
 			}
 		}
 
