@@ -82,6 +82,9 @@ namespace Renvaren.UI.MonoDroid.UltimateList
                 // A recycled row must not keep the slide state or buttons of the previous
                 // template.
                 this.Slided = false;
+                if (this._scroller != null)
+                    this._scroller.ForceFinished(true);
+                this.ScrollTo(0, 0);
                 this.RemoveButtons();
                 if (this._touchedCell != null) {
                     this._touchedCell = null;
