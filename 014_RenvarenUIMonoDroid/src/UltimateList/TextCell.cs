@@ -84,7 +84,7 @@ namespace Renvaren.UI.MonoDroid.UltimateList
 				var oldStrike = paint.StrikeThruText;
 				var oldUnderlined = paint.UnderlineText;
 
-				if (cellStyle != null)
+				if (cellStyle != null && style != null)
 				{
 					// When a row style is given its fore color wins; without one the cell's own
 					// color and font are used even if the cell has a Style.
@@ -288,13 +288,14 @@ namespace Renvaren.UI.MonoDroid.UltimateList
 										// The shortened last line is positioned again by its
 										// measured width, because its length no longer matches the
 										// layout's line.
+										float lineWidth = paint.MeasureText(lineText);
 										if (style.HorizontalAlignment == ContentAlignment.MiddleCenter)
 										{
-											x = drawBounds.X + (drawBounds.Width - textWidth - ellipsisWidth) / 2;
+											x = drawBounds.X + (drawBounds.Width - lineWidth) / 2;
 										}
 										else if (style.HorizontalAlignment == ContentAlignment.MiddleRight)
 										{
-											x = drawBounds.Right - textWidth - ellipsisWidth;
+											x = drawBounds.Right - lineWidth;
 										}
 									}
 								}
