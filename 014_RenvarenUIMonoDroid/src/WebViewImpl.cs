@@ -359,6 +359,7 @@ namespace Renvaren.UI.MonoDroid
                 this._footerView.ItemSelected += new EventHandler(this.OnFooterViewItemSelected);
                 this.AddView((Android.Views.View)this._footerView, (ViewGroup.LayoutParams)new ViewGroup.LayoutParams(-1, -2));
             }
+            this._footerView.Visibility = ViewStates.Visible;
             return this._footerView.Items.IndexOf(this._footerView.AddTab(label, name));
         }
 
