@@ -491,11 +491,11 @@ namespace Renvaren.Controls.Charts
                                     len = (int)(DataLabels.GetMaxLength(labels) * diff / size.Width);
                                     len -= 3;
 
-                                    // Fewer than three remaining characters collapse the labels.
-                                    // This sets the public Visibility, not _MayBeVisible.
+                                    // Fewer than three remaining characters hide the labels for
+                                    // this pass through _MayBeVisible, not the public Visibility.
                                     if (len < 3)
                                     {
-                                        DataLabels.Visibility = Visibility.Collapsed;
+                                        DataLabels._MayBeVisible = false;
                                     }
                                     else
                                     {
