@@ -254,7 +254,7 @@ namespace Renvaren.Controls.Charts
                             if (actualHeight <= barMaxW && actualWidth <= areaRect.Height)
                             {
                                 Canvas.SetLeft(tbx, Canvas.GetLeft(item) + (barMaxW - actualHeight) / 2);
-                                double h = item.ActualHeight;
+                                double h = item.Height;
                                 double top = Canvas.GetTop(item);
                                 // When the label fits inside the bar, it is placed inside and
                                 // forwards taps as the bar itself. Otherwise it goes just past the
