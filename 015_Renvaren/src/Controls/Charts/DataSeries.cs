@@ -115,6 +115,7 @@ namespace Renvaren.Controls.Charts
             set
             {
                 // Copies the sequence, so later edits to the caller's collection are not seen.
+                Reset();
                 _Values = new List<double>(value);
             }
         }
