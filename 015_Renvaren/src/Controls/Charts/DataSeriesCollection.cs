@@ -22,7 +22,13 @@ namespace Renvaren.Controls.Charts
 			get { return _Series;}
             set
             {
+                if (_Series != null)
+                    foreach (DataSeries old in _Series)
+                        old.Changed -= new EventHandler(OnItemChanged);
                 _Series = value;
+                if (_Series != null)
+                    foreach (DataSeries item in _Series)
+                        item.Changed += new EventHandler(OnItemChanged);
                 OnChanged(EventArgs.Empty);
             }
 		}
@@ -134,7 +140,10 @@ namespace Renvaren.Controls.Charts
             get { return _Series[index]; }
             set
             {
+                DataSeries old = _Series[index];
                 _Series[index] = (DataSeries)value;
+                old.Changed -= new EventHandler(OnItemChanged);
+                _Series[index].Changed += new EventHandler(OnItemChanged);
                 OnChanged(EventArgs.Empty);
             }
         }
@@ -212,7 +221,10 @@ namespace Renvaren.Controls.Charts
             get { return _Series[index]; }
             set
             {
+                DataSeries old = _Series[index];
                 _Series[index] = value;
+                old.Changed -= new EventHandler(OnItemChanged);
+                value.Changed += new EventHandler(OnItemChanged);
                 OnChanged(EventArgs.Empty);
             }
         }
