@@ -26,6 +26,8 @@ namespace Renvaren.Controls.Charts
 		double barOpacity = 1;
 		int _BarPadding = 2;
 		int _SeriesPadding = 4;
+		// Set while the legend is collapsed by a single-series pass, so only that collapse is undone.
+		bool _LegendHidden;
 
 		public int BarPadding
 		{
@@ -160,12 +162,18 @@ namespace Renvaren.Controls.Charts
 			{
 				// hide legend
 				this.Legend.Visibility = Microsoft.UI.Xaml.Visibility.Collapsed;
+				_LegendHidden = true;
 				// axisX is dereferenced here without a null check, as it is again below at
 				// ValueToPos and DataLabels.
 				if (string.IsNullOrEmpty(axisX.Title))
 				{
 					axisX.Title = this.DataSeriesCollection[0].Title;
 				}
+			}
+			else if (nSeries > 1 && this.Legend != null && _LegendHidden)
+			{
+				_LegendHidden = false;
+				this.Legend.Visibility = Microsoft.UI.Xaml.Visibility.Visible;
 			}
 
 			if (this.DataSeriesCollection.Count > 1)
@@ -228,8 +236,8 @@ namespace Renvaren.Controls.Charts
 			Microsoft.UI.Xaml.Controls.Canvas.SetTop(ChartContentCanvas, changedTop);
 
 			int row = 0;
-			// Each series is read into an array once. Indexing by category assumes every series
-			// holds at least categoryCount values, which is the length of the longest series.
+			// Each series is read into an array once. A series shorter than categoryCount, which
+			// is the length of the longest series, leaves gaps for its missing values.
 			var itemValues = new double[nSeries][];
 			var fills = new Brush[nSeries];
 			var fillsShaded = new Brush[nSeries];
@@ -257,7 +265,7 @@ namespace Renvaren.Controls.Charts
 				for (int column = 0; column < nSeries; column++)
 				{
 					// bars
-					var val = itemValues[column][rowIndex];
+					var val = rowIndex < itemValues[column].Length ? itemValues[column][rowIndex] : double.NaN;
 					// NaN values leave a gap, but baseVal still advances so the following series
 					// stay aligned.
 					if (!double.IsNaN(val))
@@ -287,7 +295,7 @@ namespace Renvaren.Controls.Charts
 							if (totalTextHeight <= spaceHeight && totalTextWidth <= chartArea.Width)
 							{
 								Microsoft.UI.Xaml.Controls.Canvas.SetTop(textView, Microsoft.UI.Xaml.Controls.Canvas.GetTop(view) + (spaceHeight - totalTextHeight) / 2);
-								var barWidth = view.ActualWidth;
+								var barWidth = view.Width;
 								var curBarX = Microsoft.UI.Xaml.Controls.Canvas.GetLeft(view);
 								
 								// Labels that fit inside the bar sit at its value end. They share
