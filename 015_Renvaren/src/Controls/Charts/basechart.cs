@@ -58,6 +58,11 @@ namespace Renvaren.Controls.Charts
 				InitializeData();
 			};
 
+			SizeChanged += (s, e) =>
+			{
+				SetDirty();
+			};
+
 			this.Background = AppStyle.TransparentColor;
 		}
 
