@@ -60,7 +60,10 @@ namespace Renvaren.Controls
 		{
 			var editorControl = this.EditorControl;
 			if (editorControl != null)
+			{
+				((FrameworkElement)editorControl.Child).GotFocus -= DetailItemTextBox_GotFocus;
 				((FrameworkElement)editorControl.Child).GotFocus += DetailItemTextBox_GotFocus;
+			}
 			base.OnConstructed();
 		}
 		protected override void OnValueChanged(object oldValue, object newValue)
@@ -79,6 +82,7 @@ namespace Renvaren.Controls
 			{
 				IEnumerable items = (IEnumerable)ctl.ItemsSource;
 				int i = 0;
+				bool found = false;
 				foreach(var item in items)
 				{
 					object valueToCompare = null;
@@ -97,9 +101,16 @@ namespace Renvaren.Controls
 						this.m_bIgnoreSelectionChanged = true;
 						ctl.SelectedIndex = i;
 						m_bIgnoreSelectionChanged = false;
+						found = true;
 						break;
 					}
 					i++;
+				}
+				if (!found)
+				{
+					this.m_bIgnoreSelectionChanged = true;
+					ctl.SelectedIndex = -1;
+					m_bIgnoreSelectionChanged = false;
 				}
 			}
 		}
@@ -290,6 +301,7 @@ namespace Renvaren.Controls
 
 				this.EditorControl.Child = segment;
 			}
+			((FrameworkElement)this.EditorControl.Child).GotFocus += DetailItemTextBox_GotFocus;
 
 			var ctrl = this.EditorControl.Child as IEditorControl;
 			if (ctrl != null)
