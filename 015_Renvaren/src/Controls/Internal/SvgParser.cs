@@ -183,9 +183,9 @@ namespace Renvaren.Controls.Internal {
 						}
 						cnt++;
 						if(cnt == 4) {
-							// Size is computed as max minus min; a non-positive width or height,
+							// Size is taken from the width and height values; a non-positive width or height,
 							// or a value that fails to parse, leaves the result null.
-							PointF newViewPort = new PointF(values[2] - values[0], values[3] - values[1]);
+							PointF newViewPort = new PointF(values[2], values[3]);
 							if(!(newViewPort.X > 0f) || !(newViewPort.Y > 0f)) {
 								break;
 							}
@@ -484,7 +484,7 @@ namespace Renvaren.Controls.Internal {
 						expCount++;
 					} else if(ch == '.' && state == 0) {
 						state = 1;
-					} else if((ch == 'e' || ch == 'E') && state != 2 && expCount > 1) {
+					} else if((ch == 'e' || ch == 'E') && state != 2 && expCount > 0) {
 						state = 2;
 						expIndex = pos + 1;
 					} else {
