@@ -21,6 +21,7 @@ namespace Renvaren.Controls
 	{
 		private AdvancedList m_advancedList;
 		private AdvancedListItem m_advancedListItem;
+		private object m_originalContent;
 		/// <summary>
 		/// Initializes a new instance of the <see cref="PhoneButton"/> class.
 		/// </summary>
@@ -434,6 +435,10 @@ namespace Renvaren.Controls
 			Control content = GetTemplateChild("ContentContainer") as Control;
 			if (content != null)
 			{
+				if (State != ButtonState.Pressed && PressedImage != null && this.Content == PressedImage)
+				{
+					this.Content = m_originalContent;
+				}
 				// PointerOver falls to default and keeps whatever foreground the previous state
 				// left. Leaving Pressed for PointerOver therefore keeps PressedForeground until
 				// the state becomes Normal again.
@@ -445,11 +450,11 @@ namespace Renvaren.Controls
 					case ButtonState.Pressed:
 						content.Foreground = PressedForeground;
 
-						// Content is replaced with PressedImage, and no state here ever puts the
-						// previous content back. After the first press the button keeps showing
-						// the pressed image.
+						// Content is replaced with PressedImage and the previous content is kept,
+						// so the other states put it back when the press ends.
 						if (PressedImage != null)
 						{
+							if (this.Content != PressedImage) m_originalContent = this.Content;
 							this.Content = PressedImage;
 						}
 						break;
