@@ -79,7 +79,7 @@ namespace Renvaren.Controls
 				Grid layoutRoot = (Grid)this.GetTemplateChild("LayoutRoot");
 				ContentPresenter contentPresenter = (ContentPresenter)this.GetTemplateChild("ContentPresenter");
 				Microsoft.UI.Xaml.Controls.TextBlock glyph = (Microsoft.UI.Xaml.Controls.TextBlock)this.GetTemplateChild("DropDownGlyph");
-				if (layoutRoot != null && contentPresenter != null && glyph != null)
+				if (layoutRoot != null && contentPresenter != null && glyph != null && Grid.GetColumn(contentPresenter) != 1)
 				{
 					GridLength temp = layoutRoot.ColumnDefinitions[0].Width;
 					layoutRoot.ColumnDefinitions[0].Width = layoutRoot.ColumnDefinitions[1].Width;
