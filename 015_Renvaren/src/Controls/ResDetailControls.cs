@@ -249,8 +249,8 @@ namespace Renvaren.Controls
         /// <value>Minimum allowed value.</value>
         public decimal Minimum
         {
-            get { return (decimal)GetValue(MinimumProperty); }
-            set { SetValue(MinimumProperty, value); }
+            get { double d = (double)GetValue(MinimumProperty); return double.IsNaN(d) || d <= (double)decimal.MinValue ? decimal.MinValue : (decimal)d; }
+            set { SetValue(MinimumProperty, (double)value); }
         }
 
         /// <summary>
@@ -259,8 +259,8 @@ namespace Renvaren.Controls
         /// <value>Maximum allowed value.</value>
         public decimal Maximum
         {
-            get { return (decimal)GetValue(MaximumProperty); }
-            set { SetValue(MaximumProperty, value); }
+            get { double d = (double)GetValue(MaximumProperty); return double.IsNaN(d) || d >= (double)decimal.MaxValue ? decimal.MaxValue : (decimal)d; }
+            set { SetValue(MaximumProperty, (double)value); }
         }
         /// <summary>
         /// Gets or sets the amount of decimals that editor is displaying.
