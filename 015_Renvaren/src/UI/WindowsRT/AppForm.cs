@@ -269,8 +269,10 @@ namespace Renvaren.UI.WindowsRT
 
 			foreach (FrameworkElement child in m_container.Children)
 			{
+				if (child == _livePreviewIndicator)
+					continue;
 				if (columnToKeep < 0 || columnToKeep == Grid.GetColumn(child))
-					child.Visibility = Visibility.Visible;
+					child.Visibility = (child == m_separator1 && currentPanels < 2) || (child == m_separator2 && currentPanels < 3) ? Visibility.Collapsed : Visibility.Visible;
 				else if(child != _livePreviewIndicator)
 					child.Visibility = Visibility.Collapsed;
 			}
@@ -460,7 +462,7 @@ namespace Renvaren.UI.WindowsRT
 		private void RaiseMaximizedEvent(int panelIndex)
 		{
 			foreach (BaseForm baseForm in GetBaseFormsFromGrid())
-				if (Grid_GetColumn(baseForm) == panelIndex)
+				if (GetElementColumn(baseForm) == panelIndex)
 					baseForm.OnMaximized();
 		}
 
