@@ -749,7 +749,10 @@ namespace Renvaren.UI.WindowsRT
 			if (((int)_allowedModes & 8) != 0)
 				options.Add(GetModeOption(AppointmentViewMode.Month, "Cmd.Month"));
 
+			var selectedMode = GetSelectedMode();
 			m_segmentControl.ItemsSource = options;
+			if (options.Count > 0)
+				SetSelectedMode(selectedMode);
 		}
 
 		private AppointmentViewMode GetSelectedMode()
