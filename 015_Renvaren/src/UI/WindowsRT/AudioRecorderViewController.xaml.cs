@@ -24,6 +24,7 @@ namespace Renvaren.UI.WindowsRT
         private MediaCapture _capture { get; set; }
         public Quality audioQuality { get; set; }
         public bool Recording { get; set; }
+        private bool _stopping;
 
         private string _path
         {
@@ -163,17 +164,28 @@ namespace Renvaren.UI.WindowsRT
         }
 
         /// <summary>
-        /// Thrown from the capture event handler, not from Start, so the catch in Start does not
-        /// see it.
+        /// Raised by the capture outside the UI thread, so the UI is reset and the message shown
+        /// on the dispatcher queue.
         /// </summary>
         public void ev_Failed(MediaCapture sender, MediaCaptureFailedEventArgs errorEventArgs)
         {
-            throw new Exception(string.Format("Code: {0}. {1}", errorEventArgs.Code, errorEventArgs.Message));
+            string message = string.Format("Code: {0}. {1}", errorEventArgs.Code, errorEventArgs.Message);
+            this.DispatcherQueue.TryEnqueue(() =>
+            {
+                _recordButton.CornerRadius = new CornerRadius(this._recordButton.Width / 2);
+                this._timer.Stop();
+                Recording = false;
+                BaseForm.MessageBox("Error", message);
+            });
         }
 
         public void ev_RecordLimitationExceeded(MediaCapture sender)
         {
-            throw new Exception("Exceeded Record Limitation");
+            this.DispatcherQueue.TryEnqueue(() =>
+            {
+                if (this.Recording)
+                    this.Stop();
+            });
         }
 
 
@@ -219,7 +231,7 @@ namespace Renvaren.UI.WindowsRT
                 _recordButton.CornerRadius = new CornerRadius();
                 this._timer.Start();
                 // The timer and button shape change before this await; if it throws, the catch
-                // shows a message but leaves Recording true and the timer running.
+                // resets Recording, the timer and the button and shows a message.
                 await this._capture.StartRecordToStorageFileAsync(MediaEncodingProfile.CreateMp3(quality), storageFile);
             }
             catch (Exception e)
@@ -227,6 +239,9 @@ namespace Renvaren.UI.WindowsRT
                 // Only the text before the first '(' is shown; a message with no '(' is shown
                 // whole.
                 string message = e.Message.Split('(')[0];
+                Recording = false;
+                this._timer.Stop();
+                _recordButton.CornerRadius = new CornerRadius(this._recordButton.Width / 2);
                 BaseForm.MessageBox("Error", message);
             }
         }
@@ -237,9 +252,19 @@ namespace Renvaren.UI.WindowsRT
         /// </summary>
         private async void Stop()
         {
+            if (_stopping)
+                return;
+            _stopping = true;
             // The width is 100, so a radius of 50 makes the button round again.
             _recordButton.CornerRadius = new CornerRadius(this._recordButton.Width / 2);
-            await this._capture.StopRecordAsync();
+            try
+            {
+                await this._capture.StopRecordAsync();
+            }
+            finally
+            {
+                _stopping = false;
+            }
             // Save stays disabled until a recording has been stopped once, and Start disables it
             // again.
             if (!this.SaveButton.IsEnabled)
