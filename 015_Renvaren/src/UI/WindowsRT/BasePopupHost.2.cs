@@ -47,8 +47,8 @@ namespace Renvaren.UI.WindowsRT
 
 		private void ListBox_KeyUp(object sender, KeyRoutedEventArgs e)
 		{
-			// This cast throws if the handler is attached to a Selector that is not a ListBox.
-			var listBox = (Controls.ListBox)sender;
+			// The handler is attached only to the Selector passed to the constructor.
+			var listBox = (Controls.Primitives.Selector)sender;
 
 			// search item as user types
 			var now = Environment.TickCount;
