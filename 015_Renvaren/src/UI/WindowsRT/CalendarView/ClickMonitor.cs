@@ -111,15 +111,18 @@ namespace Renvaren.UI.WindowsRT.CalendarView
 				return;
 			var border = (Border)sender;
 			//Hack, how to implement it properly with templating in new UWP
-			m_child = border.Child;
-			// The original child must be detached before it can be placed in the highlight border,
-			// since an element can have only one parent.
-			border.Child = null;
-		  var back = new Border(){Background = Platform.AppStyle.PointerOverBackground};
-			back.Child = m_child;
-			border.Child = back;
-			border.PointerMoved += back_PointerMoved;
-			border.PointerReleased += back_PointerReleased;
+			if (m_pressStartedTask == null)
+			{
+				m_child = border.Child;
+				// The original child must be detached before it can be placed in the highlight border,
+				// since an element can have only one parent.
+				border.Child = null;
+				var back = new Border(){Background = Platform.AppStyle.PointerOverBackground};
+				back.Child = m_child;
+				border.Child = back;
+				border.PointerMoved += back_PointerMoved;
+				border.PointerReleased += back_PointerReleased;
+			}
 			// Assumes at least one intermediate point on press, otherwise indexing throws.
 			m_pressPoint = e.GetIntermediatePoints(null)[0].Position;
 			m_pressStart = DateTime.UtcNow;
