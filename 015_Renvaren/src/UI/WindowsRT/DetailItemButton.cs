@@ -43,7 +43,11 @@ namespace Renvaren.UI.WindowsRT
                 m_TextBlockEditor.FontSize = this.EditorFontSize;
                 // This mirrors WrapText, which was set just above from the same style flag.
                 m_TextBlockEditor.TextWrapping = style.IsMultiLine ? TextWrapping.Wrap : TextWrapping.NoWrap;
-                m_TextBlockEditor.Foreground = (IsEnabled ? EditorForeground : EditorDisabledForeground);
+                var foregroundBinding = m_TextBlockEditor.GetBindingExpression(TextBlock.ForegroundProperty)?.ParentBinding;
+                if (foregroundBinding != null)
+                    m_TextBlockEditor.SetBinding(TextBlock.ForegroundProperty, foregroundBinding);
+                else
+                    m_TextBlockEditor.Foreground = (IsEnabled ? EditorForeground : EditorDisabledForeground);
             }
 
             // All four state backgrounds get the same brush, so hovering, pressing or disabling
