@@ -118,11 +118,14 @@ namespace Renvaren.UI.WindowsRT
 		{
 			// Order sets the index mapping: index 0 means false and index 1 means true, matching
 			// UpdateSegmentSelection and OnSegmentSelectionChanged.
+			ctrl.SelectionChanged -= OnSegmentSelectionChanged;
 			ctrl.ItemsSource = new KeyValuePair<bool, string>[]
 			{
 				new KeyValuePair<bool, string>(false, _textUnchecked),
 				new KeyValuePair<bool, string>(true, _textChecked)
 			};
+			UpdateSegmentSelection(ctrl, Value);
+			ctrl.SelectionChanged += OnSegmentSelectionChanged;
 
 		}
 
