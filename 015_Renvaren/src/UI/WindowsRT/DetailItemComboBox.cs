@@ -108,6 +108,7 @@ namespace Renvaren.UI.WindowsRT
 		// Instance variables for incremental search
 		string m_menuSearchText;
 		int m_menuSearchDate;
+		IList m_menuSearchItems;
 
 		// Keyup event
 		// Process incremental search after alphanumeric keystroke
@@ -152,13 +153,14 @@ namespace Renvaren.UI.WindowsRT
 			{
 				int index = 0;
 				// search first column
-				if (PopupList != null)
+				var items = m_menuSearchItems;
+				if (PopupList != null && items != null)
 				{
 					// Only the first row whose display text starts with the prefix is selected. If
 					// no row matches, the selection stays where it was.
-					for (int i = 0; i < _listDataSource.Count; i++)
+					for (int i = 0; i < items.Count; i++)
 					{
-						object item = _listDataSource[i];
+						object item = items[i];
                         // Get display text. Note: The "value" member would also be an option here.
                         string col = GetDisplayFromItem(item) ?? string.Empty;
 
@@ -364,6 +366,7 @@ namespace Renvaren.UI.WindowsRT
 					}
 					
 					list.DataSource = filtered;
+					m_menuSearchItems = filtered;
 					// Enter selects the row when it is the only one left.
 					if (enterPressed && filtered.Count == 1)
 					{
@@ -380,6 +383,7 @@ namespace Renvaren.UI.WindowsRT
 			if (list != null)
 			{
 				list.DataSource = _listDataSource;
+				m_menuSearchItems = _listDataSource;
 				list.RowClick += new EventHandler(ListView_RowClick);
 				
 				// Select current value
