@@ -87,9 +87,9 @@ namespace Renvaren.UI.WindowsRT
 				{
 					UseSystemFocusVisuals = true;
 				}
-				HorizontalAlignment textAlignment = Renvaren.Controls.SegmentControl.ConvertAlignment(style.EditorHorizontalAlignment);
+				HorizontalAlignment textAlignment = Renvaren.Controls.SegmentControl.ConvertAlignment(style?.EditorHorizontalAlignment ?? ContentAlignment.Left);
 				textBlock.HorizontalAlignment = textAlignment;
-				var ComboBoxImage = style.PickerImageStyle;
+				var ComboBoxImage = style?.PickerImageStyle ?? ComboBoxImageAlignment.None;
 				if (ComboBoxImage != ComboBoxImageAlignment.OnlyImage)
 				{
 					grid.Children.Add(textBlock);
@@ -1162,7 +1162,7 @@ namespace Renvaren.UI.WindowsRT
 
 				case VirtualKey.Back:
 				case VirtualKey.Delete:
-					if (sender is TextBubble bubbleToDelete)
+					if (sender is TextBubble bubbleToDelete && IsEditorEnabled && IsMultiselect)
 						RemoveChip(bubbleToDelete);
 					break;
 			}
