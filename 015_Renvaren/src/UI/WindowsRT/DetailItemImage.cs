@@ -227,7 +227,7 @@ namespace Renvaren.UI.WindowsRT
 				if (this.m_layoutRoot != null)
 				{
 					width = (int)ActualWidth;
-					var col = Grid.GetColumn(EditorControl);
+					var col = Grid.GetColumn((FrameworkElement)EditorControl.Parent);
 					if (m_layoutRoot.ColumnDefinitions != null && col < m_layoutRoot.ColumnDefinitions.Count)
 					{
 						// The width of the editor's column is preferred over the whole item's
