@@ -1271,13 +1271,14 @@ namespace Renvaren.UI.WindowsRT
 
         private void OnButtonClick(object sender, RoutedEventArgs e)
         {
-            // A button press while the list is open closes it and then runs the handler's click
-            // action. This is the "add" mode, shown by the Add icon in UpdateButtonImage when
-            // AllowLinkClick is set.
+            // A button press while the list is open closes it and, when AllowLinkClick is set,
+            // runs the handler's click action. This is the "add" mode, shown by the Add icon in
+            // UpdateButtonImage when AllowLinkClick is set.
             if (this.m_popup != null && this.m_popup.IsOpen)
             {
                 this.ClosePopup();
-                this.ExecuteHandler(false);
+                if ((this.Handler as IDetailViewItemDelegate4)?.AllowLinkClick == true)
+                    this.ExecuteHandler(false);
                 return;
             }
             this.HandleNonLinkClick(false);
@@ -1408,9 +1409,9 @@ namespace Renvaren.UI.WindowsRT
         {
             this.m_resetMargin = false;
             var scrollViewer = GetScrollViewer(BaseApplication.GetRootFrame());
-            // Restores the height to the full content height.
+            // Clears the height set while the keyboard was shown.
             if (scrollViewer != null)
-                scrollViewer.Height = scrollViewer.ExtentHeight;
+                scrollViewer.ClearValue(FrameworkElement.HeightProperty);
         }
 
         private static ScrollViewer GetScrollViewer(DependencyObject parent)
