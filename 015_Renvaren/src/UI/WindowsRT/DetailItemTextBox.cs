@@ -185,7 +185,8 @@ namespace Renvaren.UI.WindowsRT
 					text = text.Replace("\r\n", "\n");
 				if (text.IndexOf("\r") >= 0)
 					text = text.Replace("\r", "\n");
-				string lbTarget = LineBreaks[1 - breakType];
+				string lbTarget = LineBreaks[breakType];
+				value = text;
 				if (text.IndexOf("\n") >= 0 && lbTarget != "\n")
 					value = text.Replace("\n", lbTarget);
 			}
