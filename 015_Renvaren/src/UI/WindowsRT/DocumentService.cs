@@ -157,7 +157,8 @@ namespace Renvaren.UI.WindowsRT
 
 		private async void CopyFileToClipboardAsync(string fileName, Stream stream)
 		{
-			var file = await StorageFile.GetFileFromPathAsync(DocumentService.GetUniqueFileName(fileName));
+			var tmpName = this.CreateTempFile(fileName, stream);
+			var file = await DocumentService.GetTempFileAsync(tmpName);
 			DocumentService.AddFileToClipboard(file);
 		}
 
@@ -700,6 +701,7 @@ namespace Renvaren.UI.WindowsRT
 			{
 				using (var outputStream = await fileToSave.OpenStreamForWriteAsync())
 				{
+					outputStream.SetLength(0);
 					fileContent.CopyTo(outputStream); // actually copies the whole stream
 				}
 			}
@@ -970,7 +972,7 @@ namespace Renvaren.UI.WindowsRT
 				System.IO.Directory.CreateDirectory(clipDir);
 
 				//create a copy of the file to be added to the clipboard and save it in the clip folder
-				var dstFileName = System.IO.Path.Combine(clipDir, filePath);
+				var dstFileName = System.IO.Path.Combine(clipDir, System.IO.Path.GetFileName(filePath));
 
 				// A path that exists as given is used as is. Anything else is read as relative to
 				// the temp folder.
@@ -984,9 +986,8 @@ namespace Renvaren.UI.WindowsRT
 
 				// Gets the file from the location it was copied to
 				var storageFolder = await rootFolder.GetFolderAsync("Clip");
-				// The lookup uses filePath as a name inside Clip, so it matches only when filePath
-				// is a bare file name.
-				var file = await storageFolder.GetFileAsync(filePath);
+				// The lookup uses the file name part of filePath as a name inside Clip.
+				var file = await storageFolder.GetFileAsync(System.IO.Path.GetFileName(filePath));
 				DocumentService.AddFileToClipboard(file);
 			}
 		}
@@ -1143,6 +1144,7 @@ namespace Renvaren.UI.WindowsRT
 			{
 				using (var destStream = await destFile.OpenStreamForWriteAsync())
 				{
+					destStream.SetLength(0);
 					saveAction(destStream);
 				}
 			}
