@@ -248,7 +248,7 @@ namespace Renvaren.UI.WindowsRT
                     var evt = FileDropped;
                     if (evt != null)
                     {
-                        foreach (var item in items)
+                        foreach (var item in items.OfType<IStorageFile>())
                         {
                             DocumentReadyEventArgs filedropped_args = await Renvaren.UI.WindowsRT.DocumentService.PrepareTempFile((IStorageFile)item);
 
@@ -258,7 +258,7 @@ namespace Renvaren.UI.WindowsRT
                     else
                     {
                         Clear();
-                        _documentService.OnDocumentReady((IStorageFile)storageFile, null);
+                        ((DocumentService)DocumentService).OnDocumentReady((IStorageFile)storageFile, null);
                     }
                 }
             }
@@ -1027,7 +1027,7 @@ namespace Renvaren.UI.WindowsRT
             // run, a match can pick up trailing entity text such as "&lt".
             string regex = @"(http|https|ftp|file|mobilecrm)\://[^ \f\n\r\t\v<>]+";
             Regex r = new Regex(regex, RegexOptions.IgnoreCase);
-            return r.Replace(msg, (m) => string.Format("<a href=\"{0}\" title=\"Click to open in a new window or tab\" target=\"&#95;blank\">{0}</a>", m.ToString()));
+            return r.Replace(msg, (m) => string.Format("<a href=\"{0}\" title=\"Click to open in a new window or tab\" target=\"&#95;blank\">{0}</a>", m.ToString().Replace("\"", "&quot;")));
         }
         static string GetLocalOrTempPath(string fileName, bool isTempFile)
 		{
@@ -1396,6 +1396,7 @@ namespace Renvaren.UI.WindowsRT
             {
               ReloadDocument();
               OnContentChanged();
+              return true;
             }
             return false;
         }
@@ -1720,7 +1721,7 @@ namespace Renvaren.UI.WindowsRT
                     _overlayCanvas.Children.Add(_overlayGrid);
 
                     // The overlay canvas is added after the content, so it is never the first
-                    // child. It is added once and is not removed by DestroyContent.
+                    // child. DestroyContent removes it, and ShowOverlayView adds it back.
                     _layoutRoot.Children.Add(_overlayCanvas);
 
                 }
@@ -1735,6 +1736,8 @@ namespace Renvaren.UI.WindowsRT
             if (m_overlayView != null)
             {
                 OverlayGrid.Children.Add((FrameworkElement)view);
+                if (!_layoutRoot.Children.Contains(_overlayCanvas))
+                    _layoutRoot.Children.Add(_overlayCanvas);
                 _overlayCanvas.Visibility = Visibility.Visible;
                 m_overlayLeft = left;
                 m_overlayTop = top;
