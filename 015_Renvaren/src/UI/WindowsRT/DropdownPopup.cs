@@ -434,9 +434,10 @@ namespace Renvaren.UI.WindowsRT
             // Return ScrollViewer to normal size
             var scrollView = GetScrollViewer(BaseApplication.GetRootFrame());
             if(scrollView != null) {
-                // Setting the height to the content height undoes the keyboard-sized height set in
-                // InputPane_Showing.
-                scrollView.Height = scrollView.ExtentHeight;
+                // Returning the height to auto and enabling scrolling undoes what InputPane_Showing
+                // set.
+                scrollView.VerticalScrollMode = ScrollMode.Enabled;
+                scrollView.Height = double.NaN;
             }
         }
 
