@@ -169,7 +169,7 @@ namespace Renvaren.UI.WindowsRT
                 if (!e.IsRedirected)
                 {
                     var url = e.Uri;
-                    if ((url.StartsWith("http", StringComparison.OrdinalIgnoreCase) && url.StartsWith("https", StringComparison.OrdinalIgnoreCase)))
+                    if ((url.StartsWith("http", StringComparison.OrdinalIgnoreCase) || url.StartsWith("https", StringComparison.OrdinalIgnoreCase)))
                     {
                         //Compare to avoide opening links rendering of shown iframe pages
                         if (Uri.Compare(new Uri(url), InitialUri, UriComponents.Host | UriComponents.Path | UriComponents.Query, UriFormat.SafeUnescaped,
