@@ -485,9 +485,11 @@ namespace Renvaren.UI.WindowsRT
 					// The view is detached from its card so it can be placed in another parent
 					// later.
 					gridViewItem.Children.Remove (((FrameworkElement) view));
-					m_panel.Children.RemoveAt (i);
+					panel.Children.RemoveAt (i);
 					this.RequestLayout();
-					m_tabs.RemoveItem(i);
+					if (m_isFlexible) {
+						m_tabs.RemoveItem(i);
+					}
 					break;
 				}
 			}
