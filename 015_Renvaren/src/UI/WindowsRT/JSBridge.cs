@@ -94,7 +94,16 @@ namespace Renvaren.UI.WindowsRT
 
             if (_webView != null)
             {
-                string dataUrl = await BaseForm.ImageProvider.GetImageAsDataUrl(id, backColor, _webView);
+                string dataUrl;
+                try
+                {
+                    dataUrl = await BaseForm.ImageProvider.GetImageAsDataUrl(id, backColor, _webView);
+                }
+                catch (Exception exc)
+                {
+                    failure.Invoke(exc.Message);
+                    return;
+                }
                 if (dataUrl != null)
                     success.Invoke("'" + dataUrl + "'");
                 else
