@@ -147,12 +147,12 @@ namespace Renvaren.UI.WindowsRT
         {
             try
             {
-                // With a channel, only chat toasts with an empty tag are removed; otherwise the
+                // With a channel, only that channel's chat toast is removed; otherwise the
                 // whole chat group is cleared. Errors from the history are swallowed.
                 if (channel.HasValue)
-                    ToastNotificationManager.History.Remove("chat", "");
+                    ToastNotificationManager.History.Remove(channel.Value.ToString(), "chat");
                 else
-                    ToastNotificationManager.History.Remove("chat");
+                    ToastNotificationManager.History.RemoveGroup("chat");
             }
             catch { }
         }
