@@ -71,7 +71,7 @@ namespace Renvaren.UI.WindowsRT
                 height = sh;
                 return false;
             }
-            if (sw * height > sh * width)
+            if (width != 0 && (height == 0 || sw * height > sh * width))
                 height = sh * width / sw;
             else
                 width = sw * height / sh;
