@@ -46,7 +46,14 @@ namespace Renvaren.UI.WindowsRT
 		private static async void LoadImage(BitmapImage bmp, byte[] bytes)
 		{
 			MemoryStream ms = new MemoryStream(bytes);
-			await bmp.SetSourceAsync(ms.AsRandomAccessStream());
+			try
+			{
+				await bmp.SetSourceAsync(ms.AsRandomAccessStream());
+			}
+			catch (Exception)
+			{
+				// Undecodable bytes leave the bitmap empty.
+			}
 		}
 	}
 
