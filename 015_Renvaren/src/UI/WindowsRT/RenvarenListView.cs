@@ -289,6 +289,7 @@ namespace Renvaren.UI.WindowsRT
 						VerticalAlignment = VerticalAlignment.Top,
 						EmptyFilterText = this._emptyFilterText
 					};
+					this._searchBox.SetFilterText(this._filteText, false);
 					Grid.SetRow(this._searchBox, 2);
 
 					if (this._searchButtons != null)
@@ -860,7 +861,8 @@ namespace Renvaren.UI.WindowsRT
 
 		private FrameworkElement GetCellElement(int rowIndex, int cellIndex)
 		{
-			Grid grid = FindChild((FrameworkElement)this.m_list.ContainerFromIndex(rowIndex), typeof(Grid), null) as Grid;
+			FrameworkElement container = (FrameworkElement)this.m_list.ContainerFromIndex(rowIndex);
+			Grid grid = container != null ? FindChild(container, typeof(Grid), null) as Grid : null;
 			if (grid != null)
 			{
 				// The cell index is used directly as the child index of the row grid.
@@ -952,7 +954,12 @@ namespace Renvaren.UI.WindowsRT
 					// In legacy mode the value is written straight into the selected item, through
 					// a property named by the cell's binding string.
 					string binding = (string)this.m_numericTextBox.Tag;
-					this._EditedCell.GetType().GetTypeInfo().GetDeclaredProperty(binding).SetValue(this._EditedCell, value, null);
+					Type itemType = this._EditedCell.GetType();
+					int index;
+					if (binding.StartsWith("[") && binding.EndsWith("]") && int.TryParse(binding.Substring(1, binding.Length - 2), out index))
+						itemType.GetProperty("Item", new[] { typeof(int) })?.SetValue(this._EditedCell, value, new object[] { index });
+					else
+						itemType.GetProperty(binding)?.SetValue(this._EditedCell, value, null);
 				}
 				else
 				{
