@@ -89,7 +89,11 @@ namespace Renvaren.UI.WindowsRT
                 // In portrait, a resize moves the overview so an open editor keeps its height
                 // above the bottom.
                 if (!_tabletMode)
+                {
                     SetEditMode(_editorHeight > 0, _editorHeight);
+                    if (_iFrameCollapsed)
+                        CollapseIFrame(true);
+                }
             }
         }
 
