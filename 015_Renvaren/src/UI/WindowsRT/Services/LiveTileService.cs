@@ -37,7 +37,7 @@ internal class LiveTileService : ILiveTileService
 		}
 		// The tile id is derived from the record id, so the same record always maps to the same
 		// tile.
-		SecondaryTile secondaryTile = new SecondaryTile("net.renvaren.mobilecrm." + entityId.ToString(), label, args, uri, TileSize.Default);
+		SecondaryTile secondaryTile = new SecondaryTile("net.renvaren.mobilecrm." + entityId.ToString("N"), label, args, uri, TileSize.Default);
 		secondaryTile.VisualElements.ShowNameOnSquare150x150Logo = true;
 		secondaryTile.VisualElements.ShowNameOnSquare310x310Logo = true;
 		secondaryTile.VisualElements.ShowNameOnWide310x150Logo = true;
