@@ -83,6 +83,14 @@ public class ReminderService : IReminderService
 	/// </summary>
 	private static string GetId(string name)
 	{
-		return name.GetHashCode().ToString();
+		unchecked
+		{
+			uint hash = 2166136261;
+			foreach (char c in name)
+			{
+				hash = (hash ^ c) * 16777619;
+			}
+			return hash.ToString(CultureInfo.InvariantCulture);
+		}
 	}
 }
