@@ -726,8 +726,8 @@ namespace Renvaren.UI.WindowsRT.UltimateList
 			this.InvalidateItemLayout(invalidateIndex, true);
 		}
 		/// <summary>
-		/// Same handling as for binding lists; Move actions are not handled here, so the layout is
-		/// not invalidated for them.
+		/// Same handling as for binding lists; Move actions also move the selection index with
+		/// the moved item.
 		/// </summary>
 		private void OnDataSourceCollectionChanged(object? sender, NotifyCollectionChangedEventArgs e)
 		{
@@ -753,6 +753,15 @@ namespace Renvaren.UI.WindowsRT.UltimateList
 					break;
 				case NotifyCollectionChangedAction.Replace:
 					invalidateIndex = e.NewStartingIndex;
+					break;
+				case NotifyCollectionChangedAction.Move:
+					invalidateIndex = Math.Min(e.OldStartingIndex, e.NewStartingIndex);
+					if (m_selectedIndex == e.OldStartingIndex)
+						m_selectedIndex = e.NewStartingIndex;
+					else if (e.OldStartingIndex < m_selectedIndex && m_selectedIndex <= e.NewStartingIndex)
+						m_selectedIndex--;
+					else if (e.NewStartingIndex <= m_selectedIndex && m_selectedIndex < e.OldStartingIndex)
+						m_selectedIndex++;
 					break;
 			}
 			this.InvalidateItemLayout(invalidateIndex, true);
