@@ -852,8 +852,10 @@ namespace MobileCrm.UI
 			while((line = reader.ReadLine()) != null)
 			{
 				string[] parts = line.Split('=');
+				if (parts.Length < 2)
+					continue;
 				string name = GetStyleName(parts[0]);
-				// Every line needs a "name=value" pair, and values are read as decimal integers.
+				// Each line holds a "name=value" pair (other lines are skipped), and values are read as decimal integers.
 				// For example, "-1" becomes 0xFFFFFFFF.
 				uint value = (uint)ParseInt(parts[1]);
 				switch(name)
