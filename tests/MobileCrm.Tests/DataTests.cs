@@ -130,6 +130,14 @@ namespace MobileCrm.Tests
                 Assert.Null(changes.Read());
             }
         }
+
+        [Fact]
+        public void DistinctFetchReadFromItsXmlStaysDistinct()
+        {
+            var fetch = MobileCrm.Data.FetchXml.Fetch.Deserialize("<fetch version=\"1.0\" distinct=\"true\"><entity name=\"account\"><attribute name=\"name\" /></entity></fetch>");
+            Assert.True(fetch.IsDistinct);
+            Assert.Equal("account", fetch.Entity.Name);
+        }
     }
 
     /// <summary>Configuration.Instance and Database.Instance are process-wide: no other test class runs alongside.</summary>
