@@ -58,5 +58,21 @@ namespace MobileCrm.Tests
             style.AppColorStart = style.TitleBackground;
             Assert.False(style.UseDefaults());
         }
+
+        // A row's stretched cell that gives way to a stretched neighbour keeps its stretched child inside it.
+        [Fact]
+        public void AChildCellStaysInsideItsNarrowedParent()
+        {
+            var stretch = ListCellAnchor.Left | ListCellAnchor.Right;
+            var layout = new ListCellLayout(300, 40);
+            layout.AddCell("parent", 0, 0, 200, 40, stretch);
+            layout.AddCell("neighbour", 150, 0, 150, 20, stretch);
+            layout.AddCell("child", 10, 20, 130, 20, stretch);
+
+            var frames = layout.Layout(400, 40);
+
+            Assert.Equal(250, frames["parent"].Right);
+            Assert.Equal(190, frames["child"].Right);
+        }
     }
 }
