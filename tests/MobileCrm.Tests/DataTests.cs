@@ -138,6 +138,16 @@ namespace MobileCrm.Tests
             Assert.True(fetch.IsDistinct);
             Assert.Equal("account", fetch.Entity.Name);
         }
+
+        [Fact]
+        public void ContactImportedFromAMeCardTakesItsNameAndNotItsNote()
+        {
+            var contact = new DynamicEntity("contact");
+            contact.InitializeNewEntity();
+            Assert.True(MobileCrm.UI.AddressBook.ContactHelper.ImportFromText(contact, "MECARD:N:Doe,John;NOTE:Met at the fair;;"));
+            Assert.Equal("Doe", contact.TryGetValue<string>("lastname"));
+            Assert.Equal("John", contact.TryGetValue<string>("firstname"));
+        }
     }
 
     /// <summary>Configuration.Instance and Database.Instance are process-wide: no other test class runs alongside.</summary>
