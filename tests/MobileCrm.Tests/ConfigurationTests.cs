@@ -229,5 +229,16 @@ namespace MobileCrm.Tests
             Assert.Equal(new[] { "Orders by Customer" }, DynamicEntityChart.GetChartsConfigurations("salesorder").Values);
             Assert.Equal(new[] { "Cases by Priority" }, DynamicEntityChart.GetChartsConfigurations("incident").Values);
         }
+
+        [Fact]
+        public void AFormLineWithTheOwnerInAGroupShowsTheOwnerAsALookup()
+        {
+            // What an edit form's configuration line "$;ownerid;$$" gives: a group the desktop has no grid for, and the owner.
+            var form = FormManager.Instance.ShowNewDialog("account", null);
+            var view = General(form);
+            DetailViewBuilder.Setup(view, Metadata.Entities["account"], typeof(DynamicEntity), null, null, "$", "ownerid", "$$");
+            Assert.IsAssignableFrom<IDetailItemLink>(view["ownerid"]);
+            form.Form.Close();
+        }
     }
 }
