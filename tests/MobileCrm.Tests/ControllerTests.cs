@@ -119,5 +119,18 @@ namespace MobileCrm.Tests
             Assert.Equal(4, answer);
             Assert.Null(reopened.FindQuestionByName("missing"));
         }
+
+        [Fact]
+        public void FormRuleStoresTheWholeTimeDifferenceInAnIntegerField()
+        {
+            const string rule =
+                "<rule version=\"1\"><function><var>Entity.renvaren_completionstatus</var><func>TimeDifference</func>" +
+                "<arg>DateTime:2024-01-01T10:00:00</arg><arg>DateTime:2024-01-01T11:30:00</arg><arg>Integer:0</arg></function></rule>";
+
+            var questionnaire = NewQuestionnaire();
+            object script = rule;
+            Assert.True(Engine.Execute(ref script, "renvaren_questionnaire", new Dictionary<string, IVariable> { { "Entity", new EntityVariable(questionnaire) } }, null));
+            Assert.Equal(90, questionnaire.TryGetValue<int>("renvaren_completionstatus"));
+        }
     }
 }
