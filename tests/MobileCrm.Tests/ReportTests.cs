@@ -85,5 +85,24 @@ namespace MobileCrm.Tests
             Assert.Contains("120", last);
             Assert.Contains("Page " + pdf.PageCount + " of " + pdf.PageCount, last);
         }
+
+        [Fact]
+        public void HtmlReportCellSpanningTwoColumnsIsAsWideAsBoth()
+        {
+            var grid = new Grid { SerializedColumns = "100;80;60", SerializedRows = "Auto" };
+            grid.Cells.Add(new TextBlock { Binding = Binding.Constant, Content = "Wide", ColSpan = 2, StyleName = "text" });
+            grid.Cells.Add(new TextBlock { Binding = Binding.Constant, Content = "Narrow", Column = 2, StyleName = "text" });
+            var xml = @"<Report><Styles><Style Name='text' Foreground='#FF000000' FontSize='10' /></Styles></Report>";
+            var report = (Report)new System.Xml.Serialization.XmlSerializer(typeof(Report)).Deserialize(new StringReader(xml));
+            report.Body = new Body { Content = new List<IContentObject> { grid } };
+            report.DataProvider = new Rows();
+
+            var output = new MemoryStream();
+            HtmlReportGenerator.GenerateReport(report, output);
+
+            var html = System.Text.Encoding.UTF8.GetString(output.ToArray());
+            Assert.Contains("width=\"180px\"", html);
+            Assert.Contains("width=\"60px\"", html);
+        }
     }
 }
