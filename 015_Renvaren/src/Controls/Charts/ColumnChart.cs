@@ -23,6 +23,8 @@ namespace Renvaren.Controls.Charts
 
         int _BarPadding = 2;
         int _SeriesPadding = 4;
+        // Set while the legend is collapsed by a single-series pass, so only that collapse is undone.
+        bool _LegendHidden;
 
         bool _ShowValues = true;
 
@@ -147,8 +149,14 @@ namespace Renvaren.Controls.Charts
 			if (nSeries == 1 && this.Legend != null && this.Legend.Visibility == Microsoft.UI.Xaml.Visibility.Visible)
 			{
 				this.Legend.Visibility = Microsoft.UI.Xaml.Visibility.Collapsed;
+				_LegendHidden = true;
                 if (string.IsNullOrEmpty(axisY.Title))
 					axisY.Title = DataSeriesCollection[0].Title;
+			}
+			else if (nSeries > 1 && this.Legend != null && _LegendHidden)
+			{
+				_LegendHidden = false;
+				this.Legend.Visibility = Microsoft.UI.Xaml.Visibility.Visible;
 			}
 			if (this.DataSeriesCollection.Count > 1)
 			{
