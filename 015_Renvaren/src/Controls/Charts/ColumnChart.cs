@@ -237,7 +237,7 @@ namespace Renvaren.Controls.Charts
                 double x = barX + (barPadding + seriesPadding) / 2;
                 for (int iSeries = 0; iSeries < nSeries; ++iSeries)
 				{
-					double dv = dataSeries[iSeries][iValue];
+					double dv = iValue < dataSeries[iSeries].Length ? dataSeries[iSeries][iValue] : double.NaN;
                     if (!double.IsNaN(dv))
                     {
                         // NaN values are skipped above, which leaves a gap and keeps the slots of
