@@ -16,6 +16,8 @@ namespace Renvaren.Controls.Charts
         double _LinePointSize = 20;
         double _StrokeThickness = 3;
         bool _ShowValues;
+        // Set while the legend is collapsed by a single-series pass, so only that collapse is undone.
+        bool _LegendHidden;
 
         public LineChart() 
         {
@@ -102,8 +104,14 @@ namespace Renvaren.Controls.Charts
             if (nSeries == 1 && this.Legend != null && this.Legend.Visibility == Microsoft.UI.Xaml.Visibility.Visible)
             {
                 this.Legend.Visibility = Microsoft.UI.Xaml.Visibility.Collapsed;
+                _LegendHidden = true;
                 if (string.IsNullOrEmpty(axisY.Title))
                     axisY.Title = DataSeriesCollection[0].Title;
+            }
+            else if (nSeries > 1 && this.Legend != null && _LegendHidden)
+            {
+                _LegendHidden = false;
+                this.Legend.Visibility = Microsoft.UI.Xaml.Visibility.Visible;
             }
 			if (this.DataSeriesCollection.Count > 1)
 			{
