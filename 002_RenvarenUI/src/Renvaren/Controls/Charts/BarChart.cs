@@ -150,7 +150,6 @@ namespace Renvaren.Controls.Charts
 			// value-axis title if none is set.
 			if ( nSeries == 1 && this.Legend != null && this.Legend.Visible )
 			{
-				this.Legend._Visible = false;
 				if ( string.IsNullOrEmpty( axisX.Title ) )
 					axisX.Title = this.DataSeriesCollection[0].Title;
 			}
