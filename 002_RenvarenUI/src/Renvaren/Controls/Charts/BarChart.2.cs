@@ -825,11 +825,10 @@ namespace Renvaren.Controls.Charts
 			Axis axisX = AxisX;
 			Axis axisY = AxisY;
 
-			// With a single series the legend is switched off for good through the internal field,
-			// and the series title becomes the Y axis title if that title is empty.
+			// With a single series no legend is drawn, and the series title becomes the Y axis
+			// title if that title is empty.
 			if (nSeries == 1 && this.Legend != null && this.Legend.Visible)
 			{
-				this.Legend._Visible = false;
 				if (string.IsNullOrEmpty(axisY.Title))
 				{
 					axisY.Title = this.DataSeriesCollection[0].Title;
