@@ -120,7 +120,6 @@ namespace Renvaren.Controls.Charts
 			// unless one is already set.
 			if (nSeries == 1 && this.Legend != null && this.Legend.Visible)
 			{
-				this.Legend._Visible = false;
 				if (string.IsNullOrEmpty(axisY.Title))
 					axisY.Title = this.DataSeriesCollection[0].Title;
 			}
