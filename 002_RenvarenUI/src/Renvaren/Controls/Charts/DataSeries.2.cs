@@ -118,6 +118,7 @@ namespace Renvaren.Controls.Charts
 			set
 			{
 				// Replaces the cached values until the next Reset.
+				Reset();
 				_Values = value.ToList();
 			}
 		}
