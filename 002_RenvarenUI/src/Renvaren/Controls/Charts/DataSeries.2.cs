@@ -391,7 +391,11 @@ namespace Renvaren.Controls.Charts
 			set
 			{
 				// Copies the given list, so later changes to that list are not seen.
+				foreach (var item in _Series)
+					item.Changed -= OnItemChanged;
 				_Series = new List<DataSeries>(value);
+				foreach (var item in _Series)
+					item.Changed += OnItemChanged;
 				OnChanged(EventArgs.Empty);
 			}
 		}
@@ -465,7 +469,9 @@ namespace Renvaren.Controls.Charts
 			}
 			set
 			{
+				_Series[index].Changed -= OnItemChanged;
 				_Series[index] = value;
+				value.Changed += OnItemChanged;
 				OnChanged(EventArgs.Empty);
 			}
 		}
