@@ -604,7 +604,7 @@ namespace Renvaren.UI.WindowsRT
 			{
 				// A new form outside the fullscreen panel, or one asked not to be maximized, ends
 				// fullscreen mode.
-				if (m_fullscreenPanel != Grid_GetColumn(form) || showMaximized < 0) SetFullscreenPanel(null);
+				if (m_fullscreenPanel != GetElementColumn(form) || showMaximized < 0) SetFullscreenPanel(null);
 			}
 		}
 
