@@ -80,7 +80,7 @@ namespace Renvaren.UI.WindowsMobile
                     return result;
                 }
 
-                if (imgWidth * height > imgHeight * width)
+                if (width != 0 && (height == 0 || imgWidth * height > imgHeight * width))
                     height = imgHeight * width / imgWidth;
                 else
                     width = imgWidth * height / imgHeight;
