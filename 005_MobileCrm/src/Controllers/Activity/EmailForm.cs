@@ -503,7 +503,7 @@ namespace MobileCrm.Controllers.Activity
         }
 
         /// <summary>
-        /// Escapes angle brackets, turns line breaks into &lt;br/&gt; and wraps the text in a div.
+        /// Escapes angle brackets and double quotes, turns line breaks into &lt;br/&gt; and wraps the text in a div.
         /// The inserts at index 0 run in reverse order. Example: "a&lt;b\r\nc" with id "R1" gives
         /// &lt;div id='R1'&gt;a&amp;lt;b&lt;br/&gt;c&lt;/div&gt;, after which URLs are turned into
         /// links.
@@ -513,6 +513,7 @@ namespace MobileCrm.Controllers.Activity
             var sb = new StringBuilder(desc);
             sb.Replace(@"<", "&lt;");
             sb.Replace(@">", "&gt;");
+            sb.Replace("\"", "&quot;");
             // CRLF is replaced before LF so that a Windows line break gives one <br/>, not two.
             sb.Replace("\r\n", "<br/>");
             sb.Replace("\n", "<br/>");
