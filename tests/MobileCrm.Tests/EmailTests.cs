@@ -105,5 +105,12 @@ namespace MobileCrm.Tests
                 Assert.Contains("account " + AccountId, send);
             }
         }
+
+        [Fact]
+        public void APlainTextLinkWithAQuoteKeepsItsWholeAddress()
+        {
+            string html = MobileCrm.Controllers.Activity.EmailForm.ConvertTextToHtml("See http://shop.example/find?q=\"red\" today", null);
+            Assert.Contains("href=\"http://shop.example/find?q=&quot;red&quot;\"", html);
+        }
     }
 }
