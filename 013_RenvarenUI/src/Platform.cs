@@ -310,8 +310,8 @@ namespace Renvaren.UI
 					msg += "\n\n" + GetLocalizedString(c.AdditionalMessage);
 				form.MessageBox(i =>
 				{
-					// Button 0, "Cancel", runs the installation action, because the captions are
-					// given in the order Cancel, Ok.
+					// "Cancel" is the message box's cancel row, not a button, so button 0 is "Ok" and
+					// runs the installation action.
 					if (i == 0)
 						c.InstallationAction?.Invoke();
 				}, msg, true, GetLocalizedString("Cmd.Cancel"), GetLocalizedString("Cmd.Ok"));
