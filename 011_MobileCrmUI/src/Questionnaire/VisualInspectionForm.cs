@@ -223,11 +223,11 @@ namespace MobileCrm.UI.Questionnaire
                                     m_overlayDetailView.ItemChanged += OverlayItemChanged;
 
                                     decimal dLeft;
-                                    if (!decimal.TryParse((string)tagInfoDict["left"], out dLeft))
+                                    if (!decimal.TryParse((string)tagInfoDict["left"], NumberStyles.Number, CultureInfo.InvariantCulture, out dLeft))
                                         dLeft = 0;
 
                                     decimal dTop;
-                                    if (!decimal.TryParse((string)tagInfoDict["top"], out dTop))
+                                    if (!decimal.TryParse((string)tagInfoDict["top"], NumberStyles.Number, CultureInfo.InvariantCulture, out dTop))
                                         dTop = 0;
 
                                     DocumentView.ShowOverlayView(m_overlayDetailView, (int)Math.Round(dLeft), (int)Math.Round(dTop));
