@@ -63,7 +63,7 @@ namespace MobileCrm.UI.Calendar
                 return null;
 
             var dtm = dateToAdjust.Value;
-            double offset = TimeZoneInfo.Local.GetUtcOffset(DateTime.Now).TotalHours;
+            double offset = TimeZoneInfo.Local.GetUtcOffset(dtm).TotalHours;
             // Inverse of AdjustDateForUi: at UTC+2 a local date becomes 02:00 that day.
             return new DateTime(dtm.Year, dtm.Month, dtm.Day, 0, 0, 0, DateTimeKind.Local).AddHours(offset);
         }
