@@ -691,7 +691,7 @@ namespace Renvaren.UI.WindowsRT.UltimateList
 		}
 		/// <summary>
 		/// Each change discards the layout from the first affected index on and moves the selection
-		/// index to follow inserts and deletes; m_dataRequested is cleared so a later scroll can
+		/// index to follow inserts, deletes and moves; m_dataRequested is cleared so a later scroll can
 		/// ask for more data again.
 		/// </summary>
 		private void OnBindingListChanged(object? sender, ListChangedEventArgs e)
@@ -721,9 +721,22 @@ namespace Renvaren.UI.WindowsRT.UltimateList
 					break;
 				case ListChangedType.ItemMoved:
 					invalidateIndex = Math.Min(e.OldIndex, e.NewIndex);
+					FollowMovedItem(e.OldIndex, e.NewIndex);
 					break;
 			}
 			this.InvalidateItemLayout(invalidateIndex, true);
+		}
+		/// <summary>
+		/// Moves the selection index with an item moved from oldIndex to newIndex.
+		/// </summary>
+		private void FollowMovedItem(int oldIndex, int newIndex)
+		{
+			if (m_selectedIndex == oldIndex)
+				m_selectedIndex = newIndex;
+			else if (oldIndex < m_selectedIndex && m_selectedIndex <= newIndex)
+				m_selectedIndex--;
+			else if (newIndex <= m_selectedIndex && m_selectedIndex < oldIndex)
+				m_selectedIndex++;
 		}
 		/// <summary>
 		/// Same handling as for binding lists; Move actions also move the selection index with
@@ -756,12 +769,7 @@ namespace Renvaren.UI.WindowsRT.UltimateList
 					break;
 				case NotifyCollectionChangedAction.Move:
 					invalidateIndex = Math.Min(e.OldStartingIndex, e.NewStartingIndex);
-					if (m_selectedIndex == e.OldStartingIndex)
-						m_selectedIndex = e.NewStartingIndex;
-					else if (e.OldStartingIndex < m_selectedIndex && m_selectedIndex <= e.NewStartingIndex)
-						m_selectedIndex--;
-					else if (e.NewStartingIndex <= m_selectedIndex && m_selectedIndex < e.OldStartingIndex)
-						m_selectedIndex++;
+					FollowMovedItem(e.OldStartingIndex, e.NewStartingIndex);
 					break;
 			}
 			this.InvalidateItemLayout(invalidateIndex, true);
