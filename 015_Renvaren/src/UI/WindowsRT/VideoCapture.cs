@@ -150,9 +150,8 @@ namespace Renvaren.UI.WindowsRT {
             return 0;
         }
 
-        [System.Diagnostics.CodeAnalysis.SuppressMessage("Microsoft.Reliability", "CA2000:DisposeObjectsBeforeLosingScope", Justification = "Nothing to dispose on memorystream")]
         public async Task<Tuple<int, int, byte[], IBuffer>> GetVideoFrameAsync(byte[] data, IBuffer unused) {
-            var memStream = new InMemoryRandomAccessStream();
+            using var memStream = new InMemoryRandomAccessStream();
             await this._mediaCapture.CapturePhotoToStreamAsync(ImageEncodingProperties.CreateUncompressed(MediaPixelFormat.Bgra8), memStream);
             await memStream.FlushAsync();
             // Writing leaves the position at the end, so reading without rewinding would return no
@@ -164,7 +163,8 @@ namespace Renvaren.UI.WindowsRT {
             if (data == null || data.Length < (int)memStream.Size)
                 data = new byte[memStream.Size];
 
-            await memStream.AsStreamForRead().ReadAsync(data, 0, (int)memStream.Size);
+            using var readStream = memStream.AsStreamForRead();
+            await readStream.ReadAsync(data, 0, (int)memStream.Size);
 
             // The size comes from the format recorded in AssociateVideoPlayerElement, so that
             // method must have completed before frames are requested.
