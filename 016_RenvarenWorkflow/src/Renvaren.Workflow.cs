@@ -479,10 +479,9 @@ namespace Renvaren.Workflow
 						if (idx > 0)
 						{
 							idx += 6;
-							// One character fewer than the rest is taken as the culture name, so
-							// the last character before '}' is always dropped.
-							string cultureName = format1.Substring(idx, format1.Length - idx - 1);
-							format1 = format1.Substring(0, idx - 6) + "}";
+							// The rest after ";lang=" up to '}' is taken as the culture name.
+							string cultureName = format1.Substring(idx);
+							format1 = format1.Substring(0, idx - 6);
 							culture = new CultureInfo(cultureName);
 						}
 						format1 = "{0:" + format1 + "}";
