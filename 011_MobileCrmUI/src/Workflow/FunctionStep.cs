@@ -697,10 +697,9 @@ namespace MobileCrm.UI.Workflow
                         if (sideIndex > 0)
                         {
                             sideIndex += 6;
-                            // The culture name runs to the end of the format text without its last
-                            // character. The format then keeps "}" in that position.
-                            var cultureName = format.Substring(sideIndex, format.Length - sideIndex - 1);
-                            format = format.Substring(0, sideIndex - 6) + "}";
+                            // The culture name runs to the end of the format text.
+                            var cultureName = format.Substring(sideIndex);
+                            format = format.Substring(0, sideIndex - 6);
                             culture = new CultureInfo(cultureName);
                         }
                         format = "{0:" + format + "}";
