@@ -132,5 +132,19 @@ namespace MobileCrm.Tests
             Assert.True(Engine.Execute(ref script, "renvaren_questionnaire", new Dictionary<string, IVariable> { { "Entity", new EntityVariable(questionnaire) } }, null));
             Assert.Equal(90, questionnaire.TryGetValue<int>("renvaren_completionstatus"));
         }
+
+        [Fact]
+        public void FormRuleFormatsAPlaceholderInTheCultureItNames()
+        {
+            const string rule =
+                "<rule version=\"1\"><function><var>Entity.renvaren_name</var><func>FormatSpecial</func>" +
+                "<arg>String:{Entity.renvaren_completionstatus:N0;lang=de-DE} done</arg></function></rule>";
+
+            var questionnaire = NewQuestionnaire();
+            questionnaire["renvaren_completionstatus"] = 12345;
+            object script = rule;
+            Assert.True(Engine.Execute(ref script, "renvaren_questionnaire", new Dictionary<string, IVariable> { { "Entity", new EntityVariable(questionnaire) } }, null));
+            Assert.Equal("12.345 done", questionnaire.TryGetValue<string>("renvaren_name"));
+        }
     }
 }
