@@ -306,14 +306,14 @@ namespace Renvaren.UI.WindowsMobile
             // starts.
             if (!_MouseDownOnButton)
             {
-                //#15214 - move cursor to start to prevent automatic scrolling to end
+                // Move cursor to start to prevent automatic scrolling to end
                 SelectionStart = 0;
 
                 HandlingClick = true;
                 base.OnClick(yOffset, parentWidth, useClickVisualize);
                 HandlingClick = false;
 
-                //#25667 - place cursor to the right place
+                // Place cursor to the right place
                 if (Control != null)
                 {
                     Point pt = Cursor.Position;
