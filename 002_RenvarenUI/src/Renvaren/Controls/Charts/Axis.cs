@@ -211,22 +211,22 @@ namespace Renvaren.Controls.Charts
 
 
 		/// <summary>
-		/// Maps pixel bounds onto the axis; when num1 &gt; num2 values run backward, so the Y axis
-		/// given (Bottom, Top) grows upward. With no value range every value maps to the midpoint,
-		/// since the forward and backward maps would divide by zero.
+		/// Maps pixel bounds onto the axis; when minValuePos &gt; maxValuePos values run backward,
+		/// so the Y axis given (Bottom, Top) grows upward. With no value range every value maps to
+		/// the midpoint, since the forward and backward maps would divide by zero.
 		/// </summary>
-		internal void Arrange( double num1, double num2 )
+		internal void Arrange( double minValuePos, double maxValuePos )
 		{
-			if ( num1 < num2 )
+			if ( minValuePos < maxValuePos )
 			{
-				_Min = num1;
-				_Max = num2;
+				_Min = minValuePos;
+				_Max = maxValuePos;
 				ValueToPos = ValueToPosForward;
 			}
 			else
 			{
-				_Min = num2;
-				_Max = num1;
+				_Min = maxValuePos;
+				_Max = minValuePos;
 				ValueToPos = ValueToPosBackward;
 			}
 			// Must run after MinValue, MaxValue and ValuesDifference are final, because the range
