@@ -21,11 +21,11 @@ namespace LocationApiLib
         /// <summary>
         /// When no handler is attached, the report is dropped.
         /// </summary>
-        public void NewCivicAddressReport(DispCivicAddressReport A_1)
+        public void NewCivicAddressReport(DispCivicAddressReport report)
         {
             if (m_NewCivicAddressReportDelegate != null)
             {
-                m_NewCivicAddressReportDelegate(A_1);
+                m_NewCivicAddressReportDelegate(report);
                 return;
             }
         }
@@ -33,11 +33,11 @@ namespace LocationApiLib
         /// <summary>
         /// The status arrives as a raw unsigned integer, not an enum.
         /// </summary>
-        public void StatusChanged(uint A_1)
+        public void StatusChanged(uint newStatus)
         {
             if (m_StatusChangedDelegate != null)
             {
-                m_StatusChangedDelegate(A_1);
+                m_StatusChangedDelegate(newStatus);
                 return;
             }
         }

@@ -22,20 +22,20 @@ namespace LocationApiLib
         /// <summary>
         /// With no handler attached, the call returns without doing anything.
         /// </summary>
-        public void NewLatLongReport(DispLatLongReport A_1)
+        public void NewLatLongReport(DispLatLongReport report)
         {
             if (m_NewLatLongReportDelegate != null)
             {
-                m_NewLatLongReportDelegate(A_1);
+                m_NewLatLongReportDelegate(report);
                 return;
             }
         }
         
-        public void StatusChanged(uint A_1)
+        public void StatusChanged(uint newStatus)
         {
             if (m_StatusChangedDelegate != null)
             {
-                m_StatusChangedDelegate(A_1);
+                m_StatusChangedDelegate(newStatus);
                 return;
             }
         }
