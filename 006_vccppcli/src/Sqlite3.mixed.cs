@@ -26,91 +26,91 @@ namespace Mono.Data.Sqlite3
 	/// </summary>
 	public class UnsafeNativeMethods
 	{
-		public static int sqlite3_threadsafe() { return Module1.sqlite3_threadsafe(); }
-		public static long sqlite3_compileoption_get(int i) { return Module1.sqlite3_compileoption_get(i); }
+		public static int sqlite3_threadsafe() { return SqliteNative.sqlite3_threadsafe(); }
+		public static long sqlite3_compileoption_get(int i) { return SqliteNative.sqlite3_compileoption_get(i); }
 		/// <summary>
 		/// Unlike sqlite3_close_v2, this returns SQLITE_BUSY and leaves the connection open while
 		/// statements are still unfinalized.
 		/// </summary>
-		public static int sqlite3_close(long db) { return Module1.sqlite3_close(db); }
-		public static int sqlite3_close_v2(long db) { return Module1.sqlite3_close_v2(db); }
-		public static int sqlite3_finalize(long stmt) { return Module1.sqlite3_finalize(stmt); }
-		public static void sqlite3_free(long p) { Module1.sqlite3_free(p); }
-		public static long sqlite3_sql(long stmt) { return Module1.sqlite3_sql(stmt); }
-		public static int sqlite3_get_autocommit(long db) { return Module1.sqlite3_get_autocommit(db); }
-		public static int sqlite3_reset(long stmt) { return Module1.sqlite3_reset(stmt); }
-		public static long sqlite3_bind_parameter_name(long stmt, int index) { return Module1.sqlite3_bind_parameter_name(stmt, index); }
-		public static long sqlite3_column_database_name(long stmt, int index) { return Module1.sqlite3_column_database_name(stmt, index); }
-		public static long sqlite3_column_decltype(long stmt, int index) { return Module1.sqlite3_column_decltype(stmt, index); }
-		public static long sqlite3_column_name(long stmt, int index) { return Module1.sqlite3_column_name(stmt, index); }
-		public static long sqlite3_column_origin_name(long stmt, int index) { return Module1.sqlite3_column_origin_name(stmt, index); }
-		public static long sqlite3_column_table_name(long stmt, int index) { return Module1.sqlite3_column_table_name(stmt, index); }
+		public static int sqlite3_close(long db) { return SqliteNative.sqlite3_close(db); }
+		public static int sqlite3_close_v2(long db) { return SqliteNative.sqlite3_close_v2(db); }
+		public static int sqlite3_finalize(long stmt) { return SqliteNative.sqlite3_finalize(stmt); }
+		public static void sqlite3_free(long p) { SqliteNative.sqlite3_free(p); }
+		public static long sqlite3_sql(long stmt) { return SqliteNative.sqlite3_sql(stmt); }
+		public static int sqlite3_get_autocommit(long db) { return SqliteNative.sqlite3_get_autocommit(db); }
+		public static int sqlite3_reset(long stmt) { return SqliteNative.sqlite3_reset(stmt); }
+		public static long sqlite3_bind_parameter_name(long stmt, int index) { return SqliteNative.sqlite3_bind_parameter_name(stmt, index); }
+		public static long sqlite3_column_database_name(long stmt, int index) { return SqliteNative.sqlite3_column_database_name(stmt, index); }
+		public static long sqlite3_column_decltype(long stmt, int index) { return SqliteNative.sqlite3_column_decltype(stmt, index); }
+		public static long sqlite3_column_name(long stmt, int index) { return SqliteNative.sqlite3_column_name(stmt, index); }
+		public static long sqlite3_column_origin_name(long stmt, int index) { return SqliteNative.sqlite3_column_origin_name(stmt, index); }
+		public static long sqlite3_column_table_name(long stmt, int index) { return SqliteNative.sqlite3_column_table_name(stmt, index); }
 		/// <summary>
 		/// The returned text pointer is owned by SQLite and stays valid only until the next step,
 		/// reset or finalize on this statement, or a type conversion of the same column.
 		/// </summary>
-		public static long sqlite3_column_text(long stmt, int index) { return Module1.sqlite3_column_text(stmt, index); }
-		public static long sqlite3_errmsg(long db) { return Module1.sqlite3_errmsg(db); }
-		public static int sqlite3_errcode(long db) { return Module1.sqlite3_errcode(db); }
-		public static int sqlite3_extended_errcode(long db) { return Module1.sqlite3_extended_errcode(db); }
-		public static int sqlite3_extended_result_codes(long db, int onoff) { return Module1.sqlite3_extended_result_codes(db, onoff); }
-		public static long sqlite3_value_text(long p) { return Module1.sqlite3_value_text(p); }
-		public static long sqlite3_libversion() { return Module1.sqlite3_libversion(); }
-		public static void sqlite3_interrupt(long db) { Module1.sqlite3_interrupt(db); }
-		public static int sqlite3_changes(long db) { return Module1.sqlite3_changes(db); }
-		public static int sqlite3_busy_timeout(long db, int ms) { return Module1.sqlite3_busy_timeout(db, ms); }
+		public static long sqlite3_column_text(long stmt, int index) { return SqliteNative.sqlite3_column_text(stmt, index); }
+		public static long sqlite3_errmsg(long db) { return SqliteNative.sqlite3_errmsg(db); }
+		public static int sqlite3_errcode(long db) { return SqliteNative.sqlite3_errcode(db); }
+		public static int sqlite3_extended_errcode(long db) { return SqliteNative.sqlite3_extended_errcode(db); }
+		public static int sqlite3_extended_result_codes(long db, int onoff) { return SqliteNative.sqlite3_extended_result_codes(db, onoff); }
+		public static long sqlite3_value_text(long p) { return SqliteNative.sqlite3_value_text(p); }
+		public static long sqlite3_libversion() { return SqliteNative.sqlite3_libversion(); }
+		public static void sqlite3_interrupt(long db) { SqliteNative.sqlite3_interrupt(db); }
+		public static int sqlite3_changes(long db) { return SqliteNative.sqlite3_changes(db); }
+		public static int sqlite3_busy_timeout(long db, int ms) { return SqliteNative.sqlite3_busy_timeout(db, ms); }
 		/// <summary>
 		/// In SQLite, nTransient is the destructor argument: SQLITE_TRANSIENT (-1) makes SQLite
 		/// copy the bytes now, while SQLITE_STATIC (0) requires the buffer to stay valid until the
 		/// binding is replaced or the statement is finalized.
 		/// </summary>
-		public static int sqlite3_bind_blob(long stmt, int index, long value, int nSize, long nTransient) { return Module1.sqlite3_bind_blob(stmt, index, value, nSize, nTransient); }
-		public static int sqlite3_bind_double(long stmt, int index, double value) { return Module1.sqlite3_bind_double(stmt, index, value); }
-		public static int sqlite3_bind_int(long stmt, int index, int value) { return Module1.sqlite3_bind_int(stmt, index, value); }
-		public static int sqlite3_bind_int64(long stmt, int index, long value) { return Module1.sqlite3_bind_int64(stmt, index, value); }
-		public static int sqlite3_bind_null(long stmt, int index) { return Module1.sqlite3_bind_null(stmt, index); }
-		public static int sqlite3_bind_parameter_count(long stmt) { return Module1.sqlite3_bind_parameter_count(stmt); }
-		public static int sqlite3_bind_parameter_index(long stmt, long strName) { return Module1.sqlite3_bind_parameter_index(stmt, strName); }
-		public static int sqlite3_column_count(long stmt) { return Module1.sqlite3_column_count(stmt); }
-		public static int sqlite3_step(long stmt) { return Module1.sqlite3_step(stmt); }
-		public static double sqlite3_column_double(long stmt, int index) { return Module1.sqlite3_column_double(stmt, index); }
-		public static int sqlite3_column_int(long stmt, int index) { return Module1.sqlite3_column_int(stmt, index); }
-		public static long sqlite3_column_int64(long stmt, int index) { return Module1.sqlite3_column_int64(stmt, index); }
-		public static long sqlite3_column_blob(long stmt, int index) { return Module1.sqlite3_column_blob(stmt, index); }
-		public static int sqlite3_column_bytes(long stmt, int index) { return Module1.sqlite3_column_bytes(stmt, index); }
-		public static int sqlite3_column_type(long stmt, int index) { return Module1.sqlite3_column_type(stmt, index); }
-		public static long sqlite3_value_blob(long p) { return Module1.sqlite3_value_blob(p); }
-		public static int sqlite3_value_bytes(long p) { return Module1.sqlite3_value_bytes(p); }
-		public static double sqlite3_value_double(long p) { return Module1.sqlite3_value_double(p); }
-		public static int sqlite3_value_int(long p) { return Module1.sqlite3_value_int(p); }
-		public static long sqlite3_value_int64(long p) { return Module1.sqlite3_value_int64(p); }
-		public static int sqlite3_value_type(long p) { return Module1.sqlite3_value_type(p); }
-		public static void sqlite3_result_blob(long context, long value, int nSize, long pvReserved) { Module1.sqlite3_result_blob(context, value, nSize, pvReserved); }
-		public static void sqlite3_result_double(long context, double value) { Module1.sqlite3_result_double(context, value); }
-		public static void sqlite3_result_error(long context, long strErr, int nLen) { Module1.sqlite3_result_error(context, strErr, nLen); }
-		public static void sqlite3_result_int(long context, int value) { Module1.sqlite3_result_int(context, value); }
-		public static void sqlite3_result_int64(long context, long value) { Module1.sqlite3_result_int64(context, value); }
-		public static void sqlite3_result_null(long context) { Module1.sqlite3_result_null(context); }
-		public static void sqlite3_result_text(long context, long value, int nLen, long pvReserved) { Module1.sqlite3_result_text(context, value, nLen, pvReserved); }
+		public static int sqlite3_bind_blob(long stmt, int index, long value, int nSize, long nTransient) { return SqliteNative.sqlite3_bind_blob(stmt, index, value, nSize, nTransient); }
+		public static int sqlite3_bind_double(long stmt, int index, double value) { return SqliteNative.sqlite3_bind_double(stmt, index, value); }
+		public static int sqlite3_bind_int(long stmt, int index, int value) { return SqliteNative.sqlite3_bind_int(stmt, index, value); }
+		public static int sqlite3_bind_int64(long stmt, int index, long value) { return SqliteNative.sqlite3_bind_int64(stmt, index, value); }
+		public static int sqlite3_bind_null(long stmt, int index) { return SqliteNative.sqlite3_bind_null(stmt, index); }
+		public static int sqlite3_bind_parameter_count(long stmt) { return SqliteNative.sqlite3_bind_parameter_count(stmt); }
+		public static int sqlite3_bind_parameter_index(long stmt, long strName) { return SqliteNative.sqlite3_bind_parameter_index(stmt, strName); }
+		public static int sqlite3_column_count(long stmt) { return SqliteNative.sqlite3_column_count(stmt); }
+		public static int sqlite3_step(long stmt) { return SqliteNative.sqlite3_step(stmt); }
+		public static double sqlite3_column_double(long stmt, int index) { return SqliteNative.sqlite3_column_double(stmt, index); }
+		public static int sqlite3_column_int(long stmt, int index) { return SqliteNative.sqlite3_column_int(stmt, index); }
+		public static long sqlite3_column_int64(long stmt, int index) { return SqliteNative.sqlite3_column_int64(stmt, index); }
+		public static long sqlite3_column_blob(long stmt, int index) { return SqliteNative.sqlite3_column_blob(stmt, index); }
+		public static int sqlite3_column_bytes(long stmt, int index) { return SqliteNative.sqlite3_column_bytes(stmt, index); }
+		public static int sqlite3_column_type(long stmt, int index) { return SqliteNative.sqlite3_column_type(stmt, index); }
+		public static long sqlite3_value_blob(long p) { return SqliteNative.sqlite3_value_blob(p); }
+		public static int sqlite3_value_bytes(long p) { return SqliteNative.sqlite3_value_bytes(p); }
+		public static double sqlite3_value_double(long p) { return SqliteNative.sqlite3_value_double(p); }
+		public static int sqlite3_value_int(long p) { return SqliteNative.sqlite3_value_int(p); }
+		public static long sqlite3_value_int64(long p) { return SqliteNative.sqlite3_value_int64(p); }
+		public static int sqlite3_value_type(long p) { return SqliteNative.sqlite3_value_type(p); }
+		public static void sqlite3_result_blob(long context, long value, int nSize, long pvReserved) { SqliteNative.sqlite3_result_blob(context, value, nSize, pvReserved); }
+		public static void sqlite3_result_double(long context, double value) { SqliteNative.sqlite3_result_double(context, value); }
+		public static void sqlite3_result_error(long context, long strErr, int nLen) { SqliteNative.sqlite3_result_error(context, strErr, nLen); }
+		public static void sqlite3_result_int(long context, int value) { SqliteNative.sqlite3_result_int(context, value); }
+		public static void sqlite3_result_int64(long context, long value) { SqliteNative.sqlite3_result_int64(context, value); }
+		public static void sqlite3_result_null(long context) { SqliteNative.sqlite3_result_null(context); }
+		public static void sqlite3_result_text(long context, long value, int nLen, long pvReserved) { SqliteNative.sqlite3_result_text(context, value, nLen, pvReserved); }
 		/// <summary>
 		/// SQLite zero-fills the buffer on the first call for each aggregate group and returns that
 		/// same buffer on later calls.
 		/// </summary>
-		public static long sqlite3_aggregate_context(long context, int nBytes) { return Module1.sqlite3_aggregate_context(context, nBytes); }
+		public static long sqlite3_aggregate_context(long context, int nBytes) { return SqliteNative.sqlite3_aggregate_context(context, nBytes); }
 		/// <summary>
 		/// Passing 0 for stmt returns the first prepared statement on db, and 0 comes back when
 		/// none remain.
 		/// </summary>
-		public static long sqlite3_next_stmt(long db, long stmt) { return Module1.sqlite3_next_stmt(db, stmt); }
+		public static long sqlite3_next_stmt(long db, long stmt) { return SqliteNative.sqlite3_next_stmt(db, stmt); }
 		/// <summary>
 		/// SQLite accepts sqlite3_config only before the library is initialized or after shutdown;
 		/// otherwise it returns SQLITE_MISUSE.
 		/// </summary>
-		public static int sqlite3_config(int config, int x, int y) { return Module1.sqlite3_config(config, x, y); }
-		public static int RegisterCollations(long db) { return Module1.RegisterCollations(db); }
+		public static int sqlite3_config(int config, int x, int y) { return SqliteNative.sqlite3_config(config, x, y); }
+		public static int RegisterCollations(long db) { return SqliteNative.RegisterCollations(db); }
 		public static int sqlite3_config_log(int param1, long func, long param2) { return 0; }
-		public static long sqlite3_memory_used() { return Module1.sqlite3_memory_used(); }
-		public static long sqlite3_memory_highwater(int resetFlag) { return Module1.sqlite3_memory_highwater(resetFlag); }
+		public static long sqlite3_memory_used() { return SqliteNative.sqlite3_memory_used(); }
+		public static long sqlite3_memory_highwater(int resetFlag) { return SqliteNative.sqlite3_memory_highwater(resetFlag); }
 	}
 }
 
@@ -127,19 +127,19 @@ namespace msclr.interop
 
 		private unsafe void DestroyBuffer()
 		{
-			Module1.fu(_ptr);
+			SqliteNative.fu(_ptr);
 		}
 
 		private unsafe void FinalizeBuffer()
 		{
-			Module1.fu(_ptr);
+			SqliteNative.fu(_ptr);
 		}
 
 		protected virtual unsafe void Dispose([MarshalAs(UnmanagedType.U1)] bool disposing)
 		{
 			if (disposing)
 			{
-				Module1.fu(_ptr);
+				SqliteNative.fu(_ptr);
 			}
 			else
 			{

@@ -47,7 +47,7 @@ namespace Mono.Data.Sqlite3
 				throw new ArgumentException("Data source missing in connection string");
 			long db;
 			// SQLITE_OPEN_READWRITE | SQLITE_OPEN_CREATE | SQLITE_OPEN_FULLMUTEX
-			int rc = Module1.sqlite3_open_v2(Utf8Z(path), out db, 0x2 | 0x4 | 0x10000, 0);
+			int rc = SqliteNative.sqlite3_open_v2(Utf8Z(path), out db, 0x2 | 0x4 | 0x10000, 0);
 			if (rc != 0)
 			{
 				string msg = db != 0 ? PtrToString(UnsafeNativeMethods.sqlite3_errmsg(db)) : "unable to open database";

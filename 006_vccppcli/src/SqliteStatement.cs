@@ -43,7 +43,7 @@ namespace Mono.Data.Sqlite3
 			{
 				long basePtr = h.AddrOfPinnedObject().ToInt64();
 				long stmt, tail;
-				conn.Check(Module1.sqlite3_prepare_v2(conn.Handle, basePtr + start, utf8.Length - start, out stmt, out tail));
+				conn.Check(SqliteNative.sqlite3_prepare_v2(conn.Handle, basePtr + start, utf8.Length - start, out stmt, out tail));
 				consumed = tail == 0 ? utf8.Length : (int)(tail - basePtr);
 				return stmt;
 			}
@@ -108,7 +108,7 @@ namespace Mono.Data.Sqlite3
 		int BindText(int index, string s)
 		{
 			byte[] b = System.Text.Encoding.UTF8.GetBytes(s);
-			return Module1.sqlite3_bind_text(m_stmt, index, b, b.Length, -1);
+			return SqliteNative.sqlite3_bind_text(m_stmt, index, b, b.Length, -1);
 		}
 
 		int BindBlob(int index, byte[] b)

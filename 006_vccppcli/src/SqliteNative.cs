@@ -4,7 +4,7 @@ using System;
 using System.Runtime.InteropServices;
 
 /// <summary>Global, as the C++/CLI module class is: both Mono.Data.Sqlite3 and msclr.interop call it.</summary>
-internal static unsafe class Module1
+internal static unsafe class SqliteNative
 {
 	const string Lib = "sqlite3";
 
