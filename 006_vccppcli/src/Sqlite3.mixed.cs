@@ -127,19 +127,19 @@ namespace msclr.interop
 
 		private unsafe void DestroyBuffer()
 		{
-			SqliteNative.fu(_ptr);
+			SqliteNative.FreeBuffer(_ptr);
 		}
 
 		private unsafe void FinalizeBuffer()
 		{
-			SqliteNative.fu(_ptr);
+			SqliteNative.FreeBuffer(_ptr);
 		}
 
 		protected virtual unsafe void Dispose([MarshalAs(UnmanagedType.U1)] bool disposing)
 		{
 			if (disposing)
 			{
-				SqliteNative.fu(_ptr);
+				SqliteNative.FreeBuffer(_ptr);
 			}
 			else
 			{
@@ -169,12 +169,12 @@ namespace msclr.interop
 
 		private void DestroyString()
 		{
-			fy();
+			FreeString();
 		}
 
 		protected virtual void Dispose([MarshalAs(UnmanagedType.U1)] bool disposing)
 		{
-			fy();
+			FreeString();
 		}
 
 		public void Dispose()

@@ -138,7 +138,7 @@ internal static unsafe class SqliteNative
 	internal static int RegisterCollations(long db) { return 0; }
 
 	/// <summary>Frees a buffer allocated from the process heap by the marshalling helpers.</summary>
-	internal static void fu(sbyte* p)
+	internal static void FreeBuffer(sbyte* p)
 	{
 		if (p != null)
 			Marshal.FreeHGlobal((IntPtr)p);
@@ -149,7 +149,7 @@ namespace msclr.interop
 {
 	internal partial class UnmanagedUniString
 	{
-		private void fy()
+		private void FreeString()
 		{
 			if (_ip != 0)
 				Marshal.FreeHGlobal(_ip);
