@@ -224,7 +224,7 @@ namespace msclr.interop
 	}
 }
 
-namespace b
+namespace CrtImplementationDetails
 {
 	[Serializable]
 	internal class ModuleLoadException : Exception
@@ -418,7 +418,7 @@ internal struct _s__ThrowInfo
 {
 	private int _data;
 }
-namespace b
+namespace CrtImplementationDetails
 {
 	[StructLayout(LayoutKind.Sequential, Size = 8)]
 	[NativeCppClass]
