@@ -501,8 +501,7 @@ namespace Renvaren.UI.WindowsMobile
 
 		public IDisposable ShowPleaseWait(string caption)
 		{
-			var progress = ProgressForm.ProgressDialogOpen(caption);
-			return progress;
+			return ProgressForm.ProgressDialogOpen(caption);
 		}
 
 		public int SelectedViewIndex
