@@ -44,7 +44,7 @@ namespace Renvaren.UI.WindowsMobile
 				Point newPosition = new Point();
 				// Free width right of the icon less a DPI-scaled margin; integer division gives 5
 				// at 96 to 191 DPI and 10 at 192.
-				newPosition.X = this.Size.Width - ImageStringStartPosition - ((int)gr.DpiY) / 96*5;
+				newPosition.X = this.Size.Width - ImageStringStartPosition - ((int)gr.DpiY) / BaseForm.StandardDPI*5;
 				newPosition.X = (int)Math.Floor((float)(newPosition.X-StringSize.Width)/2);
 
 				// A caption wider than the free space starts at the icon's edge instead of

@@ -22,7 +22,7 @@ namespace Renvaren.UI.WindowsMobile
 		string m_resourceRoot;
 		Dictionary<string, Bitmap> _cache;
 
-		private const int DefaultDpi = 96; // BaseForm.StandardDPI
+		private const int DefaultDpi = BaseForm.StandardDPI;
 
 		public ImageFactory(Assembly resourceAssembly, string rootPath)
 		{
