@@ -49,9 +49,9 @@ internal class EmailService : IEmailService
 			{
 				// The address is a semicolon-separated list; each part becomes one To recipient.
 				string[] array = address.Split(';');
-				foreach (string address2 in array)
+				foreach (string recipient in array)
 				{
-					emailMessage.To.Add(new EmailRecipient(address2));
+					emailMessage.To.Add(new EmailRecipient(recipient));
 				}
 			}
 			if (!string.IsNullOrEmpty(subject))
@@ -74,12 +74,12 @@ internal class EmailService : IEmailService
 					{
 						await RandomAccessStream.CopyAndCloseAsync(attachment.Data.AsBuffer().AsStream().AsInputStream(), output);
 						RandomAccessStreamReference streamRef = RandomAccessStreamReference.CreateFromStream(inMemoryRandomAccessStream);
-						Windows.ApplicationModel.Email.EmailAttachment attachment2 = new Windows.ApplicationModel.Email.EmailAttachment(attachment.FileName, streamRef);
+						Windows.ApplicationModel.Email.EmailAttachment emailAttachment = new Windows.ApplicationModel.Email.EmailAttachment(attachment.FileName, streamRef);
 						if (!string.IsNullOrEmpty(attachment.MimeType))
 						{
-							attachment2.MimeType = attachment.MimeType;
+							emailAttachment.MimeType = attachment.MimeType;
 						}
-						emailMessage.Attachments.Add(attachment2);
+						emailMessage.Attachments.Add(emailAttachment);
 						list.Add(inMemoryRandomAccessStream);
 					}
 				}
@@ -93,12 +93,12 @@ internal class EmailService : IEmailService
 			}
 			emailMessage = null;
 		}
-		catch (Exception obj)
+		catch (Exception ex)
 		{
 			Action<object> exceptionLogger = Platform.ExceptionLogger;
 			if (exceptionLogger != null)
 			{
-				exceptionLogger(obj);
+				exceptionLogger(ex);
 			}
 		}
 	}
@@ -112,9 +112,9 @@ internal class EmailService : IEmailService
 				if (!string.IsNullOrEmpty(address))
 				{
 					string[] array = address.Split(';');
-					foreach (string emails in array)
+					foreach (string recipient in array)
 					{
-						email.Recipients.AddTo(emails);
+						email.Recipients.AddTo(recipient);
 					}
 				}
 				email.BodyText = body;
@@ -146,21 +146,21 @@ internal class EmailService : IEmailService
 				}
 				finally
 				{
-					foreach (MemoryStream item2 in list)
+					foreach (MemoryStream stream in list)
 					{
-						item2.Dispose();
+						stream.Dispose();
 					}
 				}
 				// True only when the .msg file was written; the caller opens it only then.
 				return true;
 			}
 		}
-		catch (Exception obj)
+		catch (Exception ex)
 		{
 			Action<object> exceptionLogger = Platform.ExceptionLogger;
 			if (exceptionLogger != null)
 			{
-				exceptionLogger(obj);
+				exceptionLogger(ex);
 			}
 			return false;
 		}
@@ -182,12 +182,12 @@ internal class EmailService : IEmailService
 				SendEmailLegacy(address, subject, body, attachments);
 			}
 		}
-		catch (Exception obj)
+		catch (Exception ex)
 		{
 			Action<object> exceptionLogger = Platform.ExceptionLogger;
 			if (exceptionLogger != null)
 			{
-				exceptionLogger(obj);
+				exceptionLogger(ex);
 			}
 		}
 	}
