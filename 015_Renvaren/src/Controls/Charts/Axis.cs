@@ -261,22 +261,22 @@ namespace Renvaren.Controls.Charts
 
         #region internal methods
 
-        internal void Arrange(double num1, double num2)
+        internal void Arrange(double startPos, double endPos)
         {
             double difference;
 
             // Passing the ends in descending order selects the backward mapping, so larger values
             // end up nearer _Min.
-            if (num1 < num2)
+            if (startPos < endPos)
             {
-                _Min = num1;
-                _Max = num2;
+                _Min = startPos;
+                _Max = endPos;
                 ValueToPos = ValueToPosForward;
             }
             else
             {
-                _Min = num2;
-                _Max = num1;
+                _Min = endPos;
+                _Max = startPos;
                 ValueToPos = ValueToPosBackward;
             }
 
