@@ -49,40 +49,40 @@ namespace Renvaren.Controls.Charts
         }
         private Rect MeasureChartArea(Rect chartRect)
         {
-            Rect valueArray = chartRect;
+            Rect area = chartRect;
             Axis categoryAxis = AxisX;
             Axis valueAxis = AxisY;
 
             if (valueAxis != null)
             {
-                int legWidth = (int)valueAxis.MeasureValueLegend(valueArray);
-                if (legWidth > valueArray.Width)
+                int legWidth = (int)valueAxis.MeasureValueLegend(area);
+                if (legWidth > area.Width)
                 {
-                    valueArray.Width = 0;
+                    area.Width = 0;
                 }
                 else
                 {
-                    valueArray.X += legWidth;
-                    valueArray.Width -= legWidth;
+                    area.X += legWidth;
+                    area.Width -= legWidth;
                 }
             }
             if (categoryAxis != null)
             {
-                int legHeight = (int)categoryAxis.MeasureLabelsLegend(ChartLabels, valueArray.Width, valueArray.Height);
-                if (legHeight > valueArray.Height)
+                int legHeight = (int)categoryAxis.MeasureLabelsLegend(ChartLabels, area.Width, area.Height);
+                if (legHeight > area.Height)
                 {
-                    valueArray.Height = 0;
+                    area.Height = 0;
                 }
                 else
                 {
-                    valueArray.Height -= legHeight;
+                    area.Height -= legHeight;
                 }
             }
             if (valueAxis != null)
-                valueAxis.Arrange(valueArray.Bottom, chartRect.Top);
+                valueAxis.Arrange(area.Bottom, chartRect.Top);
             if (categoryAxis != null)
-                categoryAxis.Arrange(valueArray.Left, chartRect.Right);
-            return valueArray;
+                categoryAxis.Arrange(area.Left, chartRect.Right);
+            return area;
         }
         protected override void ArrangeChart(Rect chartRect)
         {
