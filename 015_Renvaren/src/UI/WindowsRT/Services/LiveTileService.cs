@@ -17,12 +17,12 @@ internal class LiveTileService : ILiveTileService
 		string customImagePath = Platform.Instance.CustomImagePath;
 		if (!string.IsNullOrEmpty(customImagePath))
 		{
-			string text = customImagePath + "/Home/" + entityName + ".png";
-			if (File.Exists(text))
+			string imagePath = customImagePath + "/Home/" + entityName + ".png";
+			if (File.Exists(imagePath))
 			{
-				string path2 = ApplicationData.Current.LocalFolder.Path;
-				text = text.Substring(path2.Length);
-				uri = new Uri("ms-appdata:///local" + text.Replace('\\', '/'));
+				string localFolderPath = ApplicationData.Current.LocalFolder.Path;
+				imagePath = imagePath.Substring(localFolderPath.Length);
+				uri = new Uri("ms-appdata:///local" + imagePath.Replace('\\', '/'));
 			}
 		}
 		if (uri == null)
