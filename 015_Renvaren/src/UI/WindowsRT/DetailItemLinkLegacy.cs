@@ -1846,8 +1846,8 @@ namespace Renvaren.UI.WindowsRT
                 var widget = (Border)((Grid)this.m_popup.Child).Children[1];
                 handler(this, new LinkItemPopupArgs { ListView = this.PopupList, IsOpen = open });
 
-                var handler2 = this.Handler as IDetailViewItemDelegate4;
-                if (handler2 != null && !handler2.IsReference)
+                var itemDelegate = this.Handler as IDetailViewItemDelegate4;
+                if (itemDelegate != null && !itemDelegate.IsReference)
                 {
                     this.PopupList.AdvancedList.ClearTemplates();
                     this.PopupList.AdvancedList.Background = (SolidColorBrush)((Platform.AppStyle.Background == 0) ? Platform.AppStyle.ListBackground : Platform.AppStyle.Background);
