@@ -144,9 +144,9 @@ namespace Renvaren.UI.WindowsRT
 			BitmapSource bmgSrc = image as BitmapSource;
 			if (bmgSrc == null)
 			{
-				var f2 = image as PlatformImage;
-				if (f2 != null)
-					bmgSrc = f2.Image;
+				var platformImage = image as PlatformImage;
+				if (platformImage != null)
+					bmgSrc = platformImage.Image;
 			}
 			if (bmgSrc == null)
 			{
