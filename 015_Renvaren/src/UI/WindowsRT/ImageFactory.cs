@@ -249,8 +249,7 @@ namespace Renvaren.UI.WindowsRT
                 }
                 // Rebuilt with the scale that was found, so the URI names the same file that
                 // MakeFullImagePath located.
-                string name2 = Path.Combine(this.ResourceRoot, ImageFactory.MakeRelativeName(name, scale));
-                return webView.MakeContentUri(name2);
+                return webView.MakeContentUri(Path.Combine(this.ResourceRoot, ImageFactory.MakeRelativeName(name, scale)));
             }
             return null;
         }
