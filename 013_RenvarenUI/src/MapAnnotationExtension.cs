@@ -79,9 +79,9 @@ namespace Renvaren.UI
 
 			// TryGetValue returns the stored instance, which may be a different but equal object,
 			// and copies the current view element onto it.
-			if (selectedAnnotations.TryGetValue(annotation, out var a1))
+			if (selectedAnnotations.TryGetValue(annotation, out var storedAnnotation))
 			{
-				a1.UIElement = annotation.UIElement;
+				storedAnnotation.UIElement = annotation.UIElement;
 				return true;
 			}
 
