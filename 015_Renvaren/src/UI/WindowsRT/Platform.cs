@@ -229,8 +229,7 @@ namespace Renvaren.UI.WindowsRT
             {
                 var region = System.Globalization.RegionInfo.CurrentRegion;
                 //default for GB is false, but for Eu is true
-                var res = region.IsMetric && region.TwoLetterISORegionName != "GB";
-                return res;
+                return region.IsMetric && region.TwoLetterISORegionName != "GB";
             }
         }
 
