@@ -227,8 +227,7 @@ namespace Renvaren.UI.WindowsRT
 		{
 			get
 			{                
-				var matchingChild = FocusManager.GetFocusedElement() == filterTextBox;
-				return matchingChild;
+				return FocusManager.GetFocusedElement() == filterTextBox;
 			}
 		}
 
