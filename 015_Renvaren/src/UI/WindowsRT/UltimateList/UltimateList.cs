@@ -140,8 +140,7 @@ namespace Renvaren.UI.WindowsRT.UltimateList
 		}
 		protected virtual DependencyObject GetContainerForItemOverride()
 		{
-			var cont = new ContentControl();
-			return cont;
+			return new ContentControl();
 		}
 		protected virtual void PrepareContainerForItemOverride(DependencyObject element, object item)
 		{
