@@ -12,7 +12,7 @@ public static class XmlReaderEx
 
     public static string? ReadElementString(this XmlReader @this)
     {
-        string? corg = string.Empty;
+        string? result = string.Empty;
         // Skips to the next content node, which must be an element.
         if (@this.MoveToContent() != XmlNodeType.Element) throw new XmlException("Invalid node type");
 
@@ -21,13 +21,13 @@ public static class XmlReaderEx
         @this.Read();
         if (!isEmptyElement)
         {
-            corg = @this.ReadString();
+            result = @this.ReadString();
             // Child elements inside the content are rejected.
             if (@this.NodeType != XmlNodeType.EndElement) throw new XmlException("Xml_UnexpectedNodeInSimpleContent");
             // Leaves the reader positioned after the end tag.
             @this.Read();
         }
-        return corg;
+        return result;
     }
 
     public static string ReadString(this XmlReader @this)
