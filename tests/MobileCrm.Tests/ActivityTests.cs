@@ -8,14 +8,14 @@ using Xunit;
 namespace MobileCrm.Tests
 {
     /// <summary>
-    /// The activities job on the program's first-start configuration (the LegacyV1 resource): saved activities
+    /// Activities on the program's first-start configuration (the LegacyV1 resource): saved activities
     /// keep their status (a scheduled appointment stays editable), and with task reminders on, saving a task
     /// schedules its reminder in the platform's reminder service.
     /// </summary>
     [Collection(nameof(DataTests))]
     public class ActivityTests : IDisposable
     {
-        // The local database of the first-start configuration, set up as the data job's tests do.
+        // The local database of the first-start configuration, set up as the data tests do.
         readonly DataTests m_data = new DataTests();
 
         public void Dispose()

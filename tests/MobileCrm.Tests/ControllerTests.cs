@@ -10,7 +10,7 @@ using Xunit;
 namespace MobileCrm.Tests
 {
     /// <summary>
-    /// The controllers job: a form rule (workflow XML) runs on a record through the rule engine and its
+    /// Controllers: a form rule (workflow XML) runs on a record through the rule engine and its
     /// entity variable, and a questionnaire is answered and its answers saved into, and read back from,
     /// its serialized-answers field. Metadata: the program's first-start configuration, plus (for the
     /// questionnaire) the questionnaire entities appended to it.

@@ -8,7 +8,7 @@ using Xunit;
 namespace MobileCrm.Tests
 {
     /// <summary>
-    /// The data job: the local database is created in a temporary storage folder from the program's own
+    /// Local data: the local database is created in a temporary storage folder from the program's own
     /// first-start configuration (the LegacyV1 resource), a record saved there is read back, and the change
     /// log holds it as the change the next sync uploads.
     /// </summary>

@@ -13,8 +13,7 @@ namespace MobileCrm.Tests
 {
     /// <summary>
     /// About and the sign-in form's application-password check from the first start: the program's own
-    /// configuration (the LegacyV1 resource) and the desktop platform, under Xvfb. The message box needs the
-    /// platform's message-box fix.
+    /// configuration (the LegacyV1 resource) and the desktop platform, under Xvfb.
     /// </summary>
     [Collection(nameof(DataTests))]
     public class DiagnosticsTests : IDisposable

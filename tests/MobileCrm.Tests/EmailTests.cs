@@ -13,7 +13,7 @@ using Xunit;
 namespace MobileCrm.Tests
 {
     /// <summary>
-    /// The e-mail job on the first-start configuration: the form's To field is edited first, an e-mail's to
+    /// E-mail on the first-start configuration: the form's To field is edited first, an e-mail's to
     /// parties are read back from the local database, and a sent e-mail goes to the organization service
     /// stand-in as a SendEmail request naming its recipients.
     /// </summary>

@@ -10,7 +10,7 @@ using Xunit;
 namespace MobileCrm.Tests
 {
     /// <summary>
-    /// The lookup job: a click on a lookup field of an edit form (the platform's link item) reaches the
+    /// Lookups: a click on a lookup field of an edit form (the platform's link item) reaches the
     /// field's handler, which opens the record picker.
     /// </summary>
     [Collection(nameof(DataTests))]

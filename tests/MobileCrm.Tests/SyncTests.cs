@@ -11,7 +11,7 @@ using Xunit;
 namespace MobileCrm.Tests
 {
     /// <summary>
-    /// The sync job against the organization service stand-in (stubs/CrmServer): the local database of the
+    /// Sync against the organization service stand-in (stubs/CrmServer): the local database of the
     /// first-start configuration that DataTests makes, a signed-in user, the program's own SyncEngine.
     /// </summary>
     [Collection(nameof(DataTests))]

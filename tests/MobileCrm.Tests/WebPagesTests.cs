@@ -9,7 +9,7 @@ using Xunit;
 namespace MobileCrm.Tests
 {
     /// <summary>
-    /// The web pages job: the address the record's detail form opens (ContactDetailList) names the page that
+    /// Web pages: the address the record's detail form opens (ContactDetailList) names the page that
     /// the build copies beside the program, and the commands that page calls are registered on its bridge.
     /// </summary>
     [Collection(nameof(DataTests))]
