@@ -1246,7 +1246,7 @@ namespace Renvaren.UI.MonoDroid
 
 			public override bool ShouldOverrideKeyEvent(WebView view, KeyEvent e)
 			{
-				// Bug #149120: Copy&paste doesn't work within the WebView
+				// Keeps copy and paste working within the WebView.
 				var wv = view as WebViewImpl;
 				if (wv != null && wv.HeaderView is View && ((View)wv.HeaderView).HasFocus)
 					return true; // inhibit key events because Ctrl+C/X/V was pressed in the WebView's URL box which must receive the key press immediatelly
