@@ -162,7 +162,7 @@ namespace MobileCrm.Tests
                 list.Popup(new Host(), new Rectangle(0, 0, 200, 40));
                 var rows = (UIAdvancedList)typeof(Renvaren.UI.WindowsMobile.ListView).GetField("m_uiList", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(list);
                 var row = rows.Templates[0];
-                Assert.NotEqual(0, ((UIElement)row.Children[0]).ForeColor.A);
+                Assert.NotEqual(0, row.Children[0].ForeColor.A);
             }
         }
 

@@ -112,9 +112,9 @@ namespace MobileCrm.Tests
                 var template = list.Templates[row];
                 var setWidth = typeof(UIRowTemplate).GetMethod("SetRenderWidth", BindingFlags.NonPublic | BindingFlags.Instance);
                 setWidth.Invoke(template, new object[] { 320 });
-                int narrow = ((UIElement)template.Children[0]).Layout.GetBounds(new System.Drawing.Size(320, 96)).Width;
+                int narrow = template.Children[0].Layout.GetBounds(new System.Drawing.Size(320, 96)).Width;
                 setWidth.Invoke(template, new object[] { 640 });
-                int wide = ((UIElement)template.Children[0]).Layout.GetBounds(new System.Drawing.Size(640, 96)).Width;
+                int wide = template.Children[0].Layout.GetBounds(new System.Drawing.Size(640, 96)).Width;
                 Assert.Equal(narrow + 320, wide);
             }
         }
