@@ -128,8 +128,8 @@ namespace MobileCrm.Tests
                 {
                     var r = view.GetItemBounds((Renvaren.Controls.DetailView.Item)item);
                     var at = (IntPtr)((r.Y + r.Height / 2) << 16 | (r.X + r.Width / 2));
-                    wndProc.Invoke(view, new object[] { Message.Create(view.Handle, 0x0201, (IntPtr)1, at) });
-                    wndProc.Invoke(view, new object[] { Message.Create(view.Handle, 0x0202, IntPtr.Zero, at) });
+                    wndProc.Invoke(view, new object[] { Message.Create(view.Handle, Renvaren.Controls.AccessibleControls.WinApi.WM_LBUTTONDOWN, (IntPtr)1, at) });
+                    wndProc.Invoke(view, new object[] { Message.Create(view.Handle, Renvaren.Controls.AccessibleControls.WinApi.WM_LBUTTONUP, IntPtr.Zero, at) });
                 };
                 click(name);
                 click(city);
