@@ -60,7 +60,7 @@ public partial class SyncEngine
       m_changeCounts[key] = 0;
     }
     Guid sessionId = Guid.NewGuid();
-    bool flag = SendDatabaseAuditRecord("SYNCSTART", sessionId, 201);
+    bool syncStartAudited = SendDatabaseAuditRecord("SYNCSTART", sessionId, 201);
     Customization.Service.CustomizationFinalizer customizationFinalizer = null;
     try
     {
@@ -68,17 +68,17 @@ public partial class SyncEngine
       bool applyLayoutFLP = settings.SyncFieldLevelPermissions;
       if (!m_restartSyncInBackground && config.Settings.UseRemoteConflictResolution)
       {
-        string text = DeviceControl.ResolveConflicts(db, config, SyncEngineSetup.DetailLogs ? new Action<string, string>(Log) : null, m_service);
-        if (text != null)
+        string conflictReport = DeviceControl.ResolveConflicts(db, config, SyncEngineSetup.DetailLogs ? new Action<string, string>(Log) : null, m_service);
+        if (conflictReport != null)
         {
-          Log(text + "\n");
+          Log(conflictReport + "\n");
         }
       }
-      // flag2 starts as "local changes exist" and, after upload, becomes the uploader's result.
+      // localChangesPending starts as "local changes exist" and, after upload, becomes the uploader's result.
       // The later full-sync and customization steps treat true as meaning that local changes are
       // still pending, so the database must not be deleted.
-      bool flag2 = LocalChangesExist(db);
-      if (flag2)
+      bool localChangesPending = LocalChangesExist(db);
+      if (localChangesPending)
       {
         SetSyncTitle("Uploading");
         UploadSetup(settings);
@@ -88,7 +88,7 @@ public partial class SyncEngine
         }
         int numApiCalls = m_service.NumApiCalls;
         SyncUploader syncUploader = new SyncUploader(this);
-        flag2 = syncUploader.UploadSync_DoExecute(db);
+        localChangesPending = syncUploader.UploadSync_DoExecute(db);
         m_apiCallsUploader = m_service.NumApiCalls - numApiCalls;
         ForceUpdateProgress();
         tickCount2 = Environment.TickCount;
@@ -96,22 +96,22 @@ public partial class SyncEngine
         tickCount = tickCount2;
       }
       string externalConfiguration = config.ExternalConfiguration;
-      string text2 = config.CustomizationDirectory;
+      string customizationDirectory = config.CustomizationDirectory;
       string projectVersion = config.ProjectVersion;
       int customizationLevel = config.CustomizationLevel;
-      bool flag3 = false;
+      bool customizationDownloaded = false;
       if (!m_restartSyncInBackground && (m_syncFlags & SyncFlags.OmitCustomizationCheck) == 0)
       {
-        flag3 = DownloadCustomization(ref text2, ref projectVersion, ref customizationLevel, out customizationFinalizer);
+        customizationDownloaded = DownloadCustomization(ref customizationDirectory, ref projectVersion, ref customizationLevel, out customizationFinalizer);
         Log("<GetCustomization Tim=" + (Environment.TickCount - tickCount) + "/>\n");
       }
       DbScripts dbScripts = null;
-      if (flag3 && !config.IsBackgroundSync)
+      if (customizationDownloaded && !config.IsBackgroundSync)
       {
-        dbScripts = new DbScripts(m_config, text2);
+        dbScripts = new DbScripts(m_config, customizationDirectory);
         try
         {
-          Metadata.Validate(text2);
+          Metadata.Validate(customizationDirectory);
           if (dbScripts.bDbScriptChanged)
           {
             tickCount2 = Environment.TickCount;
@@ -144,15 +144,15 @@ public partial class SyncEngine
             // syncs stop matching.
             if (lastSync.HasValue && lastSync < forcedFullSyncDate)
             {
-              // With ForcedFullSyncDateAlways, pending changes do not block the full sync. flag2
+              // With ForcedFullSyncDateAlways, pending changes do not block the full sync. localChangesPending
               // is cleared, so the database is deleted even though upload did not finish.
               if (settings.ForcedFullSyncDateAlways)
               {
-                flag2 = false;
+                localChangesPending = false;
               }
               m_syncDetails.Append(" <ForcedFullSync:").Append(forcedFullSyncDate).Append(" LastSync:")
                 .Append(dateTime);
-              m_syncDetails.Append((!config.IsBackgroundSync && !flag2) ? " DbDeleted/>" : "/>");
+              m_syncDetails.Append((!config.IsBackgroundSync && !localChangesPending) ? " DbDeleted/>" : "/>");
               // Background sync never deletes the database. It reports AdminFullSync and stops, so
               // that the user can run the full sync in the foreground.
               if (config.IsBackgroundSync)
@@ -160,7 +160,7 @@ public partial class SyncEngine
                 result |= SyncResult.AdminFullSync;
                 throw new Exception(Localization.GetTextOrDefault("SyncAlertFullSync", "Please Start Sync Manually: Administrator Forced Full Sync"));
               }
-              if (flag2)
+              if (localChangesPending)
               {
                 throw new Exception(Localization.GetTextOrDefault("SyncAlertCantFullSync", "Can't execute Full Sync forced by Administrator because upload of local changes failed"));
               }
@@ -170,21 +170,21 @@ public partial class SyncEngine
           }
         }
       }
-      if (flag3)
+      if (customizationDownloaded)
       {
         result |= SyncResult.CustomizationReady;
-        // flag4 means "apply the downloaded customization". Background sync never applies it, and
+        // applyCustomization means "apply the downloaded customization". Background sync never applies it, and
         // any case that would need a database delete while local changes are pending turns it off.
-        bool flag4 = !config.IsBackgroundSync;
-        if (flag4)
+        bool applyCustomization = !config.IsBackgroundSync;
+        if (applyCustomization)
         {
           // With no last-sync anchor this is a first or full sync. The database is recreated from
           // the new schema unless local changes are pending.
           if (!dateTime.HasValue)
           {
-            if (flag2)
+            if (localChangesPending)
             {
-              flag4 = false;
+              applyCustomization = false;
             }
             else
             {
@@ -193,9 +193,9 @@ public partial class SyncEngine
           }
           else if (settings.FullSchemaSync && dbScripts.bDbScriptChanged)
           {
-            if (flag2)
+            if (localChangesPending)
             {
-              flag4 = false;
+              applyCustomization = false;
             }
             else
             {
@@ -208,21 +208,21 @@ public partial class SyncEngine
           {
             // An incremental sync updates the existing database in place. applyLayouts reports
             // whether permissions and layouts must be downloaded again.
-            flag4 = UpdateCustomization(db, dbScripts, text2, flag2, out applyLayouts);
+            applyCustomization = UpdateCustomization(db, dbScripts, customizationDirectory, localChangesPending, out applyLayouts);
           }
-          if (!flag4 && flag2)
+          if (!applyCustomization && localChangesPending)
           {
             IssueWarning(Localization.GetTextOrDefault("Sync.WarningCantUpdateApp", "Application can't be updated because of Sync Errors.\nPlease resolve them and synchronize again."));
           }
         }
-        if (flag4)
+        if (applyCustomization)
         {
           // The database is closed before server settings and the new customization directory are
           // switched, so that it is reopened under the new schema.
           db.Close();
-          MobileCrm.Data.Customization.ServerSettings.Apply(config, text2, externalConfiguration, Log);
+          MobileCrm.Data.Customization.ServerSettings.Apply(config, customizationDirectory, externalConfiguration, Log);
           customizationFinalizer?.Finish();
-          config.CustomizationDirectory = text2;
+          config.CustomizationDirectory = customizationDirectory;
           config.ProjectVersion = projectVersion;
           config.CustomizationLevel = customizationLevel;
           result |= SyncResult.CustomizationDownloaded;
@@ -251,15 +251,15 @@ public partial class SyncEngine
           }
           // If the SYNCSTART audit record could not be sent under the old customization, it is
           // retried now that the new metadata is in place.
-          if (!flag)
+          if (!syncStartAudited)
           {
             SendDatabaseAuditRecord("SYNCSTART", sessionId, 201);
           }
         }
       }
-      // flag5 is read after any forced or schema-driven delete above, so those cases also count as
+      // fullSync is read after any forced or schema-driven delete above, so those cases also count as
       // a full sync.
-      bool flag5 = !dateTime.HasValue;
+      bool fullSync = !dateTime.HasValue;
       applyLayouts = applyLayouts || !m_isPermissionsSyncedSinceAppStart;
       if (settings.SyncSharedForAccessTeams && m_service.ServerVersion == 5)
       {
@@ -271,18 +271,18 @@ public partial class SyncEngine
       {
         applyLayouts = true;
       }
-      if (!m_restartSyncInBackground && (applyLayouts || flag5))
+      if (!m_restartSyncInBackground && (applyLayouts || fullSync))
       {
         DownloadPermissions();
         m_isPermissionsSyncedSinceAppStart = true;
       }
-      if (flag5 && !flag3)
+      if (fullSync && !customizationDownloaded)
       {
         MobileCrm.Data.Customization.ServerSettings.Apply(config, externalConfiguration, null, Log);
       }
       if (downloadSalesforceLayouts)
       {
-        bool flag6 = true;
+        bool layoutsSynced = true;
         int tickCount3 = Environment.TickCount;
         try
         {
@@ -294,13 +294,13 @@ public partial class SyncEngine
         }
         catch
         {
-          flag6 = false;
+          layoutsSynced = false;
           throw;
         }
         finally
         {
           int tickCount4 = Environment.TickCount;
-          Log("<SyncLayouts Success=" + flag6 + " Tim=" + (tickCount4 - tickCount3) + "ms />\n");
+          Log("<SyncLayouts Success=" + layoutsSynced + " Tim=" + (tickCount4 - tickCount3) + "ms />\n");
         }
       }
       m_syncStatus.PrepareTime = Environment.TickCount - tickCount;
@@ -318,35 +318,35 @@ public partial class SyncEngine
       {
         // Before the download, a previous cleanup need or a full sync marks the last cleanup as
         // not executed.
-        if (m_cleanupNeeded || flag5)
+        if (m_cleanupNeeded || fullSync)
         {
           m_lastSyncExecutedCleanup = false;
         }
         m_cleanupNeeded = true;
         DownloadSetup(settings, isHighEndDevice);
-        m_syncDetails.AppendLine().AppendLine(flag5 ? "<FullSync>" : "<IncSync>");
+        m_syncDetails.AppendLine().AppendLine(fullSync ? "<FullSync>" : "<IncSync>");
         if (SyncEngineSetup.StripHtml)
         {
           HtmlTools.Prepare();
         }
         if (IsSalesforce)
         {
-          bool flag7 = true;
+          bool linkedFilesDetected = true;
           int tickCount5 = Environment.TickCount;
           try
           {
             SetSyncTitle("LinkedSalesforceFiles");
-            SalesforceService.InitializeLinkedContentManager(flag5);
+            SalesforceService.InitializeLinkedContentManager(fullSync);
           }
           catch
           {
-            flag7 = false;
+            linkedFilesDetected = false;
             throw;
           }
           finally
           {
             int tickCount6 = Environment.TickCount;
-            m_syncDetails.AppendLine("<SyncDetectLinkedSalesforceFiles Success=" + flag7 + " Cnt=" + (SalesforceService.LinkedContentManager?.GetAllContentDocumentIds()?.Count() ?? 0) + " Tim=" + (tickCount6 - tickCount5) + "ms />");
+            m_syncDetails.AppendLine("<SyncDetectLinkedSalesforceFiles Success=" + linkedFilesDetected + " Cnt=" + (SalesforceService.LinkedContentManager?.GetAllContentDocumentIds()?.Count() ?? 0) + " Tim=" + (tickCount6 - tickCount5) + "ms />");
           }
         }
         int nRecv = m_nRecv;
@@ -362,7 +362,7 @@ public partial class SyncEngine
           // the details log with its received count and time.
           m_syncDetails.AppendLine().Append(" Recv=").Append(m_nRecv - nRecv).Append(" TotalTim=")
             .Append(Environment.TickCount - tickCount);
-          m_syncDetails.AppendLine().Append(flag5 ? "</FullSync>" : "</IncSync>");
+          m_syncDetails.AppendLine().Append(fullSync ? "</FullSync>" : "</IncSync>");
         }
         SendDatabaseAuditRecord("SYNCEND", sessionId, 202);
       }
@@ -464,24 +464,24 @@ public partial class SyncEngine
   /// </summary>
   private void PrepareAdvancedSetup(bool isHighEndDevice, bool forUpload)
   {
-    string text = null;
-    string text2 = "SyncSetup.xml";
+    string setupXml = null;
+    string setupFile = "SyncSetup.xml";
     try
     {
-      if (!string.IsNullOrEmpty(m_config.ExternalConfiguration) && m_config.DataConfigExists(text2))
+      if (!string.IsNullOrEmpty(m_config.ExternalConfiguration) && m_config.DataConfigExists(setupFile))
       {
-        using (StreamReader streamReader = m_config.OpenDataConfig(text2))
+        using (StreamReader streamReader = m_config.OpenDataConfig(setupFile))
         {
-          text = streamReader.ReadToEnd();
+          setupXml = streamReader.ReadToEnd();
         }
       }
-      if (string.IsNullOrEmpty(text))
+      if (string.IsNullOrEmpty(setupXml))
       {
         return;
       }
       if (forUpload)
       {
-        m_uploadOrderSetup = SESetup.GetUploadSetup(text);
+        m_uploadOrderSetup = SESetup.GetUploadSetup(setupXml);
         if (m_uploadOrderSetup != null)
         {
           using StreamWriter streamWriter = SyncEngine.OpenSyncLog(m_config);
@@ -490,20 +490,20 @@ public partial class SyncEngine
       }
       else
       {
-        m_advancedSetup = SESetup.GetThisMachineSetup(text, isHighEndDevice, false);
+        m_advancedSetup = SESetup.GetThisMachineSetup(setupXml, isHighEndDevice, false);
         if (m_advancedSetup != null)
         {
-          string text3 = m_advancedSetup.ToString();
-          using StreamWriter streamWriter2 = SyncEngine.OpenSyncLog(m_config);
-          streamWriter2.WriteLine("<AdvancedSetup>");
-          streamWriter2.Write(text3);
-          streamWriter2.WriteLine("</AdvancedSetup>");
+          string setupDescription = m_advancedSetup.ToString();
+          using StreamWriter streamWriter = SyncEngine.OpenSyncLog(m_config);
+          streamWriter.WriteLine("<AdvancedSetup>");
+          streamWriter.Write(setupDescription);
+          streamWriter.WriteLine("</AdvancedSetup>");
         }
       }
     }
     catch (Exception e)
     {
-      LogException("Can't read " + text2, e);
+      LogException("Can't read " + setupFile, e);
     }
   }
 
@@ -665,7 +665,7 @@ public partial class SyncEngine
     DateTime syncStartDate = DateTime.Now;
     try
     {
-      string text = null;
+      string eSignatureDetails = null;
       if (eSignatureStats != null)
       {
         syncStartDate = eSignatureStats.StartedAt;
@@ -678,9 +678,9 @@ public partial class SyncEngine
           syncEngine.IssueWarning(eSignatureStats.UserError);
         }
         syncEngine.m_syncStatus.DocuSignStats = eSignatureStats.Stats;
-        text = eSignatureStats.Details;
+        eSignatureDetails = eSignatureStats.Details;
       }
-      syncEngine.StartSyncLog(config, syncStartDate, text);
+      syncEngine.StartSyncLog(config, syncStartDate, eSignatureDetails);
       syncEngine.m_syncFlags = SyncFlags.NormalSync;
       syncEngine.m_syncStatus.IsBackground = isBackgroundSync;
       syncEngine.ProgressCallback = progress;
@@ -794,47 +794,47 @@ public partial class SyncEngine
         while (reader.Read())
         {
           Guid guid = reader.GetGuid(0);
-          string text = reader.GetString(1);
+          string entityName = reader.GetString(1);
           // Change-log rows whose third column equals 2 are skipped.
           if ((int)reader.GetValue(2) != 2)
           {
-            string value = Reference.LoadEntityPrimaryName(guid, text, "?", db);
-            string text2 = idMapper?.FindExternalId(guid);
-            string value2 = ((text2 != null) ? $"[{text}, {value}, {guid}, {text2}]" : $"[{text}, {value}, {guid}]");
+            string primaryName = Reference.LoadEntityPrimaryName(guid, entityName, "?", db);
+            string externalId = idMapper?.FindExternalId(guid);
+            string recordLabel = ((externalId != null) ? $"[{entityName}, {primaryName}, {guid}, {externalId}]" : $"[{entityName}, {primaryName}, {guid}]");
             // With compressAudits, mobile audit records are listed only by their identifier,
             // without the JSON of their changed fields.
-            if (compressAudits && text == "renvaren_mobileaudit")
+            if (compressAudits && entityName == "renvaren_mobileaudit")
             {
-              sb.AppendLine(value2);
+              sb.AppendLine(recordLabel);
               continue;
             }
-            if (text == "renvaren_sharepointdoc")
+            if (entityName == "renvaren_sharepointdoc")
             {
               using IDataReader dataReader = db.ExecuteReader("SELECT renvaren_filename, renvaren_regardingid, renvaren_regardingidTarget, renvaren_source FROM renvaren_sharepointdoc WHERE renvaren_sharepointdocid=?", guid);
               if (dataReader.Read())
               {
-                string safeString = dataReader.GetSafeString(0);
-                Guid? safeGuid = dataReader.GetSafeGuid(1);
-                string safeString2 = dataReader.GetSafeString(2);
-                string text3 = ((CloudStorageSource)dataReader.GetInt32(3)).ToString();
-                if (safeGuid.HasValue)
+                string fileName = dataReader.GetSafeString(0);
+                Guid? regardingId = dataReader.GetSafeGuid(1);
+                string regardingTarget = dataReader.GetSafeString(2);
+                string storageSource = ((CloudStorageSource)dataReader.GetInt32(3)).ToString();
+                if (regardingId.HasValue)
                 {
-                  string value3 = Reference.LoadEntityPrimaryName(safeGuid.Value, safeString2, safeGuid.Value.ToString());
-                  sb.Append(text3).Append(" doc ").Append(safeString)
+                  string regardingName = Reference.LoadEntityPrimaryName(regardingId.Value, regardingTarget, regardingId.Value.ToString());
+                  sb.Append(storageSource).Append(" doc ").Append(fileName)
                     .Append(" attached to ")
-                    .Append(safeString2)
+                    .Append(regardingTarget)
                     .Append(" ")
-                    .AppendLine(value3);
+                    .AppendLine(regardingName);
                 }
               }
 
               continue;
             }
 
-            string text4 = UploadRequest.RecordChangesAsJsonString(db, service, Metadata.Entities[text], guid, idMapper);
-            if (text4 != null)
+            string changesJson = UploadRequest.RecordChangesAsJsonString(db, service, Metadata.Entities[entityName], guid, idMapper);
+            if (changesJson != null)
             {
-              sb.Append(value2).Append("  ---> ").AppendLine(text4);
+              sb.Append(recordLabel).Append("  ---> ").AppendLine(changesJson);
             }
           }
         }
@@ -844,9 +844,9 @@ public partial class SyncEngine
         idMapper?.ReleaseInstance();
       }
     }
-    catch (Exception value4)
+    catch (Exception ex)
     {
-      sb.AppendLine(value4.ToString());
+      sb.AppendLine(ex.ToString());
     }
     return sb.ToString();
   }
