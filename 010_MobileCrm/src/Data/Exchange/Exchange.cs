@@ -130,25 +130,25 @@ namespace MobileCrm.Data.Exchange
 		}
 		internal static ExchangeService CreateServiceInstance(ExchangeVersion version, ExchangeAccount account)
 		{
-			string text = account.Url;
-			string text2 = text;
+			string ewsUrl = account.Url;
+			string resourceUrl = ewsUrl;
 			ExchangeService exchangeService = new ExchangeService(version);
-			if (text != null)
+			if (ewsUrl != null)
 			{
-				if (!text.EndsWith("/"))
+				if (!ewsUrl.EndsWith("/"))
 				{
-					text += "/";
+					ewsUrl += "/";
 				}
-				text += "EWS/Exchange.asmx";
-				exchangeService.Url = new Uri(text);
+				ewsUrl += "EWS/Exchange.asmx";
+				exchangeService.Url = new Uri(ewsUrl);
 			}
 			// Server discovery relies on Autodiscover and the configured URL only; SCP lookup is
 			// turned off.
 			exchangeService.EnableScpLookup = false;
 			// Credentials are sent with the first request instead of waiting for a 401 challenge.
 			exchangeService.PreAuthenticate = true;
-			string text3;
-			string text4;
+			string userName;
+			string password;
 			// Online accounts authenticate only by token and return early, so user name and
 			// password are never used for them.
 			if (account.ServerType == ExchangeAccountType.Online)
@@ -157,8 +157,8 @@ namespace MobileCrm.Data.Exchange
 				exchangeService.Credentials = new OAuthCredentials(accessToken);
 				return exchangeService;
 			}
-			text3 = account.UserName;
-			text4 = account.Password;
+			userName = account.UserName;
+			password = account.Password;
 			if (account.ServerType == ExchangeAccountType.SameAsCrm)
 			{
 				LoginInfo settings = Configuration.Instance.Settings;
@@ -175,25 +175,25 @@ namespace MobileCrm.Data.Exchange
 							// Exchange does not alter the CRM token.
 							oAuthToken = settings.ProtectedSettings.ServiceToken.Clone();
 						}
-						if (string.IsNullOrEmpty(text2))
+						if (string.IsNullOrEmpty(resourceUrl))
 						{
-							text2 = "https://outlook.office365.com";
+							resourceUrl = "https://outlook.office365.com";
 						}
-						CrmService2011.RefreshAccessToken(oAuthToken, text2);
+						CrmService2011.RefreshAccessToken(oAuthToken, resourceUrl);
 						settings.ExchangeOAuthToken = oAuthToken;
 					}
 					exchangeService.Credentials = new OAuthCredentials("Bearer " + oAuthToken.AccessToken);
 					return exchangeService;
 				}
 				// The user's e-mail is preferred over the login name as the Exchange user.
-				text3 = (settings.SystemUserEmail ?? settings.UserLogin);
-				text4 = settings.Password;
+				userName = (settings.SystemUserEmail ?? settings.UserLogin);
+				password = settings.Password;
 			}
 			// A null password falls back to the device's default credentials. An empty user name
 			// falls back to the account e-mail.
-			if (text4 != null)
+			if (password != null)
 			{
-				exchangeService.Credentials = new NetworkCredential(string.IsNullOrEmpty(text3) ? account.Email : text3, text4);
+				exchangeService.Credentials = new NetworkCredential(string.IsNullOrEmpty(userName) ? account.Email : userName, password);
 			}
 			else
 			{
@@ -234,12 +234,12 @@ namespace MobileCrm.Data.Exchange
 				if (exchangeAccount != null && !string.IsNullOrEmpty(exchangeAccount.Email))
 				{
 					int tickCount = Environment.TickCount;
-					int num = 0;
-					int num2 = 0;
-					int num3 = 0;
-					int num4 = 0;
-					int num5 = 0;
-					int num6 = 0;
+					int connectTime = 0;
+					int foldersTime = 0;
+					int emailsTime = 0;
+					int contactsTime = 0;
+					int calendarTime = 0;
+					int cleanupTime = 0;
 					ExchangeSyncContext exchangeSyncContext = new ExchangeSyncContext(db, exchangeAccount, new Func<string, int, int, bool>(Exchange.SetProgress));
 					// Connecting may refresh the token. The account is saved afterwards only if
 					// the refresh token changed.
@@ -248,7 +248,7 @@ namespace MobileCrm.Data.Exchange
 					{
 						int tickCount2 = Environment.TickCount;
 						exchangeSyncContext.Connect();
-						num = Environment.TickCount - tickCount2;
+						connectTime = Environment.TickCount - tickCount2;
 						tickCount2 = Environment.TickCount;
 						int version = instance.Exchange.Version;
 						// Folders, contacts and calendar are synced only for configuration version
@@ -257,13 +257,13 @@ namespace MobileCrm.Data.Exchange
 						{
 							tickCount2 = Environment.TickCount;
 							ExchangeFolderService.Sync(exchangeSyncContext);
-							num2 = Environment.TickCount - tickCount2;
+							foldersTime = Environment.TickCount - tickCount2;
 						}
 						if (Exchange.IsEmailEnabled)
 						{
 							tickCount2 = Environment.TickCount;
 							ExchangeEmailService.Sync(exchangeSyncContext);
-							num3 = Environment.TickCount - tickCount2;
+							emailsTime = Environment.TickCount - tickCount2;
 						}
 						if (version > 1)
 						{
@@ -271,13 +271,13 @@ namespace MobileCrm.Data.Exchange
 							{
 								tickCount2 = Environment.TickCount;
 								ExchangeContactService.Sync(exchangeSyncContext);
-								num4 = Environment.TickCount - tickCount2;
+								contactsTime = Environment.TickCount - tickCount2;
 							}
 							if (Exchange.IsCalendarEnabled)
 							{
 								tickCount2 = Environment.TickCount;
 								ExchangeCalendarService.Sync(exchangeSyncContext);
-								num5 = Environment.TickCount - tickCount2;
+								calendarTime = Environment.TickCount - tickCount2;
 							}
 						}
 						tickCount2 = Environment.TickCount;
@@ -285,7 +285,7 @@ namespace MobileCrm.Data.Exchange
 						// the remaining services, but the summary is still built with the timings
 						// gathered so far.
 						Exchange.Cleanup(db);
-						num6 = Environment.TickCount - tickCount2;
+						cleanupTime = Environment.TickCount - tickCount2;
 					}
 					catch (Exception ex)
 					{
@@ -294,7 +294,7 @@ namespace MobileCrm.Data.Exchange
 					}
 					// Timings are TickCount differences in milliseconds. A step that did not run
 					// reports 0.
-					summary = exchangeSyncContext.GetSyncSummary(Environment.TickCount - tickCount, num, num2, num3, num4, num5, num6, result);
+					summary = exchangeSyncContext.GetSyncSummary(Environment.TickCount - tickCount, connectTime, foldersTime, emailsTime, contactsTime, calendarTime, cleanupTime, result);
 					if (refreshToken != exchangeAccount.Token?.RefreshToken)
 					{
 						exchangeAccount.Save(instance);
@@ -351,36 +351,36 @@ namespace MobileCrm.Data.Exchange
 			MetaEntity metaEntity;
 			if (Metadata.Entities.TryGetValue(entityName, out metaEntity) && metaEntity[EmailModel.Schema.renvaren_source] != null)
 			{
-				int num = 473220000;
-				string text = string.Concat(new string[]
+				int exchangeSource = 473220000;
+				string sql = string.Concat(new string[]
 				{
 					"DELETE FROM [",
 					metaEntity.Name,
 					"] WHERE [",
 					EmailModel.Schema.renvaren_source,
 					"] = '",
-					num.ToString(),
+					exchangeSource.ToString(),
 					"'"
 				});
 				if (metaEntity[EmailModel.Schema.renvaren_islocal] != null)
 				{
-					text = text + " AND [" + EmailModel.Schema.renvaren_islocal + "] = '1'";
+					sql = sql + " AND [" + EmailModel.Schema.renvaren_islocal + "] = '1'";
 				}
 				if (metaEntity[EmailModel.Schema.renvaren_emailid] != null)
 				{
-					text = text + "AND [" + EmailModel.Schema.renvaren_emailid + "] IS NOT NULL";
+					sql = sql + "AND [" + EmailModel.Schema.renvaren_emailid + "] IS NOT NULL";
 				}
 				else if (metaEntity["renvaren_externalid"] != null)
 				{
-					text += "AND [renvaren_externalid] IS NOT NULL";
+					sql += "AND [renvaren_externalid] IS NOT NULL";
 				}
-				text = text + " AND [" + metaEntity.PrimaryKeyName + "] NOT IN (SELECT [renvaren_itemid] FROM [renvaren_folderitem])";
+				sql = sql + " AND [" + metaEntity.PrimaryKeyName + "] NOT IN (SELECT [renvaren_itemid] FROM [renvaren_folderitem])";
 				// E-mails that still carry a send error are kept, so the failure stays visible.
 				if (EmailModel.Schema.EntityName == entityName)
 				{
-					text = text + " AND [" + metaEntity.PrimaryKeyName + "] NOT IN (SELECT [renvaren_activityid] FROM [renvaren_email] WHERE [renvaren_error] IS NOT NULL)";
+					sql = sql + " AND [" + metaEntity.PrimaryKeyName + "] NOT IN (SELECT [renvaren_activityid] FROM [renvaren_email] WHERE [renvaren_error] IS NOT NULL)";
 				}
-				db.ExecuteSingleNonQuery(text, Array.Empty<object>());
+				db.ExecuteSingleNonQuery(sql, Array.Empty<object>());
 			}
 		}
 		/// <summary>
