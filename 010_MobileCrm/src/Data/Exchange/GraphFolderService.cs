@@ -799,18 +799,18 @@ namespace MobileCrm.Data.Exchange
         {
             string sql = string.Format("DELETE FROM [{0}] WHERE [{1}] IN (SELECT [renvaren_itemid] FROM [renvaren_folderitem] WHERE [renvaren_folderitem].[renvaren_folderid] = ?)", (object)meta.Name, (object)meta.PrimaryKeyName);
             // The changelog cleanup and the message run only when at least one item was deleted.
-            int num1 = database.ExecuteNonQuery(sql, new object[1] { folder.FolderId });
-            if (num1 <= 0)
+            int deletedCount = database.ExecuteNonQuery(sql, new object[1] { folder.FolderId });
+            if (deletedCount <= 0)
                 return;
-            int num2 = 0;
+            int changedCount = 0;
             // The changelog query runs against the folderitem links. This only works while those
             // links still exist.
             if (!database.IsTableEmpty("rs_changelog"))
-                num2 = database.ExecuteNonQuery("DELETE FROM rs_changelog WHERE id IN (SELECT [renvaren_itemid] FROM [renvaren_folderitem] WHERE [renvaren_folderitem].[renvaren_folderid] = ?)", new object[] { folder.FolderId });
-            string str = meta.Name + "." + folder.DisplayName + ": " + num1.ToString() + " deleted";
-            if (num2 <= 0)
+                changedCount = database.ExecuteNonQuery("DELETE FROM rs_changelog WHERE id IN (SELECT [renvaren_itemid] FROM [renvaren_folderitem] WHERE [renvaren_folderitem].[renvaren_folderid] = ?)", new object[] { folder.FolderId });
+            string message = meta.Name + "." + folder.DisplayName + ": " + deletedCount.ToString() + " deleted";
+            if (changedCount <= 0)
                 return;
-            str = str + " (" + num2.ToString() + " changed)";
+            message = message + " (" + changedCount.ToString() + " changed)";
         }
     }
 }
