@@ -766,8 +766,8 @@ namespace MobileCrm.Data.Exchange
                 database.ExecuteSingleNonQuery(EmailModel.Query.GetSqlDeleteAllEmailsFromFolders(parameters.ToString()), arr);
             if (Exchange.IsTaskEnabled)
                 GraphFolderService.DeleteFolterItems(database, "task", parametersText, arr);
-            database.ExecuteSingleNonQuery(string.Format("DELETE FROM [renvaren_folderitem] WHERE [renvaren_folderid] IN ({0})", (object)parameters), arr);
-            database.ExecuteSingleNonQuery(string.Format("DELETE FROM [renvaren_folder] WHERE [renvaren_folderid] IN ({0})", (object)parameters), arr);
+            database.ExecuteSingleNonQuery(string.Format("DELETE FROM [renvaren_folderitem] WHERE [renvaren_folderid] IN ({0})", parameters), arr);
+            database.ExecuteSingleNonQuery(string.Format("DELETE FROM [renvaren_folder] WHERE [renvaren_folderid] IN ({0})", parameters), arr);
         }
 
         private static void AddChildrenIds(List<object> ids, Folder folder)
@@ -791,13 +791,13 @@ namespace MobileCrm.Data.Exchange
             MetaEntity metaEntity = Metadata.Entities[entityName];
             if (metaEntity == null)
                 return;
-            string sql = string.Format("DELETE FROM [{0}] WHERE [{1}] IN (SELECT [renvaren_itemid] FROM [renvaren_folderitem] WHERE [renvaren_folderid] IN ({2}))", (object)metaEntity.Name, (object)metaEntity.PrimaryKeyName, (object)parameters);
+            string sql = string.Format("DELETE FROM [{0}] WHERE [{1}] IN (SELECT [renvaren_itemid] FROM [renvaren_folderitem] WHERE [renvaren_folderid] IN ({2}))", metaEntity.Name, metaEntity.PrimaryKeyName, parameters);
             database.ExecuteSingleNonQuery(sql, values);
         }
 
         internal static void DeleteItems(IDatabase database, MetaEntity meta, Folder folder)
         {
-            string sql = string.Format("DELETE FROM [{0}] WHERE [{1}] IN (SELECT [renvaren_itemid] FROM [renvaren_folderitem] WHERE [renvaren_folderitem].[renvaren_folderid] = ?)", (object)meta.Name, (object)meta.PrimaryKeyName);
+            string sql = string.Format("DELETE FROM [{0}] WHERE [{1}] IN (SELECT [renvaren_itemid] FROM [renvaren_folderitem] WHERE [renvaren_folderitem].[renvaren_folderid] = ?)", meta.Name, meta.PrimaryKeyName);
             // The changelog cleanup and the message run only when at least one item was deleted.
             int deletedCount = database.ExecuteNonQuery(sql, new object[1] { folder.FolderId });
             if (deletedCount <= 0)
