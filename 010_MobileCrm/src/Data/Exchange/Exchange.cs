@@ -351,7 +351,7 @@ namespace MobileCrm.Data.Exchange
 			MetaEntity metaEntity;
 			if (Metadata.Entities.TryGetValue(entityName, out metaEntity) && metaEntity[EmailModel.Schema.renvaren_source] != null)
 			{
-				int exchangeSource = 473220000;
+				int exchangeSource = (int)Source.Exchange;
 				string sql = string.Concat(new string[]
 				{
 					"DELETE FROM [",
@@ -418,7 +418,7 @@ namespace MobileCrm.Data.Exchange
 					}
 					else
 					{
-						instance.ExecuteNonQuery("UPDATE [renvaren_folder] SET [renvaren_syncstate]=NULL WHERE [renvaren_source] = " + 473220000.ToString(), Array.Empty<object>());
+						instance.ExecuteNonQuery("UPDATE [renvaren_folder] SET [renvaren_syncstate]=NULL WHERE [renvaren_source] = " + ((int)Source.Exchange).ToString(), Array.Empty<object>());
 					}
 					// Items whose folders were just deleted are dropped; the method then returns.
 					instance.ExecuteSingleNonQuery("DELETE FROM [renvaren_folderitem] WHERE [renvaren_folderid] NOT IN (SELECT [renvaren_folderid] FROM [renvaren_folder])", Array.Empty<object>());

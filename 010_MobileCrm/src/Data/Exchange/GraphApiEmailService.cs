@@ -368,12 +368,12 @@ namespace MobileCrm.Data.Exchange
 					// The renvaren_createdas values select forward or reply. Any other value,
 					// including null, falls through to reply-all whenever renvaren_createdfrom is
 					// set.
-					if (renvaren_createdAs == 473220002)
+					if (renvaren_createdAs == (int)EmailCreatedAs.Forward)
 					{
 						var res = await graph.Me.Messages[renvaren_createdFromId].CreateForward.PostAsync(new Microsoft.Graph.Me.Messages.Item.CreateForward.CreateForwardPostRequestBody());
 						draft = res;
 					}
-					else if (renvaren_createdAs == 473220000)
+					else if (renvaren_createdAs == (int)EmailCreatedAs.Reply)
 					{
 						var res = await graph.Me.Messages[renvaren_createdFromId].CreateReply.PostAsync(new Microsoft.Graph.Me.Messages.Item.CreateReply.CreateReplyPostRequestBody());
 						draft = res;

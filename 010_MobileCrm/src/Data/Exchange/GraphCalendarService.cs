@@ -225,7 +225,7 @@ namespace MobileCrm.Data.Exchange
 						ON  [exchange].[globalobjectid]      = [crm].[globalobjectid]
 						AND [exchange].[renvaren_source]        = ?
 						AND [crm].[renvaren_source]            != ?)",
-                    473220000, 473220000);
+                    (int)Source.Exchange, (int)Source.Exchange);
         }
 
         protected override bool IsSynchronizedByServer(IDatabase db, Event ev)
@@ -238,7 +238,7 @@ namespace MobileCrm.Data.Exchange
             if (base.IsSynchronizedByServer(db, ev))
                 return true;
 
-            return HasOutlookFields && db.ExecuteSingleScalar("SELECT 1 FROM [appointment] WHERE [globalobjectid] = ? AND [renvaren_source] != ?", ev.ICalUId, 473220000) != null;
+            return HasOutlookFields && db.ExecuteSingleScalar("SELECT 1 FROM [appointment] WHERE [globalobjectid] = ? AND [renvaren_source] != ?", ev.ICalUId, (int)Source.Exchange) != null;
         }
 
         protected override void Delete(DynamicRepository repository, IDatabase database, string uniqueId)
