@@ -19,36 +19,36 @@ namespace MobileCrm.Data.WebService
 			{
 				// This exact timestamp string is both digested and embedded below, so it must not
 				// be rebuilt between the two uses.
-				string text = SecurityToken.CreateXmlTimestamp();
-				string s = Convert.ToBase64String(Configuration.SHA1ComputeHash(Encoding.UTF8.GetBytes(text)));
-				Encoding uTF = Encoding.UTF8;
+				string timestamp = SecurityToken.CreateXmlTimestamp();
+				string digest = Convert.ToBase64String(Configuration.SHA1ComputeHash(Encoding.UTF8.GetBytes(timestamp)));
+				Encoding utf8 = Encoding.UTF8;
 				// Same bytes as UTF-8 for these strings; every fragment is hashed in exactly the
 				// form appended, so the signed bytes match the emitted SignedInfo.
-				UTF8Encoding uTF2 = new UTF8Encoding(encoderShouldEmitUTF8Identifier: false);
-				StringBuilder stringBuilder = new StringBuilder("<Signature xmlns=\"http://www.w3.org/2000/09/xmldsig#\">");
-				HMACSHA1 hMACSHA = new HMACSHA1(Convert.FromBase64String(BinarySecret));
-				FederationService.SignatureAppend(uTF, stringBuilder, hMACSHA, "<SignedInfo xmlns=\"http://www.w3.org/2000/09/xmldsig#\"><CanonicalizationMethod Algorithm=\"http://www.w3.org/2001/10/xml-exc-c14n#\"></CanonicalizationMethod><SignatureMethod Algorithm=\"http://www.w3.org/2000/09/xmldsig#hmac-sha1\"></SignatureMethod><Reference URI=\"#");
+				UTF8Encoding utf8NoBom = new UTF8Encoding(encoderShouldEmitUTF8Identifier: false);
+				StringBuilder signature = new StringBuilder("<Signature xmlns=\"http://www.w3.org/2000/09/xmldsig#\">");
+				HMACSHA1 hmac = new HMACSHA1(Convert.FromBase64String(BinarySecret));
+				FederationService.SignatureAppend(utf8, signature, hmac, "<SignedInfo xmlns=\"http://www.w3.org/2000/09/xmldsig#\"><CanonicalizationMethod Algorithm=\"http://www.w3.org/2001/10/xml-exc-c14n#\"></CanonicalizationMethod><SignatureMethod Algorithm=\"http://www.w3.org/2000/09/xmldsig#hmac-sha1\"></SignatureMethod><Reference URI=\"#");
 				// "_0" must match the wsu:Id that CreateXmlTimestamp writes on the timestamp.
-				FederationService.SignatureAppend(uTF2, stringBuilder, hMACSHA, "_0");
-				FederationService.SignatureAppend(uTF, stringBuilder, hMACSHA, "\"><Transforms><Transform Algorithm=\"http://www.w3.org/2001/10/xml-exc-c14n#\"></Transform></Transforms><DigestMethod Algorithm=\"http://www.w3.org/2000/09/xmldsig#sha1\"></DigestMethod><DigestValue>");
-				FederationService.SignatureAppend(uTF2, stringBuilder, hMACSHA, s);
-				FederationService.SignatureAppend(uTF, stringBuilder, hMACSHA, "</DigestValue></Reference></SignedInfo>");
-				((HashAlgorithm)hMACSHA).TransformFinalBlock(new byte[0], 0, 0);
-				string s2 = Convert.ToBase64String(((HashAlgorithm)hMACSHA).Hash);
-				stringBuilder.Append($"<SignatureValue>{s2}</SignatureValue>");
-				stringBuilder.Append($"<KeyInfo><a:SecurityTokenReference b:TokenType=\"http://docs.oasis-open.org/wss/oasis-wss-saml-token-profile-1.1#SAMLV1.1\"><a:KeyIdentifier ValueType=\"http://docs.oasis-open.org/wss/oasis-wss-saml-token-profile-1.0#SAMLAssertionID\">{KeyIdentifier}</a:KeyIdentifier></a:SecurityTokenReference></KeyInfo>");
-				stringBuilder.Append("</Signature>");
-				StringBuilder stringBuilder2 = new StringBuilder();
+				FederationService.SignatureAppend(utf8NoBom, signature, hmac, "_0");
+				FederationService.SignatureAppend(utf8, signature, hmac, "\"><Transforms><Transform Algorithm=\"http://www.w3.org/2001/10/xml-exc-c14n#\"></Transform></Transforms><DigestMethod Algorithm=\"http://www.w3.org/2000/09/xmldsig#sha1\"></DigestMethod><DigestValue>");
+				FederationService.SignatureAppend(utf8NoBom, signature, hmac, digest);
+				FederationService.SignatureAppend(utf8, signature, hmac, "</DigestValue></Reference></SignedInfo>");
+				((HashAlgorithm)hmac).TransformFinalBlock(new byte[0], 0, 0);
+				string signatureValue = Convert.ToBase64String(((HashAlgorithm)hmac).Hash);
+				signature.Append($"<SignatureValue>{signatureValue}</SignatureValue>");
+				signature.Append($"<KeyInfo><a:SecurityTokenReference b:TokenType=\"http://docs.oasis-open.org/wss/oasis-wss-saml-token-profile-1.1#SAMLV1.1\"><a:KeyIdentifier ValueType=\"http://docs.oasis-open.org/wss/oasis-wss-saml-token-profile-1.0#SAMLAssertionID\">{KeyIdentifier}</a:KeyIdentifier></a:SecurityTokenReference></KeyInfo>");
+				signature.Append("</Signature>");
+				StringBuilder header = new StringBuilder();
 				// Prefixes a and b declared here are used by the KeyInfo written inside the
 				// Signature.
-				stringBuilder2.AppendFormat("<a:Security xmlns:a=\"{0}\" xmlns:b=\"{1}\">", "http://docs.oasis-open.org/wss/2004/01/oasis-200401-wss-wssecurity-secext-1.0.xsd", "http://docs.oasis-open.org/wss/oasis-wss-wssecurity-secext-1.1.xsd");
+				header.AppendFormat("<a:Security xmlns:a=\"{0}\" xmlns:b=\"{1}\">", "http://docs.oasis-open.org/wss/2004/01/oasis-200401-wss-wssecurity-secext-1.0.xsd", "http://docs.oasis-open.org/wss/oasis-wss-wssecurity-secext-1.1.xsd");
 				// Order inside the header is timestamp, issued token, then the signature over the
 				// timestamp.
-				stringBuilder2.Append(text);
-				stringBuilder2.Append(Token);
-				stringBuilder2.Append(stringBuilder);
-				stringBuilder2.Append("</a:Security>");
-				return ((object)stringBuilder2).ToString();
+				header.Append(timestamp);
+				header.Append(Token);
+				header.Append(signature);
+				header.Append("</a:Security>");
+				return ((object)header).ToString();
 			}
 		}
 
@@ -150,21 +150,21 @@ namespace MobileCrm.Data.WebService
 		private static void IssueRequestWrite(XmlWriter writer, object arg)
 		{
 			string[] array = (string[])arg;
-			string text = array[0];
-			string text2 = array[1];
-			string text3 = array[2];
-			writer.WriteStartElement("trust", "RequestSecurityToken", text3);
+			string target = array[0];
+			string keyType = array[1];
+			string trustNamespace = array[2];
+			writer.WriteStartElement("trust", "RequestSecurityToken", trustNamespace);
 			writer.WriteStartElement("wsp", "AppliesTo", "http://schemas.xmlsoap.org/ws/2004/09/policy");
 			writer.WriteStartElement("EndpointReference", "http://www.w3.org/2005/08/addressing");
-			writer.WriteElementString("Address", "http://www.w3.org/2005/08/addressing", text);
+			writer.WriteElementString("Address", "http://www.w3.org/2005/08/addressing", target);
 			writer.WriteEndElement();
 			writer.WriteEndElement();
 			// KeyType is sent only when one is given.
-			if (!string.IsNullOrEmpty(text2))
+			if (!string.IsNullOrEmpty(keyType))
 			{
-				writer.WriteElementString("KeyType", text3, text2);
+				writer.WriteElementString("KeyType", trustNamespace, keyType);
 			}
-			writer.WriteElementString("RequestType", text3, text3 + "/Issue");
+			writer.WriteElementString("RequestType", trustNamespace, trustNamespace + "/Issue");
 			writer.WriteEndElement();
 		}
 

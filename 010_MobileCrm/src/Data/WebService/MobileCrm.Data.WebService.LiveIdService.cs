@@ -107,18 +107,18 @@ namespace MobileCrm.Data.WebService
 		private static void IssueRequestWrite(XmlWriter writer, object arg)
 		{
 			string[] array = (string[])arg;
-			string value = array[0];
-			string value2 = array[1];
+			string target = array[0];
+			string policy = array[1];
 			writer.WriteStartElement("t", "RequestSecurityToken", "http://schemas.xmlsoap.org/ws/2005/02/trust");
 			writer.WriteStartElement("wsp", "AppliesTo", "http://schemas.xmlsoap.org/ws/2004/09/policy");
 			writer.WriteStartElement("EndpointReference", "http://www.w3.org/2005/08/addressing");
-			writer.WriteElementString("Address", "http://www.w3.org/2005/08/addressing", value);
+			writer.WriteElementString("Address", "http://www.w3.org/2005/08/addressing", target);
 			writer.WriteEndElement();
 			writer.WriteEndElement();
-			if (!string.IsNullOrEmpty(value2))
+			if (!string.IsNullOrEmpty(policy))
 			{
 				writer.WriteStartElement("PolicyReference", "http://schemas.xmlsoap.org/ws/2004/09/policy");
-				writer.WriteAttributeString("URI", value2);
+				writer.WriteAttributeString("URI", policy);
 				writer.WriteEndElement();
 			}
 			writer.WriteElementString("RequestType", "http://schemas.xmlsoap.org/ws/2005/02/trust", "http://schemas.xmlsoap.org/ws/2005/02/trust/Issue");
