@@ -33,8 +33,8 @@ namespace MobileCrm.Data.WebService
 				FederationService.SignatureAppend(utf8, signature, hmac, "\"><Transforms><Transform Algorithm=\"http://www.w3.org/2001/10/xml-exc-c14n#\"></Transform></Transforms><DigestMethod Algorithm=\"http://www.w3.org/2000/09/xmldsig#sha1\"></DigestMethod><DigestValue>");
 				FederationService.SignatureAppend(utf8NoBom, signature, hmac, digest);
 				FederationService.SignatureAppend(utf8, signature, hmac, "</DigestValue></Reference></SignedInfo>");
-				((HashAlgorithm)hmac).TransformFinalBlock(new byte[0], 0, 0);
-				string signatureValue = Convert.ToBase64String(((HashAlgorithm)hmac).Hash);
+				hmac.TransformFinalBlock(new byte[0], 0, 0);
+				string signatureValue = Convert.ToBase64String(hmac.Hash);
 				signature.Append($"<SignatureValue>{signatureValue}</SignatureValue>");
 				signature.Append($"<KeyInfo><a:SecurityTokenReference b:TokenType=\"http://docs.oasis-open.org/wss/oasis-wss-saml-token-profile-1.1#SAMLV1.1\"><a:KeyIdentifier ValueType=\"http://docs.oasis-open.org/wss/oasis-wss-saml-token-profile-1.0#SAMLAssertionID\">{KeyIdentifier}</a:KeyIdentifier></a:SecurityTokenReference></KeyInfo>");
 				signature.Append("</Signature>");
@@ -48,7 +48,7 @@ namespace MobileCrm.Data.WebService
 				header.Append(Token);
 				header.Append(signature);
 				header.Append("</a:Security>");
-				return ((object)header).ToString();
+				return header.ToString();
 			}
 		}
 
@@ -139,7 +139,7 @@ namespace MobileCrm.Data.WebService
 		private static void SignatureAppend(Encoding enc, StringBuilder signature, HMACSHA1 hash, string fragment)
 		{
 			byte[] bytes = enc.GetBytes(fragment);
-			((HashAlgorithm)hash).TransformBlock(bytes, 0, bytes.Length, bytes, 0);
+			hash.TransformBlock(bytes, 0, bytes.Length, bytes, 0);
 			signature.Append(fragment);
 		}
 

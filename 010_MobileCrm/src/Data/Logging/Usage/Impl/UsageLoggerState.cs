@@ -97,13 +97,13 @@ namespace MobileCrm.Data.Logging.Usage.Impl
 
         public override bool Equals(object obj)
             {
-            var obj2 = obj as UsageLoggerState;
-            if (obj2 == null)
+            var other = obj as UsageLoggerState;
+            if (other == null)
                 return false;
 
-            return obj2.IsSlowConnectionPolicyEnabled == IsSlowConnectionPolicyEnabled && obj2.IsInitialized == IsInitialized &&
-                   obj2._configuredCategories == _configuredCategories && obj2._configuredSlowConnCategories == _configuredSlowConnCategories &&
-                   obj2.IsOnSlowNetwork == IsOnSlowNetwork && Equals(obj2.DispatchSettings, DispatchSettings) && obj2.SessionControlState == SessionControlState;
+            return other.IsSlowConnectionPolicyEnabled == IsSlowConnectionPolicyEnabled && other.IsInitialized == IsInitialized &&
+                   other._configuredCategories == _configuredCategories && other._configuredSlowConnCategories == _configuredSlowConnCategories &&
+                   other.IsOnSlowNetwork == IsOnSlowNetwork && Equals(other.DispatchSettings, DispatchSettings) && other.SessionControlState == SessionControlState;
             }
 
         public override int GetHashCode()
