@@ -206,12 +206,12 @@ namespace MobileCrm.Data.WebService.Crm2011
                 // which is empty if there are no values.
                 case "OptionSetValueCollection":
                     reader.ReadStartElement();
-                    List<OptionSetValue> list2 = null;
+                    List<OptionSetValue> optionSetValues = null;
                     StringBuilder sb = null;
                     if (DeserializeCrmPrimitiveTypes)
                         sb = new StringBuilder();
                     else
-                        list2 = new List<OptionSetValue>();
+                        optionSetValues = new List<OptionSetValue>();
                     while (reader.NodeType != XmlNodeType.EndElement)
                     {
                         if (reader.IsEmptyElement)
@@ -221,17 +221,17 @@ namespace MobileCrm.Data.WebService.Crm2011
                         else
                         {
                             reader.ReadStartElement();
-                            int val2 = Convert.ToInt32(reader.ReadElementContentAsString(), CultureInfo.InvariantCulture);
+                            int optionValue = Convert.ToInt32(reader.ReadElementContentAsString(), CultureInfo.InvariantCulture);
                             reader.ReadEndElement();
                             if (DeserializeCrmPrimitiveTypes)
                             {
                                 if (sb.Length > 0)
                                     sb.Append(";");
-                                sb.Append(val2);
+                                sb.Append(optionValue);
                             }
                             else
                             {
-                                list2.Add(new OptionSetValue(val2));
+                                optionSetValues.Add(new OptionSetValue(optionValue));
                             }
                         }
                     }
@@ -239,7 +239,7 @@ namespace MobileCrm.Data.WebService.Crm2011
                     if (DeserializeCrmPrimitiveTypes)
                         value = sb.ToString();
                     else
-                        value = list2;
+                        value = optionSetValues;
                     break;
 
                 default:
