@@ -28,10 +28,10 @@ namespace MobileCrm.Data.Online
                     foreach (var p in instanceFrom.Enumerate())
                     {
                         object val = p.Value;
-                        IReference val2 = val as IReference;
+                        IReference reference = val as IReference;
                         // A lookup equal to the source is replaced with the SourceEntity instance
                         // the caller supplied.
-                        if (val2 != null && val2.Equals(SourceEntity))
+                        if (reference != null && reference.Equals(SourceEntity))
                         {
                             val = SourceEntity;
                         }
