@@ -130,10 +130,10 @@ namespace MobileCrm.Data.Google
 
 			// One placeholder per deleted Google calendar id; the caller calls this only with a
 			// non-empty list, so the IN list is never empty.
-			var text = string.Format("SELECT [renvaren_folderid] FROM [renvaren_folder] WHERE [renvaren_sourceid] = ? AND [renvaren_id] IN ({0})", string.Join(",", Enumerable.Repeat("?", calendars.Count)));
-			var textArgs = new List<object> { sourceId };
-			textArgs.AddRange(calendars);
-			using (var reader = db.ExecuteReader(text, textArgs.ToArray()))
+			var selectSql = string.Format("SELECT [renvaren_folderid] FROM [renvaren_folder] WHERE [renvaren_sourceid] = ? AND [renvaren_id] IN ({0})", string.Join(",", Enumerable.Repeat("?", calendars.Count)));
+			var selectArgs = new List<object> { sourceId };
+			selectArgs.AddRange(calendars);
+			using (var reader = db.ExecuteReader(selectSql, selectArgs.ToArray()))
 			{
 				if (reader.Read())
 				{

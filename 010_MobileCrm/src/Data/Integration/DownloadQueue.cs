@@ -718,10 +718,10 @@ namespace MobileCrm.Data.Integration
 							{
 								if (str.StartsWith(Environment.NewLine))
 									str = str.Substring(Environment.NewLine.Length);
-								string s1 = str.Substring(0, str.IndexOf(Environment.NewLine));
+								string firstLine = str.Substring(0, str.IndexOf(Environment.NewLine));
 								str = str.Substring(str.Length - m_maxFileSize + 1);
 								str = str.Substring(str.IndexOf(Environment.NewLine) + Environment.NewLine.Length);
-								str = s1 + Environment.NewLine + str;
+								str = firstLine + Environment.NewLine + str;
 								break;
 							}
 						}
