@@ -156,8 +156,7 @@ namespace MobileCrm.Data.Google
 				// Order matters: appointments are removed through their folder links first, then
 				// the links, then the folders; deleting the links first would leave those
 				// appointments unreachable by this query.
-				var text2 = string.Format("DELETE FROM [appointment] WHERE [{0}] IN (SELECT [renvaren_itemid] FROM [renvaren_folderitem] WHERE [renvaren_folderid] IN ({1}))", meta.PrimaryKeyName, param);
-				db.ExecuteSingleNonQuery(text2, args);
+				db.ExecuteSingleNonQuery(string.Format("DELETE FROM [appointment] WHERE [{0}] IN (SELECT [renvaren_itemid] FROM [renvaren_folderitem] WHERE [renvaren_folderid] IN ({1}))", meta.PrimaryKeyName, param), args);
 				db.ExecuteSingleNonQuery(string.Format("DELETE FROM [renvaren_folderitem] WHERE [renvaren_folderid] IN ({0})", param), args);
 				db.ExecuteSingleNonQuery(string.Format("DELETE FROM [renvaren_folder] WHERE [renvaren_folderid] IN ({0})", param), args);
 			}
