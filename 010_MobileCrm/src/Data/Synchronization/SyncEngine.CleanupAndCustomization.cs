@@ -9,7 +9,6 @@ using MobileCrm.Data.FetchXml;
 using MobileCrm.Data.Integration;
 using MobileCrm.Data.WebService;
 using MobileCrm.DynamicsCrm;
-using TickCount = System.Environment;
 
 namespace MobileCrm.Data.Synchronization
 {
@@ -153,7 +152,7 @@ namespace MobileCrm.Data.Synchronization
 						// don't delete sending emails, the service is not aware of it
 						sql += " AND [" + metaEntity.Name + "].[" + metaEntity.PrimaryKeyName + "] NOT IN (" + EmailModel.Query.SqlGetPendingSendEmails + ")";
 					}
-					int startTime = TickCount.TickCount;
+					int startTime = Environment.TickCount;
 					int startTotal = total;
 					const int MaxSQLArgs = 999;
 					// SQLite accepts at most 999 bound parameters by default, so a filter that
@@ -219,7 +218,7 @@ namespace MobileCrm.Data.Synchronization
 						DeleteBlobs(cachedBlobs, entityName);
 					}
 
-					int durationSQL = TickCount.TickCount - startTime;
+					int durationSQL = Environment.TickCount - startTime;
 					LogDeleteLocalNonMatching(sb, entityName, total - startTotal, durationSQL);
 					// An abort check is made only after slow statements, to avoid polling after
 					// every entity.
@@ -259,7 +258,7 @@ WHERE S.ismaster='0' AND (M.connectionid IS NULL OR M.relatedconnectionid <> S.c
 				}
 			}
 
-			int durationActivity = TickCount.TickCount;
+			int durationActivity = Environment.TickCount;
 			int subtotal = 0;
 			for (int i = 0; i < entityList.Count; i++)
 			{
@@ -309,7 +308,7 @@ WHERE S.ismaster='0' AND (M.connectionid IS NULL OR M.relatedconnectionid <> S.c
 			}
 			CheckAbort();
 			total += subtotal;
-			durationActivity = TickCount.TickCount - durationActivity;
+			durationActivity = Environment.TickCount - durationActivity;
 			LogDeleteLocalNonMatching(sb, "ActivityParty", subtotal, durationActivity);
 
 			foreach (var entity in docEntities)
@@ -344,7 +343,7 @@ WHERE S.ismaster='0' AND (M.connectionid IS NULL OR M.relatedconnectionid <> S.c
 				// in a "<parentIdField>Target" column.
 				string parentTypeField = m_serviceVersion == 1000 || metaEntity["objecttypecode"] == null ? parentIdField + "Target" : "objecttypecode";
 
-				int startTime = TickCount.TickCount;
+				int startTime = Environment.TickCount;
 				int startTotalDeleted = totalDeleted;
 				var entityTypesToCheck = new List<string>();
 				using (var dr = db.ExecuteReader("SELECT DISTINCT " + parentTypeField + " FROM " + entityName))
@@ -429,7 +428,7 @@ WHERE S.ismaster='0' AND (M.connectionid IS NULL OR M.relatedconnectionid <> S.c
 					DeleteBlobs(deletedIDs, entityName);
 				}
 
-				int durationSQL = TickCount.TickCount - startTime;
+				int durationSQL = Environment.TickCount - startTime;
 				LogDeleteLocalNonMatching(sb, entityName + ".orphans", totalDeleted - startTotalDeleted, durationSQL);
 			}
 			catch (Exception ex)
@@ -460,7 +459,7 @@ WHERE S.ismaster='0' AND (M.connectionid IS NULL OR M.relatedconnectionid <> S.c
 
 		public static string CleanOrphanedDocuments(Configuration config, IDatabase db, bool withDetails, bool? _changeLogEmpty = null)
 		{
-			int startTime = TickCount.TickCount;
+			int startTime = Environment.TickCount;
 			bool changeLogEmpty = _changeLogEmpty ?? !LocalChangesExist(db);
 			// When the document entity is gone from metadata, every cached document file is
 			// removed and no report is produced.
@@ -548,7 +547,7 @@ WHERE S.ismaster='0' AND (M.connectionid IS NULL OR M.relatedconnectionid <> S.c
 				}
 			}
 
-			int durationTime = TickCount.TickCount - startTime;
+			int durationTime = Environment.TickCount - startTime;
 			// Returns null when nothing was deleted, details are off and the pass took under 100
 			// ms. This keeps the log quiet.
 			if (totalDeleted == 0)
@@ -609,7 +608,7 @@ WHERE S.ismaster='0' AND (M.connectionid IS NULL OR M.relatedconnectionid <> S.c
 		{
 			SetSyncTitle("Permissions");
 			m_syncDetails.AppendLine().Append("<Perm");
-			int startTime = TickCount.TickCount;
+			int startTime = Environment.TickCount;
 			if (m_service.ServerVersion == 1000)
 			{
 				if (string.IsNullOrEmpty(m_config.CustomizationDirectory))
@@ -620,18 +619,18 @@ WHERE S.ismaster='0' AND (M.connectionid IS NULL OR M.relatedconnectionid <> S.c
 				if (m_service is WebService.Xrm.XrmService xrmService)
 				{
 					QueryXrmUserPrivileges();
-					int tick = TickCount.TickCount;
+					int tick = Environment.TickCount;
 					m_syncDetails.Append(" Priv=").Append(tick - startTime).Append("ms");
 					startTime = tick;
 
 					QueryXrmOrganization();
-					tick = TickCount.TickCount;
+					tick = Environment.TickCount;
 					m_syncDetails.Append(" Org=").Append(tick - startTime).Append("ms");
 				}
 				else if (IsSalesforce)
 				{
 					UpdateSalesforcePermissions();
-					int tick = TickCount.TickCount;
+					int tick = Environment.TickCount;
 					m_syncDetails.Append(" Tim=").Append(tick - startTime).Append("ms");
 				}
 				else
@@ -652,7 +651,7 @@ WHERE S.ismaster='0' AND (M.connectionid IS NULL OR M.relatedconnectionid <> S.c
 				if (m_config.Settings.UpdateObjectTypeCodes)
 				{
 					QueryObjectTypeCodes();
-					int tick = TickCount.TickCount;
+					int tick = Environment.TickCount;
 					// The object type code timing is logged only when it exceeds 200 ms.
 					if (tick - startTime > 200)
 					{
@@ -663,12 +662,12 @@ WHERE S.ismaster='0' AND (M.connectionid IS NULL OR M.relatedconnectionid <> S.c
 				}
 
 				QueryUserPrivileges();
-				int t1 = TickCount.TickCount;
+				int t1 = Environment.TickCount;
 				m_syncDetails.Append(" Priv=").Append(t1 - startTime).Append("ms");
 				startTime = t1;
 
 				QueryOrganization();
-				t1 = TickCount.TickCount;
+				t1 = Environment.TickCount;
 				m_syncDetails.Append(" Org=").Append(t1 - startTime).Append("ms");
 			}
 
