@@ -50,19 +50,19 @@ namespace MobileCrm.UI
 
 		private static string GetLabelId(PropertyInfo propInfo, MetaProperty propMeta)
 		{
-			string name;
-			string name2;
+			string entityName;
+			string propertyName;
 			if (propMeta != null)
 			{
-				name = propMeta.Entity.Name;
-				name2 = propMeta.Name;
+				entityName = propMeta.Entity.Name;
+				propertyName = propMeta.Name;
 			}
 			else
 			{
-				name = propInfo.DeclaringType.Name;
-				name2 = propInfo.Name;
+				entityName = propInfo.DeclaringType.Name;
+				propertyName = propInfo.Name;
 			}
-			return name + "." + name2;
+			return entityName + "." + propertyName;
 		}
 
 		public static List<KeyValuePair<string, object>> CreateStatusComboList(string entityName, int? state)
@@ -359,60 +359,60 @@ namespace MobileCrm.UI
 						new DetailGridLength(1, DetailGridUnitType.Star)
 					}, (from x in Enumerable.Range(0, fields.Length)
 					select new DetailGridLength(1, DetailGridUnitType.Auto)).ToArray());
-					DetailViewItemStyle detailViewItemStyle2 = ControllerFactory.Instance.DefaultDetailItemStyle.Clone();
-					detailViewItemStyle2.Name += "Grid";
+					DetailViewItemStyle gridStyle = ControllerFactory.Instance.DefaultDetailItemStyle.Clone();
+					gridStyle.Name += "Grid";
 					// A cloned style named "<default>Grid" with a zero background color, so the
 					// shared default style stays unchanged.
-					detailViewItemStyle2.BackgroundColor = 0;
-					view.AddItem(detailItemGrid, detailViewItemStyle2);
+					gridStyle.BackgroundColor = 0;
+					view.AddItem(detailItemGrid, gridStyle);
 					((IDetailView2)view).AutoGridRoot = detailItemGrid;
 				}
 			}
 			Dictionary<string, DetailViewItemStyle> detailStyles = ControllerFactory.Instance.DetailStyles;
-			List<IDetailItemGrid> list = null;
-			foreach (string text3 in fields)
+			List<IDetailItemGrid> gridStack = null;
+			foreach (string fieldSpec in fields)
 			{
-				string text4 = text3;
-				string text = null;
-				string text2 = null;
+				string fieldName = fieldSpec;
+				string options = null;
+				string styleName = null;
 				// A field spec has the form "name|style|options" or "name|options". For
 				// "notes|MultiLine|<options>...", the name is "notes", the style is "MultiLine"
 				// and the options start after the second bar.
-				int num = text4.IndexOf('|');
+				int nameEnd = fieldName.IndexOf('|');
 				// A bar at index 0 is not treated as a separator, so the whole text stays the
 				// field name.
-				if (num > 0)
+				if (nameEnd > 0)
 				{
-					int num2 = text4.IndexOf('|', num + 1);
-					if (num2 >= 0)
+					int styleEnd = fieldName.IndexOf('|', nameEnd + 1);
+					if (styleEnd >= 0)
 					{
-						text2 = text4.Substring(num + 1, num2 - num - 1);
+						styleName = fieldName.Substring(nameEnd + 1, styleEnd - nameEnd - 1);
 					}
 					else
 					{
 						// With a single bar there is no style, and everything after that bar is
 						// taken as options.
-						num2 = num;
+						styleEnd = nameEnd;
 					}
-					if (num2 + 1 < text4.Length)
+					if (styleEnd + 1 < fieldName.Length)
 					{
-						text = text4.Substring(num2 + 1);
+						options = fieldName.Substring(styleEnd + 1);
 					}
-					text4 = text3.Substring(0, num);
+					fieldName = fieldSpec.Substring(0, nameEnd);
 				}
 				MetaProperty metaProperty = null;
 				IDetailItem detailItem;
 				// An empty field name throws IndexOutOfRangeException here, because the first
 				// character is read without a length check.
-				if (text4[0] == '$')
+				if (fieldName[0] == '$')
 				{
 					// "$$" closes the innermost open grid: later items go to the enclosing grid,
 					// or straight into the view once the stack is empty. It creates no item.
-					if (text4.Length > 1 && text4[1] == '$')
+					if (fieldName.Length > 1 && fieldName[1] == '$')
 					{
-						if (list != null && list.Count > 0)
+						if (gridStack != null && gridStack.Count > 0)
 						{
-							list.RemoveAt(list.Count - 1);
+							gridStack.RemoveAt(gridStack.Count - 1);
 						}
 						continue;
 					}
@@ -423,7 +423,7 @@ namespace MobileCrm.UI
 						continue;
 					}
 				}
-				else if (text4[0] == '-')
+				else if (fieldName[0] == '-')
 				{
 					// A separator spec is "-labelKey"; it is skipped if the view cannot create
 					// separators.
@@ -431,85 +431,84 @@ namespace MobileCrm.UI
 					{
 						continue;
 					}
-					detailItem.Label = Localization.Get(text4.Substring(1));
+					detailItem.Label = Localization.Get(fieldName.Substring(1));
 				}
 				else
 				{
 					PropertyInfo propertyInfo = null;
 					bool isNullable = false;
-					bool isRequired = true;
+					bool isEditable = true;
 					Type type = null;
-					string text5 = null;
+					string labelId = null;
 					// "#name" binds a CLR property of entityType directly. GetProperty returns
 					// null for an unknown name, and the next line then throws.
-					if (text4[0] == '#')
+					if (fieldName[0] == '#')
 					{
-						text4 = text4.Substring(1);
-						propertyInfo = entityType.GetProperty(text4);
+						fieldName = fieldName.Substring(1);
+						propertyInfo = entityType.GetProperty(fieldName);
 						metaProperty = GetMetaProperty(propertyInfo, metaEntity);
 						isNullable = System.TypeExtensions.IsNullable(propertyInfo.PropertyType);
 						type = System.TypeExtensions.StripNullable(propertyInfo.PropertyType);
-						// For this branch and the ones below, isRequired means the item is
-						// editable, not that a value is mandatory; it ends up in IsEnabled.
-						isRequired = propertyInfo.CanWrite;
+						// For this branch and the ones below, isEditable ends up in IsEnabled.
+						isEditable = propertyInfo.CanWrite;
 					}
-					else if (text4[0] == '%')
+					else if (fieldName[0] == '%')
 					{
 						type = typeof(IDetailItemImage);
 						isNullable = false;
-						isRequired = true;
-						text5 = text4.Substring(1);
+						isEditable = true;
+						labelId = fieldName.Substring(1);
 					}
 					else
 					{
 						// Shared variables are checked before entity attributes, so a shared
 						// variable hides an attribute of the same name.
-						if (sharedVars == null || !sharedVars.TryGetInfo(text4, out metaProperty, out type, out text5))
+						if (sharedVars == null || !sharedVars.TryGetInfo(fieldName, out metaProperty, out type, out labelId))
 						{
-							metaProperty = metaEntity[text4];
+							metaProperty = metaEntity[fieldName];
 						}
 						if (metaProperty != null)
 						{
 							type = metaProperty.NativeType;
 							isNullable = metaProperty.IsNullable;
 							// The field is editable when the attribute allows create or update.
-							isRequired = ((metaProperty.Permission & (PropertyPermission.Create | PropertyPermission.Update)) != 0);
+							isEditable = ((metaProperty.Permission & (PropertyPermission.Create | PropertyPermission.Update)) != 0);
 						}
 					}
 					// Fields that resolve to neither a property, an attribute nor a label id are
 					// skipped silently.
-					if (propertyInfo == null && metaProperty == null && text5 == null)
+					if (propertyInfo == null && metaProperty == null && labelId == null)
 					{
 						continue;
 					}
-					if (text5 == null)
+					if (labelId == null)
 					{
-						text5 = GetLabelId(propertyInfo, metaProperty);
+						labelId = GetLabelId(propertyInfo, metaProperty);
 					}
 					// Only attributes owned by this very entity are marked as mandatory;
 					// attributes found through shared variables on other entities are not.
-					bool isRequired2 = metaProperty != null && metaProperty.Entity == metaEntity && (metaProperty.Required == CrmLevel.Required || metaProperty.Required == CrmLevel.SystemRequired);
-					detailItem = CreateDetailItem(view, text5, type, metaProperty, isNullable, isRequired2, getEntityDelegate);
+					bool isRequired = metaProperty != null && metaProperty.Entity == metaEntity && (metaProperty.Required == CrmLevel.Required || metaProperty.Required == CrmLevel.SystemRequired);
+					detailItem = CreateDetailItem(view, labelId, type, metaProperty, isNullable, isRequired, getEntityDelegate);
 					if (detailItem == null)
 					{
 						continue;
 					}
 					if (propertyInfo != null)
 					{
-						detailItem.DataMember = text4;
+						detailItem.DataMember = fieldName;
 					}
-					detailItem.IsEnabled = isRequired;
+					detailItem.IsEnabled = isEditable;
 				}
 				// This runs before Name is set, and it may cut the leading
-				// "<options>...</options>" block from text; whatever remains is passed on as link
+				// "<options>...</options>" block from options; whatever remains is passed on as link
 				// view settings.
-				SetupItemOptions(detailItem, ref text);
-				if (text != null)
+				SetupItemOptions(detailItem, ref options);
+				if (options != null)
 				{
 					IDetailItemLink detailItemLink;
 					if ((detailItemLink = (detailItem as IDetailItemLink)) != null && detailItemLink.Handler is ItemReferenceLink itemReferenceLink)
 					{
-						itemReferenceLink.SetupAllowedViews(text);
+						itemReferenceLink.SetupAllowedViews(options);
 						if (metaProperty == null)
 						{
 							// Without metadata there are no target entities, so every readable
@@ -520,10 +519,10 @@ namespace MobileCrm.UI
 						}
 					}
 				}
-				detailItem.Name = text4;
-				if (string.IsNullOrEmpty(text2))
+				detailItem.Name = fieldName;
+				if (string.IsNullOrEmpty(styleName))
 				{
-					text2 = "Normal";
+					styleName = "Normal";
 					if (metaProperty != null)
 					{
 						CrmDisplayFormat format = metaProperty.Format;
@@ -531,7 +530,7 @@ namespace MobileCrm.UI
 						// registered, five text lines are set directly instead.
 						if (format == CrmDisplayFormat.Html || format == CrmDisplayFormat.RichText || metaProperty.Type == CrmType.Memo)
 						{
-							text2 = "MultiLine";
+							styleName = "MultiLine";
 							if (detailStyles.Count == 0)
 							{
 								IDetailItemTextBox detailItemTextBox;
@@ -544,35 +543,35 @@ namespace MobileCrm.UI
 					}
 				}
 				DetailViewItemStyle itemStyle = null;
-				detailStyles.TryGetValue(text2, out itemStyle);
+				detailStyles.TryGetValue(styleName, out itemStyle);
 				// When the label sits inline with the text, it is shown as placeholder text, so
 				// that the field's purpose stays visible; an existing placeholder is kept.
 				if (itemStyle != null && itemStyle.LabelPosition == LabelPosition.AlignedWithText)
 				{
-					IDetailItemTextBox detailItemTextBox2;
-					if ((detailItemTextBox2 = (detailItem as IDetailItemTextBox)) != null && string.IsNullOrEmpty(detailItemTextBox2.PlaceholderText))
+					IDetailItemTextBox detailItemTextBox;
+					if ((detailItemTextBox = (detailItem as IDetailItemTextBox)) != null && string.IsNullOrEmpty(detailItemTextBox.PlaceholderText))
 					{
-						detailItemTextBox2.PlaceholderText = detailItemTextBox2.Label;
+						detailItemTextBox.PlaceholderText = detailItemTextBox.Label;
 					}
 				}
 				// Items go into the innermost open grid when there is one; otherwise they go
 				// straight into the view.
-				if (list != null && list.Count > 0)
+				if (gridStack != null && gridStack.Count > 0)
 				{
-					((IDetailView2)view).InsertItem(list[list.Count - 1], -1, detailItem, itemStyle);
+					((IDetailView2)view).InsertItem(gridStack[gridStack.Count - 1], -1, detailItem, itemStyle);
 				}
 				else
 				{
 					view.AddItem(detailItem, itemStyle);
 				}
-				IDetailItemGrid detailItemGrid2;
-				if ((detailItemGrid2 = (detailItem as IDetailItemGrid)) != null)
+				IDetailItemGrid itemGrid;
+				if ((itemGrid = (detailItem as IDetailItemGrid)) != null)
 				{
-					if (list == null)
+					if (gridStack == null)
 					{
-						list = new List<IDetailItemGrid>();
+						gridStack = new List<IDetailItemGrid>();
 					}
-					list.Add(detailItemGrid2);
+					gridStack.Add(itemGrid);
 				}
 			}
 		}
@@ -593,12 +592,12 @@ namespace MobileCrm.UI
 			{
 				// The options block is only parsed when it is closed; otherwise the options string
 				// is left as it is.
-				int num = options.IndexOf("</options>");
-				if (num > 0)
+				int optionsEnd = options.IndexOf("</options>");
+				if (optionsEnd > 0)
 				{
-					num += "</options>".Length;
-					string xml = options.Substring(0, num);
-					options = options.Substring(num);
+					optionsEnd += "</options>".Length;
+					string xml = options.Substring(0, optionsEnd);
+					options = options.Substring(optionsEnd);
 					using (StringReader input = new StringReader(xml))
 					{
 						XmlReader xmlReader = XmlReader.Create(input, new XmlReaderSettings
@@ -608,8 +607,8 @@ namespace MobileCrm.UI
 							IgnoreWhitespace = true
 						});
 						xmlReader.ReadStartElement();
-						string text = null;
-						string text2 = null;
+						string columns = null;
+						string rows = null;
 						while (xmlReader.NodeType == XmlNodeType.Element)
 						{
 							string localName = xmlReader.LocalName;
@@ -632,11 +631,11 @@ namespace MobileCrm.UI
 							}
 							else if (localName == "columns")
 							{
-								text = xmlReader.ReadElementContentAsString();
+								columns = xmlReader.ReadElementContentAsString();
 							}
 							else if (localName == "rows")
 							{
-								text2 = xmlReader.ReadElementContentAsString();
+								rows = xmlReader.ReadElementContentAsString();
 							}
 							else
 							{
@@ -645,10 +644,10 @@ namespace MobileCrm.UI
 						}
 						// A grid definition needs both columns and rows. The cast throws if the
 						// item supports grids but is not itself a grid.
-						if (text2 != null && text != null)
+						if (rows != null && columns != null)
 						{
-							((IDetailItemGrid)detailItemGridSupport).SetGrid((from x in text.Split(';')
-							select new DetailGridLength(x)).ToArray(), (from x in text2.Split(';')
+							((IDetailItemGrid)detailItemGridSupport).SetGrid((from x in columns.Split(';')
+							select new DetailGridLength(x)).ToArray(), (from x in rows.Split(';')
 							select new DetailGridLength(x)).ToArray());
 						}
 					}
