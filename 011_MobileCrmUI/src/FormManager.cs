@@ -363,7 +363,7 @@ namespace MobileCrm.UI
 					// when a detail was requested, and the loop keeps looking for an edit form
 					// after finding one.
 					if (entity.Equals(editor.EntityInstance) && (!editor.IsDetailForm || isDetailForm))
-						//fix (public ticket #2936) when we want to open an appointment editor and there is appointment detail open, we do not want to activate the detail form
+						//when we want to open an appointment editor and there is appointment detail open, we do not want to activate the detail form
 						if (!(entity.EntityName == "appointment" && editor.IsDetailForm))
 						{
 							form = editor;
