@@ -855,7 +855,7 @@ namespace MobileCrm.UI
                 {
                   // In map or calendar mode, only views flagged with the matching option are
                   // listed.
-                  if (specialViews == 0 || ((int)kind & (int)specialViews) != 0)
+                  if (specialViews == 0 || (kind & (int)specialViews) != 0)
                   {
                     AddViewToList(views, this.EntityName, viewName);
                   }
@@ -1138,7 +1138,7 @@ namespace MobileCrm.UI
           buttons.SearchButtonClick -= OnListSearchButtonClick;
           buttons.SearchButtons = null;
         }
-        var iFilterListView = this.ListView as IFilterListView;
+        var iFilterListView = this.ListView;
         if (iFilterListView != null)
         {
           iFilterListView.MultiSelectChanged -= multiSelectView_MultiSelectChanged;
@@ -1384,7 +1384,7 @@ namespace MobileCrm.UI
           // search view.
           if (!string.IsNullOrEmpty(text) && text != "⚡")
           {
-            var oldFi = (List<KeyValuePair<string, object>>)fi.Values;
+            var oldFi = fi.Values;
             // Typed search text switches to SearchView only when that view exists in the list.
             if (oldFi.Any(kv => SearchViewName.Equals(kv.Value)))
             {
@@ -1494,7 +1494,7 @@ namespace MobileCrm.UI
           def.Fetch = m_repositoryConfig;
           def.Name = name;
           ViewParser.SaveViewDefinition(entityName, def, oldName);
-          ReloadPrivateViews((List<KeyValuePair<string, object>>)viewFilter.Values, !save, false);
+          ReloadPrivateViews(viewFilter.Values, !save, false);
           viewFilter.SelectedValue = def.Name;
           UpdateViewLabel(this.ListView, viewFilter);
           Reload();
@@ -1560,8 +1560,8 @@ namespace MobileCrm.UI
         var caption = string.Empty;
         // A caption is shown only when there is a real choice of views, or a single view that is
         // not advanced find; dashboards and relationship lists keep their own caption.
-        if (viewFilter != null && ((List<KeyValuePair<string, object>>)viewFilter.Values).Count > 1 &&
-          ((List<KeyValuePair<string, object>>)viewFilter.Values)[1].Value != AdvancedFindPlaceHolder)
+        if (viewFilter != null && viewFilter.Values.Count > 1 &&
+          viewFilter.Values[1].Value != AdvancedFindPlaceHolder)
         {
           caption = viewFilter.SelectedText;
         }
@@ -1569,9 +1569,9 @@ namespace MobileCrm.UI
         {
           caption = view.Caption;
         }
-        else if (viewFilter != null && ((List<KeyValuePair<string, object>>)viewFilter.Values).Count == 1)
+        else if (viewFilter != null && viewFilter.Values.Count == 1)
         {
-          if (((List<KeyValuePair<string, object>>)viewFilter.Values)[0].Value != AdvancedFindPlaceHolder)
+          if (viewFilter.Values[0].Value != AdvancedFindPlaceHolder)
             caption = viewFilter.SelectedText;
         }
         view.Caption = caption;
