@@ -2084,7 +2084,7 @@ namespace MobileCrm.UI
 					if (m_chart.ChartDefinition == null || m_chart.Fetch == null || m_chart.Fetch.Entity.Name != fetch.Entity.Name)
 						newFetch = fetch;
 					else
-						newFetch = (MobileCrm.Data.FetchXml.Fetch)m_chart.Fetch.Clone();
+						newFetch = m_chart.Fetch.Clone();
 
 					//remove extra attributes, that will be added again
 					newFetch.Entity.Attributes = null;
@@ -2179,7 +2179,7 @@ namespace MobileCrm.UI
 						// The target entry ends with an extra item that is dropped before parsing,
 						// leaving the attribute and aggregation or the constant.
 						var target = targetValue[targetValue.Length - 1];
-						var constVal = (object[])targetValue.Take(targetValue.Length - 1).ToArray();
+						var constVal = targetValue.Take(targetValue.Length - 1).ToArray();
 						axisField += ParseGaugeData(newFetch, constVal, "TargetValue");
 
 						privateChartDefinition.GaugeConstantValues = axisField;
@@ -2454,10 +2454,10 @@ namespace MobileCrm.UI
 					set
 					{
 						_ColorArgb = value;
-						int a = ((int)value >> 24) & 0xFF;
-						int r = ((int)value >> 16) & 0xFF;
-						int g = ((int)value >> 8) & 0xFF;
-						int b = ((int)value >> 0) & 0xFF;
+						int a = (value >> 24) & 0xFF;
+						int r = (value >> 16) & 0xFF;
+						int g = (value >> 8) & 0xFF;
+						int b = (value >> 0) & 0xFF;
 						// Writes the color back as "#AARRGGBB" so the two properties stay in sync.
 						_Color = string.Format("#{0:X2}{1:X2}{2:X2}{3:X2}", a, r, g, b);
 					}
@@ -2539,10 +2539,10 @@ namespace MobileCrm.UI
 					set
 					{
 						_ColorArgb = value;
-						int a = ((int)value >> 24) & 0xFF;
-						int r = ((int)value >> 16) & 0xFF;
-						int g = ((int)value >> 8) & 0xFF;
-						int b = ((int)value >> 0) & 0xFF;
+						int a = (value >> 24) & 0xFF;
+						int r = (value >> 16) & 0xFF;
+						int g = (value >> 8) & 0xFF;
+						int b = (value >> 0) & 0xFF;
 						_Color = string.Format("#{0:X2}{1:X2}{2:X2}{3:X2}", a, r, g, b);
 					}
 				}
