@@ -152,8 +152,7 @@ namespace MobileCrm.UI.Questionnaire
 			else if (meta.Type == CrmType.String || meta.Type == CrmType.Memo)
 			{
 				IDetailItemTextBox tb = view.CreateItem<IDetailItemTextBox>();
-				// MaxLength is cast to int, so values above int.MaxValue do not fit.
-				tb.MaxLength = (int)meta.MaxLength;
+				tb.MaxLength = meta.MaxLength;
 				if (meta.Type != CrmType.Memo)
 				{
 					if (meta.Format == CrmDisplayFormat.Email)

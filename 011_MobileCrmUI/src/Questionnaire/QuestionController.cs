@@ -499,7 +499,7 @@ namespace MobileCrm.UI.Questionnaire
                     }
                     styles = materializedStyles;
 
-                    foreach (IDictionary<string, object> node in (object[])JsonFactory.ParseAsArray(renvaren_description))
+                    foreach (IDictionary<string, object> node in JsonFactory.ParseAsArray(renvaren_description))
                     {
                         DetailViewItemStyle ds = ControllerFactory.CreateDetailItemStyle();
                         ds.Name = "Normal";
@@ -627,7 +627,7 @@ namespace MobileCrm.UI.Questionnaire
 
             if (collection != null)
                 return collection.FirstOrDefault(x =>
-                    (string)x.TryGetValue<string>(attModel.DisplayName) == name);
+                    x.TryGetValue<string>(attModel.DisplayName) == name);
 
             return null;
         }
@@ -640,7 +640,7 @@ namespace MobileCrm.UI.Questionnaire
                 if (results != null)
                 {
                     var entity = results.FirstOrDefault(x =>
-                        (string)x.TryGetValue<string>(attModel.DisplayName) == name);
+                        x.TryGetValue<string>(attModel.DisplayName) == name);
 
                     if (entity != null)
                     {

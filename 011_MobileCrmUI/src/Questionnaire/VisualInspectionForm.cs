@@ -52,7 +52,7 @@ namespace MobileCrm.UI.Questionnaire
                 {
                     List<QuestionGroup> questionGroups = m_ctrl.Questionnaire.Groups.Cast<QuestionGroup>().ToList();
                     var tagTemplates = new List<string>();
-                    foreach (Dictionary<string, object> myDict in (object[])m_question.VisualInspectionConfig.ParseAsArray())
+                    foreach (Dictionary<string, object> myDict in m_question.VisualInspectionConfig.ParseAsArray())
                     {
                         string groupName = myDict.GetStringProperty("name");
                         if (string.IsNullOrEmpty(groupName))
@@ -114,7 +114,7 @@ namespace MobileCrm.UI.Questionnaire
                 m_placedTags = new List<PlacedTag>();
                 if (!string.IsNullOrEmpty(m_question.SerializedValue))
                 {
-                    foreach (Dictionary<string, object> tagDict in (object[])m_question.SerializedValue.ParseAsArray())
+                    foreach (Dictionary<string, object> tagDict in m_question.SerializedValue.ParseAsArray())
                     {
                         string tagName = tagDict.GetStringProperty("name");
                         QuestionGroup tagGroup = questionGroups.FirstOrDefault(g => g.Name == tagName);

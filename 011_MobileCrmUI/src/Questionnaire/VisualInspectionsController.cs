@@ -285,7 +285,7 @@ namespace MobileCrm.UI.Questionnaire
             var positions = new Dictionary<Guid, float[]>();
             if (json != null)
             {
-                var items = (object[]) JsonFactory.ParseAsArray(json);
+                var items = JsonFactory.ParseAsArray(json);
                 foreach (IDictionary<string, object> o in items)
                 {
                     Guid id;
