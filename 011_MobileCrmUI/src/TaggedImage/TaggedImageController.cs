@@ -101,7 +101,7 @@ namespace MobileCrm.UI.TaggedImage
                     Dictionary<string, string> parsedViews = BaseEntityList.ParseViews(allowedEntity.AllowedViews, allowedEntity.Name, out viewsString);
                     foreach (string viewName in parsedViews.Keys)
                     {
-                        BaseEntityList listController = (BaseEntityList)ControllerFactory.Instance.GetListController(allowedEntity.Name);
+                        BaseEntityList listController = ControllerFactory.Instance.GetListController(allowedEntity.Name);
                         if (listController == null)
                         {
                             continue;
@@ -183,8 +183,8 @@ namespace MobileCrm.UI.TaggedImage
                 {
                     // The cast to decimal? keeps a removed position (null Position) as a null
                     // value instead of failing on a null dereference.
-                    tagEntity.TrySetValue(m_tagEntityConfig.XField, (decimal?)config.Position?.X);
-                    tagEntity.TrySetValue(m_tagEntityConfig.YField, (decimal?)config.Position?.Y);
+                    tagEntity.TrySetValue(m_tagEntityConfig.XField, config.Position?.X);
+                    tagEntity.TrySetValue(m_tagEntityConfig.YField, config.Position?.Y);
                     tagEntity.TrySetValue(m_tagEntityConfig.TargetIDField, m_imageEntity);
                     // Existing tags whose values did not change are not sent, so an unchanged move
                     // does not save anything.
@@ -202,10 +202,10 @@ namespace MobileCrm.UI.TaggedImage
                     {
                         continue;
                     }
-                    entity.TrySetValue(m_tagEntityConfig.ObjectIDField, (IReference)config.Reference);
+                    entity.TrySetValue(m_tagEntityConfig.ObjectIDField, config.Reference);
                     entity.TrySetValue(m_tagEntityConfig.TargetIDField, m_imageEntity);
-                    entity.TrySetValue(m_tagEntityConfig.XField, (decimal?)config.Position?.X);
-                    entity.TrySetValue(m_tagEntityConfig.YField, (decimal?)config.Position?.Y);
+                    entity.TrySetValue(m_tagEntityConfig.XField, config.Position?.X);
+                    entity.TrySetValue(m_tagEntityConfig.YField, config.Position?.Y);
                     entitiesToSave.Add(entity);
                 }
             }
