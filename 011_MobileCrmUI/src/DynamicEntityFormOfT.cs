@@ -1315,7 +1315,7 @@ namespace MobileCrm.UI
 						}
 						else
 						{
-							DynamicRepository.InitializeFrom(result, (IReference)relationship.Target as DynamicEntity);
+							DynamicRepository.InitializeFrom(result, relationship.Target as DynamicEntity);
 						}
 					}
 				}

@@ -594,7 +594,7 @@ namespace MobileCrm.UI
 
                 // A rule write goes through the list edit path when the row is already pending or
                 // DirectEdit is still false; otherwise the base entity handling applies.
-                bool editItem = isEditableEntity || (m_directEdit != null && ((bool)false).Equals(m_directEdit.Value));
+                bool editItem = isEditableEntity || (m_directEdit != null && false.Equals(m_directEdit.Value));
                 if (editItem)
                 {
                     // path[1] is taken as the item name, so path needs at least two parts.

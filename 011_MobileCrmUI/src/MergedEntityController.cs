@@ -58,7 +58,7 @@ S;EmailLabel;0;gray;8;26;232;11;5
                     // ClearCachedController drops it.
                     if (m_listController == null)
                     {
-                        m_listController = (BaseEntityList)ControllerFactory.Instance.GetListController(entities[0]);
+                        m_listController = ControllerFactory.Instance.GetListController(entities[0]);
                         m_listController.SetupAllowedViews(AllowedViews);
                     }
                     m_listController.LookupSource = LookupSource;

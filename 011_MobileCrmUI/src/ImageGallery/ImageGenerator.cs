@@ -35,7 +35,7 @@ namespace MobileCrm.UI.ImageGallery
 				if (m_web == null)
 				{
 					m_web = new WebController();
-					var view = (IDocumentView) m_web.CreateHiddenWebView(m_form, "NoIE");
+					var view = m_web.CreateHiddenWebView(m_form, "NoIE");
 					m_web.Initialize(Controllers.WebController.MakeLocalOrContentUrl("/ImageGenerator/index.html"));
 					m_bridge = ((IWebDocumentView)view).CreateJavascriptBridge();
 					// Closing the form marks the page unloaded so the next call re-enables it.

@@ -505,7 +505,7 @@ namespace MobileCrm.UI.Report
 			foreach (var val in values)
 			{
 				SaveRequest req;
-				var ent = repo.CreateNewInstance() as DynamicEntity;
+				var ent = repo.CreateNewInstance();
 				for (var colIndex = 0; colIndex < map.Count; colIndex++)
 				{
 					ent.TrySetValue(map[colIndex], val[colIndex]);

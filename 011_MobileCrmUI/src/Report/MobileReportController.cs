@@ -233,7 +233,7 @@ namespace MobileCrm.UI.Report
 				{
 					var repo = DynamicRepository.GetInstance("renvaren_mobilereport");
 					MetaEntity meta = repo.MetaEntity;
-					var fetch = (Fetch)repo.Fetch.Clone();
+					var fetch = repo.Fetch.Clone();
 					// The sentinel id set by InitialReportName means the report is looked up by
 					// its primary name instead of its key.
 					if (reportRef.Id != LoadReportByNameId)

@@ -212,7 +212,7 @@ namespace MobileCrm.UI.Web
 			// commands queued earlier.
 			_mapReady = true;
 
-			AddOverlayButton("SatelliteMode", 0, state => SendCommand("setSatelliteMode", (int)state), "Controls.Satellite.png", "Controls.Map.png");
+			AddOverlayButton("SatelliteMode", 0, state => SendCommand("setSatelliteMode", state), "Controls.Satellite.png", "Controls.Map.png");
 
 			PumpCommands();
 		}

@@ -58,7 +58,7 @@ namespace MobileCrm.UI.Workflow
 				return GetObjectValueType(target, path[2]);
 			var property = m_meta != null ? m_meta.Properties.FirstOrDefault(p => p.Name == path[1]) : null;
 			if (property != null)
-				return (CrmType)property.Type;
+				return property.Type;
 			var value = ((IDetailItem)target).Value;
 			return GetCrmType(value == null ? typeof(object) : value.GetType());
 		}

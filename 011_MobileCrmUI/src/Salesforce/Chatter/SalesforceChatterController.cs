@@ -184,7 +184,7 @@ namespace MobileCrm.UI.Salesforce.Chatter
         private void OnShowNewAttachmentDialog(string request, Action<string> successCallback, Action<string> failureCallback)
         {
             // Only image pick, video and photo actions the platform reports are offered.
-            var availableActions = (DocumentAction)Platform.Instance.QueryDocumentActions & (DocumentAction.SelectPhoto | DocumentAction.RecordVideo | DocumentAction.CapturePhoto);
+            var availableActions = Platform.Instance.QueryDocumentActions & (DocumentAction.SelectPhoto | DocumentAction.RecordVideo | DocumentAction.CapturePhoto);
             var actions = new List<DocumentAction>();
             // Splits the combined flags into single actions, one per set bit, so each becomes its
             // own message box entry.
