@@ -491,8 +491,7 @@ namespace Renvaren.Workflow
 						varName = format.Substring(start, i - start);
 					}
 					object value = context.GetVariable(varName);
-					string str = string.Format(culture, format1, value);
-					builder.Append(str);
+					builder.Append(string.Format(culture, format1, value));
 					start = -1;
 					end = -1;
 				}
@@ -501,8 +500,7 @@ namespace Renvaren.Workflow
 					end = i + 1;
 				}
 			}
-			string value2 = builder.ToString();
-			context.SetVariable(SerializedVariable, value2);
+			context.SetVariable(SerializedVariable, builder.ToString());
 		}
 		private void PatternIndexOf(ExecutionContext context)
 		{
