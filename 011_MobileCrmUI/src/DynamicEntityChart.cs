@@ -2841,8 +2841,7 @@ namespace MobileCrm.UI
 					if (version >= 1)
 					{
 						// v1+
-						var label = reader.ReadLine();
-						return label;
+						return reader.ReadLine();
 					}
 				}
 

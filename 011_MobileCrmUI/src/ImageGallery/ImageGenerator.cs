@@ -177,8 +177,7 @@ namespace MobileCrm.UI.ImageGallery
 			};
 
 			// Returned as JSON text and spliced directly into the script call as its argument.
-			string call = Json.Stringify(options);
-			return call;
+			return Json.Stringify(options);
 		}
 	}
 }

@@ -36,8 +36,7 @@ namespace MobileCrm.UI.ProcessFlow
 			if (meta[Schema.ProcessId] != null && meta[Schema.StageId] != null)
 			{
 				m_lcid = Localization.CurrentLCID;
-				var controller = new ProcessController(form, entityName) { m_formDetailViews = formDetailViews };
-				return controller;
+				return new ProcessController(form, entityName) { m_formDetailViews = formDetailViews };
 			}
 			return null;
 		}

@@ -184,8 +184,7 @@ namespace MobileCrm.UI.Questionnaire
         {
             string spatialAnchorName = "_SpatialAnchor";
 
-            string anchorName = visualQuestion.Name + spatialAnchorName;
-            return anchorName;
+            return visualQuestion.Name + spatialAnchorName;
         }
 
         private void ShowVisualInspectionForm(Guid questionId, DocumentAction defAction, bool isEnabled)

@@ -255,8 +255,7 @@ namespace MobileCrm.UI.Salesforce.Chatter
 			var condition = new Condition {Attribute = "id2", Operator = "null"};
 			fetchClone.Entity.Filter.AddCondition(condition);
 
-			List<DynamicEntity> pendingResults = FetchOfflineRecords(fetchClone);
-			return pendingResults;
+			return FetchOfflineRecords(fetchClone);
 		}
 
 		private List<DynamicEntity> FetchOfflineRecords(Fetch fetch)
