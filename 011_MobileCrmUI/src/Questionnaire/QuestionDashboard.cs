@@ -166,13 +166,13 @@ namespace MobileCrm.UI.Questionnaire
 				m_userSeries = new List<SeriesElement>();
 				foreach (var element in list)
 				{
-					object obj, obj2;
+					object owner, count;
 
-					if (element.TryGetValue("qowner", out obj) && element.TryGetValue("cnt", out obj2))
+					if (element.TryGetValue("qowner", out owner) && element.TryGetValue("cnt", out count))
 					{
 						// A null owner becomes an empty label, but the raw owner value is kept as
 						// the raw key.
-						var newSeriesElement = new SeriesElement(obj == null ? string.Empty : obj.ToString(), obj2, obj);
+						var newSeriesElement = new SeriesElement(owner == null ? string.Empty : owner.ToString(), count, owner);
 						m_userSeries.Add(newSeriesElement);
 					}
 				}
@@ -209,13 +209,13 @@ namespace MobileCrm.UI.Questionnaire
 					m_dateSeries = new List<SeriesElement>();
 					foreach (var element in list)
 					{
-						object obj, obj2, obj3;
+						object year, month, count;
 
-						if (element.TryGetValue("year", out obj) && element.TryGetValue("month", out obj2) && element.TryGetValue("cnt", out obj3))
+						if (element.TryGetValue("year", out year) && element.TryGetValue("month", out month) && element.TryGetValue("cnt", out count))
 						{
 							// The label is the month name plus year. The raw key "year.month"
 							// keeps the element identifiable.
-							var newSeriesElement = new SeriesElement(DynamicEntityChart.ParseMonth(obj2.ToString()) + " " + obj, obj3, obj + "." + obj2);
+							var newSeriesElement = new SeriesElement(DynamicEntityChart.ParseMonth(month.ToString()) + " " + year, count, year + "." + month);
 							m_dateSeries.Add(newSeriesElement);
 						}
 					}
