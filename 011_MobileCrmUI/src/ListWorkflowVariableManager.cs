@@ -83,17 +83,17 @@ namespace MobileCrm.UI
 				var list = new List<(string, CrmType, object)>();
 				if (config?.StartsWith("CustomVars") == true)
 				{
-					string[] array = config.Split(';');
+					string[] segments = config.Split(';');
 
 					// Config looks like "CustomVars;name:Type;...". Segment 0 is the marker and is
 					// skipped; segments without a colon or with an unknown CrmType are dropped.
-					for (int i = 1; i < array.Length; i++)
+					for (int i = 1; i < segments.Length; i++)
 					{
-						string[] array2 = array[i].Split(':');
-						if (array2.Length > 1)
+						string[] nameAndType = segments[i].Split(':');
+						if (nameAndType.Length > 1)
 						{
-							string varName = array2[0];
-							if (Enum.TryParse<CrmType>(array2[1], out var varCrmType))
+							string varName = nameAndType[0];
+							if (Enum.TryParse<CrmType>(nameAndType[1], out var varCrmType))
 							{
 								var cond = varCrmType == CrmType.MultiSelectPicklist ? new List<string>() : null;
 								list.Add((varName, varCrmType, cond));
