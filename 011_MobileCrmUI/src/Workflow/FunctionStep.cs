@@ -619,31 +619,31 @@ namespace MobileCrm.UI.Workflow
 
 		private void Format(ExecutionContext context)
 		{
-			var str1 = (string)GetArgumentValue(context, 0);
+			var format = (string)GetArgumentValue(context, 0);
 			var arguments = (List<string>)GetArgumentValue(context, 1);
 			// Both the format string and every argument may be "@key" localization references.
-			str1 = GetLocalizedText(str1);
-			var str2 = new string[arguments.Count];
+			format = GetLocalizedText(format);
+			var localizedArguments = new string[arguments.Count];
 			for (var index = 0; index < arguments.Count; ++index)
-				str2[index] = GetLocalizedText(arguments[index]);
+				localizedArguments[index] = GetLocalizedText(arguments[index]);
 			// The argument count must cover every placeholder, or string.Format throws
 			// FormatException.
-			var result = string.Format(str1, str2);
+			var result = string.Format(format, localizedArguments);
 			context.SetVariable(this.SerializedVariable, result);
 		}
 
 		private void FormatSingle(ExecutionContext context)
 		{
-			var str1 = (string)GetArgumentValue(context, 0);
+			var format = (string)GetArgumentValue(context, 0);
 			var argument = GetArgumentValue(context, 1);
-			str1 = GetLocalizedText(str1);
-			string str2;
+			format = GetLocalizedText(format);
+			string result;
 			var argumentAsRef = argument as IReference;
 			if (argumentAsRef != null)
-				str2 = string.Format(str1, argument, argumentAsRef.Id, argumentAsRef.EntityName);
+				result = string.Format(format, argument, argumentAsRef.Id, argumentAsRef.EntityName);
 			else
-				str2 = string.Format(str1, argument);
-			context.SetVariable(SerializedVariable, str2);
+				result = string.Format(format, argument);
+			context.SetVariable(SerializedVariable, result);
 		}
 
         /// <summary>
