@@ -48,18 +48,18 @@ namespace MobileCrm.Controllers.DalveRo
 			item.UpDownVisible = true;
 			item.Validate = true;
 			item.DecimalPlaces = 2;
-			IDetailItemNumeric item1 = (IDetailItemNumeric)base.DetailViews[0]["unitcost"];
+			IDetailItemNumeric unitCostItem = (IDetailItemNumeric)base.DetailViews[0]["unitcost"];
 			// This is a step of 0.25, written as the decimal 25 with scale 2.
-			item1.Increment = new decimal(25, 0, 0, false, 2);
-			item1.UpDownVisible = true;
-			item1.DecimalPlaces = 2;
-			IDetailItemNumeric item2 = (IDetailItemNumeric)base.DetailViews[0]["listprice"];
-			item2.Increment = new decimal(25, 0, 0, false, 2);
-			item2.UpDownVisible = true;
+			unitCostItem.Increment = new decimal(25, 0, 0, false, 2);
+			unitCostItem.UpDownVisible = true;
+			unitCostItem.DecimalPlaces = 2;
+			IDetailItemNumeric listPriceItem = (IDetailItemNumeric)base.DetailViews[0]["listprice"];
+			listPriceItem.Increment = new decimal(25, 0, 0, false, 2);
+			listPriceItem.UpDownVisible = true;
 			// The minimum mirrors the maximum so that negative list prices can be entered; the
 			// item-type check happens when the value changes.
-			item2.Minimum = item2.Maximum * (decimal)(-1);
-			item2.DecimalPlaces = 2;
+			listPriceItem.Minimum = listPriceItem.Maximum * (decimal)(-1);
+			listPriceItem.DecimalPlaces = 2;
 			((IDetailItemTextBox)base.DetailViews[0]["itemdescription"]).NumberOfLines = 3;
 		}
 
@@ -99,17 +99,17 @@ namespace MobileCrm.Controllers.DalveRo
 			// has tasks with real equipment.
 			if ((nullable.GetValueOrDefault() != 1 ? false : nullable.HasValue))
 			{
-				servicecall entityById = DynamicEntity.LoadByPK<servicecall>("servicecall", target.servicecallid.Id);
+				servicecall serviceCall = DynamicEntity.LoadByPK<servicecall>("servicecall", target.servicecallid.Id);
 				string localization = Localization.Get("PendingString");
-				Fetch gpemployeeid = new Fetch("task");
-				gpemployeeid.Entity.AddAttribute("id", false);
-				gpemployeeid.Entity.Filter.Where("gpservicecallid", entityById.gpservicecallid);
+				Fetch taskFetch = new Fetch("task");
+				taskFetch.Entity.AddAttribute("id", false);
+				taskFetch.Entity.Filter.Where("gpservicecallid", serviceCall.gpservicecallid);
 				// Tasks whose equipment is the localized pending placeholder or null are left out,
 				// so they do not make the equipment field appear.
-				gpemployeeid.Entity.Filter.Where("gpequipmentid", "ne", localization);
-				gpemployeeid.Entity.Filter.Where("gpequipmentid", "not-null", (object)null);
-				bool flag = DynamicRepository.ExecuteFetch<task>(gpemployeeid, false).Any<task>();
-				base.DetailViews[0]["equipmentid"].IsVisible = flag;
+				taskFetch.Entity.Filter.Where("gpequipmentid", "ne", localization);
+				taskFetch.Entity.Filter.Where("gpequipmentid", "not-null", (object)null);
+				bool hasEquipmentTasks = DynamicRepository.ExecuteFetch<task>(taskFetch, false).Any<task>();
+				base.DetailViews[0]["equipmentid"].IsVisible = hasEquipmentTasks;
 				base.DetailViews[0]["costcodeid"].IsVisible = true;
 				base.DetailViews[0]["costcodeid"].Validate = true;
 				base.DetailViews[0]["jobcostcodeid"].IsVisible = false;
@@ -195,18 +195,18 @@ namespace MobileCrm.Controllers.DalveRo
 			}
 			else if (this._useNonInventoryItems)
 			{
-				siteinventory entityById1 = null;
+				siteinventory siteInventory = null;
 				if (base.Entity.siteinventoryid != null)
 				{
-					entityById1 = DynamicEntity.LoadByPK<siteinventory>("siteinventory", base.Entity.siteinventoryid.Id);
+					siteInventory = DynamicEntity.LoadByPK<siteinventory>("siteinventory", base.Entity.siteinventoryid.Id);
 				}
 				// An empty Guid is treated like a missing site inventory, so the record is shown
 				// as non-inventory.
-				if (entityById1 != null && !(entityById1.id == Guid.Empty))
+				if (siteInventory != null && !(siteInventory.id == Guid.Empty))
 				{
 					base.Entity.noninventory = false;
 					consumedinventory entity2 = base.Entity;
-					nullable = entityById1.itemtype;
+					nullable = siteInventory.itemtype;
 					// Value throws if the site inventory has no item type.
 					entity2.itemType = nullable.Value;
 					base.DetailViews[0][ConsumedInventoryForm._NonInventoryCheckBox].Value = false;
@@ -254,12 +254,12 @@ namespace MobileCrm.Controllers.DalveRo
 			base.DetailViews[0][ConsumedInventoryForm._NonInventoryCheckBox].IsEnabled = this._useNonInventoryItems;
 			if (base.Entity.siteinventoryid != null)
 			{
-				siteinventory entityById2 = DynamicEntity.LoadByPK<siteinventory>("siteinventory", base.Entity.siteinventoryid.Id);
-				if (entityById2 != null)
+				siteinventory siteInventory = DynamicEntity.LoadByPK<siteinventory>("siteinventory", base.Entity.siteinventoryid.Id);
+				if (siteInventory != null)
 				{
 					// Serialized items always have a quantity of one unit, so the quantity field
 					// is locked for them.
-					if (entityById2.gpserialnumber != null)
+					if (siteInventory.gpserialnumber != null)
 					{
 						base.DetailViews[0]["quantity"].IsEnabled = false;
 					}
@@ -383,21 +383,21 @@ namespace MobileCrm.Controllers.DalveRo
 								}
 								// This reads the entity's siteinventoryid rather than item.Value,
 								// so it assumes the binding has already updated the entity.
-								siteinventory entityById = DynamicEntity.LoadByPK<siteinventory>("siteinventory", base.Entity.siteinventoryid.Id);
-								if (entityById != null && base.IsLoaded)
+								siteinventory siteInventory = DynamicEntity.LoadByPK<siteinventory>("siteinventory", base.Entity.siteinventoryid.Id);
+								if (siteInventory != null && base.IsLoaded)
 								{
-									base.Entity.name = entityById.name;
+									base.Entity.name = siteInventory.name;
 									base.DetailViews[0]["quantity"].Value = 1;
-									base.DetailViews[0]["unitcost"].Value = entityById.unitcost;
-									base.DetailViews[0]["listprice"].Value = entityById.listprice;
-									base.DetailViews[0]["itemdescription"].Value = entityById.description;
-									base.Entity.itemnumber = entityById.itemnumber;
-									base.Entity.itemType = entityById.itemtype.Value;
-									if (entityById.unitofmeasureid != null)
+									base.DetailViews[0]["unitcost"].Value = siteInventory.unitcost;
+									base.DetailViews[0]["listprice"].Value = siteInventory.listprice;
+									base.DetailViews[0]["itemdescription"].Value = siteInventory.description;
+									base.Entity.itemnumber = siteInventory.itemnumber;
+									base.Entity.itemType = siteInventory.itemtype.Value;
+									if (siteInventory.unitofmeasureid != null)
 									{
-										base.Entity.unitofmeasureid = DynamicEntity.LoadByPK<unitofmeasure>("unitofmeasure", entityById.unitofmeasureid.Id);
+										base.Entity.unitofmeasureid = DynamicEntity.LoadByPK<unitofmeasure>("unitofmeasure", siteInventory.unitofmeasureid.Id);
 									}
-									if (entityById.gpserialnumber != null)
+									if (siteInventory.gpserialnumber != null)
 									{
 										base.DetailViews[0]["quantity"].IsEnabled = false;
 									}
@@ -451,33 +451,33 @@ namespace MobileCrm.Controllers.DalveRo
 			// The duplicate check runs only for new records; edits to existing ones save directly.
 			if (base.Entity.IsNew)
 			{
-				Fetch quantity = new Fetch("consumedinventory");
-				quantity.Entity.AddAttributes();
-				quantity.Entity.Filter.Where("isprocessed", false);
-				quantity.Entity.Filter.Where("appointmentid", base.Entity.appointmentid.Id);
+				Fetch duplicateFetch = new Fetch("consumedinventory");
+				duplicateFetch.Entity.AddAttributes();
+				duplicateFetch.Entity.Filter.Where("isprocessed", false);
+				duplicateFetch.Entity.Filter.Where("appointmentid", base.Entity.appointmentid.Id);
 				if (base.Entity.equipmentid != null)
 				{
-					quantity.Entity.Filter.Where("equipmentid", base.Entity.equipmentid.Id);
+					duplicateFetch.Entity.Filter.Where("equipmentid", base.Entity.equipmentid.Id);
 				}
-				siteinventory entityById = null;
+				siteinventory siteInventory = null;
 				if (string.IsNullOrEmpty(base.Entity.name))
 				{
 					// An empty name with no site inventory selected would throw here, so this
 					// relies on siteinventoryid being present whenever name is blank.
-					entityById = DynamicEntity.LoadByPK<siteinventory>("siteinventory", base.Entity.siteinventoryid.Id);
-					if (entityById == null)
+					siteInventory = DynamicEntity.LoadByPK<siteinventory>("siteinventory", base.Entity.siteinventoryid.Id);
+					if (siteInventory == null)
 					{
 						base.Entity.name = base.Entity.itemnumber;
 					}
-					else if (string.IsNullOrEmpty(entityById.gpserialnumber))
+					else if (string.IsNullOrEmpty(siteInventory.gpserialnumber))
 					{
 						// The name is built from item number and site, plus the serial number when
 						// there is one, for example "ABC - 123 - MAIN" for a serialized part.
-						base.Entity.name = string.Format("{0} - {1}", base.Entity.itemnumber, entityById.gpsiteid);
+						base.Entity.name = string.Format("{0} - {1}", base.Entity.itemnumber, siteInventory.gpsiteid);
 					}
 					else
 					{
-						base.Entity.name = string.Format("{0} - {1} - {2}", base.Entity.itemnumber, entityById.gpserialnumber, entityById.gpsiteid);
+						base.Entity.name = string.Format("{0} - {1} - {2}", base.Entity.itemnumber, siteInventory.gpserialnumber, siteInventory.gpsiteid);
 					}
 				}
 				if ((base.Entity.name == "Non-inventory" ? true : base.Entity.noninventory))
@@ -486,28 +486,28 @@ namespace MobileCrm.Controllers.DalveRo
 					// the required-field check set up in Load is what keeps it filled in
 					// non-inventory mode.
 					string str = base.DetailViews[0]["itemnumber"].Value.ToString();
-					quantity.Entity.Filter.Where("itemnumber", str);
+					duplicateFetch.Entity.Filter.Where("itemnumber", str);
 				}
 				else
 				{
 					// In inventory mode siteinventoryid must be set, since its Id is read here
 					// without a null check.
-					quantity.Entity.Filter.Where("siteinventoryid", base.Entity.siteinventoryid.Id);
+					duplicateFetch.Entity.Filter.Where("siteinventoryid", base.Entity.siteinventoryid.Id);
 				}
-				quantity.Entity.Filter.Where("itemdescription", base.Entity.itemdescription);
+				duplicateFetch.Entity.Filter.Where("itemdescription", base.Entity.itemdescription);
 				int? nullable = base.Entity.productindicator;
 				int num = 2;
 				// The job cost code only takes part in the duplicate check for job appointments
 				// (product indicator 2); service call records are compared without it.
 				if ((nullable.GetValueOrDefault() != num ? false : nullable.HasValue))
 				{
-					quantity.Entity.Filter.Where("jobcostcodeid", base.Entity.jobcostcodeid);
+					duplicateFetch.Entity.Filter.Where("jobcostcodeid", base.Entity.jobcostcodeid);
 				}
 				// Any unprocessed record on the same appointment with the same item, description
 				// and, where it applies, equipment and job cost code counts as a duplicate, and
 				// the save is stopped before base.Save runs.
 				if (
-					(from c in DynamicRepository.ExecuteFetch<consumedinventory>(quantity, true)
+					(from c in DynamicRepository.ExecuteFetch<consumedinventory>(duplicateFetch, true)
 					orderby c.itemnumber
 					select c).ToList<consumedinventory>().Count<consumedinventory>() > 0)
 				{
