@@ -178,15 +178,11 @@ namespace MobileCrm.Controllers.DalveRo
 				}
 				if (!base.Entity.unitcost.HasValue)
 				{
-					consumedinventory entity = base.Entity;
-					decimal num1 = new decimal();
-					entity.unitcost = new decimal?(num1);
+					base.Entity.unitcost = new decimal?(new decimal());
 				}
 				if (!base.Entity.listprice.HasValue)
 				{
-					consumedinventory entity1 = base.Entity;
-					decimal num2 = new decimal();
-					entity1.listprice = new decimal?(num2);
+					base.Entity.listprice = new decimal?(new decimal());
 				}
 				base.Entity.isprocessed = false;
 				// The record is marked dirty so that the defaults filled in here are saved even if
@@ -205,10 +201,9 @@ namespace MobileCrm.Controllers.DalveRo
 				if (siteInventory != null && !(siteInventory.id == Guid.Empty))
 				{
 					base.Entity.noninventory = false;
-					consumedinventory entity2 = base.Entity;
 					nullable = siteInventory.itemtype;
 					// Value throws if the site inventory has no item type.
-					entity2.itemType = nullable.Value;
+					base.Entity.itemType = nullable.Value;
 					base.DetailViews[0][ConsumedInventoryForm._NonInventoryCheckBox].Value = false;
 					base.DetailViews[0]["siteinventoryid"].IsVisible = true;
 					base.DetailViews[0]["siteinventoryid"].Validate = true;
@@ -485,8 +480,7 @@ namespace MobileCrm.Controllers.DalveRo
 					// This reads the on-screen value, so an empty item number field throws here;
 					// the required-field check set up in Load is what keeps it filled in
 					// non-inventory mode.
-					string str = base.DetailViews[0]["itemnumber"].Value.ToString();
-					duplicateFetch.Entity.Filter.Where("itemnumber", str);
+					duplicateFetch.Entity.Filter.Where("itemnumber", base.DetailViews[0]["itemnumber"].Value.ToString());
 				}
 				else
 				{
@@ -496,10 +490,9 @@ namespace MobileCrm.Controllers.DalveRo
 				}
 				duplicateFetch.Entity.Filter.Where("itemdescription", base.Entity.itemdescription);
 				int? nullable = base.Entity.productindicator;
-				int num = 2;
 				// The job cost code only takes part in the duplicate check for job appointments
 				// (product indicator 2); service call records are compared without it.
-				if ((nullable.GetValueOrDefault() != num ? false : nullable.HasValue))
+				if ((nullable.GetValueOrDefault() != 2 ? false : nullable.HasValue))
 				{
 					duplicateFetch.Entity.Filter.Where("jobcostcodeid", base.Entity.jobcostcodeid);
 				}
