@@ -175,8 +175,8 @@ namespace MobileCrm.Controllers.DalveRo
                 DetailViews[0]["barcode"].IsEnabled = modifiableBarcode;
             }
 
-            var item1 = (IDetailItemDateTime)DetailViews[0]["warrantyexpiration"];
-            item1.Parts = ItemDateTimeParts.Date;
+            var warrantyExpirationItem = (IDetailItemDateTime)DetailViews[0]["warrantyexpiration"];
+            warrantyExpirationItem.Parts = ItemDateTimeParts.Date;
 
             foreach (var list in AssociatedViews.Where(list => list.EntityName.Equals("refrigeranttracking")))
             {

@@ -42,12 +42,12 @@ namespace MobileCrm.Controllers.DalveRo
                     case "equipmentmeter4":
                     case "equipmentmeter5":
                         // Whole-number meters from 0 to 99,999,999 in steps of 1.
-                        var item7 = (IDetailItemNumeric)DetailViews[0][i];
-                        item7.DecimalPlaces = 0;
-                        item7.Increment = 1;
-                        item7.Maximum = 99999999;
-                        item7.Minimum = 0;
-                        item7.UpDownVisible = true;
+                        var wholeNumberMeter = (IDetailItemNumeric)DetailViews[0][i];
+                        wholeNumberMeter.DecimalPlaces = 0;
+                        wholeNumberMeter.Increment = 1;
+                        wholeNumberMeter.Maximum = 99999999;
+                        wholeNumberMeter.Minimum = 0;
+                        wholeNumberMeter.UpDownVisible = true;
                         break;
                     case "equipmentmeter6":
                     case "equipmentmeter7":
@@ -61,24 +61,24 @@ namespace MobileCrm.Controllers.DalveRo
                     case "equipmentmeter15":
                         // Two-decimal meters from 0 to 999,999 in quarter steps, so 12.00 steps up
                         // to 12.25.
-                        var item16 = (IDetailItemNumeric)DetailViews[0][i];
-                        item16.DecimalPlaces = 2;
-                        item16.Increment = 0.25m;
-                        item16.Maximum = 999999;
-                        item16.Minimum = 0;
-                        item16.UpDownVisible = true;
+                        var decimalMeter = (IDetailItemNumeric)DetailViews[0][i];
+                        decimalMeter.DecimalPlaces = 2;
+                        decimalMeter.Increment = 0.25m;
+                        decimalMeter.Maximum = 999999;
+                        decimalMeter.Minimum = 0;
+                        decimalMeter.UpDownVisible = true;
                         break;
                     case "equipmentmeter24":
                     case "equipmentmeter25":
-                        var item24 = (IDetailItemNumeric)DetailViews[0][i];
-                        item24.DecimalPlaces = 2;
+                        var currencyMeter = (IDetailItemNumeric)DetailViews[0][i];
+                        currencyMeter.DecimalPlaces = 2;
                         // Shows the amount as currency with two decimals, so 1234.5 displays as
                         // 1234.50 in the device's currency format.
-                        item24.DisplayFormat = "{0:c2}";
-                        item24.Increment = 0.25m;
-                        item24.Maximum = 999999999;
-                        item24.Minimum = 0;
-                        item24.UpDownVisible = true;
+                        currencyMeter.DisplayFormat = "{0:c2}";
+                        currencyMeter.Increment = 0.25m;
+                        currencyMeter.Maximum = 999999999;
+                        currencyMeter.Minimum = 0;
+                        currencyMeter.UpDownVisible = true;
                         break;
                 }
             }
