@@ -78,15 +78,15 @@ namespace MobileCrm.Controllers.Field
     private void ShowPricingGroup()
     {
       IDetailView detailView = DetailViews[0];
-      int indexOf = DetailViews[0].IndexOf("-USED");
-      int indexOf2 = DetailViews[0].IndexOf("-ESTIMATED");
+      int usedIndex = DetailViews[0].IndexOf("-USED");
+      int estimatedIndex = DetailViews[0].IndexOf("-ESTIMATED");
       
-      if (indexOf >= 0 && indexOf2 >= 0)
+      if (usedIndex >= 0 && estimatedIndex >= 0)
       {
         // find field view and use the first to hide.
-        var startAt = indexOf < indexOf2 ? indexOf : indexOf2;
+        var startAt = usedIndex < estimatedIndex ? usedIndex : estimatedIndex;
         bool isUsed = EntityInstance.TryGetValue<bool?>("isused") ?? false;
-        bool flag = false;
+        bool inUsedSection = false;
        
         // Items before the first separator are left alone; from there each item takes the state of
         // the most recent separator.
@@ -96,26 +96,26 @@ namespace MobileCrm.Controllers.Field
           string key = detailItem.Name;
           if (key == "-USED")
           {
-            flag = true;
+            inUsedSection = true;
           }
           else if (key == "-ESTIMATED")
           {
-            flag = false;
+            inUsedSection = false;
           }
 
           // An item is visible when its section matches the isused value, e.g. with isused false
           // only the items under "-ESTIMATED" show.
-          bool flag2 = flag == isUsed;
-          if (flag2)
+          bool visible = inUsedSection == isUsed;
+          if (visible)
           {
             // Discount amounts stay hidden even in the visible section when they are null or zero.
             if (key == "estimatedvolumediscountamount" || key == "volumediscountamount")
             {
-              flag2 = detailItem.Value != null && !decimal.Zero.Equals(detailItem.Value);
+              visible = detailItem.Value != null && !decimal.Zero.Equals(detailItem.Value);
             }
           }
 
-          detailItem.IsVisible = flag2;
+          detailItem.IsVisible = visible;
         }
       }
       SetupQuantityItems();
