@@ -295,9 +295,9 @@ CREATE TABLE IF NOT EXISTS [activityparty]
 		// Only the first 16 key bytes are used, each written as two hex characters, 32 in all. The
 		// key must hold at least 16 bytes.
 		for (int i = 0; i < 16; i++) {
-			byte b2 = key[i];
-			b.Append(hex_digits[(b2 >> 4) & 0xF]);
-			b.Append(hex_digits[b2 & 0xF]);
+			byte keyByte = key[i];
+			b.Append(hex_digits[(keyByte >> 4) & 0xF]);
+			b.Append(hex_digits[keyByte & 0xF]);
 		}
 		b.Append("';EncryptNew=");
 		b.Append(config.Settings.UseDatabaseEncryption);
