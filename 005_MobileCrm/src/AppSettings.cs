@@ -880,7 +880,7 @@ namespace MobileCrm
         public override void GetEventLogFeatures(List<string> features)
         {
             var login = (LoginInfo)this;
-            var settings = (AppSettings)this;
+            var settings = this;
 
             if (login.UseTouchID)
                 features.Add(nameof(UseTouchID));
