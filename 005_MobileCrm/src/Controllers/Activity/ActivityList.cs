@@ -227,7 +227,7 @@ namespace MobileCrm.Controllers.Activity
 				{
 					string s = xx as string;
 					if (s != null)
-						result = string.Compare((string)s, (string)yy, StringComparison.CurrentCultureIgnoreCase);
+						result = string.Compare(s, (string)yy, StringComparison.CurrentCultureIgnoreCase);
 					else if (xx is IComparable)
 						result = ((IComparable)xx).CompareTo(yy);
 					else if (xx is IReference)
@@ -422,10 +422,10 @@ namespace MobileCrm.Controllers.Activity
 							if (contactMeta != null && opportunityMeta != null)
 							{
 								useFetch = relatedQuery.Clone();
-								((LinkEntity)(((LinkEntity)useFetch.Entity.AddLink(opportunityMeta.Name, opportunityMeta.PrimaryKeyName,
-									Metadata.Attribute.REGARDINGOBJECTID, "inner"))
+								useFetch.Entity.AddLink(opportunityMeta.Name, opportunityMeta.PrimaryKeyName,
+									Metadata.Attribute.REGARDINGOBJECTID, "inner")
 									.AddLink(contactMeta.Name, contactMeta.PrimaryKeyName,
-									Metadata.Attribute.CUSTOMERID, "inner")))
+									Metadata.Attribute.CUSTOMERID, "inner")
 									.Filter.Where(Metadata.Attribute.PARENTCUSTOMERID, regarding.Id);
 								list.Add(CreateEntityQuery(useFetch, isOnline));
 							}
@@ -458,8 +458,8 @@ namespace MobileCrm.Controllers.Activity
 					if (entName == Metadata.Enitity.ACCOUNT || entName == Metadata.Enitity.CONTACT || entName == Metadata.Enitity.LEAD || entName == "systemuser")
 					{
 						useFetch = relatedQuery.Clone();
-						((LinkEntity)useFetch.Entity
-						.AddLink(Metadata.Enitity.ACTIVITYPARTY, Metadata.Attribute.ACTIVITYID, relatedQuery.Entity.Meta.PrimaryKeyName, "inner"))
+						useFetch.Entity
+						.AddLink(Metadata.Enitity.ACTIVITYPARTY, Metadata.Attribute.ACTIVITYID, relatedQuery.Entity.Meta.PrimaryKeyName, "inner")
 						.Filter.Where("partyid", regarding.Id);
 						list.Add(CreateEntityQuery(useFetch, isOnline));
 					}
@@ -498,7 +498,7 @@ namespace MobileCrm.Controllers.Activity
 					if (i == 0)
 						link = useFetch.Entity.AddLink(meta, relatedMeta.PrimaryKeyName, "regardingobjectid", "inner");
 					else
-						link = ((LinkEntity)useFetch.Entity.AddLink("activityparty", "activityid", cc.Entity.Meta.PrimaryKeyName, "inner"))
+						link = useFetch.Entity.AddLink("activityparty", "activityid", cc.Entity.Meta.PrimaryKeyName, "inner")
 							.AddLink(meta, relatedMeta.PrimaryKeyName, "partyid", "inner");
 					string qualifier = relationship;
 					if (!isChild)
