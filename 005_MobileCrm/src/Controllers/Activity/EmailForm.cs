@@ -1660,7 +1660,7 @@ namespace MobileCrm.Controllers.Activity
         protected override void InitializeCommand(string configuration)
         {
             if (configuration == null)
-                configuration = (string)CmdSend + @"|||"
+                configuration = CmdSend + @"|||"
                     + CmdReply + @"|||"
                     + CmdReplyAll + @"|||"
                     + CmdForward + @"|||"
