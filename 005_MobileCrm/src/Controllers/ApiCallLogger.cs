@@ -310,7 +310,7 @@ namespace MobileCrm.Controllers
                         // writing buffer
                         int pos = 0;
 
-                        var bb16 = BitConverter.GetBytes((short)Version);
+                        var bb16 = BitConverter.GetBytes(Version);
                         bb16.CopyTo(bb, pos);
                         pos += bb16.Length;
 
