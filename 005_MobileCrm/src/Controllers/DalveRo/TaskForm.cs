@@ -481,7 +481,7 @@ namespace MobileCrm.Controllers.DalveRo
             // running.
             if (Form != null)
                 Form.Close();
-            ((MobileCrm.UI.FormManager)MobileCrm.UI.FormManager.Instance).RegisterRunningEditor(newTaskForm, null);
+            MobileCrm.UI.FormManager.Instance.RegisterRunningEditor(newTaskForm, null);
             newTaskForm.ShowEditDialog(nextTask, null, null);
         }
 
