@@ -70,7 +70,7 @@ namespace MobileCrm.Controllers.Field
 
           WorkOrderScheduleEntryStatus newValue;
           // Status values not in the table change no time sheet entries.
-          if (timeSheetEntries != null && ScheduleStatuses.TryGetValue((int)StatusValue, out newValue))
+          if (timeSheetEntries != null && ScheduleStatuses.TryGetValue(StatusValue, out newValue))
           {
             DateTime now = DateTime.Now;
             // Only the latest open durable entry for this schedule is closed, at the same instant
