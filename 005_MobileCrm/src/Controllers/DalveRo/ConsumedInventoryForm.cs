@@ -65,7 +65,7 @@ namespace MobileCrm.Controllers.DalveRo
 
 		protected override void Load(Dictionary<string, object> options)
 		{
-			int num = 1;
+			int defaultQuantity = 1;
 			base.DisposeOnClose = true;
 			appointment target = base.Relationship.Target as appointment;
 			// Without an appointment as the relationship target, none of the appointment-specific
@@ -174,7 +174,7 @@ namespace MobileCrm.Controllers.DalveRo
 				}
 				if (!base.Entity.quantity.HasValue)
 				{
-					base.Entity.quantity = new decimal?(num);
+					base.Entity.quantity = new decimal?(defaultQuantity);
 				}
 				if (!base.Entity.unitcost.HasValue)
 				{
