@@ -17,10 +17,10 @@ namespace MobileCrm.Controllers.DalveRo
 		{
 			base.PrimaryCommand = null;
 			base.SecondaryCommand = null;
-			for (int num = 0; num < base.DetailViews[0].Count; num++)
+			for (int i = 0; i < base.DetailViews[0].Count; i++)
 			{
-				base.DetailViews[0][num].IsEnabled = false;
-				base.DetailViews[0][num].ErrorMessage = null;
+				base.DetailViews[0][i].IsEnabled = false;
+				base.DetailViews[0][i].ErrorMessage = null;
 			}
 			base.Load(options);
 		}
