@@ -97,7 +97,7 @@ namespace MobileCrm.Controllers.Common
                 // SourceLabel.
                 if (SourceType.HasValue)
                 {
-                    if (SourceType.Value == 473220001)
+                    if (SourceType.Value == (int)Data.Integration.Source.Google)
                         res = "Ⓖ";
                     else
                         res = "Ⓔ";
