@@ -335,7 +335,7 @@ namespace MobileCrm.Salesforce.Common.Model
         #region Implementation of Renvaren.Map interfaces
 
         /// <summary>
-        /// Gzt meta names of standard address fields. Used by <see cref="GetAddressForOsm"/>, <see cref="UpdateAddressFields"/>, <see cref="FindAddressProperty"/> 
+        /// Gets meta names of standard address fields. Used by <see cref="GetAddressForOsm"/>, <see cref="UpdateAddressFields"/>, <see cref="FindAddressProperty"/> 
         /// to retrieve or store address fields for the map.
         /// </summary>
         protected override string[] GetAddressFields()
