@@ -185,7 +185,7 @@ namespace MobileCrm.Controllers
 
 			var config = Configuration.Instance;
 			const string imgPath = "Home.LoginIcon.png";
-			if (!string.IsNullOrEmpty(config.ExternalConfiguration) && Platform.ImageExists(imgPath)) // MCT-1932
+			if (!string.IsNullOrEmpty(config.ExternalConfiguration) && Platform.ImageExists(imgPath))
 			{
 				DetailViewItemStyle styleLogo;
 				if (!ControllerFactory.Instance.DetailStyles.TryGetValue("LogoImageStyle", out styleLogo))
@@ -239,7 +239,7 @@ namespace MobileCrm.Controllers
 
 		private void SendLogFromLockScreen(object unset, bool unset2)
 		{
-			AboutForm.SendLog(Form, false, "LockedAppLog"); // MCF-9695
+			AboutForm.SendLog(Form, false, "LockedAppLog");
 			
 		}
 
@@ -292,12 +292,12 @@ namespace MobileCrm.Controllers
 				{
 					// The external password callback may arrive after the form has closed. The
 					// IsOpened check keeps it from logging in on a form that is gone.
-					if (!string.IsNullOrEmpty(password) && IsOpened) // MCT-1786 MCT-1857
+					if (!string.IsNullOrEmpty(password) && IsOpened)
 					{
 						m_login.Password = password;
 						// just a milliseconds prediction
 						// that the pw has been entered and just after that title fading animation will start -
-						// MCT-1966  - Custom config freezes on loading screen until a click is made
+						// Custom config freezes on loading screen until a click is made
 						Form.InvokeOnUIThread(_2 => LoginCommand(), null, 100);
 					}
 				});
@@ -337,11 +337,11 @@ namespace MobileCrm.Controllers
 
 			if (action == 0)
 			{
-				ChatService.StopWatchChanges(); // MCT-1891
+				ChatService.StopWatchChanges();
 				settings.RestoreDefaults(false);
 				settings.ProtectedData = null;
 				MobileCrm.Data.Logging.Usage.UsageLogger.OnConfigurationChanged();
-				Auditing.Instance.Shutdown(true); // MCF-8821
+				Auditing.Instance.Shutdown(true);
 				SecurityManager.Destroy(true);
 				Database.Instance.Delete();
 			}

@@ -607,7 +607,7 @@ namespace MobileCrm.Controllers.DalveRo
                 // Entity.IsDirty is not been set when this method triggered by TaskResponse change,
                 // setting the TaskForm IsDirty here instead.
                 // This is the only way I could figure out to trigger the enabling/disabling of subtasks
-                // after the AdvancedSave dialog is removed (WS849).
+                // after the AdvancedSave dialog is removed.
                 if (_taskresponses.Any(tr => Convert.ToString(tr.id) == item.Name))
                     IsDirty = true;
             }
