@@ -47,7 +47,7 @@ namespace MobileCrm.Data.FetchXml
 		private static readonly HashSet<string> TDSUnsupportedEntities = new HashSet<string>
 		{
 			"businessprocessflowinstance", // TDS: Only Q or N nodes expected in the primitive tree. However, N node is found and incorrectly converted to dictionary. N0=NULL, Path='/N0', LineNumber=0, HasLineInfo()=False.
-			"appusersetting", // 01/04/2024 - lookup principalobjectattributeaccess and returns wrong result (TEN-75609)	
+			"appusersetting", // 01/04/2024 - lookup principalobjectattributeaccess and returns wrong result	
 			"appsetting",
 			"appnotification", // In some test it hangs Dataverse
 

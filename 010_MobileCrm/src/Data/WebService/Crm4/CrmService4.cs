@@ -147,7 +147,7 @@ namespace MobileCrm.Data.WebService.Crm4
                     // matched no URL, name or id. This overrides the result of the loop above, so
                     // a wrong organization name still connects.
                     if(response.OrganizationDetails.Length == 1)
-                        organization = response.OrganizationDetails[0]; // bug 407226 - recover from invalid organization name
+                        organization = response.OrganizationDetails[0]; // recover from invalid organization name
 
                     if (organization == null)
                     {
