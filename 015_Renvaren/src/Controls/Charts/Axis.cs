@@ -261,22 +261,22 @@ namespace Renvaren.Controls.Charts
 
         #region internal methods
 
-        internal void Arrange(double startPos, double endPos)
+        internal void Arrange(double minValuePos, double maxValuePos)
         {
             double difference;
 
             // Passing the ends in descending order selects the backward mapping, so larger values
             // end up nearer _Min.
-            if (startPos < endPos)
+            if (minValuePos < maxValuePos)
             {
-                _Min = startPos;
-                _Max = endPos;
+                _Min = minValuePos;
+                _Max = maxValuePos;
                 ValueToPos = ValueToPosForward;
             }
             else
             {
-                _Min = endPos;
-                _Max = startPos;
+                _Min = maxValuePos;
+                _Max = minValuePos;
                 ValueToPos = ValueToPosBackward;
             }
 
