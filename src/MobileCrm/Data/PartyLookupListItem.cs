@@ -78,7 +78,7 @@ namespace MobileCrm.Data
                     {
                         // Any other non-null source type shows the generic email icon; a null type
                         // means the contact has a phone number only.
-                        case 473220001:
+                        case (int)Integration.Source.Google:
                             icon = "Ⓖ"; //Gmail
                             break;
                         default:
