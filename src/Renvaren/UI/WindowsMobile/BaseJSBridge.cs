@@ -217,12 +217,12 @@ namespace Renvaren.UI.WindowsMobile
 					_pendingCommandQueue = new List<string[]>();
 					try
 					{
-						string obj = exposedObj.GetJson();
-						var script = new StringBuilder(obj.Length + 100);
+						string json = exposedObj.GetJson();
+						var script = new StringBuilder(json.Length + 100);
 						script.Append("MobileCRM.bridge.runCallback('");
 						script.Append(commandID);
 						script.Append("',");
-						script.Append(obj);
+						script.Append(json);
 						script.Append(")");
 
 						TrySyncInvokeScript(script.ToString(),
@@ -372,11 +372,11 @@ namespace Renvaren.UI.WindowsMobile
 
 		private void SetJsError(string commandID, Exception exc)
 		{
-			var str = exc.Message;
+			var errorText = exc.Message;
 			// Adds each inner exception's message on a new line, outermost first.
 			while((exc = exc.InnerException) != null)
-				str = str +Environment.NewLine + exc.Message; 			
-			SetJsError(commandID, str);
+				errorText = errorText +Environment.NewLine + exc.Message; 			
+			SetJsError(commandID, errorText);
 		}
 
 		private void SetJsError(string commandID, string errorText)
