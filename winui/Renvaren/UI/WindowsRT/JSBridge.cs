@@ -349,10 +349,10 @@ namespace Renvaren.UI.WindowsRT
 
         private void SetJsError(string commandID, Exception exc)
         {
-            string str = exc.Message;
+            string errorText = exc.Message;
             while ((exc = exc.InnerException) != null)
-                str += Environment.NewLine + exc.Message;
-            SetJsError(commandID, str);
+                errorText += Environment.NewLine + exc.Message;
+            SetJsError(commandID, errorText);
         }
 
         private async void SetJsError(string commandID, string errorText)
