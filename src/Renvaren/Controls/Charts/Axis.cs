@@ -537,8 +537,8 @@ namespace Renvaren.Controls.Charts
 					double value = currValue;
 					while ( value <= max )
 					{
-						string str = _Chart.GetValueText(null, value);
-						labels.Add(str);
+						string label = _Chart.GetValueText(null, value);
+						labels.Add(label);
 						value += Step;
 					}
 					dataLabels.DrawHorizontalLabels( gr, labels.ToArray(), (float)ValueToPos(currValue), step, r.Bottom - bottom );
@@ -559,8 +559,8 @@ namespace Renvaren.Controls.Charts
 					double value = currValue;
 					while ( value <= max )
 					{
-						string str = _Chart.GetValueText(null, value);
-						labels.Add(str);
+						string label = _Chart.GetValueText(null, value);
+						labels.Add(label);
 						value += Step;
 					}
 
