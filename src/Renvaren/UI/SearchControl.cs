@@ -107,7 +107,7 @@ namespace Renvaren.UI
             // the Changed event is not raised.
             if (Values != null)
             {
-                string str = value as string;
+                string key = value as string;
                 IList<KeyValuePair<string, object>> options = Values;
 
                 for (int i = 0; i < options.Count; i++)
@@ -115,7 +115,7 @@ namespace Renvaren.UI
                     // Matching by key uses the value cast to string, so a non-string value never
                     // matches any key.
                     if ((byValue && object.Equals(options[i].Value, value))
-                        || (!byValue && options[i].Key == str))
+                        || (!byValue && options[i].Key == key))
                     {
                         this.SelectedIndex = i;
                         break;
