@@ -703,7 +703,7 @@ namespace Renvaren.UI.WindowsMobile
             }
 
             IAppointmentDataSource ds = DataSource;
-            foreach (object obj in ds.GetRange(begin, end))
+            foreach (object appointment in ds.GetRange(begin, end))
             {
                 e.Image = BaseForm.ImageProvider.GetImage("Home", "incident", (int)forecol);
                 e.ImageAlignment = Alignment.MiddleRight;
@@ -760,8 +760,8 @@ namespace Renvaren.UI.WindowsMobile
         {
             if (e.Name == "More")
             {
-                object obj = alAgenda.GetItemValue(e.Row);
-                OnAppointmentClick(obj);
+                object appointment = alAgenda.GetItemValue(e.Row);
+                OnAppointmentClick(appointment);
             }
         }
 
