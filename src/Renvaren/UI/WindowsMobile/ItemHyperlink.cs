@@ -398,10 +398,10 @@ namespace Renvaren.UI.WindowsMobile
 			// instead of the list's own selection.
 			if (data != null)
 			{
-				var obj = GetItemProperty(data, "IsSelected");
-				if (obj is bool)
+				var isSelectedValue = GetItemProperty(data, "IsSelected");
+				if (isSelectedValue is bool)
 				{
-					var sel = (bool)obj;
+					var sel = (bool)isSelectedValue;
 					selected = sel;
 				}
 			}
