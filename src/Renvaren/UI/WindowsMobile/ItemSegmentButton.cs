@@ -227,11 +227,11 @@ namespace Renvaren.UI.WindowsMobile
 					// In right-to-left mode the items are copied in reverse, so index 0 in this
 					// loop is the last item of the source; OnSegmentClick mirrors the index the
 					// same way.
-					var source2 = source;
+					var orderedSource = source;
 					if (Platform.IsRightToLeft)
 					{
 						//reverse order of segmented buttons for RTL languages
-						source2 = (source as IEnumerable).OfType<object>().Reverse().ToList();
+						orderedSource = (source as IEnumerable).OfType<object>().Reverse().ToList();
 					}
 
 					Rectangle rc = textBounds;
@@ -241,7 +241,7 @@ namespace Renvaren.UI.WindowsMobile
 					rc.Height -= 2;
 
 					int index = 0;
-					foreach (var objData in source2)
+					foreach (var objData in orderedSource)
 					{
 						var text = GetObjectPropertyValue(objData, segmentAlternation.DisplayMember)?.ToString() ?? "";
 
@@ -261,7 +261,7 @@ namespace Renvaren.UI.WindowsMobile
 						int end_arc_point_y2 = rc.Bottom;
 
 						bool first = (index == 0);
-						bool last = (index == source2.Count - 1);
+						bool last = (index == orderedSource.Count - 1);
 						if (first)
 						{
 							start_arc_point_x = rc.X + (cornerRadius);
