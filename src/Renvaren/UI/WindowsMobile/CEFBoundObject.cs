@@ -37,10 +37,10 @@ namespace Renvaren.UI.WindowsMobile
 
             if (command != null && (idx = command.IndexOf(';')) > 0)
             {
-                var idx2 = command.IndexOf(':');
+                var colonIdx = command.IndexOf(':');
                 _id = command.Substring(0, idx++);
-                _name = idx2 >= 0 ? command.Substring(idx, idx2 - idx) : command.Substring(idx);
-                _cmdParams = idx2 >= 0 ? command.Substring(idx2 + 1) : null;
+                _name = colonIdx >= 0 ? command.Substring(idx, colonIdx - idx) : command.Substring(idx);
+                _cmdParams = colonIdx >= 0 ? command.Substring(colonIdx + 1) : null;
                 id = _id;
                 name = _name;
                 cmdParams = _cmdParams;
