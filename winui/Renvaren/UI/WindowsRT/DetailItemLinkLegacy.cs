@@ -513,11 +513,11 @@ namespace Renvaren.UI.WindowsRT
                 {
                     this._textControl.ApplyTemplate();
                     
-                    var text = (TextBlock)(GetChild(this._textControl, typeof(TextBlock)));
-                    if (text != null)
+                    var textBlock = (TextBlock)(GetChild(this._textControl, typeof(TextBlock)));
+                    if (textBlock != null)
                     {
-                        text.Text = Handler.FormatValue(null) ?? string.Empty;
-                        text.TextDecorations = TextDecorations.Underline;
+                        textBlock.Text = Handler.FormatValue(null) ?? string.Empty;
+                        textBlock.TextDecorations = TextDecorations.Underline;
                     }
 
                     this._textControl.Visibility = Visibility.Visible;
@@ -806,9 +806,9 @@ namespace Renvaren.UI.WindowsRT
                 // The height of one line is measured from sample text containing tall and
                 // descending letters, plus the canvas top margin. It is cached after the first
                 // measurement.
-                var text = this.CreateTextBlock("AyjJgG");
-                text.Measure(new Size { Width = double.PositiveInfinity, Height = double.PositiveInfinity });
-                this.m_inputBoxHeight = text.DesiredSize.Height + this.GetCanvas().Margin.Top;
+                var textBlock = this.CreateTextBlock("AyjJgG");
+                textBlock.Measure(new Size { Width = double.PositiveInfinity, Height = double.PositiveInfinity });
+                this.m_inputBoxHeight = textBlock.DesiredSize.Height + this.GetCanvas().Margin.Top;
             }
             return this.m_inputBox;
         }
