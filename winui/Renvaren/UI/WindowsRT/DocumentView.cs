@@ -1629,8 +1629,8 @@ namespace Renvaren.UI.WindowsRT
                     stream.Read(buf, 0, 2);
                     int offset = ReadInt4(stream, big);
                     stream.Seek(start + offset, SeekOrigin.Begin);
-                    int num = ReadInt2(stream, big);
-                    while (num-- > 0)
+                    int entryCount = ReadInt2(stream, big);
+                    while (entryCount-- > 0)
                     {
                         int tag = ReadInt2(stream, big);
                         int type = ReadInt2(stream, big);
