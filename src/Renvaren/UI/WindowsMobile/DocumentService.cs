@@ -607,8 +607,8 @@ namespace Renvaren.UI.WindowsMobile
 				if (key != null)
 				{
 					// the content type has to be specified
-					object o = key.GetValue("Content Type");
-					if (o != null) return o.ToString();
+					object contentType = key.GetValue("Content Type");
+					if (contentType != null) return contentType.ToString();
 				}
 			}
 
