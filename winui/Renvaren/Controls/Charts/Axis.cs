@@ -397,18 +397,18 @@ namespace Renvaren.Controls.Charts
                             // This is the height of the label's bounding box when turned 45
                             // degrees, that is (w + h) / sqrt 2. A 60 x 20 label needs about 56.6
                             // px.
-                            var tmp = (labelWidth / _Sqrt2) + (size.Height / _Sqrt2);
+                            var rotatedHeight = (labelWidth / _Sqrt2) + (size.Height / _Sqrt2);
                             // Rotated labels may use at most a third of the chart height. The pos
                             // value is reused here as that limit.
                             pos = chartArea.Height / 3;
-                            if (tmp > pos)
+                            if (rotatedHeight > pos)
                             {
                                 DataLabels._MayBeVisible = false;
                             }
                             else
                             {
                                 DataLabels.RotateLabels = true;
-                                labelsPos += tmp + labelMargin;
+                                labelsPos += rotatedHeight + labelMargin;
                             }
                         }
                     }
