@@ -119,23 +119,23 @@ namespace MobileCrm.UI
 			{
 				if (item.Key.StartsWith(prefix, StringComparison.Ordinal))
 				{
-					string s = item.Key.Substring(prefix.Length);
-					if (int.TryParse(s, NumberStyles.Integer, NumberFormatInfo.InvariantInfo, out int result))
+					string suffix = item.Key.Substring(prefix.Length);
+					if (int.TryParse(suffix, NumberStyles.Integer, NumberFormatInfo.InvariantInfo, out int result))
 					{
 						list.Add(new KeyValuePair<string, object>(item.Value, result));
 					}
 					else
 					{
-						list.Add(new KeyValuePair<string, object>(item.Value, s));
+						list.Add(new KeyValuePair<string, object>(item.Value, suffix));
 					}
 				}
 			}
-			int? num = meta.DefaultValue as int?;
+			int? defaultValue = meta.DefaultValue as int?;
 			// A default value with no label is still offered under a blank label, so it can be
 			// shown. In that case the clear entry is not added, even for nullable fields.
-			if (num.HasValue && !list.Any((KeyValuePair<string, object> p) => p.Value.Equals(num.Value)))
+			if (defaultValue.HasValue && !list.Any((KeyValuePair<string, object> p) => p.Value.Equals(defaultValue.Value)))
 			{
-				list.Insert(0, new KeyValuePair<string, object>(" ", num.Value));
+				list.Insert(0, new KeyValuePair<string, object>(" ", defaultValue.Value));
 			}
 			else if (isNullable)
 			{
@@ -164,11 +164,11 @@ namespace MobileCrm.UI
 				}
 				else if (meta != null && (meta.Type == CrmType.Status || meta.Type == CrmType.Picklist))
 				{
-					IDetailItemComboBox detailItemComboBox2 = view.CreateItem<IDetailItemComboBox>();
-					detailItemComboBox2.DisplayMember = "Key";
-					detailItemComboBox2.ValueMember = "Value";
-					detailItemComboBox2.ListDataSource = CreatePropertyComboItems(meta, isNullable);
-					detailItem = detailItemComboBox2;
+					IDetailItemComboBox picklistComboBox = view.CreateItem<IDetailItemComboBox>();
+					picklistComboBox.DisplayMember = "Key";
+					picklistComboBox.ValueMember = "Value";
+					picklistComboBox.ListDataSource = CreatePropertyComboItems(meta, isNullable);
+					detailItem = picklistComboBox;
 				}
 				else if (propertyType == typeof(IReference))
 				{
@@ -179,9 +179,9 @@ namespace MobileCrm.UI
 				}
 				else if (propertyType == typeof(string) && meta != null && meta.IsStringList)
 				{
-					IDetailItemLink detailItemLink2 = view.CreateItem<IDetailItemLink>();
-					detailItemLink2.Handler = (IDetailViewItemDelegate)new DependentStringListController(view, (IDetailItemInlineLink)detailItemLink2, meta, getEntityDelegate);
-					detailItem = detailItemLink2;
+					IDetailItemLink stringListLink = view.CreateItem<IDetailItemLink>();
+					stringListLink.Handler = (IDetailViewItemDelegate)new DependentStringListController(view, (IDetailItemInlineLink)stringListLink, meta, getEntityDelegate);
+					detailItem = stringListLink;
 				}
 				else if (propertyType == typeof(string))
 				{
@@ -189,10 +189,10 @@ namespace MobileCrm.UI
 					// Text length comes from the attribute maximum, or 1000 when there is no
 					// metadata.
 					detailItemTextBox.MaxLength = (int?)meta?.Maximum ?? 1000;
-					string textOrDefault = Localization.GetTextOrDefault(labelId + ".empty", null);
-					if (!string.IsNullOrEmpty(textOrDefault))
+					string placeholder = Localization.GetTextOrDefault(labelId + ".empty", null);
+					if (!string.IsNullOrEmpty(placeholder))
 					{
-						detailItemTextBox.PlaceholderText = textOrDefault;
+						detailItemTextBox.PlaceholderText = placeholder;
 					}
 					if (meta != null && meta.Type != CrmType.Memo)
 					{
@@ -218,23 +218,23 @@ namespace MobileCrm.UI
 				}
 				else if (meta != null && meta.Type == CrmType.PartyList)
 				{
-					IDetailItemLink detailItemLink3 = view.CreateItem<IDetailItemLink>();
-					detailItemLink3.IsMultiline = meta.IsMultiParty;
-					detailItemLink3.Handler = (IDetailViewItemDelegate)new ItemReferenceLink(view, detailItemLink3, isRequired, meta.Targets)
+					IDetailItemLink partyListLink = view.CreateItem<IDetailItemLink>();
+					partyListLink.IsMultiline = meta.IsMultiParty;
+					partyListLink.Handler = (IDetailViewItemDelegate)new ItemReferenceLink(view, partyListLink, isRequired, meta.Targets)
 					{
 						IntersectEntity = "activityparty",
 						IsMultiParty = meta.IsMultiParty
 					};
-					detailItem = detailItemLink3;
+					detailItem = partyListLink;
 				}
 				else if ((meta != null && meta.Type == CrmType.Boolean) || propertyType == typeof(bool))
 				{
 					IDetailItemCheckBox detailItemCheckBox = view.CreateItem<IDetailItemCheckBox>();
 					if (meta != null)
 					{
-						string str = ((meta != null) ? (meta.Entity.Name + "." + meta.Name + ".") : (labelId + "."));
-						detailItemCheckBox.TextUnchecked = Localization.GetTextOrDefault(str + "0", string.Empty);
-						detailItemCheckBox.TextChecked = Localization.GetTextOrDefault(str + "1", string.Empty);
+						string keyPrefix = ((meta != null) ? (meta.Entity.Name + "." + meta.Name + ".") : (labelId + "."));
+						detailItemCheckBox.TextUnchecked = Localization.GetTextOrDefault(keyPrefix + "0", string.Empty);
+						detailItemCheckBox.TextChecked = Localization.GetTextOrDefault(keyPrefix + "1", string.Empty);
 					}
 					else
 					{
@@ -271,15 +271,15 @@ namespace MobileCrm.UI
 								{
 									detailItemNumeric.Maximum = (decimal)meta.Maximum.Value;
 								}
-								int num = meta.Precision;
+								int precision = meta.Precision;
 								// A negative precision means unspecified, and two decimals are
 								// used then.
-								if (num < 0)
+								if (precision < 0)
 								{
-									num = 2;
+									precision = 2;
 								}
-								detailItemNumeric.DecimalPlaces = num;
-								detailItemNumeric.DisplayFormat = GetNumericFormatting(num);
+								detailItemNumeric.DecimalPlaces = precision;
+								detailItemNumeric.DisplayFormat = GetNumericFormatting(precision);
 								if (meta.Format == CrmDisplayFormat.Duration)
 								{
 									detailItemNumeric.DisplayFormat = Localization.Get("FmtDurationMinutes");
@@ -618,16 +618,16 @@ namespace MobileCrm.UI
 							}
 							else if (localName == "grid")
 							{
-								string[] array = xmlReader.ReadElementContentAsString().Split(new char[1]
+								string[] gridParts = xmlReader.ReadElementContentAsString().Split(new char[1]
 								{
 									';'
 								});
 								// The value is "column;row;colSpan;rowSpan". Missing or
 								// non-numeric parts throw.
-								detailItemGridSupport.Column = int.Parse(array[0]);
-								detailItemGridSupport.Row = int.Parse(array[1]);
-								detailItemGridSupport.ColSpan = int.Parse(array[2]);
-								detailItemGridSupport.RowSpan = int.Parse(array[3]);
+								detailItemGridSupport.Column = int.Parse(gridParts[0]);
+								detailItemGridSupport.Row = int.Parse(gridParts[1]);
+								detailItemGridSupport.ColSpan = int.Parse(gridParts[2]);
+								detailItemGridSupport.RowSpan = int.Parse(gridParts[3]);
 							}
 							else if (localName == "columns")
 							{
