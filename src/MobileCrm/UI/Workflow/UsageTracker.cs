@@ -46,11 +46,11 @@ namespace MobileCrm.UI.Workflow
 
                 executionInfo.IncrementUsage(timeTaken);
             }
-            catch (Exception obj)
+            catch (Exception ex)
             {
                 // Tracking must never break the workflow run, so every error is passed to the
                 // exception delegate instead.
-                this._logException(obj);
+                this._logException(ex);
             }
         }
 
@@ -84,9 +84,9 @@ namespace MobileCrm.UI.Workflow
                     });
                 });
             }
-            catch (Exception obj)
+            catch (Exception ex)
             {
-                this._logException(obj);
+                this._logException(ex);
             }
         }
 
@@ -149,9 +149,9 @@ namespace MobileCrm.UI.Workflow
                 {
                     action();
                 }
-                catch (Exception obj)
+                catch (Exception ex)
                 {
-                    this._logException(obj);
+                    this._logException(ex);
                 }
             });
         }
@@ -221,7 +221,7 @@ namespace MobileCrm.UI.Workflow
             {
                 this.CalculateProgramStats();
                 // Integer division truncates. For 3 runs totalling 1000 ms, the average is 333.
-                long num = (this._runCount == 0) ? 0L : (this._timeTaken / (long)this._runCount);
+                long avgTimeTakenMs = (this._runCount == 0) ? 0L : (this._timeTaken / (long)this._runCount);
                 var asc = new
                 {
                     name = this._hostComponentName,
@@ -229,7 +229,7 @@ namespace MobileCrm.UI.Workflow
                     ifMaxDepth = this._ifMaxDepth,
                     runCount = this._runCount,
                     stepCount = this._stepCount,
-                    avgTimeTakenMs = num,
+                    avgTimeTakenMs = avgTimeTakenMs,
                     variablesCount = this._variablesCount
                 };
                 return JsonSerializer.Serialize(asc);
