@@ -294,16 +294,16 @@ S;EmailLabel;0;gray;8;26;232;11;5
                 {
                     foreach (var cell in info.CellTemplates)
                     {
-                        int num;
+                        int attributeIndex;
                         // DataMember holds an attribute index; a value over 1000 is taken as an
                         // offset form of the same index. Example: 1003 refers to attribute 3.
-                        if (cell.Kind == ListCellKind.Property && !cell.Constant && int.TryParse(cell.DataMember, out num))
+                        if (cell.Kind == ListCellKind.Property && !cell.Constant && int.TryParse(cell.DataMember, out attributeIndex))
                         {
-                            if (num > 1000)
-                                num -= 1000;
-                            if (num >= 0 && num < attributes.Count)
+                            if (attributeIndex > 1000)
+                                attributeIndex -= 1000;
+                            if (attributeIndex >= 0 && attributeIndex < attributes.Count)
                             {
-                                var prop = meta[attributes[num].Name];
+                                var prop = meta[attributes[attributeIndex].Name];
                                 if (prop != null && prop.Format == CrmDisplayFormat.EmailAddress)
                                 {
                                     // The first e-mail cell of each template is rebound to the
