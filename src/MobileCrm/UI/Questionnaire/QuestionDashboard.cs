@@ -433,10 +433,10 @@ namespace MobileCrm.UI.Questionnaire
 						var kvp = counts[i];
 						var kvpVal = kvp.Key;
 						question.SerializedValue = kvpVal;
-						var str = question.FormattedValue + "" ?? "";
-						if (string.IsNullOrEmpty(str))
-							str = Localization.Get("Chart.None");
-						counts[i].Key = str;
+						var valueLabel = question.FormattedValue + "" ?? "";
+						if (string.IsNullOrEmpty(valueLabel))
+							valueLabel = Localization.Get("Chart.None");
+						counts[i].Key = valueLabel;
 					}
 
 					// sort by value descending
