@@ -403,9 +403,9 @@ namespace MobileCrm.UI.Controllers
 		public static string MakeLocalOrContentUrl(string path)
 		{
 			string query = SplitQuery(ref path);
-			string local = LocalPath(path);
-			if (local != null)
-				return FileUrl(Configuration.Instance.GetStoragePath(local)) + query;
+			string localPath = LocalPath(path);
+			if (localPath != null)
+				return FileUrl(Configuration.Instance.GetStoragePath(localPath)) + query;
 			return FileUrl(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, ContentFolder, path.TrimStart('/'))) + query;
 		}
 
@@ -415,9 +415,9 @@ namespace MobileCrm.UI.Controllers
 		public static string MakeFullLocalOrContentUrl(string path, IJavascriptBridge bridge)
 		{
 			string query = SplitQuery(ref path);
-			string local = LocalPath(path);
-			if (local != null)
-				return FileUrl(Configuration.Instance.GetStoragePath(local)) + query;
+			string localPath = LocalPath(path);
+			if (localPath != null)
+				return FileUrl(Configuration.Instance.GetStoragePath(localPath)) + query;
 			return bridge.MakeContentUrl(ContentFolder + "/" + path.TrimStart('/')) + query;
 		}
 
