@@ -34,9 +34,9 @@ namespace MobileCrm.UI.Web
 		private static void ParseEditedEntities(string jsonData, object obj)
 		{
 			Json.Parse(jsonData, obj);
-			var dictionary = obj as EditedEntities;
-			if (dictionary != null && dictionary.Items != null)
-				foreach (DynamicEntity de in dictionary.Items)
+			var editedEntities = obj as EditedEntities;
+			if (editedEntities != null && editedEntities.Items != null)
+				foreach (DynamicEntity de in editedEntities.Items)
 					de.OnPropertyChanged("Item[]");
 		}
 
