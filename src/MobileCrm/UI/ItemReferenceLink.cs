@@ -409,25 +409,25 @@ namespace MobileCrm.UI
                 // shows an empty string.
                 return m_item.IsEnabled && m_view.IsEnabled ? Localization.Get("Link.ClickToSelect") : ""; 
             }
-            string str;
+            string text;
 
             if (CustomFormatValue != null)
             {
                 // Slot 0 of CustomFormatValue is the text; GetImage asks for slot 1 and
                 // GetTextColor for slot 2.
-                str = (string)CustomFormatValue(value, 0);
+                text = (string)CustomFormatValue(value, 0);
             }
             else
             {
-                str = value.ToString();
+                text = value.ToString();
             }
             // Both a null and an empty formatted text are replaced with the localized unknown
             // label.
-            if (string.IsNullOrEmpty(str))
+            if (string.IsNullOrEmpty(text))
             {
-                str = Localization.Get("Link.Unknown");
+                text = Localization.Get("Link.Unknown");
             }
-            return str;
+            return text;
         }
 
         /// <summary>
