@@ -312,10 +312,10 @@ namespace MobileCrm.UI
 			{
 				// A non-byte[] value must be a string or null. Any other type throws an
 				// InvalidCastException here.
-				string str = (string)data;
-				if (!string.IsNullOrEmpty(str))
+				string base64 = (string)data;
+				if (!string.IsNullOrEmpty(base64))
 				{
-					binaryData = Convert.FromBase64String(str);
+					binaryData = Convert.FromBase64String(base64);
 				}
 			}
 			return binaryData;
