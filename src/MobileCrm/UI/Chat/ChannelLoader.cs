@@ -423,13 +423,13 @@ namespace MobileCrm.UI.Chat
 						}
 						// Base64 takes about 4/3 of the byte count; the extra 128 leaves room for
 						// the prefix. For example, 30000 bytes reserve 40128 characters.
-						var str = new StringBuilder(length * 4 / 3 + 128);
-						str.Append("data:");
-						str.Append(contentType);
-						str.Append(";base64,");
-						str.Append(Convert.ToBase64String(bits, 0, length));
+						var dataUrl = new StringBuilder(length * 4 / 3 + 128);
+						dataUrl.Append("data:");
+						dataUrl.Append(contentType);
+						dataUrl.Append(";base64,");
+						dataUrl.Append(Convert.ToBase64String(bits, 0, length));
 
-						return str.ToString();
+						return dataUrl.ToString();
 					}
 				}
 
