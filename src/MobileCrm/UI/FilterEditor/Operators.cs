@@ -13,9 +13,9 @@ namespace MobileCrm.UI.FilterEditor
         {
 
             // A localized text keyed "Operator.<enum name>" wins over every built-in label below.
-            string s = Localization.GetTextOrDefault("Operator." + op, null);
-            if (!string.IsNullOrEmpty(s))
-                return s;
+            string localizedText = Localization.GetTextOrDefault("Operator." + op, null);
+            if (!string.IsNullOrEmpty(localizedText))
+                return localizedText;
 
             switch (op)
             {
@@ -28,17 +28,17 @@ namespace MobileCrm.UI.FilterEditor
                 case ConditionOperator.Null: return "is Null";
                 case ConditionOperator.NotNull: return "is not Null";
                 default:
-                    string str = op.ToString();
+                    string label = op.ToString();
                     // Falls back to the enum member's DescriptionAttribute, then to the bare
                     // member name when it has none.
-                    var memInfo = op.GetType().GetMember(str);
+                    var memInfo = op.GetType().GetMember(label);
                     if (memInfo.Length != 0)
                     {
                         object[] customAttributes = memInfo[0].GetCustomAttributes(typeof(DescriptionAttribute), false);
                         if (customAttributes.Length != 0)
-                            str = ((DescriptionAttribute)customAttributes[0]).Description;
+                            label = ((DescriptionAttribute)customAttributes[0]).Description;
                     }
-                    return str;
+                    return label;
             }
         }
 
