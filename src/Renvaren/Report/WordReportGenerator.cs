@@ -1077,11 +1077,11 @@ namespace Renvaren.Report
       string pageCountTag = '{' + "PageCount" + '}';
       string tbText = tBlock.Content;
       int currPos = 0;
-      int todoNum = tbText.IndexOf(pageNumberTag);
-      int todoCount = tbText.IndexOf(pageCountTag);
+      int nextPageNumberPos = tbText.IndexOf(pageNumberTag);
+      int nextPageCountPos = tbText.IndexOf(pageCountTag);
       while (currPos < tbText.Length)
       {
-        if (todoNum == currPos)
+        if (nextPageNumberPos == currPos)
         {
           XmlWriter xml = _xmlWriter;
           BeginWordContent(foundStyle);
@@ -1101,10 +1101,10 @@ namespace Renvaren.Report
           xml.WriteEndElement();
           xml.WriteEndElement();
           currPos += pageNumberTag.Length;
-          todoNum = tbText.IndexOf(pageNumberTag, currPos);
+          nextPageNumberPos = tbText.IndexOf(pageNumberTag, currPos);
           continue;
         }
-        if (todoCount == currPos)
+        if (nextPageCountPos == currPos)
         {
           XmlWriter xml = _xmlWriter;
           xml.WriteStartElement("w", "fldSimple", null);
@@ -1112,23 +1112,23 @@ namespace Renvaren.Report
           xml.WriteEndElement();
 
           currPos += pageCountTag.Length;
-          todoCount = tbText.IndexOf(pageCountTag, currPos);
+          nextPageCountPos = tbText.IndexOf(pageCountTag, currPos);
           continue;
         }
 
         // Picks the nearer upcoming tag position at or after currPos; -1 means none remains. The
         // text before it becomes one run, or all the remaining text if there is no tag.
-        int textChanged = todoNum;
-        if (textChanged < currPos)
-          textChanged = todoCount;
-        else if (todoCount > currPos)
-          textChanged = Math.Min(todoNum, todoCount);
+        int nextTagPos = nextPageNumberPos;
+        if (nextTagPos < currPos)
+          nextTagPos = nextPageCountPos;
+        else if (nextPageCountPos > currPos)
+          nextTagPos = Math.Min(nextPageNumberPos, nextPageCountPos);
 
-        int contentLen = (textChanged > currPos ? textChanged : tbText.Length) - currPos;
+        int contentLen = (nextTagPos > currPos ? nextTagPos : tbText.Length) - currPos;
         string fixedContent;
         // Only text with no tags at all goes through the data binding. Text around tags is written
         // literally.
-        if (currPos == 0 && textChanged < 0)
+        if (currPos == 0 && nextTagPos < 0)
           fixedContent = DataProvider.GetContent(tBlock.Binding, tbText);
         else
           fixedContent = tbText.Substring(currPos, contentLen);
@@ -1293,7 +1293,7 @@ namespace Renvaren.Report
     {
       FontDescription fd = new FontDescription();
 
-      long origEditevetPosition = stream.Position;
+      long originalPosition = stream.Position;
       stream.Position = 0;
 
       // The header is sfntVersion (4 bytes), then numTables (2), then searchRange, entrySelector
@@ -1338,13 +1338,13 @@ namespace Renvaren.Report
           // 12-byte record is read from the right place.
           long cur = stream.Position;
           stream.Seek((long)(nameOffsetStartPos + stringOffsetStart + stringOffset), SeekOrigin.Begin);
-          string str = ReadString(stream, length, platformID);
+          string name = ReadString(stream, length, platformID);
 
           // Name id 1 is the font family name. The last one seen is kept, but the scan stops as
           // soon as a US English (1033) entry is found, so that name wins when present.
           if (nameID == 1)
           {
-            fd.Name = str;
+            fd.Name = name;
             if (languageID == 1033)
               break;
           }
@@ -1407,7 +1407,7 @@ namespace Renvaren.Report
         fd.Csb0 = (ReadUInt32(stream) & 0xFFFF).ToString("X8");
         fd.Csb1 = (ReadUInt32(stream) & 0xFFFF).ToString("X8");
       }
-      stream.Position = origEditevetPosition;
+      stream.Position = originalPosition;
 
       return fd;
     }
@@ -1423,12 +1423,12 @@ namespace Renvaren.Report
 
     string ReadTag(Stream stream)
     {
-      string str = string.Empty;
+      string tag = string.Empty;
       for (int i = 0; i < 4; ++i)
       {
-        str += ((char)stream.ReadByte()).ToString();
+        tag += ((char)stream.ReadByte()).ToString();
       }
-      return str;
+      return tag;
     }
 
     uint ReadUInt32(Stream stream)
