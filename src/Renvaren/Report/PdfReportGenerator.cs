@@ -148,11 +148,11 @@ namespace Renvaren.Report
 					// The footer is measured first so that it can be drawn from the page bottom
 					// up. The cursor is then put back to where the content starts.
 					float gridHight = (float)GetGridHeight(_footer, null);
-					float tpm = _y;
+					float savedY = _y;
 					_y = ActualPageRect.Bottom - gridHight;
 					_pageStartY = _y;
 					GenerateGrid(_footer, null);
-					_y = tpm;
+					_y = savedY;
 
 					RectangleF bounds = ActualPageRect;
 					// The footer height is taken off the content area, so the footers, which never
@@ -1647,8 +1647,8 @@ namespace Renvaren.Report
 
 				}
 
-				Form afullform = _document.Form;
-				Fields fields = afullform.Fields;
+				Form form = _document.Form;
+				Fields fields = form.Fields;
 				DefaultStyle defaultStyle = new DefaultStyle { FontSize = style.FontSize, GraphicsVisibile = true };
 
 				Widget widget = new Widget(_currentPage, bounds);
@@ -1721,7 +1721,7 @@ namespace Renvaren.Report
 				fields.Add(sf);
 				defaultStyle.Apply(sf);
 				// SigFlags 3 marks the form as holding signatures and as append-only.
-				afullform.BaseDataObject[new PdfName("SigFlags")] = PdfInteger.Get(3);
+				form.BaseDataObject[new PdfName("SigFlags")] = PdfInteger.Get(3);
 			}
 
 			var ctx = sBlock.Context as ObjectBlockContext;
