@@ -181,7 +181,7 @@ namespace Renvaren.Report
                     this._writer.Write("height =\"" + grid.Rows[row].Value + "\";");
 
                 this._writer.Write(">");
-                bool tdFlag = false;
+                bool tdOpen = false;
 
                 for(int col = 0; col < grid.Columns.Count; col++)
                 {
@@ -198,21 +198,21 @@ namespace Renvaren.Report
                     for(int i = 1; i < (cellsEq ? cell.ColSpan : spans[col, 1]) && i + col < columnWidths.Length; i++)
                         columnWidth += columnWidths[col + i];
 
-                    string halfWidth;
+                    string tdWidth;
                     // Widths of 1px or less are written as "fixed", leaving the size to the
                     // table's fixed layout.
                     if(columnWidth > 1)
-                        halfWidth = ((int)(columnWidth - ((cellStyle != null) ? (cellStyle.BorderThickness.Left - cellStyle.BorderThickness.Right) : 0))).ToString() + "px";
+                        tdWidth = ((int)(columnWidth - ((cellStyle != null) ? (cellStyle.BorderThickness.Left - cellStyle.BorderThickness.Right) : 0))).ToString() + "px";
                     else
-                        halfWidth = "fixed";
+                        tdWidth = "fixed";
 
                     // A td is opened only when no earlier rowspan still covers this column; a
                     // covered slot must emit nothing, or the browser would shift the row to the
                     // right.
                     if(spans[col, 0] == 0)
                     {
-                        tdFlag = true;
-                        this._writer.WriteLine("<td  width=\"" + halfWidth + "\"");
+                        tdOpen = true;
+                        this._writer.WriteLine("<td  width=\"" + tdWidth + "\"");
                     }
 
                     if(cellsEq)
@@ -244,8 +244,8 @@ namespace Renvaren.Report
                     // slot's td was not opened above, one is opened now.
                     if(cellsEq)
                     {
-                        if(!tdFlag)
-                            this._writer.WriteLine("<td  width=\"" + halfWidth + "\"");
+                        if(!tdOpen)
+                            this._writer.WriteLine("<td  width=\"" + tdWidth + "\"");
                         this._writer.WriteLine(" " + borderStyle + " colspan=\"" + cell.ColSpan + "\" rowspan=\"" + cell.RowSpan  + "\">");
                         GenerateObjectBlock(cell, style);
 
@@ -261,15 +261,15 @@ namespace Renvaren.Report
                     {
                         // A td opened for a slot with no cell is closed empty so the table keeps
                         // one entry per column.
-                        if(tdFlag)
+                        if(tdOpen)
                         {
-                            tdFlag = false;
+                            tdOpen = false;
                             this._writer.Write(">");
                         }
                     }
                     if(spans[col, 0] == 0)
                         _writer.WriteLine("</td>");
-                    tdFlag = false;
+                    tdOpen = false;
                     
                 }
                 this._writer.WriteLine("</tr>");
