@@ -464,7 +464,7 @@ namespace Renvaren.Workflow
 				}
 				else if (c == '}')
 				{
-					string format1 = "{0}";
+					string placeholderFormat = "{0}";
 					CultureInfo culture = CultureInfo.CurrentCulture;
 					string varName;
 					// end is the index just past the first colon, so the name stops before it and
@@ -472,26 +472,26 @@ namespace Renvaren.Workflow
 					if (end > 0)
 					{
 						varName = format.Substring(start, end - start - 1);
-						format1 = format.Substring(end, i - end);
+						placeholderFormat = format.Substring(end, i - end);
 						// A ";lang=xx" suffix picks the culture for this placeholder, e.g.
 						// "{d:dd.MM;lang=de-DE}" formats d with "dd.MM" in de-DE.
-						int idx = format1.IndexOf(";lang=", StringComparison.Ordinal);
+						int idx = placeholderFormat.IndexOf(";lang=", StringComparison.Ordinal);
 						if (idx > 0)
 						{
 							idx += 6;
 							// The rest after ";lang=" up to '}' is taken as the culture name.
-							string cultureName = format1.Substring(idx);
-							format1 = format1.Substring(0, idx - 6);
+							string cultureName = placeholderFormat.Substring(idx);
+							placeholderFormat = placeholderFormat.Substring(0, idx - 6);
 							culture = new CultureInfo(cultureName);
 						}
-						format1 = "{0:" + format1 + "}";
+						placeholderFormat = "{0:" + placeholderFormat + "}";
 					}
 					else
 					{
 						varName = format.Substring(start, i - start);
 					}
 					object value = context.GetVariable(varName);
-					builder.Append(string.Format(culture, format1, value));
+					builder.Append(string.Format(culture, placeholderFormat, value));
 					start = -1;
 					end = -1;
 				}
@@ -716,22 +716,22 @@ namespace Renvaren.Workflow
 
 			if (funcType == Function.NthRoot)
 			{
-				double newDbl = Convert.ToDouble(oldValue, CultureInfo.InvariantCulture);
+				double operand = Convert.ToDouble(oldValue, CultureInfo.InvariantCulture);
 				double degree = Convert.ToDouble(newValue, CultureInfo.InvariantCulture);
 				// Root via power: value^(1/degree), e.g. 27 with degree 3 gives 3.
-				value = Math.Pow(newDbl, 1 / degree);
+				value = Math.Pow(operand, 1 / degree);
 			}
 			else if (funcType == Function.Exponentiation)
 			{
-				double newDbl = Convert.ToDouble(oldValue, CultureInfo.InvariantCulture);
+				double operand = Convert.ToDouble(oldValue, CultureInfo.InvariantCulture);
 				double power = Convert.ToDouble(newValue, CultureInfo.InvariantCulture);
-				value = Math.Pow(newDbl, power);
+				value = Math.Pow(operand, power);
 			}
 			else if (funcType == Function.Logarithm)
 			{
-				double newDbl = Convert.ToDouble(oldValue, CultureInfo.InvariantCulture);
+				double operand = Convert.ToDouble(oldValue, CultureInfo.InvariantCulture);
 				double logBase = Convert.ToDouble(newValue, CultureInfo.InvariantCulture);
-				value = Math.Log(newDbl, logBase);
+				value = Math.Log(operand, logBase);
 			}
 			else
 			{
