@@ -307,34 +307,34 @@ namespace MobileCrm.UI.Report
 						if (field != null)
 						{
 							object fieldValue = null;
-							var str = row[colIndex];
-							if (!string.IsNullOrEmpty(str))
+							var cellText = row[colIndex];
+							if (!string.IsNullOrEmpty(cellText))
 							{
 								// The unique check runs only for non-empty cells, so rows with an
 								// empty unique column are never treated as duplicates.
 								if (colIndex == uniqueIndex)
 								{
-									isValidRow = uniqueValues.Add(str);
+									isValidRow = uniqueValues.Add(cellText);
 								}
 
 								switch (field.Type)
 								{
 									case CrmType.Boolean:
-										fieldValue = str == "true" || str == "True" || str == "1";
+										fieldValue = cellText == "true" || cellText == "True" || cellText == "1";
 										break;
 									case CrmType.Integer: {
 										// Unparsable numbers become 0 rather than rejecting the
 										// row.
-										if (!int.TryParse(str, out var val)) val = 0;
+										if (!int.TryParse(cellText, out var val)) val = 0;
 										fieldValue = val;
 										break; }
 									case CrmType.Double: {
-										if (!double.TryParse(str, out var val)) val = 0;
+										if (!double.TryParse(cellText, out var val)) val = 0;
 										fieldValue = val;
 										break; }
 									case CrmType.Decimal:
 									case CrmType.Money: {
-										if (!decimal.TryParse(str, out var val)) val = 0;
+										if (!decimal.TryParse(cellText, out var val)) val = 0;
 										fieldValue = val;
 										break; }
 									case CrmType.Picklist:
@@ -354,7 +354,7 @@ namespace MobileCrm.UI.Report
 											availableEnums[fieldName] = enumValues;
 										}
 
-										if (enumValues.TryGetValue(str, out var v))
+										if (enumValues.TryGetValue(cellText, out var v))
 										{
 											fieldValue = v;
 										}
@@ -367,9 +367,9 @@ namespace MobileCrm.UI.Report
 										// The exact invariant formats are tried first; otherwise
 										// the current culture parses it, and a failure leaves the
 										// value null.
-										if (!DateTime.TryParseExact(str, inDateFormat, inCulture, System.Globalization.DateTimeStyles.AssumeLocal, out var val))
+										if (!DateTime.TryParseExact(cellText, inDateFormat, inCulture, System.Globalization.DateTimeStyles.AssumeLocal, out var val))
 										{
-											if(DateTime.TryParse(str, out val))
+											if(DateTime.TryParse(cellText, out val))
 												fieldValue = val;
 											else
 												fieldValue = null;
@@ -380,14 +380,14 @@ namespace MobileCrm.UI.Report
 									case CrmType.String:
 									case CrmType.Unknown:
 									case CrmType.EntityName:
-										fieldValue = str;
+										fieldValue = cellText;
 										// Lookup names are resolved later only when this flag is
 										// set, that is, when some string-type or lookup column was mapped.
 										hasStandardField = true;
 										break;
 									case CrmType.Lookup:
 									case CrmType.Owner:
-										fieldValue = str;
+										fieldValue = cellText;
 										hasStandardField = true;
 										break;
 								}
