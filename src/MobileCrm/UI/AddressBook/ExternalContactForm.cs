@@ -444,15 +444,15 @@ namespace MobileCrm.UI.AddressBook
 		{
 			if (options != null)
 			{
-				object obj;
-				if (options.TryGetValue(ImportExternalContactOption, out obj))
+				object optionValue;
+				if (options.TryGetValue(ImportExternalContactOption, out optionValue))
 				{
-					var record = obj as AddressBookRecord;
+					var record = optionValue as AddressBookRecord;
 					if (record != null)
 						ContactHelper.InitializeContactFromExternal(entity, record);
 					// The subject is only copied when the import option is present as well.
-					if (options.TryGetValue("subject", out obj))
-						entity.TrySetValue("subject", obj);
+					if (options.TryGetValue("subject", out optionValue))
+						entity.TrySetValue("subject", optionValue);
 				}
 			}
 		}
