@@ -333,12 +333,12 @@ namespace MobileCrm.UI
 
 		protected virtual void InitializeEntityFromOptions(Dictionary<string, object> options)
 		{
-			object obj;
-			if (options != null && options.TryGetValue("@initialize", out obj))
+			object initOption;
+			if (options != null && options.TryGetValue("@initialize", out initOption))
 			{
 				// The "@initialize" option must hold a Dictionary<string, object>, otherwise the
 				// cast throws. Each value is applied through TrySetValue.
-				var initDict = (Dictionary<string, object>)obj;
+				var initDict = (Dictionary<string, object>)initOption;
                 var ent = this.EntityInstance;
 				foreach (var kvp in initDict)
 				{
@@ -728,10 +728,10 @@ namespace MobileCrm.UI
                 ++lastError_cnt;
                 return;
             }
-            var s = string.Concat("Too many running scripts (", MaxRunningScripts + 1, "):", entityName);
+            var message = string.Concat("Too many running scripts (", MaxRunningScripts + 1, "):", entityName);
             if (lastError_cnt > 0)
-                s += " (" + lastError_cnt + " similar errors not logged in the past)";
-            FormExtensions.Log(s);
+                message += " (" + lastError_cnt + " similar errors not logged in the past)";
+            FormExtensions.Log(message);
             this.lastError_entity = entityName;
             this.lastError_when = now;
             this.lastError_cnt = 0;
