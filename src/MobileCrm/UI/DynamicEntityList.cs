@@ -126,34 +126,34 @@ namespace MobileCrm.UI
       this.RowTemplates = new List<ListTemplateManager.RowInfo>();
       // The row templates always follow the fetch line, whatever the version.
       ListTemplateManager.Deserialize(this.RowTemplates, reader, false);
-      var list2 = this.RowTemplates;
+      var rowTemplates = this.RowTemplates;
       // Every row without an alternative (Next <= 0) that is narrower than the wide width gets a
       // single-line copy appended and chained through Next. The loop bound is captured before the
       // loop starts, so appended rows are not visited again. For example, 2 rows and a width of
       // 480 yield indexes 2 and 3 as their wide alternatives.
       if (autoWideListWidth > 0)
       {
-        for (int i = list2.Count, index = 0; index < i; index++)
+        for (int i = rowTemplates.Count, index = 0; index < i; index++)
         {
-          ListTemplateManager.RowInfo row = list2[index];
+          ListTemplateManager.RowInfo row = rowTemplates[index];
           if (row.Next <= 0 && row.Width < autoWideListWidth)
           {
-            row.Next = list2.Count;
-            list2.Add(ListTemplateManager.ConvertToSingleLine(row, autoWideListWidth));
+            row.Next = rowTemplates.Count;
+            rowTemplates.Add(ListTemplateManager.ConvertToSingleLine(row, autoWideListWidth));
           }
         }
       }
 
       // A header is generated when it is forced on, or in automatic mode when the first row has
       // width alternatives.
-      if (autoHeader != AutoListHeader.Never && list2.Count > 0)
+      if (autoHeader != AutoListHeader.Never && rowTemplates.Count > 0)
       {
-        if (autoHeader == AutoListHeader.Always || list2[0].Next > 0)
+        if (autoHeader == AutoListHeader.Always || rowTemplates[0].Next > 0)
         {
           m_listHeader = new HeaderContext();
           // Template indexes count a normal and a selected variant per row, so the header row
           // added next is addressed at twice its row index.
-          m_listHeader.TemplateIndex = list2.Count * 2;
+          m_listHeader.TemplateIndex = rowTemplates.Count * 2;
           ListTemplateManager.RowInfo headerSource;
           if (autoHeader == AutoListHeader.Wide)
           {
@@ -163,18 +163,18 @@ namespace MobileCrm.UI
               CellTemplates = new ListTemplateManager.CellInfo[0],
               Name = "Header"
             };
-            list2.Add(headerSource);
+            rowTemplates.Add(headerSource);
           }
           else
-            headerSource = GenerateListHeader(list2, 0);
+            headerSource = GenerateListHeader(rowTemplates, 0);
           // Walks the first row's Next chain and builds a matching header row for each width
           // alternative, linking each header to the next one. In OnFillWidth mode the placeholder
           // row starts the chain.
-          for (int sourceIndex = 0; list2[sourceIndex].Next > 0;)
+          for (int sourceIndex = 0; rowTemplates[sourceIndex].Next > 0;)
           {
-            headerSource.Next = list2.Count;
-            sourceIndex = list2[sourceIndex].Next;
-            headerSource = GenerateListHeader(list2, sourceIndex);
+            headerSource.Next = rowTemplates.Count;
+            sourceIndex = rowTemplates[sourceIndex].Next;
+            headerSource = GenerateListHeader(rowTemplates, sourceIndex);
           }
         }
       }
@@ -221,9 +221,9 @@ namespace MobileCrm.UI
             // example "Name(Parent)".
             if (Order.ParseAttribute(ref aggPrefix, ref aggName))
             {
-              string s = fetch.Entity.BuildLinkAttributeLabel(aggName);
-              if (s != null)
-                name += "(" + s + ")";
+              string linkLabel = fetch.Entity.BuildLinkAttributeLabel(aggName);
+              if (linkLabel != null)
+                name += "(" + linkLabel + ")";
             }
           }
           else
@@ -522,13 +522,13 @@ namespace MobileCrm.UI
           {
             m_listFooter.AggregateLabel = aggLabel;
             string value = null;
-            object obj = entity.GetPropertyValue(aggIndex, false);
+            object aggregateValue = entity.GetPropertyValue(aggIndex, false);
             MetaProperty mp = entity.Repository.Properties[aggIndex].MetaProperty;
             if (mp != null)
             {
               if (mp.Type == CrmType.Money)
               {
-                value = CurrencyManager.Format(CurrencyManager.Instance.ServerCurrency, mp, obj ?? 0);
+                value = CurrencyManager.Format(CurrencyManager.Instance.ServerCurrency, mp, aggregateValue ?? 0);
               }
               else
               {
@@ -540,11 +540,11 @@ namespace MobileCrm.UI
                 // Numbers are formatted with the attribute's precision, for example precision 2
                 // gives "{0:0.00}". Other types fall back to ToString.
                 if (precision >= 0)
-                  value = string.Format("{0:0." + new string('0', precision) + "}", obj ?? 0);
+                  value = string.Format("{0:0." + new string('0', precision) + "}", aggregateValue ?? 0);
               }
             }
             if (value == null)
-              value = obj + "";
+              value = aggregateValue + "";
             if (hasSelection)
               m_listFooter.SelectedAggregate = value;
             else
@@ -630,20 +630,20 @@ namespace MobileCrm.UI
         int index = this.Names.IndexOf(sortColumn);
         if (index >= 0)
         {
-          string s = this[index];
-          if (!string.IsNullOrEmpty(s))
+          string label = this[index];
+          if (!string.IsNullOrEmpty(label))
           {
             // Any existing arrow is stripped first so labels never accumulate them; a dir of 0
             // only strips.
-            char ch = s[0];
+            char ch = label[0];
             if (ch == Ascending || ch == Descending)
-              s = s.Substring(1);
+              label = label.Substring(1);
           }
           if (dir < 0)
-            s = Ascending.ToString() + s;
+            label = Ascending.ToString() + label;
           else if (dir > 0)
-            s = Descending.ToString() + s;
-          this[index] = s;
+            label = Descending.ToString() + label;
+          this[index] = label;
         }
       }
 
