@@ -470,13 +470,13 @@ namespace MobileCrm.UI
 			var filter = groupByEntity.Filter;
 
 			//add filter condition groupby == group name
-			var o = filterProperty.LabelValue;
+			var groupValue = filterProperty.LabelValue;
 			if (filterProperty.LabelDateGroup != null)
 			{
 				// Date groups are turned into a half-open range [from, to). For example "2020;3"
 				// with "year;month" gives from 2020-03-01 and to 2020-04-01.
 				DateTime from = DateTime.UtcNow, to = from;
-				string[] filterComponents = o.ToString().Split(';');
+				string[] filterComponents = groupValue.ToString().Split(';');
 				var groupBits = filterProperty.LabelDateGroup.Split(';');
 				switch (filterProperty.LabelDateGroup)
 				{
@@ -519,13 +519,13 @@ namespace MobileCrm.UI
 			else
 			{
 				// Lookup labels carry a reference, so the filter compares its Id.
-				var id = o as IReference;
+				var id = groupValue as IReference;
 				if (id != null)
-					o = id.Id;
+					groupValue = id.Id;
 				// A missing group value becomes a "null" condition instead of an equality test
 				// against null.
-				var cond = o == null ? "null" : "eq";
-				filter.Where(groupBy, cond, o);
+				var cond = groupValue == null ? "null" : "eq";
+				filter.Where(groupBy, cond, groupValue);
 			}
 
 			if (string.Compare(groupPropertyName, CmdNameShowRecords, StringComparison.Ordinal) == 0)
