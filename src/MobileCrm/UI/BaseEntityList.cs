@@ -1564,29 +1564,29 @@ namespace MobileCrm.UI
                             // 0xF000 flags mark a non-text cell.
                             if (((int)cell.Kind & ~0xF000) != 0)
                                 continue;
-                            object tmpObj = null;
+                            object cellValue = null;
                             if (cell.Constant)
-                                tmpObj = cell.DataMember;
+                                cellValue = cell.DataMember;
                             else
                             {
                                 int index;
                                 if (int.TryParse(cell.DataMember, out index))
-                                    tmpObj = entity[index];
+                                    cellValue = entity[index];
                                 else
                                 {
                                     PropertyInfo prop = entity.GetType().GetProperty(cell.DataMember);
                                     if (prop != null)
-                                        tmpObj = prop.GetValue(entity);
+                                        cellValue = prop.GetValue(entity);
                                 }
                             }
 
-                            string val = tmpObj + "" ?? "";
+                            string cellText = cellValue + "" ?? "";
                             // A cell styled Primary goes first so consumers find the primary text
                             // right after the id.
                             if (cell.Style == "Primary" || cell.Style == "primary")
-                                tmpList.Insert(0, val);
+                                tmpList.Insert(0, cellText);
                             else
-                                tmpList.Add(val);
+                                tmpList.Add(cellText);
                         }
 
                         if (tmpList.Count == 0)
