@@ -580,23 +580,23 @@ namespace MobileCrm.UI
 		/// <exclude />
 		protected static T GetOption<T>(Dictionary<string, object> options, string optionName, T defaultValue = default(T))
 		{
-			object o;
+			object optionValue;
 			// Options passed as a JSON string are parsed into T, unless T itself is string.
 			// Dictionaries are deserialized as references when T is a reference type.
-			if (options != null && options.TryGetValue(optionName, out o)) //if dialog runs via JS protocol the dynamic entity is in options as json
+			if (options != null && options.TryGetValue(optionName, out optionValue)) //if dialog runs via JS protocol the dynamic entity is in options as json
 			{
-				var jsonString = o as string;
+				var jsonString = optionValue as string;
 				if (jsonString != null && typeof(T) != typeof(string)) {
 					return (T)Json.Parse(jsonString, typeof(T));
 				} 
-				var jsonDict = o as IDictionary<string, object>;
+				var jsonDict = optionValue as IDictionary<string, object>;
 				if (jsonDict != null && typeof(IReference).IsAssignableFrom(typeof(T))) 
 				{
 					if (typeof(ActivityParty).Equals(typeof(T)))
 						return (T)(object)ActivityPartySerializer.DeserializeFromJsonObject(jsonDict);
 					return (T)(object)ReferenceJsonSerializer.DeserializeFromJsonObject(jsonDict);
 				}
-				return (T)o;
+				return (T)optionValue;
 			}
 
 			return defaultValue;
