@@ -218,13 +218,13 @@ namespace MobileCrm.UI
                     case CrmType.String:
                     case CrmType.Memo:
                         {
-                            string str = value as string;
+                            string text = value as string;
                             // The lookup button on a text field launches email, phone or web by
                             // the field format instead of editing; empty values and other formats
                             // do nothing.
                             if (isLookup)
                             {
-                                if (string.IsNullOrEmpty(str))
+                                if (string.IsNullOrEmpty(text))
                                     return;
 
                                 int pType = -1;
@@ -244,7 +244,7 @@ namespace MobileCrm.UI
                                 if (pType == -1)
                                     return;
 
-                                CommunicationExecute(entity, (PlatformAction)pType, str);
+                                CommunicationExecute(entity, (PlatformAction)pType, text);
                                 return;
                             }
 
@@ -270,7 +270,7 @@ namespace MobileCrm.UI
                             {
                                 // Text length falls back to 2000 characters when no maximum is
                                 // defined.
-                                listView.StartTextEdit(e.Row, e.Cell, str, (int)(meta.Maximum ?? 2000));
+                                listView.StartTextEdit(e.Row, e.Cell, text, (int)(meta.Maximum ?? 2000));
                             }
                         }
                         break;
