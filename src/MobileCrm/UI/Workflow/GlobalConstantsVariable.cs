@@ -349,12 +349,12 @@ namespace MobileCrm.UI.Workflow
             }
 
             queryValues.TryGetValue(m_keyParam, out var key);
-            queryValues.TryGetValue(m_valueParam, out var value1);
+            queryValues.TryGetValue(m_valueParam, out var valueColumn);
             key = (key ?? string.Empty).Trim();
-            value1 = (value1 ?? string.Empty).Trim();
+            valueColumn = (valueColumn ?? string.Empty).Trim();
             // The table, key column and value column are all required, or no override is
             // attempted.
-            if (string.IsNullOrEmpty(table) || string.IsNullOrEmpty(key) || string.IsNullOrEmpty(value1))
+            if (string.IsNullOrEmpty(table) || string.IsNullOrEmpty(key) || string.IsNullOrEmpty(valueColumn))
             {
                 return false;
             }
@@ -364,7 +364,7 @@ namespace MobileCrm.UI.Workflow
                 Scheme = scheme,
                 TableName = table,
                 KeyColumn = key,
-                ValueColumn = value1
+                ValueColumn = valueColumn
             };
             return true;
         }
