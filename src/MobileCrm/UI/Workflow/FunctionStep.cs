@@ -281,10 +281,10 @@ namespace MobileCrm.UI.Workflow
 					{
 						entityName = GetEntityName(context);
 					}
-					IReference opp = GetArgumentValue(context, 0) as IReference;
+					IReference reference = GetArgumentValue(context, 0) as IReference;
 					// A null argument or a reference to a different entity type clears the target
 					// instead of loading.
-					if (opp == null || opp.EntityName != entityName)
+					if (reference == null || reference.EntityName != entityName)
 					{
 						context.SetVariable(variablePath, null);
 						break;
@@ -293,15 +293,15 @@ namespace MobileCrm.UI.Workflow
                     var repository = DynamicRepository.GetInstance(entityName);
 					// TryCopy avoids a load when the repository can supply the entity directly.
 					// Otherwise LoadInstanceById runs, and it may complete synchronously.
-					DynamicEntity entityAlt = repository.TryCopy(opp);
-					if (entityAlt != null)
+					DynamicEntity copiedEntity = repository.TryCopy(reference);
+					if (copiedEntity != null)
 					{
-						context.SetVariable(variablePath, entityAlt);
+						context.SetVariable(variablePath, copiedEntity);
 					}
 					else
 					{
 						System.IDisposable req = null;
-						req = repository.LoadInstanceById(Configuration.Instance.IsOnline, opp.Id,
+						req = repository.LoadInstanceById(Configuration.Instance.IsOnline, reference.Id,
 							(entity, ex) =>
 							{
 								// When the load fails, entity is presumably null, and the variable
@@ -337,23 +337,23 @@ namespace MobileCrm.UI.Workflow
 					{
 						entityName = GetEntityName(context);
 					}
-                    var instr = DynamicRepository.GetInstance(entityName);
+                    var entityRepository = DynamicRepository.GetInstance(entityName);
 					// A second argument names a fetch to deserialize, so a matching record is
 					// loaded. Without it, a blank instance is created.
 					if (SerializedArguments.Count > 1)
 					{
 						var fileName = GetArgumentValue(context, 1).ToString();
-                        var fetchL = Fetch.Deserialize(fileName);
+                        var loadFetch = Fetch.Deserialize(fileName);
 						// The fetch takes its selected attributes from the repository's default
 						// fetch, so the loaded entity has the full column set whatever the fetch
 						// file lists.
-						fetchL.Entity.Attributes = instr.Fetch.Entity.Attributes;
+						loadFetch.Entity.Attributes = entityRepository.Fetch.Entity.Attributes;
 						// Macros are resolved against workflow variables before the query runs.
-						fetchL.Entity.ApplyMacros(context.GetVariable);
+						loadFetch.Entity.ApplyMacros(context.GetVariable);
 
 						var ea2 = context.ExternalActions;
 						System.IDisposable req = null;
-						req = instr.LoadSingle(Configuration.Instance.IsOnline, fetchL,
+						req = entityRepository.LoadSingle(Configuration.Instance.IsOnline, loadFetch,
 						(entity, ex) =>
 						{
 							if (ex != null)
@@ -370,7 +370,7 @@ namespace MobileCrm.UI.Workflow
 					}
 					else
 					{
-                        var entity = instr.CreateNewInstance();
+                        var entity = entityRepository.CreateNewInstance();
 						// A new entity inherits the current online/offline mode so it saves to the
 						// matching store.
 						entity.IsOnline = Configuration.Instance.IsOnline;
@@ -399,10 +399,10 @@ namespace MobileCrm.UI.Workflow
 					// The cast requires argument 1 to be a boxed int. Out-of-range indexes yield
 					// null rather than throwing.
 					int indexVal = (int)GetArgumentValue(context, 1);
-					var lista = GetArgumentValue(context, 0) as System.Collections.IList;
-					if (lista != null)
+					var items = GetArgumentValue(context, 0) as System.Collections.IList;
+					if (items != null)
 					{
-						elementAt = indexVal >= 0 && indexVal < lista.Count ? lista[indexVal] : null;
+						elementAt = indexVal >= 0 && indexVal < items.Count ? items[indexVal] : null;
 					}
 					context.SetVariable(this.SerializedVariable, elementAt);
 					break;
@@ -457,13 +457,13 @@ namespace MobileCrm.UI.Workflow
 					{
 						if (ex != null && aggEa != null)
 							aggEa.SayError(ex);
-						object resV = null;
+						object aggregateValue = null;
 						if (entity != null)
-							resV = entity.TryGetValue<Object>("agg");
+							aggregateValue = entity.TryGetValue<Object>("agg");
 						// A missing aggregate value leaves the previous variable value unchanged
 						// instead of clearing it.
-						if (resV != null)
-							context.SetVariable(SerializedVariable, resV);
+						if (aggregateValue != null)
+							context.SetVariable(SerializedVariable, aggregateValue);
 						if (aggrReq != null)
 							context.Execute();
                     }, ()=>aggEa?.ShowLocalizedWait("Msg.Loading"));
@@ -552,9 +552,9 @@ namespace MobileCrm.UI.Workflow
 			// and the cast there throws.
 			if (email != null)
 			{
-                var dumb = partyList as ActivityPartyList;
-                if(dumb != null) {
-                    return dumb.CreateDirectFromEmail(email);
+                var activityPartyList = partyList as ActivityPartyList;
+                if(activityPartyList != null) {
+                    return activityPartyList.CreateDirectFromEmail(email);
                 }
 			}
 		    return GetReferenceFromArg(argument);
@@ -711,8 +711,8 @@ namespace MobileCrm.UI.Workflow
                     var value = context.GetVariable(variable);
                     // An unknown culture name throws in the CultureInfo constructor above. An
                     // unterminated "{" at the end is silently dropped.
-                    var tmp = string.Format(culture, format, value);
-                    result.Append(tmp);
+                    var formattedValue = string.Format(culture, format, value);
+                    result.Append(formattedValue);
                     startTag = -1;
                     startFormat = -1;
                 }
@@ -727,32 +727,32 @@ namespace MobileCrm.UI.Workflow
 
         private void PatternIndexOf(ExecutionContext context)
         {
-            var str = GetArgumentValueAsText(context, 0);
-            var val = GetArgumentValueAsText(context, 1);
+            var text = GetArgumentValueAsText(context, 0);
+            var pattern = GetArgumentValueAsText(context, 1);
             // Argument 2 must be a boxed bool. A null search string yields -1.
             var caseSensitive = (bool)GetArgumentValue(context, 2);
 	        var index = -1;
-			if (str != null)
-				index = str.IndexOf(val, caseSensitive ? StringComparison.CurrentCulture : StringComparison.CurrentCultureIgnoreCase);
+			if (text != null)
+				index = text.IndexOf(pattern, caseSensitive ? StringComparison.CurrentCulture : StringComparison.CurrentCultureIgnoreCase);
 			context.SetVariable(SerializedVariable, index);
         }
 
 		private void SubString(ExecutionContext context)
 		{
-			var str = GetArgumentValueAsText(context, 0);
+			var text = GetArgumentValueAsText(context, 0);
 			int startIndex = (int)GetArgumentValue(context, 1),
 				lenght = (int)GetArgumentValue(context, 2);
 
 			string resultString = null;
-			if (str != null && startIndex >= 0 && startIndex <= str.Length)
+			if (text != null && startIndex >= 0 && startIndex <= text.Length)
 			{
-				int availableDataLength = str.Length - startIndex;
+				int availableDataLength = text.Length - startIndex;
 				// A negative or too-long length means "to the end". For example, "abcdef" with
 				// start 2 and length 10 gives "cdef". A start equal to the length gives "", and a
 				// start out of range gives null.
 				if (lenght < 0 || lenght > availableDataLength)
 					lenght = availableDataLength;
-				resultString = str.Substring(startIndex, lenght);
+				resultString = text.Substring(startIndex, lenght);
 			}
 			context.SetVariable(SerializedVariable, resultString);
 		}
