@@ -261,9 +261,9 @@ namespace MobileCrm.UI.Workflow
         static IReference GetParty(object argument, IList<IReference> partyList)
         {
             var email = argument as string;
-            var apl = partyList as ActivityPartyList;
-            if (email != null && apl != null)
-                return apl.CreateDirectFromEmail(email);
+            var activityPartyList = partyList as ActivityPartyList;
+            if (email != null && activityPartyList != null)
+                return activityPartyList.CreateDirectFromEmail(email);
             var reference = argument as IReference;
             if (reference == null)
             {
