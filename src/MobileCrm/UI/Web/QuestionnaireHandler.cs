@@ -194,10 +194,10 @@ namespace MobileCrm.UI.Web
 		{
 			_bridge.InvokeScript(script, obj =>
 			{
-				var str = obj == null ? null : obj.ToString();
-				ParseQuestionnaireForm(str, _questionController);
+				var jsonForm = obj == null ? null : obj.ToString();
+				ParseQuestionnaireForm(jsonForm, _questionController);
 				if (callback != null)
-					callback(str);
+					callback(jsonForm);
 			});
 		}
 
