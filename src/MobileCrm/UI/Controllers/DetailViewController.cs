@@ -502,12 +502,12 @@ namespace MobileCrm.UI.Controllers
 			{
 				this.UpdateItemError(item);
 				object val = item.Value;
-				var str = val as string;
+				var text = val as string;
 				// Non-empty strings are normalized before they are written to the entity. Other
 				// values are written as they are.
-				if (!string.IsNullOrEmpty(str))
+				if (!string.IsNullOrEmpty(text))
 				{
-					val = HttpUtility.XmlNormalizeString(str);
+					val = HttpUtility.XmlNormalizeString(text);
 				}
 				Entity.TrySetValue(item.Name, val);
 			}
