@@ -273,29 +273,29 @@ namespace MobileCrm.UI.FilterEditor
                     // Without options the picklist editor is locked.
                     var lockpicklist = !m_condition.HasOptions;
 
-                    var item = DetailViewBuilder.CreateDetailItem(m_detailView, "AdvancedFind.Value", valueType,
+                    var valueItem = DetailViewBuilder.CreateDetailItem(m_detailView, "AdvancedFind.Value", valueType,
                         vpropMeta, lockpicklist, true, null);
-                    if (item != null)
+                    if (valueItem != null)
                     {
-                        var text = item as IDetailItemTextBox;
-                        if (text != null)
-                            text.Kind = ItemTextBoxKind.Any;
-                        item.Name = "Value";
-                        item.DataMember = "Value";
-                        item.IsEnabled = true;
-                        m_detailView.AddItem(item, ControllerFactory.Instance.DefaultDetailItemStyle);
-                        TrySetFieldValue(item, m_condition.Value);
+                        var textBox = valueItem as IDetailItemTextBox;
+                        if (textBox != null)
+                            textBox.Kind = ItemTextBoxKind.Any;
+                        valueItem.Name = "Value";
+                        valueItem.DataMember = "Value";
+                        valueItem.IsEnabled = true;
+                        m_detailView.AddItem(valueItem, ControllerFactory.Instance.DefaultDetailItemStyle);
+                        TrySetFieldValue(valueItem, m_condition.Value);
 
                         if (m_condition.Operator.Arity() == 2)
                         {
-                            var item2 = DetailViewBuilder.CreateDetailItem(m_detailView, "AdvancedFind.Value", valueType,
+                            var valueItem2 = DetailViewBuilder.CreateDetailItem(m_detailView, "AdvancedFind.Value", valueType,
                                 vpropMeta, lockpicklist, true, null);
-                            item2.Label = item.Label + " 2";
-                            item2.Name = "Value2";
-                            item2.DataMember = "Value2";
-                            item2.IsEnabled = true;
-                            m_detailView.AddItem(item2, ControllerFactory.Instance.DefaultDetailItemStyle);
-                            TrySetFieldValue(item2, m_condition.Value2);
+                            valueItem2.Label = valueItem.Label + " 2";
+                            valueItem2.Name = "Value2";
+                            valueItem2.DataMember = "Value2";
+                            valueItem2.IsEnabled = true;
+                            m_detailView.AddItem(valueItem2, ControllerFactory.Instance.DefaultDetailItemStyle);
+                            TrySetFieldValue(valueItem2, m_condition.Value2);
                         }
                         else
                             m_condition.Value2 = null;
