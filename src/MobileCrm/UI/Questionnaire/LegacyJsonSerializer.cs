@@ -25,12 +25,12 @@ namespace MobileCrm.UI.Questionnaire
             var json = JsonFactory.ParseAsDictionary(data);
             // Only formatversion "1" is accepted; any other or a missing version throws a
             // localized error.
-            if (json.TryGetValue("formatversion", out object obj) && "1".Equals((string)obj))
+            if (json.TryGetValue("formatversion", out object value) && "1".Equals((string)value))
             {
                 // LegacyJSON format
                 try
                 {
-                    if (json.TryGetValue("groups", out obj) && obj is object[] gItems)
+                    if (json.TryGetValue("groups", out value) && value is object[] gItems)
                     {
                         DynamicEntityCollection groups = m_questionnaire.Groups;
                         foreach (var item in gItems)
@@ -43,7 +43,7 @@ namespace MobileCrm.UI.Questionnaire
                         }
                     }
 
-                    if (json.TryGetValue("answers", out obj) && obj is object[] aItems)
+                    if (json.TryGetValue("answers", out value) && value is object[] aItems)
                     {
                         DynamicEntityCollection questions = m_questionnaire.Questions;
                         foreach (var item in aItems)
