@@ -54,7 +54,7 @@ namespace MobileCrm.UI.Controllers
 		{
 			DocumentAction cmdMask = DocumentAction.CapturePhoto;
 
-			string s;
+			string noteSubject;
 			if (!string.IsNullOrEmpty(configuration))
 			{
 				// Important: parameters retrieval order is relevant - don't change it!
@@ -62,7 +62,7 @@ namespace MobileCrm.UI.Controllers
 				// The first segment is kept as the configuration passed to the base, so the base
 				// only ever sees the status list.
 				configuration = parameters[0];
-				s = parameters.ElementAtOrDefault(1);
+				noteSubject = parameters.ElementAtOrDefault(1);
 				string enableCmds = parameters.ElementAtOrDefault(2);
 				string attachmentEntityName = parameters.ElementAtOrDefault(3);
 				m_attachmentModel = Metadata.Models.GetAttachmentModel(attachmentEntityName, true);
@@ -74,10 +74,10 @@ namespace MobileCrm.UI.Controllers
 					cmdMask = (DocumentAction)int.Parse(enableCmds);
 			}
 			else
-				s = null;
+				noteSubject = null;
 			// An empty subject segment keeps the default "mobilecrm_signature".
-			if (!string.IsNullOrEmpty(s))
-				m_noteSubject = s;
+			if (!string.IsNullOrEmpty(noteSubject))
+				m_noteSubject = noteSubject;
 
 			base.Initialize(configuration);
 
