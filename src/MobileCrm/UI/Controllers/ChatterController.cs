@@ -61,12 +61,12 @@ namespace MobileCrm.UI.Controllers
             // The configuration has the form "flag#entity". A first part of "1" turns encryption
             // off, and the optional second part overrides the user entity. Example:
             // "1#systemuser".
-            var tmp = configuration.Split('#');
+            var parts = configuration.Split('#');
 
-            if (tmp[0] == "1")
+            if (parts[0] == "1")
                 _disableEncryption = true;
-            if (tmp.Length > 1)
-                UserEntity = tmp[1];
+            if (parts.Length > 1)
+                UserEntity = parts[1];
         }
 
         private void SayText(string txt)
@@ -228,16 +228,16 @@ namespace MobileCrm.UI.Controllers
         {
             var dfi = DateTimeFormatInfo.CurrentInfo;
 
-            var o = new Dictionary<string, object>();
+            var options = new Dictionary<string, object>();
             // A short time pattern that uses "H" is treated as 24-hour time.
-            o.Add("time24hours", dfi.ShortTimePattern.Contains("H"));
-            o.Add("timeDesignators", new[] { dfi.AMDesignator, dfi.PMDesignator });
-            o.Add("monthNames", dfi.MonthNames);
-            o.Add("dateOperators", Localization.StringTable
+            options.Add("time24hours", dfi.ShortTimePattern.Contains("H"));
+            options.Add("timeDesignators", new[] { dfi.AMDesignator, dfi.PMDesignator });
+            options.Add("monthNames", dfi.MonthNames);
+            options.Add("dateOperators", Localization.StringTable
                 .Where(pair => pair.Key.StartsWith("Operator.Date", StringComparison.Ordinal))
                 .ToDictionary(pair => pair.Key.Substring(13), pair => pair.Value));
 
-            return Json.Stringify(o);
+            return Json.Stringify(options);
         }
 
         void bridge_DocumentLoaded(object sender, EventArgs args)
