@@ -200,11 +200,11 @@ namespace MobileCrm.UI
 		public bool TryGetCachedForm(string entityName, bool isDetailForm, out BaseEntityForm editor)
 		{
 			editor = null;
-			foreach (var tmp in m_formCache)
+			foreach (var cachedForm in m_formCache)
 			{
-				if (tmp.EntityName == entityName && tmp.IsDetailForm == isDetailForm)
+				if (cachedForm.EntityName == entityName && cachedForm.IsDetailForm == isDetailForm)
 				{
-					editor = tmp;
+					editor = cachedForm;
 					return true;
 				}
 			}
