@@ -268,10 +268,10 @@ namespace MobileCrm.UI.FilterEditor
                     var link = group.FindChildLink(le.Meta, l.From, l.To);
                     if (link != null)
                     {
-                        var tmp = new EntityConditionGroup(link, group);
-                        tmp.IsOuter = l.LinkType == "outer";
-                        tmp.Alias = l.Alias;
-                        DeserializeEntity(tmp, l, errors);
+                        var linkGroup = new EntityConditionGroup(link, group);
+                        linkGroup.IsOuter = l.LinkType == "outer";
+                        linkGroup.Alias = l.Alias;
+                        DeserializeEntity(linkGroup, l, errors);
                     }
                 }
             }
