@@ -265,9 +265,9 @@ namespace MobileCrm.UI.FilterEditor
 						if (j > 0)
 						{
 							var id = new Guid(valueString.Substring(0, i));
-							var n = valueString.Substring(i + 1, j - i - 1);
-							var pn = valueString.Substring(j + 1);
-							return new Reference(id, n, pn);
+							var entityName = valueString.Substring(i + 1, j - i - 1);
+							var primaryName = valueString.Substring(j + 1);
+							return new Reference(id, entityName, primaryName);
 						}
 					}
 				}
