@@ -331,11 +331,11 @@ namespace MobileCrm.UI.FilterEditor
                 int l = key.Length - 4;
                 if (l > 1 && key[l - 1] == '/')
                     l--;
-                string key2 = key.Substring(0, l);
-                if (dict.TryGetValue(key2, out p))
+                string baseKey = key.Substring(0, l);
+                if (dict.TryGetValue(baseKey, out p))
                 {
                     if (p.IsReference || p.IsPicklist)
-                        key = key2;
+                        key = baseKey;
                 }
             }
 
