@@ -743,13 +743,13 @@ namespace MobileCrm.UI.eSignature
 			}
 
 			//check if access token does exist
-			var key = Configuration.Instance.GetServerAccountAccessToken("Docusign");
-			var key2 = Configuration.Instance.GetServerAccountAccessToken("Universign");
+			var docusignToken = Configuration.Instance.GetServerAccountAccessToken("Docusign");
+			var universignToken = Configuration.Instance.GetServerAccountAccessToken("Universign");
 
 
 			// A stored token for either service is enough. PDF is recognised by MIME type or by
 			// the .pdf extension.
-			return (!string.IsNullOrEmpty(key) || !string.IsNullOrEmpty(key2))
+			return (!string.IsNullOrEmpty(docusignToken) || !string.IsNullOrEmpty(universignToken))
 				&& ((documentView.MimeType != null && documentView.MimeType.IndexOf("pdf", StringComparison.OrdinalIgnoreCase) > -1) || documentView.FileName.EndsWith(".pdf", StringComparison.OrdinalIgnoreCase));
 		}
 
