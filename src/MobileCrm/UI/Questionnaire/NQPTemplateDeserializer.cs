@@ -262,9 +262,9 @@ namespace MobileCrm.UI.Questionnaire
                 case "imageMedia":
                     question.TrySetValue("renvaren_kind", CrmType.Binary);
                     string storageEntity = GetProperty<string>(item, "storageEntity") ?? string.Empty;
-                    var options2 = SerializeImageOptionsToLegacy(item, storageEntity);
-                    if (options2 != null)
-                        question.TrySetValue("renvaren_options", options2);
+                    var imageOptions = SerializeImageOptionsToLegacy(item, storageEntity);
+                    if (imageOptions != null)
+                        question.TrySetValue("renvaren_options", imageOptions);
                     break;
             }
             // Added before MarkLoaded, so the record is already in the collection when it is
