@@ -137,10 +137,10 @@ namespace MobileCrm.UI.AddressBook
 				if (type.GetProperty(field) != null)
 				{
 					var lowered = field.ToLowerInvariant();
-					var caption2 = Localization.GetTextOrDefault("extcontact." + lowered, null);
-					if (string.IsNullOrEmpty(caption2))
-						caption2 = Localization.GetTextOrDefault("lead." + lowered, field);
-					var item = (IDetailItemTextBox)m_detailView.AddItem(typeof(string), field, caption2, true, null, itemStyle, false);
+					var fieldLabel = Localization.GetTextOrDefault("extcontact." + lowered, null);
+					if (string.IsNullOrEmpty(fieldLabel))
+						fieldLabel = Localization.GetTextOrDefault("lead." + lowered, field);
+					var item = (IDetailItemTextBox)m_detailView.AddItem(typeof(string), field, fieldLabel, true, null, itemStyle, false);
 					item.DataMember = field;
 				}
 			}
