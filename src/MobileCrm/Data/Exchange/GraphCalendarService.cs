@@ -110,11 +110,11 @@ namespace MobileCrm.Data.Exchange
         private string GetCalendarViewStart()
         {
             DateTime start, start2;
-            int num = m_context.CalendarDaysToSync;
-            if (num >= 0)
+            int daysToSync = m_context.CalendarDaysToSync;
+            if (daysToSync >= 0)
             {
                 start2 = DateTime.UtcNow;
-                start = start2.Date.AddDays(-num);
+                start = start2.Date.AddDays(-daysToSync);
             }
             else
             {
@@ -130,9 +130,9 @@ namespace MobileCrm.Data.Exchange
         /// </summary>
         private string GetCalendarViewEnd()
         {
-            DateTime dt, dt2 = DateTime.UtcNow;
-            dt = dt2.Date.AddYears(1);
-            return dt.ToString("o");
+            DateTime end, now = DateTime.UtcNow;
+            end = now.Date.AddYears(1);
+            return end.ToString("o");
         }
 
         /// <summary>
