@@ -37,7 +37,7 @@ public partial class SyncEngine
     {
       Log("<RestartedSync>\n");
     }
-    int tickCount = Environment.TickCount;
+    int phaseStart = Environment.TickCount;
     // ConnectFailed is set before connecting and cleared only after the service and its server
     // version are obtained, so an exception thrown while connecting leaves the flag set in the
     // result.
@@ -45,9 +45,9 @@ public partial class SyncEngine
     m_service = CreateServiceForSync(settings, db);
     m_serviceVersion = m_service.ServerVersion;
     result &= ~SyncResult.ConnectFailed;
-    int tickCount2 = Environment.TickCount;
-    m_syncStatus.ConnectTime = tickCount2 - tickCount;
-    tickCount = tickCount2;
+    int now = Environment.TickCount;
+    m_syncStatus.ConnectTime = now - phaseStart;
+    phaseStart = now;
     m_forceExistsCheck = m_service is OracleService;
     bool downloadSalesforceLayouts = IsSalesforce && !settings.SalesforceDisableMultipleLayouts && settings.SalesforceSyncLayoutsOnFirstSync && !m_isSalesforceLayoutsSyncedSinceAppStart;
     if (!m_restartSyncInBackground)
@@ -91,9 +91,9 @@ public partial class SyncEngine
         localChangesPending = syncUploader.UploadSync_DoExecute(db);
         m_apiCallsUploader = m_service.NumApiCalls - numApiCalls;
         ForceUpdateProgress();
-        tickCount2 = Environment.TickCount;
-        m_syncStatus.UploadTime = tickCount2 - tickCount;
-        tickCount = tickCount2;
+        now = Environment.TickCount;
+        m_syncStatus.UploadTime = now - phaseStart;
+        phaseStart = now;
       }
       string externalConfiguration = config.ExternalConfiguration;
       string customizationDirectory = config.CustomizationDirectory;
@@ -103,7 +103,7 @@ public partial class SyncEngine
       if (!m_restartSyncInBackground && (m_syncFlags & SyncFlags.OmitCustomizationCheck) == 0)
       {
         customizationDownloaded = DownloadCustomization(ref customizationDirectory, ref projectVersion, ref customizationLevel, out customizationFinalizer);
-        Log("<GetCustomization Tim=" + (Environment.TickCount - tickCount) + "/>\n");
+        Log("<GetCustomization Tim=" + (Environment.TickCount - phaseStart) + "/>\n");
       }
       DbScripts dbScripts = null;
       if (customizationDownloaded && !config.IsBackgroundSync)
@@ -114,9 +114,9 @@ public partial class SyncEngine
           Metadata.Validate(customizationDirectory);
           if (dbScripts.bDbScriptChanged)
           {
-            tickCount2 = Environment.TickCount;
+            now = Environment.TickCount;
             dbScripts.Validate(db, m_config);
-            Log(" ValidateSchema=" + (Environment.TickCount - tickCount2) + "ms\n");
+            Log(" ValidateSchema=" + (Environment.TickCount - now) + "ms\n");
           }
         }
         catch (Exception innerException)
@@ -231,11 +231,11 @@ public partial class SyncEngine
           // to m_changeCounts with zero so that later lookups find every entity.
           Metadata.ClearCache();
           Localization.Initialize(config);
-          foreach (string key2 in Metadata.Entities.Keys)
+          foreach (string entityName in Metadata.Entities.Keys)
           {
-            if (!m_changeCounts.ContainsKey(key2))
+            if (!m_changeCounts.ContainsKey(entityName))
             {
-              m_changeCounts[key2] = 0;
+              m_changeCounts[entityName] = 0;
             }
           }
           MetaEntity entity;
@@ -283,14 +283,14 @@ public partial class SyncEngine
       if (downloadSalesforceLayouts)
       {
         bool layoutsSynced = true;
-        int tickCount3 = Environment.TickCount;
+        int layoutsStart = Environment.TickCount;
         try
         {
           SetSyncTitle("Layouts");
-          int numApiCalls2 = m_service.NumApiCalls;
+          int numApiCallsBeforeLayouts = m_service.NumApiCalls;
           SalesforceService.SyncLayoutConfiguration();
           m_isSalesforceLayoutsSyncedSinceAppStart = true;
-          m_apiCallsSalesforceLayouts = m_service.NumApiCalls - numApiCalls2;
+          m_apiCallsSalesforceLayouts = m_service.NumApiCalls - numApiCallsBeforeLayouts;
         }
         catch
         {
@@ -299,11 +299,11 @@ public partial class SyncEngine
         }
         finally
         {
-          int tickCount4 = Environment.TickCount;
-          Log("<SyncLayouts Success=" + layoutsSynced + " Tim=" + (tickCount4 - tickCount3) + "ms />\n");
+          int layoutsEnd = Environment.TickCount;
+          Log("<SyncLayouts Success=" + layoutsSynced + " Tim=" + (layoutsEnd - layoutsStart) + "ms />\n");
         }
       }
-      m_syncStatus.PrepareTime = Environment.TickCount - tickCount;
+      m_syncStatus.PrepareTime = Environment.TickCount - phaseStart;
       // With SyncDownloadOnBackground, a foreground sync stops after the prepare phase and asks to
       // be restarted in the background. Upload errors or a locked app keep the download in the
       // foreground.
@@ -332,7 +332,7 @@ public partial class SyncEngine
         if (IsSalesforce)
         {
           bool linkedFilesDetected = true;
-          int tickCount5 = Environment.TickCount;
+          int linkedFilesStart = Environment.TickCount;
           try
           {
             SetSyncTitle("LinkedSalesforceFiles");
@@ -345,12 +345,12 @@ public partial class SyncEngine
           }
           finally
           {
-            int tickCount6 = Environment.TickCount;
-            m_syncDetails.AppendLine("<SyncDetectLinkedSalesforceFiles Success=" + linkedFilesDetected + " Cnt=" + (SalesforceService.LinkedContentManager?.GetAllContentDocumentIds()?.Count() ?? 0) + " Tim=" + (tickCount6 - tickCount5) + "ms />");
+            int linkedFilesEnd = Environment.TickCount;
+            m_syncDetails.AppendLine("<SyncDetectLinkedSalesforceFiles Success=" + linkedFilesDetected + " Cnt=" + (SalesforceService.LinkedContentManager?.GetAllContentDocumentIds()?.Count() ?? 0) + " Tim=" + (linkedFilesEnd - linkedFilesStart) + "ms />");
           }
         }
         int nRecv = m_nRecv;
-        tickCount = Environment.TickCount;
+        phaseStart = Environment.TickCount;
         try
         {
           m_apiCallsPrepare = m_service.NumApiCalls - m_apiCallsUploader;
@@ -361,7 +361,7 @@ public partial class SyncEngine
           // Written in finally, so a failed download still closes the FullSync or IncSync tag in
           // the details log with its received count and time.
           m_syncDetails.AppendLine().Append(" Recv=").Append(m_nRecv - nRecv).Append(" TotalTim=")
-            .Append(Environment.TickCount - tickCount);
+            .Append(Environment.TickCount - phaseStart);
           m_syncDetails.AppendLine().Append(fullSync ? "</FullSync>" : "</IncSync>");
         }
         SendDatabaseAuditRecord("SYNCEND", sessionId, 202);
@@ -632,15 +632,15 @@ public partial class SyncEngine
   {
     if (m_tooManyRowsEntitys != null)
     {
-      string textOrDefault = Localization.GetTextOrDefault("Sync.WarnTooManyRows", "Warning:\n{0} entity has more records than allowed in the configuration; not all records were downloaded.");
-      IssueWarning(string.Format(textOrDefault, m_tooManyRowsEntitys));
+      string warningFormat = Localization.GetTextOrDefault("Sync.WarnTooManyRows", "Warning:\n{0} entity has more records than allowed in the configuration; not all records were downloaded.");
+      IssueWarning(string.Format(warningFormat, m_tooManyRowsEntitys));
       m_tooManyRowsEntitys = null;
       m_nTooManyRowsEntitys = 0;
     }
     if (m_tooManyRowsForBkSyncEntitys != null)
     {
-      string textOrDefault2 = Localization.GetTextOrDefault("Sync.WarnTooManyRowsForBkSync", "Warning:\nBackground Sync cannot reliably synchronize {0} entity. Consider using Foreground Sync.\n(Go to Setup > Accounts > CRM and tap the sync button.)");
-      IssueWarning(string.Format(textOrDefault2, m_tooManyRowsForBkSyncEntitys));
+      string warningFormat = Localization.GetTextOrDefault("Sync.WarnTooManyRowsForBkSync", "Warning:\nBackground Sync cannot reliably synchronize {0} entity. Consider using Foreground Sync.\n(Go to Setup > Accounts > CRM and tap the sync button.)");
+      IssueWarning(string.Format(warningFormat, m_tooManyRowsForBkSyncEntitys));
       m_tooManyRowsForBkSyncEntitys = null;
       m_nTooManyRowsForBkSyncEntitys = 0;
     }
