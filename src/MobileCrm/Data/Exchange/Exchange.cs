@@ -233,7 +233,7 @@ namespace MobileCrm.Data.Exchange
 				ExchangeAccount exchangeAccount = ServerAccount.Load<ExchangeAccount>(instance);
 				if (exchangeAccount != null && !string.IsNullOrEmpty(exchangeAccount.Email))
 				{
-					int tickCount = Environment.TickCount;
+					int syncStart = Environment.TickCount;
 					int connectTime = 0;
 					int foldersTime = 0;
 					int emailsTime = 0;
@@ -246,46 +246,46 @@ namespace MobileCrm.Data.Exchange
 					string refreshToken = exchangeAccount.Token?.RefreshToken;
 					try
 					{
-						int tickCount2 = Environment.TickCount;
+						int stepStart = Environment.TickCount;
 						exchangeSyncContext.Connect();
-						connectTime = Environment.TickCount - tickCount2;
-						tickCount2 = Environment.TickCount;
+						connectTime = Environment.TickCount - stepStart;
+						stepStart = Environment.TickCount;
 						int version = instance.Exchange.Version;
 						// Folders, contacts and calendar are synced only for configuration version
 						// above 1; e-mail is synced at any version.
 						if (version > 1)
 						{
-							tickCount2 = Environment.TickCount;
+							stepStart = Environment.TickCount;
 							ExchangeFolderService.Sync(exchangeSyncContext);
-							foldersTime = Environment.TickCount - tickCount2;
+							foldersTime = Environment.TickCount - stepStart;
 						}
 						if (Exchange.IsEmailEnabled)
 						{
-							tickCount2 = Environment.TickCount;
+							stepStart = Environment.TickCount;
 							ExchangeEmailService.Sync(exchangeSyncContext);
-							emailsTime = Environment.TickCount - tickCount2;
+							emailsTime = Environment.TickCount - stepStart;
 						}
 						if (version > 1)
 						{
 							if (Exchange.IsContactEnabled && Metadata.IsEntityEnabled("renvaren_contact"))
 							{
-								tickCount2 = Environment.TickCount;
+								stepStart = Environment.TickCount;
 								ExchangeContactService.Sync(exchangeSyncContext);
-								contactsTime = Environment.TickCount - tickCount2;
+								contactsTime = Environment.TickCount - stepStart;
 							}
 							if (Exchange.IsCalendarEnabled)
 							{
-								tickCount2 = Environment.TickCount;
+								stepStart = Environment.TickCount;
 								ExchangeCalendarService.Sync(exchangeSyncContext);
-								calendarTime = Environment.TickCount - tickCount2;
+								calendarTime = Environment.TickCount - stepStart;
 							}
 						}
-						tickCount2 = Environment.TickCount;
+						stepStart = Environment.TickCount;
 						// Cleanup runs after every service has synced. An exception skips it and
 						// the remaining services, but the summary is still built with the timings
 						// gathered so far.
 						Exchange.Cleanup(db);
-						cleanupTime = Environment.TickCount - tickCount2;
+						cleanupTime = Environment.TickCount - stepStart;
 					}
 					catch (Exception ex)
 					{
@@ -294,7 +294,7 @@ namespace MobileCrm.Data.Exchange
 					}
 					// Timings are TickCount differences in milliseconds. A step that did not run
 					// reports 0.
-					summary = exchangeSyncContext.GetSyncSummary(Environment.TickCount - tickCount, connectTime, foldersTime, emailsTime, contactsTime, calendarTime, cleanupTime, result);
+					summary = exchangeSyncContext.GetSyncSummary(Environment.TickCount - syncStart, connectTime, foldersTime, emailsTime, contactsTime, calendarTime, cleanupTime, result);
 					if (refreshToken != exchangeAccount.Token?.RefreshToken)
 					{
 						exchangeAccount.Save(instance);
