@@ -57,20 +57,20 @@ namespace MobileCrm.Data.FetchXml
 			}
 			else
 			{
-				string str;
+				string sqlFunction;
 				switch (a)
 				{
-					case "max": str = "MAX("; break;
-					case "min": str = "MIN("; break;
-					case "avg": str = "AVG("; break;
-					case "sum": str = "SUM("; break;
+					case "max": sqlFunction = "MAX("; break;
+					case "min": sqlFunction = "MIN("; break;
+					case "avg": sqlFunction = "AVG("; break;
+					case "sum": sqlFunction = "SUM("; break;
 					default: 
-						str = "COUNT(";
+						sqlFunction = "COUNT(";
 						if (attr.Distinct)
-							str += "DISTINCT ";
+							sqlFunction += "DISTINCT ";
 						break;					
 				}
-				sb.Append(str);
+				sb.Append(sqlFunction);
 				AppendQName(sb, prefix, attr.Name);
 				sb.Append(") AS ");
 			}
@@ -289,12 +289,12 @@ namespace MobileCrm.Data.FetchXml
 
 
 					bool found = false;
-					string prefix2 = entity.Name + "." + valueText + ".";
+					string keyPrefix = entity.Name + "." + valueText + ".";
 
 					foreach (KeyValuePair<string, string> pair in Localization.StringTable)
 					{
 						string key = pair.Key;
-						if (key.StartsWith(prefix2, StringComparison.InvariantCultureIgnoreCase))
+						if (key.StartsWith(keyPrefix, StringComparison.InvariantCultureIgnoreCase))
 						{
 							string text = pair.Value;
 
@@ -308,7 +308,7 @@ namespace MobileCrm.Data.FetchXml
 							}
 							if (match)
 							{
-								var keyValueStr = key.Substring(prefix2.Length);
+								var keyValueStr = key.Substring(keyPrefix.Length);
 
 								// The key suffix after the prefix must be an integer code. A
 								// non-numeric key under this prefix throws FormatException.
@@ -743,8 +743,8 @@ namespace MobileCrm.Data.FetchXml
 			if (x != 0)
 				dt = AddDateSpan(dt, op, x);
 			values.Add(dt.ToUniversalTime());
-			DateTime dt2 = AddDateSpan(dt, op, 1);
-			values.Add(dt2.ToUniversalTime());
+			DateTime end = AddDateSpan(dt, op, 1);
+			values.Add(end.ToUniversalTime());
 		}
 
 		internal static void MakeDateTimeRange(List<object> values, object value, string op)
@@ -779,26 +779,26 @@ namespace MobileCrm.Data.FetchXml
 			}
 			else
 			{
-				DateTime dt2 = AddDateSpan(DateTime.Today, op, val);
+				DateTime date = AddDateSpan(DateTime.Today, op, val);
 				if (next)
-					dt2 = dt2.AddDays(1d);
-				return dt2.ToUniversalTime();
+					date = date.AddDays(1d);
+				return date.ToUniversalTime();
 			}
 		}
 
-		private static DateTime AddDateSpan(DateTime dt2, string op, int x)
+		private static DateTime AddDateSpan(DateTime date, string op, int x)
 		{
 			// The unit is taken from the operator suffix. Anything that is not days, weeks or
 			// months, including "years", adds years.
 			if (op.EndsWith("days", StringComparison.InvariantCultureIgnoreCase))
-				dt2 = dt2.AddDays(x);
+				date = date.AddDays(x);
 			else if (op.EndsWith("weeks", StringComparison.InvariantCultureIgnoreCase))
-				dt2 = dt2.AddDays(x * 7);
+				date = date.AddDays(x * 7);
 			else if (op.EndsWith("months", StringComparison.InvariantCultureIgnoreCase))
-				dt2 = dt2.AddMonths(x);
+				date = date.AddMonths(x);
 			else
-				dt2 = dt2.AddYears(x);
-			return dt2;
+				date = date.AddYears(x);
+			return date;
 		}
 
 		private static void MakeInTeamsSql(System.Text.StringBuilder sb, List<Guid> ids)
@@ -843,12 +843,12 @@ namespace MobileCrm.Data.FetchXml
 				{
 					if (i++ > 0)
 						sb.Append(',');
-					var s2 = ConvertValue(meta, s);
+					var converted = ConvertValue(meta, s);
 					// SerializeObject either inlines the value as a literal or returns false. Only
 					// then is a parameter added, so the '?' it writes and the values list stay
 					// aligned.
-					if(!DataConvert.SerializeObject(sb, s2))
-						parameters.Add(s2);
+					if(!DataConvert.SerializeObject(sb, converted))
+						parameters.Add(converted);
 				}
 			}
 			else
@@ -1470,9 +1470,9 @@ namespace MobileCrm.Data.FetchXml
 				var negation = rootEntity.Filter.CreateNegation();
 				if (negation != null)
 				{
-					var sql2 = TranslateNoOrder(new Entity() { Name = entityName, Filter = negation }, values, true).ToString();
-					if (sql2.IndexOf(" JOIN ") < 0)
-						return sql2;
+					var negationSql = TranslateNoOrder(new Entity() { Name = entityName, Filter = negation }, values, true).ToString();
+					if (negationSql.IndexOf(" JOIN ") < 0)
+						return negationSql;
 
 					values.Clear();
 				}
