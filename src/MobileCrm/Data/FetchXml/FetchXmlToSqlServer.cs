@@ -258,16 +258,16 @@ namespace MobileCrm.Data.FetchXml
 					sqlOp = "< ?";
 					// on-or-before is written as "< next midnight" so every time during the given
 					// day still matches.
-					var dt2 = GetDate(c.Value).AddDays(1);
-					values.Add(dt2);
+					var nextMidnight = GetDate(c.Value).AddDays(1);
+					values.Add(nextMidnight);
 					valuesToAdd = 1;
 					needParam = false;
 					break;
 
 				case "on-or-after":
 					sqlOp = ">= ?";
-					var dt3 = GetDate(c.Value);
-					values.Add(dt3);
+					var dayStart = GetDate(c.Value);
+					values.Add(dayStart);
 					valuesToAdd = 1;
 					needParam = false;
 					break;
@@ -551,8 +551,8 @@ namespace MobileCrm.Data.FetchXml
 			// Both bounds are local midnights turned into UTC; the end is always one unit after
 			// the start, e.g. last-month in April gives 1 March to 1 April.
 			values.Add(dt.ToUniversalTime());
-			var dt2 = AddDateSpan(dt, op, 1);
-			values.Add(dt2.ToUniversalTime());
+			var end = AddDateSpan(dt, op, 1);
+			values.Add(end.ToUniversalTime());
 		}
 
 		internal static void MakeDateTimeRange(List<object> values, object value, string op)
@@ -599,30 +599,30 @@ namespace MobileCrm.Data.FetchXml
 			}
 			else
 			{
-				DateTime dt2 = DateTime.Today;
-				dt2 = AddDateSpan(dt2, op, offset);
+				DateTime date = DateTime.Today;
+				date = AddDateSpan(date, op, offset);
 
 				// next-x-days and the like end at the midnight after the target day, so that whole
 				// day is included.
 				if (next)
-					dt2 = dt2.AddDays(1);
+					date = date.AddDays(1);
 
-				dt = dt2.ToUniversalTime();
+				dt = date.ToUniversalTime();
 			}
 			return dt;
 		}
 
-		static DateTime AddDateSpan(DateTime dt2, string op, int x)
+		static DateTime AddDateSpan(DateTime date, string op, int x)
 		{
 			if (op.EndsWith("days", StringComparison.Ordinal))
-				dt2 = dt2.AddDays(x);
+				date = date.AddDays(x);
 			else if (op.EndsWith("weeks", StringComparison.Ordinal))
-				dt2 = dt2.AddDays(x * 7);
+				date = date.AddDays(x * 7);
 			else if (op.EndsWith("months", StringComparison.Ordinal))
-				dt2 = dt2.AddMonths(x);
+				date = date.AddMonths(x);
 			else
-				dt2 = dt2.AddYears(x);
-			return dt2;
+				date = date.AddYears(x);
+			return date;
 		}
 
 		private static void MakeInTeamsSql(StringBuilder sb, List<Guid> ids)
