@@ -84,8 +84,8 @@ namespace MobileCrm.Data.Synchronization
 
 			private static void ExecuteSalesforceJobs(SalesforceService service, List<Job> jobs, Action<string> LogDetails)
 			{
-				int num = jobs.Count;
-				var fetches = new List<Fetch>(num);
+				int jobCount = jobs.Count;
+				var fetches = new List<Fetch>(jobCount);
 
 				foreach (var job in jobs)
 				{
@@ -117,7 +117,7 @@ namespace MobileCrm.Data.Synchronization
 				var responses = service.ExecuteMultipleAggregateFetches(fetches);
 				// Responses are matched to jobs by index, so the order of fetches and jobs must
 				// stay the same.
-				for (var i = num - 1; i >= 0; i--)
+				for (var i = jobCount - 1; i >= 0; i--)
 				{ // process in backward direction for performance
 					var job = jobs[i];
 					var response = responses[i];
@@ -169,10 +169,10 @@ namespace MobileCrm.Data.Synchronization
 				// Only jobs still Unknown, those with more than 500 changes, need the full count;
 				// cnt_inc is always set for them.
 				jobs = jobs.FindAll(x => x.m_action == SyncAnalyzer.SyncType.Unknown);
-				num = jobs.Count;
-				if (num > 0)
+				jobCount = jobs.Count;
+				if (jobCount > 0)
 				{
-					fetches = new List<Fetch>(num);
+					fetches = new List<Fetch>(jobCount);
 					foreach (var job in jobs)
 					{
 						var full = job.syncFilter.GetFilter(job.meta.Name).Clone();
@@ -189,7 +189,7 @@ namespace MobileCrm.Data.Synchronization
 					}
 					responses = service.ExecuteMultipleAggregateFetches(fetches);
 
-					for (var i = num - 1; i >= 0; i--)
+					for (var i = jobCount - 1; i >= 0; i--)
 					{ // process in backward direction for performance
 						var job = jobs[i];
 						var response = responses[i];
@@ -318,11 +318,11 @@ namespace MobileCrm.Data.Synchronization
 
 				if (m_fatalException == null && m_jobs.Count > 0)
 				{
-					// The calling thread runs one downloader itself, so num-1 extra threads are
+					// The calling thread runs one downloader itself, so downloaderCount-1 extra threads are
 					// started, and never more threads than jobs.
-					int num = SyncEngineSetup.NumDownloaderThreads + 2;
-					num = (num > m_jobs.Count) ? m_jobs.Count : num;
-					for (int i = 1; i < num; i++)
+					int downloaderCount = SyncEngineSetup.NumDownloaderThreads + 2;
+					downloaderCount = (downloaderCount > m_jobs.Count) ? m_jobs.Count : downloaderCount;
+					for (int i = 1; i < downloaderCount; i++)
 						new Thread(Downloader).Start();
 
 					Downloader();
