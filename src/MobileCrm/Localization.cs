@@ -64,8 +64,8 @@ namespace MobileCrm
 					{
 						// Strips the "gui." prefix and ".lang" suffix, so "gui.de-DE.lang" gives
 						// "de-DE"; the length check rejects a bare "gui..lang".
-						string text = file.Substring(4, file.Length - 4 - 5);
-						list.Add(text);
+						string language = file.Substring(4, file.Length - 4 - 5);
+						list.Add(language);
 					}
 					// The plain language file counts as the English entry.
 					if (string.Compare(file, "gui.lang", StringComparison.Ordinal) == 0)
@@ -277,10 +277,10 @@ namespace MobileCrm
 				{
 					// For Salesforce detail views, a "_LID_" suffix is cut off and the lookup
 					// retried with the shorter name.
-					int num = string.IsNullOrEmpty(viewName) ? (-1) : viewName.IndexOf("_LID_", StringComparison.Ordinal);
-					if (num >= 0)
+					int lidIndex = string.IsNullOrEmpty(viewName) ? (-1) : viewName.IndexOf("_LID_", StringComparison.Ordinal);
+					if (lidIndex >= 0)
 					{
-						return GetComponentLabel(entityName, componentType, viewName.Substring(0, num));
+						return GetComponentLabel(entityName, componentType, viewName.Substring(0, lidIndex));
 					}
 				}
 				value = viewName;
@@ -317,13 +317,13 @@ namespace MobileCrm
 
 		public static string FormatParameters(string id, params string[] args)
 		{
-			string text = Get(id);
+			string format = Get(id);
 			if (args != null && args.Length != 0)
 			{
-				// Each argument is itself a text id and is translated before formatting.
+				// Each argument is itself a format id and is translated before formatting.
 				args = args.Select((string s) => Get(s)).ToArray();
 			}
-			return string.Format(CultureInfo.CurrentCulture, text, (object[])args);
+			return string.Format(CultureInfo.CurrentCulture, format, (object[])args);
 		}
 
 		public static string FormatParameters(string id, string arg)
