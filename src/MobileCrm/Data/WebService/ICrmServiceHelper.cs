@@ -371,9 +371,9 @@ namespace MobileCrm.Data.WebService
 					} else if (propType == CrmType.DateTime && val != null) {
 						val = DateTime.SpecifyKind ((DateTime)val, DateTimeKind.Utc);
 					} else {
-						string str = val as string;
-						if (str != null) {
-							dataSize += str.Length;
+						string text = val as string;
+						if (text != null) {
+							dataSize += text.Length;
 						}
 					}
 				}
@@ -600,24 +600,24 @@ namespace MobileCrm.Data.WebService
 
 		public static object BuildCloseOpportunityFromQuoteRequest(this ICrmService service, int quoteState, Dictionary<string, object> extendedInfo)
 		{
-			object obj;
+			object value;
 
-			if (extendedInfo.TryGetValue("CloseOpportunity", out obj))
+			if (extendedInfo.TryGetValue("CloseOpportunity", out value))
 			{
-				if (bool.Equals(true, obj))
+				if (bool.Equals(true, value))
 				{
-					if (extendedInfo.TryGetValue("opportunityid", out obj))
+					if (extendedInfo.TryGetValue("opportunityid", out value))
 					{
-						if (obj != null)
+						if (value != null)
 						{
-							var opportunityid = (Guid)obj;
+							var opportunityid = (Guid)value;
 							var oppState = quoteState == (int)QuoteState.Won ? (int)OpportunityState.Won : (int)OpportunityState.Lost;
 							var oppStatus = quoteState == (int)QuoteState.Won ? (int)OpportunityStatus.Won : (int)OpportunityStatus.Lost;
 
-							if (extendedInfo.TryGetValue("OpportunityStatus", out obj))
+							if (extendedInfo.TryGetValue("OpportunityStatus", out value))
 							{
-								if (obj != null)
-									oppStatus = (int)obj;
+								if (value != null)
+									oppStatus = (int)value;
 							}
 
 							var oppStateName = oppState == (int)OpportunityState.Won ? "Won" : "Lost";

@@ -22,9 +22,9 @@ namespace MobileCrm.Data.WebService.Salesforce
     {
       if (dict == null)
         return default(T);
-      object obj;
-      dict.TryGetValue(key, out obj);
-      return obj as T;
+      object value;
+      dict.TryGetValue(key, out value);
+      return value as T;
     }
   }
 }
