@@ -168,9 +168,9 @@ namespace MobileCrm.Data.WebService
 			using (var response = request.GetResponse())
 			using (var reader = new StreamReader(response.GetResponseStream(), Encoding.UTF8))
 			{
-				var obj = JObject.Parse(reader.ReadToEnd());
+				var json = JObject.Parse(reader.ReadToEnd());
 				var result = new Dictionary<string, object>();
-				foreach (var p in obj.Properties())
+				foreach (var p in json.Properties())
 				{
 					if (p.Value is JValue v)
 						result[p.Name] = v.Value == null ? null : Convert.ToString(v.Value, CultureInfo.InvariantCulture);
