@@ -97,11 +97,11 @@ namespace MobileCrm.Data.WebService.Crm2011
 					        var list = new List<IReference>();
 					        foreach (var ce in cem)
 					        {
-					            object obj;
-					            if (ce.TryGetValue("partyid", out obj))
-					                list.Add((IReference) obj);
-					            else if (ce.TryGetValue("addressused", out obj))
-					                list.Add(new Reference(Guid.NewGuid(), null, (string) obj, false));
+					            object partyValue;
+					            if (ce.TryGetValue("partyid", out partyValue))
+					                list.Add((IReference) partyValue);
+					            else if (ce.TryGetValue("addressused", out partyValue))
+					                list.Add(new Reference(Guid.NewGuid(), null, (string) partyValue, false));
 					        }
 					        value = list;
 					    }
