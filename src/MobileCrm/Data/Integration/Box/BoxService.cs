@@ -106,9 +106,9 @@ namespace MobileCrm.Data.Integration.Box
 			var req = CreateRequest("https://api.box.com/2.0/users/me");
 			req.Method = "GET";
 			var resp = ParseJsonResponse(req);
-			object obj;
-			resp.TryGetValue("name", out obj);
-			return obj as string;
+			object name;
+			resp.TryGetValue("name", out name);
+			return name as string;
 		}
 
 		private struct BoxFileInfo
