@@ -34,9 +34,9 @@ namespace MobileCrm.Data.Integration.AIVision
 						var json = reader.ReadToEnd();
 						var result = new List<ClassifyResult>();
 
-						var obj = MobileCrm.Data.JsonFactory.ParseAsDictionary(json);
+						var responseData = MobileCrm.Data.JsonFactory.ParseAsDictionary(json);
 						// Throws if the response has no "predictions" array.
-						var predictionscol = (System.Collections.IList)obj["predictions"];
+						var predictionscol = (System.Collections.IList)responseData["predictions"];
 
 						foreach (IDictionary<String, Object> o in predictionscol)
 						{
