@@ -720,10 +720,10 @@ namespace MobileCrm.Data.Integration
 
         private static void AppendPriority(StringBuilder str, DynamicEntity entity)
         {
-            object obj;
-            if (!entity.TryGetValue("prioritycode", out obj) || obj == null)
-                obj = 1;
-            var priority = Math.Min(Math.Max((int)obj, 0), 2);
+            object priorityCode;
+            if (!entity.TryGetValue("prioritycode", out priorityCode) || priorityCode == null)
+                priorityCode = 1;
+            var priority = Math.Min(Math.Max((int)priorityCode, 0), 2);
             str.AppendLine("PRIORITY:" + AppointmentToVCalendarPriority[priority]);
         }
 
