@@ -450,8 +450,8 @@ namespace MobileCrm.Data
 				if(!Metadata.Entities.TryGetValue(entityName, out metaEntity))
 					throw new ArgumentException("Unknown entity name", entityName);
 
-				var obj = JsonFactory.CreateReader(jsonData);
-				using(XmlDictionaryReader reader = obj as XmlDictionaryReader)
+				var jsonReader = JsonFactory.CreateReader(jsonData);
+				using(XmlDictionaryReader reader = jsonReader as XmlDictionaryReader)
 				{
 					reader.ReadStartElement(); // start root
 					while(reader.NodeType != XmlNodeType.EndElement)
