@@ -115,23 +115,23 @@ namespace MobileCrm.Data.WebService.Salesforce.Upload
 				yield break;
 			}
 
-			var str = ChooseUploadStrategy(requests);
+			var strategy = ChooseUploadStrategy(requests);
 
-			var batches = str.SplitToBatches(requests);
+			var batches = strategy.SplitToBatches(requests);
 
 			foreach (var batch in batches)
 			{
-				var uploadJob = str.BuildUploadJobs(batch);
+				var uploadJob = strategy.BuildUploadJobs(batch);
 
 				IList<object> apiResults = null;
 				// When no item in the job was built, nothing is sent and apiResults stays null,
 				// but results are still processed so that skipped items report their outcome.
 				if (uploadJob.HasPendingUploads)
 				{
-					apiResults = str.ExecuteUploadJob(uploadJob);
+					apiResults = strategy.ExecuteUploadJob(uploadJob);
 				}
 
-				var uploadResults = str.ProcessUploadJobResults(apiResults, uploadJob);
+				var uploadResults = strategy.ProcessUploadJobResults(apiResults, uploadJob);
 				foreach (var uploadResult in uploadResults)
 				{
 					yield return uploadResult;
