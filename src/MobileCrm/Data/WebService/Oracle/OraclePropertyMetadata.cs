@@ -161,10 +161,10 @@ namespace MobileCrm.Data.WebService.Oracle
 				var date = renvarenValue as DateTime?;
 				if (!date.HasValue)
 				{
-					var str = renvarenValue as string;
-					if (str != null)
+					var text = renvarenValue as string;
+					if (text != null)
 					{
-						date = DateTime.Parse(str, CultureInfo.InvariantCulture, DateTimeStyles.AssumeUniversal | DateTimeStyles.AdjustToUniversal);
+						date = DateTime.Parse(text, CultureInfo.InvariantCulture, DateTimeStyles.AssumeUniversal | DateTimeStyles.AdjustToUniversal);
 					}
 				}
 
