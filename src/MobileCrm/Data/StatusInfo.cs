@@ -144,9 +144,9 @@ namespace MobileCrm.Data
 
         public static IReference TryGetActivatingRecord(Dictionary<string, object> statusInfo)
         {
-            string str = statusInfo == null ? null : StatusInfo.TryGetValue<string>(statusInfo, ActivatingRecordKey);
+            string recordText = statusInfo == null ? null : StatusInfo.TryGetValue<string>(statusInfo, ActivatingRecordKey);
             // A blank or missing value gives null instead of a parse attempt.
-            return string.IsNullOrEmpty(str) ? null : Reference.ParseText(str, false);
+            return string.IsNullOrEmpty(recordText) ? null : Reference.ParseText(recordText, false);
         }
     }
 }
