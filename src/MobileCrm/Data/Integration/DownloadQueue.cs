@@ -694,40 +694,40 @@ namespace MobileCrm.Data.Integration
 
 				if (m_config.FileExists(m_fileName))
 				{
-					string str = null;
+					string content = null;
 					using (var w = m_config.OpenFile(m_fileName, System.IO.FileMode.Open))
 					{
 						if (w.Length >= m_maxFileSize)
 						{
 							using (var r = new System.IO.StreamReader(w))
 							{
-								str = r.ReadToEnd();
+								content = r.ReadToEnd();
 							}
 						}
 					}
-					if (str != null)
+					if (content != null)
 					{
-						while (str.Length > m_maxFileSize)
+						while (content.Length > m_maxFileSize)
 						{
-							int i = str.IndexOf(Environment.NewLine + Environment.NewLine);
+							int i = content.IndexOf(Environment.NewLine + Environment.NewLine);
 							if (i > 0)
 							{
-								str = str.Substring(i + Environment.NewLine.Length);
+								content = content.Substring(i + Environment.NewLine.Length);
 							}
 							else
 							{
-								if (str.StartsWith(Environment.NewLine))
-									str = str.Substring(Environment.NewLine.Length);
-								string firstLine = str.Substring(0, str.IndexOf(Environment.NewLine));
-								str = str.Substring(str.Length - m_maxFileSize + 1);
-								str = str.Substring(str.IndexOf(Environment.NewLine) + Environment.NewLine.Length);
-								str = firstLine + Environment.NewLine + str;
+								if (content.StartsWith(Environment.NewLine))
+									content = content.Substring(Environment.NewLine.Length);
+								string firstLine = content.Substring(0, content.IndexOf(Environment.NewLine));
+								content = content.Substring(content.Length - m_maxFileSize + 1);
+								content = content.Substring(content.IndexOf(Environment.NewLine) + Environment.NewLine.Length);
+								content = firstLine + Environment.NewLine + content;
 								break;
 							}
 						}
 						using (var w = m_config.OpenStorageWriter(m_fileName, false))
 						{
-							w.Write(str);
+							w.Write(content);
 						}
 					}
 				}
