@@ -68,8 +68,8 @@ namespace MobileCrm.Data.Exchange
             {
                 // The account id is looked up once and cached in exchangeAccountId. SaveSyncTypes
                 // later reads that cached field.
-                var str = this.exchangeAccountId ?? (this.exchangeAccountId = this.account.GetAccountId());
-                this._syncTypesCache = Exchange.FetchSyncTypes(this.db, str);
+                var accountId = this.exchangeAccountId ?? (this.exchangeAccountId = this.account.GetAccountId());
+                this._syncTypesCache = Exchange.FetchSyncTypes(this.db, accountId);
             }
             // Ids are stored in the local database in two forms, so the cache is tried with the id
             // as given and then with '-' and '_' mapped back to '/' and '+'.
@@ -152,9 +152,9 @@ namespace MobileCrm.Data.Exchange
                 // selected with SyncType.All.
                 if (_syncTypesCache == null || _syncTypesCache.Count == 0)
                 {
-                    foreach (string str in new string[] { "inbox", "sentitems" })
+                    foreach (string folderName in new string[] { "inbox", "sentitems" })
                     {
-                        var wkFolder = await client.Me.MailFolders[str].GetAsync();
+                        var wkFolder = await client.Me.MailFolders[folderName].GetAsync();
                         if (wkFolder != null)
                         {
                             Folder folder = _mailFolders.FirstOrDefault<Folder>(f => f.Id == wkFolder.Id);
