@@ -1149,10 +1149,10 @@ namespace MobileCrm.Data.Synchronization
 			{
 				//SharedEntities Sum=44156 Add=0 Del=6 Conflicts=6 Ok=2294
 				//Shared: 1CRM_today:_SENT_Wo0:; FP; SD; .. ; .. Sum=203 Add=0 Del=0 Ok=200; {Upd=3 Dev=0 Srv=3}; Sh=78ms; TotalTim=16230ms
-				string str = ExtractNode(ref details, "<SharedEntities ", " />");
+				string sharedNode = ExtractNode(ref details, "<SharedEntities ", " />");
 				SyncShared ssh = null;
-				if (str != null)
-					ssh = new SyncShared(str);
+				if (sharedNode != null)
+					ssh = new SyncShared(sharedNode);
 				else
 				{
 					int n = ReadInt(details, "Shared=");
@@ -1162,17 +1162,17 @@ namespace MobileCrm.Data.Synchronization
 				}
 
 				const string prefix = "<Shared:";
-				while ((str = ExtractNodeWithTags(ref details, prefix, "/>")) != null)
+				while ((sharedNode = ExtractNodeWithTags(ref details, prefix, "/>")) != null)
 				{
-					string name = ExtractNode(ref str, prefix, " "); //<Shared: MyCustomEntityNameINSTANCE>
-					int add = ReadInt(str, "Add:");
-					int del = ReadInt(str, "Del:");
-					int ok = ReadInt(str, "Ok:");
+					string name = ExtractNode(ref sharedNode, prefix, " "); //<Shared: MyCustomEntityNameINSTANCE>
+					int add = ReadInt(sharedNode, "Add:");
+					int del = ReadInt(sharedNode, "Del:");
+					int ok = ReadInt(sharedNode, "Ok:");
 					// An entity counts as slow when it has more than 10000 changed rows or more
 					// than 10000 ms. Example: Add 0 + Del 0 + Ok 200 gives 200, which is below the
 					// row limit.
 					int sum = add + del + ok;
-					int sumTim = ReadInt(str, "Sum=");
+					int sumTim = ReadInt(sharedNode, "Sum=");
 
 					if (sumTim > 10000 || sum > 10000)
 					{
