@@ -399,8 +399,8 @@ namespace MobileCrm
                     object value;
                     if (entity.TryGetValue(field, out value) && value is string)
                     {
-                        var str = value as string;
-                        var phone = new PhoneNumber(str);
+                        var phoneText = value as string;
+                        var phone = new PhoneNumber(phoneText);
                         for (int i = start; i < end; i++)
                         {
                             var query = _Entries[i];
