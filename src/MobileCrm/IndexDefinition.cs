@@ -48,13 +48,13 @@ namespace MobileCrm
                 int version = ViewParser.TryParseVersion(sr.ReadLine());
                 if (version != 1)
                     new InvalidOperationException("Invalid SearchableItem file format " + version);
-                string str;
-                while ((str = sr.ReadLine()) != null)
+                string entityName;
+                while ((entityName = sr.ReadLine()) != null)
                 {
                     IndexDefinition indexDef = new IndexDefinition ();
                     // Id is always null on a new instance, so it always equals the entity name.
-                    if (string.IsNullOrEmpty(indexDef.Id)) indexDef.Id = str;
-                    indexDef.EntityName = str;
+                    if (string.IsNullOrEmpty(indexDef.Id)) indexDef.Id = entityName;
+                    indexDef.EntityName = entityName;
                     indexDef.TelephoneField = sr.ReadLine();
                     indexDef.EmailField = sr.ReadLine();
                     indexDef.DescriptionField = sr.ReadLine();                    
