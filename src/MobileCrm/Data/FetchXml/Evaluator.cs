@@ -195,10 +195,10 @@ namespace MobileCrm.Data.FetchXml
 			if (op == "between" || op == "not-between")
 			{
 				// Both bounds are inclusive; Values must hold at least two entries.
-				object value0 = FetchXmlToSql.ConvertValue(meta, c.Values[0]);
-				object value1 = FetchXmlToSql.ConvertValue(meta, c.Values[1]);
+				object lowerBound = FetchXmlToSql.ConvertValue(meta, c.Values[0]);
+				object upperBound = FetchXmlToSql.ConvertValue(meta, c.Values[1]);
 				object convertedval = FetchXmlToSql.ConvertValue(meta, entityValue);
-				bool res = Compare(convertedval, value0) >= 0 && Compare(convertedval, value1) <= 0;
+				bool res = Compare(convertedval, lowerBound) >= 0 && Compare(convertedval, upperBound) <= 0;
 				if (op == "not-between")
 					res = !res;
 				return res;
