@@ -209,11 +209,11 @@ namespace MobileCrm.Data.WebService.Salesforce
 		{
 			// A round trip must reproduce the input exactly; a mismatch throws.
 			System.Guid id = mapper.ToGuid(sf_str);
-			string str2 = mapper.ToSalesforceId(id);
-			if (str2 == null)
+			string roundTripId = mapper.ToSalesforceId(id);
+			if (roundTripId == null)
 				throw new System.ArgumentOutOfRangeException("Not a Salesforce Guid");
-			if (sf_str != str2)
-				throw new System.Exception("SalesForceIdTest: [" + sf_str + "] != [" + str2 + "]");
+			if (sf_str != roundTripId)
+				throw new System.Exception("SalesForceIdTest: [" + sf_str + "] != [" + roundTripId + "]");
 		}
 
 		/// <summary>
