@@ -885,12 +885,12 @@ namespace MobileCrm
 					type = Type.GetType(classType, false);
 					if (type != null)
 					{
-						int index2 = typeName.IndexOf('.', index + 1);
+						int nextDotIndex = typeName.IndexOf('.', index + 1);
 						string propName;
-						if (index2 > 0)
+						if (nextDotIndex > 0)
 						{
-							propName = typeName.Substring(index + 1, index2 - index - 1);
-							methodName = typeName.Substring(index2 + 1) + "." + methodName;
+							propName = typeName.Substring(index + 1, nextDotIndex - index - 1);
+							methodName = typeName.Substring(nextDotIndex + 1) + "." + methodName;
 						}
 						else
 							propName = typeName.Substring(index + 1);
