@@ -120,11 +120,11 @@ namespace MobileCrm.Data.PhoneNumber
 			}
 
 			// Cuts an extension at the first lowercase 'x'. An uppercase 'X' is read as keypad 9.
-			int index2 = Array.IndexOf(arr, 'x', index);
-			if (index2 > 0)
+			int extensionIndex = Array.IndexOf(arr, 'x', index);
+			if (extensionIndex > 0)
 			{
-				char[] arr2 = new char[index2];
-				Array.Copy(arr, arr2, index2);
+				char[] arr2 = new char[extensionIndex];
+				Array.Copy(arr, arr2, extensionIndex);
 				arr = arr2;
 			}
 			char[] chars = GetAllNumbers(arr, index);
