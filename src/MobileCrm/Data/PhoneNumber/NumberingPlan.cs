@@ -152,37 +152,37 @@ namespace MobileCrm.Data.PhoneNumber
 		virtual public void ParseNumber(string number, out long fullNumber, out long nationalNumber, out long localNumber)
 		{
 			fullNumber = nationalNumber = localNumber = 0;
-			string number2 = GetNumbers(number);
-			int len = number2.Length;
+			string digits = GetNumbers(number);
+			int len = digits.Length;
 			if (len == 0)
 				return;
 
             // the starting position after the international access code
-			int pos = ((number2[0] == '+') ? 1 : ((!string.IsNullOrEmpty(_Details.IntAccessCode) && number2.StartsWith(_Details.IntAccessCode)) ?
-				_Details.IntAccessCode.Length : (number2.StartsWith(IntenationalAccessCode) ?
+			int pos = ((digits[0] == '+') ? 1 : ((!string.IsNullOrEmpty(_Details.IntAccessCode) && digits.StartsWith(_Details.IntAccessCode)) ?
+				_Details.IntAccessCode.Length : (digits.StartsWith(IntenationalAccessCode) ?
 				IntenationalAccessCode.Length : 0)));
 
 			int prefLen;
 			if (pos > 0)
 			{
-				prefLen = GetIntPrefLen(number2, pos);
+				prefLen = GetIntPrefLen(digits, pos);
 				// An access code not followed by a known country code is read as part of a
 				// national number. After '+', the position stays past the '+'.
-				if ((prefLen == 0) && (number2[0] != '+'))
+				if ((prefLen == 0) && (digits[0] != '+'))
 					pos = 0;
 				else
 					while ((prefLen > 0) && (pos < len))
 					{
-						fullNumber = fullNumber * 10 + (number2[pos++] - '0');
+						fullNumber = fullNumber * 10 + (digits[pos++] - '0');
 						prefLen--;
 					}
 			}
 			// Drops one trunk '0', so "020..." and "+44 20..." share a national number.
-			if ((pos < len) && (number2[pos] == '0'))
+			if ((pos < len) && (digits[pos] == '0'))
 				pos++;
 			while (pos < len)
 			{
-				int code = number2[pos] - '0';
+				int code = digits[pos] - '0';
 				fullNumber = fullNumber * 10 + code;
 				nationalNumber = nationalNumber * 10 + code;
 				pos++;
