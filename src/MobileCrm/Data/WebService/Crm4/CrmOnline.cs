@@ -78,24 +78,24 @@ namespace MobileCrm.Data.WebService.Crm4
                         throw new InvalidOperationException("Invalid Organization");
                 }
 
-                var request2 = new MobileCrm.Data.DynamicsCrmDiscovery.RetrieveCrmTicketRequest();
-                request2.OrganizationName = org.OrganizationName;
-                request2.PassportTicket = ticket;
-                var response2 = (MobileCrm.Data.DynamicsCrmDiscovery.RetrieveCrmTicketResponse)svc.Execute(request2);
+                var ticketRequest = new MobileCrm.Data.DynamicsCrmDiscovery.RetrieveCrmTicketRequest();
+                ticketRequest.OrganizationName = org.OrganizationName;
+                ticketRequest.PassportTicket = ticket;
+                var ticketResponse = (MobileCrm.Data.DynamicsCrmDiscovery.RetrieveCrmTicketResponse)svc.Execute(ticketRequest);
 
                 var token = new MobileCrm.DynamicsCrm.CrmAuthenticationToken();
                 token.AuthenticationType = 1;
-                token.CrmTicket = response2.CrmTicket;
-                token.OrganizationName = response2.OrganizationDetail.OrganizationName;
+                token.CrmTicket = ticketResponse.CrmTicket;
+                token.OrganizationName = ticketResponse.OrganizationDetail.OrganizationName;
 
-                var url2 = login.Url + "/MSCrmServices/2007/CrmService.asmx ";
+                var serviceUrl = login.Url + "/MSCrmServices/2007/CrmService.asmx ";
                 // First tries the login URL, then the service URL from discovery; only the second
                 // failure propagates.
                 for (int i = 0; i < 2; i++)
                 {
-                    try { return Connect(login, org, token, url2); }
+                    try { return Connect(login, org, token, serviceUrl); }
                     catch { if (i > 0) throw; }
-                    url2 = response2.OrganizationDetail.CrmServiceUrl;
+                    serviceUrl = ticketResponse.OrganizationDetail.CrmServiceUrl;
                 }
 
                 throw new InvalidOperationException("Cannot connect to " + login.Url);
