@@ -226,10 +226,10 @@ namespace MobileCrm.Data.WebService
 			reader.ReadStartElement("Lifetime", trustNamespace);
 			// Created is read first and Expires second; the lifetime is their difference, e.g.
 			// 08:00 to 16:00 gives 8 hours.
-			DateTime universalTime = reader.ReadElementContentAsDateTime().ToUniversalTime();
-			DateTime universalTime2 = reader.ReadElementContentAsDateTime().ToUniversalTime();
+			DateTime created = reader.ReadElementContentAsDateTime().ToUniversalTime();
+			DateTime expires = reader.ReadElementContentAsDateTime().ToUniversalTime();
 			reader.ReadEndElement();
-			result.Lifetime = universalTime2 - universalTime;
+			result.Lifetime = expires - created;
 		}
 
 		private static void ReadXmlRequestedSecurityToken(XmlReader reader, string trustNamespace, SecurityToken result)
