@@ -124,13 +124,13 @@ public partial class SyncEngine
           throw new Exception("Can't apply new customization because it is invalid.", innerException);
         }
       }
-      DateTime? dateTime = Anchor.LastSyncStart(db);
+      DateTime? lastSyncStart = Anchor.LastSyncStart(db);
       if (!m_restartSyncInBackground)
       {
-        DateTime? lastSync = dateTime;
+        DateTime? lastSync = lastSyncStart;
         if (lastSync.HasValue)
         {
-          LogDetails("LastSync=" + (dateTime?.ToString()));
+          LogDetails("LastSync=" + (lastSyncStart?.ToString()));
           DateTime? forcedFullSyncDate = settings.ForcedFullSyncDate;
           if (forcedFullSyncDate.HasValue)
           {
@@ -138,7 +138,7 @@ public partial class SyncEngine
           }
           if (forcedFullSyncDate.HasValue)
           {
-            lastSync = dateTime;
+            lastSync = lastSyncStart;
             // A forced full sync applies only when the last sync started before the
             // administrator's date. Once the database is deleted and the anchor is cleared, later
             // syncs stop matching.
@@ -151,7 +151,7 @@ public partial class SyncEngine
                 localChangesPending = false;
               }
               m_syncDetails.Append(" <ForcedFullSync:").Append(forcedFullSyncDate).Append(" LastSync:")
-                .Append(dateTime);
+                .Append(lastSyncStart);
               m_syncDetails.Append((!config.IsBackgroundSync && !localChangesPending) ? " DbDeleted/>" : "/>");
               // Background sync never deletes the database. It reports AdminFullSync and stops, so
               // that the user can run the full sync in the foreground.
@@ -165,7 +165,7 @@ public partial class SyncEngine
                 throw new Exception(Localization.GetTextOrDefault("SyncAlertCantFullSync", "Can't execute Full Sync forced by Administrator because upload of local changes failed"));
               }
               db.Delete();
-              dateTime = null;
+              lastSyncStart = null;
             }
           }
         }
@@ -180,7 +180,7 @@ public partial class SyncEngine
         {
           // With no last-sync anchor this is a first or full sync. The database is recreated from
           // the new schema unless local changes are pending.
-          if (!dateTime.HasValue)
+          if (!lastSyncStart.HasValue)
           {
             if (localChangesPending)
             {
@@ -200,7 +200,7 @@ public partial class SyncEngine
             else
             {
               db.Delete();
-              dateTime = null;
+              lastSyncStart = null;
               m_syncDetails.Append(" <ForceFullSchemaSync:DbDeleted/>");
             }
           }
@@ -259,7 +259,7 @@ public partial class SyncEngine
       }
       // fullSync is read after any forced or schema-driven delete above, so those cases also count as
       // a full sync.
-      bool fullSync = !dateTime.HasValue;
+      bool fullSync = !lastSyncStart.HasValue;
       applyLayouts = applyLayouts || !m_isPermissionsSyncedSinceAppStart;
       if (settings.SyncSharedForAccessTeams && m_service.ServerVersion == 5)
       {
