@@ -28,10 +28,10 @@ namespace MobileCrm.Data.WebService
 		{
 			DateTime utcNow = DateTime.UtcNow;
 			// The timestamp is valid for ten minutes from creation.
-			DateTime dateTime = utcNow.AddMinutes(10.0);
+			DateTime expires = utcNow.AddMinutes(10.0);
 			// wsu:Id "_0" is the reference the federation signature points to; changing it breaks
 			// the signature.
-			return string.Format(CultureInfo.InvariantCulture, "<wsu:Timestamp xmlns:wsu=\"http://docs.oasis-open.org/wss/2004/01/oasis-200401-wss-wssecurity-utility-1.0.xsd\" wsu:Id=\"_0\"><wsu:Created>{0:yyyy-MM-ddTHH:mm:ss.fffZ}</wsu:Created><wsu:Expires>{1:yyyy-MM-ddTHH:mm:ss.fffZ}</wsu:Expires></wsu:Timestamp>", utcNow, dateTime);
+			return string.Format(CultureInfo.InvariantCulture, "<wsu:Timestamp xmlns:wsu=\"http://docs.oasis-open.org/wss/2004/01/oasis-200401-wss-wssecurity-utility-1.0.xsd\" wsu:Id=\"_0\"><wsu:Created>{0:yyyy-MM-ddTHH:mm:ss.fffZ}</wsu:Created><wsu:Expires>{1:yyyy-MM-ddTHH:mm:ss.fffZ}</wsu:Expires></wsu:Timestamp>", utcNow, expires);
 		}
 
 		public abstract string CreateXmlToken();
