@@ -117,13 +117,13 @@ namespace MobileCrm.Data.Customization
 		private ExternalUserCredentials(Dictionary<string, object> response)
 		{
 			object value;
-			int tmp;
+			int authType;
 
 			// A missing or non-numeric type leaves the default enum value, which AuthenticateEx
 			// rejects if it is None.
-			if (response.TryGetValue("AuthenticationType", out value) && int.TryParse((string)value, out tmp))
+			if (response.TryGetValue("AuthenticationType", out value) && int.TryParse((string)value, out authType))
 			{
-				AuthenticationType = (ExternalAuthType)tmp;
+				AuthenticationType = (ExternalAuthType)authType;
 			}
 
 			// Url is required; a missing key throws KeyNotFoundException.
