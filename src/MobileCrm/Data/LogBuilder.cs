@@ -47,18 +47,18 @@ namespace MobileCrm.Data
 		public void StartLog()
 		{
 			var config = Configuration.Instance;
-			string tmp = string.Empty;
+			string oldLog = string.Empty;
 			if (AppendLog == true)
 			{
 				// Read the old log and append it to the new log
-				tmp = ExtractOldLog(config);
+				oldLog = ExtractOldLog(config);
 			}
 			// Create the log file and add the old log if needed
 			using (StreamWriter w = config.OpenStorageWriter(LogFile, false))
 			{
-				if (!string.IsNullOrEmpty(tmp))
+				if (!string.IsNullOrEmpty(oldLog))
 				{
-					w.WriteLine(tmp);
+					w.WriteLine(oldLog);
 				}
 				w.WriteLine(string.Format(NewLogLabel + "\n{0:yyyy-MM-dd HH:mm:sszzz}\n", DateTime.Now));
 			}
