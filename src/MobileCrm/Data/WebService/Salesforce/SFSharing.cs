@@ -377,23 +377,23 @@ namespace MobileCrm.Data.WebService.Salesforce
             IDatabase db = ctx.m_db;
             string entityName = meta.Name;
             int n = 0;
-            var ids1 = DownloadSharedIds(entityName, lastSyncDate, sfService);
-            if (ids1 != null && ids1.Count > 0)
+            var sharedIds = DownloadSharedIds(entityName, lastSyncDate, sfService);
+            if (sharedIds != null && sharedIds.Count > 0)
             {
-                n = ids1.Count;
+                n = sharedIds.Count;
 
-                // Ids already held locally are not downloaded again, but all ids in ids1 are still
+                // Ids already held locally are not downloaded again, but all ids in sharedIds are still
                 // written to the share table below.
-                var toDownload = Except(db, ids1, entityName, meta.PrimaryKeyName);
+                var toDownload = Except(db, sharedIds, entityName, meta.PrimaryKeyName);
                 if (ctx.LogDetails)
                 {
-                    var n2 = ids1.Count - toDownload.Count;
-                    if (n2 > 0)
-                        ctx.Log(n2.ToString() + "shared " + entityName + " recs ignored as they are already on the client");
+                    var alreadyLocalCount = sharedIds.Count - toDownload.Count;
+                    if (alreadyLocalCount > 0)
+                        ctx.Log(alreadyLocalCount.ToString() + "shared " + entityName + " recs ignored as they are already on the client");
                 }
 
                 DownloadRecords(ctx, sfService, meta, toDownload);
-                SaveNewShares(db, ids1, entityName);
+                SaveNewShares(db, sharedIds, entityName);
             }
 
             return n;
