@@ -320,7 +320,7 @@ namespace MobileCrm
 			string format = Get(id);
 			if (args != null && args.Length != 0)
 			{
-				// Each argument is itself a format id and is translated before formatting.
+				// Each argument is itself a text id and is translated before formatting.
 				args = args.Select((string s) => Get(s)).ToArray();
 			}
 			return string.Format(CultureInfo.CurrentCulture, format, (object[])args);
