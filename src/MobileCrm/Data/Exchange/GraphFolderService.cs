@@ -451,12 +451,12 @@ namespace MobileCrm.Data.Exchange
             TryGetSyncType(folder.Id, out var folderId, out var syncType);
 
             MailFolder thisFolder = folder;
-            Guid? nullable = folderId;
+            Guid? savedFolderId = folderId;
             // The saved FolderId wins, then preDefinedId, then a new Guid. This keeps well-known
             // folders on fixed ids unless they were already saved.
-            Guid guid = nullable.HasValue ? nullable.GetValueOrDefault() : preDefinedId ?? Guid.NewGuid();
+            Guid folderGuid = savedFolderId.HasValue ? savedFolderId.GetValueOrDefault() : preDefinedId ?? Guid.NewGuid();
             SyncType? type = syncType;
-            var folderInfo = thisFolder.ToFolder(guid, type);
+            var folderInfo = thisFolder.ToFolder(folderGuid, type);
 
             folders.Add(folderInfo);
 
