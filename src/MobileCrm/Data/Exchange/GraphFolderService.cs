@@ -73,10 +73,10 @@ namespace MobileCrm.Data.Exchange
             }
             // Ids are stored in the local database in two forms, so the cache is tried with the id
             // as given and then with '-' and '_' mapped back to '/' and '+'.
-            if (this._syncTypesCache.TryGetValue(id, out var valueTuple) || this._syncTypesCache.TryGetValue(RevertFolderId(id), out valueTuple))
+            if (this._syncTypesCache.TryGetValue(id, out var cachedEntry) || this._syncTypesCache.TryGetValue(RevertFolderId(id), out cachedEntry))
             {
-                folderId = new Guid?(valueTuple.Item1);
-                syncType = valueTuple.Item2;
+                folderId = new Guid?(cachedEntry.Item1);
+                syncType = cachedEntry.Item2;
                 return true;
             }
             folderId = new Guid?();
