@@ -361,21 +361,21 @@ LEGEND
 					count++;
 					var entityName = pair.Key;
 					var entityStats = pair.Value;
-					var v = entityStats.BaseShares;
+					var baseShares = entityStats.BaseShares;
 					// Always lists at least five entities, then stops once base shares fall below
 					// max/30, e.g. 33 for max 1000.
-					if (count > 5 && v < max / 30) break;
-					sb.Append("\t").Append(entityStats.EntityName).Append(" -> ").Append(v).AppendLine();
+					if (count > 5 && baseShares < max / 30) break;
+					sb.Append("\t").Append(entityStats.EntityName).Append(" -> ").Append(baseShares).AppendLine();
 				}
 
 				sb.AppendLine().AppendLine("Teams/Users with most shares:");
-				var list2 = dict_usr.ToList();
-				list2.Sort((x, y) => y.Value - x.Value);
+				var principalShares = dict_usr.ToList();
+				principalShares.Sort((x, y) => y.Value - x.Value);
 				// Principals need at least 10000 shares to be listed, whatever max was passed.
 				if (max < 10000) max = 10000;
-				var count2 = 0;
+				var principalCount = 0;
 				var unknown = 0;
-				foreach (var pair in list2)
+				foreach (var pair in principalShares)
 				{
 					var cnt = pair.Value;
 					var gid = pair.Key;
@@ -392,10 +392,10 @@ LEGEND
 						}
 					}
 
-					count2++;
-					// count2 counts every principal in sorted order, so only principals among the
+					principalCount++;
+					// principalCount counts every principal in sorted order, so only principals among the
 					// first 20 are listed, and unknown is still counted over all of them.
-					if (cnt >= max && count2 <= 20) sb.AppendLine("\t" + nam + " -> " + cnt.ToString());
+					if (cnt >= max && principalCount <= 20) sb.AppendLine("\t" + nam + " -> " + cnt.ToString());
 				}
 
 				if (unknown > 0) sb.AppendLine().Append(unknown).AppendLine(" shares to unknown principals (users/teams)");
