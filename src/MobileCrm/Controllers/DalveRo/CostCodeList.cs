@@ -62,11 +62,11 @@ namespace MobileCrm.Controllers.DalveRo
 			}
 			if (base.LookupSource != null && base.LookupSource.Target != null) 
 			{
-				Object obj;
+				Object costType;
 				// A missing or null costtype keeps the previous or default type.
-				if (((DynamicEntity)base.LookupSource.Target).TryGetValue("costtype", out obj) && obj != null)
+				if (((DynamicEntity)base.LookupSource.Target).TryGetValue("costtype", out costType) && costType != null)
 				{
-					this.laborExpenseType = (LaborExpenseCostType)Convert.ToInt32(obj);
+					this.laborExpenseType = (LaborExpenseCostType)Convert.ToInt32(costType);
 				}
 				// Time logs always use Labor, overriding any costtype read above.
 				if (base.LookupSource.Target.EntityName == "timelog".ToLower())
