@@ -314,10 +314,10 @@ namespace MobileCrm.Controllers.DalveRo
 				{
 					return;
 				}
-				string str = name;
-				if (str != null)
+				string itemName = name;
+				if (itemName != null)
 				{
-					switch (str)
+					switch (itemName)
 					{
 						case "":
 						case "noninventory":
@@ -370,7 +370,7 @@ namespace MobileCrm.Controllers.DalveRo
 						}
 						default:
 						{
-							if (str == "siteinventoryid")
+							if (itemName == "siteinventoryid")
 							{
 								if (item.Value == null)
 								{
@@ -402,7 +402,7 @@ namespace MobileCrm.Controllers.DalveRo
 									}
 								}
 							}
-							else if (str == "quantity")
+							else if (itemName == "quantity")
 							{
 								// A zero quantity is flagged on the field as an error message
 								// rather than being rejected outright.
@@ -412,7 +412,7 @@ namespace MobileCrm.Controllers.DalveRo
 									item.ErrorMessage = Localization.Format("Alert.FmtFieldNotZero", new object[] { base.DetailViews[0]["quantity"].Label });
 								}
 							}
-							else if (str == "listprice")
+							else if (itemName == "listprice")
 							{
 								// Negative list prices are allowed only for item types other than
 								// 1, 2 and 3, which is why the price minimum is set below zero in
