@@ -211,14 +211,14 @@ namespace MobileCrm.Controllers
 			m_form.InvokeOnUIThread<object> (_ => Reload (), null);
 		}
 
-		protected void HideCallInfo (CallInfo obj)
+		protected void HideCallInfo (CallInfo callInfo)
 		{
-			if (obj != null)
+			if (callInfo != null)
 			{
 				// The item is flagged, not only removed from the list, so later rebuilds and loads
 				// skip it.
-				obj.Item.Hidden = true;
-				_DataSource.Remove (obj);
+				callInfo.Item.Hidden = true;
+				_DataSource.Remove (callInfo);
 				Reload ();
 			}
 		}
@@ -269,21 +269,21 @@ namespace MobileCrm.Controllers
 			int row = args.Row;
 			if (row >= 0)
 			{
-				CallInfo obj;
+				CallInfo callInfo;
 				switch (args.Name)
 				{
 					case ImportBtn:
 						// Rows index _DataSource directly, so list order must match _DataSource
 						// order.
-						obj = _DataSource [row];
-						if (obj != null) {
-							if (obj.Item.ID == Guid.Empty)
+						callInfo = _DataSource [row];
+						if (callInfo != null) {
+							if (callInfo.Item.ID == Guid.Empty)
 								m_form.SayText (Localization.Get ("CallImport.AssocBeforeImport"));
 							else
 								m_form.MessageBox (menuSel => {
 									switch (menuSel) {
-										case 0: MakeNewPhoneCall(obj); break;
-										case 1: ChooseExistingPhoneCall(obj); break;
+										case 0: MakeNewPhoneCall(callInfo); break;
+										case 1: ChooseExistingPhoneCall(callInfo); break;
 									}
 									return;
 								  }, "CallImport.ImportCall", "Cmd.Cancel", new[] {"CallImport.NewCall", "CallImport.ExistingCall"});
@@ -294,10 +294,10 @@ namespace MobileCrm.Controllers
 						if (_CallImport.BackgroundProcessing)
 							m_form.SayText (Localization.Get ("CallImport.BkgProcessRunning"));
 						else {
-							obj = _DataSource [row];
-							if (obj != null)
+							callInfo = _DataSource [row];
+							if (callInfo != null)
 								LookupForm.SelectEntityDialog (null, reference => {
-									m_form.InvokeOnUIThread<object> (__ => UpdateEntity (reference, obj), null);
+									m_form.InvokeOnUIThread<object> (__ => UpdateEntity (reference, callInfo), null);
 								}, false, AssociateTargets);
 							// This break is reached only from the else branch. The one below
 							// covers the busy case.
