@@ -27,11 +27,11 @@ namespace MobileCrm.Controllers
 				((IWebDocumentView)base.DocumentView).Load("str.txt", "text/plain", ms);
 		}
 
-		public static void ShowText(IForm parent, string str)
+		public static void ShowText(IForm parent, string text)
 		{
 			// A maximized parent gets a normal window, any other a full-screen one.
 			FormPlacementPolicy placement = parent.PlacementPolicy == FormPlacementPolicy.Maximized ? FormPlacementPolicy.Normal : FormPlacementPolicy.FullScreen;
-			new TextWindow(str, parent.Caption, placement).ShowModal(parent);
+			new TextWindow(text, parent.Caption, placement).ShowModal(parent);
 		}
 
 	}
