@@ -49,8 +49,8 @@ namespace MobileCrm.Controllers.Field
           {
             // The estimated price is editable only while the override is on and the record itself
             // is editable.
-            bool flag = Entity.IsEditable && true.Equals(item.Value);
-            TryEnableItem("estimatedpriceperunit", flag);
+            bool isPriceEditable = Entity.IsEditable && true.Equals(item.Value);
+            TryEnableItem("estimatedpriceperunit", isPriceEditable);
           }
           break;
         case "estimatedvolumediscountamount":
