@@ -98,10 +98,10 @@ namespace MobileCrm.Model
 		static decimal? GetValue<TChild>(this ISalesEntity<TChild> @this, string propertyName)
 			where TChild : DynamicEntity, ISalesDetailEntity
 		{
-			object obj;
-			@this.TryGetValue(propertyName, out obj);
+			object value;
+			@this.TryGetValue(propertyName, out value);
 			// A value of any other type, or a missing one, comes back as null.
-			return obj as decimal?;
+			return value as decimal?;
 		}
 
 
