@@ -36,18 +36,18 @@ namespace MobileCrm.Util
             var resp = req.GetResponse();
             try
             {
-                using (var str = resp.GetResponseStream())
+                using (var stream = resp.GetResponseStream())
                 {
-                    var reader = new StreamReader(str);
+                    var reader = new StreamReader(stream);
                     var txt = reader.ReadToEnd();
-                    var ret = JsonFactory.ParseAsDictionary(txt);
+                    var json = JsonFactory.ParseAsDictionary(txt);
                     object objAccessToken;
-                    ret.TryGetValue("access_token", out objAccessToken);
+                    json.TryGetValue("access_token", out objAccessToken);
                     object objRefreshToken;
-                    ret.TryGetValue("refresh_token", out objRefreshToken);
+                    json.TryGetValue("refresh_token", out objRefreshToken);
                     object objExpire;
                     // expires_in is read but never stored.
-                    ret.TryGetValue("expires_in", out objExpire);
+                    json.TryGetValue("expires_in", out objExpire);
 
                     // A missing token is stored as an empty string, not null.
                     AppSettings.Instance.XOEyeAccessToken = Convert.ToString(objAccessToken);
@@ -89,13 +89,13 @@ namespace MobileCrm.Util
             var resp = req.GetResponse();
             try
             {
-                using (var str = resp.GetResponseStream())
+                using (var stream = resp.GetResponseStream())
                 {
-                    var reader = new StreamReader(str);
+                    var reader = new StreamReader(stream);
                     var txt = reader.ReadToEnd();
-                    var ret = JsonFactory.ParseAsDictionary(txt);
+                    var json = JsonFactory.ParseAsDictionary(txt);
                     object objName;
-                    ret.TryGetValue("fullName", out objName);
+                    json.TryGetValue("fullName", out objName);
                     return objName as string;
                 }
             }
