@@ -926,10 +926,10 @@ namespace MobileCrm.Controllers.Activity
                         sb.Append(',');
 
                     sb.Append('\'');
-                    string s = cmds[i];
-                    if (!string.IsNullOrEmpty(s))
-                        s = s.Replace(@"\", @"\\").Replace(@"'", @"\'").Replace("\r", @"\r").Replace("\n", @"\n");
-                    sb.Append(s);
+                    string arg = cmds[i];
+                    if (!string.IsNullOrEmpty(arg))
+                        arg = arg.Replace(@"\", @"\\").Replace(@"'", @"\'").Replace("\r", @"\r").Replace("\n", @"\n");
+                    sb.Append(arg);
                     sb.Append('\'');
                 }
             }
@@ -2066,53 +2066,53 @@ namespace MobileCrm.Controllers.Activity
             var state = (EmailState)this.Entity.StateValue;
             bool isCompleted = (state == EmailState.Completed) && !this.IsPendingSend;
 
-            bool ret;
+            bool canExecute;
             switch (command.Name)
             {
                 case CmdSend:
-                    ret = (state == EmailState.Open) || this.IsPendingSend;
+                    canExecute = (state == EmailState.Open) || this.IsPendingSend;
                     break;
 
                 case CmdInsertTemplate:
-                    ret = this.CanInsertTemplate();
+                    canExecute = this.CanInsertTemplate();
                     break;
 
                 case CmdReply:
                 case CmdReplyAll:
                 case CmdForward:
-                    ret = isCompleted;
+                    canExecute = isCompleted;
                     break;
 
                 case CmdConvertCase:
-                    ret = isCompleted && Metadata.CanCreateEntity("incident");
+                    canExecute = isCompleted && Metadata.CanCreateEntity("incident");
                     break;
 
                 case CmdConvertOpportunity:
-                    ret = isCompleted && Metadata.CanCreateEntity("opportunity");
+                    canExecute = isCompleted && Metadata.CanCreateEntity("opportunity");
                     break;
 
                 case CmdConvertLead:
-                    ret = isCompleted && Metadata.CanCreateEntity("lead");
+                    canExecute = isCompleted && Metadata.CanCreateEntity("lead");
                     break;
 
                 case CmdMarkRead:
                     bool? isRead = this.Entity.IsRead;
-                    ret = isRead != null && (bool)isRead == false;
+                    canExecute = isRead != null && (bool)isRead == false;
                     break;
 
                 case CmdMarkUnread:
                     isRead = this.Entity.IsRead;
-                    ret = isRead != null && (bool)isRead;
+                    canExecute = isRead != null && (bool)isRead;
                     break;
 
                 case CmdMove:
                 case CmdDelete:
                     Source source = (Source)(this.Entity.TryGetValue<int?>("renvaren_source") ?? 0);
-                    ret = (this.Entity.ExternalId != null) && Metadata.IsEntityEnabled("renvaren_folderitem") && (source == Source.Exchange);
+                    canExecute = (this.Entity.ExternalId != null) && Metadata.IsEntityEnabled("renvaren_folderitem") && (source == Source.Exchange);
                     break;
 
                 case CmdDownloadImages:
-                    ret = (this.m_emailBridge != null) && isCompleted;
+                    canExecute = (this.m_emailBridge != null) && isCompleted;
                     break;
 
                 case "Save":
@@ -2120,10 +2120,10 @@ namespace MobileCrm.Controllers.Activity
                     return base.CanExecuteCommand(command);
 
                 default:
-                    ret = !this.Entity.IsNew && base.CanExecuteCommand(command);
+                    canExecute = !this.Entity.IsNew && base.CanExecuteCommand(command);
                     break;
             }
-            return ret;
+            return canExecute;
         }
 
         private bool CanInsertTemplate()
@@ -2301,14 +2301,14 @@ namespace MobileCrm.Controllers.Activity
                 return;
             }
 
-            var r = queue[stage];
+            var reference = queue[stage];
             // The template is loaded with its attachment children so InsertTemplate can copy them.
-            if ((r.EntityName == "template") && Metadata.IsEntityEnabled("activitymimeattachment"))
+            if ((reference.EntityName == "template") && Metadata.IsEntityEnabled("activitymimeattachment"))
             {
-                var repository = DynamicRepository.GetInstance(r.EntityName);
+                var repository = DynamicRepository.GetInstance(reference.EntityName);
                 var req = new LoadRequest();
                 req.Repository = repository;
-                req.Fetch = repository.MakePrimaryKeyFetch(r.Id);
+                req.Fetch = repository.MakePrimaryKeyFetch(reference.Id);
                 req.MaxCount = 1;
                 req.IsOnline = this.Entity.IsOnline;
                 req.Callback = _r =>
@@ -2329,7 +2329,7 @@ namespace MobileCrm.Controllers.Activity
             }
             else
             {
-                DynamicRepository.LoadInstanceById(this.Entity.IsOnline, r.EntityName, null, r.Id, (res, ex) =>
+                DynamicRepository.LoadInstanceById(this.Entity.IsOnline, reference.EntityName, null, reference.Id, (res, ex) =>
                 {
                     if (Succeded(ex))
                     {
@@ -2553,13 +2553,13 @@ namespace MobileCrm.Controllers.Activity
 
             private static string GetAttachmentName(object o)
             {
-                string s = null;
+                string fileName = null;
                 DynamicEntity e = o as DynamicEntity;
                 if (e != null)
-                    s = e.TryGetValue<string>("filename");
-                if (string.IsNullOrEmpty(s))
-                    s = @"File";
-                return s;
+                    fileName = e.TryGetValue<string>("filename");
+                if (string.IsNullOrEmpty(fileName))
+                    fileName = @"File";
+                return fileName;
             }
         }
 
