@@ -1000,9 +1000,9 @@ namespace MobileCrm.Controllers.Activity
 				return null;
 
 			DateTime now = DateTime.UtcNow;
-			DateTime res = new DateTime(now.Year, now.Month, now.Day, 0, 0, 0, DateTimeKind.Utc);
-			res = res.AddDays(selectedValue);
-			return res;
+			DateTime dueDate = new DateTime(now.Year, now.Month, now.Day, 0, 0, 0, DateTimeKind.Utc);
+			dueDate = dueDate.AddDays(selectedValue);
+			return dueDate;
 		}
 
 		protected override void SetupCommand()
