@@ -68,8 +68,8 @@ namespace MobileCrm.Controllers.DalveRo
                     // the stored record.
                     var Last = AppSettings.Instance.LastSyncDate;
                     var att1 = annotation.GetById(((annotation)o).id);
-                    object oo = null;
-                    att1.TryGetValue("objectid", out oo);
+                    object parent = null;
+                    att1.TryGetValue("objectid", out parent);
                     // An attachment created after the last sync only offers Delete. Createdon is
                     // converted to UTC before the comparison.
                     if (Last.Value < att1.createdon.Value.ToUniversalTime())
@@ -81,14 +81,14 @@ namespace MobileCrm.Controllers.DalveRo
                     {
                         // A servicecall or task parent decides the buttons; an attachment with no
                         // parent gets More and Markup.
-                        if (oo != null)
+                        if (parent != null)
                         {
-                            if (((Reference)oo).EntityName == "servicecall")
+                            if (((Reference)parent).EntityName == "servicecall")
                             {
                                 ListButtons = null;
                                 return _templateRowSelected;
                             }
-                            else if (((Reference)oo).EntityName == "task")
+                            else if (((Reference)parent).EntityName == "task")
                             {
                                 ListButtons = new[] { MoreButton, MarkupButton };
                                 return _templateRowSelectedMarkup;
