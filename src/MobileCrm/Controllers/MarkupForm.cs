@@ -194,12 +194,12 @@ namespace MobileCrm.Controllers
         /// </summary>
         private void EmptyAttachmentHtml_GetCommands(string data, Action<string> successCallback, Action<string> failureCallback)
 		{
-			var l = new List<Dictionary<string, string>>();
-			l.Add(new Dictionary<string, string>());
-			l[0]["label"] = "Download";
-			l[0]["id"] = Convert.ToString(DownloadBodyCommandId);
+			var commands = new List<Dictionary<string, string>>();
+			commands.Add(new Dictionary<string, string>());
+			commands[0]["label"] = "Download";
+			commands[0]["id"] = Convert.ToString(DownloadBodyCommandId);
             var widgetDescriptor = new Dictionary<string, object>();
-			widgetDescriptor.Add("commands", l);
+			widgetDescriptor.Add("commands", commands);
 			string json = Json.Stringify(widgetDescriptor);
 			successCallback(json);
 		}
