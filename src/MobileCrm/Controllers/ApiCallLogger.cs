@@ -458,16 +458,16 @@ namespace MobileCrm.Controllers
 
             string msg = null;
             // should be same as current data
-            var tmp = ApiCallLogger.RestoreFrom(cfg, FileName);
-            if (tmp != null)
+            var restored = ApiCallLogger.RestoreFrom(cfg, FileName);
+            if (restored != null)
             {
-                if (this.LastAccess != tmp.LastAccess)
+                if (this.LastAccess != restored.LastAccess)
                     msg = "LastAccess";
-                else if (m_startTime != tmp.m_startTime)
+                else if (m_startTime != restored.m_startTime)
                     msg = "m_startTime";
-                else if (m_peak5minUsage != tmp.m_peak5minUsage)
+                else if (m_peak5minUsage != restored.m_peak5minUsage)
                     msg = "m_peak5minUsage";
-                else if (m_minCounts_origin != tmp.m_minCounts_origin)
+                else if (m_minCounts_origin != restored.m_minCounts_origin)
                     msg = "m_minCounts_origin";
 
 
@@ -475,7 +475,7 @@ namespace MobileCrm.Controllers
                 {
                     for (int i = 0; i < WINDOW_MINUTES; ++i)
                     {
-                        if (m_minCounts[i] != tmp.m_minCounts[i])
+                        if (m_minCounts[i] != restored.m_minCounts[i])
                         {
                             msg = "m_minCounts";
                             break;
@@ -486,7 +486,7 @@ namespace MobileCrm.Controllers
                 {
                     for (int i = 0; i < MAX_KIND; ++i)
                     {
-                        if (m_sources[i] != tmp.m_sources[i])
+                        if (m_sources[i] != restored.m_sources[i])
                         {
                             msg = "m_sources";
                             break;
