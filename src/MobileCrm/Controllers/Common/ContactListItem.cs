@@ -92,21 +92,21 @@ namespace MobileCrm.Controllers.Common
         {
             get
             {
-                var res = String.Empty;
+                var icon = String.Empty;
                 // SourceType takes precedence over ExternalContact, which takes precedence over
                 // SourceLabel.
                 if (SourceType.HasValue)
                 {
                     if (SourceType.Value == (int)Data.Integration.Source.Google)
-                        res = "Ⓖ";
+                        icon = "Ⓖ";
                     else
-                        res = "Ⓔ";
+                        icon = "Ⓔ";
                 }
                 else if (ExternalContact != null)
-                    res = "☎";
+                    icon = "☎";
                 else
-                    res = SourceLabel;
-                return res;
+                    icon = SourceLabel;
+                return icon;
             }
         }
         public int? SourceType { get; set; }
