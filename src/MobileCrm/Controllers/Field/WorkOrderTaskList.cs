@@ -87,18 +87,18 @@ namespace MobileCrm.Controllers.Field
         void QuestionnaireFormSaved(object sender, QuestionnaireEventArgs e)
         {
             var woTask = e.Relationship.Target as WorkOrderTask;
-            var q = e.Questionnaire;
+            var questionnaire = e.Questionnaire;
             if (woTask != null)
             {
                 var qr = woTask.TryGetValue<IReference>("questionnaireid");
                 // The task is pointed at the saved questionnaire only when it already referenced a
                 // different one.
-                if (qr != null && !qr.Equals(q))
+                if (qr != null && !qr.Equals(questionnaire))
                 {
-                    woTask.TrySetValue("questionnaireid", q);
+                    woTask.TrySetValue("questionnaireid", questionnaire);
                 }
                 // A completed checklist sets the task status code to 2.
-                if (q.IsCompleted)
+                if (questionnaire.IsCompleted)
                 {
                     woTask.TrySetValue("statuscode", 2);
                 }
