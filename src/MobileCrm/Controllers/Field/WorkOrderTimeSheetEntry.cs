@@ -98,14 +98,14 @@ namespace MobileCrm.Controllers.Field
                 // hours are truncated.
                 if (Repository.Properties.IndexOf("fs_duration") == index)
                 {
-                    var d = Duration;
-                    if (d < 1)
+                    var minutes = Duration;
+                    if (minutes < 1)
                         return "< 1min";
-                    if (d < 60)
-                        return $"{d:0}min";
-                    if (d < 60 * 24)
-                        return $"{Math.Floor(d / 60):0}h {d % 60:0}m";
-                    return $"{Math.Floor(d / (60 * 24)):0}d {Math.Floor((d % (60 * 24)) / 60):0}h {d % 60:0}m";
+                    if (minutes < 60)
+                        return $"{minutes:0}min";
+                    if (minutes < 60 * 24)
+                        return $"{Math.Floor(minutes / 60):0}h {minutes % 60:0}m";
+                    return $"{Math.Floor(minutes / (60 * 24)):0}d {Math.Floor((minutes % (60 * 24)) / 60):0}h {minutes % 60:0}m";
                 }
             }
             return base.GetPropertyValue(index, formatted);
