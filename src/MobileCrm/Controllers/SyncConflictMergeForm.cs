@@ -144,7 +144,7 @@ namespace MobileCrm.Controllers
             {
                 var propConfig = mergeConfig.GetPropertyConfig(prop.Name);
                 // prepare property options
-                var p = new MergePropertyOptions()
+                var propOptions = new MergePropertyOptions()
                 {
                     PropertyName = prop.Name,
                     DisplayName = Localization.Get(m_meta.Name, prop.Name),
@@ -157,12 +157,12 @@ namespace MobileCrm.Controllers
                 if (propConfig.Strategy != 0) // not manual
                 {
                     // automatic resolve uses the setting from merge config (2 = device wins)
-                    p.UseServerValue = !(propConfig.Strategy == 2);
+                    propOptions.UseServerValue = !(propConfig.Strategy == 2);
                 }
                 else
                 {
                     // user select server value only if value is not changed locally 
-                    p.UseServerValue = !m_changedProps.Contains(prop);
+                    propOptions.UseServerValue = !m_changedProps.Contains(prop);
                 }
                 // Values are compared as boxed objects with Equals, not as the display strings
                 // built by PrepareValue.
@@ -170,37 +170,37 @@ namespace MobileCrm.Controllers
                 {
                     if (ExcludeFields.Contains(prop.Name) || prop.Name == m_meta.PrimaryKeyName)
                     {
-                        p.DisplayMode = DisplayMode.Hidden; // for example not readable createdBy field 
+                        propOptions.DisplayMode = DisplayMode.Hidden; // for example not readable createdBy field 
                     }
                     else
                     {
-                        p.DisplayMode = DisplayMode.Editable;
+                        propOptions.DisplayMode = DisplayMode.Editable;
                     }
                 }
                 else
                 {
                     // server value is equal to local hide do not bother user with redundant fields
-                    p.DisplayMode = DisplayMode.Hidden;
+                    propOptions.DisplayMode = DisplayMode.Hidden;
                     // When both sides already match, copying the server value would change
                     // nothing, so keeping the local value avoids marking the field as updated.
-                    p.UseServerValue = false; 
+                    propOptions.UseServerValue = false; 
                 }
                 // check read only properties
                 if (SystemFields.Contains(prop.Name, StringComparer.OrdinalIgnoreCase) || String.Equals(m_meta.ModifiedOnName, prop.Name, StringComparison.OrdinalIgnoreCase) || String.Equals(m_meta.StatusFieldName, prop.Name, StringComparison.OrdinalIgnoreCase))
                 {
-                    p.DisplayMode = DisplayMode.SystemField; // for example ownerid modifiedOn or modifiedBy
+                    propOptions.DisplayMode = DisplayMode.SystemField; // for example ownerid modifiedOn or modifiedBy
                 }
                 // check if property has to be readonly for user or logged user does not have update right to this field
-                if (propConfig.IsReadonly || (!prop.CanUpdate() && p.DisplayMode == DisplayMode.Editable))
+                if (propConfig.IsReadonly || (!prop.CanUpdate() && propOptions.DisplayMode == DisplayMode.Editable))
                 {
-                    p.DisplayMode = DisplayMode.ReadOnly;
+                    propOptions.DisplayMode = DisplayMode.ReadOnly;
                 }
                 // check if property has to be hidden or user does not have permission
                 if (propConfig.IsHidden || !prop.CanRead())
                 {
-                    p.DisplayMode = DisplayMode.Hidden;
+                    propOptions.DisplayMode = DisplayMode.Hidden;
                 }
-                propertiesOptionsList.Add(p);
+                propertiesOptionsList.Add(propOptions);
             }
             return propertiesOptionsList;
         }
