@@ -31,16 +31,16 @@ namespace MobileCrm.Controllers
                 {
                     if (condition.Value != null && (condition.Operator == "like" || condition.Operator == "not-like"))
                     {
-                        string v = condition.Value as string;
-                        if (v != null && v.IndexOf(PrimaryNamePlaceHolder + PrimaryNamePlaceHolder + "filter" + PrimaryNamePlaceHolder + PrimaryNamePlaceHolder, System.StringComparison.Ordinal) >= 0)
+                        string pattern = condition.Value as string;
+                        if (pattern != null && pattern.IndexOf(PrimaryNamePlaceHolder + PrimaryNamePlaceHolder + "filter" + PrimaryNamePlaceHolder + PrimaryNamePlaceHolder, System.StringComparison.Ordinal) >= 0)
                         {
                             int searchType = 0;
                             // searchType bits: 1 means the pattern ends with '%' (prefix match)
                             // and 2 means it starts with '%' (suffix match). For example, "%x%"
                             // gives 3, a contains match.
-                            if (v[v.Length - 1] == '%')
+                            if (pattern[pattern.Length - 1] == '%')
                                 searchType = 1;
-                            if (v[0] == '%')
+                            if (pattern[0] == '%')
                                 searchType |= 2;
 
                             string attribute = condition.Attribute;
@@ -65,7 +65,7 @@ namespace MobileCrm.Controllers
 
                             // The marker is stripped so the filter text itself no longer contains
                             // it.
-                            condition.Value = v.Replace(PrimaryNamePlaceHolder + PrimaryNamePlaceHolder + "filter" + PrimaryNamePlaceHolder + PrimaryNamePlaceHolder, string.Empty);
+                            condition.Value = pattern.Replace(PrimaryNamePlaceHolder + PrimaryNamePlaceHolder + "filter" + PrimaryNamePlaceHolder + PrimaryNamePlaceHolder, string.Empty);
                         }
                     }
                 }
@@ -118,16 +118,16 @@ namespace MobileCrm.Controllers
                     // The OR keeps the field's own bits. Types 0 and 3 with a leading wildcard
                     // both end up as 3, so a field of type 0 is only searched when a wildcard is
                     // given.
-                    int t = kv.Value | searchType;
-                    if (t == 1 && (searchValue.StartsWith(searchText, System.StringComparison.CurrentCultureIgnoreCase)))
+                    int matchType = kv.Value | searchType;
+                    if (matchType == 1 && (searchValue.StartsWith(searchText, System.StringComparison.CurrentCultureIgnoreCase)))
                     {
                         return true;
                     }
-                    if (t == 2 && (searchValue.EndsWith(searchText, System.StringComparison.CurrentCultureIgnoreCase)))
+                    if (matchType == 2 && (searchValue.EndsWith(searchText, System.StringComparison.CurrentCultureIgnoreCase)))
                     {
                         return true;
                     }
-                    if (t == 3 && (searchValue.IndexOf(searchText, System.StringComparison.CurrentCultureIgnoreCase) >= 0))
+                    if (matchType == 3 && (searchValue.IndexOf(searchText, System.StringComparison.CurrentCultureIgnoreCase) >= 0))
                     {
                         return true;
                     }
