@@ -75,10 +75,10 @@ S;Result;0;primary;220;2;35;16;9
 
 		int SelTemplate(object sender, object row, bool bSelected, System.Collections.Generic.IList<ListViewCell> cellStyles)
 		{
-			var ll = row as LogLine;
+			var logLine = row as LogLine;
 			// Lines with result "!!" use the second template row, which draws them in the primary
 			// colour.
-			if(ll != null && ll.Result == "!!")
+			if(logLine != null && logLine.Result == "!!")
 			{
 				return 1;
 			}
@@ -128,10 +128,10 @@ S;Result;0;primary;220;2;35;16;9
 			var th = new System.Threading.Thread(() =>
 			   {
 				   string err = null;
-				   string res = null;
+				   string report = null;
 				   try
 				   {
-					   res = POAAnalyzer.Execute(Log);
+					   report = POAAnalyzer.Execute(Log);
 				   }
 				   catch (Exception e)
 				   {
@@ -151,9 +151,9 @@ S;Result;0;primary;220;2;35;16;9
 						   {
 							   UI.FormExtensions.SayText(m_form, err);
 						   }
-						   else if (res != null)
+						   else if (report != null)
 						   {
-							   TextWindow.ShowText(m_form, res);
+							   TextWindow.ShowText(m_form, report);
 						   }
 					   }
 				   }, null);
