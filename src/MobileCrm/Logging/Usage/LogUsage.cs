@@ -272,10 +272,10 @@ namespace MobileCrm.Logging.Usage
         {
             get
             {
-                var s = _getConfig?.Invoke().Settings;
-                if (s != null)
+                var settings = _getConfig?.Invoke().Settings;
+                if (settings != null)
                 {
-                    return GetServiceSpecificName(s);
+                    return GetServiceSpecificName(settings);
                 }
                 return base.ServerVersionSpecificName;
             }
