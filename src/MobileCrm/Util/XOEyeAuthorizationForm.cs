@@ -74,7 +74,7 @@ namespace MobileCrm.Util
             var clientId = SetupOptionLookup.GetSetupOptionValue<string>("XOEyeClientId", "YOUR_CLIENT_ID");
             var clientSecret = SetupOptionLookup.GetSetupOptionValue<string>("XOEyeClientSecret", "YOUR_CLIENT_SECRET");
             SetupOptionLookup.GetSetupOptionValue<string>("XOEyeRedirectUri", "https://redirect.example");
-            var w = m_form.ShowLocalizedWait("Msg.Loading");
+            var waitWindow = m_form.ShowLocalizedWait("Msg.Loading");
             // The network calls run on a background thread so the UI stays live under the wait
             // dialog.
             var th = new Thread(() => {
@@ -107,7 +107,7 @@ namespace MobileCrm.Util
                 if (m_form != null)
                     m_form.InvokeOnUIThread(_ =>
                     {
-                        w.Dispose();
+                        waitWindow.Dispose();
                         if (!string.IsNullOrEmpty(error))
                             m_form.SayText("Exception: " + error);
                         else
