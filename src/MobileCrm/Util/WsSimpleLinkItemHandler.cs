@@ -17,10 +17,10 @@ namespace MobileCrm.Util
             // Enum values are shown through a localized "enum.<name>" key, not their raw name.
             if (value is Enum)
                 return Localization.Get(string.Format("enum.{0}", value));
-            var res = Convert.ToString(value);
+            var text = Convert.ToString(value);
             // A null or empty value shows the select prompt, so an empty link still offers a
             // target to tap.
-            return string.IsNullOrEmpty(res) ? Localization.Get("Link.ClickToSelect") : res;
+            return string.IsNullOrEmpty(text) ? Localization.Get("Link.ClickToSelect") : text;
         }
     }
 }
