@@ -427,10 +427,10 @@ namespace MobileCrm.Salesforce.Common.Model
         string GetAddressPropertyValue(string addressField, ref bool hasValue)
         {
             var name = addressField == null ? null : FindAddressProperty(addressField);
-            var v = name == null ? null : TryGetValue<string>(name);
-            if (!string.IsNullOrEmpty(v))
+            var value = name == null ? null : TryGetValue<string>(name);
+            if (!string.IsNullOrEmpty(value))
                 hasValue = true;
-            return v;
+            return value;
         }
 
         public override void InitializeNewEntity(Guid? id = null)
