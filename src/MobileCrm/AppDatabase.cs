@@ -287,29 +287,29 @@ CREATE TABLE IF NOT EXISTS [activityparty]
 	static string CreateConnectionString(string databasePath) {
 		Configuration config = MobileCrm.Configuration.Instance;
 		byte[] key = config.LoadDatabaseEncryptionKey();
-		var b = new StringBuilder();
-		b.Append("Data source=");
-		b.Append(databasePath);
-		b.Append(";password=x'");
+		var connectionString = new StringBuilder();
+		connectionString.Append("Data source=");
+		connectionString.Append(databasePath);
+		connectionString.Append(";password=x'");
 		const string hex_digits = "0123456789ABCDEF";
 		// Only the first 16 key bytes are used, each written as two hex characters, 32 in all. The
 		// key must hold at least 16 bytes.
 		for (int i = 0; i < 16; i++) {
 			byte keyByte = key[i];
-			b.Append(hex_digits[(keyByte >> 4) & 0xF]);
-			b.Append(hex_digits[keyByte & 0xF]);
+			connectionString.Append(hex_digits[(keyByte >> 4) & 0xF]);
+			connectionString.Append(hex_digits[keyByte & 0xF]);
 		}
-		b.Append("';EncryptNew=");
-		b.Append(config.Settings.UseDatabaseEncryption);
+		connectionString.Append("';EncryptNew=");
+		connectionString.Append(config.Settings.UseDatabaseEncryption);
 		string locale = AppSettings.Instance.DatabaseLocale;
 		if (!string.IsNullOrEmpty(locale)) {
-			b.Append(";DbLocale=").Append(locale);
+			connectionString.Append(";DbLocale=").Append(locale);
 		}
 		// A larger page cache is requested only on devices not flagged as low-end.
 		if (!Renvaren.UI.Platform.IsLowEndDevice) {
-			b.Append(";").Append("Cache Size=").Append("20000");
+			connectionString.Append(";").Append("Cache Size=").Append("20000");
 		}
-		return b.ToString();
+		return connectionString.ToString();
 	}
 
 	// Must be called only in worker thread while synchro locked
@@ -523,21 +523,21 @@ CREATE TABLE IF NOT EXISTS [activityparty]
 			if (config.FileExists(fatalErrorFile)) {
 				using (var rdr = config.OpenStorageReader(fatalErrorFile)) {
 					string text = rdr.ReadToEnd();
-					int a = text.IndexOf("<DbFatalError>");
-					if (a > 0) {
+					int start = text.IndexOf("<DbFatalError>");
+					if (start > 0) {
 						// 14 is the length of "<DbFatalError>".
-						a += 14;
-						int e = text.IndexOf("</DbFatalError>", a);
-						if (e > 0) {
-							errorString = text.Substring(a, e - a);
-							a = text.IndexOf("<DbRepairCmd>", e);
-							if (a > 0) {
+						start += 14;
+						int end = text.IndexOf("</DbFatalError>", start);
+						if (end > 0) {
+							errorString = text.Substring(start, end - start);
+							start = text.IndexOf("<DbRepairCmd>", end);
+							if (start > 0) {
 								// 13 is the length of "<DbRepairCmd>". A missing repair command
 								// still returns true with repairCmd null.
-								a += 13;
-								e = text.IndexOf("</DbRepairCmd>", a);
-								if (e > 0) {
-									repairCmd = text.Substring(a, e - a);
+								start += 13;
+								end = text.IndexOf("</DbRepairCmd>", start);
+								if (end > 0) {
+									repairCmd = text.Substring(start, end - start);
 								}
 							}
 							return true;
