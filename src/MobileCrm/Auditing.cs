@@ -595,9 +595,9 @@ namespace MobileCrm
 						{
 							foreach (MobileAuditEntity logRec in _Queue)
 							{
-								long t = _LastPositionTime - logRec.CreationTick;
-								if (t < 300000 ||
-										((logRec.Latitude == null || logRec.Longitude == null) && t < 1800000)
+								long age = _LastPositionTime - logRec.CreationTick;
+								if (age < 300000 ||
+										((logRec.Latitude == null || logRec.Longitude == null) && age < 1800000)
 									)
 								{
 									logRec.Latitude = lat.Value;
@@ -619,9 +619,9 @@ namespace MobileCrm
 										bool save = logRec.IsNew || logRec.IsDirty;
 										if (lat != null)
 										{
-											long t = _LastPositionTime - logRec.CreationTick;
-											if ((t < 300000 ||
-												(logRec.Latitude == null && t < 1800000))
+											long age = _LastPositionTime - logRec.CreationTick;
+											if ((age < 300000 ||
+												(logRec.Latitude == null && age < 1800000))
 												)
 											{
 												logRec.Latitude = lat.Value;
