@@ -94,10 +94,10 @@ namespace MobileCrm.Controllers.Activity
 			for (int i = 0; i < MaxLevel; i++)
 			{
 				// Each level is indented by 10 pixels and shows the expand icon before the title.
-				var t = list[0].Clone();
-				int signWidth = t.Height * 2 / 3;
+				var template = list[0].Clone();
+				int signWidth = template.Height * 2 / 3;
 				int textLeft = i * 10 + signWidth;
-				foreach (var c in t.CellTemplates)
+				foreach (var c in template.CellTemplates)
 				{
 					if (c.Bounds[0] < textLeft)
 					{
@@ -105,8 +105,8 @@ namespace MobileCrm.Controllers.Activity
 						c.Bounds[0] = textLeft;
 					}
 				}
-				t.CellTemplates.Add(new ListTemplateManager.CellInfo { Bounds = new int[] { i * 10, 1, signWidth, t.Height - 2 }, Style = "ImageCellStyle", Anchor = ListCellAnchor.Left, DataMember = "TreeIcon", Kind = ListCellKind.Image });
-				ListTemplateManager.SetTemplate(m_listView, styles, t, null);
+				template.CellTemplates.Add(new ListTemplateManager.CellInfo { Bounds = new int[] { i * 10, 1, signWidth, template.Height - 2 }, Style = "ImageCellStyle", Anchor = ListCellAnchor.Left, DataMember = "TreeIcon", Kind = ListCellKind.Image });
+				ListTemplateManager.SetTemplate(m_listView, styles, template, null);
 			}
 		}
 
