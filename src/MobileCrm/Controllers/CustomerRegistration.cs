@@ -208,9 +208,9 @@ namespace MobileCrm.Controllers
 				{
 					// The confirmation name is the prefix plus the password field's name, so
 					// stripping the prefix finds the field it must match.
-					string p1 = (string)m_detailView[name.Substring(PasswordConfirmFieldPrefix.Length)].Value;
-					string p2 = (string)item.Value;
-					if (p1 != p2)
+					string password = (string)m_detailView[name.Substring(PasswordConfirmFieldPrefix.Length)].Value;
+					string confirmation = (string)item.Value;
+					if (password != confirmation)
 					{
 						m_form.SayLocalizedText("RegisterPasswordNoMatch");
 						return false;
