@@ -102,18 +102,18 @@ namespace MobileCrm.Controllers.DalveRo
             {
                 if (_ShowTechnicianTotalLaborHours)
                 {
-                    var fetch2 = new Fetch("laborexpense");
-                    fetch2.Entity.AddAttribute("hoursunits", false);
-                    fetch2.Entity.AddAttribute("transactiondate", false);
-                    fetch2.Entity.AddAttribute("costtype", false);
-                    fetch2.Entity.AddAttribute("employeeid", false);
+                    var hoursFetch = new Fetch("laborexpense");
+                    hoursFetch.Entity.AddAttribute("hoursunits", false);
+                    hoursFetch.Entity.AddAttribute("transactiondate", false);
+                    hoursFetch.Entity.AddAttribute("costtype", false);
+                    hoursFetch.Entity.AddAttribute("employeeid", false);
                     // Only costtype 1 entries of the signed-in technician on this appointment are
                     // summed.
-                    fetch2.Entity.Filter.Where("costtype", "eq", 1);
-                    fetch2.Entity.Filter.Where("appointmentid", "eq", Relationship.Target.Id);
-                    fetch2.Entity.Filter.Where("employeeid", "eq", employee.GetEmployeeByGpTechnicianId(AppSettings.Instance.GPTechnicianId).id);
+                    hoursFetch.Entity.Filter.Where("costtype", "eq", 1);
+                    hoursFetch.Entity.Filter.Where("appointmentid", "eq", Relationship.Target.Id);
+                    hoursFetch.Entity.Filter.Where("employeeid", "eq", employee.GetEmployeeByGpTechnicianId(AppSettings.Instance.GPTechnicianId).id);
 
-                    var hours = DynamicRepository.ExecuteFetch<laborexpense>(fetch2).Sum(e => e.hoursunits);
+                    var hours = DynamicRepository.ExecuteFetch<laborexpense>(hoursFetch).Sum(e => e.hoursunits);
                     
                     ((IFilterView)ListView).FilterGroup = null;
                     ((IFilterView)ListView).Caption = String.Format(Localization.Get("laborexpense.currentappointmentlaborhours"));
@@ -129,15 +129,15 @@ namespace MobileCrm.Controllers.DalveRo
             else if (((IFilterView)ListView).FilterGroup != null)
             {
                 var currentweek = string.Empty;
-                var fetch2 = new Fetch("laborexpense");
+                var hoursFetch = new Fetch("laborexpense");
                 if (_ShowTechnicianTotalLaborHours)
                 {
                     ((IFilterView)ListView).Caption = string.Empty;
 
-                    fetch2.Entity.AddAttribute("hoursunits", false);
-                    fetch2.Entity.AddAttribute("transactiondate", false);
-                    fetch2.Entity.AddAttribute("costtype", false);
-                    fetch2.Entity.AddAttribute("employeeid", false);                    
+                    hoursFetch.Entity.AddAttribute("hoursunits", false);
+                    hoursFetch.Entity.AddAttribute("transactiondate", false);
+                    hoursFetch.Entity.AddAttribute("costtype", false);
+                    hoursFetch.Entity.AddAttribute("employeeid", false);                    
                 }
 
                 // The selected filter value is compared with the public static labels, which must
@@ -149,9 +149,9 @@ namespace MobileCrm.Controllers.DalveRo
                     currentweek = Localization.Get("laborexpense.currentweek");
                     if (_ShowTechnicianTotalLaborHours)
                     {
-                        fetch2.Entity.Filter.Where("transactiondate", "ge", StartEndWeekDates.Instance.CurrentWeekStartDate);
-                        fetch2.Entity.Filter.Where("costtype", "eq", 1);
-                        fetch2.Entity.Filter.Where("employeeid", "eq", employee.GetEmployeeByGpTechnicianId(AppSettings.Instance.GPTechnicianId).id);
+                        hoursFetch.Entity.Filter.Where("transactiondate", "ge", StartEndWeekDates.Instance.CurrentWeekStartDate);
+                        hoursFetch.Entity.Filter.Where("costtype", "eq", 1);
+                        hoursFetch.Entity.Filter.Where("employeeid", "eq", employee.GetEmployeeByGpTechnicianId(AppSettings.Instance.GPTechnicianId).id);
                     }
                 }
 
@@ -162,10 +162,10 @@ namespace MobileCrm.Controllers.DalveRo
                     currentweek = Localization.Get("laborexpense.previousweek");
                     if (_ShowTechnicianTotalLaborHours)
                     {
-                        fetch2.Entity.Filter.Where("transactiondate", "ge", StartEndWeekDates.Instance.PreviousWeekStartDate);
-                        fetch2.Entity.Filter.Where("transactiondate", "le", StartEndWeekDates.Instance.PreviousWeekEndDate);
-                        fetch2.Entity.Filter.Where("costtype", "eq", 1);
-                        fetch2.Entity.Filter.Where("employeeid", "eq", employee.GetEmployeeByGpTechnicianId(AppSettings.Instance.GPTechnicianId).id);
+                        hoursFetch.Entity.Filter.Where("transactiondate", "ge", StartEndWeekDates.Instance.PreviousWeekStartDate);
+                        hoursFetch.Entity.Filter.Where("transactiondate", "le", StartEndWeekDates.Instance.PreviousWeekEndDate);
+                        hoursFetch.Entity.Filter.Where("costtype", "eq", 1);
+                        hoursFetch.Entity.Filter.Where("employeeid", "eq", employee.GetEmployeeByGpTechnicianId(AppSettings.Instance.GPTechnicianId).id);
                     }
                 }
                 else if ((string)((IFilterView)ListView).FilterGroup.Filters.First().SelectedValue == AllTimeSheetEntries)
@@ -176,13 +176,13 @@ namespace MobileCrm.Controllers.DalveRo
                     fetch.Entity.Filter.Where("transactiondate", "le", StartEndWeekDates.Instance.CurrentWeekEndDate);
                     currentweek = Localization.Get("laborexpense.alltimesheetentries");
                     if (_ShowTechnicianTotalLaborHours)
-                        fetch2 = null;
+                        hoursFetch = null;
                 }
 
-                if (_ShowTechnicianTotalLaborHours && fetch2 != null)
+                if (_ShowTechnicianTotalLaborHours && hoursFetch != null)
                 {                    
                     // Sum over no matching rows yields 0, so the caption then shows zero hours.
-                    var hours = DynamicRepository.ExecuteFetch<laborexpense>(fetch2).Sum(e => e.hoursunits);
+                    var hours = DynamicRepository.ExecuteFetch<laborexpense>(hoursFetch).Sum(e => e.hoursunits);
                     ((IFilterView)ListView).Caption = currentweek;
                     ((IFilterView)ListView).Caption += String.Format(Localization.Get("laborexpense.myhours"), hours);
                 }
