@@ -67,12 +67,12 @@ namespace MobileCrm.Controllers.DalveRo
                     // Reloads the attachment by id so that objectid and createdon are read from
                     // the stored record.
                     var Last = AppSettings.Instance.LastSyncDate;
-                    var att1 = annotation.GetById(((annotation)o).id);
+                    var attachment = annotation.GetById(((annotation)o).id);
                     object parent = null;
-                    att1.TryGetValue("objectid", out parent);
+                    attachment.TryGetValue("objectid", out parent);
                     // An attachment created after the last sync only offers Delete. Createdon is
                     // converted to UTC before the comparison.
-                    if (Last.Value < att1.createdon.Value.ToUniversalTime())
+                    if (Last.Value < attachment.createdon.Value.ToUniversalTime())
                     {
                         this.ListButtons = new[] { DeleteButton };
                         return _templateRowSelectedMarkup1;
@@ -151,7 +151,7 @@ namespace MobileCrm.Controllers.DalveRo
         protected override void OnButtonClick(IListView view, string buttonName, Model.annotation entity, int row)
         {
             // If the attachment no longer loads, the click is ignored.
-            if (DynamicEntity.LoadByPK<annotation>("annotation", entity.Id) is annotation att1)
+            if (DynamicEntity.LoadByPK<annotation>("annotation", entity.Id) is annotation attachment)
             {
                 if (buttonName == MarkupButton)
                 {
@@ -168,7 +168,7 @@ namespace MobileCrm.Controllers.DalveRo
                 else if (buttonName == DeleteButton)
                 {
                     // The list is reloaded after the delete so the removed row disappears.
-                    att1.Delete();
+                    attachment.Delete();
                     Reload();
                     return;
                 }
