@@ -683,15 +683,15 @@ namespace MobileCrm.Controllers.DalveRo
                     break;
                 case "task":
                     var task = DynamicEntity.LoadByPK<task>(entityName, id);
-                    var servicecall2 = DynamicEntity.LoadByPK<servicecall>("servicecall", task.servicecallid.Id);
+                    var taskServiceCall = DynamicEntity.LoadByPK<servicecall>("servicecall", task.servicecallid.Id);
                     // Tasks and extra work use their own document types and leave the reference,
                     // job and transaction values empty.
-                    SetReferenceValues("T", servicecall2.gpcustomernumber, servicecall2.gplocationnumber, task.gpservicecallid, string.Empty, string.Empty, string.Empty, 22);
+                    SetReferenceValues("T", taskServiceCall.gpcustomernumber, taskServiceCall.gplocationnumber, task.gpservicecallid, string.Empty, string.Empty, string.Empty, 22);
                     break;
                 case "additionalwork":
                     var additionalwork = DynamicEntity.LoadByPK<additionalwork>(entityName, id);
-                    var servicecall3 = DynamicEntity.LoadByPK<servicecall>("servicecall", additionalwork.servicecallid.Id);
-                    SetReferenceValues("W", servicecall3.gpcustomernumber, servicecall3.gplocationnumber, additionalwork.gpservicecallid, string.Empty, string.Empty, string.Empty, 23);
+                    var additionalWorkServiceCall = DynamicEntity.LoadByPK<servicecall>("servicecall", additionalwork.servicecallid.Id);
+                    SetReferenceValues("W", additionalWorkServiceCall.gpcustomernumber, additionalWorkServiceCall.gplocationnumber, additionalwork.gpservicecallid, string.Empty, string.Empty, string.Empty, 23);
                     break;
             }
         } // End SetNoteReferenceValues
