@@ -242,11 +242,11 @@ namespace MobileCrm.Controllers.Sales
 			form.ShowModal(this.Form);
 		}
 
-		private void InstallJsCallbacks(object o)
+		private void InstallJsCallbacks(object state)
 		{
-			object[] arry = (object[])o;
-			IFrameForm form = (IFrameForm)arry[0];
-			var statusCheckFactory = (Func<Task<PaymentStatusDetails>>)arry[1];
+			object[] args = (object[])state;
+			IFrameForm form = (IFrameForm)args[0];
+			var statusCheckFactory = (Func<Task<PaymentStatusDetails>>)args[1];
 			IJavascriptBridge bridge = form.DocumentView.CreateJavascriptBridge();
 			bridge.RegisterCallback("GetPaymentStatus",
 			 async (_, onSuccess, onFailure) =>
