@@ -167,7 +167,7 @@ account.*";
         /// Zero shows the localized "none" text instead of "0 min"; any other value shows as, for
         /// example, "15 min".
         /// </summary>
-        private static string GetMinutesLabel(int v) => v == 0 ? Localization.Get("Cmd.None") : $"{v} min";
+        private static string GetMinutesLabel(int minutes) => minutes == 0 ? Localization.Get("Cmd.None") : $"{minutes} min";
 
         private string[] GetOptimizationSettingLabels() => new[] {
             Localization.Get("RoutePlanner.CmdVisitBufferMinutes") + " " + GetMinutesLabel(_mapController.OptimizationSettings.VisitBufferMinutes),
