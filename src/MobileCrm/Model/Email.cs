@@ -169,9 +169,9 @@ namespace MobileCrm.Model
 			}
 		}
 
-		public static bool IsStandardAttachment(object a)
+		public static bool IsStandardAttachment(object attachment)
 		{
-			return !((MobileCrm.Data.DynamicEntity)a).IsCustomProperty("IsInline");
+			return !((MobileCrm.Data.DynamicEntity)attachment).IsCustomProperty("IsInline");
 		}
 
 		protected override void ChildrenCollectionChanged(object sender, ListChangedEventArgs e)
