@@ -2551,10 +2551,10 @@ namespace MobileCrm.Controllers.Activity
                 return GetAttachmentName(value);
             }
 
-            private static string GetAttachmentName(object o)
+            private static string GetAttachmentName(object attachment)
             {
                 string fileName = null;
-                DynamicEntity e = o as DynamicEntity;
+                DynamicEntity e = attachment as DynamicEntity;
                 if (e != null)
                     fileName = e.TryGetValue<string>("filename");
                 if (string.IsNullOrEmpty(fileName))
