@@ -107,7 +107,7 @@ namespace Renvaren.UI.GVM
 
             var keep = new HashSet<MapAnnotation>(items);
             var stale = new List<MapAnnotation>();
-            foreach (MapAnnotation ann in (IEnumerable<MapAnnotation>)annotations)
+            foreach (MapAnnotation ann in annotations)
                 if (!keep.Contains(ann))
                     stale.Add(ann);
             foreach (var ann in stale)
