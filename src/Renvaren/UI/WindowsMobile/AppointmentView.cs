@@ -924,7 +924,7 @@ namespace Renvaren.UI.WindowsMobile
                 Form.MessageBox((int index) =>
                 {
                     multiCommand.Selection = index;
-                    ((ICommand)multiCommand).Execute();
+                    multiCommand.Execute();
                 }, e.Button.AccessibleLabel, false, multiCommand.DefaultText, multiCommand.Labels);
             }
             else
