@@ -40,7 +40,7 @@ namespace Renvaren.UI.WindowsMobile
 
             // The row is scrolled into view first so the editor opens on a visible row.
             this.Parent.EnsureVisible(rowIndex);
-            this.ShowEditor(rowIndex, (object)row.Data);
+            this.ShowEditor(rowIndex, row.Data);
         }
 
         /// <summary>
