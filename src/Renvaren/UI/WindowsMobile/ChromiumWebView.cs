@@ -275,7 +275,7 @@ namespace Renvaren.UI.WindowsMobile
 
         public void SetCredentials(string url, string userName, string password)
         {            
-            var handler = (BrowserRequestHandler)RequestHandler;
+            var handler = RequestHandler;
             handler.Url = url;
             handler.UserName = userName;
             handler.Password = password;
