@@ -244,7 +244,7 @@ namespace Renvaren.UI.WindowsMobile
             if (!@this.IsItemAndParentEnabled() && e.Button == MouseButtons.Right && @this.Value != null)
             {
                 MenuItem copyMenuItem = new MenuItem(Platform.GetLocalizedString("Cmd.Copy"));
-                copyMenuItem.Click += new System.EventHandler(delegate { Clipboard.SetText((string)((MenuItem)copyMenuItem).Tag); });
+                copyMenuItem.Click += new System.EventHandler(delegate { Clipboard.SetText((string)copyMenuItem.Tag); });
                 ContextMenu menu = new ContextMenu();
                 menu.MenuItems.Add(copyMenuItem);
                 // The text is captured when the menu opens, so Copy puts that value on the
