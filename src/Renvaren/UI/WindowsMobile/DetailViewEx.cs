@@ -235,7 +235,7 @@ namespace Renvaren.UI.WindowsMobile
             // its focus is not taken back by the Enter handling that is still running; an item that
             // the entering click selected meanwhile keeps the focus.
             if (!ContainsFocus)
-                BeginInvoke((Action)(() => { if (SelectedItem == null) FocusItem(0, 1); }));
+                BeginInvoke(() => { if (SelectedItem == null) FocusItem(0, 1); });
         }
 
         protected override bool ProcessCmdKey(ref Message msg, Keys keyData)
@@ -936,7 +936,7 @@ namespace Renvaren.UI.WindowsMobile
                         {
                             if (item is DetailItemTextBox multiline && multiline.NumberOfLines > 1)
                             {
-                                ((Item)multiline).AutoHeight = true;
+                                multiline.AutoHeight = true;
                                 multiline.ScrollBars = ScrollBars.None;
                             }
                         }
