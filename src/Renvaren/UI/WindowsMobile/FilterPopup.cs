@@ -223,7 +223,7 @@ namespace Renvaren.UI.WindowsMobile
 			}
 			// Capture is re-taken after the row is handled so taps outside the list still reach
 			// MouseDown and hide the popup.
-			if (m_list.Parent!=null) m_list.BeginInvoke((Action)(() => { m_list.Capture = true; }));
+			if (m_list.Parent!=null) m_list.BeginInvoke(() => { m_list.Capture = true; });
 		}
 
 		private void CloseItem()
