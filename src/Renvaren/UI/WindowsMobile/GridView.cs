@@ -806,12 +806,12 @@ if (FillHeight)
 					ListView list = (ListView)view;
 					if (list.AdvancedList.Templates.Count > 0)
 					{
-						int listViewportHeight = ((Renvaren.UIElements.UIRectangle)list.AdvancedList.Templates[0]).Height;
+						int listViewportHeight = list.AdvancedList.Templates[0].Height;
 						listViewportHeight *= paddedHeight;
 						if (list.IsFilterVisible)
 						{
 							UISearchPanel searchPanel = list.AdvancedList.SearchPanel;
-							listViewportHeight += ((Renvaren.UIElements.UIRectangle)searchPanel).Height + ((Renvaren.UIElements.UIRectangle)searchPanel).Margin.Top + ((Renvaren.UIElements.UIRectangle)searchPanel).Margin.Bottom;
+							listViewportHeight += searchPanel.Height + searchPanel.Margin.Top + searchPanel.Margin.Bottom;
 						}
 						return listViewportHeight + _viewMargin + 1;
 					}
@@ -961,7 +961,7 @@ if (FillHeight)
 					m_maximizedView = null;
 				}
 				this.RegisterSizeChanged(view, false);
-				this.GetGridHeader((Control)item.Control).FilterView = null;
+				this.GetGridHeader(item.Control).FilterView = null;
 				this._items.Remove(item);
 				this.Controls.Remove(item.Control);
 				item.Control.Controls.Remove((Control)view);
