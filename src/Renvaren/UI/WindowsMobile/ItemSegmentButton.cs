@@ -231,7 +231,7 @@ namespace Renvaren.UI.WindowsMobile
 					if (Platform.IsRightToLeft)
 					{
 						//reverse order of segmented buttons for RTL languages
-						orderedSource = (source as IEnumerable).OfType<object>().Reverse().ToList();
+						orderedSource = source.OfType<object>().Reverse().ToList();
 					}
 
 					Rectangle rc = textBounds;
