@@ -1136,7 +1136,7 @@ namespace Renvaren.UI.WindowsMobile
 				template.Scale(scale, scale);
 				wrapper.Control = template;
 				// The wrapper height follows the template's default height, taken after scaling.
-				wrapper.Height = ((UIRowTemplate)wrapper.Control).DefaultSize.Height;
+				wrapper.Height = wrapper.Control.DefaultSize.Height;
 				wrapper.Control.DataContext = new object[] { header ? m_headerData : m_footerData };
 			}
 			else if (deleteWrapper)
@@ -1236,7 +1236,7 @@ namespace Renvaren.UI.WindowsMobile
 					Cell = -1,
 					Row = rowIndex,
 					Action = cell.Kind,
-					EditValue = (f as ICustomEditor).Text,
+					EditValue = f.Text,
 				};
 				if (EditingFinish != null)
 					EditingFinish(this, args);
