@@ -28,7 +28,7 @@ namespace Renvaren.UI.WindowsMobile
         {
             try
             {
-                m_location = (ILocation)new LocationClass();
+                m_location = new LocationClass();
                 if (DesiredAccuracy > 0 && DesiredAccuracy <= 100)
                     m_location.SetDesiredAccuracy(ref m_reportType, LOCATION_DESIRED_ACCURACY.LOCATION_DESIRED_ACCURACY_HIGH);
                 m_location.RegisterForReport(this, ref m_reportType, 0);
