@@ -58,7 +58,7 @@ namespace Renvaren.UI.WindowsMobile
 		/// </summary>
 		public IView SelectedView
 		{
-			get { return (IView)(Control)this.Controls[0]; }
+			get { return (IView)this.Controls[0]; }
 		}
 
 		/// <summary>
