@@ -53,7 +53,7 @@ namespace Renvaren.UI.WindowsMobile.UIElements
 			if (this.IsPressed) rc.Inflate(-2, -2);
 			using (Pen pen = new Pen(Platform.AppStyle.ListSelForeground, 1.0f))
 			{
-				((System.Windows.Forms.PaintEventArgs)e).Graphics.DrawRectangle(pen, rc);
+				e.Graphics.DrawRectangle(pen, rc);
 			}
 		}
 

@@ -168,7 +168,7 @@ namespace Renvaren.UI.WindowsMobile.UIElements
 							break;
 					}
 
-					((System.Windows.Forms.PaintEventArgs)e).Graphics.DrawImageEx(img, new Rectangle(dstPoint.X, dstPoint.Y, szSrc.Width, szSrc.Height),
+					e.Graphics.DrawImageEx(img, new Rectangle(dstPoint.X, dstPoint.Y, szSrc.Width, szSrc.Height),
 						new Rectangle(srcPoint.X, srcPoint.Y, szSrc.Width, szSrc.Height));
 				}
 				return;
