@@ -429,13 +429,13 @@ namespace Renvaren.UIElements.Controls
 			// The null check guards calls made before the constructor body assigns the field.
 			// During the base constructor, property access can happen while m_textBox is still
 			// null, and this getter then returns false.
-			get { return this.m_textBox != null && ((UIScrollView)this.m_textBox).ScrollBarsMode == ScrollBarsMode.AutoHide; }
+			get { return this.m_textBox != null && this.m_textBox.ScrollBarsMode == ScrollBarsMode.AutoHide; }
 			set
 			{
 				// A value set before the inner box is assigned is dropped, not stored.
 				if (this.m_textBox != null)
 				{
-					((UIScrollView)this.m_textBox).ScrollBarsMode = value ? ScrollBarsMode.AutoHide : ScrollBarsMode.Visible;
+					this.m_textBox.ScrollBarsMode = value ? ScrollBarsMode.AutoHide : ScrollBarsMode.Visible;
 				}
 			}
 		}
@@ -448,12 +448,12 @@ namespace Renvaren.UIElements.Controls
 		{
 			// Before the inner box exists, this returns Visible so the designer and serializer get
 			// a stable value.
-			get { return this.m_textBox == null ? ScrollBarsMode.Visible : ((UIScrollView)this.m_textBox).ScrollBarsMode; }
+			get { return this.m_textBox == null ? ScrollBarsMode.Visible : this.m_textBox.ScrollBarsMode; }
 			set
 			{
 				if (this.m_textBox != null)
 				{
-					((UIScrollView)this.m_textBox).ScrollBarsMode = value;
+					this.m_textBox.ScrollBarsMode = value;
 				}
 			}
 		}
