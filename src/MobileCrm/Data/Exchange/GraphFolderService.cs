@@ -54,7 +54,7 @@ namespace MobileCrm.Data.Exchange
                 case "IPF.Appointment":
                     return await GetCalendarFolders(client);
             }
-            return (IList<Folder>)new List<Folder>();
+            return new List<Folder>();
         }
 
         private bool TryGetSyncType(
@@ -170,7 +170,7 @@ namespace MobileCrm.Data.Exchange
                     throw;
                 }
             }
-            return (IList<Folder>)_mailFolders;
+            return _mailFolders;
         }
 
         private async Task<IList<Folder>> GetContactFolders(GraphServiceClient client)
@@ -206,7 +206,7 @@ namespace MobileCrm.Data.Exchange
                 }
             }
 
-            return (IList<Folder>)_contactsFolders;
+            return _contactsFolders;
         }
 
         private async Task<IList<Folder>> GetCalendarFolders(GraphServiceClient client)
@@ -246,7 +246,7 @@ namespace MobileCrm.Data.Exchange
                 }
             }
 
-            return (IList<Folder>)_calendarFolders;
+            return _calendarFolders;
         }
 
         /// <summary>
@@ -324,7 +324,7 @@ namespace MobileCrm.Data.Exchange
                 }
                 // dbFolders is not read again after this point. The rows are written from
                 // newFolders inside the transaction.
-                dbFolders.AddRange((IEnumerable<Folder>)newFolders);
+                dbFolders.AddRange(newFolders);
             }
             else
             {
@@ -437,8 +437,8 @@ namespace MobileCrm.Data.Exchange
                     // The row may still hold the id in the reverted form. When the direct match
                     // updates nothing, the row is found by its reverted id and its id is rewritten
                     // to the current form at the same time.
-                    if (context.Database.ExecuteNonQuery("UPDATE [renvaren_folder] SET [renvaren_parentid] = ?, [renvaren_displayname] = ? WHERE [renvaren_id] = ?", (object)updatedFolder.ParentId, (object)updatedFolder.DisplayName, (object)updatedFolder.Id) == 0)
-                        context.Database.ExecuteNonQuery("UPDATE [renvaren_folder] SET [renvaren_parentid] = ?, [renvaren_displayname] = ?, [renvaren_id] = ? WHERE [renvaren_id] = ?", (object)updatedFolder.ParentId, (object)updatedFolder.DisplayName, (object)updatedFolder.Id, (object)RevertFolderId(updatedFolder.Id));
+                    if (context.Database.ExecuteNonQuery("UPDATE [renvaren_folder] SET [renvaren_parentid] = ?, [renvaren_displayname] = ? WHERE [renvaren_id] = ?", updatedFolder.ParentId, updatedFolder.DisplayName, updatedFolder.Id) == 0)
+                        context.Database.ExecuteNonQuery("UPDATE [renvaren_folder] SET [renvaren_parentid] = ?, [renvaren_displayname] = ?, [renvaren_id] = ? WHERE [renvaren_id] = ?", updatedFolder.ParentId, updatedFolder.DisplayName, updatedFolder.Id, RevertFolderId(updatedFolder.Id));
                 }
                 foreach (Folder deletedFolder in deletedFolders)
                     GraphFolderService.Delete(context.Database, deletedFolder);
@@ -701,7 +701,7 @@ namespace MobileCrm.Data.Exchange
             }
             List<Folder> folders = new List<Folder>();
             string sql = "SELECT [renvaren_folderid], [renvaren_id], [renvaren_parentid], [renvaren_displayname], [renvaren_class], [renvaren_synctype], [renvaren_syncstate] FROM [renvaren_folder] WHERE [renvaren_sourceid] = ?";
-            using (IDataReader dataReader = database.ExecuteReader(sql, (object)exchangeSourceId))
+            using (IDataReader dataReader = database.ExecuteReader(sql, exchangeSourceId))
             {
                 while (dataReader.Read())
                 {
@@ -733,11 +733,11 @@ namespace MobileCrm.Data.Exchange
             {
                 // This compares every folder with every other, so it grows as the square of the
                 // folder count.
-                List<Folder> list = ((IEnumerable<Folder>)folders).Where<Folder>((Func<Folder, bool>)(i => i.ParentId == folder.Id)).ToList<Folder>();
+                List<Folder> list = folders.Where<Folder>(i => i.ParentId == folder.Id).ToList<Folder>();
                 foreach (Folder folder1 in list)
                     folder1.Parent = folder;
                 if (folderFilter != null)
-                    list = list.Where<Folder>((Func<Folder, bool>)(i => folderFilter(i))).ToList<Folder>();
+                    list = list.Where<Folder>(i => folderFilter(i)).ToList<Folder>();
                 folder.Children = list;
             }
         }
@@ -750,7 +750,7 @@ namespace MobileCrm.Data.Exchange
         {
             if (folder == null)
                 return;
-            List<object> ids = new List<object>() { ((object)folder.FolderId) };
+            List<object> ids = new List<object>() { folder.FolderId };
             GraphFolderService.AddChildrenIds(ids, folder);
             StringBuilder parameters = new StringBuilder("?");
             // Builds one placeholder per id. For example, three ids give "?,?,?".
@@ -776,7 +776,7 @@ namespace MobileCrm.Data.Exchange
                 return;
             foreach (Folder child in (IEnumerable<Folder>)folder.Children)
             {
-                ids.Add((object)child.FolderId);
+                ids.Add(child.FolderId);
                 GraphFolderService.AddChildrenIds(ids, child);
             }
         }
