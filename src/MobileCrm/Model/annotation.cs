@@ -65,7 +65,7 @@ namespace MobileCrm.Model
 		{
 			var fetch = new Data.FetchXml.Fetch("annotation");
 			fetch.Entity.AddAttributes();
-			fetch.Entity.Filter.Where("objectid", (object)id);
+			fetch.Entity.Filter.Where("objectid", id);
 			// The true flag on this fetch differs from the resolution and priority lookups, which
 			// pass false.
 			return DynamicRepository.ExecuteFetch<annotation>(fetch, true).FirstOrDefault();
@@ -75,7 +75,7 @@ namespace MobileCrm.Model
 		{
 			var fetch = new Data.FetchXml.Fetch("annotation");
 			fetch.Entity.AddAttributes();
-			fetch.Entity.Filter.Where("id", (object)id);
+			fetch.Entity.Filter.Where("id", id);
 			return DynamicRepository.ExecuteFetch<annotation>(fetch, true).FirstOrDefault();
 		}
 
@@ -88,9 +88,9 @@ namespace MobileCrm.Model
 		{
 			var fetch = new Data.FetchXml.Fetch("annotation");
 			fetch.Entity.AddAttributes();
-			fetch.Entity.Filter.Where("objectid", (object)servicecallId);
-			fetch.Entity.Filter.Where("subject", (object)"Resolution");
-			fetch.Entity.Filter.Where("gpnotetype", (object)"S");//S - ServiceCall, A - Appointment//
+			fetch.Entity.Filter.Where("objectid", servicecallId);
+			fetch.Entity.Filter.Where("subject", "Resolution");
+			fetch.Entity.Filter.Where("gpnotetype", "S");//S - ServiceCall, A - Appointment//
 			return DynamicRepository.ExecuteFetch<annotation>(fetch, false).FirstOrDefault();
 		}
 
@@ -102,9 +102,9 @@ namespace MobileCrm.Model
 		{
 			var fetch = new Data.FetchXml.Fetch("annotation");
 			fetch.Entity.AddAttributes();
-			fetch.Entity.Filter.Where("objectid", (object)appointmentId);
-			fetch.Entity.Filter.Where("subject", (object)"Resolution");
-			fetch.Entity.Filter.Where("gpnotetype", (object)"A");//S - ServiceCall, A - Appointment//
+			fetch.Entity.Filter.Where("objectid", appointmentId);
+			fetch.Entity.Filter.Where("subject", "Resolution");
+			fetch.Entity.Filter.Where("gpnotetype", "A");//S - ServiceCall, A - Appointment//
 			return DynamicRepository.ExecuteFetch<annotation>(fetch, false).FirstOrDefault();
 		}
 
@@ -116,11 +116,11 @@ namespace MobileCrm.Model
 		{
 			var fetch = new Data.FetchXml.Fetch("annotation");
 			fetch.Entity.AddAttributes();
-			fetch.Entity.Filter.Where("objectid", (object)taskId);
-			fetch.Entity.Filter.Where("isreadonly", (object)false);
-			fetch.Entity.Filter.Where("priority", (object)1);
+			fetch.Entity.Filter.Where("objectid", taskId);
+			fetch.Entity.Filter.Where("isreadonly", false);
+			fetch.Entity.Filter.Where("priority", 1);
 			// isdocument is a bool property, yet it is filtered here against the number 1.
-			fetch.Entity.Filter.Where("isdocument", (object)1);
+			fetch.Entity.Filter.Where("isdocument", 1);
 			return DynamicRepository.ExecuteFetch<annotation>(fetch, false).FirstOrDefault();
 		}
 

@@ -190,8 +190,8 @@ namespace MobileCrm.Model
 			// The status id is looked up by name each time. If no COMPLETE status exists, the "ne"
 			// filter compares against whatever that lookup returns.
 			var statusid = appointmentstatus.GetAppointmentStatusIdByName("COMPLETE");
-			fetch.Entity.Filter.Where(nameof(appointment.servicecallid), "eq", (object)servicecallid);
-			fetch.Entity.Filter.Where(nameof(appointment.appointmentstatusid), "ne", (object)statusid);
+			fetch.Entity.Filter.Where(nameof(appointment.servicecallid), "eq", servicecallid);
+			fetch.Entity.Filter.Where(nameof(appointment.appointmentstatusid), "ne", statusid);
 			return DynamicRepository.ExecuteFetch<appointment>(fetch, false).Any();
 		}
 
@@ -200,8 +200,8 @@ namespace MobileCrm.Model
 			var fetch = new Data.FetchXml.Fetch("appointment");
 			fetch.Entity.AddAttributes();
 			var statusid = appointmentstatus.GetAppointmentStatusIdByName("COMPLETE");
-			fetch.Entity.Filter.Where(nameof(appointment.servicecallid), "eq", (object)servicecallid);
-			fetch.Entity.Filter.Where(nameof(appointment.appointmentstatusid), "ne", (object)statusid);
+			fetch.Entity.Filter.Where(nameof(appointment.servicecallid), "eq", servicecallid);
+			fetch.Entity.Filter.Where(nameof(appointment.appointmentstatusid), "ne", statusid);
 			return DynamicRepository.ExecuteFetch<appointment>(fetch, false).ToList();
 		}
 
@@ -212,7 +212,7 @@ namespace MobileCrm.Model
 		{
 			var fetch = new Data.FetchXml.Fetch("consumedinventory");
 			fetch.Entity.AddAttribute(nameof(consumedinventory.id), false);
-			fetch.Entity.Filter.Where(nameof(consumedinventory.appointmentid), (object)appointmentId);
+			fetch.Entity.Filter.Where(nameof(consumedinventory.appointmentid), appointmentId);
 			return DynamicRepository.ExecuteFetch<consumedinventory>(fetch, false).Any();
 		}
 
@@ -220,7 +220,7 @@ namespace MobileCrm.Model
 		{
 			var fetch = new Data.FetchXml.Fetch("consumedinventory");
 			fetch.Entity.AddAttributes();
-			fetch.Entity.Filter.Where(nameof(consumedinventory.appointmentid), (object)appointmentId);
+			fetch.Entity.Filter.Where(nameof(consumedinventory.appointmentid), appointmentId);
 			return DynamicRepository.ExecuteFetch<consumedinventory>(fetch, false);
 		}
 
@@ -228,9 +228,9 @@ namespace MobileCrm.Model
 		{
 			var fetch = new Data.FetchXml.Fetch("laborexpense");
 			fetch.Entity.AddAttributes();
-			fetch.Entity.Filter.Where(nameof(laborexpense.appointmentid), (object)appointmentId);
+			fetch.Entity.Filter.Where(nameof(laborexpense.appointmentid), appointmentId);
 			// The enum is cast to int because costtype is stored as a number.
-			fetch.Entity.Filter.Where(nameof(laborexpense.costtype), (object)(int)costtype);
+			fetch.Entity.Filter.Where(nameof(laborexpense.costtype), (int)costtype);
 			return DynamicRepository.ExecuteFetch<laborexpense>(fetch, false);
 		}
 
