@@ -27,20 +27,20 @@ namespace MobileCrm.Data
 					string propertyName = stringReader.LocalName;
 					// Reference properties are handed to the reference reader whole, without
 					// reading their start element here.
-					if (propertyName == (string)serrf1)
+					if (propertyName == serrf1)
 						ref1 = ReferenceJsonSerializer.DeserializeFromJSON(stringReader);
-					else if (propertyName == (string)serrf2)
+					else if (propertyName == serrf2)
 						ref2 = ReferenceJsonSerializer.DeserializeFromJSON(stringReader);
 					else
 					{
 						stringReader.ReadStartElement();
 						if (stringReader.HasValue)
 						{
-							if (propertyName == (string)serlen)
+							if (propertyName == serlen)
 								entityName = stringReader.ReadContentAsString();
-							else if (propertyName == (string)serpr)
+							else if (propertyName == serpr)
 								ref2Property = stringReader.ReadContentAsString();
-							else if (propertyName == (string)sercr)
+							else if (propertyName == sercr)
 								createFlag = stringReader.ReadContentAsBoolean();
 							else
 								stringReader.Skip();
