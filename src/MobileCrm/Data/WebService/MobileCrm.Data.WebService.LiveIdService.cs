@@ -21,7 +21,7 @@ namespace MobileCrm.Data.WebService
 				stringBuilder.AppendFormat(SecurityToken.CreateXmlTimestamp());
 				stringBuilder.Append(Token);
 				stringBuilder.Append("</Security>");
-				return ((object)stringBuilder).ToString();
+				return stringBuilder.ToString();
 			}
 		}
 
@@ -73,7 +73,7 @@ namespace MobileCrm.Data.WebService
 			string requestElementName = "http://schemas.xmlsoap.org/ws/2005/02/trust/RST/Issue";
 			SecurityToken securityToken = (SecurityToken)Invoke(requestElementName, new string[2] { target, policy }, IssueRequestWrite, delegate(XmlWriter writer)
 			{
-				writer.WriteRaw(((object)stringBuilder).ToString());
+				writer.WriteRaw(stringBuilder.ToString());
 			}, IssueResponseRead);
 			// Expiry is counted from request send time and one minute earlier, as in
 			// FederationService.
@@ -174,7 +174,7 @@ namespace MobileCrm.Data.WebService
 					reader.Skip();
 				}
 			}
-			throw new System.Net.RenvarenSoapException(((object)stringBuilder).ToString());
+			throw new System.Net.RenvarenSoapException(stringBuilder.ToString());
 		}
 	}
 }
