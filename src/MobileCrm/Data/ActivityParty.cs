@@ -356,7 +356,7 @@ namespace MobileCrm.Data
                 values.Insert(index, addressUsed ?? (object)DBNull.Value);
                 sql = "INSERT INTO activityparty VALUES (?,?,?,?,?,?,?)";
             }
-            db.ExecuteSingleNonQuery(sql, (IEnumerable<object>)values);
+            db.ExecuteSingleNonQuery(sql, values);
         }
 
         /// <summary>
