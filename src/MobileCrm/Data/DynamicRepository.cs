@@ -299,7 +299,7 @@ namespace MobileCrm.Data
                 }
             }
 
-            if (((IEnumerable<FetchXml.Entity>)root.Links).Contains(ee))
+            if (root.Links.Contains(ee))
             {
                 string name = root.Meta.PrimaryFieldName;
                 int idx;
