@@ -618,7 +618,7 @@ namespace MobileCrm.Data.FetchXml
 			if (values != null && values.Length == 1)
 				return Where(attribute, values[0]);
 
-			return In(attribute, (IEnumerable)values, false);
+			return In(attribute, values, false);
 		}
 
 		public Condition In(string attribute, IEnumerable list, bool notIn = false)

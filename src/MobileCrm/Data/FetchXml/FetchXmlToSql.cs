@@ -1025,7 +1025,7 @@ namespace MobileCrm.Data.FetchXml
 
 				IEnumerable<object> src_val;
 				if (c.Values != null && c.Values.Count > 0)
-					src_val = (IEnumerable<object>)c.Values;
+					src_val = c.Values;
 				else
 					src_val = new object[1] { c.Value };
 
