@@ -88,7 +88,7 @@ namespace MobileCrm.Data.Exchange
 				// the blob is written, because the blob is keyed by the shell's entity name and
 				// id.
 				var att = SaveAttachmentShell(context.Database, attachmentsRepo, email, emailId,
-					(string)attachment.Id, att_Id, attachment.Name, (int)attachment.Size, att_type, Source.Exchange);
+					attachment.Id, att_Id, attachment.Name, (int)attachment.Size, att_type, Source.Exchange);
 
 				if (itemData != null)
 				{
