@@ -52,7 +52,7 @@ namespace MobileCrm.Data.Google
             }
             url += "key=" + HttpUtility.UrlFormEncode(ClientId);
 
-            HttpWebRequestSync req = (HttpWebRequestSync)CreateRequestForUri(new Uri(url));
+            HttpWebRequestSync req = CreateRequestForUri(new Uri(url));
             req.Headers["Authorization"] = "Bearer " + AccessToken;
             return req;
         }

@@ -730,7 +730,7 @@ namespace MobileCrm.Data.Google
 
 		void AddHeader(StringBuilder raw, string header, object objList)
 		{
-			IList list = (objList as ActivityPartyList) ?? (IList)ActivityParty.ParseStringList(objList as string);
+			IList list = (objList as ActivityPartyList) ?? ActivityParty.ParseStringList(objList as string);
 			if (list == null || list.Count == 0)
 				return;
 			if (raw.Length > 0)
