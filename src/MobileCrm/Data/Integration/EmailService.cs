@@ -379,7 +379,7 @@ namespace MobileCrm.Data.Integration
 
 		public static bool UpdateMessageFlags(IDatabase database, string emailId, int addFlags)
 		{
-            var activityid = database.ExecuteSingleScalar(EmailModel.Query.GetSqlEmailByLocalId(false), (object)emailId);
+            var activityid = database.ExecuteSingleScalar(EmailModel.Query.GetSqlEmailByLocalId(false), emailId);
 			if (activityid != null)
 			{
 				var flags = (int?)database.ExecuteSingleScalar("SELECT renvaren_flags FROM renvaren_email WHERE renvaren_activityid = ?", activityid) ?? 0;
