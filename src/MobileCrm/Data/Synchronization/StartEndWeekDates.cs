@@ -47,7 +47,7 @@ namespace MobileCrm.Data.Synchronization
 
             // Later rows overwrite earlier ones, and with no row Friday stays. Parsing ignores
             // case and throws on an unrecognised name.
-            foreach (IDataRecord r in ((IDatabaseK2A)Database.Instance).ExecuteQuery(
+            foreach (IDataRecord r in Database.Instance.ExecuteQuery(
                             "SELECT optionvalue FROM setupoption WHERE name = @0", new object[] { "DefaultWeekday" }))
             {
                 string value = Convert.ToString(r["optionvalue"]);
