@@ -369,7 +369,7 @@ namespace MobileCrm.Data.Synchronization
 								// to hold that payload.
 								if (bSupportsM2MData && bIsNN && record.TryGetValue("data", out oid) && oid is string json)
 								{   // N:N junction record carries its deleted data
-									DeleteLocalNNRecord(db, sql, (string)json);
+									DeleteLocalNNRecord(db, sql, json);
 								}
                                 else
 								{

@@ -731,7 +731,7 @@ namespace MobileCrm.Data.Synchronization
             link.Meta = metaParty;
             link.AddAttributes(metaParty, p => p.Name != "activityid");
 
-            var typeMasks = meta.Properties.Where(p => p.Type == CrmType.PartyList || p.IsSingularParty).Select(p => (object)p.ActivityPartyType).ToArray();
+            var typeMasks = meta.Properties.Where(p => p.Type == CrmType.PartyList || p.IsSingularParty).Select(p => p.ActivityPartyType).ToArray();
             // When an entity has no party properties, all its stored participants are deleted and
             // nothing is fetched.
             if(!typeMasks.Any())//by default entities don't have any party lists, clear activity party 
