@@ -185,7 +185,7 @@ namespace MobileCrm.Data.WebService.Crm2011
 				HttpWebRequestSync req = CreateRequestForUri(new Uri(serviceUri));
 				req.Method = "GET";
 				var resp = req.GetResponse();
-				wwwAuthenticate = (string)resp.Headers["WWW-Authenticate"];	
+				wwwAuthenticate = resp.Headers["WWW-Authenticate"];	
 			}
 			catch (HttpException ex)
 			{
