@@ -370,7 +370,7 @@ namespace MobileCrm.Data.WebService
 
 			var request = new Data.Online.LoadRequest
 			{
-				Callback = (ctx) => { var r = (Data.Online.LoadRequest)ctx; callback(r.Result as List<DynamicEntity>, r.Exception); },
+				Callback = (ctx) => { var r = (Data.Online.LoadRequest)ctx; callback(r.Result, r.Exception); },
 				Repository = new DynamicRepository(fetch),
 				Fetch = fetch,
 				IsOnline = true,
