@@ -91,7 +91,7 @@ namespace MobileCrm.Data.WebService.Xrm
 					}
 					else if (service != null)
 					{
-						((XrmService)service).WebServiceVersion = whoAmI.OrganizationVersion;
+						service.WebServiceVersion = whoAmI.OrganizationVersion;
 					}
 
 					settings.SystemUserId = whoAmI.UserId;
