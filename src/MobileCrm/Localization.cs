@@ -323,7 +323,7 @@ namespace MobileCrm
 				// Each argument is itself a text id and is translated before formatting.
 				args = args.Select((string s) => Get(s)).ToArray();
 			}
-			return string.Format(CultureInfo.CurrentCulture, format, (object[])args);
+			return string.Format(CultureInfo.CurrentCulture, format, args);
 		}
 
 		public static string FormatParameters(string id, string arg)
