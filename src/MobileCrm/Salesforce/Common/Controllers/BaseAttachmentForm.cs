@@ -106,7 +106,7 @@ namespace MobileCrm.Salesforce.Common.Controllers
 		/// </summary>
 		protected override void Validate(Action<bool> continueWith)
 		{
-			if (SalesforceEntity.ValidateAndShowError(Form, (SalesforceEntity)Entity))
+			if (SalesforceEntity.ValidateAndShowError(Form, Entity))
 			{
 				base.Validate(continueWith);
 			}
