@@ -811,7 +811,7 @@ namespace MobileCrm.UI
             if (info == null || info.From > 0)
             {// NEW REFRESH NEEDED
                 StopRefresh(info);
-                var old = ((IListView)ListView).DataSource as DelayLoadedBindingList;
+                var old = ListView.DataSource as DelayLoadedBindingList;
                 var listView = ListView;
 
                 // Without a view or a delay-loaded source there is nothing to preserve, so a full
@@ -827,7 +827,7 @@ namespace MobileCrm.UI
                 // incremental swap.
                 if (dataSource == null)
                 {
-                    ((IListView)ListView).DataSource = loaded;
+                    ListView.DataSource = loaded;
                     return;
                 }
                 info = new RefreshInfo()
@@ -1054,7 +1054,7 @@ namespace MobileCrm.UI
                                 }
                             }
 
-                            ((IListView)listView).DataSource = info.Source;
+                            listView.DataSource = info.Source;
                             // The record may have been loaded but not visited by the walk. A
                             // direct lookup in the new source recovers its index.
                             if(info.SelectedNewIndex < 0 && info.Selected != null)
@@ -1131,7 +1131,7 @@ namespace MobileCrm.UI
             IReference changed = args.Entity;
             if (changed != null && IsEntityFromList(changed))
             {
-                var source = ((IListView)ListView).DataSource as DelayLoadedBindingList;
+                var source = ListView.DataSource as DelayLoadedBindingList;
                 if(source != null)
                 {
                     if (args.Operation == EntityOperation.Deleted)
@@ -1177,7 +1177,7 @@ namespace MobileCrm.UI
             var lv = ListView;
             lv.MoreDataNeeded -= ListView_MoreDataNeeded;
             lv.MoreDataNeeded += ListView_MoreDataNeeded;
-            ((IListView)lv).DataSource = LoadDataView();
+            lv.DataSource = LoadDataView();
         }
 
         public override void Clear()
@@ -1217,16 +1217,16 @@ namespace MobileCrm.UI
 
             var lv = ListView;
             lv.MoreDataNeeded -= ListView_MoreDataNeeded;
-            var loadingView = ((IListView)lv).DataSource as DelayLoadedBindingList;
+            var loadingView = lv.DataSource as DelayLoadedBindingList;
             if (loadingView != null)
                 loadingView.Unregister();
             if (clearDataSource)
-                ((IListView)lv).DataSource = null;
+                lv.DataSource = null;
         }
 
         void ListView_MoreDataNeeded(object sender, EventArgs e)
         {
-            var loadingView = ((IListView)ListView).DataSource as DelayLoadedBindingList;
+            var loadingView = ListView.DataSource as DelayLoadedBindingList;
             if (loadingView != null)
                 loadingView.LoadMore();
         }
