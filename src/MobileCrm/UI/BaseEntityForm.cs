@@ -980,8 +980,8 @@ namespace MobileCrm.UI
 					var splitView = (ISplitterView)Form.CreateView(typeof(ISplitterView), null, null);
 					splitView.IsVertical = true;
 
-					splitView.InsertView(true, (IView)flexiGrid);
-					splitView.InsertView(false, (IView)detailGrid);
+					splitView.InsertView(true, flexiGrid);
+					splitView.InsertView(false, detailGrid);
 					splitView.IsFirstCollapsed = true;
 
 					Form.InsertView(0, splitView);

@@ -169,11 +169,11 @@ namespace MobileCrm.UI
         {
             get
             {
-                return string.Concat(((IDetailItem)this.m_item).Value) ?? "";
+                return string.Concat(this.m_item.Value) ?? "";
             }
             set
             {
-                ((IDetailItem)this.m_item).Value = value == string.Empty ? null : value;
+                this.m_item.Value = value == string.Empty ? null : value;
             }
         }
 
