@@ -89,7 +89,7 @@ namespace MobileCrm.UI
         public AbstractStringListController(CrmDisplayFormat format)
         {
             this.m_format = format;
-            this.SortDataSource = !((SimpleLoginInfo)Configuration.Instance.Settings).IsConnectedToSalesforce;
+            this.SortDataSource = !Configuration.Instance.Settings.IsConnectedToSalesforce;
         }
 
         public abstract string SelectedItems { get; set; }

@@ -161,7 +161,7 @@ namespace MobileCrm.UI
 
 		public static void SendEmailLink(IList<DynamicEntity> entityList)
 		{
-			string url = ((SimpleLoginInfo)Configuration.Instance.Settings).OrganizationUrl;
+			string url = Configuration.Instance.Settings.OrganizationUrl;
 			StringBuilder sb = new StringBuilder();
 
 			foreach (var it in entityList)
