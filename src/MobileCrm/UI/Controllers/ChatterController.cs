@@ -134,7 +134,7 @@ namespace MobileCrm.UI.Controllers
 
             // Anonymous users get a message and no page, and Load returns before the update event
             // is subscribed.
-            if (((SimpleLoginInfo)Configuration.Instance.Settings).UserMode == UserMode.Anonymous)
+            if (Configuration.Instance.Settings.UserMode == UserMode.Anonymous)
             {
                 m_form.SayLocalizedText("AnonymousUsersCantChat");
                 return;
@@ -173,7 +173,7 @@ namespace MobileCrm.UI.Controllers
                     @"<p style='font-family:""Segoe UI"", Arial, sans-serif;font-size:16px;'>Please synchronize before using the chat for the first time</p>"
                 )))
                 {
-                    ((IWebDocumentView)View).Load("Error.html", "text/html", ms);
+                    View.Load("Error.html", "text/html", ms);
                 }
             }
             else
@@ -181,11 +181,11 @@ namespace MobileCrm.UI.Controllers
                 // Ids of chat posts still waiting in the change log. Posts that fail to save
                 // online are added to this list.
                 _pendingPosts = GetPendingRecords("renvaren_chatpost");
-                _bridge = ((IWebDocumentView)View).CreateJavascriptBridge();
+                _bridge = View.CreateJavascriptBridge();
                 _bridge.RegisterCommandsForObject(this);
                 _bridge.DocumentLoaded += bridge_DocumentLoaded;
                 var url = WebController.MakeFullLocalOrContentUrl("/Chatter/index.html", _bridge);
-                ((IWebDocumentView)View).Load(url, "text/html-chatter", null);
+                View.Load(url, "text/html-chatter", null);
             }
 
             ChatterForm.ChatUpdate += OnChatUpdateEvent;
