@@ -168,11 +168,11 @@ namespace MobileCrm.UI.Controllers
 				m_documentView.ContentChanged -= DocumentView_ContentChanged;
 				// This cast assumes the view is a web document view whenever the empty page is
 				// needed.
-				m_bridge = ((IWebDocumentView)m_documentView).CreateJavascriptBridge();
+				m_bridge = m_documentView.CreateJavascriptBridge();
 				m_bridge.RegisterCallback("getCommands", EmptyAttachmentHtml_GetCommands);
 				m_bridge.RegisterCallback("execCommand", EmptyAttachmentHtml_ExecCommand);
 				string url = m_bridge.MakeContentUrl("www/EmptyAttachment.html");
-				((IWebDocumentView)m_documentView).Load(url, "text/html", null);
+				m_documentView.Load(url, "text/html", null);
 				m_documentView.ContentChanged += DocumentView_ContentChanged;
 			}
 		}
@@ -215,7 +215,7 @@ namespace MobileCrm.UI.Controllers
 		private void LoadHtml(string html)
 		{
 			using (MemoryStream ms = new MemoryStream(Encoding.UTF8.GetBytes(html)))
-				((IWebDocumentView)m_documentView).Load(null, "text/html", ms);
+				m_documentView.Load(null, "text/html", ms);
 		}
 
 		private void DocumentView_ContentChanged(object sender, EventArgs e)

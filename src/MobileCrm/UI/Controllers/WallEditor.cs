@@ -49,9 +49,9 @@ namespace MobileCrm.UI.Controllers
             m_form.PrimaryCommand = Command.Create<IForm>(m_form, "Post", OnSubmit);
             m_form.SecondaryCommand = Command.Create<IForm>(m_form, "At", OnAddReference);
             m_view = m_form.AddView<IDocumentView>("EditPost", "Edit Post");
-            m_bridge = ((IWebDocumentView)m_view).CreateJavascriptBridge();
+            m_bridge = m_view.CreateJavascriptBridge();
             var url = m_bridge.MakeContentUrl("www/ActivityFeeds/editor.htm");
-            ((IWebDocumentView)m_view).Load(url, "text/html", (Stream)null);
+            m_view.Load(url, "text/html", (Stream)null);
         }
 
         void OnSubmit(IForm form)

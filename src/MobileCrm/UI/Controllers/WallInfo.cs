@@ -48,9 +48,9 @@ namespace MobileCrm.UI.Controllers
         protected override void Initialize()
         {
             m_view = m_form.AddView<IDocumentView>("WallInfo", "Wall Info");
-            m_bridge = ((IWebDocumentView)m_view).CreateJavascriptBridge();
+            m_bridge = m_view.CreateJavascriptBridge();
             var url = m_bridge.MakeContentUrl("www/ActivityFeeds/index.htm");
-            ((IWebDocumentView)m_view).Load(url, "text/html", (Stream)null);
+            m_view.Load(url, "text/html", (Stream)null);
             // The page and the loader finish in either order, so each completion path calls
             // RefreshWallInfo and only the second one does the work.
             m_bridge.DocumentLoaded += (o, e) =>
@@ -74,11 +74,11 @@ namespace MobileCrm.UI.Controllers
             // does nothing.
             if (m_documentLoaded && this.m_infoLoader.LoadFinished)
             {
-                string entityList = Json.Stringify((object)WallController.GetEntityList());
+                string entityList = Json.Stringify(WallController.GetEntityList());
                 // The user image is placed inside single quotes unescaped, so a quote in it would
                 // break the script. The calls are joined with "+" so they run as one expression,
                 // in order.
-                var script = "initialize('" + Localization.LangId + "','" + m_userImage + "', 'userimage'," + entityList + ")+initWallInfo(" + Json.Stringify((IDictionary)this.m_infoLoader.Params) + ",true)+setStatus('')+$('.mainContent').hide()";
+                var script = "initialize('" + Localization.LangId + "','" + m_userImage + "', 'userimage'," + entityList + ")+initWallInfo(" + Json.Stringify(this.m_infoLoader.Params) + ",true)+setStatus('')+$('.mainContent').hide()";
                 m_bridge.InvokeScript(script, null);
             }
 
