@@ -41,7 +41,7 @@ namespace MobileCrm.UI.Controllers
 			}
 		}
 
-		public bool isConnectedToSalesforce => ((SimpleLoginInfo)Configuration.Instance.Settings).IsConnectedToSalesforce;
+		public bool isConnectedToSalesforce => Configuration.Instance.Settings.IsConnectedToSalesforce;
 		
 		public bool IsLocationCaptureEnabled
 		{
