@@ -132,7 +132,7 @@ namespace MobileCrm.UI.DalveRo
                 if (form.IsFlexiForm)
                 {
                     view.IsFilterVisible = false;
-                    IListView lst = view as IListView;
+                    IListView lst = view;
                     if (lst != null)
                     {
                         lst.ShrinkToFit = true;

@@ -703,7 +703,7 @@ namespace MobileCrm.UI.Duplicate
 			set
 			{
 				m_selected = value;
-				((IDetailItem)m_item).Value = m_values;
+				m_item.Value = m_values;
 			}
 		}
 
