@@ -174,13 +174,13 @@ namespace MobileCrm.UI
 				{
 					string[] targets = meta?.Targets;
 					IDetailItemLink detailItemLink = view.CreateItem<IDetailItemLink>();
-					detailItemLink.Handler = (IDetailViewItemDelegate)new ItemReferenceLink(view, detailItemLink, isRequired, targets);
+					detailItemLink.Handler = new ItemReferenceLink(view, detailItemLink, isRequired, targets);
 					detailItem = detailItemLink;
 				}
 				else if (propertyType == typeof(string) && meta != null && meta.IsStringList)
 				{
 					IDetailItemLink stringListLink = view.CreateItem<IDetailItemLink>();
-					stringListLink.Handler = (IDetailViewItemDelegate)new DependentStringListController(view, (IDetailItemInlineLink)stringListLink, meta, getEntityDelegate);
+					stringListLink.Handler = new DependentStringListController(view, (IDetailItemInlineLink)stringListLink, meta, getEntityDelegate);
 					detailItem = stringListLink;
 				}
 				else if (propertyType == typeof(string))
@@ -220,7 +220,7 @@ namespace MobileCrm.UI
 				{
 					IDetailItemLink partyListLink = view.CreateItem<IDetailItemLink>();
 					partyListLink.IsMultiline = meta.IsMultiParty;
-					partyListLink.Handler = (IDetailViewItemDelegate)new ItemReferenceLink(view, partyListLink, isRequired, meta.Targets)
+					partyListLink.Handler = new ItemReferenceLink(view, partyListLink, isRequired, meta.Targets)
 					{
 						IntersectEntity = "activityparty",
 						IsMultiParty = meta.IsMultiParty
