@@ -1140,7 +1140,7 @@ namespace MobileCrm.UI
 		public void SetView(Renvaren.UI.IDocumentView view)
 		{
 			var chartView = new HtmlChartView(view);
-			SetView((Renvaren.UI.IChartView)chartView);
+			SetView(chartView);
 		}
 
 		public Renvaren.UI.IView View
@@ -1257,7 +1257,7 @@ namespace MobileCrm.UI
 			public HtmlChartView(Renvaren.UI.IDocumentView view)
 			{
 				_view = view;
-				_bridge = ((Renvaren.UI.IWebDocumentView)view).CreateJavascriptBridge();
+				_bridge = view.CreateJavascriptBridge();
 				_url = WebController.MakeFullLocalOrContentUrl("/Charts/index.html", _bridge);
 				ReloadHtml();
 
@@ -1311,7 +1311,7 @@ namespace MobileCrm.UI
 
 			private void ReloadHtml()
 			{
-				((Renvaren.UI.IWebDocumentView)_view).Load(_url, "text/html", null);
+				_view.Load(_url, "text/html", null);
 			}
 
 			private void SetParamsDirty()
