@@ -830,7 +830,7 @@ namespace MobileCrm.UI
                                         if (err == null)
                                         {
                                             // no errors => save standalone
-                                            ((DynamicEntity)entity).SaveInstance(ex =>
+                                            entity.SaveInstance(ex =>
                                                 {
                                                     if (ex == null && continueWith != null)
                                                     {
