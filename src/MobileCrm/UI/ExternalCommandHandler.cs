@@ -493,8 +493,8 @@ namespace MobileCrm.UI
 									return;
 								}
 								this.OpenEntity(ctrl.Form, entity);
-							}, (Func<IDisposable>)(() => ctrl.Form.ShowPleaseWait("Loading")));
-					}, (Func<IDisposable>)(() => ctrl.Form.ShowPleaseWait("Loading")));
+							}, () => ctrl.Form.ShowPleaseWait("Loading"));
+					}, () => ctrl.Form.ShowPleaseWait("Loading"));
 			}
 
 			private void OpenEntity(IForm form, IReference reference)
