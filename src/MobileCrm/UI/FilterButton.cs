@@ -35,7 +35,7 @@ namespace MobileCrm.UI
 				++actions;
 			}
 
-			((IView)listController.ListView).Form.MessageBox
+			listController.ListView.Form.MessageBox
 				(
 				index =>
 				{
@@ -59,7 +59,7 @@ namespace MobileCrm.UI
 					string[] list = comboItems.Select(kv => kv.Key).ToArray();
 					string msgTitle = Localization.Get("Cmd.Filter") + " " + Localization.Get(meta.Name, propMeta.Name);
 					// filter operator or value
-					((IView)listController.ListView).Form.MessageBox(
+					listController.ListView.Form.MessageBox(
 						operatorIndex =>
 						{
 							ConditionOperator op = (ConditionOperator)comboItems[operatorIndex].Value;
@@ -110,7 +110,7 @@ namespace MobileCrm.UI
 
 		private void ShowSelectOption(BaseEntityList listController, MetaProperty propMeta, ConditionOperator op, List<KeyValuePair<string, object>> list, string msgTitle)
 		{
-			((IView)listController.ListView).Form.MessageBox(
+			listController.ListView.Form.MessageBox(
 										idx => { SetFilterPropertyAndReload(listController, propMeta, op, list[idx].Value); },
 										msgTitle,
 										false,
@@ -138,7 +138,7 @@ namespace MobileCrm.UI
 						SetFilterPropertyAndReload(listController, fetchXmlCondition);
 					}
 				};
-				picklistSelect.ShowModal(((IView)listController.ListView).Form);
+				picklistSelect.ShowModal(listController.ListView.Form);
 			}
 			else
 			{
@@ -161,7 +161,7 @@ namespace MobileCrm.UI
 					}
 				};
 
-				editForm.ShowModal(((IView)listController.ListView).Form);
+				editForm.ShowModal(listController.ListView.Form);
 			}
 		}
 
