@@ -571,7 +571,7 @@ SE;▾;1;center_center;0;0;0;30;5
 				}, "Select Value", false, Localization.Get ("Cmd.Cancel"), options.Select (k => k.Key).ToArray ());
 			} else if (type == typeof(IReference))
 				LookupForm.SelectEntityDialog (null, (rr) => {	
-					condition.Value = (IReference)rr;
+					condition.Value = rr;
 				}, false, meta.Targets);
 			else if (type == typeof(string))
 				lv.StartTextEdit (row, cell, (condition.Value as string), 100);
@@ -619,7 +619,7 @@ SE;▾;1;center_center;0;0;0;30;5
 
 		void DoGroup(bool groupAnd) {
 			var op = groupAnd ? "and" : "or";
-			DoGroup ((ConditionGroup)Root, op);
+			DoGroup (Root, op);
 			IsLoaded = true;
 		}
 

@@ -43,7 +43,7 @@ namespace MobileCrm.UI.FilterEditor
             {
                 var fetchLink = new LinkEntity();
                 var l = link.Link;
-                ((FetchXml.Entity)fetchLink).Name = l.LogicalName;
+                fetchLink.Name = l.LogicalName;
                 fetchLink.From = l.SourceColumn;
                 fetchLink.To = l.TargetColumn;
                 fetchLink.Alias = link.Alias;
