@@ -151,7 +151,7 @@ namespace MobileCrm.UI.ImageGallery
 								// The wait indicator is created lazily on the first accepted file
 								// and disposed with the handler.
 								if (wait == null)
-									wait = ((IView)m_web.View).Form.ShowLocalizedWait("Msg.Loading");
+									wait = m_web.View.Form.ShowLocalizedWait("Msg.Loading");
 								AddImage(e.FilePath);
 							}
 							else
@@ -241,7 +241,7 @@ namespace MobileCrm.UI.ImageGallery
 		{
 			// The wait indicator is disposed on every path, including an unparsable id or an
 			// unknown image.
-			IDisposable wait = ((IView)m_web.View).Form.ShowLocalizedWait("Msg.Loading");
+			IDisposable wait = m_web.View.Form.ShowLocalizedWait("Msg.Loading");
 			Guid imageId;
 			if (Guid.TryParse(request, out imageId))
 			{
@@ -362,7 +362,7 @@ namespace MobileCrm.UI.ImageGallery
 		[JavascriptCallback("deleteImage")]
 		void OnDeleteImage(string request, Action<string> successCallback, Action<string> failureCallback)
 		{
-			IDisposable wait = ((IView)m_web.View).Form.ShowLocalizedWait("Msg.Removing");
+			IDisposable wait = m_web.View.Form.ShowLocalizedWait("Msg.Removing");
 			Guid imageId;
 			if (Guid.TryParse(request, out imageId))
 			{

@@ -37,7 +37,7 @@ namespace MobileCrm.UI.ImageGallery
 					m_web = new WebController();
 					var view = m_web.CreateHiddenWebView(m_form, "NoIE");
 					m_web.Initialize(Controllers.WebController.MakeLocalOrContentUrl("/ImageGenerator/index.html"));
-					m_bridge = ((IWebDocumentView)view).CreateJavascriptBridge();
+					m_bridge = view.CreateJavascriptBridge();
 					// Closing the form marks the page unloaded so the next call re-enables it.
 					m_form.FormClosed += (s, e) =>
 					{
