@@ -71,7 +71,7 @@ namespace MobileCrm.UI
 			{
 				this.LookupSource = m_linkHandler.CreateRelationship();
 
-				var parties = (((IDetailItem)m_linkHandler.Item).Value as ActivityPartyList);
+				var parties = (m_linkHandler.Item.Value as ActivityPartyList);
 				m_isEmailLookup = (parties != null) && parties.IsEmailParty;
 			}
 
@@ -87,7 +87,7 @@ namespace MobileCrm.UI
 		bool AddSelectionToItem(IListView listView, LinkItemTextChangedArgs e)
 		{
 			var detailItem = m_linkHandler.Item;
-			var listSource = ((IDetailItem)detailItem).Value as IBindingList;
+			var listSource = detailItem.Value as IBindingList;
 
 			object item = null;
 			var selectedIndex = listView.SelectedIndex;
@@ -122,13 +122,13 @@ namespace MobileCrm.UI
 				}
 				else
 				{
-					((IView)m_linkHandler.View).Form.InvokeOnUIThread((z) =>
+					m_linkHandler.View.Form.InvokeOnUIThread((z) =>
 						{
 							// Clear current popup and close
 							((IDetailItemInlineLink)detailItem).ClosePopup();
 							if (listSource == null)
 							{
-								((IDetailItem)detailItem).Value = item;
+								detailItem.Value = item;
 							}
 							else
 							{
@@ -149,7 +149,7 @@ namespace MobileCrm.UI
 
 		void ClosePopup()
 		{
-			((IView)m_linkHandler.View).Form.InvokeOnUIThread((e) =>
+			m_linkHandler.View.Form.InvokeOnUIThread((e) =>
 				{
 					IDetailItemInlineLink link = (IDetailItemInlineLink)e;
 					link.ClosePopup();
