@@ -247,8 +247,8 @@ namespace MobileCrm.UI
 				m_listView.ButtonClick -= OnButtonClick;
 				m_listView.FilterChanged -= OnFilterChanged;
 				m_listView.EmptyListClick -= OnEmptyListClick;
-				((IListView)m_listView).EditingStart -= OnListEditingStart;
-				((IListView)m_listView).EditingFinish -= OnListEditingFinish;
+				m_listView.EditingStart -= OnListEditingStart;
+				m_listView.EditingFinish -= OnListEditingFinish;
 				if (m_listView.GetEmptyListText == GetEmptyListText)
 					m_listView.GetEmptyListText = null;
 			}
@@ -267,8 +267,8 @@ namespace MobileCrm.UI
 					m_listView.ButtonClick += OnButtonClick;
 					m_listView.FilterChanged += OnFilterChanged;
 					m_listView.EmptyListClick += OnEmptyListClick;
-					((IListView)m_listView).EditingStart += OnListEditingStart;
-					((IListView)m_listView).EditingFinish += OnListEditingFinish;
+					m_listView.EditingStart += OnListEditingStart;
+					m_listView.EditingFinish += OnListEditingFinish;
 				}
 			}
 		}
