@@ -284,7 +284,7 @@ namespace MobileCrm.UI
             base.Load(entity);
             View.RegionChanged += OnMapRegionChanged;
             View.AnnotationCallout += OnAnnotationCallout;
-            ((IFilterView)View).FilterChanged += OnFilterChanged;
+            View.FilterChanged += OnFilterChanged;
             View.CurrentLocationChanged += OnCurrentLocationChanged;
             View.MapLongPress += OnLongPress;
             View.MapPointSelected += OnMapPointSelected;
@@ -331,7 +331,7 @@ namespace MobileCrm.UI
             _gvm = null;
             View.RegionChanged -= OnMapRegionChanged;
             View.AnnotationCallout -= OnAnnotationCallout;
-            ((IFilterView)View).FilterChanged -= OnFilterChanged;
+            View.FilterChanged -= OnFilterChanged;
             View.CurrentLocationChanged -= OnCurrentLocationChanged;
 			View.AnnotationSelected -= OnAnnotationSelected;
             View.MapLongPress -= OnLongPress;
@@ -504,7 +504,7 @@ namespace MobileCrm.UI
                 				
                 List<Fetch> r = new List<Fetch>();
                 double[] excluded = queryArea.IsEmpty ? null : queryArea.AsArray();
-				OnPrepareQueries(r, ((IFilterView)MapView).FilterText, _queryArea.AsArray(), excluded);
+				OnPrepareQueries(r, MapView.FilterText, _queryArea.AsArray(), excluded);
 
                 bool isOnline = Configuration.Instance.IsOnline;
                 // A load already in progress takes the new fetches into its queue rather than
@@ -557,7 +557,7 @@ namespace MobileCrm.UI
         {
             if(args.Kind == FilterChangeKind.Search)
             {
-                SelectNearestAnnotation(((IFilterView)(IMapView)sender).FilterText);
+                SelectNearestAnnotation(((IMapView)sender).FilterText);
             }
             else
             {
