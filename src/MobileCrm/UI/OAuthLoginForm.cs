@@ -35,7 +35,7 @@ namespace MobileCrm.UI
 			// The OAuth client is released only on explicit disposal, not from a finalizer.
 			if (disposing)
 			{
-				((WebServiceBase)_oauthClient).Dispose();
+				_oauthClient.Dispose();
 			}
 			base.Dispose(disposing);
 		}

@@ -39,7 +39,7 @@ namespace MobileCrm.UI.Salesforce.Chatter
 		public void Clear()
 		{
 			foreach (var request in runningRequests)
-				((IDisposable)request).Dispose();
+				request.Dispose();
 			runningRequests.Clear();
 		}
 
