@@ -128,7 +128,7 @@ namespace MobileCrm.UI.Report
 
 			m_documentView = (IDocumentView)Form.CreateView(typeof(IDocumentView), "Attachment", Localization.Get("DetailView.Attachment"));
 			m_documentView.IsVisible = false;
-			Form.InsertView(1, (object)m_documentView);
+			Form.InsertView(1, m_documentView);
 
 			if (IsExportOnly)
 			{ // configure for export

@@ -103,7 +103,7 @@ namespace MobileCrm.UI.OCR.OCRViewer
         {
             // Unset target fields are sent as an empty object, so the page always receives an
             // object.
-            var result = _targetFields != null ? Json.Stringify((System.Collections.IDictionary)_targetFields) : "{}";
+            var result = _targetFields != null ? Json.Stringify(_targetFields) : "{}";
             success.Invoke(result);
         }
 
