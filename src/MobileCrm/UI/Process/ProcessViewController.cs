@@ -20,7 +20,7 @@ namespace MobileCrm.UI.Process
 		public override IView CreateView(IForm form, string name, string label)
         {
 			IView view = base.CreateView(form, name, label);
-			((IWebDocumentView)(IDocumentView)view).LoadSettings = WebDocumentLoadSettings.FillHorizontal;
+			((IDocumentView)view).LoadSettings = WebDocumentLoadSettings.FillHorizontal;
 			return view;
         }
 	}

@@ -33,7 +33,7 @@ namespace MobileCrm.UI.Questionnaire
                     IDocumentView webView = m_web.CreateHiddenWebView(m_form, "NoIE", "");
                     m_web.Initialize(WebController.MakeLocalOrContentUrl("/VisualItemImage/index.html"));
                     
-                    m_bridge = ((IWebDocumentView)webView).CreateJavascriptBridge();
+                    m_bridge = webView.CreateJavascriptBridge();
 
                     // Closing the form marks the page unloaded, so the next Generate triggers the
                     // load path again.

@@ -22,7 +22,7 @@ namespace MobileCrm.UI.RichTextEditor
         public override IView CreateView(IForm form, string name, string label)
         {
             var view = (IDocumentView)base.CreateView(form, name, label);
-            ((IWebDocumentView)view).LoadSettings = WebDocumentLoadSettings.NoJavascriptBridge;
+            view.LoadSettings = WebDocumentLoadSettings.NoJavascriptBridge;
             view.OpenLinksInBrowser = true;
             return view;
         }

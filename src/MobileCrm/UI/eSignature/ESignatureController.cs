@@ -769,7 +769,7 @@ namespace MobileCrm.UI.eSignature
 				{
 					if (documentView != null)
 					{
-						((IWebDocumentView)documentView).Load(transaction.Documents[0].Name, transaction.Documents[0].MimeType, new MemoryStream(Convert.FromBase64String(transaction.Documents[0].Content)));
+						documentView.Load(transaction.Documents[0].Name, transaction.Documents[0].MimeType, new MemoryStream(Convert.FromBase64String(transaction.Documents[0].Content)));
 						documentView.IsDirty = true;
 					}
 
