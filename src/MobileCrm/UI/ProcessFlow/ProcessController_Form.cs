@@ -217,7 +217,7 @@ namespace MobileCrm.UI.ProcessFlow
 				header.Value = stageStep;
 				// Headers are disabled here and enabled later through the view's edit state.
 				header.IsEnabled = false;
-				View.InsertItem(-1, header as IDetailItem, stageStyle);
+				View.InsertItem(-1, header, stageStyle);
 				stageStep.HeaderControl = header;
 				LoadFieldsForStage(stageStep);
 
