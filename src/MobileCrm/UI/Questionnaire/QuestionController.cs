@@ -894,7 +894,7 @@ namespace MobileCrm.UI.Questionnaire
             // An online attachment without its body is loaded first, then the dialog is opened
             // again by the callback. If the body is still missing, the dialog is not shown.
             if (!Configuration.Instance.Settings.LoadOnlineQuestionnaireImages
-                && att.IsOnline && (object)att[documentBody] == null)
+                && att.IsOnline && att[documentBody] == null)
             {
                 att.Repository.LoadInstanceById(true, att.Id, (instance, ex) =>
                 {

@@ -477,7 +477,7 @@ namespace MobileCrm.UI.Questionnaire
 			form.IsWideModal = true;
 			form.CanMaximize = true;
 
-			form.FormClosed += (a, b) => ((IDisposable)(IForm)a).Dispose();
+			form.FormClosed += (a, b) => ((IForm)a).Dispose();
 			form.Caption = Localization.Get("Dashboard");
 			var mainView = form.AddView<IFlexiGridView>(null, null);
 			mainView.IsFlexible = true;
