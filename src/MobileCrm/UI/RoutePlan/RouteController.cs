@@ -1100,7 +1100,7 @@ namespace MobileCrm.UI.RoutePlan
 			{
 				var itemStyle = ControllerFactory.Instance.DefaultDetailItemStyle;
 				string[] split = config.Split(';');
-				var iFrame = (IWebView)_routeIFrame.View;
+				var iFrame = _routeIFrame.View;
 				var header = (IDetailView)iFrame.Form.CreateView(typeof(IDetailView));
 				header.DataSource = _filterFields;
 				for (int idx = 0; idx < split.Length; idx++)
@@ -2380,7 +2380,7 @@ namespace MobileCrm.UI.RoutePlan
 				{
 					// Records not yet on the server are checked for create permission, including
 					// Salesforce records without an id2. Others are checked for update permission.
-					var visitSyncType = entity.IsNew || ((bool?)entity.IsNewForServer == true) || (SalesforceMetadata.IsSalesforceEntity(entity.EntityName) && string.IsNullOrEmpty(entity["id2"] as string))
+					var visitSyncType = entity.IsNew || (entity.IsNewForServer == true) || (SalesforceMetadata.IsSalesforceEntity(entity.EntityName) && string.IsNullOrEmpty(entity["id2"] as string))
 				? PropertyPermission.Create : PropertyPermission.Update;
 					result = Metadata.IsPropertyEnabled(entity.Meta, fieldName, visitSyncType);
 				}
