@@ -138,7 +138,7 @@ namespace MobileCrm.UI
 			}
 			
 
-			((IView)controller.ListView).Form.MessageBox
+			controller.ListView.Form.MessageBox
 				(
 				index =>
 				{

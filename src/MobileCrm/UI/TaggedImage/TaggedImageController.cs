@@ -1139,8 +1139,8 @@ namespace MobileCrm.UI.TaggedImage
 
         public override bool IsVisible
         {
-            get { return ((IView)View).IsVisible; }
-            set { ((IView)View).IsVisible = value; }
+            get { return View.IsVisible; }
+            set { View.IsVisible = value; }
         }
 
         public override void OnEntityStateChanged(bool canEdit)
