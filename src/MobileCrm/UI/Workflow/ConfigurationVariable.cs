@@ -19,10 +19,10 @@ namespace MobileCrm.UI.Workflow
             string p = path [1];
             switch(p)
             {
-                case "username": return ((SimpleLoginInfo) m_settings).UserName; 
-                case "password": return ((SimpleLoginInfo)m_settings).Password;
-                case "domain": return ((SimpleLoginInfo)m_settings).Domain;
-                case "url": return ((SimpleLoginInfo)m_settings).OrganizationUrl;
+                case "username": return m_settings.UserName; 
+                case "password": return m_settings.Password;
+                case "domain": return m_settings.Domain;
+                case "url": return m_settings.OrganizationUrl;
 
                 case "customerid": return m_settings.CustomerId; // Portal customer id
                 case "customeruserid": return m_settings.CustomerUserId; // Portal user id
