@@ -115,24 +115,24 @@ namespace MobileCrm.Controllers.DalveRo
 
                     var hours = DynamicRepository.ExecuteFetch<laborexpense>(hoursFetch).Sum(e => e.hoursunits);
                     
-                    ((IFilterView)ListView).FilterGroup = null;
-                    ((IFilterView)ListView).Caption = String.Format(Localization.Get("laborexpense.currentappointmentlaborhours"));
-                    ((IFilterView)ListView).Caption += String.Format(Localization.Get("laborexpense.myhours"), hours);
+                    ListView.FilterGroup = null;
+                    ListView.Caption = String.Format(Localization.Get("laborexpense.currentappointmentlaborhours"));
+                    ListView.Caption += String.Format(Localization.Get("laborexpense.myhours"), hours);
                 }
                 else
                 {
-                    ((IFilterView)ListView).FilterGroup = null;
-                    ((IFilterView)ListView).Caption = string.Empty;
+                    ListView.FilterGroup = null;
+                    ListView.Caption = string.Empty;
                 }
                 
             }
-            else if (((IFilterView)ListView).FilterGroup != null)
+            else if (ListView.FilterGroup != null)
             {
                 var currentweek = string.Empty;
                 var hoursFetch = new Fetch("laborexpense");
                 if (_ShowTechnicianTotalLaborHours)
                 {
-                    ((IFilterView)ListView).Caption = string.Empty;
+                    ListView.Caption = string.Empty;
 
                     hoursFetch.Entity.AddAttribute("hoursunits", false);
                     hoursFetch.Entity.AddAttribute("transactiondate", false);
@@ -143,7 +143,7 @@ namespace MobileCrm.Controllers.DalveRo
                 // The selected filter value is compared with the public static labels, which must
                 // match the filter group's values exactly. Each branch also sets the localized
                 // caption that the report methods test later.
-                if ((string)((IFilterView)ListView).FilterGroup.Filters.First().SelectedValue == CurrentWorkWeek)
+                if ((string)ListView.FilterGroup.Filters.First().SelectedValue == CurrentWorkWeek)
                 {
                     fetch.Entity.Filter.Where("transactiondate", "ge", StartEndWeekDates.Instance.CurrentWeekStartDate);
                     currentweek = Localization.Get("laborexpense.currentweek");
@@ -155,7 +155,7 @@ namespace MobileCrm.Controllers.DalveRo
                     }
                 }
 
-                else if ((string)((IFilterView)ListView).FilterGroup.Filters.First().SelectedValue == PreviousWorkWeek)
+                else if ((string)ListView.FilterGroup.Filters.First().SelectedValue == PreviousWorkWeek)
                 {
                     fetch.Entity.Filter.Where("transactiondate", "ge", StartEndWeekDates.Instance.PreviousWeekStartDate);
                     fetch.Entity.Filter.Where("transactiondate", "le", StartEndWeekDates.Instance.PreviousWeekEndDate);
@@ -168,7 +168,7 @@ namespace MobileCrm.Controllers.DalveRo
                         hoursFetch.Entity.Filter.Where("employeeid", "eq", employee.GetEmployeeByGpTechnicianId(AppSettings.Instance.GPTechnicianId).id);
                     }
                 }
-                else if ((string)((IFilterView)ListView).FilterGroup.Filters.First().SelectedValue == AllTimeSheetEntries)
+                else if ((string)ListView.FilterGroup.Filters.First().SelectedValue == AllTimeSheetEntries)
                 {
                     // The "all" range runs from the start of the previous week to the end of the
                     // current one.
@@ -183,12 +183,12 @@ namespace MobileCrm.Controllers.DalveRo
                 {                    
                     // Sum over no matching rows yields 0, so the caption then shows zero hours.
                     var hours = DynamicRepository.ExecuteFetch<laborexpense>(hoursFetch).Sum(e => e.hoursunits);
-                    ((IFilterView)ListView).Caption = currentweek;
-                    ((IFilterView)ListView).Caption += String.Format(Localization.Get("laborexpense.myhours"), hours);
+                    ListView.Caption = currentweek;
+                    ListView.Caption += String.Format(Localization.Get("laborexpense.myhours"), hours);
                 }
                 else
                 {
-                    ((IFilterView)ListView).Caption = currentweek;
+                    ListView.Caption = currentweek;
                 }
             }
 
@@ -367,11 +367,11 @@ namespace MobileCrm.Controllers.DalveRo
             // Changing those localized captions, or their order within the caption, changes which
             // period is reported. If no prefix matches, transactionenddate keeps its default
             // value.
-            if (((IFilterView)ListView).Caption.StartsWith(Localization.Get("laborexpense.previousweek"), StringComparison.OrdinalIgnoreCase))
+            if (ListView.Caption.StartsWith(Localization.Get("laborexpense.previousweek"), StringComparison.OrdinalIgnoreCase))
                 report.transactionenddate = StartEndWeekDates.Instance.PreviousWeekEndDate;
-            else if (((IFilterView)ListView).Caption.StartsWith(Localization.Get("laborexpense.currentweek"), StringComparison.OrdinalIgnoreCase))
+            else if (ListView.Caption.StartsWith(Localization.Get("laborexpense.currentweek"), StringComparison.OrdinalIgnoreCase))
                 report.transactionenddate = StartEndWeekDates.Instance.CurrentWeekEndDate;
-            else if (((IFilterView)ListView).Caption.StartsWith(Localization.Get("laborexpense.alltimesheetentries"), StringComparison.OrdinalIgnoreCase))
+            else if (ListView.Caption.StartsWith(Localization.Get("laborexpense.alltimesheetentries"), StringComparison.OrdinalIgnoreCase))
             {
                 report.transactionenddate = StartEndWeekDates.Instance.CurrentWeekEndDate;
                 // "All" spans the previous and current weeks. The current-week end date goes on
@@ -403,17 +403,17 @@ namespace MobileCrm.Controllers.DalveRo
             report.transactionenddate = StartEndWeekDates.Instance.PreviousWeekEndDate;
             report.transactionenddate = StartEndWeekDates.Instance.CurrentWeekEndDate;
 
-            if (((IFilterView)ListView).Caption.StartsWith(Localization.Get("laborexpense.previousweek"), StringComparison.OrdinalIgnoreCase))
+            if (ListView.Caption.StartsWith(Localization.Get("laborexpense.previousweek"), StringComparison.OrdinalIgnoreCase))
             {
                 startDate = StartEndWeekDates.Instance.PreviousWeekStartDate;
                 report.transactionenddate = StartEndWeekDates.Instance.PreviousWeekEndDate;
             }
-            else if (((IFilterView)ListView).Caption.StartsWith(Localization.Get("laborexpense.currentweek"), StringComparison.OrdinalIgnoreCase))
+            else if (ListView.Caption.StartsWith(Localization.Get("laborexpense.currentweek"), StringComparison.OrdinalIgnoreCase))
             {
                 startDate = StartEndWeekDates.Instance.CurrentWeekStartDate;
                 report.transactionenddate = StartEndWeekDates.Instance.CurrentWeekEndDate;
             }
-            else if (((IFilterView)ListView).Caption.StartsWith(Localization.Get("laborexpense.alltimesheetentries"), StringComparison.OrdinalIgnoreCase))
+            else if (ListView.Caption.StartsWith(Localization.Get("laborexpense.alltimesheetentries"), StringComparison.OrdinalIgnoreCase))
             {
                 startDate = StartEndWeekDates.Instance.PreviousWeekStartDate;
                 report.transactionenddate = StartEndWeekDates.Instance.CurrentWeekEndDate;
@@ -453,11 +453,11 @@ namespace MobileCrm.Controllers.DalveRo
         {            
             var report = DynamicEntity.CreateNew<timesheetreportrequest>();
 
-            if (((IFilterView)ListView).Caption.StartsWith(Localization.Get("laborexpense.previousweek"), StringComparison.OrdinalIgnoreCase))
+            if (ListView.Caption.StartsWith(Localization.Get("laborexpense.previousweek"), StringComparison.OrdinalIgnoreCase))
                 report.transactionenddate = StartEndWeekDates.Instance.PreviousWeekEndDate;
-            else if (((IFilterView)ListView).Caption.StartsWith(Localization.Get("laborexpense.currentweek"), StringComparison.OrdinalIgnoreCase))
+            else if (ListView.Caption.StartsWith(Localization.Get("laborexpense.currentweek"), StringComparison.OrdinalIgnoreCase))
                 report.transactionenddate = StartEndWeekDates.Instance.CurrentWeekEndDate;
-            else if (((IFilterView)ListView).Caption.StartsWith(Localization.Get("laborexpense.alltimesheetentries"), StringComparison.OrdinalIgnoreCase))
+            else if (ListView.Caption.StartsWith(Localization.Get("laborexpense.alltimesheetentries"), StringComparison.OrdinalIgnoreCase))
             {
                 report.transactionenddate = StartEndWeekDates.Instance.CurrentWeekEndDate;
                 LoadPreviousWeekReport(LoadReportFor.SelectedEmployee, employeeName);
