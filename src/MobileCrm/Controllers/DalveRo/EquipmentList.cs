@@ -280,7 +280,7 @@ namespace MobileCrm.Controllers.DalveRo
                 // matching the two halves of the UNION.
                 if (serviceCall != null && Relationship != null)
                 {
-                    res = Database.Instance.ExecuteQuery(query, LookupSource.Target.Id, Relationship.Target.Id, ((IFilterView)ListView).FilterText, LookupSource.Target.Id, ((IFilterView)ListView).FilterText);
+                    res = Database.Instance.ExecuteQuery(query, LookupSource.Target.Id, Relationship.Target.Id, ListView.FilterText, LookupSource.Target.Id, ListView.FilterText);
                 }
                 else if (location != null && Relationship != null)
                 {
@@ -340,11 +340,11 @@ namespace MobileCrm.Controllers.DalveRo
                 {
                     // Uses the service call's own location, so locationid must be set when
                     // unassigned barcode search runs.
-                    res = Database.Instance.ExecuteQuery(query, serviceCall.Id, ((IFilterView)ListView).FilterText, serviceCall.locationid.Id);
+                    res = Database.Instance.ExecuteQuery(query, serviceCall.Id, ListView.FilterText, serviceCall.locationid.Id);
                 }
                 else if (serviceCall != null && Relationship != null)
                 {
-                    res = Database.Instance.ExecuteQuery(query, LookupSource.Target.Id, Relationship.Target.Id, ((IFilterView)ListView).FilterText);
+                    res = Database.Instance.ExecuteQuery(query, LookupSource.Target.Id, Relationship.Target.Id, ListView.FilterText);
                 }
                 else if (location != null && Relationship != null)
                 {
