@@ -14,7 +14,7 @@ namespace MobileCrm.Controllers.Activity
 		{
 			// The filter value is set before Reload so the reloaded list uses the new state.
 			ShowRelated = !ShowRelated;
-			((IFilterView)controller.ListView).FilterGroup["include"].SelectedValue = ShowRelated;
+			controller.ListView.FilterGroup["include"].SelectedValue = ShowRelated;
 			controller.Reload();
 		}
 
