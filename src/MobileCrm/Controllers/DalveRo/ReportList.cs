@@ -73,7 +73,7 @@ namespace MobileCrm.Controllers.DalveRo
 				_doReportCheck = false;
 				var entity	= (Relationship == null || Relationship.Target == null) ? null : DynamicEntity.Load<appointment>(Relationship.Target.Id);
 				if(entity != null)
-					ReportUtil.InitializeReports(entity as appointment);
+					ReportUtil.InitializeReports(entity);
 			}
 			base.Reload();
 
