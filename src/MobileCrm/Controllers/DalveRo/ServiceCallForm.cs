@@ -250,7 +250,7 @@ namespace MobileCrm.Controllers.DalveRo
 				var associate = AssociatedViews.FirstOrDefault(v => v.EntityName == "equipment");
 				if (associate != null)
 				{
-					((ListController) associate).Reload();
+					associate.Reload();
 				}
 			}
 			if (!SetupOptionLookup.GetSetupOptionValue("UseTaskMaterials", false))
@@ -258,7 +258,7 @@ namespace MobileCrm.Controllers.DalveRo
 				var associate = AssociatedViews.FirstOrDefault(v => v.EntityName == "taskmaterial");
 				if (associate != null)
 				{
-					((ListController)associate).IsVisible = false;
+					associate.IsVisible = false;
 				}
 			}
 		}
@@ -493,18 +493,18 @@ namespace MobileCrm.Controllers.DalveRo
 			{
 				foreach (var view in AssociatedViews)
 				{
-					((ListController)view).IsVisible = false;
+					view.IsVisible = false;
 				}
 				if (Controllers != null)
 				{
 					foreach (var c in Controllers.OfType<FlipController>())
 					{
-						((ViewController<IFlipView>) c).View.IsVisible = false;
+						c.View.IsVisible = false;
 					}
 
 					foreach (var c in Controllers.OfType<WebController>())
 					{
-						((ViewController<IWebView>) c).View.IsVisible = false;
+						c.View.IsVisible = false;
 					}
 				}
 			}
