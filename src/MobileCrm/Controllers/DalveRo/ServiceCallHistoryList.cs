@@ -221,7 +221,7 @@ namespace MobileCrm.Controllers.DalveRo
 
             // The ids to delete come from the local database, so only records already stored on
             // the device are removed on the server.
-            var deleteList = DynamicRepository.ExecuteFetch(fetch).Select(dynamicEntity => (object)service.BuildDeleteRequest(servicecallhistory.EntityName, dynamicEntity.Id)).ToList();
+            var deleteList = DynamicRepository.ExecuteFetch(fetch).Select(dynamicEntity => service.BuildDeleteRequest(servicecallhistory.EntityName, dynamicEntity.Id)).ToList();
             if (deleteList.Any())
             {
                 // Local rows are removed only after the server batch call returns. If nothing
