@@ -475,8 +475,8 @@ namespace MobileCrm.Controllers.DalveRo
             // The new form shares this list, and the next task is selected in it so the list stays
             // in step with the editor being opened.
             newTaskForm.TaskList = this.TaskList;
-            ((BaseEntityList)newTaskForm.TaskList).SelectEntity(nextTask);
-            ((IWSListView)((ListController)newTaskForm.TaskList).ListView).OnRowEntered();
+            newTaskForm.TaskList.SelectEntity(nextTask);
+            ((IWSListView)newTaskForm.TaskList.ListView).OnRowEntered();
             // The current form closes before the new editor registers, so only one task editor is
             // running.
             if (Form != null)
