@@ -162,7 +162,7 @@ namespace MobileCrm.Controllers.DalveRo
                 if (Relationship != null && Relationship.Target.EntityName == "servicecall")
                 {
                     var sc = DynamicEntity.LoadByPK<servicecall>("servicecall", Relationship.Target.Id);
-                    eqIds = ((IDatabaseK2A)Database.Instance).ExecuteQuery(sqlByServicCallAndSublocQuery, new object[] { sc.id, filterText, sc.id, filterText }).Select(dataRecord => dataRecord["id"]).ToList();
+                    eqIds = Database.Instance.ExecuteQuery(sqlByServicCallAndSublocQuery, new object[] { sc.id, filterText, sc.id, filterText }).Select(dataRecord => dataRecord["id"]).ToList();
                 }
                 else if (Relationship != null)
                 {
@@ -170,7 +170,7 @@ namespace MobileCrm.Controllers.DalveRo
                     if (ap != null)
                     {
                         var sc = DynamicEntity.LoadByPK<servicecall>("servicecall", ap.servicecallid.Id);
-                        eqIds = ((IDatabaseK2A)Database.Instance).ExecuteQuery(sqlByServicCallAndSublocQuery, new object[] { sc.id, filterText, sc.id, filterText }).Select(dataRecord => dataRecord["id"]).ToList();
+                        eqIds = Database.Instance.ExecuteQuery(sqlByServicCallAndSublocQuery, new object[] { sc.id, filterText, sc.id, filterText }).Select(dataRecord => dataRecord["id"]).ToList();
                     }
                 }
             }
@@ -179,7 +179,7 @@ namespace MobileCrm.Controllers.DalveRo
                 if (Relationship != null && Relationship.Target.EntityName == "servicecall")
                 {
                     var sc = DynamicEntity.LoadByPK<servicecall>("servicecall", Relationship.Target.Id);
-                    eqIds = ((IDatabaseK2A)Database.Instance).ExecuteQuery(sqlByServiceCallAndEqBarCodeQuery, new object[] { sc.id, filterText }).Select(dataRecord => dataRecord["id"]).ToList();
+                    eqIds = Database.Instance.ExecuteQuery(sqlByServiceCallAndEqBarCodeQuery, new object[] { sc.id, filterText }).Select(dataRecord => dataRecord["id"]).ToList();
                 }
                 else if (Relationship != null)
                 {
@@ -187,7 +187,7 @@ namespace MobileCrm.Controllers.DalveRo
                     if (ap != null)
                     {
                         var sc = DynamicEntity.LoadByPK<servicecall>("servicecall", ap.servicecallid.Id);
-                        eqIds = ((IDatabaseK2A)Database.Instance).ExecuteQuery(sqlByServiceCallAndEqBarCodeQuery, new object[] { sc.id, filterText }).Select(dataRecord => dataRecord["id"]).ToList();
+                        eqIds = Database.Instance.ExecuteQuery(sqlByServiceCallAndEqBarCodeQuery, new object[] { sc.id, filterText }).Select(dataRecord => dataRecord["id"]).ToList();
                     }
                 }
             }
