@@ -53,7 +53,7 @@ namespace MobileCrm.Controllers
 			m_detailView = (IDetailView)m_form.CreateView(typeof(IDetailView));
 			m_detailView.AddItem(typeof(string), "email", Localization.Get("report.email"), false, null, ControllerFactory.Instance.DefaultDetailItemStyle);
 			m_detailView.DataSource = new object();
-			m_form.PrimaryCommand = Command.Create(this, "Send", (Action<EmailCompositeForm>)(f => f.OnSend()));
+			m_form.PrimaryCommand = Command.Create(this, "Send", f => f.OnSend());
 			ShowReport();
 		}
 
