@@ -287,7 +287,7 @@ namespace MobileCrm.Controllers.Field
                 }
             }
 
-            ((DynamicEntityCollection)(TryGetValue<IReference>(ParentLookupName) as WorkOrder).DetailCollection).IsDirty = true;
+            (TryGetValue<IReference>(ParentLookupName) as WorkOrder).DetailCollection.IsDirty = true;
         }
 
         public bool ChangeLock { get; set; }
