@@ -168,11 +168,11 @@ namespace MobileCrm.Controllers
                     //just hide the first webview title
                     _markupView.InkTitle = string.Empty;
 
-					m_bridge = ((IWebDocumentView)_markupView).CreateJavascriptBridge();
+					m_bridge = _markupView.CreateJavascriptBridge();
                     m_bridge.RegisterCallback("getCommands", EmptyAttachmentHtml_GetCommands);
                     m_bridge.RegisterCallback("execCommand", EmptyAttachmentHtml_ExecCommand);
                     string baseUri = m_bridge.MakeContentUrl("www/EmptyAttachment.html");
-                    ((IWebDocumentView)_markupView).Load(baseUri, "text/html", null);
+                    _markupView.Load(baseUri, "text/html", null);
 
                     // Returning here keeps the markup view read-only until the download finishes.
                     return; 
