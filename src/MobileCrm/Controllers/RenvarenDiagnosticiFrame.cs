@@ -30,7 +30,7 @@ namespace MobileCrm.Controllers
       m_web = new WebController();
       m_webView = (IDocumentView)m_web.CreateView(m_form, null, "iFrame");
       
-      m_diagnosticBridge = ((IWebDocumentView)m_webView).CreateJavascriptBridge();
+      m_diagnosticBridge = m_webView.CreateJavascriptBridge();
       m_diagnosticBridge.RegisterCallback("onInitialization", OnInitCallback);
       m_diagnosticBridge.RegisterCallback("onRunScript", OnRunScript);
       m_web.Initialize(m_url);
