@@ -1028,7 +1028,7 @@ namespace MobileCrm.Controllers.Activity
 
 		void ICommand.Execute()
 		{
-			((Action<string, object>)Platform.LogUiCommand)("New", this);
+			Platform.LogUiCommand("New", this);
 			var selection = ((IMultiCommand)this).Selection;
 			ExecuteNewCommand(selection);
 		}
