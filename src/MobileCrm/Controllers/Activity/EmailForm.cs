@@ -109,7 +109,7 @@ namespace MobileCrm.Controllers.Activity
                         detailView.RemoveItem(index);
 
                         webView.HeaderView = view;
-                        m_emailBridge = ((IWebDocumentView)webView).CreateJavascriptBridge();
+                        m_emailBridge = webView.CreateJavascriptBridge();
                         m_emailBridge.RegisterCallback("loademail", this.OnHtmlEditorLoad);
                         m_emailBridge.RegisterCallback("bodyChanged", this.OnHtmlEditorChanged);
                         m_emailBridge.RegisterCallback("openUrl", this.OnHtmlEditorOpenUrl);
@@ -1498,7 +1498,7 @@ namespace MobileCrm.Controllers.Activity
             if (m_docService != null)
             {
                 m_docService.DocumentReady -= OnDocumentReady;
-                ((IDisposable)m_docService).Dispose();
+                m_docService.Dispose();
                 m_docService = null;
             }
 
