@@ -55,7 +55,7 @@ namespace MobileCrm.Controllers
             m_view.AddItem(m_newPassword, style);
             m_view.AddItem(m_reNewPassword, style);
 
-            var changePasswordButton = m_view.AddItem<IDetailItemLink>("ChangePassword", null, false, (object)Localization.Get("ChangePassword.Submit"), style);
+            var changePasswordButton = m_view.AddItem<IDetailItemLink>("ChangePassword", null, false, Localization.Get("ChangePassword.Submit"), style);
             {
                 // The submit link is created disabled.
                 changePasswordButton.IsEnabled = false;
