@@ -30,7 +30,7 @@ namespace MobileCrm.Controllers
 
     public static void SendEmail(string address, string signature, string subject, string body)
     {
-      new RenvarenEmailForm(((SimpleLoginInfo)Configuration.Instance.Settings).UserLogin, address, signature, subject, body).ShowModal();
+      new RenvarenEmailForm(Configuration.Instance.Settings.UserLogin, address, signature, subject, body).ShowModal();
     }
 
     public RenvarenEmailForm(string sender, string address, string signature, string subject, string body)
@@ -55,7 +55,7 @@ namespace MobileCrm.Controllers
       m_view.LoadSettings |= WebDocumentLoadSettings.NoContentUrlCheck;
       m_detailView = (IDetailView)m_form.CreateView(typeof(IDetailView));
       IDetailViewItemStyle defaultDetailItemStyle = ControllerFactory.Instance.DefaultDetailItemStyle;
-      ((IDetailItemTextBox)m_detailView.AddItem(typeof(string), "sender", "From", false, (object)(m_sender ?? string.Empty), defaultDetailItemStyle)).PlaceholderText = "E-mail is required";
+      ((IDetailItemTextBox)m_detailView.AddItem(typeof(string), "sender", "From", false, m_sender ?? string.Empty, defaultDetailItemStyle)).PlaceholderText = "E-mail is required";
       m_detailView.AddItem(typeof(string), "address", "To", false, m_address, defaultDetailItemStyle);
       m_detailView.AddItem(typeof(string), "subject", "Subject", false, m_subject, defaultDetailItemStyle);
       m_detailView.DataSource = new object();
@@ -70,7 +70,7 @@ namespace MobileCrm.Controllers
       string url = WebController.MakeFullLocalOrContentUrl("/EmailEditor/index.html", m_emailBridge);
       m_view.Load(url, "text/html", null);
       m_form.InsertView(0, m_view);
-      m_form.PrimaryCommand = Command.Create(this, "Send", (Action<RenvarenEmailForm>)delegate
+      m_form.PrimaryCommand = Command.Create(this, "Send", delegate
       {
         SendEmail();
       });
