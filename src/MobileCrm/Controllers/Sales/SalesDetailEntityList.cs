@@ -91,7 +91,7 @@ namespace MobileCrm.Controllers.Sales
 				var line = parent.AddProduct(priceLevels, quantity);
 				OnItemAdded(line, priceLevels == null || priceLevels.Count == 0);
 				if (!DisablePermissionFix && callback != null)
-					callback((IReference)line);
+					callback(line);
 			};
 			if (productId == null)
 			{
