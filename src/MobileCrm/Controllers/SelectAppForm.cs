@@ -48,7 +48,7 @@ namespace MobileCrm.Controllers
                 // Copy the loop variable so each click handler keeps its own position rather than
                 // the final value of i.
                 int index = i;
-                ((IDetailItemLink)item).Handler = new SimpleLinkItemHandler
+                item.Handler = new SimpleLinkItemHandler
                 {
                     ClickCallback = (o, t) => { SelectCommand(index); },
                 };
