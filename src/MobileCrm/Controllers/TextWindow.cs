@@ -24,7 +24,7 @@ namespace MobileCrm.Controllers
 			base.Load();
 			// The document view reads bytes, so the text goes in as UTF-8 plain text.
 			using (var ms = new MemoryStream(Encoding.UTF8.GetBytes(_text)))
-				((IWebDocumentView)base.DocumentView).Load("str.txt", "text/plain", ms);
+				base.DocumentView.Load("str.txt", "text/plain", ms);
 		}
 
 		public static void ShowText(IForm parent, string text)
