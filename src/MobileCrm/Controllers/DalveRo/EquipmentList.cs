@@ -179,7 +179,10 @@ namespace MobileCrm.Controllers.DalveRo
                 // Only a typed consumedinventory target can be followed to its appointment and
                 // service call; anything else leaves the query as the base builds it.
                 if (consInv == null)
+                {
+                    base.CustomizeQuery(filterText, fetch);
                     return;
+                }
                 var appointment = DynamicEntity.LoadByPK<MobileCrm.Model.appointment>(MobileCrm.Model.appointment.EntityName, consInv.appointmentid.Id);
                 var sCall = DynamicEntity.LoadByPK<servicecall>(servicecall.EntityName, appointment.servicecallid.Id);
                 var taskFetch = new Fetch(task.EntityName);
