@@ -23,8 +23,10 @@ namespace MobileCrm.Controllers.Field
 				if (LookupSource.Target is DynamicEntity target)
 				{
 					// Each missing link leaves the base query unfiltered, so a lookup without a
-					// work order or customer shows all assets.
-					if (target.TryGetValue<IReference>("workorderid") is DynamicEntity workOrder)
+					// work order or customer shows all assets. A work order held only as a reference
+					// (as a loaded record holds it) is read by its id.
+					if (target.TryGetValue<IReference>("workorderid") is IReference workOrderRef
+						&& (workOrderRef as DynamicEntity ?? DynamicEntity.LoadByPK<DynamicEntity>(workOrderRef.EntityName, workOrderRef.Id)) is DynamicEntity workOrder)
 					{
 						if (workOrder.TryGetValue<IReference>("customerid") is IReference customer)
 						{
