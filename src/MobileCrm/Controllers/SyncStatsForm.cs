@@ -173,15 +173,15 @@ namespace MobileCrm.Controllers
 		void Execute()
 		{
 			m_error = m_result = null;
-			m_wait = m_form.ShowPleaseWait("...");
 
 			m_readFromServer = (int)m_readFromItem.Value == 1;
-			// A non-numeric days value throws here, on the UI thread, after the please-wait
-			// indicator is already shown.
+			// A non-numeric days value throws here, on the UI thread, before the please-wait
+			// indicator is shown.
 			m_serverDays = GetIntField(m_serverDaysItem, 0);
 			m_filePath = (string)m_filePathItem.Value;
 			m_includeLegend = GetBoolField(m_includeLegendItem);
 			m_thisDeviceOnly = GetBoolField(m_thisDeviceOnlyItem);
+			m_wait = m_form.ShowPleaseWait("...");
 
 			var thread = new Thread(() =>
 			{
