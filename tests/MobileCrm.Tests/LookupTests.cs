@@ -1,8 +1,11 @@
 using System;
 using System.Collections.Generic;
 using System.Drawing;
+using System.IO;
 using System.Reflection;
 using System.Windows.Forms;
+using MobileCrm.Data;
+using MobileCrm.Data.FetchXml;
 using Renvaren.UI;
 using Renvaren.UI.WindowsMobile;
 using Xunit;
@@ -51,6 +54,119 @@ namespace MobileCrm.Tests
                     typeof(Control).GetMethod(name, BindingFlags.NonPublic | BindingFlags.Instance).Invoke(view, new object[] { at });
 
                 Assert.Equal(new[] { "picker" }, lookup.Clicks);
+            }
+        }
+    }
+
+    /// <summary>
+    /// Lookup lists of the field-service records: the query that a lookup list builds from the record it
+    /// was opened from. Storage: the program's first-start configuration and demo database, with the field-service
+    /// entities the lists read added to its metadata and database.
+    /// </summary>
+    [Collection(nameof(DataTests))]
+    public class FieldLookupTests : IDisposable
+    {
+        readonly string m_storage = Path.Combine(Path.GetTempPath(), "MobileCrmLookupTests-" + Guid.NewGuid().ToString("N"));
+
+        const string FieldMetadata =
+            "@setupoption;id;name;10101;0;0\nid;1;13;;;;;\nname;0;16;;;;;\noptionvalue;0;16;;;;;\n" +
+            "@taskstatus;id;name;10102;0;0\nid;1;13;;;;;\nname;0;16;;;;;\n" +
+            "@equipment;id;name;10103;0;0\nid;1;13;;;;;\nname;0;16;;;;;\n" +
+            "@fs_workorder;fs_workorderid;name;10104;0;0\nfs_workorderid;1;13;;;;;\nname;0;16;;;;;\ncustomerid;0;7;;;;;account\n" +
+            "@fs_workorderincident;fs_workorderincidentid;name;10105;0;0\nfs_workorderincidentid;1;13;;;;;\nname;0;16;;;;;\nworkorderid;0;7;;;;;fs_workorder\n" +
+            "@fs_asset;fs_assetid;name;10106;0;0\nfs_assetid;1;13;;;;;\nname;0;16;;;;;\ncustomerid;0;7;;;;;account\n";
+
+        const string FieldSchema =
+            "CREATE TABLE [setupoption] ([id] UNIQUEIDENTIFIER NOT NULL CONSTRAINT PK_setupoption PRIMARY KEY, [name] NVARCHAR(400) COLLATE NOCASE NULL, [optionvalue] NVARCHAR(400) COLLATE NOCASE NULL, [versionnumber] BIGINT NULL);\n\n" +
+            "CREATE TABLE [taskstatus] ([id] UNIQUEIDENTIFIER NOT NULL CONSTRAINT PK_taskstatus PRIMARY KEY, [name] NVARCHAR(400) COLLATE NOCASE NULL, [versionnumber] BIGINT NULL);\n\n" +
+            "CREATE TABLE [fs_workorder] ([fs_workorderid] UNIQUEIDENTIFIER NOT NULL CONSTRAINT PK_fs_workorder PRIMARY KEY, [name] NVARCHAR(400) COLLATE NOCASE NULL, [customerid] UNIQUEIDENTIFIER NULL, [customeridTarget] NVARCHAR(100) NULL COLLATE NOCASE, [versionnumber] BIGINT NULL);\n";
+
+        class AssetLookup : MobileCrm.Controllers.Field.AssetList
+        {
+            public void Query(Fetch fetch) => CustomizeQuery(null, fetch);
+        }
+
+        class EquipmentLookup : MobileCrm.Controllers.DalveRo.EquipmentList
+        {
+            public void Query(IFilterListView view, string filterText, Fetch fetch)
+            {
+                ListView = view;
+                CustomizeQuery(filterText, fetch);
+            }
+        }
+
+        public FieldLookupTests()
+        {
+            Configuration.Initialize(typeof(AppSettings).Assembly, null, typeof(AppSettings), null, m_storage);
+            var config = Configuration.Instance;
+            config.InitializeLegacyConfig(() => typeof(AppSettings).Assembly.GetManifestResourceStream("MobileCrm.LegacyV1.zip"));
+            string customization = Path.Combine(m_storage, "Customization");
+            Directory.CreateDirectory(customization);
+            foreach (var name in new[] { "Database.sqlite", Metadata.FileName })
+            {
+                using (var reader = config.OpenDataConfig(name))
+                    File.WriteAllText(Path.Combine(customization, name), reader.ReadToEnd() + (name == Metadata.FileName ? "\n" + FieldMetadata : ""));
+            }
+            config.CustomizationDirectory = customization;
+            Metadata.ClearCache();
+            Localization.Initialize(config);
+            AppDatabase.Initialize();
+            // The first start installs the demo database; the field-service tables are added to it.
+            AppDatabase.EnsureOpen();
+            Renvaren.Data.Database.Instance.ExecuteScript(FieldSchema);
+            Renvaren.UI.WindowsMobile.Platform.Initialize(typeof(AppSettings).Assembly);
+            Renvaren.UI.WindowsMobile.FormFactory.Intialize(typeof(AppSettings).Assembly, "Images.MonoTouch", null);
+            Renvaren.UI.Platform.Instance.AppStyle = Renvaren.UI.Platform.CreateAppStyleDelegate();
+            Renvaren.UI.Platform.Instance.AppStyle.SetDefault(true);
+        }
+
+        public void Dispose()
+        {
+            AppDatabase.Shutdown();
+            Metadata.ClearCache();
+            try { Directory.Delete(m_storage, true); } catch (IOException) { }
+        }
+
+        [Fact]
+        public void AssetLookupFromASavedRecordIsNarrowedToItsWorkOrdersCustomer()
+        {
+            var customer = new DynamicEntity("account");
+            customer.InitializeNewEntity();
+            customer.TrySetValue("name", "Contoso");
+            customer.Save();
+            var workOrder = new DynamicEntity("fs_workorder");
+            workOrder.InitializeNewEntity();
+            workOrder.TrySetValue("name", "WO-1");
+            workOrder.TrySetValue("customerid", new Reference(customer.Id, "account", "Contoso"));
+            workOrder.Save();
+
+            // The incident as a loaded record holds it: its work order is a reference.
+            var incident = new DynamicEntity("fs_workorderincident");
+            incident.InitializeNewEntity();
+            incident.TrySetValue("workorderid", new Reference(workOrder.Id, "fs_workorder", "WO-1"));
+
+            var list = new AssetLookup { LookupSource = new Relationship("assetid") { Target = incident } };
+            var fetch = new Fetch("fs_asset");
+            list.Query(fetch);
+
+            Assert.Contains(fetch.Entity.Filter.Conditions, c => c.Attribute == "customerid" && customer.Id.Equals(c.Value));
+        }
+
+        [Fact]
+        public void EquipmentLookupFromConsumedInventoryKeepsTheSearchTextWhenQueriedAgain()
+        {
+            using (var form = new Renvaren.UI.WindowsMobile.BaseForm())
+            {
+                var view = (IFilterListView)form.CreateView(typeof(IFilterListView), "equipment", "Equipment");
+                var list = new EquipmentLookup { LookupSource = new Relationship("equipmentid") };
+                // Opened from a consumed inventory; its first query has retargeted the lookup to the service call.
+                typeof(MobileCrm.Controllers.DalveRo.EquipmentList).GetField("_isFromConsumedInventory", BindingFlags.NonPublic | BindingFlags.Instance).SetValue(list, true);
+                list.LookupSource.Target = new Reference(Guid.NewGuid(), "servicecall", "Call 1");
+
+                var fetch = new Fetch("equipment");
+                list.Query(view, "pump", fetch);
+
+                Assert.Contains("pump", fetch.Serialize());
             }
         }
     }
