@@ -12,8 +12,8 @@ using Xunit;
 namespace MobileCrm.Tests
 {
     /// <summary>
-    /// About and the sign-in form's application-password check from the first start: the program's own
-    /// configuration (the LegacyV1 resource) and the desktop platform, under Xvfb.
+    /// About, the sync statistics form and the sign-in form's application-password check from the first start:
+    /// the program's own configuration (the LegacyV1 resource) and the desktop platform, under Xvfb.
     /// </summary>
     [Collection(nameof(DataTests))]
     public class DiagnosticsTests : IDisposable
@@ -91,6 +91,27 @@ namespace MobileCrm.Tests
             finally
             {
                 login.Form.Close();
+            }
+        }
+
+        [Fact]
+        public void SyncStatsWithADaysValueThatIsNoNumberLeavesNoPleaseWaitUp()
+        {
+            const BindingFlags Private = BindingFlags.NonPublic | BindingFlags.Instance;
+            var type = typeof(AppSettings).Assembly.GetType("MobileCrm.Controllers.SyncStatsForm");
+            var stats = (FormController)Activator.CreateInstance(type, new object[] { null });
+            stats.Show();
+            try
+            {
+                ((IDetailItem)type.GetField("m_serverDaysItem", Private).GetValue(stats)).Value = "ten";
+                var error = Assert.Throws<TargetInvocationException>(() => type.GetMethod("Execute", Private).Invoke(stats, null));
+                Assert.Contains("Invalid Int value: ten", error.InnerException.Message);
+                // The please-wait window: a window that holds the progress form.
+                Assert.DoesNotContain(Application.OpenForms.Cast<Form>(), f => f.Controls.Cast<Control>().Any(c => c.GetType().Name == "ProgressForm"));
+            }
+            finally
+            {
+                stats.Form.Close();
             }
         }
     }
