@@ -1,10 +1,19 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Linq.Expressions;
 using System.Net;
 using System.Net.Sockets;
+using System.Reflection;
+using System.Text;
+using System.Threading.Tasks;
 using MobileCrm.Data;
+using MobileCrm.Data.Integration;
+using MobileCrm.Data.Integration.OneDrive;
 using MobileCrm.Data.Synchronization;
+using MobileCrm.Data.WebService.Salesforce;
+using MobileCrm.Data.WebService.Xrm;
 using Renvaren.Data;
 using Xunit;
 
@@ -62,6 +71,52 @@ namespace MobileCrm.Tests
             Assert.Equal(new[] { "Alpha Ltd", "Beta Inc" }, names);
             Assert.Equal(2, m_server.Log.Count(l => l.StartsWith("Execute Create account")));
             Assert.DoesNotContain(m_server.Log, l => l.StartsWith("Execute Update"));
+        }
+
+        [Fact]
+        public void OneDriveRequestRefusedForAnExpiredTokenIsRetriedWithTheRefreshedToken()
+        {
+            var listener = new TcpListener(IPAddress.Loopback, 0);
+            listener.Start();
+            string local = "http://127.0.0.1:" + ((IPEndPoint)listener.LocalEndpoint).Port + "/";
+            listener.Stop();
+            var sentTokens = new List<string>();
+            using (var http = new HttpListener())
+            {
+                http.Prefixes.Add(local);
+                http.Start();
+                Task.Run(() =>
+                {
+                    while (http.IsListening)
+                    {
+                        var ctx = http.GetContext();
+                        string body = "";
+                        if (ctx.Request.Url.AbsolutePath.EndsWith("/token"))
+                            body = "{\"access_token\":\"fresh\"}";
+                        else
+                        {
+                            sentTokens.Add(ctx.Request.Headers["Authorization"]);
+                            ctx.Response.StatusCode = ctx.Request.Headers["Authorization"] == "bearer fresh" ? 204 : 401;
+                        }
+                        var bytes = Encoding.UTF8.GetBytes(body);
+                        ctx.Response.OutputStream.Write(bytes, 0, bytes.Length);
+                        ctx.Response.Close();
+                    }
+                });
+                // The service's Graph and sign-in addresses are answered by the local listener.
+                System.Net.HttpRequestFactory.SetWebRequestFactory(url => DotNetHttpWebRequest.Create(new Uri(local + new Uri(url).PathAndQuery.TrimStart('/'))),
+                    uri => DotNetHttpWebRequest.Create(new Uri(local + uri.PathAndQuery.TrimStart('/'))));
+                try
+                {
+                    var service = new OneDriveService { AccessToken = "expired" };
+                    service.DeleteFile(new FileObject { UniqueId = "item1" });
+                }
+                finally
+                {
+                    System.Net.HttpRequestFactory.SetWebRequestFactory(DotNetHttpWebRequest.Create, DotNetHttpWebRequest.Create);
+                }
+            }
+            Assert.Equal(new[] { "bearer expired", "bearer fresh" }, sentTokens);
         }
     }
 }

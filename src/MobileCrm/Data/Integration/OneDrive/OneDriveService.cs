@@ -296,6 +296,7 @@ namespace MobileCrm.Data.Integration.OneDrive
                 else if (ex.StatusCode == 401)
                 {
                     AccessToken = RefreshAccessToken();
+                    req.Headers["Authorization"] = "bearer " + AccessToken;
                     return req.GetResponse();
                 }
                 else if (ignoreNotFound && ex.StatusCode == 404)
