@@ -282,7 +282,7 @@ namespace MobileCrm.Data.Synchronization
 
 			var metaTags = new MetaEntity("trackingdelete", "id", null, 4567, 0, 0);
 			metaTags.Add(new MetaProperty("id", CrmType.UniqueIdentifier));
-			metaTags.Add(new MetaProperty("entityd", CrmType.Object));
+			metaTags.Add(new MetaProperty("entityid", CrmType.Object));
 			metaTags.Add(new MetaProperty("name", CrmType.String));
 			metaTags.Add(new MetaProperty("statuscode", CrmType.Integer));
 			if (bSupportsM2MData)
