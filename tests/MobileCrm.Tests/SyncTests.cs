@@ -118,5 +118,21 @@ namespace MobileCrm.Tests
             }
             Assert.Equal(new[] { "bearer expired", "bearer fresh" }, sentTokens);
         }
+
+        [Fact]
+        public void LegacyBatchUploadSkipsALocalOnlyRecordThatHasNoServerId()
+        {
+            var meta = Metadata.FindEntity("account");
+            var localKey = (string)typeof(StatusInfo).GetField("LocalRecordKey", BindingFlags.NonPublic | BindingFlags.Static).GetValue(null);
+            var strategy = Activator.CreateInstance(typeof(SalesforceService).Assembly.GetType("MobileCrm.Data.WebService.Salesforce.Upload.BatchApiStrategy"), new SalesforceService());
+            foreach (var action in new[] { "Delete", "Update" })
+            {
+                var entity = new XrmEntity("account") { Action = action, ExtendedStatusInfo = new Dictionary<string, object> { { localKey, StatusInfo.KeptLocalRecord } } };
+                entity[meta.PrimaryKeyName] = Guid.NewGuid();
+                var built = strategy.GetType().GetMethod("CreateIndividualRequest")
+                    .Invoke(strategy, new object[] { new SalesforceEntityMetadata(meta, "account", "Account", meta.PrimaryKeyName), entity, new StringBuilder() });
+                Assert.False((bool)built);
+            }
+        }
     }
 }

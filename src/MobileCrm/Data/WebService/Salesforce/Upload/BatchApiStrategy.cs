@@ -27,6 +27,10 @@ namespace MobileCrm.Data.WebService.Salesforce.Upload
         public override bool CreateIndividualRequest(SalesforceEntityMetadata sfMetaEntity, XrmEntity entity, StringBuilder requestBuilder)
         {
             string action = entity.Action;
+            // Preprocessing comes first, so a record it skips needs no server id mapping.
+            if (!PreprocessRequest(sfMetaEntity, entity, action))
+                return false;
+
             string url;
             switch (action)
             {
@@ -34,8 +38,6 @@ namespace MobileCrm.Data.WebService.Salesforce.Upload
                     url = SfOrganization.GetRestCreateUrl(sfMetaEntity.SalesforceName, PartnerApiVersion, true);
                     break;
                 case "Delete":
-                    // Looking up the server id happens before preprocessing, so a record without a
-                    // mapping fails here even if it would have been skipped.
                     string extId = GetExternalIdOrFail(sfMetaEntity, entity);
                     url = SfOrganization.GetRestDeleteUrl(sfMetaEntity.SalesforceName, PartnerApiVersion, extId, true);
                     break;
@@ -44,9 +46,6 @@ namespace MobileCrm.Data.WebService.Salesforce.Upload
                     url = SfOrganization.GetRestUpdateUrl(sfMetaEntity.SalesforceName, PartnerApiVersion, extId, true);
                     break;
             }
-
-            if (!PreprocessRequest(sfMetaEntity, entity, action))
-                return false;
 
             string httpVerb = GetHttpVerbForRequestAction(action);
 
