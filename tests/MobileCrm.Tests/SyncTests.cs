@@ -134,5 +134,28 @@ namespace MobileCrm.Tests
                 Assert.False((bool)built);
             }
         }
+
+        [Fact]
+        public async Task FeatureFlagsCachedTodayForAnotherIdentityAreDownloadedAfterARestart()
+        {
+            var program = typeof(AppSettings).Assembly;
+            var providerType = program.GetType("MobileCrm.Features.FlagsmithFeatureFlagsProvider");
+            var configType = program.GetType("MobileCrm.Features.FeatureFlagsConfig");
+            // The identity now signed in; the cache below was written today for the one before it.
+            var config = Activator.CreateInstance(configType, "env-key", "newuser_org2", null, Enum.ToObject(program.GetType("MobileCrm.Features.FeatureFlagsCachingPolicy"), 1));
+            string cache = "{\"ServerTimestamp\":\"" + DateTime.Now.ToString("s") + "\",\"Flags\":{}}";
+            var requested = new List<string>();
+            var context = Activator.CreateInstance(providerType.GetNestedType("Context"));
+            context.GetType().GetField("GetStorageReader").SetValue(context, (Func<string, StreamReader>)(name => new StreamReader(new MemoryStream(Encoding.UTF8.GetBytes(cache)))));
+            context.GetType().GetField("GetStorageWriter").SetValue(context, (Func<string, StreamWriter>)(name => new StreamWriter(new MemoryStream())));
+            context.GetType().GetField("GetCurrentConfig").SetValue(context, Expression.Lambda(typeof(Func<>).MakeGenericType(configType), Expression.Constant(config, configType)).Compile());
+            context.GetType().GetField("CreateHttpRequest").SetValue(context, (Func<string, HttpWebRequestSync>)(url => { lock (requested) requested.Add(url); throw new WebException("offline"); }));
+
+            var provider = providerType.GetMethod("Create").Invoke(null, new[] { context });
+            await (Task<bool>)providerType.GetMethod("TryRefreshAsync").Invoke(provider, new object[] { false });
+
+            lock (requested)
+                Assert.Contains(requested, url => url.EndsWith("identities/"));
+        }
     }
 }

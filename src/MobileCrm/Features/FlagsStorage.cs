@@ -49,6 +49,8 @@ namespace MobileCrm.Features
         private const string DefaultStorageFileName = "featureflags.json";
 
         public DateTime? ServerTimestamp { get; set; }
+        /// <summary>The identity the flags were downloaded for.</summary>
+        public string IdentityKey { get; set; }
         public Dictionary<string, FeatureFlagValue> Flags { get; set; }
 
         public void LoadFlags()
@@ -79,6 +81,7 @@ namespace MobileCrm.Features
 
                 // Load exposed properties
                 ServerTimestamp = storageData.ServerTimestamp;
+                IdentityKey = storageData.IdentityKey;
             }
         }
         

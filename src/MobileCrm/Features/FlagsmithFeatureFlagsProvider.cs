@@ -106,10 +106,12 @@ namespace MobileCrm.Features
 				if (!force && newConfig.CachingPolicy == FeatureFlagsCachingPolicy.OncePerDay)
 				{
 					// The cached flags count as current only if the server timestamp is from today
-					// in local time and the config hasn't changed. A new identity or trait set
-					// therefore forces a download even on the same day.
+					// in local time, they were downloaded for this identity and the config hasn't
+					// changed. A new identity (also one since an earlier run) or trait set therefore
+					// forces a download even on the same day.
 					if (currentStorage.ServerTimestamp.HasValue
 						&& currentStorage.ServerTimestamp.Value.Date == DateTime.Now.Date
+						&& currentStorage.IdentityKey == newConfig.IdentityKey
 						&& _config.IsIdenticalTo(newConfig))
 					{
 						return false; // nothing to do
@@ -318,7 +320,7 @@ namespace MobileCrm.Features
 			}
 
 			return new FlagsStorage(_context.GetStorageReader, _context.GetStorageWriter, 
-				loadedFlags, DateTime.Now);
+				loadedFlags, DateTime.Now) { IdentityKey = config.IdentityKey };
 		}
 
 		private static JsonDocument ExecuteJsonRequest(HttpWebRequestSync request)
