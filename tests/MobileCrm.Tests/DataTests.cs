@@ -1,7 +1,11 @@
 using System;
 using System.IO;
+using System.Linq;
+using System.Reflection;
+using System.Xml.Linq;
 using MobileCrm.Data;
 using MobileCrm.Data.Synchronization;
+using MobileCrm.Data.WebService.Oracle;
 using Renvaren.Data;
 using Xunit;
 
@@ -147,6 +151,29 @@ namespace MobileCrm.Tests
             Assert.True(MobileCrm.UI.AddressBook.ContactHelper.ImportFromText(contact, "MECARD:N:Doe,John;NOTE:Met at the fair;;"));
             Assert.Equal("Doe", contact.TryGetValue<string>("lastname"));
             Assert.Equal("John", contact.TryGetValue<string>("firstname"));
+        }
+
+        // The Oracle and Salesforce fetch translators, each reading its entity map from the customization folder.
+        void UseBackEnd(string url, string schemaFile, string schema)
+        {
+            Configuration.Instance.Settings.Url = url;
+            File.WriteAllText(Path.Combine(Configuration.Instance.ExternalConfiguration, schemaFile), schema);
+            Metadata.ClearCache();
+        }
+
+        [Fact]
+        public void OracleFilterOnAnEntityTwoLevelsBelowItsRootNestsEachLevelInAGroup()
+        {
+            UseBackEnd("https://crm.fa.oraclecloud.com", "EntitySchemaOracle.csv", "//AUTOGEN_SCHEMA01\n#account;PrimaryAddress;accountid;api:;scopes:\nname;Name\n");
+            Func<string, OracleEntityMetadata.ApiInfo> api = name => (OracleEntityMetadata.ApiInfo)typeof(OracleEntityMetadata.ApiInfo).GetField(name, BindingFlags.NonPublic | BindingFlags.Static).GetValue(null);
+            var fetch = MobileCrm.Data.FetchXml.Fetch.Deserialize("<fetch><entity name=\"account\"><attribute name=\"name\" /><filter><condition attribute=\"name\" operator=\"eq\" value=\"Contoso\" /></filter></entity></fetch>");
+
+            var text = new System.Text.StringBuilder();
+            using (var writer = System.Xml.XmlWriter.Create(text))
+                FetchToOracle.WriteSoapEnvelope(writer, api("Account").SoapServiceNamespace, () => FetchToOracle.WriteSoapBody(writer, fetch, new[] { api("Account"), api("Contact"), api("PrimaryAddress") }));
+
+            var value = XDocument.Parse(text.ToString()).Descendants().First(e => e.Name.LocalName == "value");
+            Assert.Equal("item group nested item group nested item group filter findCriteria", string.Join(" ", value.Ancestors().Take(10).Select(e => e.Name.LocalName)));
         }
     }
 

@@ -208,7 +208,7 @@ namespace MobileCrm.Data.WebService.Oracle
 			bool hasConditions = filter.Conditions != null && filter.Conditions.Any();
 
 			// For a non-root entity in the outer criteria, the conditions are wrapped in
-			// item/attribute/nested elements along the root path, starting at index 1. Each level
+			// item/attribute/nested/group elements along the root path, starting at index 1. Each level
 			// opened here is closed by the loop after the child filters.
 			bool addSoapApiRootPath = !isChildFindCriteria && !oracleEntityMetadata.Api.IsSoapRootEntity && hasConditions;
 
@@ -222,8 +222,8 @@ namespace MobileCrm.Data.WebService.Oracle
 					writer.WriteStartElementTyp1("item");
 					writer.WriteElementStringTyp1("attribute", i == soapApiRootPath.Length ? oracleEntityMetadata.OracleName : soapApiRootPath[i].SoapEntityName);
 					writer.WriteStartElementTyp1("nested");
+					writer.WriteStartElementTyp1("group");
 				}
-				writer.WriteStartElementTyp1("group");
 			}
 
 			if (hasConditions) {
@@ -277,9 +277,9 @@ namespace MobileCrm.Data.WebService.Oracle
 
 			if (addSoapApiRootPath) {
 				for (int i = 1; i < soapApiRootPath.Length; ++i) {
-					writer.WriteEndElement(); // </item>
-					writer.WriteEndElement(); // </nested>
 					writer.WriteEndElement(); // </group>
+					writer.WriteEndElement(); // </nested>
+					writer.WriteEndElement(); // </item>
 				}
 			}
 
