@@ -6,6 +6,7 @@ using System.Xml.Linq;
 using MobileCrm.Data;
 using MobileCrm.Data.Synchronization;
 using MobileCrm.Data.WebService.Oracle;
+using MobileCrm.Data.WebService.Salesforce;
 using Renvaren.Data;
 using Xunit;
 
@@ -174,6 +175,17 @@ namespace MobileCrm.Tests
 
             var value = XDocument.Parse(text.ToString()).Descendants().First(e => e.Name.LocalName == "value");
             Assert.Equal("item group nested item group nested item group filter findCriteria", string.Join(" ", value.Ancestors().Take(10).Select(e => e.Name.LocalName)));
+        }
+
+        [Fact]
+        public void SalesforceInnerLinkToChildRecordsBecomesAnInSubqueryInParentheses()
+        {
+            UseBackEnd("https://login.salesforce.com", "EntitySchemaSF.csv", "//AUTOGEN_SCHEMA19\n#account;Account\nname;Name\nownerid;OwnerId\n#contact;Contact\nlastname;LastName\nownerid;OwnerId\n");
+            var fetch = MobileCrm.Data.FetchXml.Fetch.Deserialize("<fetch><entity name=\"account\"><attribute name=\"name\" /><link-entity name=\"contact\" from=\"ownerid\" to=\"ownerid\" link-type=\"inner\"><filter><condition attribute=\"lastname\" operator=\"eq\" value=\"Doe\" /></filter></link-entity></entity></fetch>");
+
+            string soql = FetchToSoql.Transform(fetch, null, Guid.Empty, false, false, false);
+
+            Assert.EndsWith(" WHERE OwnerId IN (SELECT OwnerId FROM Contact WHERE LastName='Doe')", soql);
         }
     }
 

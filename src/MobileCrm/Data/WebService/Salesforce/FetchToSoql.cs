@@ -762,7 +762,7 @@ namespace MobileCrm.Data.WebService.Salesforce
                     // fetch passed in.
                     string subSelect = FetchToSoql.Transform(innerJoinFetch, idMapper, currentUserGuid, includeFiles: false, includeLookupLabels: false, false);
                     // The filter value holds a full SOQL subquery. The in_subselect branch of
-                    // ProcessFilter strips the quotes that GetSalesforceValues wraps around it.
+                    // ProcessFilter writes it as it is, in parentheses.
                     le.Filter = new Filter(le.To, subSelect, "in_subselect");
                     ProcessFilter(sme, le.Filter, conditionsBuilder, idMapper, currentUserGuid, linkEntityMap, null);
                 }
@@ -941,7 +941,7 @@ namespace MobileCrm.Data.WebService.Salesforce
                             }
                             else if (condOperator == "in_subselect")
                             {
-                                builder.Append(conditionValue.Trim('\''));
+                                builder.Append("(").Append(condition.Value).Append(")");
                             }
                             else
                             {
