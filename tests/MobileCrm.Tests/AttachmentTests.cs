@@ -124,6 +124,19 @@ namespace MobileCrm.Tests
             form.Form.Close();
         }
 
+        [Fact]
+        public void SavedNoteWithoutAParentOpensForEditing()
+        {
+            var saved = new DynamicEntity("annotation");
+            saved.InitializeNewEntity();
+            saved.TrySetValue("subject", "Call back");
+            saved.Save();
+
+            var form = FormManager.Instance.ShowEditDialog(DynamicEntity.LoadByPK<DynamicEntity>("annotation", saved.Id));
+            Assert.True(((IDetailView)form.GetView("General"))["subject"].IsEnabled);
+            form.Form.Close();
+        }
+
         static System.Collections.Generic.IEnumerable<WinForms.Control> Controls(WinForms.Control parent)
         {
             foreach (WinForms.Control c in parent.Controls)

@@ -159,10 +159,9 @@ namespace MobileCrm.Util
 				{
 					return false;
 				}
-				if(!Entity.IsNew)
+				// An existing record without an objectid value has no link to check.
+				if(!Entity.IsNew && objectId != null)
 				{
-					// objectId is dereferenced here, so an existing record with a subject must
-					// also have an objectid value.
 					if(objectId.GetType() == typeof(Model.servicecall) || objectId.GetType() == typeof(Model.task) || (objectId.GetType() == typeof(Reference) && ((Reference)objectId).Meta.Name != "additionalwork"))
 					{
 						return false;
