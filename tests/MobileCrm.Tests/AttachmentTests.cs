@@ -137,6 +137,16 @@ namespace MobileCrm.Tests
             form.Form.Close();
         }
 
+        [Fact]
+        public void SignatureTabWithAnEmptyConfigurationLine()
+        {
+            // What an "@sign" entry with an empty data line hands the controller.
+            var signature = new SignatureController();
+            signature.Initialize("");
+            Assert.Null(signature.RequiredStatusValues);
+            Assert.Equal("mobilecrm_signature", signature.NoteSubject);
+        }
+
         static System.Collections.Generic.IEnumerable<WinForms.Control> Controls(WinForms.Control parent)
         {
             foreach (WinForms.Control c in parent.Controls)

@@ -74,7 +74,10 @@ namespace MobileCrm.UI.Controllers
 					cmdMask = (DocumentAction)int.Parse(enableCmds);
 			}
 			else
+			{
 				noteSubject = null;
+				m_attachmentModel = Metadata.Models.GetAttachmentModel(null, true);
+			}
 			// An empty subject segment keeps the default "mobilecrm_signature".
 			if (!string.IsNullOrEmpty(noteSubject))
 				m_noteSubject = noteSubject;
@@ -91,8 +94,7 @@ namespace MobileCrm.UI.Controllers
 			}
 			m_loadFetch = string.Empty;
 
-			// Uses m_attachmentModel, which is only set when configuration is non-empty; with an
-			// empty configuration this line dereferences null.
+			// With an empty configuration m_attachmentModel is the default attachment model.
 			m_document = new DocumentController(m_attachmentModel.BinaryContentPropertyName,
 				m_attachmentModel.FileNamePropertyName, m_attachmentModel.FileSizePropertyName, m_attachmentModel.MimeTypePropertyName, View);
 			m_document.CommandsChanged += Document_CommandsChanged;
