@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Reflection;
 using MobileCrm.UI;
 using MobileCrm.UI.Controllers;
 using Renvaren.UI;
@@ -45,6 +46,38 @@ namespace MobileCrm.Tests
             bridge.RegisterCommandsForObject(new ContactDetailList());
 
             Assert.Equal(new[] { "getData", "getImageColor" }, new SortedSet<string>(bridge.Commands.Keys));
+        }
+
+        /// <summary>
+        /// Opens a new account form, joins a page's form handler to a bridge as a web tab on the form does, and
+        /// hands the page's "insert" of an item into the form's first detail view to it.
+        /// </summary>
+        static void InsertFromThePage(string item, Action<IDetailView> check)
+        {
+            using (new ConfigurationTests())
+            {
+                var form = FormManager.Instance.ShowNewDialog("account", null);
+                try
+                {
+                    var bridge = new CommandBridge();
+                    var handler = Activator.CreateInstance(typeof(WebController).Assembly.GetType("MobileCrm.UI.Web.EntityFormHandler"), form, new List<string>());
+                    handler.GetType().GetMethod("RegisterCommands", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(handler, new object[] { bridge });
+                    var view = ((DetailViewController)form.Controllers[0]).DetailViews[0];
+                    bridge.Commands["detailViewAction"]("{\"viewName\":\"" + view.Name + "\",\"action\":\"insert\",\"index\":\"0\"," + item + "}", null, null);
+                    check(view);
+                }
+                finally
+                {
+                    form.Form.Close();
+                }
+            }
+        }
+
+        [Fact]
+        public void AnItemThePageInsertsIsOnTheForm()
+        {
+            InsertFromThePage("\"_type\":\"TextBox\",\"name\":\"nickname\",\"label\":\"Nickname\"",
+                view => Assert.Equal("Nickname", view[0].Label));
         }
 
         /// <summary>Keeps the commands registered on it; the page side is not run here.</summary>

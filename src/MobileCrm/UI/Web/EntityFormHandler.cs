@@ -362,9 +362,9 @@ namespace MobileCrm.UI.Web
 		{
 			object tmp;
 
-			// The item type is built as "IDetailItem" plus _type from the Renvaren.UI assembly. An
-			// unknown _type leaves the type null.
-			Type itemType = Type.GetType("Renvaren.UI.IDetailItem" + dict["_type"] + ",Renvaren.UI");
+			// The item type is built as "IDetailItem" plus _type from the assembly that holds
+			// IDetailItem. An unknown _type leaves the type null.
+			Type itemType = typeof(IDetailItem).Assembly.GetType("Renvaren.UI.IDetailItem" + dict["_type"]);
 			IDetailItem detailItem = view.CreateItem(itemType);
 
 			IDetailItemLink link = detailItem as IDetailItemLink;
