@@ -80,6 +80,14 @@ namespace MobileCrm.Tests
                 view => Assert.Equal("Nickname", view[0].Label));
         }
 
+        [Fact]
+        public void ADropDownThePageInsertsKeepsItsList()
+        {
+            InsertFromThePage("\"_type\":\"Link\",\"name\":\"size\",\"label\":\"Size\",\"listDropDownFormat\":\"0\",\"listDataSource\":{\"Small\":\"S\",\"Large\":\"L\"}",
+                // The empty field shows the text its handler gives for no value, as the view draws it.
+                view => Assert.Equal("Click to select", ((IDetailItemLink)view["size"]).Handler.FormatValue(null)));
+        }
+
         /// <summary>Keeps the commands registered on it; the page side is not run here.</summary>
         class CommandBridge : IJavascriptBridge
         {

@@ -409,11 +409,11 @@ namespace MobileCrm.UI.Web
 				UpdateComboboxItemDataSource((IDetailItemComboBox)detailItem, dict);
 
 			string itemName = dict["name"] as string;
-			if (link != null)
+			if (link != null && link.Handler == null)
 			{
 				string viewName = view.Name;
-				// This replaces any list controller set above, so the link's handler is always the
-				// click callback that calls back into the page's script.
+				// A link without the list controller set above gets the click callback that calls
+				// back into the page's script.
 				link.Handler = new SimpleLinkItemHandler()
 				{
 					ClickCallback = (val, textClick) =>
