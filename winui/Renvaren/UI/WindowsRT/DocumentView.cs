@@ -1822,13 +1822,13 @@ namespace Renvaren.UI.WindowsRT
         }
 
         /// <summary>
-        /// GetViewDesiredHeight: a Logical unit returns its value directly. Other units use the
+        /// GetViewDesiredHeight: a Pixel unit returns its value directly. Logical units use the
         /// view's own size, or fall back to half the width per unit. Example: width 450 with 1 unit
         /// gives 225.
         /// </summary>
         private double GetViewDesiredHeight(IView view, int width, GridUnit viewHeight)
         {
-            if (viewHeight.Kind == GridUnitKind.Logical)
+            if (viewHeight.Kind == GridUnitKind.Pixel)
             {
                 return viewHeight.Value;
             }
