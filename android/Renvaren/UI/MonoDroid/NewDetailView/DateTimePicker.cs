@@ -203,13 +203,15 @@ namespace Renvaren.UI.MonoDroid.NewDetailView
 			{ return _isNull ? (DateTime?)null : GetDate(); }
 			set
 			{
-				ValueIsDirty = false;
-				_isNull = !value.HasValue;
 				// A null value still positions the wheels, on now plus TimeIncrement - 1 minutes
 				// so that snapping down in SetDate gives the next step at or after now; e.g. 10:07
 				// with step 15 becomes 10:21, shown as 10:15.
 				var dateTime = value.HasValue ? value.Value : DateTime.Now.AddMinutes(TimeIncrement - 1);
 				SetDate(dateTime);
+				// Set after SetDate, whose wheel index changes clear the null flag and mark the
+				// value dirty.
+				ValueIsDirty = false;
+				_isNull = !value.HasValue;
 			}
 		}
 
