@@ -120,6 +120,32 @@ namespace MobileCrm.Tests
         }
 
         [Fact]
+        public void AScrollableRowOnAScaledScreenIsLaidOutAtItsScaledDesignWidth()
+        {
+            // A screen at 192 dpi: design units count twice.
+            var scale = typeof(Constants).GetField("s_scale", BindingFlags.NonPublic | BindingFlags.Static);
+            object screen = scale.GetValue(null);
+            scale.SetValue(null, new System.Drawing.SizeF(2, 2));
+            try
+            {
+                using (var listView = new Renvaren.UI.WindowsMobile.ListView { IsHorizontalScrollEnabled = true })
+                {
+                    int row = listView.AddTemplate("Row", -1, 320, 40, 0);
+                    listView.AddCell(row, ListCellKind.Label, "ProductTitleAndVersion", false, "ProductTitleAndVersion", new[] { 10, 6, 300, 30 }, ListCellAnchor.Top | ListCellAnchor.Left | ListCellAnchor.Right, null);
+                    var list = (UIAdvancedList)typeof(Renvaren.UI.WindowsMobile.ListView).GetField("m_uiList", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(listView);
+                    var template = list.Templates[row];
+                    // A 480 list is narrower than the 640 scaled design, so the row keeps its design width and scrolls.
+                    typeof(UIRowTemplate).GetMethod("SetRenderWidth", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(template, new object[] { 480 });
+                    Assert.Equal(600, template.Children[0].Layout.Width);
+                }
+            }
+            finally
+            {
+                scale.SetValue(null, screen);
+            }
+        }
+
+        [Fact]
         public void ANumberBoxSelectsItsValueWhenEnteredAndShowsItAgainAfterTheFormIsCleared()
         {
             using (var form = new System.Windows.Forms.Form())

@@ -59,6 +59,12 @@ namespace Renvaren.UI.WindowsMobile.UIElements
 
 		internal void SetRenderWidth(int availableWidth)
 		{
+			// Scaling must happen before m_defaultSize is read, or the width would be clamped and
+			// the cells placed against the unscaled design size.
+			if (!this.IsScaled)
+			{
+				this.Scale(Constants.ScaleFactor);
+			}
 			// With horizontal scrolling the row is never laid out narrower than its design width,
 			// so an 800-wide design in a 480 list still lays out at 800 and scrolls.
 			availableWidth = this.IsHorizontalScrollEnabled ? Math.Max(availableWidth, this.m_defaultSize.Width) : availableWidth;
@@ -66,13 +72,6 @@ namespace Renvaren.UI.WindowsMobile.UIElements
 			// free.
 			if (availableWidth != _renderWidth)
 			{
-				// Scaling must happen before the layout reads m_defaultSize, or the cells would be
-				// placed against the unscaled design size.
-				if (!this.IsScaled)
-				{
-					this.Scale(Constants.ScaleFactor);
-				}
-
 				ListCellLayout cl = new ListCellLayout(m_defaultSize.Width, m_defaultSize.Height);
 				foreach (var item in Children)
 				{
