@@ -169,6 +169,18 @@ namespace MobileCrm.Tests
         }
 
         [Fact]
+        public void AFormWithoutSeparatorsSaysSo()
+        {
+            using (var view = new Renvaren.UI.WindowsMobile.DetailViewEx { SeparatorColor = System.Drawing.Color.LightGray })
+            {
+                view.ShowSeparators = false;
+                Assert.False(view.ShowSeparators);
+                view.ShowSeparators = true;
+                Assert.True(view.ShowSeparators);
+            }
+        }
+
+        [Fact]
         public void AFormCoveredByTwoOthersStaysOpen()
         {
             var forms = new List<IForm>();

@@ -1162,7 +1162,7 @@ namespace Renvaren.UI.WindowsMobile
                     base.SeparatorColor = Color.Transparent;
                 }
             }
-            get { return m_separatorColor != Color.Transparent; }
+            get { return base.SeparatorColor != Color.Transparent; }
         }
         public class ItemLinkEx : ItemLink, ISpecialDetailItem
         {
