@@ -157,5 +157,24 @@ namespace MobileCrm.Tests
             lock (requested)
                 Assert.Contains(requested, url => url.EndsWith("identities/"));
         }
+
+        [Fact]
+        public void SyncWithoutAProgressCallbackCarriesOnAfterUploadingALocallyCreatedAccount()
+        {
+            AppDatabase.EnsureOpen();
+            var account = new DynamicEntity("account");
+            account.InitializeNewEntity();
+            account.TrySetValue("name", "Gamma plc");
+            account.Save();
+
+            string message;
+            SyncResult result;
+            using (IDatabase db = AppDatabase.OpenConnection())
+                message = SyncEngine.Execute(db, Configuration.Instance, out result, null, null, true, true);
+
+            // The sync runs on past the upload to the licence check, as it does with a callback.
+            Assert.Contains("LICENSE", message);
+            Assert.Equal(new object[] { "Gamma plc" }, m_server.Store["account"].Values.Select(r => r["name"].Value).ToArray());
+        }
     }
 }

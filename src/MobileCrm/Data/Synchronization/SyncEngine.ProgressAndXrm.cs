@@ -226,7 +226,8 @@ namespace MobileCrm.Data.Synchronization
 				}
 				else
 					m_progressPercent = 100;
-				CallProgressCallback();
+				if(ProgressCallback != null)
+					CallProgressCallback();
 			}
 			else
 			{
