@@ -497,9 +497,9 @@ namespace MobileCrm.Data
 		public static T GetAs<T>(this IReference entity)
 			where T: DynamicEntity
 		{
-			// A non-DynamicEntity of type T that is cloneable is cloned; everything else is
+			// An entity already of type T that is cloneable is cloned; everything else is
 			// reloaded from storage by primary key.
-			if (!(entity is DynamicEntity))
+			if (entity is DynamicEntity)
 			{
 				var cloneable = entity as ICloneable;
 				if (cloneable != null && entity is T)
