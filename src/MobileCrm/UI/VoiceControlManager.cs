@@ -451,6 +451,14 @@ namespace MobileCrm.UI
 					_rootContainer.StartVoiceSearch(cmdParams);
 					return CommandProcessResult.Ok;
 
+				case VoiceCommands.GoHome:
+					if (_rootContainer.MoveVoiceFocus(true, true))
+					{
+						ReadFocus(null);
+						return CommandProcessResult.Ok;
+					}
+					break;
+
 				case VoiceCommands.GoBack:
 					MoveFocus(false, null);
 					return CommandProcessResult.Ok;
@@ -507,6 +515,7 @@ namespace MobileCrm.UI
 					break;
 
 				case VoiceCommands.SetValue:
+				case VoiceCommands.SetOption:
 				{
 					IVoiceControlItem focusedItem = _rootContainer.VoiceFocusedItem;
 					if (focusedItem != null)
