@@ -518,9 +518,8 @@ namespace MobileCrm.UI
 				case VoiceCommands.SetOption:
 				{
 					IVoiceControlItem focusedItem = _rootContainer.VoiceFocusedItem;
-					if (focusedItem != null)
+					if (focusedItem != null && focusedItem.SetVoiceValue(cmdParams) == SetVoiceValueResult.Ok)
 					{
-						focusedItem.SetVoiceValue(cmdParams);
 						return CommandProcessResult.Ok;
 					}
 					break;
