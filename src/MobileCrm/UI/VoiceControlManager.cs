@@ -155,6 +155,9 @@ namespace MobileCrm.UI
 			_speechRecognizer = Platform.GetService<Renvaren.UI.ISpeechRecognizerService>();
 			if (_speechRecognizer != null)
 			{
+				// Set before Init is called, so an Init that completes synchronously leaves its
+				// Initialized state in place.
+				_speechRecognizerState = SpeechRecognizerState.Initializing;
 				_speechRecognizer.Init(Configuration.Instance.StorageDirectory, new Action<bool, string>((bool s, string message) => {
 					if (!s)
 					{
@@ -187,9 +190,6 @@ namespace MobileCrm.UI
 						successCallback(s && _textToSpeech != null);
 					}
 				}));
-				// Set after Init is called. If Init completes synchronously, this overwrites the
-				// Initialized state it just set.
-				_speechRecognizerState = SpeechRecognizerState.Initializing;
 			}
 
 			_textToSpeech = Platform.GetService<Renvaren.UI.ITextToSpeechService>();
