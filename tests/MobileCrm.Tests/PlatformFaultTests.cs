@@ -181,6 +181,31 @@ namespace MobileCrm.Tests
         }
 
         [Fact]
+        public void ALinkLeftEnabledAsMadeOpensOnAClick()
+        {
+            using (var form = new System.Windows.Forms.Form { ClientSize = new System.Drawing.Size(400, 300) })
+            using (var view = new Renvaren.UI.WindowsMobile.DetailViewEx { Dock = System.Windows.Forms.DockStyle.Fill })
+            {
+                form.Controls.Add(view);
+                // As TaskForm.AddLinkToMarkup adds its link: made by the view, given a handler, its enabled state left as made.
+                var link = view.CreateItem<IDetailItemLink>();
+                link.Value = "Markup Image";
+                int clicks = 0;
+                link.Handler = new MobileCrm.UI.SimpleLinkItemHandler { ClickCallback = (value, textClick) => clicks++ };
+                view.InsertItem(0, link, null);
+                form.Show();
+
+                // A click on the link's picker end.
+                var r = view.GetItemBounds(view.Items[0]);
+                Cursor.Position = view.PointToScreen(new System.Drawing.Point(r.Right - 10, r.Top + r.Height / 2));
+                var click = new MouseEventArgs(MouseButtons.Left, 1, r.Right - 10, r.Top + r.Height / 2, 0);
+                foreach (var name in new[] { "OnMouseDown", "OnMouseUp" })
+                    typeof(Control).GetMethod(name, BindingFlags.NonPublic | BindingFlags.Instance).Invoke(view, new object[] { click });
+                Assert.Equal(1, clicks);
+            }
+        }
+
+        [Fact]
         public void AFormCoveredByTwoOthersStaysOpen()
         {
             var forms = new List<IForm>();

@@ -1227,7 +1227,7 @@ namespace Renvaren.UI.WindowsMobile
                 }
             }
 
-            public bool Enabled { get; set; }
+            public new bool Enabled { get { return base.Enabled; } set { base.Enabled = value; } }
 
             public void OverrideSetIsEnabled(bool enable)
             { }
