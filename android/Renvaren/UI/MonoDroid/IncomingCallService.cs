@@ -116,7 +116,7 @@ namespace Renvaren.UI.MonoDroid
 			}
 			else if (state == CallState.Offhook)
 			{
-				// With Offhook the call was answered; a still-MinValue end time later marks the
+				// With Offhook the call was answered; a still-MinValue start time later marks the
 				// call as rejected.
 				m_startTime = DateTime.Now;
 			}
@@ -458,7 +458,7 @@ namespace Renvaren.UI.MonoDroid
 			entry.StartTime = m_startTime;
 			entry.Number = m_data.Number;
 			entry.Name = m_data.DisplayName;
-			if (m_endTime == DateTime.MinValue)
+			if (m_startTime == DateTime.MinValue)
 				entry.Type = CallLogEntry.EntryType.CallRejected;
 			else
 				entry.Type = CallLogEntry.EntryType.VoiceCall;
