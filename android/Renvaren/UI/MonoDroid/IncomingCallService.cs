@@ -103,10 +103,13 @@ namespace Renvaren.UI.MonoDroid
 					UpdateButtons(m_bottomView, m_data, true);
 					Handler handler = new Handler();
 					// The card stays for 10 seconds after hang-up so the user can still act on it;
-					// an earlier manual close makes the delayed close return early.
+					// an earlier manual close, or the card of a next call, makes the delayed close
+					// return early.
+					LinearLayout callView = m_callDetector;
 					handler.PostDelayed(() =>
 					{
-						CloseCallView();
+						if (m_callDetector == callView)
+							CloseCallView();
 					}, 10 * 1000);
 
 					// The position is saved now, while m_data is still set, rather than after the
@@ -131,8 +134,13 @@ namespace Renvaren.UI.MonoDroid
 		void InitCallView(CallScreenData data)
 		{
 			// Ringing can be reported more than once for one call; only one overlay is created.
+			// A card still shown after its call ended gives way to the new caller's card.
+			if (m_callDetector != null && m_endTime != DateTime.MinValue)
+				CloseCallView();
 			if (m_callDetector != null) // created already
 				return;
+			// Times left from a call whose card was closed early do not carry over to this call.
+			m_startTime = m_endTime = DateTime.MinValue;
 
 			m_wm = GetSystemService(WindowService).JavaCast<IWindowManager>();
 
