@@ -194,7 +194,9 @@ namespace Renvaren.UI.MonoDroid
 		{
 			try
 			{
-				// Only raises a content change; the base Clear runs only if that throws.
+				// A fresh ink box replaces the drawing, then a content change is raised; the base
+				// Clear runs only if that throws.
+				ShowViewForDocumentType(DocumentType.Signature);
 				OnContentChanged();
 			}
 			catch
