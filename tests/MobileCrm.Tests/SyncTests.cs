@@ -119,6 +119,56 @@ namespace MobileCrm.Tests
             Assert.Equal(new[] { "bearer expired", "bearer fresh" }, sentTokens);
         }
 
+        /// <summary>Hands use a OneDriveService whose Graph and sign-in addresses are answered by answer on a local listener.</summary>
+        static void WithLocalOneDrive(Func<HttpListenerContext, string> answer, Action<OneDriveService> use)
+        {
+            var listener = new TcpListener(IPAddress.Loopback, 0);
+            listener.Start();
+            string local = "http://127.0.0.1:" + ((IPEndPoint)listener.LocalEndpoint).Port + "/";
+            listener.Stop();
+            using (var http = new HttpListener())
+            {
+                http.Prefixes.Add(local);
+                http.Start();
+                Task.Run(() =>
+                {
+                    while (http.IsListening)
+                    {
+                        var ctx = http.GetContext();
+                        var bytes = Encoding.UTF8.GetBytes(answer(ctx));
+                        ctx.Response.OutputStream.Write(bytes, 0, bytes.Length);
+                        ctx.Response.Close();
+                    }
+                });
+                System.Net.HttpRequestFactory.SetWebRequestFactory(url => DotNetHttpWebRequest.Create(new Uri(local + new Uri(url).PathAndQuery.TrimStart('/'))),
+                    uri => DotNetHttpWebRequest.Create(new Uri(local + uri.PathAndQuery.TrimStart('/'))));
+                try
+                {
+                    use(new OneDriveService { AccessToken = "expired" });
+                }
+                finally
+                {
+                    System.Net.HttpRequestFactory.SetWebRequestFactory(DotNetHttpWebRequest.Create, DotNetHttpWebRequest.Create);
+                }
+            }
+        }
+
+        [Fact]
+        public void OneDriveTokenEndpointRefusingTheClientIsAskedOnceAndItsRefusalThrown()
+        {
+            int tokenRequests = 0;
+            Exception error = null;
+            WithLocalOneDrive(ctx =>
+            {
+                // A wrong client secret: the token endpoint refuses; after five refusals it fails
+                // with 500 so that a client asking again and again unwinds instead of overflowing.
+                ctx.Response.StatusCode = ctx.Request.Url.AbsolutePath.EndsWith("/token") && ++tokenRequests > 5 ? 500 : 401;
+                return "";
+            }, service => error = Record.Exception(() => service.DeleteFile(new FileObject { UniqueId = "item1" })));
+            Assert.Equal(1, tokenRequests);
+            Assert.Equal(401, (error as HttpException)?.StatusCode);
+        }
+
         [Fact]
         public void LegacyBatchUploadSkipsALocalOnlyRecordThatHasNoServerId()
         {

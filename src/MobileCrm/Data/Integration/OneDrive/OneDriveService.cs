@@ -260,7 +260,8 @@ namespace MobileCrm.Data.Integration.OneDrive
         }
 
         /// <summary>
-        /// A 401 triggers one token refresh followed by a single retry. With ignoreNotFound set, a
+        /// A 401 on a request that carries a bearer token triggers one token refresh followed by a
+        /// single retry; a 401 from the token endpoint is rethrown. With ignoreNotFound set, a
         /// 404 or an invalid-handle 400 returns null, so callers must accept a null response. Any
         /// other 400 with a JSON body is rethrown as a readable error.
         /// </summary>
@@ -293,7 +294,7 @@ namespace MobileCrm.Data.Integration.OneDrive
                         throw new System.Net.RenvarenSoapException($"OneDrive: {message ?? ex.Message} ({code ?? ex.StatusCode.ToString()})", ex);
                     }
                 }
-                else if (ex.StatusCode == 401)
+                else if (ex.StatusCode == 401 && req.Headers["Authorization"] != null)
                 {
                     AccessToken = RefreshAccessToken();
                     req.Headers["Authorization"] = "bearer " + AccessToken;
