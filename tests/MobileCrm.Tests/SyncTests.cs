@@ -170,6 +170,18 @@ namespace MobileCrm.Tests
         }
 
         [Fact]
+        public void OneDriveUploadOfAFileInASubfolderPutsItThere()
+        {
+            string putUrl = null;
+            WithLocalOneDrive(ctx =>
+            {
+                putUrl = ctx.Request.RawUrl;
+                return "{\"id\":\"item1\"}";
+            }, service => service.UploadFile(new FileObject { Path = "/Docs/Visit notes.txt" }, new MemoryStream(Encoding.UTF8.GetBytes("notes"))));
+            Assert.EndsWith("/root:/Docs/Visit%20notes.txt:/content", putUrl);
+        }
+
+        [Fact]
         public void LegacyBatchUploadSkipsALocalOnlyRecordThatHasNoServerId()
         {
             var meta = Metadata.FindEntity("account");

@@ -634,7 +634,7 @@ namespace MobileCrm.Data.Integration.OneDrive
                 return;
 
             var path = fobj.Path.TrimEnd('/').TrimStart('/');
-            path = HttpUtility.UrlEncode(path);
+            path = HttpUtility.UrlEncode(path).Replace("%2F", "/");
 
             var url = _apiUrl + "root:/" + path + ":/content";
 
