@@ -182,6 +182,27 @@ namespace MobileCrm.Tests
         }
 
         [Fact]
+        public void OneDriveChangeModifiedAtAUtcTimeKeepsThatTimeOnAMachineOutsideUtc()
+        {
+            // The machine's local zone is two hours east of UTC while the change is read.
+            var cache = typeof(TimeZoneInfo).GetField("s_cachedData", BindingFlags.NonPublic | BindingFlags.Static).GetValue(null);
+            cache.GetType().GetField("_localTimeZone", BindingFlags.NonPublic | BindingFlags.Instance)
+                .SetValue(cache, TimeZoneInfo.CreateCustomTimeZone("UTC+02", TimeSpan.FromHours(2), "UTC+02", "UTC+02"));
+            var changes = new List<FileObject>();
+            try
+            {
+                WithLocalOneDrive(ctx => "{\"value\":[{\"id\":\"item1\",\"name\":\"a.txt\",\"size\":5,\"lastModifiedDateTime\":\"2024-01-15T10:00:00Z\","
+                    + "\"parentReference\":{\"path\":\"/drive/root:/Docs\"}}],\"@delta.token\":\"t1\"}",
+                    service => changes.AddRange(service.GetChanges(new FileQuery { RootFolder = "/Docs/" })));
+            }
+            finally
+            {
+                TimeZoneInfo.ClearCachedData();
+            }
+            Assert.Equal(new DateTime(2024, 1, 15, 10, 0, 0, DateTimeKind.Utc), changes.Single().ModifiedOn);
+        }
+
+        [Fact]
         public void LegacyBatchUploadSkipsALocalOnlyRecordThatHasNoServerId()
         {
             var meta = Metadata.FindEntity("account");

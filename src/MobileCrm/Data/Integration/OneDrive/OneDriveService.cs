@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.IO;
 using System.Runtime.Serialization.Json;
 using System.Text;
@@ -657,12 +658,11 @@ namespace MobileCrm.Data.Integration.OneDrive
         }
 
         /// <summary>
-        /// The parsed time is marked as UTC without conversion, so the string is expected to be in
-        /// UTC already.
+        /// The parsed time is converted to UTC; a time without a zone designator is taken as UTC.
         /// </summary>
         private static DateTime ParseDateTime(string dateString)
         {
-            var dt = DateTime.Parse(dateString);
+            var dt = DateTime.Parse(dateString, CultureInfo.InvariantCulture, DateTimeStyles.AdjustToUniversal | DateTimeStyles.AssumeUniversal);
             return DateTime.SpecifyKind(dt, DateTimeKind.Utc);
         }
 
