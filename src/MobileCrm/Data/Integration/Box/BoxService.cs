@@ -569,7 +569,7 @@ namespace MobileCrm.Data.Integration.Box
 
 		private static DateTime ParseDate(Dictionary<string, object> entry)
 		{
-			return DateTime.SpecifyKind(DateTime.Parse((string) entry["modified_at"]), DateTimeKind.Utc);
+			return DateTime.SpecifyKind(DateTime.Parse((string) entry["modified_at"], CultureInfo.InvariantCulture, DateTimeStyles.AdjustToUniversal | DateTimeStyles.AssumeUniversal), DateTimeKind.Utc);
 		}
 
 		private string CreateFolder(string parentId, string name)
