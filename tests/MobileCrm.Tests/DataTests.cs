@@ -178,6 +178,17 @@ namespace MobileCrm.Tests
         }
 
         [Fact]
+        public void OracleSoapBodyTextIsWrittenInsideTheEnvelopeDeclaringItsPrefixes()
+        {
+            UseBackEnd("https://crm.fa.oraclecloud.com", "EntitySchemaOracle.csv", "//AUTOGEN_SCHEMA01\n#account;PrimaryAddress;accountid;api:;scopes:\nname;Name\n");
+            Func<string, OracleEntityMetadata.ApiInfo> api = name => (OracleEntityMetadata.ApiInfo)typeof(OracleEntityMetadata.ApiInfo).GetField(name, BindingFlags.NonPublic | BindingFlags.Static).GetValue(null);
+            var fetch = MobileCrm.Data.FetchXml.Fetch.Deserialize("<fetch><entity name=\"account\"><attribute name=\"name\" /></entity></fetch>");
+
+            var body = XDocument.Parse(FetchToOracle.ToSoapBody(fetch, new[] { api("Account"), api("Contact"), api("PrimaryAddress") })).Descendants().First(e => e.Name.LocalName == "Body");
+            Assert.Equal("findAccount", body.Elements().Single().Name.LocalName);
+        }
+
+        [Fact]
         public void SalesforceInnerLinkToChildRecordsBecomesAnInSubqueryInParentheses()
         {
             UseBackEnd("https://login.salesforce.com", "EntitySchemaSF.csv", "//AUTOGEN_SCHEMA19\n#account;Account\nname;Name\nownerid;OwnerId\n#contact;Contact\nlastname;LastName\nownerid;OwnerId\n");

@@ -43,14 +43,15 @@ namespace MobileCrm.Data.WebService.Oracle
 		}
 
 		/// <summary>
-		/// Returns the body as indented XML text. Without a root path it uses the first SOAP root
-		/// path from the entity's metadata.
+		/// Returns the body, inside the envelope that declares its prefixes, as indented XML text.
+		/// Without a root path it uses the first SOAP root path from the entity's metadata.
 		/// </summary>
 		public static string ToSoapBody(FetchXml.Fetch fetch, OracleEntityMetadata.ApiInfo[] soapApiRootPath = null)
 		{
 			StringBuilder builder = new StringBuilder();
 			XmlWriter writer = XmlWriter.Create(builder, new XmlWriterSettings() {Indent = true});
-			WriteSoapBody(writer, fetch, soapApiRootPath);
+			OracleEntityMetadata.ApiInfo[] rootPath = soapApiRootPath ?? OracleMetadata.GetEntityByRenvarenName(fetch.Entity.Name).Api.GetSoapRootPaths()[0];
+			WriteSoapEnvelope(writer, rootPath[0].SoapServiceNamespace, () => WriteSoapBody(writer, fetch, soapApiRootPath));
 			writer.Flush();
 			return builder.ToString();
 		}
