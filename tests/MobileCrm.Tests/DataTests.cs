@@ -198,6 +198,17 @@ namespace MobileCrm.Tests
 
             Assert.EndsWith(" WHERE OwnerId IN (SELECT OwnerId FROM Contact WHERE LastName='Doe')", soql);
         }
+
+        [Fact]
+        public void SalesforceInnerLinkToChildRecordsComparesTheParentsOwnColumn()
+        {
+            UseBackEnd("https://login.salesforce.com", "EntitySchemaSF.csv", "//AUTOGEN_SCHEMA19\n#account;Account\nname;Name\nparentaccountid;ParentId\n#contact;Contact\nlastname;LastName\nparentcustomerid;AccountId\n");
+            var fetch = MobileCrm.Data.FetchXml.Fetch.Deserialize("<fetch><entity name=\"account\"><attribute name=\"name\" /><link-entity name=\"contact\" from=\"parentcustomerid\" to=\"parentaccountid\" link-type=\"inner\"><filter><condition attribute=\"lastname\" operator=\"eq\" value=\"Doe\" /></filter></link-entity></entity></fetch>");
+
+            string soql = FetchToSoql.Transform(fetch, null, Guid.Empty, false, false, false);
+
+            Assert.EndsWith(" WHERE ParentId IN (SELECT AccountId FROM Contact WHERE LastName='Doe')", soql);
+        }
     }
 
     /// <summary>Configuration.Instance and Database.Instance are process-wide: no other test class runs alongside.</summary>

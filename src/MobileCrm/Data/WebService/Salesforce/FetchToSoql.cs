@@ -729,7 +729,7 @@ namespace MobileCrm.Data.WebService.Salesforce
             // Process linked entities also
             if (hasLinks)
             {
-                ProcessLinkEntities((sme, le, pfx, psme, hasAppended) => CreateWhereConditionProcessor(idMapper, currentUserGuid, builder, sme, le, pfx, linkEntityMap, hasParentFilterAppended | hasAppended), sfMetaEntity, fetch.Entity, null);
+                ProcessLinkEntities((sme, le, pfx, psme, hasAppended) => CreateWhereConditionProcessor(idMapper, currentUserGuid, builder, sme, le, pfx, psme, linkEntityMap, hasParentFilterAppended | hasAppended), sfMetaEntity, fetch.Entity, null);
             }
 
             // WHERE is inserted only when the root filter or a link wrote any condition.
@@ -739,7 +739,7 @@ namespace MobileCrm.Data.WebService.Salesforce
             }
         }
 
-        private static bool CreateWhereConditionProcessor(IdMapper idMapper, Guid currentUserGuid, StringBuilder builder, SalesforceEntityMetadata sme, LinkEntity le, string pfx, List<LinkEntityInfo> linkEntityMap, bool hasParentFilterAppendedConditions)
+        private static bool CreateWhereConditionProcessor(IdMapper idMapper, Guid currentUserGuid, StringBuilder builder, SalesforceEntityMetadata sme, LinkEntity le, string pfx, SalesforceEntityMetadata psme, List<LinkEntityInfo> linkEntityMap, bool hasParentFilterAppendedConditions)
         {
             bool hasAppendedConditions = hasParentFilterAppendedConditions;
             var conditionsBuilder = new StringBuilder();
@@ -764,7 +764,7 @@ namespace MobileCrm.Data.WebService.Salesforce
                     // The filter value holds a full SOQL subquery. The in_subselect branch of
                     // ProcessFilter writes it as it is, in parentheses.
                     le.Filter = new Filter(le.To, subSelect, "in_subselect");
-                    ProcessFilter(sme, le.Filter, conditionsBuilder, idMapper, currentUserGuid, linkEntityMap, null);
+                    ProcessFilter(psme, le.Filter, conditionsBuilder, idMapper, currentUserGuid, linkEntityMap, null);
                 }
             }
             else
@@ -807,7 +807,7 @@ namespace MobileCrm.Data.WebService.Salesforce
             // process parent -> child joins
             if (isChildToParentLink && le.HasLinks)
             {
-                ProcessLinkEntities((childMeta, child, childPrefix, parentMeta, hasAppended) => CreateWhereConditionProcessor(idMapper, currentUserGuid, builder, childMeta, child, childPrefix, linkEntityMap, hasAppendedConditions | hasAppended), sme, le, pfx);
+                ProcessLinkEntities((childMeta, child, childPrefix, parentMeta, hasAppended) => CreateWhereConditionProcessor(idMapper, currentUserGuid, builder, childMeta, child, childPrefix, parentMeta, linkEntityMap, hasAppendedConditions | hasAppended), sme, le, pfx);
             }
 
             return hasAppendedConditions;
