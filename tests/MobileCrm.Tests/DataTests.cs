@@ -209,6 +209,17 @@ namespace MobileCrm.Tests
 
             Assert.EndsWith(" WHERE ParentId IN (SELECT AccountId FROM Contact WHERE LastName='Doe')", soql);
         }
+
+        [Fact]
+        public void SalesforceNotLikeOnALookupLabelComparesTheParentsName()
+        {
+            UseBackEnd("https://login.salesforce.com", "EntitySchemaSF.csv", "//AUTOGEN_SCHEMA19\n#account;Account\nname;Name\nparentaccountid;ParentId\n");
+            var fetch = MobileCrm.Data.FetchXml.Fetch.Deserialize("<fetch><entity name=\"account\"><attribute name=\"name\" /><filter><condition attribute=\"parentaccountid/name\" operator=\"not-like\" value=\"Con%\" /></filter></entity></fetch>");
+
+            string soql = FetchToSoql.Transform(fetch, null, Guid.Empty, false, false, false);
+
+            Assert.EndsWith("(NOT Parent.Name LIKE 'Con%')", soql);
+        }
     }
 
     /// <summary>Configuration.Instance and Database.Instance are process-wide: no other test class runs alongside.</summary>

@@ -918,7 +918,7 @@ namespace MobileCrm.Data.WebService.Salesforce
                     }
                     else if (condition.Operator == "not-like")
                     {
-                        builder.AppendOperator("(NOT").Append(GetPropertyNameWithPrefix(filterProperty.SalesforceName, conditionPrefix)).AppendOperator("LIKE").Append(GetSalesforceValues(filterProperty, condition.Value, condition.Values, idMapper, isSearchOnLookupField, true)).Append(")");
+                        builder.AppendOperator("(NOT").Append(GetPropertyNameWithPrefix(condAttr, conditionPrefix)).AppendOperator("LIKE").Append(GetSalesforceValues(filterProperty, condition.Value, condition.Values, idMapper, isSearchOnLookupField, true)).Append(")");
                     }
                     else
                     {
