@@ -220,6 +220,17 @@ namespace MobileCrm.Tests
 
             Assert.EndsWith("(NOT Parent.Name LIKE 'Con%')", soql);
         }
+
+        [Fact]
+        public void SalesforceRootConditionOnAChildLinkBecomesAnInSubqueryOnTheLinkedColumn()
+        {
+            UseBackEnd("https://login.salesforce.com", "EntitySchemaSF.csv", "//AUTOGEN_SCHEMA19\n#account;Account\nname;Name\nparentaccountid;ParentId\n#contact;Contact\nlastname;LastName\nparentcustomerid;AccountId\n");
+            var fetch = MobileCrm.Data.FetchXml.Fetch.Deserialize("<fetch><entity name=\"account\"><attribute name=\"name\" /><filter><condition entityname=\"c\" attribute=\"lastname\" operator=\"eq\" value=\"Doe\" /></filter><link-entity name=\"contact\" alias=\"c\" from=\"parentcustomerid\" to=\"parentaccountid\" link-type=\"outer\" /></entity></fetch>");
+
+            string soql = FetchToSoql.Transform(fetch, null, Guid.Empty, false, false, false);
+
+            Assert.EndsWith(" WHERE ParentId IN (SELECT AccountId FROM Contact WHERE LastName='Doe')", soql);
+        }
     }
 
     /// <summary>Configuration.Instance and Database.Instance are process-wide: no other test class runs alongside.</summary>

@@ -854,16 +854,17 @@ namespace MobileCrm.Data.WebService.Salesforce
                             subFetch.Entity.MergeFilter(currentLink);
                             string subselect = Transform(subFetch, idMapper, currentUserGuid, false, false, false);
                             // The subselect is compared against the parent link's To attribute, or
-                            // against "id" when the link hangs directly off the root.
-                            string linkFrom = linkInfo.Parent?.LinkEntity.To ?? "id";
+                            // against this link's own To when the link hangs directly off the root.
+                            string linkFrom = linkInfo.Parent?.LinkEntity.To ?? currentLink.To;
                             condition = new Condition
                             {
                                 Attribute = linkFrom,
                                 Operator = "in_subselect",
                                 Value = subselect
                             };
-                            // The rewritten condition applies to the root entity, so no dotted
-                            // prefix is used.
+                            // The rewritten condition applies to the root entity, so it is resolved
+                            // there and no dotted prefix is used.
+                            conditionMetaEntity = sfMetaEntity;
                             conditionPrefix = null;
                         }
                     }
