@@ -134,6 +134,19 @@ namespace MobileCrm.Tests
         }
 
         [Fact]
+        public void TimeDifferenceStepStoresTheWholeHoursInAnIntegerField()
+        {
+            var questionnaire = NewQuestionnaire();
+            object script = "<rule version=\"1\"></rule>";
+            var context = Engine.Setup(ref script, "renvaren_questionnaire", new Dictionary<string, IVariable> { { "Entity", new EntityVariable(questionnaire) } }, null, null);
+            var step = new Renvaren.Workflow.FunctionStep { SerializedFunction = Function.TimeDifference, SerializedVariable = "Entity.renvaren_completionstatus" };
+            step.SerializedArguments.AddRange(new[] { "DateTime:2024-01-01T10:00:00", "DateTime:2024-01-03T10:00:00", "Integer:1" });
+
+            step.Execute(context);
+            Assert.Equal(48, questionnaire.TryGetValue<int>("renvaren_completionstatus"));
+        }
+
+        [Fact]
         public void FormRuleFormatsAPlaceholderInTheCultureItNames()
         {
             const string rule =

@@ -676,12 +676,12 @@ namespace Renvaren.Workflow
 			switch (part)
 			{
 				case 0:
-					// Integer and String variables get the component, not the total: 1 h 30 min
-					// gives Minutes 30 but TotalMinutes 90. Any part other than 0-2 stores
+					// Integer and String variables get the whole total, truncated: 1 h 30 min
+					// gives 90, not the minute part 30. Any part other than 0-2 stores
 					// nothing.
 					if (varType == CrmType.Integer || varType == CrmType.String)
 					{
-						context.SetVariable(SerializedVariable, diff.Minutes);
+						context.SetVariable(SerializedVariable, (int)diff.TotalMinutes);
 						return;
 					}
 					context.SetVariable(SerializedVariable, diff.TotalMinutes);
@@ -690,7 +690,7 @@ namespace Renvaren.Workflow
 				case 1:
 					if (varType == CrmType.Integer || varType == CrmType.String)
 					{
-						context.SetVariable(SerializedVariable, diff.Hours);
+						context.SetVariable(SerializedVariable, (int)diff.TotalHours);
 						return;
 					}
 					context.SetVariable(SerializedVariable, diff.TotalHours);
