@@ -231,6 +231,27 @@ namespace MobileCrm.Tests
 
             Assert.EndsWith(" WHERE ParentId IN (SELECT AccountId FROM Contact WHERE LastName='Doe')", soql);
         }
+
+        [Fact]
+        public void FormRuleCountsEachDistinctValueOnce()
+        {
+            foreach (var name in new[] { "Contoso", "Contoso", "Fabrikam" })
+            {
+                var account = new DynamicEntity("account");
+                account.InitializeNewEntity();
+                account.TrySetValue("name", name);
+                account.TrySetValue("telephone1", "555-0199");
+                account.Save();
+            }
+            const string rule =
+                "<rule version=\"1\"><function><var>Count</var><func>LoadAggregate</func><arg>String:account</arg>" +
+                "<arg>String:&lt;fetch&gt;&lt;entity name=\"account\"&gt;&lt;filter&gt;&lt;condition attribute=\"telephone1\" operator=\"eq\" value=\"555-0199\" /&gt;&lt;/filter&gt;&lt;/entity&gt;&lt;/fetch&gt;</arg><arg>String:name</arg><arg>String:countcolumndistinct</arg></function></rule>";
+
+            var count = new MobileCrm.UI.Workflow.SimpleVariable("Count", null);
+            object script = rule;
+            Assert.True(MobileCrm.UI.Workflow.Engine.Execute(ref script, "account", new System.Collections.Generic.Dictionary<string, MobileCrm.UI.Workflow.IVariable> { { "Count", count } }, null));
+            Assert.Equal(2, Convert.ToInt32(count.Value));
+        }
     }
 
     /// <summary>Configuration.Instance and Database.Instance are process-wide: no other test class runs alongside.</summary>

@@ -440,10 +440,13 @@ namespace MobileCrm.UI.Workflow
 					var fetchObj = MobileCrm.Data.FetchXml.Fetch.Deserialize(fetch);
 					var attr = fetchObj.Entity.AddAttribute(aggrAttribute, true);
 					attr.Aggregate = aggrType;
-					// Distinct counts are sent as a plain column count, so duplicates are counted
-					// too.
+					// Distinct counts are sent as a column count with the distinct flag, so
+					// duplicates are counted once.
 					if (aggrType == "countcolumndistinct")
+					{
 						attr.Aggregate = "countcolumn";
+						attr.Distinct = true;
+					}
 					// The aggregate is aliased "agg" so the callback can read it back from the
 					// single result row.
 					attr.Alias = "agg";
