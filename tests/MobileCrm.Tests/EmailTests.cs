@@ -107,6 +107,37 @@ namespace MobileCrm.Tests
         }
 
         [Fact]
+        public void AFailedAttachmentDownloadGivesItsErrorToTheRequester()
+        {
+            // No organization service answers at this address, so the download fails.
+            var listener = new TcpListener(IPAddress.Loopback, 0);
+            listener.Start();
+            int port = ((IPEndPoint)listener.LocalEndpoint).Port;
+            listener.Stop();
+            Configuration.Instance.Settings.Url = "http://127.0.0.1:" + port + "/org";
+            AppDatabase.EnsureOpen();
+            Renvaren.UI.WindowsMobile.Platform.Initialize(typeof(AppSettings).Assembly);
+            Renvaren.UI.WindowsMobile.FormFactory.Intialize(typeof(AppSettings).Assembly, "Images.MonoTouch", null);
+            var controller = new MobileCrm.Controllers.Activity.EmailForm();
+            using (var form = (System.Windows.Forms.Control)controller.Form)
+            {
+                form.CreateControl();
+                var attachment = new DynamicEntity("annotation");
+                attachment.InitializeNewEntity();
+
+                // As reply, forward and templates ask for the attachments they copy.
+                string error = null;
+                Action<DynamicEntity, string> completed = (a, e) => error = e;
+                typeof(MobileCrm.Controllers.Activity.EmailForm).GetMethod("DownloadAttachment", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance)
+                    .Invoke(controller, new object[] { attachment, completed });
+                for (var end = DateTime.Now.AddSeconds(30); error == null && DateTime.Now < end; System.Threading.Thread.Sleep(20))
+                    System.Windows.Forms.Application.DoEvents();
+
+                Assert.NotNull(error);
+            }
+        }
+
+        [Fact]
         public void APlainTextLinkWithAQuoteKeepsItsWholeAddress()
         {
             string html = MobileCrm.Controllers.Activity.EmailForm.ConvertTextToHtml("See http://shop.example/find?q=\"red\" today", null);

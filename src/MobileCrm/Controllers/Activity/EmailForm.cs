@@ -727,12 +727,12 @@ namespace MobileCrm.Controllers.Activity
                                 m_attachmentDownloader = null;
                                 InternalDownloadAttachment();
 
+                                // callback
+                                var att = req.Attachment;
+                                req.Completed(att, error);
+
                                 if (error == null)
                                 {
-                                    // callback
-                                    var att = req.Attachment;
-                                    req.Completed(att, error);
-
                                     // relocate to local cache
                                     if (!this.Entity.IsLocalEmailOnly && EmailService.IsAttachmentOnMailServerOnly(att) && BlobStore.Exists(Configuration.Instance, att.EntityName, att.Id))
                                     {
