@@ -74,7 +74,8 @@ namespace MobileCrm.Tests
             "@equipment;id;name;10103;0;0\nid;1;13;;;;;\nname;0;16;;;;;\n" +
             "@fs_workorder;fs_workorderid;name;10104;0;0\nfs_workorderid;1;13;;;;;\nname;0;16;;;;;\ncustomerid;0;7;;;;;account\n" +
             "@fs_workorderincident;fs_workorderincidentid;name;10105;0;0\nfs_workorderincidentid;1;13;;;;;\nname;0;16;;;;;\nworkorderid;0;7;;;;;fs_workorder\n" +
-            "@fs_asset;fs_assetid;name;10106;0;0\nfs_assetid;1;13;;;;;\nname;0;16;;;;;\ncustomerid;0;7;;;;;account\n";
+            "@fs_asset;fs_assetid;name;10106;0;0\nfs_assetid;1;13;;;;;\nname;0;16;;;;;\ncustomerid;0;7;;;;;account\n" +
+            "@laborexpense;id;name;10107;0;0\nid;1;13;;;;;\nname;0;16;;;;;\nappointmentid;0;7;;;;;appointment\n";
 
         const string FieldSchema =
             "CREATE TABLE [setupoption] ([id] UNIQUEIDENTIFIER NOT NULL CONSTRAINT PK_setupoption PRIMARY KEY, [name] NVARCHAR(400) COLLATE NOCASE NULL, [optionvalue] NVARCHAR(400) COLLATE NOCASE NULL, [versionnumber] BIGINT NULL);\n\n" +
@@ -162,6 +163,23 @@ namespace MobileCrm.Tests
                 // Opened from a consumed inventory; its first query has retargeted the lookup to the service call.
                 typeof(MobileCrm.Controllers.DalveRo.EquipmentList).GetField("_isFromConsumedInventory", BindingFlags.NonPublic | BindingFlags.Instance).SetValue(list, true);
                 list.LookupSource.Target = new Reference(Guid.NewGuid(), "servicecall", "Call 1");
+
+                var fetch = new Fetch("equipment");
+                list.Query(view, "pump", fetch);
+
+                Assert.Contains("pump", fetch.Serialize());
+            }
+        }
+
+        [Fact]
+        public void EquipmentLookupFromALaborExpenseWithoutAnAppointmentKeepsTheSearchText()
+        {
+            using (var form = new Renvaren.UI.WindowsMobile.BaseForm())
+            {
+                var view = (IFilterListView)form.CreateView(typeof(IFilterListView), "equipment", "Equipment");
+                // A labor expense not recorded against an appointment leads to no service call.
+                var list = new EquipmentLookup { LookupSource = new Relationship("equipmentid") { Target = new MobileCrm.Model.laborexpense() } };
+                typeof(MobileCrm.Controllers.DalveRo.EquipmentList).GetField("_isFromLaborExpense", BindingFlags.NonPublic | BindingFlags.Instance).SetValue(list, true);
 
                 var fetch = new Fetch("equipment");
                 list.Query(view, "pump", fetch);

@@ -148,6 +148,12 @@ namespace MobileCrm.Controllers.DalveRo
                 // expense target would no longer be possible.
                 if (_laborExpenseServiceCall == null)
                     _laborExpenseServiceCall = GetSertviceCall(true);
+                // A labor expense that leads to no service call leaves the query as the base builds it.
+                if (_laborExpenseServiceCall == null)
+                {
+                    base.CustomizeQuery(filterText, fetch);
+                    return;
+                }
 
                 var sCall = DynamicEntity.LoadByPK<servicecall>(servicecall.EntityName, _laborExpenseServiceCall.Id);
                 var taskFetch = new Fetch(task.EntityName);
@@ -536,7 +542,7 @@ namespace MobileCrm.Controllers.DalveRo
                 {
                     appointment = DynamicEntity.LoadByPK<MobileCrm.Model.appointment>(MobileCrm.Model.appointment.EntityName, appointmentRef.Id);
                 }
-                if (appointment != null)
+                if (appointment != null && appointment.servicecallid != null)
                 {
                     sCall = DynamicEntity.LoadByPK<servicecall>(servicecall.EntityName, appointment.servicecallid.Id);
                 }
