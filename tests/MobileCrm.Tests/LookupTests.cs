@@ -75,12 +75,16 @@ namespace MobileCrm.Tests
             "@fs_workorder;fs_workorderid;name;10104;0;0\nfs_workorderid;1;13;;;;;\nname;0;16;;;;;\ncustomerid;0;7;;;;;account\n" +
             "@fs_workorderincident;fs_workorderincidentid;name;10105;0;0\nfs_workorderincidentid;1;13;;;;;\nname;0;16;;;;;\nworkorderid;0;7;;;;;fs_workorder\n" +
             "@fs_asset;fs_assetid;name;10106;0;0\nfs_assetid;1;13;;;;;\nname;0;16;;;;;\ncustomerid;0;7;;;;;account\n" +
-            "@laborexpense;id;name;10107;0;0\nid;1;13;;;;;\nname;0;16;;;;;\nappointmentid;0;7;;;;;appointment\n";
+            "@laborexpense;id;name;10107;0;0\nid;1;13;;;;;\nname;0;16;;;;;\nappointmentid;0;7;;;;;appointment\n" +
+            "@servicecall;id;name;10108;0;0\nid;1;13;;;;;\nname;0;16;;;;;\nlocationid;0;7;;;;;location\n" +
+            "@task;activityid;subject;4212;17;0\nactivityid;1;13;;;;;\nsubject;2;16;;;;;\nservicecallid;0;7;;;;;servicecall\ngpequipmentid;0;16;;;;;\n";
 
         const string FieldSchema =
             "CREATE TABLE [setupoption] ([id] UNIQUEIDENTIFIER NOT NULL CONSTRAINT PK_setupoption PRIMARY KEY, [name] NVARCHAR(400) COLLATE NOCASE NULL, [optionvalue] NVARCHAR(400) COLLATE NOCASE NULL, [versionnumber] BIGINT NULL);\n\n" +
             "CREATE TABLE [taskstatus] ([id] UNIQUEIDENTIFIER NOT NULL CONSTRAINT PK_taskstatus PRIMARY KEY, [name] NVARCHAR(400) COLLATE NOCASE NULL, [versionnumber] BIGINT NULL);\n\n" +
-            "CREATE TABLE [fs_workorder] ([fs_workorderid] UNIQUEIDENTIFIER NOT NULL CONSTRAINT PK_fs_workorder PRIMARY KEY, [name] NVARCHAR(400) COLLATE NOCASE NULL, [customerid] UNIQUEIDENTIFIER NULL, [customeridTarget] NVARCHAR(100) NULL COLLATE NOCASE, [versionnumber] BIGINT NULL);\n";
+            "CREATE TABLE [fs_workorder] ([fs_workorderid] UNIQUEIDENTIFIER NOT NULL CONSTRAINT PK_fs_workorder PRIMARY KEY, [name] NVARCHAR(400) COLLATE NOCASE NULL, [customerid] UNIQUEIDENTIFIER NULL, [customeridTarget] NVARCHAR(100) NULL COLLATE NOCASE, [versionnumber] BIGINT NULL);\n\n" +
+            "CREATE TABLE [servicecall] ([id] UNIQUEIDENTIFIER NOT NULL CONSTRAINT PK_servicecall PRIMARY KEY, [name] NVARCHAR(400) COLLATE NOCASE NULL, [locationid] UNIQUEIDENTIFIER NULL, [locationidTarget] NVARCHAR(100) NULL COLLATE NOCASE, [versionnumber] BIGINT NULL);\n\n" +
+            "ALTER TABLE [task] ADD [servicecallid] UNIQUEIDENTIFIER NULL;\n\nALTER TABLE [task] ADD [servicecallidTarget] NVARCHAR(100) NULL COLLATE NOCASE;\n\nALTER TABLE [task] ADD [gpequipmentid] NVARCHAR(400) COLLATE NOCASE NULL;\n";
 
         class AssetLookup : MobileCrm.Controllers.Field.AssetList
         {
@@ -168,6 +172,30 @@ namespace MobileCrm.Tests
                 list.Query(view, "pump", fetch);
 
                 Assert.Contains("pump", fetch.Serialize());
+            }
+        }
+
+        [Fact]
+        public void UnassignedEquipmentOfAServiceCallWithoutALocationLeavesOutTheAssignedUnits()
+        {
+            // A saved call with no location, and a task of it that has unit EQ-7 assigned.
+            var call = new MobileCrm.Model.servicecall();
+            call.InitializeNewEntity();
+            call.TrySetValue("name", "Call 1");
+            call.Save();
+            Renvaren.Data.Database.Instance.ExecuteNonQuery("INSERT INTO [task] ([activityid], [subject], [servicecallid], [servicecallidTarget], [gpequipmentid]) VALUES (?, 'Repair', ?, 'servicecall', 'EQ-7')", Guid.NewGuid(), call.Id);
+            using (var form = new Renvaren.UI.WindowsMobile.BaseForm())
+            {
+                var view = (IFilterListView)form.CreateView(typeof(IFilterListView), "equipment", "Equipment");
+                // The list captions its view with the chosen view's name.
+                view.Caption = MobileCrm.Controllers.DalveRo.EquipmentList.ViewUnassigned;
+                var list = new EquipmentLookup { LookupSource = new Relationship("equipmentid") { Target = call } };
+                typeof(MobileCrm.Controllers.DalveRo.EquipmentList).GetField("_isFromServiceCall", BindingFlags.NonPublic | BindingFlags.Instance).SetValue(list, true);
+
+                var fetch = new Fetch("equipment");
+                list.Query(view, null, fetch);
+
+                Assert.Contains(fetch.Entity.Filter.Conditions, c => c.Attribute == "gpequipmentid" && "EQ-7".Equals(c.Value));
             }
         }
 

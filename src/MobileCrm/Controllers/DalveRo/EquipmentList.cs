@@ -439,9 +439,12 @@ namespace MobileCrm.Controllers.DalveRo
                         From = "id"
                     };
                     // Uses the relationship's location when present, otherwise the service call's
-                    // location, which must then be non-null.
-                    locLink.Filter.Where("id", "eq", _location == null ? _serviceCall.locationid.Id : _location.Id);
-                    fetch.Entity.Links.Add(locLink);
+                    // location; a call without a location adds no location limit.
+                    if (_location != null || _serviceCall.locationid != null)
+                    {
+                        locLink.Filter.Where("id", "eq", _location == null ? _serviceCall.locationid.Id : _location.Id);
+                        fetch.Entity.Links.Add(locLink);
+                    }
 
                     foreach (var equipmentId in equipmentIds)
                         fetch.Entity.Filter.Where(equipment.gpequipmentidSN, "ne", equipmentId);
