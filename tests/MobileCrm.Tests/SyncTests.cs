@@ -76,50 +76,19 @@ namespace MobileCrm.Tests
         [Fact]
         public void OneDriveRequestRefusedForAnExpiredTokenIsRetriedWithTheRefreshedToken()
         {
-            var listener = new TcpListener(IPAddress.Loopback, 0);
-            listener.Start();
-            string local = "http://127.0.0.1:" + ((IPEndPoint)listener.LocalEndpoint).Port + "/";
-            listener.Stop();
             var sentTokens = new List<string>();
-            using (var http = new HttpListener())
+            WithLocalOneDrive(ctx =>
             {
-                http.Prefixes.Add(local);
-                http.Start();
-                Task.Run(() =>
-                {
-                    while (http.IsListening)
-                    {
-                        var ctx = http.GetContext();
-                        string body = "";
-                        if (ctx.Request.Url.AbsolutePath.EndsWith("/token"))
-                            body = "{\"access_token\":\"fresh\"}";
-                        else
-                        {
-                            sentTokens.Add(ctx.Request.Headers["Authorization"]);
-                            ctx.Response.StatusCode = ctx.Request.Headers["Authorization"] == "bearer fresh" ? 204 : 401;
-                        }
-                        var bytes = Encoding.UTF8.GetBytes(body);
-                        ctx.Response.OutputStream.Write(bytes, 0, bytes.Length);
-                        ctx.Response.Close();
-                    }
-                });
-                // The service's Graph and sign-in addresses are answered by the local listener.
-                System.Net.HttpRequestFactory.SetWebRequestFactory(url => DotNetHttpWebRequest.Create(new Uri(local + new Uri(url).PathAndQuery.TrimStart('/'))),
-                    uri => DotNetHttpWebRequest.Create(new Uri(local + uri.PathAndQuery.TrimStart('/'))));
-                try
-                {
-                    var service = new OneDriveService { AccessToken = "expired" };
-                    service.DeleteFile(new FileObject { UniqueId = "item1" });
-                }
-                finally
-                {
-                    System.Net.HttpRequestFactory.SetWebRequestFactory(DotNetHttpWebRequest.Create, DotNetHttpWebRequest.Create);
-                }
-            }
+                if (ctx.Request.Url.AbsolutePath.EndsWith("/token"))
+                    return "{\"access_token\":\"fresh\"}";
+                sentTokens.Add(ctx.Request.Headers["Authorization"]);
+                ctx.Response.StatusCode = ctx.Request.Headers["Authorization"] == "bearer fresh" ? 204 : 401;
+                return "";
+            }, service => service.DeleteFile(new FileObject { UniqueId = "item1" }));
             Assert.Equal(new[] { "bearer expired", "bearer fresh" }, sentTokens);
         }
 
-        /// <summary>Hands use a OneDriveService whose Graph and sign-in addresses are answered by answer on a local listener.</summary>
+        /// <summary>Runs use with a OneDriveService whose Graph and sign-in addresses are answered by answer on a local listener.</summary>
         static void WithLocalOneDrive(Func<HttpListenerContext, string> answer, Action<OneDriveService> use)
         {
             var listener = new TcpListener(IPAddress.Loopback, 0);
