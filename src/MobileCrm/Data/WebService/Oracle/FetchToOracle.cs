@@ -51,7 +51,7 @@ namespace MobileCrm.Data.WebService.Oracle
 			StringBuilder builder = new StringBuilder();
 			XmlWriter writer = XmlWriter.Create(builder, new XmlWriterSettings() {Indent = true});
 			OracleEntityMetadata.ApiInfo[] rootPath = soapApiRootPath ?? OracleMetadata.GetEntityByRenvarenName(fetch.Entity.Name).Api.GetSoapRootPaths()[0];
-			WriteSoapEnvelope(writer, rootPath[0].SoapServiceNamespace, () => WriteSoapBody(writer, fetch, soapApiRootPath));
+			WriteSoapEnvelope(writer, rootPath[0].SoapServiceNamespace, () => WriteSoapBody(writer, fetch, rootPath));
 			writer.Flush();
 			return builder.ToString();
 		}
