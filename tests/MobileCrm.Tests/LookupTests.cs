@@ -71,20 +71,25 @@ namespace MobileCrm.Tests
         const string FieldMetadata =
             "@setupoption;id;name;10101;0;0\nid;1;13;;;;;\nname;0;16;;;;;\noptionvalue;0;16;;;;;\n" +
             "@taskstatus;id;name;10102;0;0\nid;1;13;;;;;\nname;0;16;;;;;\n" +
-            "@equipment;id;name;10103;0;0\nid;1;13;;;;;\nname;0;16;;;;;\n" +
+            "@equipment;id;name;10103;0;0\nid;1;13;;;;;\nname;0;16;;;;;\ngpequipmentid;0;16;;;;;\n" +
             "@fs_workorder;fs_workorderid;name;10104;0;0\nfs_workorderid;1;13;;;;;\nname;0;16;;;;;\ncustomerid;0;7;;;;;account\n" +
             "@fs_workorderincident;fs_workorderincidentid;name;10105;0;0\nfs_workorderincidentid;1;13;;;;;\nname;0;16;;;;;\nworkorderid;0;7;;;;;fs_workorder\n" +
             "@fs_asset;fs_assetid;name;10106;0;0\nfs_assetid;1;13;;;;;\nname;0;16;;;;;\ncustomerid;0;7;;;;;account\n" +
             "@laborexpense;id;name;10107;0;0\nid;1;13;;;;;\nname;0;16;;;;;\nappointmentid;0;7;;;;;appointment\n" +
-            "@servicecall;id;name;10108;0;0\nid;1;13;;;;;\nname;0;16;;;;;\nlocationid;0;7;;;;;location\n" +
-            "@task;activityid;subject;4212;17;0\nactivityid;1;13;;;;;\nsubject;2;16;;;;;\nservicecallid;0;7;;;;;servicecall\ngpequipmentid;0;16;;;;;\n";
+            "@servicecall;id;name;10108;0;0\nid;1;13;;;;;\nname;0;16;;;;;\nlocationid;0;7;;;;;location\ngpservicecallid;0;16;;;;;\ngpequipmentid;0;16;;;;;\n" +
+            "@task;id;name;10109;0;0\nid;1;13;;;;;\nname;0;16;;;;;\nservicecallid;0;7;;;;;servicecall\ngpequipmentid;0;16;;;;;\n" +
+            "description;0;8;;;;;\ncompletiondate;0;2;;;;;\nequipmentid;0;7;;;;;equipment\ntaskstatusid;0;7;;;;;taskstatus\ngpservicecallid;0;16;;;;;\ngpsublocationid;0;16;;;;;\n" +
+            "gpsubtaskcode;0;16;;;;;\ngpsubtasklinenumber;0;5;;;;;\ngptaskcode;0;16;;;;;\ngptasklevel;0;16;;;;;\ngptasklinenumber;0;5;;;;;\ngptasklistid;0;16;;;;;\nrecordlevel;0;5;;;;;\n";
 
         const string FieldSchema =
             "CREATE TABLE [setupoption] ([id] UNIQUEIDENTIFIER NOT NULL CONSTRAINT PK_setupoption PRIMARY KEY, [name] NVARCHAR(400) COLLATE NOCASE NULL, [optionvalue] NVARCHAR(400) COLLATE NOCASE NULL, [versionnumber] BIGINT NULL);\n\n" +
             "CREATE TABLE [taskstatus] ([id] UNIQUEIDENTIFIER NOT NULL CONSTRAINT PK_taskstatus PRIMARY KEY, [name] NVARCHAR(400) COLLATE NOCASE NULL, [versionnumber] BIGINT NULL);\n\n" +
             "CREATE TABLE [fs_workorder] ([fs_workorderid] UNIQUEIDENTIFIER NOT NULL CONSTRAINT PK_fs_workorder PRIMARY KEY, [name] NVARCHAR(400) COLLATE NOCASE NULL, [customerid] UNIQUEIDENTIFIER NULL, [customeridTarget] NVARCHAR(100) NULL COLLATE NOCASE, [versionnumber] BIGINT NULL);\n\n" +
-            "CREATE TABLE [servicecall] ([id] UNIQUEIDENTIFIER NOT NULL CONSTRAINT PK_servicecall PRIMARY KEY, [name] NVARCHAR(400) COLLATE NOCASE NULL, [locationid] UNIQUEIDENTIFIER NULL, [locationidTarget] NVARCHAR(100) NULL COLLATE NOCASE, [versionnumber] BIGINT NULL);\n\n" +
-            "ALTER TABLE [task] ADD [servicecallid] UNIQUEIDENTIFIER NULL;\n\nALTER TABLE [task] ADD [servicecallidTarget] NVARCHAR(100) NULL COLLATE NOCASE;\n\nALTER TABLE [task] ADD [gpequipmentid] NVARCHAR(400) COLLATE NOCASE NULL;\n";
+            "CREATE TABLE [servicecall] ([id] UNIQUEIDENTIFIER NOT NULL CONSTRAINT PK_servicecall PRIMARY KEY, [name] NVARCHAR(400) COLLATE NOCASE NULL, [locationid] UNIQUEIDENTIFIER NULL, [locationidTarget] NVARCHAR(100) NULL COLLATE NOCASE, [gpservicecallid] NVARCHAR(400) COLLATE NOCASE NULL, [gpequipmentid] NVARCHAR(400) COLLATE NOCASE NULL, [versionnumber] BIGINT NULL);\n\n" +
+            "DROP TABLE [task];\n\nCREATE TABLE [task] ([id] UNIQUEIDENTIFIER NOT NULL CONSTRAINT PK_task PRIMARY KEY, [name] NVARCHAR(400) COLLATE NOCASE NULL, [servicecallid] UNIQUEIDENTIFIER NULL, [servicecallidTarget] NVARCHAR(100) NULL COLLATE NOCASE, [gpequipmentid] NVARCHAR(400) COLLATE NOCASE NULL, " +
+            "[description] NTEXT NULL, [completiondate] DATETIME NULL, [equipmentid] UNIQUEIDENTIFIER NULL, [equipmentidTarget] NVARCHAR(100) NULL COLLATE NOCASE, [taskstatusid] UNIQUEIDENTIFIER NULL, [taskstatusidTarget] NVARCHAR(100) NULL COLLATE NOCASE, " +
+            "[gpservicecallid] NVARCHAR(400) COLLATE NOCASE NULL, [gpsublocationid] NVARCHAR(400) COLLATE NOCASE NULL, [gpsubtaskcode] NVARCHAR(400) COLLATE NOCASE NULL, [gpsubtasklinenumber] INT NULL, [gptaskcode] NVARCHAR(400) COLLATE NOCASE NULL, " +
+            "[gptasklevel] NVARCHAR(400) COLLATE NOCASE NULL, [gptasklinenumber] INT NULL, [gptasklistid] NVARCHAR(400) COLLATE NOCASE NULL, [recordlevel] INT NULL, [versionnumber] BIGINT NULL);\n";
 
         class AssetLookup : MobileCrm.Controllers.Field.AssetList
         {
@@ -183,7 +188,7 @@ namespace MobileCrm.Tests
             call.InitializeNewEntity();
             call.TrySetValue("name", "Call 1");
             call.Save();
-            Renvaren.Data.Database.Instance.ExecuteNonQuery("INSERT INTO [task] ([activityid], [subject], [servicecallid], [servicecallidTarget], [gpequipmentid]) VALUES (?, 'Repair', ?, 'servicecall', 'EQ-7')", Guid.NewGuid(), call.Id);
+            Renvaren.Data.Database.Instance.ExecuteNonQuery("INSERT INTO [task] ([id], [name], [servicecallid], [servicecallidTarget], [gpequipmentid]) VALUES (?, 'Repair', ?, 'servicecall', 'EQ-7')", Guid.NewGuid(), call.Id);
             using (var form = new Renvaren.UI.WindowsMobile.BaseForm())
             {
                 var view = (IFilterListView)form.CreateView(typeof(IFilterListView), "equipment", "Equipment");
@@ -197,6 +202,24 @@ namespace MobileCrm.Tests
 
                 Assert.Contains(fetch.Entity.Filter.Conditions, c => c.Attribute == "gpequipmentid" && "EQ-7".Equals(c.Value));
             }
+        }
+
+        [Fact]
+        public void AssigningTheOnlyRealUnitToACallWithAPendingUnitTaskSetsTheCallsUnit()
+        {
+            var call = new MobileCrm.Model.servicecall();
+            call.InitializeNewEntity();
+            call.gpservicecallid = "SC-1";
+            call.Save();
+            // A task of the call whose unit still carries the pending marker is no assigned unit.
+            Renvaren.Data.Database.Instance.ExecuteNonQuery("INSERT INTO [task] ([id], [name], [gpservicecallid], [gpequipmentid]) VALUES (?, 'New unit', 'SC-1', ?)", Guid.NewGuid(), Localization.Get("PendingString"));
+            var unit = new MobileCrm.Model.equipment();
+            unit.InitializeNewEntity();
+            unit.gpequipmentid = "EQ-7";
+
+            MobileCrm.Controllers.DalveRo.EquipmentList.CreateDefaultTasks(call, unit, null);
+
+            Assert.Equal("EQ-7", call.gpequipmentid);
         }
 
         [Fact]

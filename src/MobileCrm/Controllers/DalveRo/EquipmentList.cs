@@ -556,7 +556,7 @@ namespace MobileCrm.Controllers.DalveRo
         /// <summary>
         /// Creates one DEFAULT task linking the equipment to the service call, then syncs the
         /// call's equipment id: blank when several units are assigned, the single unit's id when
-        /// one is.
+        /// one is. A unit still holding the pending marker is not counted.
         /// </summary>
         public static void CreateDefaultTasks(servicecall serviceCall, equipment equipment, taskstatus taskStatus)
         {
@@ -586,6 +586,7 @@ namespace MobileCrm.Controllers.DalveRo
             taskFetch.Entity.AddAttribute(task.gpequipmentidSN, false);
             taskFetch.Entity.Filter.Where(task.gpservicecallidSN, serviceCall.gpservicecallid);
             taskFetch.Entity.Filter.Where(task.gpequipmentidSN, "not-null", null);
+            taskFetch.Entity.Filter.Where(task.gpequipmentidSN, "ne", Localization.Get("PendingString"));
             var tasks = DynamicRepository.ExecuteFetch<MobileCrm.Model.task>(taskFetch, false);
             var entities = tasks.Select(t => t.gpequipmentid).Distinct().ToList();
             int numberOfEquipment = entities.Count();
