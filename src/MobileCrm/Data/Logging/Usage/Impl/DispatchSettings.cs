@@ -8,7 +8,7 @@ namespace MobileCrm.Data.Logging.Usage.Impl
     public struct DispatchSettings
     {
         /// <summary>
-        /// A negative period selects neither Immediatelly nor Periodic, leaving only Manual in the
+        /// A negative period selects neither Immediately nor Periodic, leaving only Manual in the
         /// derived modes.
         /// </summary>
         private static readonly TimeSpan DefaultDispatchPeriod = TimeSpan.FromSeconds(-1);//manual
@@ -74,7 +74,7 @@ namespace MobileCrm.Data.Logging.Usage.Impl
         private static DispatchModes DetermineDispatchModes(TimeSpan dispatchPeriod, bool dispatchOnSync, int dispatchBufferSize)
         {
             var result = DispatchModes.Manual;
-            // Zero and positive periods exclude each other, so Immediatelly and Periodic are never
+            // Zero and positive periods exclude each other, so Immediately and Periodic are never
             // both set.
             if (dispatchPeriod == TimeSpan.Zero) result |= DispatchModes.Immediately;
             else if (dispatchPeriod > TimeSpan.Zero) result |= DispatchModes.Periodic;

@@ -36,7 +36,7 @@ namespace MobileCrm.Data.Logging.Usage.Impl.GA
         }
 
     /// <summary>
-    /// AllowMultiple is false, so a property declares exactly one scope.
+    /// AllowMultiple is false, so an enum member declares exactly one scope.
     /// </summary>
     [AttributeUsage(AttributeTargets.Field, AllowMultiple = false)]
     internal sealed class ScopeAttribute : Attribute
